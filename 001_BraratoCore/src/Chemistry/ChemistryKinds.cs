@@ -1,0 +1,39 @@
+namespace Brarato.Core.Chemistry;
+
+/// <summary>
+/// Zero is Element, so a default reads as an element.
+/// </summary>
+public enum CompoundClass
+{
+    Element,
+    Alloy,
+    SaltLike,
+    MetalCompound,
+    Network,
+    Molecular,
+    Chain,
+}
+
+public enum RadicalKind
+{
+    Oxide,
+    Hydroxide,
+    Carbonate,
+    Halide,
+    Sulfate,
+    Nitrate,
+    Phosphate,
+}
+
+public enum SolubilityClass
+{
+    None,
+    Acid,
+    SaltMetalHalide,
+    Nitrate,
+    SaltMetalSulfateOrCarbonate,
+    SaltMetalHydroxide,
+    MetalSalt,
+    EarthHydroxide,
+    EarthSulfate,
+}

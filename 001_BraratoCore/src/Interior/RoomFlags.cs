@@ -1,0 +1,22 @@
+namespace Brarato.Core.Interior;
+
+/// <summary>
+/// Twelve of sixteen ushort bits are used, so four more flags fit.
+/// </summary>
+[Flags]
+public enum RoomFlags : ushort
+{
+    None = 0,
+    Fire = 1 << 0,
+    Smoke = 1 << 1,
+    Sparks = 1 << 2,
+    Electrical = 1 << 3,
+    Coolant = 1 << 4,
+    Vented = 1 << 5,
+    NoPower = 1 << 6,
+    Combat = 1 << 7,
+    Breach = 1 << 8,
+    Sealed = 1 << 9,
+    NoGravity = 1 << 10,
+    LowO2 = 1 << 11,
+}

@@ -1,0 +1,126 @@
+namespace Brarato.Core.Items;
+
+/// <summary>
+/// Stored as a byte; Sharp is zero and so the default edge.
+/// </summary>
+public enum EdgeState : byte
+{
+    Sharp,
+    AsCast,
+    Blunted,
+}
+
+public enum EndKind
+{
+    Point,
+    Edge,
+    Face,
+    Scoop,
+}
+
+public enum HeldKind
+{
+    Hands,
+    Stone,
+    Tool,
+    Knapped,
+}
+
+public enum HoleShape
+{
+    Round,
+    Square,
+}
+
+public enum ItemKind
+{
+    Bulk,
+    Ore,
+    Fuel,
+    Metal,
+    Product,
+    Food,
+    Component,
+    Currency,
+    Special,
+    Part,
+    Blueprint,
+    Tool,
+    Weapon,
+    Fastening,
+    Mould,
+    Page,
+    PatternSheet,
+}
+
+public enum KnapGrade
+{
+    Best,
+    Fair,
+    Coarse,
+    Soft,
+}
+
+/// <summary>
+/// Members start at one, so a default value of zero names no mend.
+/// </summary>
+public enum MendKind : byte
+{
+    Fasten = 1,
+    Sharpen = 2,
+    PutTogether = 3,
+}
+
+public enum OutlineView
+{
+    Side,
+    Top,
+    End,
+}
+
+public enum PatternFamily
+{
+    Bar,
+    Plate,
+    Blade,
+    Head,
+    Wheel,
+}
+
+/// <summary>
+/// None is zero, so a default means no quench.
+/// </summary>
+public enum QuenchKind
+{
+    None,
+    Water,
+    Brine,
+    Oil,
+}
+
+/// <summary>
+/// AsCast is zero and so the default soundness.
+/// </summary>
+public enum Soundness
+{
+    AsCast,
+    Sound,
+    Cracked,
+    Burnt,
+}
+
+public enum ToolJoint
+{
+    Eye,
+    Socket,
+    Lashed,
+    Held,
+    Flesh,
+}
+
+public enum WorkKind
+{
+    Rock,
+    Wood,
+    Loose,
+}

@@ -1,0 +1,43 @@
+namespace Brarato.Core.Mechanisms;
+
+/// <summary>
+/// Stored as a byte; Off is zero, so a default collects nothing.
+/// </summary>
+public enum CollectFilter : byte
+{
+    Off,
+    Everything,
+    Valuables,
+    Waste,
+}
+
+public enum FootKind
+{
+    Block,
+    Wheel,
+    Part,
+}
+
+public enum GroundKind : byte
+{
+    Hard,
+    Loose,
+    Soft,
+    Slick,
+}
+
+/// <summary>
+/// Stored as a byte; None is zero, meaning no part.
+/// </summary>
+public enum PartKind : byte
+{
+    None,
+    Wheel,
+    Crank,
+    WeightBox,
+    Pawl,
+    Hopper,
+    WaterWheel,
+    Drum,
+    Clutch,
+}

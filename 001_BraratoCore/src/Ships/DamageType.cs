@@ -1,0 +1,12 @@
+namespace Brarato.Core.Ships;
+
+/// <summary>
+/// Kinetic is 0, so an unset DamageType reads as Kinetic.
+/// </summary>
+public enum DamageType
+{
+    Kinetic,
+    Energy,
+    Explosive,
+    Collision,
+}

@@ -1,0 +1,14 @@
+namespace Brarato.Core.Ships;
+
+public enum Direction : byte
+{
+    /// <summary>
+    /// Order must match FaceMask: member n is bit 1 &lt;&lt; n, so NegY (3) is 8.
+    /// </summary>
+    PosX,
+    NegX,
+    PosY,
+    NegY,
+    PosZ,
+    NegZ,
+}

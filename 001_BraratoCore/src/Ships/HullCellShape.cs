@@ -1,0 +1,15 @@
+namespace Brarato.Core.Ships;
+
+public enum HullCellShape : byte
+{
+    /// <summary>
+    /// Implicit byte values 0–6 in order; append new shapes to keep numbers.
+    /// </summary>
+    Full,
+    Slope,
+    Wedge,
+    Corner45,
+    InnerCorner,
+    Half,
+    Rounded,
+}

@@ -1,0 +1,10 @@
+namespace Brarato.Core.Ships;
+
+public enum InteriorLinkKind
+{
+    /// <summary>
+    /// Ladder is zero, so a default link is a ladder.
+    /// </summary>
+    Ladder = 0,
+    Stairs = 1,
+}

@@ -1,0 +1,6 @@
+using Godot;
+
+namespace Brarato.Client;
+
+public partial class Main : Node3D {
+}

@@ -1,0 +1,13 @@
+using Brarato.Core.Content;
+namespace Brarato.Game.Server;
+
+/// <summary>
+/// Same Id/Owner/Pos/Vel shape as SimProjectile, without the damage fields.
+/// </summary>
+public sealed class SimFlare
+{
+	public int Id;
+	public int Owner;
+	public Vector3 Pos, Vel;
+	public float Life;
+}

@@ -1,0 +1,8 @@
+using Brarato.Core;
+using Godot;
+
+namespace Brarato.Game.Sim;
+
+/// <summary>SPEC-037 §5.5 — one cacheable hull placement</summary>
+public sealed record HullPiece(string Name, string Kind, Transform3D Xform,
+    (Int3 Cell, Int3 Normal)[] Covers, Int3[] Occupies, Int3[] Deps);
