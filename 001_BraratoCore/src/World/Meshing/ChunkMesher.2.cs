@@ -1,5 +1,4 @@
 using System.Numerics;
-using Brarato.Core.Procedural.Blocks;
 
 namespace Brarato.Core.World.Meshing;
 
