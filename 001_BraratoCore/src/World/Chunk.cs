@@ -8,6 +8,8 @@ namespace Brarato.Core.World;
 /// </summary>
 public sealed class Chunk
 {
+    public const int Size = 32;
+
     /// <summary>
     /// Guards the storage, the pieces, the piece count and the touched marks together.
     /// </summary>
