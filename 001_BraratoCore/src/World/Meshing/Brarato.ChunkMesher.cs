@@ -178,7 +178,7 @@ public static partial class ChunkMesher
                         // Math.Clamp throws when its lower bound exceeds its upper bound, so this
                         // needs GroundAt(away, heading) + 0.4 to be no higher than Climbs(away,
                         // heading) - 0.6 at every landing spot.
-                        landing.Y = Math.Clamp(where.Y + SlopeWideTopFrom, GroundAt(away, heading) + 0.4f, Climbs(away, heading) - 0.6f);
+                        landing.Y = Math.Clamp(where.Y + SlopeWideTopFrom, Ground(away, heading) + 0.4f, Climbs(away, heading) - 0.6f);
                         Branch(where, Vector3.Lerp(where, landing, 0.5f) + new Vector3(0f, -0.1f, 0f), landing, reach * 0.4f, 0.03f, mid ? 3 : 5, 5, IslandItem, true);
                         if (Roll(recipe + 20 + b) < 0.2f)
                         {
@@ -329,7 +329,7 @@ public static partial class ChunkMesher
                 clusters = [];
                 Foliage(mid ? 1200 : 1900, Climbs, (f, a) => CanopyPoint(f, a, 1f), f => 0.5f + 0.5f * f * f, InCanopyMass, 0f);
                 Foliage(mid ? 150 : 260, CrownTop, (f, a) => CanopyPoint(f, a, 1f), _ => 0.22f, _ => true, 1.3f);
-                Foliage(mid ? 800 : 1300, GroundAt, (f, a) => CanopyPoint(f, a, -1f), f => 0.15f + 0.15f * f, _ => true, 2.1f);
+                Foliage(mid ? 800 : 1300, Ground, (f, a) => CanopyPoint(f, a, -1f), f => 0.15f + 0.15f * f, _ => true, 2.1f);
                 Foliage(mid ? 500 : 900, Slopes, (f, a) => CanopyPoint(f, a, -1f), f => 0.1f + 0.1f * f, _ => true, 2.9f);
                 for (int c = 0; c < clusters.Count; c++)
                 {

@@ -215,6 +215,7 @@ public static partial class ChunkMesher
         // grows alike.
         var anchor = bushes.MinBy(b => b.X * 10000 + b.Z * 100 + b.Y);
         var (wx, wy, wz) = (origin.X + anchor.X, origin.Y + anchor.Y, origin.Z + anchor.Z);
+        float Hash(int salt) => Mix(wx, wy, wz, salt);
         var cathedral = new Vector3((float)bushes.Average(b => b.X) + 0.5f,
             bushes.Min(b => b.Y), (float)bushes.Average(b => b.Z) + 0.5f);
         var each = bushes.Count;
@@ -258,6 +259,8 @@ public static partial class ChunkMesher
             var tip = foot + heading * glide + new Vector3(0f, height, 0f);
             var pull = foot + heading * glide * 0.2f + new Vector3(0f, height * 0.65f, 0f)
                 + Vector3.Cross(Vector3.UnitY, heading) * (Hash(50 + a) - 0.5f) * 0.4f;
+            // The stem's curve from its foot through the pull to its tip.
+            Vector3 RoundAt(float t) => Bezier(foot, pull, tip, t);
             var half = detail switch { 0 => 5, 1 => 3, _ => 2 };
             var ribbon = new List<Ring>();
             for (var i = 0; i <= half; i++)

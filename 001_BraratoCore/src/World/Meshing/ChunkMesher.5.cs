@@ -55,7 +55,7 @@ public static partial class ChunkMesher
                     tip,
                     0.13f * size, mid ? 2 : 3, rootHue * (0.85f + SlopeWideTopFrom * Roll(salt + 30 + i)),
                     part: NaturalPart.Blade,
-                    girth: 0f, taper: 0.85f);
+                    ripple: 0f, taper: 0.85f);
             }
             if (upright)
             {
@@ -66,7 +66,7 @@ public static partial class ChunkMesher
                     // those three cover only half the circle, plus up to one radian of jitter.
                     float azimuth = i * MathF.PI * 2f / 6f + Roll(salt + 40 + i);
                     var across = (right * MathF.Cos(azimuth) + up * MathF.Sin(azimuth)) * 0.22f;
-                    Ribbon(shape, at, at + (dir * 0.25f + across) * size, at + (dir * SlopeWideTopTo + across * 2f) * size, 0.22f * size, 2, hue * (0.9f + 0.2f * Roll(salt + 50 + i)), part: NaturalPart.Bulb, girth: 0f, taper: 0.85f);
+                    Ribbon(shape, at, at + (dir * 0.25f + across) * size, at + (dir * SlopeWideTopTo + across * 2f) * size, 0.22f * size, 2, hue * (0.9f + 0.2f * Roll(salt + 50 + i)), part: NaturalPart.Bulb, ripple: 0f, taper: 0.85f);
                 }
             }
             else
@@ -75,7 +75,7 @@ public static partial class ChunkMesher
                 // of crossed bracts along its far half.
                 var away = Vector3.Normalize(outward + right * (Roll(salt + 60) - 0.5f));
                 var a = at; var m = at + (away * 0.5f + Vector3.UnitY * 0.4f) * size; var b = at + (away * 1.1f - Vector3.UnitY * 0.1f) * size;
-                Ribbon(shape, a, m, b, 0.03f, mid ? 2 : 4, rootHue * 0.8f, part: NaturalPart.Blade, girth: 0f, taper: 0.85f);
+                Ribbon(shape, a, m, b, 0.03f, mid ? 2 : 4, rootHue * 0.8f, part: NaturalPart.Blade, ripple: 0f, taper: 0.85f);
                 for (int i = 0; i < (mid ? 3 : 6); i++)
                 {
                     // Pairs sit at t = 0.45, 0.55 … 0.95, or at 0.45 to 0.65 on the mid tier.
@@ -85,8 +85,8 @@ public static partial class ChunkMesher
                     // bracts crosses at right angles.
                     var t2 = Vector3.Normalize(Vector3.Cross(t, Vector3.UnitY)); var t3 = Vector3.Cross(t2, t);
                     float half = 0.11f * (0.85f + SlopeWideTopFrom * Roll(salt + 70 + i)) * size;
-                    Ribbon(shape, centre - t2 * half, centre + t * 0.010f, centre + t2 * half, half * 0.9f, 1, hue, part: NaturalPart.Bulb, girth: 0f, taper: 0.2f);
-                    Ribbon(shape, centre - t3 * half, centre + t * 0.012f, centre + t3 * half, half * 0.9f, 1, hue * 0.95f, part: NaturalPart.Bulb, girth: 0f, taper: 0.2f);
+                    Ribbon(shape, centre - t2 * half, centre + t * 0.010f, centre + t2 * half, half * 0.9f, 1, hue, part: NaturalPart.Bulb, ripple: 0f, taper: 0.2f);
+                    Ribbon(shape, centre - t3 * half, centre + t * 0.012f, centre + t3 * half, half * 0.9f, 1, hue * 0.95f, part: NaturalPart.Bulb, ripple: 0f, taper: 0.2f);
                 }
             }
         }
@@ -169,7 +169,7 @@ public static partial class ChunkMesher
                     float azimuth = Roll(salt + LodgepoleVariants + strand) * MathF.PI * 2f + side * 1.4f;
                     var splay = new Vector3(MathF.Cos(azimuth), -0.35f, MathF.Sin(azimuth));
                     float size = 0.32f + 0.14f * Roll(salt + 60 + strand + side);
-                    Ribbon(shape, centre, centre + splay * size * 0.5f, centre + splay * size - new Vector3(0f, size * 0.25f, 0f), size * SlopeWideTopTo, 2, vigour * (0.8f + 0.35f * Roll(salt + 40 + strand + side)), part: NaturalPart.Blade, girth: 0f, taper: 0.85f);
+                    Ribbon(shape, centre, centre + splay * size * 0.5f, centre + splay * size - new Vector3(0f, size * 0.25f, 0f), size * SlopeWideTopTo, 2, vigour * (0.8f + 0.35f * Roll(salt + 40 + strand + side)), part: NaturalPart.Blade, ripple: 0f, taper: 0.85f);
                 }
             }
         }
@@ -264,7 +264,7 @@ public static partial class ChunkMesher
             }
             int lobes = 4 + (int)(Roll(8) * 3f);
             float lobePhase = Roll(9) * 6.28f;
-            _bark.Tube(rings, mid ? 7 : LodgepoleVariants, tree.Trunk.ColorRgba, 1f, (Ring r, float along) => MathF.Pow(0.5f + 0.5f * MathF.Sin(along * 1.6f + lobePhase), 1.2f) * (0.85f + 0.15f * MathF.Sin(along * 2.4f + r.HalfW * 0.7f)), true);
+            _bark.Tube(rings, mid ? 7 : LodgepoleVariants, tree.Trunk.ColorRgba, 1f, (Ring r, float along) => MathF.Pow(0.5f + 0.5f * MathF.Sin(along * 1.6f + lobePhase), 1.2f) * (0.85f + 0.15f * MathF.Sin(along * 2.4f + r.Radius * 0.7f)), true);
             _limbs.Add(new Limb(rings.Select(r => r.Centre).ToList(), rings.Select(r => r.Radius).ToList()));
             var sprays = new List<(Vector3 seat, Vector3 arch, float drape, float roll)>();
             var claimed = new HashSet<(int, int, int)>(tree.Leaves);
@@ -311,7 +311,7 @@ public static partial class ChunkMesher
                         var across = Vector3.Cross(Vector3.UnitY, horiz) * (g % 2 == 0 ? 1 : -1);
                         centre += across * 0.06f + new Vector3(0f, 0.04f, 0f);
                         // Inside the crown, sprays appear only where they land in a leaf cell.
-                        if (!below && !claimed.Contains(((int)Math.Floor(centre.X), (int)Math.Floor(UpCentreAt(centre)), (int)Math.Floor(centre.Z)))) continue;
+                        if (!below && !claimed.Contains(((int)Math.Floor(centre.X) - tree.X, (int)Math.Floor(UpCentreAt(centre)), (int)Math.Floor(centre.Z) - tree.Z))) continue;
                         // Sprays alternate sides, and the last one is straightened to a fifth of
                         // the sway.
                         float sway = (g % 2 == 0 ? 1 : -1) * (SlopeWideTopFrom + 0.45f * Roll(salt + LodgepoleVariants + g)) * (g == groups ? 0.2f : 1f);
@@ -343,6 +343,21 @@ public static partial class ChunkMesher
                 // count must fit a byte. Drape travels in the colour's W channel.
                 meshes.Sprays.Add(new SprayInstance((byte)count, seat * 0.5f, orientation, (0.95f + SlopeWideTopFrom * Roll(salt + 2)) * (mid ? 1.1f : 1f), (vigour * (0.9f + 0.2f * Roll(salt + 3))) with { W = drape }, apex, radiusAt(seat.Y - tree.Y)));
             }
+
+            // The bole's line: the lean grows with the square of the height and a slight wave
+            // winds round it. Radius tapers to a leader, the sway grows with height and the
+            // shade lightens upward.
+            Vector3 Spine(float y)
+            {
+                float t = Math.Clamp(y / height, 0f, 1f);
+                return foot + new Vector3(0f, y, 0f) + lean * t * t
+                    + new Vector3(MathF.Sin(y * freq + phase), 0f, MathF.Cos(y * freq + phase)) * bend * t;
+            }
+            float Radius(float y) => MathF.Max(0.012f, girth * (1f - 0.9f * Math.Clamp(y / height, 0f, 1f)));
+            float radiusAt(float y) => 0.03f * MathF.Max(y, 0f);
+            float Taper(float y) => 0.55f + 0.4f * Math.Clamp(y / height, 0f, 1f);
+            // Height of a point above the top trunk cell, the frame the leaf cells are kept in.
+            float UpCentreAt(Vector3 at) => at.Y - top;
         }
     }
 }

@@ -37,7 +37,7 @@ public static partial class ChunkMesher
             }
             int lobes = 4 + (int)(Roll(7) * 3);
             float lobePhase = Roll(8) * 6.28f;
-            _bark.Tube(rings, mid ? 7 : LodgepoleVariants, tree.Trunk.ColorRgba, 1f, (ring, ang) => ring.Radius * (1 + (ring.Screen > 0 ? 0.45f * ring.Screen * (0.6f + 0.4f * MathF.Sin(lobes * ang + lobePhase)) : 0)), true);
+            _bark.Tube(rings, mid ? 7 : LodgepoleVariants, tree.Trunk.ColorRgba, 1f, (ring, ang) => ring.Radius * (1 + (ring.Flare > 0 ? 0.45f * ring.Flare * (0.6f + 0.4f * MathF.Sin(lobes * ang + lobePhase)) : 0)), true);
             _limbs.Add(new Limb(rings.Select(r => r.Centre).ToList(), rings.Select(r => r.Radius).ToList()));
 
             var tuftBase = Centre(crownStart);
@@ -104,6 +104,11 @@ public static partial class ChunkMesher
                     ct++;
                 }
             }
+
+            // A short stem leaning its own way, a little thinner at the crown.
+            Vector3 Centre(float y) => foot + new Vector3(0f, y, 0f) + lean * MathF.Pow(Math.Clamp(y / height, 0f, 1f), 1.5f);
+            float Radius(float y) => girth * (1f - 0.35f * Math.Clamp(y / height, 0f, 1f));
+            float Shade(float y) => 0.04f * MathF.Max(y, 0f);
         }
 
         // ---- Fan giant: buttress-flared trunk, whorled shelves, top rosette of splayed sprays
@@ -134,7 +139,7 @@ public static partial class ChunkMesher
             float finPhase = Roll(8) * 6.28f;
             float finReach = 1.6f + 1.2f * Roll(9);
             _bark.Tube(rings, mid ? 9 : 16, tree.Trunk.ColorRgba, 1.5f,
-                (ring, ang) => ring.Radius * (1 + (ring.Screen > 0 ? 0.25f * ring.Screen * (0.7f + 0.3f * MathF.Cos(fins * ang + finPhase)) : 0)), true);
+                (ring, ang) => ring.Radius * (1 + (ring.Flare > 0 ? 0.25f * ring.Flare * (0.7f + 0.3f * MathF.Cos(fins * ang + finPhase)) : 0)), true);
             _limbs.Add(new Limb(rings.Select(r => r.Centre).ToList(), rings.Select(r => r.Radius).ToList()));
 
             // Max throws on an empty sequence, so a fan giant needs at least one leaf cell. Item1
@@ -223,6 +228,16 @@ public static partial class ChunkMesher
                 Epiphyte(bark, Centre(ey) + edir * Radius(ey) * 0.9f, edir, 630 + b * 100, mid, 1.7f);
             }
             Lianas(bark, t => Centre(t), foot, 1, 710, mid, 0.08f, 1f);
+
+            // A thick bole that leans and bends slowly, thinning towards the crown.
+            Vector3 Centre(float y)
+            {
+                float t = Math.Clamp(y / height, 0f, 1f);
+                return foot + new Vector3(0f, y, 0f) + lean * t * t
+                    + new Vector3(MathF.Sin(y * freq + phase), 0f, MathF.Cos(y * freq + phase)) * bend * t;
+            }
+            float Radius(float y) => girth * (1f - 0.45f * Math.Clamp(y / height, 0f, 1f));
+            float Shade(float y) => 0.025f * MathF.Max(y, 0f);
         }
 
         // ---- Palm: straight ringed stem, one leaning tuft of fronds, a crown shaft button
@@ -285,6 +300,15 @@ public static partial class ChunkMesher
                 var bc = Centre(height - 0.45f) + new Vector3(MathF.Cos(bang) * (Radius(height) + 0.1f), -0.15f * (b % 3), MathF.Sin(bang) * (Radius(height) + 0.1f));
                 bark.Ball(bc, 0.17f + 0.04f * Roll(40 + b), (shaft * (0.85f + SlopeWideTopFrom * Roll(50 + b))) with { W = 0 }, new Vector2(2f, 0f));
             }
+
+            // The palm bows along its lean, more towards the crown.
+            Vector3 Centre(float y)
+            {
+                float t = Math.Clamp(y / height, 0f, 1f);
+                return foot + new Vector3(0f, y, 0f) + leanDir * lean * t * t;
+            }
+            float Radius(float y) => girth * (1.15f - 0.3f * Math.Clamp(y / height, 0f, 1f));
+            float Shade(float y) => 0.05f * MathF.Max(y, 0f);
         }
 
         // ---- Snag: leafless standing dead tree, gnarly unwinding spiral trunk, a few outward spurs
@@ -317,7 +341,7 @@ public static partial class ChunkMesher
                 if (yc >= height) break;
             }
             int lobes = 3 + (int)(Roll(9) * 3);
-            _bark.Tube(rings, far ? 5 : mid ? 6 : 9, tree.Trunk.ColorRgba, 1f, (ring, ang) => ring.Radius * (1 + (ring.Screen > 0 ? 0.3f * ring.Screen * MathF.Sin(lobes * ang) : 0) * (0.6f + 0.4f * MathF.Sin(ring.Height * 7))), far);
+            _bark.Tube(rings, far ? 5 : mid ? 6 : 9, tree.Trunk.ColorRgba, 1f, (ring, ang) => ring.Radius * (1 + (ring.Flare > 0 ? 0.3f * ring.Flare * MathF.Sin(lobes * ang) : 0) * (0.6f + 0.4f * MathF.Sin(ring.Centre.Y * 7))), far);
 
             // no spurs or branchlets at distance: the silhouette is the trunk alone
             if (far) return;
@@ -364,6 +388,17 @@ public static partial class ChunkMesher
                     Branch(hm, Vector3.Lerp(hm, hk, 0.5f), hk, 0.025f, 0.008f, 2, 4, Shade, cap: false);
                 }
             }
+
+            // The trunk's line, girth and sway at a height above the foot: the lean grows with the
+            // square of the height and a slow spiral winds round it.
+            Vector3 Centre(float y)
+            {
+                float t = Math.Clamp(y / height, 0f, 1f);
+                return foot + new Vector3(0f, y, 0f) + lean * t * t
+                    + new Vector3(MathF.Sin(y * freq + phase), 0f, MathF.Cos(y * freq + phase)) * bend * t;
+            }
+            float Radius(float y) => girth * (1f - 0.6f * Math.Clamp(y / height, 0f, 1f));
+            float Shade(float y) => 0.02f * MathF.Max(y, 0f);
         }
     }
 }

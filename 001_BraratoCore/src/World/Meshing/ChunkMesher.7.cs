@@ -80,8 +80,7 @@ public static partial class ChunkMesher
                 // halves those fronds.
                 if (frond && (spray.Outward.Y < 0f || spray.Tint.W < SlopeWideTopFrom || i % 2 == 0))
                     continue;
-                SprayInstance shadow = spray;
-                shadow.Variant = (byte)MidOf(spray.Variant);
+                SprayInstance shadow = spray with { Variant = (byte)MidOf(spray.Variant) };
                 meshes.ShadowSprays.Add(shadow);
             }
         }

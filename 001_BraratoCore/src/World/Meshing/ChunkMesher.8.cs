@@ -246,7 +246,7 @@ public static partial class ChunkMesher
         }
 
         void Blob(Vector3 centre, Vector3 radii, Vector4 colour, float lumps, int salt,
-                  float yaw)
+                  float yaw = 0f)
         {
             // Rotation about Y only. With yaw 0 the turn leaves vectors unchanged.
             float sin = MathF.Sin(yaw), cos = MathF.Cos(yaw);
@@ -277,7 +277,7 @@ public static partial class ChunkMesher
 
         // A truncated cone: ring i is radius rings[i].girth at height rings[i].at.
         void Column(List<(Vector3 at, float girth)> rings, int sides, Vector4 colour,
-                    Vector3? apex, bool ribbed = false, bool closedBottom = false)
+                    Vector3? apex = null, bool ribbed = false, bool closedBottom = false)
         {
             // Holds the first vertex index of each ring. Later steps rely on each ring's vertices
             // being contiguous.

@@ -18,7 +18,7 @@ public static partial class ChunkMesher
 
     private sealed record GrownTree(int X, int Y, int Z, int Length, List<(int X, int Y, int Z)> Leaves, BlockType Trunk, BlockType Foliage, int Species = 0);
     private sealed record GrownIds(int[][] SpeciesOf, ushort[] LeavesOf, bool[] Crystal);
-    private readonly record struct Ring(Vector3 Centre, float Radius, float Sway, float Flutter, float Shade, float Flare);
+    private readonly record struct Ring(Vector3 Centre, float Radius, float Sway, float Flutter, float Shade, float Flare = 0f);
 
     private sealed partial class Shape(MeshData mesh, float scale = 0.5f, int bark = 0)
     {

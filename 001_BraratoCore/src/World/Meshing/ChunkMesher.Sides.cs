@@ -219,7 +219,7 @@ public static partial class ChunkMesher
                 // 0.02. Other strands run the full block height.
                 float low = end ? y + .15f + .35f * Hash(60 + i) : y;
                 Column([(origin with { Y = y + 1 }, .05f), (origin with { Y = low }, end ? .02f : .05f)], 4, _main,
-                    closeTop: false);
+                    apex: null);
             }
 
             if (top) Blob(new Vector3(x + .5f, y + .85f, z + .5f), new Vector3(.36f, .22f, .36f), _main, SlopeWideTopFrom, 2);

@@ -219,8 +219,7 @@ public static partial class ChunkMesher
         for (var down = 0f; down < length; down += 1.5f)
         {
             var piece = MathF.Min(1.5f, length - down);
-            var narrow = twig;
-            narrow.Width = twig.Width * 0.5f;
+            var narrow = twig with { Width = twig.Width * 0.5f };
             shape.Leaf(new Vector3(0f, -down, 0f), -Vector3.UnitY, Vector3.UnitX, piece, narrow, Vector4.One, null, 0f, 0.05f + down, 0f, 2);
         }
 
