@@ -376,6 +376,97 @@ public static partial class ChunkMesher
                     // If a roll of exactly 1 scales to outer.Count, the modulo wraps it to 0.
                     LianaCurtain(bole, outer[(int)(Roll(4100 + c) * outer.Count) % outer.Count], 4110 + c * 50, mid);
                 }
+
+                // ---- the island's outline, levels and helpers ----------------------------------
+                // Each rim is blended with its neighbours so the outline has no notches; a bin no
+                // leaf reached takes its neighbours' reach, or the widest one.
+                float SmoothRim(float r, int i)
+                {
+                    float a = rims[(i + 35) % 36], b = rims[(i + 1) % 36];
+                    float own = r > 0f ? r : MathF.Max(a, b) > 0f ? MathF.Max(a, b) : rims.Max();
+                    return MathF.Max(1.5f, (a > 0f ? a : own) * 0.25f + own * 0.5f + (b > 0f ? b : own) * 0.25f);
+                }
+
+                // The canopy's reach from the foot along a bearing, between the two nearest bins.
+                float IslandRange(float angle)
+                {
+                    float at = ((angle + MathF.PI) / (MathF.PI * 2f) * 36f % 36f + 36f) % 36f;
+                    int bin = (int)at % 36;
+                    return rims[bin] + (rims[(bin + 1) % 36] - rims[bin]) * (at - MathF.Floor(at));
+                }
+
+                // Distance out at which a root lands as far as the crown reaches.
+                float IslandSlope(float angle) => IslandRange(angle);
+
+                // The column's centre at a height above the foot; it leans over its height.
+                Vector3 IslandTrunk(float t) => foot + new Vector3(0f, t, 0f) + lean * Math.Clamp(t / height, 0f, 1f);
+
+                // The sway of wood at a height above the foot.
+                float IslandItem(float t) => 0.012f * MathF.Max(t, 0f);
+
+                // The ground's height under a point.
+                float Level(Vector3 at) => GroundAt?.Invoke((int)MathF.Floor(at.X), (int)MathF.Floor(at.Z)) ?? tree.Y;
+
+                // Heights at a distance and bearing from the foot: the ground, the canopy's top, a
+                // layer just over it and its drooping underside.
+                float Ground(float away, float heading) =>
+                    Level(foot + new Vector3(MathF.Cos(heading), 0f, MathF.Sin(heading)) * away);
+                float Climbs(float away, float heading) =>
+                    MathF.Max(top + BanyanTop(away / IslandRange(heading)) + BanyanLumps(heading, away, seed), Ground(away, heading) + 1.2f);
+                float CrownTop(float away, float heading) => Climbs(away, heading) + 0.35f;
+                float Slopes(float away, float heading) =>
+                    MathF.Max(top + BanyanBottom(away / IslandRange(heading)), Ground(away, heading) + 0.6f);
+
+                // The way a cluster faces at a share of the reach and a bearing: up (1) or down (-1),
+                // tipping outward toward the rim.
+                Vector3 CanopyPoint(float f, float a, float way) =>
+                    Vector3.Normalize(new Vector3(MathF.Cos(a) * f, way * (1.2f - 0.8f * f), MathF.Sin(a) * f));
+
+                // Whether a point lies among this tree's own leaf cells.
+                bool InCanopyMass(Vector3 at)
+                {
+                    var cell = ((int)MathF.Floor(at.X) - tree.X, (int)MathF.Floor(at.Y) - top, (int)MathF.Floor(at.Z) - tree.Z);
+                    return claimed.Contains(cell) || claimed.Contains((cell.Item1, cell.Item2 - 1, cell.Item3));
+                }
+
+                // A band of light across the crown, where the leaves turn red.
+                bool InBeam(Vector3 at) => MathF.Abs(MathF.Sin((at.X * 0.7f + at.Z * 0.3f) * 0.25f + red * MathF.Tau)) < 0.35f;
+
+                // One layer of clusters spread evenly over the disc under the outline, set at the
+                // surface's height, kept where keep allows.
+                void Foliage(int count, Func<float, float, float> surface, Func<float, float, Vector3> facing,
+                    Func<float, float> depth, Func<Vector3, bool> keep, float phase)
+                {
+                    for (int i = 0; i < count; i++)
+                    {
+                        int salt = 20000 + (int)(phase * 10000f) + i;
+                        float f = MathF.Sqrt((i + 0.5f) / count);
+                        float a = i * 2.39996f + phase + (Roll(salt) - 0.5f) * 0.3f;
+                        float away = f * IslandRange(a);
+                        var centre = new Vector3(foot.X, 0f, foot.Z) + new Vector3(MathF.Cos(a), 0f, MathF.Sin(a)) * away;
+                        centre.Y = surface(away, a) + (Roll(salt + 1) - 0.5f) * 0.3f;
+                        if (!keep(centre))
+                        {
+                            continue;
+                        }
+
+                        clusters.Add((centre, facing(f, a), depth(f), centre.Y >= Climbs(away, a)));
+                    }
+                }
+
+                // A point a share of the way along a root's three chained curves.
+                Vector3 Along(float t, ref RootLoft loft)
+                {
+                    float s = Math.Clamp(t, 0f, 1f) * 3f;
+                    int part = Math.Min(2, (int)s);
+                    float u = s - part;
+                    return part switch
+                    {
+                        0 => Bezier(loft.start, loft.c1, loft.e1, u),
+                        1 => Bezier(loft.e1, loft.c2, loft.e2, u),
+                        _ => Bezier(loft.e2, loft.c3, loft.end, u),
+                    };
+                }
             }
     }
 }

@@ -252,7 +252,7 @@ public static partial class ChunkMesher
             return (limb.Points[best], limb.Radii[best]);
         }
 
-        private Limb Branch(Vector3 a, Vector3 b, Vector3 c, float from, float to, int segments, int sides, Func<float, float> sway, bool keep = true)
+        private Limb Branch(Vector3 a, Vector3 b, Vector3 c, float from, float to, int segments, int sides, Func<float, float> sway, bool keep = true, bool cap = true, bool gentle = false)
         {
             var rings = new List<Ring>();
             for (int i = 0; i <= segments; i++)
@@ -262,10 +262,11 @@ public static partial class ChunkMesher
                 // Pow(t, 0.8) moves the radius toward `to` sooner than a straight blend does. For
                 // example, at t = 0.5 the blend is 0.574. Sway receives the height above the
                 // tree's base.
-                rings.Add(new Ring(at, from + (to - from) * MathF.Pow(t, 0.8f), sway(at.Y - tree.Y), 0.15f * t, 0.85f + 0.1f * t, 0f));
+                // A gentle branch thins evenly along its length instead.
+                rings.Add(new Ring(at, from + (to - from) * (gentle ? t : MathF.Pow(t, 0.8f)), sway(at.Y - tree.Y), 0.15f * t, 0.85f + 0.1f * t, 0f));
             }
 
-            _bark.Tube(rings, sides, tree.Trunk.ColorRgba, 1f, null, true, null);
+            _bark.Tube(rings, sides, tree.Trunk.ColorRgba, 1f, null, cap, null);
             var limb = new Limb(rings.Select(r => r.Centre).ToList(), rings.Select(r => r.Radius).ToList());
             // With keep false the bark is still built, but the limb is not recorded in _limbs.
             if (keep)

@@ -166,7 +166,7 @@ public static class SkyLight
                     // above the top see the sky.
                     level[i] = stops[ids[i]] || from.Y + y <= tops[x + Margin + (z + Margin) * Size]
                         ? (byte)0
-                        : Full;
+                        : (byte)Full;
                 }
 
         // Light is walked on from the spaces at the noon level that have
