@@ -19,6 +19,16 @@ public enum PieceKind
     Brought,
     Won,
     Engine,
+    /// <summary>
+    /// How a piece is laid; BlockPieceOf only accepts Block pieces.
+    /// </summary>
+    Block,
+    Station,
+    Device,
+    Piece,
+    Support,
+    Thermal,
+    Structure = Block,
 }
 
 /// <summary>

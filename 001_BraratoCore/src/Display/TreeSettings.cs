@@ -10,8 +10,6 @@ public sealed record TreeSettings(
     float LeafShadowsTo,
     float NatureTo = 100f);
 
-public enum TreeForm { Round, Pointed, Columnar, FanTop }
-
 /// <summary>
 /// Leaves must not be null, since Bare reads its length; only an empty string counts as bare.
 /// </summary>

@@ -1,5 +1,4 @@
 using System.Linq;
-using Brarato.Core.Semantics;
 
 namespace Brarato.Core.Display;
 

@@ -1,5 +1,4 @@
 using System.Numerics;
-using Brarato.Core.Semantics;
 using Brarato.Core.World;
 using Brarato.Core.World.Meshing;
 

@@ -1,5 +1,4 @@
 using System.Numerics;
-using Brarato.Core.Semantics;
 
 namespace Brarato.Core.Display;
 
