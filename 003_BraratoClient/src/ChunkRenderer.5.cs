@@ -6,7 +6,6 @@ using System.Threading;
 using Brarato.Core;
 using Brarato.Core.Display;
 using Brarato.Core.World;
-using Brarato.Core.World.Client;
 using Godot;
 using Brarato.Core.World.Meshing;
 

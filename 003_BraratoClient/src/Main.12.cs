@@ -1,20 +1,9 @@
 using System.Collections.Concurrent;
 using Brarato.Core.World;
-using Brarato.Core.Client;
-using Brarato.Core.Colony;
-using Brarato.Core.World.Atmosphere;
-using Brarato.Core.World.Cosmos;
 using Brarato.Core.World.Meshing;
 using Godot;
 using System.Collections.Generic;
-using Brarato.Core.Creature;
-using Brarato.Core.Creature.Pedigree;
 using Brarato.Core.Display;
-using Brarato.Core.Society;
-using Brarato.Core.Community;
-using Brarato.Core.Policy;
-using Brarato.Core.Language;
-using Brarato.Core.Loadout;
 using Brarato.Net;
 
 namespace Brarato.Client;

@@ -8,18 +8,11 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text.Json.Nodes;
 using Brarato.Core;
-using Brarato.Core.Combat;
 using Brarato.Core.Crafting;
-using Brarato.Core.Creatures;
 using Brarato.Core.Display;
-using Brarato.Core.Farming;
-using Brarato.Core.Smithing;
-using Brarato.Core.Society;
-using Brarato.Core.Survival;
 using Brarato.Core.World;
 using Brarato.Core.World.Meshing;
 using Brarato.Net;
-using Brarato.VersionInformation;
 using Godot;
 using GeologicalFormationType = Brarato.Core.World.Generation.Morphology.GeologicalFormationType;
 

@@ -6,7 +6,6 @@ using Godot;
 using Brarato.Core.Display;
 using Brarato.Core.Items;
 using Brarato.Core.World;
-using Brarato.Core.Tools;
 using Brarato.Net;
 using Brarato.Client;
 

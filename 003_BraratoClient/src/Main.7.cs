@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using Brarato.Core.Blocks;
 using Brarato.Core.Items;
-using Brarato.Core.Net;
-using Brarato.Core.Power;
-using Brarato.Core.Power.Heat;
 using Brarato.Core.Research;
 using Brarato.Core.World;
 using Brarato.Net;
@@ -14,10 +10,6 @@ using Godot;
 using GVector3 = Godot.Vector3;
 using GVector2 = Godot.Vector2;
 using CVector3 = System.Numerics.Vector3;
-using Brarato.Core.Entities;
-using Brarato.Core.Activities;
-using Brarato.Core.Plants;
-using Brarato.Core.Dev;
 
 namespace Brarato.Client;
 

@@ -1,14 +1,10 @@
 using Godot;
 using Brarato.Core.Items;
-using Brarato.Core.Networking;
-using Brarato.Core.Simulation;
-using Brarato.Core.Design;
 using Brarato.Core.Blueprints;
 using Brarato.Core.World;
 using Brarato.Net;
 using System.Linq;
 using System.Collections.Generic;
-using Brarato.Core.Creatures;
 using Vector3 = System.Numerics.Vector3;
 
 namespace Brarato.Client;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Brarato.Core.Blueprints;
-using Brarato.Core.Inventory;
 using Brarato.Core.Items;
 using Brarato.Core.Stations;
 using Brarato.Net;

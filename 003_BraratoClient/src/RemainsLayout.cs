@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Brarato.Core.Items;
-using Brarato.Core.Storable;
 using Brarato.Net;
 
 namespace Brarato.Client;

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Brarato.Core.Common;
 using Brarato.Core.Ships;
 using Brarato.Game.Common;
-using Brarato.Game.Shared;
 using Godot;
 using CoreVec = System.Numerics.Vector3;
 using Dir = Brarato.Core.Ships.Direction;

@@ -8,8 +8,6 @@ using Brarato.Core.Contracts;
 using Brarato.Core.Flight;
 using Brarato.Core;
 using Brarato.Core.Gameplay;
-using Brarato.Core.MapGen;
-using Brarato.Core.Spatial;
 using Brarato.Core.Ships;
 using Brarato.Core.World;
 

@@ -2,17 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using Brarato.Core.Combat;
 using Brarato.Core.Content;
 using Brarato.Core.Contracts;
-using Brarato.Core.Economy;
 using Brarato.Core.Loot;
-using Brarato.Core.Npc;
 using Brarato.Core.Ships;
 using Brarato.Core.World;
 using Brarato.Game.Common;
 using Brarato.Game.Common.Net;
-using Brarato.Game.Net;
 using Brarato.Game.Sim;
 using Godot;
 

@@ -4,18 +4,14 @@ using System.Linq;
 using Godot;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Brarato.Core.Combat;
 using Brarato.Core.Contracts;
 using Brarato.Core.Content;
 using Brarato.Core.Gameplay;
 using Brarato.Core.Ships;
-using Brarato.Core.Sim;
 using Brarato.Core.World;
 using Brarato.Game.Common;
 using Brarato.Game.Common.Net;
 using Brarato.Game.Sim;
-using Brarato.Game.AI;
-using Brarato.Game.Mining;
 using Vec = System.Numerics.Vector3;
 
 namespace Brarato.Game.Server;

@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using Brarato.Core;
-using Brarato.Core.Ai;
 using Brarato.Core.Content;
-using Brarato.Core.Inventory;
 using Brarato.Core.Interior;
 using Brarato.Core.Ships;
 using Brarato.Game.Common;
 using Brarato.Game.Common.Net;
-using Brarato.Game.Common.Render;
 using Brarato.Game.Sim;
 using Content = Brarato.Game.Common.GameData.Content;
 

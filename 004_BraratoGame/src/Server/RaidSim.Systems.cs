@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Brarato.Core.Content;
-using Brarato.Core.Drones;
 using Brarato.Core.Flight;
 using Brarato.Core.Gameplay;
 using Brarato.Core.Ships;

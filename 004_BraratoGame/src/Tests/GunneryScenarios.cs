@@ -1,4 +1,3 @@
-using Brarato.Core.Common;
 using Brarato.Core.Content;
 using Brarato.Core.Ships;
 using Brarato.Game.Client.Raid;

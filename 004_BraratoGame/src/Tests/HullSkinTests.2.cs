@@ -8,7 +8,6 @@ using Brarato.Core.Content;
 using Brarato.Core.Ships;
 using Brarato.Game.Common;
 using Brarato.Game.Sim;
-using Brarato.Game.View;
 using Godot;
 
 namespace Brarato.Game.Tests;

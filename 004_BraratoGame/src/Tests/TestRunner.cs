@@ -12,7 +12,6 @@ using Brarato.Core.Contracts;
 using Brarato.Game.Client.Raid;
 using Brarato.Game.Common;
 using Brarato.Game.Common.Net;
-using Brarato.Game.Game.Rooms;
 using Brarato.Game.Server;
 using Godot;
 

@@ -6,7 +6,7 @@ using Godot;
 using Brarato.Core;
 using Brarato.Core.Ships;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Common;
 using Brarato.Game.Sim;
 using static Brarato.Game.Client.UI.Widgets.Elements;

@@ -2,12 +2,8 @@ using System.Text.Json;
 using Godot;
 using Brarato.Core;
 using Brarato.Core.Ships;
-using Brarato.Core.Util;
-using Brarato.Game.Client.Combat;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Nav;
-using Brarato.Game.Client.UI.Widgets;
-using Brarato.Game.Client.Viz;
+using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Common;
 using Brarato.Game.Sim;
 

@@ -7,11 +7,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Brarato.Core.Ships;
-using Brarato.Core.Universe;
 using Brarato.Game.Client.Api;
-using Brarato.Game.Client.Dlc;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Common;
 using Godot;
 

@@ -6,7 +6,7 @@ using Brarato.Core;
 using Brarato.Core.Ships;
 using Brarato.Game.Client.Range;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Common;
 using Brarato.Game.Sim;
 

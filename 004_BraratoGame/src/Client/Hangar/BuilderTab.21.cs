@@ -4,9 +4,8 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Brarato.Core;
 using Brarato.Core.Ships;
-using Brarato.Game.Client.Assets;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Common;
 using Godot;
 

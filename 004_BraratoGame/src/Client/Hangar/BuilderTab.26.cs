@@ -7,7 +7,7 @@ using Godot;
 using Brarato.Core;
 using Brarato.Core.Ships;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Sim;
 using Brarato.Game.Tests;
 using Brarato.Game.Common;

@@ -5,9 +5,7 @@ using Godot.NativeInterop;
 using Brarato.Core;
 using Brarato.Core.Ships;
 using Brarato.Game.Common;
-using Brarato.Game.Rendering;
 using Brarato.Game.Sim;
-using Brarato.Game.Client.Shell;
 using Brarato.Game.Client.UI;
 
 namespace Brarato.Game.Client.Hangar

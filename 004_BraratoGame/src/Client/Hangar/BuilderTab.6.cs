@@ -4,7 +4,7 @@ using Brarato.Core.Ships;
 using Brarato.Game.Common;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Sim;
 using Godot;
 

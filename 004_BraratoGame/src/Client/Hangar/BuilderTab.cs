@@ -8,7 +8,7 @@ using Brarato.Core.Ships;
 using Brarato.Game.Common;
 using Brarato.Game.Client.Raid;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Sim;
 using Godot;
 

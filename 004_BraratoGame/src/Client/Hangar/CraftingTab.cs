@@ -9,7 +9,7 @@ using Brarato.Core.Content;
 using Brarato.Core.Ships;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Common;
 using Godot;
 

@@ -20,7 +20,7 @@ using Brarato.Game.Client.Api;
 using Brarato.Game.Client.Raid;
 using Brarato.Game.Client.Tutorial;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 
 namespace Brarato.Game.Client.Hangar;
 

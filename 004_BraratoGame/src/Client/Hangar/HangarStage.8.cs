@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
-using Brarato.Core.Templates;
 using Brarato.Core.Ships;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Common;

@@ -1,7 +1,6 @@
 using Godot;
 using System.Collections.Generic;
 using System.Linq;
-using Brarato.Core.Math;
 using Brarato.Core.Ships;
 using Brarato.Game.Common;
 using Brarato.Game.Sim;

@@ -1,7 +1,6 @@
 using Godot;
 using System;
 using System.Threading.Tasks;
-using Brarato.Game.Vehicles;
 
 namespace Brarato.Game.Client.Hangar;
 

@@ -9,9 +9,8 @@ using Brarato.Core.Ships;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Client.Hangar.Admin;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Common;
-using Brarato.Game.Common.ClientData;
 using Godot;
 
 namespace Brarato.Game.Client.Hangar;

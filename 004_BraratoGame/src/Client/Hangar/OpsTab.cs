@@ -5,8 +5,7 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Shaders;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using GameData = Brarato.Game.Common.GameData;
 using Godot;
 

@@ -1,9 +1,7 @@
 using System.IO;
 using System.Linq;
 using Brarato.Game.Client.Api;
-using Brarato.Game.Client.Rigs;
 using Brarato.Game.Client.Hangar.Lobby;
-using Brarato.Game.Client.Ships;
 using Brarato.Game.Common;
 using Godot;
 using Json = System.Text.Json.Nodes.JsonObject;

@@ -1,5 +1,4 @@
 using Brarato.Game.Client.Api;
-using Brarato.Game.Client.Gameplay;
 using Brarato.Game.Client.Hangar.Lobby;
 using Brarato.Game.Client.UI;
 using Godot;

@@ -7,7 +7,7 @@ using Brarato.Core.Gameplay;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Client.Hangar.Lobby;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Common;
 using Godot;
 

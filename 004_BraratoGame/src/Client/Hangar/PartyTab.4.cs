@@ -7,12 +7,10 @@ using System.Threading.Tasks;
 using Brarato.Core.Gameplay;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Client.Hangar.Lobby;
-using Brarato.Game.Client.Sessions;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Common;
 using Godot;
-using Brarato.Game.Client.Hangar.Stage;
 
 namespace Brarato.Game.Client.Hangar;
 

@@ -4,13 +4,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Brarato.Game.Client.Api;
-using Brarato.Game.Client.Characters;
 using Brarato.Game.Client.Hangar.Lobby;
-using Brarato.Game.Client.ItemIcons;
-using Brarato.Game.Client.Shared;
-using Brarato.Game.Client.ShipIcons;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Common;
 using Godot;
 

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using Godot;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 
 namespace Brarato.Game.Client.Hangar;
 

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 using Brarato.Core.Ships;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Godot;
 
 namespace Brarato.Game.Client.Hangar;

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Godot;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Common;
 
 namespace Brarato.Game.Client.Hangar;

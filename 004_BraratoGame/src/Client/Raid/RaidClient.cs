@@ -411,7 +411,7 @@ private FlightTelemetry StepPredict(ref FlightState st, PilotCmd c, ClientShip s
 		// && binds tighter than ||, so a room's seal flag applies only to my own ship, while a
 		// base lock applies to any ship.
 		s.SealedSource = slot => (s.Id == MyShip &&
-			(InteriorDc.Room(slot).Flags & Brarato.Core.Ships.RoomFlags.Sealed) != 0
+			(InteriorDc.Room(slot).Flags & Brarato.Core.Interior.RoomFlags.Sealed) != 0
 			|| Bases.Locked(s.Id, slot));
 		int nm = r.U16();
 		for (int i = 0; i < nm; i++)

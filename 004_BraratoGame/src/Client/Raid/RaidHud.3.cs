@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using Brarato.Core.Messages;
 using Brarato.Core.Ships;
 using Brarato.Game.Client.UI;
 using Brarato.Game.Common;

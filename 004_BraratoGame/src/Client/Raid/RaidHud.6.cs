@@ -3,14 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using Brarato.Core;
-using Brarato.Core.Combat;
-using Brarato.Core.Operations;
 using Brarato.Core.Ships;
-using Brarato.Core.Space;
-using Brarato.Core.Simulation;
-using Brarato.Core.Ui;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.Audio;
 using Brarato.Game.Common;
 
 namespace Brarato.Game.Client.Raid;

@@ -2,11 +2,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Brarato.Core.Content;
 using Brarato.Core.Ships;
-using Brarato.Game.Client.Sim;
 using Brarato.Game.Client.UI;
 using Brarato.Game.Common;
 using Brarato.Game.Sim;
-using Brarato.Game.Sim.Ai;
 using Godot;
 
 namespace Brarato.Game.Client.Raid;
@@ -242,7 +240,7 @@ public partial class RaidHud : Control
     /// combat_1 `.hints`) — the shortest natural forms.</summary>
     void DrawHints(Font mono)
     {
-        static string K(string h) => Brarato.Game.GameSettings.EventText(h);
+        static string K(string h) => Brarato.Game.Client.GameSettings.EventText(h);
         float s = S;
         var bar = $"{K("sensor_ping")} Scan   {K("interact")} Pick up   {K("map")} Map";
         var dock = $"{K("loot")} Cargo   {K("boost")} Afterburner   {K("gun_zoom")} Zoom   {K("toggle_contacts")} Contacts";

@@ -2,10 +2,9 @@
 
 using System.Collections.Generic;
 using Godot;
-using Brarato.Core.Combat;
 using Brarato.Core.Ships;
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 
 namespace Brarato.Game.Client.Raid;
 

@@ -5,9 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Brarato.Core.Content;
-using Brarato.Core.Model;
 using Brarato.Core.Ships;
-using Brarato.Game.Client.Core;
 using Brarato.Game.Client.Raid.Interior;
 using Brarato.Game.Client.Raid.Systems;
 using Brarato.Game.Client.Space;
@@ -510,7 +508,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
         // The layout is a pure function of the seed.
         var layout = RaidWorldLayout.Generate((int)(C.Seed & 0x7FFFFFFF), C.RaidType, RaidSim.LayoutParams(defn));
         Layout = layout;
-        Space.HullSkinView.WarmShaders(this);   // see the doc comment there
+        HullSkinView.WarmShaders(this);   // see the doc comment there
         SpaceEnvironment.Build(this, (int)(C.Seed & 0x7FFFFFFF));
         SpaceEnvironment.ApplyRaidLook(this, GameSettings.FogQuality);
         // This reads the fog colour from the Env child, so it must come after the environment

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Brarato.Content;
 using Brarato.Core;
 using Brarato.Core.Flight;
 using Brarato.Core.Ships;

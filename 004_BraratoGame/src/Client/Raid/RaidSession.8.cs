@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using Brarato.Core;
 using Brarato.Core.Ships;
-using Brarato.Game.Client.Audio;
-using Brarato.Game.Client.Net;
 using Brarato.Game.Client.Space;
 using Brarato.Game.Client.UI;
 using Brarato.Game.Common;

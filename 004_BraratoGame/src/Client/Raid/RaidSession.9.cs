@@ -1,9 +1,5 @@
 using Brarato.Core;
 using Brarato.Core.Ships;
-using Brarato.Game.Client.Base;
-using Brarato.Game.Client.Menu;
-using Brarato.Game.Client.Net;
-using Brarato.Game.Client.Ui;
 using Brarato.Game.Common;
 using Godot;
 

@@ -2,7 +2,7 @@ using System.Linq;
 using Godot;
 
 using Brarato.Game.Client.UI;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 
 namespace Brarato.Game.Client.Tutorial;
 

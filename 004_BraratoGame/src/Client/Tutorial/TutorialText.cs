@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using Brarato.Game.Client.Input;
 using Brarato.Game.Client.UI;
 using Brarato.Game.Common;
 

@@ -7,7 +7,7 @@ using Brarato.Game.Common;
 using Brarato.Game.Client.Hangar;
 using Brarato.Game.Client.Space;
 using Brarato.Game.Client.Tutorial;
-using Brarato.Game.Client.UI.Widgets;
+using static Brarato.Game.Client.UI.Widgets;
 using Godot;
 
 namespace Brarato.Game.Client.UI;

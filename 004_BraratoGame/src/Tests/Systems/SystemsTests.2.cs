@@ -1,14 +1,9 @@
 using Brarato.Core.Contracts;
 using Brarato.Core.Gameplay;
 using Brarato.Core.Ships;
-using Brarato.Core.Workshop;
-using Brarato.Game.Client.Raid.Gameplay;
-using Brarato.Game.Client.Raid.Hud;
-using Brarato.Game.Client.Raid.Iseries.Interiors;
 using Brarato.Game.Client.Raid.Systems;
 using Brarato.Game.Common.GameData;
 using Brarato.Game.Common.Net;
-using Brarato.Game.Common.Raid;
 using Brarato.Game.Server;
 using Brarato.Game.Sim;
 using Godot;

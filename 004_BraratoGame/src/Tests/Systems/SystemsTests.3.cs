@@ -1,7 +1,6 @@
 using Brarato.Core.Contracts;
 using Brarato.Core.Gameplay;
 using Brarato.Core.Ships;
-using Brarato.Core.Weapons;
 using Brarato.Game.Client.Raid.Systems;
 using Brarato.Game.Sim;
 using Brarato.Game.Server;

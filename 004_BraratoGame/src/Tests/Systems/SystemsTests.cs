@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Brarato.Core.Contracts;
 using Brarato.Core.Ships;
-using Brarato.Core.Simulation;
 using Brarato.Game.Common;
 using Brarato.Game.Server;
 using Brarato.Game.Sim;

@@ -1,5 +1,4 @@
 using Brarato.Core;
-using Brarato.Core.Creatures;
 using Brarato.Core.Interior;
 using Brarato.Core.Ships;
 using Brarato.Game.Sim;

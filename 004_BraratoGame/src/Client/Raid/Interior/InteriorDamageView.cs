@@ -1,4 +1,3 @@
-using Brarato.Core.Creatures;
 using Brarato.Core.Interior;
 using Brarato.Core.Ships;
 using Brarato.Game.Audio;

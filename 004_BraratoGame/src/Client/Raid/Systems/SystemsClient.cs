@@ -1,6 +1,5 @@
 using System.Numerics;
 using Brarato.Core.Gameplay;
-using Brarato.Core.Navigation;
 using Brarato.Core.Ships;
 using Brarato.Game.Common.Net;
 using Godot;

@@ -1,7 +1,6 @@
 using System;
 
 using Brarato.Game.Client.Raid.Systems;
-using Brarato.Game.Client.Raid.World;
 using Brarato.Game.Client.UI;
 using Brarato.Core.Gameplay;
 using Brarato.Core.Ships;
