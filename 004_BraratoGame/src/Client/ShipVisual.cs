@@ -231,7 +231,6 @@ public partial class ShipVisual : Node3D
     MeshInstance3D? _merged;
     int _mergeGen;
     static readonly StandardMaterial3D DefaultMat;
-    static StandardMaterial3D? _proxyMatShared;
 
     public Blueprint? Blueprint { get; private set; }
     public System.Collections.Generic.IReadOnlyDictionary<int, Node3D> Slots => _slots;

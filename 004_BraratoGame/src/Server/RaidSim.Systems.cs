@@ -502,13 +502,4 @@ public sealed partial class RaidSim : IServerTransportHandler
     /// </summary>
     bool IsExpired(KeyValuePair<(int Carrier, int BaySlot), float> kv) => kv.Value < Time;
 
-    sealed class TurretAi
-    {
-        public int Target;
-        public float NextPick;
-        public float WanderAt;
-        public float ReadyAt;
-        public Vector3 Wander;
-        public Vector3 WanderGoal;
-    }
 }

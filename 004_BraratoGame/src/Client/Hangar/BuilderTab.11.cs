@@ -195,10 +195,6 @@ public partial class BuilderTab : HangarTab {
 	private bool FaceIssueRows() {
 		return _report != null && _report.Issues.Any(i => i.Code == "invalid_join" || i.Code == "invalid_face_override");
 	}
-	/// <summary>Pro mode on: the extra palette tools and their keys are active.</summary>
-	private bool AdvTools {
-		get => _advanced;
-	}
 	/// <summary>Pro-only palette sections (Assembly and History). Everyday mode sees neither.</summary>
 	private void BuildToolSections(VBoxContainer pal) {
 		BuildAssemblySection(pal);

@@ -16,7 +16,6 @@ namespace Brarato.Game.Client.Hangar
 	/// live status and sanity checklist — all at a glance, no scrolling.</summary>
 	public partial class BuilderTab
 	{
-		Blueprint _bp;
 		string _bpId;
 		ValidationReport _report;
 		const string ShapeHint = "narrow at the bow, widen toward the stern, guns dorsal";
