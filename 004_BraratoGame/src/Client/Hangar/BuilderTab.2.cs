@@ -34,7 +34,7 @@ public partial class BuilderTab : HangarTab
         // Before the panel controls exist there is nothing to plan, so callers get an empty plan.
         if (_arrAxis == null || _arrCount == null || _arrStep == null) { return new(); }
         // Selected can be -1 when no option is chosen; clamping falls back to the first axis.
-        var axis = ArrayAxes[Math.Max(0, _arrAxis.Selected)].Axis;
+        var axis = ArrayAxes[Math.Max(0, _arrAxis.Selected)].Dir;
         int count = (int)_arrCount.Value;
         int step = (int)_arrStep.Value;
         var src = ArraySource();

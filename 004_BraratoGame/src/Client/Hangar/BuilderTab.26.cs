@@ -22,7 +22,7 @@ public partial class BuilderTab : HangarTab
 	/// <summary>
 	/// Key uses an ASCII hyphen for lookup, while Glyph uses a Unicode minus for display only.
 	/// </summary>
-	static readonly (string Key, string Glyph, Int3 C)[] ArrayAxes =
+	static readonly (string Letter, string Name, Int3 Dir)[] ArrayAxes =
 	[
 		("+X", "+X  starboard", new(1, 0, 0)), ("-X", "−X  port", new(-1, 0, 0)),
 		("+Y", "+Y  up", new(0, 1, 0)), ("-Y", "−Y  down", new(0, -1, 0)),

@@ -30,17 +30,6 @@ public partial class BuilderTab : HangarTab
     private Godot.Node3D _arrayGhost;                        // preview of the copies
     private bool _arrSync;                                   // true while the panel fields are refreshed in code, so their change events do nothing
 
-    /// <summary>
-    /// The order sets each OptionButton item's index and the saved "builder_array_axis" value, so
-    /// reordering changes which axis a saved preference selects.
-    /// </summary>
-    private static readonly (string Id, string Label, Int3 Dir)[] ArrayAxes =
-    {
-        ("-X", "−X", new Int3(-1, 0, 0)), ("+X", "+X", new Int3(1, 0, 0)),
-        ("-Y", "−Y", new Int3(0, -1, 0)), ("+Y", "+Y", new Int3(0, 1, 0)),
-        ("-Z", "−Z", new Int3(0, 0, -1)), ("+Z", "+Z", new Int3(0, 0, 1)),
-    };
-
     /// <summary>True while the copy panel is open.</summary>
     public bool ArrayOpen => _arrayPanel?.Visible == true;
 
