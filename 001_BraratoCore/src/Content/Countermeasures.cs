@@ -1,5 +1,4 @@
 using System.Numerics;
-using Brarato.Core.Combat;
 using Brarato.Core.Loot;
 
 namespace Brarato.Core.Content;

@@ -1,3 +1,4 @@
+using Brarato.Core.Crafting;
 using Brarato.Core.Ships;
 
 namespace Brarato.Core.Content;

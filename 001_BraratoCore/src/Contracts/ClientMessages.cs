@@ -1,16 +1,4 @@
-using Brarato.Core.Events;
-using Brarato.Core.Persistence;
-using Brarato.Core.Encounters;
-using Brarato.Core.Crew;
-using Brarato.Core.Conditions;
-using Brarato.Core.Inventory;
-using Brarato.Core.LoreEntity;
-using Brarato.Core.Npcs;
-using Brarato.Core.Scripts;
-using Brarato.Core.Rewards;
 using Brarato.Core.Ships;
-using Brarato.Core.Stats;
-using Brarato.Core.Stats.Tracking;
 using System.Text.Json.Serialization;
 using System.Collections.Generic;
 using System;

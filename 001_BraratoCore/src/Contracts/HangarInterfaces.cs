@@ -1,6 +1,5 @@
 namespace Brarato.Core.Contracts;
 using Brarato.Core;
-using Brarato.Core.Galaxy;
 using Brarato.Core.Ships;
 using Brarato.Core.World;
 

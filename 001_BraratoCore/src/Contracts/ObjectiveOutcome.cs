@@ -1,4 +1,3 @@
-using Brarato.Core.Objectives;
 
 namespace Brarato.Core.Contracts;
 

@@ -25,6 +25,8 @@ public enum FlightAssist
     Coupled = 1 << 0,
     RotationAssist = 1 << 1,
     ShipMode = 1 << 2,
+    Cruise = Coupled | RotationAssist,
+    Dampers = RotationAssist,
 }
 
 /// <summary>One simulation frame's intent, in ship-local frame.</summary>

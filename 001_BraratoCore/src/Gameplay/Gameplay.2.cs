@@ -19,8 +19,6 @@ public enum DroneMode { Docked, Commanded, Autonomous, Returning, Recovered, Los
 
 public enum DroneType { Combat, Salvage, Repair, Scout }
 
-public enum DroneCommandKind { Attack, DefendShip, Salvage, Repair, Scout, Return }
-
 /// <summary>
 /// What a drone does when it is not under direct command.
 /// </summary>
@@ -28,9 +26,5 @@ public enum DroneAutonomy { ReturnToBay, DefendShip, HoldPosition, SelfDestruct 
 
 public enum RaidMode { SoloExpedition, StandardExtraction, HighRiskExtraction, CooperativeOperation, FactionMission, WarOperation }
 
-public enum ObjectiveKind { Extract, ExtractWithLoot, PartyNpcKills, FactionKills, ObjectiveEvents }
-
 public enum FriendlyFirePolicy { None, Reduced, Full }
 
-/// <summary>Party force posture.</summary>
-public enum PartyHostility { Hostile, Neutral }

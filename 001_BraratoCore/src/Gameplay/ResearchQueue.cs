@@ -1,7 +1,5 @@
 namespace Brarato.Core.Gameplay;
 
-public enum UnlockKind { Blueprint, Schematic, Research, RecipeDiscount }
-
 /// <summary>
 /// Id and Amount default to null and 0 when omitted.
 /// </summary>

@@ -481,7 +481,7 @@ public sealed class DamageControl
             r.BreachFace = d;
             // The exit point sits 0.05 inside the wall. Side walls also lower it by 0.3.
             r.BreachPoint = ShipInterior.CellCenter(cell, size1) + Directions.ToVector3(d) * (size1 / 2 - 0.05f)
-                - ((d is Direction.YPlus or Direction.YMinus) ? System.Numerics.Vector3.Zero : new(0, BreachFireOut, 0));
+                - ((d is Direction.PosY or Direction.NegY) ? System.Numerics.Vector3.Zero : new(0, BreachFireOut, 0));
         }
         // Every breach, including a widening, re-engages the seal and resets sealant progress.
         r.Sealed = true; r.AutoSealed = true; r.SealantProgress = 0f; // rapid depressurization (5.16.3)
@@ -608,10 +608,3 @@ public sealed class DamageControl
     public static readonly string[] SealantItems = ["polymer", RepairKit];
 }
 
-/// <summary>One module's accumulated damage this tick; the simulator applies it to source-aware modifiers.</summary>
-public readonly record struct BurnDamage(int Slot, float Amount);
-
-/// <summary>Outcome of one service-point repair cycle (applied or not, with the reason code).</summary>
-public readonly record struct RepairOutcome(
-    bool Applied, string? Reason, float HpAdded, bool ComponentDecompressed,
-    IReadOnlyList<(string ItemId, int Count)> Used);

@@ -9,4 +9,5 @@ public enum DamageType
     Energy,
     Explosive,
     Collision,
+    EMP,
 }

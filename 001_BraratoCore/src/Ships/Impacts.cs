@@ -20,8 +20,8 @@ public readonly record struct ImpactRequest(
     DamageType Type,
     float Penetration,
     Vector3 LocalPoint,
-    Vector3? LocalDir,
-    double Roll);
+    Vector3? LocalDir = null,
+    double Roll = 0);
 
 /// What an armored impact did.
 public sealed class ImpactResult

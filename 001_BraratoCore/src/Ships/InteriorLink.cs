@@ -1,6 +1,5 @@
 using System.Buffers;
 using System.Numerics;
-using Brarato.Space;
 
 namespace Brarato.Core.Ships;
 

@@ -1,4 +1,3 @@
-using Brarato.Space;
 
 namespace Brarato.Core.Ships;
 

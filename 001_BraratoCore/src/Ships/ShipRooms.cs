@@ -294,7 +294,7 @@ public sealed class ShipRooms
         c.ToVector3() + new Vector3(.5f) + Directions.ToVector3(d) * .5f;
 
     // Positive faces are canonical. A negative face refers to the neighbouring cell.
-    private static (Int3, Direction) Normalize(Int3 cell, Direction d) =>
+    private static (Int3 Cell, Direction Face) Normalize(Int3 cell, Direction d) =>
         d is Direction.NegX or Direction.NegY or Direction.NegZ
             ? (cell + Directions.ToInt3(d), Directions.Opposite(d)) : (cell, d);
 

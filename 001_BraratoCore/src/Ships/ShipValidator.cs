@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using System.Text.Json;
-using Brarato.Core.Resources;
 using Brarato.Core.Ships;
 
 namespace Brarato.Core.Ships;
@@ -97,7 +96,7 @@ public static class ShipValidator
             Error("zero_thrust", "Ship has no engines or thrusters.");
 
         var unreachable = new List<PlacedModuleInfo>();
-        foreach (PlacedModuleInfo pm in modules.Where(m => m.Definition.CrewStation != CrewStationRole.None))
+        foreach (PlacedModuleInfo pm in modules.Where(m => m.Definition.CrewStation != CrewStation.None))
         {
             HashSet<int> region = grid.WalkableRegion(pm.Slot);
             // A station is reachable when its walkable region holds an entry module, which may be
@@ -156,7 +155,7 @@ public static class ShipValidator
     public static List<(int Deck, List<int> Slots)> UnreachableDecks(ShipGrid grid)
     {
         var walkable = grid.Modules.Values
-            .Where(m => m.Definition.Walkable || m.Definition.CrewStation != CrewStationRole.None)
+            .Where(m => m.Definition.Walkable || m.Definition.CrewStation != CrewStation.None)
             .ToList();
         // Pods are left out unless they are themselves an entry point.
         HashSet<int> pods = Pods(grid);
@@ -192,7 +191,7 @@ public static class ShipValidator
         var interior = new ShipInterior(grid);
         var pods = new HashSet<int>();
         foreach (PlacedModuleInfo m in grid.Modules.Values.Where(m =>
-            m.Definition.CrewStation != CrewStationRole.None && !m.Definition.IsPilotStation))
+            m.Definition.CrewStation != CrewStation.None && !m.Definition.IsPilotStation))
             if (m.Cells.All(c => interior.Neighbors(c)
                 .Where(n => n.Y == c.Y)
                 .All(n => grid.TryGetSlotAt(n, out int s) && s == m.Slot)))
@@ -285,8 +284,8 @@ public static class ShipValidator
             return;
         }
         List<PropIssue> problems = RoomDecor.CheckAll(bp, grid);
-        int whyCount = problems.Count(i => i != PropIssue.Ok);
+        int whyCount = problems.Count(i => i != PropIssue.None);
         if (whyCount > 0)
-            warn("decor_blocked", $"{whyCount} decor prop{(whyCount == 1 ? "" : "s")} out of place: {RoomDecor.Reason(problems.First(i => i != PropIssue.Ok))}", null);
+            warn("decor_blocked", $"{whyCount} decor prop{(whyCount == 1 ? "" : "s")} out of place: {RoomDecor.Reason(problems.First(i => i != PropIssue.None))}", null);
     }
 }

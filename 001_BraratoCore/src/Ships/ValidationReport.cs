@@ -21,7 +21,7 @@ public sealed record ValidationReport(bool IsValid, IReadOnlyList<ValidationIssu
 /// <summary>
 /// Compute passes positions relative to the balance point, so the torque is about that point.
 /// </summary>
-public readonly record struct ThrusterInfo(int Slot, Vector3 Position, Vector3 Direction, float MaxForce)
+public record struct ThrusterInfo(int Slot, Vector3 Position, Vector3 Direction, float MaxForce)
 {
     /// <summary>Torque per newton of thrust for a unit throttle.</summary>
     public Vector3 TorquePerNewton => Vector3.Cross(Position, Direction);

@@ -1,0 +1,81 @@
+using System.Buffers;
+using System.Numerics;
+using Brarato.Core.Ships;
+
+namespace Brarato.Core.Flight;
+
+public static partial class FlightModel
+{
+    /// <summary>
+    /// The thrust allocator: shares a wanted ship-frame force and torque out over the thrusters
+    /// (and gyros) as throttles in 0..1, least squares over force and lever-scaled torque by
+    /// projected coordinate descent (<see cref="AllocatorIterations"/> sweeps at most). Every
+    /// column's strength is scaled by <paramref name="thrustScale"/>; thrusters pushing ahead also
+    /// by <paramref name="boostNeg"/>. Per-thruster throttles go to <paramref name="throttles"/>.
+    /// </summary>
+    public static ThrustAllocation Allocate(ShipStats stats, Vector3 force, Vector3 torque, float thrustScale,
+        float boostNeg, Span<float> throttles = default)
+    {
+        var cache = AllocatorCache.For(stats);
+        int n = cache.Count;
+        int outCount = Math.Min(throttles.Length, stats.Thrusters.Count);
+        thrustScale = Math.Max(0f, thrustScale);
+        if (n == 0 || thrustScale <= 0f)
+        {
+            throttles.Slice(0, outCount).Clear();
+            return default;
+        }
+
+        var rented = ArrayPool<float>.Shared.Rent(n * 2);
+        try
+        {
+            var u = rented.AsSpan(0, n);
+            var scale = rented.AsSpan(n, n);
+            u.Clear();
+            Span<float> r = stackalloc float[6];
+            r[0] = force.X; r[1] = force.Y; r[2] = force.Z;
+            r[3] = torque.X * cache.InvL; r[4] = torque.Y * cache.InvL; r[5] = torque.Z * cache.InvL;
+            for (int i = 0; i < n; i++) scale[i] = thrustScale * (cache.Forward[i] ? boostNeg : 1f);
+
+            var cols = cache.Columns;
+            for (int sweep = 0; sweep < AllocatorIterations; sweep++)
+            {
+                float biggest = 0f;
+                for (int i = 0; i < n; i++)
+                {
+                    float norm = cache.Norms[i] * scale[i] * scale[i];
+                    if (norm <= 0f) continue;
+                    int o = i * 6;
+                    float dot = 0f;
+                    for (int k = 0; k < 6; k++) dot += cols[o + k] * r[k];
+                    float next = Math.Clamp(u[i] + dot * scale[i] / norm, 0f, 1f);
+                    float delta = next - u[i];
+                    if (delta == 0f) continue;
+                    u[i] = next;
+                    for (int k = 0; k < 6; k++) r[k] -= cols[o + k] * scale[i] * delta;
+                    biggest = MathF.Max(biggest, MathF.Abs(delta));
+                }
+                if (biggest < ConvergenceTolerance) break;
+            }
+
+            Vector3 f = Vector3.Zero, t = Vector3.Zero;
+            float output = 0f, rated = 0f;
+            for (int i = 0; i < n; i++)
+            {
+                int o = i * 6;
+                float a = u[i] * scale[i];
+                f += new Vector3(cols[o], cols[o + 1], cols[o + 2]) * a;
+                t += new Vector3(cols[o + 3], cols[o + 4], cols[o + 5]) * a;
+                output += cache.MaxForce[i] * a;
+                rated += cache.MaxForce[i];
+            }
+            t /= cache.InvL;
+            for (int i = 0; i < outCount; i++) throttles[i] = u[cache.Gyros + i];
+            return new ThrustAllocation(f, t, output, rated > 0f ? output / rated : 0f);
+        }
+        finally
+        {
+            ArrayPool<float>.Shared.Return(rented);
+        }
+    }
+}
