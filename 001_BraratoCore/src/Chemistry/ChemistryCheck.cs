@@ -425,9 +425,3 @@ public static class ChemistryCheck
         }
     }
 }
-
-/// <summary>One formula the rules make for a pair of elements, with what the rules say about it.</summary>
-public sealed record CheckedCompound(Element Metal, Element Nonmetal, CompoundProperties Properties);
-
-/// <summary>What <see cref="ChemistryCheck.Run"/> printed, and what it ruled wrong.</summary>
-public sealed record CheckReport(IReadOnlyList<CheckedCompound> Compounds, IReadOnlyList<string> Key, IReadOnlyList<string> Problems, int PairsTried);

@@ -4,11 +4,6 @@ using Brarato.Core.Elements;
 
 namespace Brarato.Core.Chemistry;
 
-/// <summary>How a substance behaves as a metal: what comes out of the crucible.</summary>
-public sealed record MetalProperties(
-    double Hardness, double Toughness, double DensityKgM3,
-    double MeltC, double StrengthMpa, double Conductivity, double StiffnessGpa);
-
 /// <summary>
 /// Turns what's in the crucible into metal properties. A pure metal is what its element is; a mix is
 /// averaged over its metals by atom count and shifted by what's dissolved in it or tucked between its atoms.

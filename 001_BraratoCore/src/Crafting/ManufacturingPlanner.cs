@@ -1,3 +1,5 @@
+using Brarato.Core.Content;
+
 namespace Brarato.Core.Crafting;
 
 /// <summary>Inputs that influence autopilot plan mode.</summary>

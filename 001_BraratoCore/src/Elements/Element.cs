@@ -1,5 +1,3 @@
-using Brarato.Core.Materials;
-using Brarato.Core.Values;
 namespace Brarato.Core.Elements;
 /// <summary>
 /// One element of the periodic table — a premade substance (DESIGN.md §1, §18.2).

@@ -1,5 +1,3 @@
-using Brarato.Core.Stats;
-using Brarato.Core.Tools;
 
 namespace Brarato.Core.Items;
 

@@ -2,7 +2,10 @@ using Brarato.Core.World;
 
 namespace Brarato.Core.Items;
 
-public sealed record BestDesign(double Score, string Design, string? Blocked = null);
+/// <summary>
+/// ToolId is null unless a tool is named.
+/// </summary>
+public sealed record BestDesign(double Score, string Design, string? Blocked = null, string? ToolId = null);
 
 /// <summary>One design tried — a head shape at some size, on a handle shape at some size, fastened some way.</summary>
 public sealed record TriedDesign(

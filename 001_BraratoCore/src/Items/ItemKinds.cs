@@ -123,4 +123,6 @@ public enum WorkKind
     Rock,
     Wood,
     Loose,
+    Dig,
+    Mine,
 }

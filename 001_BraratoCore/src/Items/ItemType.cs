@@ -1,6 +1,5 @@
 using System.Linq;
 using Brarato.Core.Chemistry;
-using Brarato.Core.Worlds;
 
 namespace Brarato.Core.Items;
 

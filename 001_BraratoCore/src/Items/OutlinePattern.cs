@@ -1,7 +1,6 @@
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Text;
-using Brarato.Core.Generation;
 
 namespace Brarato.Core.Items;
 

@@ -56,6 +56,9 @@ public static class ToolRules
 	/// <summary>The exponent turning a handle's strength margin into its life in blows.</summary>
 	public const double FatiguePower = 10.0;
 
+	/// <summary>A head outlasts at most this many handles: a handle that gives sooner caps the tool's life.</summary>
+	public const double ThreeHandlesTillItBreaks = 3;
+
 	/// <summary>How many steps a tool's usable life is split into.</summary>
 	public const int LifeSteps = 50;
 
@@ -453,7 +456,7 @@ public static class ToolRules
 		var scale = GradeScaleOf(work);
 
 		// A handle that breaks long before the head wears out caps the tool's life.
-		var life = Math.Min(lifeBlocks, handleBlocks * 3);
+		var life = Math.Min(lifeBlocks, handleBlocks * ThreeHandlesTillItBreaks);
 		// Where poor is larger than good, as for seconds and effort, both logs turn negative and
 		// smaller values score higher. Rock at 15 s per block scores ln(15/60)/ln(4/60) ≈ 51.
 		var speedScore = LogScore(secondsPerBlock, scale.Speed.Poor, scale.Speed.Good);

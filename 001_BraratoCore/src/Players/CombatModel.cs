@@ -1,5 +1,4 @@
 using System.Linq;
-using Brarato.Core.Simulation;
 
 namespace Brarato.Core.Players;
 

@@ -821,16 +821,3 @@ public sealed class Notebook
         ForgetChanges();
     }
 }
-
-public sealed record NotebookUpdate(
-    bool Full,
-    IReadOnlyList<SubstancePageData> Substances,
-    IReadOnlyList<Reading> Readings,
-    IReadOnlyList<Experiment> Experiments,
-    IReadOnlyList<Procedure> Procedures,
-    IReadOnlyList<int> ProceduresGone,
-    IReadOnlyList<NotePage> Notes,
-    IReadOnlyList<int> NotesGone,
-    IReadOnlyList<(int Element, string Name)> ElementNames,
-    IReadOnlyList<string>? Columns = null,
-    IReadOnlyList<(int Cell, int Element)>? Pins = null);

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using Brarato.Core.Chemistry;
-using Brarato.Core.Environment;
-using Brarato.Core.Observation;
 
 namespace Brarato.Core.Research;
 
@@ -17,7 +15,7 @@ namespace Brarato.Core.Research;
 /// <param name="NotesGone">Ids of note pages that fell off the retained set of notebooks.</param>
 /// <param name="ElementNames">The navigator's element labels, keyed by id, only for the new readings' elements.</param>
 /// <param name="Columns">Every known response column name, sorted (the observation vector's fixed order).</param>
-/// <param name="Pins">Pinned substances as <c>(x, y)</c> grid positions.</param>
+/// <param name="Pins">Pinned elements as <c>(cell, element)</c> pairs.</param>
 public sealed record NotebookUpdate(
     bool Full,
     IReadOnlyList<SubstancePageData> Substances,
@@ -27,6 +25,6 @@ public sealed record NotebookUpdate(
     IReadOnlyList<int> ProceduresGone,
     IReadOnlyList<NotePage> Notes,
     IReadOnlyList<int> NotesGone,
-    IReadOnlyList<(int Pos, string Label)> ElementNames,
-    IReadOnlyList<string> Columns,
-    IReadOnlyList<(int X, int Y)> Pins);
+    IReadOnlyList<(int Element, string Name)> ElementNames,
+    IReadOnlyList<string>? Columns = null,
+    IReadOnlyList<(int Cell, int Element)>? Pins = null);

@@ -1,13 +1,7 @@
 using System.Numerics;
 using System.Text.Json.Serialization;
 using Brarato.Core.Chemistry;
-using Brarato.Core.Fluids;
-using Brarato.Core.Industries.Base;
 using Brarato.Core.Items;
-using Brarato.Core.Machinery;
-using Brarato.Core.Mechanics;
-using Brarato.Core.Recipes;
-using Intake = Brarato.Core.Industries.Base.Intake;
 
 namespace Brarato.Core.Stations;
 

@@ -41,7 +41,7 @@ public sealed class Mortar(ItemRegistry items) : Washer(items)
     /// <summary>
     /// The stack passes through unchanged and leaves no byproduct.
     /// </summary>
-    protected override (ItemStack into, ItemStack byproduct) Work(ItemStack worked) => (worked, default);
+    protected override (ItemStack Kept, ItemStack Tails) Work(ItemStack worked) => (worked, default);
 
     /// <summary>
     /// The invariant culture keeps the seconds free of locale formatting. They are rounded to whole

@@ -62,7 +62,7 @@ public sealed class Sluice : Washer
     /// </summary>
     protected override bool Runs(bool working) => HasWater;
 
-    protected override (ItemStack Stick, ItemStack Caught) Work(ItemStack worked)
+    protected override (ItemStack Kept, ItemStack Tails) Work(ItemStack worked)
     {
         // When packed, the rest is caught at the heavy catch's same drop: 0.02 × 0.2 / 0.7 ≈
         // 0.0057, so ordinary stone settles less too.

@@ -188,3 +188,6 @@ public sealed class TesterBench
         Armour = armour;
     }
 }
+
+/// <summary>One line of a tester's report: the test, the sample it was made on, and what it read.</summary>
+public sealed record TesterResult(string Test, string Sample, string Reading);
