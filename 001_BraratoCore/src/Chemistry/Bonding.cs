@@ -271,6 +271,11 @@ public static class Bonding
     }
 
     /// <summary>
+    /// A formula of more than one element, all of them metals.
+    /// </summary>
+    public static bool IsAlloy(Formula formula) => !formula.IsElement && formula.Elements.All(IsMetal);
+
+    /// <summary>
     /// Sorts a formula into its compound class.
     /// </summary>
     public static CompoundClass Classify(Formula formula)

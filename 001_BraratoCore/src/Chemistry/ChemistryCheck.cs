@@ -342,7 +342,7 @@ public static class ChemistryCheck
     private static void CheckEnergyConservation(IReadOnlyList<CheckedCompound> compounds, Reactions reactions, List<string> problems)
     {
         // Decomposing a compound and forming it again has to come out even.
-        foreach (var c in compounds.Where(c => !Bonding.IsAlloy(c.Properties.Formula.Decomposition)))
+        foreach (var c in compounds.Where(c => !Bonding.IsAlloy(c.Properties.Formula)))
         {
             var down = reactions.Decomposition(c.Properties.Formula);
             var up = new Reaction("formation", down.Products, down.Reactants);

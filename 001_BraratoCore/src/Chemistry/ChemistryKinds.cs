@@ -12,6 +12,10 @@ public enum CompoundClass
     Network,
     Molecular,
     Chain,
+    Ionic,
+    Covalent,
+    Mixed,
+    HighElements,
 }
 
 public enum RadicalKind
@@ -23,6 +27,12 @@ public enum RadicalKind
     Sulfate,
     Nitrate,
     Phosphate,
+    BinaryAcid,
+    PolyatomicAcid,
+    Peroxide,
+    Superoxide,
+    Anion,
+    Anhydride,
 }
 
 public enum SolubilityClass

@@ -93,7 +93,7 @@ public sealed class DesignSearch
 
     /// <summary>The most rigid binding the two parts fit through — what they're held with.</summary>
     public FasteningType? FastenedWith(PartFit head, PartFit handle, double headKg)
-        => _fastenings.FirstOrDefault(f => f.AnySize(head, handle, headKg));
+        => _fastenings.FirstOrDefault(f => Fitting.AnySize(f, head, handle, headKg));
 
     /// <summary>How a new tool grades on a kind of work, worn down block by block as it goes.</summary>
     public static ToolGrade WhenNew(HeldTool tool, WorkKind work, BlockType block)

@@ -50,7 +50,7 @@ public sealed class HeldTool
     /// casting left rough added to any end that is not a face.
     /// </summary>
     public double TipAsNewMm(int end) =>
-        ToolRules.TipMm(Ends[end], wear: 0) +
+        ToolRules.TipMm(Ends[end], used: 0) +
             (Ends[end].End == EndKind.Face ? 0 : CastRoughMm ?? 0);
 
     /// <summary>
@@ -64,7 +64,7 @@ public sealed class HeldTool
     /// </summary>
     public double CastDullness => Ends
         .Select((end, i) => end.End is EndKind.Point or EndKind.Edge
-            ? 1 - ToolRules.TipMm(end, wear: 0) / TipAsNewMm(i) : 0)
+            ? 1 - ToolRules.TipMm(end, used: 0) / TipAsNewMm(i) : 0)
         .DefaultIfEmpty(0).Max();
 
     /// <summary>
@@ -121,7 +121,7 @@ public sealed class HeldTool
             items.FasteningOf(bindingKey) is not { } fastening ||
             items.OutlineOf(headKey) is not { } head ||
             items.OutlineOf(handleKey) is not
-            { Shape.Design.FamilyKind: ShapeFamily.Axis } handle ||
+            { Shape.Design.FamilyKind: PatternFamily.Bar } handle ||
             items.PartMaterial(headKey) is not { } headMaterial ||
             items.PartMaterial(handleKey) is not { } handleMaterial)
         {

@@ -16,6 +16,8 @@ public enum EndKind
     Edge,
     Face,
     Scoop,
+    Square,
+    Narrowing,
 }
 
 public enum HeldKind
@@ -51,6 +53,35 @@ public enum ItemKind
     Mould,
     Page,
     PatternSheet,
+    Rock,
+    Material,
+    Container,
+    CopiedPage,
+    Gangue,
+    Armor,
+    AssembledObjectCopy,
+    Blade,
+    Body,
+    Chemical,
+    Child,
+    ContainedObjectPart,
+    Field,
+    Fixture,
+    Heat,
+    Item,
+    Letter,
+    Liquid,
+    Melt,
+    Mineral,
+    Paper,
+    Parent,
+    Pattern,
+    Piece,
+    Pipe,
+    Reagent,
+    Stone,
+    Vessel,
+    Wire,
 }
 
 public enum KnapGrade
@@ -107,6 +138,12 @@ public enum Soundness
     Sound,
     Cracked,
     Burnt,
+    None,
+    ColdShut,
+    Seamed,
+    Bad,
+    Porous,
+    Rough,
 }
 
 public enum ToolJoint
@@ -125,4 +162,5 @@ public enum WorkKind
     Loose,
     Dig,
     Mine,
+    Butchery,
 }

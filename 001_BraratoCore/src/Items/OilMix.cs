@@ -97,8 +97,8 @@ public static class OilMix
         {
             Min = Bands[0].MinChains,
             Max = Bands[^1].MaxChains,
-            Bands = new([.. Enumerable.Range(0, Bands.Length)
+            Bands = [.. Enumerable.Range(0, Bands.Length)
                                       .Where(b => shares[b] > 0)
-                                      .Select(b => (Bands[b].MinChains, Bands[b].MaxChains, shares[b]))]),
+                                      .Select(b => (Bands[b].MinChains, Bands[b].MaxChains, shares[b]))],
         };
 }

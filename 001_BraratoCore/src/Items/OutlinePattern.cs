@@ -272,9 +272,9 @@ public sealed class OutlinePattern
         var seated = new PartFit(eye?.SizeCm, tang, noseAcross, capHole, Knapping.IsKnapped(Shape))
         {
             EyeDepthCm = eye is not null ? solid.SectionAt(eye.Centre.X).Height : 0,
+            TangCm = Shape.Design?.FamilyKind == PatternFamily.Blade ? TangCm() : null,
+            AcrossFromEndCm = Shape.Design?.FamilyKind == PatternFamily.Bar ? AcrossFromEnd(solid) : [],
         };
-        seated.TangCm = Shape.Design?.FamilyKind == PatternFamily.Blade ? TangCm() : null;
-        seated.AcrossFromEndCm = Shape.Design?.FamilyKind == PatternFamily.Bar ? AcrossFromEnd(solid) : [];
         return seated;
     }
 

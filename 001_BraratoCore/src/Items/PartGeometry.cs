@@ -61,8 +61,8 @@ public sealed class PartGeometry
             minV = Math.Min(minV, section.MinV); maxV = Math.Max(maxV, section.MaxV); minU = Math.Min(minU, section.MinU); maxU = Math.Max(maxU, section.MaxU);
             _thickness[i] = Math.Min(section.Width, section.Height);
             _across[i] = Math.Max(section.Width, section.Height);
-            topArea += section.Shadow(top: true) * _step;
-            sideArea += section.Shadow(top: false) * _step;
+            topArea += section.Shadow(across: true) * _step;
+            sideArea += section.Shadow(across: false) * _step;
             var m = section.Moments;
             double da = m.A * _step;
             volume += da;

@@ -333,7 +333,7 @@ public sealed class PartSurface
                 var r = h.SizeCm / 2;
                 // Circle holes have SizeCm as diameter; any other shape is an axis-aligned square
                 // of that side, measured by the larger offset.
-                var dh = h.Shape == CutoutShape.Circle
+                var dh = h.Shape == HoleShape.Round
                     ? r - Math.Sqrt(dx * dx + dy * dy)
                     : r - Math.Max(dx, dy);
                 // A hole's depth is positive inside it, so its negation carves the region; away

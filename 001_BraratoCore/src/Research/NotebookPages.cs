@@ -83,7 +83,7 @@ public static class NotebookPages
                 new PageLine("Shape", Char.ToUpperInvariant(design.Shape.Name[0]) + design.Shape.Name[1..], -1),
                 new PageLine("Length", FormattableString.Invariant($"{design.LengthCm:0.#} cm"), -1),
                 new PageLine("Volume", FormattableString.Invariant($"{design.VolumeCm3:#,0.#} cm³"), -1),
-            }, [], [], design.Key, proven);
+            }, [], [], null, design.Key, proven);
 
     /// <summary>What a made thing still shows of how it was made: its grade, what it works and the
     /// kind of tool it is.</summary>

@@ -112,7 +112,7 @@ public static class Substances
     /// <param name="blocks">The block registry, for <c>block:</c>-keyed substances; without it they read as
     /// nothing.</param>
     /// <returns>Null when the substance names no known block or item, or one with nothing to read.</returns>
-    public static Composition? CompositionOf(string substance, ItemRegistry items, BlockRegistry? blocks)
+    public static Composition? CompositionOf(string substance, ItemRegistry items, BlockRegistry? blocks = null)
     {
         var elements = items.Elements;
 

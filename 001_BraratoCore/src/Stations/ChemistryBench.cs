@@ -246,7 +246,7 @@ public sealed class ChemistryBench
         var spits = Spits(target);
         // wash is passed only when the whole of the contents goes, solids too. A decant or a
         // partial pour never passes it.
-        var taken = source.Take(share, liquidOnly ? 0 : share, wash: !liquidOnly && share >= 1 - Epsilon);
+        var taken = source.Take(share, liquidOnly ? 0 : share, lumps: !liquidOnly && share >= 1 - Epsilon);
         target.Put(taken);
         Hand();
         // A vessel poured out to nothing loses its watch record. When it is refilled, its fizzing,
@@ -317,7 +317,7 @@ public sealed class ChemistryBench
             return (0, Cake.SolidKg >= FilterHoldsKg - Epsilon ? "The filter is full: take what's in it first." : "The vessel under the filter is full.");
 
         var spits = Spits(filtrate);
-        var taken = source.Take(share, share, wash: share >= 1 - Epsilon);
+        var taken = source.Take(share, share, lumps: share >= 1 - Epsilon);
         Cake.Put(taken);
         // What the filter could not keep is what went through it as the filtrate, carrying whatever it had
         // dissolved.
@@ -329,7 +329,7 @@ public sealed class ChemistryBench
             // 1.05, and 0.95 kg reaches the vessel below, leaving 0.1 kg.
             var through = Math.Max(0, Cake.LiquidKg - FilterKeeps * taken.LiquidKg) / Cake.LiquidKg;
             // The solid share is zero, so everything caught stays on the cloth.
-            filtrate.Put(Cake.Take(through, 0, wash: false));
+            filtrate.Put(Cake.Take(through, 0, lumps: false));
         }
         _filtered++;
         Hand();
@@ -357,7 +357,7 @@ public sealed class ChemistryBench
             return ("", "It won't all fit in that.");
 
         var spits = Spits(vessel);
-        vessel.Put(Cake.Take(1, 1, wash: true));
+        vessel.Put(Cake.Take(1, 1, lumps: true));
         Cake.Clear();
         Hand();
         Spat(target, vessel, before: spits);
@@ -573,11 +573,11 @@ public sealed class ChemistryBench
         }
 
         return new(
-            Look: say.Count == 0 ? "A trace of something." : Capital(string.Join("; ", say)) + ".",
+            Looks: say.Count == 0 ? "A trace of something." : Capital(string.Join("; ", say)) + ".",
             Smell: Smell(vessel),
-            RgbA: LiquidRgb(vessel, liquid),
-            RgbB: SolidRgb(bottom),
-            SubstanceB: bottom);
+            LiquidRgb: LiquidRgb(vessel, liquid),
+            SolidRgb: SolidRgb(bottom),
+            SolidsItem: bottom);
     }
 
     /// <summary>The colour a liquid reads as: a salt's own, washed out when it is only a trace of it.</summary>

@@ -327,6 +327,22 @@ public sealed partial class Furnace
         Record(new ProcedureStep(StepKind.PutIn, item, Math.Round(kg, 2)));
     }
 
+    /// Pours all the molten metal from the crucible into the ingot mould, where it cools into an ingot; what the melt sheds goes to the slag. Returns why it couldn't pour, or null.
+    public string? Pour()
+    {
+        if (Casting is not null) return "The ingot mould is still full: let the ingot cool first.";
+        if (!Contents.Entries.Any(e => PlaceOf(e.Item) == StationPlace.Crucible)) return "There's no molten metal to pour.";
+
+        var jug = TakeMolten(1);
+        var (metal, kg, ash) = Chemistry.MetalMix.Named(jug, 1)!.Value;
+        AddSlag(ash);
+        var ingot = _chemistry.Items.ItemFor(metal);
+        Casting = (ingot, kg, CoolingSeconds);
+        _events.Add(Invariant($"Poured {kg:0.##} kg of {_chemistry.Items[ingot].Name.ToLowerInvariant()} into the ingot mould. It cools for about {CoolingSeconds:0} seconds."));
+        Record(new ProcedureStep(StepKind.Pour));
+        return null;
+    }
+
     /// Pours molten metal from the crucible into a carried mould, which goes on the rack to cool. A pour too short to fill the mould is scrap, and what it sheds goes to the slag. Returns why it couldn't pour, or null.
     public string? PourMould(Inventory from, string mould)
     {

@@ -16,7 +16,7 @@ public enum StepKind
     Air,     // set the machine's air: Value 0..1
     Pour,    // carry the melt to the ingot mould
     PourMould, // carry the melt into a mould for a part: Item is the part
-    Take,    // carry the finished workpiece out
+    TakeOut, // carry the finished workpiece out,
 }
 
 public enum WaitKind : byte

@@ -31,6 +31,9 @@ public sealed record SmithyPiece(string Item, double Kg, double TemperatureC, do
     /// <summary>How many strikes it has taken.</summary>
     public int Strikes { get; init; }
 
+    /// <summary>Whether it has been struck or quenched since it went on the bench.</summary>
+    public bool Worked => Strikes > 0 || QuenchFromC is not null;
+
     /// <summary>The lowest temperature it was worked at, if it has been worked.</summary>
     public double? LowC { get; init; }
 

@@ -608,8 +608,8 @@ public sealed class Vessel
         foreach (var (item, l) in lumps.Where(l => _chemistry.Items.Contains(l.Item)
             && Where(_chemistry.Items[l.Item]) == Into.Lump))
         {
-            _lumps[item] = new(Kg(l.Stack.MassKg),
-                Math.Clamp(Kg(l.Stack.MineralKg), 0, Kg(l.Stack.MassKg)));
+            _lumps[item] = new(Kg(l.MassKg),
+                Math.Clamp(Kg(l.MineralKg), 0, Kg(l.MassKg)));
             if (LumpFormula(item) is { } formula) _sources.TryAdd(formula.ToString(), item);
         }
         // A non-finite temperature falls back to 20 °C.
