@@ -45,6 +45,26 @@ public sealed record DepositKind(
     double SelithShare = 0,
     double GiantShare = 0)
 {
+	private static readonly System.Collections.Concurrent.ConcurrentDictionary<(ulong, ulong), GradientNoise> Districts = new();
+
+	/// <summary>
+	/// Whether this kind's ore lies under a column: where its district field, the one
+	/// <see cref="DepositField"/> gathers its finds by, stands in the top <paramref name="share"/>,
+	/// and where the kind may lie at all. The grade follows how far into the district it is.
+	/// </summary>
+	public bool OreAt(int x, int z, ulong seed, double share, out float grade)
+	{
+		grade = 0f;
+		if (!DepositField.MayLieAt(this, x, z) || DistrictKm <= 0) return false;
+		var district = Districts.GetOrAdd((seed, Feature), key => new GradientNoise(SplitMix64.Derive(key.Item1, 612 + key.Item2 * 3)));
+		var wave = DistrictKm * 2000;
+		var t = Math.Clamp((district.Fractal(x / wave, z / wave, 3) - DistrictCut) / 0.12, 0, 1);
+		var rich = t * t * (3 - 2 * t);
+		if (rich < 1 - share) return false;
+		grade = (float)Math.Clamp(Grade * rich, GradeMin, GradeMax);
+		return true;
+	}
+
 	/// <summary>Weight of this kind in a province.</summary>
 	public double WeightIn(Province province) => province switch
 	{

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Numerics;
-using Brarato.Core.Blocks;
 
 namespace Brarato.Core.World.Generation;
 

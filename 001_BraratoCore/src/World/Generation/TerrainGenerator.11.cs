@@ -13,28 +13,28 @@ public sealed partial class TerrainGenerator : IChunkGenerator
 
     public sealed record TreeKind(ushort Trunk, ushort Leaves, CanopyShape Shape, int MinTrunk, int MaxTrunk, double Chance);
 
-    private readonly partial record struct Column(int Height, ushort Top, ushort? SubTop, ushort Filler, int FillerDepth, ushort Rock, ushort? Plant = default)
+    private partial record struct Column(int Height, ushort Top, ushort? SubTop, ushort Filler, int FillerDepth, ushort Rock, ushort? Plant = default)
     {
-        public ushort[] Building { get; init; }
-        public int TrunkTop { get; init; } = int.MinValue;
-        public ushort TrunkBlock { get; init; }
+        public ushort[] Building { get; set; }
+        public int TrunkTop { get; set; } = int.MinValue;
+        public ushort TrunkBlock { get; set; }
         /// <summary>
         /// int.MaxValue keeps this layer empty until a base is set.
         /// </summary>
-        public int LeafBase { get; init; } = int.MaxValue;
-        public ulong LeafMask { get; init; }
-        public ushort LeafBlock { get; init; }
-        public int OtherBase { get; init; } = int.MaxValue;
-        public ulong OtherMask { get; init; }
-        public ushort OtherBlock { get; init; }
-        public int CrownBase { get; init; } = int.MaxValue;
-        public ulong CrownMask { get; init; }
-        public ushort CrownBlock { get; init; }
-        public int WaterTop { get; init; } = 0;
-        public ushort WaterBlock { get; init; }
-        public double CaveStrength { get; init; }
-        public int BasinFloor { get; init; } = int.MinValue;
-        public int Fold { get; init; }
+        public int LeafBase { get; set; } = int.MaxValue;
+        public ulong LeafMask { get; set; }
+        public ushort LeafBlock { get; set; }
+        public int OtherBase { get; set; } = int.MaxValue;
+        public ulong OtherMask { get; set; }
+        public ushort OtherBlock { get; set; }
+        public int CrownBase { get; set; } = int.MaxValue;
+        public ulong CrownMask { get; set; }
+        public ushort CrownBlock { get; set; }
+        public int WaterTop { get; set; } = 0;
+        public ushort WaterBlock { get; set; }
+        public double CaveStrength { get; set; }
+        public int BasinFloor { get; set; } = int.MinValue;
+        public int Fold { get; set; }
 
         public ushort BlockAt(int y, ushort air)
         {

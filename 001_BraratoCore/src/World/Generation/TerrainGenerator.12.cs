@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Brarato.Core.Entities;
-using Brarato.Core.Math;
 using Brarato.Core.Mechanisms;
 using Brarato.Core.World;
 
@@ -12,7 +10,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator
     /// <summary>
     /// The column's answers about itself.
     /// </summary>
-    private readonly partial record struct Column
+    private partial record struct Column
     {
         public void Deconstruct(out int Height, out ushort Top, out ushort? SubTop,
             out ushort Filler, out int FillerDepth, out ushort Rock, out ushort? Plant) =>

@@ -21,6 +21,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator
         None = 0,
         Broad = 1,
         Full = 2,
+        Off = 3,
     }
 
     public enum CanopyShape

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using Brarato.Core.World.Levelling;
 
 namespace Brarato.Core.World.Generation;
 

@@ -168,12 +168,12 @@ namespace Brarato.Core.World.Generation
 
         public ushort? PlantAt(int x, int z) => BareColumnAt(x, z, false).Plant;
 
-        public (int, int, TreeKind)? TreeAt(int x, int z) => TreeAt(x, z, false);
+        public (int Height, int Ground, TreeKind Kind)? TreeAt(int x, int z) => TreeAt(x, z, false);
 
         /// <summary>
         /// When natural is set, planted trees and kept-clear areas are ignored.
         /// </summary>
-        private (int, int, TreeKind)? TreeAt(int x, int z, bool natural)
+        private (int Height, int Ground, TreeKind Kind)? TreeAt(int x, int z, bool natural)
         {
             if (!natural && PlanterTreeAt(x, z) is { } planted)
             {

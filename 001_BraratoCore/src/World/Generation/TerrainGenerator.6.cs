@@ -110,7 +110,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator
     /// </summary>
     private (int, Province, double) DepositGround(int x, int z)
     {
-        int surface = NaturalGround(x, z, clues: true).Y;
+        int surface = NaturalGround(x, z, rough: true).Height;
         return (surface, ProvinceAt(x, z, RawHeight(x, z)), surface * 0.5f);
     }
 

@@ -5,7 +5,7 @@ namespace Brarato.Core.World.Generation;
 public sealed partial class TerrainGenerator : IChunkGenerator
 {
     /// <summary>How an ore looks near the surface: brassy ore weathers to a green crust, then red rudane with the odd nugget.</summary>
-    private (ushort, float, float?) Weathered(ushort ore, int depth, int x, int y, int z)
+    private (ushort Block, float Share, float? Grade) Weathered(ushort ore, int depth, int x, int y, int z)
     {
         // Brassy ore 120 or more deep, and every other ore, comes back unchanged with factor 1 and
         // no grade.
@@ -167,7 +167,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator
         // The floor of 2 gives even an all-water site a plaza, and the site stands one above it.
         int plaza = Math.Max(chosenMedian, 2);
         var placed = chosen!.Value;
-        placed.Y = plaza + 1;
+        placed = placed with { Y = plaza + 1 };
 
         var boxColumns = new[] { (0, 0), (1, 0), (0, 1), (1, 1) }
             .Select(c => placed.ToWorld(MarketHall.BoxCorner.Item1 + c.Item1, MarketHall.BoxCorner.Item2 + c.Item2))
@@ -196,7 +196,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator
                 int x = (int)Math.Round(radius * Math.Cos(a)), z = (int)Math.Round(radius * Math.Sin(a));
                 int height = NaturalGround(x, z).Item1;
                 if (height < 2) continue; // lake, river or out at the margin
-                var column = ColumnAt(x, z);
+                var column = ColumnAt(x, z, true);
                 var chasms = ChasmsNear(x, z, x, z);
                 var cache = new Dictionary<(int, int, int), (double, double, double)>();
                 // Five clear blocks above the ground and a solid one at it. The cache is shared by

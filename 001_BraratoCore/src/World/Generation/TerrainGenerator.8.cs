@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Brarato.Core.Mechanisms;
-using Brarato.Core.World.Chunks;
 namespace Brarato.Core.World.Generation;
 public sealed partial class TerrainGenerator : IChunkGenerator
 {
@@ -136,7 +135,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator
             stairs, Math.Min(worst, 500 - 2),
             emberPlaces, lampPlaces, plantedTrees, noLamp,
             ToBlocks(_avenuePaving, false), ToBlocks(_avenuePaving, true),
-            ToBlocks(_paving, false), ToBlocks(_paving, true));
+            ToBlocks(_paving, false), ToBlocks(_paving, true)) { OutsidePaving = _paving };
     }
     private static IEnumerable<(int X, int Z)> PlanterTrees()
     {
@@ -341,7 +340,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator
         int m = TownSquare.Mirror(t);
         if (m < 16)
             return 0;
-        (int lo, int hi) = TownSquare.BridgeBands.First(band => m >= band.Low - 4 && m <= band.High + 4);
+        (int lo, int hi) = TownSquare.BridgeBands.First(band => m >= band.Lo - 4 && m <= band.Hi + 4);
         return TownSquare.Unmirror((lo + hi) / 2, t >= 0);
     }
     private static bool OnStair(SquareStair stair, int a, int b, int margin)

@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
-using Brarato.Core.Geometry;
 using Brarato.Core.Mechanisms;
-using Brarato.Core.Mechanisms.Behaviour;
 using Brarato.Core.World;
 
 namespace Brarato.Core.World.Generation;

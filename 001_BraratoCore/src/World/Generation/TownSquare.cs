@@ -225,6 +225,26 @@ public static class TownSquare
         return edgeA && edgeB ? PlotPart.Bollard : edgeA || edgeB ? PlotPart.Border : PlotPart.Inside;
     }
 
+    /// <summary>
+    /// What lies beside the square at the outside column <c>(a, b)</c>: the side it is on, how far
+    /// out, the stair place that reaches it, and, on an avenue's line, the pavement it belongs to.
+    /// </summary>
+    public static SquareBeside Decide(MarketSite site, int a, int b)
+    {
+        // The farther-out axis decides the side; a corner column goes to a.
+        bool acrossA = Mirror(a) >= Mirror(b);
+        int across = acrossA ? a : b, along = acrossA ? b : a;
+        var side = acrossA ? (a >= 0 ? StairSide.East : StairSide.West) : (b >= 0 ? StairSide.South : StairSide.North);
+        int outward = Mirror(across) - Half;
+        var (x, z) = ToWorld(site, a, b);
+        var spot = new OutsideSpot(a, b, z, x, false, 0);
+        SquareStairPlace? stair = StairPlaces.Any(p => p.Side == (int)side && along >= p.From && along <= p.To)
+            ? StairPlaces.First(p => p.Side == (int)side && along >= p.From && along <= p.To)
+            : null;
+        var beside = new SquareBeside(stair, null, spot, side, outward, along);
+        return Mirror(along) < AvenueHalf ? beside with { Pavement = beside } : beside;
+    }
+
     public static bool InBridgeBand(int m) => BridgeBands.Any(band => m >= band.Lo && m <= band.Hi);
 
     /// <summary>How many steps up from the bank or a bridge's end <paramref name="m"/> is; 0 when on neither.</summary>

@@ -1,0 +1,8 @@
+namespace Brarato.Core.World.Generation;
+
+public enum GasKind
+{
+    Redan,
+    Selith,
+    Yeast
+}

@@ -1,0 +1,10 @@
+namespace Brarato.Core.World.Generation;
+
+public enum Province
+{
+    Basin,
+    Granite,
+    Highlands,
+    Limestone,
+    Volcanic
+}

@@ -1,0 +1,8 @@
+namespace Brarato.Core.World;
+
+public enum TreeShown
+{
+    Tree,
+    Stump,
+    Sapling
+}
