@@ -33,10 +33,11 @@ public static partial class ChunkMesher
         Array.Clear(pinned);
         var natural = NaturalGroundById.GetValue(blocks, NaturalGround);
 
+        // Trunks and leaves are grown as trees, not shaped as ground.
         bool Ground(int x, int y, int z)
         {
             var id = surround[VoxelWorld.SurroundIndex(x, y, z)];
-            return id < natural.Length && natural[id];
+            return id < natural.Length && natural[id] && !blocks[id].Trunk && !blocks[id].IsFoliage;
         }
 
         // One point per grid cell whose corners are mixed. Cell (x, y, z) joins the block centres
