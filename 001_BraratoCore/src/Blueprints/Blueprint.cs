@@ -179,6 +179,9 @@ public sealed partial record BlueprintPiece(string Piece, int X, int Y, int Z)
     /// A null Slot means the entry fills the whole block, and AsPiece throws for it.
     /// </summary>
     public PieceSlot? Slot { get; init; }
+
+    /// <summary>Whether the entry places a piece within its block rather than filling the block.</summary>
+    public bool IsPieceEntry => Slot.HasValue;
     public string? Part { get; init; }
     public PieceStyle Style { get; init; }
     /// <summary>

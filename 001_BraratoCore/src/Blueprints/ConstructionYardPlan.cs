@@ -603,7 +603,7 @@ public sealed record ConstructionYardPlan(
         /// <summary>A lamp fitting on one face of a cell, carrying its light.</summary>
         public void Bracket(BlockPos at, int face, LampLight light) =>
             _pieces[(at, PieceSlots.Fitting(face))] = new Piece(PieceSlots.Fitting(face), "lamp_fitting", PieceStyle.Plain, 0, 1, PieceFit.None, 0,
-                PieceLight.Of(light, thunk: true));
+                PieceLight.Of(light, lit: true));
 
         /// <summary>A run of members stepping toward a face: beams two cells
         /// long, a rod for an odd last cell.</summary>

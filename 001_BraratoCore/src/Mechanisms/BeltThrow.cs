@@ -44,7 +44,7 @@ public static class BeltThrow
         // A NaN or infinite speed counts as standing still, and a negative one as zero.
         var s = double.IsFinite(speed) ? Math.Max(0, speed) : 0;
         // It comes off where the upward part of the rim's normal drops below v² / (g r).
-        var lifts = s * s / (9.81 * (path.Passages[path.HeadIndex].Outside + LiftM));
+        var lifts = s * s / (9.81 * (path.Passages[path.HeadIndex].Radius + LiftM));
         var s0 = head.StartS;
         // A head arc that already lifts off, or has no length, is left at its start.
         if (!head.LiftsOff && head.LengthM > 1e-9)

@@ -24,7 +24,7 @@ public sealed record ConveyorShowcase(BlockPos Feet, (int X, int Z) Along, (int 
 
     /// <summary>The mill, leading its own servo's stator and power wire with it.</summary>
     public MillPlan Mill => new MillPlan(
-        new StairPlan(Feet.Offset(Across.X, 0, Across.Z), Along, Across, 10, -1, -6), cord: true);
+        new StairPlan(Feet.Offset(Across.X, 0, Across.Z), Along, Across, 10, -1, -6), Clutched: true);
 
     /// <summary>The conveyor: its ledges, wheels, tail and supports.</summary>
     public StairPlan Stair => Mill.Stair;
@@ -209,7 +209,7 @@ public sealed record ConveyorShowcase(BlockPos Feet, (int X, int Z) Along, (int 
             // WheelPost must not be empty, or [^1] throws. Its last block is the top of the post.
             var post = WheelPost[^1];
             // The torch goes one block above the post's last block, not in it.
-            post.Y = WheelPost[^1].Y + 1;
+            post = post with { Y = WheelPost[^1].Y + 1 };
             // The torches come in a fixed order: the stair's own torch, then a lane-1 block at
             // column 5, then the post top, then a lane-4 block at column 0.
             return new[] { Stair.Torch, At(5, 1, -1), post, At(0, 4, 0) };

@@ -128,7 +128,7 @@ public sealed class Drivetrain
         foreach (var line in lines)
         {
             // A crank or pawl sits just past either end of the run, along the run's axis.
-            var step = line.Axis == Axis.X ? 1 : 0;
+            var step = line.Axis == 0 ? 1 : 0;
             // -1 steps before the first part, +1 past the last.
             foreach (var (foot, sign) in new[] { (line.Parts[0], -1), (line.Parts[^1], 1) })
             {

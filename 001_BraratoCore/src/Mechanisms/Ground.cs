@@ -158,7 +158,7 @@ public static class Ground
         var stepping = false;
         for (int index = 0; index < decks.Count; index++)
         {
-            float top = decks[index].Box.Bounds.High.Y;
+            float top = decks[index].Box.Bounds.Max.Y;
             if (!foot.Overlaps(Footprint(decks[index].Box, low.Y, high.Y), Level)) continue;
             on[index] = true;
             // Decks count from 4 m (eight blocks) below the feet up to 0.101 above, the same depth
@@ -195,7 +195,7 @@ public static class Ground
         // against the deck's edge.
         for (int index = 0; index < decks.Count; index++)
         {
-            float top = decks[index].Box.Bounds.High.Y;
+            float top = decks[index].Box.Bounds.Max.Y;
             float step = top - found.Top;
             // A deck counts only if it is not under the footprint, is higher than the ground by
             // more than a hair but at most a block, and lies within the climb limit. The negated

@@ -40,4 +40,31 @@ public enum PartKind : byte
     WaterWheel,
     Drum,
     Clutch,
+    Belt,
+    AxlePost,
+    Conveyor,
+    Block,
+    ClutchHub,
+    Cog,
+    Gear,
+    Generator,
+    Ratchet,
+    Spindle,
+    Winch,
+    Arm,
+    Box,
+    Handle,
+    Pulley,
+    Sheave,
+    Switch,
+    WindingRoller,
+    WoodWheel,
+}
+
+/// <summary>What a block is to the mechanisms: a plain block, or the block of a part that turns or one that stays put.</summary>
+public enum MechanismKind
+{
+    Plain,
+    Turning,
+    Fixed,
 }

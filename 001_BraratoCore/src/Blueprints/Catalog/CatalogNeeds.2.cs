@@ -55,7 +55,7 @@ public static class CatalogNeeds
         var lengths = PieceParts.PartsOf(piece);
 
         // A piece with no lengths asks no material, only its fastenings and fitting.
-        if (lengths.Count > 0) {
+        if (lengths.Units > 0) {
             // A piece's material says what it is as well as how much: sheet on a panel, beam on a
             // column.  A part with no shape is met by exactly that part.
             var shapes = CatalogParts.ShapeOf(part);
@@ -64,11 +64,11 @@ public static class CatalogNeeds
             // and slopes. Other kinds get 0 and false, which still take part in AddUp's grouping.
             needs.Add(shapes is var (shape, material)
                 ? new PieceNeed {
-                    Part = shape, Material = material, Count = lengths.Count,
+                    Part = shape, Material = material, Count = lengths.Units,
                     Panel = kind is SlotKind.Panel or SlotKind.Slope,
                     Segments = kind is SlotKind.Corner or SlotKind.Edge or SlotKind.Vertex ? piece.Length : 0
                 }
-                : new PieceNeed { AnyOf = [part], Count = lengths.Count });
+                : new PieceNeed { AnyOf = [part], Count = lengths.Units });
         }
         var (fastening, amount) = PieceParts.Fastenings(items, piece);
 

@@ -67,7 +67,7 @@ public static class CatalogSearch
             return null;
 
         // The ! relies on a canonical key always parsing.
-        var family = CatalogKey.Parse(canonical, catalog.Families)!.Value.family;
+        var family = CatalogKey.Parse(canonical, catalog.Families)!.Value.Family;
         // A listing for the canonical key is preferred; otherwise a family listing is made from
         // the design.
         return entries.FirstOrDefault(e => e.Key == canonical)

@@ -89,7 +89,7 @@ public static class DesignCopy
 
             // Pieces also pull in the spaces their joints name.
             foreach (var each in laid ?? SpacePieces.Empty)
-                foreach (var joined in PieceJoints.Of(world, at, each).joints)
+                foreach (var joined in PieceJoints.Of(world, at, each).Joined)
                     Adopt(joined.Space);
         }
 

@@ -78,7 +78,7 @@ namespace Brarato.Core.World.Pieces;
             var all = new List<LeafPanel>();
             // The result keeps the order and count of Panels, one moved panel for each.
             foreach (var panel in Panels) all.Add(Leaves.MovedPanel(panel));
-            return new ReadOnlyList<LeafPanel>(all);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<LeafPanel>(all);
         }
 
         /// <summary>

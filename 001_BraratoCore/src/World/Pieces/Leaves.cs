@@ -766,7 +766,7 @@ public static class Leaves
 
     public static BlockPos With(BlockPos at, int axis, int value)
     {
-        switch (axis) { case 0: at.X = value; return at; case 1: at.Y = value; return at; default: at.Z = value; return at; }
+        switch (axis) { case 0: return at with { X = value }; case 1: return at with { Y = value }; default: return at with { Z = value }; }
     }
 
     // Metres to a space.

@@ -93,5 +93,5 @@ public enum LampLight : byte
     Candle,
     OilLamp,
     GlassLamp,
-    Lantern,
+    Lantern = GlassLamp,
 }
