@@ -81,6 +81,16 @@ public static partial class ChunkMesher
             // Unshaped ground keeps its points at the cells' middles, which bevels the blocks.
             points[index] = corner + (smooth ? sum / crossings : new Vector3(0.5f));
             normals[index] = slope.LengthSquared() > 1e-8f ? Vector3.Normalize(slope) : Vector3.UnitY;
+            // A heap only part of a block deep lowers the top over it to its depth.
+            for (int c = 0; c < 8 && heaps != null; c += c % 2 == 0 ? 1 : 3)
+            {
+                int hx = x + (c & 1), hz = z + (c >> 2 & 1);
+                float depth = heaps[VoxelWorld.SurroundIndex(hx, y, hz)];
+                if (depth > 0f && !Ground(hx, y + 1, hz))
+                {
+                    points[index].Y = MathF.Min(points[index].Y, y + 0.5f + depth);
+                }
+            }
             for (int c = 0; c < 8 && touched != null; c++)
             {
                 pinned[index] |= Touched(touched, x + (c & 1), y + (c >> 1 & 1), z + (c >> 2 & 1));
