@@ -40,6 +40,6 @@ public sealed record GroundCoverSettings(
     float FarKeep,
     float Density,
     IReadOnlySet<CoverKind> Kinds,
-    float ShadowsTo,
-    float GrassShadowsTo,
-    bool FullClumps);
+    float ShadowsTo = 0f,
+    float GrassShadowsTo = 0f,
+    bool FullClumps = false);

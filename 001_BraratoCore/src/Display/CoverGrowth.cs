@@ -10,6 +10,6 @@ public readonly record struct CoverGrowth(
     CoverKind Kind,
     float PerSquareMetre,
     float PatchMetres,
-    float PatchCover,
+    float PatchCover = 1f,
     float NearTrunk = 1f,
     int MaxAboveSea = 100_000);

@@ -45,8 +45,8 @@ public static class EdgeSmoothing
     /// </summary>
     public static CutoutEdges Cutouts(EdgeSmoothingLevel level) =>
         level == EdgeSmoothingLevel.Temporal
-            ? CutoutEdges.Temporal
-            : CutoutEdges.None;
+            ? CutoutEdges.Blended
+            : CutoutEdges.Whole;
 
     /// <summary>The word the level is spoken in.</summary>
     public static string Word(EdgeSmoothingLevel level) => level switch

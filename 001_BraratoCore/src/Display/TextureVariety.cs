@@ -87,7 +87,7 @@ public static class TextureVariety
             {
                 for (var x = 0; x < size; x++)
                     field[y * size + x] = TextureNoise.Fbm(x, y, periods[layer], periods[layer], salt,
-                        octaves: 5, repeat: size);
+                        octaves: 5, size: size);
             });
             // Stretching waits for the whole field because min and max are taken over all of it;
             // it rewrites field in place.

@@ -110,7 +110,7 @@ public static class MaterialLooks
         // FamilyOf. The host photo covers top and sides, and a loose host is cut as earth. A key
         // missing from OreTones keeps tone 1.
         if (OreMarks.Of(key) is { } mark)
-            return new MaterialLook(mark.Host, mark.Host, Laid: true, block.Loose ? CutKind.Earth : CutKind.Rock,
+            return new MaterialLook(mark.Host, mark.Host, CodeLayer: true, block.Loose ? CutKind.Earth : CutKind.Rock,
                 null, OreTones.GetValueOrDefault(key, 1f)) { Marks = true };
 
         switch (key)
@@ -173,7 +173,7 @@ public static class MaterialLooks
                 if (block.Trunk) return Photo(Bark, Bark, CutKind.Wood, 0.92f);
                 // The rest of the set carries what it is made of: its weave, its
                 // wood, its rock, its skin, its frost.
-                return new MaterialLook(null, null, Laid: true, null, FamilyOf(block), 1f);
+                return new MaterialLook(null, null, CodeLayer: true, null, FamilyOf(block), 1f);
         }
     }
 
@@ -189,16 +189,19 @@ public static class MaterialLooks
         MaterialLook look = layer <= 6
             ? LaidOver(Grain, CutKind.Wood, PieceTones[layer]) with { Turned = layer is 1 or 3 or 4 }
             : layer == 7 ? LaidOver(Iron, CutKind.Rock, 1f)
-            : new MaterialLook(null, null, Laid: true, null, layer == 9 ? CloseUpFamily.Weave : CloseUpFamily.Metal, 1f);
+            : new MaterialLook(null, null, CodeLayer: true, null, layer == 9 ? CloseUpFamily.Weave : CloseUpFamily.Metal, 1f);
         // Pattern "and" binds tighter than "or", so this reads as 0 or 5 to 8. Layers 1 to 4 and 9
         // never slide.
-        look.PieceSlide = layer is 0 or >= 5 and <= 8;
-        look.Roughness = layer == 7 ? 0.45f : layer == 8 ? 0.9f : layer == 9 ? 0.1f : 0.8f;
-        look.Metal = layer == 7 ? 0.7f : 0f;
-        look.Sheen = layer == 9 ? 0.6f : 0.5f;
-        look.GlossMetal = layer is 3 or 7 ? 0.7f : 0f;
-        // Only layers 0 to 7 carry a photograph, so only they take their roughness from it.
-        look.PhotoRoughness = layer <= 7 ? 1 : 0;
+        look = look with
+        {
+            PieceSlide = layer is 0 or >= 5 and <= 8,
+            Roughness = layer == 7 ? 0.45f : layer == 8 ? 0.9f : layer == 9 ? 0.1f : 0.8f,
+            Metal = layer == 7 ? 0.7f : 0f,
+            Sheen = layer == 9 ? 0.6f : 0.5f,
+            GlossMetal = layer is 3 or 7 ? 0.7f : 0f,
+            // Only layers 0 to 7 carry a photograph, so only they take their roughness from it.
+            PhotoRoughness = layer <= 7 ? 1 : 0,
+        };
         return look;
     }
 
@@ -214,10 +217,10 @@ public static class MaterialLooks
     /// Photo leaves the look unlaid; LaidOver lays the same photograph on both faces.
     /// </summary>
     private static MaterialLook Photo(string? top, string? side, CutKind cut, float tone) =>
-        new(top, side, Laid: false, cut, null, tone);
+        new(top, side, CodeLayer: false, cut, null, tone);
 
     private static MaterialLook LaidOver(string photo, CutKind cut, float tone) =>
-        new(photo, photo, Laid: true, cut, null, tone);
+        new(photo, photo, CodeLayer: true, cut, null, tone);
 
     /// <summary>A block's own share of variation: grounds, crusts and the falls of stone vary, the standing forest barely.</summary>
     private static MaterialLook Varied(BlockType block, MaterialLook look)
@@ -251,9 +254,9 @@ public static class MaterialLooks
         return look with
         {
             Variation = variation,
-            Tiling = !plain ? TextureTiling.World
-                : turnable ? TextureTiling.Turned
-                : TextureTiling.Continuous,
+            Tiling = !plain ? TextureTiling.Fixed
+                : turnable ? TextureTiling.Free
+                : TextureTiling.AlongBeds,
             FarBlend = plain ? 1f : 0f,
             SoftEdges = plain && block.IsSolid && !OresAndMinerals.Contains(key)
                 && (look.Photographed || SoftCodeGrounds.Contains(key)),

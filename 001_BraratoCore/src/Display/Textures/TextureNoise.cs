@@ -62,7 +62,7 @@ public static class TextureNoise
     /// second-nearest, both clamped to 1, found by checking the surrounding 3×3 neighborhood. Also returns
     /// a per-cell hash in [0,1), stable across the whole texture (including the tile seam), for variety.
     /// </summary>
-    public static (float d1, float d2, float cell) Cells(int x, int y, int period, uint salt, int size)
+    public static (float Cell, float Edge, float Jitter) Cells(int x, int y, int period, uint salt, int size)
     {
         // s is pixels per cell, and u and v are in cell units. For example, size 256 and period 8
         // give s = 32.
@@ -89,7 +89,7 @@ public static class TextureNoise
     /// Faceted cells: for the nearest jittered point, a randomly oriented and tilted plane through it plus a
     /// per-cell offset, and the gap to the second-nearest point (clamped to 1) for the facet edges.
     /// </summary>
-    public static (float facet, float edge) Facets(int x, int y, int period, uint salt, int size)
+    public static (float Light, float Edge) Facets(int x, int y, int period, uint salt, int size)
     {
         float s = size / (float)period, u = x / s, v = y / s;
         int cx = (int)u, cy = (int)v;
@@ -119,7 +119,7 @@ public static class TextureNoise
     /// Short tapered strokes, one per cell at a random angle through its jittered point. Returns the
     /// strongest coverage in [0,1], that stroke's hash in [0,1), and the coverage of its narrower core.
     /// </summary>
-    public static (float ink, float tint, float core) Strokes(int x, int y, int period, uint salt, float length, float width, int size)
+    public static (float Mask, float Tint, float Taper) Strokes(int x, int y, int period, uint salt, float length, float width, int size)
     {
         float s = size / (float)period, u = x / s, v = y / s;
         int cx = (int)MathF.Floor(u), cy = (int)MathF.Floor(v);
