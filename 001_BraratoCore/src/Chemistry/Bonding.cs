@@ -310,8 +310,8 @@ public static class Bonding
         if (heterogeneous.Count > 0)
         {
             return heterogeneous.Max(b => b.ElectronegativityGap) >= SaltLikeGap
-                ? CompoundClass.Ionic
-                : CompoundClass.Mixed;
+                ? CompoundClass.SaltLike
+                : CompoundClass.MetalCompound;
         }
 
         var higher = formula.Elements.Any(e => e != MostElectronegative(formula)
@@ -323,8 +323,8 @@ public static class Bonding
         // more bonds, from period 3 on or in main group 3, marks a high-element compound.
 
         return higher
-            ? CompoundClass.HighElements
-            : CompoundClass.Covalent;
+            ? CompoundClass.Network
+            : CompoundClass.Molecular;
     }
 
     /// <summary>

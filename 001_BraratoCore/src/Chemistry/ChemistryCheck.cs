@@ -188,7 +188,7 @@ public static class ChemistryCheck
         // What the branch makes of the mixes the tech tree names.
         foreach (var (name, reaction) in new (string Name, Reaction? Reaction)[]
         {
-            ("Green crust in Zarn acid", wet.Swap(F("Av2ZaOz4"), F(""))),
+            ("Green crust in Zarn acid", wet.Swap(F("Av2ZaOz4"), F("RdDvOz3"))),
             ("Limestone in Zarn acid", limestone),
             ("Red Hald ore in Zarn acid", wet.Swap(F("Av2ZaOz4"), F("Hd2Oz3"))),
             ("Red Rudane ore in Zarn acid", wet.Swap(F("Av2ZaOz4"), F("Rd2Oz"))),

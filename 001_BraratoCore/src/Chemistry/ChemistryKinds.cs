@@ -12,10 +12,6 @@ public enum CompoundClass
     Network,
     Molecular,
     Chain,
-    Ionic,
-    Covalent,
-    Mixed,
-    HighElements,
 }
 
 public enum RadicalKind
@@ -27,8 +23,6 @@ public enum RadicalKind
     Sulfate,
     Nitrate,
     Phosphate,
-    BinaryAcid,
-    PolyatomicAcid,
     Peroxide,
     Superoxide,
     Anion,

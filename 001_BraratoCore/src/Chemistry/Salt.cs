@@ -7,8 +7,8 @@ using Brarato.Core.Elements;
 public sealed record Radical(RadicalKind Kind, Formula Formula, int Charge)
 {
     public bool MakesAcid => Kind
-        is RadicalKind.BinaryAcid
-        or RadicalKind.PolyatomicAcid
+        is RadicalKind.Halide
+        or RadicalKind.Sulfate or RadicalKind.Nitrate or RadicalKind.Phosphate
         or RadicalKind.Peroxide
         or RadicalKind.Superoxide;
 }
