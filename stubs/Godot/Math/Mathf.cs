@@ -8,6 +8,7 @@ public static class Mathf
     public const float Inf = float.PositiveInfinity;
     public const float NaN = float.NaN;
     public const float Epsilon = 1e-6f;
+    const float ApproxEpsilon = 1e-5f;
 
     public static float Abs(float s) => Math.Abs(s);
     public static double Abs(double s) => Math.Abs(s);
@@ -106,7 +107,7 @@ public static class Mathf
     public static bool IsEqualApprox(float a, float b)
     {
         if (a == b) return true;
-        float tolerance = Math.Max(Epsilon * Math.Abs(a), Epsilon);
+        float tolerance = Math.Max(ApproxEpsilon * Math.Abs(a), ApproxEpsilon);
         return Math.Abs(a - b) < tolerance;
     }
 
