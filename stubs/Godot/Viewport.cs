@@ -1,0 +1,118 @@
+// A stand-in for the Godot 4 engine (see README.md): plain C# written from the game's own calls.
+namespace Godot;
+
+/// <summary>A render target and the place input events are delivered from. It renders nothing.</summary>
+public partial class Viewport : Node
+{
+    public new partial class SignalName : Node.SignalName
+    {
+        public static readonly StringName SizeChanged = "size_changed";
+    }
+    public new partial class MethodName : Node.MethodName { }
+    public new partial class PropertyName : Node.PropertyName { }
+
+    public enum Msaa { Disabled = 0, Msaa2X = 1, Msaa4X = 2, Msaa8X = 3 }
+    public enum Scaling3DModeEnum { Bilinear = 0, Fsr = 1, Fsr2 = 2 }
+    public enum ScreenSpaceAAEnum { Disabled = 0, Fxaa = 1 }
+    public enum AnisotropicFiltering { Disabled = 0, Anisotropy2X = 1, Anisotropy4X = 2, Anisotropy8X = 3, Anisotropy16X = 4 }
+
+    public event Action? SizeChanged;
+
+    private bool _inputHandled;
+
+    public Msaa Msaa3D { get; set; }
+    public Msaa Msaa2D { get; set; }
+    public bool TransparentBg { get; set; }
+    public bool OwnWorld3D { get; set; }
+    public Scaling3DModeEnum Scaling3DMode { get; set; }
+    public float Scaling3DScale { get; set; } = 1f;
+    public bool Disable3D { get; set; }
+    public ScreenSpaceAAEnum ScreenSpaceAA { get; set; }
+    public bool UseTaa { get; set; }
+    public AnisotropicFiltering AnisotropicFilteringLevel { get; set; } = AnisotropicFiltering.Anisotropy4X;
+    public int PositionalShadowAtlasSize { get; set; } = 2048;
+    public float MeshLodThreshold { get; set; } = 1f;
+    public float TextureMipmapBias { get; set; }
+
+    internal void RaiseSizeChanged() => Engine.Guard(() => SizeChanged?.Invoke());
+
+    public void SetInputAsHandled() => _inputHandled = true;
+    public bool IsInputHandled() => _inputHandled;
+
+    /// <summary>
+    /// Delivers an event: _Input to the nodes under this viewport (last in tree order first), then the
+    /// controls' GUI handling, then _UnhandledInput; each stage stops once the input is marked handled.
+    /// </summary>
+    public void PushInput(InputEvent @event, bool inLocalCoords = false)
+    {
+        _inputHandled = false;
+        var nodes = new List<Node>();
+        CollectSubtree(nodes);
+        nodes.Reverse();
+        foreach (var n in nodes)
+        {
+            if (_inputHandled) return;
+            if (n.IsProcessingInput() && n.CanProcess() && IsInstanceValid(n)) Engine.Guard(() => n._Input(@event));
+        }
+        if (_inputHandled) return;
+        DispatchGuiInput(@event);
+        foreach (var n in nodes)
+        {
+            if (_inputHandled) return;
+            if (n.IsProcessingUnhandledInput() && n.CanProcess() && IsInstanceValid(n)) Engine.Guard(() => n._UnhandledInput(@event));
+        }
+    }
+
+    /// <summary>The controls' part of input delivery (_GuiInput, focus); written with the controls.</summary>
+    partial void DispatchGuiInput(InputEvent @event);
+}
+
+/// <summary>A window: the tree's Root, or a dialog. Holds its settings; there is no display.</summary>
+public partial class Window : Viewport
+{
+    public new partial class SignalName : Viewport.SignalName
+    {
+        public static readonly StringName VisibilityChanged = "visibility_changed";
+    }
+    public new partial class MethodName : Viewport.MethodName { }
+    public new partial class PropertyName : Viewport.PropertyName { }
+
+    public enum Flags { ResizeDisabled = 0, Borderless = 1, AlwaysOnTop = 2, Transparent = 3, NoFocus = 4, Popup = 5 }
+    public enum ContentScaleModeEnum { Disabled = 0, CanvasItems = 1, Viewport = 2 }
+    public enum ContentScaleAspectEnum { Ignore = 0, Keep = 1, KeepWidth = 2, KeepHeight = 3, Expand = 4 }
+
+    public event Action? VisibilityChanged;
+
+    private bool _visible = true;
+    private readonly bool[] _flags = new bool[6];
+
+    public bool Visible
+    {
+        get => _visible;
+        set
+        {
+            if (_visible == value) return;
+            _visible = value;
+            Engine.Guard(() => VisibilityChanged?.Invoke());
+        }
+    }
+
+    public string Title { get; set; } = string.Empty;
+    public float ContentScaleFactor { get; set; } = 1f;
+    public ContentScaleModeEnum ContentScaleMode { get; set; }
+    public ContentScaleAspectEnum ContentScaleAspect { get; set; }
+    public StringName ThemeTypeVariation { get; set; } = new();
+    public bool Exclusive { get; set; }
+
+    public bool Borderless { get => _flags[(int)Flags.Borderless]; set => _flags[(int)Flags.Borderless] = value; }
+    public bool Transparent { get => _flags[(int)Flags.Transparent]; set => _flags[(int)Flags.Transparent] = value; }
+    public bool Unfocusable { get => _flags[(int)Flags.NoFocus]; set => _flags[(int)Flags.NoFocus] = value; }
+    public bool Unresizable { get => _flags[(int)Flags.ResizeDisabled]; set => _flags[(int)Flags.ResizeDisabled] = value; }
+    public bool AlwaysOnTop { get => _flags[(int)Flags.AlwaysOnTop]; set => _flags[(int)Flags.AlwaysOnTop] = value; }
+
+    public void SetFlag(Flags flag, bool enabled) => _flags[(int)flag] = enabled;
+    public bool GetFlag(Flags flag) => _flags[(int)flag];
+
+    public void Show() => Visible = true;
+    public void Hide() => Visible = false;
+}
