@@ -40,6 +40,30 @@ public partial class CanvasItem : Node
     }
 
     public TextureFilterEnum TextureFilter { get; set; }
+    public Color Modulate { get; set; } = new Color(1, 1, 1, 1);
+    public Color SelfModulate { get; set; } = new Color(1, 1, 1, 1);
+
+    /// <summary>This item's transform in its parent's space; Node2D and the controls give theirs.</summary>
+    internal virtual Transform2D LocalTransform2D => Transform2D.Identity;
+
+    /// <summary>The transform down the chain of canvas-item parents.</summary>
+    public Transform2D GetGlobalTransform() =>
+        GetParent() is CanvasItem parent ? parent.GetGlobalTransform() * LocalTransform2D : LocalTransform2D;
+
+    public Rect2 GetViewportRect() => GetViewport()?.GetVisibleRect() ?? new Rect2();
+    public Vector2 GetGlobalMousePosition() => GetViewport()?.GetMousePosition() ?? Vector2.Zero;
+    public Vector2 GetLocalMousePosition() => GetGlobalTransform().AffineInverse() * GetGlobalMousePosition();
+
+    // Drawing records nothing: there is no display.
+    public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1, bool antialiased = false) { }
+    public void DrawLine(Vector2 from, Vector2 to, Color color, float width = -1, bool antialiased = false) { }
+    public void DrawDashedLine(Vector2 from, Vector2 to, Color color, float width = -1, float dash = 2, bool aligned = true, bool antialiased = false) { }
+    public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1, bool antialiased = false) { }
+    public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1, bool antialiased = false) { }
+    public void DrawPolyline(Vector2[] points, Color color, float width = -1, bool antialiased = false) { }
+    public void DrawPolyline(ReadOnlySpan<Vector2> points, Color color, float width = -1, bool antialiased = false) { }
+    public void DrawMultiline(Vector2[] points, Color color, float width = -1, bool antialiased = false) { }
+    public void DrawSetTransform(Vector2 position, float rotation = 0, Vector2? scale = null) { }
 
     public void Show() => Visible = true;
     public void Hide() => Visible = false;
@@ -85,6 +109,28 @@ public partial class Node2D : CanvasItem
     public new partial class SignalName : CanvasItem.SignalName { }
     public new partial class MethodName : CanvasItem.MethodName { }
     public new partial class PropertyName : CanvasItem.PropertyName { }
+
+    public Vector2 Position { get; set; }
+    public float Rotation { get; set; }
+    public Vector2 Scale { get; set; } = Vector2.One;
+
+    internal override Transform2D LocalTransform2D
+    {
+        get
+        {
+            float c = MathF.Cos(Rotation), s = MathF.Sin(Rotation);
+            return new Transform2D(new Vector2(c, s) * Scale.X, new Vector2(-s, c) * Scale.Y, Position);
+        }
+    }
+
+    public Vector2 GlobalPosition
+    {
+        get => GetGlobalTransform().Origin;
+        set => Position = GetParent() is CanvasItem p ? p.GetGlobalTransform().AffineInverse() * value : value;
+    }
+
+    internal override object? SaveGlobalTransform() => GlobalPosition;
+    internal override void RestoreGlobalTransform(object saved) => GlobalPosition = (Vector2)saved;
 }
 
 /// <summary>A layer that canvas items under it draw on; hiding it hides them.</summary>

@@ -22,6 +22,23 @@ public static partial class DisplayServer
     public static VSyncMode WindowGetVsyncMode(int windowId = 0) => s_vsync;
     public static void WindowSetCurrentScreen(int screen, int windowId = 0) { }
 
+    private static Vector2I s_windowPosition;
+
+    private static Window? Root => (Engine.GetMainLoop() as SceneTree)?.Root;
+
+    public static Vector2I ScreenGetSize(int screen = -1) => new(1920, 1080);
+    public static Rect2I ScreenGetUsableRect(int screen = -1) => new(0, 0, 1920, 1080);
+    public static Vector2I WindowGetSize(int windowId = 0) => Root?.Size ?? new Vector2I(1280, 720);
+    public static Vector2I WindowGetSizeWithDecorations(int windowId = 0) => WindowGetSize(windowId);
+
+    public static void WindowSetSize(Vector2I size, int windowId = 0)
+    {
+        if (Root is { } root) root.Size = size;
+    }
+
+    public static void WindowSetPosition(Vector2I position, int windowId = 0) => s_windowPosition = position;
+    public static Vector2I WindowGetPosition(int windowId = 0) => s_windowPosition;
+
     public static void ClipboardSet(string clipboard) => s_clipboard = clipboard ?? string.Empty;
     public static string ClipboardGet() => s_clipboard;
 }

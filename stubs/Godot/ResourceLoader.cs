@@ -99,14 +99,7 @@ public partial class PackedScene : Resource
 
     public SceneState GetState() => _state;
 
-    static partial void NewRootOf(string name, ref Node root);
-
-    private static Node NewRoot(string name)
-    {
-        Node root = null;
-        NewRootOf(name, ref root);
-        return root ?? new Node { Name = name };
-    }
+    private static Node NewRoot(string name) => new Node3D { Name = name };
 }
 
 /// <summary>The node list of a saved scene: empty, as no scene file is read.</summary>

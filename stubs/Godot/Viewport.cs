@@ -19,6 +19,27 @@ public partial class Viewport : Node
     public event Action? SizeChanged;
 
     private bool _inputHandled;
+    private Vector2I _size = new(1280, 720);
+
+    /// <summary>The size in pixels; a change raises SizeChanged.</summary>
+    public Vector2I Size
+    {
+        get => _size;
+        set
+        {
+            if (_size == value) return;
+            _size = value;
+            Engine.Guard(() => SizeChanged?.Invoke());
+        }
+    }
+
+    /// <summary>Where the mouse is over this viewport; set as mouse events are delivered.</summary>
+    public Vector2 MousePosition { get; set; }
+
+    public Rect2 GetVisibleRect() => new(Vector2.Zero, new Vector2(_size.X, _size.Y));
+    public Vector2 GetMousePosition() => MousePosition;
+    public Transform2D GetCanvasTransform() => Transform2D.Identity;
+    public void WarpMouse(Vector2 position) => MousePosition = position;
 
     public Msaa Msaa3D { get; set; }
     public Msaa Msaa2D { get; set; }
@@ -109,6 +130,32 @@ public partial class Window : Viewport
     public bool Unfocusable { get => _flags[(int)Flags.NoFocus]; set => _flags[(int)Flags.NoFocus] = value; }
     public bool Unresizable { get => _flags[(int)Flags.ResizeDisabled]; set => _flags[(int)Flags.ResizeDisabled] = value; }
     public bool AlwaysOnTop { get => _flags[(int)Flags.AlwaysOnTop]; set => _flags[(int)Flags.AlwaysOnTop] = value; }
+
+    public Vector2I Position { get; set; }
+    public Vector2I ContentScaleSize { get; set; }
+    public Vector2I MinSize { get; set; }
+
+    /// <summary>Shows the window, placed at <paramref name="rect"/> when one is given.</summary>
+    public void Popup(Rect2I? rect = null)
+    {
+        if (rect is { } r && r.Size != Vector2I.Zero)
+        {
+            Position = r.Position;
+            Size = r.Size;
+        }
+        Visible = true;
+    }
+
+    /// <summary>Shows the window centred in its parent's viewport, at least <paramref name="minsize"/> big.</summary>
+    public void PopupCentered(Vector2I? minsize = null)
+    {
+        if (minsize is { } m && m != Vector2I.Zero) Size = new Vector2I(Math.Max(Size.X, m.X), Math.Max(Size.Y, m.Y));
+        var host = GetParent()?.GetViewport();
+        if (host != null) Position = new Vector2I((host.Size.X - Size.X) / 2, (host.Size.Y - Size.Y) / 2);
+        Visible = true;
+    }
+
+    public void ResetSize() => Size = MinSize;
 
     public void SetFlag(Flags flag, bool enabled) => _flags[(int)flag] = enabled;
     public bool GetFlag(Flags flag) => _flags[(int)flag];
