@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Brarato.Core.World.LandSquares;
+using static Brarato.Core.World.LandSquares;
 using LiteNetLib.Utils;
 
 namespace Brarato.Net;

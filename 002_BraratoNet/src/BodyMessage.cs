@@ -194,7 +194,7 @@ public sealed record BodyMessage(
         Told(body.Velocity),
         FlagsOf(body),
         [.. body.Pieces.Select(p => (p.Offset, p.Block))],
-        [.. body.Parts.Select(p => { var m = MechanismPartMessage.Of(p.Part); m.Position = p.Offset; return m; })],
+        [.. body.Parts.Select(p => MechanismPartMessage.Of(p.Part) with { Position = p.Offset })],
         // Kg in, fill fraction out: clamped to (0, 1], so a heap whose block
         // has no mass reads as full rather than vanishing.
         [.. body.Heaps.Where(h => h.Kg > 0).Select(h => (h.Offset, h.Block,

@@ -625,11 +625,11 @@ public sealed partial class GameClient : IDisposable
     public IReadOnlyList<StationLogLine> StationLog => _stationLog;
     public event Action? StationChanged;
 
-    public IReadOnlyList<(string Key, string Name)> Patterns { get; private set; } = Array.Empty<(string, string)>();
+    public IReadOnlyList<(string Name, string Key)> Patterns { get; private set; } = Array.Empty<(string, string)>();
     public int PatternsVersion { get; private set; }
     public event Action? PatternsChanged;
 
-    public IReadOnlyList<(string Key, string Name)> Blueprints { get; private set; } = Array.Empty<(string, string)>();
+    public IReadOnlyList<(string Name, string Key)> Blueprints { get; private set; } = Array.Empty<(string, string)>();
     public int BlueprintsVersion { get; private set; }
     public event Action? BlueprintsChanged;
 
@@ -801,8 +801,8 @@ public sealed partial class GameClient : IDisposable
             Send(new MendMessage(kind, item).Write, 0);
     }
 
-    public void Loot(int remainsId) => Interact(InteractTarget.RemainsTarget, remainsId, default);
-    public void PickUpRespawnPoint() => Interact(InteractTarget.RespawnPointTarget, 0, default);
+    public void Loot(int remainsId) => Interact(InteractTarget.Remains, remainsId, default);
+    public void PickUpRespawnPoint() => Interact(InteractTarget.RespawnPoint, 0, default);
 
     public void StationAction(BlockPos station, StationCommand command, string item = "", float value = 0, string text = "")
     {
@@ -1030,7 +1030,7 @@ public sealed partial class GameClient : IDisposable
     /// Negative body ids are raised to 0. The -1 is kept for letting go.
     /// </summary>
     public void TakeHold(int body, BlockPos at) => Interact(InteractTarget.Cart, Math.Max(0, body), at);
-    public void LetGo() => Interact(InteractTarget.LetGo, -1, default);
+    public void LetGo() => Interact(InteractTarget.Cart, -1, default);
 
     public IReadOnlyDictionary<BlockPos, MechanismPartMessage> Parts => _parts;
     public IReadOnlyDictionary<int, BeltMessage> Belts => _belts;
@@ -1089,7 +1089,7 @@ public sealed partial class GameClient : IDisposable
         }
 
         // A belt belongs to the chunk of its first passage.
-        foreach (var id in _belts.Values.Where(b => unloaded(b.Passages[0].Block.Chunk)).Select(b => b.Id).ToList())
+        foreach (var id in _belts.Values.Where(b => unloaded(b.Passages[0].Item1.Chunk)).Select(b => b.Id).ToList())
         {
             _belts.Remove(id);
             BeltChanged?.Invoke(id);

@@ -40,6 +40,7 @@ public enum MessageType : byte
     BuildSite = 28, PlaceBlueprint = 33, BuildAction = 34, SaveDesign = 35,
     BlueprintDefinition = 29,
     HaulerState = 40, HaulerAction = 36,
+    Hauler = HaulerState,
     Hold = 43, Wear = 44,
     Attack = 45, Appearance = 46,
     Swing = 47,
@@ -56,6 +57,7 @@ public enum MessageType : byte
     FarTile = 53,
     Knap = 56,
     Patterns = 54,
+    Blueprints = Patterns,
     ToolInspection = 55,
     SetToolPace = 57,
     ToolPace = 58,
@@ -71,6 +73,7 @@ public enum MessageType : byte
     Mend = 98,
     Air = 69,
     LayBelt = 80, MechanismPart = 81, Belt = 82,
+    Mechanism = MechanismPart,
     LayRope = 83, Rope = 84, Body = 85, BodyMove = 86,
     NotebookAction = 62, Notebook = 61, PageDefinition = 64,
     PageContent = 65,
@@ -80,8 +83,6 @@ public enum MessageType : byte
 public enum AnalyseTarget : byte { Block = 1, Carried = 2 }
 
 public enum TryTarget : byte { Block = 1, Carried = 2 }
-
-public enum BuildCommand : byte { Fill = 1, FillAll = 2, TakeDown = 3, FillSome = 4 }
 
 [Flags]
 public enum CreatureFlags : byte

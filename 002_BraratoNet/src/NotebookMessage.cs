@@ -20,7 +20,7 @@ public sealed record NotebookMessage(NotebookUpdate Update)
         var u = Update;
         // The kind byte goes first, but Read starts at the Full flag, so whoever picks the message
         // by its kind must already have taken this byte off.
-        w.Put((byte)MessageKind.Notebook);
+        w.Put((byte)MessageType.Notebook);
         w.Put(u.Full);
         w.Put((ushort)u.Substances.Count);
         foreach (var page in u.Substances)
@@ -77,7 +77,7 @@ public sealed record NotebookMessage(NotebookUpdate Update)
         var substances = new List<SubstancePageData>();
         for (int i = 0, n = Count(r, 1000); i < n; i++)
         {
-            string key = Text(r, 2048); bool named = r.GetBool(); string name = Text(r, 40); string notes = Text(r, 2000);
+            string key = Text(r, 2048); bool named = r.GetBool(); string name = Text(r, 40); string pageNotes = Text(r, 2000);
             double first = Number(r);
             var traits = new List<Trait>();
             for (int j = 0, k = Count(r, 512); j < k; j++)
@@ -92,7 +92,7 @@ public sealed record NotebookMessage(NotebookUpdate Update)
             }
             // The readings' ids are read before the experiments' ids, the order Write sends them
             // in.
-            substances.Add(new SubstancePageData(key, named ? name : null, notes, first, traits, Ids(r, 300), Ids(r, 300)));
+            substances.Add(new SubstancePageData(key, named ? name : null, pageNotes, first, traits, Ids(r, 300), Ids(r, 300)));
         }
         var readings = new List<Reading>();
         for (int i = 0, n = Count(r, 300); i < n; i++) readings.Add(ReadingMessage.Get(r));
@@ -242,7 +242,7 @@ public sealed record PageDefinitionMessage(string Key, ItemKind Kind, string Tit
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageKind.PageDefinition);
+        w.Put((byte)MessageType.PageDefinition);
         // Read doesn't take the kind byte; it reads the key and kind, then the title and design
         // key, in this order.
         w.Put(Key); w.Put((byte)Kind); w.Put(Title); w.Put(DesignKey);
@@ -263,7 +263,7 @@ public sealed record PageDefinitionMessage(string Key, ItemKind Kind, string Tit
         var kind = (ItemKind)r.GetByte();
         // Only these two kinds are accepted, and only with a key CopiedPage.NumberOf gives a
         // number for under that kind.
-        bool remote = kind is ItemKind.ContainedObjectPart or ItemKind.AssembledObjectCopy;
+        bool remote = kind is ItemKind.Page or ItemKind.PatternSheet;
         if (!remote || !CopiedPage.NumberOf(key, kind).HasValue)
             throw new InvalidDataException("A copied page's key or kind is invalid.");
         return (key, kind);

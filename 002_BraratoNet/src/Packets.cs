@@ -1,12 +1,6 @@
 using System.Numerics;
 using Brarato.Core;
-using Brarato.Core.Characters;
-using Brarato.Core.Commerce;
-using Brarato.Core.Geo;
-using Brarato.Core.Medicine;
-using Brarato.Core.Skill;
 using Brarato.Core.Stations;
-using Brarato.Core.Theft;
 using Brarato.Core.World;
 using LiteNetLib.Utils;
 

@@ -14,7 +14,7 @@ public sealed record SignMessage(BlockPos Space, byte Slot, string Writer, strin
     /// </summary>
     public void Write(NetDataWriter w)
     {
-        w.Put(Msg.Sign);
+        w.Put((byte)MessageType.Sign);
         w.PutBlockPos(Space);
         w.Put(Slot);
         w.Put(Writer);
@@ -43,7 +43,7 @@ public readonly record struct WriteSignMessage(BlockPos Space, byte Slot, string
 {
     public void Write(NetDataWriter w)
     {
-        w.Put(Msg.WriteSign);
+        w.Put((byte)MessageType.WriteSign);
         w.PutBlockPos(Space);
         w.Put(Slot);
         w.Put(Words);

@@ -83,6 +83,160 @@ public sealed record StationStateMessage(
     public const int NoneInHand = 255;
 
     /// <summary>
+    /// Field for field the order Read takes them in, with each optional page behind its flag.
+    /// Lists are cut to what their count byte holds.
+    /// </summary>
+    public void Write(NetDataWriter w)
+    {
+        w.Put((byte)MessageType.StationState);
+        w.PutBlockPos(Position);
+        w.Put((byte)Kind);
+        w.Put((byte)((Open ? 1 : 0) | (Lit ? 2 : 0) | (Pumping ? 4 : 0)));
+        w.Put(TemperatureC);
+        w.Put(Air);
+        w.Put(TargetC);
+        w.Put(Status);
+        w.Put(LitSeconds);
+        w.Put(RateKgPerSecond);
+        w.Put(CastSecondsLeft);
+        w.Put(Progress);
+        w.Put(BuiltBy);
+        w.Put(Worker);
+        w.Put(Again);
+        w.Put(Running);
+        w.Put(Auto);
+        PutStrings(w, Watching);
+        w.Put((ushort)Contents.Count);
+        foreach (var entry in Contents)
+        {
+            w.Put(entry.Item);
+            w.Put(entry.Kg);
+            w.Put((byte)entry.Place);
+        }
+        var marks = Marks.Take(byte.MaxValue).ToArray();
+        w.Put((byte)marks.Length);
+        foreach (float mark in marks) w.Put(mark);
+        var queue = Queue.Take(NoneInHand).ToArray();
+        w.Put((byte)queue.Length);
+        foreach (var job in queue)
+        {
+            w.Put((byte)job.Kind);
+            w.Put(job.Item);
+            w.Put((ushort)job.Count);
+            w.Put(job.SecondsEach);
+            w.Put(job.Note);
+        }
+        w.Put((byte)InHand);
+        w.Put((byte)OthersWorking);
+        w.Put((ushort)Log.Count);
+        foreach (var line in Log) { w.Put(line.Time); w.Put(line.Text); }
+        var fastened = Fastened.Take(byte.MaxValue).ToArray();
+        w.Put((byte)fastened.Length);
+        foreach (var tool in fastened) { w.Put(tool.Tool); w.Put(tool.Looseness); }
+        var rack = Rack.Take(byte.MaxValue).ToArray();
+        w.Put((byte)rack.Length);
+        foreach (var slot in rack)
+        {
+            w.Put(slot.Mould);
+            w.Put(slot.Part);
+            w.Put(slot.Kg);
+            w.Put(slot.SecondsLeft);
+            w.Put(slot.Short);
+        }
+        w.Put(Tester is not null);
+        if (Tester is { } tester) PutTester(w, tester);
+        w.Put(Smithy is not null);
+        if (Smithy is { } smithy) PutSmithy(w, smithy);
+        w.Put(Washer is not null);
+        if (Washer is { } washer) PutWasher(w, washer);
+        w.Put(Flue is not null);
+        if (Flue is { } flue) PutFlue(w, flue);
+        w.Put(Chemistry is not null);
+        if (Chemistry is { } chemistry) PutChemistry(w, chemistry);
+    }
+
+    /// <summary>The field order must match ReadTester; only the eight results it keeps are sent.</summary>
+    private static void PutTester(NetDataWriter w, TesterState tester)
+    {
+        w.Put(tester.Clamped);
+        w.Put(tester.LoadKg);
+        w.Put(tester.SagMm);
+        w.Put(tester.BentAtKg);
+        w.Put(tester.BrokeAtKg);
+        w.Put(tester.Armour);
+        var results = tester.Results.Take(8).ToArray();
+        w.Put((byte)results.Length);
+        foreach (var result in results) { w.Put(result.Test); w.Put(result.Sample); w.Put(result.Reading); }
+    }
+
+    /// <summary>The field order must match ReadSmithy; four pieces and five shafts are kept there.</summary>
+    private static void PutSmithy(NetDataWriter w, SmithyState smithy)
+    {
+        var places = smithy.Places.Take(4).ToArray();
+        w.Put((byte)places.Length);
+        foreach (var piece in places) PutPiece(w, piece);
+        PutPiece(w, smithy.Anvil);
+        w.Put((byte)smithy.Work);
+        w.Put(smithy.Strikes);
+        w.Put((ushort)smithy.StrikesNeeded);
+        w.Put(smithy.AnvilKind);
+        w.Put(smithy.FuelKg);
+        w.Put(smithy.SaltKg);
+        w.Put(smithy.OilKg);
+        w.Put(smithy.DrawPlate);
+        var works = smithy.Works.Take(byte.MaxValue).ToArray();
+        w.Put((byte)works.Length);
+        foreach (var choice in works) { w.Put((byte)choice.Work); w.Put(choice.Barred); }
+        var made = smithy.Made.Take(5).ToArray();
+        w.Put((byte)made.Length);
+        foreach (var shaft in made) { w.Put(shaft.Item); w.Put((float)shaft.Kg); }
+    }
+
+    /// <summary>The field order must match ReadWasher.</summary>
+    private static void PutWasher(NetDataWriter w, WasherState washer)
+    {
+        w.Put(washer.InItem ?? "");
+        w.Put(washer.InKg);
+        w.Put(washer.DoneItem ?? "");
+        w.Put(washer.DoneKg);
+        w.Put(washer.TailingsKg);
+        w.Put(washer.ThroughKg);
+        w.Put(washer.Progress);
+        w.Put(washer.RifflesFull);
+        w.Put(washer.HasWater);
+        w.Put(washer.CleanedOutKg);
+    }
+
+    /// <summary>The field order must match ReadFlue; a flue joined to no fire still sends a position.</summary>
+    private static void PutFlue(NetDataWriter w, FlueState flue)
+    {
+        w.PutBlockPos(flue.Flue);
+        w.Put(flue.Furnace.HasValue);
+        w.PutBlockPos(flue.Furnace ?? default);
+        w.Put(flue.LiquidKg);
+        w.Put(flue.GainedKg);
+        w.Put(flue.TemperatureC);
+        w.Put(flue.Feel);
+        w.Put(flue.DustKg);
+        w.Put(flue.TrapKg);
+        w.Put((byte)flue.Smoke);
+    }
+
+    /// <summary>The field order must match ReadChemistry.</summary>
+    private static void PutChemistry(NetDataWriter w, ChemistryState chemistry)
+    {
+        var vessels = chemistry.Vessels.Take(byte.MaxValue).ToArray();
+        w.Put((byte)vessels.Length);
+        foreach (var vessel in vessels) PutVessel(w, vessel);
+        w.Put(chemistry.Filter is not null);
+        if (chemistry.Filter is { } filter) PutVessel(w, filter);
+        w.Put(chemistry.FuelKg);
+        w.Put(chemistry.WeighedPlace ?? "");
+        w.Put(chemistry.WeighedKg);
+        w.Put(chemistry.Hood);
+    }
+
+    /// <summary>
     /// The field order here must match ReadVessel exactly, since the reader has no field tags.
     /// </summary>
     private static void PutVessel(NetDataWriter w, ChemistryVessel vessel)
