@@ -244,9 +244,6 @@ public sealed partial class GameClient
         if (_closedStations.Contains(state.Position))
             return;
 
-        if (Station?.Position != state.Position)
-            _stationLog.Clear();
-
         if (!state.Open)
         {
             if (Station?.Position != state.Position)
@@ -256,6 +253,8 @@ public sealed partial class GameClient
         }
         else
         {
+            if (Station?.Position != state.Position)
+                _stationLog.Clear();
             Station = state;
             _stationLog.AddRange(state.Log);
         }
