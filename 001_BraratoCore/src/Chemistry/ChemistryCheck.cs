@@ -342,7 +342,7 @@ public static class ChemistryCheck
     private static void CheckEnergyConservation(IReadOnlyList<CheckedCompound> compounds, Reactions reactions, List<string> problems)
     {
         // Decomposing a compound and forming it again has to come out even.
-        foreach (var c in compounds.Where(c => !Bonding.IsAlloy(c.Properties.Formula.Decomposition)))
+        foreach (var c in compounds.Where(c => !Bonding.IsAlloy(c.Properties.Formula)))
         {
             var down = reactions.Decomposition(c.Properties.Formula);
             var up = new Reaction("formation", down.Products, down.Reactants);
@@ -425,9 +425,3 @@ public static class ChemistryCheck
         }
     }
 }
-
-/// <summary>One formula the rules make for a pair of elements, with what the rules say about it.</summary>
-public sealed record CheckedCompound(Element Metal, Element Nonmetal, CompoundProperties Properties);
-
-/// <summary>What <see cref="ChemistryCheck.Run"/> printed, and what it ruled wrong.</summary>
-public sealed record CheckReport(IReadOnlyList<CheckedCompound> Compounds, IReadOnlyList<string> Key, IReadOnlyList<string> Problems, int PairsTried);

@@ -2,7 +2,10 @@ using Brarato.Core.World;
 
 namespace Brarato.Core.Items;
 
-public sealed record BestDesign(double Score, string Design, string? Blocked = null);
+/// <summary>
+/// ToolId is null unless a tool is named.
+/// </summary>
+public sealed record BestDesign(double Score, string Design, string? Blocked = null, string? ToolId = null);
 
 /// <summary>One design tried — a head shape at some size, on a handle shape at some size, fastened some way.</summary>
 public sealed record TriedDesign(
@@ -90,7 +93,7 @@ public sealed class DesignSearch
 
     /// <summary>The most rigid binding the two parts fit through — what they're held with.</summary>
     public FasteningType? FastenedWith(PartFit head, PartFit handle, double headKg)
-        => _fastenings.FirstOrDefault(f => f.AnySize(head, handle, headKg));
+        => _fastenings.FirstOrDefault(f => Fitting.AnySize(f, head, handle, headKg));
 
     /// <summary>How a new tool grades on a kind of work, worn down block by block as it goes.</summary>
     public static ToolGrade WhenNew(HeldTool tool, WorkKind work, BlockType block)
