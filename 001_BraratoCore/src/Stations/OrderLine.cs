@@ -10,5 +10,7 @@ public sealed partial record OrderLine(PieceNeed Need, string Item, BenchJobKind
     /// Clamped at zero: needing 10 with 4 stored, 3 carried and 5 queued gives 0.
     /// </summary>
     public int Short => Math.Max(0, Needed - Stored - Carried - Queued);
+    /// <summary>Whether the bench can make the line: it has a kind of job that gives it.</summary>
+    public bool MadeHere => Kind is not null;
     public int ToQueue => MadeHere ? Short : 0;
 }
