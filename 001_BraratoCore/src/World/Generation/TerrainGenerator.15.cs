@@ -182,7 +182,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator
 
             if (near.Distance < half + BankReach)
             {
-                var bank = point.Water + 1 + (int)Math.Floor((near.Distance - half) * (rough ? BankSlope : GentleBankSlope));
+                var bank = point.Water + 1 + (int)Math.Floor((near.Distance - half) * BankSlope);
                 if (bank < land.Height && (best is null || bank < best.Value.Height)) best = (bank, 0, false);
             }
         }
