@@ -2,6 +2,7 @@ using System.Numerics;
 using Brarato.Core.Display;
 using Brarato.Core.World;
 using Brarato.Core.World.Meshing;
+using Brarato.Core.World.Pieces;
 using Xunit;
 
 namespace Brarato.Tests;
@@ -117,5 +118,21 @@ public class MeshingTests
         Assert.False(chunk.Shaped.IsEmpty);
         Assert.Contains(chunk.Shaped.Normals, n => n.Y > 0.9f);
         Assert.All(chunk.Shaped.Positions, p => Assert.InRange(p.Y, 1.5f, 2.5f));
+    }
+
+    [Fact]
+    public void ASlopePieceIsAWedgeRisingTowardItsSide()
+    {
+        var slope = SpacePieces.Of([new Piece(PieceSlot.SlopeHighX, "plank")])!;
+        var solid = new MeshData();
+        var glass = new MeshData();
+        PieceMesher.BuildSpaces([(new BlockPos(0, 0, 0), slope)], null, 0, 1f, solid, glass);
+
+        // Top, floor and riser are two triangles each, the two ends one each.
+        Assert.Equal(8, solid.Indices.Count / 3);
+        // The top leans back from the high x side it climbs to, and the riser stands on that side.
+        Assert.Contains(solid.Normals, n => n.Y > 0.5f && n.X < -0.5f);
+        Assert.Contains(Enumerable.Range(0, solid.Positions.Count), i => solid.Normals[i] == Vector3.UnitX && solid.Positions[i].X == 0.5f);
+        Assert.True(glass.IsEmpty);
     }
 }
