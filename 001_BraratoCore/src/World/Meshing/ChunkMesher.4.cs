@@ -45,6 +45,12 @@ public static partial class ChunkMesher
         // down from a little above the foot.
         float GroundUnder(int cx, int from, int cz)
         {
+            // Without the world around, columns past the surround read as level with the foot.
+            if (far == null && (cx < -2 || cx >= 34 || cz < -2 || cz >= 34))
+            {
+                return from;
+            }
+
             for (int cy = from + 2; cy > from - 16; cy--)
             {
                 var below = blocks[BlockAt(cx, cy - 1, cz)];
