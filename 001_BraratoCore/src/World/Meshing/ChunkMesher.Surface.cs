@@ -220,6 +220,17 @@ public static partial class ChunkMesher
                     AddDetails(details, block, (corners[0], corners[1], corners[2], corners[3]),
                         (origin.X + x, origin.Y + y, origin.Z + z), extra);
                 }
+
+                // The ground cover its block grows, thicker by trunks where it likes them.
+                if (cover != null && coverOut != null && dy > 0 && block.Id < cover.Length && cover[block.Id] is { } growth)
+                {
+                    int cx = x, cy = y, cz = z;
+                    float trunk = GroundCover.TrunkNearness((tx, tz) =>
+                        blocks[surround[VoxelWorld.SurroundIndex(cx + tx, cy + 1, cz + tz)]].Trunk);
+                    GroundCover.Place(coverOut, growth,
+                        (smoothed[around[0]], smoothed[around[1]], smoothed[around[2]], smoothed[around[3]]),
+                        (origin.X + x, origin.Y + y, origin.Z + z), trunk);
+                }
             }
         }
     }
