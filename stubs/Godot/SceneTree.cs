@@ -201,6 +201,17 @@ public partial class SceneTree : MainLoop
     }
 
     /// <summary>
+    /// Starts a program as the engine does from its project settings: the autoloads under Root in
+    /// order, then the main scene, then frames until Quit. Returns the exit code.
+    /// </summary>
+    public int Run(Func<Node> mainScene, params Node[] autoloads)
+    {
+        foreach (var a in autoloads) Root.AddChild(a);
+        SetMainScene(mainScene);
+        return Run();
+    }
+
+    /// <summary>
     /// Runs frames until Quit (at Engine.MaxFps, or 60 a second when it is 0), then takes the
     /// nodes out of the tree and frees them. Returns the exit code given to Quit.
     /// </summary>

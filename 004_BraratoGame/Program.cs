@@ -1,0 +1,21 @@
+// The engine's part of starting the ship-raid game, done by Godot from project.godot; here it runs on
+// stubs/Godot, the stand-in for the engine (see README.md): the tree, the autoloads, the input actions
+// the code checks but never adds, the main scene, frames until Quit.
+using Godot;
+using Brarato.Game.Audio;
+using Brarato.Game.Client.UI;
+
+foreach (var action in new[]
+{
+    "interact", "leave_seat", "tractor", "extract", "pause_menu", "map", "fire_mode", "recenter_stick",
+    "sensor_ping", "camera_view", "countermeasure_noise", "toggle_contacts",
+    "weapon_group_1", "weapon_group_2", "weapon_group_3", "ui_accept", "ui_cancel",
+})
+    if (!InputMap.HasAction(action)) InputMap.AddAction(action);
+InputMap.ActionAddEvent("ui_accept", new InputEventKey { Keycode = Key.Enter });
+InputMap.ActionAddEvent("ui_cancel", new InputEventKey { Keycode = Key.Escape });
+
+var tree = new SceneTree();
+return tree.Run(() => new Brarato.Game.Boot.Main { Name = "Main" },
+    new DisplayBoot { Name = "DisplayBoot" },
+    new AudioDirector { Name = "AudioDirector" });
