@@ -11,12 +11,12 @@ public static partial class ChunkMesher
     {
             public void Banyan(bool mid)
             {
-                Vector3 foot = new(dwd.X + 0.5f, dwd.Y, dwd.Z + 0.5f);
-                int top = dwd.Y + dwd.Length - 1;
+                Vector3 foot = new(tree.X + 0.5f, tree.Y, tree.Z + 0.5f);
+                int top = tree.Y + tree.Length - 1;
                 // & binds more loosely than +, so the mask applies to the whole sum, giving 0 to
                 // 255.
                 int seed = _wx * 31 + _wz * 17 & 255;
-                float height = top + 0.2f - dwd.Y;
+                float height = top + 0.2f - tree.Y;
                 float red = Roll(500);
                 var lean = new Vector3(Roll(3) - 0.5f, 0f, Roll(4) - 0.5f) * 0.6f;
                 float p1 = Roll(6) * 6.28f;
@@ -24,7 +24,7 @@ public static partial class ChunkMesher
 
                 // the farthest leaf in each direction traces the outline of the canopy
                 var rims = new float[36];
-                foreach ((int ox, int _, int oz) in dwd.Leaves)
+                foreach ((int ox, int _, int oz) in tree.Leaves)
                 {
                     // Atan2 spans (-pi, pi], so the shifted angle maps onto (0, 36]. A leaf
                     // pointing exactly at pi lands on 36, and the modulo wraps it to bin 0. For
@@ -40,7 +40,7 @@ public static partial class ChunkMesher
                 // ---- the trunk ---------------------------------------------------------------
                 // limbs run out from the column and arch back down toward the ground
                 float spread = 2f + SlopeTopTo * Roll(2);
-                float limbGrowth = (0.8f + 0.02f * dwd.Length) * spread;
+                float limbGrowth = (0.8f + 0.02f * tree.Length) * spread;
                 var limbWays = new List<float>(); // each root's bearing
                 int limbs = (mid ? 6 : LodgepoleVariants) + (int)(Roll(1) * 4f);
                 float upturn = 0.25f + 0.2f * Roll(5);
@@ -79,7 +79,7 @@ public static partial class ChunkMesher
                     float bumps = Roll(30 + k) * MathF.PI * 2f;
                     // Only full-detail limbs get the three-lobed bark profile, with its phase set
                     // per limb.
-                    _bark.Tube(curve, mid ? 5 : 6, dwd.Trunk.ColorRgba, 1f, mid ? null : (_, angle) => 1f + 0.1f * MathF.Cos(3f * angle + bumps));
+                    _bark.Tube(curve, mid ? 5 : 6, tree.Trunk.ColorRgba, 1f, mid ? null : (_, angle) => 1f + 0.1f * MathF.Cos(3f * angle + bumps));
                     _limbs.Add(new Limb(
                         [.. curve.Select(r => r.Centre)],
                         [.. curve.Select(r => r.Radius)]));
@@ -178,7 +178,7 @@ public static partial class ChunkMesher
                         // Math.Clamp throws when its lower bound exceeds its upper bound, so this
                         // needs GroundAt(away, heading) + 0.4 to be no higher than Climbs(away,
                         // heading) - 0.6 at every landing spot.
-                        landing.Y = Math.Clamp(where.Y + SlopeWideTopFrom, GroundAt(away, heading) + 0.4f, Climbs(away, heading) - 0.6f);
+                        landing.Y = Math.Clamp(where.Y + SlopeWideTopFrom, Ground(away, heading) + 0.4f, Climbs(away, heading) - 0.6f);
                         Branch(where, Vector3.Lerp(where, landing, 0.5f) + new Vector3(0f, -0.1f, 0f), landing, reach * 0.4f, 0.03f, mid ? 3 : 5, 5, IslandItem, true);
                         if (Roll(recipe + 20 + b) < 0.2f)
                         {
@@ -285,7 +285,7 @@ public static partial class ChunkMesher
                             heights.Add(new Ring(dir + dug, cup * (1 + SlopeWideTopFrom * cut), 0f, 0f, SlopeWideTopTo + 0.35f * (1 - cap), cut));
                         }
                         bool knots = !mid && rootScale > 0.2f; // only the biggest strands are ribbed
-                        _bark.Tube(heights, mid ? 4 : knots ? 8 : 5, dwd.Trunk.ColorRgba, 0.6f, knots ? (_, angle) => 1f + 0.13f * MathF.Cos(4 * angle) : null, false);
+                        _bark.Tube(heights, mid ? 4 : knots ? 8 : 5, tree.Trunk.ColorRgba, 0.6f, knots ? (_, angle) => 1f + 0.13f * MathF.Cos(4 * angle) : null, false);
                     }
                 }
 
@@ -325,11 +325,11 @@ public static partial class ChunkMesher
 
                 // ---- the crown's cladding ----------------------------------------------------
                 // leaf sprays placed in four layers: the canopy mass, the crown top and two ground rings
-                claimed = new HashSet<(int, int, int)>(dwd.Leaves);
+                claimed = new HashSet<(int, int, int)>(tree.Leaves);
                 clusters = [];
                 Foliage(mid ? 1200 : 1900, Climbs, (f, a) => CanopyPoint(f, a, 1f), f => 0.5f + 0.5f * f * f, InCanopyMass, 0f);
                 Foliage(mid ? 150 : 260, CrownTop, (f, a) => CanopyPoint(f, a, 1f), _ => 0.22f, _ => true, 1.3f);
-                Foliage(mid ? 800 : 1300, GroundAt, (f, a) => CanopyPoint(f, a, -1f), f => 0.15f + 0.15f * f, _ => true, 2.1f);
+                Foliage(mid ? 800 : 1300, Ground, (f, a) => CanopyPoint(f, a, -1f), f => 0.15f + 0.15f * f, _ => true, 2.1f);
                 Foliage(mid ? 500 : 900, Slopes, (f, a) => CanopyPoint(f, a, -1f), f => 0.1f + 0.1f * f, _ => true, 2.9f);
                 for (int c = 0; c < clusters.Count; c++)
                 {
@@ -342,9 +342,9 @@ public static partial class ChunkMesher
                     var tint = (outward.Y > 0f && depth > 0.45f && InBeam(centre) ? BanyanRed(red + (Roll(salt + 3) - 0.5f) * SlopeWideTopFrom) : new Vector4(0.23f + 0.08f * Roll(salt + 6), 0.33f + 0.08f * Roll(salt + 7), 0.15f + 0.04f * Roll(salt + 8), 1f)) * (0.8f + 0.35f * Roll(salt + 4));
                     // Alpha carries the depth, kept to at least 0.12.
                     tint.W = Math.Clamp(depth, 0.12f, 1f);
-                    dwe.Sprays.Add(new SprayInstance((byte)shape, centre * 0.5f, twist, 1.1f + SlopeWideTopFrom * Roll(salt + 2), tint, outward, IslandItem(centre.Y - dwd.Y)));
+                    meshes.Sprays.Add(new SprayInstance((byte)shape, centre * 0.5f, twist, 1.1f + SlopeWideTopFrom * Roll(salt + 2), tint, outward, IslandItem(centre.Y - tree.Y)));
                 }
-                var bole = new Shape(dwe.Natural, 0.5f, 0);
+                var bole = new Shape(meshes.Natural, 0.5f, 0);
                 // Only the first roots' inner points carry epiphytes: 2 in mid, otherwise 5.
                 for (int i = 0; i < Math.Min(inner.Count, mid ? 2 : 5); i++)
                 {
@@ -375,6 +375,97 @@ public static partial class ChunkMesher
                 {
                     // If a roll of exactly 1 scales to outer.Count, the modulo wraps it to 0.
                     LianaCurtain(bole, outer[(int)(Roll(4100 + c) * outer.Count) % outer.Count], 4110 + c * 50, mid);
+                }
+
+                // ---- the island's outline, levels and helpers ----------------------------------
+                // Each rim is blended with its neighbours so the outline has no notches; a bin no
+                // leaf reached takes its neighbours' reach, or the widest one.
+                float SmoothRim(float r, int i)
+                {
+                    float a = rims[(i + 35) % 36], b = rims[(i + 1) % 36];
+                    float own = r > 0f ? r : MathF.Max(a, b) > 0f ? MathF.Max(a, b) : rims.Max();
+                    return MathF.Max(1.5f, (a > 0f ? a : own) * 0.25f + own * 0.5f + (b > 0f ? b : own) * 0.25f);
+                }
+
+                // The canopy's reach from the foot along a bearing, between the two nearest bins.
+                float IslandRange(float angle)
+                {
+                    float at = ((angle + MathF.PI) / (MathF.PI * 2f) * 36f % 36f + 36f) % 36f;
+                    int bin = (int)at % 36;
+                    return rims[bin] + (rims[(bin + 1) % 36] - rims[bin]) * (at - MathF.Floor(at));
+                }
+
+                // Distance out at which a root lands as far as the crown reaches.
+                float IslandSlope(float angle) => IslandRange(angle);
+
+                // The column's centre at a height above the foot; it leans over its height.
+                Vector3 IslandTrunk(float t) => foot + new Vector3(0f, t, 0f) + lean * Math.Clamp(t / height, 0f, 1f);
+
+                // The sway of wood at a height above the foot.
+                float IslandItem(float t) => 0.012f * MathF.Max(t, 0f);
+
+                // The ground's height under a point.
+                float Level(Vector3 at) => GroundAt?.Invoke((int)MathF.Floor(at.X), (int)MathF.Floor(at.Z)) ?? tree.Y;
+
+                // Heights at a distance and bearing from the foot: the ground, the canopy's top, a
+                // layer just over it and its drooping underside.
+                float Ground(float away, float heading) =>
+                    Level(foot + new Vector3(MathF.Cos(heading), 0f, MathF.Sin(heading)) * away);
+                float Climbs(float away, float heading) =>
+                    MathF.Max(top + BanyanTop(away / IslandRange(heading)) + BanyanLumps(heading, away, seed), Ground(away, heading) + 1.2f);
+                float CrownTop(float away, float heading) => Climbs(away, heading) + 0.35f;
+                float Slopes(float away, float heading) =>
+                    MathF.Max(top + BanyanBottom(away / IslandRange(heading)), Ground(away, heading) + 0.6f);
+
+                // The way a cluster faces at a share of the reach and a bearing: up (1) or down (-1),
+                // tipping outward toward the rim.
+                Vector3 CanopyPoint(float f, float a, float way) =>
+                    Vector3.Normalize(new Vector3(MathF.Cos(a) * f, way * (1.2f - 0.8f * f), MathF.Sin(a) * f));
+
+                // Whether a point lies among this tree's own leaf cells.
+                bool InCanopyMass(Vector3 at)
+                {
+                    var cell = ((int)MathF.Floor(at.X) - tree.X, (int)MathF.Floor(at.Y) - top, (int)MathF.Floor(at.Z) - tree.Z);
+                    return claimed.Contains(cell) || claimed.Contains((cell.Item1, cell.Item2 - 1, cell.Item3));
+                }
+
+                // A band of light across the crown, where the leaves turn red.
+                bool InBeam(Vector3 at) => MathF.Abs(MathF.Sin((at.X * 0.7f + at.Z * 0.3f) * 0.25f + red * MathF.Tau)) < 0.35f;
+
+                // One layer of clusters spread evenly over the disc under the outline, set at the
+                // surface's height, kept where keep allows.
+                void Foliage(int count, Func<float, float, float> surface, Func<float, float, Vector3> facing,
+                    Func<float, float> depth, Func<Vector3, bool> keep, float phase)
+                {
+                    for (int i = 0; i < count; i++)
+                    {
+                        int salt = 20000 + (int)(phase * 10000f) + i;
+                        float f = MathF.Sqrt((i + 0.5f) / count);
+                        float a = i * 2.39996f + phase + (Roll(salt) - 0.5f) * 0.3f;
+                        float away = f * IslandRange(a);
+                        var centre = new Vector3(foot.X, 0f, foot.Z) + new Vector3(MathF.Cos(a), 0f, MathF.Sin(a)) * away;
+                        centre.Y = surface(away, a) + (Roll(salt + 1) - 0.5f) * 0.3f;
+                        if (!keep(centre))
+                        {
+                            continue;
+                        }
+
+                        clusters.Add((centre, facing(f, a), depth(f), centre.Y >= Climbs(away, a)));
+                    }
+                }
+
+                // A point a share of the way along a root's three chained curves.
+                Vector3 Along(float t, ref RootLoft loft)
+                {
+                    float s = Math.Clamp(t, 0f, 1f) * 3f;
+                    int part = Math.Min(2, (int)s);
+                    float u = s - part;
+                    return part switch
+                    {
+                        0 => Bezier(loft.start, loft.c1, loft.e1, u),
+                        1 => Bezier(loft.e1, loft.c2, loft.e2, u),
+                        _ => Bezier(loft.e2, loft.c3, loft.end, u),
+                    };
                 }
             }
     }
