@@ -95,12 +95,7 @@ public static class OS
         catch (Exception) { return Error.Failed; }
     }
 
-    public static string GetUserDataDir()
-    {
-        var dir = ProjectSettings.GlobalizePath("user://").TrimEnd('/');
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
+    public static string GetUserDataDir() => ProjectSettings.GlobalizePath("user://").TrimEnd('/');
 
     public static bool HasFeature(string tagName) => tagName is "pc" or "linux" or "64" ||
         tagName == System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant().Replace("x64", "x86_64");
@@ -114,7 +109,7 @@ public static class OS
 /// <summary>
 /// Project paths and settings. <c>res://</c> is the program's project folder (the nearest folder
 /// above the binary holding a .csproj, so `dotnet run --project` finds the project's data), and
-/// <c>user://</c> is a folder under $XDG_DATA_HOME (or ~/.local/share).
+/// <c>user://</c> is a folder under $XDG_DATA_HOME (or ~/.local/share), made when first used.
 /// </summary>
 public static class ProjectSettings
 {
@@ -149,7 +144,12 @@ public static class ProjectSettings
     public static string GlobalizePath(string path)
     {
         if (path.StartsWith("res://")) return Path.Combine(ResourcePath, path[6..]);
-        if (path.StartsWith("user://")) return Path.Combine(UserPath, path[7..]);
+        if (path.StartsWith("user://"))
+        {
+            var user = UserPath;
+            Directory.CreateDirectory(user);
+            return Path.Combine(user, path[7..]);
+        }
         return path;
     }
 
