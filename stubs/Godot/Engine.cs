@@ -19,6 +19,11 @@ public static class Engine
     internal static double PhysicsFraction;
     internal static double FramesPerSecond;
 
+    /// <summary>Raised at the end of each frame, where the engine would have drawn it (the rendering server's FramePostDraw).</summary>
+    internal static event Action? FrameDrawn;
+
+    internal static void RaiseFrameDrawn() => Guard(() => FrameDrawn?.Invoke());
+
     public static MainLoop GetMainLoop() => s_mainLoop;
     internal static void SetMainLoop(MainLoop loop) => s_mainLoop = loop;
 

@@ -143,6 +143,7 @@ public partial class SceneTree : MainLoop
         Engine.FlushDeferred();
         Engine.FlushDeletes();
         Engine.FlushDeferred();
+        Engine.RaiseFrameDrawn();
         _context.Drain();
         return _quitting;
     }
