@@ -47,4 +47,34 @@ public class GodotMathTests
         Assert.False(Color.HtmlIsValid("#12345"));
         Assert.Equal(Colors.Black, Color.FromString("#zzz", Colors.Black));
     }
+
+    [Fact]
+    public void SeededRandomNumberGeneratorRepeatsItsSequence()
+    {
+        var a = new RandomNumberGenerator { Seed = 42 };
+        var b = new RandomNumberGenerator { Seed = 42 };
+        var rolls = Enumerable.Range(0, 50).Select(_ => a.RandfRange(-1.5f, 1.5f)).ToArray();
+        Assert.Equal(rolls, Enumerable.Range(0, 50).Select(_ => b.RandfRange(-1.5f, 1.5f)));
+        Assert.All(rolls, r => Assert.InRange(r, -1.5f, 1.5f));
+        Assert.NotEqual(rolls[0], new RandomNumberGenerator { Seed = 43 }.RandfRange(-1.5f, 1.5f));
+    }
+
+    [Fact]
+    public void GeometryCallsFindTrianglesClipsAndHits()
+    {
+        var ell = new[] { new Vector2(0, 0), new Vector2(4, 0), new Vector2(4, 1), new Vector2(1, 1), new Vector2(1, 4), new Vector2(0, 4) };
+        Assert.Equal(12, Geometry2D.TriangulatePolygon(ell).Length);
+        Assert.Empty(Geometry2D.TriangulatePolygon([new(0, 0), new(1, 1), new(1, 0), new(0, 1)]));
+
+        var square = new[] { new Vector2(-1, -1), new Vector2(1, -1), new Vector2(1, 1), new Vector2(-1, 1) };
+        var band = new[] { new Vector2(-3, 0), new Vector2(3, 0), new Vector2(3, 3), new Vector2(-3, 3) };
+        var piece = Assert.Single(Geometry2D.IntersectPolygons(square, band));
+        Assert.Equal(2f, Area(piece), 3);
+
+        Vector3 a = new(0, 0, 0), b = new(1, 0, 0), c = new(0, 0, 1);
+        Near(new Vector3(0.2f, 0, 0.2f), Geometry3D.SegmentIntersectsTriangle(new(0.2f, 5, 0.2f), new(0.2f, -5, 0.2f), a, b, c).AsVector3());
+        Assert.Equal(Variant.Type.Nil, Geometry3D.SegmentIntersectsTriangle(new(0.2f, 5, 0.2f), new(0.2f, 1, 0.2f), a, b, c).VariantType);
+    }
+
+    static float Area(Vector2[] p) => Math.Abs(Enumerable.Range(0, p.Length).Sum(i => p[i].X * p[(i + 1) % p.Length].Y - p[(i + 1) % p.Length].X * p[i].Y)) / 2;
 }

@@ -78,6 +78,9 @@ public static partial class Geometry2D
     }
 
     // The parts of polygonA that lie inside polygonB, each a polygon of its own.
+    public static Godot.Collections.Array<Vector2[]> IntersectPolygons(Vector2[] polygonA, Vector2[] polygonB) =>
+        new(Intersect(polygonA, polygonB));
+
     static List<Vector2[]> Intersect(Vector2[] polygonA, Vector2[] polygonB)
     {
         var pieces = new List<Vector2[]>();

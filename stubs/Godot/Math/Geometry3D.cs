@@ -3,6 +3,9 @@ namespace Godot;
 
 public static partial class Geometry3D
 {
+    public static Variant SegmentIntersectsTriangle(Vector3 from, Vector3 to, Vector3 a, Vector3 b, Vector3 c) =>
+        SegmentHit(from, to, a, b, c) is { } point ? (Variant)point : new Variant();
+
     // Where the segment from → to meets the triangle abc (either face), or null when it misses.
     static Vector3? SegmentHit(Vector3 from, Vector3 to, Vector3 a, Vector3 b, Vector3 c)
     {

@@ -2,7 +2,7 @@
 namespace Godot;
 
 // A PCG32 generator (64-bit state, XSH-RR output): the same Seed gives the same numbers.
-public partial class RandomNumberGenerator
+public partial class RandomNumberGenerator : RefCounted
 {
     const ulong Multiplier = 6364136223846793005UL;
     const ulong Increment = 1442695040888963407UL;
