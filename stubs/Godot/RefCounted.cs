@@ -45,5 +45,7 @@ public partial class Resource : RefCounted
         return copy;
     }
 
+    public Rid GetRid() => new(GetInstanceId());
+
     public void EmitChanged() => Changed?.Invoke();
 }

@@ -39,6 +39,7 @@ public partial class Viewport : Node
     public Rect2 GetVisibleRect() => new(Vector2.Zero, new Vector2(_size.X, _size.Y));
     public Vector2 GetMousePosition() => MousePosition;
     public Transform2D GetCanvasTransform() => Transform2D.Identity;
+    public Rid GetViewportRid() => new(GetInstanceId());
     public void WarpMouse(Vector2 position) => MousePosition = position;
 
     public Msaa Msaa3D { get; set; }
