@@ -35,6 +35,21 @@ public class GodotTreeTests
         Assert.Same(child, tree.Root.GetNode("Parent/Child"));
     }
 
+    private sealed class Sleeper : Node
+    {
+        public override void _Process(double delta) => System.Threading.Thread.Sleep(30);
+    }
+
+    [Fact]
+    public void ProcessPrioritiesLetTheClientsClockBracketEveryNode()
+    {
+        var tree = new SceneTree();
+        tree.Root.AddChild(new Sleeper());
+        Brarato.Client.ProcessClock.Start(tree.Root);
+        tree.Iteration(1.0 / 60);
+        Assert.True(Brarato.Client.ProcessClock.ProcessMs >= 25, $"measured {Brarato.Client.ProcessClock.ProcessMs} ms");
+    }
+
     [Fact]
     public void TimerFiresAfterItsTime()
     {
