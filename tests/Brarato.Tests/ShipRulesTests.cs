@@ -78,6 +78,23 @@ public class ShipRulesTests
     }
 
     [Fact]
+    public void SteeringOrdersBringTheNoseOntoTheOrderedHeading()
+    {
+        var stats = ShipStatsCalculator.Compute(Starter(), Content.Value.Modules);
+        var tuning = FlightTuning.Default;
+        var ship = FlightState.AtRest(Vector3.Zero);
+        var want = Vector3.Normalize(new Vector3(1f, 0f, -0.2f));
+        for (var i = 0; i < 600; i++)
+        {
+            var (yaw, pitch) = ShipComputer.SteerOrders(ref ship, want, stats, tuning);
+            var orders = Telegraphs.Orders(Telegraphs.Fraction(Telegraph.Half), yaw, 0f, pitch, 0f, 0f);
+            FlightModel.Step(ref ship, in orders, stats, FlightAssist.ShipMode, 1f / 60f, tuning, 1f, out _);
+        }
+        Assert.True(Vector3.Dot(ship.Forward, want) > 0.995f, $"forward {ship.Forward}");
+        Assert.True(MathF.Abs(ship.AngularVelocity.Y) < 0.05f);
+    }
+
+    [Fact]
     public void JoinTokenIsAcceptedOnceAndRefusedWhenTamperedOrExpired()
     {
         var secret = Encoding.UTF8.GetBytes("a-test-secret-of-32-bytes-length");

@@ -1,4 +1,4 @@
 namespace Brarato.Core.Gameplay;
 
 /// <summary>What an unlock gives you.</summary>
-public enum UnlockKind { Module, Recipe, BlueprintSlots, Cosmetic, Blueprint, Schematic, Research, RecipeDiscount }
+public enum UnlockKind { Module, Recipe, BlueprintSlots, Cosmetic }
