@@ -70,17 +70,17 @@ public partial class InteriorDamageView
             _gravityGrid = s.Interior;
             CrewGravity.Register(s.Interior, feet =>
                 D.Ship == s.Id && s.Grid.TryGetSlotAt(InteriorGrid.CellOf(feet + new Vector3(0, 0.3f, 0)), out int sl)
-                && (D.Room(sl).Flags & RoomDamageFlags.ZeroGravityFail) != 0 ? 0f : 1f);
+                && (D.Room(sl).Flags & RoomFlags.NoGravity) != 0 ? 0f : 1f);
             CrewGravity.RegisterDrift(s.Interior, feet =>
                 D.Ship != s.Id || !s.Grid.TryGetSlotAt(InteriorGrid.CellOf(feet + new Vector3(0, 0.3f, 0)), out int sl)
-                || D.Room(sl) is not { Breach: > 0f } rd || (rd.Flags & RoomDamageFlags.Breach) == 0 ? Vector3.Zero
+                || D.Room(sl) is not { Breach: > 0f } rd || (rd.Flags & RoomFlags.Breach) == 0 ? Vector3.Zero
                 : BreachDrift.Of(rd.Breach, rd.Pressure, rd.BreachPoint, feet));
         }
         // Breach vents: escaping atmosphere and hiss.
         foreach (var roomSlot in Layout!.Rooms)
         {
             var r = live ? D.Room(roomSlot) : default;
-            bool breached = r.Breach > 0 && (r.Flags & RoomDamageFlags.Breach) != 0;
+            bool breached = r.Breach > 0 && (r.Flags & RoomFlags.Breach) != 0;
             // Effects are made once, when the breach appears, so the hole radius reflects Breach
             // at that moment.
             if (breached && !_breaches.ContainsKey(roomSlot))
@@ -284,12 +284,12 @@ public partial class InteriorDamageView
                 break;
             // This waits until the walker has arrived and the fire has grown past 0.45, then holds
             // the tool to extinguish it.
-            case 3 when _walker!.Done && (room.Flags & RoomDamageFlags.Fire) != 0 && room.Fire > 0.45f:
+            case 3 when _walker!.Done && (room.Flags & RoomFlags.Fire) != 0 && room.Fire > 0.45f:
                 Shot(dir, "interior_fire");
                 ForceHold = true;
                 _shotStep++;
                 break;
-            case 4 when _shotT > 0 && (room.Flags & RoomDamageFlags.Fire) == 0:
+            case 4 when _shotT > 0 && (room.Flags & RoomFlags.Fire) == 0:
                 Shot(dir, "interior_extinguished");
                 ForceHold = false;
                 _walker!.Plan(C.MyCrew.LocalPos, panel);
@@ -313,7 +313,7 @@ public partial class InteriorDamageView
                 _shotStep++;
                 break;
             // This waits for the room's lights to flicker, then takes the last shot 1.5 s later.
-            case 8 when _walker!.Done && (room.Flags & RoomDamageFlags.LightsFlicker) != 0:
+            case 8 when _walker!.Done && (room.Flags & RoomFlags.NoPower) != 0:
                 _walker.Plan(C.MyCrew.LocalPos, door);
                 _shotT = Math.Min(_shotT, 1e6);
                 _shotStep++;
@@ -332,7 +332,7 @@ public partial class InteriorDamageView
         string path = Path.Combine(dir, name + ".png");
         GetViewport().GetTexture().GetImage().SavePng(path);
         var s = OwnShip;
-        string rooms = string.Join(" ", D.Rooms.Where(kv => kv.Value.Flags != RoomDamageFlags.None)
+        string rooms = string.Join(" ", D.Rooms.Where(kv => kv.Value.Flags != RoomFlags.None)
             .Select(kv => $"{kv.Key}:{kv.Value.Flags}/f{kv.Value.Fire:0.00}/o{kv.Value.O2:0.00}"));
         GD.Print($"SHOTS {name}: {path} t={_shotT:0.0} cam fwd {-Session.Cam.GlobalBasis.Z} pitch {Session.LookPitch:0.00} feet {C.MyCrew.LocalPos} mode={Session.Mode} rooms {rooms} light={(s == null ? "?" : string.Join(",", Layout!.Rooms.Select(rm => $"{rm}:{LightOf(s, rm)}")))}");
     }
@@ -379,7 +379,7 @@ public partial class InteriorDamageView
                 _lookAt = InteriorGrid.CellCenter(c0) + new Vector3(0, -0.2f, 0);
                 _s2Step++;
                 break;
-            case 3 when _walker!.Done && (room.Flags & RoomDamageFlags.Breach) != 0:
+            case 3 when _walker!.Done && (room.Flags & RoomFlags.Breach) != 0:
                 _s2Until = _s2T + 1.5;
                 _s2Step++;
                 break;
@@ -398,7 +398,7 @@ public partial class InteriorDamageView
                 break;
             // Releasing for 1 s clears the active tool, so holding again picks up the swap
             // context.
-            case 6 when (room.Flags & RoomDamageFlags.Breach) == 0:
+            case 6 when (room.Flags & RoomFlags.Breach) == 0:
                 ForceHold = false;
                 _s2Until = _s2T + 1.0;
                 _s2Step++;
@@ -438,7 +438,7 @@ public partial class InteriorDamageView
                 Shot(dir, "interior_engineering");
                 _s2Step++;
                 break;
-            case 13 when s.Grid.TryGetSlotAt(InteriorGrid.CellOf(C.MyCrew.LocalPos + new Vector3(0, 0.3f, 0)), out int zgRoom2) && (D.Room(zgRoom2).Flags & RoomDamageFlags.ZeroGravityFail) != 0:
+            case 13 when s.Grid.TryGetSlotAt(InteriorGrid.CellOf(C.MyCrew.LocalPos + new Vector3(0, 0.3f, 0)), out int zgRoom2) && (D.Room(zgRoom2).Flags & RoomFlags.NoGravity) != 0:
                 _lookAt = C.MyCrew.LocalPos + new Vector3(0, 1.6f, 0)
                     - ShipGeometry.V(Layout.EngineeringPoints.First().Facing.ToInt3().ToVector3()) * -3f;
                 // strafe_up is held for 1.2 s so the crew floats off the deck before the shot.

@@ -512,19 +512,19 @@ public partial class InteriorDamageView : Node3D
         {
             // Default state has no flags and zero fire, so a room that is not live shows nothing.
             var room = live ? D.Room(slot) : default;
-            bool fire = (room.Flags & RoomDamageFlags.Fire) != 0;
+            bool fire = (room.Flags & RoomFlags.Fire) != 0;
             fx.Fire.Emitting = fire;
             // At Fire 0.5, speed becomes 1.1 and scale 1.0.
             fx.Fire.SpeedScale = 0.6f + room.Fire;
             fx.Fire.Scale = Vector3.One * (0.6f + 0.8f * room.Fire);
-            fx.Smoke.Emitting = (room.Flags & RoomDamageFlags.Smoke) != 0;
+            fx.Smoke.Emitting = (room.Flags & RoomFlags.Smoke) != 0;
             fx.Glow.Visible = fire;
             // The glow flickers while the fire burns.
             fx.Glow.LightEnergy = fire ? (2f + 3f * room.Fire) * (0.85f + 0.15f
                 * Mathf.Sin((float)_time * 23f) * Mathf.Sin((float)_time * 7.3f)) : 0;
             // Alarm and crackle are per compartment, so the damaged section announces itself.
-            bool alarm = (room.Flags & (RoomDamageFlags.Fire | RoomDamageFlags.Breach
-                | RoomDamageFlags.Alarm)) != 0;
+            bool alarm = (room.Flags & (RoomFlags.Fire | RoomFlags.Breach
+                | RoomFlags.Combat)) != 0;
             Toggle(fx.Alarm, alarm);
             Toggle(fx.Crackle, fire);
 
@@ -539,7 +539,7 @@ public partial class InteriorDamageView : Node3D
                 float pulse = 0.55f + 0.45f * Mathf.Sin((float)_time * 4f + slot);
                 fx.Beacon.LightColor = mode == RoomLight.Emergency ? EmergencyLight : CombatLight;
                 fx.Beacon.LightEnergy = (mode == RoomLight.Emergency ? 2.2f : 0.8f) * pulse
-                    * ((room.Flags & RoomDamageFlags.LightsFlicker) != 0 ? Flicker(slot) : 1f);
+                    * ((room.Flags & RoomFlags.NoPower) != 0 ? Flicker(slot) : 1f);
             }
         }
     }
@@ -571,7 +571,7 @@ public partial class InteriorDamageView : Node3D
         {
             var (flags, frac) = ComponentState(s, slot);
             int room = Layout!.PointOf.TryGetValue(slot, out var pi) ? Layout.Points[pi].RoomSlot : -1;
-            bool onFire = live && (D.Room(room).Flags & RoomDamageFlags.Fire) != 0;
+            bool onFire = live && (D.Room(room).Flags & RoomFlags.Fire) != 0;
             // Red means the room is on fire, the component is destroyed or vented, or it is below
             // 50%. Amber means below 75% or any other flag. Otherwise it is green. For example,
             // 0.6 with no flags shows amber.
@@ -618,7 +618,7 @@ public partial class InteriorDamageView : Node3D
             int slot = s.Grid.TryGetSlotAt(cell, out int sl) ? sl : -1;
             var light = live ? LightOf(s, slot) : RoomLight.Normal;
             var dr = live ? D.Room(slot) : default;
-            float flutter = (dr.Flags & RoomDamageFlags.LightsFlicker) != 0 ? Flicker(slot) : 1f;
+            float flutter = (dr.Flags & RoomFlags.NoPower) != 0 ? Flicker(slot) : 1f;
             if (lamp)
             {
                 (Color tint, float scale) = light switch
@@ -668,8 +668,8 @@ public partial class InteriorDamageView : Node3D
         // repeating it.
         if (live && Layout!.Rooms.Count > 0)
         {
-            noPower = Layout.Rooms.All(rm => (D.Room(rm).Flags & RoomDamageFlags.LightsFlicker) != 0);
-            gravityOff = Layout.Rooms.All(rm => (D.Room(rm).Flags & RoomDamageFlags.ZeroGravityFail) != 0);
+            noPower = Layout.Rooms.All(rm => (D.Room(rm).Flags & RoomFlags.NoPower) != 0);
+            gravityOff = Layout.Rooms.All(rm => (D.Room(rm).Flags & RoomFlags.NoGravity) != 0);
             if (noPower || gravityOff) lines.Add("SHIP: " + (noPower ? "NO POWER (battery lights)" : "")
                 + (noPower && gravityOff ? " · " : "") + (gravityOff ? "GRAVITY OFF" : ""));
         }
@@ -677,18 +677,18 @@ public partial class InteriorDamageView : Node3D
         {
             var room = live ? D.Room(slot) : default;
             var bits = new List<string>();
-            if ((room.Flags & RoomDamageFlags.Fire) != 0) bits.Add($"FIRE {room.Fire * 100:0}%");
-            if ((room.Flags & RoomDamageFlags.Smoke) != 0 && (room.Flags & RoomDamageFlags.Fire) == 0)
+            if ((room.Flags & RoomFlags.Fire) != 0) bits.Add($"FIRE {room.Fire * 100:0}%");
+            if ((room.Flags & RoomFlags.Smoke) != 0 && (room.Flags & RoomFlags.Fire) == 0)
                 bits.Add("smoke");
-            if ((room.Flags & RoomDamageFlags.ElectricalArc) != 0) bits.Add("ELEC");
-            if ((room.Flags & RoomDamageFlags.CoolantSpray) != 0) bits.Add("COOLANT");
-            if ((room.Flags & RoomDamageFlags.Sparking) != 0) bits.Add("sparks");
-            if ((room.Flags & RoomDamageFlags.Vented) != 0) bits.Add("VENTED");
-            if ((room.Flags & RoomDamageFlags.Breach) != 0)
+            if ((room.Flags & RoomFlags.Electrical) != 0) bits.Add("ELEC");
+            if ((room.Flags & RoomFlags.Coolant) != 0) bits.Add("COOLANT");
+            if ((room.Flags & RoomFlags.Sparks) != 0) bits.Add("sparks");
+            if ((room.Flags & RoomFlags.Vented) != 0) bits.Add("VENTED");
+            if ((room.Flags & RoomFlags.Breach) != 0)
                 bits.Add($"BREACH {room.Pressure * 101:0} kPa");
-            if ((room.Flags & RoomDamageFlags.Suppressed) != 0) bits.Add("SEALED");
-            if ((room.Flags & RoomDamageFlags.ZeroGravityFail) != 0 && !gravityOff) bits.Add("0-G");
-            if ((room.Flags & RoomDamageFlags.LightsFlicker) != 0 && !noPower) bits.Add("no power");
+            if ((room.Flags & RoomFlags.Sealed) != 0) bits.Add("SEALED");
+            if ((room.Flags & RoomFlags.NoGravity) != 0 && !gravityOff) bits.Add("0-G");
+            if ((room.Flags & RoomFlags.NoPower) != 0 && !noPower) bits.Add("no power");
             if (live && room.O2 < 0.9f) bits.Add($"O2 {room.O2 * 100:0}%");
             // Rooms with no tags are omitted. ▲ marks any fire, and names are padded to 18
             // characters.
@@ -712,8 +712,8 @@ public partial class InteriorDamageView : Node3D
         string text = string.Join('\n', lines.Take(14));
         // The tint follows fire or breach in any room the state reports, not only rooms in this
         // layout.
-        bool alarm = live && D.Rooms.Values.Any(r => (r.Flags & (RoomDamageFlags.Fire
-            | RoomDamageFlags.Breach)) != 0);
+        bool alarm = live && D.Rooms.Values.Any(r => (r.Flags & (RoomFlags.Fire
+            | RoomFlags.Breach)) != 0);
         foreach (var label in _screens)
         {
             label.Text = text;
@@ -741,7 +741,7 @@ public partial class InteriorDamageView : Node3D
         var hands = C.MyCrew.LocalPos + new Vector3(0, 1.2f, 0);
         // The list is sorted hottest first, so remote suppression always targets the room with the
         // highest Fire.
-        var burning = D.Rooms.Where(kv => (kv.Value.Flags & RoomDamageFlags.Fire) != 0)
+        var burning = D.Rooms.Where(kv => (kv.Value.Flags & RoomFlags.Fire) != 0)
             .OrderByDescending(kv => kv.Value.Fire).ToList();
         if (burning.Count > 0 && Layout.EngineeringPoints.Any(e => V(e.Position).DistanceTo(hands) <= 2f))
         {
@@ -871,7 +871,7 @@ public partial class InteriorDamageView : Node3D
         {
             var (flags, frac) = ComponentState(s, p.Slot);
             bool fire = D.Ship == s.Id
-                && (D.Room(p.RoomSlot).Flags & RoomDamageFlags.Fire) != 0;
+                && (D.Room(p.RoomSlot).Flags & RoomFlags.Fire) != 0;
             // A point is a candidate when its room burns, it carries any flag, or it is below 75%.
             // Distance is measured from the feet, with no cap.
             if (!(fire || flags != ComponentFlags.None || frac < 0.75f)) continue;
