@@ -154,7 +154,7 @@ public readonly record struct MechanismPartMessage(
         // This picks the heaviest entry; on a tie the first in entry order wins. Empty contents
         // give "".
         string contentsItem = part.Contents.Entries
-            .OrderByDescending(e => e.Stack.MassKg).Select(e => e.Id).FirstOrDefault() ?? "";
+            .OrderByDescending(e => e.Stack.MassKg).Select(e => e.Item).FirstOrDefault() ?? "";
         // Non-sheave parts send zero readings. Told clamps sheave readings to the same bounds Read
         // enforces, and the cord drop is clamped to 0..128, so a snapshot always passes Read.
         bool sheave = part.Kind == PartKind.Sheave;

@@ -177,7 +177,7 @@ public readonly record struct RemainsMessage(
         // Negative weights read as 0, here and for each entry.
         var kg = Math.Max(0f, r.GetFloat());
         var dropped = r.GetBool();
-        var contents = new (string Item, float Kg)[Math.Min(r.GetByte(), MaxContents)];
+        var contents = new (string Item, float Kg)[Math.Min((int)r.GetByte(), MaxContents)];
         for (var i = 0; i < contents.Length; i++)
         {
             contents[i] = (r.GetString(), Math.Max(0f, r.GetFloat()));

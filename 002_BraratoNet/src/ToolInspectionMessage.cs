@@ -68,7 +68,7 @@ public sealed record ToolInspectionMessage(ToolInspection Inspection)
         string record = r.GetString();
         var works = new List<WorkInspection>();
         // Read takes at most 16 works. That holds as long as Write never sends more.
-        int count = Math.Min(r.GetByte(), MaxLines);
+        int count = Math.Min((int)r.GetByte(), MaxLines);
         for (int i = 0; i < count; i++)
         {
             byte kind = r.GetByte();
@@ -93,10 +93,10 @@ public sealed record ToolInspectionMessage(ToolInspection Inspection)
             string whenNew = r.GetString();
             string design = r.GetString();
             var parts = new List<GradeLine>();
-            for (int j = 0, m = Math.Min(r.GetByte(), MaxLines); j < m; j++)
+            for (int j = 0, m = Math.Min((int)r.GetByte(), MaxLines); j < m; j++)
                 parts.Add(new GradeLine(r.GetString(), Stat(r.GetFloat(), 100), r.GetString()));
             var driving = new List<DrivingLine>();
-            for (int j = 0, m = Math.Min(r.GetByte(), MaxLines); j < m; j++)
+            for (int j = 0, m = Math.Min((int)r.GetByte(), MaxLines); j < m; j++)
                 driving.Add(new DrivingLine(r.GetString(), r.GetString()));
             works.Add(new WorkInspection
             {
