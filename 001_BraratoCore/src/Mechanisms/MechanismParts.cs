@@ -10,7 +10,7 @@ namespace Brarato.Core.Mechanisms;
 /// for it, which kinds turn, how parts along an axle make a line, and which wheel a crank, box or
 /// hopper beside it belongs to.
 /// </summary>
-public static class MechanismParts
+public static partial class MechanismParts
 {
     /// <summary>The start of the key of a block that stands for a part.</summary>
     public const string BlockPrefix = "part_";
@@ -59,13 +59,6 @@ public static class MechanismParts
     {
         var (along, across) = Facing(yaw);
         return new StairPlan(feet, along, across, steps);
-    }
-
-    /// <summary>A mill on a stair dug from <paramref name="feet"/> the way <paramref name="yaw"/> faces.</summary>
-    public static MillPlan Mill(BlockPos feet, float yaw, int steps)
-    {
-        var (along, across) = Facing(yaw);
-        return new MillPlan(new StairPlan(feet, along, across, steps, MillPlan.PadNear, MillPlan.PadBack));
     }
 
     /// <summary>
