@@ -258,7 +258,7 @@ public sealed class HeldTool
     public ToolSpec SpecFor(WorkKind work, int end = 0, double? tipMm = null) =>
         Kind switch
         {
-            HeldKind.Stone => work == WorkKind.Mine
+            HeldKind.Stone => work == WorkKind.Rock
                 ? new ToolSpec
                 {
                     HeadMaterial = Stone,

@@ -160,7 +160,5 @@ public enum WorkKind
     Rock,
     Wood,
     Loose,
-    Dig,
-    Mine,
     Butchery,
 }

@@ -153,7 +153,7 @@ public static class ToolRules
 
 		// Resistance is tested first, so a block with both resistance and strength is dug, not
 		// mined as rock.
-		return block.Resistance.HasValue ? WorkKind.Dig
+		return block.Resistance.HasValue ? WorkKind.Loose
 			: block.StrengthMpa.HasValue ? WorkKind.Rock
 			: WorkKind.Wood;
 	}

@@ -80,8 +80,7 @@ public sealed class WorkYardstick
         }
     }
 
-    /// <summary>The first block in the registry that asks for this work; mining is measured on rock.</summary>
+    /// <summary>The first block in the registry that asks for this work.</summary>
     public BlockType Of(WorkKind work) =>
-        _blocks.GetValueOrDefault(work) ?? _blocks.GetValueOrDefault(work == WorkKind.Mine ? WorkKind.Rock : WorkKind.Dig)
-        ?? throw new InvalidOperationException($"No block asks for {work} work.");
+        _blocks.GetValueOrDefault(work) ?? throw new InvalidOperationException($"No block asks for {work} work.");
 }
