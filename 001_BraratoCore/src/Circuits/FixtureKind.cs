@@ -12,4 +12,5 @@ public enum FixtureKind : byte
     Lever,
     Relay,
     Torch,
+    Switch,
 }

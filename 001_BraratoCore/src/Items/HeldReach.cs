@@ -16,6 +16,7 @@ public static class HeldReach
         One,
         Two,
         Spear,
+        Projectile,
     }
 
     /// <summary>Where a thing held in one hand is gripped, in metres, when its model says nothing.</summary>

@@ -8,6 +8,8 @@ public enum EdgeState : byte
     Sharp,
     AsCast,
     Blunted,
+    Good,
+    WornDull,
 }
 
 public enum EndKind
@@ -26,6 +28,9 @@ public enum HeldKind
     Stone,
     Tool,
     Knapped,
+    KnappingStone,
+    KnappingHammer,
+    KnappingPunch,
 }
 
 public enum HoleShape
@@ -90,6 +95,7 @@ public enum KnapGrade
     Fair,
     Coarse,
     Soft,
+    None,
 }
 
 /// <summary>
@@ -100,6 +106,7 @@ public enum MendKind : byte
     Fasten = 1,
     Sharpen = 2,
     PutTogether = 3,
+    Order = 4,
 }
 
 public enum OutlineView
@@ -107,6 +114,9 @@ public enum OutlineView
     Side,
     Top,
     End,
+    Front,
+    FrontSide,
+    Canvas,
 }
 
 public enum PatternFamily
@@ -116,6 +126,9 @@ public enum PatternFamily
     Blade,
     Head,
     Wheel,
+    Tube,
+    Pipe,
+    Board,
 }
 
 /// <summary>
@@ -127,6 +140,7 @@ public enum QuenchKind
     Water,
     Brine,
     Oil,
+    Air,
 }
 
 /// <summary>
@@ -153,6 +167,9 @@ public enum ToolJoint
     Lashed,
     Held,
     Flesh,
+    Crossbore,
+    BoundSocket,
+    ThroughHead,
 }
 
 public enum WorkKind

@@ -3,7 +3,7 @@ using Brarato.Core.Items;
 namespace Brarato.Core.Research;
 
 /// <summary>What a notebook match comes from.</summary>
-public enum NotebookSection { Substance, Elements, Experiments, Procedures = 4, Notes }
+public enum NotebookSection { Substances, Elements, Experiments, Spectra, Procedures = 4, Notes }
 
 /// <summary>One match: where it is, what page to open, what to call it, and the line of whatever matched.</summary>
 public sealed record NotebookHit(NotebookSection Section, string Ref, string Title, string Snippet);
@@ -47,7 +47,7 @@ public static class NotebookSearch
         {
             IEnumerable<string> rows = NotebookText.Rows(page.Traits, nameOf).Select(row => row.Item1 + ": " + row.Item2);
             // Without lookOf the look field is empty, and it cannot match a non-empty query.
-            Match(NotebookSection.Substance, "substance:" + page.Key, nameOf(page.Key),
+            Match(NotebookSection.Substances, "substance:" + page.Key, nameOf(page.Key),
                 [page.Name ?? "", nameOf(page.Key), lookOf?.Invoke(page.Key) ?? "", page.Notes, .. rows]);
         }
         foreach ((int number, string name) in notebook.ElementNames)
