@@ -40,10 +40,13 @@ public class GenerationTests
         var (surface, water) = generator.WaterAt(x, z);
         Assert.InRange(surface, min, max);
 
-        var top = Math.Max(surface, water);
-        Assert.True(Blocks.IsSolid(generator.BlockAt(x, surface - 1, z)) || surface - 1 <= TerrainGenerator.MoltenTop);
-        Assert.NotEqual(0, generator.BlockAt(x, surface, z));
-        Assert.Equal(0, generator.BlockAt(x, top + 40, z));
+        var ground = new BlockPos(x, surface, z);
+        var (lx, ly, lz) = ground.Local;
+        var chunk = generator.Generate(ground.Chunk);
+        Assert.NotEqual(0, chunk.Get(lx, ly, lz));
+        Assert.Equal(generator.BlockAt(x, surface, z), chunk.Get(lx, ly, lz));
+        Assert.True(Blocks.IsSolid(generator.BlockAt(x, surface - 1, z)));
+        Assert.Equal(0, generator.BlockAt(x, Math.Max(surface, water) + 40, z));
     }
 
     [Fact]
