@@ -271,6 +271,11 @@ public static class Bonding
     }
 
     /// <summary>
+    /// A formula of more than one element, all of them metals.
+    /// </summary>
+    public static bool IsAlloy(Formula formula) => !formula.IsElement && formula.Elements.All(IsMetal);
+
+    /// <summary>
     /// Sorts a formula into its compound class.
     /// </summary>
     public static CompoundClass Classify(Formula formula)
@@ -305,8 +310,8 @@ public static class Bonding
         if (heterogeneous.Count > 0)
         {
             return heterogeneous.Max(b => b.ElectronegativityGap) >= SaltLikeGap
-                ? CompoundClass.Ionic
-                : CompoundClass.Mixed;
+                ? CompoundClass.SaltLike
+                : CompoundClass.MetalCompound;
         }
 
         var higher = formula.Elements.Any(e => e != MostElectronegative(formula)
@@ -318,8 +323,8 @@ public static class Bonding
         // more bonds, from period 3 on or in main group 3, marks a high-element compound.
 
         return higher
-            ? CompoundClass.HighElements
-            : CompoundClass.Covalent;
+            ? CompoundClass.Network
+            : CompoundClass.Molecular;
     }
 
     /// <summary>

@@ -23,6 +23,10 @@ public enum RadicalKind
     Sulfate,
     Nitrate,
     Phosphate,
+    Peroxide,
+    Superoxide,
+    Anion,
+    Anhydride,
 }
 
 public enum SolubilityClass
