@@ -1,0 +1,143 @@
+using Brarato.Core.Blueprints;
+using Brarato.Core.Blueprints.Catalog;
+using Brarato.Core.Mechanisms;
+using Brarato.Core.World;
+using Brarato.Core.World.Pieces;
+using Xunit;
+
+namespace Brarato.Tests;
+
+public class WorldTests
+{
+    private static readonly BlockRegistry Blocks = BlockRegistry.LoadDefault();
+
+    /// <summary>Solid ground below height 0, air above.</summary>
+    private sealed class GroundBelowZero(ushort ground) : IChunkGenerator
+    {
+        public Chunk Generate(ChunkPos position) => new(position, new PaletteStorage(position.Y < 0 ? ground : (ushort)0));
+    }
+
+    private static VoxelWorld World() => new(new GroundBelowZero(Blocks.Id("granite_like")), Blocks);
+
+    [Fact]
+    public void AWorldOnTheRegistryPlacesAndReadsBackBlocksAndPieces()
+    {
+        var world = World();
+        var at = new BlockPos(3, 0, 5);
+        Assert.True(world.IsSolid(new BlockPos(3, -1, 5)));
+        Assert.Equal(0, world.GetBlock(at));
+
+        world.SetBlock(at, Blocks.Id("dry_stone"));
+        Assert.Equal("dry_stone", world.Blocks[world.GetBlock(at)].Key);
+
+        var space = new BlockPos(4, 0, 5);
+        var pieces = SpacePieces.Of([new Piece(PieceSlot.Floor, "board_wood"), new Piece(PieceSlot.Post, "beam_wood")])!;
+        world.SetPieces(space, pieces);
+        Assert.True(BlockRegistry.IsPieces(world.GetBlock(space)));
+        Assert.Equal(pieces, world.PiecesAt(space));
+        Assert.Equal("beam_wood", world.PiecesAt(space)!.At(PieceSlot.Post)!.Value.Part);
+
+        world.SetPieces(space, null);
+        Assert.False(BlockRegistry.IsPieces(world.GetBlock(space)));
+        Assert.Null(world.PiecesAt(space));
+        Assert.Throws<ArgumentException>(() => world.SetBlock(space, BlockRegistry.PiecesId));
+    }
+
+    [Fact]
+    public void EveryPartKindHasItsBlockAndPartBlocksAnchorPieces()
+    {
+        foreach (var kind in Enum.GetValues<PartKind>().Where(k => k != PartKind.None))
+            Assert.True(Blocks.Contains(MechanismParts.BlockKey(kind)), kind.ToString());
+        Assert.Equal("part_water_wheel", MechanismParts.BlockKey(PartKind.WaterWheel));
+        Assert.Equal(PartKind.WaterWheel, MechanismParts.KindNamed("water_wheel"));
+        Assert.Equal(PartKind.None, MechanismParts.KindNamed("teapot"));
+        Assert.Equal(MechanismKind.Turning, MechanismParts.KindOfBlock("part_wheel"));
+        Assert.Equal(MechanismKind.Fixed, MechanismParts.KindOfBlock("part_hopper"));
+        Assert.Equal(MechanismKind.Plain, MechanismParts.KindOfBlock("granite_like"));
+        Assert.True(PieceJoints.Anchors(Blocks.ByKey("part_hopper")));
+        Assert.False(PieceJoints.Anchors(Blocks.ByKey("torch")));
+    }
+
+    [Fact]
+    public void PiecesWithNothingHoldingThemAreFound()
+    {
+        var world = World();
+        // A post standing on the ground, a floor resting on the post's space, and a panel hanging
+        // in the air well away from both.
+        var post = new BlockPos(0, 0, 0);
+        var floor = new BlockPos(0, 1, 0);
+        var loose = new BlockPos(6, 3, 6);
+        world.SetPieces(post, SpacePieces.Of([new Piece(PieceSlot.Post, "beam_wood")]));
+        world.SetPieces(floor, SpacePieces.Of([new Piece(PieceSlot.Floor, "board_wood")]));
+        world.SetPieces(loose, SpacePieces.Of([new Piece(PieceSlot.WallLowX, "board_wood")]));
+
+        var unheld = PieceSupport.Unheld(world, [post, floor, loose]);
+
+        var only = Assert.Single(unheld);
+        Assert.Equal(loose, only.Space);
+        Assert.Equal(PieceSlot.WallLowX, only.Piece.Slot);
+        // Taking the ground away leaves the post and the floor with nothing under them too.
+        world.SetBlock(new BlockPos(0, -1, 0), 0);
+        Assert.Equal(3, PieceSupport.Unheld(world, [post, floor, loose]).Count);
+    }
+
+    [Fact]
+    public void ACatalogDesignIsFoundByKeyAndItsPiecesLaid()
+    {
+        var catalog = BlueprintCatalog.LoadDefault();
+        var wall = catalog.Families.Family("wall")!;
+        var key = CatalogKey.Format(wall, new Dictionary<string, string> { ["length"] = "2", ["height"] = "1", ["posts"] = "no" });
+
+        var design = catalog.Find(key);
+        Assert.NotNull(design);
+        Assert.Same(design, catalog.Find(key));
+        Assert.Equal(key, design.Key);
+        Assert.Null(catalog.Find("cat:wall;length=99"));
+        Assert.Null(catalog.Find("no_such_design"));
+        Assert.Equal("Stone step", catalog.Find("stone_step")!.Name);
+        Assert.False(BlueprintCatalog.IsDesignKey(key));
+        Assert.True(BlueprintCatalog.IsDesignKey(BlueprintCatalog.DesignPrefix + "mine"));
+
+        var origin = new BlockPos(10, 0, 10);
+        var ghosts = CatalogGhosts.Pieces(design, origin, 0);
+        Assert.Equal(design.Pieces.Count(p => p.IsPieceEntry), ghosts.Count);
+        Assert.NotEmpty(ghosts);
+
+        var laid = CatalogNeeds.LaidOut(catalog, design, new FlatGround(catalog.Blocks), origin);
+        foreach (var ghost in ghosts)
+            Assert.Equal(ghost.Piece, laid.PiecesAt(ghost.Space)!.At(ghost.Piece.Slot));
+        // The panels stand on the rock the flat ground gives them.
+        Assert.Null(CatalogGhosts.Unheld(catalog, design, new FlatGround(catalog.Blocks), origin, 0, null!));
+        Assert.Equal("Nothing would hold it there.",
+            CatalogGhosts.Unheld(catalog, design, new FlatGround(catalog.Blocks), origin.Offset(0, 5, 0), 0, null!));
+    }
+
+    [Fact]
+    public void AMechanismLineRunsAlongItsAxleThroughEngagedClutchesOnly()
+    {
+        var parts = new Dictionary<BlockPos, MechanismPart>();
+        MechanismPart Add(int x, PartKind kind, int axis = 0)
+            => parts[new BlockPos(x, 0, 0)] = new MechanismPart(new BlockPos(x, 0, 0), kind, "", axis, "");
+        var first = Add(0, PartKind.Wheel);
+        var second = Add(1, PartKind.Wheel);
+        var clutch = Add(2, PartKind.Clutch);
+        var third = Add(3, PartKind.Wheel);
+        var crank = Add(-1, PartKind.Crank);
+        var across = Add(4, PartKind.Wheel, axis: 2);
+        MechanismPart? At(BlockPos p) => parts.GetValueOrDefault(p);
+
+        Assert.Equal([first, second, clutch], MechanismParts.LineOf(first.Position, At, 512));
+        clutch.Engaged = true;
+        Assert.Equal([first, second, clutch, third], MechanismParts.LineOf(second.Position, At, 512));
+        Assert.Equal(2, MechanismParts.LineOf(first.Position, At, 2).Count);
+        Assert.Empty(MechanismParts.LineOf(crank.Position, At, 512));
+        Assert.Equal([across], MechanismParts.LineOf(across.Position, At, 512));
+
+        // The crank beside the first wheel turns that wheel; a wheel on another axle isn't its.
+        Assert.Same(first, MechanismParts.WheelForCrank(crank.Position, At));
+        Assert.True(MechanismParts.Turns(PartKind.WaterWheel));
+        Assert.False(MechanismParts.Turns(PartKind.Crank));
+        Assert.Equal(new System.Numerics.Vector3(0, 0, 1), MechanismParts.RollsWay(0));
+        Assert.Equal(System.Numerics.Vector3.Zero, MechanismParts.RollsWay(1));
+    }
+}
