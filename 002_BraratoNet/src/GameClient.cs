@@ -91,7 +91,7 @@ public sealed partial class GameClient : IDisposable
     public IReadOnlyList<(string Item, float Kg)> Inventory { get; private set; } = Array.Empty<(string, float)>();
     public IReadOnlyDictionary<string, ToolCondition> ToolConditions { get; private set; } = new Dictionary<string, ToolCondition>();
     private readonly Dictionary<BlockPos, float> _damage = new();
-    private readonly Dictionary<BlockPos, (ushort Block, float Amount)> _partials = new();
+    private readonly Dictionary<BlockPos, (ushort Block, float Fraction)> _partials = new();
     private readonly Dictionary<int, RemainsMessage> _remains = new();
     private readonly Dictionary<string, RespawnPointMessage> _respawnPoints = new(StringComparer.OrdinalIgnoreCase);
 
@@ -165,7 +165,7 @@ public sealed partial class GameClient : IDisposable
     public event Action? ToolPaceChanged;
     public double DayPhase => WorldClock.Phase(WorldSeconds, DaySeconds);
     public IReadOnlyDictionary<BlockPos, float> Damage => _damage;
-    public IReadOnlyDictionary<BlockPos, (ushort Block, float Amount)> Partials => _partials;
+    public IReadOnlyDictionary<BlockPos, (ushort Block, float Fraction)> Partials => _partials;
     public IReadOnlyDictionary<int, AppearanceMessage> Appearances => _appearances;
 
     public IReadOnlyList<string> Worn =>
