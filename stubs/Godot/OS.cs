@@ -5,7 +5,7 @@ using System.IO;
 namespace Godot;
 
 /// <summary>The command line, environment, processes and the user data folder.</summary>
-public static class OS
+public static partial class OS
 {
     private static readonly ulong s_mainThread = (ulong)Environment.CurrentManagedThreadId;
 
