@@ -11,10 +11,10 @@ public partial class Viewport : Node
     public new partial class MethodName : Node.MethodName { }
     public new partial class PropertyName : Node.PropertyName { }
 
-    public enum Msaa { Disabled = 0, Msaa2X = 1, Msaa4X = 2, Msaa8X = 3 }
+    public enum Msaa { Disabled = 0, Msaa2X = 1, Msaa4X = 2, Msaa8X = 3, X2 = Msaa2X, X4 = Msaa4X, X8 = Msaa8X, Msaa4x = Msaa4X }
     public enum Scaling3DModeEnum { Bilinear = 0, Fsr = 1, Fsr2 = 2 }
-    public enum ScreenSpaceAAEnum { Disabled = 0, Fxaa = 1 }
-    public enum AnisotropicFiltering { Disabled = 0, Anisotropy2X = 1, Anisotropy4X = 2, Anisotropy8X = 3, Anisotropy16X = 4 }
+    public enum ScreenSpaceAAEnum { Disabled = 0, Fxaa = 1, Smaa = 2 }
+    public enum AnisotropicFiltering { Disabled = 0, Anisotropy2X = 1, Anisotropy4X = 2, Anisotropy8X = 3, Anisotropy16X = 4, X2 = Anisotropy2X, X4 = Anisotropy4X, X8 = Anisotropy8X, X16 = Anisotropy16X }
 
     public event Action? SizeChanged;
 

@@ -67,3 +67,10 @@ public static partial class OS
         };
     }
 }
+
+public static partial class DisplayServer
+{
+    /// <summary>The key a physical key types: the keyboard has the US layout here, so it is the same key.</summary>
+    public static Key KeyboardGetKeycodeFromPhysical(Key keycode) => keycode;
+    public static Key KeyboardGetLabelFromPhysical(Key keycode) => keycode;
+}
