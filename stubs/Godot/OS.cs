@@ -7,9 +7,9 @@ namespace Godot;
 /// <summary>The command line, environment, processes and the user data folder.</summary>
 public static class OS
 {
-    private static readonly ulong s_mainThread = (ulong)Environment.CurrentManagedThreadId;
+    private static readonly ulong s_mainThread = (ulong)System.Environment.CurrentManagedThreadId;
 
-    private static string[] ProgramArgs => Environment.GetCommandLineArgs().Skip(1).ToArray();
+    private static string[] ProgramArgs => System.Environment.GetCommandLineArgs().Skip(1).ToArray();
 
     /// <summary>The arguments after a "--"; with none, all of them (dotnet run hands on only what follows its own "--").</summary>
     public static string[] GetCmdlineUserArgs()
@@ -27,14 +27,14 @@ public static class OS
         return sep < 0 ? System.Array.Empty<string>() : args[..sep];
     }
 
-    public static string GetEnvironment(string variable) => Environment.GetEnvironmentVariable(variable) ?? string.Empty;
-    public static bool HasEnvironment(string variable) => Environment.GetEnvironmentVariable(variable) != null;
-    public static void SetEnvironment(string variable, string value) => Environment.SetEnvironmentVariable(variable, value);
-    public static void UnsetEnvironment(string variable) => Environment.SetEnvironmentVariable(variable, null);
+    public static string GetEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) ?? string.Empty;
+    public static bool HasEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) != null;
+    public static void SetEnvironment(string variable, string value) => System.Environment.SetEnvironmentVariable(variable, value);
+    public static void UnsetEnvironment(string variable) => System.Environment.SetEnvironmentVariable(variable, null);
 
-    public static string GetExecutablePath() => Environment.ProcessPath ?? string.Empty;
+    public static string GetExecutablePath() => System.Environment.ProcessPath ?? string.Empty;
     public static string GetName() => "Linux";
-    public static int GetProcessId() => Environment.ProcessId;
+    public static int GetProcessId() => System.Environment.ProcessId;
 
     /// <summary>Starts a process that outlives this call; returns its id, or -1.</summary>
     public static int CreateProcess(string path, string[] arguments, bool openConsole = false)
@@ -101,9 +101,9 @@ public static class OS
         tagName == System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant().Replace("x64", "x86_64");
 
     public static ulong GetMainThreadId() => s_mainThread;
-    public static ulong GetThreadCallerId() => (ulong)Environment.CurrentManagedThreadId;
+    public static ulong GetThreadCallerId() => (ulong)System.Environment.CurrentManagedThreadId;
     public static ulong GetStaticMemoryUsage() => (ulong)GC.GetTotalMemory(false);
-    public static int GetProcessorCount() => Environment.ProcessorCount;
+    public static int GetProcessorCount() => System.Environment.ProcessorCount;
 }
 
 /// <summary>
@@ -126,9 +126,9 @@ public static class ProjectSettings
     {
         get
         {
-            var home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            var home = System.Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             if (string.IsNullOrEmpty(home))
-                home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share");
+                home = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".local", "share");
             var app = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name ?? "Brarato";
             return Path.Combine(home, "brarato", app);
         }
