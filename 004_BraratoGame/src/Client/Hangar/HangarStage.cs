@@ -60,7 +60,7 @@ public partial class HangarStage : Node3D
     private bool _orbiting, _panning;
     private Vector3 _homeTarget;
     private float _insetL, _insetR, _shiftFrac;
-    private (float, Environment.ToneMapper, float, float, float, float, Color, (float, bool, float, Color, float, Color, float))? _lightSave;
+    private (float, Godot.Environment.ToneMapper, float, float, float, float, Color, (float, bool, float, Color, float, Color, float))? _lightSave;
     private DirectionalLight3D _head;
     private Node3D _shop;
     private GpuParticles3D _sparks;
