@@ -143,6 +143,7 @@ public partial class SceneTree : MainLoop
         Engine.FlushDeferred();
         Engine.FlushDeletes();
         Engine.FlushDeferred();
+        Engine.RaiseFrameDrawn();
         _context.Drain();
         return _quitting;
     }
@@ -198,6 +199,17 @@ public partial class SceneTree : MainLoop
     {
         foreach (var t in _tweens.ToArray())
             if (!t.Step(delta)) _tweens.Remove(t);
+    }
+
+    /// <summary>
+    /// Starts a program as the engine does from its project settings: the autoloads under Root in
+    /// order, then the main scene, then frames until Quit. Returns the exit code.
+    /// </summary>
+    public int Run(Func<Node> mainScene, params Node[] autoloads)
+    {
+        foreach (var a in autoloads) Root.AddChild(a);
+        SetMainScene(mainScene);
+        return Run();
     }
 
     /// <summary>
