@@ -179,12 +179,12 @@ public static class Input
     public static bool IsActionPressed(StringName action, bool exactMatch = false) =>
         s_actions.TryGetValue(action.ToString(), out var s) && s.Pressed;
 
-    /// <summary>True in the frame that follows the press being parsed, the frame that handles it.</summary>
+    /// <summary>True in the frame that follows the press being parsed, the frame that handles it (also for a tap released at once).</summary>
     public static bool IsActionJustPressed(StringName action, bool exactMatch = false) =>
-        s_actions.TryGetValue(action.ToString(), out var s) && s.Pressed && s.PressedFrame != ulong.MaxValue && Frame == s.PressedFrame + 1;
+        s_actions.TryGetValue(action.ToString(), out var s) && s.PressedFrame != ulong.MaxValue && Frame == s.PressedFrame + 1;
 
     public static bool IsActionJustReleased(StringName action, bool exactMatch = false) =>
-        s_actions.TryGetValue(action.ToString(), out var s) && !s.Pressed && s.ReleasedFrame != ulong.MaxValue && Frame == s.ReleasedFrame + 1;
+        s_actions.TryGetValue(action.ToString(), out var s) && s.ReleasedFrame != ulong.MaxValue && Frame == s.ReleasedFrame + 1;
 
     public static float GetActionStrength(StringName action, bool exactMatch = false) =>
         s_actions.TryGetValue(action.ToString(), out var s) && s.Pressed ? s.Strength : 0f;
