@@ -7,7 +7,8 @@ namespace Godot;
 /// Loads resources by res:// path. The art (.glb, .png, .tres, shaders, sounds, fonts) is not
 /// shipped and could not be decoded here: an absent asset loads as null, which the callers check
 /// for, except the few the code loads without a check, which load as a blank resource of the asked
-/// type; a present asset loads as a blank resource of the asked type.
+/// type; a present asset loads as a blank resource of the asked type, but a present PNG asked for
+/// as an image or texture loads with its pixels.
 /// </summary>
 public static class ResourceLoader
 {
@@ -19,6 +20,10 @@ public static class ResourceLoader
     {
         "res://models/cover/cover.glb",
         "res://models/item_looks.gdshader",
+        "res://models/item_madeup.gdshader",
+        "res://assets/environment/kit/formations/formation_a.glb",
+        "res://assets/environment/kit/formations/formation_b.glb",
+        "res://assets/environment/kit/formations/formation_c.glb",
     };
 
     private static readonly System.Collections.Generic.Dictionary<string, Resource> s_cache = new();
@@ -38,7 +43,7 @@ public static class ResourceLoader
                 GD.PushError($"Cannot open file '{path}'.");
                 return null;
             }
-            var blank = Blank(typeof(T), path);
+            var blank = present && path.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? Picture(typeof(T), path) ?? Blank(typeof(T), path) : Blank(typeof(T), path);
             if (blank == null) return null;
             blank.ResourcePath = path;
             if (cacheMode != CacheMode.Ignore) s_cache[path] = blank;
@@ -55,6 +60,15 @@ public static class ResourceLoader
             ? typeof(PackedScene) : asked;
         if (!typeof(Resource).IsAssignableFrom(type) || type.IsAbstract || type.GetConstructor(Type.EmptyTypes) == null) return null;
         return (Resource)Activator.CreateInstance(type)!;
+    }
+
+    /// <summary>A PNG file asked for as an image or a 2D texture: its pixels are read.</summary>
+    private static Resource? Picture(Type asked, string path)
+    {
+        if (!asked.IsAssignableFrom(typeof(ImageTexture)) && asked != typeof(Image)) return null;
+        var image = Image.LoadFromFile(path);
+        if (image == null) return null;
+        return asked == typeof(Image) ? image : ImageTexture.CreateFromImage(image);
     }
 
     public static Error LoadThreadedRequest(string path, string typeHint = "", bool useSubThreads = false, CacheMode cacheMode = CacheMode.Reuse)
