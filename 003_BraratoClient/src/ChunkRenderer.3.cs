@@ -74,7 +74,7 @@ public partial class ChunkRenderer : Node3D
         var blocks = _client.Blocks;
         var keep = _keep;
         // Half the processors, at least one: 8 gives 4, and 1 gives 1.
-        var threads = Math.Max(1, Environment.ProcessorCount / 2);
+        var threads = Math.Max(1, System.Environment.ProcessorCount / 2);
 
         var settings = TextureDetail.For(level);
         if (settings is not { } s)
@@ -130,7 +130,7 @@ public partial class ChunkRenderer : Node3D
             // use is smaller than that level asks for.
             if (_making is null && TextureDetail.For(_detail) is { } settings && settings.CodeSize > CodeSize)
                 _making = (_detail, MakeDetail(_client.Blocks, _layout, settings, _keep,
-                    Math.Max(1, Environment.ProcessorCount / 2)));
+                    Math.Max(1, System.Environment.ProcessorCount / 2)));
         }
 
         // Polled. Nothing happens until the work has finished, failed included.

@@ -174,9 +174,9 @@ public sealed class E2EDeathTest(TestRunner t)
         var port = _port;
         // Set in this process before CreateProcess so the server child inherits them; values
         // already given from outside are kept.
-        Environment.SetEnvironmentVariable("BRARATO_SERVER_KEY",
+        System.Environment.SetEnvironmentVariable("BRARATO_SERVER_KEY",
             Args.Env("BRARATO_SERVER_KEY", "dev-only-raid-server-key-0123456789"));
-        Environment.SetEnvironmentVariable("BRARATO_RAID_TICKET_SECRET",
+        System.Environment.SetEnvironmentVariable("BRARATO_RAID_TICKET_SECRET",
             Args.Env("BRARATO_RAID_TICKET_SECRET", "dev-only-raid-ticket-secret-0123456789abcdef"));
         var serverId = $"e2ed-{port}-{user}";
         var serverPid = OS.CreateProcess(OS.GetExecutablePath(),
