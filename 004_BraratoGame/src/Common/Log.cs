@@ -1,4 +1,5 @@
 using System;
+using Godot;
 
 namespace Brarato.Game.Common;
 

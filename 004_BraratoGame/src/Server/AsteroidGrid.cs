@@ -8,6 +8,7 @@ using Brarato.Core.Contracts;
 using Brarato.Core.Flight;
 using Brarato.Core;
 using Brarato.Core.Gameplay;
+using Asteroid = Brarato.Game.Sim.Asteroid;
 using Brarato.Core.Ships;
 using Brarato.Core.World;
 

@@ -1,5 +1,7 @@
 using Brarato.Core;
 using Brarato.Core.Contracts;
+using System.Net.Http;
+using System.Threading.Tasks;
 using Godot;
 
 namespace Brarato.Game.Server;
@@ -10,7 +12,7 @@ namespace Brarato.Game.Server;
 /// </summary>
 public sealed class InternalApi
 {
-    private readonly HttpClient _http;
+    private readonly System.Net.Http.HttpClient _http;
 
     public string LastError { get; private set; } = "";
 
@@ -18,7 +20,7 @@ public sealed class InternalApi
     {
         // The trailing slash makes relative paths append to the base path instead of replacing its
         // last segment.
-        _http = new HttpClient
+        _http = new System.Net.Http.HttpClient
         {
             BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/"),
             Timeout = TimeSpan.FromSeconds(15)

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using Brarato.Core.Contracts;
 using Brarato.Core.Security;
 using Brarato.Core.Gameplay;
+using Asteroid = Brarato.Game.Sim.Asteroid;
 using Brarato.Core.Ships;
 using Brarato.Core.Content;
 using Godot;
@@ -406,7 +407,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         // Kicks pass through here as well, so the count includes them.
         RejectedJoins++;
         _w.Reset();
-        _w.U8((byte)Msg.JoinReject);
+        _w.U8((byte)Msg.Reject);
         _w.Str(reason);
         // The send is flushed before PeerDisconnectLater so the reject reason is queued out ahead
         // of the disconnect.

@@ -3,7 +3,6 @@ using Brarato.Core.Contracts;
 using Brarato.Core.Flight;
 using Brarato.Core.Loot;
 using Brarato.Core.Ships;
-using Brarato.Game.Common.Content;
 using Brarato.Game.Common.Net;
 using Brarato.Core.Stations;
 using Brarato.Game.Common;

@@ -9,7 +9,6 @@ using Brarato.Core.Gameplay;
 using Brarato.Core.Interior;
 using Brarato.Core.Loot;
 using Brarato.Core.Ships;
-using Brarato.Game.Common.Content;
 using Brarato.Game.Sim;
 using Godot;
 using Brarato.Game.Common;

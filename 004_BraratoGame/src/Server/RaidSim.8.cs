@@ -9,7 +9,6 @@ using Brarato.Core.Ships;
 using Brarato.Game.Common;
 using Brarato.Game.Common.Net;
 using Brarato.Game.Sim;
-using Content = Brarato.Game.Common.GameData.Content;
 
 namespace Brarato.Game.Server;
 
@@ -190,7 +189,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         if (RecentHitResults.Count > 64) RecentHitResults.RemoveAt(0);
         if (Transport == null) return;
         _w.Reset();
-        _w.U8((byte)NetMsg.ArmorHit);
+        _w.U8((byte)Msg.HitResult);
         h.Write(_w);
         // With no attacker the shooter id is -1, unlike the 0 written into the Shooter field.
         var shooter = attacker?.Id ?? -1;
@@ -211,7 +210,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             // Hulls without shield capacity get no shield message.
             if (s.Runtime.Stats.ShieldCapacity <= 0f) continue;
             _w.Reset();
-            _w.U8((byte)NetMsg.ShieldState);
+            _w.U8((byte)Msg.Shields);
             _w.I32(s.Id);
             for (int f = 0; f < 4; f++)
             {
@@ -241,7 +240,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             var pos = immortal.Pos + fwd * 42f + immortal.Basis * Vector3.Up * 13f +
                       immortal.Basis * Vector3.Right * 6f;
             var rot = (immortal.Basis * new Basis(Vector3.Up, Mathf.Pi / 2f)).GetRotationQuaternion();
-            _demoTarget = CreateShip(Content.Blueprints["starter_gunship_bastion"].Blueprint.Clone(),
+            _demoTarget = CreateShip(GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint.Clone(),
                 ownership: null, pos, rot);
             _demoTarget.Name = "Armor demo hull";
             _demoNext = Time + 2f;

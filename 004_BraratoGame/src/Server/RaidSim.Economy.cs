@@ -4,6 +4,7 @@ using System.Linq;
 using Brarato.Core.Content;
 using Brarato.Core.Contracts;
 using Brarato.Core.Gameplay;
+using Asteroid = Brarato.Game.Sim.Asteroid;
 using Brarato.Core.Interior;
 using Brarato.Core.Loot;
 using Brarato.Core.Ships;

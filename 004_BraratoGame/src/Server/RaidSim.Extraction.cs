@@ -8,7 +8,6 @@ using Brarato.Game.Common;
 using Brarato.Game.Common.Net;
 using Brarato.Game.Sim;
 using Godot;
-using Container = Brarato.Core.Ships.Container;
 
 namespace Brarato.Game.Server;
 

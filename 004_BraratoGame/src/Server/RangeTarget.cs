@@ -1,5 +1,6 @@
 using System;
 using Brarato.Game.Common.Net;
+using Godot;
 namespace Brarato.Game.Server;
 
 public sealed class RangeTarget

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Brarato.Core;
 using Brarato.Core.Content;
 using Brarato.Core.Ships;
+using Godot;
 namespace Brarato.Game.Server;
 
 public readonly record struct HitNote(int Target, byte Kind, float Damage, Vector3 Point, short Slot);

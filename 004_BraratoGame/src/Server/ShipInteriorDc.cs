@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Brarato.Core.Interior;
+using Godot;
 namespace Brarato.Game.Server;
 
 public sealed class ShipInteriorDc

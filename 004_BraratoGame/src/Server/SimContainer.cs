@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Brarato.Core.Content;
+using Godot;
 
 namespace Brarato.Game.Server;
 

@@ -1,4 +1,5 @@
 using Brarato.Core.Content;
+using Godot;
 namespace Brarato.Game.Server;
 
 /// <summary>

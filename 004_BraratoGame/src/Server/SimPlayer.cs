@@ -3,6 +3,7 @@ using Brarato.Core.Contracts;
 using Brarato.Core.Ships;
 using Brarato.Game.Common;
 using Brarato.Game.Sim;
+using Godot;
 namespace Brarato.Game.Server;
 
 public sealed class SimPlayer

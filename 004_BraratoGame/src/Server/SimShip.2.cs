@@ -7,6 +7,7 @@ using Brarato.Game.Common;
 using MQ = Brarato.Game.Sim.ShipGeometry;
 using Brarato.Game.Common.Net;
 using Brarato.Game.Sim;
+using Godot;
 
 namespace Brarato.Game.Server;
 

@@ -38,7 +38,7 @@ public sealed class ByteWriter
     public void Vec3(Vector3 v) { F32(v.X); F32(v.Y); F32(v.Z); }
     public void Quat(Quaternion q) { F32(q.X); F32(q.Y); F32(q.Z); F32(q.W); }
     /// <summary>Fixed-point int16 × range/32767, clamped to ±32767.</summary>
-    public void Vec3Packed(Vector3 v, float range) { I16(Pack(v.X, range)); I16(Pack(v.Y, range)); I16(Pack(v.Z, range)); }
+    public void Vec3Packed(Vector3 v, float range = 1f) { I16(Pack(v.X, range)); I16(Pack(v.Y, range)); I16(Pack(v.Z, range)); }
     /// <summary>
     /// Scales v to ±32767 and clamps, so -32768 is never written. With range 1, v = 0.5 gives
     /// 16384, and v = 3 saturates at 32767.
@@ -111,7 +111,7 @@ public ref struct ByteReader
     /// Inverse of Pack. A raw -32768, which Pack never writes, decodes slightly past -range: about
     /// -1.00003 when range is 1.
     /// </summary>
-    public Vector3 Vec3Packed(float range) => new(I16() * range / 32767f, I16() * range / 32767f, I16() * range / 32767f);
+    public Vector3 Vec3Packed(float range = 1f) => new(I16() * range / 32767f, I16() * range / 32767f, I16() * range / 32767f);
     /// <summary>
     /// The length is read before the body. Invalid UTF-8 is replaced by U+FFFD rather than
     /// rejected.

@@ -62,7 +62,7 @@ public sealed class ServerTransport
 
     /// <summary>Sends only to a connected peer; bytes are counted only when the
     /// packet was accepted.</summary>
-    public void Send(ENetPacketPeer peer, int channel, byte[] data, int flags)
+    public void Send(ENetPacketPeer peer, int channel, byte[] data, int flags = 0)
     {
         if (!_open || peer.GetState() != ENetPacketPeer.PeerState.Connected) return;
         if (peer.Send(channel, data, flags) == Error.Ok) BytesSent += data.Length;

@@ -1,0 +1,157 @@
+using System;
+using Godot;
+
+namespace Brarato.Game.Common.Net;
+
+/// <summary>The first byte of every packet. Client to server: 1-8; server to client: 10 and up.</summary>
+public enum Msg : byte
+{
+    Hello = 1,
+    PilotInput = 2,
+    CrewInput = 3,
+    Action = 4,
+    GunnerInput = 5,
+    GunControl = 8,
+
+    Welcome = 10,
+    Reject = 11,
+    ShipSpawn = 12,
+    ShipRemove = 13,
+    Snapshot = 14,
+    ModuleEvent = 15,
+    Fire = 16,
+    Hit = 17,
+    Container = 18,
+    ContainerRemove = 19,
+    ShipCargo = 20,
+    Extraction = 21,
+    Notice = 22,
+    RaidEnd = 23,
+
+    Systems = 40,
+    Frames = 41,
+    Interior = 42,
+    Missiles = 43,
+    HitResult = 44,
+    Shields = 45,
+    Gunnery = 47,
+    Bases = 52,
+}
+
+/// <summary>What a client asks of the server through <see cref="Msg.Action"/>: kind, two ints and a vector.
+/// Names that stand for the same request share its value.</summary>
+public enum ActionKind : byte
+{
+    EnterSeat = 1,
+    LeaveSeat = 2,
+    SetFlightMode = 3,
+    StartExtract = 4,
+    CancelExtract = 5,
+    TakeLoot = 6,
+    Tractor = 7,
+    Salvage = 8,
+    Airlock = 9,
+    Climb = 10,
+    RepairModule = 11,
+    SensorPing = 12,
+    LockTarget = 13,
+    Flares = 14,
+    Noise = 15,
+    LeaveRaid = 16,
+    GiveUp = 17,
+    SetPowerLoad = 18,
+    BaseInteract = 19,
+    InteriorTool = 20,
+    ReturnToShip = 21,
+    DroneCommand = 22,
+    Mine = 23,
+    TowLink = 24,
+    EmergencyRepair = 25,
+    EmergencyJump = 26,
+    Jammer = 27,
+    HangarDoor = 28,
+    Dock = 29,
+    Launch = 30,
+    CrossBay = 31,
+    Mark = 32,
+    SpectateCycle = 33,
+    SetView = 34,
+    ShieldGate = 35,
+    CrewInteract = 36,
+    SysEwSet = 37,
+    SetRepairRole = 38,
+    SabotageModule = 39,
+    Rescue = 40,
+    JumpGate = 41,
+    GateExtract = 42,
+    CmdTargetShip = 43,
+
+    Seat = EnterSeat, Sit = EnterSeat, ClaimSeat = EnterSeat, Station = EnterSeat, UseStation = EnterSeat,
+    Exit = LeaveSeat, LeaveStation = LeaveSeat,
+    SetAssist = SetFlightMode, Assist = SetFlightMode, SetLockAssist = SetFlightMode,
+    Extract = StartExtract,
+    Repair = RepairModule,
+    Ping = SensorPing,
+    Lock = LockTarget, Target = LockTarget, SetTarget = LockTarget,
+    Abandon = LeaveRaid,
+    PickUpEva = GiveUp,
+    BaseAccess = BaseInteract,
+    Interior = InteriorTool,
+    Drone = DroneCommand, CmdDrones = DroneCommand,
+    MineLaser = Mine, SysMineStart = Mine,
+    Tow = TowLink,
+    Jump = EmergencyJump,
+    HangarDoors = HangarDoor,
+    HangarCross = CrossBay, HangarWalk = CrossBay,
+    RequestDock = Dock,
+    ConvertEwar = SysEwSet,
+}
+
+[Flags]
+public enum PilotFlags : byte
+{
+    None = 0,
+    Boost = 1,
+    Brake = 2,
+    FirePrimary = 4,
+    FireSecondary = 8,
+}
+
+/// <summary>Why a player's raid ended, as sent in <see cref="Msg.RaidEnd"/>.</summary>
+public enum EndReason : byte
+{
+    Extracted,
+    Killed,
+    Disconnected,
+    Destroyed,
+    Crashed,
+    RaidOver,
+    ProtectedDead,
+}
+
+public enum ClientNetState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Interrupted,
+}
+
+/// <summary>Drone orders carried in the first int of <see cref="ActionKind.DroneCommand"/>.</summary>
+public enum DroneCmd : byte
+{
+    Launch = 1,
+    Recall = 2,
+    Attack = 3,
+    Salvage = 5,
+    Repair = 6,
+    Scout = 7,
+}
+
+/// <summary>Receives what <see cref="ServerTransport.Poll"/> drains from the host.</summary>
+public interface IServerTransportHandler
+{
+    void OnPeerConnected(ENetPacketPeer peer);
+    void OnPeerDisconnected(ENetPacketPeer peer);
+    void OnPacket(ENetPacketPeer peer, byte[] data, int channel);
+}

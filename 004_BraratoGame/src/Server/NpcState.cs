@@ -1,0 +1,14 @@
+namespace Brarato.Game.Server;
+
+/// <summary>What an <see cref="NpcBrain"/> is doing; a patrol is where every brain starts.</summary>
+public enum NpcState : byte
+{
+    Patrol,
+    Attack,
+    Escort,
+    Salvage,
+    Retreat,
+    Investigate,
+    Search,
+    Escape,
+}
