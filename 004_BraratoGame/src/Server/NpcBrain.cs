@@ -101,7 +101,7 @@ public sealed class NpcBrain
 
     /// <summary>NPCs use the naval steering stack unless started with --npc-legacy.</summary>
     public static bool NavalTactics = !Common.Args.Has("--npc-legacy");
-    public FlightAssist Assist => NavalTactics ? FlightAssist.Hybrid : FlightAssist.Precision;
+    public FlightAssist Assist => NavalTactics ? FlightAssist.ShipMode : FlightAssist.Cruise;
     public float NavalAngleDeg { get; private set; }
     public float NavalPreferredRange { get; private set; }
     /// <summary>Took shield or hull damage within the last few seconds.</summary>
@@ -260,7 +260,7 @@ public sealed class NpcBrain
     void Decide(RaidSim sim, SimShip me)
     {
         // flares against a homing missile closing on me, staggered between ships
-        if (sim.Difficulty >= 0.5f && me.Weapons.Any(w => w.Def.FireGroup == FireGroup.PointDefence)
+        if (sim.Difficulty >= 0.5f && me.Weapons.Any(w => w.Def.FireGroup == FireGroup.PointDefense)
             && sim.Projectiles.Any(p => p.Kind == 1 && p.Homing == me.Id && p.Pos.DistanceTo(me.Pos) < 1200f)
             && ((int)(sim.Time * 2f) + me.Id) % 3 == 0)
             me.FlareRequest = true;
@@ -391,11 +391,11 @@ public sealed class NpcBrain
                 // The clear timer resets only on entering Escape, not on every repeated decision.
                 if (State != NpcState.Escape) { State = NpcState.Escape; _clearSince = -1f; }
                 return;
-            case Brarato.Core.Gameplay.NpcBehaviour.Defend:
+            case Brarato.Core.Gameplay.NpcBehaviour.Reinforce:
                 // Reinforcements are called only with a known target to send them at.
                 if (choice.CallReinforcements && vis is not null) sim.CallReinforcements(me, this, vis, ai.ReinforcementCount);
                 break;
-            case Brarato.Core.Gameplay.NpcBehaviour.Guard:
+            case Brarato.Core.Gameplay.NpcBehaviour.ProtectCargo:
                 // Guard duty overrides the re-pick below: attack whatever is nearest the leader.
                 if (guard is not null) { _target = guard.Id; State = NpcState.Attack; return; }
                 if (State == NpcState.Attack && leader is not null && vis is not null && vis.Pos.DistanceTo(leader.Pos) > escortR * 1.5f)
@@ -598,7 +598,7 @@ public sealed class NpcBrain
     }
 
     /// <summary>Main-battery weapon: not a utility, not a missile, not in the utility or point-defence fire group.</summary>
-    static bool IsGunWeapon(SimWeapon w) => !w.Utility && w.Def.Guidance != WeaponGuidance.Missile && w.Def.FireGroup is not (FireGroup.Utility or FireGroup.PointDefence);
+    static bool IsGunWeapon(SimWeapon w) => !w.Utility && w.Def.Guidance != WeaponGuidance.Homing && w.Def.FireGroup is not (FireGroup.Countermeasure or FireGroup.PointDefense);
     /// <summary>Longest reach among the ship's *operational* gun mounts.</summary>
     static float GunRange(SimShip s)
     {
@@ -698,7 +698,7 @@ public sealed class NpcBrain
             heading = new Vector3(heading.X, Mathf.Clamp(to.Normalized().Y, -0.6f, 0.6f), heading.Z).Normalized();
         }
         // with a loaded missile launcher in range, periodically turn nose-on to launch
-        var missile = me.Weapons.FirstOrDefault(w => w.Def.Guidance == WeaponGuidance.Missile && !w.Utility
+        var missile = me.Weapons.FirstOrDefault(w => w.Def.Guidance == WeaponGuidance.Homing && !w.Utility
             && (w.Def.AmmoItemId == null || me.Ammo.GetValueOrDefault(w.Def.AmmoItemId) > 0));
         // The missile window is 5 s out of every 15, phase-shifted by 1.7 s per Id so launchers
         // don't all turn in together.

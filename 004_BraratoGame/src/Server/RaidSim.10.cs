@@ -176,7 +176,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         var vel = ShipGeometry.N(p.Vel);
         var ev = MissileFlight.Step(ref m.F, ShipGeometry.N(p.Pos), ref vel, hasTarget, aimPos, aimVel, dt);
         p.Vel = ShipGeometry.V(vel);
-        if ((ev & MissileEvents.Ignited) != 0) MissilesIgnited++;
+        if ((ev & MissileEvents.Ignition) != 0) MissilesIgnited++;
         if ((ev & MissileEvents.LostTrack) != 0)
         {
             p.Homing = 0; p.Decoy = 0;   // dumb-fire from here on
@@ -352,7 +352,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             // a ship, who is moved to spectating.
             if (p.Outcome is not null)
             {
-                if (p.Outcome == PlayerOutcome.Abandoned && msg == Msg.Action
+                if (p.Outcome == PlayerOutcome.Disconnected && msg == Msg.Action
                     && (ActionKind)r.U8() == ActionKind.ReturnToShip)
                     Spectate(p, r.I32());
                 return;
@@ -429,7 +429,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         var err = JoinToken.Validate(token, _secret, now, Manifest.RaidId, _nonces, out var claims);
         // Reconnect path: a token that was already used still lets the player back
         // in, so long as they joined before, are disconnected and still in the raid.
-        if (err == JoinTokenError.AlreadyUsed
+        if (err == JoinTokenError.NonceReused
             && JoinToken.TryRead(token, _secret, now, out var reclaims) == JoinTokenError.None
             && reclaims is not null
             && Players.TryGetValue(reclaims.PlayerId, out var existing)

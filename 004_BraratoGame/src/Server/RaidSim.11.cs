@@ -103,11 +103,11 @@ public sealed partial class RaidSim : IServerTransportHandler
                 RepairModule(p, ship, a);
                 break;
             case ActionKind.SensorPing when ship is not null
-                && (p.SeatStation == CrewStation.Pilot || p.SeatStation == CrewStation.Sensors):
+                && (p.SeatStation == CrewStation.Pilot || p.SeatStation == CrewStation.Sensor):
                 SensorPing(p, ship);
                 break;
             case ActionKind.LockTarget when ship is not null && (p.SeatStation == CrewStation.Pilot
-                || p.SeatStation == CrewStation.Gunner || p.SeatStation == CrewStation.Sensors):
+                || p.SeatStation == CrewStation.Gunner || p.SeatStation == CrewStation.Sensor):
                 bool ok = a == 0 || (Ships.TryGetValue(a, out var t) && t.Pos.DistanceTo(ship.Pos) < 5000f);
                 if (ok) ship.LockTarget = a;
                 break;
@@ -223,10 +223,10 @@ public sealed partial class RaidSim : IServerTransportHandler
     /// This sends whatever _w holds now, so callers must Reset and write the message just before
     /// calling. Any nested send overwrites the buffer.
     /// </summary>
-    private void Send(SimPlayer p, int channel, int flags)
+    private void Send(SimPlayer p, int channel, long flags)
     { if (p.Peer is not null && p.Connected) Transport?.Send(p.Peer, channel, _w.ToArray(), flags); }
 
-    private void SendAll(int channel, int flags, Func<SimPlayer, bool>? filter = null)
+    private void SendAll(int channel, long flags, Func<SimPlayer, bool>? filter = null)
     {
         byte[]? data = null;
         foreach (var p in Players.Values)
@@ -429,7 +429,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                 _w.U8((byte)Math.Min(255, Ships.Values.Count(o => o.Brain?.AttackTarget == own.Id)));
                 _w.U8((byte)Math.Min(255, Projectiles.Count(pr => pr.Kind == 1 && pr.Homing == own.Id)));
                 _w.U16((ushort)Math.Min(65535, own.Ammo.GetValueOrDefault("flare_cartridge")));
-                var flareRack = own.Weapons.FirstOrDefault(wp => wp.Def.FireGroup == FireGroup.Flares
+                var flareRack = own.Weapons.FirstOrDefault(wp => wp.Def.FireGroup == FireGroup.Countermeasure
                     && own.Runtime.Modules.TryGetValue(wp.Slot, out var m) && m.IsOperational);
                 _w.Bool(flareRack is not null); _w.F32(flareRack?.Cooldown ?? 0f);
             }

@@ -47,14 +47,14 @@ public sealed partial class RaidSim : IServerTransportHandler
                 var door = BaseRules.RoomSlots(layout, "vault_door").FirstOrDefault(-1);
                 // The hack terminal sits at the vault door cell when the layout has one, otherwise
                 // at the vault cell itself.
-                st.HackLocal = grid.CellWorldSpace(door >= 0 ? door : vr);
+                st.HackLocal = ShipGeometry.V(grid.Modules[door >= 0 ? door : vr].CenterMeters(2.5f));
             }
             else st.VaultLocked = false;
             if (def.PowerRoom.Length > 0
                 && BaseRules.RoomSlots(layout, def.PowerRoom).FirstOrDefault(-1) is int pw and >= 0)
             {
                 st.PowerSlot = pw; st.HasPower = true;
-                st.PowerLocal = grid.CellWorldSpace(pw);
+                st.PowerLocal = ShipGeometry.V(grid.Modules[pw].CenterMeters(2.5f));
             }
 
             var fd = GameData.Content.Factions.GetValueOrDefault(st.Owner);
@@ -78,7 +78,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             foreach (var lr in def.LootRooms)
             {
                 var sites = BaseRules.RoomSlots(layout, lr.Room)
-                    .SelectMany(BaseRules.ContainerSitesInRoom).ToList();
+                    .SelectMany(slot => grid.Modules[slot].Cells).ToList();
                 // Rooms without container sites, or with an unknown loot table, get no containers.
                 if (sites.Count == 0 || !GameData.Content.LootTables.ContainsKey(lr.TableId)) continue;
                 for (int i = 0; i < lr.Containers; i++)

@@ -43,6 +43,10 @@ public sealed partial class RaidSim : IServerTransportHandler
 		Manifest = manifest;
 		Transport = transport;
 		_secret = secret;
+		_rng = new Random((int)(manifest.Seed & 0x7FFFFFFF));
+		_baseRng = new Random((int)(manifest.Seed >> 1 & 0x7FFFFFFF));
+		_bw = new ByteWriter(4096);
+		_devBaseTour = Args.Has("--dev-base-tour");
 		var content = GameData.Content;
 		Def = content.Raids.GetValueOrDefault(manifest.RaidType);
 		// A --difficulty argument overrides the manifest value; either way the result is held to
@@ -435,6 +439,6 @@ public sealed partial class RaidSim : IServerTransportHandler
 			if (h.Dps > 0)
 				foreach (var s in Ships.Values.ToList())
 					if (!s.IsDebris && s.Pos.DistanceTo(h.Pos) <= h.Radius && s.Runtime.Modules.Count > 0)
-						ApplyHit(s, s.Runtime.Modules.Keys.ElementAt(_rng.Next(s.Runtime.Modules.Count)), h.Dps, h.Type == HazardType.IonStorm ? DamageType.Emp : DamageType.Energy, null, s.Pos);
+						ApplyHit(s, s.Runtime.Modules.Keys.ElementAt(_rng.Next(s.Runtime.Modules.Count)), h.Dps, h.Type == HazardType.IonStorm ? DamageType.EMP : DamageType.Energy, null, s.Pos);
 	}
 }

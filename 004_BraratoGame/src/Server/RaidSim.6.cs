@@ -71,7 +71,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         }
         // Owners with no assigned seat captain their own ship.
         foreach (var m in Manifest.Ships)
-            if (Players.TryGetValue(m.OwnerId, out var pl) && pl.AssignedShip == null) { pl.AssignedShip = m.ShipId; pl.AssignedStation = CrewStation.Captain; }
+            if (Players.TryGetValue(m.OwnerId, out var pl) && pl.AssignedShip == null) { pl.AssignedShip = m.ShipId; pl.AssignedStation = CrewStation.Pilot; }
     }
 
     public SimShip CreateShip(Blueprint bp, IReadOnlyDictionary<int, float> hp, Vector3 pos, Quaternion rot)
@@ -111,7 +111,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                   // The muzzle sits half the module's extent along its forward axis, plus 0.5 m,
                   // ahead of the cell center. A module 3 cells long gives 3·2.5·0.5 + 0.5 = 4.25
                   // m.
-                  s.Weapons.Add(new SimWeapon { Slot = m.Slot, Def = wd, Turret = info.Forward != Direction.Up, LocalForward = fwd,
+                  s.Weapons.Add(new SimWeapon { Slot = m.Slot, Def = wd, Turret = info.Forward != Direction.PosY, LocalForward = fwd,
                       Utility = m.Definition.HasTag("tractor") || m.Definition.HasTag("salvage") || m.Definition.HasTag("mining") || m.Definition.HasTag("ewar"),
                       LocalMuzzle = cell + fwd * ((info.RotatedSize.V() * fwd.Abs()).Length() * 2.5f * 0.5f + 0.5f) }); }
         }
@@ -185,7 +185,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         FlightAssist assist = s.Assist;
         bool peerStale = false; int devSkip = 0;
         // Debris gets no input, so it only coasts.
-        if (s.IsDebris) assist = FlightAssist.Off; // wrecks drift
+        if (s.IsDebris) assist = FlightAssist.None; // wrecks drift
         else if (s.Brain != null)
         {
             s.Brain.Think(this, s);
@@ -233,7 +233,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             input.Brake = s.Pilot == null && !s.Extracting;
             // Only a ship with no pilot at all brakes and switches to MouseFlight. A disconnected
             // pilot's ship keeps its own assist and does not brake.
-            assist = s.Pilot == null ? FlightAssist.MouseFlight : assist;
+            assist = s.Pilot == null ? FlightAssist.RotationAssist : assist;
             if (_devSpinUnmanned && s.Pilot == null && !s.IsNpc)
             {
                 // Perf repro: unmanned player ships spin.
@@ -406,13 +406,13 @@ public sealed partial class RaidSim : IServerTransportHandler
     /// </summary>
     private IEnumerable<KeyValuePair<string, int>> DroneItems(SimShip s)
         => s.Cargo.Where(kv => kv.Value > 0 && DroneCat.ForItem(kv.Key) != null).OrderBy(kv => kv.Key, StringComparer.Ordinal);
-    public int DroneOperators(SimShip s) => CrewOf(s).Count(o => o.Connected && o.SeatStation == CrewStation.Drones);
+    public int DroneOperators(SimShip s) => CrewOf(s).Count(o => o.Connected && o.SeatStation == CrewStation.Drone);
     public int DronesOut(SimShip s) => Drones.Values.Count(d => d.Mothership == s.Id);
 
     /// <summary>Only a connected crew member at the drone station, with no outcome yet,
     /// commands the ship's drones.</summary>
     public bool CanCommandDrones(SimPlayer p, SimShip s) =>
-        p.ShipEntity == s.Id && p.Outcome == null && p.SeatStation == CrewStation.Drones && p.Connected;
+        p.ShipEntity == s.Id && p.Outcome == null && p.SeatStation == CrewStation.Drone && p.Connected;
 
     // --------------------------------------------------------- drone dispatch
 

@@ -77,14 +77,14 @@ public sealed partial class RaidSim : IServerTransportHandler
             var context = new Brarato.Core.Gameplay.DroneContext(momAlive && DroneOperators(mom!) > 0, momRange, momAlive, momAlive && DroneBays(mom!).Any());
             // While a drone is launching from a live mothership, the drone rules are not stepped.
             // Its mode reads as Launching.
-            var result = d.LaunchT > 0f && momAlive ? Brarato.Core.Gameplay.DroneMode.Launching : Brarato.Core.Gameplay.DroneRules.Update(d.Core, ref context, DroneCat, Dt);
+            var result = d.LaunchT > 0f && momAlive ? Brarato.Core.Gameplay.DroneMode.Commanded : Brarato.Core.Gameplay.DroneRules.Update(d.Core, ref context, DroneCat, Dt);
             if (result == Brarato.Core.Gameplay.DroneMode.Returning)
             {
                 // recovered into the mothership
                 if (momAlive) { StoreRecoveredDrone(mom!, d); mom.CargoDirty = true; }
                 RemoveDrone(d, explode: false); continue;   // recovered
             }
-            if (result == Brarato.Core.Gameplay.DroneMode.Destroyed) { if (momAlive) NotifyCrew(mom!, $"{d.Core.Definition.Name} lost."); RemoveDrone(d, explode: true); continue; }
+            if (result == Brarato.Core.Gameplay.DroneMode.Lost) { if (momAlive) NotifyCrew(mom!, $"{d.Core.Definition.Name} lost."); RemoveDrone(d, explode: true); continue; }
             if (d.LaunchT <= 0f && !momAlive) { RemoveDrone(d, explode: true); continue; }  // mother wrecked/lost — it does not linger
             // A drone still in its launch hop whose mother is gone keeps its last velocity.
             if (!momAlive) { d.Pos += d.Vel * Dt; continue; }
@@ -447,7 +447,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         {
             if (!JammerActive(s)) continue;
             var w = JammerOf(s);
-            (float bq, float bh) = Ewar.PulseCost(w.Def);
+            (float bq, float bh) = Ewar.PulseCost(w.Def, 1f);
             // A pulse is refused only when the battery cannot pay for it and the reactor is also
             // short of full supply. With satisfaction at 0.999 or above, it fires on a low battery
             // and the charge is clamped at zero.
@@ -569,7 +569,7 @@ public sealed partial class RaidSim : IServerTransportHandler
     private ExtractionCandidate Candidate(SimShip s) => new(
         (ulong)s.Id, s.State.Position, JumpMass(s),
         // NPCs always count as intact
-        s.IsNpc ? ShipCondition.Intact : ConditionOf(s), FuelCells(s), HasJumpDrive(s));
+        s.IsNpc ? ShipCondition.Operational : ConditionOf(s), FuelCells(s), HasJumpDrive(s));
 
     /// <summary>
     /// Evaluate the extraction rules for a ship at a gate. Re-evaluates the ship's own

@@ -26,7 +26,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         // Result is null when the hit never reached ResolveImpact. The hit may also have removed
         // the hull, and then nothing continues.
         if (result == null || !result.Continues || !Ships.ContainsKey(hit.Id)) return false;
-        if (result.Kind == ImpactKind.Overpen)
+        if (result.Kind == ImpactKind.Overpenetration)
         {
             Overpen(hit, slot, point, result, p.Type, attacker);
             return false; // chain consumed the round
@@ -56,7 +56,7 @@ public sealed partial class RaidSim : IServerTransportHandler
     private void BeamImpact(SimShip hit, int slot, WeaponDefinition w, SimShip attacker, Vector3 dir, Vector3 point)
     {
         var result = Shot(hit, slot, w.Damage, w.DamageType, attacker, point, dir, w.Penetration);
-        if (result is { Kind: ImpactKind.Overpen } && Ships.ContainsKey(hit.Id))
+        if (result is { Kind: ImpactKind.Overpenetration } && Ships.ContainsKey(hit.Id))
             Overpen(hit, slot, point, result, w.DamageType, attacker);
     }
 
@@ -90,7 +90,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         var entryLocal = ShipGeometry.N(s.Xform.AffineInverse() * point);
         // At most 3 further impacts. The chain stops early when a result is not Overpen, the scale
         // is non-positive or the hull is gone.
-        for (int i = 0; i < 3 && r.Kind == ImpactKind.Overpen && scale > 0f && Ships.ContainsKey(s.Id); i++)
+        for (int i = 0; i < 3 && r.Kind == ImpactKind.Overpenetration && scale > 0f && Ships.ContainsKey(s.Id); i++)
         {
             var dir = r.ContinueDir;
             // Start the trace 0.02 past the entry point so it does not find the same entry again.
@@ -127,15 +127,15 @@ public sealed partial class RaidSim : IServerTransportHandler
         if (_shot.Active) _shot.Result = result;
         switch (result.Kind)
         {
-            case ImpactKind.Penetrated: ArmorPenetrations++; break;
-            case ImpactKind.Overpen: ArmorOverpens++; break;
-            case ImpactKind.AbsorbedNearShatter: ArmorShatters++; break;
-            case ImpactKind.Glancing: ArmorRicochets++; break;
-            case ImpactKind.ShieldsAbsorbed: ArmorShieldHits++; break;
+            case ImpactKind.Penetration: ArmorPenetrations++; break;
+            case ImpactKind.Overpenetration: ArmorOverpens++; break;
+            case ImpactKind.Shatter: ArmorShatters++; break;
+            case ImpactKind.Ricochet: ArmorRicochets++; break;
+            case ImpactKind.Shield: ArmorShieldHits++; break;
         }
         byte flags = 0;
         if (result.ModuleDestroyed) flags |= (byte)HitFlags.ModuleDestroyed;
-        if (result.Damage.Events.Any(e => e.Kind == DamageEventKind.SpaceBreach)) flags |= (byte)HitFlags.Breach;
+        if (result.Damage.Events.Any(e => e.Kind == DamageEventKind.ModuleDestroyed)) flags |= (byte)HitFlags.Breach;
         // Only a volatile module that crosses from at least half HP to below half on this impact
         // detonates. For example, 600/1000 falling to 400/1000 sets the flag, but 400 falling to
         // 300 does not.
@@ -144,9 +144,9 @@ public sealed partial class RaidSim : IServerTransportHandler
             module.Hp / Mathf.Max(module.MaxHp, 1f) < 0.5f)
             flags |= (byte)HitFlags.Detonation;
         // Set only when shields took damage and the impact was not fully absorbed by them.
-        if (result.Damage.ShieldDamage > 0f && result.Kind != ImpactKind.ShieldsAbsorbed)
+        if (result.Damage.ShieldDamage > 0f && result.Kind != ImpactKind.Shield)
             flags |= (byte)HitFlags.ShieldHit;
-        var armor = result.Armor;
+        var armor = result.Armor.GetValueOrDefault();
         if (armor.Overmatch) flags |= (byte)HitFlags.Overmatch;
         // Angle is rounded and clamped to 0..90 to fit one byte.
         var h = new HitResultNet
@@ -241,7 +241,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                       immortal.Basis * Vector3.Right * 6f;
             var rot = (immortal.Basis * new Basis(Vector3.Up, Mathf.Pi / 2f)).GetRotationQuaternion();
             _demoTarget = CreateShip(GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint.Clone(),
-                ownership: null, pos, rot);
+                hp: null, pos, rot);
             _demoTarget.Name = "Armor demo hull";
             _demoNext = Time + 2f;
             return;
@@ -265,7 +265,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             if (score > best) { best = score; pick = m; }
         }
         if (pick != null)
-            ApplyHit(_demoTarget, pick.Slot, pick.Hp * 4f + 500f, DamageType.Anti_Matter, attacker: null,
+            ApplyHit(_demoTarget, pick.Slot, pick.Hp * 4f + 500f, DamageType.Explosive, attacker: null,
                 _demoTarget.Xform * ShipGeometry.V(pick.Info.CenterMeters(2.5f)) + toTarget * 1.2f);
     }
 
@@ -331,7 +331,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             // Refresh and broadcast once per ship, and only when a burn reported a change.
             if (burn)
             {
-                RefreshShip(s, force: true);
+                RefreshShip(s);
                 BroadcastModuleStates(s);
             }
             StepInteriorCrew(s, x, 0.25f);
@@ -459,14 +459,14 @@ public sealed partial class RaidSim : IServerTransportHandler
         if (outcome.HpRestored > 0f)
         {
             _idcRepairsDone++;
-            RefreshShip(s, force: true);
+            RefreshShip(s);
             BroadcastModuleStates(s);
         }
         var name = RoomName(s, slot);
         if (outcome.Ok)
         {
             var mat = outcome.Consumed.Count > 0
-                ? " (used " + string.Join(", ", outcome.Consumed.Select(c => $"{c.Count}× {c.Id}")) + ")"
+                ? " (used " + string.Join(", ", outcome.Consumed.Select(c => $"{c.Count}× {c.ItemId}")) + ")"
                 : "";
             Notice(p, outcome.HpRestored > 0f
                 ? $"Repaired {name} +{outcome.HpRestored:0} HP{mat}."

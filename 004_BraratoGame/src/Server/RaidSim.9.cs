@@ -26,8 +26,8 @@ public sealed partial class RaidSim : IServerTransportHandler
         foreach (var (slot, room) in x.Dc.Rooms)
         {
             var v = DamageControl.Pack(room);
-            if (x.SentRooms.TryGetValue(slot, out var prev) && prev.gas == v.gas && prev.fire == v.fire
-                && prev.pressure == v.pressure && prev.flags == v.flags) continue;
+            if (x.SentRooms.TryGetValue(slot, out var prev) && prev.Flags == v.Flags && prev.Fire == v.Fire
+                && prev.Smoke == v.Smoke && prev.O2 == v.O2) continue;
             changedRooms.Add((slot, v));
             x.SentRooms[slot] = v;
         }
@@ -105,10 +105,10 @@ public sealed partial class RaidSim : IServerTransportHandler
     };
 
     /// <summary>
-    /// The wire order is slot, gas, fire, pressure, flags.
+    /// The wire order is slot, flags, fire, smoke, O2.
     /// </summary>
-    private void WriteRoom(int slot, (ushort gas, byte fire, byte pressure, byte flags) v)
-    { _iw.U16((ushort)slot); _iw.U16(v.gas); _iw.U8(v.fire); _iw.U8(v.pressure); _iw.U8(v.flags); }
+    private void WriteRoom(int slot, (ushort Flags, byte Fire, byte Smoke, byte O2) v)
+    { _iw.U16((ushort)slot); _iw.U16(v.Flags); _iw.U8(v.Fire); _iw.U8(v.Smoke); _iw.U8(v.O2); }
     private void WriteComp(int slot, (byte flags, byte hp) v)
     { _iw.U16((ushort)slot); _iw.U8(v.flags); _iw.U8(v.hp); }
 
@@ -123,8 +123,8 @@ public sealed partial class RaidSim : IServerTransportHandler
             var x = InteriorDc(s);
             if (x == null) continue;
             // FirstOrDefault yields a default value here, so the kind is checked again before use.
-            var p = x.Dc.Layout.Points.FirstOrDefault(p => p.Kind == ServiceKind.Repair);
-            if (p.Kind != ServiceKind.Repair || !s.Runtime.Modules.TryGetValue(p.Slot, out var m)) continue;
+            var p = x.Dc.Layout.Points.FirstOrDefault(p => p.Kind == ServiceKind.ComponentRoom);
+            if (p.Kind != ServiceKind.ComponentRoom || !s.Runtime.Modules.TryGetValue(p.Slot, out var m)) continue;
             float frac = m.Hp / m.MaxHp;
             // Stage and timer are shared across all ships. A timer of zero or less means unarmed,
             // so the first ship with a crew member out of a seat arms it for 6 s.
@@ -142,7 +142,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             {
                 x.Dc.Components[p.Slot].LastFrac = 0.2f;
                 s.Runtime.Repair(p.Slot, m.MaxHp * 0.2f - m.Hp);    // 20 % left
-                RefreshShip(s, rebake: true); BroadcastModuleStates(s);
+                RefreshShip(s); BroadcastModuleStates(s);
                 _idcDemoStage = 3; Log.Info("interior", $"demo: {m.Definition.Name} knocked out (no generator)");
             }
         }
@@ -170,7 +170,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                 case 2 when Time > _demo2At:
                     // The cap of 100 hits stops the loop even if hits never remove the module.
                     for (int i = 0; i < 100 && s.Runtime.Modules.ContainsKey(cooler.Slot); i++)
-                        ApplyHit(s, cooler.Slot, LootReachShip, DamageType.Ion, null, s.Pos);   // to zero: destroyed
+                        ApplyHit(s, cooler.Slot, LootReachShip, DamageType.EMP, null, s.Pos);   // to zero: destroyed
                     Log.Info("interior", "demo2: cooler destroyed (breach)"); _demo2Stage = 3; break;
                 // Stage 3 stays put until the cooler is back and priority index 2 is 3.
                 case 3 when !s.Runtime.Modules.ContainsKey(cooler.Slot) || InteriorP2(s).Power.Priority[2] != 3: break;
@@ -180,7 +180,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                     if (reactor is null || !s.Runtime.Modules.TryGetValue(reactor.Slot, out var rm)) break;
                     x.Dc.Components[reactor.Slot].LastFrac = 0.2f;
                     s.Runtime.Repair(reactor.Slot, rm.MaxHp * 0.2f - rm.Hp);   // 20 % left: near-dead
-                    RefreshShip(s, rebake: true); BroadcastModuleStates(s);
+                    RefreshShip(s); BroadcastModuleStates(s);
                     Log.Info("interior", "demo2: reactor knocked out (zero-g)"); _demo2Stage = 5; break;
             }
         }
@@ -192,13 +192,13 @@ public sealed partial class RaidSim : IServerTransportHandler
 
     /// <summary>Share of engine power the generators feed, at least 5 %.</summary>
     public float InteriorEnginePower(SimShip s) =>
-        _idc2.TryGetValue(s.Id, out var p) ? Mathf.Max(0.05f, p.Power.Satisfaction[(int)PowerGroup.Propulsion]) : 1;
+        _idc2.TryGetValue(s.Id, out var p) ? Mathf.Max(0.05f, p.Power.Satisfaction[(int)PowerGroup.Engines]) : 1;
 
     /// <summary>
     /// Unlike engines, shields have no floor. Ships with no phase-2 state report full.
     /// </summary>
     public float InteriorShieldPower(SimShip s) =>
-        _idc2.TryGetValue(s.Id, out var p) ? p.Power.Satisfaction[(int)PowerGroup.Shield] : 1;
+        _idc2.TryGetValue(s.Id, out var p) ? p.Power.Satisfaction[(int)PowerGroup.Shields] : 1;
 
     /// <summary>A player's EVA suit reserve (90 s default). Drains 1/s outside breathable rooms,
     /// refills 10/s back in one.</summary>
@@ -218,12 +218,12 @@ public sealed partial class RaidSim : IServerTransportHandler
         }
         p2.Power.Allocate(s.Runtime, x.Dc.Rooms.Count);
         // Weapons hold their charge on a power fault: the missing output time-slows their reload.
-        float gun = p2.Power.Satisfaction[(int)PowerGroup.Weapon];
+        float gun = p2.Power.Satisfaction[(int)PowerGroup.Weapons];
         // A power fault gives back part of each step's cooldown. At weapon satisfaction 0.4, a 0.1
         // s step adds 0.06 s, so reload runs at 40 % speed. Utility weapons are exempt. The 0.999
         // cutoff ignores float noise at full power.
         if (gun < 0.999f) foreach (var w in s.Weapons.Where(w => !w.Utility)) w.Cooldown += dt * (1 - gun);
-        return p2.Power.Satisfaction[(int)PowerGroup.Generator];
+        return p2.Power.Satisfaction[(int)PowerGroup.LifeSupport];
     }
 
     private void StepInteriorCrew(SimShip s, ShipInteriorDc x, float dt)
@@ -286,7 +286,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                 return true;
             case InteriorToolKind.Power:
                 // b = the power group, v.X = its new priority.
-                if (b is >= 0 and < (int)PowerGroup.Count)
+                if (b is >= 0 and < (int)PowerGroup.LifeSupport + 1)
                 {
                     // Any engineering point within ToolReach of the hands is enough.
                     var ep = x.Dc.Layout.EngineeringPoints.Any(e => ShipGeometry.V(e.Position).DistanceTo(hands) <= ToolReach);
@@ -350,7 +350,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                 // Install may hand back a new runtime. It has to replace the old one before the
                 // rebake and the broadcast.
                 if (fresh != s.Runtime) s.Runtime = fresh;
-                RefreshShip(s, rebake: true);
+                RefreshShip(s);
                 BroadcastModuleStates(s);
                 // The component is marked fresh: no flags and full last fraction.
                 if (x.Dc.Components.TryGetValue(use.Target, out var cl)) { cl.Flags = default; cl.LastFrac = 1; }

@@ -66,12 +66,12 @@ public sealed partial class RaidSim
     {
         ObjectiveOnExtract(s);
         // Drones launched by this ship are removed.
-        foreach (var d in Drones.Values.Where(d => d.MotherId == s.Id).ToList()) Drones.Remove(d.Id);
+        foreach (var d in Drones.Values.Where(d => d.Mothership == s.Id).ToList()) Drones.Remove(d.Id);
         // Docked ships jump with their carrier; the first entry is the carrier itself.
         var rid = (ulong)s.Id;
         // The list is copied before the loop because Extract changes the ship collections. Skip(1)
         // drops the carrier, which is already extracting.
-        foreach (var id in Carriers.ExtractWithCarrier(rid, DockedIn(s).Select(kv => new DockedShip((ulong)kv.Key, (ulong)kv.Value.CarrierId)))
+        foreach (var id in Carriers.ExtractWithCarrier(rid, DockedIn(s).Select(ToDockedShip))
                      .Skip(1).Select(d => (int)d).ToList())
             if (Ships.TryGetValue(id, out var c))
             {
@@ -152,12 +152,12 @@ public sealed partial class RaidSim
 
     public static bool IsGun(SimWeapon w)
         => !w.Utility && w.Def.Guidance != WeaponGuidance.Homing
-        && w.Def.FireGroup is FireGroup.Forward or FireGroup.Aft;
+        && w.Def.FireGroup is FireGroup.Primary or FireGroup.Secondary;
     public static bool InGroup(SimWeapon w, int group)
         => group switch { 2 => !w.Turret, 3 => w.Turret, _ => true }; // 2 fixed, 3 turrets, else all
     /// <summary>The dumb-fire group shown and fired: a group with no guns in it falls back to all guns.</summary>
     private static int EffectiveGroup(SimShip s, ShipGunnery g)
-        => s.Weapons.Any(w => IsGun(w) && w.Def.FireGroup == FireGroup.Forward && InGroup(w, g.Group)) ? g.Group : 1;
+        => s.Weapons.Any(w => IsGun(w) && w.Def.FireGroup == FireGroup.Primary && InGroup(w, g.Group)) ? g.Group : 1;
     /// <summary>Seconds between successive launches in a firing sequence: the shortest firing
     /// interval of the group, shared between its weapons.</summary>
     private static float SequentialGap(SimShip s, int group)
@@ -165,7 +165,7 @@ public sealed partial class RaidSim
         int n = 0;
         float total = float.MaxValue;
         foreach (var w in s.Weapons)
-            if (IsGun(w) && w.Def.FireGroup == FireGroup.Forward && InGroup(w, group)) { n++; total = Mathf.Min(total, 1f / Mathf.Max(w.Def.FireRate * TurretRateScale(s, w), 0.05f)); }
+            if (IsGun(w) && w.Def.FireGroup == FireGroup.Primary && InGroup(w, group)) { n++; total = Mathf.Min(total, 1f / Mathf.Max(w.Def.FireRate * TurretRateScale(s, w), 0.05f)); }
         // Example: two guns firing 5/s and 2/s have intervals of 0.2 s and 0.5 s. The shortest,
         // 0.2 s, split over 2 guns gives 0.1 s, and the gap is never below one tick. The 0.05 rate
         // floor caps any single interval at 20 s.
@@ -335,7 +335,7 @@ public sealed partial class RaidSim
     private void StepNoise(SimShip s, ShipGunnery g)
     {
         // A negative charge count means not yet set up; charges are granted once, on first use.
-        if (g.NoiseCharges < 0) g.NoiseCharges = 2 + 2 * s.Weapons.Count(w => w.Def.FireGroup == FireGroup.LimitedNoise);
+        if (g.NoiseCharges < 0) g.NoiseCharges = 2 + 2 * s.Weapons.Count(w => w.Def.FireGroup == FireGroup.Countermeasure);
         // NPCs consider noise only from difficulty 0.30 upward and only in one of four half-second
         // slots, offset by ship id so ships don't all check on the same tick.
         if (s.Brain != null && !g.NoiseRequest && Difficulty >= .30f && g.NoiseCharges > 0 && Time >= g.NoiseReadyAt && ((int)(Time * 2f) + s.Id) % 4 == 0)
@@ -363,7 +363,7 @@ public sealed partial class RaidSim
         var g = Gun(attacker);
         // At most 24 hits are kept per send interval; the wire sends the count as one byte.
         if (g.Hits.Count >= 24) return;
-        byte kind = res.Events.Any(e => e.Kind == DamageEventKind.HullBreached) ? (byte)4
+        byte kind = res.Events.Any(e => e.Kind == DamageEventKind.ModuleDestroyed) ? (byte)4
             : res.ShieldDamage > 0 && res.HullDamage <= 0 ? (byte)3 : (byte)0;
         g.Hits.Add(new HitNote(target.Id, kind, res.ShieldDamage + res.HullDamage, point, (short)slot));
     }
@@ -440,7 +440,7 @@ public sealed partial class RaidSim
                 int off = _w.Length; _w.U16(0);
                 ushort n = 0; int shown = EffectiveGroup(s, g);
                 foreach (var w in s.Weapons)
-                    if (IsGun(w) && w.Def.FireGroup == FireGroup.Forward && n < 40)
+                    if (IsGun(w) && w.Def.FireGroup == FireGroup.Primary && n < 40)
                     {
                         g.Mounts.TryGetValue(w.Slot, out var mt);
                         bool alive = s.Runtime.Modules.TryGetValue(w.Slot, out var mm) && mm.IsOperational;

@@ -185,7 +185,7 @@ public sealed partial class RaidSim : IServerTransportHandler
 
         // Every player ship with a hangar or drone bay launches its drones.
         foreach (var s in mine.Where(s => s.Runtime.Stats.HangarBays.Count > 0 || DroneBays(s).Any()))
-            LaunchDrones(s, -1, 8, out _, forceCombatRetask: true);
+            LaunchDrones(s, -1, 8, out _, devForce: true);
         // Ships held in a bay are not chosen as the miner.
         var miner = mine.FirstOrDefault(s => s.Weapons.Any(w => w.Def.Id == "mining_beam")
             && !Carried.ContainsKey(s.Id));
@@ -308,7 +308,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             sys.Condition = cond;
             if (cond == ShipCondition.Disabled)
                 NotifyCrew(s, "SHIP DISABLED — no pilot station, thrust or power. Use an emergency repair kit or call for a tow.");
-            else if (prev == ShipCondition.Disabled && cond >= ShipCondition.Functional && cond < ShipCondition.Disabled)
+            else if (prev == ShipCondition.Disabled && cond >= ShipCondition.Operational && cond < ShipCondition.Disabled)
                 NotifyCrew(s, "Ship is flyable again.");
         }
     }
@@ -349,7 +349,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         int count = OperationalTractors(tower);
         float dist = tower.Pos.DistanceTo(towed.Pos);
         // NPC ships carry no tracked condition and are treated as Functional.
-        var cond = towed.IsNpc ? ShipCondition.Functional : ConditionOf(towed);
+        var cond = towed.IsNpc ? ShipCondition.Operational : ConditionOf(towed);
         string? fail = weapon is null ? "no_tractor"
             : Towing.CanAttach(weapon, count, towed.Runtime.Stats.Mass, dist, cond);
         if (fail is not null) return fail;
@@ -410,7 +410,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             || (!(s.Pilot is { } && s.Runtime.HasPilotStation) && !s.IsNpc && _sys.Count > 0 && IsTowed(s)))
         {
             fi = default;
-            assist = FlightAssist.Off;
+            assist = FlightAssist.None;
         }
     }
 

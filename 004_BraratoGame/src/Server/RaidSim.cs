@@ -154,7 +154,7 @@ public sealed partial class RaidSim : IServerTransportHandler
     readonly Dictionary<int, SimBase> _baseByHull = new();
     readonly Dictionary<int, SimBase> _baseByTurret = new();
     readonly Dictionary<int, SimBase> _baseByContainer = new();
-    readonly Dictionary<int, (Vector3 Pos, int Turn)> _pinned = new();
+    readonly Dictionary<int, (Vector3 Origin, int Turn)> _pinned = new();
     readonly Dictionary<int, TurretAi> _turretAi = new();
     readonly Dictionary<int, SimShip> _turretLastHitBy = new();
     readonly ByteWriter _bw;

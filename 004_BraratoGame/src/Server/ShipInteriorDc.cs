@@ -12,7 +12,7 @@ public sealed class ShipInteriorDc
 	/// Last-sent value caches. Value tuples compare member by member, so any single changed byte
 	/// makes an entry differ.
 	/// </summary>
-	public readonly Dictionary<int, (ushort Hp, byte Flags, byte Fire, byte Radiation)> SentRooms = new();
+	public readonly Dictionary<int, (ushort Flags, byte Fire, byte Smoke, byte O2)> SentRooms = new();
 	public readonly Dictionary<int, (byte Armed, byte Hp)> SentComponents = new();
 	/// <summary>
 	/// -1 cannot equal a non-negative charge count, so the first comparison against a real count

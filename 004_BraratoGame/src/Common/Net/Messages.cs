@@ -117,6 +117,17 @@ public enum PilotFlags : byte
     FireSecondary = 8,
 }
 
+/// <summary>The bits of <see cref="HitResultNet.Flags"/> as the server sets them.</summary>
+[Flags]
+public enum HitFlags : byte
+{
+    ModuleDestroyed = HitResultNet.FlagDestroyed,
+    Detonation = HitResultNet.FlagFire,
+    ShieldHit = HitResultNet.FlagShieldPartial,
+    Overmatch = HitResultNet.FlagOvermatch,
+    Breach = 1 << 5,
+}
+
 /// <summary>Why a player's raid ended, as sent in <see cref="Msg.RaidEnd"/>.</summary>
 public enum EndReason : byte
 {

@@ -62,10 +62,10 @@ public sealed class ServerTransport
 
     /// <summary>Sends only to a connected peer; bytes are counted only when the
     /// packet was accepted.</summary>
-    public void Send(ENetPacketPeer peer, int channel, byte[] data, int flags = 0)
+    public void Send(ENetPacketPeer peer, int channel, byte[] data, long flags = 0)
     {
         if (!_open || peer.GetState() != ENetPacketPeer.PeerState.Connected) return;
-        if (peer.Send(channel, data, flags) == Error.Ok) BytesSent += data.Length;
+        if (peer.Send(channel, data, (int)flags) == Error.Ok) BytesSent += data.Length;
     }
 
     public void Flush()
