@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using Brarato.Core.Contracts;
 using Brarato.Core.Security;
 using Brarato.Core.Gameplay;
+using Asteroid = Brarato.Game.Sim.Asteroid;
 using Brarato.Core.Ships;
 using Brarato.Core.Content;
 using Godot;
@@ -175,7 +176,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         var vel = ShipGeometry.N(p.Vel);
         var ev = MissileFlight.Step(ref m.F, ShipGeometry.N(p.Pos), ref vel, hasTarget, aimPos, aimVel, dt);
         p.Vel = ShipGeometry.V(vel);
-        if ((ev & MissileEvents.Ignited) != 0) MissilesIgnited++;
+        if ((ev & MissileEvents.Ignition) != 0) MissilesIgnited++;
         if ((ev & MissileEvents.LostTrack) != 0)
         {
             p.Homing = 0; p.Decoy = 0;   // dumb-fire from here on
@@ -351,7 +352,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             // a ship, who is moved to spectating.
             if (p.Outcome is not null)
             {
-                if (p.Outcome == PlayerOutcome.Abandoned && msg == Msg.Action
+                if (p.Outcome == PlayerOutcome.Disconnected && msg == Msg.Action
                     && (ActionKind)r.U8() == ActionKind.ReturnToShip)
                     Spectate(p, r.I32());
                 return;
@@ -406,7 +407,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         // Kicks pass through here as well, so the count includes them.
         RejectedJoins++;
         _w.Reset();
-        _w.U8((byte)Msg.JoinReject);
+        _w.U8((byte)Msg.Reject);
         _w.Str(reason);
         // The send is flushed before PeerDisconnectLater so the reject reason is queued out ahead
         // of the disconnect.
@@ -428,7 +429,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         var err = JoinToken.Validate(token, _secret, now, Manifest.RaidId, _nonces, out var claims);
         // Reconnect path: a token that was already used still lets the player back
         // in, so long as they joined before, are disconnected and still in the raid.
-        if (err == JoinTokenError.AlreadyUsed
+        if (err == JoinTokenError.NonceReused
             && JoinToken.TryRead(token, _secret, now, out var reclaims) == JoinTokenError.None
             && reclaims is not null
             && Players.TryGetValue(reclaims.PlayerId, out var existing)
