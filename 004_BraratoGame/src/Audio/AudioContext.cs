@@ -10,14 +10,6 @@ using Godot;
 
 namespace Brarato.Game.Audio;
 
-/// <summary>
-/// None is the zero value, so a default AudioScreen means no screen.
-/// </summary>
-public enum AudioScreen { None, Login, Hangar, HangarCalm, Raid, Report }
-
-/// <summary>Where the player is, for music.</summary>
-public enum AudioZone { Deep, Nebula, Asteroids }
-
 /// <summary>The music tier set, in escalation order. Silence and
 /// the stingers are not looped states.</summary>
 public enum MusicState

@@ -133,7 +133,7 @@ namespace Brarato.Game.Client
         public static Color SlotColor(HullDetailColor slot, HullPaint paint) => slot switch
         {
             HullDetailColor.Accent => paint.Accent,
-            HullDetailColor.Dark => new Color(0.16f, 0.17f, 0.18f),
+            HullDetailColor.Trim => new Color(0.16f, 0.17f, 0.18f),
             HullDetailColor.Secondary => (paint.Secondary ?? paint.Base) * 1.6f,
             HullDetailColor.Glow => paint.Glow,
             _ => paint.Base * 1.6f,
@@ -141,8 +141,8 @@ namespace Brarato.Game.Client
 
         private static Color LensColor(HullDetailKind kind, HullPaint paint) => kind switch
         {
-            HullDetailKind.Searchlight => new Color(1, 0.93f, 0.8f),
-            HullDetailKind.NavEmitter or HullDetailKind.Vent =>
+            HullDetailKind.SpotLamp => new Color(1, 0.93f, 0.8f),
+            HullDetailKind.Antenna or HullDetailKind.NavLamp =>
                 paint.NavLights ? paint.Nav : paint.Nav * 0.15f,
             _ => paint.Glow,
         };
@@ -220,18 +220,18 @@ namespace Brarato.Game.Client
                 var mb = new Mb(); var lens = new Mb();
                 switch (kind)
                 {
-                    case HullDetailKind.NavEmitter:
+                    case HullDetailKind.Antenna:
                         mb.Cyl(new(0, -0.05f, 0), new(0, 0.1f, 0), 0.16f, 0.12f, 8, Dk);
                         mb.Cyl(new(0, 0.1f, 0), new(0, 1.7f, 0), 0.035f, 0.02f, 6, W, false);
                         mb.Box(new(-0.22f, 0.9f, -0.015f), new(0.44f, 0.03f, 0.03f), W);
                         lens.Ball(new(0, 1.74f, 0), 0.055f, W);
                         break;
-                    case HullDetailKind.NavDisc:
+                    case HullDetailKind.Vent:
                         mb.Box(new(-0.5f, -0.04f, -0.35f), new(1, 0.10f, 0.7f), W);
                         for (int k = 0; k < 6; k++)
                             mb.Box(new(-0.42f, 0.06f, -0.29f + k * 0.10f), new(0.84f, 0.05f, 0.045f), Dk);
                         break;
-                    case HullDetailKind.VentFin:
+                    case HullDetailKind.Fin:
                         {
                             var b0 = new Vector3(0, -0.05f, -0.7f); var b1 = new Vector3(0, -0.05f, 0.7f);
                             var t0 = new Vector3(0, 0.85f, 0.05f); var t1 = new Vector3(0, 0.85f, 0.6f);
@@ -246,16 +246,16 @@ namespace Brarato.Game.Client
                             lens.Ball(t1 + new Vector3(0, 0.02f, 0), 0.04f, W);
                             break;
                         }
-                    case HullDetailKind.Vent:
+                    case HullDetailKind.NavLamp:
                         mb.Box(new Vector3(-0.13f, -0.04f, -0.13f), new Vector3(0.26f, 0.10f, 0.26f), Dk);
                         lens.Ball(new(0, 0.10f, 0), 0.085f, W);
                         break;
-                    case HullDetailKind.Searchlight:
+                    case HullDetailKind.SpotLamp:
                         mb.Cyl(new Vector3(0, -0.04f, 0), new Vector3(0, 0.12f, 0), 0.12f, 0.10f, 8, Dk);
                         mb.Cyl(new Vector3(0, 0.12f, 0.05f), new Vector3(0, 0.30f, -0.18f), 0.16f, 0.20f, 10, W, false);
                         lens.Cyl(new Vector3(0, 0.29f, -0.165f), new Vector3(0, 0.30f, -0.18f), 0.17f, 0.17f, 10, W);
                         break;
-                    case HullDetailKind.ThrusterBell:
+                    case HullDetailKind.Dish:
                         mb.Cyl(new Vector3(0, -0.05f, 0), new Vector3(0, 0.45f, 0), 0.07f, 0.05f, 6, Dk);
                         Vector3 c = new(0, 0.55f, 0), ax = new Vector3(0, 0.8f, -0.6f).Normalized();
                         Vector3 u = ax.Cross(Vector3.Right).Normalized(), w = ax.Cross(u);
@@ -275,19 +275,19 @@ namespace Brarato.Game.Client
                         mb.Cyl(c, c + ax * 0.45f, 0.02f, 0.015f, 5, Dk, false);
                         lens.Ball(c + ax * 0.46f, 0.030f, W);
                         break;
-                    case HullDetailKind.FuelRib:
+                    case HullDetailKind.Greeble:
                         mb.Box(new Vector3(-0.6f, -0.05f, -0.4f), new Vector3(1.2f, 0.12f, 0.8f), W);
                         mb.Box(new Vector3(-0.5f, 0.07f, -0.3f), new Vector3(0.45f, 0.18f, 0.3f), Dk);
                         mb.Box(new Vector3(0.05f, 0.07f, -0.32f), new Vector3(0.4f, 0.10f, 0.5f), W);
                         mb.Box(new Vector3(-0.45f, 0.07f, 0.1f), new Vector3(0.3f, 0.26f, 0.22f), W);
                         mb.Cyl(new Vector3(0.25f, 0.17f, 0.25f), new Vector3(0.25f, 0.32f, 0.25f), 0.09f, 0.09f, 8, Dk);
                         break;
-                    case HullDetailKind.SensorBoom:
+                    case HullDetailKind.Barrel:
                         mb.Box(new Vector3(-0.28f, -0.05f, -0.2f), new Vector3(0.56f, 0.32f, 0.7f), W);
                         mb.Cyl(new Vector3(0, 0.15f, -0.2f), new Vector3(0, 0.15f, -2.3f), 0.085f, 0.07f, 8, Dk);
                         mb.Cyl(new Vector3(0, 0.15f, -2.1f), new Vector3(0, 0.15f, -2.4f), 0.11f, 0.11f, 8, Bk);
                         break;
-                    case HullDetailKind.LightStrip:
+                    case HullDetailKind.Hazard:
                         for (int i = 0; i < 8; i++)
                         {
                             float z = -0.6f + i * 0.15f, s = z + 0.15f;

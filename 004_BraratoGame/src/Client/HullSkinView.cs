@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using Brarato.Core;
 using Brarato.Core.Ships;
 using Brarato.Game.Common;

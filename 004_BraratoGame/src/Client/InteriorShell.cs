@@ -32,7 +32,7 @@ public partial class InteriorShell : MeshInstance3D
                 b.SetNormal(n);
                 // Positions are projected onto the face's own axes; dividing by 2.5 repeats the
                 // texture every 2.5 units.
-                b.SetUV(new(p.Dot(u), p.Dot(v)) / 2.5f);
+                b.SetUV(new Vector2(p.Dot(u), p.Dot(v)) / 2.5f);
                 b.AddVertex(p);
             }
         }

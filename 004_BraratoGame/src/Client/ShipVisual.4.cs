@@ -129,9 +129,9 @@ public partial class ShipVisual : Node3D
     /// <summary>
     /// The first box seeds the accumulator, and later boxes are merged into it.
     /// </summary>
-    private static void GrowBounds(Aabb box, ref age acc) => acc.box = acc.box.HasValue ? acc.box.Value.Merge(box) : box;
+    private static void CollectBounds(Aabb add, ref Aabb? box) => box = box.HasValue ? box.Value.Merge(add) : add;
 
-    private static void AccumulateBounds(Node n, Transform3D t, ref age acc)
+    private static void CollectMeshBounds(Node n, Transform3D t, ref Aabb? box)
     {
         // Only Node3D nodes add their transform. Other nodes pass the parent's transform straight
         // through to their children.
@@ -145,12 +145,12 @@ public partial class ShipVisual : Node3D
         {
             // Transforming an AABB yields the axis-aligned box around the rotated box, so rotated
             // meshes give looser bounds.
-            GrowBounds(tt * m.GetAabb(), ref acc);
+            CollectBounds(tt * m.GetAabb(), ref box);
         }
 
         foreach (var child in n.GetChildren())
         {
-            AccumulateBounds(child, tt, ref acc);
+            CollectMeshBounds(child, tt, ref box);
         }
     }
 }

@@ -16,13 +16,13 @@ public static class ShipGeometry
     /// </summary>
     public const float Cell = 2.5f;
 
-    public static Vector3 V(Int3 v) => new(v.X, v.Y, v.Z);
+    public static Vector3 V(this Int3 v) => new(v.X, v.Y, v.Z);
     public static Vector3I VI(Int3 v) => new(v.X, v.Y, v.Z);
     public static Int3 I3(Vector3I v) => new(v.X, v.Y, v.Z);
-    public static Vector3 V(System.Numerics.Vector3 v) => new(v.X, v.Y, v.Z);
-    public static System.Numerics.Vector3 N(Vector3 v) => new(v.X, v.Y, v.Z);
+    public static Vector3 V(this System.Numerics.Vector3 v) => new(v.X, v.Y, v.Z);
+    public static System.Numerics.Vector3 N(this Vector3 v) => new(v.X, v.Y, v.Z);
     public static Quaternion Q(System.Numerics.Quaternion q) => new(q.X, q.Y, q.Z, q.W);
-    public static System.Numerics.Quaternion N(Quaternion q) => new(q.X, q.Y, q.Z, q.W);
+    public static System.Numerics.Quaternion N(this Quaternion q) => new(q.X, q.Y, q.Z, q.W);
 
     /// <summary>
     /// Abs because a rotated size can come back with negative components; for example, (-3,1,2)

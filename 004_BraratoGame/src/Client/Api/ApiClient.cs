@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Net;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
@@ -262,4 +263,13 @@ public sealed class ApiClient
                 if (string.Equals(k, key, StringComparison.OrdinalIgnoreCase)) return v;
         return null;
     }
+}
+
+/// <summary>ApiClient's JSON helpers as extension methods on JsonNode.</summary>
+public static class ApiJson
+{
+    public static string? Str(this JsonNode? n, params string[] keys) => ApiClient.Str(n, keys);
+    public static double Num(this JsonNode? n, string key, double fallback = 0) => ApiClient.Num(n, key, fallback);
+    public static JsonArray Arr(this JsonNode? n, params string[] keys) => ApiClient.Arr(n, keys);
+    public static JsonNode? Obj(this JsonNode? n, string key) => ApiClient.Obj(n, key);
 }

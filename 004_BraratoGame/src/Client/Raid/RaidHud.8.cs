@@ -10,7 +10,7 @@ namespace Brarato.Game.Client.Raid;
 
 public partial class RaidHud : Control
 {
-    readonly Sparkline _contactsGraph = new() { Label = "contacts", CustomMinimumSize = new Vector2(320, 46) };
+    readonly Widgets.Sparkline _contactsGraph = new() { Label = "contacts", CustomMinimumSize = new Vector2(320, 46) };
 
     static readonly Color Hostile = UiTheme.Red;
     static readonly Color Friendly = UiTheme.Green;

@@ -38,7 +38,7 @@ public partial class DisplayBoot : Node
     // settings are not restricted; unmutes on focus in.
     public override void _Notification(int what)
     {
-        if (what is NotificationApplicationFocusIn or NotificationApplicationFocusOut)
+        if (what is (int)NotificationApplicationFocusIn or (int)NotificationApplicationFocusOut)
         {
             // Focus-in always unmutes, regardless of the current preference.
             bool mute = what == NotificationApplicationFocusOut

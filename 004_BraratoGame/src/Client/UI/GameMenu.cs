@@ -63,7 +63,7 @@ public partial class GameMenu : Control
         // nested Close does nothing.
         Current = null;
         // Free the whole layer when the menu owns one.
-        (m.GetParent() is CanvasLayer { Name: "GameMenuLayer" } lay ? (Node)lay : m).QueueFree();
+        (m.GetParent() is CanvasLayer lay && lay.Name == "GameMenuLayer" ? (Node)lay : m).QueueFree();
         // QueueFree only frees at the end of the frame, so hiding now removes the menu from view
         // at once.
         m.Visible = false;

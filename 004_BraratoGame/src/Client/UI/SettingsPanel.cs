@@ -151,7 +151,7 @@ public partial class SettingsPanel : VBoxContainer
     private void ConfirmReset()
         => UiDialog.Confirm(this, Loc.T("Reset to defaults?"),
             Loc.F("All {0} settings return to their defaults. This cannot be undone.", Loc.T(_page)),
-            "Reset", ResetPage, "Cancel", destructive: true).Name = "ResetConfirm";
+            "Reset", ResetPage, "Cancel", danger: true).Name = "ResetConfirm";
 
     private void ResetPage()
     {
@@ -171,7 +171,7 @@ public partial class SettingsPanel : VBoxContainer
                 break;
             case "Audio":
                 GameSettings.MasterVolume = 1f;
-                foreach (var b in AudioBuses.Mixer) AudioBuses.SetVolume(b, 1f, silent: true);
+                foreach (var b in AudioBuses.Mixer) AudioBuses.SetVolume(b, 1f, save: false);
                 GameSettings.Apply();
                 GameSettings.Save();
                 GamePrefs.Reset("audio");
@@ -287,7 +287,7 @@ public partial class SettingsPanel : VBoxContainer
         {
             var bus = b;
             var s = Slider(g, bus == "UI" ? "Interface" : bus == "SFX" ? "Effects" : bus, 0, 1, AudioBuses.GetVolume(bus),
-                v => AudioBuses.SetVolume(bus, (float)v, silent: true));
+                v => AudioBuses.SetVolume(bus, (float)v, save: false));
             s.Name = "Bus" + bus;
         }
 
@@ -666,8 +666,8 @@ public partial class SettingsPanel : VBoxContainer
         _keep?.Hide();
         _keepLeft = 15;
         _keep = UiDialog.Show(this, "Keep these settings?", KeepText(), null, UiDialog.Kind.Warning,
-            new UiDialog.ButtonSpec("Revert", () => CloseKeep(false), cancel: true),
-            new UiDialog.ButtonSpec("Keep", () => CloseKeep(true), primary: true));
+            new UiDialog.ButtonSpec("Revert", () => CloseKeep(false), Cancel: true),
+            new UiDialog.ButtonSpec("Keep", () => CloseKeep(true), Primary: true));
     }
 
     /// <summary>

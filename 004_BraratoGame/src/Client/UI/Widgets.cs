@@ -11,7 +11,7 @@ namespace Brarato.Game.Client.UI;
 // ring gauges, sparklines, warning banners, the material BOM.
 // Everything draws with the theme's mono font and the look's palette so a single
 // Run can be reskinned without touching layout code.
-public static class Widgets
+public static partial class Widgets
 {
     public static Font Mono => UiTheme.Mono;
 
