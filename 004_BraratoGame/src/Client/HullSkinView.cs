@@ -402,6 +402,18 @@ public partial class HullSkinView : Node3D
 		return list.ToArray();
 	}
 
+	/// <summary>The painted env zones: plate in the base colour, trim in its recess tone, accent in the accent colour.</summary>
+	private static Material EnvPlate(string name, HullPaint paint)
+	{
+		var c = name switch
+		{
+			"FR_Env_Accent" => paint.Accent,
+			"FR_Env_Trim" => paint.Base * 0.62f,
+			_ => paint.Base,
+		};
+		return new StandardMaterial3D { ResourceName = name, AlbedoColor = c with { A = 1f }, Metallic = name == "FR_Env_Accent" ? 0.35f : 0.6f, Roughness = 0.5f };
+	}
+
 	/// <summary>Zone material keys → paint: hull/armor/paint families take the base or secondary colour, accents the accent colour,
 	/// mech/frame/grime/hazard fixed tones; env zones get their own materials. Cached per (palette key, material name); originals untouched.</summary>
 	private static Material Painted(Material key, HullPaint paint)

@@ -179,7 +179,7 @@ public partial class ShipVisual : Node3D
             Log.Warn("ship", $"room faces skipped for {bp.Name}: {e.Message}");
             return;
         }
-        Dictionary<Int3, int> rooms = grid.Rooms;
+        ShipRooms rooms = grid.Rooms;
         foreach (PlacedModuleInfo info in grid.Modules.Values)
         {
             if (!info.Definition.Walkable || !_slots.TryGetValue(info.Slot, out Node3D snode)) continue;
@@ -196,8 +196,8 @@ public partial class ShipVisual : Node3D
                 // A cell counts as open when its neighbour across the unrotated wall has no room
                 // (missing or ≤ 0). The wall is hidden only if some cell is open and every open
                 // cell has a room toward sd.
-                List<Int3> open = cells.Where(c => rooms.GetValueOrDefault(c + Directions.ToInt3(wall)) <= 0).ToList();
-                if (open.Count > 0 && open.All(c => rooms.GetValueOrDefault(c + Directions.ToInt3(sd)) > 0))
+                List<Int3> open = cells.Where(c => rooms.RoomIdOf(c + Directions.ToInt3(wall)) < 0).ToList();
+                if (open.Count > 0 && open.All(c => rooms.RoomIdOf(c + Directions.ToInt3(sd)) >= 0))
                     hidden.Add(wall);
             }
             if (hidden.Count == 0) continue;

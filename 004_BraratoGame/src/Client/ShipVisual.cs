@@ -430,7 +430,7 @@ public partial class ShipVisual : Node3D
             Nav = spec.Nav is { Length: > 0 } nv ? Color.FromString(nv, HullPaint.DefaultNav) : HullPaint.DefaultNav,
             Glow = spec.Glow is { Length: > 0 } gl ? Color.FromString(gl, HullPaint.DefaultGlow) : HullPaint.DefaultGlow,
             Secondary = spec.Secondary is { Length: > 0 } sc ? Color.FromString(sc, baseC) : null,
-            Zones = spec.Zones ?? false,
+            Zones = spec.Zones ?? HullPaintZones.None,
         };
         // Zones need at least one module. Otherwise Frame and Waterline keep their defaults.
         if (p.Zoned && bp != null && bp.Modules.Count > 0)

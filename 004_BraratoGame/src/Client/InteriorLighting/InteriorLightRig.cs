@@ -518,6 +518,49 @@ public partial class InteriorLightRig : Node3D
         Log.Info("ilight", $"ILIGHT shot {path} room {_eyeRoom.Slot} mode {mode} tint {StripTintOf(_eyeRoom.Slot)} shadowed {ShadowedCount} probes live {_rooms.Count(r => r.Probe is { Visible: true })}");
     }
 
+    /// <summary>Puts a room's current state on its lamps and strips: normal shows the room's own style (or the
+    /// rig colours), combat turns amber, emergency flickers red, dark or unpowered goes out (an emergency room
+    /// without power keeps a faint flicker), and smoke dims everything by up to 30%.</summary>
+    private void ApplyState(Room r)
+    {
+        var st = _stateOf?.Invoke(r.Slot) ?? new RoomLightState(RoomLight.Normal);
+        r.Mode = st.Mode;
+        var level = st.Mode switch
+        {
+            RoomLight.Dark => 0f,
+            RoomLight.Emergency => Flicker(r.Slot),
+            RoomLight.Combat => 0.8f,
+            _ => 1f,
+        };
+        if (st.NoPower) level = st.Mode == RoomLight.Emergency ? level * 0.3f : 0f;
+        level *= 1f - 0.3f * Mathf.Clamp(st.Smoke, 0f, 1f);
+        var style = _style.TryGetValue(r.Slot, out var s) ? s : ((Color Color, float Energy, bool Fill)?)null;
+        Color Lamp(Color own) => st.Mode switch
+        {
+            RoomLight.Combat => CombatColor,
+            RoomLight.Emergency => EmergencyColor,
+            _ => style is { Fill: false } sty ? sty.Color : own,
+        };
+        void Set(Light3D l, Color own, float scale)
+        {
+            var rest = l.HasMeta("ilight_energy") ? (float)l.GetMeta("ilight_energy") : l.LightEnergy;
+            l.LightColor = Lamp(own);
+            l.LightEnergy = rest * scale * level;
+        }
+        var energy = style?.Energy ?? 1f;
+        foreach (var k in r.Keys) Set(k, KeyColor, energy);
+        foreach (var f in r.Fill) Set(f, FillColor, energy);
+        // Warm task lamps are work lights: off in emergency as well as without power.
+        foreach (var w in r.Warm) Set(w, WarmColor, st.Mode == RoomLight.Emergency ? 0f : 1f);
+        var tint = st.Mode switch
+        {
+            RoomLight.Combat => CombatColor,
+            RoomLight.Emergency => EmergencyColor,
+            _ => style is { Fill: false } sty2 ? sty2.Color : Colors.White,
+        };
+        SetRoomTint(r, tint with { A = level }, st.Mode is RoomLight.Normal or RoomLight.Combat ? level : 0f);
+    }
+
     /// <summary>A hidden map is stale: re-bake by moving the origin by a hair.</summary>
     private static void Recapture(Room r)
     {

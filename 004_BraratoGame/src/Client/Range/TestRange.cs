@@ -89,7 +89,7 @@ public partial class TestRange : Node
         // first that starts wins. A start value above PortLast tries nothing and fails with the
         // toast below.
         for (var p = Args.GetInt("--range-port", PortFirst); p <= PortLast; p++)
-            if (_transport.Start(p) == Error.Ok) { Port = p; break; }
+            if (_transport.Start(p, 1) == Error.Ok) { Port = p; break; }
         if (Port == 0)
         {
             ClientApp.Instance.Toast($"TEST RANGE: no free local port {PortFirst}-{PortLast}.", UiTheme.Red, 5f);
@@ -98,7 +98,7 @@ public partial class TestRange : Node
 
         // 24 random bytes give a 48-character hex secret. The same string keys the sim and signs
         // the join token, so the two must stay paired.
-        var passBytes = RandomNumberGenerator.GetBytes(24);
+        var passBytes = System.Security.Cryptography.RandomNumberGenerator.GetBytes(24);
         var pass = Convert.ToHexString(passBytes);
         // With no API or an unparsable id, the pilot gets a fresh random id for this session only.
         var player = Guid.TryParse(ClientApp.Instance.Api?.PlayerId, out var u) ? u : Guid.NewGuid();
@@ -112,7 +112,7 @@ public partial class TestRange : Node
             DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 12 * 3600L, JoinToken.NewNonce()), pass);
 
         Log.Info("range", $"test range '{Design.Name}' on 127.0.0.1:{Port} ({Sim.RangeTargets.Count} dummies)");
-        ClientApp.Instance.ShowRaid("127.0.0.1", Port, tok);
+        ClientApp.Instance.ShowRaid("127.0.0.1", Port, tok, null);
         return true;
     }
 
@@ -129,8 +129,8 @@ public partial class TestRange : Node
             .Select(a => new ItemStack(a, 999));
 
         return new RaidManifest(Guid.NewGuid(), RaidType, Seed, "local",
-            players: new List<ManifestPlayer> { new(player, name, null) },
-            ships: new List<ManifestShip>
+            Players: new List<ManifestPlayer> { new(player, name, null) },
+            Ships: new List<ManifestShip>
             {
                 new(shipId, player, string.IsNullOrWhiteSpace(design.Name) ? "Test design" : design.Name,
                     design,
@@ -139,8 +139,7 @@ public partial class TestRange : Node
                     gunAmmo.ToList(),
                     new List<CrewAssignment> { new(player, CrewStation.Pilot) }),
             },
-            start: DateTimeOffset.UtcNow, clockSeconds: 600, deathFraction: 0.1f,
-            instance: null, transient: true);
+            CreatedAt: DateTimeOffset.UtcNow, MaxDurationMinutes: 10, Practice: true);
     }
 
     public override void _Ready()
