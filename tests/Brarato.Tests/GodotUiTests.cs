@@ -24,6 +24,25 @@ public class GodotUiTests
     }
 
     [Fact]
+    public void BoxContainerStacksChildrenAndGivesTheRestToTheExpandingOne()
+    {
+        var tree = new SceneTree();
+        var box = new VBoxContainer { Size = new Vector2(100, 200) };
+        box.AddThemeConstantOverride("separation", 4);
+        var top = new Control { CustomMinimumSize = new Vector2(0, 30) };
+        var rest = new Control { SizeFlagsVertical = Control.SizeFlags.ExpandFill };
+        var hidden = new Control { Visible = false, CustomMinimumSize = new Vector2(0, 50) };
+        box.AddChild(top);
+        box.AddChild(hidden);
+        box.AddChild(rest);
+        tree.Root.AddChild(box);
+
+        Assert.Equal(new Rect2(0, 0, 100, 30), top.GetRect());
+        Assert.Equal(new Rect2(0, 34, 100, 166), rest.GetRect());
+        Assert.Equal(new Vector2(0, 34), box.GetCombinedMinimumSize());
+    }
+
+    [Fact]
     public void ButtonRaisesPressedFromEmitSignalAndFromAClick()
     {
         var tree = new SceneTree();

@@ -228,7 +228,6 @@ public partial class MenuButton : Button
     {
         Flat = true;
         ToggleMode = true;
-        AddChild(_popup, false, InternalMode.Front);
         Pressed += ShowPopup;
     }
 

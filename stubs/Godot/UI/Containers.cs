@@ -119,8 +119,6 @@ public partial class ScrollContainer : Container
     {
         MouseFilter = MouseFilterEnum.Stop;
         ClipContents = true;
-        AddChild(_vscroll, false, InternalMode.Back);
-        AddChild(_hscroll, false, InternalMode.Back);
     }
 
     public ScrollMode HorizontalScrollMode { get; set; } = ScrollMode.Auto;

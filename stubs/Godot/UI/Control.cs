@@ -132,6 +132,7 @@ public partial class Control : CanvasItem
     /// <summary>The rect in the parent's space.</summary>
     public Rect2 GetRect()
     {
+        if (GetParent() is Container container && container.Places(this)) return container.ChildRect(this);
         var r = AnchoredRect();
         var min = GetCombinedMinimumSize();
         var (x, w) = Grow(r.Position.X, r.Size.X, min.X, GrowHorizontal);
@@ -473,6 +474,9 @@ public partial class Control : CanvasItem
         }
         return default;
     }
+
+    public bool HasThemeConstant(StringName name, StringName themeType = default) =>
+        Lookup(name, themeType, (o, n) => o.Constants.TryGetValue(n, out var v) ? v : (int?)null, (t, n, ty) => t.GetConstantOrNull(n, ty)) != null;
 
     public Color GetThemeColor(StringName name, StringName themeType = default) =>
         Lookup(name, themeType, (o, n) => o.Colors.TryGetValue(n, out var v) ? v : (Color?)null, (t, n, ty) => t.GetColorOrNull(n, ty))

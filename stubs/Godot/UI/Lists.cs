@@ -53,8 +53,6 @@ public partial class ItemList : Control
     public ItemList()
     {
         FocusMode = FocusModeEnum.All;
-        AddChild(_vscroll, false, InternalMode.Back);
-        AddChild(_hscroll, false, InternalMode.Back);
     }
 
     public SelectModeEnum SelectMode { get; set; }

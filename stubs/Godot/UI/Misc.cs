@@ -212,8 +212,6 @@ public partial class AcceptDialog : Window
     {
         Visible = false;
         Exclusive = true;
-        AddChild(_label, false, InternalMode.Front);
-        AddChild(_buttons, false, InternalMode.Back);
         _buttons.AddChild(_ok);
         _ok.Pressed += Ok;
     }

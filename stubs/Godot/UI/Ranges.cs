@@ -151,8 +151,6 @@ public partial class SpinBox : Range
 
     public SpinBox()
     {
-        AddChild(_edit, false, InternalMode.Front);
-        _edit.SetAnchorsPreset(LayoutPreset.FullRect);
         ValueChanged += _ => ShowValue();
         _edit.TextSubmitted += Apply;
         ShowValue();
