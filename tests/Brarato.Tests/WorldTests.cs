@@ -113,6 +113,31 @@ public class WorldTests
     }
 
     [Fact]
+    public void EveryCatalogFamilyAndPresetLaysOut()
+    {
+        var catalog = BlueprintCatalog.LoadDefault();
+        foreach (var family in catalog.Families.Families)
+        {
+            Assert.Contains(family.Category, catalog.Families.Categories);
+            foreach (var key in family.Presets.Select(p => CatalogKey.Of(family, p)).Prepend(CatalogKey.Format(family)))
+                Assert.NotEmpty(catalog.Find(key)!.Pieces);
+        }
+        Assert.All(catalog.BuiltIn.SelectMany(b => b.Pieces), p => Assert.NotNull(catalog.Piece(p.Piece)));
+    }
+
+    [Fact]
+    public void AStairFacesTheCardinalItsYawIsNearest()
+    {
+        var feet = new BlockPos(0, 10, 0);
+        Assert.Equal((0, -1), MechanismParts.Stair(feet, 0.1f, 2).Along);
+        var stair = MechanismParts.Stair(feet, MathF.PI / 2, 2);
+        Assert.Equal((-1, 0), stair.Along);
+        Assert.Equal((0, -1), stair.Across);
+        Assert.Equal(MathF.PI / 2, Showcases.YawOf(stair.Along), 3);
+        Assert.Equal((1, 0), MechanismParts.Mill(feet, -MathF.PI / 2, 4).Stair.Along);
+    }
+
+    [Fact]
     public void AMechanismLineRunsAlongItsAxleThroughEngagedClutchesOnly()
     {
         var parts = new Dictionary<BlockPos, MechanismPart>();
