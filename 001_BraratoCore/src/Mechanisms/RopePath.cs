@@ -128,7 +128,7 @@ public sealed class RopePath
     /// <summary>Each wheel's own axis; they can differ from wheel to wheel.</summary>
     public IReadOnlyList<int> Axes => _axes;
 
-    public IReadOnlyList<(BlockPos wheel, double radiusM)> Wheels { get; }
+    public IReadOnlyList<(BlockPos At, double RadiusM)> Wheels { get; }
 
     /// <summary>Which way round each wheel is wrapped.</summary>
     public IReadOnlyList<int> Sides { get; }
