@@ -114,7 +114,10 @@ public partial class BaseButton : Control
         switch (@event)
         {
             case InputEventMouseButton mb when mb.ButtonIndex == MouseButton.Left:
-                press = mb.Pressed; release = !mb.Pressed; break;
+                press = mb.Pressed;
+                release = !mb.Pressed && new Rect2(Vector2.Zero, Size).HasPoint(mb.Position);
+                if (!mb.Pressed && !release) _down = false;
+                break;
             case InputEventKey { Echo: false } key when HasFocus() && (key.Keycode is Key.Enter or Key.KpEnter or Key.Space):
                 press = key.Pressed; release = !key.Pressed; break;
             default: return;

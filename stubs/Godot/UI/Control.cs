@@ -322,10 +322,11 @@ public partial class Control : CanvasItem
 
     public FocusModeEnum FocusMode { get; set; } = FocusModeEnum.None;
 
+    /// <summary>Takes the keyboard focus; a control whose FocusMode is None can't.</summary>
     public void GrabFocus()
     {
         var vp = GetViewport();
-        if (vp == null || vp.FocusOwner == this) return;
+        if (vp == null || vp.FocusOwner == this || FocusMode == FocusModeEnum.None) return;
         var old = vp.FocusOwner;
         vp.FocusOwner = this;
         old?.LoseFocus();
