@@ -1,0 +1,129 @@
+using System.Diagnostics;
+using Brarato.Core.Contracts;
+using Brarato.Core.Security;
+using Brarato.Core.Ships;
+using Brarato.Game.Common;
+using Brarato.Game.Common.Net;
+using Brarato.Game.Server;
+using Xunit;
+
+namespace Brarato.Tests;
+
+public class RaidServerTests
+{
+    const string Secret = "raid-server-test-secret";
+
+    static RaidServerTests()
+    {
+        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+        {
+            var c = Path.Combine(d.FullName, "004_BraratoGame", "content");
+            if (File.Exists(Path.Combine(c, "modules.json"))) { Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", c); break; }
+        }
+    }
+
+    static RaidManifest Manifest(Guid raid, Guid player, params Guid[] ships) => new(
+        raid, GameData.Content.Raids.Keys.Order().First(), 1337, "local",
+        [new(player, "Pilot")],
+        ships.Select((id, i) => new ManifestShip(id, player, "Ship " + i,
+            GameData.Content.StarterBlueprints.First().Blueprint.Clone(), new Dictionary<int, float>(),
+            [new("repair_kit", 3 + i)], [], i == 0 ? [new(player, CrewStation.Pilot)] : [])).ToList(),
+        DateTimeOffset.UtcNow, 1, 0.2f);
+
+    static string Token(Guid raid, Guid player, string secret) => JoinToken.Create(
+        new JoinClaims(raid, player, null, null, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 600, JoinToken.NewNonce()), secret);
+
+    static int FreePort()
+    {
+        using var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+        return ((System.Net.IPEndPoint)probe.Client.LocalEndPoint!).Port;
+    }
+
+    /// <summary>Joins the way RaidClient does (Hello: version 19 and the token on the reliable
+    /// channel) and returns the first reply's message kind and its reader's first fields.</summary>
+    static (Msg kind, string text) Join(RaidSim sim, int port, string token)
+    {
+        var client = new ClientTransport();
+        (Msg kind, string text)? reply = null;
+        client.Connected += () =>
+        {
+            var w = new ByteWriter();
+            w.U8((byte)Msg.Hello); w.U16(19); w.Str(token);
+            client.Send(0, w.ToArray(), 1);
+        };
+        client.Packet += (data, _) =>
+        {
+            if (reply != null || data.Length == 0) return;
+            var r = new ByteReader(data.AsSpan(1));
+            var kind = (Msg)data[0];
+            if (kind == Msg.Welcome) { r.U16(); r.U16(); var pid = r.Guid(); var rid = r.Guid(); reply = (kind, $"{pid} {rid}"); }
+            else if (kind == Msg.Reject) reply = (kind, r.Str());
+        };
+        try
+        {
+            Assert.True(client.Connect("127.0.0.1", port));
+            var clock = Stopwatch.StartNew();
+            while (reply == null && clock.Elapsed.TotalSeconds < 10)
+            {
+                sim.Step();
+                client.Poll(RaidSim.Dt);
+                Thread.Sleep(1);
+            }
+        }
+        finally { client.Close("test over"); }
+        Assert.NotNull(reply);
+        return reply.Value;
+    }
+
+    [Fact]
+    public void AValidTokenIsWelcomedAndABadOneRefused()
+    {
+        Guid raid = Guid.NewGuid(), player = Guid.NewGuid();
+        var port = FreePort();
+        var transport = new ServerTransport();
+        Assert.Equal(Godot.Error.Ok, transport.Start(port, 8));
+        try
+        {
+            var sim = new RaidSim(Manifest(raid, player, Guid.NewGuid()), System.Text.Encoding.UTF8.GetBytes(Secret), transport);
+
+            var bad = Join(sim, port, Token(raid, player, "another-secret"));
+            Assert.Equal(Msg.Reject, bad.kind);
+            Assert.StartsWith("invalid join token", bad.text);
+
+            var good = Join(sim, port, Token(raid, player, Secret));
+            Assert.Equal(Msg.Welcome, good.kind);
+            Assert.Equal($"{player} {raid}", good.text);
+            Assert.True(sim.Players[player].Joined);
+        }
+        finally { transport.Close(); }
+    }
+
+    [Fact]
+    public void ARaidRunToItsEndReportsTheExtractedShipWithItsCargoAndTheDestroyedOneEmpty()
+    {
+        Guid raid = Guid.NewGuid(), player = Guid.NewGuid(), flown = Guid.NewGuid(), lost = Guid.NewGuid();
+        var sim = new RaidSim(Manifest(raid, player, flown, lost), System.Text.Encoding.UTF8.GetBytes(Secret), null!) { FastExtraction = true };
+        RaidResult? written = null;
+        sim.ResultReady += r => written = r;
+        var p = sim.JoinLocal(player);
+        var ship = sim.Ships[p.ShipEntity];
+        Assert.Equal(flown, ship.ShipId);
+
+        sim.DestroyShip(sim.Ships.Values.Single(s => s.ShipId == lost), null);
+        var gate = sim.World.Gates[0];
+        ship.State.Position = new System.Numerics.Vector3(gate.Pos.X, gate.Pos.Y, gate.Pos.Z);
+        ship.InvalidateXform();
+        sim.PlayerAction(p, ActionKind.StartExtract);
+        for (var i = 0; i < 60 * 30 && !sim.Ended; i++) sim.Step();
+
+        Assert.True(sim.Ended);
+        Assert.NotNull(written);
+        var kept = written!.Ships.Single(s => s.ShipId == flown);
+        Assert.Equal(ShipOutcome.Extracted, kept.Outcome);
+        Assert.Contains(kept.Cargo, c => c.ItemId == "repair_kit" && c.Count == 3);
+        var gone = written.Ships.Single(s => s.ShipId == lost);
+        Assert.Equal(ShipOutcome.Destroyed, gone.Outcome);
+        Assert.Empty(gone.Cargo);
+        Assert.Equal(PlayerOutcome.Extracted, written.Players.Single().Outcome);
+    }
+}
