@@ -25,4 +25,30 @@ public sealed record BaseDefinition
     /// <summary>Room code of the power room, or empty for none.</summary>
     public string PowerRoom { get; init; } = "";
     public IReadOnlyList<BaseTurretSpot> Turrets { get; init; } = [];
+    /// <summary>Names a raid map picks among for this base; empty keeps <see cref="Name"/>.</summary>
+    public IReadOnlyList<string> Names { get; init; } = [];
+    /// <summary>Radius of the asteroid the base is built on, metres.</summary>
+    public float RockRadius { get; init; } = 40f;
+    /// <summary>Asset of that asteroid.</summary>
+    public string Rock { get; init; } = "";
+    /// <summary>Ore rocks scattered around the base.</summary>
+    public int DepositRocks { get; init; }
+    /// <summary>Guard ships spawned around the base.</summary>
+    public int Guards { get; init; }
+    /// <summary>Props placed on the rock, in the base's own frame.</summary>
+    public IReadOnlyList<BaseProp> Props { get; init; } = [];
+}
+
+/// <summary>One prop on a base's rock: asset, base-local position, pitch and yaw in degrees,
+/// uniform scale and an optional collider radius (0 for none).</summary>
+public sealed record BaseProp
+{
+    public required string Asset { get; init; }
+    public float X { get; init; }
+    public float Y { get; init; }
+    public float Z { get; init; }
+    public float Pitch { get; init; }
+    public float Yaw { get; init; }
+    public float Scale { get; init; } = 1f;
+    public float Collider { get; init; }
 }

@@ -138,7 +138,7 @@ public static class CrewMotor
             // A stair is taken at the top by backing onto it whatever the facing. A ramp is taken
             // by walking forward while facing against it.
             if (Flat(s.LocalPos - x) < 0.25f && Mathf.Abs(s.LocalPos.Y - x.Y) < 0.5f
-                && (l.Kind == InteriorLinkKind.Stair && input.Move.Y < 0 || l.Kind == InteriorLinkKind.Ramp && input.Move.Y > 0 && toward.Dot(-fwd) > 0.5f)) { Attach(ref s, i, 1f, in l); return true; }
+                && (l.Kind == InteriorLinkKind.Ladder && input.Move.Y < 0 || l.Kind == InteriorLinkKind.Stairs && input.Move.Y > 0 && toward.Dot(-fwd) > 0.5f)) { Attach(ref s, i, 1f, in l); return true; }
         }
         return false;
     }
@@ -153,9 +153,9 @@ public static class CrewMotor
         // The 0.5 floor keeps a degenerate link from dividing by zero.
         float length = Math.Max(ShipGeometry.V(l.Entry).DistanceTo(ShipGeometry.V(l.Exit)), 0.5f);
         // A stair climbs at 1.6, or 2.24 when sprinting. A ramp moves at 3.2, or 4.48.
-        float speed = (l.Kind == InteriorLinkKind.Stair ? 1.6f : WalkSpeed) * (input.Sprint ? 1.4f : 1f);
+        float speed = (l.Kind == InteriorLinkKind.Ladder ? 1.6f : WalkSpeed) * (input.Sprint ? 1.4f : 1f);
         float dir = 1f;
-        if (l.Kind == InteriorLinkKind.Ramp)
+        if (l.Kind == InteriorLinkKind.Stairs)
         {
             var toward = new Basis(Vector3.Up, input.Yaw) * Vector3.Forward;
             // Facing downhill flips the sign, so pushing forward always moves the way the crewman

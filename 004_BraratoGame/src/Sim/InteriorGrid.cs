@@ -52,11 +52,11 @@ public sealed class InteriorGrid
             var up = tf.Basis * Vector3.Forward;
             // Facing is the horizontal direction closest to the module's forward axis. AutoAttach
             // and StepClimb read it as the ramp's way.
-            var facing = Directions.All.Where(d => d is not Direction.Up and not Direction.Down)
+            var facing = Directions.All.Where(d => d is not Direction.PosY and not Direction.NegY)
                 .MaxBy(d => ShipGeometry.V(d.ToInt3().ToVector3()).Dot(up));
             // The first cell is upper's column at lower's height.
             links.Add(new InteriorLink(new Int3(upper.X, lower.Y, upper.Z), upper,
-                InteriorLinkKind.Ramp, facing, lower,
+                InteriorLinkKind.Stairs, facing, lower,
                 ShipGeometry.N(entryLocal), ShipGeometry.N(exitLocal), 0, upper, ShipGeometry.N(tf.Origin)));
         }
         return links;
@@ -70,7 +70,7 @@ public sealed class InteriorGrid
         if (_ship == null || dir.Y < 0 || !_ship.TryGetSlotAt(cell, out var slot)) return false;
         // Rooms other than the cockpit use their decor windows; the cockpit has one
         // on every face without a neighbouring module.
-        if (_ship.Modules[slot].Definition.CrewStation != CrewStation.Cockpit) return IsRoomWindow(cell, dir);
+        if (_ship.Modules[slot].Definition.CrewStation != CrewStation.Pilot) return IsRoomWindow(cell, dir);
         return !_ship.TryGetSlotAt(cell + dir, out _);
     }
 
@@ -80,7 +80,7 @@ public sealed class InteriorGrid
     {
         if (_ship == null || dir.Y != 0 || Mathf.Abs(dir.X) + Mathf.Abs(dir.Z) != 1
             || !_ship.TryGetSlotAt(cell, out var slot)
-            || _ship.Modules[slot].Definition.CrewStation == CrewStation.Cockpit) return false;
+            || _ship.Modules[slot].Definition.CrewStation == CrewStation.Pilot) return false;
         // Computed on first use and never refreshed. This holds only because an edit builds a new
         // grid.
         _roomWindows ??= RoomDecor.WindowFaces(_ship);
@@ -110,7 +110,7 @@ public sealed class InteriorGrid
         _core = new ShipInterior(grid, alive);
         // Doors ride ShipRooms: its FaceMode decides whether two cells are joined.
         bool Door(Int3 a, Int3 b) => _core.Rooms.Face(a, Directions.FromInt3(b - a))
-            is null or FaceMode.Open or FaceMode.Doorway;
+            is null or FaceMode.Open or FaceMode.Door;
         foreach (var c in _core.WalkableCells()) Walkable.Add(c);
         foreach (var m in grid.Modules.Values)
         {
@@ -139,7 +139,7 @@ public sealed class InteriorGrid
                 // This adds a door edge only when at least one side lies outside Core's walk set,
                 // for example seat cells added above. Cells Core already joins keep Core's answer.
                 bool floor = Walkable.Contains(n) && (!_core.IsWalkable(c) || !_core.IsWalkable(n))
-                    && dir is not Direction.Up and not Direction.Down && Door(c, n);
+                    && dir is not Direction.PosY and not Direction.NegY && Door(c, n);
                 if (floor) links.Add(n);
             }
             _links[c] = links;

@@ -11,5 +11,5 @@ public readonly record struct NpcSpawn(
     string Faction,
     string Role,
     Vector3 Pos,
-    int PoiId
+    int PoiId = 0
 );

@@ -79,7 +79,7 @@ public static class ShipGeometry
         Aabb b = Bounds(bp, cat);
         // A null HullCells list is treated as empty, and only Stone cells widen the bounds.
         foreach (var c in bp.HullCells ?? [])
-            if (c.Mode == HullCellMode.Stone)
+            if (c.Mode == HullCellMode.On)
                 b = b.Merge(new Aabb(V(c.Cell) * Cell, Vector3.One * Cell));
         return b;
     }
