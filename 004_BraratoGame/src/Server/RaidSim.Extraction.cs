@@ -240,9 +240,9 @@ public sealed partial class RaidSim
             // definition still has room to aim.
             float arc = Mathf.DegToRad(Mathf.Max(w.Def.ArcDegrees, w.Turret ? 1f : 2f));
             mount.Dir = ShipGeometry.V(Gunnery.StepMount(ShipGeometry.N(mount.Dir), ShipGeometry.N(wantLocal), ShipGeometry.N(w.LocalForward), arc, w.Turret,
-                Gunnery.TraverseRate(w.Def), Gunnery.ElevationRate(w.Def), Dt, ref outOfArc));
+                Gunnery.TraverseRate(w.Def), Gunnery.ElevationRate(w.Def), Dt, out outOfArc));
             mount.OutOfArc = outOfArc;
-            var wantedOnMount = ShipGeometry.V(Gunnery.ClampToArc(ShipGeometry.N(wantLocal), ShipGeometry.N(w.LocalForward), arc, ref clamped));
+            var wantedOnMount = ShipGeometry.V(Gunnery.ClampToArc(ShipGeometry.N(wantLocal), ShipGeometry.N(w.LocalForward), arc, out clamped));
             // A gun counts as aligned within 1.5° plus half its current dispersion. With 2° of
             // dispersion, that is 2.5°.
             mount.Aligned = mount.Dir.AngleTo(wantedOnMount) <= Mathf.DegToRad(1.5f) + 0.5f * Gunnery.DispersionRad(w.Def, g.Bloom);
