@@ -27,7 +27,7 @@ public class RaidServerTests
         [new(player, "Pilot")],
         ships.Select((id, i) => new ManifestShip(id, player, "Ship " + i,
             GameData.Content.StarterBlueprints.First().Blueprint.Clone(), new Dictionary<int, float>(),
-            [new("repair_kit", 3 + i)], [], i == 0 ? [new(player, CrewStation.Pilot)] : [])).ToList(),
+            [new("repair_kit", 3 + i), new("jump_fuel_cell", 2)], [], i == 0 ? [new(player, CrewStation.Pilot)] : [])).ToList(),
         DateTimeOffset.UtcNow, 1, 0.2f);
 
     static string Token(Guid raid, Guid player, string secret) => JoinToken.Create(
@@ -86,7 +86,7 @@ public class RaidServerTests
         {
             var sim = new RaidSim(Manifest(raid, player, Guid.NewGuid()), System.Text.Encoding.UTF8.GetBytes(Secret), transport);
 
-            var bad = Join(sim, port, Token(raid, player, "another-secret"));
+            var bad = Join(sim, port, Token(raid, player, "another-secret-of-enough-length"));
             Assert.Equal(Msg.Reject, bad.kind);
             Assert.StartsWith("invalid join token", bad.text);
 
@@ -99,7 +99,7 @@ public class RaidServerTests
     }
 
     [Fact]
-    public void ARaidRunToItsEndReportsTheExtractedShipWithItsCargoAndTheDestroyedOneEmpty()
+    public void ARaidRunToItsEndReportsTheExtractedShipWithWhatItCarriedAfterTheJumpAndTheDestroyedOneEmpty()
     {
         Guid raid = Guid.NewGuid(), player = Guid.NewGuid(), flown = Guid.NewGuid(), lost = Guid.NewGuid();
         var sim = new RaidSim(Manifest(raid, player, flown, lost), System.Text.Encoding.UTF8.GetBytes(Secret), null!) { FastExtraction = true };
@@ -121,6 +121,7 @@ public class RaidServerTests
         var kept = written!.Ships.Single(s => s.ShipId == flown);
         Assert.Equal(ShipOutcome.Extracted, kept.Outcome);
         Assert.Contains(kept.Cargo, c => c.ItemId == "repair_kit" && c.Count == 3);
+        Assert.Contains(kept.Cargo, c => c.ItemId == "jump_fuel_cell" && c.Count == 1);   // the jump burned one cell
         var gone = written.Ships.Single(s => s.ShipId == lost);
         Assert.Equal(ShipOutcome.Destroyed, gone.Outcome);
         Assert.Empty(gone.Cargo);
