@@ -184,7 +184,11 @@ public static partial class HullSkin
         (Direction.PosX, new(1,0,0)), (Direction.NegX, new(-1,0,0)),
         (Direction.PosY, new(0,1,0)), (Direction.NegY, new(0,-1,0)),
         (Direction.PosZ, new(0,0,1)), (Direction.NegZ, new(0,0,-1)) };
-    private readonly partial record struct Panel(int I, int L, int J, int G, float D, byte Zone, bool Slit, int Side);
+    private readonly partial struct Panel(int I, int L, int J, int G, float D, byte Zone, bool Slit, int Side)
+    {
+        public int I { get; } = I; public int L { get; } = L; public int J { get; } = J; public int G { get; } = G;
+        public float D { get; } = D; public byte Zone { get; } = Zone; public bool Slit { get; } = Slit; public int Side { get; } = Side;
+    }
 
     /// <summary>
     /// This is the standard reflected CRC-32 table, built from polynomial 0xEDB88320.
