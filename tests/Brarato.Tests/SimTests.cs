@@ -1,0 +1,83 @@
+using Brarato.Core;
+using Brarato.Core.Content;
+using Brarato.Core.Ships;
+using Brarato.Game.Common;
+using Brarato.Game.Sim;
+using Godot;
+using Xunit;
+
+namespace Brarato.Tests;
+
+public class SimTests
+{
+    static SimTests()
+    {
+        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+        {
+            var c = Path.Combine(d.FullName, "004_BraratoGame", "content");
+            if (File.Exists(Path.Combine(c, ModuleCatalog.FileName))) { System.Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", c); break; }
+        }
+    }
+
+    /// <summary>Cockpit and a corridor block on the lower deck, a ladder shaft up to a second deck
+    /// holding another block.</summary>
+    static ShipGrid TwoDecks()
+    {
+        var bp = GameData.Content.Blueprints["starter_skiff"].Blueprint.Clone();
+        bp.Modules.Clear();
+        bp.Add("cockpit", new Int3(0, 0, 0));
+        bp.Add("hull_block", new Int3(0, 0, 1));
+        bp.Add("ladder_shaft", new Int3(0, 0, 2));
+        bp.Add("ladder_shaft", new Int3(0, 1, 2));
+        bp.Add("hull_block", new Int3(0, 1, 1));
+        return new ShipGrid(bp, GameData.Modules);
+    }
+
+    [Fact]
+    public void CrewMemberFallsToTheDeckWalksAndClimbsTheLadder()
+    {
+        var grid = new InteriorGrid(TwoDecks());
+        var start = InteriorGrid.FloorPos(new Int3(0, 0, 1)) + new Vector3(0, 1f, 0);
+        var walker = new ShipWalker(grid, start) { State = { Grounded = false } };
+
+        for (int i = 0; i < 60; i++) walker.Step(new CrewInput(), 1f / 60f);
+        Assert.True(walker.State.Grounded);
+        Assert.InRange(walker.State.LocalPos.Y, 0f, 0.05f);
+
+        // Yaw 0 faces -Z: walking forward heads into the cockpit and stops at its far wall.
+        for (int i = 0; i < 120; i++) walker.Step(new CrewInput { Move = new Vector2(0, 1) }, 1f / 60f);
+        Assert.Equal(new Int3(0, 0, 0), InteriorGrid.CellOf(walker.State.LocalPos + new Vector3(0, 0.3f, 0)));
+        Assert.True(walker.State.LocalPos.Z >= CrewMotor.Radius - 0.01f);
+
+        // Walk back to the ladder foot, latch on and climb to the upper deck.
+        var ladder = grid.Links.Single(l => l.Kind == InteriorLinkKind.Ladder);
+        walker.State.LocalPos = ShipGeometry.V(ladder.Entry);
+        Assert.True(walker.Interact());
+        Assert.True(walker.Climbing);
+        for (int i = 0; i < 200 && walker.Climbing; i++) walker.Step(new CrewInput { Move = new Vector2(0, 1) }, 1f / 60f);
+        Assert.False(walker.Climbing);
+        Assert.Equal(new Int3(0, 1, 2), InteriorGrid.CellOf(walker.State.LocalPos + new Vector3(0, 0.3f, 0)));
+    }
+
+    [Fact]
+    public void InteriorGridOfATwoDeckShipLinksItsDecksOnlyThroughTheLadder()
+    {
+        var grid = new InteriorGrid(TwoDecks());
+        Assert.True(grid.Connected(new Int3(0, 0, 2), new Int3(0, 1, 2)));
+        Assert.False(grid.Connected(new Int3(0, 0, 1), new Int3(0, 1, 1)));
+        Assert.True(grid.Connected(new Int3(0, 1, 1), new Int3(0, 1, 2)));
+        var link = Assert.Single(grid.Links);
+        Assert.Equal((new Int3(0, 0, 2), new Int3(0, 1, 2)), (link.Lower, link.Upper));
+
+        var seat = Assert.Single(grid.Seats);
+        Assert.Equal(CrewStation.Pilot, seat.Station);
+        Assert.Equal(seat, grid.SeatNear(InteriorGrid.FloorPos(new Int3(0, 0, 0))));
+        Assert.Null(grid.SeatNear(InteriorGrid.FloorPos(new Int3(0, 1, 1))));
+
+        // Cockpit and corridor block are separate rooms: a door joins them, so they connect
+        // but no open passage is listed between them.
+        Assert.Equal(FaceMode.Door, grid.Rooms!.Face(new Int3(0, 0, 0), Direction.PosZ));
+        Assert.True(grid.Connected(new Int3(0, 0, 0), new Int3(0, 0, 1)));
+        Assert.Empty(InteriorPassages.Of(grid));
+    }
+}
