@@ -12,6 +12,11 @@ public readonly record struct Passage(Int3 A, Int3 B, Godot.Vector3 Floor, Godot
 
 public static class InteriorPassages
 {
+    /// <summary>Doorway opening across the passage, metres.</summary>
+    public const float Width = 1.2f;
+    /// <summary>Doorway opening above the floor, metres.</summary>
+    public const float Height = 2.1f;
+
     /// `moduleOf` names which ship module a cell belongs to (`null` when
     /// there is none). Without rooms, a door stands where two cells belong
     /// to different modules; with rooms, where the room face is open.

@@ -16,6 +16,11 @@ public static class ShipGeometry
     /// </summary>
     public const float Cell = 2.5f;
 
+    /// <summary>
+    /// Fixed simulation step in seconds: the raid server's 60 Hz tick.
+    /// </summary>
+    public const float StepDt = 1f / 60f;
+
     public static Vector3 V(Int3 v) => new(v.X, v.Y, v.Z);
     public static Vector3I VI(Int3 v) => new(v.X, v.Y, v.Z);
     public static Int3 I3(Vector3I v) => new(v.X, v.Y, v.Z);
@@ -30,6 +35,16 @@ public static class ShipGeometry
     /// </summary>
     public static Int3 RotatedSize(ModuleDefinition def, int rotation) =>
         GridRotation.Rotate(rotation, def.Size).Abs();
+
+    /// <summary>Grid cells a placed module fills: its rotated footprint from <paramref name="position"/> up.</summary>
+    public static IEnumerable<Int3> Cells(ModuleDefinition def, Int3 position, int rotation)
+    {
+        var size = RotatedSize(def, rotation);
+        for (int x = 0; x < size.X; x++)
+            for (int y = 0; y < size.Y; y++)
+                for (int z = 0; z < size.Z; z++)
+                    yield return position + new Int3(x, y, z);
+    }
 
     /// <summary>World-space center of a placed module in ship-local coordinates.</summary>
     public static Vector3 ModuleCenter(ModuleDefinition def, Int3 position, int rotation) =>
