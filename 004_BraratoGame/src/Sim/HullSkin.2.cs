@@ -22,6 +22,8 @@ public static partial class HullSkin {
             // rises slowly at first.
             float z = zr - zetas[r] * len, u = MathF.Pow(zetas[r], FlareU), v = MathF.Pow(zetas[r], 1.7f);
             float yfloor = Mathf.Lerp(yBelt, yNose, zetas[r]);
+            // Row r narrows the section about its centre by its half-width factor.
+            float Xc(float x) => cx + (x - cx) * hwF[r];
             var ring = new List<Vector3> { new(Xc(x0), yfloor, z) };
             foreach (var p in prof) {
                 float yp = Mathf.Lerp(p.Y, yNose + 0.12f, u);
@@ -198,6 +200,18 @@ public static partial class HullSkin {
             float deckBot = y * C + 0.03f;           // 0.03 m over the deck
             // Build a run only from vertices that meet width, clearance and whole-mesh rules.
             var run = new SortedDictionary<int, (Vector3[] A, Vector3[] B)>();
+            // The body's outer wall on this side at cell row z.
+            float XOut(int z) => s > 0 ? walls[z].X1 : walls[z].X0;
+            // The strake's outer edge at zm: widening from xFront at the run's front to xRear at
+            // its back, never inside the wall xo.
+            float XOff(float zm, float xo)
+            {
+                float x = Mathf.Lerp(xFront, xRear, Mathf.Clamp((zm - z0m) / Mathf.Max(z1m - z0m, 0.01f), 0f, 1f));
+                return s > 0 ? Mathf.Max(x, xo) : Mathf.Min(x, xo);
+            }
+            // One slice of the strake at zm: wall edge to outer edge, deck to top h.
+            Vector3[] Quad(float xo, float xa, float zm, float h) =>
+                new[] { new Vector3(xo, deckBot, zm), new Vector3(xa, deckBot, zm), new Vector3(xa, h, zm), new Vector3(xo, h, zm) };
             foreach (int z in walls.Keys.Order()) {
                 float xo = XOut(z);
                 // Options are tried in order and the first whose slice validates is kept. A slice
@@ -218,6 +232,12 @@ public static partial class HullSkin {
             var rings = new List<Vector3[]>();
             var deps = new List<Int3>();
             int prev = int.MinValue;
+            // A run of two rings or more becomes one strake piece; the run then starts afresh.
+            void FlushRun()
+            {
+                if (rings.Count >= 2) { AddProc(r, "env_strake", Loft(rings, (_, _) => 0, false), deps.ToArray()); r.Fairings++; }
+                rings.Clear(); deps.Clear();
+            }
             foreach (var (z, (A, B)) in run) {
                 // A gap in z ends the current run. Because prev starts at int.MinValue, the first
                 // slice always flushes an empty run.

@@ -128,6 +128,14 @@ public static partial class HullSkin
                 float xtl = st.L[i] + dil - 0.1f, xtr = st.Rr[i] - dil + 0.1f;
                 float T0 = st.T[i], ft = st.B[i] + dil, top = ft + 0.03f;
                 float squ = sq * (T0 - top - 0.12f);
+                // A flare fits when its outer edges, at mid wall height, stay out of the support
+                // cells and the openings around this station.
+                bool dor(float f)
+                {
+                    float ym = (top + T0) / 2f; var ops = near(zk - h, zk + h);
+                    Vector3 pl = new(xtl - f, ym, zk), pr = new(xtr + f, ym, zk);
+                    return !InCell(pl, supCells, C) && !InCell(pr, supCells, C) && !InOpening(pl, ops) && !InOpening(pr, ops);
+                }
                 // Up to five tries: each refusal by dor scales squ by 0.6 and the fifth sets it to
                 // 0. For example 0.5, 0.3, 0.18, 0.108, 0.0648, 0, and the floor below then lifts
                 // it to 0.05.
@@ -152,6 +160,18 @@ public static partial class HullSkin
         }
         // At least two rings are needed to span a band of quads.
         if (rings.Count < 2) return;
+        // An end cap's box fits when none of its 3x3x3 sample points lies in a support cell or
+        // an opening.
+        bool dos(float z0, float z1, float x0, float x1, float y0, float y1)
+        {
+            var ops = near(Mathf.Min(z0, z1), Mathf.Max(z0, z1));
+            for (int a = 0; a <= 2; a++) for (int b = 0; b <= 2; b++) for (int c = 0; c <= 2; c++)
+            {
+                var q = new Vector3(Mathf.Lerp(x0, x1, a / 2f), Mathf.Lerp(y0, y1, b / 2f), Mathf.Lerp(z0, z1, c / 2f));
+                if (InCell(q, supCells, C) || InOpening(q, ops)) return false;
+            }
+            return true;
+        }
         // Prow cap: the deepest fore wall (full, half or quarter depth) that fits ahead of ring 0.
         {
             var g = rings[0];
@@ -220,10 +240,12 @@ public static partial class HullSkin
             }
         }
         float tkx = full && !nacelle ? TopKx : 1f, tky = full && !nacelle ? TopKy : 1f;
+        (float, float) dot((float, float, float, float, float, float) g) => (tkx, tky);
         // Only full non-nacelle tiers use facL; every other tier rebuilds its factors from the
         // final rings. This is why the nacelle prow cap does not touch facL.
         var fac = full && !nacelle ? facL : rings.Select(dot).ToList();
         var segs = SideSegments(rings, h, 2, fac);
+        Vector3[] dou((float, float, float, float, float, float) g, int k) => Octagon(g.Item1, g.Item2, g.Item3, g.Item4, g.Item5, g.Item6, segs, fac[k].Item1, fac[k].Item2);
         var vc = rings.Select(dou).ToArray();
         // Quads take the same column j from rings k and k+1, so every ring must have at least cols
         // columns.

@@ -84,7 +84,7 @@ public static partial class HullSkin
 				{
 					var fin = BuildFin(
 						fX, wy + wingDown + 0.12f, fLead + (fTail - fLead) * ShellGap, fTail,
-						Mathf.Clamp(0.4f * C, 0.8f, 1.4f) * hFrac, s, tailHalf: 28f, topRake: 0.1f);
+						Mathf.Clamp(0.4f * C, 0.8f, 1.4f) * hFrac, s, tiltDeg: 28f, th: 0.1f);
 					string whyFin = Validate(fin, ctx);
 					r.EnvNotes.Add($"shell sponson fin {s} h {hFrac:0.0}: {whyFin ?? "ok"}");
 					if (whyFin is null)
@@ -117,7 +117,7 @@ public static partial class HullSkin
 			// Each side measures its fraction of the edge inward from its own border.
 			float wx = s > 0 ? taps.bot[opN] - relSpan * fEdge : taps.top[opN] + relSpan * fEdge;
 			var fin = BuildFin(wx, taps.y1[opN] - 0.12f, finZ - fH * relH, finZ, fNoseW * relH, s,
-				tailHalf: 22f, topRake: 0.13f);
+				tiltDeg: 22f, th: 0.13f);
 			string why = Validate(fin, ctx);
 			r.EnvNotes.Add($"shell fin {s} x {wx:0.0} h {fNoseW * relH:0.0}: {why ?? "ok"}");
 			if (why is not null) continue;
@@ -297,7 +297,7 @@ public static partial class HullSkin
 		foreach (var line in edges.GroupBy(t =>
 		{
 			Basis bs = t.p.Xform.Basis;
-			int axis = Axis(bs.X);
+			int axis = AxisIndex(bs.X);
 			Vector3 o = t.p.Xform.Origin;
 			return (axis, I(bs.Y), I(bs.Z),
 				Mathf.RoundToInt(o[(axis + 1) % 3] * 10f), Mathf.RoundToInt(o[(axis + 2) % 3] * 10f));

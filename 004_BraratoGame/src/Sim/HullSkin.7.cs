@@ -504,7 +504,7 @@ public static partial class HullSkin
 
 		foreach (var m in mods)
 		{
-			if (m.Rule.OpenFaces.GetValueOrDefault(Direction.Top) == "turret_ring")
+			if (m.Rule.OpenFaces.GetValueOrDefault(Direction.PosY) == "turret_ring")
 			{
 				Vector3 tv = (m.R * V(0f, 1f, 0f)).Normalized();
 				var down = I(-tv);
@@ -533,7 +533,7 @@ public static partial class HullSkin
 				}
 			}
 
-			if (m.Rule.OpenFaces.GetValueOrDefault(Direction.Bottom) == "window")
+			if (m.Rule.OpenFaces.GetValueOrDefault(Direction.NegY) == "window")
 			{
 				// The cowl width is capped at 2 cells.
 				int w = Mathf.RoundToInt((m.Hi - m.Lo).X);

@@ -117,10 +117,10 @@ public static partial class HullSkin
         public required Dictionary<Int3, HullSkin.Mod> Occ;
         public required float C;
         public readonly HashSet<Int3> Hard = new(); // cells no panel may occupy
-        public readonly List<(Vector3 O, Vector3 A, float Reach, float Half, HashSet<Int3> Own)> Cones = new(); // origin, axis, reach, half-angle, own cells
-        public readonly List<(Vector3 O, Vector3 A, Vector3 axis, float Near, float Far, float Z)> Sights = new(); // origin, along, across, near, far, height
+        public readonly List<(Vector3 C, Vector3 A, float R, float Half, HashSet<Int3> Own)> Cones = new(); // origin, axis, reach, half-angle, own cells
+        public readonly List<(Vector3 P, Vector3 A, Vector3 axis, float LatLo, float LatHi, float Sill)> Sights = new(); // origin, along, across, near, far, height
         public (float, float, float, float, float)? Prow;
-        public List<(Vector3 O, Vector3 A, float Reach, float Half, HashSet<Int3> Own)> Active;
+        public List<(Vector3 C, Vector3 A, float R, float Half, HashSet<Int3> Own)> Active;
         public static Int3 CellOf(Vector3 p, float c) => new(Mathf.FloorToInt(p.X / c), Mathf.FloorToInt(p.Y / c), Mathf.FloorToInt(p.Z / c));
 
         // Distance from p to the nearest face of the cell.
@@ -186,8 +186,8 @@ public static partial class HullSkin
         (Direction.PosZ, new(0,0,1)), (Direction.NegZ, new(0,0,-1)) };
     private readonly partial struct Panel(int I, int L, int J, int G, float D, byte Zone, bool Slit, int Side)
     {
-        public int I { get; } = I; public int L { get; } = L; public int J { get; } = J; public int G { get; } = G;
-        public float D { get; } = D; public byte Zone { get; } = Zone; public bool Slit { get; } = Slit; public int Side { get; } = Side;
+        public int I { get; init; } = I; public int L { get; init; } = L; public int J { get; init; } = J; public int G { get; init; } = G;
+        public float D { get; init; } = D; public byte Zone { get; init; } = Zone; public bool Slit { get; init; } = Slit; public int Side { get; init; } = Side;
     }
 
     /// <summary>

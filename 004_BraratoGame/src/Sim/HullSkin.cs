@@ -40,6 +40,14 @@ public static partial class HullSkin
         if (rest) r.Pieces.RemoveAll(p => p.Kind is "prow" or "cheek" or "prow_tip");
     }
 
+    /// <summary>Belt strakes along the body's lowest deck, running on from the prow when one was built.</summary>
+    private static void Strakes(Result r, EnvCtx ctx, List<Int3> body, float scale)
+    {
+        int y = body.Min(c => c.Y);
+        float ys = ctx.Prow is { } prow ? prow.Item4 : y * ctx.C + 0.38f * ctx.C;
+        StrakeLevel(r, ctx, body, scale, y, ys, ctx.Prow != null);
+    }
+
     private static EnvCtx BuildEnvCtx(Result r, List<Mod> mods, Dictionary<Int3, Mod> occ, float C)
     {
         var ctx = new EnvCtx { Occ = occ, C = C };

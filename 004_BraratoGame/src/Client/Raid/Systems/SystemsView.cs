@@ -8,6 +8,7 @@ using static Brarato.Game.Client.Raid.Presentation;
 using Brarato.Game.Common;
 using Brarato.Game.Common.Net;
 using Brarato.Game.Sim;
+using Asteroid = Brarato.Game.Sim.Asteroid;
 using Godot;
 
 namespace Brarato.Game.Client.Raid.Systems;
