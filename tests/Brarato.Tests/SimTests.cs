@@ -80,4 +80,18 @@ public class SimTests
         Assert.True(grid.Connected(new Int3(0, 0, 0), new Int3(0, 0, 1)));
         Assert.Empty(InteriorPassages.Of(grid));
     }
+
+    [Fact]
+    public void HullKitFileParsesWithItsRulesAndFacePool()
+    {
+        var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;
+        var kit = HullKit.Parse(File.ReadAllText(Path.Combine(game, HullKit.DefaultPath["res://".Length..])));
+        Assert.Equal("exhaust", kit.Rule("engine").OpenFaces[Direction.PosZ]);
+        Assert.Same(HullModuleRule.Default, kit.Rule("reactor"));
+        Assert.Equal("window", kit.ByName[HullKit.WindowPiece].Kind);
+        Assert.DoesNotContain(kit.Faces, f => f.Name == HullKit.WindowPiece);
+        Assert.Contains(kit.Faces, f => f.Accepts("top", []));
+        Assert.Contains(kit.Faces, f => f.Accepts("side", kit.ModuleTags["reactor"]) && f.RequiresTagsAny.Length > 0);
+        Assert.DoesNotContain(kit.Faces, f => f.Accepts("side", []) && f.RequiresTagsAny.Length > 0);
+    }
 }
