@@ -158,7 +158,7 @@ public sealed class ChemistryArea : BenchArea
         Screen.Say("Click the vessel it goes in first, or drag it there.");
     }
 
-    public override IReadOnlyList<(string Label, System.Action Run)> CarryChoices(string item)
+    public override IReadOnlyList<(string Label, System.Action Act)> CarryChoices(string item)
     {
         if (!Client.Items.Contains(item) || Bench is not { } bench)
         {

@@ -43,9 +43,9 @@ public partial class ChunkRenderer : Node3D
     /// Only bodies within 40 units of the feet are kept, measured across X and Z alone, so height
     /// never excludes one. The separation is kept with each body.
     /// </summary>
-    private void AddBody(System.Numerics.Vector3 at, float radius, ref Look a)
+    private void AddBody(System.Numerics.Vector3 at, float radius, Vector3 feet)
     {
-        float sep = new Vector2(at.X - a.feet.X, at.Z - a.feet.Z).Length();
+        float sep = new Vector2(at.X - feet.X, at.Z - feet.Z).Length();
         if (sep < 40f)
         {
             _bodies.Add((sep, new Vector4(at.X, at.Y, at.Z, radius)));

@@ -33,7 +33,7 @@ internal static class EdgeForms
     private static readonly List<(WeakReference<Shader> Shader, Func<CutoutEdges, string> Code)> Kept = [];
 
     /// <summary>The form the running shaders were told.</summary>
-    public static CutoutEdges Form { get; private set; } = EdgeSmoothing.Cutouts(EdgeSmoothingLevel.Ultra);
+    public static CutoutEdges Form { get; private set; } = EdgeSmoothing.Cutouts(EdgeSmoothingLevel.Temporal);
 
     /// <summary>Whether seams in a mesh may be smoothed over frames: only on the Forward+ renderer.</summary>
     public static bool CanSmoothOverFrames => RenderingServer.GetCurrentRenderingMethod() == "forward_plus";

@@ -368,7 +368,7 @@ public sealed class FurnaceArea : BenchArea
     }
 
     /// <summary>The furnace's own choices: the flue's water when it's joined, pouring for a mould, the fire's materials otherwise.</summary>
-    public override IReadOnlyList<(string Label, Action Apply)> CarryChoices(string item)
+    public override IReadOnlyList<(string Label, Action Act)> CarryChoices(string item)
     {
         if (item == "water" && _state?.Flue is { Joined: true }) return _flue.CarryChoices(item);
         if (IsMould(item))

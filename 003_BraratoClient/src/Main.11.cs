@@ -19,11 +19,6 @@ public partial class Main : Node3D
     /// <summary>The word for the level being demonstrated this round.</summary>
     string _qualityWord = "";
 
-    /// <summary>One round's frame: which column it was, the split of the frame,
-    /// and what the renderer said that round spent - the same numbers the
-    /// counter readout draws, read between rounds rather than while they fall.</summary>
-    readonly List<(int mix, double gpu, double cpu, double game, FrameCosts costs)> _mixesMeasured = new();
-    FrameCosts _costs = new();
 
     /// <summary>
     /// Names of the uniforms declared in shader source, read by letting Godot parse the code rather
@@ -38,6 +33,9 @@ public partial class Main : Node3D
         // Godot lists them. An entry without a "name" key would throw here rather than be skipped.
         return raw.Select(u => (string)u.AsGodotDictionary()["name"]).ToList();
     }
+
+    /// <summary>The uniforms a shader's code declares (see ShaderUniformNames).</summary>
+    static List<string> Uniforms(string code) => ShaderUniformNames(code);
 
     /// <summary>The level one round of the measured ladders asks for: the
     /// column's own digit where the ladder has one, and the default where a
@@ -57,56 +55,5 @@ public partial class Main : Node3D
         bool engaged = false, bool raised = false) =>
         new(default, kind, item, 0, radiusCm, widthCm, false, "", "", 0, 2, 0, 0, 0, engaged, raised, null, 0);
 
-    private sealed partial record Settings(
-        string Host, int Port, string Name, string Password, bool JoinAtOnce,
-        string ScreenshotPath, float? FlyMeters, float? YawDegrees,
-        float PitchDegrees, int Dig, int Place, double RunSeconds,
-        string Demo, double HoldSeconds, TerrainShape? Terrain,
-        bool? FineTextures, double MineWalkSeconds,
-        double SnapSeconds,
-        string Bench,
-        double PushSeconds,
-        string Shape, bool Draw,
-        double FrameSeconds, double ProfileSeconds, bool Uncapped,
-        string Section,
-        string Creature, int Steps, int Metres,
-        Vector2I? ShotSize,
-        GraphicsLevel? BouncedLight,
-        bool HideHud,
-        GraphicsLevel? Clouds,
-        float? UiScale,
-        float TurnDegrees,
-        GraphicsLevel? SecondSunLight,
-        double? SecondSunDay,
-        GraphicsLevel? LightShafts,
-        bool Wheels,
-        GraphicsLevel? TextureDetail, GraphicsLevel? DetailSwitch,
-        GraphicsLevel? TextureVariety, GraphicsLevel? VarietySwitch,
-        GraphicsLevel? SurfaceShine, GraphicsLevel? ShineSwitch,
-        GraphicsLevel? Water, GraphicsLevel? WaterSwitch,
-        IReadOnlyList<GraphicsLevel[]> MeasureLevels,
-        int MeasureRounds,
-        int? Anisotropy,
-        string Face,
-        float FacePitchDegrees,
-        float GalaxyTint,
-        GraphicsLevel? Moonlight,
-        GraphicsLevel? MoonlightSwitch,
-        double? MoonDay,
-        GraphicsLevel? Shadows,
-        GraphicsLevel? GroundCover,
-        bool CoverTint,
-        GraphicsLevel? Trees,
-        string? Figures,
-        string? Held,
-        float? Fov,
-        double? Swing,
-        float? Eye,
-        string? Worn,
-        string? Tonemap,
-        float? TonemapExposure, float? TonemapWhite, float? TonemapContrast, float Lift,
-        float? Saturation,
-        float? SkyLight,
-        float? SunSpecular);
 
 }

@@ -11,92 +11,26 @@ namespace Brarato.Client;
 public partial class Main : Node3D
 {
     /// <summary>The client knows only what it is <i>handed</i>: switches already read from the command line, in order.</summary>
-    private sealed record Settings(
-        float? FlyMeters,
-        float? YawDegrees,
-        float PitchDegrees,
-        int Dig,
-        int Place,
-        double RunSeconds,
-        string Demo,
-        double HoldSeconds,
-        TerrainShape? Terrain,
-        bool? FineTextures,
-        double MineWalkSeconds,
-        double SnapSeconds,
-        string Bench,
-        double PushSeconds,
-        string Shape,
-        bool Draw,
-        double FrameSeconds,
-        double ProfileSeconds,
-        bool Uncapped,
-        string Section,
-        string Creature,
-        int Steps,
-        int Metres,
-        Vector2I? ShotSize,
-        GraphicsLevel? BouncedLight,
-        bool HideHud,
-        GraphicsLevel? Clouds,
-        float? UiScale,
-        float TurnDegrees,
-        GraphicsLevel? SecondSunLight,
-        double? SecondSunDay,
-        GraphicsLevel? LightShafts,
-        bool Wheels,
-        GraphicsLevel? TextureDetail,
-        GraphicsLevel? DetailSwitch,
-        GraphicsLevel? TextureVariety,
-        GraphicsLevel? VarietySwitch,
-        GraphicsLevel? SurfaceShine,
-        GraphicsLevel? ShineSwitch,
-        GraphicsLevel? Water,
-        GraphicsLevel? WaterSwitch,
-        IReadOnlyList<GraphicsLevel[]> MeasureLevels,
-        int MeasureRounds,
-        int? Anisotropy,
-        string Face,
-        float FacePitchDegrees,
-        float GalaxyTint,
-        GraphicsLevel? Moonlight,
-        GraphicsLevel? MoonlightSwitch,
-        double? MoonDay,
-        GraphicsLevel? Shadows,
-        GraphicsLevel? GroundCover,
-        bool CoverTint,
-        GraphicsLevel? Trees,
-        string Figures,
-        string Held,
-        float? Fov,
-        double? Swing,
-        float? Eye,
-        string Worn,
-        string Tonemap,
-        float? TonemapExposure,
-        float? TonemapWhite,
-        float? TonemapContrast,
-        float Lift,
-        float? Saturation,
-        float? SkyLight,
-        float? SunSpecular,
-        IReadOnlyList<IReadOnlyCollection<string>> MeasureParts,
-        IReadOnlyList<GraphicsQuality?> MeasureQualities,
-        GraphicsQuality? Quality,
-        EdgeSmoothingLevel? EdgeSmoothing,
-        TemporalWay? TemporalWay,
-        int? TemporalSamples,
-        bool QuickFxaa,
-        string Still,
-        int BurstFrames,
-        EdgeSmoothingLevel? BurstThen,
-        float? Pace,
-        bool CheckFrameTime,
-        bool TryHairShading,
-        bool? AmbientOcclusion,
-        bool? Glow,
-        float? RenderScale,
-        int? DrawMetres,
-        GraphicsLevel? FarLand,
-        float? Away);
+    private sealed partial record Settings
+    {
+        public IReadOnlyList<IReadOnlyCollection<string>> MeasureParts { get; init; } = [];
+        public IReadOnlyList<GraphicsQuality?> MeasureQualities { get; init; } = [];
+        public GraphicsQuality? Quality { get; init; }
+        public EdgeSmoothingLevel? EdgeSmoothing { get; init; }
+        public TemporalWay? TemporalWay { get; init; }
+        public int? TemporalSamples { get; init; }
+        public bool QuickFxaa { get; init; }
+        public string Still { get; init; } = "";
+        public int BurstFrames { get; init; }
+        public EdgeSmoothingLevel? BurstThen { get; init; }
+        public float? Pace { get; init; }
+        public bool CheckFrameTime { get; init; }
+        public bool TryHairShading { get; init; }
+        public bool? AmbientOcclusion { get; init; }
+        public bool? Glow { get; init; }
+        public float? RenderScale { get; init; }
+        public int? DrawMetres { get; init; }
+        public GraphicsLevel? FarLand { get; init; }
+        public float? Away { get; init; }
+    }
 }

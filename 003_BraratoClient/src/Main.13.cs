@@ -122,7 +122,7 @@ public partial class Main : Node3D
             double? moonDay = Number("moon-day") is float moonDayFor ? moonDayFor : null;
             // Unlike LevelsFor, "on" here means Graphics2, and a value Parse rejects becomes the
             // default level rather than null. So any --shadows value still sets shadows.
-            GraphicsLevel? shadowsLevel = !values.TryGetValue("shadows", out string shadowsLevels) ? null : shadowsLevels.Equals("on", StringComparison.OrdinalIgnoreCase) ? GraphicsLevel.Graphics2 : GraphicsLevels.Parse(shadowsLevels) ?? default;
+            GraphicsLevel? shadowsLevel = !values.TryGetValue("shadows", out string shadowsLevels) ? null : shadowsLevels.Equals("on", StringComparison.OrdinalIgnoreCase) ? GraphicsLevel.Medium : GraphicsLevels.Parse(shadowsLevels) ?? default;
             GraphicsLevel? cover = LevelsFor("cover");
             // Tint stays on unless the value is "off", ignoring case; an absent key also leaves it
             // on.
@@ -193,8 +193,8 @@ public partial class Main : Node3D
             // text gives null, the same as an absent key, so callers fall back to their defaults.
             float? Number(string key) => values.TryGetValue(key, out string value)
                 && float.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, out float parsed) ? parsed : null;
-            GraphicsLevel? LevelsFor(string flag) => !values.TryGetValue(flag, out string setting) ? null : setting.Equals("on", StringComparison.OrdinalIgnoreCase) ? GraphicsLevel.FirstRaised.CanonicalFor(flag) : GraphicsLevels.Parse(setting);
-            EdgeSmoothingLevel? Edge() => !values.TryGetValue(Brarato.Core.Display.EdgeSmoothing.Flag, out string setting) ? null : setting.Equals("on", StringComparison.OrdinalIgnoreCase) ? EdgeSmoothingLevel.FirstRaised : Brarato.Core.Display.EdgeSmoothing.Parse(setting);
+            GraphicsLevel? LevelsFor(string flag) => !values.TryGetValue(flag, out string setting) ? null : setting.Equals("on", StringComparison.OrdinalIgnoreCase) ? GraphicsLevel.Low : GraphicsLevels.Parse(setting);
+            EdgeSmoothingLevel? Edge() => !values.TryGetValue("edges", out string setting) ? null : setting.Equals("on", StringComparison.OrdinalIgnoreCase) ? EdgeSmoothingLevel.Quick : Brarato.Core.Display.EdgeSmoothing.Parse(setting);
             // Any value other than "on" is false, and an absent key is null.
             bool? Toggle(string flag) => values.TryGetValue(flag, out string setting) ? setting.Equals("on", StringComparison.OrdinalIgnoreCase) : null;
             Vector2I? ShotSize()
@@ -205,10 +205,10 @@ public partial class Main : Node3D
                 // or a size of zero or less gives null.
                 return parts.Length == 2 && int.TryParse(parts[0], System.Globalization.CultureInfo.InvariantCulture, out int width) && int.TryParse(parts[1], System.Globalization.CultureInfo.InvariantCulture, out int height) && width > 0 && height > 0 ? new(width, height) : null;
             }
-            // Entries are split on ':'. A level that parses expands through StandTogether, and one
+            // Entries are split on ':'. A level that parses stands for all eleven switches, and one
             // that does not becomes a single None, so positions stay aligned. For example, "x:y"
             // always gives two arrays.
-            List<GraphicsLevel[]> LevelLists() => values.TryGetValue("measure-levels", out string list) ? [.. list.Split(':', StringSplitOptions.TrimEntries).Select(level => GraphicsLevels.Parse(level) is GraphicsLevel chosen ? GraphicsLevels.StandTogether(chosen) : [GraphicsLevel.None])] : [];
+            List<GraphicsLevel[]> LevelLists() => values.TryGetValue("measure-levels", out string list) ? [.. list.Split(':', StringSplitOptions.TrimEntries).Select(level => GraphicsLevels.Parse(level) is GraphicsLevel chosen ? Enumerable.Repeat(chosen, 11).ToArray() : [GraphicsLevel.Off])] : [];
         }
     }
 }

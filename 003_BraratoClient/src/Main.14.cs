@@ -14,7 +14,6 @@ using Brarato.Core.World;
 using Brarato.Core.World.Meshing;
 using Brarato.Net;
 using Godot;
-using GeologicalFormationType = Brarato.Core.World.Generation.Morphology.GeologicalFormationType;
 
 namespace Brarato.Client;
 
@@ -90,7 +89,7 @@ public partial class Main : Node3D
         {
             if (!a.values.TryGetValue("edges", out var v))
                 return null;
-            var level = EdgeSmoothing.Parse(v);
+            var level = Brarato.Core.Display.EdgeSmoothing.Parse(v);
             if (level == null)
                 GD.PrintErr("--edges=" + v + ": not a level (off, quick, 2x, 4x or temporal); "
                     + "the settings' is used.");

@@ -14,68 +14,6 @@ namespace Brarato.Client;
 /// </summary>
 public partial class Main : Node3D
 {
-	private GameClient _client = null!;
-	private ChunkRenderer _renderer = null!;
-	private FarLandView _farLand = null!;
-	private MarketLandmark _market = null!;
-	private PlayerController _player = null!;
-	private Settings _settings = null!;
-	private SkyView _sky = null!;
-	private JoinScreen _join = null!;
-
-	/// <summary>Whether this process has left a server before.</summary>
-	static bool _leftBefore;
-
-	private double _elapsed;
-	private double _quietFor;
-	private int _lastChunkCount;
-	private double? _loadedAfter;
-	private double _readyAfter;
-	private bool _ranScript;
-
-	private int _framesMeasured;
-	private double _timeMeasured;
-	private double _worstFrame;
-	private FrameProfile? _profile;
-	private double _pollMs;
-	private double _profileUntil;
-	private double _sinceRunFrame;
-	private int _runFrames;
-	private TemporalWay? _temporalWay;
-	private int? _temporalSamples;
-	private bool _quickFxaa;
-
-	/// <summary>The moment the script started drawing, for the shortest filmed tour.</summary>
-	private double _scriptStartedAt;
-
-	/// <summary>The filmed lineup of creatures, shown once.</summary>
-	private bool _lineupShown;
-
-	/// <summary>Which mix of the measured column is on screen, and what the measured frames said.</summary>
-	private int _measuredMix;
-
-	private double _gpuMsMeasured;
-	private double _cpuMsMeasured;
-
-	/// <summary>Whether the Join button has been pressed for it, so it happens once.</summary>
-	private bool _pressedJoin;
-
-	private bool _awaitingFall;
-	private bool _awaitingCast;
-	private bool _awaitingReading;
-	private bool _awaitingBend;
-	private bool _awaitingCopy;
-	private bool _awaitingSmithy;
-	private bool _awaitingPan;
-	private bool _awaitingWash;
-	private bool _awaitingFlue;
-	private bool _awaitingChemistry;
-	private bool _awaitingHaze;
-	private bool _awaitingSapling;
-	private CreatureViews _creatureViews = null!;
-	private HaulingDemos _haulingDemo = null!;
-	private PieceDemos _pieceDemo = null!;
-
 	/// <summary>Every mix measured in the column, and what it cost on screen — the comparison made at the end.</summary>
 	private readonly List<(int Mix, double FramesPerSecond, double GpuMs, double CpuMs, FrameCosts Costs)> _mixesMeasured = [];
 	private FrameCosts _costs = new();
@@ -251,14 +189,14 @@ public partial class Main : Node3D
 			if (_settings.DetailSwitch is { } switched)
 			{
 				GD.Print(
-					$"Demo: Texture detail changed to {GraphicsLevels.Word(switched)}.");
+					$"Demo: Texture detail changed to {GraphicsLevels.Word(switched, false)}.");
 				_renderer.SetDetail(switched);
 			}
 
 			if (_settings.VarietySwitch is { } variety)
 			{
 				GD.Print(
-					$"Demo: Texture variety changed to {GraphicsLevels.Word(variety)}.");
+					$"Demo: Texture variety changed to {GraphicsLevels.Word(variety, false)}.");
 				_renderer.SetVariety(variety);
 				_farLand.SetVariety(variety);
 			}
@@ -266,7 +204,7 @@ public partial class Main : Node3D
 			if (_settings.ShineSwitch is { } shine)
 			{
 				GD.Print(
-					$"Demo: Surface shine changed to {GraphicsLevels.Word(shine)}.");
+					$"Demo: Surface shine changed to {GraphicsLevels.Word(shine, false)}.");
 				_renderer.SetShine(shine);
 				_sky.SetShine(shine);
 			}
@@ -274,7 +212,7 @@ public partial class Main : Node3D
 			if (_settings.WaterSwitch is { } water)
 			{
 				GD.Print(
-					$"Demo: Water changed to {GraphicsLevels.Word(water)}.");
+					$"Demo: Water changed to {GraphicsLevels.Word(water, false)}.");
 				_renderer.SetWater(water);
 				_farLand.SetWater(water);
 				_sky.SetWater(water);
@@ -283,7 +221,7 @@ public partial class Main : Node3D
 			if (_settings.MoonlightSwitch is { } moon)
 			{
 				GD.Print(
-					$"Demo: Moonlight changed to {GraphicsLevels.Word(moon)}.");
+					$"Demo: Moonlight changed to {GraphicsLevels.Word(moon, false)}.");
 				_sky.SetMoonlight(moon);
 			}
 
@@ -424,15 +362,15 @@ public partial class Main : Node3D
 	private bool MeasureNextMix()
 	{
 		static string MixWords(GraphicsLevel[] levels) =>
-			$"detail {GraphicsLevels.Word(levels[0])}, variety {GraphicsLevels.Word(levels[1])}, " +
-			$"shine {GraphicsLevels.Word(levels[2])}, water {GraphicsLevels.Word(levels[3])}"
-			+ (levels.Length > 4 ? $", moonlight {GraphicsLevels.Word(levels[4])}" : "")
-			+ (levels.Length > 5 ? $", light shafts {GraphicsLevels.Word(levels[5])}" : "")
-			+ (levels.Length > 6 ? $", bounced light {GraphicsLevels.Word(levels[6])}" : "")
+			$"detail {GraphicsLevels.Word(levels[0], false)}, variety {GraphicsLevels.Word(levels[1], false)}, " +
+			$"shine {GraphicsLevels.Word(levels[2], false)}, water {GraphicsLevels.Word(levels[3], false)}"
+			+ (levels.Length > 4 ? $", moonlight {GraphicsLevels.Word(levels[4], false)}" : "")
+			+ (levels.Length > 5 ? $", light shafts {GraphicsLevels.Word(levels[5], false)}" : "")
+			+ (levels.Length > 6 ? $", bounced light {GraphicsLevels.Word(levels[6], false)}" : "")
 			+ (levels.Length > 7 ? $", clouds {GraphicsLevels.Word(levels[7], cloud: true)}" : "")
-			+ (levels.Length > 8 ? $", second sun's light {GraphicsLevels.Word(levels[8])}" : "")
-			+ (levels.Length > 9 ? $", ground cover {GraphicsLevels.Word(levels[9])}" : "")
-			+ (levels.Length > 10 ? $", trees {GraphicsLevels.Word(levels[10])}" : "");
+			+ (levels.Length > 8 ? $", second sun's light {GraphicsLevels.Word(levels[8], false)}" : "")
+			+ (levels.Length > 9 ? $", ground cover {GraphicsLevels.Word(levels[9], false)}" : "")
+			+ (levels.Length > 10 ? $", trees {GraphicsLevels.Word(levels[10], false)}" : "");
 
 		var mixes = _settings.MeasureLevels;
 		string MixName(int index) => (_settings.MeasureQualities[index] is { } q ? $"q{(int)q}"

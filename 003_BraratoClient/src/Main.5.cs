@@ -50,38 +50,38 @@ public partial class Main : Node3D
         (Brarato.Net.MechanismPartMessage Part, float Ahead, float Right, float Up)[] rows = set switch
         {
             2 => [ // water wheels at three sizes
-                (Part(Brarato.Core.Mechanisms.PartKind.WaterWheel, "water_wheel_2m", 100f, 50f, false, false), 9f, 2.4f, 1f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WaterWheel, "water_wheel_3m", 150f, 50f, false, false), 10f, -0.4f, 1.5f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WaterWheel, "water_wheel_4m", 200f, 50f, false, false), 11f, -3.8f, 2f)],
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WaterWheel, "water_wheel_2m", 100f, 50f, false, false), 9f, 2.4f, 1f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WaterWheel, "water_wheel_3m", 150f, 50f, false, false), 10f, -0.4f, 1.5f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WaterWheel, "water_wheel_4m", 200f, 50f, false, false), 11f, -3.8f, 2f)],
             0 or 4 or 5 or 9 => [],
             3 => [
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(150, 20, true), 75f, 20f, false, false),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(150, 20, true), 75f, 20f, false, false),
                     5f, -2.5f, 0.75f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Drum, "drum_1_5m", 75f, 50f, false, false),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Drum, "drum_1_5m", 75f, 50f, false, false),
                     7f, 0.5f, 0.75f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Drum, "drum_3m", 150f, 50f, false, false),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Drum, "drum_3m", 150f, 50f, false, false),
                     12f, -1.5f, 1.5f)
             ],
             12 => [
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, "wheel_wood", 25f, 5.1f, false, false), 3f, -1.45f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(35, 5.1, true), 17.5f, 5.1f, false, false), 3f, -0.9f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(20, 20, true), 10f, 20f, false, false), 3f, -0.4f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, WoodWheelKey(50, 5.1, "rudane"), 25f, 5.1f, false, false), 3f, 0.15f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, WoodWheelKey(30, 5.1, "hald"), 15f, 5.1f, false, false), 3f, 0.7f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, Brarato.Core.Mechanisms.MechanismParts.WheelKey(_client.Items, 50, 5.1, "banded_wood") ?? "wheel_banded_wood", 25f, 5.1f, false, false), 3f, 1.25f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, "wheel_wood", 25f, 5.1f, false, false), 3f, -1.45f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(35, 5.1, true), 17.5f, 5.1f, false, false), 3f, -0.9f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(20, 20, true), 10f, 20f, false, false), 3f, -0.4f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, WoodWheelKey(50, 5.1, "rudane"), 25f, 5.1f, false, false), 3f, 0.15f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, WoodWheelKey(30, 5.1, "hald"), 15f, 5.1f, false, false), 3f, 0.7f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, WoodWheelKey(50, 5.1, "banded_wood"), 25f, 5.1f, false, false), 3f, 1.25f, 0f),
             ],
             _ => [
-                (Part(Brarato.Core.Mechanisms.PartKind.Crank, "crank", 0f, 0f, false, false), 3f, -4.9f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Pawl, "pawl", 0f, 0f, false, false), 3f, -3.8f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Pawl, "pawl", 0f, 0f, false, true), 3f, -2.7f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Clutch, "clutch", 20f, 50f, true, false), 3f, -1.6f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Clutch, "clutch", 20f, 50f, false, false), 3f, -0.5f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Hopper, "hopper", 0f, 0f, false, false), 3f, 0.6f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WeightBox, "weight_box", 0f, 0f, false, false), 3f, 1.7f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, "wheel_wood", 25f, 5.1f, false, false), 5f, -3.5f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(30, 50, false), 15f, 50f, false, false),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Crank, "crank", 0f, 0f, false, false), 3f, -4.9f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Pawl, "pawl", 0f, 0f, false, false), 3f, -3.8f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Pawl, "pawl", 0f, 0f, false, true), 3f, -2.7f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Clutch, "clutch", 20f, 50f, true, false), 3f, -1.6f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Clutch, "clutch", 20f, 50f, false, false), 3f, -0.5f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Hopper, "hopper", 0f, 0f, false, false), 3f, 0.6f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WeightBox, "weight_box", 0f, 0f, false, false), 3f, 1.7f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, "wheel_wood", 25f, 5.1f, false, false), 5f, -3.5f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(30, 50, false), 15f, 50f, false, false),
                     5f, -1.5f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Drum, "drum", 20f, 50f, false, false), 5f, 0.5f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Drum, "drum", 20f, 50f, false, false), 5f, 0.5f, 0f),
             ],
         };
         var built = new List<Node3D>();
@@ -383,4 +383,53 @@ public partial class Main : Node3D
         GD.Print(FormattableString.Invariant(
             $"Demo: laid in {rows.Count} rows: {string.Join("; ", report)}; the view {_player.FovOverride:0.0} deg high, {distance:0.00} m off."));
     }
+
+    /// <summary>The key of a wheel of the wheel outline, so many centimetres across and wide, in wood
+    /// (banded with iron where asked).</summary>
+    private string WheelKey(double acrossCm, double widthCm, bool banded) =>
+        WoodWheelKey(acrossCm, widthCm, banded ? "banded_wood" : "wood");
+
+    /// <summary>The key of a wheel of the wheel outline in the named wood; without the outline, the plain
+    /// wheel of that wood.</summary>
+    private string WoodWheelKey(double acrossCm, double widthCm, string wood) =>
+        _client.Items.ShapeByKey("wheel") is { } shape
+            ? Brarato.Core.Items.ItemRegistry.PartKey(Brarato.Core.Items.OutlinePattern.Wheel(shape, acrossCm, widthCm), wood)
+            : "wheel_" + wood;
+
+    private Brarato.Core.World.BlockPos BlockAt(Vector3 at) => Brarato.Core.World.BlockPos.FromMeters(at.X, at.Y, at.Z);
+
+    /// <summary>Whether a solid block fills the point.</summary>
+    private bool StandsAt(Vector3 at) => _client.World.IsSolid(BlockAt(at));
+
+    /// <summary>Whether the point is open: air or water, nothing solid.</summary>
+    private bool FreeSpace(Vector3 at) => _client.Blocks.IsOpen(_client.World.GetBlock(BlockAt(at)));
+
+    /// <summary>Whether anything but air is at the point: a block, water, a fixture or foliage.</summary>
+    private bool Occupied(Vector3 at) => _client.Blocks[_client.World.GetBlock(BlockAt(at))].Kind != Brarato.Core.World.BlockKind.Air;
+
+    /// <summary>Whether the straight line between two points passes nothing solid, tried every 0.1 m.</summary>
+    private bool ClearSight(Vector3 from, Vector3 to)
+    {
+        float length = from.DistanceTo(to);
+        for (float along = 0f; along <= length; along += 0.1f)
+        {
+            if (StandsAt(from.Lerp(to, length == 0 ? 0 : along / length))) return false;
+        }
+        return true;
+    }
+
+    /// <summary>The point on the ground under (or over) a place: the top of the highest solid block of its column.</summary>
+    private Vector3 OriginAt(Vector3 at)
+    {
+        var block = BlockAt(at);
+        return _client.World.HighestSolid(block.X, block.Z) is int top ? new Vector3(at.X, (top + 1) * 0.5f, at.Z) : at;
+    }
+
+    /// <summary>Whether a place is open ground to stand on: solid under it, open where the feet are, dry.</summary>
+    private bool OpenGround(Vector3 at) =>
+        StandsAt(at + new Vector3(0, -0.25f, 0)) && FreeSpace(at + new Vector3(0, 0.25f, 0))
+        && !_client.Blocks[_client.World.GetBlock(BlockAt(at + new Vector3(0, 0.25f, 0)))].IsLiquid;
+
+    /// <summary>Whether a wall two blocks high stands at the point: solid there and the block above it.</summary>
+    private bool Wall(Vector3 at) => StandsAt(at + new Vector3(0, 0.25f, 0)) && StandsAt(at + new Vector3(0, 0.75f, 0));
 }

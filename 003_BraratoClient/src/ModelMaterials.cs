@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using FineTextures;
 using Godot;
 
 namespace Brarato.Client;

@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Numerics;
+using Vector3 = System.Numerics.Vector3;
+using OrderLine = Brarato.Core.Stations.OrderLine;
 using Brarato.Core.Blueprints;
 using Brarato.Core.Blueprints.Catalog;
 using Brarato.Core.Items;

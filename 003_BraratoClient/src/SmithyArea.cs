@@ -313,7 +313,7 @@ public sealed class SmithyArea : BenchArea
         else Screen.Act(StationCommand.Deposit, item, Screen.Carried(item));
     }
 
-    public override IReadOnlyList<(string Label, Action Run)> CarryChoices(string item)
+    public override IReadOnlyList<(string Label, Action Act)> CarryChoices(string item)
     {
         var at = Screen.GetViewport().GetMousePosition();
         if (Smithy.IsPiece(Client.Items, item))

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using FineTextures;
 using Brarato.Core;
 using Godot;
 

@@ -105,7 +105,7 @@ public sealed class StillArea : BenchArea
     public override void PutAll(string item) => Screen.Act(StationCommand.Put, item, Screen.Carried(item));
 
     /// <summary>What can be done with a carried item here: put all of it in, or some.</summary>
-    public override IReadOnlyList<(string Text, Action Run)> CarryChoices(string item) =>
+    public override IReadOnlyList<(string Label, Action Act)> CarryChoices(string item) =>
         [
             ("Put it all in", () => PutAll(item)),
             ("Put some in…", () => Screen.AskAmount(item, Screen.GetViewport().GetMousePosition(), kg => Screen.Act(StationCommand.Put, item, kg))),

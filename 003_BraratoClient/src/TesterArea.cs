@@ -176,7 +176,7 @@ public sealed class TesterArea : BenchArea
     /// What to do with a thing you carry: the same actions as its slot buttons. A rod both clamps and strikes,
     /// and says so when both apply rather than deciding for you which you meant.
     /// </summary>
-    public override System.Collections.Generic.IReadOnlyList<(string Label, System.Action Run)> CarryChoices(string item)
+    public override System.Collections.Generic.IReadOnlyList<(string Label, System.Action Act)> CarryChoices(string item)
     {
         // A key not in the item table gives a null type, so only the armour check can offer
         // anything for it, and IsArmour checks the table itself.

@@ -224,7 +224,7 @@ public sealed class WashingArea : BenchArea
         Screen.Act(StationCommand.WasherIn, item, Screen.Carried(item));
     }
 
-    public override IReadOnlyList<(string Label, Action Go)> CarryChoices(string item)
+    public override IReadOnlyList<(string Label, Action Act)> CarryChoices(string item)
     {
         if (!UsefulHere(item))
         {

@@ -1,0 +1,7 @@
+using Godot;
+
+namespace Brarato.Client;
+
+public sealed class Writing
+{
+}
