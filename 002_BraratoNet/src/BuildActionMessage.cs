@@ -20,6 +20,8 @@ public enum BuildCommand : byte
     Fill, Drain,
     /// <summary>Move a bay to its next recipe, or retune its ambient inputs.</summary>
     Cycle, AddPlanet, AddStar, RemovePlanet, RemoveStar,
+    /// <summary>Set a ghost piece of a site in place, or against the face aimed at.</summary>
+    Place, PlaceAgainst,
 }
 
 /// <summary>

@@ -90,7 +90,7 @@ public enum CreatureFlags : byte
     /// <summary>
     /// Flags combine as bits, so Running with Crouching is 9.
     /// </summary>
-    None = 0, Running = 1, Striking = 2, Hurt = 4, Crouching = 8, Watching = 16
+    None = 0, Running = 1, Striking = 2, Hurt = 4, Crouching = 8, Watching = 16, Submerged = 32
 }
 
 public enum EconomyCommand : byte

@@ -539,8 +539,8 @@ public partial class BodyViews : Node3D
             (told.PiecesAt(p.Offset) is { } spread ? spread.Sum(piece => PieceParts.MassKg(items, piece)) : 0));
         // An item missing from the list adds nothing beyond the part's contents.
         var parts = told.Parts.Sum(p => (items.Contains(p.Item) ? items[p.Item].UnitKg : 0) + p.ContentsKg);
-        // A heap weighs its block's mass times its units.
-        var heaps = told.Heaps.Sum(h => _client.Blocks[h.Block].MassKg * h.Units);
+        // A heap weighs its block's mass times the share of the block it fills.
+        var heaps = told.Heaps.Sum(h => _client.Blocks[h.Block].MassKg * h.Fraction);
         return pieces + parts + heaps;
     }
 

@@ -87,10 +87,10 @@ public partial class ChunkRenderer : Node3D
 	/// triangles they cost the whole frame
 	public string TreesListed()
 	{
-		List<ChunkView> built = _views.Values.Where(v => v.Trees != null).ToList();
+		List<ChunkView> built = _views.Values.Where(v => v.TreeCount > 0).ToList();
 		// Invariant formatting keeps the decimal point a dot. For example, 1,250,000 triangles
 		// reads as "1.25 M".
-		return FormattableString.Invariant($"{built.Sum(v => v.TreeCount)} trees, {built.Sum(v => v.TreeTriangles) / 1e6:0.00} M triangles drawn, {built.Count(v => v.TreeShadowOnly)} of {built.Count} chunks with them as pictures");
+		return FormattableString.Invariant($"{built.Sum(v => v.TreeCount)} trees, {built.Sum(v => v.TreeTriangles) / 1e6:0.00} M triangles drawn, {built.Count(v => v.SimpleTrees)} of {built.Count} chunks with them as pictures");
 	}
 
 	/// Moves the trees onto another level — when it changes, takes that level's settings and rebuilds
@@ -306,8 +306,8 @@ public partial class ChunkRenderer : Node3D
 				}
 				// The source row, column and layer tie the mesh to the blocks' place in the world.
 				ChunkMeshes shape2 = ChunkMesher.Build(padded, _client.World.Blocks,
-					terrainShape: shape, surround: shape == TerrainShape.None ? null : surround,
-					sourceRow: minY, sourceColumn: minX, sourceLayer: minZ, pieces: null, items: null, trees: trees);
+					shape: shape, surround: shape == TerrainShape.None ? null : surround,
+					originY: minY, originX: minX, originZ: minZ, pieces: null, items: null, trees: trees);
 				// Trees go through their own queue, to be added by the main thread.
 				if (trees != null && TreeSurfaces.From(shape2, true, 0) is { } grownTrees) _detachedTrees.Enqueue((root, grownTrees));
 				var meshes = new System.Collections.Generic.List<(SurfaceArrays Arrays, bool Shaped)>();
@@ -358,7 +358,7 @@ public partial class ChunkRenderer : Node3D
 	private void AddDetached(Node3D root, System.Collections.Generic.List<(ArrayMesh Mesh, bool Shaped)> meshes, Vector3 corner)
 	{
 		// Freed nodes are pruned before more are added, so the list doesn't grow forever.
-		_detachedDrawn.RemoveAll(other => !GodotObject.IsInstanceValid(other.Node));
+		_detachedDrawn.RemoveAll(other => !GodotObject.IsInstanceValid(other.Instance));
 		foreach ((ArrayMesh mesh, bool shaped) in meshes)
 		{
 			MeshInstance3D node = new() { Mesh = mesh, MaterialOverride = DetachedMaterial(shaped, corner) };
@@ -381,7 +381,7 @@ public partial class ChunkRenderer : Node3D
 
 	private void RedressDetached()
 	{
-		_detachedDrawn.RemoveAll(other => !GodotObject.IsInstanceValid(other.Node));
+		_detachedDrawn.RemoveAll(other => !GodotObject.IsInstanceValid(other.Instance));
 		// Each node gets a fresh copy of the current base material.
 		foreach ((MeshInstance3D node, bool shaped, Vector3 corner) in _detachedDrawn)
 			node.MaterialOverride = DetachedMaterial(shaped, corner);

@@ -74,7 +74,7 @@ public partial class ChunkRenderer : Node3D
         var blocks = _client.Blocks;
         var keep = _keep;
         // Half the processors, at least one: 8 gives 4, and 1 gives 1.
-        var threads = Math.Max(1, Environment.ProcessorCount / 2);
+        var threads = Math.Max(1, System.Environment.ProcessorCount / 2);
 
         var settings = TextureDetail.For(level);
         if (settings is not { } s)
@@ -119,6 +119,12 @@ public partial class ChunkRenderer : Node3D
         });
     }
 
+    /// <summary>How much of the haze the high peaks' landmarks shed far off, so they stand clear over the land.</summary>
+    private const float HighPeakClarity = 0.5f;
+
+    /// <summary>Whether a texture detail level's textures are still being made.</summary>
+    public bool TexturesPending => _making is not null;
+
     private void WatchTextures()
     {
         // Runs once. _firstViewDrawn stays set from then on.
@@ -130,7 +136,7 @@ public partial class ChunkRenderer : Node3D
             // use is smaller than that level asks for.
             if (_making is null && TextureDetail.For(_detail) is { } settings && settings.CodeSize > CodeSize)
                 _making = (_detail, MakeDetail(_client.Blocks, _layout, settings, _keep,
-                    Math.Max(1, Environment.ProcessorCount / 2)));
+                    Math.Max(1, System.Environment.ProcessorCount / 2)));
         }
 
         // Polled. Nothing happens until the work has finished, failed included.
@@ -437,25 +443,25 @@ public partial class ChunkRenderer : Node3D
         {
             material.SetShaderParameter("block_textures", _pixel);
             // With no set in use, the fallback arrays fill these two slots.
-            material.SetShaderParameter("fine_textures",  ArrayOf(textures?.Colour ?? _firstFine));
-            material.SetShaderParameter("hacked_textures", ArrayOf(textures?.Cut ?? _firstCut));
+            material.SetShaderParameter("fine_textures",  TextureVariant(textures?.Colour ?? _firstFine));
+            material.SetShaderParameter("hacked_textures", TextureVariant(textures?.Cut ?? _firstCut));
             material.SetShaderParameter("look_table",         lookTexture);
             material.SetShaderParameter("macro_noise",        macroNoise);
-            material.SetShaderParameter("photo_colour",   ArrayOf(textures?.Photos.Colour));
-            material.SetShaderParameter("close_textures", ArrayOf(textures?.Close));
-            material.SetShaderParameter("photo_normal",   ArrayOf(textures?.Photos.Normal));
-            material.SetShaderParameter("photo_surface",  ArrayOf(textures?.Photos.Surface));
-            material.SetShaderParameter("fine_relief",    ArrayOf(textures?.Relief));
-            material.SetShaderParameter("cut_relief",     ArrayOf(textures?.CutRelief));
+            material.SetShaderParameter("photo_colour",   TextureVariant(textures?.Photos.Colour));
+            material.SetShaderParameter("close_textures", TextureVariant(textures?.Close));
+            material.SetShaderParameter("photo_normal",   TextureVariant(textures?.Photos.Normal));
+            material.SetShaderParameter("photo_surface",  TextureVariant(textures?.Photos.Surface));
+            material.SetShaderParameter("fine_relief",    TextureVariant(textures?.Relief));
+            material.SetShaderParameter("cut_relief",     TextureVariant(textures?.CutRelief));
             // Cast to float to match the shader's float parameter.
             material.SetShaderParameter("piece_layers",   (float)PieceLayers);
         }
 
         // The snow layer, which the shader sparkles.
         foreach (var material in Materials)
-            material.SetShaderParameter("sparkle_layer", _client.Blocks.ByKey(BraratoBlocks.Snow).Id);
+            material.SetShaderParameter("sparkle_layer", (float)_client.Blocks.ByKey("snow").Id);
 
-        _landmarkMaterial.SetShaderParameter("far_clarity", ChunkLook.HighPeakClarity);
+        _landmarkMaterial.SetShaderParameter("far_clarity", HighPeakClarity);
 
         _detailMaterial.SetShaderParameter("across_world", _detail > GraphicsLevel.Off);
         _detailMaterial.SetShaderParameter("sway",            _detail > GraphicsLevel.Off);

@@ -1242,7 +1242,7 @@ public partial class ChunkRenderer : Node3D
     // here for the detail copy to keep doing it (null = wherever the mesher said, at a gentler harshness).
     private bool[] _softEdges;
     private volatile bool[] _softEdgesNow;
-    private (GraphicsLevel Detail, Task<Func<DetailTextures>> Making)? _making;
+    private (GraphicsLevel Level, Task<Func<DetailTextures?>> Work)? _making;
 
     private bool _firstViewDrawn;
     private long _chunksMeshed;

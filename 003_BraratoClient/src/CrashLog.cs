@@ -31,7 +31,7 @@ public static class CrashLog
             // The logs folder may not exist yet; CreateDirectory does nothing when it does.
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             // Appends, so earlier crashes stay in the file.
-            File.AppendAllText(_path, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] BRARATO {58}: {text}{Environment.NewLine}");
+            File.AppendAllText(_path, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] BRARATO {58}: {text}{System.Environment.NewLine}");
         }
         catch (Exception) { } // logging a crash must never itself crash
     }

@@ -89,7 +89,7 @@ internal static class EdgeForms
     public static string Put(string code, CutoutEdges form)
     {
         // Only the hard Cutout form rewrites; every other form keeps the code as written.
-        if (form != CutoutEdges.Cutout)
+        if (form != CutoutEdges.Whole)
             return code;
         // Leading whitespace is ignored, so indented antialiasing lines are dropped too.
         string cut = string.Join('\n', code.Split('\n')

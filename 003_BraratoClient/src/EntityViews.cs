@@ -47,7 +47,7 @@ public partial class EntityViews : Node3D
         // with nothing drawn.
         if (_remains.Remove(id, out Node3D? remains))
             remains.QueueFree();
-        if (!_client.Remains.TryGetValue(id, out RemainsMessage? found))
+        if (!_client.Remains.TryGetValue(id, out RemainsMessage found))
             return;
         Node3D node = new() { Position = new Vector3(found.Position.X, found.Position.Y, found.Position.Z) };
         (List<PlacedBlock> blocks, List<PlacedThing> things) = RemainsLayout.Of(_client, found);
@@ -126,7 +126,7 @@ public partial class EntityViews : Node3D
         // The dictionary ignores case, so names differing only in case share one marker.
         if (_markers.Remove(owner, out Node3D? post))
             post.QueueFree();
-        if (!_client.RespawnPoints.TryGetValue(owner, out RespawnPointMessage? found))
+        if (!_client.RespawnPoints.TryGetValue(owner, out RespawnPointMessage found))
             return;
         const float subBlock = 0.5f;
         bool own = string.Equals(owner, _client.Name, StringComparison.OrdinalIgnoreCase);

@@ -834,6 +834,14 @@ public partial class FarLandView : Node3D
         UseShader();
     }
 
+    /// <summary>The far land's own look (FarLandLook): its rock photos and the rest its level draws.</summary>
+    public void SetLook(GraphicsLevel level)
+    {
+        if (level == _look) return;
+        _look = level;
+        UseShader();
+    }
+
     public void SetWater(GraphicsLevel level)
     {
         if (level == _water) return;
@@ -1331,6 +1339,34 @@ public partial class FarLandView : Node3D
         var land = new SurfaceArrays(state.Vertices.ToArray(), state.Normals.ToArray(), state.Colours.ToArray(),
             state.Uvs.ToArray(), state.Forests.ToArray(), indices.ToArray()) { Custom = state.Near.ToArray() };
         return (land, WaterMesh(ref state));
+    }
+
+    /// <summary>Whether a corner lies under a high lake: water standing at or above the high lakes' height.</summary>
+    private static bool UnderHighLake(int i, int j, ref MeshState s) =>
+        !IsLand(i, j, ref s) && GroundAt(i, j, ref s) >= WaterLook.HighLakeMetres;
+
+    /// <summary>The high lakes' water: a flat sheet over every cell whose four corners lie under one, at
+    /// the lake's own level; null where the tile holds none.</summary>
+    private static SurfaceArrays? WaterMesh(ref MeshState s)
+    {
+        var vertices = new List<Vector3>();
+        var indices = new List<int>();
+        for (int j = 0; j < 32; j++)
+            for (int i = 0; i < 32; i++)
+            {
+                if (!UnderHighLake(i, j, ref s) || !UnderHighLake(i + 1, j, ref s)
+                    || !UnderHighLake(i, j + 1, ref s) || !UnderHighLake(i + 1, j + 1, ref s)) continue;
+                int first = vertices.Count;
+                foreach (var (di, dj) in new[] { (0, 0), (1, 0), (0, 1), (1, 1) })
+                    vertices.Add(new Vector3((i + di) * s.Cell, GroundAt(i + di, j + dj, ref s), (j + dj) * s.Cell));
+                indices.AddRange([first, first + 1, first + 2, first + 2, first + 1, first + 3]);
+            }
+        if (vertices.Count == 0) return null;
+        var normals = Enumerable.Repeat(Vector3.Up, vertices.Count).ToArray();
+        var colours = Enumerable.Repeat(new Color(1, 1, 1, 1), vertices.Count).ToArray();
+        var uvs = Enumerable.Repeat(new Vector2(1, 0), vertices.Count).ToArray();
+        var extras = Enumerable.Repeat(Vector2.Zero, vertices.Count).ToArray();
+        return new SurfaceArrays(vertices.ToArray(), normals, colours, uvs, extras, indices.ToArray());
     }
 
     /// <summary>How high a forest's canopy stands over its ground.</summary>

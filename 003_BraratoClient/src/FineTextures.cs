@@ -73,7 +73,7 @@ public static class FineTextures
 			var colour = new Color(block.SideColorRgba.X, block.SideColorRgba.Y, block.SideColorRgba.Z, 1).SrgbToLinear();
 			// Shade: the detail's brightness about a grain mean of one half, laid over the
 			// block's side colour in linear space.
-			Color Shade(Color detail) => new(
+			Color Shade(Color detail) => new Color(
 				colour.R * MathF.Pow(Math.Max(2 * detail.R, 0), 2.4f),
 				colour.G * MathF.Pow(Math.Max(2 * detail.G, 0), 2.4f),
 				colour.B * MathF.Pow(Math.Max(2 * detail.B, 0), 2.4f),

@@ -117,17 +117,17 @@ public partial class FlueDrawing : Control
     // The chimney smoke reading, in words.
     public static string SmokeWords(SmokeKind smoke) => smoke switch
     {
-        SmokeKind.Light => "chimney smoke: thin and pale",
-        SmokeKind.Heavy => "chimney smoke: thick and yellow",
-        SmokeKind.Soot => "chimney smoke: dark",
+        SmokeKind.Pale => "chimney smoke: thin and pale",
+        SmokeKind.Yellow => "chimney smoke: thick and yellow",
+        SmokeKind.Dark => "chimney smoke: dark",
         _ => "no smoke",
     };
 
     // A puff's tone and size for the smoke reading.
     public static (Color Colour, float r) Puff(SmokeKind smoke) => smoke switch
     {
-        SmokeKind.Heavy => (new("#bba65a"), 0.6f),
-        SmokeKind.Soot => (new("#3a3631"), 0.6f),
+        SmokeKind.Yellow => (new("#bba65a"), 0.6f),
+        SmokeKind.Dark => (new("#3a3631"), 0.6f),
         _ => (new("#8d8a84"), 0.3f),
     };
 

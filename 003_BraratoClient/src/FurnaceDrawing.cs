@@ -84,7 +84,7 @@ public partial class FurnaceDrawing : Control
             // When this furnace's position has no smoke entry, the default kind falls through to
             // the pale grey puff.
             var kind = _screen.Client.Smoke.FirstOrDefault(p => p.Item1 == state!.Position).Item2;
-            var (smoke, opacity) = kind == SmokeKind.Black || kind == SmokeKind.Grey
+            var (smoke, opacity) = kind == SmokeKind.Dark || kind == SmokeKind.Pale
                 ? FlueDrawing.Puff(kind) : (new Color(0.55f, 0.54f, 0.52f), 0.30f);
             for (var i = 0; i < 5; i++)
             {

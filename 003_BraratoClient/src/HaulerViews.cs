@@ -128,9 +128,9 @@ public partial class HaulerViews : Node3D
             ? new(0, 0.12f + fraction * 0.15f, 0)
 
 
-            : new(0, TrayFloor + Math.Max(0.05f, fraction) * LoadHigh / 2, 0) - Axle;
+            : new Vector3(0, TrayFloor + Math.Max(0.05f, fraction) * LoadHigh / 2, 0) - Axle;
         // With nothing inside, the previous colour is kept.
-        if (hauler.Contents.Count > 0) barrow.LoadMaterial.AlbedoColor = ItemIcon.ColorOf(_client, hauler.Contents[^1].Material);
+        if (hauler.Contents.Count > 0) barrow.LoadMaterial.AlbedoColor = ItemIcon.ColorOf(_client, hauler.Contents[^1].Kind);
 
         var device = _client.Catalog.Device(hauler.Device)?.Name ?? "Hauler";
         barrow.Label.Text =
@@ -216,27 +216,27 @@ public partial class HaulerViews : Node3D
         // The canvas barrow, hung on a frame that pivots about the axle.
         if (BarrowModel(client, wheelOf) is { } barrow)
         {
-            var frame = new Node3D { Position = Axle };
-            root.AddChild(frame);
+            var pivot = new Node3D { Position = Axle };
+            root.AddChild(pivot);
             // Offsetting the model by -Axle leaves it where it would stand without the frame,
             // while a rotation of the frame now pivots about the axle.
-            barrow.Position = -frame.Position;
-            frame.AddChild(barrow);
+            barrow.Position = -pivot.Position;
+            pivot.AddChild(barrow);
 
             // The load in the tray, painted timber until its material is known; the tilt is applied to the frame rather
             // than read off the mesh.
-            var tray = new StandardMaterial3D { AlbedoColor = new(0.4f, 0.3f, 0.2f), Roughness = 1 };
-            var load = new MeshInstance3D
+            var trayLook = new StandardMaterial3D { AlbedoColor = new(0.4f, 0.3f, 0.2f), Roughness = 1 };
+            var loadMesh = new MeshInstance3D
             {
                 Mesh = new BoxMesh { Size = new(0.54f, LoadHigh, 0.74f) },
-                MaterialOverride = tray, Visible = false,
+                MaterialOverride = trayLook, Visible = false,
             };
             // The load is parented to the frame so that it tips with the tray.
-            frame.AddChild(load);
+            pivot.AddChild(loadMesh);
 
             var plate = Label();
             root.AddChild(plate);
-            return new Barrow(root, frame, load, tray, plate) { Wheel = ItemArt.Part(barrow, "Wheel"), WheelOf = wheelOf };
+            return new Barrow(root, pivot, loadMesh, trayLook, plate) { Wheel = ItemArt.Part(barrow, "Wheel"), WheelOf = wheelOf };
         }
 
         var wood = MadeUpLooks.Wood(MadeUpLooks.Timber.Light, false, false);

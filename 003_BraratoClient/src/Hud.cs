@@ -148,7 +148,7 @@ public partial class Hud : ThemedLayer
             int size = _words.GetThemeFontSize("font_size");
             // Each line is measured on its own. If any single line runs past maxW, the whole text
             // wraps at maxW.
-            bool multiline = words.Split('\n').Any(line => font.GetStringSize(line, size: size).X > maxW);
+            bool multiline = words.Split('\n').Any(line => font.GetStringSize(line, fontSize: size).X > maxW);
             _words.AutowrapMode = multiline ? TextServer.AutowrapMode.WordSmart : TextServer.AutowrapMode.Off;
             _words.CustomMinimumSize = new Vector2(multiline ? maxW : 0, 0);
             _words.Text = words;
@@ -190,9 +190,9 @@ public partial class Hud : ThemedLayer
         heading.AddThemeFontSizeOverride("font_size", Look.Px(30));
         // Long titles widen the card up to TitleWidth, and anything longer wraps. The 2 pixels are
         // slack over the measured width.
-        heading.CustomMinimumSize = new Vector2(Math.Min(TitleWidth, Look.Display.GetStringSize(title, size: Look.Px(30)).X + 2), 0);
+        heading.CustomMinimumSize = new Vector2(Math.Min(TitleWidth, Look.Display.GetStringSize(title, fontSize: Look.Px(30)).X + 2), 0);
         _overlayLines.AddChild(heading);
-        _overlayLines.AddChild(new EngravedRule(full: true));
+        _overlayLines.AddChild(new EngravedRule(false, ornament: true));
 
         foreach (var line in body.Split('\n'))
             _overlayLines.AddChild(OverlayLine(line));
@@ -253,7 +253,7 @@ public partial class Hud : ThemedLayer
         // Give the plaque the full notice width when the text runs that long, so the text wraps instead of the card
         // overflowing the viewport; single-line notices keep their natural width and the centred plaque as before.
         float maxW = Math.Min(NoticeWidth, GetViewport().GetVisibleRect().Size.X - 96);
-        bool wide = _notice.GetThemeFont("font").GetStringSize(text, size: _notice.GetThemeFontSize("font_size")).X > maxW;
+        bool wide = _notice.GetThemeFont("font").GetStringSize(text, fontSize: _notice.GetThemeFontSize("font_size")).X > maxW;
         _notice.AutowrapMode = wide ? TextServer.AutowrapMode.WordSmart : TextServer.AutowrapMode.Off;
         _notice.CustomMinimumSize = new Vector2(wide ? maxW : 0, 0);
         _notice.Text = text;

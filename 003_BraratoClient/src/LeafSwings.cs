@@ -77,7 +77,7 @@ public partial class LeafSwings : Node3D {
 
     void OnPiecesChanged(BlockPos space, SpacePieces? before, SpacePieces? after) {
         foreach (var arriving in after ?? SpacePieces.Empty) {
-            if (!Leaves.IsHung(arriving) || !PieceSlots.IsHalf(arriving.Slot)) continue;
+            if (!Leaves.IsHung(arriving) || PieceSlots.KindOf(arriving.Slot) != SlotKind.Panel) continue;
             // A turned leaf's new piece at a slot it already held is not an arrival.
             if (before?.At(arriving.Slot) is { } had
                 && had.Part == arriving.Part && PieceSwing.Open(had.Swing) == PieceSwing.Open(arriving.Swing)) continue;
@@ -102,7 +102,7 @@ public partial class LeafSwings : Node3D {
         var toBox = Box(to);
 
         Moving move;
-        if ((to.Piece.Fit & LeafFit.Double) != 0) {
+        if ((to.Piece.Fit & PieceFit.Runner) != 0) {
             // Doors slide straight to their new slot.
             move = new Moving(node, Vector3.Zero, Vector3.Up, 0, Middle(toBox) - Middle(fromBox), 0.6f, (to.Space, to.Piece.Slot)) {
                 Start = start,

@@ -60,7 +60,7 @@ public static class MadeUpLooks
 					look.SetShaderParameter(uniform, ResourceLoader.Load<Texture2D>(Tiles + "metal_" + suffix + ".png", cacheMode: ResourceLoader.CacheMode.Reuse));
 				look.SetShaderParameter("metres", MetalMetres);
 				look.SetShaderParameter("scatter", true);
-				SetRecipe(look, recipe, wheel.Wear, wheel.Dent, wheel.Colours);
+				SetRecipe(look, recipe, wheel.Skin, wheel.Rust, wheel.RustFade);
 			});
 		// Matching is exact and case-sensitive. A stone added to the list also needs its albedo,
 		// ORM and normal files.

@@ -99,6 +99,9 @@ public partial class Main : Node3D
         GetTree().ReloadCurrentScene();
     }
 
+    // The pause menu's "Leave this server": back to the join screen, saying so.
+    private void OnLeave() => LeaveServer("You left the server.");
+
     // The connection's state as something the game acts on: a first welcome brings the world
     // in (the join screen closes, the mouse is caught); a refusal or a dropped line goes back
     // to the first screen; and losing the world afterwards goes back the same way - with no
@@ -240,24 +243,27 @@ public partial class Main : Node3D
         var levels = (_settings.Quality is { } level
             ? GraphicsQualities.Of(level)
             : Preferences.Current.Picture) with { };
-        levels.TextureDetail = _settings.TextureDetail ?? levels.TextureDetail;
-        levels.TextureVariety = _settings.TextureVariety ?? levels.TextureVariety;
-        levels.SurfaceShine = _settings.SurfaceShine ?? levels.SurfaceShine;
-        levels.Water = _settings.Water ?? levels.Water;
-        levels.GroundCover = _settings.GroundCover ?? levels.GroundCover;
-        levels.Trees = _settings.Trees ?? levels.Trees;
-        levels.BouncedLight = _settings.BouncedLight ?? levels.BouncedLight;
-        levels.Clouds = _settings.Clouds ?? levels.Clouds;
-        levels.SecondSunLight = _settings.SecondSunLight ?? levels.SecondSunLight;
-        levels.Moonlight = _settings.Moonlight ?? levels.Moonlight;
-        levels.LightShafts = _settings.LightShafts ?? levels.LightShafts;
-        levels.Shadows = _settings.Shadows ?? levels.Shadows;
-        levels.EdgeSmoothing = _settings.EdgeSmoothing ?? levels.EdgeSmoothing;
-        levels.AmbientOcclusion = _settings.AmbientOcclusion ?? levels.AmbientOcclusion;
-        levels.Glow = _settings.Glow ?? levels.Glow;
-        levels.RenderScale = _settings.RenderScale ?? levels.RenderScale;
-        levels.DrawMetres = _settings.DrawMetres ?? levels.DrawMetres;
-        levels.FarLand = _settings.FarLand ?? levels.FarLand;
+        levels = levels with
+        {
+            TextureDetail = _settings.TextureDetail ?? levels.TextureDetail,
+            TextureVariety = _settings.TextureVariety ?? levels.TextureVariety,
+            SurfaceShine = _settings.SurfaceShine ?? levels.SurfaceShine,
+            Water = _settings.Water ?? levels.Water,
+            GroundCover = _settings.GroundCover ?? levels.GroundCover,
+            Trees = _settings.Trees ?? levels.Trees,
+            BouncedLight = _settings.BouncedLight ?? levels.BouncedLight,
+            Clouds = _settings.Clouds ?? levels.Clouds,
+            SecondSunLight = _settings.SecondSunLight ?? levels.SecondSunLight,
+            Moonlight = _settings.Moonlight ?? levels.Moonlight,
+            LightShafts = _settings.LightShafts ?? levels.LightShafts,
+            Shadows = _settings.Shadows ?? levels.Shadows,
+            EdgeSmoothing = _settings.EdgeSmoothing ?? levels.EdgeSmoothing,
+            AmbientOcclusion = _settings.AmbientOcclusion ?? levels.AmbientOcclusion,
+            Glow = _settings.Glow ?? levels.Glow,
+            RenderScale = _settings.RenderScale ?? levels.RenderScale,
+            DrawMetres = _settings.DrawMetres ?? levels.DrawMetres,
+            FarLand = _settings.FarLand ?? levels.FarLand,
+        };
         return levels;
     }
 
@@ -396,7 +402,7 @@ public partial class Main : Node3D
         }
         _sincePushTrace = 0;
         var feet = _player.FeetPosition;
-        GD.Print(FormattableString.Invariant($"Push: feet {feet.X:0.000}, {feet.Y:0.000}, {feet.Z:0.000}" +
+        GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Push: feet {feet.X:0.000}, {feet.Y:0.000}, {feet.Z:0.000}" +
             $"; corrected by {_client.CorrectionOffset.Length() * 100f:0.0} cm."));
     }
 
@@ -479,7 +485,7 @@ public partial class Main : Node3D
         // Only an open block takes the heap's name; a solid block keeps its own even if a heap
         // entry exists for it.
         return _client.Blocks.IsOpen(id) && _client.Partials.TryGetValue(block, out var h)
-            ? $"{_client.Blocks[h.tuning].Name} (a heap)"
+            ? $"{_client.Blocks[h.Block].Name} (a heap)"
             : _client.Blocks[id].Name;
     }
 
@@ -493,10 +499,10 @@ public partial class Main : Node3D
     {
         _hud.SetInteractHint(_player.InteractHint);
         string looking = _player.AimedCart is { } cart ? _bodies!.LooksLike(cart)
-            : _player.AimedPiece is { } carried ? _pieceViews!.LooksLike(carried.Block, carried.Slot)
+            : _player.AimedPiece is { } carried ? _pieceViews!.LooksLike(carried.Space, carried.Slot)
             : _player.AimedBlock is { } block ? LooksLike(block) : "";
         string words = _player.AimedPiece is { } aimed
-            ? _pieceViews!.WordsOn(aimed.Block, aimed.Slot)
+            ? _pieceViews!.WordsOn(aimed.Space, aimed.Slot)
             : _player.AimedBlock is { } onBlock ? CarvedOn(onBlock) : "";
         _hud.SetLookingAt(looking, words);
         if (_client!.Vitals is not { } vitals)
@@ -550,7 +556,7 @@ public partial class Main : Node3D
         }
         else
         {
-            _hud.SetOverlay(null, "");
+            _hud.SetOverlay(null, "", Colors.Transparent);
         }
     }
 

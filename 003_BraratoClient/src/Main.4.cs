@@ -5,6 +5,7 @@ using Brarato.Core.World;
 using Brarato.Net;
 using Godot;
 using static System.FormattableString;
+using Path = System.IO.Path;
 
 namespace Brarato.Client;
 
@@ -367,7 +368,7 @@ public partial class Main : Node3D
 			+ (levels.Length > 4 ? $", moonlight {GraphicsLevels.Word(levels[4], false)}" : "")
 			+ (levels.Length > 5 ? $", light shafts {GraphicsLevels.Word(levels[5], false)}" : "")
 			+ (levels.Length > 6 ? $", bounced light {GraphicsLevels.Word(levels[6], false)}" : "")
-			+ (levels.Length > 7 ? $", clouds {GraphicsLevels.Word(levels[7], cloud: true)}" : "")
+			+ (levels.Length > 7 ? $", clouds {GraphicsLevels.Word(levels[7], clouds: true)}" : "")
 			+ (levels.Length > 8 ? $", second sun's light {GraphicsLevels.Word(levels[8], false)}" : "")
 			+ (levels.Length > 9 ? $", ground cover {GraphicsLevels.Word(levels[9], false)}" : "")
 			+ (levels.Length > 10 ? $", trees {GraphicsLevels.Word(levels[10], false)}" : "");
@@ -398,9 +399,9 @@ public partial class Main : Node3D
 		if (_measuredMix < _settings.MeasureLevels.Count)
 			GetViewport().GetTexture().GetImage()
 				.SavePng($"{Path.ChangeExtension(_settings.ScreenshotPath, null)}-{mixName}.png");
-		GD.Print(Invariant($"Measured {MixWords(mixes[mix])}{PartsWords(mix)} (round {_measuredMix / mixes.Count + 1}): " +
+		GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Measured {MixWords(mixes[mix])}{PartsWords(mix)} (round {_measuredMix / mixes.Count + 1}): " +
 			$"{fps:0} frames per second; GPU {gpu:0.00} ms, CPU {cpu:0.00} ms a frame; ") +
-			Invariant($"video memory {RenderingServer.GetRenderingInfo(RenderingServer.RenderingInfo.VideoMemUsed) / 1048576.0:0} MB " +
+			string.Create(System.Globalization.CultureInfo.InvariantCulture, $"video memory {RenderingServer.GetRenderingInfo(RenderingServer.RenderingInfo.VideoMemUsed) / 1048576.0:0} MB " +
 			$"(textures {RenderingServer.GetRenderingInfo(RenderingServer.RenderingInfo.TextureMemUsed) / 1048576.0:0} MB).")
 			+ (_renderer.CoverLevel == GraphicsLevel.Off ? "" : $" Ground cover: {_renderer.CoverListed()}.")
 			+ (_renderer.TreesLevel == GraphicsLevel.Off ? "" : $" Trees: {_renderer.TreesListed()}.")
@@ -419,15 +420,15 @@ public partial class Main : Node3D
 		// the mean so a single slow round stands out.
 		foreach (var group in _mixesMeasured.GroupBy(m => m.Mix))
 		{
-			GD.Print(Invariant($"Measured mean {MixWords(mixes[group.Key])}{PartsWords(group.Key)}: " +
+			GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Measured mean {MixWords(mixes[group.Key])}{PartsWords(group.Key)}: " +
 				$"{group.Average(m => m.FramesPerSecond):0} frames per second; " +
 				$"GPU {group.Average(m => m.GpuMs):0.00} ms (least {group.Min(m => m.GpuMs):0.00}), " +
 				$"CPU {group.Average(m => m.CpuMs):0.00} ms a frame."));
-			GD.Print(Invariant($"Mean costs {MixName(group.Key)}: GPU {group.Average(m => m.Costs.GpuMs):0.00} ms " +
+			GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Mean costs {MixName(group.Key)}: GPU {group.Average(m => m.Costs.GpuMs):0.00} ms " +
 				$"(least {group.Min(m => m.Costs.GpuMs):0.00}); " +
 				$"drawing {group.Average(m => m.Costs.RenderMs):0.00} ms; " +
 				$"game {group.Average(m => m.Costs.ProcessMs):0.00} ms; ") +
-				Invariant($"frame median {group.Average(m => m.Costs.MedianMs):0.00} ms, " +
+				string.Create(System.Globalization.CultureInfo.InvariantCulture, $"frame median {group.Average(m => m.Costs.MedianMs):0.00} ms, " +
 				$"99% {group.Average(m => m.Costs.SlowestPercentMs):0.00}, " +
 				$"slowest {group.Max(m => m.Costs.WorstMs):0.0}; " +
 				$"draw calls {group.Average(m => m.Costs.DrawCalls):0}."));
@@ -473,7 +474,7 @@ public partial class Main : Node3D
 			// Each creature is set at the ground height under its own spot, starting from the
 			// player's height, so it stands on uneven ground.
 			var stand = _creatureViews.Showcase(kind, new Vector3(spot.X, GroundAt(spot, here.Y), spot.Z), face,
-				walk, moving: false, pace > 0f ? null : moveKey);
+				walk, watching: false, pace > 0f ? null : moveKey);
 			// One leg of the pace covers 1.2 spacings. With 4.5 m spacing at 1.5 m/s, that is 3.6
 			// s.
 			if (pace > 0f) _creatureViews.Pace(stand, pace, spacing * 1.2f / pace);

@@ -89,8 +89,7 @@ public partial class Main : Node3D
         {
             var at = feet + forward * ahead + right * right_;
             float y = feet.Y + 0.25f + up;
-            var part = kind;
-            part.Position = Brarato.Core.World.BlockPos.FromMeters(at.X, y, at.Z);
+            var part = kind with { Position = Brarato.Core.World.BlockPos.FromMeters(at.X, y, at.Z) };
             var root = _mechanisms.BuildPart(part, _ => null).Item1;
             root.Rotation = new Vector3(0, yaw - 0.75f * MathF.PI, 0); // faces back at the player
             AddChild(root);
@@ -137,12 +136,12 @@ public partial class Main : Node3D
         if (set == 4)
         {
             // Torches: one on a wall, one tilted along the row, a smaller one as if in the hand.
-            var wall = new TorchModel(8, 0.8f, ceiling: true)
+            var wall = new TorchModel(8, 0.8f, withLight: true)
             { Position = feet + forward * 2.5f + right * -1.4f };
-            var level = new TorchModel(8, 0.8f, ceiling: true)
+            var level = new TorchModel(8, 0.8f, withLight: true)
             { Position = feet + forward * 2.5f + right * -0.5f + new Vector3(0, 0.4f, 0) };
             level.Rotate(forward, -0.6f);
-            var handTorch = new TorchModel(8, 0.8f, ceiling: false)
+            var handTorch = new TorchModel(8, 0.8f, withLight: false)
             { Position = feet + forward * 2.5f + right * 0.4f + new Vector3(0, 0.3f, 0),
               Scale = Vector3.One * 0.75f };
             foreach (var torch in new TorchModel[] { wall, level, handTorch }) AddChild(torch);
@@ -229,7 +228,7 @@ public partial class Main : Node3D
             // All three probes along the item's length must be free. The eye's spot must be
             // unoccupied, and the sight from the eye to 0.1 m above the feet's height at the spot
             // must be clear.
-            if (probes.All(FreeSpace) && !Occupied(place) && ClearSight(place, step with { Y = feet.Y + 0.1f }))
+            if (probes.All(FreeSpace) && !Occupied(place) && ClearBetween(place, step with { Y = feet.Y + 0.1f }))
             {
                 eyeAt = place;
                 spot = step;
@@ -255,7 +254,7 @@ public partial class Main : Node3D
         // item 2 m off in a 16:9 view gives 2·atan(1.25 / 7.11) ≈ 19.9 degrees.
         _player.FovOverride = Mathf.RadToDeg(Math.Max(2 * MathF.Atan(halfCover / (2 * distance * (viewport.X / viewport.Y))),
             2 * MathF.Atan(halfAcross / (2 * distance))));
-        GD.Print(FormattableString.Invariant(
+        GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, 
             $"Demo: {name} laid {spot.DistanceTo(feet):0.0} m from the " +
             $"feet{(eyeAt is null ? " (no open place found: straight ahead)" : " in the open")}, " +
             $"{distance:0.00} m from the eye, the view {_player.FovOverride:0.0} deg high; " +
@@ -294,7 +293,7 @@ public partial class Main : Node3D
                         for (var side = -wide / 2; stands && side <= wide / 2; side += 0.25f)
                             stands = OpenGround(place + way * along + across * side);
                     if (!stands) continue;
-                    GD.Print(FormattableString.Invariant(
+                    GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, 
                         $"Demo: open ground {winding:0} m from the player, " +
                         $"looking {Mathf.RadToDeg(MathF.Atan2(-way.X, -way.Z)):0} deg."));
                     return (place, way);
@@ -398,25 +397,11 @@ public partial class Main : Node3D
 
     private Brarato.Core.World.BlockPos BlockAt(Vector3 at) => Brarato.Core.World.BlockPos.FromMeters(at.X, at.Y, at.Z);
 
-    /// <summary>Whether a solid block fills the point.</summary>
-    private bool StandsAt(Vector3 at) => _client.World.IsSolid(BlockAt(at));
-
-    /// <summary>Whether the point is open: air or water, nothing solid.</summary>
-    private bool FreeSpace(Vector3 at) => _client.Blocks.IsOpen(_client.World.GetBlock(BlockAt(at)));
+    /// <summary>Whether nothing at the point would stop a body standing there.</summary>
+    private bool FreeSpace(Vector3 at) => !StandsAt(at);
 
     /// <summary>Whether anything but air is at the point: a block, water, a fixture or foliage.</summary>
     private bool Occupied(Vector3 at) => _client.Blocks[_client.World.GetBlock(BlockAt(at))].Kind != Brarato.Core.World.BlockKind.Air;
-
-    /// <summary>Whether the straight line between two points passes nothing solid, tried every 0.1 m.</summary>
-    private bool ClearSight(Vector3 from, Vector3 to)
-    {
-        float length = from.DistanceTo(to);
-        for (float along = 0f; along <= length; along += 0.1f)
-        {
-            if (StandsAt(from.Lerp(to, length == 0 ? 0 : along / length))) return false;
-        }
-        return true;
-    }
 
     /// <summary>The point on the ground under (or over) a place: the top of the highest solid block of its column.</summary>
     private Vector3 OriginAt(Vector3 at)

@@ -114,7 +114,7 @@ public partial class MarketLandmark : Node3D {
     /// <summary>On a worker: the blocks of the site's hall, piece by piece, cut into chunk-shaped pieces.</summary>
     void Build(int build, MarketSite site, BlockRegistry blocks) {
         var hall = new MarketHall(blocks);
-        (int minimumX, int minimumZ, int maximumX, int maximumZ) = site.Bounds();
+        (int minimumX, int minimumZ, int maximumX, int maximumZ) = site.Bounds(0);
         // A 32-block chunk with a one-block border on each side. The mesher reads the border to
         // decide whether faces on the chunk's edge are hidden by a neighbouring block.
         var padded = new ushort[34 * 34 * 34];

@@ -494,7 +494,7 @@ public partial class MechanismViews : Node3D
         if (!_lines.TryGetValue(position, out var line))
         {
             var found = new List<BlockPos>();
-            found.AddRange(MechanismParts.LineOf(position, PartAt).Select(p => p.Position));
+            found.AddRange(MechanismParts.LineOf(position, PartAt, 512).Select(p => p.Position));
             line = found;
             if (line.Count == 0) line = new[] { position };
             foreach (var part in line) _lines[part] = line;
@@ -555,7 +555,7 @@ public partial class MechanismViews : Node3D
         while (brarato.Count > 0 && seen.Count <= 512)
         {
             foreach (var part in MechanismParts.LineOf(brarato.Dequeue(), position =>
-                client.Parts.TryGetValue(position, out var message) ? message.ToPart() : null))
+                client.Parts.TryGetValue(position, out var message) ? message.ToPart() : null, 512))
             {
                 if (part.Kind == PartKind.Drum && client.Ropes.Values.Any(r => r.Drum == part.Position))
                     return true;

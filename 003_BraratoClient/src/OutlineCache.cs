@@ -44,7 +44,7 @@ public sealed class OutlineCache
 	}
 
 	/// <summary>Bumped each time a background read finishes, so a window knows to redraw from the cache.</summary>
-	public int Version => Volatile.Read(ref _version);
+	public int Version => System.Threading.Volatile.Read(ref _version);
 
 	/// <summary>Whether anything that has been asked for is still being read in the background.</summary>
 	public bool Reading => _asked.Count > _ready.Count;
@@ -153,7 +153,7 @@ public sealed class OutlineCache
 			// answer. A failed read stores null, which still counts as ready, so that key is never
 			// read again.
 			_ready[key] = outline;
-			Interlocked.Increment(ref _version);
+			System.Threading.Interlocked.Increment(ref _version);
 		});
 
 		return null;

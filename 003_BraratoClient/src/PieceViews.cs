@@ -143,7 +143,7 @@ public partial class PieceViews : Node3D
             var count = leaf.Panels.Count;
             var timber = PieceParts.WordFor(items, leaf.Home.Piece with { Slot = PieceSlot.Floor });
             var open = new List<string> { leaf.IsOpen ? "open" : "shut" };
-            if ((leaf.Home.Piece.Fit & Fit.Latched) != 0) open.Add("latched");
+            if ((leaf.Home.Piece.Fit & PieceFit.Latch) != 0) open.Add("latched");
             if (leaf.Locked) open.Add("locked");
             // Gives, for example, "Door of 3 …s: shut, latched". A single panel takes no plural s.
             return FormattableString.Invariant($"{what} of {count} {timber}{(count == 1 ? "" : "s")}: {string.Join(", ", open)}");
@@ -306,7 +306,7 @@ public partial class PieceViews : Node3D
                 // flame mesh.
                 return (candleTop, null, lit ? AddFlame(root, candleTop, 0.012f) : null);
 
-            case LampLight.Oil:
+            case LampLight.OilLamp:
                 root.AddChild(new MeshInstance3D
                 {
                     Mesh = new SphereMesh { Radius = 0.045f, Height = 0.05f, RadialSegments = 12, Rings = 4 },

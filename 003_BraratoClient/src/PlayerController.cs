@@ -446,6 +446,11 @@ public partial class PlayerController : Node3D
         _scriptedFills = fills;
     }
 
+    /// <summary>Whether anything the script asked for is still going: a run, a walk, strikes, uses or a crank.</summary>
+    public bool IsRunningScript =>
+        _scriptedRunSeconds > 0 || _scriptedMineWalkSeconds > 0 || _scriptedBackSeconds > 0 || _scriptedNudgeSeconds > 0
+        || _scriptedHits > 0 || _scriptedFills > 0 || _walkTo is not null || _scriptedCrankSeconds > 0;
+
     /// <summary>Walk to a place until arrived or twenty seconds have passed.</summary>
     public void WalkTo(Vector3 place, bool jumping = false)
     {
@@ -644,7 +649,7 @@ public partial class PlayerController : Node3D
             // Only at a block, and only while standing.
             if (_target is { } tryTarget && _client.State == LifeState.Standing)
             {
-                _client.TryOn(SelectedItem ?? "", TryTarget.Use, tryTarget.Block, "");
+                _client.TryOn(SelectedItem ?? "", TryTarget.Block, tryTarget.Block, "");
             }
         }
         else if (@event.IsActionPressed("grab") && !PanelOpen)
@@ -657,7 +662,7 @@ public partial class PlayerController : Node3D
             // Toggles between tip and level by the hauler's current state. Unlike most keys here,
             // an open panel does not hold it off.
             _client.HaulerAction(heldHauler.Id,
-                heldHauler.Tipping ? HaulerCommand.Level : HaulerCommand.Tip, "", 0f);
+                heldHauler.Tipping ? HaulerCommand.StopTip : HaulerCommand.StartTip, "", 0f);
         }
         else if (@event.IsActionPressed("turn") && _builder.Mode == BuildMode.Placing)
         {
@@ -1059,7 +1064,7 @@ public partial class PlayerController : Node3D
                 AtTheBlow(_heldView.Swing(seconds), () => _client.RequestHit(block, tool, slot));
                 if (_scriptedHits > 0)
                 {
-                    Godot.GD.Print(FormattableString.Invariant(
+                    Godot.GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, 
                         $"Scripted hit at {Godot.Time.GetTicksMsec() / 1000.0:0.00} s on " +
                         $"{AimedAt(t.Block)?.Key ?? "?"} {t.Block}: a " +
                         $"{seconds:0.00} s swing with {(tool.Length > 0 ? tool : "bare hands")}."));
@@ -1212,12 +1217,12 @@ public partial class PlayerController : Node3D
         if (!state.IsEmpty && state.Washed < 1f)
         {
             // Washing what is in the pan.
-            _client.Pan(PanCommand.Wash, default, "", 0.25f);
+            _client.Pan(PanCommand.Swirl, default, "", 0.25f);
             _actionCooldown = 0.25;
         }
         else if (fresh && _target is { } showing)
         {
-            _client.Pan(PanCommand.Show, showing.Block, "", 0f);
+            _client.Pan(PanCommand.Fill, showing.Block, "", 0f);
             _actionCooldown = 0.27;
         }
     }
@@ -1267,8 +1272,11 @@ public partial class PlayerController : Node3D
         };
         // The small slack lets float sums that land just under the unit pass. Two 0.6 kg entries
         // summing to 1.1999999 still meet 1.2.
-        return _client.Inventory.Where(e => e.Item == item).Sum(e => e.Amount) >= unit - 0.001;
+        return _client.Inventory.Where(e => e.Item == item).Sum(e => e.Kg) >= unit - 0.001;
     }
+
+    /// <summary>Whether what stands at a place can be moved by hand: a block that moves, such as a loose stone.</summary>
+    private bool Movable(BlockPos at) => _client.Blocks[_client.World.GetBlock(at)].Moves;
 
     /// <summary>The outline a knapped piece takes, when the item is one.</summary>
     private string? KnappedShape(string item) =>
@@ -1306,7 +1314,7 @@ public partial class PlayerController : Node3D
         // anything new can be taken.
         if (_client.HeldHauler is { } held)
         {
-            _client.HaulerAction(held.Id, HaulerCommand.Drop, "", 0f);
+            _client.HaulerAction(held.Id, HaulerCommand.Release, "", 0f);
         }
         else if (_client.HeldBody is not null)
         {
@@ -1348,7 +1356,7 @@ public partial class PlayerController : Node3D
                 _client.Drink(use.Block);
                 break;
             case Use.Economy:
-                _client.EconomyAction(use.Block, EconomyCommand.List);
+                _client.EconomyAction(use.Block, EconomyCommand.Open);
                 CaptureMouse(false);
                 _mining = _filling = false;
                 break;
@@ -1356,7 +1364,7 @@ public partial class PlayerController : Node3D
                 _client.FlipLever(use.Block);
                 break;
             case Use.Station:
-                _client.StationAction(use.Block, StationCommand.List);
+                _client.StationAction(use.Block, StationCommand.Open);
                 CaptureMouse(false);
                 _mining = _filling = false;
                 break;
@@ -1489,7 +1497,7 @@ public partial class PlayerController : Node3D
                 _haulerTarget = id;
                 string kind = (_client.Catalog.Device(hauler.Device)?.Name ?? "hauler").ToLowerInvariant();
                 _interaction = new Interaction(Use.Hauler, id, default,
-                    FormattableString.Invariant(
+                    string.Create(System.Globalization.CultureInfo.InvariantCulture, 
                         $"{KeyFor("interact")}: open the {kind} ({hauler.LoadKg:0} / {hauler.CapacityKg:0} kg)   " +
                         $"{KeyFor("grab")}: take the handles"));
             }
@@ -1654,9 +1662,9 @@ public partial class PlayerController : Node3D
         {
             switch (PieceLight.Holds(aimed.Light))
             {
-                case LampLight.Circuit:
+                case LampLight.GlassLamp:
                     return "Its circuit lights it";
-                case LampLight.Empty:
+                case LampLight.None:
                     return "Right-click with a torch, a candle or an oil lamp: put it in the bracket";
             }
             return PieceLight.Lit(aimed.Light) ? $"{touch}: put it out" : $"{touch}: light it";
@@ -1810,7 +1818,7 @@ public partial class PlayerController : Node3D
                 // only when the hit was on no slot.
                 if (hit.Slot is { } slot && pieced.TryGetValue((hit.Space, slot), out var drawn))
                 {
-                    _ghost = (drawn.Item1, drawn.Item2.Entry, hit.Space, hit.Distance, drawn.Item2.Piece);
+                    _ghost = (drawn.Item1, (int)drawn.Item2.Piece.Slot, hit.Space, hit.Distance, drawn.Item2.Piece);
                 }
                 else if (hit.Slot is null && shapes.TryGetValue(hit.Space, out (int Entry, int Role) shape))
                 {
@@ -1823,7 +1831,7 @@ public partial class PlayerController : Node3D
         _designRemove = null;
         if (_builder.Mode == BuildMode.Designing)
         {
-            var existing = _builder.Design.Select(d => d.Space).ToHashSet();
+            var existing = _builder.Design.Select(d => d.Position).ToHashSet();
             var reader = new GhostReader(_client.World, existing, _ghostId);
             // Designing casts 6 m rather than ReachMeters, against the world with the design's own
             // spaces read as _ghostId blocks.
@@ -1931,12 +1939,12 @@ public partial class PlayerController : Node3D
                 // An upright body is 1.8 m high, 1.4 m crouching, with a 0.45 m radius.
                 distance = CombatRules.AimHitsBody(
                     eye, forward, at, reach, 0f, 0.45f,
-                    player.Crouching ? 1.4f : 1.8f, ref upright, ref zone) ? upright : null;
+                    player.Crouching ? 1.4f : 1.8f, out upright, out zone) ? upright : null;
             }
             else
             {
                 // Asleep: aimed at as a body lying on the ground.
-                distance = CombatRules.AimHitsLyingBody(eye, forward, at, reach, 0f, ref lying) ? lying : null;
+                distance = CombatRules.AimHitsLyingBody(eye, forward, at, reach, 0f, out lying) ? lying : null;
             }
 
             // <= lets a later body at the same distance take the aim. Creatures are checked after
@@ -1962,7 +1970,7 @@ public partial class PlayerController : Node3D
             // 1.0 m.
             float radius = (float)((bearing.WidthM + bearing.LengthM) / 2.0);
             if (CombatRules.AimHitsBody(eye, forward, at, reach, 0f, radius, (float)bearing.HeightM,
-                    ref creatureDistance, ref zone) && creatureDistance <= best)
+                    out creatureDistance, out zone) && creatureDistance <= best)
             {
                 best = creatureDistance;
                 // A kind named "Wolf" is shown as "the wolf".

@@ -207,7 +207,7 @@ public partial class SoundView : Node3D
         {
             case SoundCue.Creak: name = "creak"; break;
             case SoundCue.Collapse: name = "collapse"; break;
-            case SoundCue.TreeFell: name = "tree_fall"; break;
+            case SoundCue.TreeFall: name = "tree_fall"; break;
             case SoundCue.PreyCall: name = "prey_call"; break;
             case SoundCue.PredatorCall: name = "predator_call"; break;
             case SoundCue.GloamerClick: name = "gloamer_click"; break;

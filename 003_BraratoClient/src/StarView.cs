@@ -165,7 +165,7 @@ void fragment() {
         for (int index = 0; index < stars; index++)
         {
             Star star = _stars[index];
-            Color tint = new(star.Colour.X, star.Colour.Y, star.Colour.Z, 1).SrgbToLinear();
+            Color tint = new Color(star.Colour.X, star.Colour.Y, star.Colour.Z, 1).SrgbToLinear();
             for (int corner = 0; corner < 4; corner++)
             {
                 int at = index * 4 + corner;

@@ -83,8 +83,8 @@ public partial class StationSmokeViews : Node3D
         // Kinds not listed here get the thinnest, shortest-lived plume.
         var (amount, lifetime) = kind switch
         {
-            SmokeKind.Gallery => (28, 7d),
-            SmokeKind.Acrid => (24, 6d),
+            SmokeKind.Dark => (28, 7d),
+            SmokeKind.Yellow => (24, 6d),
             _ => (12, 5d),
         };
 

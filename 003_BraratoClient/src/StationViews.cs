@@ -579,12 +579,12 @@ public partial class StationViews : Node3D
         fire.MaterialOverride = smoke switch
         {
             SmokeKind.None => null,
-            SmokeKind.Weak => ModelMaterials.CoalsDim,
+            SmokeKind.Pale => ModelMaterials.CoalsDim,
             _ => ModelMaterials.CoalsLit,
         };
         // An existing light picks up this energy on the next frame through the flicker loop,
         // without being rebuilt.
-        view.LightEnergy = smoke == SmokeKind.Weak ? 0.35f : 0.9f;
+        view.LightEnergy = smoke == SmokeKind.Pale ? 0.35f : 0.9f;
 
         if (smoke == SmokeKind.None)
         {

@@ -88,10 +88,6 @@ public sealed class TextureKeeper
         {
             return null;
         }
-        catch (EndOfStreamException)
-        {
-            return null;
-        }
         finally
         {
             lock (_lock) _readMs += clock.Elapsed.TotalMilliseconds;

@@ -27,7 +27,7 @@ public static class TextureSheet
                 for (int x = 0; x < Size; x++)
                 {
                     int p = (y * Size + x) * 4;
-                    sheet.SetPixel(i * Size + x, y, Color.Color8(colour[p], colour[p + 1], colour[p + 2]));
+                    sheet.SetPixel(i * Size + x, y, new Color(colour[p] / 255f, colour[p + 1] / 255f, colour[p + 2] / 255f));
                 }
             if (!maps) continue;
             float[] heights = FineTextures.CodeHeights(block, Size, cut: false) ?? Brightness(colour);
@@ -36,7 +36,7 @@ public static class TextureSheet
                 for (int x = 0; x < Size; x++)
                 {
                     int p = (y * Size + x) * 2;
-                    sheet.SetPixel(i * Size + x, Size + y, Color.Color8(normals[p], normals[p + 1], 255));
+                    sheet.SetPixel(i * Size + x, Size + y, new Color(normals[p] / 255f, normals[p + 1] / 255f, 1f));
                 }
         }
         return sheet;

@@ -94,14 +94,12 @@ void fragment() {
     /// <summary>The names the Water setting asks for that the water shader never reads.</summary>
     public static IEnumerable<string> Missing() => WaterLook.Names.Where(name => !Code.Contains(name, StringComparison.Ordinal));
 
-    /// <summary>A kind's colour at a Water level, linear; the kinds with no colour of their own take the sea's.</summary>
-    public static Vector3 Colour(WaterKind kind, GraphicsLevel level)
+    /// <summary>A kind's colour: its own where it has one, else the water block's.</summary>
+    public static Vector3 Colour(WaterKind kind, BlockType water)
     {
-        var look = WaterLook.Of(kind);
-        var colour = look.Colour ?? WaterLook.Of(WaterKind.Sea).Colour ?? new System.Numerics.Vector3(0.1f, 0.22f, 0.3f);
-        // Without depth the colour is drawn at the deep colour's share, as the column would look.
-        float share = WaterLook.For(level) is { Depth: true } ? 1f : WaterLook.DeepColour + (1f - WaterLook.DeepColour) * 0.5f;
-        return new Vector3(colour.X, colour.Y, colour.Z) * share;
+        var colour = WaterLook.Of(kind).Colour
+            ?? new System.Numerics.Vector3(water.ColorRgba.X, water.ColorRgba.Y, water.ColorRgba.Z);
+        return new Vector3(colour.X, colour.Y, colour.Z);
     }
 
     /// <summary>A water material made on a shader and filled.</summary>
@@ -116,10 +114,11 @@ void fragment() {
     public static void Fill(ShaderMaterial material, Texture2DArray? ripples, BlockRegistry blocks)
     {
         if (ripples is not null) material.SetShaderParameter("ripples", ripples);
-        material.SetShaderParameter("river_colour", Colour(WaterKind.River, GraphicsLevel.High));
-        material.SetShaderParameter("swamp_colour", Colour(WaterKind.Swamp, GraphicsLevel.High));
-        material.SetShaderParameter("sea_colour", Colour(WaterKind.Sea, GraphicsLevel.High));
-        material.SetShaderParameter("stream_colour", Colour(WaterKind.Stream, GraphicsLevel.High));
+        var water = blocks.ByKey("water");
+        material.SetShaderParameter("river_colour", Colour(WaterKind.River, water));
+        material.SetShaderParameter("swamp_colour", Colour(WaterKind.Swamp, water));
+        material.SetShaderParameter("sea_colour", Colour(WaterKind.Sea, water));
+        material.SetShaderParameter("stream_colour", Colour(WaterKind.Stream, water));
     }
 
     /// <summary>Hands the nearest waterfalls to a water material for their foam: each its foot's middle and its reach.</summary>

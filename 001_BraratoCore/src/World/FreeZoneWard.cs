@@ -15,6 +15,29 @@ public sealed class FreeZoneWard
 
     private readonly double?[] _given = new double?[4];
     private float? _inside;
+    private bool _away;
+
+    /// <summary>The notice due where the player now stands (x, z in metres) at the time given: nearing the ward
+    /// from inside, leaving the zone, or coming back into it from AwayMetres out. A move of more than JumpMetres
+    /// at once (a respawn, a fall) only takes the new place. Each notice is given again only after
+    /// AgainAfterSeconds.</summary>
+    public WardNotice Update(float x, float z, double now)
+    {
+        var inside = WorldLayout.MetresInsideFreeZone(x, z);
+        var before = _inside;
+        _inside = inside;
+        if (before is not { } was || MathF.Abs(inside - was) > JumpMetres) return WardNotice.None;
+        var notice = was >= NearingMetres && inside is >= 0 and < NearingMetres ? WardNotice.Nearing
+            : was >= 0 && inside < 0 ? WardNotice.Left
+            : was < 0 && inside >= 0 && _away ? WardNotice.Back
+            : WardNotice.None;
+        if (inside <= -AwayMetres) _away = true;
+        if (inside >= 0) _away = false;
+        if (notice == WardNotice.None) return notice;
+        if (_given[(int)notice] is { } given && now - given < AgainAfterSeconds) return WardNotice.None;
+        _given[(int)notice] = now;
+        return notice;
+    }
 
     /// <summary>The lines a notice shows.</summary>
     public static IReadOnlyList<string> Words(WardNotice notice)
