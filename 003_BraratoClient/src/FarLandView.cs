@@ -602,7 +602,7 @@ public partial class FarLandView : Node3D
         .Replace("RELIEF_SPAN_VALUE", FormattableString.Invariant($"{32768f:0.0###}"));
 
     /// <summary>The Far land setting (Graphics &gt; Far land).</summary>
-    private GraphicsLevel _look = GraphicsLevel.None;
+    private GraphicsLevel _look = GraphicsLevel.Off;
 
     /// <summary>Whether rugged tiles are split finer.</summary>
     private bool _finer;
@@ -772,7 +772,7 @@ public partial class FarLandView : Node3D
         _fresh = (water.Id, new Vector3(water.ColorRgba.X, water.ColorRgba.Y, water.ColorRgba.Z));
         _mask = Image.CreateEmpty(MaskSize, MaskSize, false, Image.Format.R8);
         _maskTexture = ImageTexture.CreateFromImage(_mask);
-        _material = new ShaderMaterial { Shader = ShaderFor(GraphicsLevel.None, GraphicsLevel.None, GraphicsLevel.None) };
+        _material = new ShaderMaterial { Shader = ShaderFor(GraphicsLevel.Off, GraphicsLevel.Off, GraphicsLevel.Off) };
         _material.SetShaderParameter("drawn", _maskTexture);
         _forest = new FarForestView(renderer);
         _forest.SetMask(_maskTexture, Vector2.Zero);
@@ -807,7 +807,7 @@ public partial class FarLandView : Node3D
     {
         _material.SetShaderParameter("forest_on", on);
         // Off shows no pictured trees, whatever level is set.
-        _forest.SetLevel(on ? _trees.GetValueOrDefault() : GraphicsLevel.None);
+        _forest.SetLevel(on ? _trees.GetValueOrDefault() : GraphicsLevel.Off);
         foreach (var (key, tile) in _tiles)
         {
             if (tile.Trees is { } trees) _forest.Reach(trees, key.SizeBlocks * 0.5f);
@@ -831,6 +831,14 @@ public partial class FarLandView : Node3D
     {
         if (level == _variety) return;
         _variety = level;
+        UseShader();
+    }
+
+    /// <summary>The far land's own look (FarLandLook): its rock photos and the rest its level draws.</summary>
+    public void SetLook(GraphicsLevel level)
+    {
+        if (level == _look) return;
+        _look = level;
         UseShader();
     }
 
@@ -884,7 +892,7 @@ public partial class FarLandView : Node3D
             _material.SetShaderParameter("relief_map", _reliefTexture);
         }
         if (CloudNoise is not null) _material.SetShaderParameter("cloud_noise", CloudNoise);
-        if (_variety != GraphicsLevel.None) _material.SetShaderParameter("macro_noise", _renderer.MacroNoise);
+        if (_variety != GraphicsLevel.Off) _material.SetShaderParameter("macro_noise", _renderer.MacroNoise);
         if (WaterLook.For(_water) is not null)
         {
             var water = _client.Blocks.ByKey("water");
@@ -936,7 +944,7 @@ public partial class FarLandView : Node3D
         return shader;
     }
 
-    public static string ShaderCode(GraphicsLevel variety, GraphicsLevel water, GraphicsLevel far = GraphicsLevel.None)
+    public static string ShaderCode(GraphicsLevel variety, GraphicsLevel water, GraphicsLevel far = GraphicsLevel.Off)
     {
         // "0.0###" in the invariant culture always gives a point and a digit after it (1700 gives
         // "1700.0"), as GLSL needs for a float.
@@ -974,7 +982,7 @@ public partial class FarLandView : Node3D
             .Replace("DEEP_COLOUR_VALUE", Number(0.35f))
             .Replace("LOW_METRES_VALUE", Number(1f))
             .Replace("KIND_MURK_VALUE",
-                $"vec3({Number(WaterLook.Of(WaterKind.River).MurkMetres)}, {Number(WaterLook.Of(WaterKind.Ocean).MurkMetres)}, {Number(WaterLook.Of(WaterKind.Salt).MurkMetres)})");
+                $"vec3({Number(WaterLook.Of(WaterKind.River).MurkMetres)}, {Number(WaterLook.Of(WaterKind.Sea).MurkMetres)}, {Number(WaterLook.Of(WaterKind.Sea).MurkMetres)})");
         // The defines go straight after the first line, before any #ifdef reads them.
         return defines.Count == 0 ? code
             : code.Replace("shader_type spatial;", "shader_type spatial;\n" + string.Join('\n', defines.Select(name => "#define " + name)));
@@ -1331,6 +1339,34 @@ public partial class FarLandView : Node3D
         var land = new SurfaceArrays(state.Vertices.ToArray(), state.Normals.ToArray(), state.Colours.ToArray(),
             state.Uvs.ToArray(), state.Forests.ToArray(), indices.ToArray()) { Custom = state.Near.ToArray() };
         return (land, WaterMesh(ref state));
+    }
+
+    /// <summary>Whether a corner lies under a high lake: water standing at or above the high lakes' height.</summary>
+    private static bool UnderHighLake(int i, int j, ref MeshState s) =>
+        !IsLand(i, j, ref s) && GroundAt(i, j, ref s) >= WaterLook.HighLakeMetres;
+
+    /// <summary>The high lakes' water: a flat sheet over every cell whose four corners lie under one, at
+    /// the lake's own level; null where the tile holds none.</summary>
+    private static SurfaceArrays? WaterMesh(ref MeshState s)
+    {
+        var vertices = new List<Vector3>();
+        var indices = new List<int>();
+        for (int j = 0; j < 32; j++)
+            for (int i = 0; i < 32; i++)
+            {
+                if (!UnderHighLake(i, j, ref s) || !UnderHighLake(i + 1, j, ref s)
+                    || !UnderHighLake(i, j + 1, ref s) || !UnderHighLake(i + 1, j + 1, ref s)) continue;
+                int first = vertices.Count;
+                foreach (var (di, dj) in new[] { (0, 0), (1, 0), (0, 1), (1, 1) })
+                    vertices.Add(new Vector3((i + di) * s.Cell, GroundAt(i + di, j + dj, ref s), (j + dj) * s.Cell));
+                indices.AddRange([first, first + 1, first + 2, first + 2, first + 1, first + 3]);
+            }
+        if (vertices.Count == 0) return null;
+        var normals = Enumerable.Repeat(Vector3.Up, vertices.Count).ToArray();
+        var colours = Enumerable.Repeat(new Color(1, 1, 1, 1), vertices.Count).ToArray();
+        var uvs = Enumerable.Repeat(new Vector2(1, 0), vertices.Count).ToArray();
+        var extras = Enumerable.Repeat(Vector2.Zero, vertices.Count).ToArray();
+        return new SurfaceArrays(vertices.ToArray(), normals, colours, uvs, extras, indices.ToArray());
     }
 
     /// <summary>How high a forest's canopy stands over its ground.</summary>

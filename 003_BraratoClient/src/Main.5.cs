@@ -50,38 +50,38 @@ public partial class Main : Node3D
         (Brarato.Net.MechanismPartMessage Part, float Ahead, float Right, float Up)[] rows = set switch
         {
             2 => [ // water wheels at three sizes
-                (Part(Brarato.Core.Mechanisms.PartKind.WaterWheel, "water_wheel_2m", 100f, 50f, false, false), 9f, 2.4f, 1f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WaterWheel, "water_wheel_3m", 150f, 50f, false, false), 10f, -0.4f, 1.5f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WaterWheel, "water_wheel_4m", 200f, 50f, false, false), 11f, -3.8f, 2f)],
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WaterWheel, "water_wheel_2m", 100f, 50f, false, false), 9f, 2.4f, 1f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WaterWheel, "water_wheel_3m", 150f, 50f, false, false), 10f, -0.4f, 1.5f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WaterWheel, "water_wheel_4m", 200f, 50f, false, false), 11f, -3.8f, 2f)],
             0 or 4 or 5 or 9 => [],
             3 => [
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(150, 20, true), 75f, 20f, false, false),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(150, 20, true), 75f, 20f, false, false),
                     5f, -2.5f, 0.75f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Drum, "drum_1_5m", 75f, 50f, false, false),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Drum, "drum_1_5m", 75f, 50f, false, false),
                     7f, 0.5f, 0.75f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Drum, "drum_3m", 150f, 50f, false, false),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Drum, "drum_3m", 150f, 50f, false, false),
                     12f, -1.5f, 1.5f)
             ],
             12 => [
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, "wheel_wood", 25f, 5.1f, false, false), 3f, -1.45f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(35, 5.1, true), 17.5f, 5.1f, false, false), 3f, -0.9f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(20, 20, true), 10f, 20f, false, false), 3f, -0.4f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, WoodWheelKey(50, 5.1, "rudane"), 25f, 5.1f, false, false), 3f, 0.15f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, WoodWheelKey(30, 5.1, "hald"), 15f, 5.1f, false, false), 3f, 0.7f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, Brarato.Core.Mechanisms.MechanismParts.WheelKey(_client.Items, 50, 5.1, "banded_wood") ?? "wheel_banded_wood", 25f, 5.1f, false, false), 3f, 1.25f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, "wheel_wood", 25f, 5.1f, false, false), 3f, -1.45f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(35, 5.1, true), 17.5f, 5.1f, false, false), 3f, -0.9f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(20, 20, true), 10f, 20f, false, false), 3f, -0.4f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, WoodWheelKey(50, 5.1, "rudane"), 25f, 5.1f, false, false), 3f, 0.15f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, WoodWheelKey(30, 5.1, "hald"), 15f, 5.1f, false, false), 3f, 0.7f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, WoodWheelKey(50, 5.1, "banded_wood"), 25f, 5.1f, false, false), 3f, 1.25f, 0f),
             ],
             _ => [
-                (Part(Brarato.Core.Mechanisms.PartKind.Crank, "crank", 0f, 0f, false, false), 3f, -4.9f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Pawl, "pawl", 0f, 0f, false, false), 3f, -3.8f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Pawl, "pawl", 0f, 0f, false, true), 3f, -2.7f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Clutch, "clutch", 20f, 50f, true, false), 3f, -1.6f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Clutch, "clutch", 20f, 50f, false, false), 3f, -0.5f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Hopper, "hopper", 0f, 0f, false, false), 3f, 0.6f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WeightBox, "weight_box", 0f, 0f, false, false), 3f, 1.7f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, "wheel_wood", 25f, 5.1f, false, false), 5f, -3.5f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(30, 50, false), 15f, 50f, false, false),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Crank, "crank", 0f, 0f, false, false), 3f, -4.9f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Pawl, "pawl", 0f, 0f, false, false), 3f, -3.8f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Pawl, "pawl", 0f, 0f, false, true), 3f, -2.7f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Clutch, "clutch", 20f, 50f, true, false), 3f, -1.6f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Clutch, "clutch", 20f, 50f, false, false), 3f, -0.5f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Hopper, "hopper", 0f, 0f, false, false), 3f, 0.6f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WeightBox, "weight_box", 0f, 0f, false, false), 3f, 1.7f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, "wheel_wood", 25f, 5.1f, false, false), 5f, -3.5f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.WoodWheel, WheelKey(30, 50, false), 15f, 50f, false, false),
                     5f, -1.5f, 0f),
-                (Part(Brarato.Core.Mechanisms.PartKind.Drum, "drum", 20f, 50f, false, false), 5f, 0.5f, 0f),
+                (PartShape(Brarato.Core.Mechanisms.PartKind.Drum, "drum", 20f, 50f, false, false), 5f, 0.5f, 0f),
             ],
         };
         var built = new List<Node3D>();
@@ -89,8 +89,7 @@ public partial class Main : Node3D
         {
             var at = feet + forward * ahead + right * right_;
             float y = feet.Y + 0.25f + up;
-            var part = kind;
-            part.Position = Brarato.Core.World.BlockPos.FromMeters(at.X, y, at.Z);
+            var part = kind with { Position = Brarato.Core.World.BlockPos.FromMeters(at.X, y, at.Z) };
             var root = _mechanisms.BuildPart(part, _ => null).Item1;
             root.Rotation = new Vector3(0, yaw - 0.75f * MathF.PI, 0); // faces back at the player
             AddChild(root);
@@ -137,12 +136,12 @@ public partial class Main : Node3D
         if (set == 4)
         {
             // Torches: one on a wall, one tilted along the row, a smaller one as if in the hand.
-            var wall = new TorchModel(8, 0.8f, ceiling: true)
+            var wall = new TorchModel(8, 0.8f, withLight: true)
             { Position = feet + forward * 2.5f + right * -1.4f };
-            var level = new TorchModel(8, 0.8f, ceiling: true)
+            var level = new TorchModel(8, 0.8f, withLight: true)
             { Position = feet + forward * 2.5f + right * -0.5f + new Vector3(0, 0.4f, 0) };
             level.Rotate(forward, -0.6f);
-            var handTorch = new TorchModel(8, 0.8f, ceiling: false)
+            var handTorch = new TorchModel(8, 0.8f, withLight: false)
             { Position = feet + forward * 2.5f + right * 0.4f + new Vector3(0, 0.3f, 0),
               Scale = Vector3.One * 0.75f };
             foreach (var torch in new TorchModel[] { wall, level, handTorch }) AddChild(torch);
@@ -229,7 +228,7 @@ public partial class Main : Node3D
             // All three probes along the item's length must be free. The eye's spot must be
             // unoccupied, and the sight from the eye to 0.1 m above the feet's height at the spot
             // must be clear.
-            if (probes.All(FreeSpace) && !Occupied(place) && ClearSight(place, step with { Y = feet.Y + 0.1f }))
+            if (probes.All(FreeSpace) && !Occupied(place) && ClearBetween(place, step with { Y = feet.Y + 0.1f }))
             {
                 eyeAt = place;
                 spot = step;
@@ -255,7 +254,7 @@ public partial class Main : Node3D
         // item 2 m off in a 16:9 view gives 2·atan(1.25 / 7.11) ≈ 19.9 degrees.
         _player.FovOverride = Mathf.RadToDeg(Math.Max(2 * MathF.Atan(halfCover / (2 * distance * (viewport.X / viewport.Y))),
             2 * MathF.Atan(halfAcross / (2 * distance))));
-        GD.Print(FormattableString.Invariant(
+        GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, 
             $"Demo: {name} laid {spot.DistanceTo(feet):0.0} m from the " +
             $"feet{(eyeAt is null ? " (no open place found: straight ahead)" : " in the open")}, " +
             $"{distance:0.00} m from the eye, the view {_player.FovOverride:0.0} deg high; " +
@@ -294,7 +293,7 @@ public partial class Main : Node3D
                         for (var side = -wide / 2; stands && side <= wide / 2; side += 0.25f)
                             stands = OpenGround(place + way * along + across * side);
                     if (!stands) continue;
-                    GD.Print(FormattableString.Invariant(
+                    GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, 
                         $"Demo: open ground {winding:0} m from the player, " +
                         $"looking {Mathf.RadToDeg(MathF.Atan2(-way.X, -way.Z)):0} deg."));
                     return (place, way);
@@ -383,4 +382,39 @@ public partial class Main : Node3D
         GD.Print(FormattableString.Invariant(
             $"Demo: laid in {rows.Count} rows: {string.Join("; ", report)}; the view {_player.FovOverride:0.0} deg high, {distance:0.00} m off."));
     }
+
+    /// <summary>The key of a wheel of the wheel outline, so many centimetres across and wide, in wood
+    /// (banded with iron where asked).</summary>
+    private string WheelKey(double acrossCm, double widthCm, bool banded) =>
+        WoodWheelKey(acrossCm, widthCm, banded ? "banded_wood" : "wood");
+
+    /// <summary>The key of a wheel of the wheel outline in the named wood; without the outline, the plain
+    /// wheel of that wood.</summary>
+    private string WoodWheelKey(double acrossCm, double widthCm, string wood) =>
+        _client.Items.ShapeByKey("wheel") is { } shape
+            ? Brarato.Core.Items.ItemRegistry.PartKey(Brarato.Core.Items.OutlinePattern.Wheel(shape, acrossCm, widthCm), wood)
+            : "wheel_" + wood;
+
+    private Brarato.Core.World.BlockPos BlockAt(Vector3 at) => Brarato.Core.World.BlockPos.FromMeters(at.X, at.Y, at.Z);
+
+    /// <summary>Whether nothing at the point would stop a body standing there.</summary>
+    private bool FreeSpace(Vector3 at) => !StandsAt(at);
+
+    /// <summary>Whether anything but air is at the point: a block, water, a fixture or foliage.</summary>
+    private bool Occupied(Vector3 at) => _client.Blocks[_client.World.GetBlock(BlockAt(at))].Kind != Brarato.Core.World.BlockKind.Air;
+
+    /// <summary>The point on the ground under (or over) a place: the top of the highest solid block of its column.</summary>
+    private Vector3 OriginAt(Vector3 at)
+    {
+        var block = BlockAt(at);
+        return _client.World.HighestSolid(block.X, block.Z) is int top ? new Vector3(at.X, (top + 1) * 0.5f, at.Z) : at;
+    }
+
+    /// <summary>Whether a place is open ground to stand on: solid under it, open where the feet are, dry.</summary>
+    private bool OpenGround(Vector3 at) =>
+        StandsAt(at + new Vector3(0, -0.25f, 0)) && FreeSpace(at + new Vector3(0, 0.25f, 0))
+        && !_client.Blocks[_client.World.GetBlock(BlockAt(at + new Vector3(0, 0.25f, 0)))].IsLiquid;
+
+    /// <summary>Whether a wall two blocks high stands at the point: solid there and the block above it.</summary>
+    private bool Wall(Vector3 at) => StandsAt(at + new Vector3(0, 0.25f, 0)) && StandsAt(at + new Vector3(0, 0.75f, 0));
 }
