@@ -212,7 +212,7 @@ public sealed partial class RaidSim
             else if (l.ArmSeq == 0 || seq > l.ArmSeq)
             {
                 // Guide the ship toward its berth; the pilot's input is ignored.
-                CarrierFrame.Guide(ref f.Local, localPos, localOrient, 8f,
+                CarrierFrame.Guide(ref f.Local, ShipGeometry.N(localPos), ShipGeometry.N(localOrient), 8f,
                     15f, GuideSlew, Dt);
                 fi = default;
                 assist = FlightAssist.None;
@@ -328,7 +328,7 @@ public sealed partial class RaidSim
     public byte[] FramesMessageFor(SimPlayer p)
     {
         _sw.Reset();
-        _sw.U8((byte)MsgType.WorldFrames);
+        _sw.U8((byte)Msg.Frames);
         _sw.F32(Time);
         // The acknowledged sequence is sent only when the viewer pilots its own ship; otherwise 0
         // is sent.

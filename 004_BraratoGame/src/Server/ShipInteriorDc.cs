@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Brarato.Core.Interior;
+using Godot;
 namespace Brarato.Game.Server;
 
 public sealed class ShipInteriorDc
@@ -11,7 +12,7 @@ public sealed class ShipInteriorDc
 	/// Last-sent value caches. Value tuples compare member by member, so any single changed byte
 	/// makes an entry differ.
 	/// </summary>
-	public readonly Dictionary<int, (ushort Hp, byte Flags, byte Fire, byte Radiation)> SentRooms = new();
+	public readonly Dictionary<int, (ushort Flags, byte Fire, byte Smoke, byte O2)> SentRooms = new();
 	public readonly Dictionary<int, (byte Armed, byte Hp)> SentComponents = new();
 	/// <summary>
 	/// -1 cannot equal a non-negative charge count, so the first comparison against a real count
