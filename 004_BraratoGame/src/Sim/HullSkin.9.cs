@@ -6,6 +6,9 @@ using Brarato.Core.Ships;
 namespace Brarato.Game.Sim;
 public static partial class HullSkin
 {
+    /// <summary>Surface zone of a hull point; the out flag says whether the point is skipped or supported.</summary>
+    private delegate byte ClassifyFn(Vector3 p, out bool flag);
+
     /// <summary>
     /// Output of one skin build. Only Pieces feeds Hash; the sets and counters do not.
     /// </summary>
