@@ -22,13 +22,13 @@ public static class GameFlight
         new() { MaxOperatingSpeed = 180f };
 
     public const FlightAssist DefaultAssist =
-        FlightAssist.Rotation | FlightAssist.Translation;
+        FlightAssist.RotationAssist | FlightAssist.Coupled;
     public const FlightAssist ShipAssist =
-        FlightAssist.Rotation | FlightAssist.Translation |
-        FlightAssist.Operations;
+        FlightAssist.RotationAssist | FlightAssist.Coupled |
+        FlightAssist.ShipMode;
     public const FlightAssist PlayerDefaultAssist = ShipAssist;
 
-    public static bool IsShipMode(FlightAssist a) => (a & FlightAssist.Operations) != 0;
+    public static bool IsShipMode(FlightAssist a) => (a & FlightAssist.ShipMode) != 0;
 
     public static FlightInput Sanitize(FlightInput input)
     {
@@ -53,7 +53,7 @@ public static class GameFlight
         long t0 = Stopwatch.GetTimestamp();
         FlightTelemetry telemetry = default;
         FlightModel.Step(ref s, ref input, stats, assist, dt, Tuning,
-            Math.Clamp(thrustScale, 0f, 1f), ref telemetry);
+            Math.Clamp(thrustScale, 0f, 1f), out telemetry);
         StepTicks += Stopwatch.GetTimestamp() - t0;
         return telemetry;
     }
@@ -77,7 +77,7 @@ public static class GameFlight
         long t0 = Stopwatch.GetTimestamp();
         FlightTelemetry telemetry = default;
         FlightModel.Step(ref s, ref input, stats, assist, dt, Tuning,
-            Math.Clamp(thrustScale, 0f, 1f), ref telemetry, throttles);
+            Math.Clamp(thrustScale, 0f, 1f), out telemetry, throttles);
         StepTicks += Stopwatch.GetTimestamp() - t0;
         return telemetry;
     }
@@ -88,17 +88,17 @@ public static class GameFlight
     /// ShipAssist packs to 4. Flags other than these three are dropped.
     /// </summary>
     public static int Pack(FlightAssist a) =>
-        ((a & FlightAssist.Rotation) == 0 ? 1 : 0) |
-        ((a & FlightAssist.Translation) == 0 ? 2 : 0) |
-        ((a & FlightAssist.Operations) != 0 ? 4 : 0);
+        ((a & FlightAssist.RotationAssist) == 0 ? 1 : 0) |
+        ((a & FlightAssist.Coupled) == 0 ? 2 : 0) |
+        ((a & FlightAssist.ShipMode) != 0 ? 4 : 0);
 
     public static FlightAssist Unpack(int bits)
     {
         FlightAssist a = FlightAssist.None;
         // An absent bit re-enables the assist, so Unpack(0) gives DefaultAssist.
-        if ((bits & 1) == 0) a |= FlightAssist.Rotation;
-        if ((bits & 2) == 0) a |= FlightAssist.Translation;
-        if ((bits & 4) != 0) a |= FlightAssist.Operations;
+        if ((bits & 1) == 0) a |= FlightAssist.RotationAssist;
+        if ((bits & 2) == 0) a |= FlightAssist.Coupled;
+        if ((bits & 4) != 0) a |= FlightAssist.ShipMode;
         return a;
     }
 

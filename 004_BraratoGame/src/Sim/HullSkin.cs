@@ -31,13 +31,21 @@ public static partial class HullSkin
         // Fewer than two skinned cells produce no envelope.
         if (subj.Count < 2) return;
         var ctx = BuildEnvCtx(r, mods, occ, C);
-        float scale = mode == HullShaping.Barracuda ? 1f : 0.7f;
+        float scale = mode == HullShaping.Full ? 1f : 0.7f;
         bool rest = Prow(r, ctx, subj, scale);
         Wings(r, ctx, subj, scale);
         Strakes(r, ctx, subj, scale);
         // Only when a prow envelope was built are pieces of kind prow, cheek and prow_tip removed,
         // after wings and strakes have been added.
         if (rest) r.Pieces.RemoveAll(p => p.Kind is "prow" or "cheek" or "prow_tip");
+    }
+
+    /// <summary>Belt strakes along the body's lowest deck, running on from the prow when one was built.</summary>
+    private static void Strakes(Result r, EnvCtx ctx, List<Int3> body, float scale)
+    {
+        int y = body.Min(c => c.Y);
+        float ys = ctx.Prow is { } prow ? prow.Item4 : y * ctx.C + 0.38f * ctx.C;
+        StrakeLevel(r, ctx, body, scale, y, ys, ctx.Prow != null);
     }
 
     private static EnvCtx BuildEnvCtx(Result r, List<Mod> mods, Dictionary<Int3, Mod> occ, float C)
