@@ -127,4 +127,43 @@ public class RaidServerTests
         Assert.Empty(gone.Cargo);
         Assert.Equal(PlayerOutcome.Extracted, written.Players.Single().Outcome);
     }
+
+    [Fact]
+    public async Task AResultTheApiCouldNotTakeIsSpooledAndPostedByTheNextFlush()
+    {
+        var result = new RaidResult(Guid.NewGuid(), Guid.NewGuid(), [], [], [], new RaidStats(60, 0, 0, 0, 0));
+        int port;
+        using (var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0))
+        { probe.Start(); port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; }
+        var api = new InternalApi($"http://127.0.0.1:{port}", "key-1", "srv-1", "any");
+
+        Assert.False(await api.Result(result));
+        InternalApi.Spool(result);
+        var file = Path.Combine(InternalApi.SpoolDir, $"{result.RaidId}.json");
+        Assert.True(File.Exists(file));
+
+        var posted = new List<(string Path, string? Key)>();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                while (true)
+                {
+                    var ctx = await listener.GetContextAsync();
+                    lock (posted) posted.Add((ctx.Request.Url!.AbsolutePath, ctx.Request.Headers["X-Server-Key"]));
+                    ctx.Response.StatusCode = 200;
+                    ctx.Response.Close();
+                }
+            }
+            catch (Exception) when (!listener.IsListening) { }
+        });
+        await api.FlushSpool();
+        listener.Stop();
+
+        lock (posted) Assert.Contains(($"/internal/raids/{result.RaidId}/result", "key-1"), posted);
+        Assert.False(File.Exists(file));
+    }
 }
