@@ -132,6 +132,7 @@ public partial class Control : CanvasItem
     /// <summary>The rect in the parent's space.</summary>
     public Rect2 GetRect()
     {
+        if (GetParent() is Container container && container.Places(this)) return container.ChildRect(this);
         var r = AnchoredRect();
         var min = GetCombinedMinimumSize();
         var (x, w) = Grow(r.Position.X, r.Size.X, min.X, GrowHorizontal);
@@ -321,10 +322,11 @@ public partial class Control : CanvasItem
 
     public FocusModeEnum FocusMode { get; set; } = FocusModeEnum.None;
 
+    /// <summary>Takes the keyboard focus; a control whose FocusMode is None can't.</summary>
     public void GrabFocus()
     {
         var vp = GetViewport();
-        if (vp == null || vp.FocusOwner == this) return;
+        if (vp == null || vp.FocusOwner == this || FocusMode == FocusModeEnum.None) return;
         var old = vp.FocusOwner;
         vp.FocusOwner = this;
         old?.LoseFocus();
@@ -473,6 +475,9 @@ public partial class Control : CanvasItem
         }
         return default;
     }
+
+    public bool HasThemeConstant(StringName name, StringName themeType = default) =>
+        Lookup(name, themeType, (o, n) => o.Constants.TryGetValue(n, out var v) ? v : (int?)null, (t, n, ty) => t.GetConstantOrNull(n, ty)) != null;
 
     public Color GetThemeColor(StringName name, StringName themeType = default) =>
         Lookup(name, themeType, (o, n) => o.Colors.TryGetValue(n, out var v) ? v : (Color?)null, (t, n, ty) => t.GetColorOrNull(n, ty))
