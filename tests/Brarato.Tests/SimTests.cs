@@ -94,4 +94,22 @@ public class SimTests
         Assert.Contains(kit.Faces, f => f.Accepts("side", kit.ModuleTags["reactor"]) && f.RequiresTagsAny.Length > 0);
         Assert.DoesNotContain(kit.Faces, f => f.Accepts("side", []) && f.RequiresTagsAny.Length > 0);
     }
+
+    [Fact]
+    public void RaidMapPlacesAGuardedBaseAwayFromTheSpawnsAndRepeatsForItsSeed()
+    {
+        var p = RaidLayoutParams.Default with { Bases = ["corsair_outpost"] };
+        var w = RaidWorldLayout.Generate(7, "standard", p);
+        var site = Assert.Single(w.Bases);
+        var def = GameData.Content.Bases.Base("corsair_outpost")!;
+        Assert.Equal(def.RockRadius, site.RockRadius);
+        Assert.Contains(w.Pois, o => o.Id == site.PoiId && o.Kind == PoiKind.AsteroidBase);
+        Assert.Equal(def.Guards, w.NpcSpawns.Count(s => s.PoiId == site.PoiId));
+        Assert.All(w.PlayerSpawns, s => Assert.True(s.DistanceTo(site.Pos) > 4500f));
+        Assert.All(w.NpcSpawns, n => Assert.True(w.PlayerSpawns.Min(s => s.DistanceTo(n.Pos)) >= RaidWorldLayout.SpawnSafeRadius));
+
+        var again = RaidWorldLayout.Generate(7, "standard", p);
+        Assert.Equal(w.Asteroids, again.Asteroids);
+        Assert.Equal(w.Pois, again.Pois);
+    }
 }
