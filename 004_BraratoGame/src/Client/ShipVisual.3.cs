@@ -308,7 +308,7 @@ public partial class ShipVisual : Node3D
             // The node may have been freed while the worker ran. This callback runs deferred on
             // the main thread, where mesh resources may be created.
             if (!GodotObject.IsInstanceValid(this) || !IsInsideTree()) return;
-            var (am, pm) = t.Result.Main.MakeMain();
+            var (am, pm) = (t.Result.ToMesh(mats), t.Result.ToProxy(ProxyMaterial));
             MergeCache[key] = (am, pm);
             ApplyMerge(gen, am, pm, merged, hidden, end);
         }).CallDeferred());
