@@ -51,7 +51,7 @@ public sealed partial class MusicStateMachine : Node
             case AudioScreen.Raid:
                 // An ended raid outranks death; any reason other than Extracted counts as Failure.
                 if (c.End is { } e) return e == Common.Net.EndReason.Extracted ? MusicState.Victory : MusicState.Failure;
-                if (c.Mode == Common.Net.ClientViewMode.Dead) return MusicState.Silent;
+                if (c.Mode == Client.Raid.ViewMode.Dead) return MusicState.Silent;
                 if (c.Extracting) return MusicState.Extraction;
                 if (c.SinceCombat < 8f || c.NearestHostile < 600f) return MusicState.CombatHigh;
                 if (c.NearestHostile < 1500f || c.Locking) return MusicState.CombatLow;

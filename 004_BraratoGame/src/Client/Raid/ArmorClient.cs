@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
+using Brarato.Core.Ships;
 using Brarato.Game.Common.Net;
 
 namespace Brarato.Game.Client.Raid;
@@ -49,7 +50,7 @@ public sealed class ArmorClient
         if (h.Fire) return HitResultKind.Fire;
         return h.Kind switch
         {
-            (byte)ImpactKind.Penetrate or (byte)ImpactKind.Overpen => HitResultKind.Penetration,
+            (byte)ImpactKind.Penetration or (byte)ImpactKind.Overpenetration => HitResultKind.Penetration,
             (byte)ImpactKind.Ricochet => HitResultKind.Ricochet,
             (byte)ImpactKind.Shield => HitResultKind.Shield,
             _ => HitResultKind.Hit,

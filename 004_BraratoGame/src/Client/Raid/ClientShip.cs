@@ -20,7 +20,7 @@ public sealed class ClientShip
     public required ShipGrid Grid;
     public Vector3 Com;
 
-    public readonly Dictionary<int, (float Hp, ModuleStatus St)> Modules = [];
+    public readonly Dictionary<int, (float Hp, ModuleStatus Status)> Modules = [];
     public ShipStats Stats = ShipStats.Empty;
     public InteriorGrid Interior = new();
     public Func<int, bool> SealedSource;
@@ -36,8 +36,8 @@ public sealed class ClientShip
 
     public void RecomputeStats()
     {
-        var brk = Modules.Where(kv => kv.Value.St != ModuleStatus.Destroyed).Select(kv => kv.Key).ToList();
-        Stats = ShipStatsCalculator.Compute(Grid, brk, s => Modules.TryGetValue(s, out var m) && m.St == ModuleStatus.Operational);
+        var brk = Modules.Where(kv => kv.Value.Status != ModuleStatus.Destroyed).Select(kv => kv.Key).ToList();
+        Stats = ShipStatsCalculator.Compute(Grid, brk, s => Modules.TryGetValue(s, out var m) && m.Status == ModuleStatus.Operational);
         Com = ShipGeometry.V(Stats.CenterOfMass);
         Interior = new InteriorGrid(Grid, brk) { SlotSealed = SealedSource };
     }

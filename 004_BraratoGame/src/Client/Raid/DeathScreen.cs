@@ -1,5 +1,4 @@
 using System;
-using FLib.Godot;
 using Brarato.Game.Client.UI;
 using Godot;
 

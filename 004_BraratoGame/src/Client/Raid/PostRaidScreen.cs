@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using FLib.Godot;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Client.Hangar;
 using Brarato.Game.Client.Space;

@@ -173,7 +173,7 @@ public partial class RaidHud : Control
             Name = "TargetHologram",
             Client = Session.C,
             Active = () => GameSettings.ShowHologram &&
-                (Session.Mode is ViewMode.Pilot or ViewMode.TopDown) && !MenuOpen,
+                (Session.Mode is ViewMode.Pilot or ViewMode.Station) && !MenuOpen,
             ViewBasis = () => { var cam = Session.Cam; return cam != null && GodotObject.IsInstanceValid(cam) ? cam.GlobalBasis : null; },
             ShipBasis = id => Session.ShipNodes.TryGetValue(id, out var n) && n.IsInsideTree() ? n.GlobalBasis : null,
             Layout = TargetHoloRect,
@@ -209,7 +209,7 @@ public partial class RaidHud : Control
     /// <summary>
     /// Flight data is shown only while the relative-controls assist is off.
     /// </summary>
-    private bool ShowFlightData => (Session.C.Assist & Assist.RelativeControls) == 0;
+    private bool ShowFlightData => (Session.C.Assist & Brarato.Core.Flight.FlightAssist.RotationAssist) == 0;
 
     /// <summary>Screen rects the HUD overlays occupy.</summary>
     private IEnumerable<Rect2> V3Rects(Vector2 center)

@@ -23,7 +23,7 @@ public partial class RaidHud : Control
             : own.Latest.Vel.Length();
         var br = new Vector2(Size.X - 36 * s, Size.Y - 58 * s);
         // Assist is a bit set: value 1 is coupling, value 2 is rotation assist.
-        bool cpl = (c.Assist & 1) != 0;
+        bool cpl = ((int)c.Assist & 1) != 0;
         // CPL resists speed *changes*, not speed; the lever is preset
         // to the ship's own operating cap, so cap on lever = 'cruise'.
         float cap = GameFlight.Tuning.MaxOperatingSpeed;
@@ -44,7 +44,7 @@ public partial class RaidHud : Control
 
         // Controls in words: coupling, rotation assist, lever target,
         // cruise and boost.
-        string line = $"{(cpl ? "CPL" : "DCPL")} · {(((c.Assist & 2) != 0) ? "RA" : "RA OFF")}"
+        string line = $"{(cpl ? "CPL" : "DCPL")} · {((((int)c.Assist & 2) != 0) ? "RA" : "RA OFF")}"
             + (cpl ? $" · ▸{Session.Lever * GameFlight.Tuning.MaxOperatingSpeed:0}" : "")
             + (cruise ? " · CRUISE" : "")
             + (Session.Boosting ? " · BOOST" : "");
@@ -108,6 +108,19 @@ public partial class RaidHud : Control
             {
                 Face(g.Pos, UiTheme.Cyan, true);
             }
+        }
+
+        // A contact inside the volume: its foot on the ship's plane, a stalk up or down to its
+        // height, a dot at its tip and a ring when flagged.
+        void Face(Vector3 world, Color col, bool flag)
+        {
+            var rel = inv * (world - own.Latest.Pos);
+            if (rel.Length() > range) return;
+            var foot = cc + new Vector2(rel.X / range * rx, rel.Z / range * ry);
+            var tip = foot - new Vector2(0, rel.Y / range * ry);
+            DrawLine(foot, tip, new Color(col, 0.45f), 1f);
+            DrawCircle(tip, 2.5f * s, col);
+            if (flag) DrawArc(tip, 5f * s, 0, Mathf.Tau, 12, col, 1f);
         }
     }
 

@@ -30,15 +30,15 @@ public partial class RaidHud : Control
 
     internal static string EventTag(string a) => "[" + GameSettings.EventText(a) + "]";
 
-    readonly List<(Vector2 from, Vector2 to, Color c, float w, int id)> _edges = new();
+    readonly List<(Vector2 Pos, Vector2 Dir, Color Col, float Km, int Count)> _edges = new();
     /// <summary>
     /// A set, so re-adding a known id changes nothing.
     /// </summary>
     readonly HashSet<int> _knownContainers = new();
-    readonly List<(Vector3, string, Color, float)> _dmgNumbers = new();
+    readonly List<(Vector3 point, string text, Color col, float age)> _dmgNumbers = new();
     /// <summary>
     /// One ribbon per hit kind; storing the same kind again replaces it.
     /// </summary>
-    readonly Dictionary<HitResultKind, (int, float)> _ribbons = new();
+    readonly Dictionary<HitResultKind, (int Count, float Age)> _ribbons = new();
     readonly Dictionary<int, string> _classBadge = new();
 }

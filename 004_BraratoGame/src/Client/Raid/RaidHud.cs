@@ -77,7 +77,7 @@ public partial class RaidHud : Control
         l.CustomMinimumSize = new Vector2(64, 0);
         row.AddChild(l);
         ProgressBar bar = new() { MaxValue = 1, ShowPercentage = false, CustomMinimumSize = new Vector2(180, 10), SizeFlagsVertical = Control.SizeFlags.ShrinkCenter };
-        bar.AddThemeStyleboxOverride("fill", UiTheme.Box(c.Darkened(0.2f), c, 0, border: 0));
+        bar.AddThemeStyleboxOverride("fill", UiTheme.Box(c.Darkened(0.2f), c, 0, radius: 0));
         row.AddChild(bar);
         parent.AddChild(row);
         return bar;
@@ -405,7 +405,7 @@ public partial class RaidHud : Control
 
         // The text disappears once progress reaches 1. It is shown in whole percent, so 0.374
         // reads 37.
-        if (c.Own.Lock != LockState.None && Session.LockProgress < 1f)
+        if (c.Own.Lock != 0 && Session.LockProgress < 1f)
         {
             string text = RaidText.T("lock.progress", Mathf.RoundToInt(Session.LockProgress * 100));
             DrawString(mono, center + new Vector2(-30 * s, 48 * s), text,

@@ -84,7 +84,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
     {
         // Both flashes sit behind the missile along its heading, so they read as exhaust. The
         // second one is farther back, larger and orange.
-        Flash(pos - heading * 2.5f, 7f, new Color(1f, .78f, .5f));
+        Flash(pos - heading * 2.5f, 7f, new Color(1f, .78f, .5f), .25f);
         Flash(pos - heading * 3.5f, 13f, new Color(1f, .58f, .26f), .32f);
         // Kind 1 makes RaiseFire pick a guided weapon, so the 400 speed does not affect which
         // weapon is matched.
@@ -173,7 +173,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
         if (outDir == null || Mode != ViewMode.Pilot) return;
         _shotT += dt;
         Directory.CreateDirectory(outDir);
-        var tgt = C.Ships.Values.Where(s => s.Npc && !s.Debris).OrderBy(s => (s.Latest.Pos - C.Own.Pos).LengthSquared()).FirstOrDefault();
+        var tgt = C.Ships.Values.Where(s => s.Npc && !s.Debris).OrderBy(s => (s.Latest.Pos - ShipGeometry.V(C.Predicted.Position)).LengthSquared()).FirstOrDefault();
         void Shot(string name)
         {
             GetViewport().GetTexture().GetImage().SavePng(Path.Combine(outDir, name));
@@ -319,7 +319,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
         {
             if (!GameData.Modules.TryGet(m.ModuleId, out var md) || md.WeaponId == null) continue;
             if (!GameData.Content.Weapons.TryGetValue(md.WeaponId, out var weapon)) continue;
-            bool guided = weapon.Guidance == WeaponGuidance.Guided;
+            bool guided = weapon.Guidance == WeaponGuidance.Homing;
             // For missiles the first guided weapon wins, since ties never replace it. Otherwise
             // unguided weapons are matched by speed, and a guided one is chosen only when no
             // unguided weapon exists.
@@ -362,7 +362,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
         var id = (wd.Id + " " + wd.Name).ToLowerInvariant();
         // Heavy by name, or by damage of 60 or more.
         bool heavy = id.Contains("heavy") || wd.Damage >= 60;
-        if (wd.Guidance != WeaponGuidance.Guided && !id.Contains("missile") && !id.Contains("torpedo"))
+        if (wd.Guidance != WeaponGuidance.Homing && !id.Contains("missile") && !id.Contains("torpedo"))
             return id.Contains("laser") || id.Contains("beam") || wd.ProjectileSpeed <= 0 ? (heavy ? "heavy_laser" : "laser") : (heavy ? "heavy_cannon" : "autocannon");
         return "missile";
     }
@@ -381,7 +381,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
         C.ShipSpawned += s => { if (ShipNodes.Remove(s.Id, out var old)) old.QueueFree(); var n = new ShipNode { Ship = s, Name = $"Ship{s.Id}", OwnShip = s.Id == C.MyShip }; AddChild(n); ShipNodes[s.Id] = n; Place(n); if (s.Id == C.MyShip) foreach (var seat in s.Interior.Seats) n.AddChild(new ConsoleScreen { Session = this, Seat = seat, Name = $"Console{seat.Slot}" }); };
         // The node is removed from the map before the effects play. It uses its last position and
         // velocity.
-        C.ShipRemoved += (id, explode) => { if (ShipNodes.Remove(id, out var n)) { if (explode) { RaiseExplosion(n); Flash(n.GlobalPosition, 40f, new Color(1f, .6f, .2f), 1.2f); Flash(n.GlobalPosition + new Vector3(4, 2, 0), 25f, new Color(1f, .9f, .6f), .5f); Debris(n.GlobalPosition, n.Ship.Latest.Vel); GameAssets.Play3D(this, "explosion_large", n.GlobalPosition); } n.QueueFree(); } };
+        C.ShipRemoved += (id, explode) => { if (ShipNodes.Remove(id, out var n)) { if (explode) { RaiseExplosion(n); Flash(n.GlobalPosition, 40f, new Color(1f, .6f, .2f), 1.2f); Flash(n.GlobalPosition + new Vector3(4, 2, 0), 25f, new Color(1f, .9f, .6f), .5f); Debris(n.GlobalPosition, n.Ship.Latest.Vel, n.Ship.Bp.Modules.Count); GameAssets.Play3D(this, "explosion_large", n.GlobalPosition); } n.QueueFree(); } };
         C.ModulesChanged += s => { if (ShipNodes.TryGetValue(s.Id, out var n)) n.Rebuild(); };
         C.Fired += OnFire;
         AddChild(new MissileView { Session = this });
@@ -445,7 +445,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
     void UpdateHolds(float dt)
     {
         // Leave the seat by HOLDING leave_seat.
-        bool away = Mode == ViewMode.Pilot || Mode == ViewMode.Gunner;
+        bool away = Mode == ViewMode.Pilot || Mode == ViewMode.Station;
         if (away && C.MySeat >= 0 && _captured && Input.IsActionPressed("leave_seat"))
         {
             _leaveHold += dt;

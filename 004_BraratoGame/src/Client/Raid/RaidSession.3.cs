@@ -174,7 +174,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
 		if (_prevMode != now)
 		{
 			_prevMode = now;
-			bool readingNow = Mode == ViewMode.Station && (Station == Core.Ships.CrewStation.Science || Station == Core.Ships.CrewStation.Dock);
+			bool readingNow = Mode == ViewMode.Station && (Station == Core.Ships.CrewStation.Sensor || Station == Core.Ships.CrewStation.Drone);
 			if (!LootOpen && !_hud.MenuOpen)
 			{
 				SetCapture(!readingNow && Mode != ViewMode.Dead);
@@ -186,7 +186,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
 	{
 		if (!C.Welcomed || _ended)
 		{
-			Mode = _ended ? ViewMode.Dead : ViewMode.Boot;
+			Mode = _ended ? ViewMode.Dead : ViewMode.None;
 			return;
 		}
 		if (C.MyShip == 0)

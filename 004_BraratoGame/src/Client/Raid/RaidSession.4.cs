@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using TickDuration = Brarato.Core.Time.TickDuration;
 using Brarato.Core;
 using Brarato.Core.Interior;
 using Brarato.Core.Ships;

@@ -43,6 +43,15 @@ public partial class RaidSession : Node3D, IScreenFeedSource
                         AddMeshTris(mmesh.Mesh, xf * mmesh.GetInstanceTransform(i), $"{id}#{i}");
             }
         var hits = new List<string>();
+        // A cell's module slot, -1 outside every module.
+        int CellKind(Brarato.Core.Int3 c) => s.Grid.TryGetSlotAt(c, out int slot) ? slot : -1;
+        // Every triangle of the mesh, moved into the own ship's frame, tagged with the mesh's id.
+        void AddMeshTris(Mesh? mesh, Transform3D xf, string id)
+        {
+            if (mesh == null) return;
+            var f = mesh.GetFaces();
+            for (int k = 0; k + 2 < f.Length; k += 3) tris.Add((xf * f[k], xf * f[k + 1], xf * f[k + 2], id));
+        }
         foreach (var g in InteriorPassages.Of(s.Interior, CellKind).Concat(InteriorOpenFaces.Of(s.Interior, CellKind)))
         {
             var b = Vector3.Up.Cross(g.Normal).Normalized();
@@ -113,7 +122,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
         }
         Vector2 pos;
         if (follow != null) pos = Cam.UnprojectPosition(follow.GlobalPosition);
-        else if (Mode is ViewMode.Crew or ViewMode.Eva)
+        else if (Mode is ViewMode.Walking or ViewMode.Eva)
         {
             // On foot: camera angular velocity from the frame-to-frame rotation, its change per frame in pixels.
             var q = Cam.GlobalTransform.Basis.GetRotationQuaternion();

@@ -65,7 +65,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
 	DirectionalLight3D _camFill; // view-relative fill light
 	bool _camRotInit;
 	public bool LootOpen;           // pilot's UI over the view
-	public (string, double) BigMessage;
+	public (string Text, double Expiry) BigMessage;
 	RaidHud _hud;
 	Node3D _evaBody;
 	int _tick;
@@ -196,7 +196,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
 	float _flyMax, _flyFine, _flyFull, _flyMarkerErr;
 	Quaternion _flyCamPrev;
 	int _inStep;
-	(Vector3 Seat, float Azim)? _inPlace;
+	(Vector3 Pos, float Yaw)? _inPlace;
 	Passage? _doorShot;
 	int _wjStep;
 	int _coStep, _coBad;
@@ -459,7 +459,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
 			return o;
 		}
 		foreach (var m in ship.Bp.Modules)
-			if (WeaponAt(ship, m.Slot) is { FireGroup: FireGroup.MainBattery, Guidance: WeaponGuidance.Fixed } w)
+			if (WeaponAt(ship, m.Slot) is { FireGroup: FireGroup.Primary, Guidance: WeaponGuidance.None } w)
 				o.Add((m.Slot, w, new GunneryClient.Gun(m.Slot, 39, 0)));
 		return o;
 	}

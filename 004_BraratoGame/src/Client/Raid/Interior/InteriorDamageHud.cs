@@ -27,7 +27,7 @@ public partial class InteriorDamageHud : Control
         if (!View.Walking) return;
 
         // the latch target's marker
-        if (View.MarkerTarget() is (var point, _, var colour))
+        if (View.MarkerTarget() is (var point, var label, var colour))
         {
             var world = View.ShipToWorld(ShipGeometryV(point.Position));
             // Points behind the camera would unproject to a mirrored screen position.
@@ -38,7 +38,7 @@ public partial class InteriorDamageHud : Control
                 // A 7 px diamond; the first vertex repeats to close the outline.
                 Godot.Vector2[] verts = { p + new Godot.Vector2(0, -s), p + new Godot.Vector2(s, 0), p + new Godot.Vector2(0, s), p + new Godot.Vector2(-s, 0), p + new Godot.Vector2(0, -s) };
                 DrawPolyline(verts, colour, 1.5f, true);
-                DrawString(font, p + new Godot.Vector2(11, 4), point.Action, HorizontalAlignment.Left, -1, 12, colour);
+                DrawString(font, p + new Godot.Vector2(11, 4), label, HorizontalAlignment.Left, -1, 12, colour);
             }
         }
 

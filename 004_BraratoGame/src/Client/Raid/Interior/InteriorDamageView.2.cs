@@ -1,3 +1,4 @@
+using System.IO;
 using Brarato.Core;
 using Brarato.Core.Interior;
 using Brarato.Core.Ships;
@@ -31,6 +32,19 @@ public partial class InteriorDamageView
     public static readonly string[] PowerActions =
         { "dc_power_weapons", "dc_power_shields", "dc_power_engines", "dc_power_life" };
     public static readonly string[] PowerNames = { "Weapons", "Shields", "Engines", "Life support" };
+    private static readonly Key[] PowerKeys = { Key.F5, Key.F6, Key.F7, Key.F8 };
+
+    /// <summary>Registers the power hotkeys the first time a view is built: F5 to F8, in PowerActions
+    /// order. An action the player already has (rebound or loaded) is left as it is.</summary>
+    private static void EnsurePowerActions()
+    {
+        for (int i = 0; i < PowerActions.Length; i++)
+        {
+            if (InputMap.HasAction(PowerActions[i])) continue;
+            InputMap.AddAction(PowerActions[i]);
+            InputMap.ActionAddEvent(PowerActions[i], new InputEventKey { PhysicalKeycode = PowerKeys[i] });
+        }
+    }
 
     private void BuildPhase2(ClientShip s)
     {
@@ -184,13 +198,13 @@ public partial class InteriorDamageView
         }
         // After repairs: a destroyed or damaged component with a spare in the cargo hold.
         var layout = new ServiceLayout(s.Grid, null, ServiceMarkers.Of); // all declared service points, live or not
-        foreach (var p in layout.Points.Where(p => p.Kind != ServiceKind.DamageControl))
+        foreach (var p in layout.Points.Where(p => p.Kind != ServiceKind.Engineering))
         {
             if (V(p.Position).DistanceTo(hands) > 2f) continue;
             var m = s.Grid.Modules[p.Slot].Definition;
-            bool dead = !s.Modules.TryGetValue(p.Slot, out var h) || h.status == ModuleStatus.Destroyed;
+            bool dead = !s.Modules.TryGetValue(p.Slot, out var h) || h.Status == ModuleStatus.Destroyed;
             // A component counts as damaged when it is more than 0.5 hp below its maximum.
-            bool loose = !dead && h.hp < m.MaxHp - 0.5f;
+            bool loose = !dead && h.Hp < m.MaxHp - 0.5f;
             // Any count above zero of the component's item in cargo counts as a spare.
             bool has = C.Cargo.GetValueOrDefault(m.ItemId) > 0;
             bool materials = DamageControl.PickMaterials(C.Cargo) != null;
@@ -233,7 +247,7 @@ public partial class InteriorDamageView
         if (_shotT < 0) { _shotT = 0; Directory.CreateDirectory(dir); }
         _shotT += delta;
         // The subject is the first repair point; with none, the sequence waits.
-        var target = Layout.Points.Where(p => p.Kind == ServiceKind.Repair)
+        var target = Layout.Points.Where(p => p.Kind == ServiceKind.ComponentRoom)
             .Select(p => (ServicePoint?)p).FirstOrDefault();
         if (target is not { } sp) return;
         var center = V(s.Grid.Modules[sp.Slot].CenterMeters(2.5f));
@@ -413,7 +427,7 @@ public partial class InteriorDamageView
                 break;
             // Once the module is no longer destroyed, the crew walks to 0.85 m back from the
             // engineering console, against its facing.
-            case 9 when s.Modules.TryGetValue(severing.Slot, out var mh) && mh.status != ModuleStatus.Destroyed:
+            case 9 when s.Modules.TryGetValue(severing.Slot, out var mh) && mh.Status != ModuleStatus.Destroyed:
                 // Restored: walk back to the engineering console.
                 ForceHold = false;
                 // First() throws when the layout has no engineering point.

@@ -111,7 +111,7 @@ public partial class InteriorDamageView : Node3D
         // The layout key is the ship id plus the sorted slots that are not destroyed, for example
         // "7:2,5,9". Losing or restoring a module rebuilds every node, while health changes alone
         // do not. Sorting keeps the key independent of dictionary order.
-        var slots = s.Modules.Where(kv => kv.Value.status != ModuleStatus.Destroyed)
+        var slots = s.Modules.Where(kv => kv.Value.Status != ModuleStatus.Destroyed)
             .Select(kv => kv.Key).Order().ToList();
         string key = $"{s.Id}:{string.Join(',', slots)}";
         // A rebuild also happens when the ship node changes or when the root was freed elsewhere.
@@ -128,11 +128,11 @@ public partial class InteriorDamageView : Node3D
         {
             // Damage-control points become screens and never enter _points, so component colouring
             // and the repair search skip them.
-            if (p.Kind == ServiceKind.DamageControl) _screens.Add(MakeScreen(p));
+            if (p.Kind == ServiceKind.Engineering) _screens.Add(MakeScreen(p));
             else _points[p.Slot] = MakePoint(s, p);
         }
         // Repair points without a model of their own get a fallback machine prop.
-        foreach (var m in Layout.Points.Where(p => p.Kind == ServiceKind.Repair
+        foreach (var m in Layout.Points.Where(p => p.Kind == ServiceKind.ComponentRoom
             && ComponentRoomVisual.NeedsFallbackMachine(s.Grid.Modules[p.Slot].Definition.Id)))
             _root.AddChild(MachineProp(s.Grid.Modules[m.Slot]));
 
@@ -340,27 +340,27 @@ public partial class InteriorDamageView : Node3D
     {
         var facing = ShipGeometry.V(p.Facing.ToInt3().ToVector3());
         var node = new Node3D { Name = $"Service{p.Slot}", Position = V(p.Position) };
-        if (p.Kind == ServiceKind.Repair
+        if (p.Kind == ServiceKind.ComponentRoom
             && !ComponentRoomVisual.NeedsFallbackMachine(s.Grid.Modules[p.Slot].Definition.Id))
         {
             node.Position = V(p.Position) + facing * 0.45f;
         }
-        else if (p.Kind == ServiceKind.Repair)
+        else if (p.Kind == ServiceKind.ComponentRoom)
         {
             // Machines (one or more cells) mount against the face they are serviced from.
-            var (min, max) = ServiceLayout.MachineBox(s.Grid.Modules[p.Slot]);
+            var (min, max) = ServiceLayout.MachineBox(s.Grid.Modules[p.Slot], Layout!.CellSize);
             var edge = V(p.Position);
-            float mx = p.Facing == Direction.XMinus ? min.X - 0.01f
-                : p.Facing == Direction.XPlus ? max.X + 0.01f
+            float mx = p.Facing == Direction.NegX ? min.X - 0.01f
+                : p.Facing == Direction.PosX ? max.X + 0.01f
                 : Mathf.Clamp(edge.X, min.X + 0.35f, max.X - 0.35f);
-            float mz = p.Facing == Direction.ZMinus ? min.Z - 0.01f
-                : p.Facing == Direction.ZPlus ? max.Z + 0.01f
+            float mz = p.Facing == Direction.NegZ ? min.Z - 0.01f
+                : p.Facing == Direction.PosZ ? max.Z + 0.01f
                 : Mathf.Clamp(edge.Z, min.Z + 0.35f, max.Z - 0.35f);
             node.Position = new Vector3(mx, edge.Y, mz);
         }
         // Panels are thin boxes; point the inward normal (local +Z) at the compartment.
         // Vertical faces use forward as their up reference instead.
-        bool vertical = p.Facing is Direction.YPlus or Direction.YMinus;
+        bool vertical = p.Facing is Direction.PosY or Direction.NegY;
         // LookingAt cannot use an up vector parallel to the direction, which is why vertical faces
         // need a different reference.
         if (!vertical) node.Basis = Basis.LookingAt(facing, Vector3.Up);
@@ -383,7 +383,7 @@ public partial class InteriorDamageView : Node3D
             Emission = UiTheme.Green, EmissionEnergyMultiplier = 1.6f,
         };
 
-        bool engineering = p.Kind == ServiceKind.Repair;
+        bool engineering = p.Kind == ServiceKind.ComponentRoom;
         // The body is pushed back by half its depth, so its front face sits at z = 0 and the
         // screen and strip, at 0.005 and 0.006, stay in front of it.
         float depth = engineering ? 0.12f : 0.06f;
@@ -440,7 +440,7 @@ public partial class InteriorDamageView : Node3D
     /// </summary>
     private static Node3D MachineProp(PlacedModuleInfo m)
     {
-        var (amin, amax) = ServiceLayout.MachineBox(m);
+        var (amin, amax) = ServiceLayout.MachineBox(m, ShipGeometry.Cell);
         var min = ShipGeometry.V(amin);
         var max = ShipGeometry.V(amax);
         var p = new Node3D { Name = $"Machine{m.Slot}",
@@ -530,7 +530,7 @@ public partial class InteriorDamageView : Node3D
 
             var mode = live ? DamageControl.Light(room.Flags, s.Stats.BatteryCapacity > 0f)
                 : RoomLight.Normal;
-            bool emergency = mode is RoomLight.Emergency or RoomLight.CombatAlert;
+            bool emergency = mode is RoomLight.Emergency or RoomLight.Combat;
             fx.Beacon!.Visible = emergency;
             if (emergency)
             {
@@ -561,7 +561,7 @@ public partial class InteriorDamageView : Node3D
         // 30 of 120 hp gives 0.25, and destroyed gives 0. An unknown slot gives 0 with no flags.
         if (D.Ship == s.Id && D.Components.TryGetValue(slot, out var c)) return c;
         if (s.Modules.TryGetValue(slot, out var h) && s.Grid.Modules.TryGetValue(slot, out var m))
-            return (ComponentFlags.None, h.status == ModuleStatus.Destroyed ? 0f : h.hp / m.Definition.MaxHp);
+            return (ComponentFlags.None, h.Status == ModuleStatus.Destroyed ? 0f : h.Hp / m.Definition.MaxHp);
         return (ComponentFlags.None, 0);
     }
 
@@ -572,18 +572,18 @@ public partial class InteriorDamageView : Node3D
             var (flags, frac) = ComponentState(s, slot);
             int room = Layout!.PointOf.TryGetValue(slot, out var pi) ? Layout.Points[pi].RoomSlot : -1;
             bool onFire = live && (D.Room(room).Flags & RoomFlags.Fire) != 0;
-            // Red means the room is on fire, the component is destroyed or vented, or it is below
+            // Red means the room is on fire, the component has an electrical or coolant fault, or it is below
             // 50%. Amber means below 75% or any other flag. Otherwise it is green. For example,
             // 0.6 with no flags shows amber.
-            Color color = onFire || (flags & (ComponentFlags.Destroyed | ComponentFlags.Vented)) != 0
+            Color color = onFire || (flags & (ComponentFlags.Electrical | ComponentFlags.Coolant)) != 0
                 || frac < 0.5f ? UiTheme.Red
                 : frac < 0.75f || flags != ComponentFlags.None ? UiTheme.Amber : UiTheme.Green;
             // Red blinks on the negative half of a 9 rad/s sine, a period of about 0.7 s.
             if (color == UiTheme.Red && Mathf.Sin((float)_time * 9f) < 0) color = color.Darkened(0.6f);
             fx.Strip.AlbedoColor = color;
             fx.Strip.Emission = color;
-            fx.Sparks.Emitting = (flags & (ComponentFlags.Sparking | ComponentFlags.Destroyed)) != 0;
-            fx.Vapor.Emitting = (flags & ComponentFlags.Vented) != 0;
+            fx.Sparks.Emitting = (flags & (ComponentFlags.Sparks | ComponentFlags.Electrical)) != 0;
+            fx.Vapor.Emitting = (flags & ComponentFlags.Coolant) != 0;
             string name = s.Grid.Modules[slot].Definition.Name;
             fx.Label.Text = $"{name}  {frac * 100:0}%";
             fx.Label.Modulate = color.Lerp(UiTheme.Text, 0.5f);
@@ -623,9 +623,9 @@ public partial class InteriorDamageView : Node3D
             {
                 (Color tint, float scale) = light switch
                 {
-                    RoomLight.CombatAlert => (CombatLight, 0.8f),
+                    RoomLight.Combat => (CombatLight, 0.8f),
                     RoomLight.Emergency => (EmergencyLight, 0.7f * flutter),
-                    RoomLight.PowerOffTask => (NormalLight, 0.03f),
+                    RoomLight.Dark => (NormalLight, 0.03f),
                     _ => (NormalLight, 1f),
                 };
                 l.LightColor = tint;
@@ -638,7 +638,7 @@ public partial class InteriorDamageView : Node3D
                 l.LightColor = EmergencyLight;
                 // Alarm lamps triple, with flutter, in emergency or combat alert, and stay at base
                 // energy otherwise.
-                l.LightEnergy = baseEnergy * (light is RoomLight.Emergency or RoomLight.CombatAlert
+                l.LightEnergy = baseEnergy * (light is RoomLight.Emergency or RoomLight.Combat
                     ? 3f * flutter : 1f);
             }
         }
@@ -763,7 +763,7 @@ public partial class InteriorDamageView : Node3D
         // Starting at 2 means only points nearer than 2 m to the hands are candidates, and the
         // nearest one wins.
         float bestD = 2f;
-        foreach (var p in Layout.Points.Where(p => p.Kind != ServiceKind.DamageControl))
+        foreach (var p in Layout.Points.Where(p => p.Kind != ServiceKind.Engineering))
         {
             float d = V(p.Position).DistanceTo(hands);
             var (flags, frac) = ComponentState(s, p.Slot);
@@ -867,7 +867,7 @@ public partial class InteriorDamageView : Node3D
         var feet = C.MyCrew.LocalPos;
         (ServicePoint Point, string Label, Color Color)? best = null;
         float bestD = float.MaxValue;
-        foreach (var p in Layout.Points.Where(p => p.Kind != ServiceKind.DamageControl))
+        foreach (var p in Layout.Points.Where(p => p.Kind != ServiceKind.Engineering))
         {
             var (flags, frac) = ComponentState(s, p.Slot);
             bool fire = D.Ship == s.Id

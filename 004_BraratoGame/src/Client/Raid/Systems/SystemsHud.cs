@@ -108,7 +108,7 @@ public partial class SystemsHud : Control
             else
                 yield return ($"DOCKING GUIDANCE → {carrierName}   [.] abort", UiTheme.Cyan);
         }
-        else if (carrier.NearCarrier != 0 && s.Station == CrewStation.Helm)
+        else if (carrier.NearCarrier != 0 && s.Station == CrewStation.Pilot)
         {
             string carrierName = s.C.Ships.TryGetValue(carrier.NearCarrier, out ClientShip shipName)
                 ? shipName.Name : "carrier";
@@ -213,7 +213,7 @@ public partial class SystemsHud : Control
     {
         // Sorting by Id keeps the rows in the same order from one redraw to the next.
         List<ClientDrone> drones = [.. s.C.Sys.Drones.Values.Where(d => d.Mothership == s.C.MyShip).OrderBy(d => d.Id)];
-        bool staffed = s.Station == CrewStation.Drones;
+        bool staffed = s.Station == CrewStation.Drone;
         const float Row = 17;
         // The height is 48 for the header and loaded line, 17 per drone, then 106 for the key list
         // or 16 for the single hint. Three drones while staffed gives 48 + 51 + 106 = 205.
@@ -239,8 +239,8 @@ public partial class SystemsHud : Control
             // name.
             string state = ((DroneMode)dr.Mode) switch
             {
-                DroneMode.Auto => "AUTO",
-                DroneMode.Recall => "RTB",
+                DroneMode.Autonomous => "AUTO",
+                DroneMode.Returning => "RTB",
                 _ => ((DroneCommandKind)dr.Behaviour).ToString().ToUpperInvariant(),
             };
             DrawString(f, new Vector2(at.X + 20, t.Y), $"{SystemsView.TypeName(dr.Type).Replace(" Drone", ""),-8} {state,-7}",
@@ -287,7 +287,7 @@ public partial class SystemsHud : Control
             DrawRect(new Rect2(c.X - 80, c.Y + 6, 160, 4), new Color(1, 1, 1, 0.15f));
             DrawRect(new Rect2(c.X - 80, c.Y + 6, 160 * own.RockLeft, 4), UiTheme.Amber);
         }
-        else if (s.Station == CrewStation.Helm && View.HasModuleTag("mining") && View.RockAhead() != 0)
+        else if (s.Station == CrewStation.Pilot && View.HasModuleTag("mining") && View.RockAhead() != 0)
         {
             string prompt = "[K] mine rock ahead";
             Vector2 pw = f.GetStringSize(prompt, HorizontalAlignment.Left, -1, 12);

@@ -4,7 +4,6 @@ using System.Linq;
 using Brarato.Core.Gameplay;
 using Brarato.Core.Ships;
 using Brarato.Game.Client;
-using static Brarato.Game.Client.Raid.Presentation;
 using Brarato.Game.Common;
 using Brarato.Game.Common.Net;
 using Brarato.Game.Sim;
@@ -464,7 +463,7 @@ public partial class SystemsView : Node3D
         // Particles live 8 s, so freeing at 10 s lets the last ones finish. The dust sphere frees
         // itself when its 6 s tween ends.
         GetTree().CreateTimer(10.0).Timeout += burst.QueueFree;
-        _ = GameAssets.Play3D(this, "explosion_large", rock.Pos, 0f);
+        GameAssets.Play3D(this, "explosion_large", rock.Pos, 0f);
     }
 
     /// <summary>Re-pin carrier-local things onto this frame's ship transform (after visuals).</summary>
@@ -605,7 +604,7 @@ public partial class SystemsView : Node3D
         }
         // With drone control at the Command station, every key ends here, handled or not. The
         // emergency, walking and engineering keys below are never reached from that station.
-        if (S.Own.CanCommand && Session.Station == CrewStation.Command)
+        if (S.Own.CanCommand && Session.Station == CrewStation.Drone)
         {
             if (DroneKey(e))
             {
@@ -631,7 +630,7 @@ public partial class SystemsView : Node3D
             return;
         }
         // All keys below are for the Engineering station only.
-        if (Session.Station != CrewStation.Engineering)
+        if (Session.Station != CrewStation.Engineer)
         {
             return;
         }
@@ -746,7 +745,7 @@ public partial class SystemsView : Node3D
         }
         // Disabled or hulked friendly ships, nearest first.
         return S.ShipConditions.Values
-            .Where(c => c.Ship != me.Id && c.Friendly && (c.Condition is (byte)ShipCondition.Disabled or (byte)ShipCondition.Hulk)
+            .Where(c => c.Ship != me.Id && c.Friendly && (c.Condition is (byte)ShipCondition.Disabled or (byte)ShipCondition.Abandoned)
                 && C.Ships.ContainsKey(c.Ship))
             .OrderBy(c => C.Ships[c.Ship].Latest.Pos.DistanceTo(me.Latest.Pos))
             .Select(c => c.Ship).FirstOrDefault();
@@ -812,7 +811,7 @@ public partial class SystemsView : Node3D
         return me.Modules.Any(kv =>
         {
             // Only online modules count; each is matched to its blueprint entry by slot.
-            if (kv.Value.Status != ModuleStatus.Online)
+            if (kv.Value.Status != ModuleStatus.Operational)
             {
                 return false;
             }
