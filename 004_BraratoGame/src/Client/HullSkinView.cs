@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using Brarato.Core;
 using Brarato.Core.Ships;
 using Brarato.Game.Common;
@@ -399,6 +400,18 @@ public partial class HullSkinView : Node3D
 				Enumerable.Range(0, v.Count).ToArray()));
 		}
 		return list.ToArray();
+	}
+
+	/// <summary>The painted env zones: plate in the base colour, trim in its recess tone, accent in the accent colour.</summary>
+	private static Material EnvPlate(string name, HullPaint paint)
+	{
+		var c = name switch
+		{
+			"FR_Env_Accent" => paint.Accent,
+			"FR_Env_Trim" => paint.Base * 0.62f,
+			_ => paint.Base,
+		};
+		return new StandardMaterial3D { ResourceName = name, AlbedoColor = c with { A = 1f }, Metallic = name == "FR_Env_Accent" ? 0.35f : 0.6f, Roughness = 0.5f };
 	}
 
 	/// <summary>Zone material keys → paint: hull/armor/paint families take the base or secondary colour, accents the accent colour,
