@@ -1,7 +1,6 @@
 using Brarato.Core;
 using Brarato.Core.Contracts;
 using System.Net.Http;
-using System.Threading.Tasks;
 using Godot;
 
 namespace Brarato.Game.Server;

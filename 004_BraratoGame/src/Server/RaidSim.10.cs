@@ -348,11 +348,11 @@ public sealed partial class RaidSim : IServerTransportHandler
                     HandleHello(peer, ref r);
                 return;
             }
-            // A player with an Outcome is ignored, except an abandoned player asking to return to
+            // A player with an Outcome is ignored, except a killed player asking to return to
             // a ship, who is moved to spectating.
             if (p.Outcome is not null)
             {
-                if (p.Outcome == PlayerOutcome.Disconnected && msg == Msg.Action
+                if (p.Outcome == PlayerOutcome.Killed && msg == Msg.Action
                     && (ActionKind)r.U8() == ActionKind.ReturnToShip)
                     Spectate(p, r.I32());
                 return;

@@ -24,7 +24,7 @@ public sealed partial class RaidSim : IServerTransportHandler
     public const float BroadCell = 500f;
     public const float TractorRange = 600f;
     public const float SalvageRange = 200f;
-    public const float LootReachShip = 150f;
+    public const float LootReachShip = 80f;
     public const float DroneWorkReach = 40f;
     /// <summary>Hands to a repair or engineering point.</summary>
     public const float ToolReach = 2f;
@@ -34,7 +34,7 @@ public sealed partial class RaidSim : IServerTransportHandler
     public const float RangeIncomingScale = 0.5f;
     public const float ExtractResetHpFraction = 0.1f;
     public const string DefaultRaidMode = "standard_extraction";
-    public const string EmergencyKitItem = "repair_kit";
+    public const string EmergencyKitItem = "emergency_repair_kit";
 
     // ---- world
     public readonly Dictionary<int, SimShip> Ships = new();

@@ -46,8 +46,7 @@ public struct PilotCmd
     static Vector3 Clamp(Vector3 v) => v.Clamp(-Vector3.One, Vector3.One);
 }
 
-/// <summary>Wire constants shared by RaidClient and RaidSim.</summary>
+/// <summary>Opened with <c>using static</c> by RaidSim's interior code.</summary>
 public static class Protocol
 {
-    public const ushort Version = 19;
 }
