@@ -99,6 +99,30 @@ public class RaidServerTests
     }
 
     [Fact]
+    public void ASpentTokenBringsItsDisconnectedPlayerBackButAStrangerIsRefused()
+    {
+        Guid raid = Guid.NewGuid(), player = Guid.NewGuid(), stranger = Guid.NewGuid();
+        var port = FreePort();
+        var transport = new ServerTransport();
+        Assert.Equal(Godot.Error.Ok, transport.Start(port, 8));
+        try
+        {
+            var sim = new RaidSim(Manifest(raid, player, Guid.NewGuid()), System.Text.Encoding.UTF8.GetBytes(Secret), transport);
+            var token = Token(raid, player, Secret);
+            Assert.Equal(Msg.Welcome, Join(sim, port, token).kind);
+
+            var back = Join(sim, port, token);
+            Assert.Equal(Msg.Welcome, back.kind);
+            Assert.True(sim.Players[player].Connected);
+
+            var outsider = Join(sim, port, Token(raid, stranger, Secret));
+            Assert.Equal(Msg.Reject, outsider.kind);
+            Assert.Equal("player is not part of this raid", outsider.text);
+        }
+        finally { transport.Close(); }
+    }
+
+    [Fact]
     public void ARaidRunToItsEndReportsTheExtractedShipWithWhatItCarriedAfterTheJumpAndTheDestroyedOneEmpty()
     {
         Guid raid = Guid.NewGuid(), player = Guid.NewGuid(), flown = Guid.NewGuid(), lost = Guid.NewGuid();
