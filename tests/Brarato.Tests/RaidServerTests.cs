@@ -190,4 +190,56 @@ public class RaidServerTests
         lock (posted) Assert.Contains(($"/internal/raids/{result.RaidId}/result", "key-1"), posted);
         Assert.False(File.Exists(file));
     }
+
+    [Fact]
+    public async Task AnAssignmentFromTheApiIsReadAsAManifestAndHeartbeatsCarryProtocol19()
+    {
+        Guid raid = Guid.NewGuid(), player = Guid.NewGuid();
+        var manifest = Manifest(raid, player, Guid.NewGuid());
+        int port;
+        using (var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0))
+        { probe.Start(); port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; }
+        var bodies = new List<(string Path, string Body)>();
+        var assignments = 0;
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                while (true)
+                {
+                    var ctx = await listener.GetContextAsync();
+                    var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+                    lock (bodies) bodies.Add((ctx.Request.Url!.AbsolutePath, body));
+                    if (ctx.Request.Url.AbsolutePath.EndsWith("/assignment") && assignments++ == 0)
+                    {
+                        var json = System.Text.Encoding.UTF8.GetBytes(Brarato.Core.BraratoJson.Serialize(manifest, false));
+                        await ctx.Response.OutputStream.WriteAsync(json);
+                    }
+                    else ctx.Response.StatusCode = ctx.Request.HttpMethod == "GET" ? 204 : 200;
+                    ctx.Response.Close();
+                }
+            }
+            catch (Exception) when (!listener.IsListening) { }
+        });
+        var api = new InternalApi($"http://127.0.0.1:{port}", "key-1", "srv-1", "any");
+
+        var got = await api.Assignment("srv-1");
+        var none = await api.Assignment("srv-1");
+        Assert.True(await api.Heartbeat(new ServerHeartbeat("srv-1", "127.0.0.1", 7777, 1, 1), [raid]));
+        listener.Stop();
+
+        Assert.Equal(raid, got!.RaidId);
+        Assert.Equal(manifest.Ships[0].ShipId, got.Ships[0].ShipId);
+        Assert.Null(none);
+        lock (bodies)
+        {
+            var hb = bodies.Single(b => b.Path == "/internal/servers/heartbeat").Body;
+            using var doc = System.Text.Json.JsonDocument.Parse(hb);
+            Assert.Equal(19, doc.RootElement.GetProperty("protocol").GetInt32());
+            Assert.Equal(raid, doc.RootElement.GetProperty("raidIds")[0].GetGuid());
+        }
+    }
 }
