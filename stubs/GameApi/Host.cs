@@ -59,7 +59,7 @@ public static class GameApiHost
     }
 
     /// <summary>BRARATO_CONTENT_DIR, else 004_BraratoGame/content above this program or the working folder.</summary>
-    static string ContentDir()
+    public static string ContentDir()
     {
         if (Environment.GetEnvironmentVariable(ContentLocator.EnvVar) is { Length: > 0 } env) return env;
         foreach (var start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })

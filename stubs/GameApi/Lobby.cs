@@ -468,7 +468,7 @@ public static class Lobby
                     foreach (var i in sr.Cargo)
                     {
                         var had = before?.Cargo.Where(c => c.ItemId == i.ItemId).Sum(c => c.Count) ?? 0;
-                        if (i.Count > had) pp.Gained[i.ItemId] = (int?)pp.Gained[i.ItemId] ?? 0 + i.Count - had;
+                        if (i.Count > had) pp.Gained[i.ItemId] = ((int?)pp.Gained[i.ItemId] ?? 0) + i.Count - had;
                     }
                 }
             }
