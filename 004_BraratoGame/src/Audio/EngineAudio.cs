@@ -30,9 +30,9 @@ public sealed partial class EngineAudio : Node
 
     public void Update(AudioContext c, float dt)
     {
-        // Engine loops play in the flight and firewall views while the raid is running;
+        // Engine loops play in the flight and walking (behind the firewall) views while the raid is running;
         // the station view steps them back 4 dB.
-        bool flying = c.InRaid && c.End == null && c.Mode is ViewMode.Flight or ViewMode.Firewall;
+        bool flying = c.InRaid && c.End == null && c.Mode is ViewMode.Pilot or ViewMode.Walking;
         var he = c.Mode == ViewMode.Station ? -4f : 0f;
         // Below 2% throttle the thrust loop is unwanted and fades out; at full throttle it sits at
         // -10 dB, at half about -16 dB.
@@ -44,7 +44,7 @@ public sealed partial class EngineAudio : Node
         if (boost != _boosting && flying) OneShot(boost ? "eng_boost_start" : "eng_boost_stop", -6f);
         _boosting = boost;
         Rcs.Want("", -12f);
-        var bus = c.Mode is ViewMode.Firewall or ViewMode.Station ? "SFX_Muffled" : "SFX";
+        var bus = c.Mode is ViewMode.Walking or ViewMode.Station ? "SFX_Muffled" : "SFX";
         Thrust.Bus = BoostLoop.Bus = Rcs.Bus = bus;
 
         // Steps run after Want and the bus are set, so this tick's choices take effect now.

@@ -298,9 +298,9 @@ public sealed partial class ThrusterAudio : Node
     public void UpdateRaid(RaidSession raid, AudioContext c, float dt)
     {
         Tick(dt);
-        Interior = c.Mode is ViewMode.ExCockpit or ViewMode.Interior;
-        // Session ended, Close view, or own ship unknown: drop all ship audio.
-        if (c.End is not null || c.Mode == ViewMode.Close || !raid.C.Ships.TryGetValue(raid.C.MyShip, out var me))
+        Interior = c.Mode is ViewMode.Walking or ViewMode.Station;
+        // Session ended, no view, or own ship unknown: drop all ship audio.
+        if (c.End is not null || c.Mode == ViewMode.None || !raid.C.Ships.TryGetValue(raid.C.MyShip, out var me))
         {
             foreach (var id in _ships.Keys.ToList()) Remove(id);
             return;
