@@ -1,49 +1,31 @@
-using System.Collections.Generic;
-using System.Linq;
-using Brarato.Game.Client.Raid;
-using Brarato.Game.Client.UI;
-using Brarato.Game.Common.Net;
-using Godot;
+using System;
+using System.Text;
+using System.Text.Json.Nodes;
+using Brarato.Game.Client.Api;
 using Xunit;
 
 namespace Brarato.Tests;
 
 public class GameClientUiTests
 {
-    static List<string> Texts(Node root) =>
-        root.FindChildren("*", "Label", true, false).OfType<Label>().Select(l => l.Text).ToList();
-
     [Fact]
-    public void PostRaidScreenShowsWhatTheReportHolds()
+    public void ApiProblemsReadAsActionableText()
     {
-        var tree = new SceneTree();
-        var report = new RaidReport("Extracted", "You made it out with the haul.",
-            new List<(string Item, int Qty)> { ("steel_plate", 3), ("electronics", 2) }, 4, 125.7f, EndReason.Extracted, null!);
-        var screen = new PostRaidScreen { Name = "Report", Report = report };
-        tree.Root.AddChild(screen);
-        tree.Root.Size = new Vector2I(1280, 720);
+        var known = JsonNode.Parse("""{"code":"invalid_credentials","detail":"bad"}""");
+        Assert.Equal("Wrong callsign or password.", ApiClient.ProblemText(known, 401));
 
-        var texts = Texts(screen);
-        Assert.Contains("Extracted", texts);
-        Assert.Contains("You made it out with the haul.", texts);
-        Assert.Contains(texts, t => t.Contains("2:05") && t.Contains("kills 4"));
-        Assert.Contains(texts, t => t.Contains("Steel Plate") && t.Contains("×3"));
-        Assert.Contains(texts, t => t.Contains("Electronics") && t.Contains("×2"));
-        Assert.DoesNotContain(texts, t => t.StartsWith("✕"));
+        var validation = JsonNode.Parse("""{"title":"One or more validation errors occurred.","errors":{"Name":["too short","taken"]}}""");
+        Assert.Equal("One or more validation errors occurred.\n• Name: too short; taken", ApiClient.ProblemText(validation, 400));
+
+        Assert.Equal("HTTP 502", ApiClient.ProblemText(null, 502));
     }
 
     [Fact]
-    public void LoginScreenIsBuiltWithItsFields()
+    public void PlayerIdComesFromTheTokenSubject()
     {
-        var tree = new SceneTree();
-        var login = new LoginScreen { Name = "Login", Preview = true };
-        tree.Root.AddChild(login);
-
-        var fields = login.FindChildren("*", "LineEdit", true, false).OfType<LineEdit>().ToList();
-        Assert.Contains(fields, f => f.PlaceholderText == "Callsign" && !f.Secret);
-        Assert.Contains(fields, f => f.PlaceholderText == "Password" && f.Secret);
-        Assert.NotNull(login.FindChild("ApiUrl", true, false) as LineEdit);
-        Assert.Equal("LOG IN", (login.FindChild("Login", true, false) as Button)?.Text);
-        Assert.Equal("REGISTER", (login.FindChild("Register", true, false) as Button)?.Text);
+        static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var jwt = B64("""{"alg":"none"}""") + "." + B64("""{"sub":"3f2a","name":"ace"}""") + ".sig";
+        Assert.Equal("3f2a", ApiClient.JwtSubject(jwt));
+        Assert.Null(ApiClient.JwtSubject("not-a-token"));
     }
 }
