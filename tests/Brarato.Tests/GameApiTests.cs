@@ -3,7 +3,10 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
 using Brarato.Core.Content;
+using Brarato.Core.Contracts;
 using Brarato.Core.Security;
+using Brarato.Game.Client.Api;
+using Brarato.Game.Server;
 using Brarato.GameApi;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
@@ -34,140 +37,106 @@ public sealed class GameApiFixture : IAsyncLifetime
 
 public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
 {
-    /// <summary>Calls the API as ApiClient does: JSON bodies, a Bearer token, problem details on failure.</summary>
-    sealed class Pilot(string url)
-    {
-        readonly HttpClient _http = new() { BaseAddress = new Uri(url + "/") };
-        public string? Token, Refresh, Id;
-
-        public async Task<(HttpStatusCode Status, JsonNode? Data)> Send(HttpMethod m, string path, JsonNode? body = null,
-            Action<HttpRequestMessage>? headers = null)
-        {
-            using var req = new HttpRequestMessage(m, path);
-            if (Token != null) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
-            if (body != null) req.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
-            headers?.Invoke(req);
-            using var resp = await _http.SendAsync(req);
-            var text = await resp.Content.ReadAsStringAsync();
-            return (resp.StatusCode, text.Length > 0 ? JsonNode.Parse(text) : null);
-        }
-
-        public async Task<HttpStatusCode> Auth(string path, string name, string password)
-        {
-            var (st, d) = await Send(HttpMethod.Post, path, new JsonObject { ["username"] = name, ["password"] = password });
-            if ((int)st < 300) { Token = (string?)d!["accessToken"]; Refresh = (string?)d["refreshToken"]; Id = (string?)d["playerId"]; }
-            return st;
-        }
-
-        public Task<(HttpStatusCode Status, JsonNode? Data)> Get(string path) => Send(HttpMethod.Get, path);
-        public Task<(HttpStatusCode Status, JsonNode? Data)> Post(string path, JsonNode? body = null) => Send(HttpMethod.Post, path, body ?? new JsonObject());
-    }
-
     static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
 
-    async Task<Pilot> NewPilot(string prefix)
+    async Task<ApiClient> NewPilot(string prefix)
     {
-        var p = new Pilot(api.Url);
-        Assert.Equal(HttpStatusCode.Created, await p.Auth("api/auth/register", Name(prefix), "secret-pw"));
+        var p = new ApiClient(api.Url);
+        Assert.True((await p.Register(Name(prefix), "secret-pw")).Ok);
         return p;
     }
 
     /// <summary>Builds a ship from the starter blueprint with the parts a new pilot is given.</summary>
-    static async Task<string> BuildStarter(Pilot p)
+    static async Task<string> BuildStarter(ApiClient p)
     {
-        var bp = (await p.Get("api/hangar")).Data!["blueprints"]!.AsArray().First(b => (bool)b!["isValid"]!)!;
-        var (st, ship) = await p.Post("api/ships", new JsonObject { ["blueprintId"] = (string?)bp["id"], ["name"] = "Test" });
-        Assert.Equal(HttpStatusCode.Created, st);
-        return (string)ship!["id"]!;
+        var bp = (await p.Get("api/hangar")).Data.Arr("blueprints").First(b => b.Str("isValid") == "true");
+        var r = await p.Post("api/ships", new JsonObject { ["blueprintId"] = bp.Str("id"), ["name"] = "Test" });
+        Assert.Equal(201, r.Status);
+        return r.Data.Str("id")!;
     }
 
     [Fact]
     public async Task RegisterLoginAndRefreshIssueTokensWhoseSubjectIsThePlayer()
     {
         var name = Name("ace");
-        var p = new Pilot(api.Url);
-        Assert.Equal(HttpStatusCode.Created, await p.Auth("api/auth/register", name, "secret-pw"));
-        var id = p.Id;
-        Assert.Equal(HttpStatusCode.Conflict, (await new Pilot(api.Url).Auth("api/auth/register", name.ToUpperInvariant(), "x")));
+        var p = new ApiClient(api.Url);
+        Assert.True((await p.Register(name, "secret-pw")).Ok);
+        var id = p.PlayerId;
+        var taken = await new ApiClient(api.Url).Register(name.ToUpperInvariant(), "x");
+        Assert.Equal("That callsign is already taken.", taken.Error);
 
-        Assert.Equal(HttpStatusCode.OK, await p.Auth("api/auth/login", name, "secret-pw"));
-        var payload = JsonNode.Parse(JoinToken.FromBase64Url(p.Token!.Split('.')[1]))!;
-        Assert.Equal(id, (string?)payload["sub"]);
-        Assert.Equal(name, (string?)(await p.Get("api/hangar")).Data!["player"]!["name"]);
+        Assert.True((await p.Login(name, "secret-pw")).Ok);
+        Assert.Equal(id, ApiClient.JwtSubject(p.AccessToken!));
+        Assert.Equal(name, (await p.Get("api/hangar")).Data.Obj("player").Str("name"));
 
-        var oldRefresh = p.Refresh;
-        var (st, d) = await p.Post("api/auth/refresh", new JsonObject { ["refreshToken"] = oldRefresh });
-        Assert.Equal(HttpStatusCode.OK, st);
-        Assert.NotEqual(oldRefresh, (string?)d!["refreshToken"]);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await p.Post("api/auth/refresh", new JsonObject { ["refreshToken"] = oldRefresh })).Status);
+        var oldRefresh = p.RefreshToken;
+        var r = await p.Send(HttpMethod.Post, "api/auth/refresh", new JsonObject { ["refreshToken"] = oldRefresh }, auth: false);
+        Assert.True(r.Ok);
+        Assert.NotEqual(oldRefresh, r.Data.Str("refreshToken"));
+        Assert.Equal(401, (await p.Send(HttpMethod.Post, "api/auth/refresh", new JsonObject { ["refreshToken"] = oldRefresh }, auth: false)).Status);
 
-        p.Token = p.Token[..^2] + (p.Token.EndsWith("AA") ? "BB" : "AA");
-        Assert.Equal(HttpStatusCode.Unauthorized, (await p.Get("api/hangar")).Status);
+        using var forged = new HttpClient();
+        forged.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", p.AccessToken![..^2] + (p.AccessToken.EndsWith("AA") ? "BB" : "AA"));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await forged.GetAsync(api.Url + "/api/hangar")).StatusCode);
     }
 
     [Fact]
-    public async Task WrongPasswordGivesInvalidCredentialsAndRepeatedFailuresLockTheAccount()
+    public async Task WrongPasswordGivesTheClientsTextAndRepeatedFailuresLockTheAccount()
     {
         var name = Name("lock");
-        var p = new Pilot(api.Url);
-        await p.Auth("api/auth/register", name, "secret-pw");
+        await new ApiClient(api.Url).Register(name, "secret-pw");
+        var p = new ApiClient(api.Url);
 
-        var (st, d) = await p.Post("api/auth/login", new JsonObject { ["username"] = name, ["password"] = "wrong" });
-        Assert.Equal(HttpStatusCode.Unauthorized, st);
-        Assert.Equal("invalid_credentials", (string?)d!["code"]);
+        var r = await p.Login(name, "wrong");
+        Assert.Equal(("invalid_credentials", "Wrong callsign or password."), (r.Code, r.Error));
+        Assert.False(p.LoggedIn);
 
-        for (var i = 0; i < 4; i++) (st, d) = await p.Post("api/auth/login", new JsonObject { ["username"] = name, ["password"] = "wrong" });
-        Assert.Equal("account_locked", (string?)d!["code"]);
-        (_, d) = await p.Post("api/auth/login", new JsonObject { ["username"] = name, ["password"] = "secret-pw" });
-        Assert.Equal("account_locked", (string?)d!["code"]);
+        for (var i = 0; i < 4; i++) r = await p.Login(name, "wrong");
+        Assert.Equal("Account temporarily locked after failed logins.", r.Error);
+        Assert.Equal("account_locked", (await p.Login(name, "secret-pw")).Code);
     }
 
     [Fact]
     public async Task TraderRefusesAnUnaffordablePurchaseAndSellsWhatCreditsCover()
     {
         var p = await NewPilot("buyer");
-        var traders = (await p.Get("api/traders")).Data!.AsArray();
-        var trader = traders[0]!;
-        var offer = trader["offers"]!.AsArray().First(o => !(bool)o!["locked"]!)!;
-        var item = (string)offer["itemId"]!;
-        var price = (long)offer["buyPrice"]!;
-        var credits = (long)(await p.Get("api/hangar")).Data!["credits"]!;
-        var tooMany = (int)(credits / price) + 1;
+        var trader = (await p.Get("api/traders")).Data.Arr()[0];
+        var offer = trader.Arr("offers").First(o => o.Str("locked") == "false")!;
+        var item = offer.Str("itemId")!;
+        var price = (long)offer.Num("buyPrice");
+        var credits = (long)(await p.Get("api/hangar")).Data.Num("credits");
 
-        var (st, d) = await p.Post($"api/traders/{trader["id"]}/buy", new JsonObject { ["itemId"] = item, ["quantity"] = tooMany });
-        Assert.Equal(HttpStatusCode.Conflict, st);
-        Assert.Equal("insufficient_credits", (string?)d!["code"]);
-        Assert.Equal(credits, (long)(await p.Get("api/hangar")).Data!["credits"]!);
+        var r = await p.Post($"api/traders/{trader.Str("id")}/buy", new JsonObject { ["itemId"] = item, ["quantity"] = credits / price + 1 });
+        Assert.Equal((409, "Not enough credits."), (r.Status, r.Error));
+        Assert.Equal(credits, (long)(await p.Get("api/hangar")).Data.Num("credits"));
 
-        (st, _) = await p.Post($"api/traders/{trader["id"]}/buy", new JsonObject { ["itemId"] = item, ["quantity"] = 1 });
-        Assert.Equal(HttpStatusCode.OK, st);
-        var hangar = (await p.Get("api/hangar")).Data!;
-        Assert.Equal(credits - price, (long)hangar["credits"]!);
-        Assert.Contains(hangar["inventory"]!.AsArray(), i => (string?)i!["itemId"] == item);
+        Assert.True((await p.Post($"api/traders/{trader.Str("id")}/buy", new JsonObject { ["itemId"] = item, ["quantity"] = 1 })).Ok);
+        var hangar = (await p.Get("api/hangar")).Data;
+        Assert.Equal(credits - price, (long)hangar.Num("credits"));
+        Assert.Contains(hangar.Arr("inventory"), i => i.Str("itemId") == item);
     }
 
     [Fact]
     public async Task BlueprintSaveIsValidatedAndAnInvalidDesignCannotBeBuilt()
     {
         var p = await NewPilot("designer");
-        var starter = (await p.Get("api/hangar")).Data!["blueprints"]!.AsArray()[0]!["blueprint"]!.DeepClone().AsObject();
+        var starter = (await p.Get("api/hangar")).Data.Arr("blueprints")[0].Obj("blueprint")!.DeepClone().AsObject();
         var modules = starter["modules"]!.AsArray();
-        modules.Remove(modules.First(m => (string?)m!["moduleId"] == "cockpit"));
+        modules.Remove(modules.First(m => m.Str("moduleId") == "cockpit"));
 
-        var (st, saved) = await p.Post("api/blueprints", new JsonObject { ["name"] = "No cockpit", ["blueprint"] = starter });
-        Assert.Equal(HttpStatusCode.Created, st);
-        Assert.False((bool)saved!["isValid"]!);
-        Assert.Contains(saved["issues"]!.AsArray(), i => (string?)i!["severity"] == "Error");
+        var saved = await p.Post("api/blueprints", new JsonObject { ["name"] = "No cockpit", ["blueprint"] = starter });
+        Assert.Equal(201, saved.Status);
+        Assert.Equal("false", saved.Data.Str("isValid"));
+        Assert.Contains(saved.Data.Arr("issues"), i => i.Str("severity") == "Error");
 
-        var (bst, err) = await p.Post("api/ships", new JsonObject { ["blueprintId"] = (string?)saved["id"], ["name"] = "Brick" });
-        Assert.Equal(HttpStatusCode.UnprocessableEntity, bst);
-        Assert.Equal("blueprint_invalid", (string?)err!["code"]);
-        Assert.NotEmpty(err["issues"]!.AsArray());
+        var built = await p.Post("api/ships", new JsonObject { ["blueprintId"] = saved.Data.Str("id"), ["name"] = "Brick" });
+        Assert.Equal(("blueprint_invalid", 422), (built.Code, built.Status));
+        Assert.StartsWith("Blueprint is not valid:\n• ", built.Error);
 
         await BuildStarter(p);
-        var hangar = (await p.Get("api/hangar")).Data!;
-        Assert.Single(hangar["ships"]!.AsArray());
-        Assert.Empty(hangar["inventory"]!.AsArray());
+        var hangar = (await p.Get("api/hangar")).Data;
+        Assert.Single(hangar.Arr("ships"));
+        Assert.Empty(hangar.Arr("inventory"));
     }
 
     [Fact]
@@ -177,64 +146,49 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
         var wing = await NewPilot("wing");
         var leadShip = await BuildStarter(lead);
         var wingShip = await BuildStarter(wing);
-        var raid = api.Content.Raids.Keys.First();
 
-        var party = (await lead.Post("api/parties")).Data!;
-        Assert.Equal(HttpStatusCode.OK, (await wing.Post("api/parties/join", new JsonObject { ["code"] = (string?)party["code"] })).Status);
-        var pid = (string)party["id"]!;
-        Assert.Equal(HttpStatusCode.OK, (await lead.Send(HttpMethod.Put, $"api/parties/{pid}/settings",
-            new JsonObject { ["raidType"] = raid, ["queue"] = "Duo", ["region"] = "eu" })).Status);
+        var party = (await lead.Post("api/parties")).Data;
+        Assert.True((await wing.Post("api/parties/join", new JsonObject { ["code"] = party.Str("code") })).Ok);
+        var pid = party.Str("id");
+        Assert.True((await lead.Put($"api/parties/{pid}/settings",
+            new JsonObject { ["raidType"] = api.Content.Raids.Keys.First(), ["queue"] = "Duo", ["region"] = "eu" })).Ok);
         foreach (var (p, ship) in new[] { (lead, leadShip), (wing, wingShip) })
         {
-            await p.Post($"api/parties/{pid}/assignment", new JsonObject { ["shipId"] = ship });
-            await p.Post($"api/parties/{pid}/ready", new JsonObject { ["ready"] = true });
+            Assert.True((await p.Post($"api/parties/{pid}/assignment", new JsonObject { ["shipId"] = ship })).Ok);
+            Assert.True((await p.Post($"api/parties/{pid}/ready", new JsonObject { ["ready"] = true })).Ok);
         }
-        var cur = (await lead.Get("api/parties/current")).Data!;
-        Assert.Equal(2, cur["members"]!.AsArray().Count);
+        Assert.Equal(2, (await lead.Get("api/parties/current")).Data.Arr("members").Count);
 
-        var (qst, ticket) = await lead.Post($"api/parties/{pid}/queue", new JsonObject { ["protocolVersion"] = 19 });
-        Assert.Equal(HttpStatusCode.Created, qst);
-        Assert.Equal("Searching", (string?)ticket!["state"]);
+        var ticket = await lead.Post($"api/parties/{pid}/queue", new JsonObject { ["protocolVersion"] = 19 });
+        Assert.Equal("Searching", ticket.Data.Str("state"));
 
-        var server = new Pilot(api.Url);
-        void Key(HttpRequestMessage r, string key) { r.Headers.Add("X-Server-Key", key); r.Headers.Add("X-Server-Id", "raid-test"); }
-        var hb = new JsonObject { ["serverId"] = "raid-test", ["host"] = "127.0.0.1", ["port"] = 7901, ["capacity"] = 1, ["activeRaids"] = 0, ["raidIds"] = new JsonArray(), ["protocol"] = 19 };
-        Assert.Equal(HttpStatusCode.Unauthorized, (await server.Send(HttpMethod.Post, "internal/servers/heartbeat", hb, r => Key(r, "wrong"))).Status);
-        Assert.Equal(HttpStatusCode.OK, (await server.Send(HttpMethod.Post, "internal/servers/heartbeat", hb, r => Key(r, GameApiFixture.ServerKey))).Status);
-        var (ast, manifest) = await server.Send(HttpMethod.Get, "internal/servers/raid-test/assignment", null, r => Key(r, GameApiFixture.ServerKey));
-        Assert.Equal(HttpStatusCode.OK, ast);
-        var raidId = (string)manifest!["raidId"]!;
-        Assert.Equal(2, manifest["players"]!.AsArray().Count);
-        Assert.Equal(2, manifest["ships"]!.AsArray().Count);
+        Assert.False(await new InternalApi(api.Url, "wrong-key", "raid-test", "any").Heartbeat(new ServerHeartbeat("raid-test", "127.0.0.1", 7901, 1, 0)));
+        var server = new InternalApi(api.Url, GameApiFixture.ServerKey, "raid-test", "any");
+        Assert.True(await server.Heartbeat(new ServerHeartbeat("raid-test", "127.0.0.1", 7901, 1, 0)));
+        var manifest = await server.Assignment("raid-test");
+        Assert.NotNull(manifest);
+        Assert.Equal(2, manifest.Players.Count);
+        Assert.Equal([Guid.Parse(leadShip), Guid.Parse(wingShip)], manifest.Ships.Select(x => x.ShipId));
 
-        var assigned = (await wing.Get($"api/matchmaking/tickets/{ticket["ticketId"]}")).Data!;
-        Assert.Equal("Assigned", (string?)assigned["state"]);
-        Assert.Equal("127.0.0.1", (string?)assigned["serverHost"]);
-        Assert.Equal(7901, (int)assigned["serverPort"]!);
-        Assert.Equal(JoinTokenError.None, JoinToken.TryRead((string?)assigned["joinToken"], Encoding.UTF8.GetBytes(GameApiFixture.TicketSecret),
-            DateTimeOffset.UtcNow, out var claims));
-        Assert.Equal(Guid.Parse(raidId), claims!.RaidId);
-        Assert.Equal(Guid.Parse(wing.Id!), claims.PlayerId);
-        Assert.Equal(raidId, (string?)(await lead.Get("api/raids/current")).Data!["raidId"]);
+        var assigned = (await wing.Get($"api/matchmaking/tickets/{ticket.Data.Str("ticketId")}")).Data;
+        Assert.Equal(("Assigned", "127.0.0.1", 7901.0), (assigned.Str("state"), assigned.Str("serverHost"), assigned.Num("serverPort")));
+        Assert.Equal(JoinTokenError.None, JoinToken.Validate(assigned.Str("joinToken"), Encoding.UTF8.GetBytes(GameApiFixture.TicketSecret),
+            DateTimeOffset.UtcNow, manifest.RaidId, new NonceCache(), out var claims));
+        Assert.Equal(wing.PlayerId, claims!.PlayerId.ToString());
+        Assert.Equal(manifest.RaidId.ToString(), (await lead.Get("api/raids/current")).Data.Str("raidId"));
 
-        var result = new JsonObject
-        {
-            ["raidId"] = raidId, ["resultId"] = Guid.NewGuid().ToString(),
-            ["ships"] = new JsonArray(
-                new JsonObject { ["shipId"] = leadShip, ["outcome"] = "Extracted", ["moduleHp"] = new JsonObject(), ["cargo"] = new JsonArray(new JsonObject { ["itemId"] = "steel_plate", ["count"] = 3 }), ["ammo"] = new JsonArray() },
-                new JsonObject { ["shipId"] = wingShip, ["outcome"] = "Destroyed", ["moduleHp"] = new JsonObject(), ["cargo"] = new JsonArray(), ["ammo"] = new JsonArray() }),
-            ["players"] = new JsonArray(
-                new JsonObject { ["playerId"] = lead.Id, ["outcome"] = "Extracted", ["extractedOnShipId"] = leadShip },
-                new JsonObject { ["playerId"] = wing.Id, ["outcome"] = "Killed" }),
-            ["warContributions"] = new JsonArray(),
-            ["stats"] = new JsonObject { ["durationSeconds"] = 300, ["npcKills"] = 2, ["playerKills"] = 0, ["shipsDestroyed"] = 1, ["lootValue"] = 90 },
-        };
-        Assert.Equal(HttpStatusCode.OK, (await server.Send(HttpMethod.Post, $"internal/raids/{raidId}/result", result, r => Key(r, GameApiFixture.ServerKey))).Status);
+        Assert.True(await server.Result(new RaidResult(manifest.RaidId, Guid.NewGuid(),
+            [
+                new ShipRaidResult(Guid.Parse(leadShip), ShipOutcome.Extracted, new(), [new ItemStack("steel_plate", 3)], []),
+                new ShipRaidResult(Guid.Parse(wingShip), ShipOutcome.Destroyed, new(), [], []),
+            ],
+            [new PlayerRaidResult(Guid.Parse(lead.PlayerId!), PlayerOutcome.Extracted, Guid.Parse(leadShip)), new PlayerRaidResult(Guid.Parse(wing.PlayerId!), PlayerOutcome.Killed, null)],
+            [], new RaidStats(300, 2, 0, 1, 90))));
 
-        Assert.Equal("Hangar", (string?)(await lead.Get("api/hangar")).Data!["ships"]![0]!["status"]);
-        Assert.Empty((await wing.Get("api/hangar")).Data!["ships"]!.AsArray());
-        var report = (await lead.Get($"api/raids/{raidId}/report")).Data!;
-        Assert.Equal(3, (int)report["players"]![lead.Id!]!["itemsGained"]!["steel_plate"]!);
-        Assert.Equal("Forming", (string?)(await lead.Get("api/parties/current")).Data!["status"]);
+        Assert.Equal("Hangar", (await lead.Get("api/hangar")).Data.Arr("ships")[0].Str("status"));
+        Assert.Empty((await wing.Get("api/hangar")).Data.Arr("ships"));
+        var report = (await lead.Get($"api/raids/{manifest.RaidId}/report")).Data;
+        Assert.Equal(3, report.Obj("players").Obj(lead.PlayerId!).Obj("itemsGained").Num("steel_plate"));
+        Assert.Equal("Forming", (await lead.Get("api/parties/current")).Data.Str("status"));
     }
 }
