@@ -119,15 +119,6 @@ public static class Social
             }
             return Ok(ClanJson(s, clan));
         });
-        h.Map("POST", "api/clans/{id}/invite", c =>
-        {
-            if (!s.Clans.TryGetValue(c.RouteId(), out var clan) || Rank(clan.Members.GetValueOrDefault(c.P.Id)) < 1) return Err(403, "not_permitted");
-            var target = Id(c.B, "playerId") is { } pid ? s.Players.GetValueOrDefault(pid) : s.ByName(c.Str("name") ?? "");
-            if (target is null) return Err(404, "player_not_found");
-            clan.Invites.Add(target.Id);
-            s.Notify(target.Id, "clan_invite", $"{c.P.Name} invites you to [{clan.Tag}] {clan.Name}", new JsonObject { ["clanId"] = clan.Id.ToString(), ["name"] = clan.Name });
-            return Ok(ClanJson(s, clan));
-        });
         h.Map("POST", "api/clans/{id}/role", c =>
         {
             if (!s.Clans.TryGetValue(c.RouteId(), out var clan) || !clan.Members.ContainsKey(c.P.Id)) return NotFound("clan");
@@ -141,19 +132,6 @@ public static class Social
             clan.Members[target] = role;
             return Ok(ClanJson(s, clan));
         });
-        h.Map("DELETE", "api/clans/{id}", c =>
-        {
-            if (!s.Clans.TryGetValue(c.RouteId(), out var clan) || !clan.Members.ContainsKey(c.P.Id)) return NotFound("clan");
-            // The leader disbands; anyone else leaves.
-            if (clan.Members[c.P.Id] == "Leader")
-            {
-                foreach (var m in clan.Members.Keys) if (s.Players.TryGetValue(m, out var p)) p.ClanId = null;
-                s.Clans.Remove(clan.Id);
-            }
-            else { clan.Members.Remove(c.P.Id); c.P.ClanId = null; }
-            return None;
-        });
-
         // ---- friends and presence ----
         h.Map("GET", "api/friends", c => Ok(new JsonArray(c.P.Friends.Where(kv => s.Players.ContainsKey(kv.Key)).Select(kv => (JsonNode?)new JsonObject
         {
