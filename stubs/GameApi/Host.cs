@@ -227,7 +227,7 @@ public static class Auth
 
     static R Tokens(Store s, Player p, int status)
     {
-        var refresh = JoinTokenB64(RandomNumberGenerator.GetBytes(32));
+        var refresh = B64(RandomNumberGenerator.GetBytes(32));
         s.Refresh[refresh] = p.Id;
         return new R(status, new JsonObject
         {
@@ -236,19 +236,19 @@ public static class Auth
         });
     }
 
-    static string JoinTokenB64(byte[] b) => Brarato.Core.Security.JoinToken.Base64Url(b);
+    static string B64(byte[] b) => Brarato.Core.Security.JoinToken.Base64Url(b);
 
     /// <summary>JWT-shaped (HS256) with sub = player id and the account's role.</summary>
     public static string Access(Store s, Player p)
     {
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var head = JoinTokenB64(Encoding.UTF8.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"));
-        var body = JoinTokenB64(Encoding.UTF8.GetBytes(new JsonObject
+        var head = B64(Encoding.UTF8.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"));
+        var body = B64(Encoding.UTF8.GetBytes(new JsonObject
         {
             ["sub"] = p.Id.ToString(), ["name"] = p.Name, ["role"] = p.Role, ["iat"] = now,
             ["exp"] = now + (long)AccessLife.TotalSeconds, ["jti"] = Guid.NewGuid().ToString("N"),
         }.ToJsonString()));
-        return $"{head}.{body}.{JoinTokenB64(HMACSHA256.HashData(s.TokenKey, Encoding.ASCII.GetBytes(head + "." + body)))}";
+        return $"{head}.{body}.{B64(HMACSHA256.HashData(s.TokenKey, Encoding.ASCII.GetBytes(head + "." + body)))}";
     }
 
     /// <summary>The player behind the Bearer token, or null when it is absent, forged or expired.</summary>

@@ -158,6 +158,13 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
             Assert.True((await p.Post($"api/parties/{pid}/ready", new JsonObject { ["ready"] = true })).Ok);
         }
         Assert.Equal(2, (await lead.Get("api/parties/current")).Data.Arr("members").Count);
+        using (var poll = new HttpClient())
+        {
+            poll.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", lead.AccessToken);
+            var first = await poll.GetAsync(api.Url + "/api/parties/current");
+            poll.DefaultRequestHeaders.IfNoneMatch.Add(first.Headers.ETag!);
+            Assert.Equal(HttpStatusCode.NotModified, (await poll.GetAsync(api.Url + "/api/parties/current")).StatusCode);
+        }
 
         var ticket = await lead.Post($"api/parties/{pid}/queue", new JsonObject { ["protocolVersion"] = 19 });
         Assert.Equal("Searching", ticket.Data.Str("state"));
