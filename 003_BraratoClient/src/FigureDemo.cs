@@ -24,7 +24,7 @@ public partial class FigureDemo : Node3D
         figure.Root.Position = at;
         figure.Root.Rotation = new Vector3(0f, yaw, 0f);
         AddChild(figure.Root);
-        PlayerFigure.Motion motion = index % 4 switch
+        PlayerFigure.Motion motion = (index % 4) switch
         {
             0 => new PlayerFigure.Motion(2.78f, 0f, true, false, false),
             1 => new PlayerFigure.Motion(5.2f, 0f, true, false, false),

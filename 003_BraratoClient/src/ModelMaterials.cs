@@ -264,6 +264,18 @@ internal static class ModelMaterials
 
     /// <summary>Bakes a tiling single-channel pattern into a mipmapped texture; rows are computed
     /// across cores.</summary>
+    /// <summary>The texture noise the patterns draw on, at the patterns' size.</summary>
+    private static class Noise
+    {
+        public static float Hash(int x, int y, uint salt) => Brarato.Core.Display.Textures.TextureNoise.Hash(x, y, salt);
+
+        public static float Fbm(int x, int y, int periodX, int periodY, uint salt, int octaves) =>
+            Brarato.Core.Display.Textures.TextureNoise.Fbm(x, y, periodX, periodY, salt, octaves, Size);
+
+        public static (float Cell, float Edge, float Jitter) Cells(int x, int y, int period, uint salt) =>
+            Brarato.Core.Display.Textures.TextureNoise.Cells(x, y, period, salt, Size);
+    }
+
     private static ImageTexture Pattern(Func<int, int, float> brightness)
     {
         var pixels = new byte[Size * Size * 3];

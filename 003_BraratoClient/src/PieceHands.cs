@@ -99,7 +99,7 @@ public sealed class PieceHands {
     /// ooze_lamp is taken as a light whatever LightOf gives for it, so it reaches Light and can
     /// fill an oil lamp.
     /// </summary>
-    private static bool IsLight(string item) => Lamps.LightOf(item) != LampLight.Bare || item == "ooze_lamp";
+    private static bool IsLight(string item) => Lamps.LightOf(item) != LampLight.None || item == "ooze_lamp";
 
     /// A part of a panel or a post, set where the aim puts it, turned as many times as asked.
     private void Part(string held, PiecePart part, Vector3 eye, Vector3 forward, bool crouching) {
@@ -145,7 +145,7 @@ public sealed class PieceHands {
 
     private static string As(PieceSlot slot) => PieceSlots.KindOf(slot) switch {
         SlotKind.Cell => "as a sloped panel",
-        SlotKind.Member => "as a post",
+        SlotKind.Post => "as a post",
         SlotKind.Edge => PieceSlots.EdgeAxis(slot) == 1 ? "upright on this edge" : "along this edge",
         _ => slot == PieceSlot.Floor ? "as a floor" : slot == PieceSlot.Ceiling ? "as a ceiling" : "as a wall",
     };
@@ -159,13 +159,13 @@ public sealed class PieceHands {
             return $"It takes {have} {PieceParts.WordFor(items, piece with { Slot = PieceSlot.Floor })}s: you carry {carried}.";
         }
         var (kind, group) = PieceParts.FasteningsToSet(items, piece);
-        int have_group = _client.Inventory.Where(e => PieceParts.IsFastening(items, e.Name, kind)).Sum(e => Count(e.Name));
+        int have_group = _client.Inventory.Where(e => PieceParts.IsFastening(items, e.Item, kind)).Sum(e => Count(e.Item));
         return have_group >= group ? null : $"It takes {group} {(kind == "rivet" ? "rivets" : "pegs")} to fasten: you carry {have_group}.";
     }
 
     private int Count(string item) {
         var items = _client.Items;
-        float kg = _client.Inventory.Where(e => e.Name == item).Sum(e => e.Count);
+        float kg = _client.Inventory.Where(e => e.Item == item).Sum(e => e.Kg);
         // The inventory counts kilograms, so whole pieces are the floor of kg over UnitKg. The
         // 1e-6 keeps 0.9 kg of 0.3 kg pieces at 3 where the float quotient comes out as 2.9999999.
         // An unknown item or a zero UnitKg counts as none rather than dividing by zero.
@@ -253,13 +253,13 @@ public sealed class PieceHands {
     private void Bracket(Vector3 eye, Vector3 forward) {
         var at = PieceAim.Fitting(_client.World, eye, forward, 5f, _client.Items);
         if (at is null) { Hint = "Aim at a wall, a post or a beam to fix the lamp bracket to."; return; }
-        string block = Lamps.CanSet(_client.World, at.Value.Space, at.Value.Slot);
-        ShowBox(PieceGeometry.AimShapes(at.Value.Space,
-            new Piece(at.Value.Slot, "lamp_fitting", PieceStyle.Plain), null).Item1[0], block == null);
+        string block = Lamps.CanSet(_client.World, at.Value.Item1, at.Value.Item2);
+        ShowBox(PieceGeometry.AimShapes(at.Value.Item1,
+            new Piece(at.Value.Item2, "lamp_fitting", PieceStyle.Plain), null).Item1[0], block == null);
         if (block != null) { Hint = block; return; }
-        string where = PieceSlots.FaceOf(at.Value.Slot) switch { 2 => "on this", 3 => "under this", _ => "against this" };
+        string where = PieceSlots.FaceOf(at.Value.Item2) switch { 2 => "on this", 3 => "under this", _ => "against this" };
         Hint = "Right-click: fix the lamp bracket " + where;
-        _use = () => _client.SetPiece("lamp_fitting", at.Value.Space, at.Value.Slot, 0);
+        _use = () => _client.SetPiece("lamp_fitting", at.Value.Item1, at.Value.Item2, 0);
     }
 
     /// An oil lamp is filled from the jar; any other light goes into an empty bracket. Said from the
@@ -272,7 +272,7 @@ public sealed class PieceHands {
         var lit = PieceLight.Holds(piece.Light);
         if (held == "ooze_lamp") {
             Hint = lit == LampLight.OilLamp ? "Right-click: fill the oil lamp" : "Only an oil lamp takes oil.";
-        } else if (lit != LampLight.Bare) {
+        } else if (lit != LampLight.None) {
             Hint = "It already holds " + Lamps.Describe(lit) + ".";
             _use = () => { };                   // acted on; sets nothing
             return;

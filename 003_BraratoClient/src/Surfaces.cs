@@ -267,7 +267,7 @@ public static partial class Surfaces
 
         /// The rim catches the north light: bright run across the top, gone south.
         float glint = (float)y / (height - 1);
-        var county = new Color("#e2bf73"), urn = new Color("#b08a45");
+        Color county = new Color("#e2bf73"), urn = new Color("#b08a45");
         /// Pressed turns the light the other way, so it sits at the bottom.
         var colour = pressed ? urn.Lerp(county, glint * 0.7f) : county.Lerp(urn, glint);
         colour = colour.Lightened(brushed);
