@@ -304,9 +304,9 @@ public static class EngineMeshes
 {
     public static void AddSurface(ArrayMesh mesh, Mesh.PrimitiveType primitive, Godot.Collections.Array arrays, Mesh.ArrayFormat flags = 0)
     {
-        // No blend shapes and no LODs; the dictionary is disposed when the method ends.
+        // No blend shapes and no LODs.
         var blendShapes = new Godot.Collections.Array<Godot.Collections.Array>();
-        using var lods = new Godot.Collections.Dictionary();
+        var lods = new Godot.Collections.Dictionary();
         mesh.AddSurfaceFromArrays(primitive, arrays, blendShapes, lods, flags);
         GC.KeepAlive(blendShapes); GC.KeepAlive(arrays);
     }
@@ -345,9 +345,9 @@ public sealed class PooledSurface
 
     public ArrayMesh ToArrayMesh()
     {
-        // The engine copies the arrays while the surface is added, so the Godot array can be
-        // disposed once the mesh is built.
-        using var arrays = new Godot.Collections.Array();
+        // The engine copies the arrays while the surface is added, so the Godot array is not
+        // needed once the mesh is built.
+        var arrays = new Godot.Collections.Array();
         arrays.Resize((int)Mesh.ArrayType.Max);
         // Rented arrays can be longer than the data, and their tail may hold leftovers from
         // earlier users. Each stream is sliced to _count vertices so every stream has the same

@@ -1,5 +1,8 @@
 using Brarato.Client;
 using Brarato.Core.World;
+using Brarato.Net;
+using Godot;
+using LiteNetLib.Utils;
 using Xunit;
 
 namespace Brarato.Tests;
@@ -27,9 +30,8 @@ public class ClientTests
     [Fact]
     public void TextureKeeperReadsBackWhatAnEarlierKeeperKept()
     {
-        string before = System.Environment.GetEnvironmentVariable("XDG_DATA_HOME") ?? "";
-        string folder = Path.Combine(Path.GetTempPath(), "brarato-keep-" + Guid.NewGuid().ToString("N"));
-        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        string set = "test-" + Guid.NewGuid().ToString("N");
+        string folder = ProjectSettings.GlobalizePath("user://textures");
         try
         {
             var blocks = BlockRegistry.LoadDefault();
@@ -37,23 +39,52 @@ public class ClientTests
             IReadOnlyList<byte[]> Make() { made++; return [[1, 2, 3, 4], [5, 6, 7, 8]]; }
 
             var first = new TextureKeeper(blocks, true);
-            Assert.Equal(new byte[] { 5, 6, 7, 8 }, first.Get("test-set", 1, 2, 4, Make)[1]);
+            Assert.Equal(new byte[] { 5, 6, 7, 8 }, first.Get(set, 1, 2, 4, Make)[1]);
             first.WaitForWrites();
 
             var again = new TextureKeeper(blocks, true);
-            Assert.Equal(new byte[] { 1, 2, 3, 4 }, again.Get("test-set", 1, 2, 4, Make)[0]);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, again.Get(set, 1, 2, 4, Make)[0]);
             Assert.Equal(1, made);
             // A set asked for at another layer length is not the kept one: it is made again.
-            again.Get("test-set", 1, 2, 8, Make);
+            again.Get(set, 1, 2, 8, Make);
             Assert.Equal(2, made);
+            again.WaitForWrites();
             // A keeper told not to keep reads nothing from the folder.
-            new TextureKeeper(blocks, false).Get("test-set", 1, 2, 4, Make);
+            new TextureKeeper(blocks, false).Get(set, 1, 2, 8, Make);
             Assert.Equal(3, made);
         }
         finally
         {
-            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", before.Length == 0 ? null : before);
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            foreach (var file in Directory.Exists(folder) ? Directory.GetFiles(folder, set + "*") : []) File.Delete(file);
         }
+    }
+
+    [Fact]
+    public void TheSkyFollowsTheServersClock()
+    {
+        using var client = new GameClient(BlockRegistry.LoadDefault());
+        var tree = new SceneTree();
+        var sky = new SkyView();
+        sky.Initialize(client);
+        tree.Root.AddChild(sky);
+
+        void At(double worldSeconds)
+        {
+            var w = new NetDataWriter();
+            new TimeMessage(worldSeconds, 3600).Write(w);
+            client.Receive(new NetDataReader(w));
+            tree.Iteration(1.0 / 60);
+        }
+
+        // A third of the way through the day the sun stands highest; five sixths through it is lowest.
+        At(3600.0 / 3);
+        Assert.True(sky.SunWay.Y > 0.8f);
+        Assert.True(sky.Sun.LightEnergy > 0.9f);
+        Assert.True(sky.NightGlow < 0.1f);
+        At(3600.0 * 5 / 6);
+        Assert.True(sky.SunWay.Y < -0.8f);
+        Assert.Equal(0f, sky.Sun.LightEnergy);
+        Assert.True(sky.NightGlow > 0.9f);
+        Assert.NotNull(sky.Environment.Environment.Sky);
     }
 }
