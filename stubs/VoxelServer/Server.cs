@@ -15,7 +15,8 @@ namespace Brarato.VoxelServer;
 
 public sealed partial class Server : IDisposable
 {
-    private const int ChunksPerTick = 16;
+    /// <summary>Chunk making stops for the tick once this much of it is spent, so motion keeps its pace.</summary>
+    private static readonly TimeSpan ChunkBudget = TimeSpan.FromMilliseconds(8);
 
     private sealed class Player(NetPeer peer, int id, string name)
     {
@@ -51,9 +52,14 @@ public sealed partial class Server : IDisposable
     private readonly Stopwatch _clock = new();
     private int _nextPlayer = 1, _nextRemains = 1;
     private uint _tick;
+    private readonly (int X, int Z)? _spawnNear;
 
-    public Server(int port = Protocol.DefaultPort, ulong seed = 1, int viewRadius = Protocol.ViewRadiusChunks)
+    /// <summary>Players appear around the generator's spawn base, or around <paramref name="spawnNear"/>
+    /// (block column) when given.</summary>
+    public Server(int port = Protocol.DefaultPort, ulong seed = 1, int viewRadius = Protocol.ViewRadiusChunks,
+                  (int X, int Z)? spawnNear = null)
     {
+        _spawnNear = spawnNear;
         _port = port;
         _radius = viewRadius;
         _generator = new TerrainGenerator(seed, _blocks);
@@ -178,7 +184,7 @@ public sealed partial class Server : IDisposable
         }
 
         var player = new Player(peer, _nextPlayer++, name) { Vitals = Vitals.Full(_survival) };
-        player.Body.Position = SpawnFinder.Find(_generator, player.Id - 1);
+        player.Body.Position = SpawnOf(player);
         _players[peer.Id] = player;
 
         Send(player, new WelcomeMessage(Protocol.Version, player.Id, player.Body.Position, 0f).Write, 0);
@@ -250,8 +256,8 @@ public sealed partial class Server : IDisposable
             }
         }
 
-        int sent = 0;
-        while (sent < ChunksPerTick && player.Wanted.Count > 0)
+        var spent = Stopwatch.StartNew();
+        while (spent.Elapsed < ChunkBudget && player.Wanted.Count > 0)
         {
             var position = player.Wanted[0];
             player.Wanted.RemoveAt(0);
@@ -260,7 +266,6 @@ public sealed partial class Server : IDisposable
 
             var chunk = _world.GetChunk(position);
             Send(player, new ChunkDataMessage(position, ChunkSerializer.Serialize(chunk), Touched(chunk)).Write, Protocol.ChunkChannel);
-            sent++;
         }
     }
 
@@ -341,11 +346,15 @@ public sealed partial class Server : IDisposable
             return;
 
         player.Vitals.Restore(_survival);
-        player.Body.Position = SpawnFinder.Find(_generator, player.Id - 1);
+        player.Body.Position = SpawnOf(player);
         player.Body.Velocity = Vector3.Zero;
         SendVitals(player);
         SendSnapshot(player);
     }
+
+    private Vector3 SpawnOf(Player player) => _spawnNear is { } near
+        ? SpawnFinder.FindNear(_generator, player.Id - 1, near.X, near.Z)
+        : SpawnFinder.Find(_generator, player.Id - 1);
 
     private void SendSnapshot(Player player)
     {

@@ -1,4 +1,5 @@
 using System.Numerics;
+using Brarato.Core.Items;
 using Brarato.Core.Players;
 using Brarato.Core.World;
 using Brarato.Net;
@@ -10,7 +11,7 @@ namespace Brarato.Tests;
 public sealed class VoxelServerTests : IDisposable
 {
     private static readonly BlockRegistry Blocks = BlockRegistry.LoadDefault();
-    private readonly Server _server = new(0, viewRadius: 1);
+    private readonly Server _server = new(0, viewRadius: 1, spawnNear: (600, -600));
     private readonly CancellationTokenSource _stop = new();
     private readonly Thread _thread;
     private readonly List<GameClient> _clients = new();
@@ -58,6 +59,25 @@ public sealed class VoxelServerTests : IDisposable
 
     private static BlockPos Feet(GameClient client) =>
         BlockPos.FromMeters(client.LocalBody.Position.X, client.LocalBody.Position.Y, client.LocalBody.Position.Z);
+
+    /// <summary>The nearest block within reach that can be mined into a known item.</summary>
+    private static BlockPos Minable(GameClient client)
+    {
+        var feet = Feet(client);
+        var found = from dy in Enumerable.Range(-6, 7)
+                    from dx in Enumerable.Range(-4, 9)
+                    from dz in Enumerable.Range(-4, 9)
+                    let p = feet.Offset(dx, dy, dz)
+                    where client.World.TryGetChunk(p.Chunk) is not null
+                          && MiningRules.CanMine(Blocks[client.World.GetBlock(p)])
+                          && client.Items.Contains(Blocks[client.World.GetBlock(p)].MinedAs!)
+                          && client.Items[Blocks[client.World.GetBlock(p)].MinedAs!].PlaceAs is not null
+                          && (dx != 0 || dz != 0)
+                          && Vector3.Distance(client.LocalBody.EyePosition, new Vector3(p.X + 0.5f, p.Y + 0.5f, p.Z + 0.5f) * 0.5f) < Protocol.MaxReachMeters
+                    orderby dx * dx + dy * dy + dz * dz
+                    select p;
+        return found.First();
+    }
 
     [Fact]
     public void AJoinIsWelcomedAndTheWorldAroundArrives()
@@ -111,5 +131,73 @@ public sealed class VoxelServerTests : IDisposable
         net.Stop();
 
         Assert.Contains($"version {Protocol.Version}", reason);
+    }
+
+    [Fact]
+    public void WalkingIsSteppedByTheServerAndAgreesWithThePrediction()
+    {
+        var client = Ready(Connect("Ann"));
+        var start = client.LocalBody.Position;
+
+        for (int i = 0; i < 30; i++)
+        {
+            client.Tick(new PlayerInput(1, 0, false, false, 0), 0);
+            client.Poll();
+            Thread.Sleep(16);
+        }
+        Until(client, () => client.EstimatedServerTick > 0 && client.PredictedTick <= client.EstimatedServerTick + 1, 5);
+        client.Poll();
+
+        Assert.True(Vector3.Distance(start, client.LocalBody.Position) > 0.5f, $"{start} {client.LocalBody.Position} {client.CorrectionOffset}");
+        Assert.True(client.CorrectionOffset.Length() < 0.1f);
+    }
+
+    [Fact]
+    public void MiningABlockBreaksItAndCarriesWhatItMinesAsAndFillingPutsItBack()
+    {
+        var client = Ready(Connect("Ann"));
+        var ground = Minable(client);
+        var rock = Blocks[client.World.GetBlock(ground)];
+        var damaged = false;
+        client.DamageChanged += p => damaged |= p == ground && client.Damage.ContainsKey(p);
+
+        Until(client, () =>
+        {
+            client.RequestHit(ground);
+            Thread.Sleep(5);
+            return client.World.GetBlock(ground) == 0;
+        });
+        Until(client, () => client.Inventory.Any(e => e.Item == rock.MinedAs));
+        Assert.Equal(rock.MassKg * (1 - (rock.AlsoMinedAs?.Share ?? 0)),
+                     client.Inventory.First(e => e.Item == rock.MinedAs).Kg, 1);
+        Assert.True(damaged || rock.Hardness <= 0.25);
+
+        var item = rock.MinedAs!;
+        var placed = Blocks.ByKey(client.Items[item].PlaceAs!);
+        Until(client, () =>
+        {
+            client.RequestFill(ground, item);
+            Thread.Sleep(5);
+            return client.World.GetBlock(ground) != 0;
+        });
+        Assert.Equal(placed.Id, client.World.GetBlock(ground));
+    }
+
+    [Fact]
+    public void WhatIsDroppedLiesAsRemainsThatCanBeTakenBack()
+    {
+        var client = Ready(Connect("Ann"));
+        var ground = Minable(client);
+        Until(client, () => { client.RequestHit(ground); Thread.Sleep(5); return client.Inventory.Count > 0; });
+        var (item, kg) = client.Inventory[0];
+
+        client.Drop(item, kg);
+        Until(client, () => client.Remains.Count == 1 && client.Inventory.All(e => e.Item != item));
+        var remains = client.Remains.Values.Single();
+        Assert.True(remains.Dropped);
+        Assert.Equal(kg, remains.Kg, 2);
+
+        client.Loot(remains.Id);
+        Until(client, () => client.Remains.Count == 0 && client.Inventory.Any(e => e.Item == item));
     }
 }
