@@ -1,4 +1,5 @@
 using System;
+using FLib.Godot;
 using Brarato.Game.Client.UI;
 using Godot;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using FLib.Godot;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Client.Hangar;
 using Brarato.Game.Client.Space;
@@ -93,7 +94,7 @@ public partial class PostRaidScreen : Control
         if (!IsInstanceValid(_server)) return;
         if (!res.Ok) { _server.Visible = false; return; }
         var pid = ClientApp.Instance.Api.PlayerId;
-        _server.Text = ServerSummary(res.Data!, pid);
+        _server.Text = ServerSummary(res.Data!.AsObject(), pid);
     }
 
     /// <summary>
