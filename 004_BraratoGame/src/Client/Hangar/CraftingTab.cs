@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Brarato.Core;
 using Brarato.Core.Content;
+using Brarato.Core.Crafting;
 using Brarato.Core.Ships;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Client.UI;

@@ -58,9 +58,8 @@ public static class EconApi
             catch (JsonException) { }
 
             var status = (int)resp.StatusCode;
-            // A 401 hands the request to ApiClient.Send with the same method, path and body, and
-            // mock fallback is off.
-            if (status == 401) return await api.Send(method, path, body, true, useMockFallback: false);
+            // A 401 hands the request to ApiClient.Send with the same method, path and body.
+            if (status == 401) return await api.Send(method, path, body, true);
             return resp.IsSuccessStatusCode
                 ? new ApiResult(true, status, node, string.Empty)
                 : ApiResult.Fail(status, ApiClient.ProblemText(node, status), ApiClient.Str(node, "code"));

@@ -7,6 +7,6 @@ namespace Brarato.Game.Client.Hangar
         /// Deploy is declared first, so it is the default value; reordering the members changes the
         /// number each phase maps to.
         /// </summary>
-        public enum DeployPhase { Deploy, Ready, Waiting, Searching, Connecting, Blocked }
+        public enum DeployPhase { Deploy, Ready, Waiting, Searching, Connecting, Blocked, Solo }
     }
 }

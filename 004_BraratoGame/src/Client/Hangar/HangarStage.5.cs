@@ -19,7 +19,7 @@ public partial class HangarStage : Node3D
 
     public override void _Ready()
     {
-        SpaceEnvironment.Build(this, seed: 4242, density: 0.9f, withSun: false);
+        SpaceEnvironment.Build(this, seed: 4242, brightness: 0.9f);
         Camera = new Camera3D { Name = "Camera", Fov = GameSettings.Fov, Near = 0.1f, Far = 20000f, Current = true };
         AddChild(Camera);
         BuildDeck();

@@ -16,7 +16,7 @@ public partial class HangarStage : Node3D
     public async Task<JitterResult> OrbitJitter(string name, float ratePerSec, float pitch,
         float seconds, int eventsPerFrame = 3)
     {
-        ResetView(animated: true);
+        ResetView(snap: false);
         Pitch = pitch; _snap = true; UpdateCamera(true); // frame-exact start
         for (int i = 0; i < MaxSpot; i++) await NextFrame();
         _UnhandledInput(new InputEventMouseButton { ButtonIndex = MouseButton.Right, Pressed = true });
@@ -68,9 +68,12 @@ public partial class HangarStage : Node3D
         int steps = jerk.Count(j => j > 4) + yawErr.Count(r => r > 0.35f);
         // DefaultIfEmpty gives 0 instead of throwing when the run is no longer than the settle
         // time.
-        return new JitterResult(name, yawErr.Count, JerkRatio(yawErr), yawErr.DefaultIfEmpty(0).Max(),
-            distStep.DefaultIfEmpty(0).Max(), JerkRatio(jerk), jerk.DefaultIfEmpty(0).Max(), steps);
+        return new JitterResult(name, yawErr.Count, Rms(yawErr), yawErr.DefaultIfEmpty(0).Max(),
+            distStep.DefaultIfEmpty(0).Max(), Rms(jerk), jerk.DefaultIfEmpty(0).Max(), steps);
     }
+
+    /// Waits for the next process frame.
+    private SignalAwaiter NextFrame() => ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
 
     public void SetWorkshop(bool running, bool largeComponent)
     {

@@ -60,7 +60,7 @@ public partial class HangarStage : Node3D
     private bool _orbiting, _panning;
     private Vector3 _homeTarget;
     private float _insetL, _insetR, _shiftFrac;
-    private (float, Godot.Environment.ToneMapper, float, float, float, float, Color, (float, bool, float, Color, float, Color, float))? _lightSave;
+    private (float, Godot.Environment.ToneMapper, float, float, float, float, Color, float, bool, float, Color, float, Color, float)? _lightSave;
     private DirectionalLight3D _head;
     private Node3D _shop;
     private GpuParticles3D _sparks;
@@ -464,10 +464,10 @@ public partial class HangarStage : Node3D
     public static bool Matches(InspectFilter f, PlacedModule m, ModuleDefinition d, IReadOnlyDictionary<int, float> hp = null) => f switch
     {
         InspectFilter.Weapons => d.Category == ModuleCategory.Weapon || d.WeaponId != null,
-        InspectFilter.Engines => d.Category == ModuleCategory.Engine || d.Thrust > 0f,
-        InspectFilter.Power => d.Category is ModuleCategory.Reactor or ModuleCategory.Battery || d.PowerGen > 0f,
-        InspectFilter.Defense => d.Category is ModuleCategory.Armor or ModuleCategory.Shield || d.ShieldCapacity > 0f,
-        InspectFilter.Crew => d.CrewStation != CrewStation.None || d.Category == ModuleCategory.Quarters,
+        InspectFilter.Engines => d.Category == ModuleCategory.Propulsion || d.Thrust > 0f,
+        InspectFilter.Power => d.Category == ModuleCategory.Power || d.PowerGen > 0f,
+        InspectFilter.Defense => d.Category is ModuleCategory.Armor or ModuleCategory.Defense || d.ShieldCapacity > 0f,
+        InspectFilter.Crew => d.CrewStation != CrewStation.None || d.Category == ModuleCategory.Living,
         InspectFilter.Damaged => hp != null && hp.TryGetValue(m.Slot, out float cur) && cur < d.MaxHp - 0.01f,
         _ => false,
     };

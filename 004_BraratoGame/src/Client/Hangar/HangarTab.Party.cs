@@ -129,7 +129,7 @@ public partial class PartyTab : HangarTab
         {
             if (SelectedShip == null) return Data.Ships.Count == 0
                 ? "Build a ship first (SHIPS / BUILDER)" : "No ship in the hangar";
-            if (ShipsTab.ShipState(SelectedShipNode).Blocked is { } blocked)
+            if (ShipsTab.ShipState(SelectedShipNode).block is { } blocked)
                 return blocked; // the left rail's banner/badge explains render & parts gaps
         }
         // A size of 0 skips the headcount check entirely.

@@ -79,7 +79,7 @@ public partial class DropZone : PanelContainer
     private bool _hot;
     public override void _Ready()
     {
-        _normal = Box(Panel with { A = .5f }, Border with { A = .3f }, 1, 0, 6);
+        _normal = Box(UiTheme.Panel with { A = .5f }, Border with { A = .3f }, 1, 0, 6);
         _hotBox = Box(Cyan with { A = .16f }, Cyan, 1, 0, 6);
         // Heavier accent edge so a valid drop pops against the neutral frame.
         _normal.BorderWidthLeft = _hotBox.BorderWidthLeft = 3;

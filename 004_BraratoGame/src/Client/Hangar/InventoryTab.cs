@@ -280,7 +280,7 @@ public partial class InventoryTab : HangarTab
         if (Args.Get("--inv-view") is { } devView && Enum.TryParse<View>(devView, true, out var parsed))
         {
             // Deferred so the view switch runs after the tree has finished setting up.
-            CallDeferred(MethodName.SetViewDeferred, (int)parsed);
+            Callable.From(() => SetViewDeferred((int)parsed)).CallDeferred();
         }
     }
 

@@ -101,8 +101,8 @@ public partial class MarketTab : HangarTab
             itemId == null ? null : TreeCards.ItemIcon(itemId),
             glyph, col, $"{name} ×{row.GetText(1)}\nPrice {row.GetText(2)} per unit (base ₡{baseValue:N0})\nSeller: {seller}"
                 + (own ? "\nYour items are held in escrow until sold or cancelled." : ""),
-            badge: own ? "ESCROW" : null, badgeColor: UiTheme.Amber,
-            history: itemId == null ? null : PriceHistory.Get(App.Api, itemId));
+            Badge: own ? "ESCROW" : null, BadgeColor: UiTheme.Amber,
+            Spark: itemId == null ? null : PriceHistory.Get(App.Api, itemId));
     }
 
     private static HBoxContainer PriceRow(out Sparkline spark, out Label info)

@@ -99,7 +99,7 @@ public partial class PartyTab : HangarTab {
 								if (!ok) break;
 								_loadFuel.EmitSignal("pressed");
 								await Wait(0.5);
-								ok = await Until(() => _loadPicker.HasPopup(), 20);
+								ok = await Until(() => !_loadFuel.Visible, 20);
 								await Wait(1.5);
 								note = $"fuel row visible={_fuelRow.Visible}";
 								break;
@@ -111,11 +111,11 @@ public partial class PartyTab : HangarTab {
 								ok = kv[0] switch {
 									"ready" => await Until(() => ReadyCount == MemberCount, 90),
 									"phase" => await Until(() => Phase.ToString().Equals(kv[1], System.StringComparison.OrdinalIgnoreCase), 60),
-									"assigned" => await Until(() => Me.TryGetPropertyValue("assignment", out var aa) && aa != null, kv.Length > 1 ? int.Parse(kv[1]) : 240),
+									"assigned" => await Until(() => (Me as Json)?.TryGetPropertyValue("assignment", out var aa) == true && aa != null, kv.Length > 1 ? int.Parse(kv[1]) : 240),
 									"invite" => await Until(() => Invites.Count > 0, 60),
-									"friendreq" => await Until(() => _pending.Count > 0, 60),
+									"friendreq" => await Until(() => PendingFriends.Any(), 60),
 									"validation" => await Until(() => _deployValidation.Count > 0, 20),
-									"members" => await Until(() => _members.GetChildren().OfType<Button>().Any(b => b.Text.Trim() == arg), 90),
+									"members" => await Until(() => Members.Any(m => ApiClient.Str(m, "name") == arg), 90),
 									_ => false,
 								};
 								break;
@@ -137,7 +137,7 @@ public partial class PartyTab : HangarTab {
 								if (!ok) break;
 								_loadAmmo.EmitSignal("pressed");
 								await Wait(0.5);
-								ok = await Until(() => _loadPicker.HasPopup(), 20);
+								ok = await Until(() => !_loadAmmo.Visible, 20);
 								note = $"ammo row visible={_ammoRow.Visible} links={_ammoLinks.Visible} missing={_missingAmmo ?? "-"}";
 								break;
 							}
@@ -224,9 +224,9 @@ public partial class PartyTab : HangarTab {
 								await AddFriend(arg);
 								break;
 							case "acceptfriend": {
-								ok = await Until(() => _pending.Count > 0, 60);
+								ok = await Until(() => PendingFriends.Any(), 60);
 								if (!ok) break;
-								string them = ApiClient.Str(_pending.First()!, "playerId");
+								string them = ApiClient.Str(PendingFriends.First()!, "playerId");
 								await FriendCall(App.Api.Post($"api/friends/{them}/accept"));
 								break;
 							}

@@ -45,7 +45,7 @@ public partial class PartyTab : HangarTab
         _ownBox.AddChild(_diagram);
         // SelectedShip is read when the button is pressed, not when it is built.
         _assignShip = UiTheme.Button("Fly own ship", () => Call($"api/parties/{PartyId}/assignment",
-            new JsonObject { ["shipId"] = SelectedShip }, _assignShip, cursor: true));
+            new JsonObject { ["shipId"] = SelectedShip }, _assignShip));
         _ownBox.AddChild(_assignShip);
         body.AddChild(_ownBox);
         _crewBox = UiTheme.VBox(4);
@@ -68,7 +68,7 @@ public partial class PartyTab : HangarTab
         _crewNote.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         _crewBox.AddChild(_crewNote);
         _assignCrew = UiTheme.Button("Join as crew", () => Call($"api/parties/{PartyId}/assignment",
-            new JsonObject { ["crewOfPlayerId"] = SelectedHost, ["station"] = _station }, _assignCrew, cursor: true));
+            new JsonObject { ["crewOfPlayerId"] = SelectedHost, ["station"] = _station }, _assignCrew));
         _crewBox.AddChild(_assignCrew);
         body.AddChild(_crewBox);
         BuildCarrier(tabs, body);

@@ -76,7 +76,7 @@ public partial class PartyTab : HangarTab {
 
     var autopilot = Args.Get("--lobby-auto");
     // The --lobby-auto argument starts the scripted lobby before the first refresh.
-    if (autopilot != null) RunAutopilot(autopilot);
+    if (autopilot != null) RunLobbyScript(autopilot);
 
     RefreshAll();
   }
@@ -193,10 +193,10 @@ public partial class PartyTab : HangarTab {
 
   // Groups the squad by ship: each pilot's ship gets a number, a colour and a name; the string is the
   // formation read-out (pilot + crew per ship, unassigned members as +n?).
-  private ValueTuple<Dictionary<string, ValueTuple<int, Godot.Color, string>>, string> ShipGroups() {
+  private (Dictionary<string, (int team, Godot.Color color, string name)> teams, string line) ShipGroups() {
     // Colours cycle by host index, so a fifth ship would reuse the first colour.
     Godot.Color[] colors = [UiTheme.Cyan, UiTheme.Violet, new Color("3fe0c5"), new Color("7fa8ff")];
-    var hosts = new Dictionary<string, (int, Godot.Color, string)>();
+    var hosts = new Dictionary<string, (int team, Godot.Color color, string name)>();
     var sizes = new List<int>();
     foreach (var m in Members.Where(m => ApiClient.Str(m, "shipId") != null)) {
       var pid = ApiClient.Str(m, "playerId") ?? string.Empty;

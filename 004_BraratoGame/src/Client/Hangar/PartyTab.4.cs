@@ -19,8 +19,6 @@ namespace Brarato.Game.Client.Hangar;
 // 2.5s otherwise.
 public partial class PartyTab : HangarTab
 {
-    public enum DeployPhase { Solo, Party, Leader, Queued, Blocked, Starting, Raid }
-
     // -- slots ----------------------------------------------------------------
     private void RefreshSlots()
     {
@@ -134,7 +132,7 @@ public partial class PartyTab : HangarTab
                     Api.ApiClient.Str(m, "isLeader") == "true", Api.ApiClient.Str(m, "ready") == "true",
                     role, typeLabel, shipLabel, stripe, SlotError(pid, station),
                     SlotWarning(pid, station, warn), pres, pcol,
-                    lockedOut: false, dimmed: false, dimReason: string.Empty)));
+                    Open: false, Locked: false, Note: string.Empty)));
             }
         }
         // empty slots: modes below 4 dim the slots they don't use
@@ -147,7 +145,7 @@ public partial class PartyTab : HangarTab
                 ? "not used in " + Lobby.LobbyModel.ModeLabel(_mode)
                 : (_party == null ? "invite a friend or share a party code" : "code " + Api.ApiClient.Str(_party, "code"));
             views.Add(new Lobby.SlotView(k, null, string.Empty, false, false, false, string.Empty, null, null,
-                UiTheme.TextDim, null, null, string.Empty, UiTheme.TextDim, lockedOut: !dim, dimmed: dim, dimReason: why));
+                UiTheme.TextDim, null, null, string.Empty, UiTheme.TextDim, Open: !dim, Locked: dim, Note: why));
         }
         // The signature includes IsLeader, the queue and search flags and _loadingAmmo because
         // these change how the cards behave without changing any SlotView. Leaving them out would
@@ -416,7 +414,7 @@ public partial class PartyTab : HangarTab
         foreach (var rm in GameData.Content.RaidModes.Values)
         {
             var card = new Lobby.RaidCard(rm);
-            card.Pressed += () => PickRaid(rm.Id, push: true, confirm: true);
+            card.Pressed += () => PickRaid(rm.Id, push: true, persist: true);
             grid.AddChild(card);
             _raidCards.Add(card);
         }
@@ -451,8 +449,8 @@ public partial class PartyTab : HangarTab
         _risk.ItemSelected += i => { _maxRisk = (int)i; RefreshRaidCards(); SettingsChanged(); };
         row.AddChild(_risk);
         panel.AddChild(row);
-        // The initial pick neither pushes to the party nor asks for confirmation.
-        PickRaid(_raidId, push: false, confirm: false);
+        // The initial pick neither pushes to the party nor stores the pick.
+        PickRaid(_raidId, push: false, persist: false);
     }
 
     /// <summary>Leader/solo: new settings → debounced validation → (party) PUT to everyone.</summary>

@@ -243,8 +243,8 @@ public partial class PartyTab : HangarTab
             .Where(m => m.Layouts.Contains(raidId))
             .OrderBy(m => m.Id == "standard_extraction" ? 0 : 1)
             .FirstOrDefault()?.Id ?? "standard_extraction";
-        PickRaid(native, syncRemote: true, preserveMessage: true);
-        // Set after PickRaid, which was told to keep the message. A null title clears any earlier
+        PickRaid(native, persist: true, push: true);
+        // Set after PickRaid. A null title clears any earlier
         // mission message.
         _dockMsg = missionTitle == null ? null : Loc.F("Mission: {0}", missionTitle);
         _dockMsgColor = UiTheme.Violet;

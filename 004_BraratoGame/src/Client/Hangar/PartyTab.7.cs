@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Text.Json.Nodes;
 using Brarato.Core.Ships;
 using Brarato.Game.Client.Hangar.Lobby;
@@ -62,7 +63,7 @@ public partial class PartyTab : HangarTab
     }
 
     // An ERROR must never read as Ready: the lobby says what is wrong.
-    private (string? Why, bool Blocking) PartyVerdict()
+    private (string? Text, bool Blocks) PartyVerdict()
     {
         var lines = ApiClient.Arr(_validation, "party")
             .Where(r => r != null).Select(r => r!).ToList();

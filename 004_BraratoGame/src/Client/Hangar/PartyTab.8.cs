@@ -14,7 +14,7 @@ namespace Brarato.Game.Client.Hangar
     public partial class PartyTab : HangarTab
     {
         /// <summary>Ammo rows: type → (loaded, capacity).</summary>
-        private readonly Dictionary<string, (int Loaded, int Cap)> _ammo = new();
+        private readonly Dictionary<string, (int Loaded, int Capacity)> _ammo = new();
         private readonly HashSet<string> _ammoGap = new();
 
         // ── team tier ──

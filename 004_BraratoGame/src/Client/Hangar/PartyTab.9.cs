@@ -8,19 +8,7 @@ namespace Brarato.Game.Client.Hangar;
 
 public partial class PartyTab : HangarTab
 {
-    async Task<bool> Until(System.Func<bool> done, double timeout)
-    {
-        // Checks only after each 0.1 s timer, so a zero or negative timeout returns false without
-        // ever calling done.
-        for (double t = 0; t < timeout; t += 0.1)
-        {
-            await ToSignal(GetTree().CreateTimer(0.1), SceneTreeTimer.SignalName.Timeout);
-            if (done()) return true;
-        }
-        return false;
-    }
-
-    async Task<bool> PressUntil(BaseButton b, System.Func<bool> done, double timeout)
+    async Task<bool> PressAndWait(BaseButton b, System.Func<bool> done, double timeout = 10)
     {
         if (!await Until(() => !b.Disabled, 10))
         {

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Text.Json.Nodes;
 using Godot;
 using Brarato.Game.Client.Api;

@@ -65,7 +65,7 @@ public partial class ShipDiagram : Control
 			DrawRect(r.Grow(-0.5f), col with { A = 0.35f });
 			DrawRect(r.Grow(-0.5f), col.Lightened(0.3f) with { A = 0.7f }, false, 1f);
 		}
-		foreach (var (box, def) in mods.Where(b => b.def.CrewStation != CrewStationType.None))
+		foreach (var (box, def) in mods.Where(b => b.def.CrewStation != CrewStation.None))
 		{
 			var c = P(box.GetCenter().X, box.GetCenter().Z);
 			// A null or unmatched Highlight leaves every station unmarked.

@@ -264,7 +264,7 @@ public partial class ShipsTab : HangarTab
         frame.AddChild(vp);
         var filters = UiTheme.HBox(2);
         var filterBar = new PanelContainer { Name = "InspectBar" };
-        filterBar.AddThemeStyleboxOverride("panel", UiTheme.Box(UiTheme.Bg with { A = 0.72f }, UiTheme.Border with { A = 0.3f }, corner: 6));
+        filterBar.AddThemeStyleboxOverride("panel", UiTheme.Box(UiTheme.Bg with { A = 0.72f }, UiTheme.Border with { A = 0.3f }, radius: 6));
         filterBar.AddChild(filters);
         vp.AddChild(filterBar);
         var flabel = UiTheme.Data("INSPECT", 10, UiTheme.TextDim);
@@ -296,7 +296,7 @@ public partial class ShipsTab : HangarTab
         vp.AddChild(hint);
         var actions = UiTheme.HBox(10);
         var dock = new PanelContainer { Name = "ActionDock" };
-        var dockStyle = UiTheme.Box(UiTheme.Bg with { A = 0.78f }, UiTheme.Border with { A = 0.3f }, corner: 10);
+        var dockStyle = UiTheme.Box(UiTheme.Bg with { A = 0.78f }, UiTheme.Border with { A = 0.3f }, radius: 10);
         dockStyle.ContentMarginTop = dockStyle.ContentMarginBottom = 8;
         dock.AddThemeStyleboxOverride("panel", dockStyle);
         var dockBox = UiTheme.VBox(3);
@@ -338,7 +338,7 @@ public partial class ShipsTab : HangarTab
         actions.AddChild(_deploy);
         // Module hover tag.
         _hoverTag = new PanelContainer { MouseFilter = Control.MouseFilterEnum.Ignore, Visible = false };
-        _hoverTag.AddThemeStyleboxOverride("panel", UiTheme.Box(UiTheme.Bg with { A = 0.85f }, UiTheme.Cyan with { A = 0.7f }, corner: 6));
+        _hoverTag.AddThemeStyleboxOverride("panel", UiTheme.Box(UiTheme.Bg with { A = 0.85f }, UiTheme.Cyan with { A = 0.7f }, radius: 6));
         _hoverText = UiTheme.Data(string.Empty, 11, UiTheme.Text);
         _hoverTag.AddChild(_hoverText);
         frame.AddChild(_hoverTag);
@@ -599,7 +599,7 @@ public partial class ShipsTab : HangarTab
     }
 
     /// <summary>The deploy-relevant state of one ship (for labels and the deploy gate).</summary>
-    public static (string text, Color color, string? block) ShipState(JsonNode? ship, JsonNode? bp)
+    public static (string text, Color color, string? block) ShipState(JsonNode? ship, JsonNode? bp = null)
     {
         // A non-null block is the reason deploy is disabled. Needing repair or having no ammo only
         // colours the label and never blocks.
@@ -761,7 +761,7 @@ public partial class ShipsTab : HangarTab
         }
         var stats = Brarato.Core.Ships.ShipValidator.Validate(bp, GameData.Modules).Stats;
         _rMass.Set(stats.Mass / 1000f);
-        _rAccel.Set(stats.MaxAcceleration(Brarato.Core.Ships.Direction.Forward));
+        _rAccel.Set(stats.MaxAcceleration(Brarato.Core.Ships.Directions.Forward));
         // Power load is use over generation as a percent, for example 90 use on 60 generation is
         // 150%, the gauge maximum. Zero generation shows 0.
         _rPower.Set(stats.PowerGen > 0 ? 100f * stats.PowerUse / stats.PowerGen : 0f);
@@ -772,7 +772,7 @@ public partial class ShipsTab : HangarTab
         var (stateText, stateColor, _) = ShipState(_selShip, _selBp);
         _stateLabel.Text = stateText;
         _stateLabel.AddThemeColorOverride("font_color", stateColor.Lightened(0.25f));
-        { var sc = stateColor; sc.A = 0.16f; _state.AddThemeStyleboxOverride("panel", UiTheme.Box(sc, stateColor, corner: 8)); }
+        { var sc = stateColor; sc.A = 0.16f; _state.AddThemeStyleboxOverride("panel", UiTheme.Box(sc, stateColor, radius: 8)); }
         _state.Visible = true;
         _card.Tag = _selShip != null ? "ship // hangar" : "blueprint // design";
         _chips.AddChild(Lobby.TierUi.Chip(item));

@@ -1,5 +1,6 @@
 using Godot;
 using Brarato.Core.Content;
+using Brarato.Core.Crafting;
 using Brarato.Game.Client.UI;
 
 namespace Brarato.Game.Client.Hangar;

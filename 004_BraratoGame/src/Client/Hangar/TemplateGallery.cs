@@ -136,19 +136,19 @@ public partial class TemplateGallery : Control
             Name = "GallerySearch",
         };
         _search.AddThemeFontSizeOverride("font_size", 13);
-        _search.TextSubmitted += _ => _ = Reload();
+        _search.TextSubmitted += t => _ = Reload();
         top.AddChild(_search);
         _role = Options("All roles", RoleTags.Select(Cap));
         _size = Options("All sizes", ["Small", "Medium", "Large"]);
         _sort = Options(null, ["Newest", "Most imported", "Name"]);
         foreach (var o in new[] { _role, _size, _sort })
         {
-            o.ItemSelected += _ => _ = Reload();
+            o.ItemSelected += i => _ = Reload();
             top.AddChild(o);
         }
         _mine = new CheckBox { Text = "Mine", TooltipText = "Only templates I published (incl. hidden ones)" };
         _mine.AddThemeFontSizeOverride("font_size", 13);
-        _mine.Toggled += _ => _ = Reload();
+        _mine.Toggled += on => _ = Reload();
         top.AddChild(_mine);
         top.AddChild(UiTheme.SmallButton("Search", () => _ = Reload()));
         box.AddChild(top);

@@ -39,7 +39,7 @@ public partial class TradersTab : HangarTab
 				$"buy {row.GetText(1)} · sell {row.GetText(2)}",
 				$"stock {row.GetText(3)}",
 				itemId == null ? null : TreeCards.ItemIcon(itemId),
-				look.tag,
+				look.icon,
 				look.color,
 				$"{name}\nTrader sells at {row.GetText(1)}, buys at {row.GetText(2)}\nStock {row.GetText(3)} · you own {owned}",
 				null,

@@ -173,7 +173,7 @@ public partial class AdminTab : HangarTab
             danger ? UiDialog.Kind.Error : UiDialog.Kind.Info,
             new[]
             {
-                new UiDialog.ButtonSpec("Cancel", null, CloseFirst: true),
+                new UiDialog.ButtonSpec("Cancel", null, Cancel: true),
                 new UiDialog.ButtonSpec(yes, () =>
                 {
                     var text = reason!.Text.Trim();

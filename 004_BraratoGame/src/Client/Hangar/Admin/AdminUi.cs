@@ -86,9 +86,9 @@ public static class AdminUi
     public static string Num(double v) => v.ToString("N0", CultureInfo.InvariantCulture);
 
     /// <summary>Soft note text for empty/loading/failed panels inside existing containers.</summary>
-    public static Label Note(string text, Color? c = null)
+    public static Label Note(string text = "", Color? c = null)
     {
-        var l = UiTheme.Data(text, c: c ?? UiTheme.TextDim);
+        var l = UiTheme.Data(text, color: c ?? UiTheme.TextDim);
         l.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         // The minimum width stops an autowrapping label from collapsing to zero width and growing
         // very tall.

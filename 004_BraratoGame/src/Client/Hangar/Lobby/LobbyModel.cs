@@ -116,7 +116,7 @@ public static class LobbyModel
 
     /// <summary>Tolerant send: 2xx and 304 are success (200 body may be JSON
     /// or plain text), the API problem code rides along otherwise.</summary>
-    public static async Task<ApiResult> Send(ApiClient api, HttpMethod method, string path, JsonNode body) =>
+    public static async Task<ApiResult> Send(ApiClient api, HttpMethod method, string path, JsonNode body = null) =>
         (await SendEx(api, method, path, body)).Item1;
 
     /// <summary>Like Send, but with optional conditional GET
