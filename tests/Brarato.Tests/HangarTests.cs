@@ -1,0 +1,109 @@
+using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
+using Brarato.Game.Client;
+using Brarato.Game.Client.Hangar;
+using Godot;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Xunit;
+
+namespace Brarato.Tests;
+
+/// <summary>The hangar screen under the stand-in tree, its API answered from given JSON on a loopback port.</summary>
+public sealed class HangarTests : IAsyncLifetime
+{
+    readonly ConcurrentDictionary<string, string> _routes = new();
+    WebApplication _api = null!;
+    string _url = "";
+
+    public async Task InitializeAsync()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("hangar").FullName);
+        var b = WebApplication.CreateSlimBuilder();
+        b.WebHost.UseUrls("http://127.0.0.1:0");
+        _api = b.Build();
+        _api.MapMethods("/{**path}", ["GET", "POST", "PUT", "DELETE"], (string path) =>
+            _routes.TryGetValue(path, out var json) ? Results.Content(json, "application/json") : Results.NotFound());
+        await _api.StartAsync();
+        _url = _api.Urls.First();
+    }
+
+    public async Task DisposeAsync() => await _api.DisposeAsync();
+
+    const string Me = "11111111-1111-1111-1111-111111111111";
+
+    void Hangar() => _routes["api/hangar"] = new JsonObject
+    {
+        ["player"] = new JsonObject { ["id"] = Me, ["name"] = "Ann" }, ["credits"] = 1200,
+        ["ships"] = new JsonArray(new JsonObject { ["id"] = "s1", ["name"] = "Kestrel", ["status"] = "Hangar" }),
+        ["blueprints"] = new JsonArray(), ["craftingJobs"] = new JsonArray(), ["inventory"] = new JsonArray(),
+    }.ToJsonString();
+
+    (SceneTree tree, HangarScreen screen) Open(string tab)
+    {
+        var tree = new SceneTree();
+        var app = new ClientApp { Name = "ClientApp" };
+        tree.Root.AddChild(app);
+        app.ResetApi(_url);
+        app.ShowHangar(tab);
+        var screen = (HangarScreen)app.UiRoot.GetNode("Hangar");
+        Pump(tree, () => screen.Data.Loaded);
+        return (tree, screen);
+    }
+
+    static void Pump(SceneTree tree, Func<bool> done, double seconds = 10)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+            tree.Iteration(1 / 60.0);
+            Thread.Sleep(2);
+        }
+    }
+
+    [Fact]
+    public void OpsTabListsTheOffersTheApiGives()
+    {
+        Hangar();
+        _routes["api/missions/offers"] = new JsonObject
+        {
+            ["offers"] = new JsonArray(new JsonObject
+            {
+                ["id"] = "o1", ["objective"] = "extract_raid", ["titleKey"] = "other", ["title"] = "Haul the cores",
+                ["factionId"] = "corsairs", ["targetId"] = "nowhere", ["rewardCredits"] = 750, ["rewardReputation"] = 5,
+            }),
+        }.ToJsonString();
+        _routes["api/missions"] = "[]";
+        var (tree, screen) = Open("Ops");
+        var ops = screen.Tab<OpsTab>();
+        Pump(tree, () => ops.FindChild("Offer_o1", true, false) != null);
+        var card = (Control)ops.FindChild("Offer_o1", true, false)!;
+        Assert.Contains(card.FindChildren("*", "Label", true, false).OfType<Label>(), l => l.Text == "Haul the cores");
+        Assert.Contains(card.FindChildren("*", "Button", true, false).OfType<Button>(), b => b.Text == "Accept" && !b.Disabled);
+    }
+
+    [Fact]
+    public void PartyDeployPhaseFollowsThePartyState()
+    {
+        Hangar();
+        JsonObject Party(bool withShip, bool ready) => new()
+        {
+            ["id"] = "p1", ["code"] = "ABCD", ["leaderId"] = "22222222-2222-2222-2222-222222222222", ["status"] = "Forming",
+            ["members"] = new JsonArray(
+                new JsonObject { ["playerId"] = "22222222-2222-2222-2222-222222222222", ["name"] = "Lead", ["isLeader"] = "true", ["shipId"] = "x" },
+                new JsonObject { ["playerId"] = Me, ["name"] = "Ann", ["ready"] = ready ? "true" : "false", ["shipId"] = withShip ? "s1" : null }),
+        };
+        _routes["api/parties/current"] = Party(false, false).ToJsonString();
+        var (tree, screen) = Open("Party");
+        var party = screen.Tab<PartyTab>();
+        Pump(tree, () => party.Phase == PartyTab.DeployPhase.Blocked);
+
+        _routes["api/parties/current"] = Party(true, false).ToJsonString();
+        Pump(tree, () => party.Phase == PartyTab.DeployPhase.Ready);
+
+        _routes["api/parties/current"] = Party(true, true).ToJsonString();
+        Pump(tree, () => party.Phase == PartyTab.DeployPhase.Waiting);
+    }
+}
