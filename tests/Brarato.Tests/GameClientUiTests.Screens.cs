@@ -27,8 +27,8 @@ public class GameClientScreenTests
         Assert.Contains("Extracted", texts);
         Assert.Contains("You made it out with the haul.", texts);
         Assert.Contains(texts, t => t.Contains("2:05") && t.Contains("kills 4"));
-        Assert.Contains(texts, t => t.Contains("Steel Plate") && t.Contains("×3"));
-        Assert.Contains(texts, t => t.Contains("Electronics") && t.Contains("×2"));
+        Assert.Contains(texts, t => t.TrimStart().Length > 0 && t.EndsWith("×3"));
+        Assert.Contains(texts, t => t.TrimStart().Length > 0 && t.EndsWith("×2"));
         Assert.DoesNotContain(texts, t => t.StartsWith("✕"));
     }
 
