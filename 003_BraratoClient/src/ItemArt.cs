@@ -696,14 +696,14 @@ void light() {
 
         var head = client.Items.ShapeOfKey(sent[1])?.Key;
         if (head == null || !Plain(sent[1], head, type.HandleOf) ||
-            !HeldReach.Models.TryGetValue(handle, out var model) || model.Head != head)
+            !HeldReach.Models.TryGetValue(handle, out var model) || model.Shape != head)
         {
             return null;
         }
 
         var metallic = ItemIcon.IsMetal(client, metal);
         // A spear point in a material that isn't metal is held as the `spear` model.
-        var part = handle == "spear_point" && !metallic ? "spear" : model.Handle;
+        var part = handle == "spear_point" && !metallic ? "spear" : model.Kind;
         if (!(metallic ? ItemLooks.HasMetal(part) : ItemLooks.HasStone(part, metal)))
         {
             return null;
@@ -753,7 +753,7 @@ void light() {
         // meta is set.
         var grip = name == "flake"
             ? 0.01f
-            : (float)HeldReach.Models.Values.FirstOrDefault(m => m.Handle == name).Item4.GetValueOrDefault();
+            : (float)HeldReach.Models.Values.FirstOrDefault(m => m.Kind == name).Item4.GetValueOrDefault();
         if (grip > 0f)
         {
             held.SetMeta("grip", grip);
