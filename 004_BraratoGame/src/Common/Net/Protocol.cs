@@ -45,3 +45,8 @@ public struct PilotCmd
     };
     static Vector3 Clamp(Vector3 v) => v.Clamp(-Vector3.One, Vector3.One);
 }
+
+/// <summary>Opened with <c>using static</c> by RaidSim's interior code.</summary>
+public static class Protocol
+{
+}
