@@ -3,6 +3,7 @@
 using System.Text.Json.Nodes;
 using Brarato.Core.Content;
 using Brarato.Core.Crafting;
+using Brarato.Core.Gameplay;
 using Brarato.Core.Contracts;
 using Brarato.Core.Ships;
 using static Brarato.GameApi.Host;
@@ -20,8 +21,9 @@ public static class Economy
         foreach (var f in s.Content.StarterBlueprints)
         {
             var bp = SaveNew(s, p, f.Blueprint.Clone(), f.Blueprint.Name);
-            if (s.Blueprints.Values.Count(b => b.Owner == p.Id) == 1)
-                foreach (var (item, n) in s.BillOf(bp.Blueprint)) Store.Add(p.Stash, item, n);
+            if (s.Blueprints.Values.Count(b => b.Owner == p.Id) != 1) continue;
+            foreach (var (item, n) in s.BillOf(bp.Blueprint)) Store.Add(p.Stash, item, n);
+            if (s.Content.Items.ContainsKey(Extraction.FuelItemId)) Store.Add(p.Stash, Extraction.FuelItemId, FuelNeeded(s, bp.Blueprint));
         }
     }
 
@@ -284,7 +286,12 @@ public static class Economy
                 var stats = ShipStatsCalculator.Compute(toShip.Blueprint, s.Content.Modules);
                 if (CargoUsed(s, toShip) + def.Volume * qty > stats.CargoCapacity + 1e-3f) return Err(409, "cargo_capacity_exceeded");
             }
-            if (toShip != null && ReferenceEquals(to, toShip.Ammo))
+            if (toShip != null && ReferenceEquals(to, toShip.Ammo) && item == Extraction.FuelItemId)
+            {
+                if (!Extraction.LoadoutFuelFits(ShipStatsCalculator.Compute(toShip.Blueprint, s.Content.Modules), toShip.Ammo.GetValueOrDefault(item) + qty))
+                    return Err(409, "loadout_capacity_exceeded");
+            }
+            else if (toShip != null && ReferenceEquals(to, toShip.Ammo))
             {
                 var groups = Groups(s, toShip).Where(g => Str(g, "ammoItemId") == item).ToList();
                 if (groups.Count == 0) return Err(409, "incompatible_ammo");
@@ -539,6 +546,10 @@ public static class Economy
         o["updatedAt"] = Time(b.Updated);
         return o;
     }
+
+    /// <summary>Jump fuel cells one extraction of this design costs.</summary>
+    public static int FuelNeeded(Store s, Blueprint bp) => Extraction.FuelRequired(ShipStatsCalculator.Compute(bp, s.Content.Modules).Mass,
+        bp.Modules.Any(m => s.Content.Modules.TryGet(m.ModuleId, out var d) && d.HasTag("jump_drive")), emergency: false);
 
     public static Dictionary<int, float> FullHp(Store s, Blueprint bp) => bp.Modules
         .Where(m => s.Content.Modules.TryGet(m.ModuleId, out _)).ToDictionary(m => m.Slot, m => s.Content.Modules.Get(m.ModuleId).MaxHp);

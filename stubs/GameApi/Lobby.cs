@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Brarato.Core;
 using Brarato.Core.Contracts;
+using Brarato.Core.Gameplay;
 using Brarato.Core.Security;
 using Brarato.Core.Ships;
 using Microsoft.AspNetCore.Http;
@@ -334,6 +335,8 @@ public static class Lobby
         if (x.Ammo.Count == 0 && x.Blueprint.Modules.Any(m => s.Content.Modules.TryGet(m.ModuleId, out var d) && d.WeaponId is { } w
                 && s.Content.Weapons.TryGetValue(w, out var wd) && wd.AmmoItemId != null))
             yield return Reason("no_ammo", "warning");
+        if (x.Cargo.GetValueOrDefault(Extraction.FuelItemId) + x.Ammo.GetValueOrDefault(Extraction.FuelItemId) < Economy.FuelNeeded(s, x.Blueprint))
+            yield return Reason("no_jump_fuel", "warning");
     }
 
     static List<JsonObject> SoloReasons(Store s, Ctx c)

@@ -136,7 +136,7 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
         await BuildStarter(p);
         var hangar = (await p.Get("api/hangar")).Data;
         Assert.Single(hangar.Arr("ships"));
-        Assert.Empty(hangar.Arr("inventory"));
+        Assert.Equal(["jump_fuel_cell"], hangar.Arr("inventory").Select(i => i.Str("itemId")));
     }
 
     [Fact]
