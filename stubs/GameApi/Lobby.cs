@@ -175,8 +175,15 @@ public static class Lobby
         // ---- raids ----
         h.Map("GET", "api/raids/current", c => ActiveRaid(s, c.P.Id) is { ServerId: not null } r ? Ok(Join(r, c.P.Id)) : None);
         h.Map("GET", "api/raids/{id}/report", c =>
-            s.Raids.TryGetValue(c.RouteId(), out var r) && r.Report != null && r.Manifest.Players.Any(p => p.PlayerId == c.P.Id)
-                ? Ok(r.Report.DeepClone()) : NotFound("report"));
+        {
+            if (!s.Raids.TryGetValue(c.RouteId(), out var r) || r.Manifest.Players.All(p => p.PlayerId != c.P.Id)) return NotFound("report");
+            // The report's fields at the top, the raid's status beside them, and the report again under "report".
+            var o = r.Report?.DeepClone().AsObject() ?? new JsonObject { ["raidId"] = r.Id.ToString(), ["raidType"] = r.Manifest.RaidType };
+            o["status"] = r.State;
+            o["reason"] = r.Reason;
+            if (r.Report != null) o["report"] = r.Report.DeepClone();
+            return Ok(o);
+        });
 
         // ---- the raid server ----
         h.MapOpen("POST", "internal/servers/heartbeat", (c, b) =>

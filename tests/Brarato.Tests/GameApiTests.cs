@@ -195,7 +195,10 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
         Assert.Equal("Hangar", (await lead.Get("api/hangar")).Data.Arr("ships")[0].Str("status"));
         Assert.Empty((await wing.Get("api/hangar")).Data.Arr("ships"));
         var report = (await lead.Get($"api/raids/{manifest.RaidId}/report")).Data;
+        Assert.Equal("Finished", report.Str("status"));
         Assert.Equal(3, report.Obj("players").Obj(lead.PlayerId!).Obj("itemsGained").Num("steel_plate"));
+        Assert.Equal(("Killed", 1), (report.Obj("report").Obj("players").Obj(wing.PlayerId!).Str("outcome"),
+            report.Obj("report").Obj("players").Obj(wing.PlayerId!).Arr("shipsLost").Count));
         Assert.Equal("Forming", (await lead.Get("api/parties/current")).Data.Str("status"));
     }
 }
