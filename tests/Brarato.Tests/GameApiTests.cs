@@ -6,6 +6,7 @@ using Brarato.Core.Content;
 using Brarato.Core.Contracts;
 using Brarato.Core.Security;
 using Brarato.Game.Client.Api;
+using Brarato.Game.Client.Hangar.Lobby;
 using Brarato.Game.Server;
 using Brarato.GameApi;
 using Microsoft.AspNetCore.Builder;
@@ -157,16 +158,11 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
             Assert.True((await p.Post($"api/parties/{pid}/assignment", new JsonObject { ["shipId"] = ship })).Ok);
             Assert.True((await p.Post($"api/parties/{pid}/ready", new JsonObject { ["ready"] = true })).Ok);
         }
-        Assert.Equal(2, (await lead.Get("api/parties/current")).Data.Arr("members").Count);
-        using (var poll = new HttpClient())
-        {
-            poll.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", lead.AccessToken);
-            var first = await poll.GetAsync(api.Url + "/api/parties/current");
-            poll.DefaultRequestHeaders.IfNoneMatch.Add(first.Headers.ETag!);
-            Assert.Equal(HttpStatusCode.NotModified, (await poll.GetAsync(api.Url + "/api/parties/current")).StatusCode);
-        }
+        var (current, etag) = await LobbyModel.SendEx(lead, HttpMethod.Get, "api/parties/current", null);
+        Assert.Equal(2, current.Data.Arr("members").Count);
+        Assert.Equal(304, (await LobbyModel.SendEx(lead, HttpMethod.Get, "api/parties/current", null, etag)).Result.Status);
 
-        var ticket = await lead.Post($"api/parties/{pid}/queue", new JsonObject { ["protocolVersion"] = 19 });
+        var ticket = await LobbyModel.Send(lead, HttpMethod.Post, $"api/parties/{pid}/queue", new JsonObject { ["protocolVersion"] = 19 });
         Assert.Equal("Searching", ticket.Data.Str("state"));
 
         Assert.False(await new InternalApi(api.Url, "wrong-key", "raid-test", "any").Heartbeat(new ServerHeartbeat("raid-test", "127.0.0.1", 7901, 1, 0)));
