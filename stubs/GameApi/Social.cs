@@ -293,7 +293,7 @@ public static class Social
             if (sector != null && id != sector) continue;
             inf[faction] = inf.GetValueOrDefault(faction) + amount / 1000f;
             var total = inf.Values.Sum();
-            foreach (var k in inf.Keys.ToList()) inf[k] /= total;
+            if (total > 0) foreach (var k in inf.Keys.ToList()) inf[k] /= total;
         }
         return amount;
     }
