@@ -6,6 +6,7 @@ using Brarato.Core.Content;
 using Brarato.Core.Contracts;
 using Brarato.Core.Security;
 using Brarato.Game.Client.Api;
+using Brarato.Game.Client.Hangar.Lobby;
 using Brarato.Game.Server;
 using Brarato.GameApi;
 using Microsoft.AspNetCore.Builder;
@@ -136,7 +137,7 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
         await BuildStarter(p);
         var hangar = (await p.Get("api/hangar")).Data;
         Assert.Single(hangar.Arr("ships"));
-        Assert.Empty(hangar.Arr("inventory"));
+        Assert.Equal(["jump_fuel_cell"], hangar.Arr("inventory").Select(i => i.Str("itemId")));
     }
 
     [Fact]
@@ -157,16 +158,11 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
             Assert.True((await p.Post($"api/parties/{pid}/assignment", new JsonObject { ["shipId"] = ship })).Ok);
             Assert.True((await p.Post($"api/parties/{pid}/ready", new JsonObject { ["ready"] = true })).Ok);
         }
-        Assert.Equal(2, (await lead.Get("api/parties/current")).Data.Arr("members").Count);
-        using (var poll = new HttpClient())
-        {
-            poll.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", lead.AccessToken);
-            var first = await poll.GetAsync(api.Url + "/api/parties/current");
-            poll.DefaultRequestHeaders.IfNoneMatch.Add(first.Headers.ETag!);
-            Assert.Equal(HttpStatusCode.NotModified, (await poll.GetAsync(api.Url + "/api/parties/current")).StatusCode);
-        }
+        var (current, etag) = await LobbyModel.SendEx(lead, HttpMethod.Get, "api/parties/current", null);
+        Assert.Equal(2, current.Data.Arr("members").Count);
+        Assert.Equal(304, (await LobbyModel.SendEx(lead, HttpMethod.Get, "api/parties/current", null, etag)).Result.Status);
 
-        var ticket = await lead.Post($"api/parties/{pid}/queue", new JsonObject { ["protocolVersion"] = 19 });
+        var ticket = await LobbyModel.Send(lead, HttpMethod.Post, $"api/parties/{pid}/queue", new JsonObject { ["protocolVersion"] = 19 });
         Assert.Equal("Searching", ticket.Data.Str("state"));
 
         Assert.False(await new InternalApi(api.Url, "wrong-key", "raid-test", "any").Heartbeat(new ServerHeartbeat("raid-test", "127.0.0.1", 7901, 1, 0)));
@@ -195,7 +191,10 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
         Assert.Equal("Hangar", (await lead.Get("api/hangar")).Data.Arr("ships")[0].Str("status"));
         Assert.Empty((await wing.Get("api/hangar")).Data.Arr("ships"));
         var report = (await lead.Get($"api/raids/{manifest.RaidId}/report")).Data;
+        Assert.Equal("Finished", report.Str("status"));
         Assert.Equal(3, report.Obj("players").Obj(lead.PlayerId!).Obj("itemsGained").Num("steel_plate"));
+        Assert.Equal(("Killed", 1), (report.Obj("report").Obj("players").Obj(wing.PlayerId!).Str("outcome"),
+            report.Obj("report").Obj("players").Obj(wing.PlayerId!).Arr("shipsLost").Count));
         Assert.Equal("Forming", (await lead.Get("api/parties/current")).Data.Str("status"));
     }
 }
