@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Brarato.Core;
 using Brarato.Core.Contracts;
+using Brarato.Core.Gameplay;
 using Brarato.Core.Security;
 using Brarato.Core.Ships;
 using Microsoft.AspNetCore.Http;
@@ -174,8 +175,15 @@ public static class Lobby
         // ---- raids ----
         h.Map("GET", "api/raids/current", c => ActiveRaid(s, c.P.Id) is { ServerId: not null } r ? Ok(Join(r, c.P.Id)) : None);
         h.Map("GET", "api/raids/{id}/report", c =>
-            s.Raids.TryGetValue(c.RouteId(), out var r) && r.Report != null && r.Manifest.Players.Any(p => p.PlayerId == c.P.Id)
-                ? Ok(r.Report.DeepClone()) : NotFound("report"));
+        {
+            if (!s.Raids.TryGetValue(c.RouteId(), out var r) || r.Manifest.Players.All(p => p.PlayerId != c.P.Id)) return NotFound("report");
+            // The report's fields at the top, the raid's status beside them, and the report again under "report".
+            var o = r.Report?.DeepClone().AsObject() ?? new JsonObject { ["raidId"] = r.Id.ToString(), ["raidType"] = r.Manifest.RaidType };
+            o["status"] = r.State;
+            o["reason"] = r.Reason;
+            if (r.Report != null) o["report"] = r.Report.DeepClone();
+            return Ok(o);
+        });
 
         // ---- the raid server ----
         h.MapOpen("POST", "internal/servers/heartbeat", (c, b) =>
@@ -334,6 +342,8 @@ public static class Lobby
         if (x.Ammo.Count == 0 && x.Blueprint.Modules.Any(m => s.Content.Modules.TryGet(m.ModuleId, out var d) && d.WeaponId is { } w
                 && s.Content.Weapons.TryGetValue(w, out var wd) && wd.AmmoItemId != null))
             yield return Reason("no_ammo", "warning");
+        if (x.Cargo.GetValueOrDefault(Extraction.FuelItemId) + x.Ammo.GetValueOrDefault(Extraction.FuelItemId) < Economy.FuelNeeded(s, x.Blueprint))
+            yield return Reason("no_jump_fuel", "warning");
     }
 
     static List<JsonObject> SoloReasons(Store s, Ctx c)
