@@ -120,7 +120,7 @@ public partial class OpsTab : HangarTab
         {
             var pid = ApiClient.Str(mem, "playerId");
             var role = ApiClient.Str(mem, "role") ?? "Member";
-            var online = _friendPresence.Any(f => ApiClient.Str(f, "playerId") == pid && ApiClient.Str(f, "presence", "status") is "online" or "Online");
+            var online = _friendPresence.Any(f => ApiClient.Str(f, "playerId") == pid && ApiClient.Str(ApiClient.Obj(f, "presence"), "status") is { } st && st != "offline");
             var row = UiTheme.HBox(5);
             row.Name = "Member_" + pid;
             var l = UiTheme.Label((online ? "● " : "") + ApiClient.Str(mem, "name"), 13, pid == Data.PlayerId ? UiTheme.Cyan : UiTheme.Text);
