@@ -60,7 +60,7 @@ public partial class BuilderTab : HangarTab
         var px = new Int3(1, 0, 0);
         _rot = 0;
         SetTool("missile_pod");
-        Hover(true, new Int3(0, 0, 0), px, slot, null);
+        Hover();
         ok &= Check("rack_side_up_x", (byte)Fine() == 0 && Tilt() == Direction.NegZ && _hoverAnchor.X == 2 && _hoverReason == null, Describe());
         Mount(true);
         ok &= Check("rack_top_up_y", Fine() == Direction.PosY && Tilt() == Direction.NegZ && _hoverAnchor.Y == 2 && _hoverReason == null, Describe());
@@ -68,22 +68,22 @@ public partial class BuilderTab : HangarTab
         ok &= Check("rack_bottom_up_-y", Fine() == Direction.NegY && _hoverAnchor.Y == -1 && _hoverReason == null, Describe());
 
         SetTool("cannon_s");
-        Hover(true, new Int3(0, 0, 0), px, slot, null);
+        Hover();
         ok &= Check("turret_side_up_x", (byte)Fine() == 0 && Tilt() == Direction.NegZ && _hoverReason == null, Describe());
         Mount(true);
         ok &= Check("turret_top_up_y", Fine() == Direction.PosY && _rot == 0, Describe());
 
         SetTool("turret_station");
-        Hover(true, new Int3(0, 0, 0), px, slot, null);
+        Hover();
         ok &= Check("gun_pod_faces_out", Fine() == Direction.PosY && Tilt() == Direction.PosX, Describe());
 
         SetTool("missile_pod");
-        Hover(true, new Int3(0, 0, 0), px, slot, null);
+        Hover();
         Rotate(new Int3(0, 1, 0));
         Direction stuck = Tilt();
         ok &= Check("r_spins_around_n", (byte)Fine() == 0 && stuck != Direction.NegZ, Describe());
         // Hovering the same face again must keep the R rotation, not reset it.
-        Hover(true, new Int3(0, 0, 0), px, slot, null);
+        Hover();
         ok &= Check("r_sticks", (byte)Fine() == 0 && Tilt() == stuck, Describe());
         // Moving to a new face is expected to reset the R rotation.
         Mount(true);
@@ -91,12 +91,12 @@ public partial class BuilderTab : HangarTab
 
         SetTool("crew_quarters");
         _rot = 0;
-        Hover(true, new Int3(0, 0, 0), px, slot, null);
+        Hover();
         ok &= Check("room_upright", Fine() == Direction.PosY, Describe());
         Rotate(new Int3(0, 1, 0));
         byte rotR = _rot;
         Mount(true);
-        Hover(true, new Int3(0, 0, 0), px, slot, null);
+        Hover();
         ok &= Check("room_keeps_yaw", Fine() == Direction.PosY && _rot == rotR && rotR != 0, Describe());
 
         // The mirror twin.
@@ -154,6 +154,14 @@ public partial class BuilderTab : HangarTab
         await Frames(2);
         ReportTest("ui.builder_orient", ok, string.Join(' ', log));
         return ok;
+
+        OrientScope Scope() => new OrientScope { ok = ok, log = log, px = px, slot = slot };
+        bool Check(string n, bool pass, string info) { var a = Scope(); this.Check(n, pass, info, ref a); return pass; }
+        Direction Fine() { var a = Scope(); return RotatedUp(ref a); }
+        Direction Tilt() { var a = Scope(); return RotatedNegZ(ref a); }
+        string Describe() { var a = Scope(); return HoverStatus(ref a); }
+        void Mount(bool top) { var a = Scope(); if (top) HoverPickTop(ref a); else HoverPickBelow(ref a); }
+        void Hover() { var a = Scope(); HoverPickX(ref a); }
     }
 
     // ADR 0028: the hull livery the paint section edits.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using Godot.NativeInterop;
 using Brarato.Core;
 using Brarato.Core.Ships;
 using Brarato.Game.Common;
@@ -16,19 +15,19 @@ namespace Brarato.Game.Client.Hangar
         /// ok is AND-accumulated, so one failure keeps it false. The log gets "n=ok" or "n=FAIL",
         /// with "(info)" added only when info is non-empty.
         /// </summary>
-        private void Check(string n, bool pass, string info, ref aqf a) { a.ok &= pass; a.log.Add($"{n}={(pass ? "ok" : "FAIL")}" + (info.Length > 0 ? $"({info})" : "")); }
+        private void Check(string n, bool pass, string info, ref OrientScope a) { a.ok &= pass; a.log.Add($"{n}={(pass ? "ok" : "FAIL")}" + (info.Length > 0 ? $"({info})" : "")); }
 
-        private Direction RotatedNegX(ref aqf a) { return GridRotation.Rotate(_rot, Direction.NegX); }
+        private Direction RotatedNegZ(ref OrientScope a) { return GridRotation.Rotate(_rot, Direction.NegZ); }
 
-        private Direction RotatedUp(ref aqf a) { return GridRotation.Rotate(_rot, Direction.Up); }
+        private Direction RotatedUp(ref OrientScope a) { return GridRotation.Rotate(_rot, Direction.PosY); }
 
-        private string HoverStatus(ref aqf a) { return $"rot {_rot} {OrientTag()} at {_hoverAnchor} {_hoverReason}"; }
+        private string HoverStatus(ref OrientScope a) { return $"rot {_rot} {OrientTag()} at {_hoverAnchor} {_hoverReason}"; }
 
-        private void HoverPickX(ref aqf a) { HoverPick((new Int3(1, 0, 0), a.px, a.slot)); }
+        private void HoverPickX(ref OrientScope a) { HoverPick((new Int3(1, 0, 0), a.px, a.slot)); }
 
-        private void HoverPickTop(ref aqf a) { HoverPick((new Int3(0, 1, 0), new Int3(0, 1, 0), a.slot)); }
+        private void HoverPickTop(ref OrientScope a) { HoverPick((new Int3(0, 1, 0), new Int3(0, 1, 0), a.slot)); }
 
-        private void HoverPickBelow(ref aqf a) { HoverPick((new Int3(0, 0, 0), new Int3(0, -1, 0), a.slot)); }
+        private void HoverPickBelow(ref OrientScope a) { HoverPick((new Int3(0, 0, 0), new Int3(0, -1, 0), a.slot)); }
 
         /// <summary>A colour row: label, swatch buttons, then ONE live ColorPickerButton (so you can set ANY exact hex).
         /// Swatches and picker both call <paramref name="apply"/>, which produces the new HullPaintSpec and commits it
@@ -172,7 +171,7 @@ namespace Brarato.Game.Client.Hangar
         }
 
         /// <summary>True when a cell next to <paramref name="p"/> on its floor opens to the deck above or below.</summary>
-        private static bool NearVerticalLink(Vector3 p, ref ask a)
+        private static bool NearVerticalLink(Vector3 p, ref LinkScope a)
         {
             // Nudged 0.3 up so a point on a floor surface resolves to that floor's cell rather
             // than sitting on the boundary.
