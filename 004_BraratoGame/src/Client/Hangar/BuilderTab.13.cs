@@ -175,7 +175,7 @@ public partial class BuilderTab : HangarTab
         {
             // Cell c spans [c * 2.5, (c + 1) * 2.5) on each axis. The layer fallback floors on the
             // same grid.
-            var box = new Aabb(V(c) * Cell, Vector3.One * Cell);
+            var box = new Aabb(ShipGeometry.V(c) * Cell, Vector3.One * Cell);
             if (RayBox(o, d, box, out float tb, out Vector3 n) && tb < best)
             { best = tb; hit = (c, n); }
         }

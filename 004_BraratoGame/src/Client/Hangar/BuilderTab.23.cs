@@ -93,6 +93,14 @@ public partial class BuilderTab : HangarTab
             else lines.Add(word);
         }
         return string.Join("\n", lines.Select((l, i) => FitLine(l, i)));
+
+        float Measure(string s) => font.GetStringSize(s, HorizontalAlignment.Left, -1, TileFontSize).X;
+        string FitLine(string l, int i)
+        {
+            if (Measure(l) <= max) return l;
+            while (l.Length > 1 && Measure(l + "…") > max) l = l[..^1];
+            return l + "…";
+        }
     }
 
     void ApplyDensity()

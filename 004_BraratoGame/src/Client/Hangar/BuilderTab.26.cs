@@ -17,7 +17,7 @@ namespace Brarato.Game.Client.Hangar;
 
 public partial class BuilderTab : HangarTab
 {
-	public BuilderTab() : base(HangarTabs.Builder) { }
+	public BuilderTab() { }
 
 	/// <summary>
 	/// Key uses an ASCII hyphen for lookup, while Glyph uses a Unicode minus for display only.

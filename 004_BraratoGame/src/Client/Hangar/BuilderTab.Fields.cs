@@ -13,6 +13,66 @@ namespace Brarato.Game.Client.Hangar;
 
 public partial class BuilderTab
 {
+    private const int AssemblyLimit = 20;
+    private const int AssemblyMaxModules = 200;
+    private const int AssemblyMaxName = 32;
+    private const int MaxDragAnchors = 512;
+    private const ulong RapidMs = 250;
+    private const ulong ShellQuietMs = 400;
+    private const float LeafTravel = 0.9f;
+    private const string RcsId = "rcs";
+    private const string LadderId = "ladder_shaft";
+    private const string TierCapFile = "user://builder_tier_cap.cfg";
+    private const string SeamTrimPath = "res://assets/interior/seam_trim.tscn";
+    private const string SeamPillarPath = "res://assets/interior/seam_pillar.tscn";
+    internal const string ShareCodePrefix = "SFD1.";
+    private const string ModeTip = "Simple: the basic tools. Advanced: rotation on every axis, hull brush, details, assemblies and history";
+    private const string RoomsTip = "Rooms: furnish and light the rooms (I). Click a floor to place the armed prop, R turns it";
+    private bool _lightPushed;
+
+    private const string HoloCode = @"shader_type spatial;
+render_mode unshaded, cull_disabled, blend_add, depth_draw_never;
+uniform vec4 tint : source_color = vec4(0.4, 0.8, 1.0, 1.0);
+void fragment() {
+    float rim = 1.0 - abs(dot(NORMAL, VIEW));
+    float lines = 0.6 + 0.4 * step(0.5, fract(FRAGCOORD.y * 0.25));
+    ALBEDO = tint.rgb;
+    ALPHA = clamp((0.15 + rim * 0.85) * lines, 0.0, 1.0) * tint.a;
+}
+";
+
+    private const string CutShaderCode = @"shader_type spatial;
+render_mode RENDER_MODE;
+uniform vec4 cut_plane = vec4(0.0, 1.0, 0.0, 1000000.0);
+uniform float floor_d = -1000000.0;
+uniform vec4 albedo : source_color = vec4(1.0);
+uniform vec4 tint : source_color = vec4(1.0);
+uniform sampler2D tex_albedo : source_color;
+uniform bool has_albedo = false;
+uniform float metallic = 0.0;
+uniform float roughness = 0.8;
+uniform vec3 emission : source_color = vec3(0.0);
+uniform float alpha_scissor = 0.0;
+varying vec3 world_pos;
+void vertex() {
+    world_pos = (MODEL_MATRIX * vec4(VERTEX, 1.0)).xyz;
+}
+void fragment() {
+    float d = dot(cut_plane.xyz, world_pos);
+    if (d > cut_plane.w && d > floor_d) discard;
+    vec4 c = albedo * tint;
+    if (has_albedo) c *= texture(tex_albedo, UV);
+    if (c.a < alpha_scissor) discard;
+    ALBEDO = c.rgb;
+    METALLIC = metallic;
+    ROUGHNESS = roughness;
+    EMISSION = emission;
+#if ALPHA_ON
+    ALPHA = c.a;
+#endif
+}
+";
+
     // Layout and tool bar
     private Control _ui;
     private PaletteGrid _palette;

@@ -70,6 +70,15 @@ public partial class BuilderTab : HangarTab
         ctrls.AddChild(apply);
         ctrls.AddChild(UiTheme.SmallButton("Cancel", () => CloseArray(),
             "Close without placing (Esc)"));
+
+        Godot.SpinBox ArrayNum(string label, string tip, int max)
+        {
+            row.AddChild(UiTheme.Data(label, 12, UiTheme.TextDim));
+            var spin = new Godot.SpinBox { MinValue = 1, MaxValue = max, Step = 1, Rounded = true, TooltipText = tip };
+            spin.ValueChanged += _ => { if (!_arrSync) PreviewArray(); };
+            row.AddChild(spin);
+            return spin;
+        }
     }
 
     /// <summary>
