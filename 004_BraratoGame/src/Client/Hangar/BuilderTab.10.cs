@@ -164,7 +164,7 @@ public partial class BuilderTab : HangarTab
         {
             // Only East and Up are checked, so each pair of neighbouring cells is visited once,
             // from its lower cell.
-            foreach (var d in new[] { Direction.East, Direction.Up })
+            foreach (var d in new[] { Direction.PosX, Direction.PosY })
             {
                 var n = c + Directions.ToInt3(d);
                 if (!g.IsWalkable(n) || !_faceGrid.TryGetSlotAt(c, out int sa) || !_faceGrid.TryGetSlotAt(n, out int sb)) continue;

@@ -146,7 +146,7 @@ public partial class BuilderTab
 		// and mirror valid at any cell.
 		var def = (GameData.Modules.All
 			.Where(d => d.Size == Int3.One && !d.Walkable
-				&& d.AllowedRotations == RotationRule.Any)
+				&& d.AllowedRotations == RotationRule.All)
 			.OrderBy(d => d.Id)).FirstOrDefault();
 		if (def == null) return (false, "no 1x1x1 module");
 		string id = def.Id;
@@ -260,7 +260,7 @@ public partial class BuilderTab
 		_bp.HullPaint = new HullPaintSpec { Base = "#202830" };
 		Changed();
 		Push();
-		_bp.HullCells = new List<HullCell> { new HullCell(0, 0, 0, HullCellMode.Remove, default, 0) };
+		_bp.HullCells = new List<HullCell> { new HullCell(0, 0, 0, HullCellMode.Off, default, 0) };
 		Changed();
 		var (rows, cur) = HistoryRows();
 		string modName = ModName(id);

@@ -61,19 +61,19 @@ public partial class BuilderTab : HangarTab
         var quad = new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1), new Vector2(1, 0) };
         switch (shape)
         {
-            case HullCellShape.PlaneH: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1) }, YZ); break;
-            case HullCellShape.TriH: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(.5f, 1) }, YZ); break;
-            case HullCellShape.PlaneV: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1) }, XZ); break;
-            case HullCellShape.Diag:
+            case HullCellShape.Slope: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1) }, YZ); break;
+            case HullCellShape.Wedge: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(.5f, 1) }, YZ); break;
+            case HullCellShape.Corner45: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1) }, XZ); break;
+            case HullCellShape.InnerCorner:
                 Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1) }, YZ);
                 // This second prism puts the cross section in x/y and extrudes along z, crossing
                 // the first one.
                 Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1) }, (a, b, e) => new Vector3(b, a, e)); // swap c0/c1
                 break;
-            case HullCellShape.HalfBlock: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(.5f, 1), new Vector2(.5f, 0) }, YZ); break;
+            case HullCellShape.Half: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(.5f, 1), new Vector2(.5f, 0) }, YZ); break;
             // With seg = 8 the loop adds 9 arc points, from i = 0 at (0, 0) to i = 8 at (1, 1),
             // giving a 10-vertex polygon with the center first.
-            case HullCellShape.QuadRound: // center(0,1) then quarter circle arc from (0,0) to (1,1)
+            case HullCellShape.Rounded: // center(0,1) then quarter circle arc from (0,0) to (1,1)
             {
                 var poly = new List<Vector2> { new Vector2(0, 1) };
                 const int seg = 8;
@@ -118,7 +118,7 @@ public partial class BuilderTab : HangarTab
         foreach (var h in _bp.HullCellEntries().Values)
         {
             if (h.Shaped) { shaped.Add(h); continue; }
-            (h.Mode == HullCellMode.Smooth ? fills : carves).Add(h.Cell);
+            (h.Mode == HullCellMode.On ? fills : carves).Add(h.Cell);
         }
         // Unshaped cells: all fills merging into one box, all carves into another.
         static ArrayMesh SelectionBox(IEnumerable<Int3> cells, Color col, float inset, float C)
@@ -189,8 +189,8 @@ public partial class BuilderTab : HangarTab
         {
             var col = _brushHoverMode switch
             {
-                HullCellMode.Carve => new Color(1.0f, 0.3f, 0.25f, 0.85f),
-                HullCellMode.Smooth => UiTheme.Cyan with { A = 0.85f },
+                HullCellMode.Off => new Color(1.0f, 0.3f, 0.25f, 0.85f),
+                HullCellMode.On => UiTheme.Cyan with { A = 0.85f },
                 _ => new Color(0.85f, 0.85f, 0.85f, 0.7f),
             };
             var t = new Transform3D(
@@ -199,7 +199,7 @@ public partial class BuilderTab : HangarTab
             // slightly bigger than C to avoid z-fighting
             _brushRoot.AddChild(OutlineBox(Vector3.One * (C + .12f), t, col));
             // Shaped preview: translucent ghost of the shape it WOULD paint here.
-            bool plane = _brushHoverMode == HullCellMode.Smooth && _brushShape != HullCellShape.Full;
+            bool plane = _brushHoverMode == HullCellMode.On && _brushShape != HullCellShape.Full;
             if (plane)
                 _brushRoot.AddChild(StampMesh(hc, _brushShape, _brushRot,
                     UiTheme.Cyan with { A = 0.45f }, 1f, ghost: true));
@@ -437,7 +437,7 @@ public partial class BuilderTab : HangarTab
                 var pos = new Vector2(size.X * float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture),
                                       size.Y * float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
                 _mirror = true;
-                BrushHover(pos, HullCellMode.Smooth);
+                BrushHover(pos, HullCellMode.On);
                 Log.Info("builder", $"sim brush hover {pos} cell={_brushHover} shape={_brushShape}:{_brushRot}");
             }
         };
@@ -448,7 +448,7 @@ public partial class BuilderTab : HangarTab
 
     private static MountKind MountOf(ModuleDefinition d)
     {
-        if (d.AllowedRotations == RotationRule.None) return MountKind.None; // corridors keep their world orientation
+        if (d.AllowedRotations == RotationRule.Custom) return MountKind.None; // corridors keep their world orientation
         if (d.Walkable)
             return d.CrewStation == CrewStation.Gunner && (d.AttachFaces & BlockFace.TurretMount) == 0
                 ? MountKind.Muzzle : MountKind.None;
@@ -456,8 +456,8 @@ public partial class BuilderTab : HangarTab
         bool baseClip = (d.AttachFaces & BlockFace.TurretMount) == 0 && (d.AttachFaces & BlockFace.DecorativeSurface) != 0;
         return d.Category switch
         {
-            ModuleCategory.Port => MountKind.Base,
-            ModuleCategory.Module or ModuleCategory.Decorative when baseClip || BaseMountIds.Contains(d.Id)
+            ModuleCategory.HangarBay => MountKind.Base,
+            ModuleCategory.Utility or ModuleCategory.HullShape when baseClip || BaseMountIds.Contains(d.Id)
                 => MountKind.Base,
             _ => MountKind.None,   // hull panel, control block, ...
         };
@@ -469,16 +469,16 @@ public partial class BuilderTab : HangarTab
     private static byte AutoBase(ModuleDefinition d, Int3 n)
     {
         // Any nonzero n is handed to Directions.FromInt3 unchanged.
-        var f = n == Int3.Zero ? Direction.Up : Directions.FromInt3(n); // no host face: stand on the +Y floor
+        var f = n == Int3.Zero ? Direction.PosY : Directions.FromInt3(n); // no host face: stand on the +Y floor
         byte rot = MountOf(d) switch
         {
-            MountKind.Base when f == Direction.Backward && (d.AttachFaces & BlockFace.Port) != 0
+            MountKind.Base when f == Direction.PosZ && (d.AttachFaces & BlockFace.Port) != 0
                 => (byte)0,
             MountKind.Base
-                => GridRotation.FromForwardUp(f is Direction.Forward or Direction.Backward ? Direction.Up : Direction.Backward, f), // up along the host normal
-            MountKind.Muzzle when f is Direction.Up or Direction.Down
+                => GridRotation.FromForwardUp(f is Direction.NegZ or Direction.PosZ ? Direction.PosY : Direction.PosZ, f), // up along the host normal
+            MountKind.Muzzle when f is Direction.PosY or Direction.NegY
                 => (byte)0,
-            MountKind.Muzzle => GridRotation.FromForwardUp(f, Direction.Up), // on a bulkhead: muzzle points off the host, spin axis stays vertical
+            MountKind.Muzzle => GridRotation.FromForwardUp(f, Direction.PosY), // on a bulkhead: muzzle points off the host, spin axis stays vertical
             _ => (byte)0,
         };
         // The auto result is dropped to 0 when the module does not allow it.

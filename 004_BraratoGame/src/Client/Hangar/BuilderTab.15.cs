@@ -255,8 +255,8 @@ public partial class BuilderTab : HangarTab
         chipLab.CustomMinimumSize = new Vector2(64, 0);
         chipLab.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         chipRow.AddChild(chipLab);
-        foreach (var z in (HullPaintZones[])[HullPaintZones.Accent, HullPaintZones.Plating,
-            HullPaintZones.Structure, HullPaintZones.Trim, HullPaintZones.Glass])
+        foreach (var z in (HullPaintZones[])[HullPaintZones.Nose, HullPaintZones.Spine,
+            HullPaintZones.Fins, HullPaintZones.Engines, HullPaintZones.Belly])
         {
             var b = new Button { Text = z.ToString().ToUpperInvariant(), ToggleMode = true, FocusMode = Control.FocusModeEnum.None, Name = $"Zone{z}",
                 TooltipText = "Paint the " + z.ToString().ToLowerInvariant() + " zone in the accent colour" };

@@ -103,7 +103,7 @@ namespace Brarato.Game.Client.Hangar
 					$"Silhouette (plan view, bow → stern widths {string.Join(" ", widths)}): {ShapeName(shape)}.\nHint: {ShapeHint}.\n"
 					+ "Click: silhouette in the details drawer.",
 					OpenDetails),
-				("➤ ACCEL", $"{s.MaxAcceleration(Direction.Forward):0.0} m/s²",
+				("➤ ACCEL", $"{s.MaxAcceleration(Direction.NegZ):0.0} m/s²",
 					UiTheme.Cyan, "Forward acceleration = forward thrust ÷ mass.\nClick: Thrust overlay (F3).", () => SetOverlay(BuildOverlay.Thrust)),
 				("⚖ MASS", $"{s.Mass / 1000f:0.0} t", UiTheme.Cyan,
 					"Total mass of all modules.", null),

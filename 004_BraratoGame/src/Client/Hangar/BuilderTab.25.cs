@@ -77,7 +77,7 @@ public partial class BuilderTab : HangarTab
         TestKey(Key.Z, ctrl: true);
         await Frames(2);
         // Upright rooms refuse T with a hint and stay put; R still yaws them.
-        var room = _bp.Modules.FirstOrDefault(m => GameData.Modules.Get(m.ModuleId).AllowedRotations == RotationRule.OnlyPitchedYawed);
+        var room = _bp.Modules.FirstOrDefault(m => GameData.Modules.Get(m.ModuleId).AllowedRotations == RotationRule.Custom);
         if (room != null)
         {
             _selection.Clear(); _selection.Add(room.Slot);

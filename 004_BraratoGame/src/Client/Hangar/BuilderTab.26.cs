@@ -90,8 +90,8 @@ public partial class BuilderTab : HangarTab
 		(HullDetailKind.Antenna, "Antenna", "†", "Whip antenna with a nav-coloured tip light", HullDetailColor.Base),
 		(HullDetailKind.Vent, "Vent", "≡", "Vent grille plate", HullDetailColor.Trim),
 		(HullDetailKind.Fin, "Fin", "◣", "Swept fin with a tip light (spin to align)", HullDetailColor.Accent),
-		(HullDetailKind.Nav, "Nav", "•", "Navigation lamp (nav light colour)", HullDetailColor.Trim),
-		(HullDetailKind.Spot, "Spot", "◉", "Spot lamp (warm white)", HullDetailColor.Trim),
+		(HullDetailKind.NavLamp, "Nav", "•", "Navigation lamp (nav light colour)", HullDetailColor.Trim),
+		(HullDetailKind.SpotLamp, "Spot", "◉", "Spot lamp (warm white)", HullDetailColor.Trim),
 		(HullDetailKind.Dish, "Dish", "◡", "Sensor dish on a mast", HullDetailColor.Base),
 		(HullDetailKind.Greeble, "Greeble", "▦", "Greeble plate (boxes, pipes)", HullDetailColor.Base),
 		(HullDetailKind.Barrel, "Barrel", "═", "Dummy gun barrel (cosmetic, no weapon)", HullDetailColor.Trim),
@@ -113,10 +113,10 @@ public partial class BuilderTab : HangarTab
 		(HullCellShape.Full, "Full", "■", "Whole cell (default)"),
 		(HullCellShape.Slope, "Slope", "◢", "45° ramp: low at the front, rising toward the stern (prow, sloped deck edges)"),
 		(HullCellShape.Wedge, "Wedge", "◿", "Half-height ramp / keel (flat prow tip, low chines)"),
-		(HullCellShape.Diag, "Diag", "◤", "Diagonal prism: a 45° cut in plan view (swept leading edges, wing tips)"),
-		(HullCellShape.Inner, "Inner", "◪", "Inner corner: the concave join of two ramps"),
+		(HullCellShape.Corner45, "Diag", "◤", "Diagonal prism: a 45° cut in plan view (swept leading edges, wing tips)"),
+		(HullCellShape.InnerCorner, "Inner", "◪", "Inner corner: the concave join of two ramps"),
 		(HullCellShape.Half, "Half", "▄", "Half-height slab (thin decks, low fairings)"),
-		(HullCellShape.Round, "Round", "◠", "Rounded edge: quarter-round top front edge"),
+		(HullCellShape.Rounded, "Round", "◠", "Rounded edge: quarter-round top front edge"),
 	];
 	readonly Dictionary<HullCellShape, ToolButton> _shapeButtons = [];
 	readonly Dictionary<string, (HSlider Slider, Label Val)> _sliders = [];

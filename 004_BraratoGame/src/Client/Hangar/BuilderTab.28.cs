@@ -181,7 +181,7 @@ public partial class BuilderTab : HangarTab
             Check("one_undo_step", _undo.Count == undoBefore + 1);
             var drawn = _visual.Details;
             Check("drawn", drawn != null && drawn.Counts.GetValueOrDefault(default(HullDetailKind)) >= 2
-                && drawn.DrawSurfaces <= 2 * drawn.Counts.Count + drawn.Counts.GetValueOrDefault(HullDetailKind.Lamp),
+                && drawn.DrawSurfaces <= 2 * drawn.Counts.Count + drawn.Counts.GetValueOrDefault(HullDetailKind.SpotLamp),
                 $"surfaces {_visual.Details?.DrawSurfaces}");
 
             // idx is the first of the placed pair, and its mirror is at idx + 1.
@@ -292,7 +292,7 @@ public partial class BuilderTab : HangarTab
                 var keepMirror = _mirror;
                 // Mirroring is off so only one hatch is placed and it is always the last entry.
                 _mirror = false;
-                SetDetailKind(HullDetailKind.Hatch);
+                SetDetailKind(HullDetailKind.Hazard);
                 PlaceDetail(spot.Item1, spot.Item2);
                 _mirror = keepMirror;
                 var list = _bp.HullDetails;
@@ -337,7 +337,7 @@ public partial class BuilderTab : HangarTab
         // All livery fields are set in one call, so a single undo step is expected.
         SetLivery(Livery with
         {
-            Zones = HullPaintZones.Spine | HullPaintZones.Trim,
+            Zones = HullPaintZones.Spine | HullPaintZones.Engines,
             Secondary = "#3A3D42",
             Glow = "#6CB6FF",
             Nav = "#2BFF6A",
@@ -350,7 +350,7 @@ public partial class BuilderTab : HangarTab
         var paint = _visual.Skin?.Paint ?? HullPaint.Default;
         Check("skin_paint", paint.Zoned && paint.Secondary.HasValue && paint.Nav.IsEqualApprox(new Color("2bff6a")) && paint.Frame.Y > paint.Frame.X,
             $"frame {paint.Frame}");
-        Check("zone_chips", _zoneChips[HullPaintZones.Spine].ButtonPressed && _zoneChips[HullPaintZones.Trim].ButtonPressed
+        Check("zone_chips", _zoneChips[HullPaintZones.Spine].ButtonPressed && _zoneChips[HullPaintZones.Engines].ButtonPressed
             && !_zoneChips[HullPaintZones.Belly].ButtonPressed);
         Check("decals", _visual.DecalCount >= 2, $"{_visual.DecalCount} labels");
         Check("one_undo_step", _undo.Count == paintUndo + 1);

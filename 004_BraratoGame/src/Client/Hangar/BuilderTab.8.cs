@@ -121,7 +121,7 @@ public partial class BuilderTab : HangarTab {
 
 	private void RebuildDetailOverlay() {
 		void AddGhost(HullDetail d) {
-			if (d.Kind == HullDetailKind.Canopy) {
+			if (d.Kind == HullDetailKind.Dish) {
 				_detailRoot.AddChild(new MeshInstance3D {
 					Mesh = new BoxMesh { Size = new Vector3(0.8f, 0.04f, 0.6f) },
 					MaterialOverride = _detailGhostMat,
@@ -228,20 +228,20 @@ public partial class BuilderTab : HangarTab {
 		_mirror = true;
 		// [kind, depth-frac, x offset from the axis (<0 = fraction of half width), cast from the side, scale, spin, color]
 		var plan = new[] {
-			(HullDetailKind.HullPlate, 0.58f, 1.10f, false, 1.6f, 0f, HullDetailColor.Target),
-			(HullDetailKind.HullPlate, 0.66f, 0.50f, false, 1.2f, 0f, HullDetailColor.Brass),
-			(HullDetailKind.EngineBell, 0.71f, 1.9f, false, 1.3f, 0f, HullDetailColor.Target),
-			(HullDetailKind.Vane, 0.47f, 2.2f, false, 1.4f, 0f, HullDetailColor.Target),
-			(HullDetailKind.Vane, 0.40f, 3.0f, false, 1.2f, 90f, HullDetailColor.Brass),
-			(HullDetailKind.Vane, 0.62f, 3.2f, false, 1.3f, 0f, HullDetailColor.Brass),
-			(HullDetailKind.Vane, 0.83f, 1.4f, false, 1.1f, 90f, HullDetailColor.Brass),
-			(HullDetailKind.CannonHood, 0.76f, 2.6f, false, 1.4f, 0f, HullDetailColor.Brass),
-			(HullDetailKind.CannonHood, 0.52f, 1.0f, false, 1.2f, 90f, HullDetailColor.Brass),
-			(HullDetailKind.CockpitGlass, 0.88f, -0.8f, false, 1.6f, 0f, HullDetailColor.Ink),
-			(HullDetailKind.BowWeapon, 0.30f, 0.9f, false, 1.0f, 0f, HullDetailColor.Ink),
-			(HullDetailKind.LandingStrut, 0.18f, 0f, true, 1.2f, 0f, HullDetailColor.Brass),
-			(HullDetailKind.LandingStrut, 0.86f, 0f, true, 1.2f, 0f, HullDetailColor.Brass),
-			(HullDetailKind.AntennaWhip, 0.08f, 0.6f, false, 1.1f, 0f, HullDetailColor.Brass),
+			(HullDetailKind.Greeble, 0.58f, 1.10f, false, 1.6f, 0f, HullDetailColor.Accent),
+			(HullDetailKind.Greeble, 0.66f, 0.50f, false, 1.2f, 0f, HullDetailColor.Secondary),
+			(HullDetailKind.Vent, 0.71f, 1.9f, false, 1.3f, 0f, HullDetailColor.Accent),
+			(HullDetailKind.Fin, 0.47f, 2.2f, false, 1.4f, 0f, HullDetailColor.Accent),
+			(HullDetailKind.Fin, 0.40f, 3.0f, false, 1.2f, 90f, HullDetailColor.Secondary),
+			(HullDetailKind.Fin, 0.62f, 3.2f, false, 1.3f, 0f, HullDetailColor.Secondary),
+			(HullDetailKind.Fin, 0.83f, 1.4f, false, 1.1f, 90f, HullDetailColor.Secondary),
+			(HullDetailKind.Barrel, 0.76f, 2.6f, false, 1.4f, 0f, HullDetailColor.Secondary),
+			(HullDetailKind.Barrel, 0.52f, 1.0f, false, 1.2f, 90f, HullDetailColor.Secondary),
+			(HullDetailKind.Dish, 0.88f, -0.8f, false, 1.6f, 0f, HullDetailColor.Trim),
+			(HullDetailKind.Barrel, 0.30f, 0.9f, false, 1.0f, 0f, HullDetailColor.Trim),
+			(HullDetailKind.Antenna, 0.18f, 0f, true, 1.2f, 0f, HullDetailColor.Secondary),
+			(HullDetailKind.Antenna, 0.86f, 0f, true, 1.2f, 0f, HullDetailColor.Secondary),
+			(HullDetailKind.Antenna, 0.08f, 0.6f, false, 1.1f, 0f, HullDetailColor.Secondary),
 		};
 		foreach (var p in plan) {
 			// Depth fraction of the bounds: Z from -10 with size 20 and fraction 0.58 gives 1.6.

@@ -146,7 +146,7 @@ namespace Brarato.Game.Client.Hangar
             if (hull.Count == 0) return 0;
             // Uses the first deck module's first cell as the deck height, or 0 when there is no
             // deck.
-            int deckY = grid.Modules.Values.FirstOrDefault(m => m.Definition.Category == ModuleCategory.Deck)?.Cells[0].Y ?? 0;
+            int deckY = grid.Modules.Values.FirstOrDefault(m => m.Definition.Category == ModuleCategory.Interior)?.Cells[0].Y ?? 0;
             float zMid = (float)hull.Average(c => c.Z);
             var s = ShipGeometry.RotatedSize(def, 0);
             var faces = new[] {
