@@ -1,0 +1,201 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json.Nodes;
+using Brarato.Core.Content;
+using Brarato.Core.Contracts;
+using Brarato.Core.Security;
+using Brarato.Game.Client.Api;
+using Brarato.Game.Server;
+using Brarato.GameApi;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Brarato.Tests;
+
+/// <summary>The game API stand-in on a free loopback port, shared by the tests of this class.</summary>
+public sealed class GameApiFixture : IAsyncLifetime
+{
+    public const string TicketSecret = "test-raid-ticket-secret-0123456789";
+    public const string ServerKey = "test-server-key";
+    public WebApplication App = null!;
+    public GameContent Content = null!;
+    public string Url = "";
+
+    public async Task InitializeAsync()
+    {
+        Environment.SetEnvironmentVariable("BRARATO_RAID_TICKET_SECRET", TicketSecret);
+        Environment.SetEnvironmentVariable("BRARATO_SERVER_KEY", ServerKey);
+        Content = GameContent.Load(GameApiHost.ContentDir());
+        App = GameApiHost.Build(["--urls", "http://127.0.0.1:0"], Content);
+        await App.StartAsync();
+        Url = App.Urls.First();
+    }
+
+    public async Task DisposeAsync() => await App.DisposeAsync();
+}
+
+public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
+{
+    static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
+
+    async Task<ApiClient> NewPilot(string prefix)
+    {
+        var p = new ApiClient(api.Url);
+        Assert.True((await p.Register(Name(prefix), "secret-pw")).Ok);
+        return p;
+    }
+
+    /// <summary>Builds a ship from the starter blueprint with the parts a new pilot is given.</summary>
+    static async Task<string> BuildStarter(ApiClient p)
+    {
+        var bp = (await p.Get("api/hangar")).Data.Arr("blueprints").First(b => b.Str("isValid") == "true");
+        var r = await p.Post("api/ships", new JsonObject { ["blueprintId"] = bp.Str("id"), ["name"] = "Test" });
+        Assert.Equal(201, r.Status);
+        return r.Data.Str("id")!;
+    }
+
+    [Fact]
+    public async Task RegisterLoginAndRefreshIssueTokensWhoseSubjectIsThePlayer()
+    {
+        var name = Name("ace");
+        var p = new ApiClient(api.Url);
+        Assert.True((await p.Register(name, "secret-pw")).Ok);
+        var id = p.PlayerId;
+        var taken = await new ApiClient(api.Url).Register(name.ToUpperInvariant(), "x");
+        Assert.Equal("That callsign is already taken.", taken.Error);
+
+        Assert.True((await p.Login(name, "secret-pw")).Ok);
+        Assert.Equal(id, ApiClient.JwtSubject(p.AccessToken!));
+        Assert.Equal(name, (await p.Get("api/hangar")).Data.Obj("player").Str("name"));
+
+        var oldRefresh = p.RefreshToken;
+        var r = await p.Send(HttpMethod.Post, "api/auth/refresh", new JsonObject { ["refreshToken"] = oldRefresh }, auth: false);
+        Assert.True(r.Ok);
+        Assert.NotEqual(oldRefresh, r.Data.Str("refreshToken"));
+        Assert.Equal(401, (await p.Send(HttpMethod.Post, "api/auth/refresh", new JsonObject { ["refreshToken"] = oldRefresh }, auth: false)).Status);
+
+        using var forged = new HttpClient();
+        forged.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", p.AccessToken![..^2] + (p.AccessToken.EndsWith("AA") ? "BB" : "AA"));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await forged.GetAsync(api.Url + "/api/hangar")).StatusCode);
+    }
+
+    [Fact]
+    public async Task WrongPasswordGivesTheClientsTextAndRepeatedFailuresLockTheAccount()
+    {
+        var name = Name("lock");
+        await new ApiClient(api.Url).Register(name, "secret-pw");
+        var p = new ApiClient(api.Url);
+
+        var r = await p.Login(name, "wrong");
+        Assert.Equal(("invalid_credentials", "Wrong callsign or password."), (r.Code, r.Error));
+        Assert.False(p.LoggedIn);
+
+        for (var i = 0; i < 4; i++) r = await p.Login(name, "wrong");
+        Assert.Equal("Account temporarily locked after failed logins.", r.Error);
+        Assert.Equal("account_locked", (await p.Login(name, "secret-pw")).Code);
+    }
+
+    [Fact]
+    public async Task TraderRefusesAnUnaffordablePurchaseAndSellsWhatCreditsCover()
+    {
+        var p = await NewPilot("buyer");
+        var trader = (await p.Get("api/traders")).Data.Arr()[0];
+        var offer = trader.Arr("offers").First(o => o.Str("locked") == "false")!;
+        var item = offer.Str("itemId")!;
+        var price = (long)offer.Num("buyPrice");
+        var credits = (long)(await p.Get("api/hangar")).Data.Num("credits");
+
+        var r = await p.Post($"api/traders/{trader.Str("id")}/buy", new JsonObject { ["itemId"] = item, ["quantity"] = credits / price + 1 });
+        Assert.Equal((409, "Not enough credits."), (r.Status, r.Error));
+        Assert.Equal(credits, (long)(await p.Get("api/hangar")).Data.Num("credits"));
+
+        Assert.True((await p.Post($"api/traders/{trader.Str("id")}/buy", new JsonObject { ["itemId"] = item, ["quantity"] = 1 })).Ok);
+        var hangar = (await p.Get("api/hangar")).Data;
+        Assert.Equal(credits - price, (long)hangar.Num("credits"));
+        Assert.Contains(hangar.Arr("inventory"), i => i.Str("itemId") == item);
+    }
+
+    [Fact]
+    public async Task BlueprintSaveIsValidatedAndAnInvalidDesignCannotBeBuilt()
+    {
+        var p = await NewPilot("designer");
+        var starter = (await p.Get("api/hangar")).Data.Arr("blueprints")[0].Obj("blueprint")!.DeepClone().AsObject();
+        var modules = starter["modules"]!.AsArray();
+        modules.Remove(modules.First(m => m.Str("moduleId") == "cockpit"));
+
+        var saved = await p.Post("api/blueprints", new JsonObject { ["name"] = "No cockpit", ["blueprint"] = starter });
+        Assert.Equal(201, saved.Status);
+        Assert.Equal("false", saved.Data.Str("isValid"));
+        Assert.Contains(saved.Data.Arr("issues"), i => i.Str("severity") == "Error");
+
+        var built = await p.Post("api/ships", new JsonObject { ["blueprintId"] = saved.Data.Str("id"), ["name"] = "Brick" });
+        Assert.Equal(("blueprint_invalid", 422), (built.Code, built.Status));
+        Assert.StartsWith("Blueprint is not valid:\n• ", built.Error);
+
+        await BuildStarter(p);
+        var hangar = (await p.Get("api/hangar")).Data;
+        Assert.Single(hangar.Arr("ships"));
+        Assert.Empty(hangar.Arr("inventory"));
+    }
+
+    [Fact]
+    public async Task QueuedPartyIsAssignedToThePollingRaidServerAndItsResultBringsTheShipsHome()
+    {
+        var lead = await NewPilot("lead");
+        var wing = await NewPilot("wing");
+        var leadShip = await BuildStarter(lead);
+        var wingShip = await BuildStarter(wing);
+
+        var party = (await lead.Post("api/parties")).Data;
+        Assert.True((await wing.Post("api/parties/join", new JsonObject { ["code"] = party.Str("code") })).Ok);
+        var pid = party.Str("id");
+        Assert.True((await lead.Put($"api/parties/{pid}/settings",
+            new JsonObject { ["raidType"] = api.Content.Raids.Keys.First(), ["queue"] = "Duo", ["region"] = "eu" })).Ok);
+        foreach (var (p, ship) in new[] { (lead, leadShip), (wing, wingShip) })
+        {
+            Assert.True((await p.Post($"api/parties/{pid}/assignment", new JsonObject { ["shipId"] = ship })).Ok);
+            Assert.True((await p.Post($"api/parties/{pid}/ready", new JsonObject { ["ready"] = true })).Ok);
+        }
+        Assert.Equal(2, (await lead.Get("api/parties/current")).Data.Arr("members").Count);
+        using (var poll = new HttpClient())
+        {
+            poll.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", lead.AccessToken);
+            var first = await poll.GetAsync(api.Url + "/api/parties/current");
+            poll.DefaultRequestHeaders.IfNoneMatch.Add(first.Headers.ETag!);
+            Assert.Equal(HttpStatusCode.NotModified, (await poll.GetAsync(api.Url + "/api/parties/current")).StatusCode);
+        }
+
+        var ticket = await lead.Post($"api/parties/{pid}/queue", new JsonObject { ["protocolVersion"] = 19 });
+        Assert.Equal("Searching", ticket.Data.Str("state"));
+
+        Assert.False(await new InternalApi(api.Url, "wrong-key", "raid-test", "any").Heartbeat(new ServerHeartbeat("raid-test", "127.0.0.1", 7901, 1, 0)));
+        var server = new InternalApi(api.Url, GameApiFixture.ServerKey, "raid-test", "any");
+        Assert.True(await server.Heartbeat(new ServerHeartbeat("raid-test", "127.0.0.1", 7901, 1, 0)));
+        var manifest = await server.Assignment("raid-test");
+        Assert.NotNull(manifest);
+        Assert.Equal(2, manifest.Players.Count);
+        Assert.Equal([Guid.Parse(leadShip), Guid.Parse(wingShip)], manifest.Ships.Select(x => x.ShipId));
+
+        var assigned = (await wing.Get($"api/matchmaking/tickets/{ticket.Data.Str("ticketId")}")).Data;
+        Assert.Equal(("Assigned", "127.0.0.1", 7901.0), (assigned.Str("state"), assigned.Str("serverHost"), assigned.Num("serverPort")));
+        Assert.Equal(JoinTokenError.None, JoinToken.Validate(assigned.Str("joinToken"), Encoding.UTF8.GetBytes(GameApiFixture.TicketSecret),
+            DateTimeOffset.UtcNow, manifest.RaidId, new NonceCache(), out var claims));
+        Assert.Equal(wing.PlayerId, claims!.PlayerId.ToString());
+        Assert.Equal(manifest.RaidId.ToString(), (await lead.Get("api/raids/current")).Data.Str("raidId"));
+
+        Assert.True(await server.Result(new RaidResult(manifest.RaidId, Guid.NewGuid(),
+            [
+                new ShipRaidResult(Guid.Parse(leadShip), ShipOutcome.Extracted, new(), [new ItemStack("steel_plate", 3)], []),
+                new ShipRaidResult(Guid.Parse(wingShip), ShipOutcome.Destroyed, new(), [], []),
+            ],
+            [new PlayerRaidResult(Guid.Parse(lead.PlayerId!), PlayerOutcome.Extracted, Guid.Parse(leadShip)), new PlayerRaidResult(Guid.Parse(wing.PlayerId!), PlayerOutcome.Killed, null)],
+            [], new RaidStats(300, 2, 0, 1, 90))));
+
+        Assert.Equal("Hangar", (await lead.Get("api/hangar")).Data.Arr("ships")[0].Str("status"));
+        Assert.Empty((await wing.Get("api/hangar")).Data.Arr("ships"));
+        var report = (await lead.Get($"api/raids/{manifest.RaidId}/report")).Data;
+        Assert.Equal(3, report.Obj("players").Obj(lead.PlayerId!).Obj("itemsGained").Num("steel_plate"));
+        Assert.Equal("Forming", (await lead.Get("api/parties/current")).Data.Str("status"));
+    }
+}
