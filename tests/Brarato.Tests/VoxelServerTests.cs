@@ -200,4 +200,36 @@ public sealed class VoxelServerTests : IDisposable
         client.Loot(remains.Id);
         Until(client, () => client.Remains.Count == 0 && client.Inventory.Any(e => e.Item == item));
     }
+
+    [Fact]
+    public void AskedForFarTilesAreBakedFromTheGenerator()
+    {
+        var client = Ready(Connect("Ann"));
+        var feet = Feet(client);
+        var key = FarLand.Wanted(feet.X, feet.Z).OrderBy(k => k.Level).First();
+        FarTileMessage? tile = null;
+        client.FarTileArrived += t => tile = t;
+
+        client.RequestFarTiles([key]);
+        Until(client, () => tile is not null);
+
+        Assert.Equal(key, tile!.Key);
+        Assert.Equal(FarLand.Points * FarLand.Points, FarLand.Decode(key, tile.Data).Heights.Length);
+    }
+
+    [Fact]
+    public void OtherPlayersAreAnnouncedFollowedAndSeenLeaving()
+    {
+        var ann = Ready(Connect("Ann", "pc-a"));
+        var bo = Ready(Connect("Bo", "pc-b"));
+        Until(ann, () => ann.RemotePlayers.Values.Any(p => p.Name == "Bo"));
+        Until(bo, () => bo.RemotePlayers.Values.Any(p => p.Name == "Ann"));
+        int? left = null, boId = bo.PlayerId;
+        ann.PlayerLeft += id => left = id;
+
+        bo.Disconnect();
+        Until(ann, () => left is not null);
+        Assert.Equal(boId, left);
+        Assert.Empty(ann.RemotePlayers);
+    }
 }
