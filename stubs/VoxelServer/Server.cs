@@ -141,6 +141,7 @@ public sealed partial class Server : IDisposable
                 case MessageType.Hold: player.Held = HoldMessage.Read(reader).Item; break;
                 case MessageType.Interact: Interact(player, InteractMessage.Read(reader)); break;
                 case MessageType.Respawn: Respawn(player); break;
+                default: Other(player, type, reader); break;
             }
         }
         catch (Exception e) when (e is InvalidDataException or ArgumentException or IndexOutOfRangeException)

@@ -1,4 +1,5 @@
 using System.Numerics;
+using Brarato.Core.Blueprints;
 using Brarato.Core.Items;
 using Brarato.Core.Players;
 using Brarato.Core.World;
@@ -231,5 +232,31 @@ public sealed class VoxelServerTests : IDisposable
         Until(ann, () => left is not null);
         Assert.Equal(boId, left);
         Assert.Empty(ann.RemotePlayers);
+    }
+
+    [Fact]
+    public void ASavedDesignComesBackUnderItsMakersKeyAndAPlacedBlueprintMarksOutASite()
+    {
+        var client = Ready(Connect("Ann"));
+        var piece = client.Catalog.Pieces.First(p => p.Designable).Key;
+
+        client.SaveDesign("Tray", [new BlueprintPiece(piece, 0, 0, 0), new BlueprintPiece(piece, 1, 0, 0)]);
+        Until(client, () => client.Designs.Count == 1);
+        var design = client.Designs.Values.Single();
+        Assert.StartsWith(BlueprintCatalog.DesignPrefix, design.Key);
+        Assert.Equal("Ann", design.Author);
+        Assert.Equal(2, design.Pieces.Count);
+
+        var feet = Feet(client);
+        var origin = Enumerable.Range(1, 3).Select(dx => feet.Offset(dx, 0, 0))
+            .First(p => Blocks.IsOpen(client.World.GetBlock(p)) && Blocks.IsOpen(client.World.GetBlock(p.Offset(1, 0, 0))));
+        client.PlaceBlueprint(design.Key, origin, 0);
+        Until(client, () => client.BuildSites.Count == 1);
+        var site = client.BuildSites.Values.Single();
+        Assert.Equal((design.Key, origin, "Ann"), (site.Blueprint, site.Origin, site.Owner));
+        Assert.All(site.Filled, f => Assert.All(f, amount => Assert.Equal(0f, amount)));
+
+        client.BuildAction(site.Id, BuildCommand.Dismantle);
+        Until(client, () => client.BuildSites.Count == 0);
     }
 }

@@ -1,0 +1,153 @@
+// A stand-in for the voxel game's server, which is not in the code: building by Core's blueprint catalog.
+using Brarato.Core.Blueprints;
+using Brarato.Core.Blueprints.Catalog;
+using Brarato.Core.World;
+using Brarato.Net;
+using LiteNetLib.Utils;
+
+namespace Brarato.VoxelServer;
+
+public sealed partial class Server
+{
+    private sealed record Site(int Id, Blueprint Blueprint, BlockPos Origin, byte Turns, string Owner, List<float[]> Filled)
+    {
+        public Brarato.Core.Items.Inventory Put { get; } = new();
+    }
+
+    private readonly BlueprintCatalog _catalog = BlueprintCatalog.LoadDefault();
+    private readonly Dictionary<string, Blueprint> _designs = new(StringComparer.Ordinal);
+    private readonly Dictionary<int, Site> _sites = new();
+    private int _nextSite = 1;
+
+    private void Other(Player player, MessageType type, NetDataReader reader)
+    {
+        switch (type)
+        {
+            case MessageType.SaveDesign: SaveDesign(player, SaveDesignMessage.Read(reader)); break;
+            case MessageType.PlaceBlueprint: PlaceBlueprint(player, PlaceBlueprintMessage.Read(reader)); break;
+            case MessageType.BuildAction: BuildAction(player, BuildActionMessage.Read(reader)); break;
+        }
+    }
+
+    /// <summary>A design within the workbench's limits is kept under its maker's name and handed back.</summary>
+    private void SaveDesign(Player player, SaveDesignMessage save)
+    {
+        var limits = _catalog.Design;
+        var pieces = save.Pieces;
+        bool fits = pieces.Count > 0 && pieces.Count <= limits.MaxPieces
+                    && pieces.Max(p => p.X) - pieces.Min(p => p.X) < limits.MaxSize
+                    && pieces.Max(p => p.Y) - pieces.Min(p => p.Y) < limits.MaxSize
+                    && pieces.Max(p => p.Z) - pieces.Min(p => p.Z) < limits.MaxSize;
+        if (!fits)
+        {
+            Send(player, new NoticeMessage(DesignCopy.TooBig(limits)).Write, 0);
+            return;
+        }
+
+        if (pieces.Any(p => _catalog.Piece(p.Piece) is not { Designable: true }))
+        {
+            Send(player, new NoticeMessage("A design can hold only pieces that can be designed.").Write, 0);
+            return;
+        }
+
+        var key = BlueprintCatalog.DesignPrefix + player.Name.ToLowerInvariant() + "/" + save.Name.Trim().ToLowerInvariant();
+        var message = new BlueprintMessage(key, save.Name.Trim(), player.Name, pieces, save.Category);
+        _designs[key] = message.ToBlueprint();
+        Send(player, message.Write, 0);
+    }
+
+    private Blueprint? BlueprintOf(string key) =>
+        BlueprintCatalog.IsDesignKey(key) ? _designs.GetValueOrDefault(key) : _catalog.Find(key);
+
+    /// <summary>A site is marked out where every space it covers is open; it fills as materials are added.</summary>
+    private void PlaceBlueprint(Player player, PlaceBlueprintMessage place)
+    {
+        if (BlueprintOf(place.Blueprint) is not { } blueprint || !InReach(player, place.Origin))
+            return;
+
+        if (blueprint.Spaces(place.Origin, place.Turns).Any(s => !_blocks.IsOpen(_world.GetBlock(s))))
+        {
+            Send(player, new NoticeMessage("There's something in the way.").Write, 0);
+            return;
+        }
+
+        var filled = blueprint.Pieces.Select(p => new float[_catalog.Piece(p.Piece)?.Needs.Count ?? 0]).ToList();
+        var site = new Site(_nextSite++, blueprint, place.Origin, place.Turns, player.Name, filled);
+        _sites[site.Id] = site;
+        Broadcast(SiteMessage(site).Write);
+    }
+
+    private void BuildAction(Player player, BuildActionMessage action)
+    {
+        if (!_sites.TryGetValue(action.Site, out var site))
+            return;
+
+        switch (action.Command)
+        {
+            case BuildCommand.Add: Add(player, site, action.Piece, action.Item); break;
+            case BuildCommand.Dismantle when site.Owner == player.Name: Dismantle(player, site); break;
+        }
+    }
+
+    /// <summary>Puts what the carried item covers of the piece's first unmet need that takes it.</summary>
+    private void Add(Player player, Site site, int index, string item)
+    {
+        if (index < 0 || index >= site.Blueprint.Pieces.Count || !_items.Contains(item)
+            || _catalog.Piece(site.Blueprint.Pieces[index].Piece) is not { } piece)
+            return;
+
+        var type = _items[item];
+        for (int n = 0; n < piece.Needs.Count; n++)
+        {
+            var need = piece.Needs[n];
+            double missing = need.Amount - site.Filled[index][n];
+            if (missing <= 1e-6 || !need.Accepts(type, _items))
+                continue;
+
+            var taken = player.Inventory.Remove(item, Math.Min(need.KgOf(type, missing), player.Inventory.MassOf(item)));
+            if (taken.MassKg <= 0)
+                return;
+
+            site.Filled[index][n] += (float)need.Covers(type, taken.MassKg);
+            site.Put.Add(item, taken.MassKg, taken.MineralKg);
+            SendInventory(player);
+            if (Complete(site))
+                Finish(site);
+            else
+                Broadcast(SiteMessage(site).Write);
+            return;
+        }
+    }
+
+    private bool Complete(Site site) =>
+        site.Blueprint.Pieces.Select((p, i) => (Piece: _catalog.Piece(p.Piece), i))
+            .All(x => x.Piece is null || x.Piece.Needs.Select((need, n) => site.Filled[x.i][n] >= need.Amount - 1e-3).All(met => met));
+
+    /// <summary>A finished site becomes the blocks its pieces lay as.</summary>
+    private void Finish(Site site)
+    {
+        _sites.Remove(site.Id);
+        Broadcast((SiteMessage(site) with { Removed = true }).Write);
+        var spaces = site.Blueprint.Spaces(site.Origin, site.Turns);
+        for (int i = 0; i < spaces.Count; i++)
+        {
+            var piece = site.Blueprint.Pieces[i];
+            if (!piece.IsPieceEntry && _catalog.Piece(piece.Piece)?.Block is { } block && _blocks.Contains(block))
+                SetBlock(spaces[i], _blocks.Id(block));
+        }
+    }
+
+    /// <summary>The site goes, and what was put into it comes back to its owner.</summary>
+    private void Dismantle(Player player, Site site)
+    {
+        _sites.Remove(site.Id);
+        Broadcast((SiteMessage(site) with { Removed = true }).Write);
+        foreach (var (item, stack) in site.Put.Entries)
+            player.Inventory.Add(item, stack.MassKg, stack.MineralKg);
+        SendInventory(player);
+    }
+
+    private static BuildSiteMessage SiteMessage(Site site) =>
+        new(site.Id, site.Blueprint.Key, site.Origin, site.Turns, site.Owner,
+            site.Filled.Select(f => (IReadOnlyList<float>)f).ToList());
+}
