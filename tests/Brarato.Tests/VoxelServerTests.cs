@@ -92,7 +92,7 @@ public sealed class VoxelServerTests : IDisposable
     }
 
     [Fact]
-    public void AWrongProtocolVersionAndANameTakenFromAnotherPcAreRefused()
+    public void ANameTakenFromAnotherPcIsRefusedAndAPasswordOpensItAnywhere()
     {
         var ann = Ready(Connect("Ann", "pc-a"));
         ann.Disconnect();
@@ -149,7 +149,7 @@ public sealed class VoxelServerTests : IDisposable
         Until(client, () => client.EstimatedServerTick > 0 && client.PredictedTick <= client.EstimatedServerTick + 1, 5);
         client.Poll();
 
-        Assert.True(Vector3.Distance(start, client.LocalBody.Position) > 0.5f, $"{start} {client.LocalBody.Position} {client.CorrectionOffset}");
+        Assert.True(Vector3.Distance(start, client.LocalBody.Position) > 0.5f);
         Assert.True(client.CorrectionOffset.Length() < 0.1f);
     }
 
