@@ -15,8 +15,8 @@ namespace Brarato.VoxelServer;
 
 public sealed partial class Server : IDisposable
 {
-    /// <summary>Chunk making stops for the tick once this much of it is spent, so motion keeps its pace.</summary>
-    private static readonly TimeSpan ChunkBudget = TimeSpan.FromMilliseconds(8);
+    /// <summary>Chunks are made off the tick, this many at once, so motion keeps its pace.</summary>
+    private static readonly int MakingAtOnce = Math.Max(2, Environment.ProcessorCount);
 
     private sealed class Player(NetPeer peer, int id, string name)
     {
@@ -49,6 +49,8 @@ public sealed partial class Server : IDisposable
     private readonly Dictionary<BlockPos, float> _damage = new();
     private readonly Dictionary<BlockPos, double> _filled = new();
     private readonly Dictionary<int, (Vector3 Position, string Owner, bool Dropped, List<(string Item, float Kg)> Contents)> _remains = new();
+    private readonly Dictionary<ChunkPos, Task<Chunk>> _making = new();
+    private readonly HashSet<ChunkPos> _made = new();
     private readonly Stopwatch _clock = new();
     private int _nextPlayer = 1, _nextRemains = 1;
     private uint _tick;
@@ -103,6 +105,12 @@ public sealed partial class Server : IDisposable
     {
         _tick++;
         _net.PollEvents();
+
+        foreach (var done in _making.Where(m => m.Value.IsCompleted).Select(m => m.Key).ToList())
+        {
+            _making.Remove(done);
+            _made.Add(done);
+        }
 
         foreach (var player in _players.Values.ToList())
         {
@@ -257,14 +265,38 @@ public sealed partial class Server : IDisposable
             }
         }
 
-        var spent = Stopwatch.StartNew();
-        while (spent.Elapsed < ChunkBudget && player.Wanted.Count > 0)
+        for (int i = 0; i < player.Wanted.Count;)
         {
-            var position = player.Wanted[0];
-            player.Wanted.RemoveAt(0);
-            if (!player.Sent.Add(position))
+            var position = player.Wanted[i];
+            if (player.Sent.Contains(position))
+            {
+                player.Wanted.RemoveAt(i);
                 continue;
+            }
 
+            if (!_made.Contains(position))
+            {
+                if (!_making.TryGetValue(position, out var making))
+                {
+                    if (_making.Count >= MakingAtOnce)
+                        break;
+                    _making[position] = Task.Run(() => _world.GetChunk(position));
+                    i++;
+                    continue;
+                }
+
+                if (!making.IsCompleted)
+                {
+                    i++;
+                    continue;
+                }
+
+                _making.Remove(position);
+                _made.Add(position);
+            }
+
+            player.Wanted.RemoveAt(i);
+            player.Sent.Add(position);
             var chunk = _world.GetChunk(position);
             Send(player, new ChunkDataMessage(position, ChunkSerializer.Serialize(chunk), Touched(chunk)).Write, Protocol.ChunkChannel);
         }

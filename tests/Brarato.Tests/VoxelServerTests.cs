@@ -45,7 +45,7 @@ public sealed class VoxelServerTests : IDisposable
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!done())
         {
-            Assert.True(DateTime.UtcNow < end, "timed out");
+            Assert.True(DateTime.UtcNow < end, $"timed out ({client.DisconnectReason})");
             client.Poll();
             Thread.Sleep(2);
         }
