@@ -129,6 +129,15 @@ public static partial class HullSkin
 			// This leaves only the size loop, so each side gets at most one tail fin.
 			break;
 		}
+
+		// Stations sit every half cell from the front of layer zc0; the odd ones at the cell
+		// centres with a main section are the key stations.
+		bool ShellKeyStation(int k) => k % 2 == 1 && !float.IsNaN(main.top[k]) && !float.IsNaN(main.bot[k]);
+
+		// Half the main section's width at the station.
+		float Width(int k) => (main.bot[k] - main.top[k]) * 0.5f;
+
+		float Z(int k) => zc0 * C + k * h;
 	}
 
 	// An upward face sitting just above a grille cell (or the one below it).
@@ -343,6 +352,14 @@ public static partial class HullSkin
 				r.Pieces[o] = p with { Xform = new Transform3D(u * Basis.FromScale(Vector3.One * scale), p.Xform.Origin) };
 		}
 		r.ChamferScale = scale;
+
+		// The window's face, as a box one cell deep straddling the face plane.
+		(Aabb Box, Int3 N) WindowBox((Int3 C, Int3 F) w) =>
+			(new Aabb((V(w.C) + V(w.F) * 0.5f) * c, Vector3.One * c).Grow(0.1f * c), w.F);
+
+		// A piece whose chamfer axis is the normal of a window face it touches.
+		bool NearWindow(Vector3 at, Vector3 axis) =>
+			wins.Any(w => w.N == I(axis.Normalized()) && w.Box.HasPoint(at));
 	}
 
 	public static bool IsShapeModule(ModuleDefinition d) =>

@@ -424,5 +424,33 @@ public static partial class HullSkin
         // Includes the envelope time.
         r.Milliseconds = Stopwatch.GetElapsedTime(t0).TotalMilliseconds;
         return r;
+
+        // A kit piece at the given frame; a name the kit lacks is counted missing and left pending.
+        void Place(string name, Transform3D xform, (Int3, Int3)[] covers, Int3[] occupies, Int3[] deps)
+        {
+            if (!kit.ByName.TryGetValue(name, out HullPieceDef def))
+            {
+                r.Missing++;
+                r.Pending.Add(name);
+                return;
+            }
+            r.Pieces.Add(new HullPiece(name, def.Kind, xform, covers ?? Array.Empty<(Int3, Int3)>(),
+                occupies ?? Array.Empty<Int3>(), deps ?? Array.Empty<Int3>()));
+        }
+
+        bool IsHull(Int3 c) => occ.TryGetValue(c, out Mod m) && m.Rule.Skin == "full";
+
+        bool IsWalkableModule(Mod m) => m.Info.Definition.Walkable;
+
+        // A face with no opening closes the room's walls.
+        bool Circuit(Mod m, Int3 d) => !OpensToward(m, d);
+
+        // A face under a shape module (armour slope or corner) still shows as hull surface.
+        bool MilitarySurface(Int3 c, Int3 d) => occ.TryGetValue(c + d, out Mod o) && IsShape(o);
+
+        bool DockingAccess(Mod m, Int3 d) =>
+            m.Rule.OpenFaces.Any(f => f.Value is "airlock" or "port" or "dock" && FaceDir(m, f.Key) == d);
+
+        Int3 LocalAxis(Mod m, Direction f) => FaceDir(m, f);
     }
 }

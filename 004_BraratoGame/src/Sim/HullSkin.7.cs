@@ -601,5 +601,34 @@ public static partial class HullSkin
 				k += len;
 			}
 		}
+
+		// A cell no module, keep-out, opening or earlier shaping piece holds.
+		bool Free(Int3 c) => !occ.ContainsKey(c) && !taken.Contains(c) && !r.KeepOut.Contains(c)
+			&& !r.ShapeOpen.Contains(c) && !r.OpenFaces.Any(o => o.Item1 + o.Item2 == c);
+
+		Vector3 Centre(Int3 c) => (V(c) + Vector3.One * 0.5f) * C;
+
+		bool TopExposed(Int3 c) => exposed.ContainsKey((c, new Int3(0, 1, 0)));
+
+		// A gap with hull under it is a trough the top plates already close.
+		bool GapFilled(Int3 q) => hull(new Int3(q.X, q.Y - 1, q.Z));
+
+		bool SideGapFilled(Int3 q) => occ.ContainsKey(new Int3(q.X, q.Y - 1, q.Z));
+
+		// A bridge lies on the gap's top, so a module over the gap blocks it.
+		bool Blocked(Int3 q) => occ.ContainsKey(new Int3(q.X, q.Y + 1, q.Z));
+
+		// Columns at least half as long as the longest carry the prow.
+		bool Finnable(KeyValuePair<int, int> col) => col.Value * 2 >= maxLen;
+
+		bool SpineRun(List<int> rn) => rn.Count >= 2 || rn[0] == xMid;
+
+		// A row with a module over the cells ahead of it is covered.
+		bool Covered((int y, int z, List<int> xs) row) =>
+			row.xs.Any(x => occ.ContainsKey(new Int3(x, row.y + 1, row.z - 1)));
+
+		bool IsEngine(Int3 c) => engCells.Contains(c);
+
+		bool BeltFace((Int3, Int3) face) => face.Item2.Y == 0 && face.Item2.X != 0 && hull(face.Item1);
 	}
 }
