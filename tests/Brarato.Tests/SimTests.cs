@@ -82,6 +82,34 @@ public class SimTests
     }
 
     [Fact]
+    public void HullSkinOfTheStarterSkiffWrapsItsModules()
+    {
+        var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;
+        var kit = HullKit.Parse(File.ReadAllText(Path.Combine(game, HullKit.DefaultPath["res://".Length..])));
+        var bp = GameData.Content.Blueprints["starter_skiff"].Blueprint;
+        var grid = new ShipGrid(bp, GameData.Modules);
+        var r = HullSkin.Build(bp, GameData.Modules, null!, kit);
+        var cells = grid.Modules.Values.SelectMany(m => m.Cells).ToList();
+        Assert.True(cells.All(r.Occupied.Contains));
+        var shell = r.Pieces.Where(p => p.Kind == "shell").ToList();
+        Assert.NotEmpty(shell);
+        var pts = shell.SelectMany(p => HullSkin.ProcMeshes[p.Name].V.Select(v => v + p.Xform.Origin)).ToList();
+        var lo = pts.Aggregate((a, b) => new Vector3(MathF.Min(a.X, b.X), MathF.Min(a.Y, b.Y), MathF.Min(a.Z, b.Z)));
+        var hi = pts.Aggregate((a, b) => new Vector3(MathF.Max(a.X, b.X), MathF.Max(a.Y, b.Y), MathF.Max(a.Z, b.Z)));
+        // Every skinned module cell lies wholly inside the shell's bounds.
+        foreach (var c in grid.Modules.Values.Where(m => kit.Rule(m.Definition.Id).Skin != "none").SelectMany(m => m.Cells))
+        {
+            Assert.True(c.X * kit.Cell >= lo.X && c.Y * kit.Cell >= lo.Y && c.Z * kit.Cell >= lo.Z, $"{c} below the shell");
+            Assert.True((c.X + 1) * kit.Cell <= hi.X && (c.Y + 1) * kit.Cell <= hi.Y && (c.Z + 1) * kit.Cell <= hi.Z, $"{c} beyond the shell");
+        }
+        // A dead module leaves the skin, and the same ship always builds the same skin.
+        var alive = grid.Modules.Values.Select(m => m.Slot).Where(s => s != 4).ToList();
+        Assert.Equal(cells.Count - grid.Modules.Values.Single(m => m.Slot == 4).Cells.Count,
+            HullSkin.Build(bp, GameData.Modules, alive, kit).Occupied.Count);
+        Assert.Equal(r.Hash(), HullSkin.Build(bp, GameData.Modules, null!, kit).Hash());
+    }
+
+    [Fact]
     public void HullKitFileParsesWithItsRulesAndFacePool()
     {
         var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;
