@@ -175,7 +175,7 @@ public partial class BuilderTab
 			Step("place_one_undo", placed == 2 && skipped == 0
 				&& _bp.Modules.Count == before + 2 && _undo.Count == undo0n + 1
 				&& CountAt(new Int3(1, 0, 3), id) == 1, "");
-			Step("label", HistoryRows().Labels[^1].StartsWith("Place assembly", StringComparison.Ordinal), HistoryRows().Labels[^1]);
+			Step("label", HistoryRows().labels[^1].StartsWith("Place assembly", StringComparison.Ordinal), HistoryRows().labels[^1]);
 			// The stamp spans X at first (it places at (1,0,3)). A 90° yaw should turn its size
 			// from 2 along X into 2 along Z.
 			StampRotate(new Int3(0, 1, 0)); // yaw 90
@@ -226,7 +226,7 @@ public partial class BuilderTab
 		Step2("one_undo", arrPlaced == 5 && arrSkipped == 1
 			&& _bp.Modules.Count == n0 + 5 && _undo.Count == u0 + 1
 			&& !ArrayOpen, $"{arrPlaced}/{arrSkipped}");
-		Step2("label", HistoryRows().Labels[^1].StartsWith("Array ×3", StringComparison.Ordinal), HistoryRows().Labels[^1]);
+		Step2("label", HistoryRows().labels[^1].StartsWith("Array ×3", StringComparison.Ordinal), HistoryRows().labels[^1]);
 		// Undo the first array so the mirrored run starts from the same ship.
 		Undo();
 		_mirror = true; _mirrorTwoC = -1;
@@ -278,7 +278,7 @@ public partial class BuilderTab
 		JumpHistory(1);
 		Step3("jump_back", _bp.Modules.Count(m => m.Position.X == 5) == 4 && _bp.HullPaint == null
 			&& _undo.Count == 1 && _redo.Count == 3, "");
-		Step3("jump_rows", HistoryRows().Item2 == 1 && HistoryRows().Labels.Count == 5, "");
+		Step3("jump_rows", HistoryRows().Item2 == 1 && HistoryRows().labels.Count == 5, "");
 		// The row click is driven through the real signal to cover the left-button path.
 		_histList?.EmitSignal(ItemList.SignalName.ItemClicked, 4, Vector2.Zero, (long)MouseButton.Left);
 		Step3("jump_forward", BlueprintSerializer.Serialize(_bp) == now && _redo.Count == 0 && _undo.Count == 4, "");
@@ -286,7 +286,7 @@ public partial class BuilderTab
 		Undo();
 		Redo();
 		Step3("undo_redo_after_jump", BlueprintSerializer.Serialize(_bp) == now
-			&& HistoryRows().Labels[^1] == "Hull brush", "");
+			&& HistoryRows().labels[^1] == "Hull brush", "");
 		ShowHistory(histOpen0);
 		allOk &= ok3;
 		ReportTest("ui.builder_history", ok3, string.Join(' ', log3));

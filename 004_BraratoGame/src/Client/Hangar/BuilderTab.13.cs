@@ -219,7 +219,7 @@ public partial class BuilderTab : HangarTab
         // HashSet.Add is false for a cell already touched this stroke, so dragging back over a
         // cell, or a twin that equals a painted cell, never repaints it. A cell counts as touched
         // even if the reshape or module filter below drops it.
-        targets.RemoveAll(t => !st.Touched.Add(t.cell)); // one touch per brush gesture
+        targets.RemoveAll(t => !st.Cells.Add(t.cell)); // one touch per brush gesture
         if (targets.Count == 0) return;
         var occ = CellsOccupied();
         // A reshape only changes fill cells that are already there.

@@ -207,10 +207,10 @@ public partial class BuilderTab : HangarTab
             if (MirrorTwin(hc, _brushShape, _brushRot) is { } twin)
             {
                 _brushRoot.AddChild(OutlineBox(Vector3.One * (C + .12f), new Transform3D(
-                    Basis.Identity, (ShipGeometry.V(twin.c) + Vector3.One * .5f)
+                    Basis.Identity, (ShipGeometry.V(twin.cell) + Vector3.One * .5f)
                     * C), col with { A = 0.45f }));
                 if (plane)
-                    _brushRoot.AddChild(StampMesh(twin.c, _brushShape, twin.r,
+                    _brushRoot.AddChild(StampMesh(twin.cell, _brushShape, twin.rot,
                         UiTheme.Cyan with { A = 0.28f }, 1f, ghost: true));
             }
         }
@@ -287,7 +287,7 @@ public partial class BuilderTab : HangarTab
         var t = With(Tuning, key, Mathf.Snapped(v, .05f)).Clamped();
         _bp.HullTuning = t.IsDefault ? null : t;
         // The label shows the clamped value, which can differ from where the slider sits.
-        _sliders[key].val.Text = $"×{Get(t, key):0.00}";
+        _sliders[key].Val.Text = $"×{Get(t, key):0.00}";
         RequestShell();
         if (!_sliderDrag) { TagStep("Shape: " + key); ToolsChanged(); }
     }

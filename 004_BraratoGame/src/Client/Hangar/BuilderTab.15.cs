@@ -111,10 +111,10 @@ public partial class BuilderTab : HangarTab
         // The twin must be the second plan, mirrored across X: at X -1, up turned to -X, forward
         // unchanged.
         bool twinOk = twin.Count == 2 && twin.All(p => p.ok)
-            && GridRotation.Rotate(twin[1].p.Rotation, Direction.PosY) == Direction.NegX
-            && GridRotation.Rotate(twin[1].p.Rotation, Direction.NegZ) == Direction.NegZ
-            && twin[1].p.Position.X == -1;
-        ok &= Check("mirror_twin_up_-x", twinOk, string.Join(" | ", twin.Select(p => $"{p.p.Position} r{p.p.Rotation} {p.ok}")));
+            && GridRotation.Rotate(twin[1].m.Rotation, Direction.PosY) == Direction.NegX
+            && GridRotation.Rotate(twin[1].m.Rotation, Direction.NegZ) == Direction.NegZ
+            && twin[1].m.Position.X == -1;
+        ok &= Check("mirror_twin_up_-x", twinOk, string.Join(" | ", twin.Select(p => $"{p.m.Position} r{p.m.Rotation} {p.ok}")));
         _mirror = false;
 
         SetBuilderMode(false, false);

@@ -57,7 +57,7 @@ public partial class BuilderTab : HangarTab
                         ? " · " + spec.Brightness.ToString().ToUpperInvariant() : "";
                     // An unknown preset falls back to the raw colour string.
                     var lbl = light is { } sp3
-                        ? (RoomDecor.LightPresets.FirstOrDefault(p => p.Color.Equals(sp3.Color,
+                        ? (RoomDecor.LightPresets.FirstOrDefault(p => p.Hex.Equals(sp3.Color,
                             System.StringComparison.OrdinalIgnoreCase)).Name ?? sp3.Color)
                         : "DEFAULT LIGHT";
                     _roomsRoot.AddChild(Tag3D(RoomName(room) + " · " + lbl.ToUpperInvariant() + extra, col,
@@ -461,7 +461,7 @@ public partial class BuilderTab : HangarTab
                 var twin = RoomDecor.MirrorX(p, _mirrorTwoC);
                 // No twin when it would sit within 0.3 of the source's X, which means the piece is
                 // on the mirror line and the twin would overlap it.
-                if (Mathf.Abs(twin.Position(2.5f).X - p.Position(2.5f).X) > 0.3f)
+                if (Mathf.Abs(twin.Position(2.5f).x - p.Position(2.5f).x) > 0.3f)
                 {
                     // The source is already appended, so the twin is checked against it as well;
                     // replace -1 excludes nothing.

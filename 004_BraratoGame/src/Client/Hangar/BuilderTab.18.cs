@@ -27,7 +27,7 @@ public partial class BuilderTab : HangarTab
 			// The mirrored copy is found by the same Id and Y, and a position within 0.1 on X and
 			// Z of where the mirror would put it. Only the first match is removed.
 			int j = pr.FindIndex(q => q.Id == p.Id && q.Y == p.Y
-				&& Mathf.Abs(q.Position().X - m.Position().X) < 0.1f && Mathf.Abs(q.Position().Z - m.Position().Z) < 0.1f);
+				&& Mathf.Abs(q.Position().x - m.Position().x) < 0.1f && Mathf.Abs(q.Position().z - m.Position().z) < 0.1f);
 			if (j >= 0) pr.RemoveAt(j);
 		}
 		// An empty list is stored as null, and the self-test's undo_all check relies on that.
@@ -47,7 +47,7 @@ public partial class BuilderTab : HangarTab
 		if (_mirror) { var m = RoomDecor.MirrorX(new WindowOverride(cell.X, cell.Y, cell.Z, face, true), _mirrorTwoC);
 			// The twin is skipped when the face mirrors onto the same cell, and when the mirrored
 			// face is not an exterior face of the grid.
-			if (m.Cell != cell && _rmGrid != null && RoomDecor.ExteriorFaces(_rmGrid).Any(f => f.Cell == m.Cell && f.Dir == m.Face)) Set(m.Cell, m.Face); }
+			if (m.Cell != cell && _rmGrid != null && RoomDecor.ExteriorFaces(_rmGrid).Any(f => f.Cell == m.Cell && f.Face == m.Face)) Set(m.Cell, m.Face); }
 		GameAssets.Play2D(this, "ui_click"); Changed();
 		void Set(Int3 c, Direction d)
 		{
@@ -151,7 +151,7 @@ public partial class BuilderTab : HangarTab
 			UpdatePropCandidate();
 			if (_ghostWhy != null || _ghostProp is not {} gp || wall
 				&& !RoomDecor.Snap(_rmCtx.Rooms, PropCatalog.All.First(d => d.Id == gp.Id), _layer, Mathf.Snapped(_rmFloor.Value.Item1, 0.05f),
-					Mathf.Snapped(_rmFloor.Value.Item2, 0.05f), _propYaw, 0.9f).Flush) continue;
+					Mathf.Snapped(_rmFloor.Value.Item2, 0.05f), _propYaw, 0.9f).Snapped) continue;
 			// skip counts accepted spots, so callers can ask for different free spots in the same
 			// cell.
 			if (skip-- > 0) continue;

@@ -206,7 +206,7 @@ public partial class BuilderTab : HangarTab
         // return false so other handlers can take them.
         int i = (int)k - (int)Key.F1;
         if (i < 0 || i >= Overlays.Length) return false;
-        SetOverlay(_overlay == Overlays[i].Id ? BuildOverlay.None : Overlays[i].Id);
+        SetOverlay(_overlay == Overlays[i].Overlay ? BuildOverlay.None : Overlays[i].Overlay);
         return true;
     }
 

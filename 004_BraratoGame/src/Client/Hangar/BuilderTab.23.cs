@@ -236,7 +236,7 @@ public partial class BuilderTab : HangarTab
         var blocked = mods.FirstOrDefault(m =>
         {
             var d = GameData.Modules.Get(m.ModuleId);
-            return !d.IsRotationAllowed(Mirror(d, m.Position, m.Rotation, axis).Rot);
+            return !d.IsRotationAllowed(Mirror(d, m.Position, m.Rotation, axis).Item2);
         });
         if (blocked != null)
         {

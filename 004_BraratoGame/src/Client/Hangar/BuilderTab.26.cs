@@ -53,7 +53,7 @@ public partial class BuilderTab : HangarTab
 
 	readonly List<StandardMaterial3D> _flash = [];
 	readonly List<Godot.StandardMaterial3D> _ghostMats = [];      // blueprint-ghost materials
-	readonly List<(Node3D Root, Node3D Leaf, Godot.Vector3 Axis)> _doors = []; // open articulated doors
+	readonly List<(Node3D Left, Node3D Right, Godot.Vector3 Anchor)> _doors = []; // open articulated doors
 	readonly List<Godot.Light3D> _walkHidden = [];                // light-rig lights hidden while walk-testing a room
 	readonly List<string> WalkUnreachable = [];                   // rooms the walk test could not reach
 	readonly List<Godot.Vector3> _doorNormals = [];               // open-door leaf normals

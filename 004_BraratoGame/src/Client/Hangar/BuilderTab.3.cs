@@ -297,7 +297,7 @@ public partial class BuilderTab : HangarTab
         var r = CommitPlan(PlanStampAt(anchor), "Place assembly " + _stampName);
         // A toast appears only for a partial placement; a full or an empty placement shows none
         // here.
-        if (r.placed > 0 && r.skipped > 0) UiToast.Show($"{_stampName}: placed {r.placed}, skipped {r.skipped} (blocked cells).", UiTheme.Amber, 3f);
+        if (r.Placed > 0 && r.Blocked > 0) UiToast.Show($"{_stampName}: placed {r.Placed}, skipped {r.Blocked} (blocked cells).", UiTheme.Amber, 3f);
         return r;
     }
     private bool StampGhost() {   // hovering the grid: green fits / red blocked

@@ -338,7 +338,7 @@ public partial class BuilderTab : HangarTab
 
     public bool Cutaway => _cutaway;
     public double CutawayLastMs { get; private set; }
-    public (int Overlay, int Skin, int Labels) CutawayMarks { get; private set; }
+    public (int doors, int links, int walls) CutawayMarks { get; private set; }
 
     private Control CutawayButton()
     {

@@ -214,7 +214,7 @@ public partial class BuilderTab
 	// The kind the palette is spawning/painting now: the selected detail's own when one is
 	// selected, else the brush.
 	HullDetailColor DetailColorNow
-		=> _detailColor ?? DetailInfo.First(i => i.kind == _detailKind).color;
+		=> _detailColor ?? DetailInfo.First(i => i.Kind == _detailKind).LightSlot;
 
 	// --- The Details tool -------------------------------------------------
 	// Adding/editing these is ADVANCED: painting the finished hull.
@@ -259,12 +259,12 @@ public partial class BuilderTab
 		{
 			// Copy the slot for the lambda; capturing the loop counter i would give every chip its
 			// final value.
-			HullDetailColor slot = DetailSlots[i].color;
+			HullDetailColor slot = DetailSlots[i].Slot;
 			var chip = new Button
 			{
 				CustomMinimumSize = new Vector2(16, 16),
 				FocusMode = Control.FocusModeEnum.None,
-				TooltipText = "Detail colour: " + DetailSlots[i].name + " (N cycles)",
+				TooltipText = "Detail colour: " + DetailSlots[i].Label + " (N cycles)",
 			};
 			chip.Name = $"DetailColor{slot}";
 			chip.Pressed += () => SetDetailColor(slot);
@@ -293,8 +293,8 @@ public partial class BuilderTab
 		{
 			// Each chip wears its slot's colour from the hull paint; the current one gets the
 			// amber border.
-			Color fill = HullDetailsView.SlotColor(DetailSlots[i].color, paint);
-			bool c = DetailSlots[i].color == cur;
+			Color fill = HullDetailsView.SlotColor(DetailSlots[i].Slot, paint);
+			bool c = DetailSlots[i].Slot == cur;
 			_detailChips[i].AddThemeStyleboxOverride("normal",
 				UiTheme.Box(fill, c ? UiTheme.Amber : UiTheme.Border, c ? 2 : 1, 2));
 			_detailChips[i].AddThemeStyleboxOverride("hover", UiTheme.Box(fill.Lightened(0.15f), UiTheme.Cyan, 1, 2));
@@ -421,8 +421,8 @@ public partial class BuilderTab
 				HullDetailColor cur = sel is int si ? _bp.HullDetails![si].Color : DetailColorNow;
 				// If the current colour is in no slot, FindIndex gives -1 and (-1 + 1) % Length
 				// picks slot 0.
-				int next = (Array.FindIndex(DetailSlots, x => x.color == cur) + 1) % DetailSlots.Length;
-				SetDetailColor(DetailSlots[next].color);
+				int next = (Array.FindIndex(DetailSlots, x => x.Slot == cur) + 1) % DetailSlots.Length;
+				SetDetailColor(DetailSlots[next].Slot);
 				return true;
 			}
 			case Key.Delete:
@@ -590,7 +590,7 @@ public partial class BuilderTab
 			_bp.HullDetails.Add(mirrored);   // the mirrored twin
 		}
 
-		TagStep("Details: place " + DetailInfo.First(i => i.kind == _detailKind).Item2.ToLowerInvariant());
+		TagStep("Details: place " + DetailInfo.First(i => i.Kind == _detailKind).Item2.ToLowerInvariant());
 		DetailsChanged();
 	}
 

@@ -257,10 +257,10 @@ namespace Brarato.Game.Client.Hangar
             var grid = new ShipGrid(_bp, GameData.Modules);
             var interior = new InteriorGrid(grid);
             var occ = grid.Modules.Values.SelectMany(m => m.Cells).ToHashSet();
-            var bad = grid.Modules.Values.Where(m => !m.Definition.IsWalkable)
+            var bad = grid.Modules.Values.Where(m => !m.Definition.Walkable)
                 .SelectMany(m => m.Cells).Where(interior.IsWalkable).ToHashSet();
             // columns where a ladder may go: next to a walkable floor or a cut-off cell
-            var walkableCols = interior.Walkable.Where(grid.IsFree).ToHashSet();
+            var walkableCols = interior.Walkable.Where(c => !grid.IsOccupied(c)).ToHashSet();
             var faces4 = new Int3[] { new(1, 0, 0), new(-1, 0, 0), new(0, 0, 1), new(0, 0, -1) };
             var cols = new HashSet<(int x, int z)>();
             foreach (var c in walkableCols.Concat(bad))
@@ -284,6 +284,8 @@ namespace Brarato.Game.Client.Hangar
             // nearest to the walkable floor's center first
             return spots.Distinct()
                 .OrderBy(c => Math.Abs(c.bottom.X - cx) + Math.Abs(c.bottom.Z - cz)).Take(12).ToList();
+
+            bool Boundary(Int3 c, HashSet<Int3> s) => s.Contains(c) || faces4.Any(f => s.Contains(c + f));
         }
 
         /// <summary>Paints the (<see cref="LadderSpots"/>) candidate columns as green boxes and
