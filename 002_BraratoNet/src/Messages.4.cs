@@ -82,7 +82,7 @@ public enum MessageType : byte
 
 public enum AnalyseTarget : byte { Block = 1, Carried = 2 }
 
-public enum TryTarget : byte { Block = 1, Carried = 2 }
+public enum TryTarget : byte { Block = 1, Carried = 2, Loose = 3, Item = Carried, Itself = Carried, ToolUse = Carried }
 
 [Flags]
 public enum CreatureFlags : byte
@@ -99,12 +99,16 @@ public enum EconomyCommand : byte
     /// Later members count up from 1, so new ones go at the end; inserting one renumbers every
     /// later command.
     /// </summary>
-    Open = 1, Close, Deposit, Pay, GoodsIn, GoodsOut, Bid, Ask, Cancel
+    Open = 1, Close, Deposit, Pay, GoodsIn, GoodsOut, Bid, Ask, Cancel,
+    Withdraw,
+    BoxDeposit = Deposit, StallDeposit = GoodsIn, StallWithdraw = GoodsOut, Stock = GoodsIn,
 }
 
 public enum HaulerCommand : byte
 {
-    Grab = 1, Release, StartTip, StopTip, SetCollect, PutIn, TakeOut, PickUp
+    Grab = 1, Release, StartTip, StopTip, SetCollect, PutIn, TakeOut, PickUp,
+    Summon,
+    Put = PutIn, Take = TakeOut,
 }
 
 public enum InteractTarget : byte
@@ -135,6 +139,20 @@ public enum StationCommand : byte
     CancelJob,
     Cast, MakeWhole, SaveBlueprint, ForgetBlueprint, RenameBlueprint,
     Order, Auto,
+    MoveHeat, Heap, CancelQueue,
+    // The names the bench areas send, each the same code as the command it names.
+    Put = PutIn, Add = PutIn, Deposit = PutIn, Take = TakeOut, TakeAll = TakeOutDone,
+    Set = SetAir, Air = SetAir, Move = MoveVessel, Work = Pump, ChooseWork = SetWork,
+    LightFire = Light, StillLight = Light, StillTarget = SetTarget, CancelRun = Cancel,
+    TesterHang = Hang, TesterDress = Dress, TesterUndress = Undress, TesterWeigh = Weigh,
+    TesterStrike = Strike, TesterHit = HitDummy, TesterDent = Dent, TesterClamp = Clamp,
+    TesterRelease = Release, TesterUnload = Unload,
+    SecureHarness = Lash, MakeBlueprint = SaveBlueprint, TakeBack = TakeOut, Drain = Empty,
+    MakeElectricalPart = Make, ElectricalPut = PutIn, ElectricalTake = TakeOut, Blow = Pump, CastInto = PourMould,
+    RenameWork = RenamePattern, ForgetWork = ForgetPattern, OrderUnfinished = Order, RunSaved = RunProcedure,
+    CancelQueuedJob = CancelJob, ShapeDelete = ForgetPattern, ShapeMake = SavePattern, ShapeRename = RenamePattern,
+    TakeFromFire = ToAnvil, PutAway = PutIn, TakeAllHome = TakeOutDone, InsertItem = PutIn, CastMould = Cast,
+    WasherIn = PutIn, WasherTake = TakeOut, WasherGrind = Grind, WasherCollect = TakeOutDone, WasherWork = Rock,
 }
 
 public enum NotebookCommand : byte
@@ -143,14 +161,15 @@ public enum NotebookCommand : byte
     WriteNote, DeleteNote,
     SaveProcedure, RenameProcedure, ForgetProcedure,
     CopyPage, CopyPattern, ReadPage, TakePattern, KeepPage,
+    NewNote = WriteNote, NoteSubstance = SubstanceNotes, RenameColumn = NameColumn, RenameElement = NameElement,
 }
 
-public enum PanCommand : byte { Fill = 1, Swirl, Empty }
+public enum PanCommand : byte { Fill = 1, Swirl, Empty, Tip = Empty }
 
 /// <summary>
 /// Show is 0, unlike the other command sets, so a zero byte is a real command here.
 /// </summary>
-public enum LockCommand : byte { Show, Name, Unname }
+public enum LockCommand : byte { Show, Name, Unname, Add = Name, Remove = Unname }
 
 public enum ReadingStage : byte { Started = 1, Done = 2, Failed = 3 }
 

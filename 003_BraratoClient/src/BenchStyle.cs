@@ -45,7 +45,7 @@ public static class BenchStyle
     public static Font Mono => Look.Figures;
 
     public static Label Label(string text = "", int size = 13, Color? colour = null, bool mono = false,
-        bool wrap = false)
+        bool wrap = false, bool bold = false, bool italic = false, bool fill = false)
     {
         // Labels ignore the mouse, so clicks and drags pass through to whatever is under them.
         var l = new Label { Text = text, MouseFilter = Godot.Control.MouseFilterEnum.Ignore };
@@ -59,6 +59,13 @@ public static class BenchStyle
             // A wrapping label reports no useful minimum width of its own. Forty pixels keeps it
             // from collapsing in a container.
             l.CustomMinimumSize = new Vector2(40, 0);
+        }
+        if (bold) l.AddThemeFontOverride("font", Look.Bold);
+        else if (italic) l.AddThemeFontOverride("font", Look.Italic);
+        if (fill)
+        {
+            l.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+            l.SizeFlagsHorizontal = Godot.Control.SizeFlags.ExpandFill;
         }
         return l;
     }

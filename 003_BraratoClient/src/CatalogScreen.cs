@@ -242,7 +242,7 @@ public partial class CatalogScreen : PanelContainer
         var buttons = new HFlowContainer();
         buttons.AddThemeConstantOverride("h_separation", 10);
         buttons.AddThemeConstantOverride("v_separation", 6);
-        _build = BenchStyle.Button("Build", Build, gold: true, size: 15);
+        _build = BenchStyle.Button("Build", Build, primary: true, size: 15);
         _build.CustomMinimumSize = new Vector2(110, 0);
         _build.TooltipText = "Its ghost follows where you point: left-click marks it out, R turns it.";
         _saveAs = BenchStyle.Button("Save as my design", SaveAsDesign, size: 14);
@@ -352,7 +352,7 @@ public partial class CatalogScreen : PanelContainer
     // ---------------------------------------------------------------- what it shows
 
     private IEnumerable<string> Lists() => _client == null
-        ? CatalogData.LoadDefault().Categories.Concat(new[] { Favourites, Recent, Mine, Bought })
+        ? BlueprintCatalog.LoadDefault().Families.Categories.Concat(new[] { Favourites, Recent, Mine, Bought })
         : _client.Catalog.Families.Categories.Concat(new[] { Favourites, Recent, Mine, Bought });
 
     private void RefreshLists()
@@ -364,12 +364,12 @@ public partial class CatalogScreen : PanelContainer
         // rebuilt only when this differs from _listed, so setting _listed to "" anywhere forces a
         // rebuild on the next frame. Count changes smaller than 0.001 are not noticed.
         var state = Invariant($"{_list}#{words}#{_canBuildOnly.ButtonPressed}#{_kept.Version}#") +
-                    string.Join("|", inventory.Select(e => Invariant($"{e.Key}:{e.Count:0.000}")));
+                    string.Join("|", inventory.Select(e => Invariant($"{e.Item}:{e.Kg:0.000}")));
         if (state == _listed) return;
         _listed = state;
 
-        var owned = inventory.Where(e => BlueprintCatalog.IsDesignKey(e.Key))
-            .Select(e => _client.FindBlueprint(e.Key)).OfType<Blueprint>();
+        var owned = inventory.Where(e => BlueprintCatalog.IsDesignKey(e.Item))
+            .Select(e => _client.FindBlueprint(e.Item)).OfType<Blueprint>();
         _entries = CatalogSearch.Entries(_client.Catalog, owned, _client.Name);
         // Buildability depends on what is carried, and the inventory is part of the state, so the
         // cache is dropped on every rebuild. _totals is kept, because it is keyed by blueprint and
@@ -427,8 +427,8 @@ public partial class CatalogScreen : PanelContainer
                 CatalogSearch.EntryOf(_client.Catalog, _entries, k)).OfType<CatalogEntry>(),
             Recent => _kept.Recent(player).Select(k =>
                 CatalogSearch.EntryOf(_client.Catalog, _entries, k)).OfType<CatalogEntry>(),
-            Mine => _entries.Where(e => e.Kind == CatalogEntryKind.Design),
-            Bought => _entries.Where(e => e.Kind == CatalogEntryKind.BoughtDesign),
+            Mine => _entries.Where(e => e.Kind == CatalogEntryKind.Mine),
+            Bought => _entries.Where(e => e.Kind == CatalogEntryKind.Bought),
             null => _entries,
             _ => _entries.Where(e => e.Category == list),
         };
@@ -449,7 +449,7 @@ public partial class CatalogScreen : PanelContainer
         text.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         text.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         // Only bought designs with a known author are shown with their maker's name.
-        var name = BenchStyle.Label(entry.Kind == CatalogEntryKind.BoughtDesign &&
+        var name = BenchStyle.Label(entry.Kind == CatalogEntryKind.Bought &&
             _client.FindBlueprint(entry.Key)?.Author is { } maker
             ? entry.Name + " (by " + maker + ")"
             : entry.Name, 15, BenchStyle.Bright);
@@ -501,7 +501,7 @@ public partial class CatalogScreen : PanelContainer
     private static string KindLine(CatalogEntry entry) => entry.Kind switch
     {
         CatalogEntryKind.Family => "Every setting yours to choose.",
-        CatalogEntryKind.Blueprint => "A blueprint anyone can build.",
+        CatalogEntryKind.Preset => "A blueprint anyone can build.",
         _ => "A design.",
     };
 
@@ -670,7 +670,7 @@ public partial class CatalogScreen : PanelContainer
     }
 
     private List<(string, double)> Carried() =>
-        _client.Inventory.Select(e => (e.Key, (double)e.Count)).ToList();
+        _client.Inventory.Select(e => (e.Item, (double)e.Kg)).ToList();
 
     private static void Clear(Node node)
     {

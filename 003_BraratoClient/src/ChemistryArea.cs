@@ -663,7 +663,7 @@ public sealed class ChemistryArea : BenchArea
         {
             // Any part without a vessel offers each carried vessel to set there.
             foreach (var entry in Client.Inventory.Where(e =>
-                         e.Count > 0 && ChemistryBench.IsVessel(Client.Items, e.Item)))
+                         e.Kg > 0 && ChemistryBench.IsVessel(Client.Items, e.Item)))
             {
                 var item = entry.Item;
                 choices.Add(("Set a " + _drawing.NameOf(item).ToLowerInvariant() + " here",
@@ -724,7 +724,7 @@ public sealed class ChemistryArea : BenchArea
         else
         {
             _looking = part;
-            Screen.AskAmount(item, at, kg => Screen.Act(StationCommand.Put, item, kg, part), any: true);
+            Screen.AskAmount(item, at, kg => Screen.Act(StationCommand.Put, item, kg, part));
         }
     }
 
@@ -858,7 +858,7 @@ public sealed class ChemistryArea : BenchArea
         if (vessel.LiquidKg > Trace)
         {
             var carrier = Client.Inventory.Any(e =>
-                e.Count > 0 && items.Contains(e.Item) && items[e.Item].Vessel != null);
+                e.Kg > 0 && items.Contains(e.Item) && items[e.Item].Vessel != null);
             // A liquid can be taken only if it is a single dissolved thing (CanTakeLiquid) and the
             // player carries a vessel to hold it. The first failing rule gives the reason.
             takes.Add(("Take the liquid", vessel.CanTakeLiquid ? carrier ? null : NoVessel : Mixed,
@@ -957,7 +957,7 @@ public sealed class ChemistryArea : BenchArea
         // 1.5 kg each gives two pots. Clay pots sort first, and at most two vessels are used.
         var vessels = Client.Inventory.Where(e => ChemistryBench.IsVessel(items, e.Item))
             .OrderBy(e => e.Item == "clay_pot" ? 0 : 1).SelectMany(e =>
-                Enumerable.Repeat(e.Item, (int)System.Math.Floor(e.Count / items[e.Item].UnitKg + 1e-6))).Take(2)
+                Enumerable.Repeat(e.Item, (int)System.Math.Floor(e.Kg / items[e.Item].UnitKg + 1e-6))).Take(2)
             .ToList();
         // Zip stops at the shorter list. With one vessel only "a" is filled, and with none,
         // nothing is set down.
@@ -969,7 +969,7 @@ public sealed class ChemistryArea : BenchArea
                      IsFuel(e.Item) && e.Item is "twigs" or "charcoal"))
         {
             // Each fuel puts at most 3 of what is carried on the brazier.
-            Screen.Act(StationCommand.Put, fuel.Item, System.Math.Min(fuel.Count, 3), "heat");
+            Screen.Act(StationCommand.Put, fuel.Item, System.Math.Min(fuel.Kg, 3), "heat");
         }
         Screen.Act(StationCommand.Light);
         Screen.Act(StationCommand.Air, "", 1);
@@ -980,7 +980,7 @@ public sealed class ChemistryArea : BenchArea
         // Leaves room for the carried solution that goes in afterwards. For example, with a
         // capacity of 2 kg and 0.5 kg of solution carried, at most 1.5 kg of water goes in. When
         // no solution is carried, held is the default entry and its Item is null.
-        var water = System.Math.Min(Screen.Carried("water"), room - (held.Item == null ? 0 : held.Count));
+        var water = System.Math.Min(Screen.Carried("water"), room - (held.Item == null ? 0 : held.Kg));
         if (water > 0)
         {
             Screen.Act(StationCommand.Put, "water", water, "a");
@@ -994,7 +994,7 @@ public sealed class ChemistryArea : BenchArea
         }
         if (held.Item is { } thing)
         {
-            Screen.Act(StationCommand.Put, thing, held.Count, "a");
+            Screen.Act(StationCommand.Put, thing, held.Kg, "a");
         }
         // Onto the brazier, and stirred.
         Screen.Act(StationCommand.Move, "a", 0, "heat");
@@ -1020,7 +1020,7 @@ public sealed class ChemistryArea : BenchArea
                                                            && Client.Items[e.Item].Kind == ItemKind.Reagent);
         if (reagent.Item is { } name)
         {
-            Screen.Act(StationCommand.Put, name, reagent.Count, "heat");
+            Screen.Act(StationCommand.Put, name, reagent.Kg, "heat");
         }
         Screen.Act(StationCommand.Stir, "heat", 1);
         _selected = null;

@@ -97,7 +97,7 @@ public sealed class ElementsView(NotebookScreen screen) : NotebookView(screen)
 					var ascending = _sortColumn != column || !_ascending;
 					(_ascending, _sortColumn) = (ascending, column);
 					Screen.Rewrite();
-				}, small: 12);
+				}, font: 12);
 			sort.TooltipText = "Sort by this column";
 			header.AddChild(sort);
 			grid.AddChild(header);
@@ -190,12 +190,12 @@ public sealed class ElementsView(NotebookScreen screen) : NotebookView(screen)
 				// square -1, which no board square uses.
 				if (_held is { } held)
 				{
-					Client.NotebookAction(NotebookCommand.Place, "", "", held, square1);
+					Client.NotebookAction(NotebookCommand.Pin, "", "", held, square1);
 					_held = null;
 				}
 				else if (placed is { } occupant)
 				{
-					Client.NotebookAction(NotebookCommand.Place, "", "", occupant, -1);
+					Client.NotebookAction(NotebookCommand.Pin, "", "", occupant, -1);
 				}
 			};
 			grid.AddChild(cell);

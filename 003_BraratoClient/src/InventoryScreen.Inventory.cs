@@ -106,7 +106,7 @@ public partial class InventoryScreen
         // Grit onto a pan fills it; a stone onto a stone knaps it; anything else is tried on
         // what it lands on.
         if (FillsPan(item, data))
-            _client.Pan(PanCommand.Fill, material: ItemOf(data));
+            _client.Pan(PanCommand.Fill, item: ItemOf(data));
         else if (KnapsOnto(item, data))
         {
             _knap.Strike(item, ItemOf(data));
@@ -242,7 +242,7 @@ public partial class InventoryScreen
             : type.Tool == "spectrometer" ? "Right-click a block: analyse it"
             : "Use it at a station";
         // The scratch hint is added only for things with a bare-hand hardness.
-        var probe = Scratching.HardnessOf(type, _client.Items, _client.Blocks, handOnly: true) is not null
+        var probe = Scratching.HardnessOf(type, _client.Items, _client.Blocks, asScratcher: true) is not null
             ? $".   {Controls.KeyName("try_on")}: scratch what you aim at" : "";
         return $"{act}{probe}.   {Controls.KeyName("drop")}: drop it.   {Controls.KeyName("inventory")}: inventory";
     }

@@ -427,7 +427,7 @@ public partial class InventoryScreen : ThemedLayer
         // taken out, dropped or used up falls through to the placeholder below.
         var kg = area == "box"
             ? box?.Contents.FirstOrDefault(c => c.Item == item).Amount ?? 0
-            : _client.Inventory.FirstOrDefault(e => e.Item == item).Amount;
+            : _client.Inventory.FirstOrDefault(e => e.Item == item).Kg;
         // The placeholder shows when nothing is chosen, when the choice is gone, or when its type
         // is unknown.
         if (item.Length == 0 || kg <= 0 || !_client.Items.Contains(item))
@@ -483,7 +483,7 @@ public partial class InventoryScreen : ThemedLayer
                 var grit = _client.Inventory.Select(e => e.Item).Where(i => Washing.Washes(_client.Items, i)).Take(4);
                 foreach (var carriedGrit in grit)
                     _detailButtons.AddChild(Ui.Button($"Fill it from {NameOf(carriedGrit).ToLowerInvariant()}",
-                        () => _client.Pan(PanCommand.Fill, material: carriedGrit)));
+                        () => _client.Pan(PanCommand.Fill, item: carriedGrit)));
             }
         }
 
@@ -536,7 +536,7 @@ public partial class InventoryScreen : ThemedLayer
         _firstMend = null;
         var items = _client.Items;
         // The amounts are widened to double for the Mending helpers.
-        var pack = _client.Inventory.Select(e => (e.Item, (double)e.Amount)).ToList();
+        var pack = _client.Inventory.Select(e => (e.Item, (double)e.Kg)).ToList();
 
         // A whole tool: tighten what holds its head on, or sharpen its edge.
         if (type is { Individual: true, HeadPart: not null })

@@ -160,14 +160,14 @@ public partial class KnapPane : VBoxContainer
         AddChild(_made);
 
         var end = BenchStyle.Row(6);
-        end.AddChild(BenchStyle.Button("Start again", StartAgain, font: 13));
+        end.AddChild(BenchStyle.Button("Start again", StartAgain, size: 13));
         _scratch = BenchStyle.Button("Scratch one with the other", () =>
         {
             if (Core is not null && Striker is not null)
             {
                 _client.TryOn(Striker, TryTarget.Loose, default(BlockPos), item2: Core);
             }
-        }, font: 13);
+        }, size: 13);
         end.AddChild(_scratch);
         AddChild(end);
     }
@@ -208,7 +208,7 @@ public partial class KnapPane : VBoxContainer
             var (text, disabled) = Choice(make);
             // Raises the first letter of each entry of Knapping.Makes, so no entry may be empty.
             // The note goes on the second line.
-            var button = BenchStyle.Button($"{char.ToUpperInvariant(make[0])}{make[1..]}\n{text}", () => Knap(make), font: 13);
+            var button = BenchStyle.Button($"{char.ToUpperInvariant(make[0])}{make[1..]}\n{text}", () => Knap(make), size: 13);
             button.Alignment = HorizontalAlignment.Left;
             button.Disabled = disabled;
             button.TooltipText = text;
@@ -299,7 +299,7 @@ partial class KnapPane
     /// <summary>The engine's tick count in seconds.</summary>
     private static double Now() => Time.GetTicksMsec() / 1000.0;
 
-    private double Carried(string item) => _client.Inventory.Where(e => e.Item == item).Sum(e => (double)e.Amount);
+    private double Carried(string item) => _client.Inventory.Where(e => e.Item == item).Sum(e => (double)e.Kg);
 
     /// <summary>
     /// Invariant culture keeps the point as the decimal mark, so 1.5 carried reads "1.50".

@@ -283,7 +283,7 @@ public partial class NotebookScreen : ThemedLayer
 		var inside = GetViewport().GuiGetFocusOwner();
 		bool writing = inside != null && _rightPage.IsAncestorOf(inside);
 		// Whether he still carries a copy of the page he is reading.
-		bool carries = Reading is { } copy && _client.Inventory.Any(e => e.Key == copy.Key);
+		bool carries = Reading is { } copy && _client.Inventory.Any(e => e.Item == copy.Key);
 		// Everything that can change the rebuilt pages without a local action is folded into one
 		// string, such as "12|3|True|False". A change in any part, including losing the copy being
 		// read, triggers a rebuild on the next permitted frame.
@@ -348,7 +348,7 @@ public partial class NotebookScreen : ThemedLayer
 		}
 		if (Reading is not { } page) return;
 		// Keep needs a copy with weight left, not merely an inventory entry with the same key.
-		bool carried = _client.Inventory.Any(e => e.Key == page.Key && e.Grams > 0);
+		bool carried = _client.Inventory.Any(e => e.Item == page.Key && e.Kg > 0);
 		var keep = NotebookStyle.Button("Keep it in your notes",
 			() => _client.KeepPage(page.Key), 13);
 		keep.SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin;
@@ -358,7 +358,7 @@ public partial class NotebookScreen : ThemedLayer
 		if (page.Kind == ItemKind.Pattern)
 		{
 			// Matched by design, so any copy of an already saved design shows as kept.
-			bool kept = _client.Patterns.Any(p => p.DesignKey == page.DesignKey);
+			bool kept = _client.Patterns.Any(p => p.Key == page.DesignKey);
 			var pattern = NotebookStyle.Button(
 				kept ? "Among your patterns ✓" : "Add to your patterns",
 				() => _client.TakePattern(page.Key), 13);

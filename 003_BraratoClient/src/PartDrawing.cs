@@ -146,7 +146,7 @@ public partial class PartDrawing : Control
 	/// Returns the mapping, like <see cref="DrawOutlines"/>.
 	/// </summary>
 	public static (Godot.Vector2 origin, float scale) DrawOutline(
-		CanvasItem canvas, OutlinePattern outline, Rect2 box, Color fill, float? scale, bool upright = false)
+		CanvasItem canvas, OutlinePattern outline, Rect2 box, Color fill, float? scale = null, bool upright = false)
 	{
 		var view = FaceOf(outline);
 		var shown = outline[view];
