@@ -21,7 +21,9 @@ public class SimTests
 
     /// <summary>Cockpit and a corridor block on the lower deck, a ladder shaft up to a second deck
     /// holding another block.</summary>
-    static ShipGrid TwoDecks()
+    static ShipGrid TwoDecks() => new(TwoDeckBlueprint(), GameData.Modules);
+
+    static Blueprint TwoDeckBlueprint()
     {
         var bp = GameData.Content.Blueprints["starter_skiff"].Blueprint.Clone();
         bp.Modules.Clear();
@@ -30,7 +32,30 @@ public class SimTests
         bp.Add("ladder_shaft", new Int3(0, 0, 2));
         bp.Add("ladder_shaft", new Int3(0, 1, 2));
         bp.Add("hull_block", new Int3(0, 1, 1));
-        return new ShipGrid(bp, GameData.Modules);
+        return bp;
+    }
+
+    [Fact]
+    public void TwoDeckPlanServesItsDeckLinkAndRebuildsOnlyChangedChunks()
+    {
+        var bp = TwoDeckBlueprint();
+        var plan = InteriorDressing.Generate(bp, GameData.Modules, null, _ => []);
+        Assert.Equal(1, plan.Ladders + plan.OwnShafts + plan.Stairs);
+        Assert.Equal(plan.Ladders, plan.Hatches);
+        Assert.NotEmpty(plan.Lights);
+
+        var reordered = bp.Clone();
+        reordered.Modules = reordered.Modules.OrderByDescending(m => m.Slot).ToList();
+        Assert.Equal(plan.Hash(), InteriorDressing.Generate(reordered, GameData.Modules, null, _ => []).Hash());
+
+        var node = new InteriorDressing();
+        node.Build(bp, GameData.Modules);
+        Assert.True(node.ChunkCount > 0);
+        node.Build(bp, GameData.Modules);
+        Assert.Equal(0, node.ChunksRebuilt);
+        var upper = bp.Modules.First(m => m.ModuleId == "hull_block" && m.Position.Y == 1).Slot;
+        node.Build(bp, GameData.Modules, bp.Modules.Where(m => m.Slot != upper).Select(m => m.Slot));
+        Assert.True(node.ChunksRebuilt >= 1);
     }
 
     [Fact]
