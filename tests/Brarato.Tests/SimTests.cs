@@ -91,8 +91,9 @@ public class SimTests
         var r = HullSkin.Build(bp, GameData.Modules, null!, kit);
         var cells = grid.Modules.Values.SelectMany(m => m.Cells).ToList();
         Assert.True(cells.All(r.Occupied.Contains));
-        var shell = r.Pieces.Where(p => p.Kind == "shell").ToList();
+        var shell = r.Pieces.Where(p => p.Kind == "env_shell").ToList();
         Assert.NotEmpty(shell);
+        Assert.Equal(0, r.Missing);
         var pts = shell.SelectMany(p => HullSkin.ProcMeshes[p.Name].V.Select(v => v + p.Xform.Origin)).ToList();
         var lo = pts.Aggregate((a, b) => new Vector3(MathF.Min(a.X, b.X), MathF.Min(a.Y, b.Y), MathF.Min(a.Z, b.Z)));
         var hi = pts.Aggregate((a, b) => new Vector3(MathF.Max(a.X, b.X), MathF.Max(a.Y, b.Y), MathF.Max(a.Z, b.Z)));

@@ -70,7 +70,7 @@ public static partial class HullSkin
                     rings.Add(Octagon(zc0 * C + j * h, main.top[j], main.bot[j], main.y0[j], main.y1[j], ch, segs));
                 }
                 var deps = cells.Where(c => c.Z >= zc0 + start / 2 && c.Z <= zc0 + (k - 1) / 2).ToArray();
-                AddProc(r, "shell", Loft(rings, (_, _) => 0, true), deps);
+                AddProc(r, "env_shell", Loft(rings, (_, _) => 0, true), deps);
                 r.ShellRings += rings.Count;
                 r.ShellPanels += (rings.Count - 1) * segs.Sum();
             }
