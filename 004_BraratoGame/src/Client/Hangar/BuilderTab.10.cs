@@ -157,7 +157,7 @@ public partial class BuilderTab : HangarTab
     /// Uses the plan's walkable set so interior decks (with no hull) still show their connections (#86).</summary>
     private void CollectFaces()
     {
-        _faces = new List<SharedFace>();
+        _faces.Clear();
         _faceGrid = new ShipGrid(_bp, GameData.Modules);
         var g = new InteriorGrid(_faceGrid, null);
         foreach (var c in g.Walkable)

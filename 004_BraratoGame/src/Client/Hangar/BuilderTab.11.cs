@@ -32,7 +32,7 @@ public partial class BuilderTab : HangarTab {
 		// Check the face on a fresh grid of the blueprint's modules.
 		PlacedModuleInfo a = null, b = null;
 		// A fresh grid is built so the check sees the blueprint's current modules.
-		string problem = FaceEdits.Problem(new ShipGrid(_bp.Modules, GameData.Modules), issue.Cells[0], dir, mode, ref a, ref b);
+		string problem = FaceEdits.Problem(new ShipGrid(_bp.Modules, GameData.Modules), issue.Cells[0], dir, mode, out a, out b);
 		string kind = mode switch { FaceMode.Door => Loc.T("A door"), FaceMode.Wall => Loc.T("A wall"), _ => Loc.T("A connection") };
 		if (problem == "no door slot" && a != null && b != null) {
 			return Loc.F("Door between {0} and {1}: there is no door frame on this side. Click the face button to pick Wall or Connected.", Name(a), Name(b)) + " " + Loc.T("Click to show it · fix: Remove invalid connections");
@@ -220,7 +220,7 @@ public partial class BuilderTab : HangarTab {
 				OpenArray();
 				return true;
 			case Key.A when mod && k.ShiftPressed:
-				SaveSelectionAsAssembly();
+				SaveSelectionAsAssembly(null);
 				return true;
 			// Escape is only claimed while a stamp or the array is active. Otherwise it falls
 			// through to the everyday handlers.

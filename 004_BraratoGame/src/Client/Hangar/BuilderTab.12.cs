@@ -174,7 +174,7 @@ public partial class BuilderTab
 			var (placed, skipped) = CommitStamp(new Int3(0, 0, 3));
 			Step("place_one_undo", placed == 2 && skipped == 0
 				&& _bp.Modules.Count == before + 2 && _undo.Count == undo0n + 1
-				&& CountAt(new Int3(1, 0, 3), id) == 1, "");
+				&& CountAt(new Int3(1, 0, 3)) == 1, "");
 			Step("label", HistoryRows().labels[^1].StartsWith("Place assembly", StringComparison.Ordinal), HistoryRows().labels[^1]);
 			// The stamp spans X at first (it places at (1,0,3)). A 90° yaw should turn its size
 			// from 2 along X into 2 along Z.
@@ -188,7 +188,7 @@ public partial class BuilderTab
 			(placed, _) = CommitStamp(new Int3(4, 0, 6));
 			// Two placed plus two mirrored, all recorded as a single undo step.
 			Step("mirrored", placed == 4
-				&& CountAt(new Int3(-4, 0, 6), id) == 1 && CountAt(new Int3(-4, 0, 7), id) == 1
+				&& CountAt(new Int3(-4, 0, 6)) == 1 && CountAt(new Int3(-4, 0, 7)) == 1
 				&& _undo.Count == undo0n + 1, $"{placed}");
 			_mirror = false;
 			Undo(); // whole stamp = ONE step
@@ -235,7 +235,7 @@ public partial class BuilderTab
 		OpenArray(Array.FindIndex(ArrayAxes, x => x.Letter == "+Z"), 2, 1);
 		(arrPlaced, arrSkipped) = ApplyArray();
 		Step2("mirrored", arrPlaced == 7 && arrSkipped == 1
-			&& CountAt(new Int3(-2, 0, 2), id) == 1 && CountAt(new Int3(-3, 0, 1), id) == 1,
+			&& CountAt(new Int3(-2, 0, 2)) == 1 && CountAt(new Int3(-3, 0, 1)) == 1,
 			$"{arrPlaced}/{arrSkipped}");
 		_mirror = false;
 		CloseArray();

@@ -41,7 +41,7 @@ public partial class BuilderTab : HangarTab
         bool ok = true;
         // Snapshot every piece of editor state the test touches; the restore block below puts each
         // one back, so anything new the test changes must be saved here too.
-        var saved = BlueprintSerializer.Serialize(_bp, compress: false);
+        var saved = BlueprintSerializer.Serialize(_bp);
         int undo0 = _undo.Count;
         bool mirror0 = _mirror;
         bool adv0 = BuilderAdvanced;

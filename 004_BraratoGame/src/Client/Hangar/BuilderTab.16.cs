@@ -174,7 +174,7 @@ public partial class BuilderTab : HangarTab
 
     private void CollectRoomFaces()
     {
-        _rmFaces = new List<RoomFaceMark>();
+        _rmFaces.Clear();
         // This records which layer the marks were collected for.
         _rmLayer = _layer;
         if (_rmGrid == null) return;

@@ -420,7 +420,7 @@ public partial class BuilderTab : HangarTab
         // Push runs before the blueprint changes.
         Push();
         _bp.Props[_rmHoverProp] = turned;
-        Changed(layout: false);
+        Changed();
     }
 
     private void Deny(string why)
@@ -473,6 +473,6 @@ public partial class BuilderTab : HangarTab
         GameAssets.Play2D(this, "ui_click");
         if (mirrorSkip != null)
             UiToast.Show("Mirror copy skipped: " + mirrorSkip, UiTheme.TextDim, 2.2f);
-        Changed(layout: false);   // props are furniture — the sim problem list stays
+        Changed();   // props are furniture — the sim problem list stays
     }
 }

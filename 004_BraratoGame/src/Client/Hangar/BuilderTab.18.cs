@@ -86,7 +86,7 @@ public partial class BuilderTab : HangarTab
 			// A room keeps at most one lighting entry. Any entry whose cell falls in the same room
 			// is replaced, whichever cell it was keyed on. A null hex clears it.
 			_bp.RoomLighting.RemoveAll(s => _rmGrid.Rooms.RoomIdOf(s.Cell) == id);
-			if (hex != null) _bp.RoomLighting.Add(new(c.X, c.Y, c.Z, hex, brightness));
+			if (hex != null) _bp.RoomLighting.Add(new(c.X, c.Y, c.Z, hex, brightness ?? RoomBrightness.Normal));
 			if (_bp.RoomLighting.Count == 0) _bp.RoomLighting = null;
 		}
 	}
@@ -263,7 +263,7 @@ public partial class BuilderTab : HangarTab
 		Expect("close", !_roomsOn && _roomsPanel is { Visible: false }, "");
 		// _redo is cleared because the test's undos filled it.
 		_bp = BlueprintSerializer.Deserialize(snap); _undo.RemoveRange(undo0, _undo.Count - undo0); _redo.Clear();
-		_mirror = mir; SetCutaway(cut); SetLayer(l0); DetectMirror(); Changed(); FlushShell();
+		_mirror = mir; SetCutaway(cut); SetLayer(l0); DetectMirror(false); Changed(); FlushShell();
 		await Frames(2);
 		ReportTest("ui.builder_rooms", ok, string.Join(' ', log));
 		return (ok, string.Join(' ', log));

@@ -71,7 +71,7 @@ public partial class BuilderTab : HangarTab
         // blueprint.
         _name.Text = _bp.Name = name.Length > 40 ? name[..40] : name;
         DetectMirror(true);
-        Changed(fast: false);
+        Changed();
     }
 
     /// <summary>static helper: encodes a design as a share string (clipboard). Compressed the same way as on the server.</summary>

@@ -98,7 +98,7 @@ namespace Brarato.Game.Client.Hangar
 					missing > 0 ? $"{missing} part type(s) not in your inventory.\nClick: bill of materials (craft missing)." :
 						"All parts in stock: the ship can be built.\nClick: bill of materials.", OpenMaterials),
 				("◢ SHAPE", ShapeName(shape),
-					shape is not ShapeRating.Poor and not ShapeRating.Unshaped ?
+					shape is not ShapeRating.Boxy and not ShapeRating.Empty ?
 					UiTheme.Green : UiTheme.Amber,
 					$"Silhouette (plan view, bow → stern widths {string.Join(" ", widths)}): {ShapeName(shape)}.\nHint: {ShapeHint}.\n"
 					+ "Click: silhouette in the details drawer.",
@@ -260,7 +260,7 @@ namespace Brarato.Game.Client.Hangar
 			_resumeBpId = null;
 			// _name may not be built yet when this runs.
 			if (_name is not null) _name.Text = _bp.Name;
-			DetectMirror(fill: true);
+			DetectMirror(true);
 		}
 
 		public ShipTierInfo TierInfo => _tierInfo;

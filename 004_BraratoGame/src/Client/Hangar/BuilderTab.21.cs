@@ -205,7 +205,7 @@ public partial class BuilderTab : HangarTab
         // Tiers are 1-based. The bar spans from this tier's minimum rating to its allowance, where
         // the next tier starts.
         float lo = rules.TierMinRating[tier - 1], hi = rules.Allowance(tier);
-        _tierBar.Set(r.Rating, lo, hi, col, markAllowance: true);
+        _tierBar.Set(r.Rating, lo, hi, col);
         // Tier 10 is the top and has no next tier to point to.
         _tierLine.Text = tier < 10
             ? $"{r.Rating:0} PP · band {lo:0}–{hi:0} · tier {TierRules.Roman(tier + 1)} at {hi:0} (+{hi - r.Rating:0})"
@@ -229,7 +229,7 @@ public partial class BuilderTab : HangarTab
                 SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
                 SizeFlagsVertical = Control.SizeFlags.ShrinkCenter
             };
-            bar.Set(kv.Value, 0, maxScale, GroupColor(kv.Key), markAllowance: false);
+            bar.Set(kv.Value, 0, maxScale, GroupColor(kv.Key), ticks: false);
             row.AddChild(bar);
             var val = UiTheme.Data($"{kv.Value:0} ({r.Share(kv.Key) * 100:0}%)", 12, UiTheme.Text);
             val.CustomMinimumSize = new Vector2(72, 0);

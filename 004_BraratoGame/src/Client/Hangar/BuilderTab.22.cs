@@ -49,7 +49,7 @@ public partial class BuilderTab : HangarTab
         // Push runs before _bp is replaced so undo can bring back the old design. _bpId is cleared
         // so the new design is not tied to the previously saved id. Changed uses markDirty: false,
         // so the fresh design does not count as an unsaved edit.
-        var newB = UiTheme.SmallButton("New", () => { Push(); _bp = NewBlueprint(); DetectMirror(force: true); _bpId = null; _name.Text = _bp.Name; Changed(markDirty: false); },
+        var newB = UiTheme.SmallButton("New", () => { Push(); _bp = NewBlueprint(); DetectMirror(true); _bpId = null; _name.Text = _bp.Name; Changed(); },
                 "Start an empty design");
         _save = UiTheme.SmallButton("Save", () => Save(false), "Ctrl+S");
         _saveAs = UiTheme.SmallButton("Save as new", () => Save(true));
@@ -75,7 +75,7 @@ public partial class BuilderTab : HangarTab
                 // Re-selecting the current style returns early, so no empty undo step is pushed.
                 // Otherwise Push runs before the change, so undo restores the previous style.
                 if ((int)_bp.HullShaping == (int)i) return;
-                Push(); _bp.HullShaping = (HullShaping)(int)i; Changed(markDirty: false);
+                Push(); _bp.HullShaping = (HullShaping)(int)i; Changed();
             };
             row.AddChild(_hullStyle);
             panel.AddChild(row);
@@ -229,7 +229,7 @@ public partial class BuilderTab : HangarTab
         _rawB.ButtonPressed = Args.Has("--raw-blocks");
         // The button's "on" state means the skin is off. This is a view-only switch, so the design
         // is not marked dirty.
-        _rawB.Toggled += on => { _visual.SkinEnabled = !on; Changed(markDirty: false); };
+        _rawB.Toggled += on => { _visual.SkinEnabled = !on; Changed(); };
         box.AddChild(_rawB);
         RegisterAdvanced(new Control[] { _rawB });
         box.AddChild(CutawayButton());

@@ -37,7 +37,7 @@ public partial class BuilderTab : HangarTab
             if (find.Length > 0 && !d.Name.Contains(find, StringComparison.OrdinalIgnoreCase)
                 && !d.Id.Contains(find, StringComparison.OrdinalIgnoreCase)) continue;
             int owned = Screen?.Data.Count(d.ItemId) ?? 0;
-            int item = _palette.AddItem(TileLabel(d.Name), Thumb(d.Id), icon_transposed: true);
+            int item = _palette.AddItem(TileLabel(d.Name), Thumb(d.Id));
             _palette.SetItemMetadata(item, d.Id);
             // Tint the tile by its category colour.
             var tint = GameAssets.CategoryColor(d.Category.ToString());

@@ -308,13 +308,13 @@ void fragment() {
         if (_bp.Modules.Count > 0)
         {
             if (s.CrewStations.ContainsKey(CrewStation.Pilot))
-                Check("✔ Pilot station", UiTheme.Green);
+                AddIssue("✔ Pilot station", UiTheme.Green);
             if (s.PowerGen > 0 && s.PowerBalance >= 0)
-                Check($"✔ Power {s.PowerGen:0}/{s.PowerUse:0} kW", UiTheme.Green);
+                AddIssue($"✔ Power {s.PowerGen:0}/{s.PowerUse:0} kW", UiTheme.Green);
             if (s.HeatBalance >= 0)
-                Check("✔ Heat balanced", UiTheme.Green);
+                AddIssue("✔ Heat balanced", UiTheme.Green);
             if (s.MaxAcceleration(Direction.NegZ) > 0)
-                Check($"✔ Forward thrust {s.MaxAcceleration(Direction.NegZ):0.0} m/s²", UiTheme.Green);
+                AddIssue($"✔ Forward thrust {s.MaxAcceleration(Direction.NegZ):0.0} m/s²", UiTheme.Green);
         }
         foreach (var issue in _report.Issues.OrderByDescending(i => i.Severity))
         {
@@ -324,7 +324,7 @@ void fragment() {
             // An empty hint adds no arrow.
             var text = (err ? "✖ " : "⚠ ") + (faceDesc ?? issue.Message)
                 + (hint.Length > 0 ? " → " + hint : "");
-            Check(text, err ? UiTheme.Red : UiTheme.Amber, issue.Slots, issue.Cells);
+            AddIssue(text, err ? UiTheme.Red : UiTheme.Amber, issue.Slots, issue.Cells);
         }
         _fixFacesB.Visible = _report.Issues.Any(i => i.Code is "invalid_join" or "invalid_face_override");
         int errCount = _report.Errors.Count(), warnCount = _report.Warnings.Count();
@@ -371,7 +371,7 @@ void fragment() {
             case Key.C when ctrl: Copy(); return true;
             // Guarded cases must stay above the plain ones. Ctrl+V pastes, Ctrl+Y redoes and Alt+Y
             // mirrors, while a bare V or Y rotates about Z. C and X follow the same pattern.
-            case Key.V when ctrl: _ = Paste(); return true;
+            case Key.V when ctrl: Paste(); return true;
             // The key is consumed even while saving is disabled.
             case Key.S when ctrl: if (!_save.Disabled) Save(false); return true;
             case Key.A when ctrl:

@@ -299,18 +299,18 @@ public partial class BuilderTab : HangarTab
     {
         Int3 Reflect(Int3 v)
         {
-            if (axis == 0) v.X = -v.X;
-            else if (axis == 1) v.Y = -v.Y;
-            else v.Z = -v.Z;
+            if (axis == 0) v = v with { X = -v.X };
+            else if (axis == 1) v = v with { Y = -v.Y };
+            else v = v with { Z = -v.Z };
             return v;
         }
         var size = ShipGeometry.RotatedSize(d, rot);
         var p = pos;
         // The new minimum corner is the far face negated. A module 2 wide at X = 0 covers 0 and 1,
         // and lands at X = -2, covering -2 and -1.
-        if (axis == 0) p.X = -(pos.X + size.X);
-        else if (axis == 1) p.Y = -(pos.Y + size.Y);
-        else p.Z = -(pos.Z + size.Z);
+        if (axis == 0) p = p with { X = -(pos.X + size.X) };
+        else if (axis == 1) p = p with { Y = -(pos.Y + size.Y) };
+        else p = p with { Z = -(pos.Z + size.Z) };
         // The reflected rotation is S·R·S for the reflection S. The loop picks the one of the 24
         // rotations that sends the unit right and up axes the same way, and keeps the old rotation
         // if none matches.

@@ -171,13 +171,13 @@ public partial class BuilderTab
 	{
 		int? prevZ = _cutZ;
 
-		SetCutAxis(CutAxis.Longitudinal, toast: false);
+		SetCutAxis(CutAxis.Longitudinal);
 		await Frames(2);
 		Vector3 n = ReadPlane().normal;
 		check("side_long", Mathf.Abs(n.X) > 0.99f && CutawayDecks >= 1 && _cutMarks is not null,
 			$"n={n.X:0.00},{n.Y:0.00},{n.Z:0.00} decks {CutawayDecks} doors {CutawayMarks.doors} links {CutawayMarks.links}");
 
-		SetCutAxis(CutAxis.Transverse, toast: false);
+		SetCutAxis(CutAxis.Transverse);
 		await Frames(2);
 		n = ReadPlane().normal;
 		float cutBefore = _cutPlane?.Item1.W ?? 0;
@@ -200,7 +200,7 @@ public partial class BuilderTab
 		check("side_slice_alt", Mathf.IsEqualApprox(_cutPlane?.Item1.W ?? 0, cutBefore, 0.01f),
 			string.Empty);
 
-		SetCutAxis(CutAxis.Top, toast: false);
+		SetCutAxis(CutAxis.Top);
 		n = ReadPlane().normal;
 		check("side_back_top", n.Y > 0.99f, string.Empty);
 		// Put the row back where the player left it.
@@ -225,7 +225,7 @@ public partial class BuilderTab
 			"ADVANCED. Free hull details (cosmetic, saved with the blueprint): pick a kind, click the hull to place it.\n" +
 			"Click a detail = select, drag = move over the hull, Alt+click / Del = delete.\n" +
 			"R / E spin, [ ] scale, N colour slot. Symmetry mirrors them",
-			() => { }, advanced: true);
+			() => { }, toggle: true);
 		_detailB.Name = "DetailsTool";
 		_detailB.Toggled += SetDetailTool;
 		return _detailB;
@@ -242,7 +242,7 @@ public partial class BuilderTab
 			HullDetailKind kindCapture = kind;
 			Brarato.Game.Client.UI.Widgets.ToolButton b = Tool(glyph, swatch, "",
 				"Detail: " + name + "\nClick the hull to place. R / E spin, [ ] scale, N colour",
-				() => SetDetailKind(kindCapture), advanced: true);
+				() => SetDetailKind(kindCapture), toggle: true);
 			b.Name = $"Detail{kind}";
 			b.CustomMinimumSize = new Vector2(38, 50);
 			_detailButtons[kind] = b;
@@ -598,7 +598,7 @@ public partial class BuilderTab
 	// seam (it'd be the same detail).
 	HullDetail? Twin(HullDetail d)
 	{
-		HullDetail t = d.MirrorX(_mirrorTwoC);
+		HullDetail t = d.MirrorX(_mirrorTwoC, ShipGeometry.Cell);
 		// Within 0.05 of its own reflection the twin would duplicate the detail, so none is made.
 		return Mathf.Abs(t.X - d.X) < 0.05f ? null : t with { X = R3(t.X) };
 	}

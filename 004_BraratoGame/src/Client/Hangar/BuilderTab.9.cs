@@ -173,7 +173,7 @@ namespace Brarato.Game.Client.Hangar
             {
                 int before = _bp.Modules.Count;
                 _bp.Add(id, o);
-                var (mo, mr) = Mirror(def, o);
+                var (mo, mr) = Mirror(def, o, 0);
                 if (mo != o)
                 {
                     // Only the primary copy has been added at this point, so removing the last
@@ -220,7 +220,7 @@ namespace Brarato.Game.Client.Hangar
                 {
                     // The thruster sits one cell to the -x side of the chosen hull cell.
                     var anchorCell = c + new Int3(-1, 0, 0);
-                    var (mo, mr) = Mirror(def, anchorCell);       // mirror-partner's own anchor
+                    var (mo, mr) = Mirror(def, anchorCell, 0);       // mirror-partner's own anchor
                     if (!CanPlace(RcsId, anchorCell, 0)) continue;
                     // the partner is checked with the first one counted as already placed
                     if (mo != anchorCell && !CanPlace(RcsId, mo, mr,

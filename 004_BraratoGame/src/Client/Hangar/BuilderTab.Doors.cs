@@ -299,7 +299,7 @@ public partial class BuilderTab
         if (Args.Has("--builder-new"))
         {
             _bp = NewBlueprint();
-            DetectMirror(recenter: true);
+            DetectMirror(true);
         }
         // Add modules programmatically: --builder-add "module_id@X,Y,Z,Rot;..."
         if (Args.Get("--builder-add") is { } add)
@@ -311,7 +311,7 @@ public partial class BuilderTab
                 var f = kv[1].Split(',');
                 _bp.Add(kv[0], ParseCell(string.Join(',', f.Take(3))), f.Length > 3 ? byte.Parse(f[3], System.Globalization.CultureInfo.InvariantCulture) : (byte)0);
             }
-            Changed(rebuild: false);
+            Changed();
             // Framing is deferred 1.2 s so the bounds include the mirrored modules.
             GetTree().CreateTimer(1.2).Timeout += () => Screen!.Stage.FrameBuilder(ShipGeometry.Bounds(_bp, GameData.Modules), false, false, 8f); // after mirror materializes
         }
@@ -325,7 +325,7 @@ public partial class BuilderTab
                 {
                     _bp.Joins.Add(new RoomJoin(f.Cell, f.Dir));
                 }
-            Changed(rebuild: false);
+            Changed();
         }
         // Force per-face choices: --builder-face "X,Y,Z,Right,Open|Closed;..."
         if (Args.Get("--builder-face") is { } faces)
@@ -345,7 +345,7 @@ public partial class BuilderTab
                 // A mode that does not parse passes null to SetChoice.
                 SetChoice(face, !Enum.TryParse<FaceMode>(f[4], out var mode) ? null : mode);
             }
-            Changed(rebuild: false);
+            Changed();
         }
 
         if (Args.Get("--builder-select") is { } selAt)
@@ -376,7 +376,7 @@ public partial class BuilderTab
             _walkPitch = Mathf.DegToRad(Args.GetFloat("--builder-walk-pitch", 0f));
             if (Args.Get("--builder-walk-door") is { } wdoor && _doors.Count > 0 && _walkGrid != null)
             {
-                PlaceAtDoor(wantsOpening: wdoor == "opening");
+                PlaceAtDoor(opening: wdoor == "opening");
             }
             else if (Args.Has("--builder-walk-face-door") && _doors.Count > 0)
             {

@@ -101,7 +101,7 @@ void fragment() {
     private MeshInstance3D _gridPlane;
     private MeshInstance3D _mirrorPlane;
     private ShipVisual _visual;
-    private Vector2 _simMouse;
+    private Vector2? _simMouse;
 
     // Readouts
     private Label _accel;
@@ -195,7 +195,7 @@ void fragment() {
     private Vector2? _brushRightDown;
     private byte _brushRot;
     private HullCellShape _brushShape;
-    private (HullCellMode Mode, HashSet<Int3> Cells)? _stroke;
+    private (HullCellMode? Mode, HashSet<Int3> Cells)? _stroke;
 
     // Hull details
     private bool _detailTool;
