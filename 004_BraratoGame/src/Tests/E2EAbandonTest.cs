@@ -1,5 +1,6 @@
 namespace Brarato.Game.Tests;
 
+using System.Net.Http;
 using System.Text.Json.Nodes;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Common;

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Brarato.Game.Client.Api;
 using Brarato.Game.Client.Raid;
 using Brarato.Game.Common;
-using Brarato.Game.Common.GameData;
+using static Brarato.Game.Common.GameData;
 using Brarato.Game.Common.Net;
 using Godot;
 

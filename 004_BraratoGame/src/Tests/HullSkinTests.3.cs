@@ -8,7 +8,7 @@ using Godot;
 namespace Brarato.Game.Tests;
 public static partial class HullSkinTests
 {
-    public static async Task Run(TestRunner t)
+    public static async Task RunRamp(TestRunner t)
     {
         // RampClimb is skipped in parity runs.
         if (!Args.Has("--parity")) RampClimb(t);

@@ -145,7 +145,7 @@ public static class NavalScenarios
         var sim = BalanceScenarios.SoloSim("derelict_salvage", 0.5f);
         var ship = sim.SpawnNpc(new Sim.NpcSpawn(9301, "free_corsairs", "patrol", new Vector3(-25000, 3000, 25000), 0));
         // 20 s is 1 200 steps. Roll is tracked in radians as a peak absolute value.
-        float maxRoll = 0; for (int i = 0; i < Mathf.CeilToInt(20 / 0.016666668f); i++) { sim.Step(); maxRoll = Mathf.Max(maxRoll, Mathf.Abs(Core.Flight.ShipComputer.Attitude(ref ship.State, System.Numerics.Vector3.UnitY).roll)); }
+        float maxRoll = 0; for (int i = 0; i < Mathf.CeilToInt(20 / 0.016666668f); i++) { sim.Step(); maxRoll = Mathf.Max(maxRoll, Mathf.Abs(Core.Flight.ShipComputer.Attitude(ref ship.State, System.Numerics.Vector3.UnitY).Roll)); }
         bool shipMode = Sim.GameFlight.IsShipMode(ship.Brain.Assist);
         float speed = ship.Vel.Length();
         // The check passes only in ship mode with peak roll under 12° and a final speed above 20

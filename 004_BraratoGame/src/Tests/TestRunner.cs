@@ -86,6 +86,8 @@ public partial class TestRunner : Node
         GD.Print($"TEST {name}: {(ok ? "PASS" : "FAIL")} {info}");
     }
 
+    public void Warn(string name, string info) => GD.Print($"WARN {name}: {info}");
+
     async Task Run()
     {
         // "all" runs only the suites whose condition names it, and the rest run only when named
@@ -121,7 +123,7 @@ public partial class TestRunner : Node
         if (all || Which == "flight") MainEngineTests.Run(this);
         if (all || Which == "sync") await new SyncTest(this).Run();
         if (all || Which == "visuals") await VisualTests.Run(this);
-        if (all || Which == "hull") await HullSkinTests.Run(this);
+        if (all || Which == "hull") { await HullSkinTests.Run(this); await HullSkinTests.RunRamp(this); }
         if (Which == "parity") await ParityTest.Run(this);
         if (Which == "ui") await new UiDriverTest(this).Run();
         if (Which == "e2e") await new E2ETest(this).Run();

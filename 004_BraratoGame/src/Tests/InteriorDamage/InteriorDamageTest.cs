@@ -144,7 +144,7 @@ public sealed class InteriorDamageTest(TestRunner t)
         // Hits stop once HP falls to 45% of max, or after at most 200 hits, so the reactor is
         // damaged but never destroyed.
         while (rm.Hp / rm.MaxHp > 0.45f && i++ < 200)
-            _sim.ApplyHit(s, reactor, 60f, DamageType.Thermal, null, s.Xform * ShipGeometry.V(reactorPt.Position));
+            _sim.ApplyHit(s, reactor, 60f, DamageType.Energy, null, s.Xform * ShipGeometry.V(reactorPt.Position));
         float hpAfter = rm.Hp;
         await Pump(4, client, () => dc.Dc.Rooms[room].Fire > 0.3f && client.InteriorDc.Room(room).Fire > 0.3f);
         float hpBefore = rm.Hp;

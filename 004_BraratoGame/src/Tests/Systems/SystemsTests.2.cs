@@ -2,7 +2,7 @@ using Brarato.Core.Contracts;
 using Brarato.Core.Gameplay;
 using Brarato.Core.Ships;
 using Brarato.Game.Client.Raid.Systems;
-using Brarato.Game.Common.GameData;
+using static Brarato.Game.Common.GameData;
 using Brarato.Game.Common.Net;
 using Brarato.Game.Server;
 using Brarato.Game.Sim;

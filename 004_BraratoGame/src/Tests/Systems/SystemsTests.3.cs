@@ -141,7 +141,7 @@ public static partial class SystemsTests
         var missile = new SimProjectile
         {
             Id = sim.NewId(), Owner = b.Id, Pos = b.Pos + new Godot.Vector3(0, 10, 0), Vel = new(0, 0, 400),
-            Damage = 10, Type = DamageType.Electromagnetic, Life = 5, Kind = 1, Homing = a.Id, Seeker = 0.55f,
+            Damage = 10, Type = DamageType.EMP, Life = 5, Kind = 1, Homing = a.Id, Seeker = 0.55f,
         };
         // The missile is added directly with a known seeker value, so any drop below 0.55 comes
         // from jamming.

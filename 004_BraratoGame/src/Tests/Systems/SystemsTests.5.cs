@@ -37,7 +37,7 @@ public static partial class SystemsTests
                 {
                     // Each hit asks for exactly the damage that would leave 28% of max. If the
                     // module resists part of it, the loop hits again.
-                    sim.ApplyHit(corsair, m.Slot, now.Hp - now.MaxHp * 0.28f, DamageType.Thermal, null, corsair.Pos);
+                    sim.ApplyHit(corsair, m.Slot, now.Hp - now.MaxHp * 0.28f, DamageType.Energy, null, corsair.Pos);
                 }
             }
             float hullFrac = corsair.Runtime.Modules.Values.Sum(x => x.Hp) / maxHull;

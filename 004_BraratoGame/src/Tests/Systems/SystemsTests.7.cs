@@ -122,7 +122,7 @@ public static partial class SystemsTests
         carrier.State.AngularVelocity = default;
         carrier.State.LinearVelocity = default;
         Run(sim, 0.2f);
-        dart.Assist = FlightAssist.Off;
+        dart.Assist = FlightAssist.None;
         sim.PlayerAction(p3, ActionKind.Launch, 0, 0);
         bool launched = !sim.Carried.ContainsKey(dart.Id);
         float hpLaunch = TotalHp(dart);

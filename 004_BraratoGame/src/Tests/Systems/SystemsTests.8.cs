@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json.Nodes;
 using Brarato.Core;
 using Brarato.Core.Contracts;
