@@ -28,7 +28,7 @@ public sealed class SyncTest
     public SyncTest(TestRunner t) => _t = t;
 
     /// <summary>
-    /// Runs the sim at a fixed Tick.Dt from real frame time. A frame that lasts 2.5 ticks runs two
+    /// Runs the sim at a fixed RaidSim.Dt from real frame time. A frame that lasts 2.5 ticks runs two
     /// steps and carries the half tick into the next frame. Clients are polled once per frame with
     /// that frame's real dt, not once per tick.
     /// </summary>
@@ -47,7 +47,7 @@ public sealed class SyncTest
             acc += realDt;
             // perTick runs before each Step, so that tick's inputs are sent before the server
             // advances.
-            while (acc >= Tick.Dt) { acc -= Tick.Dt; perTick?.Invoke(); _sim.Step(); }
+            while (acc >= RaidSim.Dt) { acc -= RaidSim.Dt; perTick?.Invoke(); _sim.Step(); }
             // With no client list, nothing is polled and only the server steps.
             foreach (RaidClient c in clients ?? [])
                 c.Poll(realDt);
@@ -166,9 +166,9 @@ public sealed class SyncTest
             crewTick++;
             if (!c2.Ships.TryGetValue(c2.MyShip, out var ship)) return;
             // Constant forward input with a sine sideways weave and a steadily growing yaw,
-            // stepped against the ship interior at Tick.Dt.
+            // stepped against the ship interior at RaidSim.Dt.
             CrewMotor.Step(ref c2.MyCrew, new CrewInput { Move = new Vector2(Mathf.Sin(crewTick * 0.05f), 1.0f), Yaw = crewTick * 0.01f },
-                ship.Interior, Tick.Dt);
+                ship.Interior, RaidSim.Dt);
             // Sent only every other tick.
             if (crewTick % 2 == 0) c2.SendCrew();
         }, clients);

@@ -45,7 +45,7 @@ public sealed class CarrierFrameTest
 
         // Carrier with one bay, crewed by P1 (pilot) and P2 (later the suit);
         // the dart is flown by P3.
-        ShipId shipA = SystemsTests.ShipA, shipB = SystemsTests.ShipB;
+        Guid shipA = SystemsTests.ShipA, shipB = SystemsTests.ShipB;
         var fleet = Guid.Parse("aaaaaaaa-0000-0000-0000-0000000000fa");
         var raid = Guid.NewGuid();
         var bp = SystemsTests.Starter("starter_gunship_bastion"); SystemsTests.AddBelow(bp, "hangar_bay_l");

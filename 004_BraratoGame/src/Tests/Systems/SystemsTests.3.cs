@@ -34,7 +34,7 @@ public static partial class SystemsTests
         tug.ViewPos = ship.Pos;
         systems.ReadMessage(sim.SystemsMessageFor(tug));
         var seen = systems.ShipConditions.TryGetValue(dart.Id, out var entry) && entry.Condition == (byte)ShipCondition.Disabled && entry.Friendly;
-        t.Report("systems.condition", sim.ConditionOf(dart) == ShipCondition.Disabled && sim.ConditionOf(ship) == ShipCondition.Healthy && seen,
+        t.Report("systems.condition", sim.ConditionOf(dart) == ShipCondition.Disabled && sim.ConditionOf(ship) == ShipCondition.Operational && seen,
             $"dart {sim.ConditionOf(dart)}, tug {sim.ConditionOf(ship)}; tug's client sees dart condition {(ShipCondition)entry.Condition} friendly={entry.Friendly}");
 
         // rescue out of an empty cockpit needs the kit

@@ -20,7 +20,7 @@ public static partial class SystemsTests
         var party = Guid.Parse("aaaaaaaa-0000-0000-0000-0000000000c1");
         var sim = NewSim(CarrierBp(), new List<CrewAssignment> { new(P1, CrewStation.Pilot) }, Starter("starter_fighter_dart"),
                          new List<CrewAssignment> { new(P3, CrewStation.Pilot) },
-                         attackerParty: party, defenderParty: party);
+                         partyA: party, partyB: party);
         SimPlayer p1 = sim.JoinLocal(P1), p3 = sim.JoinLocal(P3);
         var carrier = sim.ShipByShipId(ShipA);
         SimShip dart = sim.ShipByShipId(ShipB);
@@ -46,7 +46,7 @@ public static partial class SystemsTests
 
         // The docked dart rides along through a flip and a forward burn without drifting or damage.
         System.Numerics.Vector3 inertiaSolo = carrier.Runtime.Stats.Inertia, inertiaDocked = sim.FlightStatsOf(carrier).Inertia;
-        carrier.Assist = FlightAssist.Full;
+        carrier.Assist = FlightAssist.Cruise;
         float maxOffset = 0f, maxSpin = 0f;
         float dartHp0 = TotalHp(dart), carrierHp0 = TotalHp(carrier);
         // Steps 0–119 yaw one way, 120–239 yaw back, 240–599 burn along −Z. Offset and spin are
@@ -103,7 +103,7 @@ public static partial class SystemsTests
         t.Report("systems.carrier.walk", toHangar && toDart, $"docked ship → carrier hangar={toHangar}; hangar → docked ship={toDart}");
 
         // Launch is refused while the carrier spins and allowed once it is still.
-        carrier.Assist = FlightAssist.Full;
+        carrier.Assist = FlightAssist.Cruise;
         carrier.State.AngularVelocity = ShipGeometry.N(new Vector3(0f, 1f, 0f));
         var pilotSeat = dart.Interior.Seats.First(s => s.Station == CrewStation.Pilot);
         sim.PlayerAction(p3, ActionKind.Sit, pilotSeat.Slot, 0);
@@ -151,14 +151,14 @@ public static partial class SystemsTests
         var cradled = sim.Result?.Ships.FirstOrDefault(s => s.ShipId == ShipB);
         var pilot3 = sim.Result?.Players.FirstOrDefault(p => p.PlayerId == P3);
         t.Report("systems.carrier.extract", dockedAtStart && jumpAloneRefused
-                 && cr?.Outcome == ShipOutcome.Survived && cradled?.Outcome == ShipOutcome.Survived && pilot3?.Outcome == PlayerOutcome.Survived
+                 && cr?.Outcome == ShipOutcome.Extracted && cradled?.Outcome == ShipOutcome.Extracted && pilot3?.Outcome == PlayerOutcome.Extracted
                  && sim.Result?.Objectives?.Count == 3,
             $"docked jump alone refused={jumpAloneRefused}; carrier {cr?.Outcome}, carried {cradled?.Outcome}, carried pilot {pilot3?.Outcome}; objective outcomes {sim.Result?.Objectives?.Count}");
 
         // Destroyed carrier: a ship docked from the manifest is ejected, damaged, with its own velocity.
         var sim2 = NewSim(CarrierBp(), new List<CrewAssignment> { new(P1, CrewStation.Pilot) }, Starter("starter_fighter_dart"),
                           new List<CrewAssignment> { new(P3, CrewStation.Pilot) },
-                          attackerParty: party, defenderParty: party);
+                          partyA: party, partyB: party);
         // The manifest links ShipB to ShipA, and the test then expects the dart docked after the
         // first run with no dock request.
         ManifestExtras.Set(sim2.Manifest.RaidId, new List<ManifestDocked> { new(ShipB, ShipA, null) });
@@ -196,7 +196,7 @@ public static partial class SystemsTests
         AddAdjacent(medBp, "medbay");
         var sim3 = NewSim(medBp, new List<CrewAssignment> { new(P1, CrewStation.Pilot) }, Starter("starter_fighter_dart"),
                           new List<CrewAssignment> { new(P3, CrewStation.Pilot) },
-                          attackerParty: null, defenderParty: null);
+                          partyA: null, partyB: null);
         SimPlayer crew = sim3.JoinLocal(P1);
         Place(sim3.ShipByShipId(ShipA), new Vector3(-40_000f, 0, 0));
         // Suit hp is set below full so healing is measurable: after 15 s it must have risen by

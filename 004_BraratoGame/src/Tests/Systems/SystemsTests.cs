@@ -163,4 +163,55 @@ public static partial class SystemsTests
     {
         return RaidSim.DroneTypeIndex(GameData.Content.Drones.Get(droneId));
     }
+
+    /// <summary>
+    /// Damages each pilot-station module in small kinetic steps until it stops working, so the
+    /// ship is left without a helm while the module stays on board.
+    /// </summary>
+    public static void DisablePilotStation(RaidSim sim, SimShip s)
+    {
+        foreach (var m in s.Runtime.Modules.Values.Where(m => m.Definition.IsPilotStation).ToList())
+            for (var i = 0; i < 10000 && m.IsOperational && m.Hp > 0f && sim.Ships.ContainsKey(s.Id); i++)
+                s.Runtime.ApplyDamage(m.Slot, 5f, DamageType.Kinetic);
+    }
+
+    /// <summary>
+    /// The carrier alone, or with the dart docked in its bay, makes an optional 2 s yaw flip and
+    /// then a 6 s decoupled forward burn. Returns the largest |ω| seen; speed is the carrier's
+    /// speed at the end.
+    /// </summary>
+    private static float BurnTorque(bool docked, out float speed, bool flip)
+    {
+        var sim = NewSim(CarrierBp(), new List<CrewAssignment> { new(P1, CrewStation.Pilot) }, Starter("starter_fighter_dart"),
+                         new List<CrewAssignment> { new(P3, CrewStation.Pilot) });
+        sim.JoinLocal(P1);
+        sim.JoinLocal(P3);
+        var carrier = sim.ShipByShipId(ShipA);
+        var dart = sim.ShipByShipId(ShipB);
+        Place(carrier, new Vector3(-40_000f, 0, 0));
+        var bay = carrier.Runtime.Stats.HangarBays[0];
+        if (docked)
+        {
+            Place(dart, sim.BayWorld(carrier, bay));
+            sim.DockAtStart(dart, carrier);
+        }
+        else Place(dart, new Vector3(-40_000f, 0, 5000f));
+        Run(sim, 0.2f);
+        carrier.Assist = FlightAssist.Dampers;
+        var flipSteps = flip ? 120 : 0;
+        var maxSpin = 0f;
+        for (var i = 0; i < flipSteps + 360; i++)
+        {
+            carrier.Input = new PilotCmd
+            {
+                Rotate = i < flipSteps ? new Vector3(0f, 1f, 0f) : Vector3.Zero,
+                Translate = i >= flipSteps ? new Vector3(0f, 0f, -1f) : Vector3.Zero,
+            };
+            sim.Step();
+            maxSpin = Mathf.Max(maxSpin, carrier.AngVelWorld.Length());
+        }
+        carrier.Input = default;
+        speed = carrier.Vel.Length();
+        return maxSpin;
+    }
 }
