@@ -60,7 +60,7 @@ public partial class BuilderTab : HangarTab
         var px = new Int3(1, 0, 0);
         _rot = 0;
         SetTool("missile_pod");
-        Hover(true, new Int3(0, 0, 0), px, slot, null);
+        Hover();
         ok &= Check("rack_side_up_x", (byte)Fine() == 0 && Tilt() == Direction.NegZ && _hoverAnchor.X == 2 && _hoverReason == null, Describe());
         Mount(true);
         ok &= Check("rack_top_up_y", Fine() == Direction.PosY && Tilt() == Direction.NegZ && _hoverAnchor.Y == 2 && _hoverReason == null, Describe());
@@ -68,22 +68,22 @@ public partial class BuilderTab : HangarTab
         ok &= Check("rack_bottom_up_-y", Fine() == Direction.NegY && _hoverAnchor.Y == -1 && _hoverReason == null, Describe());
 
         SetTool("cannon_s");
-        Hover(true, new Int3(0, 0, 0), px, slot, null);
+        Hover();
         ok &= Check("turret_side_up_x", (byte)Fine() == 0 && Tilt() == Direction.NegZ && _hoverReason == null, Describe());
         Mount(true);
         ok &= Check("turret_top_up_y", Fine() == Direction.PosY && _rot == 0, Describe());
 
         SetTool("turret_station");
-        Hover(true, new Int3(0, 0, 0), px, slot, null);
+        Hover();
         ok &= Check("gun_pod_faces_out", Fine() == Direction.PosY && Tilt() == Direction.PosX, Describe());
 
         SetTool("missile_pod");
-        Hover(true, new Int3(0, 0, 0), px, slot, null);
+        Hover();
         Rotate(new Int3(0, 1, 0));
         Direction stuck = Tilt();
         ok &= Check("r_spins_around_n", (byte)Fine() == 0 && stuck != Direction.NegZ, Describe());
         // Hovering the same face again must keep the R rotation, not reset it.
-        Hover(true, new Int3(0, 0, 0), px, slot, null);
+        Hover();
         ok &= Check("r_sticks", (byte)Fine() == 0 && Tilt() == stuck, Describe());
         // Moving to a new face is expected to reset the R rotation.
         Mount(true);
@@ -91,12 +91,12 @@ public partial class BuilderTab : HangarTab
 
         SetTool("crew_quarters");
         _rot = 0;
-        Hover(true, new Int3(0, 0, 0), px, slot, null);
+        Hover();
         ok &= Check("room_upright", Fine() == Direction.PosY, Describe());
         Rotate(new Int3(0, 1, 0));
         byte rotR = _rot;
         Mount(true);
-        Hover(true, new Int3(0, 0, 0), px, slot, null);
+        Hover();
         ok &= Check("room_keeps_yaw", Fine() == Direction.PosY && _rot == rotR && rotR != 0, Describe());
 
         // The mirror twin.
@@ -111,10 +111,10 @@ public partial class BuilderTab : HangarTab
         // The twin must be the second plan, mirrored across X: at X -1, up turned to -X, forward
         // unchanged.
         bool twinOk = twin.Count == 2 && twin.All(p => p.ok)
-            && GridRotation.Rotate(twin[1].p.Rotation, Direction.PosY) == Direction.NegX
-            && GridRotation.Rotate(twin[1].p.Rotation, Direction.NegZ) == Direction.NegZ
-            && twin[1].p.Position.X == -1;
-        ok &= Check("mirror_twin_up_-x", twinOk, string.Join(" | ", twin.Select(p => $"{p.p.Position} r{p.p.Rotation} {p.ok}")));
+            && GridRotation.Rotate(twin[1].m.Rotation, Direction.PosY) == Direction.NegX
+            && GridRotation.Rotate(twin[1].m.Rotation, Direction.NegZ) == Direction.NegZ
+            && twin[1].m.Position.X == -1;
+        ok &= Check("mirror_twin_up_-x", twinOk, string.Join(" | ", twin.Select(p => $"{p.m.Position} r{p.m.Rotation} {p.ok}")));
         _mirror = false;
 
         SetBuilderMode(false, false);
@@ -154,6 +154,14 @@ public partial class BuilderTab : HangarTab
         await Frames(2);
         ReportTest("ui.builder_orient", ok, string.Join(' ', log));
         return ok;
+
+        OrientScope Scope() => new OrientScope { ok = ok, log = log, px = px, slot = slot };
+        bool Check(string n, bool pass, string info) { var a = Scope(); this.Check(n, pass, info, ref a); return pass; }
+        Direction Fine() { var a = Scope(); return RotatedUp(ref a); }
+        Direction Tilt() { var a = Scope(); return RotatedNegZ(ref a); }
+        string Describe() { var a = Scope(); return HoverStatus(ref a); }
+        void Mount(bool top) { var a = Scope(); if (top) HoverPickTop(ref a); else HoverPickBelow(ref a); }
+        void Hover() { var a = Scope(); HoverPickX(ref a); }
     }
 
     // ADR 0028: the hull livery the paint section edits.
@@ -195,8 +203,8 @@ public partial class BuilderTab : HangarTab
     private void SyncPaintUi()
     {
         var p = Livery;
-        _basePick?.SetPickColor(Col(p.Base, BaseSwatches[0]));
-        _accentPick?.SetPickColor(Col(p.Accent, AccentSwatches[0]));
+        _basePick?.Color = Col(p.Base, BaseSwatches[0]);
+        _accentPick?.Color = Col(p.Accent, AccentSwatches[0]);
         _patternPick?.Select((int)p.Pattern);
         _navPick?.SetPressedNoSignal(p.NavLights);
         SyncPaintPlus();
@@ -206,8 +214,8 @@ public partial class BuilderTab : HangarTab
     {
         var (sec, body, _) = Widgets.Section("Paint", "livery", "builder_sec_paint", false);
         side.AddChild(sec);
-        body.AddChild(PaintRow(Loc.T("Base"), BaseSwatches, c => Livery with { Base = Hex(c) }, out _basePick, BaseSwatches[0]));
-        body.AddChild(PaintRow(Loc.T("Accent"), AccentSwatches, c => Livery with { Accent = Hex(c) }, out _accentPick, AccentSwatches[0]));
+        body.AddChild(ColourRow(Loc.T("Base"), BaseSwatches, c => Livery with { Base = Hex(c) }, out _basePick, BaseSwatches[0]));
+        body.AddChild(ColourRow(Loc.T("Accent"), AccentSwatches, c => Livery with { Accent = Hex(c) }, out _accentPick, AccentSwatches[0]));
         var patRow = UiTheme.HBox(6);
         var patLab = UiTheme.Data(Loc.T("Pattern"), 11, UiTheme.TextDim);
         patLab.CustomMinimumSize = new Vector2(64, 0);
@@ -237,7 +245,7 @@ public partial class BuilderTab : HangarTab
         _paintPlus.Name = "PaintPlus";
         body.AddChild(_paintPlus);
         _paintPlus.AddChild(UiTheme.Data("ADVANCED PAINT", 11, UiTheme.TextDim));
-        _paintPlus.AddChild(PaintRow(Loc.T("Second"),
+        _paintPlus.AddChild(OptionalColourRow(Loc.T("Second"),
             [new Color("3a3d42"), new Color("5a5d62"), new Color("8c8270"), new Color("1f2a3c")],
             c => SetLivery(Livery with { Secondary = c.HasValue ? Hex(c.Value) : null }),
             out _secPick,
@@ -247,8 +255,8 @@ public partial class BuilderTab : HangarTab
         chipLab.CustomMinimumSize = new Vector2(64, 0);
         chipLab.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         chipRow.AddChild(chipLab);
-        foreach (var z in (HullPaintZones[])[HullPaintZones.Accent, HullPaintZones.Plating,
-            HullPaintZones.Structure, HullPaintZones.Trim, HullPaintZones.Glass])
+        foreach (var z in (HullPaintZones[])[HullPaintZones.Nose, HullPaintZones.Spine,
+            HullPaintZones.Fins, HullPaintZones.Engines, HullPaintZones.Belly])
         {
             var b = new Button { Text = z.ToString().ToUpperInvariant(), ToggleMode = true, FocusMode = Control.FocusModeEnum.None, Name = $"Zone{z}",
                 TooltipText = "Paint the " + z.ToString().ToLowerInvariant() + " zone in the accent colour" };
@@ -264,11 +272,11 @@ public partial class BuilderTab : HangarTab
             chipRow.AddChild(b);
         }
         _paintPlus.AddChild(chipRow);
-        _paintPlus.AddChild(PaintRow(Loc.T("Glow"), GlowSwatches,
+        _paintPlus.AddChild(OptionalColourRow(Loc.T("Glow"), GlowSwatches,
             c => SetLivery(Livery with { Glow = c.HasValue ? Hex(c.Value) : null }),
             out _glowPick,
             false));
-        _paintPlus.AddChild(PaintRow(Loc.T("Nav"), NavSwatches,
+        _paintPlus.AddChild(OptionalColourRow(Loc.T("Nav"), NavSwatches,
             c => SetLivery(Livery with { Nav = c.HasValue ? Hex(c.Value) : null }),
             out _navColPick,
             false));
@@ -307,10 +315,10 @@ public partial class BuilderTab : HangarTab
     private void SyncPaintPlus()
     {
         var p = Livery;
-        _secPick?.SetPickColor(Col(p.Secondary ?? p.Base, BaseSwatches[0]));
+        _secPick?.Color = Col(p.Secondary ?? p.Base, BaseSwatches[0]);
         // When no glow or nav colour is set, the picker shows this default rather than the swatch.
-        _glowPick?.SetPickColor(Col(p.Glow ?? "#ff1f12", GlowSwatches[0]));
-        _navColPick?.SetPickColor(Col(p.Nav ?? "#ff1a0f", NavSwatches[0]));
+        _glowPick?.Color = Col(p.Glow ?? "#ff1f12", GlowSwatches[0]);
+        _navColPick?.Color = Col(p.Nav ?? "#ff1a0f", NavSwatches[0]);
         foreach (var (z, b) in _zoneChips) b.SetPressedNoSignal(((p.Zones ?? 0) & z) != 0);
         // A focused box is left alone so a sync during typing doesn't overwrite what is being
         // typed.

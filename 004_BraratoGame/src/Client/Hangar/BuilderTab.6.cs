@@ -180,7 +180,7 @@ public partial class BuilderTab : HangarTab
             {
                 AddMarker(ShipGeometry.V(stats.CenterOfMass), new Color(1f, 0.8f, 0.1f), 0.8f);
                 var mains = grid.Modules.Values
-                    .Where(m => m.Definition.IsDirectionalThruster && m.Forward == Direction.Forward)
+                    .Where(m => m.Definition.IsDirectionalThruster && m.Forward == Direction.NegZ)
                     .ToList();
                 if (mains.Count > 0)
                 {
@@ -338,7 +338,7 @@ public partial class BuilderTab : HangarTab
 
     public bool Cutaway => _cutaway;
     public double CutawayLastMs { get; private set; }
-    public (int Overlay, int Skin, int Labels) CutawayMarks { get; private set; }
+    public (int doors, int links, int walls) CutawayMarks { get; private set; }
 
     private Control CutawayButton()
     {
