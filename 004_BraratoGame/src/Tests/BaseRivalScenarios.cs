@@ -35,8 +35,8 @@ public static class BaseRivalScenarios
             new List<ManifestShip> { new(_shipGuid, _pilot, "Scrapper", GameData.Content.Blueprints["starter_prospector"].Blueprint.Clone(),
                 new Dictionary<int, float>(),
                 new List<ItemStack> { new("jump_fuel_cell", 2, 1f) }, new List<ItemStack>(),
-                new List<CrewAssignment> { new(_pilot, CrewStation.Gunnery) }) }, DateTimeOffset.UtcNow),
-            System.Text.Encoding.UTF8.GetBytes("bases2"));
+                new List<CrewAssignment> { new(_pilot, CrewStation.Gunner) }) }, DateTimeOffset.UtcNow, 25),
+            System.Text.Encoding.UTF8.GetBytes("bases2"), null!);
         int at = 0;
         foreach (var s in sim.Ships.Values.Where(s => s.Brain != null))
             Place(s, new Vector3(60000, 0, 60000) + Vector3.One * at++ * 400);

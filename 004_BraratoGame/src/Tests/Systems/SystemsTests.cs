@@ -4,8 +4,10 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Brarato.Core.Contracts;
+using Brarato.Core.Flight;
 using Brarato.Core.Ships;
 using Brarato.Game.Common;
+using Brarato.Game.Common.Net;
 using Brarato.Game.Server;
 using Brarato.Game.Sim;
 using Godot;
@@ -107,7 +109,7 @@ public static partial class SystemsTests
                     [new ItemStack("ammo_autocannon", 300)], crewA),
                 new ManifestShip(ShipB, P3, "Charlie One", b, new Ids(),
                     [new ItemStack("jump_fuel_cell", 4)], [new ItemStack("ammo_autocannon", 300)], crewB)
-            ], DateTimeOffset.UtcNow, 25), Encoding.UTF8.GetBytes("systems"));
+            ], DateTimeOffset.UtcNow, 25), Encoding.UTF8.GetBytes("systems"), null!);
         sim.FastExtraction = true;
         foreach (var s in sim.Ships.Values.Where(s => s.IsNpc))
         {
