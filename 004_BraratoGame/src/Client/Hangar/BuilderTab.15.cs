@@ -28,7 +28,7 @@ public partial class BuilderTab : HangarTab
     private string OrientTag()
     {
         // AUTO shows only when the tool names a known module whose mount is not Free.
-        var armed = _tool != null && GameData.Modules.TryGet(_tool, out var m) && MountOf(m) != ModuleMount.Free;
+        var armed = _tool != null && GameData.Modules.TryGet(_tool, out var m) && MountOf(m) != MountKind.None;
         return $"{(armed ? "AUTO " : string.Empty)}UP {DirTag(GridRotation.Rotate(_rot, Direction.PosY))} FWD {DirTag(GridRotation.Rotate(_rot, Direction.NegZ))}";
     }
 

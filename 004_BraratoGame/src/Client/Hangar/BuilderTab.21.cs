@@ -229,7 +229,7 @@ public partial class BuilderTab : HangarTab
                 SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
                 SizeFlagsVertical = Control.SizeFlags.ShrinkCenter
             };
-            bar.Set(kv.Value, 0, maxScale, GroupColor(kv.Key), ticks: false);
+            bar.Set(kv.Value, 0, maxScale, GroupColor(kv.Key));
             row.AddChild(bar);
             var val = UiTheme.Data($"{kv.Value:0} ({r.Share(kv.Key) * 100:0}%)", 12, UiTheme.Text);
             val.CustomMinimumSize = new Vector2(72, 0);

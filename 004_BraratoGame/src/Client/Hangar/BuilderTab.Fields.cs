@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Brarato.Core;
 using Brarato.Core.Interior;
 using Brarato.Core.Ships;
@@ -263,6 +264,26 @@ void fragment() {
     private bool _doorsFrozen;
 
     private static Shader _holoShader;
+
+    /// <summary>The attach faces the mount rules read.</summary>
+    private static class BlockFace
+    {
+        public const FaceMask TurretMount = FaceMask.PosY;
+        public const FaceMask DecorativeSurface = FaceMask.NegY;
+        public const FaceMask Port = FaceMask.PosZ;
+    }
+
+    private static string BytesOf(IEnumerable<PlacedModule> modules) =>
+        string.Join(';', modules.Select(m => $"{m.ModuleId}:{m.Position}:{m.Rotation}"));
+
+    private bool TestWalking => _walk != null;
+
+    private void WearDecalFromName()
+    {
+        if (_decalName == null) return;
+        _decalName.Text = _bp.Name ?? string.Empty;
+        CommitDecalText();
+    }
 
     /// <summary>The locals OrientSelfTest's checks share.</summary>
     private struct OrientScope
