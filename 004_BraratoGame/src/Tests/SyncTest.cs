@@ -201,7 +201,7 @@ public sealed class SyncTest
 
         // --- Ship mode over the wire: the default mode, then a commanded heading -------------------------------------
         // Reset the ship to rest and let the client's reconciliation settle.
-        bool assistOff = shipA.Assist.HasFlag(FlightAssist.LinearDamper) && !c1.Assist.HasFlag(FlightAssist.LinearDamper);
+        bool assistOff = shipA.Assist.HasFlag(FlightAssist.Coupled) && !c1.Assist.HasFlag(FlightAssist.Coupled);
         shipA.State.Position = ShipGeometry.N(new Vector3(0, 5000, 0));
         shipA.State.LinearVelocity = default;
         shipA.State.AngularVelocity = default;
