@@ -5,6 +5,7 @@ using Brarato.Core;
 using Brarato.Core.Interior;
 using Brarato.Core.Ships;
 using Brarato.Game.Client.Raid;
+using Brarato.Game.Common;
 using Brarato.Game.Client.UI;
 using static Brarato.Game.Client.UI.Widgets;
 using Brarato.Game.Sim;
@@ -284,6 +285,26 @@ void fragment() {
         _decalName.Text = _bp.Name ?? string.Empty;
         CommitDecalText();
     }
+
+    /// <summary>In select mode, the card beside the cursor names the module under it.</summary>
+    private void UpdateHoverCard()
+    {
+        if (_hoverCard == null) return;
+        var slot = _tool == null && !_pasting && _drag == null && _hoverCell is { } hc ? SlotAt(new Int3(hc.X, hc.Y, hc.Z)) : null;
+        var m = slot is int s ? _bp.Modules.FirstOrDefault(p => p.Slot == s) : null;
+        if (m == null || !GameData.Modules.TryGet(m.ModuleId, out var d))
+        {
+            _hoverCard.Visible = false;
+            return;
+        }
+        _hoverCardText.Text = $"{d.Name}\n{d.Category} · slot {m.Slot}";
+        _hoverCard.Position = (_simMouse ?? GetViewport().GetMousePosition()) + new Vector2(18, 18);
+        _hoverCard.Visible = true;
+    }
+
+    /// <summary>The cut plane's world normal and offset; zero when there is no cut.</summary>
+    private (Vector3 normal, float d) ReadPlane() =>
+        _cutPlane is (var p, _) ? (new Vector3(p.X, p.Y, p.Z), p.W) : (Vector3.Zero, 0f);
 
     /// <summary>The locals OrientSelfTest's checks share.</summary>
     private struct OrientScope
