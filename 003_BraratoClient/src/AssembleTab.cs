@@ -256,7 +256,7 @@ public sealed class AssembleTab
             _bench.Screen.Say($"You have {60} blueprints saved: forget one under Make first.");
         else
         {
-            _bench.Screen.Act(StationCommand.MakeBlueprint, forge, Text: name);
+            _bench.Screen.Act(StationCommand.MakeBlueprint, forge, text: name);
             _blueprintName.ReleaseFocus();
         }
     }
@@ -641,7 +641,7 @@ public sealed class AssembleTab
             return (ext.X, PartDrawing.FaceOf(o) == OutlineView.Top ? ext.Z : ext.Y, ext.X - tang);
         }
         Pattern pattern = Pattern.Plain(shape);
-        return (pattern.LengthCm, pattern.Bounds().Since.Y, pattern.ReachCm);
+        return (pattern.LengthCm, pattern.Bounds().Min.Y, pattern.ReachCm);
     }
 
     /// <summary>Length measured from the grip end, weight, and the balance mark from that end.</summary>

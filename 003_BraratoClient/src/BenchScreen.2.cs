@@ -56,13 +56,13 @@ public partial class InsideRow : HBoxContainer
 		preview.Position = -new Vector2(strip / 2f, strip / 2f);
 		preview.AddThemeStyleboxOverride("panel",
 			BenchStyle.Box(new Color(0, 0, 0, 0), BenchStyle.Accent, 6, 0, 0, 2));
-		var stripIcon = new ItemIcon(_screen.Client.Items, _entry.Item, Radius: strip * 0.34f)
-			{ Size = new Vector2(strip, strip), MouseFilter = MouseFilterEnum.Ignore };
+		var stripIcon = new ItemIcon { Size = new Vector2(strip, strip), MouseFilter = MouseFilterEnum.Ignore };
+		stripIcon.Show(_screen.Client, _entry.Item);
 		preview.AddChild(stripIcon);
 		var holder = new Control { MouseFilter = MouseFilterEnum.Ignore };
 		holder.AddChild(preview);
 		SetDragPreview(holder);   // the cursor with an inventory's rim, not the row
-		return _screen.Drag(this, _entry.DataKey());
+		return _screen.Drag(this, _entry.Item);
 	}
 
 	public override void _GuiInput(InputEvent @event)

@@ -694,6 +694,10 @@ public partial class BenchScreen : ThemedLayer
         }
     }
 
+    /// <summary>Drag data for something lifted off the bench: "bench|" and the thing, which a drop back
+    /// on the carry panel takes out.</summary>
+    public Variant Drag(Control from, string thing) => "bench|" + thing;
+
     /// A drag fell back on the carry panel: take the bench's item back.
     private void TakeBack(string data)
     {

@@ -255,6 +255,20 @@ public partial class BuildMenu : ThemedLayer
         _barPlaque.Position = new Vector2((view.X - _barPlaque.Size.X) / 2, Preferences.Current.ShowReadout ? 175 : 20);
     }
 
+    string PlacingHelp() =>
+        Escape($"Placing {_builder.Blueprint}.")
+        + "\nLeft-click: set it out here.   R: turn it a quarter.   Esc: stop.";
+
+    string CopyingHelp() =>
+        (_builder.Copied is { } copied
+            ? Escape($"Copying ({copied.Pieces.Count} pieces marked out).") + "   Enter: save it as a blueprint."
+            : Escape(_builder.CopyRefusal ?? "Copying: mark out what stands.") )
+        + "\nLeft-click: mark a corner, then the other.   Esc: stop.";
+
+    /// <summary>A piece of the palette, brackets round the chosen one.</summary>
+    string PaletteLabel(PieceType piece, int index) =>
+        index == _builder.PaletteIndex ? $"[b]{Escape("[" + piece.Name + "]")}[/b]" : Escape(piece.Name);
+
     string DesignHelp()
     {
         var palette = string.Join("   ", _builder.Palette.Select(PaletteLabel));

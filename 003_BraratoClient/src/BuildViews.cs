@@ -100,7 +100,7 @@ public partial class BuildViews : Node3D
         {
             var (pieces, blocked) = _builder.PiecesPreview(aim.Before, _player.Yaw);
             var preview = _builder.Preview(aim.Before, _player.Yaw);
-            ghosts.AddRange(preview.Select(p => (p.Space, p.Fits ? Fits : WontFit)));
+            ghosts.AddRange(preview.Select(p => (p.Position, p.Ok ? Fits : WontFit)));
 
             if (pieces.Count > 0)
             {
@@ -112,7 +112,7 @@ public partial class BuildViews : Node3D
         else if (_builder.Mode == BuildMode.Designing)
         {
             ghosts.AddRange(_builder.Design.Select(d =>
-                (d.Space, Tint(_client.Catalog.Piece(d.Piece), 0.45f))));
+                (d.Position, Tint(_client.Catalog.Piece(d.Piece), 0.45f))));
             if (_player.DesignTarget is { } aimed)
                 ghosts.Add((aimed, Tint(_builder.PalettePiece, 0.2f)));
         }
@@ -159,6 +159,26 @@ public partial class BuildViews : Node3D
             _preview[i].Position = Centre(space);
             _preview[i].MaterialOverride = Material(colour);
         }
+    }
+
+    /// <summary>Draws a build site again: a ghost box in each space of its blueprint, or nothing
+    /// once the site is gone.</summary>
+    private void Rebuild(int id)
+    {
+        if (_sites.Remove(id, out var old)) old.QueueFree();
+        if (!_client.BuildSites.TryGetValue(id, out var site) || _client.FindBlueprint(site.Blueprint) is not { } blueprint)
+            return;
+        var node = new Node3D();
+        foreach (var space in blueprint.Spaces(site.Origin, site.Turns))
+            node.AddChild(new MeshInstance3D
+            {
+                Mesh = _box,
+                CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
+                Position = Centre(space),
+                MaterialOverride = Material(Fits),
+            });
+        AddChild(node);
+        _sites[id] = node;
     }
 
     private void ShowPieces(object what,

@@ -125,7 +125,7 @@ public partial class CatalogPreview : Control
             var at = new BlockPos(entry.X, entry.Y, entry.Z);
             if (entry.IsPieceEntry)
             {
-                var placed = entry.AsPiece(Catalog.CatalogParts.Plain(entry.Part ?? ""));
+                var placed = entry.AsPiece(Brarato.Core.Blueprints.Catalog.CatalogParts.Plain(entry.Part ?? ""));
                 var current = pieces.GetValueOrDefault(at) ?? SpacePieces.Empty;
                 // When two pieces claim a space, the first one listed is kept and any later piece
                 // whose slot is in the way is dropped.

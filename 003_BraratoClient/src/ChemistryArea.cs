@@ -288,7 +288,7 @@ public sealed class ChemistryArea : BenchArea
                 if (Client.Inventory.Select(e => e.Item).FirstOrDefault(i =>
                         Client.Items.Contains(i) && Vessel.GoesIn(Client.Items[i])) is { } grams)
                 {
-                    Screen.AskAmount(grams, near, kg => PutInto(grams, kg), any: true);
+                    Screen.AskAmount(grams, near, kg => PutInto(grams, kg));
                 }
                 break;
             }
@@ -990,7 +990,7 @@ public sealed class ChemistryArea : BenchArea
                                                           && Vessel.GoesIn(items[e.Item]));
         if (bottle.Item is { } chemical)
         {
-            Screen.Act(StationCommand.Put, chemical, bottle.Count, "a");
+            Screen.Act(StationCommand.Put, chemical, bottle.Kg, "a");
         }
         if (held.Item is { } thing)
         {

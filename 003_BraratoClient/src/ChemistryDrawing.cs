@@ -269,6 +269,29 @@ public partial class ChemistryDrawing : Control
     }
 
     private static Vector2 P(Vector2 origin, float s, float x, float y) => origin + new Vector2(x, y) * s;
+
+    /// <summary>The design area a place on the bench takes: its width either side of its middle,
+    /// from well above the bench (or the brazier, for heat) down to it.</summary>
+    private static Rect2 PlaceBox(string part)
+    {
+        var baseY = part is "heat" ? OnBrazier : BenchTop;
+        return new Rect2(Middles[part] - 50, baseY - 140, 100, 150);
+    }
+
+    /// <summary>The place under a point of this control: a bench place, the filter or the
+    /// balance, or none.</summary>
+    private string? PartAt(Vector2 at)
+    {
+        var scale = MathF.Min(Size.X / Design.X, Size.Y / Design.Y);
+        if (scale <= 0) return null;
+        var o = new Vector2((Size.X - Design.X * scale) / 2, Size.Y - Design.Y * scale);
+        var d = (at - o) / scale;
+        if (FilterBox.HasPoint(d)) return "filter";
+        if (BalanceBox.HasPoint(d)) return "balance";
+        foreach (var part in Middles.Keys)
+            if (PlaceBox(part).HasPoint(d)) return part;
+        return null;
+    }
     private static Rect2 R(Vector2 origin, float s, Rect2 r) => new(P(origin, s, r.Position.X, r.Position.Y), r.Size * s);
 
     /// <summary>True while something is being dragged and it would land over this place.</summary>
@@ -427,10 +450,10 @@ public partial class ChemistryDrawing : Control
             // The pieces are spread evenly across 70% of the width. A single piece is centred,
             // which also keeps Count - 1 from being zero.
             var a = x - half + (pieces.Count == 1 ? half : 2 * half * i / (pieces.Count - 1));
-            var colour = ItemIcon.ColorOf(_client, pieces[i]);
+            var lump = ItemIcon.ColorOf(_client, pieces[i]);
             var at = P(origin, s, a, baseY - steepH - 5 - ((i % 2) * 2));
-            DrawCircle(at, 5.5f * s, colour);
-            DrawCircle(at + new Vector2(-1.5f, -1.5f) * s, 1.6f * s, colour.Lightened(0.35f));
+            DrawCircle(at, 5.5f * s, lump);
+            DrawCircle(at + new Vector2(-1.5f, -1.5f) * s, 1.6f * s, lump.Lightened(0.35f));
         }
 
         // The liquid, and the bubbles rising in it while it fizzes or boils.

@@ -111,6 +111,20 @@ public partial class FlueDrawing : Control
         _ => "",
     };
 
+    /// <summary>The part under a point of this control, with the design fitted and centred in it:
+    /// "dust" for the settling box, "trap" for the cold trap, "water" for the condenser's tank.</summary>
+    private string? PartAt(Vector2 at)
+    {
+        float s = Mathf.Min(Size.X / Design.Size.X, Size.Y / Design.Size.Y);
+        if (s <= 0f) return null;
+        Vector2 origin = (Size - Design.Size * s) / 2f;
+        Vector2 d = Design.Position + (at - origin) / s;
+        if (SettlingBox.HasPoint(d)) return "dust";
+        if (Trap.HasPoint(d)) return "trap";
+        if (Tank.HasPoint(d)) return "water";
+        return null;
+    }
+
     /// <summary>Item id prefix for flue drags: "flue:" plus part.</summary>
     public const string DragPrefix = "flue:";
 

@@ -158,7 +158,7 @@ public partial class FurnaceDrawing : Control
                 temperature > 1000f ? new Color("#f7b13a") : new Color("#e07a2e"));
         }
         // The hearth: a bloom of metal the melt made, drawn flat.
-        var production = (state?.Contents ?? new()).Where(c => c.Place == StationPlace.Primer && items.Contains(c.Item) && items.MixOf(c.Item) is not null).Sum(c => c.Kg);
+        var production = (state?.Contents ?? []).Where(c => c.Place == StationPlace.Primer && items.Contains(c.Item) && items.MixOf(c.Item) is not null).Sum(c => c.Kg);
         if (production > 0.01f)
         {
             var width = Math.Min(26f, 6f + production * 4f);

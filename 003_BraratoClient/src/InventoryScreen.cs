@@ -426,7 +426,7 @@ public partial class InventoryScreen : ThemedLayer
         // A missing entry deconstructs to an amount of 0, so a chosen item that has since been
         // taken out, dropped or used up falls through to the placeholder below.
         var kg = area == "box"
-            ? box?.Contents.FirstOrDefault(c => c.Item == item).Amount ?? 0
+            ? box?.Contents.FirstOrDefault(c => c.Kind == item).Kg ?? 0
             : _client.Inventory.FirstOrDefault(e => e.Item == item).Kg;
         // The placeholder shows when nothing is chosen, when the choice is gone, or when its type
         // is unknown.
@@ -612,6 +612,21 @@ public partial class InventoryScreen : ThemedLayer
             _detailButtons.AddChild(MendNote(options.Count != 0
                 ? why ?? ""
                 : head ? "You carry no handle for it." : "You carry no head for it."));
+    }
+
+    /// <summary>One mending offered: a button that sends it and holds the words of what is being
+    /// done until the server answers. The first one that can be done is what MendFirst starts.</summary>
+    private void AddMend(string text, bool disabled, MendKind kind, string item, string doing)
+    {
+        void Start()
+        {
+            _client.Mend(kind, item);
+            _mending = (Time.GetTicksMsec() / 1000.0, doing);
+        }
+        var button = Ui.Button(text, Start);
+        button.Disabled = disabled;
+        _detailButtons.AddChild(button);
+        if (!disabled) _firstMend ??= Start;
     }
 
     /// <summary>A heading over the mending choices, in brass.</summary>

@@ -165,7 +165,7 @@ public partial class KnapPane : VBoxContainer
         {
             if (Core is not null && Striker is not null)
             {
-                _client.TryOn(Striker, TryTarget.Loose, default(BlockPos), item2: Core);
+                _client.TryOn(Striker, TryTarget.Loose, default(BlockPos), other: Core);
             }
         }, size: 13);
         end.AddChild(_scratch);
@@ -298,6 +298,15 @@ partial class KnapPane
 
     /// <summary>The engine's tick count in seconds.</summary>
     private static double Now() => Time.GetTicksMsec() / 1000.0;
+
+    /// <summary>What a choice says and whether it can be pressed: what the make is for, or, with
+    /// both stones chosen, why it can't be made from them.</summary>
+    private (string Text, bool Disabled) Choice(string make)
+    {
+        if (Core is null || Striker is null) return (Knapping.PurposeOf(make), true);
+        var refusal = Knapping.Refusal(_client.Items, Carried, Core, Striker, make);
+        return (refusal ?? Knapping.PurposeOf(make), refusal is not null);
+    }
 
     private double Carried(string item) => _client.Inventory.Where(e => e.Item == item).Sum(e => (double)e.Kg);
 

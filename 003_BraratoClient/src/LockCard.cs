@@ -45,7 +45,7 @@ public partial class LockCard : ThemedLayer
 		head.AddChild(title);
 		Label signs = Label("· your lock", 13, Muted);
 		signs.AddThemeFontOverride("font", Look.Italic);
-		signs.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
+		signs.SizeFlagsVertical = Godot.Control.SizeFlags.ShrinkCenter;
 		head.AddChild(signs);
 		v.AddChild(head);
 
@@ -139,7 +139,7 @@ public partial class LockCard : ThemedLayer
 		{
 			HBoxContainer row = Row(8);
 			Label label = Label(name, 14);
-			label.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+			label.SizeFlagsHorizontal = Godot.Control.SizeFlags.ExpandFill;
 			row.AddChild(label);
 			row.AddChild(Button("Remove", () => Send(LockCommand.Remove, name), size: 13));
 			_names.AddChild(row);

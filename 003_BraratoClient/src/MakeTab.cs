@@ -405,7 +405,7 @@ public sealed class MakeTab
         var templates = Client.Patterns.Select(p => p.Key).ToList();
         // Saved templates come first. Sheet designs follow, without any already saved and without
         // repeats.
-        templates.AddRange(Client.SheetsCarried.Select(s => s.Design)
+        templates.AddRange(Client.SheetsCarried.Select(s => s.DesignKey)
             .Where(d => !templates.Contains(d)).Distinct());
         if (templates.Count > 0) groups.Add(("Your templates", templates));
         foreach (var (heading, keys) in groups)
@@ -934,8 +934,8 @@ public sealed class MakeTab
         // While a one-click card is open, the readings come from it and the mould row stays
         // hidden.
         if (Whole.IsOpen) { var p = Whole.Reading();
-            _part.Text = p?.Part ?? "—"; _size.Text = _fits.Text = "—";
-            _weight.Text = p is { } q ? BenchStyle.Kg(q.Kg) : "—";
+            _part.Text = p?.Name ?? "—"; _size.Text = _fits.Text = "—";
+            _weight.Text = p is { } q ? BenchStyle.Kg(q.UnitKg) : "—";
             _time.Text = p is { } r ? BenchStyle.Seconds(r.Seconds) + " each" : "—"; return; }
         // Goods readings apply only when no design or fastening is chosen alongside.
         if (_goodsChosen is { } gc && _chosen is null && _fastChosen is null && IsGoods(gc)) { var item = Client.Items[gc];
@@ -1006,7 +1006,7 @@ public sealed class MakeTab
             _saved.AddChild(recall);
         }
         // Sheets whose design is already saved are left out, and each design is listed once.
-        foreach (var (_, name, design) in Client.SheetsCarried.Where(s => Client.Patterns.All(p => p.Key != s.Design)).DistinctBy(s => s.Design))
+        foreach (var (_, name, design) in Client.SheetsCarried.Where(s => Client.Patterns.All(p => p.Key != s.DesignKey)).DistinctBy(s => s.DesignKey))
         {
             var recall = BenchStyle.Button("★ " + name + " (on a sheet)", () => Select(design), false, 13);
             recall.Alignment = HorizontalAlignment.Left;

@@ -187,7 +187,7 @@ namespace Brarato.Client
             if (surface is not null && surface.IsCompleted)
             {
                 _preview.Show(surface.Result, Pencil,
-                    friendly: false, message: "These outlines can't be drawn.");
+                    metal: false, emptyText: "These outlines can't be drawn.");
                 // Dropped once drawn, so each Build draws the pattern at most once.
                 _preview = null;
             }
@@ -224,7 +224,7 @@ namespace Brarato.Client
                 // With no design key nothing is being read, so Tick never fills this in and the
                 // box is left without the "drawing" message.
                 _preview.Show(null, Pencil,
-                    friendly: false, message: _surface is null ? "" : "Drawing it out…");
+                    metal: false, emptyText: _surface is null ? "" : "Drawing it out…");
                 column.AddChild(_preview);
             }
 
@@ -296,11 +296,11 @@ namespace Brarato.Client
         {
             // A table with no column names and no row labels is drawn as bare squares, with no
             // label column and tighter spacing.
-            bool anonymous = copy.Columns.Count == 0 && copy.Table.All(r => r.Label.Length == 0);
+            bool anonymous = copy.Columns.Count == 0 && copy.Table.All(r => r.Cell.Length == 0);
             // Columns come from the widest row, and shorter rows are padded with empty cells so
             // the grid stays aligned. For example, rows of 3 and 5 cells give 5 reading columns,
             // plus 1 label column unless the table is anonymous: 6 in all.
-            int reading = copy.Table.Max(r => r.Cells.Count);
+            int reading = copy.Table.Max(r => r.Colors.Count);
             GridContainer grid = new GridContainer { Columns = reading + (anonymous ? 0 : 1) };
             grid.AddThemeConstantOverride("h_separation", anonymous ? 4 : 10);
             grid.AddThemeConstantOverride("v_separation", 4);

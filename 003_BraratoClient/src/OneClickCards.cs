@@ -226,7 +226,7 @@ public sealed partial class OneClickCards
 
     private IEnumerable<(string Material, double Kg)> AtHand(IReadOnlyCollection<string> classes)
     {
-        var at = _bench.Materials().ToDictionary(m => m.Material, m => (double)m.Kg);
+        var at = _bench.Materials().ToDictionary(m => m.Item, m => (double)m.Kg);
         // Wood is offered whenever the classes take it, at 0 kg if none is in stock. TryAdd keeps
         // the real amount when wood is there.
         if (classes.Contains("wood")) at.TryAdd("wood", 0);
@@ -362,6 +362,60 @@ public sealed partial class OneClickCards
         return Card(card, open);
     }
 
+    /// <summary>A stock tool's card: its name, a chip for each head at hand and each handle, and
+    /// while open the making of the head and handle chosen.</summary>
+    private Control ToolCard(string kind, IReadOnlyList<StockKind> shapes, IReadOnlyList<HeadChoice> heads,
+        IReadOnlyList<string> handles)
+    {
+        var id = "tool:" + kind;
+        var open = _card == id;
+        var key = open ? OpenKey : null;
+        var card = BenchStyle.Column(6);
+        var head = BenchStyle.Row(10);
+        var thumb = new ItemIcon { CustomMinimumSize = new Vector2(38, 38) };
+        thumb.Show(Client, key ?? "");
+        head.AddChild(thumb);
+        var text = BenchStyle.Column(1);
+        text.AddChild(BenchStyle.Label(shapes[0].Name, 13, BenchStyle.Bright));
+        text.AddChild(BenchStyle.Label(string.Join(", ", shapes.Select(s => ShapeName(s.HeadShape)).Distinct()),
+            12, BenchStyle.Muted));
+        text.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+        head.AddChild(text);
+        card.AddChild(head);
+
+        var headRow = Flow("Head");
+        foreach (var h in heads)
+        {
+            // A chip shows as chosen only while this card is open. Clicking the chosen chip
+            // closes the card.
+            var chosen = open && _head == (h.Shape, h.Material);
+            var b = BenchStyle.Chip(Look(h.Material),
+                chosen ? ChipState.Chosen : h.Have >= h.Kg - 1e-6 ? ChipState.On : ChipState.Off, () =>
+                {
+                    if (chosen) { Close(); _opened(); }
+                    else Choose(id, () => _head = (h.Shape, h.Material));
+                });
+            b.TooltipText = ShapeName(h.Shape) + " of " + Name(h.Material) + ".";
+            headRow.AddChild(b);
+        }
+        card.AddChild(headRow);
+
+        var handleRow = Flow("Handle");
+        foreach (var material in handles)
+        {
+            var chosen = open && _handle == material;
+            var b = BenchStyle.Chip(Look(material), chosen ? ChipState.Chosen : ChipState.On, () =>
+            {
+                if (chosen) { Close(); _opened(); }
+                else Choose(id, () => { _handle = material; _head ??= heads.Count > 0 ? (heads[0].Shape, heads[0].Material) : null; });
+            });
+            handleRow.AddChild(b);
+        }
+        card.AddChild(handleRow);
+        if (open && key != null && Items.Contains(key)) Making(card, key);
+        return Card(card, open);
+    }
+
     /// <summary>The materials at hand a barrow part can be made in, with the other part of wood.</summary>
     private IReadOnlyList<string> BarrowChoices(string shape)
     {
@@ -413,7 +467,7 @@ public sealed partial class OneClickCards
     {
         // As in OpenBlueprint, a key not in the list gives the default tuple and so a null Name,
         // which yields no needs.
-        var tool = Client.Blueprints.FirstOrDefault(b => b.ToolKey == key).Name is { } name
+        var tool = Client.Blueprints.FirstOrDefault(b => b.Key == key).Name is { } name
             ? BlueprintKey(name).Key : null;
         return tool != null ? OneClick.NeedsOf(Items, tool) ?? Array.Empty<ItemAmount>() : Array.Empty<ItemAmount>();
     }
@@ -422,7 +476,7 @@ public sealed partial class OneClickCards
     /// either while its parts' outlines are still being read.</summary>
     private (string? Key, string? Why) BlueprintKey(string name)
     {
-        var id = Client.Blueprints.FirstOrDefault(b => string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase)).ToolKey;
+        var id = Client.Blueprints.FirstOrDefault(b => string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase)).Key;
         // A missing tool key means the blueprints haven't loaded. The answer is left uncached so
         // the next read tries again; every other answer below is cached under the tool key.
         if (id == null) return (null, null);   // not loaded yet: a moment, not an answer

@@ -182,8 +182,8 @@ public sealed class OrdersTab
                 card.AddChild(Line(line));
 
             int id = site.Id;
-            // Each button sends its own site's id as datumId.
-            var one = BenchStyle.Button("Queue its parts", () => _bench.Screen.Act(StationCommand.OrderUnfinished, datumId: id),
+            // Each button sends its own site's id as its value.
+            var one = BenchStyle.Button("Queue its parts", () => _bench.Screen.Act(StationCommand.OrderUnfinished, value: id),
                 size: 13);
             // All is true when there are no lines, so a build with nothing left also gets a
             // disabled button.

@@ -162,9 +162,9 @@ public partial class PanDrawing : Control
         }
 
         // Any other state draws only the water and the frame.
-        switch (Pan.State)
+        switch (Pan.InWater)
         {
-            case PanState.Standing:
+            case true:
                 var rims = 14;
                 CornerPolygon(
                 [
@@ -283,7 +283,7 @@ public partial class PanDrawing : Control
                         new Color(Stream) { A = 0.08f }, 2.2f * scale);
                 }
                 break;
-            case PanState.Drying:
+            case false:
                 DrawRect(new Rect2(At(16, 34), new Vector2(204, 50) * scale), DryGround);
                 var sediment = GlintColour(PanItem);
                 for (var i = 0; i < 22; i++)
@@ -315,4 +315,7 @@ public partial class PanDrawing : Control
 
         DrawRect(new Rect2(At(18, 36), new Vector2(200, 50) * scale), Dark);
     }
+
+    /// <summary>A filled shape through its corners, in order.</summary>
+    private void CornerPolygon(Vector2[] corners, Color colour) => DrawColoredPolygon(corners, colour);
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Brarato.Core.Items;
 using Brarato.Core.Stations;
 using Brarato.Net;
 using Godot;

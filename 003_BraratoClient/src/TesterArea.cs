@@ -557,7 +557,7 @@ public sealed class TesterArea : BenchArea
                 continue;
             var lines = NotebookText.Rows(page.Traits.Where(t => t.Kind is TraitKind.Hardness or TraitKind.Sharpness),
                 Client.NameInText)
-                .Select(r => $"{r.Name}: {r.Text}").ToList();
+                .Select(r => $"{r.Function}: {r.Text}").ToList();
             // Only substances with a hardness or sharpness entry get a row.
             if (lines.Count > 0)
                 rows.Add((Client.NameOf(substance), string.Join("\n", lines)));

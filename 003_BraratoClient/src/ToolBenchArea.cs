@@ -501,8 +501,8 @@ public sealed class ToolBenchArea : BenchArea
     {
         // A missing entry has a null Name, which fails the length test. A saved pattern's name
         // wins over a sheet's.
-        if (Client.Patterns.FirstOrDefault(p => p.Design == designKey).Name is { Length: > 0 } name) return name;
-        if (Client.SheetsCarried.FirstOrDefault(s => s.Pattern == designKey).Name is { Length: > 0 } sheet)
+        if (Client.Patterns.FirstOrDefault(p => p.Key == designKey).Name is { Length: > 0 } name) return name;
+        if (Client.SheetsCarried.FirstOrDefault(s => s.DesignKey == designKey).Title is { Length: > 0 } sheet)
             return sheet + " (on a sheet)";
         return null;
     }

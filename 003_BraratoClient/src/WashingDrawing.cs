@@ -121,4 +121,59 @@ public partial class WashingDrawing : Control
 	/// Same n always yields the same value in [0, 1).
 	/// </summary>
 	private static float Seeded(int n) { double v = Math.Sin(n * 91.7) * 43758.5453; return (float)(v - Math.Floor(v)); }
+
+	/// <summary>The mortar bowl seen from the side: the stone bowl, the grit in it, and the pestle,
+	/// which rocks while someone grinds.</summary>
+	private void DrawMortar(WasherState? washer, bool running, float s, Func<float, float, Vector2> P)
+	{
+		DrawColoredPolygon([P(40, 90), P(260, 90), P(230, 180), P(70, 180)], Stone);
+		DrawPolyline([P(40, 90), P(260, 90), P(230, 180), P(70, 180), P(40, 90)], StoneLine, 2f * s);
+		DrawColoredPolygon([P(62, 96), P(238, 96), P(216, 160), P(84, 160)], Hollow);
+		// The grit rises with what is in the bowl, up to the rim at 10 kg.
+		float fill = Math.Clamp((washer?.InKg ?? 0f) / 10f, 0f, 1f);
+		if (fill > 0f)
+			DrawRect(new Rect2(P(84, 160 - 60 * fill), new Vector2(132, 60 * fill) * s), _tailings);
+		float tilt = running ? 12f * Mathf.Sin((float)(_time * 4.0)) : 0f;
+		DrawLine(P(150 + tilt, 20), P(150, 140), StoneLight, 14f * s);
+	}
+
+	/// <summary>The sluice: a sloping trough of planks, the riffles across it, and the stream
+	/// running down it while it has water.</summary>
+	private void DrawSluice(WasherState? washer, float s, Func<float, float, Vector2> P)
+	{
+		DrawColoredPolygon([P(20, 40), P(600, 110), P(600, 150), P(20, 80)], Plank);
+		DrawLine(P(20, 40), P(600, 110), PlankLine, 2f * s);
+		if (washer is { HasWater: true })
+			DrawColoredPolygon([P(20, 48), P(600, 118), P(600, 138), P(20, 68)], Stream);
+		// The riffles fill from the top one down as grit settles behind them.
+		float full = Math.Clamp(washer?.RifflesFull ?? 0f, 0f, 1f);
+		for (int k = 0; k < 8; k++)
+		{
+			float x = 80 + k * 66;
+			float y = 40 + (x - 20) * 70f / 580f;
+			Color riffle = k < full * 8 ? _tailings : Riffle;
+			DrawLine(P(x, y + 4), P(x, y + 40), riffle, 6f * s);
+		}
+	}
+
+	/// <summary>The washing table: its top, the water over it while it works, and the heavy grit
+	/// gathered at its foot.</summary>
+	private void DrawTable(WasherState? washer, bool running, float s, Func<float, float, Vector2> P, Vector2 origin)
+	{
+		DrawRect(new Rect2(P(30, 60), new Vector2(560, 40) * s), TableTop);
+		DrawLine(P(30, 60), P(590, 60), PlankLine, 2f * s);
+		DrawRect(new Rect2(P(60, 100), new Vector2(20, 70) * s), Plank);
+		DrawRect(new Rect2(P(540, 100), new Vector2(20, 70) * s), Plank);
+		if (running)
+		{
+			for (int k = 0; k < 5; k++)
+			{
+				float y = 64 + k * 7 + 2f * Mathf.Sin((float)(_time * 3.0) + k);
+				DrawLine(P(40, y), P(580, y), Ripple, 2f * s);
+			}
+		}
+		float done = Math.Clamp((washer?.DoneKg ?? 0f) / 10f, 0f, 1f);
+		if (done > 0f)
+			DrawRect(new Rect2(P(560, 100 - 30 * done), new Vector2(30, 30 * done) * s), _tailings.Darkened(0.2f));
+	}
 }

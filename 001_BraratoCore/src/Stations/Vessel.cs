@@ -632,7 +632,10 @@ public sealed class Vessel
 
     /// <summary>How an item goes in: as a liquid, ground fine, or as a whole lump —
     /// <c>null</c> for what the vessel cannot hold at all.</summary>
-    private Into? Where(ItemType type)
+    /// <summary>Whether a thing of this type can go in a vessel at all.</summary>
+    public static bool GoesIn(ItemType type) => Where(type) is not null;
+
+    private static Into? Where(ItemType type)
     {
         if (type.Liquid) return Into.Liquid;
         // Vessels, items with a unit weight, individual items, chained items and readings are
