@@ -1,4 +1,5 @@
 using System.Numerics;
+using Brarato.Core.Blueprints;
 using Brarato.Core.Items;
 using Brarato.Core.Players;
 using Brarato.Core.World;
@@ -44,7 +45,7 @@ public sealed class VoxelServerTests : IDisposable
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!done())
         {
-            Assert.True(DateTime.UtcNow < end, "timed out");
+            Assert.True(DateTime.UtcNow < end, $"timed out ({client.DisconnectReason})");
             client.Poll();
             Thread.Sleep(2);
         }
@@ -91,7 +92,7 @@ public sealed class VoxelServerTests : IDisposable
     }
 
     [Fact]
-    public void AWrongProtocolVersionAndANameTakenFromAnotherPcAreRefused()
+    public void ANameTakenFromAnotherPcIsRefusedAndAPasswordOpensItAnywhere()
     {
         var ann = Ready(Connect("Ann", "pc-a"));
         ann.Disconnect();
@@ -148,7 +149,7 @@ public sealed class VoxelServerTests : IDisposable
         Until(client, () => client.EstimatedServerTick > 0 && client.PredictedTick <= client.EstimatedServerTick + 1, 5);
         client.Poll();
 
-        Assert.True(Vector3.Distance(start, client.LocalBody.Position) > 0.5f, $"{start} {client.LocalBody.Position} {client.CorrectionOffset}");
+        Assert.True(Vector3.Distance(start, client.LocalBody.Position) > 0.5f);
         Assert.True(client.CorrectionOffset.Length() < 0.1f);
     }
 
@@ -199,5 +200,63 @@ public sealed class VoxelServerTests : IDisposable
 
         client.Loot(remains.Id);
         Until(client, () => client.Remains.Count == 0 && client.Inventory.Any(e => e.Item == item));
+    }
+
+    [Fact]
+    public void AskedForFarTilesAreBakedFromTheGenerator()
+    {
+        var client = Ready(Connect("Ann"));
+        var feet = Feet(client);
+        var key = FarLand.Wanted(feet.X, feet.Z).OrderBy(k => k.Level).First();
+        FarTileMessage? tile = null;
+        client.FarTileArrived += t => tile = t;
+
+        client.RequestFarTiles([key]);
+        Until(client, () => tile is not null);
+
+        Assert.Equal(key, tile!.Key);
+        Assert.Equal(FarLand.Points * FarLand.Points, FarLand.Decode(key, tile.Data).Heights.Length);
+    }
+
+    [Fact]
+    public void OtherPlayersAreAnnouncedFollowedAndSeenLeaving()
+    {
+        var ann = Ready(Connect("Ann", "pc-a"));
+        var bo = Ready(Connect("Bo", "pc-b"));
+        Until(ann, () => ann.RemotePlayers.Values.Any(p => p.Name == "Bo"));
+        Until(bo, () => bo.RemotePlayers.Values.Any(p => p.Name == "Ann"));
+        int? left = null, boId = bo.PlayerId;
+        ann.PlayerLeft += id => left = id;
+
+        bo.Disconnect();
+        Until(ann, () => left is not null);
+        Assert.Equal(boId, left);
+        Assert.Empty(ann.RemotePlayers);
+    }
+
+    [Fact]
+    public void ASavedDesignComesBackUnderItsMakersKeyAndAPlacedBlueprintMarksOutASite()
+    {
+        var client = Ready(Connect("Ann"));
+        var piece = client.Catalog.Pieces.First(p => p.Designable).Key;
+
+        client.SaveDesign("Tray", [new BlueprintPiece(piece, 0, 0, 0), new BlueprintPiece(piece, 1, 0, 0)]);
+        Until(client, () => client.Designs.Count == 1);
+        var design = client.Designs.Values.Single();
+        Assert.StartsWith(BlueprintCatalog.DesignPrefix, design.Key);
+        Assert.Equal("Ann", design.Author);
+        Assert.Equal(2, design.Pieces.Count);
+
+        var feet = Feet(client);
+        var origin = Enumerable.Range(1, 3).Select(dx => feet.Offset(dx, 0, 0))
+            .First(p => Blocks.IsOpen(client.World.GetBlock(p)) && Blocks.IsOpen(client.World.GetBlock(p.Offset(1, 0, 0))));
+        client.PlaceBlueprint(design.Key, origin, 0);
+        Until(client, () => client.BuildSites.Count == 1);
+        var site = client.BuildSites.Values.Single();
+        Assert.Equal((design.Key, origin, "Ann"), (site.Blueprint, site.Origin, site.Owner));
+        Assert.All(site.Filled, f => Assert.All(f, amount => Assert.Equal(0f, amount)));
+
+        client.BuildAction(site.Id, BuildCommand.Dismantle);
+        Until(client, () => client.BuildSites.Count == 0);
     }
 }

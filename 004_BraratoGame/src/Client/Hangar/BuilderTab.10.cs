@@ -157,14 +157,14 @@ public partial class BuilderTab : HangarTab
     /// Uses the plan's walkable set so interior decks (with no hull) still show their connections (#86).</summary>
     private void CollectFaces()
     {
-        _faces = new List<SharedFace>();
+        _faces.Clear();
         _faceGrid = new ShipGrid(_bp, GameData.Modules);
         var g = new InteriorGrid(_faceGrid, null);
         foreach (var c in g.Walkable)
         {
             // Only East and Up are checked, so each pair of neighbouring cells is visited once,
             // from its lower cell.
-            foreach (var d in new[] { Direction.East, Direction.Up })
+            foreach (var d in new[] { Direction.PosX, Direction.PosY })
             {
                 var n = c + Directions.ToInt3(d);
                 if (!g.IsWalkable(n) || !_faceGrid.TryGetSlotAt(c, out int sa) || !_faceGrid.TryGetSlotAt(n, out int sb)) continue;

@@ -37,7 +37,7 @@ public partial class BuilderTab : HangarTab
             if (find.Length > 0 && !d.Name.Contains(find, StringComparison.OrdinalIgnoreCase)
                 && !d.Id.Contains(find, StringComparison.OrdinalIgnoreCase)) continue;
             int owned = Screen?.Data.Count(d.ItemId) ?? 0;
-            int item = _palette.AddItem(TileLabel(d.Name), Thumb(d.Id), icon_transposed: true);
+            int item = _palette.AddItem(TileLabel(d.Name), Thumb(d.Id));
             _palette.SetItemMetadata(item, d.Id);
             // Tint the tile by its category colour.
             var tint = GameAssets.CategoryColor(d.Category.ToString());
@@ -93,6 +93,14 @@ public partial class BuilderTab : HangarTab
             else lines.Add(word);
         }
         return string.Join("\n", lines.Select((l, i) => FitLine(l, i)));
+
+        float Measure(string s) => font.GetStringSize(s, HorizontalAlignment.Left, -1, TileFontSize).X;
+        string FitLine(string l, int i)
+        {
+            if (Measure(l) <= max) return l;
+            while (l.Length > 1 && Measure(l + "…") > max) l = l[..^1];
+            return l + "…";
+        }
     }
 
     void ApplyDensity()
@@ -228,7 +236,7 @@ public partial class BuilderTab : HangarTab
         var blocked = mods.FirstOrDefault(m =>
         {
             var d = GameData.Modules.Get(m.ModuleId);
-            return !d.IsRotationAllowed(Mirror(d, m.Position, m.Rotation, axis).Rot);
+            return !d.IsRotationAllowed(Mirror(d, m.Position, m.Rotation, axis).Item2);
         });
         if (blocked != null)
         {

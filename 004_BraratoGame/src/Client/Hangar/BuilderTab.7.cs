@@ -171,13 +171,13 @@ public partial class BuilderTab
 	{
 		int? prevZ = _cutZ;
 
-		SetCutAxis(CutAxis.Longitudinal, toast: false);
+		SetCutAxis(CutAxis.Longitudinal);
 		await Frames(2);
 		Vector3 n = ReadPlane().normal;
 		check("side_long", Mathf.Abs(n.X) > 0.99f && CutawayDecks >= 1 && _cutMarks is not null,
 			$"n={n.X:0.00},{n.Y:0.00},{n.Z:0.00} decks {CutawayDecks} doors {CutawayMarks.doors} links {CutawayMarks.links}");
 
-		SetCutAxis(CutAxis.Transverse, toast: false);
+		SetCutAxis(CutAxis.Transverse);
 		await Frames(2);
 		n = ReadPlane().normal;
 		float cutBefore = _cutPlane?.Item1.W ?? 0;
@@ -200,7 +200,7 @@ public partial class BuilderTab
 		check("side_slice_alt", Mathf.IsEqualApprox(_cutPlane?.Item1.W ?? 0, cutBefore, 0.01f),
 			string.Empty);
 
-		SetCutAxis(CutAxis.Top, toast: false);
+		SetCutAxis(CutAxis.Top);
 		n = ReadPlane().normal;
 		check("side_back_top", n.Y > 0.99f, string.Empty);
 		// Put the row back where the player left it.
@@ -214,7 +214,7 @@ public partial class BuilderTab
 	// The kind the palette is spawning/painting now: the selected detail's own when one is
 	// selected, else the brush.
 	HullDetailColor DetailColorNow
-		=> _detailColor ?? DetailInfo.First(i => i.kind == _detailKind).color;
+		=> _detailColor ?? DetailInfo.First(i => i.Kind == _detailKind).LightSlot;
 
 	// --- The Details tool -------------------------------------------------
 	// Adding/editing these is ADVANCED: painting the finished hull.
@@ -225,7 +225,7 @@ public partial class BuilderTab
 			"ADVANCED. Free hull details (cosmetic, saved with the blueprint): pick a kind, click the hull to place it.\n" +
 			"Click a detail = select, drag = move over the hull, Alt+click / Del = delete.\n" +
 			"R / E spin, [ ] scale, N colour slot. Symmetry mirrors them",
-			() => { }, advanced: true);
+			() => { }, toggle: true);
 		_detailB.Name = "DetailsTool";
 		_detailB.Toggled += SetDetailTool;
 		return _detailB;
@@ -242,7 +242,7 @@ public partial class BuilderTab
 			HullDetailKind kindCapture = kind;
 			Brarato.Game.Client.UI.Widgets.ToolButton b = Tool(glyph, swatch, "",
 				"Detail: " + name + "\nClick the hull to place. R / E spin, [ ] scale, N colour",
-				() => SetDetailKind(kindCapture), advanced: true);
+				() => SetDetailKind(kindCapture), toggle: true);
 			b.Name = $"Detail{kind}";
 			b.CustomMinimumSize = new Vector2(38, 50);
 			_detailButtons[kind] = b;
@@ -259,12 +259,12 @@ public partial class BuilderTab
 		{
 			// Copy the slot for the lambda; capturing the loop counter i would give every chip its
 			// final value.
-			HullDetailColor slot = DetailSlots[i].color;
+			HullDetailColor slot = DetailSlots[i].Slot;
 			var chip = new Button
 			{
 				CustomMinimumSize = new Vector2(16, 16),
 				FocusMode = Control.FocusModeEnum.None,
-				TooltipText = "Detail colour: " + DetailSlots[i].name + " (N cycles)",
+				TooltipText = "Detail colour: " + DetailSlots[i].Label + " (N cycles)",
 			};
 			chip.Name = $"DetailColor{slot}";
 			chip.Pressed += () => SetDetailColor(slot);
@@ -293,8 +293,8 @@ public partial class BuilderTab
 		{
 			// Each chip wears its slot's colour from the hull paint; the current one gets the
 			// amber border.
-			Color fill = HullDetailsView.SlotColor(DetailSlots[i].color, paint);
-			bool c = DetailSlots[i].color == cur;
+			Color fill = HullDetailsView.SlotColor(DetailSlots[i].Slot, paint);
+			bool c = DetailSlots[i].Slot == cur;
 			_detailChips[i].AddThemeStyleboxOverride("normal",
 				UiTheme.Box(fill, c ? UiTheme.Amber : UiTheme.Border, c ? 2 : 1, 2));
 			_detailChips[i].AddThemeStyleboxOverride("hover", UiTheme.Box(fill.Lightened(0.15f), UiTheme.Cyan, 1, 2));
@@ -421,8 +421,8 @@ public partial class BuilderTab
 				HullDetailColor cur = sel is int si ? _bp.HullDetails![si].Color : DetailColorNow;
 				// If the current colour is in no slot, FindIndex gives -1 and (-1 + 1) % Length
 				// picks slot 0.
-				int next = (Array.FindIndex(DetailSlots, x => x.color == cur) + 1) % DetailSlots.Length;
-				SetDetailColor(DetailSlots[next].color);
+				int next = (Array.FindIndex(DetailSlots, x => x.Slot == cur) + 1) % DetailSlots.Length;
+				SetDetailColor(DetailSlots[next].Slot);
 				return true;
 			}
 			case Key.Delete:
@@ -590,7 +590,7 @@ public partial class BuilderTab
 			_bp.HullDetails.Add(mirrored);   // the mirrored twin
 		}
 
-		TagStep("Details: place " + DetailInfo.First(i => i.kind == _detailKind).Item2.ToLowerInvariant());
+		TagStep("Details: place " + DetailInfo.First(i => i.Kind == _detailKind).Item2.ToLowerInvariant());
 		DetailsChanged();
 	}
 
@@ -598,7 +598,7 @@ public partial class BuilderTab
 	// seam (it'd be the same detail).
 	HullDetail? Twin(HullDetail d)
 	{
-		HullDetail t = d.MirrorX(_mirrorTwoC);
+		HullDetail t = d.MirrorX(_mirrorTwoC, ShipGeometry.Cell);
 		// Within 0.05 of its own reflection the twin would duplicate the detail, so none is made.
 		return Mathf.Abs(t.X - d.X) < 0.05f ? null : t with { X = R3(t.X) };
 	}

@@ -146,7 +146,7 @@ namespace Brarato.Game.Client.Hangar
             if (hull.Count == 0) return 0;
             // Uses the first deck module's first cell as the deck height, or 0 when there is no
             // deck.
-            int deckY = grid.Modules.Values.FirstOrDefault(m => m.Definition.Category == ModuleCategory.Deck)?.Cells[0].Y ?? 0;
+            int deckY = grid.Modules.Values.FirstOrDefault(m => m.Definition.Category == ModuleCategory.Interior)?.Cells[0].Y ?? 0;
             float zMid = (float)hull.Average(c => c.Z);
             var s = ShipGeometry.RotatedSize(def, 0);
             var faces = new[] {
@@ -173,7 +173,7 @@ namespace Brarato.Game.Client.Hangar
             {
                 int before = _bp.Modules.Count;
                 _bp.Add(id, o);
-                var (mo, mr) = Mirror(def, o);
+                var (mo, mr) = Mirror(def, o, 0);
                 if (mo != o)
                 {
                     // Only the primary copy has been added at this point, so removing the last
@@ -220,7 +220,7 @@ namespace Brarato.Game.Client.Hangar
                 {
                     // The thruster sits one cell to the -x side of the chosen hull cell.
                     var anchorCell = c + new Int3(-1, 0, 0);
-                    var (mo, mr) = Mirror(def, anchorCell);       // mirror-partner's own anchor
+                    var (mo, mr) = Mirror(def, anchorCell, 0);       // mirror-partner's own anchor
                     if (!CanPlace(RcsId, anchorCell, 0)) continue;
                     // the partner is checked with the first one counted as already placed
                     if (mo != anchorCell && !CanPlace(RcsId, mo, mr,
@@ -257,10 +257,10 @@ namespace Brarato.Game.Client.Hangar
             var grid = new ShipGrid(_bp, GameData.Modules);
             var interior = new InteriorGrid(grid);
             var occ = grid.Modules.Values.SelectMany(m => m.Cells).ToHashSet();
-            var bad = grid.Modules.Values.Where(m => !m.Definition.IsWalkable)
+            var bad = grid.Modules.Values.Where(m => !m.Definition.Walkable)
                 .SelectMany(m => m.Cells).Where(interior.IsWalkable).ToHashSet();
             // columns where a ladder may go: next to a walkable floor or a cut-off cell
-            var walkableCols = interior.Walkable.Where(grid.IsFree).ToHashSet();
+            var walkableCols = interior.Walkable.Where(c => !grid.IsOccupied(c)).ToHashSet();
             var faces4 = new Int3[] { new(1, 0, 0), new(-1, 0, 0), new(0, 0, 1), new(0, 0, -1) };
             var cols = new HashSet<(int x, int z)>();
             foreach (var c in walkableCols.Concat(bad))
@@ -284,6 +284,8 @@ namespace Brarato.Game.Client.Hangar
             // nearest to the walkable floor's center first
             return spots.Distinct()
                 .OrderBy(c => Math.Abs(c.bottom.X - cx) + Math.Abs(c.bottom.Z - cz)).Take(12).ToList();
+
+            bool Boundary(Int3 c, HashSet<Int3> s) => s.Contains(c) || faces4.Any(f => s.Contains(c + f));
         }
 
         /// <summary>Paints the (<see cref="LadderSpots"/>) candidate columns as green boxes and

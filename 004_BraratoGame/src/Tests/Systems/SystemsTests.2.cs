@@ -2,7 +2,7 @@ using Brarato.Core.Contracts;
 using Brarato.Core.Gameplay;
 using Brarato.Core.Ships;
 using Brarato.Game.Client.Raid.Systems;
-using Brarato.Game.Common.GameData;
+using static Brarato.Game.Common.GameData;
 using Brarato.Game.Common.Net;
 using Brarato.Game.Server;
 using Brarato.Game.Sim;
@@ -30,7 +30,7 @@ public static partial class SystemsTests
         {
             new("drone_combat", 2, 1f), new("drone_salvage", 1, 1f), new("drone_repair", 1, 1f),
         };
-        var sim = NewSim(mom, crew, fighter, willow, cargo: cargo);
+        var sim = NewSim(mom, crew, fighter, willow, cargoA: cargo);
         var pilot = sim.JoinLocal(P1);
         var operatorP = sim.JoinLocal(P2);
         var momS = sim.ShipByShipId(ShipA);
