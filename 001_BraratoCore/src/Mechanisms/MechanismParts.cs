@@ -15,6 +15,18 @@ public static partial class MechanismParts
     /// <summary>The start of the key of a block that stands for a part.</summary>
     public const string BlockPrefix = "part_";
 
+    /// <summary>The owner named on what the Founders left standing.</summary>
+    public const string Founders = "Founders";
+
+    /// <summary>What greases a turning part's pin: the heavy oils.</summary>
+    public static readonly IReadOnlySet<string> Greases =
+        new HashSet<string>(OilMix.Bands.Where(b => b.MinChains >= 17).Select(b => b.Key), StringComparer.Ordinal);
+
+    public static bool IsFounders(string owner) => owner == Founders;
+
+    /// <summary>The owner's name as a possessive: "the Founders'" or "Ana's".</summary>
+    public static string Whose(string owner) => IsFounders(owner) ? "the Founders'" : owner + "'s";
+
     /// <summary>The cardinal ways a stair can face, in quarter turns of yaw from minus z.</summary>
     private static readonly (int X, int Z)[] Ways = [(0, -1), (-1, 0), (0, 1), (1, 0)];
 
