@@ -213,6 +213,61 @@ public sealed partial class HaulingHands
             : kind == PartKind.None ? "" : PartHint(held, kind);
     }
 
+    /// <summary>
+    /// The preview of the part in hand where it would go, turned to the axle it would take: blue where it would be
+    /// held, red where not, with the reason shown before the hint. Nothing aimed at hides it.
+    /// </summary>
+    void ShowPart(RaycastHit? target, string held, PartKind kind, float yaw)
+    {
+        _problem = null;
+        if (target is not { } hit)
+        {
+            _preview.Visible = false;
+            return;
+        }
+        var turns = MechanismParts.Turns(kind);
+        var position = SpaceFor(kind, hit);
+        // Beside a wheel on its axle it takes that axle; a crank or pawl takes its wheel's; crouching sets a
+        // turning part flat; else its axle lies across the way the player faces.
+        var wheel = turns && position != hit.Before && _client.Parts.TryGetValue(hit.Block, out var aimed) ? aimed : (MechanismPartMessage?)null;
+        var driven = turns ? null : MechanismParts.WheelForCrank(position, PartAt);
+        var axis = wheel is { } on ? (int)on.Axis
+            : kind is PartKind.Crank or PartKind.Pawl or PartKind.Ratchet && driven is not null ? driven.Axis
+            : turns && Flat(position) ? 1
+            : MechanismRules.AxleFor(yaw);
+        var size = turns ? WheelSize(held) : (0.25f, 0.25f);
+        if (_shown != (kind, size))
+        {
+            _shown = (kind, size);
+            _body.Mesh = turns
+                ? new CylinderMesh { TopRadius = size.Item1, BottomRadius = size.Item1, Height = size.Item2, RadialSegments = 24, Rings = 1 }
+                : new BoxMesh { Size = Vec3.One * 0.5f };
+        }
+        _axle.Visible = turns;
+        _preview.GlobalPosition = Centre(position);
+        _preview.Rotation = MechanismViews.FrameRotation(axis);
+        var fits = Open(position) && (!turns || Held(position, axis))
+            && (kind is not (PartKind.Crank or PartKind.Pawl or PartKind.Ratchet) || driven is not null);
+        if (Open(position) && turns && !Held(position, axis)) _problem = NotHeld;
+        _look.AlbedoColor = fits ? Fits : WontFit;
+        _preview.Visible = true;
+    }
+
+    /// <summary>Whether a turning part at a space would be held: something solid beside its pin, or a turning part on
+    /// its axle within 2 m.</summary>
+    bool Held(BlockPos space, int axis)
+    {
+        var (dx, dy, dz) = axis switch { 0 => (1, 0, 0), 1 => (0, 1, 0), _ => (0, 0, 1) };
+        foreach (var sign in new[] { -1, 1 })
+        {
+            if (BlockAt(space.Offset(sign * dx, sign * dy, sign * dz)).IsSolid) return true;
+            for (var k = 1; k <= 4; k++)
+                if (_client.Parts.TryGetValue(space.Offset(sign * k * dx, sign * k * dy, sign * k * dz), out var part)
+                    && MechanismParts.Turns(part.Kind) && part.Axis == axis) return true;
+        }
+        return false;
+    }
+
     public BeltLaying Laying { get; }
 
     public RopeLaying Roping { get; }

@@ -302,6 +302,93 @@ public sealed partial class RopeLaying
         Draw(_preview);
     }
 
+    /// <summary>The readout for the rope laid from the drum over the pulleys so far and tied to
+    /// <paramref name="end"/>, or to a block of a cart: where it runs and ties on, how much is paid
+    /// out, how many lengths against what's carried, and what stops it.</summary>
+    private Preview Work(BlockPos? end, CartAim? onCart)
+    {
+        // Needed is 0, so Hint shows the plain line with no cost.
+        Preview none = new(null, null, null, 0, 0, 0, null);
+        if (_drum is not { } drumAt
+            || !_client.Items.Contains(_item)
+            || _client.Items[_item] is not { Rope: not null } ropeItem)
+        {
+            return none;
+        }
+
+        if (!_client.Parts.TryGetValue(drumAt, out MechanismPartMessage drum) || drum.Kind != PartKind.Drum)
+        {
+            return none with { Problem = "A rope is laid from a drum set on its pin." };
+        }
+
+        if (Roped(drumAt))
+        {
+            return none with { Problem = "That drum already carries a rope." };
+        }
+
+        List<(BlockPos, double, int)> pulleys = new();
+        foreach (BlockPos pulley in _pulleys)
+        {
+            if (!_client.Parts.TryGetValue(pulley, out MechanismPartMessage wheel) || wheel.Kind != PartKind.Wheel)
+            {
+                return none with { Problem = "A pulley on the way has gone: start again." };
+            }
+
+            if (Roped(pulley))
+            {
+                return none with { Problem = "Something already runs over a pulley on the way." };
+            }
+
+            pulleys.Add((pulley, wheel.RadiusCm / 100d, wheel.Axis));
+        }
+
+        TurnedBox tie;
+        string? wontLift = null;
+        HashSet<BlockPos> own = [drumAt, .. _pulleys];
+        if (onCart is { } seat)
+        {
+            if ((Bodies?.DrawnBoxOf(seat.Body, seat.Offset)) is not { } box)
+            {
+                return none;
+            }
+
+            tie = box;
+        }
+        else if (end is { } block && block != drumAt && !_pulleys.Contains(block))
+        {
+            // What the rope would lift: refused outright where it can't tie at all.
+            BodyPlan plan = BodyFinder.Find(block, BlockAt, PartAt,
+                p => _client.Ropes.Values.Any(r => r.TieBody == 0 && r.Tie == p), _ => false);
+            if (plan.Refusal == BodyFinder.Unmoving)
+            {
+                return none with { Problem = plan.Refusal };
+            }
+
+            wontLift = plan.Refusal;
+            tie = TurnedBox.OfCell(block);
+            own.Add(block);
+        }
+        else
+        {
+            return none;
+        }
+
+        Rope rope = new(0, ropeItem, "");
+        if (!rope.Lay((drumAt, drum.RadiusCm / 100d, drum.Axis), pulleys, tie))
+        {
+            return none with { Problem = "The rope can't be laid that way: the pulleys are too close, or it would wrap too far round one." };
+        }
+
+        int needed = rope.LengthsFor(rope.OutM);
+        int carried = Carried(_item);
+        string? problem = rope.Path.RunsIntoTheGround(_client.World.IsSolid, rope.TieAt, own) is not null
+            ? "The rope would run through something solid on its way: lay it over a pulley clear of it."
+            : needed > carried
+                ? $"That takes {Lengths(needed)} of rope; you carry {carried}."
+                : null;
+        return new Preview(rope.Path, rope.TieAt, problem, rope.OutM, needed, carried, wontLift);
+    }
+
     /// <summary>The readout for a clutch's pull cord dangling from the lever with none on yet, laid
     /// over <paramref name="over"/>: how long, and how many lengths against what's carried.</summary>
     private Preview WorkCord(BlockPos? over)

@@ -77,7 +77,10 @@ public static partial class MechanismParts
     /// The parts on one axle through <paramref name="at"/>: the turning parts, in order along the axle,
     /// that run on from it either way, through clutches that are engaged; at most <paramref name="limit"/>.
     /// </summary>
-    public static IReadOnlyList<MechanismPart> LineOf(BlockPos at, Func<BlockPos, MechanismPart?> partAt, int limit)
+    public static IReadOnlyList<MechanismPart> LineOf(BlockPos at, Func<BlockPos, MechanismPart?> partAt, int limit) =>
+        Along(at, partAt, limit, throughClutches: false);
+
+    private static IReadOnlyList<MechanismPart> Along(BlockPos at, Func<BlockPos, MechanismPart?> partAt, int limit, bool throughClutches)
     {
         if (partAt(at) is not { } start || !OnAxle(start)) return [];
         var (dx, dy, dz) = Step(start.Axis);
@@ -87,7 +90,7 @@ public static partial class MechanismParts
         foreach (var (sign, list) in new[] { (-1, before), (1, after) })
         {
             var here = start;
-            while (before.Count + after.Count + 1 < limit && (here.Kind != PartKind.Clutch || here.Engaged || here == start)
+            while (before.Count + after.Count + 1 < limit && (throughClutches || here.Kind != PartKind.Clutch || here.Engaged || here == start)
                    && partAt(here.Position.Offset(sign * dx, sign * dy, sign * dz)) is { } next
                    && next.Axis == start.Axis && OnAxle(next))
             {
