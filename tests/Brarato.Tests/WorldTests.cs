@@ -152,6 +152,7 @@ public class WorldTests
         MechanismPart? At(BlockPos p) => parts.GetValueOrDefault(p);
 
         Assert.Equal([first, second, clutch], MechanismParts.LineOf(first.Position, At, 512));
+        Assert.Equal([first, second, clutch, third], MechanismParts.AxleOf(first.Position, At, 512));
         clutch.Engaged = true;
         Assert.Equal([first, second, clutch, third], MechanismParts.LineOf(second.Position, At, 512));
         Assert.Equal(2, MechanismParts.LineOf(first.Position, At, 2).Count);
@@ -164,5 +165,49 @@ public class WorldTests
         Assert.False(MechanismParts.Turns(PartKind.Crank));
         Assert.Equal(new System.Numerics.Vector3(0, 0, 1), MechanismParts.RollsWay(0));
         Assert.Equal(System.Numerics.Vector3.Zero, MechanismParts.RollsWay(1));
+    }
+
+    [Fact]
+    public void APartIsSizedFromItsItem()
+    {
+        var items = Brarato.Core.Items.ItemRegistry.LoadDefault();
+        items.AddRuntime(new Brarato.Core.Items.ItemType
+        {
+            Key = "test_drum", Name = "Drum", Kind = Brarato.Core.Items.ItemKind.Product, Mechanism = "drum", UnitKg = 40,
+            Drum = new Brarato.Core.Items.DrumInfo { AcrossM = 0.6, WidthM = 0.4, HoldsM = 30 },
+        });
+        items.AddRuntime(new Brarato.Core.Items.ItemType
+            { Key = "test_pulley", Name = "Pulley", Kind = Brarato.Core.Items.ItemKind.Product, Mechanism = "pulley" });
+        items.AddRuntime(new Brarato.Core.Items.ItemType
+            { Key = "test_crank", Name = "Crank", Kind = Brarato.Core.Items.ItemKind.Product, Mechanism = "crank" });
+        var at = new BlockPos(1, 2, 3);
+
+        var drum = MechanismParts.Part(items, at, "test_drum", 2, "Ana")!;
+        Assert.Equal((PartKind.Drum, 2, "Ana"), (drum.Kind, drum.Axis, drum.Owner));
+        Assert.Equal((0.3, 0.4, 40.0), (drum.RadiusM, drum.WidthM, drum.MassKg));
+        // A turning part its item gives no size to is taken at the plain size; a crank has none.
+        var pulley = MechanismParts.Part(items, at, "test_pulley", 0, "")!;
+        Assert.Equal((0.25, 0.05), (pulley.RadiusM, pulley.WidthM));
+        Assert.Equal(0, MechanismParts.Part(items, at, "test_crank", 0, "")!.RadiusM);
+        Assert.Null(MechanismParts.Part(items, at, "wood", 0, ""));
+        // Without a wheel shape in the data no wheel key can be drawn.
+        Assert.Null(MechanismParts.WheelKey(items, 30, 50, "wood"));
+    }
+
+    [Fact]
+    public void AWheelIsAimedAtByItsDiscAndAPartGoesBesideItOnTheSideFacingTheEye()
+    {
+        // A wheel at the origin block, its axle along x through (0.25, 0.25, 0.25), 1 m across and 0.1 m wide.
+        var wheel = new BlockPos(0, 0, 0);
+        var face = new System.Numerics.Vector3(-1, 0.25f, 0.25f);
+        var side = new System.Numerics.Vector3(0.25f, 0.25f, -2);
+        Assert.Equal(1.2f, MechanismParts.DiscAlong(wheel, 0, 0.5, 0.1, face, System.Numerics.Vector3.UnitX, 5)!.Value, 3);
+        Assert.Equal(1.75f, MechanismParts.DiscAlong(wheel, 0, 0.5, 0.1, side, System.Numerics.Vector3.UnitZ, 5)!.Value, 3);
+        Assert.Null(MechanismParts.DiscAlong(wheel, 0, 0.5, 0.1, face, System.Numerics.Vector3.UnitX, 1));
+        Assert.Null(MechanismParts.DiscAlong(wheel, 0, 0.5, 0.1, side + new System.Numerics.Vector3(0, 2, 0), System.Numerics.Vector3.UnitZ, 5));
+
+        Assert.Equal(new BlockPos(-1, 0, 0), MechanismParts.BesideOnAxle(wheel, 0, face, _ => true));
+        Assert.Equal(new BlockPos(1, 0, 0), MechanismParts.BesideOnAxle(wheel, 0, new System.Numerics.Vector3(3, 0, 0), _ => true));
+        Assert.Null(MechanismParts.BesideOnAxle(wheel, 0, face, p => p.X != -1));
     }
 }
