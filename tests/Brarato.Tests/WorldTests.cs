@@ -190,8 +190,12 @@ public class WorldTests
         Assert.Equal((0.25, 0.05), (pulley.RadiusM, pulley.WidthM));
         Assert.Equal(0, MechanismParts.Part(items, at, "test_crank", 0, "")!.RadiusM);
         Assert.Null(MechanismParts.Part(items, at, "wood", 0, ""));
-        // Without a wheel shape in the data no wheel key can be drawn.
-        Assert.Null(MechanismParts.WheelKey(items, 30, 50, "wood"));
+        // A wheel of the wheel shape is sized from its outline: a drawn disc up to 60 cm across at any width, a
+        // designed wheel up to 150 cm across but held to the design's 20 cm width.
+        var wheel = MechanismParts.Part(items, at, MechanismParts.WheelKey(items, 30, 50, "wood")!, 0, "")!;
+        Assert.Equal((PartKind.Wheel, 0.15, 0.5), (wheel.Kind, Math.Round(wheel.RadiusM, 2), Math.Round(wheel.WidthM, 3)));
+        var designed = MechanismParts.Part(items, at, MechanismParts.DesignedWheelKey(items, 150, 50, "wood")!, 0, "")!;
+        Assert.Equal((0.75, 0.2), (Math.Round(designed.RadiusM, 2), Math.Round(designed.WidthM, 3)));
     }
 
     [Fact]
