@@ -354,7 +354,8 @@ public sealed partial class RopeLaying
 
             tie = box;
         }
-        else if (end is { } block && block != drumAt && !_pulleys.Contains(block))
+        else if (end is { } block && block != drumAt && !_pulleys.Contains(block)
+                 && !(_client.Parts.TryGetValue(block, out MechanismPartMessage next) && next.Kind == PartKind.Wheel))
         {
             // What the rope would lift: refused outright where it can't tie at all.
             BodyPlan plan = BodyFinder.Find(block, BlockAt, PartAt,
@@ -370,6 +371,8 @@ public sealed partial class RopeLaying
         }
         else
         {
+            // Nothing aimed at, or a pin of its own, or a wheel that would be the next pulley: the
+            // pins are joined as they stand.
             return none;
         }
 
