@@ -246,8 +246,14 @@ public sealed partial class HaulingHands
         _axle.Visible = turns;
         _preview.GlobalPosition = Centre(position);
         _preview.Rotation = MechanismViews.FrameRotation(axis);
-        var fits = Open(position) && (!turns || Held(position, axis))
-            && (kind is not (PartKind.Crank or PartKind.Pawl or PartKind.Ratchet) || driven is not null);
+        // A crank or pawl needs a wheel to turn, a box a wheel to hang from, a hopper a wheel to feed.
+        var fits = Open(position) && (turns ? Held(position, axis) : kind switch
+        {
+            PartKind.Crank or PartKind.Pawl or PartKind.Ratchet => driven is not null,
+            PartKind.Box or PartKind.WeightBox => MechanismParts.WheelForBox(position, PartAt) is not null,
+            PartKind.Hopper => MechanismParts.WheelForHopper(position, PartAt) is not null,
+            _ => true,
+        });
         if (Open(position) && turns && !Held(position, axis)) _problem = NotHeld;
         _look.AlbedoColor = fits ? Fits : WontFit;
         _preview.Visible = true;
