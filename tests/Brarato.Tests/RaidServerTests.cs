@@ -1,7 +1,9 @@
 using System.Diagnostics;
+using System.Text.Json.Nodes;
 using Brarato.Core.Contracts;
 using Brarato.Core.Security;
 using Brarato.Core.Ships;
+using Brarato.Game.Client.Api;
 using Brarato.Game.Common;
 using Brarato.Game.Common.Net;
 using Brarato.Game.Server;
@@ -241,5 +243,85 @@ public class RaidServerTests
             Assert.Equal(19, doc.RootElement.GetProperty("protocol").GetInt32());
             Assert.Equal(raid, doc.RootElement.GetProperty("raidIds")[0].GetGuid());
         }
+    }
+}
+
+/// <summary>Runs alone: the raid server reads the process-wide command line (Args) and drives the stand-in's one main loop.</summary>
+[CollectionDefinition("ProgramStart", DisableParallelization = true)]
+public sealed class ProgramStartCollection : ICollectionFixture<GameApiFixture>;
+
+[Collection("ProgramStart")]
+public class RaidServerProgramTests(GameApiFixture api)
+{
+    /// <summary>The pilot's side: polls the ticket, joins the raid server it names with its token, and leaves the raid once welcomed.</summary>
+    sealed partial class LeavingPilot(ApiClient pilot, string ticket) : Godot.Node
+    {
+        ClientTransport? _net;
+        Task<ApiResult>? _ask;
+
+        public override void _Process(double delta)
+        {
+            if (_net != null) { _net.Poll(delta); return; }
+            if (_ask == null) { _ask = pilot.Get($"api/matchmaking/tickets/{ticket}"); return; }
+            if (!_ask.IsCompleted) return;
+            var t = _ask.Result.Data;
+            _ask = null;
+            if (t.Str("state") != "Assigned") return;
+            _net = new ClientTransport();
+            _net.Connected += () => Send(Msg.Hello, w => { w.U16(19); w.Str(t.Str("joinToken")!); });
+            _net.Packet += (data, _) =>
+            {
+                if (data[0] == (byte)Msg.Welcome)
+                    Send(Msg.Action, w => { w.U8((byte)ActionKind.LeaveRaid); w.I32(0); w.I32(0); w.Vec3(Godot.Vector3.Zero); });
+            };
+            _net.Connect(t.Str("serverHost")!, (int)t.Num("serverPort"));
+        }
+
+        void Send(Msg kind, Action<ByteWriter> body)
+        {
+            var w = new ByteWriter();
+            w.U8((byte)kind);
+            body(w);
+            _net!.Send(0, w.ToArray(), 1);
+        }
+    }
+
+    [Fact]
+    public async Task ARaidQueuedThroughTheApiRunsOnTheServerAndItsResultIsPosted()
+    {
+        var pilot = new ApiClient(api.Url);
+        Assert.True((await pilot.Register("solo" + Guid.NewGuid().ToString("N")[..8], "secret-pw")).Ok);
+        var bp = (await pilot.Get("api/hangar")).Data.Arr("blueprints").First(b => b.Str("isValid") == "true");
+        var ship = (await pilot.Post("api/ships", new JsonObject { ["blueprintId"] = bp.Str("id"), ["name"] = "Solo" })).Data.Str("id");
+        var pid = (await pilot.Post("api/parties")).Data.Str("id");
+        Assert.True((await pilot.Put($"api/parties/{pid}/settings",
+            new JsonObject { ["raidType"] = api.Content.Raids.Keys.First(), ["queue"] = "Solo", ["region"] = "any" })).Ok);
+        Assert.True((await pilot.Post($"api/parties/{pid}/assignment", new JsonObject { ["shipId"] = ship })).Ok);
+        Assert.True((await pilot.Post($"api/parties/{pid}/ready", new JsonObject { ["ready"] = true })).Ok);
+        var ticket = (await pilot.Post($"api/parties/{pid}/queue", new JsonObject { ["protocolVersion"] = 19 })).Data;
+        var raidId = ticket.Str("raidId")!;
+
+        // What Boot/Main reads for `--server`: the program's user arguments.
+        using var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+        var port = ((System.Net.IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        probe.Dispose();
+        var args = typeof(Args).GetField("_args", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        args.SetValue(null, new[] { "--server", "--once", "--port", port.ToString(), "--api", api.Url, "--server-id", "raid-" + raidId[..8] });
+        int exit;
+        try
+        {
+            var tree = new Godot.SceneTree();
+            tree.Root.AddChild(new LeavingPilot(pilot, ticket.Str("ticketId")!));
+            tree.CreateTimer(60).Timeout += () => tree.Quit(9);
+            exit = await Task.Run(() => tree.Run(() => new RaidServerRoot { Name = "RaidServer" }));
+        }
+        finally { args.SetValue(null, null); }
+
+        Assert.Equal(0, exit);
+        var report = (await pilot.Get($"api/raids/{raidId}/report")).Data;
+        Assert.Equal("Finished", report.Str("status"));
+        Assert.Equal("Disconnected", report.Obj("report").Obj("players").Obj(pilot.PlayerId!).Str("outcome"));
+        Assert.Empty((await pilot.Get("api/hangar")).Data.Arr("ships"));
+        Assert.False(File.Exists(Path.Combine(InternalApi.SpoolDir, $"{raidId}.json")));
     }
 }
