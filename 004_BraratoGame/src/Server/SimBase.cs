@@ -19,7 +19,7 @@ public sealed class SimBase
 	/// </summary>
 	public bool AssaultActive => Assault.Count > 0;
 	public readonly List<int> Turrets = new();
-	public readonly List<(int Id, Vector3 Local, bool Taken)> Loot = new();
+	public readonly List<(int Id, Vector3 Local, bool InVault)> Loot = new();
 	/// <summary>
 	/// -1 means the base has no vault slot.
 	/// </summary>

@@ -148,3 +148,10 @@ public sealed class SimProjectile
 	public float Pen;
 	public float Seeker = 0.5f;
 }
+
+/// <summary>Values of <see cref="SimProjectile.Kind"/>: 0 a gun round, 1 a guided missile.</summary>
+public static class ProjectileKind
+{
+	public const byte Gun = 0;
+	public const byte Missile = 1;
+}

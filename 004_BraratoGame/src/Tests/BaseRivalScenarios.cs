@@ -67,7 +67,7 @@ public static class BaseRivalScenarios
         bool idsMapped = lair.Loot.Count > 0 && sim.Containers.Keys.All(id => cl.ContainerBase(id) == (sim.BaseList.FirstOrDefault(x => x.Loot.Any(l => l.Id == id))?.Hull ?? 0));
         Place(ship, lair.Site.DockWorld);
         Run(sim, 0.3f);
-        var (cid, cpos, _) = lair.Loot.First(l => !l.Taken);
+        var (cid, cpos, _) = lair.Loot.First(l => !l.InVault);
         var cont = sim.Containers[cid]; int before = cont.Items.Sum(i => i.Count);
         sim.PlayerAction(p, ActionKind.TakeLoot, cid, 0, new Vector3(1, 0, 0));
         // Both sides must refuse a take from the ship: the server leaves the item count unchanged,

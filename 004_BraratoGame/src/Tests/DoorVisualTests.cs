@@ -238,7 +238,7 @@ public static class DoorVisualTests
                 new() { Slot = 2, ModuleId = "corridor_corner", Position = new Int3(-1, 0, 0) },
             },
         };
-        staleDoor.FaceOverrides.Add(new FaceOverride(new Int3(-1, 0, 0), Direction.PosX, FaceMode.DoorClosed));
+        staleDoor.FaceOverrides.Add(new FaceOverride(new Int3(-1, 0, 0), Direction.PosX, FaceMode.Door));
         cases.Add((staleDoor.Name, staleDoor));
         cases.AddRange(GameData.Content.Blueprints.Values.Select(b => (b.Id, b.Blueprint)));
         // Fixtures are optional. They are sorted by name so case order is stable.

@@ -78,7 +78,7 @@ public sealed class E2EAbandonTest(TestRunner t)
             var tk2 = await api.Post("api/matchmaking/tickets", new JsonObject { ["raidType"] = raidType, ["queue"] = "Solo", ["region"] = "eu", ["shipId"] = shipId, ["protocolVersion"] = 19 });
             string? t2 = ApiClient.Str(tk2.Data, "ticketId", "id");
             // Cancels the second ticket so the account is not left queued.
-            if (t2 is not null) await api.Send(HttpMethod.Delete, $"api/matchmaking/tickets/{t2}", persistent: true);
+            if (t2 is not null) await api.Send(HttpMethod.Delete, $"api/matchmaking/tickets/{t2}", null);
             t.Report("abandon.released", freed && ApiClient.Str(cur.Data, "joinToken") is null && t2 is not null,
                 $"raid {status}, ship {shipStatus} after ~{waited + 8:0} s (deadline 8 s); current raid none={ApiClient.Str(cur.Data, "joinToken") is null}; queue again={t2 is not null} {tk2.Error}");
         }

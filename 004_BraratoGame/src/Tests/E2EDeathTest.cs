@@ -249,7 +249,7 @@ public sealed class E2EDeathTest(TestRunner t)
 
         var eva = await Until(() => rs is { Mode: ViewMode.Eva }, 20);
         await Wait(1.5); // the message is on screen; watch ~1 s of it draining the oxygen bar
-        var big = rs?.BigMessage.text ?? "";
+        var big = rs?.BigMessage.Text ?? "";
         var o2a = rs?.C.Own.Oxygen ?? 0;
         await Wait(1);
         var o2b = rs?.C.Own.Oxygen ?? 0;

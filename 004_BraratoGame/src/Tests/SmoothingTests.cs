@@ -97,7 +97,7 @@ public static class SmoothingTests
             // raw pose = the predicted pose after the whole ticks run so far
             raw.Add((rDt, ShipGeometry.V(c.Predicted.Position)));
             // the smoothed render pose, blended by the frame's residual
-            smooth.Add((rDt, c.PredictedRenderPose((float)(rAcc / sDt), rDt).Pos));
+            smooth.Add((rDt, c.PredictedRenderPose((float)(rAcc / sDt), rDt).pos));
         }
         var offRaw = MaxJerk(raw);
         var offSmooth = MaxJerk(smooth);
@@ -162,7 +162,7 @@ public static class SmoothingTests
             // observer knows ship A, so connection warm-up is not measured.
             if (elapsed > 2.5 && pilot.Predicting && observer.Ships.TryGetValue(shipA.Id, out var remoteShip))
             {
-                own.Add(((float)dt, pilot.PredictedRenderPose((float)(clientAcc / sDt), (float)dt).Pos));
+                own.Add(((float)dt, pilot.PredictedRenderPose((float)(clientAcc / sDt), (float)dt).pos));
                 remote.Add(((float)dt, remoteShip.Sample(observer.RenderTime).Item1));
                 // Baseline: the same remote ship sampled a fixed 0.1 s behind server time.
                 remoteRaw.Add(((float)dt, remoteShip.Sample(observer.ServerTime - 0.1f).Item1));

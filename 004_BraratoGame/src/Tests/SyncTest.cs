@@ -218,7 +218,7 @@ public sealed class SyncTest
             // Drift, yaw to port for a second, then full ahead — driven through the telegraph orders.
             float thr = smTick++ < 150 ? 0 : 1;
             float yaw = smTick > 60 && smTick < 120 ? 1 : 0;
-            var o = Telegraphs.Orders(Telegraph.Associate, thr, smTick < 60 ? 0.5f : 0, yaw, 0);
+            var o = Telegraphs.Orders(thr, yaw, 0, 0, smTick < 60 ? 0.5f : 0, 0);
             c1.SendPilot(ShipGeometry.V(o.Translate), ShipGeometry.V(o.Rotate), PilotFlags.None, Vector3.Forward);
             maxRoll = Mathf.Max(maxRoll, Mathf.Abs(ShipComputer.Attitude(ref shipA.State, System.Numerics.Vector3.UnitY).Roll));
             var fwd = shipA.Basis * Vector3.Forward;
@@ -248,9 +248,9 @@ public sealed class SyncTest
             var fresh = c1.Ships.TryGetValue(c1.MyShip, out var rs);
             // Steers from the client's predicted state. It uses the stats the client received for
             // its ship and falls back to the server's stats until they arrive.
-            var (thr, yaw) = ShipComputer.SteerOrders(ref c1.Predicted, ShipGeometry.N(want),
+            var (yaw, pitch) = ShipComputer.SteerOrders(ref c1.Predicted, ShipGeometry.N(want),
                 fresh && rs is not null ? rs.Stats : shipA.Runtime.Stats, GameFlight.Tuning);
-            var o = Telegraphs.Orders(Telegraph.Ahead, thr, 0, yaw, stTick > 60 && stTick < 180 ? 1 : 0);
+            var o = Telegraphs.Orders(stTick > 60 && stTick < 180 ? 1 : 0, yaw, 0, pitch, 0, 0);
             // Boost is held for the first 120 ticks.
             c1.SendPilot(ShipGeometry.V(o.Translate), ShipGeometry.V(o.Rotate), stTick++ < 120 ? PilotFlags.Boost : PilotFlags.None, want);
             steerRoll = Mathf.Max(steerRoll, Mathf.Abs(ShipComputer.Attitude(ref shipA.State, System.Numerics.Vector3.UnitY).Roll));
@@ -342,7 +342,7 @@ public sealed class SyncTest
         await Pump(0.5f, clients: new() { c1, c2b });
         // First throws if a fixture ship is missing from the result.
         bool resultOk = result is not null && result.Ships.First(s => s.ShipId == TestFixture.ShipA).Outcome == ShipOutcome.Extracted
-            && result.Ships.First(s => s.ShipId == TestFixture.ShipB).Outcome == ShipOutcome.LootedAndLeft
+            && result.Ships.First(s => s.ShipId == TestFixture.ShipB).Outcome == ShipOutcome.Abandoned
             && result.Players.All(p => p.Outcome == PlayerOutcome.Extracted && p.ExtractedOnShipId == TestFixture.ShipA);
         // Ships are labelled by the last two characters of their id.
         _t.Report("sync.result", resultOk, result is null ? "no result" : "ships: "

@@ -81,7 +81,7 @@ public sealed class InteriorDamageTest(TestRunner t)
             4242, "local", [new ManifestPlayer(P1, "Engineer")],
             [new ManifestShip(Ship, P1, "Bastion", bp, [],
                 [new ItemStack("repair_kit", 2), new ItemStack("steel_plate", 4)], [],
-                [new CrewAssignment(P1, CrewStation.RaidEngineering)])],
+                [new CrewAssignment(P1, CrewStation.Engineer)])],
             DateTimeOffset.UtcNow, 25, 0.10f, null);
         _sim = new RaidSim(manifest, System.Text.Encoding.UTF8.GetBytes("test-raid-ticket-secret"), server);
         foreach (var ns in _sim.Ships.Values.Where(s => s.IsNpc))
@@ -97,10 +97,10 @@ public sealed class InteriorDamageTest(TestRunner t)
         await Pump(3, client, () => client.Welcomed && client.MySeat >= 0);
 
         var dc = _sim.InteriorDc(s);
-        var reactorPt = dc.Dc.Layout.Points.Where(q => q.Kind == ServiceKind.Component).OrderByDescending(q => s.Runtime.Grid.Modules[q.Slot].Definition.PowerGen).First();
+        var reactorPt = dc.Dc.Layout.Points.Where(q => q.Kind == ServiceKind.ComponentRoom).OrderByDescending(q => s.Runtime.Grid.Modules[q.Slot].Definition.PowerGen).First();
         int reactor = reactorPt.Slot, room = reactorPt.RoomSlot;
         t.Report(_p + ".layout", s.Runtime.Grid.Modules[reactor].Definition.PowerGen > 0 && room == reactor
-            && dc.Dc.Layout.EngineeringPoints.Any() && dc.Dc.Layout.Points.Count(q => q.Kind != ServiceKind.CrewBerth) >= 20,
+            && dc.Dc.Layout.EngineeringPoints.Any() && dc.Dc.Layout.Points.Count >= 20,
             $"bastion: {dc.Dc.Layout.Points.Count} service points ({string.Join(", ", dc.Dc.Layout.Points.GroupBy(q => q.Kind).Select(g => $"{g.Count()} {g.Key}"))}), {dc.Dc.Layout.Rooms.Count} rooms, reactor room slot {room}");
 
         // ---- drive over LAN like a client would: walk to the reactor room, start the fire
@@ -155,7 +155,7 @@ public sealed class InteriorDamageTest(TestRunner t)
         var sr = dc.Dc.Rooms[room];
         var cr = client.InteriorDc.Room(room);
         // This passes only if the room already shows Vacuum or NoOxygen as well as fire.
-        t.Report(_p + ".fire", sr.Fire > 0 && (cr.Flags & RoomFlags.OnFire) != 0 && burn > 0.5f && (sr.Flags & (RoomFlags.Vacuum | RoomFlags.NoOxygen)) != 0,
+        t.Report(_p + ".fire", sr.Fire > 0 && (cr.Flags & RoomFlags.Fire) != 0 && burn > 0.5f && (sr.Flags & (RoomFlags.Vented | RoomFlags.LowO2)) != 0,
             $"reactor {hp0:0} → {hpAfter:0} HP after {i} hits; room {sr.Flags} fire {sr.Fire:0.00} O2 {sr.O2:0.00}; fire burnt {burn:0.0} HP in 2 s (net {hpBefore:0.0} → {rm.Hp:0.0} with auto repair); client {cr.Flags} fire {cr.Fire:0.00}");
 
         // ---- extinguish: vent the room until the fire stays out
@@ -175,7 +175,7 @@ public sealed class InteriorDamageTest(TestRunner t)
             if (!isOut) { send -= 1 / 60f; if (send <= 0) { send = 0.2; client.SendAction(ActionKind.Interior, 1, room); } }
         });
         await Pump(0.2f, client);
-        t.Report(_p + ".extinguish", dc.Dc.Rooms[room].Fire <= 0 && (client.InteriorDc.Room(room).Flags & RoomFlags.OnFire) == 0,
+        t.Report(_p + ".extinguish", dc.Dc.Rooms[room].Fire <= 0 && (client.InteriorDc.Room(room).Flags & RoomFlags.Fire) == 0,
             $"fire out after {tExt:0.0} s ({reignites} re-ignitions) (server {dc.Dc.Rooms[room].Fire:0.00}, client flags {client.InteriorDc.Room(room).Flags}), smoke {dc.Dc.Rooms[room].Smoke:0.00}");
 
         // ---- repair the reactor from LAN: consumables are used, the component comes back online
@@ -193,7 +193,7 @@ public sealed class InteriorDamageTest(TestRunner t)
         int usedKits = kits0 - s.Cargo.GetValueOrDefault("repair_kit"), usedPlates = plates0 - s.Cargo.GetValueOrDefault("steel_plate");
         // Integer division drops an odd plate, so 1 kit and 3 plates give 1 + 1 = 2 cycles.
         int cycles = usedKits + usedPlates / 2; // two plates count as one cycle
-        t.Report(_p + ".repair", rm.Hp > hpDamaged + rm.MaxHp * 0.25f && dc.Dc.Components[reactor].Flags == 0 && (monthRoom.Flags & (RoomFlags.OnFire | RoomFlags.Debris | RoomFlags.Vacuum | RoomFlags.NoOxygen)) == 0 && cycles >= 2,
+        t.Report(_p + ".repair", rm.Hp > hpDamaged + rm.MaxHp * 0.25f && dc.Dc.Components[reactor].Flags == 0 && (monthRoom.Flags & (RoomFlags.Fire | RoomFlags.Breach | RoomFlags.Vented | RoomFlags.LowO2)) == 0 && cycles >= 2,
             $"reactor {hpDamaged:0} → {rm.Hp:0} / {rm.MaxHp:0} HP in {tRep:0.0} s, {cycles} cycles of materials used (kits {kits0}→{s.Cargo.GetValueOrDefault("repair_kit")}, plates {plates0}→{s.Cargo.GetValueOrDefault("steel_plate")}); room flags {monthRoom.Flags}");
 
         // ---- server and client state MATCH

@@ -38,9 +38,9 @@ public sealed class SystemsSyncTest(TestRunner t)
             ulong now = Time.GetTicksUsec();
             double dt = (now - last) / 1e6; last = now;
             elapsed += dt; acc += dt;
-            while (acc >= RaidSim.DtF)
+            while (acc >= RaidSim.Dt)
             {
-                acc -= RaidSim.DtF;
+                acc -= RaidSim.Dt;
                 perTick?.Invoke();
                 _sim.Step();
             }
@@ -78,15 +78,15 @@ public sealed class SystemsSyncTest(TestRunner t)
             var manifest = new RaidManifest(claim, GameData.Content.Raids.Keys.Order().First(), Seed: 777, "local",
                 Players:
                 [
-                    new ManifestPlayer(SystemsTests.P1, "Carrier", ClaimId: raid),
-                    new ManifestPlayer(SystemsTests.P3, "Dart",    ClaimId: raid),
+                    new ManifestPlayer(SystemsTests.P1, "Carrier", PartyId: raid),
+                    new ManifestPlayer(SystemsTests.P3, "Dart",    PartyId: raid),
                 ],
                 Ships:
                 [
                     new ManifestShip(SystemsTests.ShipA, SystemsTests.P1, "Carrier", hull, new(), [], [],
-                        [ new CrewAssignment(SystemsTests.P1, CrewStation.Helm) ]),
+                        [ new CrewAssignment(SystemsTests.P1, CrewStation.Pilot) ]),
                     new ManifestShip(SystemsTests.ShipB, SystemsTests.P3, "Dart", SystemsTests.Starter("starter_fighter_dart"), new(), [], [],
-                        [ new CrewAssignment(SystemsTests.P3, CrewStation.Helm) ]),
+                        [ new CrewAssignment(SystemsTests.P3, CrewStation.Pilot) ]),
                 ],
                 DateTimeOffset.UtcNow, 25, 0.1f, null, false);
 

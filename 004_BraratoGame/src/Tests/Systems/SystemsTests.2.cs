@@ -21,11 +21,11 @@ public static partial class SystemsTests
         AddAdjacent(mom, "drone_bay");
         var crew = new List<CrewAssignment>
         {
-            new CrewAssignment(P1, CrewStation.CaptainSeat),
-            new CrewAssignment(P2, CrewStation.DroneOperator),
+            new CrewAssignment(P1, CrewStation.Pilot),
+            new CrewAssignment(P2, CrewStation.Drone),
         };
         var fighter = Starter("starter_fighter_dart");
-        var willow = new List<CrewAssignment> { new CrewAssignment(P3, CrewStation.CaptainSeat) };
+        var willow = new List<CrewAssignment> { new CrewAssignment(P3, CrewStation.Pilot) };
         var cargo = new List<ItemStack>
         {
             new("drone_combat", 2, 1f), new("drone_salvage", 1, 1f), new("drone_repair", 1, 1f),
@@ -41,7 +41,7 @@ public static partial class SystemsTests
         Run(sim, 0.2f);
         t.Report(
             "systems.drones.seat",
-            operatorP.SeatStation == CrewStation.DroneOperator && sim.CanCommandDrones(operatorP, momS) &&
+            operatorP.SeatStation == CrewStation.Drone && sim.CanCommandDrones(operatorP, momS) &&
             !sim.CanCommandDrones(pilot, momS) && momS.Runtime.Stats.DroneCapacity == 4
             && sim.DronesInBays(momS) == 4,
             $"operator seat {operatorP.SeatStation}; operator may command {sim.CanCommandDrones(operatorP, momS)}, " +
@@ -96,7 +96,7 @@ public static partial class SystemsTests
             $"attack order at 2.2 km -> {armedDrones} armed drones; npc hp {hp1:0} -> " +
             $"{(sim.Ships.ContainsKey(hostile.Id) ? TotalHp(hostile) : 0):0}");
         // Removing the hostile keeps it out of the repair, salvage and damage phases that follow.
-        sim.DestroyShip(hostile);
+        sim.DestroyShip(hostile, null);
 
         // Network: the drone state travels to a client and reports the blockers.
         operatorP.ViewPos = momS.Pos;
@@ -164,7 +164,7 @@ public static partial class SystemsTests
         // Once the operator has left, every autonomous drone must be Returning, and the salvage
         // drone's item must be back in cargo.
         var switched = RunUntil(sim, 30f, () =>
-            sim.Drones.Values.Where(d => d.Core.Definition.Autonomy == DroneAutonomy.Autonomous)
+            sim.Drones.Values.Where(d => d.Core.Definition.Autonomy == DroneAutonomy.ReturnToBay)
                 .All(d => d.Core.Mode == DroneMode.Returning)
             && momS.Cargo.GetValueOrDefault("drone_salvage") == 1);
         t.Report("systems.drones.autonomy", switched,
@@ -172,13 +172,13 @@ public static partial class SystemsTests
             $"salvage drone back in cargo {momS.Cargo.GetValueOrDefault("drone_salvage")}");
 
         // Recall: the operator takes the seat again and calls every drone back into cargo.
-        var back = momS.Interior.Seats.First(s => s.Station == CrewStation.DroneOperator);
+        var back = momS.Interior.Seats.First(s => s.Station == CrewStation.Drone);
         sim.PlayerAction(operatorP, ActionKind.Station, back.Slot);
         sim.PlayerAction(operatorP, ActionKind.Drone, 2);
         // This is the number out when the recall is issued, taken before any drone has docked.
         var recalled = sim.DronesOut(momS);
         var flown = RunUntil(sim, 40f, () => sim.DronesOut(momS) == 0);
-        t.Report("systems.drones.recall", operatorP.SeatStation == CrewStation.DroneOperator &&
+        t.Report("systems.drones.recall", operatorP.SeatStation == CrewStation.Drone &&
             flown && DroneItemCount(momS) == 4,
             $"re-seated {operatorP.SeatStation}; recalled {recalled} -> out {sim.DronesOut(momS)}; " +
             $"drone items in cargo {DroneItemCount(momS)}/4");

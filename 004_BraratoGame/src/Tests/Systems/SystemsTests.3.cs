@@ -85,7 +85,7 @@ public static partial class SystemsTests
         var fuelBefore = ship.Cargo.GetValueOrDefault("jump_fuel_cell");
         sim.PlayerAction(tug, ActionKind.Jump, 0, 0);
         Run(sim, 4f);
-        var gateFuel = Core.Gameplay.Extraction.FuelRequired(ship.Runtime.Stats.Mass + dart.Runtime.Stats.Mass);
+        var gateFuel = Core.Gameplay.Extraction.FuelRequired(ship.Runtime.Stats.Mass + dart.Runtime.Stats.Mass, sim.HasJumpDrive(ship), false);
         sim.Finish("systems");
         var result = sim.Result;
         var tugLeft = result?.Ships.FirstOrDefault(s => s.ShipId == ShipA);

@@ -27,7 +27,7 @@ public static partial class SystemsTests
         var ownerB = Guid.Parse("aaaaaaaa-0000-0000-0000-0000000000f2");
 
         // Cooperative contract operation: two pilots, one objective, no duplicate reward.
-        var sim = NewSim(Starter(), [new(P1, CrewStation.Mining)], Starter(), [new(P3, CrewStation.Mining)], ownerA, ownerB);
+        var sim = NewSim(Starter(), [new(P1, CrewStation.Pilot)], Starter(), [new(P3, CrewStation.Pilot)], ownerA, ownerB);
         var mode = GameData.Content.RaidModes["cooperative_operation"];
         // A target of 4 equals the total kills below, two per ship, so neither pilot alone reaches
         // it and only shared progress completes it.
@@ -40,19 +40,19 @@ public static partial class SystemsTests
         sim.DestroyShip(hostiles[2], shipB); sim.DestroyShip(hostiles[3], shipB);
         // The brief run happens before the objective is sampled. Setting ViewPos makes the HUD
         // message below come from ship A's position.
-        Run(sim, 0.2f); var before = sim.ObjectiveState(); alpha.ViewPos = shipA.Pos;
+        Run(sim, 0.2f); var before = sim.ObjectiveState(sim.PartyKey(P1)); alpha.ViewPos = shipA.Pos;
         var systems = new Brarato.Game.Client.Raid.Systems.SystemsClient();
         systems.ReadMessage(sim.SystemsMessageFor(alpha));
         Extract(sim, alpha, shipA);
-        var done = sim.ObjectiveState().Complete; var rows = sim.ObjectiveFor();
+        var done = sim.ObjectiveState(sim.PartyKey(P1)).Completed; var rows = sim.ObjectiveFor(sim.PartyKey(P1));
         // Progress is already full before extraction, yet completion must wait for it. The reward
         // is checked through a single ObjectiveFor call after extraction.
-        t.Report("systems.objective.coop", !before.Complete && before.Progress >= 1f && done && rows.Rewarded && rows.Reward!.Credits > 0
+        t.Report("systems.objective.coop", !before.Completed && before.Progress >= 1f && done && rows.Rewarded && rows.Reward!.Credits > 0
             && systems.Objective.Valid && systems.Objective.Current == 4 && systems.Objective.NeedsExtraction,
-            $"shared kills {rows.Progress.NpcKills}/4 (A 2 + B 2): before extraction complete={before.Complete} ({before.Progress:P0}); after {done}, reward {rows.Reward?.Credits} cr; HUD '{systems.Objective.Mode}' {systems.Objective.Current}/{systems.Objective.Target} needsExtraction={systems.Objective.NeedsExtraction}");
+            $"shared kills {rows.Progress.NpcKills}/4 (A 2 + B 2): before extraction complete={before.Completed} ({before.Progress:P0}); after {done}, reward {rows.Reward?.Credits} cr; HUD '{systems.Objective.Mode}' {systems.Objective.Current}/{systems.Objective.Target} needsExtraction={systems.Objective.NeedsExtraction}");
 
         // War operation: securable POIs also feed campaign score.
-        sim = NewSim(Starter(), [new(P1, CrewStation.Mining)], Starter(), [new(P3, CrewStation.Mining)], ownerA, ownerB);
+        sim = NewSim(Starter(), [new(P1, CrewStation.Pilot)], Starter(), [new(P3, CrewStation.Pilot)], ownerA, ownerB);
         var war = GameData.Content.RaidModes["war_operation"];
         var secure = sim.World.Pois.Where(p => RaidSim.SecurablePois.Contains(p.Kind)).ToList();
         // Clamps the target to 1..2. For example, 5 securable POIs give 2, one gives 1, and none
@@ -77,7 +77,7 @@ public static partial class SystemsTests
             $"securable POIs {secure.Count}; secured {secured}/{sim.Mode.Objective.Target}; result war [{string.Join(",", sim.Result?.WarContributions.Select(w => $"{w.Kind}:{w.FactionId}:{w.Amount}@{w.SectorId}") ?? Array.Empty<string>())}]");
 
         // Solo expedition loot is extracted/sold once through the same class.
-        sim = NewSim(Starter("starter_prospector"), [new(P1, CrewStation.Mining)], Starter(), [new(P3, CrewStation.Mining)]);
+        sim = NewSim(Starter("starter_prospector"), [new(P1, CrewStation.Pilot)], Starter(), [new(P3, CrewStation.Pilot)]);
         sim.SetMode(GameData.Content.RaidModes["solo_expedition"]);
         var p = sim.JoinLocal(P1); var own = sim.ShipByShipId(ShipA);
         // Ordering by Id makes the choice repeatable. First throws if no item matches.
@@ -88,7 +88,7 @@ public static partial class SystemsTests
         var units = (int)Math.Ceiling(300d / GameData.Content.Items[cargo].BaseValue);
         own.Cargo[cargo] = units; Extract(sim, p, own);
         // Solo progress is keyed by the pilot's party key rather than an owner.
-        var key = sim.PartyKey(P1); var complete = sim.ObjectiveState(key).Complete;
+        var key = sim.PartyKey(P1); var complete = sim.ObjectiveState(key).Completed;
         t.Report("systems.objective.solo_loot", complete && sim.ObjectiveFor(key).Progress.ExtractedLootValue >= 300, $"extracted loot value {sim.ObjectiveFor(key).Progress.ExtractedLootValue} ({units}× {cargo}); complete={complete}");
     }
 

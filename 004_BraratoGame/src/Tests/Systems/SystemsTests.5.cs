@@ -122,7 +122,7 @@ public static partial class SystemsTests
             var escState = convoy.Brain.State;
             Place(esort, leaderPos + new Vector3(0, 0, 500));              // now 500 m from the leader
             bool attacks = RunUntil(sim, 6f, () => { Place(lead, leaderPos); return convoy.Brain.State == NpcState.Attack && convoy.Brain.AttackTarget == esort.Id; });
-            t.Report("systems.npc.protect_cargo", escState == NpcState.Escort && attacks && convoy.Brain.CoreBehaviour == NpcBehaviour.AttackLeaderThreats,
+            t.Report("systems.npc.protect_cargo", escState == NpcState.Escort && attacks && convoy.Brain.CoreBehaviour == NpcBehaviour.ProtectCargo,
                 $"threat 3 km from the convoy → escort state {escState}; threat 500 m from the leader → attacks it={attacks} (Core {convoy.Brain.CoreBehaviour})");
         }
 

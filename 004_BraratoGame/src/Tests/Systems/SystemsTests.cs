@@ -60,9 +60,11 @@ public static partial class SystemsTests
 
 
     /// <summary>
-    /// Cloned so a test can change the blueprint without altering shared content.
+    /// Cloned so a test can change the blueprint without altering shared content. Without an id,
+    /// the content's first starter blueprint.
     /// </summary>
-    public static Blueprint Starter(string id) => GameData.Content.Blueprints[id].Blueprint.Clone();
+    public static Blueprint Starter(string? id = null)
+        => (id is null ? GameData.Content.StarterBlueprints.First() : GameData.Content.Blueprints[id]).Blueprint.Clone();
 
     /// <summary>
     ///     Append a module next to an existing one, at the first spot (one or two
