@@ -26,6 +26,7 @@ public sealed partial class Server
             case MessageType.SaveDesign: SaveDesign(player, SaveDesignMessage.Read(reader)); break;
             case MessageType.PlaceBlueprint: PlaceBlueprint(player, PlaceBlueprintMessage.Read(reader)); break;
             case MessageType.BuildAction: BuildAction(player, BuildActionMessage.Read(reader)); break;
+            case MessageType.StationAction: StationAction(player, StationActionMessage.Read(reader)); break;
         }
     }
 
@@ -132,8 +133,14 @@ public sealed partial class Server
         for (int i = 0; i < spaces.Count; i++)
         {
             var piece = site.Blueprint.Pieces[i];
-            if (!piece.IsPieceEntry && _catalog.Piece(piece.Piece)?.Block is { } block && _blocks.Contains(block))
-                SetBlock(spaces[i], _blocks.Id(block));
+            if (piece.IsPieceEntry || _catalog.Piece(piece.Piece) is not { } type)
+                continue;
+            var block = type.Kind == PieceKind.Station ? _plans.ByKey(type.Station ?? "")?.Block : type.Block;
+            if (block is null || !_blocks.Contains(block))
+                continue;
+            SetBlock(spaces[i], _blocks.Id(block));
+            if (type.Kind == PieceKind.Station)
+                _builders[spaces[i]] = site.Owner;
         }
     }
 

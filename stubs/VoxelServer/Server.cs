@@ -112,6 +112,9 @@ public sealed partial class Server : IDisposable
             _made.Add(done);
         }
 
+        if (_tick % StationEveryTicks == 0)
+            StepStations();
+
         foreach (var player in _players.Values.ToList())
         {
             Stream(player);
@@ -508,6 +511,7 @@ public sealed partial class Server : IDisposable
 
     private void SetBlock(BlockPos position, ushort id)
     {
+        StationGone(position);
         _world.SetBlock(position, id);
         Broadcast(new BlockChangedMessage(position, id).Write);
     }

@@ -2,6 +2,7 @@ using System.Numerics;
 using Brarato.Core.Blueprints;
 using Brarato.Core.Items;
 using Brarato.Core.Players;
+using Brarato.Core.Stations;
 using Brarato.Core.World;
 using Brarato.Net;
 using Brarato.VoxelServer;
@@ -258,5 +259,50 @@ public sealed class VoxelServerTests : IDisposable
 
         client.BuildAction(site.Id, BuildCommand.Dismantle);
         Until(client, () => client.BuildSites.Count == 0);
+    }
+
+    /// <summary>Mines the nearest minable block until its item is carried, and gives that item.</summary>
+    private static string MineOne(GameClient client)
+    {
+        var ground = Minable(client);
+        var item = Blocks[client.World.GetBlock(ground)].MinedAs!;
+        Until(client, () => { client.RequestHit(ground); Thread.Sleep(5); return client.Inventory.Any(e => e.Item == item); });
+        return item;
+    }
+
+    /// <summary>Places a built-in station blueprint beside the player and fills it with a carried item.</summary>
+    private static BlockPos BuildStation(GameClient client, string key, string item)
+    {
+        var feet = Feet(client);
+        var origin = new[] { feet.Offset(1, 0, 0), feet.Offset(-1, 0, 0), feet.Offset(0, 0, 1), feet.Offset(0, 0, -1) }
+            .First(p => Blocks.IsOpen(client.World.GetBlock(p)));
+        client.PlaceBlueprint(key, origin, 0);
+        Until(client, () => client.BuildSites.Count == 1);
+        client.BuildAction(client.BuildSites.Keys.Single(), BuildCommand.Add, 0, item);
+        Until(client, () => client.BuildSites.Count == 0 && client.World.GetBlock(origin) != 0);
+        return origin;
+    }
+
+    [Fact]
+    public void AStationBlueprintBuildsAStationWhoseRuleRunsItsPage()
+    {
+        var client = Ready(Connect("Ann"));
+        var rock = MineOne(client);
+        Assert.Contains(rock, new[] { "granite_like", "limestone" });
+        var furnace = BuildStation(client, "furnace", rock);
+        Assert.Equal("furnace", Blocks[client.World.GetBlock(furnace)].Key);
+        var notices = new List<string>();
+        client.NoticeReceived += notices.Add;
+
+        client.StationAction(furnace, StationCommand.Open);
+        Until(client, () => client.Station is { Kind: StationKind.Furnace, Lit: false });
+        client.StationAction(furnace, StationCommand.PutIn, rock, 5);
+        Until(client, () => client.Station!.Contents.Any(c => c.Item == rock && Math.Abs(c.Kg - 5) < 0.01));
+        client.StationAction(furnace, StationCommand.Light);
+        Until(client, () => notices.Any(n => n.Contains("fuel")));
+        Assert.False(client.Station!.Lit);
+
+        client.StationAction(furnace, StationCommand.TakeOut, rock);
+        Until(client, () => client.Station!.Contents.All(c => c.Item != rock));
     }
 }
