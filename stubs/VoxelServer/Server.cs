@@ -33,6 +33,9 @@ public sealed partial class Server : IDisposable
         public HashSet<ChunkPos> Sent { get; } = new();
         public List<ChunkPos> Wanted { get; } = new();
         public (int X, int Z)? Centre { get; set; }
+        public double ToolPace { get; set; } = ToolRules.DefaultToolPace;
+        public double KnappingUntil { get; set; }
+        public Dictionary<string, ToolState> Tools { get; } = new(StringComparer.Ordinal);
     }
 
     private readonly EventBasedNetListener _listener = new();
@@ -204,6 +207,7 @@ public sealed partial class Server : IDisposable
         Send(player, new LandmarksMessage(_generator.Market).Write, 0);
         SendInventory(player);
         SendVitals(player);
+        Send(player, new ToolPaceMessage(player.ToolPace, true).Write, 0);
 
         foreach (var other in _players.Values.Where(p => p != player))
         {

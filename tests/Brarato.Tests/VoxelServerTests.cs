@@ -305,4 +305,33 @@ public sealed class VoxelServerTests : IDisposable
         client.StationAction(furnace, StationCommand.TakeOut, rock);
         Until(client, () => client.Station!.Contents.All(c => c.Item != rock));
     }
+
+    [Fact]
+    public void KnappingIsJudgedByTheKnappingRules()
+    {
+        var client = Ready(Connect("Ann"));
+        var rock = MineOne(client);
+        var notices = new List<string>();
+        client.NoticeReceived += notices.Add;
+
+        client.Knap(rock, rock, "flake");
+        var expected = Knapping.Refusal(client.Items, i => client.Inventory.Where(e => e.Item == i).Sum(e => e.Kg), rock, rock, "flake");
+        Until(client, () => notices.Count > 0);
+        Assert.Equal(expected, notices.Single());
+    }
+
+    [Fact]
+    public void ACarriedToolIsInspectedAndThePaceIsSet()
+    {
+        var client = Ready(Connect("Ann"));
+        var rock = MineOne(client);
+
+        client.InspectTool(rock);
+        Until(client, () => client.Inspection is not null);
+        Assert.Equal(rock, client.Inspection!.Tool);
+        Assert.Equal(Enum.GetValues<WorkKind>().Length, client.Inspection.Works.Count);
+
+        client.SetToolPace(100);
+        Until(client, () => client.ToolPace == ToolRules.MaxToolPace && client.CanSetToolPace);
+    }
 }
