@@ -27,6 +27,9 @@ public sealed partial class Server
             case MessageType.PlaceBlueprint: PlaceBlueprint(player, PlaceBlueprintMessage.Read(reader)); break;
             case MessageType.BuildAction: BuildAction(player, BuildActionMessage.Read(reader)); break;
             case MessageType.StationAction: StationAction(player, StationActionMessage.Read(reader)); break;
+            case MessageType.SetPiece: SetPiece(player, SetPieceMessage.Read(reader)); break;
+            case MessageType.LockAction: LockAction(player, LockActionMessage.Read(reader)); break;
+            case MessageType.WriteSign: WriteSign(player, WriteSignMessage.Read(reader)); break;
             case MessageType.Knap: Knap(player, KnapMessage.Read(reader)); break;
             case MessageType.InspectTool: InspectTool(player, InspectToolMessage.Read(reader)); break;
             case MessageType.SetToolPace: SetToolPace(player, SetToolPaceMessage.Read(reader)); break;

@@ -7,6 +7,7 @@ using Brarato.Core.Items;
 using Brarato.Core.Players;
 using Brarato.Core.World;
 using Brarato.Core.World.Generation;
+using Brarato.Core.World.Pieces;
 using Brarato.Net;
 using LiteNetLib;
 using LiteNetLib.Utils;
@@ -217,6 +218,8 @@ public sealed partial class Server : IDisposable
 
         foreach (var (id, remains) in _remains)
             Send(player, RemainsOf(id).Write, 0);
+        foreach (var sign in _signs.Values)
+            Send(player, sign.Write, 0);
 
         Console.WriteLine($"{name} joined as player {player.Id}.");
     }
@@ -533,6 +536,16 @@ public sealed partial class Server : IDisposable
 
     private void Interact(Player player, InteractMessage interact)
     {
+        switch (interact.Target)
+        {
+            case InteractTarget.Piece when PieceSlots.IsSlot(interact.Id):
+                TakePiece(player, interact.Block, (PieceSlot)interact.Id);
+                return;
+            case InteractTarget.PieceOwner when PieceSlots.IsSlot(interact.Id):
+                LockAction(player, new LockActionMessage(interact.Block, (byte)interact.Id, LockCommand.Show));
+                return;
+        }
+
         if (interact.Target == InteractTarget.Remains && _remains.Remove(interact.Id, out var remains)
             && player.Vitals.State == LifeState.Alive)
         {

@@ -4,6 +4,7 @@ using Brarato.Core.Items;
 using Brarato.Core.Players;
 using Brarato.Core.Stations;
 using Brarato.Core.World;
+using Brarato.Core.World.Pieces;
 using Brarato.Net;
 using Brarato.VoxelServer;
 using Xunit;
@@ -333,5 +334,25 @@ public sealed class VoxelServerTests : IDisposable
 
         client.SetToolPace(100);
         Until(client, () => client.ToolPace == ToolRules.MaxToolPace && client.CanSetToolPace);
+    }
+
+    [Fact]
+    public void APieceIsSetOnlyWhereThePieceRulesLetItAndALockIsAskedOfItsPiece()
+    {
+        var client = Ready(Connect("Ann"));
+        var rock = MineOne(client);
+        var notices = new List<string>();
+        client.NoticeReceived += notices.Add;
+        var space = Feet(client).Offset(1, 0, 0);
+
+        client.SetPiece(rock, space, PieceSlot.Floor);
+        var expected = PieceRules.CanSet(client.World, space, new Piece(PieceSlot.Floor, rock), client.Items);
+        Until(client, () => notices.Count > 0);
+        Assert.Equal(expected, notices[0]);
+        Assert.Null(client.World.PiecesAt(space));
+
+        client.LockAction(space, PieceSlot.Floor, LockCommand.Show);
+        Until(client, () => notices.Count > 1);
+        Assert.Contains("no piece", notices[1]);
     }
 }
