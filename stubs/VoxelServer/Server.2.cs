@@ -30,6 +30,9 @@ public sealed partial class Server
             case MessageType.SetPiece: SetPiece(player, SetPieceMessage.Read(reader)); break;
             case MessageType.LockAction: LockAction(player, LockActionMessage.Read(reader)); break;
             case MessageType.WriteSign: WriteSign(player, WriteSignMessage.Read(reader)); break;
+            case MessageType.NotebookAction: NotebookAction(player, NotebookActionMessage.Read(reader)); break;
+            case MessageType.Analyse: Analyse(player, AnalyseMessage.Read(reader)); break;
+            case MessageType.UseItem: UseItem(player, UseItemMessage.Read(reader)); break;
             case MessageType.Knap: Knap(player, KnapMessage.Read(reader)); break;
             case MessageType.InspectTool: InspectTool(player, InspectToolMessage.Read(reader)); break;
             case MessageType.SetToolPace: SetToolPace(player, SetToolPaceMessage.Read(reader)); break;

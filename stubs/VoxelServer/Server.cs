@@ -117,7 +117,10 @@ public sealed partial class Server : IDisposable
         }
 
         if (_tick % StationEveryTicks == 0)
+        {
             StepStations();
+            FinishReadings();
+        }
 
         foreach (var player in _players.Values.ToList())
         {
@@ -209,6 +212,7 @@ public sealed partial class Server : IDisposable
         SendInventory(player);
         SendVitals(player);
         Send(player, new ToolPaceMessage(player.ToolPace, true).Write, 0);
+        SendNotebook(player, full: true);
 
         foreach (var other in _players.Values.Where(p => p != player))
         {

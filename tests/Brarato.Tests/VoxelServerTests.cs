@@ -2,6 +2,7 @@ using System.Numerics;
 using Brarato.Core.Blueprints;
 using Brarato.Core.Items;
 using Brarato.Core.Players;
+using Brarato.Core.Research;
 using Brarato.Core.Stations;
 using Brarato.Core.World;
 using Brarato.Core.World.Pieces;
@@ -354,5 +355,24 @@ public sealed class VoxelServerTests : IDisposable
         client.LockAction(space, PieceSlot.Floor, LockCommand.Show);
         Until(client, () => notices.Count > 1);
         Assert.Contains("no piece", notices[1]);
+    }
+
+    [Fact]
+    public void NotesAreKeptInTheNotebookAndAReadingNeedsASpectrometer()
+    {
+        var client = Ready(Connect("Ann"));
+        string? failed = null;
+        client.ReadingFailed += text => failed = text;
+
+        client.NotebookAction(NotebookCommand.NewNote);
+        Until(client, () => client.Notebook.Notes.Count == 1);
+        var note = client.Notebook.Notes[0];
+        client.NotebookAction(NotebookCommand.WriteNote, "Ore", "Red streaks by the river", note.Id);
+        Until(client, () => client.Notebook.Notes[0].Text == "Red streaks by the river");
+        Assert.Equal("Ore", client.Notebook.Notes[0].Title);
+
+        client.Analyse("spectrometer", Feet(client).Offset(0, -1, 0));
+        Until(client, () => failed is not null);
+        Assert.Contains("spectrometer", failed);
     }
 }
