@@ -375,4 +375,29 @@ public sealed class VoxelServerTests : IDisposable
         Until(client, () => failed is not null);
         Assert.Contains("spectrometer", failed);
     }
+
+    [Fact]
+    public void RockGroundInAMortarFillsTheGoldPanAndTipsBackWashedOrNot()
+    {
+        var client = Ready(Connect("Ann"));
+        var rock = MineOne(client);
+        var mortar = BuildStation(client, "mortar", rock);
+        client.StationAction(mortar, StationCommand.Open);
+        client.StationAction(mortar, StationCommand.PutIn, rock, 1);
+        Until(client, () => client.Station is { Kind: StationKind.Mortar, Washer.InKg: > 0.99f });
+        Until(client, () =>
+        {
+            client.StationAction(mortar, StationCommand.Grind, "", 1);
+            Thread.Sleep(100);
+            return client.Station!.Washer!.DoneKg > 0.2f;
+        });
+        var grit = client.Station!.Washer!.DoneItem!;
+        client.StationAction(mortar, StationCommand.TakeOutDone);
+        Until(client, () => client.Inventory.Any(e => e.Item == grit));
+
+        client.Pan(PanCommand.Fill, item: grit);
+        Until(client, () => client.PanState.Item == grit && client.PanState.Kg > 0);
+        client.Pan(PanCommand.Tip);
+        Until(client, () => client.PanState.IsEmpty);
+    }
 }
