@@ -12,9 +12,12 @@ namespace Brarato.Game.Sim;
 
 public static partial class HullSkin
 {
-    public static Result Build(Blueprint bp, ModuleCatalog cat, IEnumerable<int> aliveSlots, HullKit kit, bool shaping = true)
+    public static Result Build(Blueprint bp, ModuleCatalog cat, IEnumerable<int> aliveSlots = null, HullKit kit = null, bool shaping = true,
+        bool includeWindows = true, bool strict = false)
     {
         long t0 = Stopwatch.GetTimestamp();
+        // No kit given means the game's own kit file.
+        kit ??= HullKit.Default;
         // A null aliveSlots keeps every module, and duplicate slots collapse.
         var alive = aliveSlots == null ? null : new HashSet<int>(aliveSlots);
         var grid = new ShipGrid(bp.Modules, cat, null, null);
@@ -122,6 +125,8 @@ public static partial class HullSkin
         // Authored windows/gantry portholes (RoomDecor.cs). Only full-skin walkable
         // rooms get the openings, only on side faces no module covers.
         var windows = RoomDecor.WindowMap(bp);
+        // includeWindows = false leaves every window face a plain skin face.
+        if (includeWindows)
         // The direction sort leaves out Y because faces with d.Y != 0 are skipped below.
         foreach (var kv in exposed.OrderBy(p => p.Key.Item1.X).ThenBy(p => p.Key.Item1.Y)
                                   .ThenBy(p => p.Key.Item1.Z).ThenBy(p => p.Key.Item2.X)
@@ -421,6 +426,13 @@ public static partial class HullSkin
         // Also runs when the caller passed shaping = false, as long as the blueprint allows
         // shaping.
         if (SilhouetteV2 && hullShaping != HullShaping.None && !silhouette) Silhouette(r, C);
+        Census(r, grid, occ, C);
+        // strict: every covered face must be a face the drawing exposes.
+        if (strict)
+            foreach (var p in r.Pieces)
+                foreach (var f in p.Covers)
+                    if (!r.Exposed.Contains(f))
+                        throw new InvalidOperationException($"{p.Name} covers {f.Cell}->{f.Normal}, which the ship does not expose");
         // Includes the envelope time.
         r.Milliseconds = Stopwatch.GetElapsedTime(t0).TotalMilliseconds;
         return r;

@@ -47,6 +47,27 @@ public static partial class HullSkin
         public int KeelRuns;
         public int Protrusions;
         public double Milliseconds;
+        /// <summary>The lofted shell's stations, front to back.</summary>
+        public readonly List<EnvStation> EnvProfile = new();
+        /// <summary>Z of the front cells' face, where the spine starts.</summary>
+        public float EnvSpineZ;
+        public int EnvStations;
+        /// <summary>Half width of a bow lofted ahead of the front cells; 0 for none.</summary>
+        public float EnvBowHalf;
+        /// <summary>Whether every station is centred on the ship's centre line.</summary>
+        public bool BaseHexSpineAligned;
+        /// <summary>Whether every front cell's forward face is skinned, with no opening.</summary>
+        public bool NoseWalledCell;
+        public float NoseBack, NoseDiscBack, NoseDoorPierced, NoseMaxExtentHalf;
+        public int BaylineCount;
+        /// <summary>The frames standing in for the skin at openings.</summary>
+        public readonly List<HullPiece> ProxyPieces = new();
+        /// <summary>Per door (as <see cref="ShipDoors.Doors"/> keys them), the frame at it.</summary>
+        public readonly Dictionary<int, DoorProxy> DoorProxyAt = new();
+        public string Metal = XrayPalette.Plain;
+        public string CenterlineMethod = "cells";
+        public int ProcPieceCount;
+        public int MissingUv2;
         /// <summary>Pieces whose Kind starts with the given kind prefix.</summary>
         public int Count(string kindPrefix)
         {

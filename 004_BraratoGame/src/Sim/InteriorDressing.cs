@@ -185,6 +185,11 @@ public partial class InteriorDressing : Node3D
     public int ChunksRebuilt { get; private set; }
     public int ChunkCount => _chunks.Count;
     public int RealLights { get; private set; }
+    /// <summary>Per-cell floor and ceiling nodes the last build hid to open its shafts.</summary>
+    public int HiddenNodes { get; private set; }
+    /// <summary>Floor and ceiling meshes wider than a cell that the last build opened with an
+    /// <c>interior_holes</c> rectangle instead, having no per-cell node to hide.</summary>
+    public int MaskedMeshes { get; private set; }
 
     static (int, int, int) ChunkOf(Int3 cell) => (cell.X >> 2, cell.Y, cell.Z >> 2);
 
@@ -223,5 +228,53 @@ public partial class InteriorDressing : Node3D
         foreach (var l in plan.Lights)
             AddChild(new OmniLight3D { Position = l.Position, OmniRange = 6f, LightEnergy = 1f, LightColor = new Color(1f, 0.9f, 0.8f) });
         RealLights = plan.Lights.Count;
+        OpenShafts(plan, bp, cat);
+    }
+
+    /// <summary>
+    /// Opens each hatch's shaft in the parent ship's slot interiors: the floor over the hatch cell
+    /// and the ceiling under it. A floor or ceiling node no wider than the cell is hidden; a wider
+    /// one gets the cell's rectangle (min X, min Z, max X, max Z in its own space) added to its
+    /// <c>interior_holes</c>.
+    /// </summary>
+    void OpenShafts(Plan plan, Blueprint bp, ModuleCatalog cat)
+    {
+        HiddenNodes = 0;
+        MaskedMeshes = 0;
+        // The ship's visual holds one root per slot, named S{slot}, beside this node.
+        if (GetParent() is not Node3D visual || plan.Hides.Count == 0) return;
+        var grid = new ShipGrid(bp, cat);
+        var c = cat.CellSize;
+        var toVisual = visual.GlobalTransform.AffineInverse();
+        foreach (var up in plan.Hides)
+            foreach (var (cell, part) in new[] { (up, "Floor"), (up - new Int3(0, 1, 0), "Ceiling") })
+            {
+                if (!grid.TryGetSlotAt(cell, out var slot) || visual.GetNodeOrNull<Node3D>($"S{slot}") is not { } node) continue;
+                if (node.FindChild("Interior", true, false) is not Node3D interior
+                    || interior.GetNodeOrNull<Node3D>(part) is not { } layer) continue;
+                float x0 = cell.X * c, x1 = x0 + c, z0 = cell.Z * c, z1 = z0 + c;
+                var meshes = layer.FindChildren("*", "MeshInstance3D", true, false).OfType<MeshInstance3D>()
+                    .Prepend(layer as MeshInstance3D).OfType<MeshInstance3D>().ToList();
+                foreach (var mesh in meshes)
+                {
+                    if (mesh.Mesh is null || !mesh.Visible) continue;
+                    var toMesh = toVisual * mesh.GlobalTransform;
+                    var box = toMesh * mesh.Mesh.GetAabb();
+                    // Not over this cell at all.
+                    if (box.End.X <= x0 || box.Position.X >= x1 || box.End.Z <= z0 || box.Position.Z >= z1) continue;
+                    if (box.Position.X >= x0 - 0.05f && box.End.X <= x1 + 0.05f && box.Position.Z >= z0 - 0.05f && box.End.Z <= z1 + 0.05f)
+                    {
+                        mesh.Visible = false;
+                        HiddenNodes++;
+                        continue;
+                    }
+                    var inv = toMesh.AffineInverse();
+                    Vector3 a = inv * new Vector3(x0, box.Position.Y, z0), b = inv * new Vector3(x1, box.Position.Y, z1);
+                    var holes = mesh.HasMeta("interior_holes") ? mesh.GetMeta("interior_holes").AsGodotArray() : new Godot.Collections.Array();
+                    holes.Add(new Vector4(Mathf.Min(a.X, b.X), Mathf.Min(a.Z, b.Z), Mathf.Max(a.X, b.X), Mathf.Max(a.Z, b.Z)));
+                    mesh.SetMeta("interior_holes", holes);
+                    MaskedMeshes++;
+                }
+            }
     }
 }

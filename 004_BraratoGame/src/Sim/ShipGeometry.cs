@@ -99,6 +99,18 @@ public static class ShipGeometry
         return b;
     }
 
+    /// <summary>X of a cell's outer side wall: its face away from the x = 0 plane.</summary>
+    public static float CellOuterX(Int3 cell) => (cell.X < 0 ? cell.X : cell.X + 1) * Cell;
+
+    /// <summary>The column a door's cells stand in, seen from above: across, their outer side
+    /// walls; along, their front and back faces. No cells give the empty column.</summary>
+    public static Aabb2 DoorSkinColumns(IEnumerable<Int3> cells)
+    {
+        var list = cells.ToList();
+        if (list.Count == 0) return default;
+        return new Aabb2(list.Min(CellOuterX), list.Min(c => c.Z) * Cell, list.Max(CellOuterX), (list.Max(c => c.Z) + 1) * Cell);
+    }
+
     /// <summary>Snap an ship-local point to its containing grid cell.</summary>
     public static Int3 CellAt(Vector3 local) => ShipInterior.CellAt(N(local), Cell);
 }

@@ -94,11 +94,11 @@ public static partial class HullSkinTests
         bool chunksDouble = chunks.Any(mi => Enumerable.Range(0, mi.Mesh?.GetSurfaceCount() ?? 0).Any(s => mi.Mesh.SurfaceGetMaterial(s) is ShaderMaterial m
             && m.Shader is Shader sh && sh.Code.Contains("instance uniform bool inside_view", StringComparison.Ordinal) && sh.Code.Contains("discard", StringComparison.Ordinal) && sh.Code.Contains("cull_disabled", StringComparison.Ordinal)));
         // Requiring chunks keeps All from passing on an empty list.
-        bool chunksOff = chunks.Count > 0 && chunks.All(mi => !IsInsideView(mi));
+        bool chunksOff = chunks.Count > 0 && chunks.All(mi => !InsideView(mi));
         skin?.HideAround(new Vector3(1.25f, 1.25f, 1.25f) * GameData.Modules.CellSize); // eye inside the room around the emitter
-        bool chunksOn = chunks.Count > 0 && chunks.All(IsInsideView);
+        bool chunksOn = chunks.Count > 0 && chunks.All(InsideView);
         skin?.ShowAllChunks(); // eye back outside
-        bool chunksReset = chunks.Count > 0 && chunks.All(mi => !IsInsideView(mi));
+        bool chunksReset = chunks.Count > 0 && chunks.All(mi => !InsideView(mi));
         visual.QueueFree();
         // Let the freed visual leave the tree before the report.
         await t.Frame();
