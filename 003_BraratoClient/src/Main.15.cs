@@ -13,6 +13,22 @@ public partial class Main
 {
 	private sealed partial class ChemistryDemo
 	{
+		public bool shot;
+		public Main main;
+		public double started;
+		public double? fizzing;
+		public bool assaying;
+		public bool assay;
+
+		internal void TakeShot()
+		{
+			if (!shot)
+			{
+				shot = true;
+				main.SaveScreenshotAndQuit();
+			}
+		}
+
 		internal void OpenChemistry()
 		{
 			main._benchScreen.Demo("chemistry");
@@ -86,9 +102,9 @@ public partial class Main
 
 		internal void Watch()
 		{
-			if (main._client.Air.Band > 0)
+			if (main._client.Air?.Band > 0)
 			{
-				GD.Print(FormattableString.Invariant($"Demo: the air turned sour {main._elapsed - started:0} s in: band {main._client.Air.Band}, haze {main._client.Air.Haze:0.00}."));
+				GD.Print(FormattableString.Invariant($"Demo: the air turned sour {main._elapsed - started:0} s in: band {main._client.Air?.Band}, haze {main._client.Air?.Haze:0.00}."));
 				// This holds for at least 6 s after the air sours, then reports the haze a second
 				// time to show how it changed.
 				main.GetTree().CreateTimer(Math.Max(6.0, main._settings.HoldSeconds)).Timeout += ReportHaze;
@@ -105,7 +121,7 @@ public partial class Main
 
 		internal void ReportHaze()
 		{
-			GD.Print(FormattableString.Invariant($"Demo: the haze now: band {main._client.Air.Band}, haze {main._client.Air.Haze:0.00}."));
+			GD.Print(FormattableString.Invariant($"Demo: the haze now: band {main._client.Air?.Band}, haze {main._client.Air?.Haze:0.00}."));
 			TakeShot();
 		}
 	}
@@ -546,7 +562,7 @@ public partial class Main
 
 		internal void BuildFirstSite()
 		{
-			main._client.BuildAction(main._client.BuildSites.Keys.FirstOrDefault(), BuildCommand.Finish, 0, "");
+			main._client.BuildAction(main._client.BuildSites.Keys.FirstOrDefault(), BuildCommand.Build, 0, "");
 		}
 
 		internal bool IsHauler((string, float) e)
@@ -787,12 +803,12 @@ public partial class Main
 
 		internal void LoadCharcoal()
 		{
-			demo.main._client.StationAction(spot, StationCommand.Load, "charcoal", 500f, "");
+			demo.main._client.StationAction(spot, StationCommand.Add, "charcoal", 500f, "");
 		}
 
 		internal void LoadOre()
 		{
-			demo.main._client.StationAction(spot, StationCommand.Load, "bog_ore", 20f, "");
+			demo.main._client.StationAction(spot, StationCommand.Add, "bog_ore", 20f, "");
 		}
 	}
 }

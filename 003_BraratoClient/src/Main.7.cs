@@ -25,6 +25,7 @@ public partial class Main : Node3D
         _awaitingReading = true;
         int cards = 0;
         bool shot = false;
+        void TryShot() { if (!shot) { shot = true; SaveScreenshotAndQuit(); } }
         _player.Hotbar.Hold(spectrometer); // Hold the spectrometer, rather than whatever you already had.
         var aimed = _player.Target;
         if (aimed != null)
@@ -32,7 +33,7 @@ public partial class Main : Node3D
             var hit = aimed.Value;
             // hit is copied out now, so the harvest goes to the block aimed at when the demo
             // began, even if the view moves in the half second.
-            GetTree().CreateTimer(0.5, processAlways: true).Timeout += () => _client.SendHarvest(hit.Block, hit.Face); // Harvesting the target you're looking at measures it.
+            GetTree().CreateTimer(0.5, processAlways: true).Timeout += () => _client.Analyse(spectrometer, hit.Block); // Reading the target you're looking at measures it.
             GD.Print($"Demo: reading {hit.Block} with the spectrometer.");
         }
         _client.ReadingArrived += _ => { cards++; if (cards >= 2) TryShot(); };           // One card for it, one for the ore.
@@ -48,9 +49,10 @@ public partial class Main : Node3D
     {
         _awaitingBend = true;
         bool shot = false;
-        GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => _client.SendComponentUse("clay_ruler", "bend");
-        GetTree().CreateTimer(2.0, processAlways: true).Timeout += () => _client.SendComponentUse("clay_ruler", "use");
-        GetTree().CreateTimer(3.0, processAlways: true).Timeout += () => _client.SendComponentUse("clay_ruler", "use");
+        void TryShot() { if (!shot) { shot = true; SaveScreenshotAndQuit(); } }
+        GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => OpenStationNearby("tester");
+        GetTree().CreateTimer(2.0, processAlways: true).Timeout += () => _benchScreen.Demo("clamp");
+        GetTree().CreateTimer(3.0, processAlways: true).Timeout += () => _benchScreen.Demo("hang");
         GetTree().CreateTimer(ChemistryFizzSeconds, processAlways: true).Timeout += TryShot;
         GD.Print("Demo: the material tester, bending a rod.");
     }
@@ -62,27 +64,26 @@ public partial class Main : Node3D
     void DemoSmithy(bool quench)
     {
         // `--demo=quenching` hammers the piece under water.
-        if (!_client.Inventory.Any(e => e.ItemId == PartKey("pick_head_alloy_Hd99.2_Dv0.8", "sand")))
+        if (!_client.Inventory.Any(e => e.Item == ItemRegistry.CastKey("pick_head_alloy_Hd99.2_Dv0.8", "sand")))
             GD.PrintErr("No cast part is carried: give NAME pick_head_alloy_Hd99.2_Dv0.8:sand 1 first, and give NAME twigs 1 and give NAME charcoal 20.");
         _awaitingSmithy = true;
         bool shot = false;
-        GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => _client.SendSelfCommand("give twigs 1");     // Fuel...
-        GetTree().CreateTimer(2.0, processAlways: true).Timeout += () => _client.SendSelfCommand("give charcoal 20"); // ...and heat for the plate.
+        void TryShot() { if (!shot) { shot = true; SaveScreenshotAndQuit(); } }
+        GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => OpenStationNearby("smithy"); // The smithy...
+        GetTree().CreateTimer(2.0, processAlways: true).Timeout += () => _benchScreen.Demo("light");   // ...and heat for the plate.
         double started = _elapsed;
         GetTree().CreateTimer(3.0, processAlways: true).Timeout += () =>
         {
-            // Forges stays empty unless the host took the work, so this guards the Forges[0] and
-            // index use below.
-            if (_client.Forges.Count == 0) { GD.PrintErr("The work never reached the host: hammering at a forge needs a cast part carried, with fuel and charcoal beside it."); return; }
-            // Falls back to any cast part when no matching species is carried.
-            _player.Hotbar.Hold(CastTheSmithy.FindSpecies(_client) ?? CastTheSmithy.AnyCastPart(_client)); // The cast part in hand.
-            // When no piece is hottest, the first forge stands in. The same index goes to the hit
-            // and to the quench.
-            int index = _client.Forges.IndexOf(CastTheSmithy.Hottest(_client) ?? _client.Forges[0]); // The hottest piece.
-            _client.SendForgeHit(index, 90);
-            _client.SendWorkbenchBlank("pick_693");
-            if (quench) _client.SendQuench(index);  // Under water now; left on the anvil it would only cool back in the air.
-            GetTree().CreateTimer(2.0, processAlways: true).Timeout += () => _client.SendComponentUse("workbench", "cast");
+            // The smithy's state stays empty unless the host took the work, so this guards the
+            // steps below.
+            if (_client.Station?.Smithy is null) { GD.PrintErr("The work never reached the host: hammering at a forge needs a cast part carried, with fuel and charcoal beside it."); return; }
+            // The first piece the smithy works, when one is carried.
+            if (_client.Inventory.Select(e => e.Item).FirstOrDefault(i => Brarato.Core.Stations.Smithy.IsPiece(_client.Items, i)) is { } piece) _player.Hotbar.Hold(piece); // The cast part in hand.
+            // The smithy's own demo heats the piece and works it, and quenches it when asked.
+            _benchScreen.Demo(quench ? "quench" : "smithy");
+            _benchScreen.Demo("work=pick_693");
+            if (quench) _benchScreen.Demo("water");  // Under water now; left on the anvil it would only cool back in the air.
+            GetTree().CreateTimer(2.0, processAlways: true).Timeout += () => _benchScreen.Demo("anvil");
         };
         GD.Print(quench ? "Demo: the smithy, quenching a piece and warming it on the plate." : "Demo: the smithy, hammering a cast part sound.");
     }
@@ -90,23 +91,24 @@ public partial class Main : Node3D
     void DemoPan()
     {
         // A pan in hand, swirled in water.
-        string mortar = _client.Inventory.Select(e => e.ItemId).FirstOrDefault(id => id.StartsWith("pan_wood:"));
+        string mortar = _client.Inventory.Select(e => e.Item).FirstOrDefault(id => id.StartsWith("pan_wood:"));
         // Pan keys carry a suffix after the colon, so the pan is matched by prefix. null means no
         // pan is carried.
         if (mortar == null) { GD.PrintErr("No pan is carried: give NAME pan_wood 1.5 first, and give NAME imber_gravel 10 0.0005 and wade NAME."); return; }
         _awaitingPan = true;
         bool shot = false;
+        void TryShot() { if (!shot) { shot = true; SaveScreenshotAndQuit(); } }
         _player.Hotbar.Hold(mortar);
-        GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => _client.SendPanSwirl();
+        GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => _client.Pan(PanCommand.Swirl);
         double started = _elapsed;
         GetTree().CreateTimer(SmokeDemoBackSeconds, processAlways: true).Timeout += () =>
         {
-            // PannedOre is null when the swirl turned nothing up, and a null PanWashing prints as
-            // "(never)".
-            if (_client.PannedOre is { } picked)
-                GD.Print($"Demo: panned {picked.Ore} - {picked.PPM:F0} ppm, the {(picked.WithinBlock ? "block" : "heavy minerals on the bottom")}, to swirl.");
+            // The pan's state is empty when the swirl turned nothing up, and no washing done prints
+            // as "(never)".
+            if (_client.PanState is { IsEmpty: false } picked)
+                GD.Print($"Demo: panned {picked.Item} - {picked.Kg:F3} kg, the {(picked.Glints ? "glints" : "heavy minerals on the bottom")}, to swirl.");
             else
-                GD.PrintErr($"The pan found nothing, even with the work reported {(_client.PanWashing is {} v ? v.ToString("F1") : "(never)")} worker-minutes.");
+                GD.PrintErr($"The pan found nothing, even with the work reported {(_client.PanState.Washed is > 0 and var v ? v.ToString("F1") : "(never)")} worker-minutes.");
         };
         GetTree().CreateTimer(ChemistryFizzSeconds, processAlways: true).Timeout += TryShot;
         if (_settings.SnapSeconds > 0)
@@ -118,10 +120,11 @@ public partial class Main : Node3D
     {
         _awaitingWash = true;
         bool shot = false;
-        GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => _client.SendComponentUse("shovel", "use");
-        GetTree().CreateTimer(2.0, processAlways: true).Timeout += () => _client.SendComponentUse(block + ":cobble", "use");
+        void TryShot() { if (!shot) { shot = true; SaveScreenshotAndQuit(); } }
+        GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => OpenStationNearby(block);
+        GetTree().CreateTimer(2.0, processAlways: true).Timeout += () => _benchScreen.Demo(step);
         double started = _elapsed;
-        GetTree().CreateTimer(3.0, processAlways: true).Timeout += () => GD.Print(_client.NoticeFor(started, 0) is { } n ? $"Demo: {n}" : $"The {block} sent no notice {_elapsed - started:F1} seconds in.");
+        GetTree().CreateTimer(3.0, processAlways: true).Timeout += () => GD.Print(_client.StationLog.LastOrDefault().Text is { } n ? $"Demo: {n}" : $"The {block} sent no notice {_elapsed - started:F1} seconds in.");
         if (_settings.SnapSeconds > 0)
             GetTree().CreateTimer(_settings.SnapSeconds, processAlways: true).Timeout += TryShot;
         GD.Print($"Demo: the {block.Replace('_', ' ')}, washing or grinding what's carried.");
@@ -134,16 +137,17 @@ public partial class Main : Node3D
     {
         _awaitingFlue = true;
         bool shot = false;
+        void TryShot() { if (!shot) { shot = true; SaveScreenshotAndQuit(); } }
 
-        if (!_client.Inventory.Any(e => e.ItemId == "brassy_ore:0.2"))
+        if (!_client.Inventory.Any(e => e.Item == "brassy_ore:0.2"))
             GD.PrintErr("No ore is carried: give NAME brassy_ore 20 0.2 first, and give NAME twigs 1 and give NAME charcoal 30.");
-        GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => _client.SendComponentUse("twigs", "use");    // Kindling...
-        GetTree().CreateTimer(2.0, processAlways: true).Timeout += () => _client.SendComponentUse("charcoal", "use"); // ...and heat.
+        GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => OpenStationNearby("furnace"); // Kindling...
+        GetTree().CreateTimer(2.0, processAlways: true).Timeout += () => _benchScreen.Demo("run");      // ...and heat.
         double started = _elapsed;
         GetTree().CreateTimer(3.0, processAlways: true).Timeout += () =>
         {
             // With neither a flue nor a flue presence the demo stops before holding the ore.
-            if (_client.Flues.Count == 0 && _client.FluePresences.Count == 0) { GD.PrintErr("Nothing carries a Flue: stand an es-style furnace (manage_clouds ore) into a clear face somewhere, next to a bundled flue."); return; }
+            if (_client.Station?.Flue is null) { GD.PrintErr("Nothing carries a Flue: stand an es-style furnace (manage_clouds ore) into a clear face somewhere, next to a bundled flue."); return; }
             _player.Hotbar.Hold("brassy_ore:0.2"); // And hold the ore.
         };
         if (_settings.SnapSeconds > 0)
@@ -159,26 +163,24 @@ public partial class Main : Node3D
 
     void DemoChemistry(bool assay)
     {
-        if (!_client.Inventory.Any(e => e.ItemId.StartsWith("clay_pot:")))
+        if (!_client.Inventory.Any(e => e.Item.StartsWith("clay_pot:")))
             GD.PrintErr("No vessel is carried: give NAME clay_pot 5 first, with the rest Main.cs's header lists for --demo=chemistry.");
         _awaitingChemistry = true;
         bool shot = false;
-        GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => _client.SendSelfCommand("give twigs 1"); // Brazier fuel, ...
-        GetTree().CreateTimer(2.0, processAlways: true).Timeout += () => _client.SendSelfCommand("give charcoal 20"); // ...and heat.
+        GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => OpenStationNearby("chemistry_bench"); // The bench, ...
         double started = _elapsed;
         double? fizzing = null;
         bool assaying = false;
+        var chemistry = new ChemistryDemo { main = this, shot = shot, started = started, fizzing = fizzing, assaying = assaying, assay = assay };
+        GetTree().CreateTimer(2.0, processAlways: true).Timeout += chemistry.OpenChemistry; // ...and its work on the brazier.
         GetTree().CreateTimer(3.0, processAlways: true).Timeout += () =>
         {
-            // Guards Tables[0] below. The bench and the brazier must both be there.
-            if (_client.Tables.Count == 0 || _client.Brazier == null) { GD.PrintErr("No chemistry bench carried in the bundle."); return; }
-            var bench = _client.Tables[0];
-            _client.SendHarvest(bench.Position);
-            var basin = _client.Inventory.First(e => e.ItemId.StartsWith("clay_pot:"));
-            _client.SendComponentUse(basin.ItemId, "use");
+            // The bench must be open before its pot is watched.
+            if (_client.Station?.Chemistry is null) { GD.PrintErr("No chemistry bench carried in the bundle."); return; }
+            chemistry.Watch();
         };
         if (_settings.SnapSeconds > 0)
-            GetTree().CreateTimer(_settings.SnapSeconds, processAlways: true).Timeout += TryShot;
+            GetTree().CreateTimer(_settings.SnapSeconds, processAlways: true).Timeout += chemistry.TakeShot;
         GD.Print(assay ? "Demo: the chemistry bench, assaying crushed green crust." : "Demo: the chemistry bench, crushed green crust in sour water on the brazier.");
     }
 
@@ -189,9 +191,10 @@ public partial class Main : Node3D
         // Prints every notice received from now on, not only those from the souring test.
         _client.NoticeReceived += n => GD.Print($"Demo: told \"{n}\"");
         double started = _elapsed;
-        GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => _client.SendSelfCommand("test-souring");
+        var haze = new HazeDemo { main = this, shot = shot, started = started };
+        GetTree().CreateTimer(1.0, processAlways: true).Timeout += haze.Watch;
         if (_settings.SnapSeconds > 0)
-            GetTree().CreateTimer(_settings.SnapSeconds, processAlways: true).Timeout += TryShot;
+            GetTree().CreateTimer(_settings.SnapSeconds, processAlways: true).Timeout += haze.TakeShot;
         GD.Print("Demo: the sour haze over land fumes have soured.");
     }
 
@@ -209,8 +212,9 @@ public partial class Main : Node3D
         var forward = new CVector3(-MathF.Sin(_player.Yaw), 0, -MathF.Cos(_player.Yaw)); // The yaw's own forward.
         var side = new CVector3(MathF.Cos(_player.Yaw), 0, -MathF.Sin(_player.Yaw));
         // Distinct, so each kind is planted once however many stacks carry it.
-        var seeds = _client.Inventory.Where(e => e.ItemId.IsSeedStated()).Select(e => e.ItemId).Distinct().ToList();
-        var planted = new List<BlockPos>();
+        var watch = new SaplingDemo { main = this, shot = shot, sapling = (ushort)sapling, feet = feet, planted = new List<BlockPos>() };
+        var seeds = _client.Inventory.Where(e => watch.IsSeed(e)).Select(e => e.Item).Distinct().ToList();
+        var planted = watch.planted;
         for (int i = 0; i < seeds.Count; i++)
         {
             // Seeds are centred on the line of sight, one metre apart. With three seeds the side
@@ -228,20 +232,21 @@ public partial class Main : Node3D
             // Drops are staggered half a second apart, at 0.4, 0.9, 1.4 s and so on.
             GetTree().CreateTimer(0.4 + 0.5 * i, processAlways: true).Timeout += () =>
             {
-                // The seed is given before it is dropped, and both run in one timer so that order
+                // The seed is held before it is sown, and both run in one timer so that order
                 // holds.
-                _client.SendSelfCommand($"give {seed} 0.005");
-                _client.SendDrop(seed, space, Quaternion.Identity, 0f, false);
+                _player.Hotbar.Hold(seed);
+                _client.UseItem(seed, space);
             };
         }
-        // With no seeds the loop ran zero times, and only the dig at 1 s follows.
+        // With no seeds the loop ran zero times, and only the watch from 1 s follows.
         if (seeds.Count == 0) GD.PrintErr("Demo: no seeds carried (type give NAME seeds_leaves 0.005 first); only a stump's shoot can be shown.");
 
         double started = _elapsed;
-        GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => _client.SendDig(sapling);
-        GetTree().CreateTimer(20.0, processAlways: true).Timeout += () => TryShot();
+        watch.started = started;
+        GetTree().CreateTimer(1.0, processAlways: true).Timeout += watch.Watch;
+        GetTree().CreateTimer(20.0, processAlways: true).Timeout += () => watch.TakeShot();
         if (_settings.SnapSeconds > 0)
-            GetTree().CreateTimer(_settings.SnapSeconds, processAlways: true).Timeout += () => TryShot();
+            GetTree().CreateTimer(_settings.SnapSeconds, processAlways: true).Timeout += () => watch.TakeShot();
         // Invariant keeps 2.5 printed with a dot under any culture.
         GD.Print(FormattableString.Invariant($"Demo: planting {seeds.Count} kinds of seed in a row 2.5 m ahead: {string.Join(", ", seeds)}."));
     }
@@ -256,23 +261,26 @@ public partial class Main : Node3D
         bool shot = false;
         // Copy keys carried before copying, so the hold below can tell the fresh page from older
         // ones.
-        var before = _client.Inventory.Select(e => e.ItemId).Where(CopiedPage.IsCopyKey).ToHashSet();
+        var before = _client.Inventory.Select(e => e.Item).Where(CopiedPage.IsCopyKey).ToHashSet();
+        var notebook = new NotebookDemo { main = this, shot = shot, before = before };
         if (sheet)
         {
             // Read now, while Patterns is known to be non-empty.
             var template = _client.Patterns[0].Item1;
-            GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => _client.SendWorkbenchCopyFill(template);
+            GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => _client.CopyPattern(template);
             GD.Print($"Demo: copying the template \"{template}\" onto a pattern sheet.");
         }
         else
         {
-            GetTree().CreateTimer(SmokeDemoBackSeconds, processAlways: true).Timeout += () => _client.SendWorkbenchCopy();
-            GetTree().CreateTimer(3.0, processAlways: true).Timeout += () => _player.PlayUseAnimationReplay();
+            GetTree().CreateTimer(SmokeDemoBackSeconds, processAlways: true).Timeout += notebook.OpenSubstances;
+            GetTree().CreateTimer(3.0, processAlways: true).Timeout += notebook.CopyShownPage;
         }
-        _client.PageRead += _ => TryShot();     // Shoot once the page arrives...
-        // Only keys absent from the snapshot count as new, and the one with the best OutputQuality
+        // The new copy is read once it is carried, which brings the page.
+        GetTree().CreateTimer(3.2, processAlways: true).Timeout += notebook.WatchForCopy;
+        _client.PageRead += notebook.OnPageCopied;     // Shoot once the page arrives...
+        // Only keys absent from the snapshot count as new, and the newest (the highest number)
         // is held. If none has arrived by 1.2 s, the hand stays as it was.
-        GetTree().CreateTimer(1.2, processAlways: true).Timeout += () => { var fresh = _client.Inventory.Select(e => e.ItemId).Where(CopiedPage.IsCopyKey).Where(k => !before.Contains(k)).OrderByDescending(k => k.OutputQuality()).FirstOrDefault(); if (fresh != null) _player.Hotbar.Hold(fresh); };
-        GetTree().CreateTimer(15.0, processAlways: true).Timeout += TryShot;      // ...or give up after 15.
+        GetTree().CreateTimer(1.2, processAlways: true).Timeout += () => { var fresh = _client.Inventory.Select(e => e.Item).Where(CopiedPage.IsCopyKey).Where(k => !before.Contains(k)).OrderByDescending(k => CopiedPage.NumberOf(k, sheet ? ItemKind.PatternSheet : ItemKind.CopiedPage)).FirstOrDefault(); if (fresh != null) _player.Hotbar.Hold(fresh); };
+        GetTree().CreateTimer(15.0, processAlways: true).Timeout += notebook.TakeShot;      // ...or give up after 15.
     }
 }

@@ -14,18 +14,20 @@ public partial class Main : Node3D
     /// <summary>Runs the scripted demo the settings name, for automated screenshot and metrics runs.</summary>
     void RunScriptedEdits()
     {
+        var demo = new ScriptedDemo { main = this };
         if (_settings.Demo is "place" or "drop")
         {
-            string? loose = _client.Inventory.FirstOrDefault(it => Items.BlockFor(it.Item) == Block.Dirt).Item;
+            string? loose = _client.Inventory.FirstOrDefault(it => demo.IsPlaceable(it)).Item;
             if (loose is not null)
             {
+                demo.loose = loose;
                 _player.Hotbar.Hold(loose);
                 if (_settings.Demo == "drop")
                 {
-                    // The held dirt is dropped at 0.5 s, and the nearest item is taken back at
+                    // The held dirt is dropped at 0.5 s, and the nearest remains are taken back at
                     // SmokeDemoBackSeconds.
-                    GetTree().CreateTimer(0.5).Timeout += () => _player.DropHeld();
-                    GetTree().CreateTimer(SmokeDemoBackSeconds).Timeout += () => _player.PickUpNearest();
+                    GetTree().CreateTimer(0.5).Timeout += () => demo.DropLoose();
+                    GetTree().CreateTimer(SmokeDemoBackSeconds).Timeout += () => { var near = new RemainsNearFeet { feet = _player.FeetPosition }; if (_client.Remains.Values.MinBy(near.DistanceTo) is { } remains) _client.Loot(remains.Id); };
                 }
             }
         }
@@ -39,11 +41,11 @@ public partial class Main : Node3D
             // s. The ten deeper digs then run from 3.4 s to 6.1 s. All timers start together, so
             // each time counts from this call, not from the previous step.
             for (int back = 0; back < 6; back++)            // the hole opens
-                events.Add((0.2 + 0.3 * back, () => _player.Dig(hole)));
-            events.Add((2.2, () => _player.Dig(hole.Offset(1, 0, 0))));  // …the wall caves in
-            events.Add((2.8, () => _player.Dig(hole.Offset(-1, 0, 0))));
+                events.Add((0.2 + 0.3 * back, () => _client.RequestHit(hole)));
+            events.Add((2.2, () => _client.RequestHit(hole.Offset(1, 0, 0))));  // …the wall caves in
+            events.Add((2.8, () => _client.RequestHit(hole.Offset(-1, 0, 0))));
             for (int level = 0; level < 10; level++)        // the hole goes deeper
-                events.Add((3.4 + 0.3 * level, () => _player.Dig(hole)));
+                events.Add((3.4 + 0.3 * level, () => _client.RequestHit(hole)));
             foreach (var (at, doIt) in events)
                 GetTree().CreateTimer(at).Timeout += doIt;
             double started = _elapsed;
@@ -68,7 +70,7 @@ public partial class Main : Node3D
             // A tool is held only for mining hits, and the fills use whatever is then held.
             if (_settings.Dig > 0)
             {
-                string? tool = _client.Inventory.FirstOrDefault(it => Items.IsTool(it.Item)).Item;
+                string? tool = _client.Inventory.FirstOrDefault(it => demo.IsDiggingTool(it)).Item;
                 if (tool is not null)
                     _player.Hotbar.Hold(tool);
             }
@@ -78,13 +80,13 @@ public partial class Main : Node3D
 
         if (_settings.Demo == "inspect")
         {
-            GetTree().CreateTimer(1.0).Timeout += () => _player.Inspect();
-            GetTree().CreateTimer(SmokeDemoBackSeconds).Timeout += () => _player.Indicators.EndInspect();
+            GetTree().CreateTimer(1.0).Timeout += () => demo.OpenInventory();
+            GetTree().CreateTimer(SmokeDemoBackSeconds).Timeout += () => demo.InspectTool();
         }
 
         if (_settings.Demo == "inventory")
             GetTree().CreateTimer(SmokeDemoBackSeconds)
-                .Timeout += () => _player.Hotbar.ShowInventory(true);
+                .Timeout += () => demo.OpenHaulerInventory();
 
         // The flag keeps the lineup from being built twice if this method runs again.
         if (_settings.Demo == "lineup" && !_lineupShown)
@@ -144,13 +146,13 @@ public partial class Main : Node3D
             BlockPos here = BlockPos.FromMeters(_player.FeetPosition.X, _player.FeetPosition.Y + 0.01f,
                 _player.FeetPosition.Z);
             _player.Hotbar.Hold("torch");
-            GetTree().CreateTimer(0.4).Timeout += () => _client.PlaceLight(here, 1);
+            GetTree().CreateTimer(0.4).Timeout += () => _client.UseItem("torch", here);
             GetTree().CreateTimer(0.8).Timeout += () =>
             {
-                // Runs after the light placed at 0.4 s, and lights every light the client knows,
-                // not just the new one.
-                foreach (var light in _client.Lights)
-                    _player.Lights.Illuminate(light.Where, light.Intensity, warm: true);
+                // Runs after the torch placed at 0.4 s, and names every torch the client knows,
+                // not just the new one; the fixture views light them.
+                foreach (var light in _client.Fixtures.Where(f => f.Value.Kind == Brarato.Core.Circuits.FixtureKind.Torch))
+                    GD.Print($"Demo: a torch burns at {light.Key}.");
             };
         }
 
@@ -172,15 +174,15 @@ public partial class Main : Node3D
                     // Each pile comes 0.25 s after the one before, so the 19 piles run from 0.45 s
                     // to 4.95 s. The 8 cuts then end at 7.35 s, the 4 grabs at 8.35 s, and the
                     // cancel comes at 9.35 s.
-                    events.Add((at += 0.25, () => _client.MouldPile(space, item)));
+                    events.Add((at += 0.25, () => _client.RequestFill(space, item)));
                 }
             var deep = start.Offset(0, 0, -4);
             for (int cut = 0; cut < 8; cut++)
-                events.Add((at += 0.3, () => _player.Dig(deep)));
+                events.Add((at += 0.3, () => _client.RequestHit(deep)));
             for (int grab = 0; grab < 4; grab++)
-                events.Add((at += 0.25, () => _client.Pickups.Take(deep)));
-            // The cancel comes one second after the last grab.
-            events.Add((at + 1.0, () => _client.CancelSchema(0)));
+                events.Add((at += 0.25, () => _client.TakeHold(0, deep)));
+            // The letting go comes one second after the last grab.
+            events.Add((at + 1.0, () => _client.LetGo()));
             foreach (var (delay, doIt) in events)
                 GetTree().CreateTimer(delay).Timeout += doIt;
         }
@@ -201,11 +203,10 @@ public partial class Main : Node3D
                 // 13 % 13, and y runs from -1 to 3 via i / 169. For example, i = 200 gives offsets
                 // (-1, 0, -4). Whole layers are searched bottom up, so the lowest base found wins.
                 var cell = feet.Offset(i % 13 - 6, i / (13 * 13) - 1, i / 13 % 13 - 6);
-                if (_client.Blocks[_client.World.GetBlock(cell)].Trunk
-                    && !_client.Blocks[_client.World.GetBlock(cell.Offset(0, -1, 0))].Trunk)
+                if (demo.IsStumpBase(cell))
                     trunk = cell;       // a trunk base is a trunk block above a non-trunk one
             }
-            string? axe = _client.Inventory.FirstOrDefault(it => Items.ToolFor(it.Item) == ToolKind.WoodCutting).Item;
+            string? axe = _client.Inventory.FirstOrDefault(it => demo.IsFellingAxe(it)).Item;
             if (trunk is { } cut && axe is not null)
             {
                 _player.Hotbar.Hold(axe);
@@ -213,7 +214,7 @@ public partial class Main : Node3D
                 _client.TreeFell += _ => felled = true;
                 // Twelve swings run from 0.5 s to 3.8 s, all before the 15 s backstop.
                 for (int strike = 0; strike < 12; strike++)      // a swing every 0.3 s
-                    GetTree().CreateTimer(0.5 + 0.3 * strike).Timeout += () => _player.StrikeCell(cut);
+                    GetTree().CreateTimer(0.5 + 0.3 * strike).Timeout += () => _client.RequestHit(cut, axe);
                 _awaitingFall = true;                  // the screenshot waits for the fall
                 GetTree().CreateTimer(15).Timeout += SaveScreenshotAndQuit;   // backstop for a fall that never comes
             }
@@ -230,11 +231,11 @@ public partial class Main : Node3D
             // the check below relies on.
             BlockPos? log = Enumerable.Range(0, 13 * 13 * 5)
                 .Select(i => near.Offset(i % 13 - 6, i / (13 * 13) - 1, i / 13 % 13 - 6))
-                .Where(p => _client.Blocks[_client.World.GetBlock(p)].Log)
+                .Where(p => _client.Blocks[_client.World.GetBlock(p)].Trunk)
                 .OrderBy(p => Vector3.DistanceSquared(new Vector3(p.X + .5f, p.Y + .5f, p.Z + .5f), feet))
                 .Cast<BlockPos?>()
                 .FirstOrDefault();
-            string? axe = _client.Inventory.FirstOrDefault(it => Items.ToolFor(it.Item) == ToolKind.WoodCutting).Item;
+            string? axe = _client.Inventory.FirstOrDefault(it => demo.IsAxe(it)).Item;
             if (log is { } found && axe is not null)
             {
                 // The axe aims at the block directly above the nearest log.
@@ -280,16 +281,16 @@ public partial class Main : Node3D
                 // Height lifts the pile above the block found, so entries with heights 1, 2 and 3
                 // at one outward offset build a column.
                 var space = below.Offset(0, height, 0);
-                events.Add((at += 0.5, () => _client.MouldPile(space, item)));
+                events.Add((at += 0.5, () => _client.RequestFill(space, item)));
             }
             // Eight piles 0.5 s apart end at 4.2 s, so the move comes at 4.5 s, after all of them.
-            events.Add((at + 0.3, () => _player.MoveBy(26.3f, -10.3f)));   // appear on the plot
+            events.Add((at + 0.3, () => _player.WalkTo(_player.FeetPosition + new Vector3(26.3f, 0f, -10.3f))));   // walk onto the plot
             _client.NoticeReceived += line => GD.Print(line);
             foreach (var (delay, doIt) in events)
                 GetTree().CreateTimer(delay).Timeout += doIt;
         }
         if (_settings.Demo == "tools")
-            GetTree().CreateTimer(1.0).Timeout += () => _player.ShowCatalogue();
+            GetTree().CreateTimer(1.0).Timeout += () => demo.OpenToolBench();
 
         // The tool bench's Shape tab, with the named item (pick_head by
         // default), drawn on when asked.
@@ -298,11 +299,11 @@ public partial class Main : Node3D
             // The with copy raises the hold to at least 2 s and never lowers a longer one. Later
             // checks in this method read the new copy.
             _settings = _settings with { HoldSeconds = System.Math.Max(_settings.HoldSeconds, 2.0) };
-            GetTree().CreateTimer(1.0).Timeout += () => _player.ShowWorksBench("shape");
+            GetTree().CreateTimer(1.0).Timeout += () => demo.OpenBenchToDraw();
             string item = _settings.Shape ?? "pick_head";
-            GetTree().CreateTimer(2.0).Timeout += () => _client.Shape(item);
+            GetTree().CreateTimer(2.0).Timeout += () => _benchScreen.Demo("shape=" + item);
             if (_settings.Draw)
-                GetTree().CreateTimer(2.8).Timeout += () => _player.DrawBenchShape();
+                GetTree().CreateTimer(2.8).Timeout += () => demo.DemoDraw();
             GD.Print($"Demo: the tool bench's Shape tab, from {item}" +
                 (_settings.Draw ? ", drawn on" : "") + ".");
         }
@@ -311,8 +312,8 @@ public partial class Main : Node3D
         if (_settings.Demo == "fasten")
         {
             _settings = _settings with { HoldSeconds = System.Math.Max(_settings.HoldSeconds, 2.0) };
-            GetTree().CreateTimer(1.0).Timeout += () => _player.ShowWorksBench("fasten");
-            GetTree().CreateTimer(2.0).Timeout += () => _client.Fasten("axe");
+            GetTree().CreateTimer(1.0).Timeout += () => demo.OpenBenchToAssemble();
+            GetTree().CreateTimer(2.0).Timeout += () => demo.DemoAssemble();
             GD.Print("Demo: the tool bench's Put together tab, with a head and a handle on the board.");
         }
 
@@ -320,8 +321,8 @@ public partial class Main : Node3D
         if (_settings.Demo == "moulds")
         {
             _settings = _settings with { HoldSeconds = System.Math.Max(_settings.HoldSeconds, 2.0) };
-            GetTree().CreateTimer(1.0).Timeout += () => _player.ShowWorksBench("moulds");
-            GetTree().CreateTimer(2.0).Timeout += () => _client.Moulds();
+            GetTree().CreateTimer(1.0).Timeout += () => demo.OpenBenchForMoulds();
+            GetTree().CreateTimer(2.0).Timeout += () => demo.DemoMoulds();
             GD.Print("Demo: the tool bench's Make tab, with a metal pick head's choice of mould.");
         }
 
@@ -329,10 +330,10 @@ public partial class Main : Node3D
         if (_settings.Demo == "cast")
         {
             _awaitingCast = true;
-            GetTree().CreateTimer(1.0).Timeout += () => _player.ShowWorksBench("furnace");
-            GetTree().CreateTimer(2.0).Timeout += () => _client.Heat("teeth");
+            GetTree().CreateTimer(1.0).Timeout += () => demo.OpenFurnace();
+            GetTree().CreateTimer(2.0).Timeout += () => _benchScreen.Demo("melt");
             double started = _elapsed;
-            GetTree().CreateTimer(3.0).Timeout += () => _client.Place("frillstag_teeth");
+            GetTree().CreateTimer(3.0).Timeout += () => { _benchScreen.Demo("pour"); new MouldWatch { demo = demo, started = started }.Watch(); };
             GD.Print("Demo: the furnace, melting metal and pouring it into moulds.");
         }
 
@@ -341,7 +342,7 @@ public partial class Main : Node3D
         {
             string section = _settings.Section ?? "substances";
             GetTree().CreateTimer(SmokeDemoBackSeconds)
-                .Timeout += () => _player.ShowNotebook(section);
+                .Timeout += () => _notebook.Demo(section);
             GD.Print($"Demo: the notebook, at {section}.");
         }
 
@@ -383,25 +384,25 @@ public partial class Main : Node3D
         if (_settings.Demo == "scratch")
         {
             _client.NoticeReceived += line => GD.Print(line);
-            GetTree().CreateTimer(1.0).Timeout += () => _player.ScratchGround();
-            GetTree().CreateTimer(SmokeDemoBackSeconds).Timeout += () => _player.ScratchGround();
+            GetTree().CreateTimer(1.0).Timeout += () => demo.OpenInventoryToScratch();
+            GetTree().CreateTimer(SmokeDemoBackSeconds).Timeout += () => demo.Scratch();
         }
 
         if (_settings.Demo == "knap")
         {
-            GetTree().CreateTimer(1.0).Timeout += () => _player.Knap();
-            GetTree().CreateTimer(SmokeDemoBackSeconds).Timeout += () => _player.Knap();
+            GetTree().CreateTimer(1.0).Timeout += () => demo.OpenInventoryToKnap();
+            GetTree().CreateTimer(SmokeDemoBackSeconds).Timeout += () => demo.Knap();
         }
 
         // A broken tool mended; with one step, the two mending strikes follow.
         if (_settings.Demo == "mend")
         {
-            GetTree().CreateTimer(1.0).Timeout += () => _player.LayOnBench();
-            GetTree().CreateTimer(SmokeDemoBackSeconds).Timeout += () => _player.SetSplint();
+            GetTree().CreateTimer(1.0).Timeout += () => demo.OpenInventoryToMend();
+            GetTree().CreateTimer(SmokeDemoBackSeconds).Timeout += () => demo.ChooseToMend();
             if (_settings.Steps == 1)
             {
-                GetTree().CreateTimer(2.5).Timeout += () => _player.MendStrike();
-                GetTree().CreateTimer(4.8).Timeout += () => _player.MendStrike();
+                GetTree().CreateTimer(2.5).Timeout += () => demo.PressMend();
+                GetTree().CreateTimer(4.8).Timeout += () => demo.ChooseMended();
             }
         }
 
@@ -409,19 +410,19 @@ public partial class Main : Node3D
         // phrase of `--bench` said in turn.
         if (_settings.Demo == "station")
         {
-            GetTree().CreateTimer(1.0).Timeout += () => _player.GatherToStation();
+            GetTree().CreateTimer(1.0).Timeout += () => demo.OpenAnyStation();
             if (_settings.Bench is { } bench)
                 foreach (var (step, at) in bench.Split(',').Select((part, n) => (part, 2.0 + n)))
-                    GetTree().CreateTimer(at).Timeout += () => _player.SpeakAtStation(step);
+                    GetTree().CreateTimer(at).Timeout += new BenchStep { step = step, demo = demo }.Run;
         }
 
         if (_settings.Demo == "buildmenu")
         {
-            GetTree().CreateTimer(1.0).Timeout += () => _player.OpenBinderList();
+            GetTree().CreateTimer(1.0).Timeout += () => demo.OpenBuildMenu();
             if (_settings.Steps == 1)
             {
-                GetTree().CreateTimer(1.4).Timeout += () => _player.GatherToStation();
-                GetTree().CreateTimer(2.0).Timeout += () => _player.LoadBinderByKind();
+                GetTree().CreateTimer(1.4).Timeout += () => demo.ChooseWorkshops();
+                GetTree().CreateTimer(2.0).Timeout += () => demo.ChooseToolBench();
             }
         }
 
@@ -432,11 +433,11 @@ public partial class Main : Node3D
             GetTree().CreateTimer(1.0).Timeout += () =>
             {
                 // The settings and controls pages open over the pause menu shown first.
-                DuskEffects.ShowPauseMenu(_player, "PREPARE", "in the yard  ·  good weather", _client);
+                _player.OpenPause();
                 if (screen == "settings")
-                    DuskEffects.ShowSettings(_player.DuskRig.Sky.TurnOfDay);
+                    _player.OpenPause("settings");
                 else if (screen == "controls")
-                    DuskEffects.ShowControls();
+                    _player.OpenPause("controls");
             };
         }
 
@@ -450,16 +451,16 @@ public partial class Main : Node3D
                 Blueprint.TurnsFor(_player.Yaw));
             var events = new List<System.Action>();
             if (_settings.Demo == "build")
-                events.AddRange(Enumerable.Repeat(new System.Action(() => _player.BuildWorkbench()), 4));
+                events.AddRange(Enumerable.Repeat(new System.Action(() => demo.FillSite()), 4));
             else
-                events.Add(() => _player.BuildWorkbench());
-            if (_settings.Demo == "tools") events.Add(() => _player.BuildTools());
+                events.Add(() => demo.FillSite());
+            if (_settings.Demo == "tools") events.Add(() => demo.BuildFirstSite());
             else if (_settings.Demo == "furnace")
             {
-                events.Add(() => _player.BuildForge());
-                events.Add(() => _player.LightForge());
-                events.Add(() => _player.LightForge());          // second light, must be rejected
-                events.Add(() => _player.ForgeCasting());
+                events.Add(() => demo.BuildFirstSite());
+                events.Add(() => _client.StationAction(spot, StationCommand.Light));
+                events.Add(() => _client.StationAction(spot, StationCommand.Light));          // second light, must be rejected
+                events.Add(() => _client.StationAction(spot, StationCommand.Cast));
                 _player.CaptureMouse(false);                     // release the cursor
             }
             // Steps run 0.4 s apart from 0.6 s, so the furnace's five steps end at 2.2 s.
@@ -471,18 +472,19 @@ public partial class Main : Node3D
         // A wheelbarrow set down ahead of the player, and pushed if asked.
         if (_settings.Demo == "wheelbarrow")
         {
-            string? barrow = _client.Inventory.FirstOrDefault(it => Items.MakeableMass[it.Item] == 64).Item;
+            string? barrow = _client.Inventory.FirstOrDefault(it => demo.IsHauler(it)).Item;
             if (barrow is not null)
             {
+                demo.barrow = barrow;
                 var guide = _client.LocalBody.Position;
                 // Forward from yaw is (-sin, 0, -cos), so at yaw 0 the barrow goes 1.25 m along
                 // -Z, at (x, z - 1.25). Its height comes from the body plus 0.1 m, not from the
                 // point ahead.
                 var ahead = guide + new Vector3(-System.MathF.Sin(_player.Yaw), 0, -System.MathF.Cos(_player.Yaw)) * 1.25f;
                 var barrowSpot = BlockPos.FromMeters(ahead.X, guide.Y + .1f, ahead.Z);
-                var events = new List<System.Action> { () => _client.CarryItem(barrow),
-                                                 () => _client.DropCarried(barrowSpot.X, barrowSpot.Y, barrowSpot.Z) };
-                if (_settings.PushSeconds > 0) events.Add(() => _player.PushHeld());
+                var events = new List<System.Action> { () => _player.Hotbar.Hold(barrow),
+                                                 () => _client.UseItem(barrow, barrowSpot) };
+                if (_settings.PushSeconds > 0) events.Add(() => demo.Push());
                 for (int beat = 0; beat < events.Count; beat++)   // each beat is its own reply
                     GetTree().CreateTimer(0.6 + 1.0 * beat).Timeout += events[beat];
                 GD.Print($"Demo: setting down a {barrow} at {barrowSpot}.");
@@ -491,13 +493,13 @@ public partial class Main : Node3D
 
         // Every armour carried, worn together.
         if (_settings.Demo == "armor")
-            foreach (var (worn, _) in _client.Inventory.Where(it => Items.ArmorWeight.ContainsKey(it.Item)))
+            foreach (var (worn, _) in _client.Inventory.Where(it => demo.IsWearable(it)))
                 _client.Wear(worn, true);
 
         // Strikes, aimed, with a weapon held when one is carried.
         if (_settings.Demo == "combat")
         {
-            var weapon = _client.Inventory.FirstOrDefault(it => Items.Powers.ContainsKey(it.Item)).Item;
+            var weapon = _client.Inventory.FirstOrDefault(it => _client.Items.Contains(it.Item) && _client.Items[it.Item].Weapon != null).Item;
             if (weapon is not null)
                 _player.Hotbar.Hold(weapon);
             // Ten strikes run from 0.8 s to 8.0 s. Counting from 1 keeps the first strike off the
@@ -509,9 +511,10 @@ public partial class Main : Node3D
         // The survey, scripted: sample the target block, bore it, sample again.
         if (_settings.Demo == "survey" && _player.Target is { } ground)
         {
-            GetTree().CreateTimer(0.5).Timeout += () => _player.SampleGround(ground);
-            GetTree().CreateTimer(1.0).Timeout += () => _player.BoreGround(ground);
-            GetTree().CreateTimer(SmokeDemoBackSeconds).Timeout += () => _player.SampleGround(ground);
+            demo.ground = ground;
+            GetTree().CreateTimer(0.5).Timeout += () => demo.StrikeGround();
+            GetTree().CreateTimer(1.0).Timeout += () => demo.BoreGround();
+            GetTree().CreateTimer(SmokeDemoBackSeconds).Timeout += () => demo.StrikeGround();
             GD.Print($"Demo: sampling and boring at {ground.Block}.");
         }
 
@@ -540,15 +543,17 @@ public partial class Main : Node3D
             BlockPos? boxAt = FindNearby("deposit_box_casing") ?? FindNearby("deposit_box");
             if (boxAt is { } box && FindNearby("market_stall") is { } stall)
             {
+                demo.box = box;
+                demo.stall = stall;
                 var events = new System.Action[]
                 {
-                    () => _player.WalkTo(box),
-                    () => _client.Deposit(box, "silver"),
-                    () => _client.Deposit(box, "deed"),
-                    () => _player.WalkTo(stall),
-                    () => _client.ShowListing(stall),
-                    () => _client.Buy(stall, "silver", 3),
-                    () => _client.Statement(box),
+                    () => _player.WalkTo(new Vector3(box.X + .5f, box.Y, box.Z + .5f) * 0.5f),
+                    () => _client.EconomyAction(box, EconomyCommand.Deposit, "silver"),
+                    () => _client.EconomyAction(box, EconomyCommand.Deposit, "deed"),
+                    () => _player.WalkTo(new Vector3(stall.X + .5f, stall.Y, stall.Z + .5f) * 0.5f),
+                    () => demo.OpenStall(),
+                    () => _client.EconomyAction(stall, EconomyCommand.Bid, "silver", 3),
+                    () => demo.OpenBox(),
                 };
                 // Seven steps run from 0.4 s to 2.8 s in array order, so the deposits come before
                 // the purchase and the statement comes last.

@@ -338,7 +338,7 @@ public sealed class PieceDemos
 
         // A post, with a sloping roof set crouched beside it.
         Step(() => _player.Hotbar.Hold(Beam), 0.3);
-        Set(Beam, plan.At(6, 4, 1), PieceSlots.HighBeamInCorner, 1);
+        Set(Beam, plan.At(6, 4, 1), PieceSlot.UprightHighXHighZ, 1);
         Step(() =>
         {
             _player.Hotbar.Hold(Board);
