@@ -50,7 +50,7 @@ public class ClientHaulingTests
     }
 
     [Fact]
-    public void ARopeFromADrumToABlockThatWontMoveIsRefusedInItsReadout()
+    public void ARopeFromADrumIsReadOutAgainstWhatItTiesToAndWhatIsCarried()
     {
         using var client = OneStone();
         client.Items.AddRuntime(new ItemType
@@ -72,6 +72,15 @@ public class ClientHaulingTests
         // Tying it there is refused: nothing is sent, and the line stays up.
         roping.Click("test_rope", new BlockPos(5, 10, 5));
         Assert.Equal(drum, roping.Drum);
+
+        // Stacked logs take it: about 2 m hang from the drum, which with the margin on the drum takes one length.
+        var logs = new BlockPos(5, 10, 6);
+        Send(client, new BlockChangedMessage(logs, client.Blocks.Id("timber")).Write);
+        roping.Update(0.1, "test_rope", logs);
+        Assert.StartsWith("Laying a rope from the drum. That takes 1 length of rope; you carry 0.", roping.Hint("test_rope"));
+        Send(client, new InventoryMessage([("test_rope", 4f)]).Write);
+        roping.Update(0.6, "test_rope", logs);
+        Assert.Matches(@"^Laying a rope from the drum: about 2 m out, 1 length \(you carry 2\)", roping.Hint("test_rope"));
         Assert.True(roping.Forget());
     }
 }
