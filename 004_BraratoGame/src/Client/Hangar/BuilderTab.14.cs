@@ -183,8 +183,8 @@ public partial class BuilderTab : HangarTab
                 Mesh = SelectionBox(carves, new Color(1.0f, 0.25f, 0.20f, 0.20f), 0.08f, C),
             });
         foreach (var h in shaped)
-            _brushRoot.AddChild(StampMesh(h.Cell, h.Shape, h.Rot,
-                UiTheme.Cyan with { A = 0.22f }, 0.97f));
+            _brushRoot.AddChild(ShapeCell(h.Cell, h.Shape, h.Rot,
+                UiTheme.Cyan with { A = 0.22f }, C, 0.97f));
         if (_brushHover is { } hc)
         {
             var col = _brushHoverMode switch
@@ -201,8 +201,8 @@ public partial class BuilderTab : HangarTab
             // Shaped preview: translucent ghost of the shape it WOULD paint here.
             bool plane = _brushHoverMode == HullCellMode.On && _brushShape != HullCellShape.Full;
             if (plane)
-                _brushRoot.AddChild(StampMesh(hc, _brushShape, _brushRot,
-                    UiTheme.Cyan with { A = 0.45f }, 1f, ghost: true));
+                _brushRoot.AddChild(ShapeCell(hc, _brushShape, _brushRot,
+                    UiTheme.Cyan with { A = 0.45f }, C, 1f, onTop: true));
             // Mirror ghost: the twin outline, plus its shape ghost if any.
             if (MirrorTwin(hc, _brushShape, _brushRot) is { } twin)
             {
@@ -210,8 +210,8 @@ public partial class BuilderTab : HangarTab
                     Basis.Identity, (ShipGeometry.V(twin.cell) + Vector3.One * .5f)
                     * C), col with { A = 0.45f }));
                 if (plane)
-                    _brushRoot.AddChild(StampMesh(twin.cell, _brushShape, twin.rot,
-                        UiTheme.Cyan with { A = 0.28f }, 1f, ghost: true));
+                    _brushRoot.AddChild(ShapeCell(twin.cell, _brushShape, twin.rot,
+                        UiTheme.Cyan with { A = 0.28f }, C, 1f, onTop: true));
             }
         }
     }

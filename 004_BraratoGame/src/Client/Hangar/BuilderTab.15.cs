@@ -290,7 +290,7 @@ public partial class BuilderTab : HangarTab
         // Commit on both Enter and focus loss; when both fire, the second call changes nothing.
         _decalName.FocusExited += CommitDecalText;
         decRow.AddChild(_decalName);
-        decRow.AddChild(UiTheme.SmallButton("=", WearDecalFromName, "Use the design name"));
+        decRow.AddChild(UiTheme.SmallButton("=", UseBlueprintNameAsDecal, "Use the design name"));
         _hullNo = new LineEdit { MaxLength = 8, PlaceholderText = "No.", CustomMinimumSize = new Vector2(56, 0),
             Name = "HullNumber", TooltipText = Loc.T("Hull number decal (bow sides; also the Number details)") };
         _hullNo.TextSubmitted += _ => CommitDecalText();

@@ -132,7 +132,7 @@ public partial class BuilderTab : HangarTab
         Check("hull_brush", hbOk, hbLog);
         var (tlOk, tlLog) = await ToolsSelfTest();
         Check("tools", tlOk, tlLog);
-        var (cosOk, cosLog) = await CosmeticsSelfTest();
+        var (cosOk, cosLog) = await TestBuilderHullLook();
         Check("cosmetics", cosOk, cosLog);
         var (rmOk, rmLog) = await RoomsSelfTest();
         Check("rooms", rmOk, rmLog);

@@ -31,7 +31,7 @@ public partial class BuilderTab
         var mat = new StandardMaterial3D { AlbedoColor = new Color(0.36f, 0.4f, 0.44f), Metallic = 0.6f, Roughness = 0.45f };
         var stripe = new StandardMaterial3D { AlbedoColor = new Color(1f, 0.65f, 0.12f), EmissionEnabled = true,
             Emission = new Color(1f, 0.55f, 0.1f), EmissionEnergyMultiplier = 0.6f };
-        foreach (var d in InteriorPassages.Of(g, Center))
+        foreach (var d in InteriorPassages.Of(g, SlotLookup(grid)))
         {
             // Near-vertical doorways are floor hatches. They are passed by climbing, so they get
             // no sliding door.
@@ -81,8 +81,8 @@ public partial class BuilderTab
             // Fallback: plain two-slab pair at the doorway
             var pair = new Node3D { Name = "Door", Position = d.Floor, Basis = Basis.LookingAt(d.Normal, Vector3.Up) };
             _walk!.AddChild(pair);
-            _doors.Add((MakeDoorSlab(pair, -1f, InteriorPassages.Width, InteriorPassages.Height, mat, stripe),
-                MakeDoorSlab(pair, 1f, InteriorPassages.Width, InteriorPassages.Height, mat, stripe),
+            _doors.Add((MakeLeaf(mat, stripe, pair, -1f),
+                MakeLeaf(mat, stripe, pair, 1f),
                 d.Floor + new Vector3(0, 1.0f, 0)));
             _doorNormals.Add(d.Normal);
         }

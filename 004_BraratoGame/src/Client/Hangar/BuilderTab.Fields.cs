@@ -279,13 +279,6 @@ void fragment() {
 
     private bool TestWalking => _walk != null;
 
-    private void WearDecalFromName()
-    {
-        if (_decalName == null) return;
-        _decalName.Text = _bp.Name ?? string.Empty;
-        CommitDecalText();
-    }
-
     /// <summary>In select mode, the card beside the cursor names the module under it.</summary>
     private void UpdateHoverCard()
     {
