@@ -778,6 +778,7 @@ public partial class HangarScreen : Control
     {
         var idx = _tabs.Count;
         _tabs.Add(tab);
+        tab.Screen = this;
         Tabs.AddChild(tab);
         // Text-only nav chips (presence style, no box); IDs in Text Muted at rest, Text Bright active.
         var b = new Button { Text = navText, Flat = true, FocusMode = FocusModeEnum.None, ToggleMode = true,
