@@ -53,7 +53,7 @@ public partial class BuilderTab
         BuildSeamTrims(grid, g);
         if (_ui != null) _ui.Visible = false;
         BuildWalkHud();
-        Input.MouseMode = Input.MouseModeEnum.Captured;
+        if (!Args.NoMouseCapture) Input.MouseMode = Input.MouseModeEnum.Captured;
         UpdateWalkCamera();
         Log.Info("builder", $"test walk: {g.Walkable.Count} floor cells, {_doors.Count} doors, {WalkUnreachable.Count} unreachable rooms");
         return true;
