@@ -426,7 +426,7 @@ public static partial class HullSkin
         // Also runs when the caller passed shaping = false, as long as the blueprint allows
         // shaping.
         if (SilhouetteV2 && hullShaping != HullShaping.None && !silhouette) Silhouette(r, C);
-        Census(r, grid, occ, C);
+        Census(r, bp, cat, occ, C);
         // strict: every covered face must be a face the drawing exposes.
         if (strict)
             foreach (var p in r.Pieces)

@@ -86,7 +86,7 @@ public static partial class HullSkin
     }
 
     /// <summary>Fills the result's shell, nose, door-proxy and proc-piece measures.</summary>
-    private static void Census(Result r, ShipGrid grid, Dictionary<Int3, Mod> occ, float C)
+    private static void Census(Result r, Blueprint bp, ModuleCatalog cat, Dictionary<Int3, Mod> occ, float C)
     {
         var ahead = new Int3(0, 0, -1);
         int minX = occ.Keys.Min(c => c.X), maxX = occ.Keys.Max(c => c.X), minZ = occ.Keys.Min(c => c.Z);
@@ -113,6 +113,8 @@ public static partial class HullSkin
         r.BaylineCount = r.Count("env_strake");
 
         r.ProxyPieces.AddRange(r.Pieces.Where(p => p.Kind == "frame"));
+        // The doors come from the blueprint's own rooms, joins and face edits included.
+        var grid = new ShipGrid(bp, cat);
         var slots = ShipDoors.SlotsOf(grid);
         foreach (var (key, door) in ShipDoors.Doors(grid))
         {
