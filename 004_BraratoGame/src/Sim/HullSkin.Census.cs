@@ -8,7 +8,8 @@ using Godot;
 namespace Brarato.Game.Sim;
 
 /// <summary>
-/// The skin's measures read back after a build: the lofted shell's stations, the nose, the door
+/// Stand-in: worked out from the hull skin suite's calls alone. The skin's measures read back
+/// after a build: the lofted shell's stations, the nose, the door
 /// proxies, and the columns (XZ boxes) pieces and doors stand in.
 /// </summary>
 public static partial class HullSkin

@@ -6,7 +6,10 @@ using Brarato.Game.Common;
 
 namespace Brarato.Game.Sim;
 
-/// <summary>Where a starter hull's shape comes from: its content blueprint.</summary>
+/// <summary>
+/// Stand-in: worked out from the hull skin suite's calls alone. Where a starter hull's shape
+/// comes from: its content blueprint.
+/// </summary>
 public static class HullSources
 {
     /// <summary>A copy of the content blueprint the starter shape names.</summary>

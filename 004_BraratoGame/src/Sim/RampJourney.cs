@@ -1,6 +1,9 @@
 namespace Brarato.Game.Sim;
 
-/// <summary>The way along the ship's slot rows, front to back, in metres.</summary>
+/// <summary>
+/// Stand-in: worked out from the hull skin suite's calls alone. The way along the ship's slot
+/// rows, front to back, in metres.
+/// </summary>
 public static class RampJourney
 {
     /// <summary>The Z span of slot row <paramref name="row"/>: from its front face to its back face.</summary>
