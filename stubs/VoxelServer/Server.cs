@@ -7,6 +7,7 @@ using Brarato.Core.Items;
 using Brarato.Core.Players;
 using Brarato.Core.World;
 using Brarato.Core.World.Generation;
+using Brarato.Core.World.Pieces;
 using Brarato.Net;
 using LiteNetLib;
 using LiteNetLib.Utils;
@@ -33,6 +34,9 @@ public sealed partial class Server : IDisposable
         public HashSet<ChunkPos> Sent { get; } = new();
         public List<ChunkPos> Wanted { get; } = new();
         public (int X, int Z)? Centre { get; set; }
+        public double ToolPace { get; set; } = ToolRules.DefaultToolPace;
+        public double KnappingUntil { get; set; }
+        public Dictionary<string, ToolState> Tools { get; } = new(StringComparer.Ordinal);
     }
 
     private readonly EventBasedNetListener _listener = new();
@@ -110,6 +114,12 @@ public sealed partial class Server : IDisposable
         {
             _making.Remove(done);
             _made.Add(done);
+        }
+
+        if (_tick % StationEveryTicks == 0)
+        {
+            StepStations();
+            FinishReadings();
         }
 
         foreach (var player in _players.Values.ToList())
@@ -201,6 +211,8 @@ public sealed partial class Server : IDisposable
         Send(player, new LandmarksMessage(_generator.Market).Write, 0);
         SendInventory(player);
         SendVitals(player);
+        Send(player, new ToolPaceMessage(player.ToolPace, true).Write, 0);
+        SendNotebook(player, full: true);
 
         foreach (var other in _players.Values.Where(p => p != player))
         {
@@ -210,6 +222,8 @@ public sealed partial class Server : IDisposable
 
         foreach (var (id, remains) in _remains)
             Send(player, RemainsOf(id).Write, 0);
+        foreach (var sign in _signs.Values)
+            Send(player, sign.Write, 0);
 
         Console.WriteLine($"{name} joined as player {player.Id}.");
     }
@@ -225,6 +239,7 @@ public sealed partial class Server : IDisposable
     {
         if (!_players.Remove(peer.Id, out var player))
             return;
+        _pans.Remove(player);
 
         foreach (var other in _players.Values)
             Send(other, new PlayerLeftMessage(player.Id).Write, 0);
@@ -508,6 +523,7 @@ public sealed partial class Server : IDisposable
 
     private void SetBlock(BlockPos position, ushort id)
     {
+        StationGone(position);
         _world.SetBlock(position, id);
         Broadcast(new BlockChangedMessage(position, id).Write);
     }
@@ -525,6 +541,16 @@ public sealed partial class Server : IDisposable
 
     private void Interact(Player player, InteractMessage interact)
     {
+        switch (interact.Target)
+        {
+            case InteractTarget.Piece when PieceSlots.IsSlot(interact.Id):
+                TakePiece(player, interact.Block, (PieceSlot)interact.Id);
+                return;
+            case InteractTarget.PieceOwner when PieceSlots.IsSlot(interact.Id):
+                LockAction(player, new LockActionMessage(interact.Block, (byte)interact.Id, LockCommand.Show));
+                return;
+        }
+
         if (interact.Target == InteractTarget.Remains && _remains.Remove(interact.Id, out var remains)
             && player.Vitals.State == LifeState.Alive)
         {

@@ -2,7 +2,10 @@ using System.Numerics;
 using Brarato.Core.Blueprints;
 using Brarato.Core.Items;
 using Brarato.Core.Players;
+using Brarato.Core.Research;
+using Brarato.Core.Stations;
 using Brarato.Core.World;
+using Brarato.Core.World.Pieces;
 using Brarato.Net;
 using Brarato.VoxelServer;
 using Xunit;
@@ -258,5 +261,143 @@ public sealed class VoxelServerTests : IDisposable
 
         client.BuildAction(site.Id, BuildCommand.Dismantle);
         Until(client, () => client.BuildSites.Count == 0);
+    }
+
+    /// <summary>Mines the nearest minable block until its item is carried, and gives that item.</summary>
+    private static string MineOne(GameClient client)
+    {
+        var ground = Minable(client);
+        var item = Blocks[client.World.GetBlock(ground)].MinedAs!;
+        Until(client, () => { client.RequestHit(ground); Thread.Sleep(5); return client.Inventory.Any(e => e.Item == item); });
+        return item;
+    }
+
+    /// <summary>Places a built-in station blueprint beside the player and fills it with a carried item.</summary>
+    private static BlockPos BuildStation(GameClient client, string key, string item)
+    {
+        var feet = Feet(client);
+        var origin = new[] { feet.Offset(1, 0, 0), feet.Offset(-1, 0, 0), feet.Offset(0, 0, 1), feet.Offset(0, 0, -1) }
+            .First(p => Blocks.IsOpen(client.World.GetBlock(p)));
+        client.PlaceBlueprint(key, origin, 0);
+        Until(client, () => client.BuildSites.Count == 1);
+        client.BuildAction(client.BuildSites.Keys.Single(), BuildCommand.Add, 0, item);
+        Until(client, () => client.BuildSites.Count == 0 && client.World.GetBlock(origin) != 0);
+        return origin;
+    }
+
+    [Fact]
+    public void AStationBlueprintBuildsAStationWhoseRuleRunsItsPage()
+    {
+        var client = Ready(Connect("Ann"));
+        var rock = MineOne(client);
+        Assert.Contains(rock, new[] { "granite_like", "limestone" });
+        var furnace = BuildStation(client, "furnace", rock);
+        Assert.Equal("furnace", Blocks[client.World.GetBlock(furnace)].Key);
+        var notices = new List<string>();
+        client.NoticeReceived += notices.Add;
+
+        client.StationAction(furnace, StationCommand.Open);
+        Until(client, () => client.Station is { Kind: StationKind.Furnace, Lit: false });
+        client.StationAction(furnace, StationCommand.PutIn, rock, 5);
+        Until(client, () => client.Station!.Contents.Any(c => c.Item == rock && Math.Abs(c.Kg - 5) < 0.01));
+        client.StationAction(furnace, StationCommand.Light);
+        Until(client, () => notices.Any(n => n.Contains("fuel")));
+        Assert.False(client.Station!.Lit);
+
+        client.StationAction(furnace, StationCommand.TakeOut, rock);
+        Until(client, () => client.Station!.Contents.All(c => c.Item != rock));
+    }
+
+    [Fact]
+    public void KnappingIsJudgedByTheKnappingRules()
+    {
+        var client = Ready(Connect("Ann"));
+        var rock = MineOne(client);
+        var notices = new List<string>();
+        client.NoticeReceived += notices.Add;
+
+        client.Knap(rock, rock, "flake");
+        var expected = Knapping.Refusal(client.Items, i => client.Inventory.Where(e => e.Item == i).Sum(e => e.Kg), rock, rock, "flake");
+        Until(client, () => notices.Count > 0);
+        Assert.Equal(expected, notices.Single());
+    }
+
+    [Fact]
+    public void ACarriedToolIsInspectedAndThePaceIsSet()
+    {
+        var client = Ready(Connect("Ann"));
+        var rock = MineOne(client);
+
+        client.InspectTool(rock);
+        Until(client, () => client.Inspection is not null);
+        Assert.Equal(rock, client.Inspection!.Tool);
+        Assert.Equal(Enum.GetValues<WorkKind>().Length, client.Inspection.Works.Count);
+
+        client.SetToolPace(100);
+        Until(client, () => client.ToolPace == ToolRules.MaxToolPace && client.CanSetToolPace);
+    }
+
+    [Fact]
+    public void APieceIsSetOnlyWhereThePieceRulesLetItAndALockIsAskedOfItsPiece()
+    {
+        var client = Ready(Connect("Ann"));
+        var rock = MineOne(client);
+        var notices = new List<string>();
+        client.NoticeReceived += notices.Add;
+        var space = Feet(client).Offset(1, 0, 0);
+
+        client.SetPiece(rock, space, PieceSlot.Floor);
+        var expected = PieceRules.CanSet(client.World, space, new Piece(PieceSlot.Floor, rock), client.Items);
+        Until(client, () => notices.Count > 0);
+        Assert.Equal(expected, notices[0]);
+        Assert.Null(client.World.PiecesAt(space));
+
+        client.LockAction(space, PieceSlot.Floor, LockCommand.Show);
+        Until(client, () => notices.Count > 1);
+        Assert.Contains("no piece", notices[1]);
+    }
+
+    [Fact]
+    public void NotesAreKeptInTheNotebookAndAReadingNeedsASpectrometer()
+    {
+        var client = Ready(Connect("Ann"));
+        string? failed = null;
+        client.ReadingFailed += text => failed = text;
+
+        client.NotebookAction(NotebookCommand.NewNote);
+        Until(client, () => client.Notebook.Notes.Count == 1);
+        var note = client.Notebook.Notes[0];
+        client.NotebookAction(NotebookCommand.WriteNote, "Ore", "Red streaks by the river", note.Id);
+        Until(client, () => client.Notebook.Notes[0].Text == "Red streaks by the river");
+        Assert.Equal("Ore", client.Notebook.Notes[0].Title);
+
+        client.Analyse("spectrometer", Feet(client).Offset(0, -1, 0));
+        Until(client, () => failed is not null);
+        Assert.Contains("spectrometer", failed);
+    }
+
+    [Fact]
+    public void RockGroundInAMortarFillsTheGoldPanAndTipsBackWashedOrNot()
+    {
+        var client = Ready(Connect("Ann"));
+        var rock = MineOne(client);
+        var mortar = BuildStation(client, "mortar", rock);
+        client.StationAction(mortar, StationCommand.Open);
+        client.StationAction(mortar, StationCommand.PutIn, rock, 1);
+        Until(client, () => client.Station is { Kind: StationKind.Mortar, Washer.InKg: > 0.99f });
+        Until(client, () =>
+        {
+            client.StationAction(mortar, StationCommand.Grind, "", 1);
+            Thread.Sleep(100);
+            return client.Station!.Washer!.DoneKg > 0.2f;
+        });
+        var grit = client.Station!.Washer!.DoneItem!;
+        client.StationAction(mortar, StationCommand.TakeOutDone);
+        Until(client, () => client.Inventory.Any(e => e.Item == grit));
+
+        client.Pan(PanCommand.Fill, item: grit);
+        Until(client, () => client.PanState.Item == grit && client.PanState.Kg > 0);
+        client.Pan(PanCommand.Tip);
+        Until(client, () => client.PanState.IsEmpty);
     }
 }
