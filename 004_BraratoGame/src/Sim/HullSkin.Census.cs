@@ -128,7 +128,8 @@ public static partial class HullSkin
         r.CenterlineMethod = r.Envelope > 0 ? "convex_section" : "cells";
         var proc = r.Pieces.Where(p => IsProcPiece(p.Name)).ToList();
         r.ProcPieceCount = proc.Count;
-        // A proc mesh without a normal per vertex cannot be unwrapped into a second UV set.
-        r.MissingUv2 = proc.Count(p => !ProcMeshes.TryGetValue(p.Name, out var m) || m.V.Count == 0 || m.N.Count != m.V.Count);
+        // A second UV set is unwrapped per triangle from its normal, so a proc mesh needs whole
+        // triangles and one normal for each.
+        r.MissingUv2 = proc.Count(p => !ProcMeshes.TryGetValue(p.Name, out var m) || m.V.Count == 0 || m.V.Count != m.N.Count * 3);
     }
 }
