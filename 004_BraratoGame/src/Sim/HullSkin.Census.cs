@@ -8,7 +8,8 @@ using Godot;
 namespace Brarato.Game.Sim;
 
 /// <summary>
-/// The skin's measures read back after a build: the lofted shell's stations, the nose, the door
+/// Stand-in: worked out from the hull skin suite's calls alone. The skin's measures read back
+/// after a build: the lofted shell's stations, the nose, the door
 /// proxies, and the columns (XZ boxes) pieces and doors stand in.
 /// </summary>
 public static partial class HullSkin
@@ -86,7 +87,7 @@ public static partial class HullSkin
     }
 
     /// <summary>Fills the result's shell, nose, door-proxy and proc-piece measures.</summary>
-    private static void Census(Result r, ShipGrid grid, Dictionary<Int3, Mod> occ, float C)
+    private static void Census(Result r, Blueprint bp, ModuleCatalog cat, Dictionary<Int3, Mod> occ, float C)
     {
         var ahead = new Int3(0, 0, -1);
         int minX = occ.Keys.Min(c => c.X), maxX = occ.Keys.Max(c => c.X), minZ = occ.Keys.Min(c => c.Z);
@@ -113,6 +114,8 @@ public static partial class HullSkin
         r.BaylineCount = r.Count("env_strake");
 
         r.ProxyPieces.AddRange(r.Pieces.Where(p => p.Kind == "frame"));
+        // The doors come from the blueprint's own rooms, joins and face edits included.
+        var grid = new ShipGrid(bp, cat);
         var slots = ShipDoors.SlotsOf(grid);
         foreach (var (key, door) in ShipDoors.Doors(grid))
         {
@@ -125,7 +128,8 @@ public static partial class HullSkin
         r.CenterlineMethod = r.Envelope > 0 ? "convex_section" : "cells";
         var proc = r.Pieces.Where(p => IsProcPiece(p.Name)).ToList();
         r.ProcPieceCount = proc.Count;
-        // A proc mesh without a normal per vertex cannot be unwrapped into a second UV set.
-        r.MissingUv2 = proc.Count(p => !ProcMeshes.TryGetValue(p.Name, out var m) || m.V.Count == 0 || m.N.Count != m.V.Count);
+        // A second UV set is unwrapped per triangle from its normal, so a proc mesh needs whole
+        // triangles and one normal for each.
+        r.MissingUv2 = proc.Count(p => !ProcMeshes.TryGetValue(p.Name, out var m) || m.V.Count == 0 || m.V.Count != m.N.Count * 3);
     }
 }
