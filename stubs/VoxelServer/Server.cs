@@ -240,6 +240,7 @@ public sealed partial class Server : IDisposable
         if (!_players.Remove(peer.Id, out var player))
             return;
         _pans.Remove(player);
+        _economyOpen.Remove(player);
 
         foreach (var other in _players.Values)
             Send(other, new PlayerLeftMessage(player.Id).Write, 0);

@@ -400,4 +400,45 @@ public sealed class VoxelServerTests : IDisposable
         client.Pan(PanCommand.Tip);
         Until(client, () => client.PanState.IsEmpty);
     }
+
+    [Fact]
+    public void ADepositBoxOpensItsLedgerAndTakesOnlyBlock13()
+    {
+        var box = new Brarato.Core.World.Generation.TerrainGenerator(1, Blocks).DepositBoxAt(1, 0);
+        using var server = new Server(0, viewRadius: 1, spawnNear: box);
+        server.Start();
+        using var stop = new CancellationTokenSource();
+        var thread = new Thread(() => server.Run(stop.Token)) { IsBackground = true };
+        thread.Start();
+        try
+        {
+            var client = new GameClient(Blocks);
+            _clients.Add(client);
+            client.Connect("127.0.0.1", server.Port, "Ann", "pc-a");
+            Ready(client);
+            var boxId = Blocks.ByKey("deposit_box").Id;
+            var feet = Feet(client);
+            var place = (from dx in Enumerable.Range(-4, 9) from dy in Enumerable.Range(-4, 9) from dz in Enumerable.Range(-4, 9)
+                         let p = feet.Offset(dx, dy, dz)
+                         where client.World.GetBlock(p) == boxId
+                         orderby dx * dx + dy * dy + dz * dz
+                         select p).First();
+            var notices = new List<string>();
+            client.NoticeReceived += notices.Add;
+
+            client.EconomyAction(place, EconomyCommand.Open);
+            Until(client, () => client.Economy is { Market: false, BalanceMilligrams: 0 });
+            client.EconomyAction(place, EconomyCommand.BoxDeposit);
+            Until(client, () => notices.Count > 0);
+            Assert.Contains("Block-13", notices[0]);
+            client.EconomyAction(place, EconomyCommand.Pay, "Nobody", 1000);
+            Until(client, () => notices.Count > 1);
+            Assert.Contains("no one", notices[1]);
+        }
+        finally
+        {
+            stop.Cancel();
+            thread.Join();
+        }
+    }
 }
