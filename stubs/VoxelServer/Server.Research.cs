@@ -95,10 +95,17 @@ public sealed partial class Server
     /// <summary>An auger bores a core straight down from the block it is used on.</summary>
     private void UseItem(Player player, UseItemMessage use)
     {
-        if (!_items.Contains(use.Item) || player.Inventory.MassOf(use.Item) <= 1e-6 || !InReach(player, use.Target))
+        if (!_items.Contains(use.Item) || player.Inventory.MassOf(use.Item) <= 1e-6)
             return;
+        if (_items[use.Item].FoodKjPerKg > 0)
+        {
+            Eat(player, use.Item);
+            return;
+        }
         if (_items[use.Item].Tool == "auger")
         {
+            if (!InReach(player, use.Target))
+                return;
             var layers = SurveyRules.Core(_world, use.Target, out var stoppedBy);
             Send(player, new SurveyCoreMessage(use.Target, stoppedBy, [.. layers.Select(l => (l.Block, l.FromM, l.ToM))]).Write, 0);
         }

@@ -37,6 +37,7 @@ public sealed partial class Server : IDisposable
         public double ToolPace { get; set; } = ToolRules.DefaultToolPace;
         public double KnappingUntil { get; set; }
         public Dictionary<string, ToolState> Tools { get; } = new(StringComparer.Ordinal);
+        public List<string> Worn { get; } = new();
     }
 
     private readonly EventBasedNetListener _listener = new();
@@ -156,7 +157,8 @@ public sealed partial class Server : IDisposable
                 case MessageType.MineHit: Mine(player, MineHitMessage.Read(reader)); break;
                 case MessageType.Fill: Fill(player, FillMessage.Read(reader)); break;
                 case MessageType.Drop: Drop(player, DropMessage.Read(reader)); break;
-                case MessageType.Hold: player.Held = HoldMessage.Read(reader).Item; break;
+                case MessageType.Hold: player.Held = HoldMessage.Read(reader).Item; SendAppearance(player); break;
+                case MessageType.Wear: Wear(player, WearMessage.Read(reader)); break;
                 case MessageType.Interact: Interact(player, InteractMessage.Read(reader)); break;
                 case MessageType.Respawn: Respawn(player); break;
                 default: Other(player, type, reader); break;
@@ -224,6 +226,8 @@ public sealed partial class Server : IDisposable
             Send(player, RemainsOf(id).Write, 0);
         foreach (var sign in _signs.Values)
             Send(player, sign.Write, 0);
+        foreach (var other in _players.Values.Where(p => p != player && (p.Held.Length > 0 || p.Worn.Count > 0)))
+            Send(player, new AppearanceMessage(other.Id, other.Held, [.. other.Worn]).Write, 0);
 
         Console.WriteLine($"{name} joined as player {player.Id}.");
     }
@@ -549,6 +553,9 @@ public sealed partial class Server : IDisposable
                 return;
             case InteractTarget.PieceOwner when PieceSlots.IsSlot(interact.Id):
                 LockAction(player, new LockActionMessage(interact.Block, (byte)interact.Id, LockCommand.Show));
+                return;
+            case InteractTarget.Water:
+                Drink(player, interact.Block);
                 return;
         }
 

@@ -441,4 +441,27 @@ public sealed class VoxelServerTests : IDisposable
             thread.Join();
         }
     }
+
+    [Fact]
+    public void WhatAPlayerHoldsIsSeenByOthersAndWaterIsDrunkOnlyWithRoomForIt()
+    {
+        var ann = Ready(Connect("Ann", "pc-a"));
+        var bo = Ready(Connect("Bo", "pc-b"));
+        var rock = MineOne(ann);
+        var notices = new List<string>();
+        ann.NoticeReceived += notices.Add;
+
+        ann.Hold(rock);
+        Until(bo, () => bo.Appearances.TryGetValue(ann.PlayerId!.Value, out var look) && look.Held == rock);
+
+        var feet = Feet(ann);
+        var water = (from dx in Enumerable.Range(-6, 13) from dy in Enumerable.Range(-6, 9) from dz in Enumerable.Range(-6, 13)
+                     let p = feet.Offset(dx, dy, dz)
+                     where Blocks.IsLiquid(ann.World.GetBlock(p))
+                           && Vector3.Distance(ann.LocalBody.EyePosition, new Vector3(p.X + 0.5f, p.Y + 0.5f, p.Z + 0.5f) * 0.5f) < Protocol.MaxReachMeters
+                     select p).First();
+        ann.Drink(water);
+        Until(ann, () => notices.Count > 0);
+        Assert.Contains("fill", notices[0]);
+    }
 }
