@@ -38,6 +38,7 @@ public sealed partial class Server : IDisposable
         public double KnappingUntil { get; set; }
         public Dictionary<string, ToolState> Tools { get; } = new(StringComparer.Ordinal);
         public List<string> Worn { get; } = new();
+        public double SwingUntil { get; set; }
     }
 
     private readonly EventBasedNetListener _listener = new();

@@ -464,4 +464,32 @@ public sealed class VoxelServerTests : IDisposable
         Until(ann, () => notices.Count > 0);
         Assert.Contains("fill", notices[0]);
     }
+
+    [Fact]
+    public void ABlowWithinReachHurtsTheOtherPlayerByTheCombatRules()
+    {
+        var ann = Ready(Connect("Ann", "pc-a"));
+        var bo = Ready(Connect("Bo", "pc-b"));
+        Until(bo, () => bo.Vitals is not null);
+        float Yaw(Vector3 d) => MathF.Atan2(-d.X, -d.Z);
+        Vector3 Apart() => bo.LocalBody.Position - ann.LocalBody.Position;
+
+        var end = DateTime.UtcNow.AddSeconds(10);
+        while (new Vector2(Apart().X, Apart().Z).Length() > 0.45f && DateTime.UtcNow < end)
+        {
+            ann.Tick(new PlayerInput(0.5f, 0, false, false, Yaw(Apart())), 0);
+            ann.Poll();
+            bo.Poll();
+            Thread.Sleep(16);
+        }
+        for (int i = 0; i < 20; i++) { ann.Tick(new PlayerInput(0, 0, false, false, 0), 0); ann.Poll(); Thread.Sleep(16); }
+        Until(ann, () => ann.PredictedTick <= ann.EstimatedServerTick + 1, 5);
+        bool landed = false;
+        ann.SwingSeen += swing => landed |= swing.PlayerId == ann.PlayerId && swing.Landed;
+
+        var aim = bo.LocalBody.Position + new Vector3(0, 1.3f, 0) - ann.LocalBody.EyePosition;
+        ann.Attack(bo.PlayerId!.Value, Yaw(aim), MathF.Asin(aim.Y / aim.Length()));
+        Until(bo, () => bo.Vitals!.Value.Health < 1f);
+        Until(ann, () => landed);
+    }
 }
