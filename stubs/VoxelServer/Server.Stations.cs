@@ -30,6 +30,8 @@ public sealed partial class Server
         public Flue? Flue { get; init; }
         /// <summary>What a station with no rule of its own holds.</summary>
         public Inventory Held { get; } = new();
+        /// <summary>A bench's line of jobs, made from its store and its worker's pack.</summary>
+        public WorkQueue? Line { get; init; }
     }
 
     private readonly StationPlans _plans = StationPlans.LoadDefault();
@@ -58,6 +60,7 @@ public sealed partial class Server
             StationKind.Chemistry => new Station(position, plan, builtBy) { Chemistry = new ChemistryBench(ItemChemistry) },
             StationKind.Tester => new Station(position, plan, builtBy) { Tester = new TesterBench() },
             StationKind.Flue => new Station(position, plan, builtBy) { Flue = new Flue(ItemChemistry) },
+            StationKind.Bench or StationKind.Tools => new Station(position, plan, builtBy) { Line = new WorkQueue() },
             _ => new Station(position, plan, builtBy),
         };
         _stations[position] = station;
@@ -97,6 +100,8 @@ public sealed partial class Server
                     { Chemistry: { } bench } => ChemistryAction(player, bench, action),
                     { Tester: { } tester } => TesterAction(player, station, tester, action),
                     { Flue: { } flue } => FlueAction(player, flue, action),
+                    { Line: { } line } when action.Command is StationCommand.Make or StationCommand.CancelJob or StationCommand.CancelQueue
+                        => LineAction(player, line, action),
                     _ => HeldAction(player, station.Held, action),
                 };
                 break;
@@ -377,6 +382,51 @@ public sealed partial class Server
         return null;
     }
 
+    /// <summary>A bench takes jobs of what Core's one-click rules can make, timed by them.</summary>
+    private string? LineAction(Player player, WorkQueue line, StationActionMessage action)
+    {
+        switch (action.Command)
+        {
+            case StationCommand.Make:
+                if (OneClick.NeedsOf(_items, action.Item) is null || OneClick.SecondsOf(_items, action.Item) is not { } seconds)
+                    return "That isn't something a bench makes.";
+                return line.Add(player.Name, new BenchJob(BenchJobKind.Make, action.Item, Math.Max(1, (int)action.Value), seconds));
+            case StationCommand.CancelJob:
+                return line.Remove((int)action.Value) ? null : "There's no such job on the line.";
+            case StationCommand.CancelQueue:
+                while (line.Jobs.Count > 0) line.Remove(0);
+                return null;
+        }
+        return null;
+    }
+
+    /// <summary>The piece in hand is worked on while its needs are in the store or the worker's pack; once done it goes to the worker.</summary>
+    private void StepLine(Station station, WorkQueue line, double seconds)
+    {
+        var worker = _players.Values.FirstOrDefault(p => string.Equals(p.Name, line.Worker, StringComparison.OrdinalIgnoreCase)
+                                                         && station.Watching.Contains(p));
+        if (line.Jobs.Count == 0 || worker is null)
+            return;
+        if (!line.Pick(i => BenchSupply.Short(_items, OneClick.NeedsOf(_items, line.Jobs[i].Item) ?? [], station.Held, worker.Inventory)))
+            return;
+
+        line.Started = true;
+        line.Progress += seconds;
+        var job = line.Current;
+        if (line.Progress < job.SecondsEach)
+            return;
+        var used = new Inventory();
+        if (BenchSupply.Take(_items, OneClick.NeedsOf(_items, job.Item) ?? [], station.Held, worker.Inventory, used) is { } why)
+        {
+            Say(station, why);
+            return;
+        }
+        worker.Inventory.Add(job.Item, _items.Contains(job.Item) ? _items[job.Item].UnitKg : used.TotalKg);
+        Say(station, $"Made {(_items.Contains(job.Item) ? _items[job.Item].Name : job.Item)}.");
+        line.FinishPiece();
+        SendInventory(worker);
+    }
+
     /// <summary>A station with no rule of its own is a place to keep things.</summary>
     private static string? HeldAction(Player player, Inventory held, StationActionMessage action)
     {
@@ -417,6 +467,8 @@ public sealed partial class Server
             station.Smithy?.Step(seconds);
             station.Washer?.Step(seconds, WaterBeside(station.Position));
             station.Chemistry?.Step(seconds);
+            if (station.Line is { } queue)
+                StepLine(station, queue, seconds);
             if (station.Flue is { } flue)
             {
                 var furnace = FurnaceBeside(station.Position);
@@ -532,6 +584,15 @@ public sealed partial class Server
                         furnace?.Furnace is { Lit: true } ? SmokeKind.Pale : SmokeKind.None),
                 };
             }
+            case { Line: { } line }:
+                return common with
+                {
+                    Status = line.Busy ? "Working" : "Idle", Worker = line.Worker, Progress = (float)line.Progress,
+                    Running = line.Current?.Item ?? "",
+                    Queue = [.. line.Jobs.Select((j, i) => new StationJob(j.Kind, j.Item, j.Count, (float)j.SecondsEach, line.Notes[i]))],
+                    InHand = line.Started && line.Jobs.Count > 0 ? line.InHand : StationStateMessage.NoneInHand,
+                    Contents = [.. station.Held.Entries.Select(e => new StationEntry(e.Item, (float)e.Stack.MassKg, StationPlace.Shelf))],
+                };
             default:
                 return common with
                 {

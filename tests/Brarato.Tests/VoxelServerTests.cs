@@ -492,4 +492,23 @@ public sealed class VoxelServerTests : IDisposable
         Until(bo, () => bo.Vitals!.Value.Health < 1f);
         Until(ann, () => landed);
     }
+
+    [Fact]
+    public void ABenchQueuesWhatItCanMakeAndSaysWhatItWaitsFor()
+    {
+        var client = Ready(Connect("Ann"));
+        var rock = MineOne(client);
+        var bench = BuildStation(client, "tool_bench", rock);
+        var notices = new List<string>();
+        client.NoticeReceived += notices.Add;
+        client.StationAction(bench, StationCommand.Open);
+        Until(client, () => client.Station is { Kind: StationKind.Tools });
+
+        client.StationAction(bench, StationCommand.Make, rock, 1);
+        Until(client, () => notices.Count > 0);
+        client.StationAction(bench, StationCommand.Make, "pick_head_hald", 2);
+        Until(client, () => client.Station!.Queue.Count == 1 && client.Station.Queue[0].Note.StartsWith("Waiting for"));
+        Assert.Equal(("pick_head_hald", 2), (client.Station!.Queue[0].Item, client.Station.Queue[0].Count));
+        Assert.Equal(OneClick.SecondsOf(client.Items, "pick_head_hald")!.Value, client.Station.Queue[0].SecondsEach, 2);
+    }
 }
