@@ -36,6 +36,7 @@ public sealed partial class Server
             case MessageType.Pan: Pan(player, PanMessage.Read(reader)); break;
             case MessageType.EconomyAction: EconomyAction(player, EconomyActionMessage.Read(reader)); break;
             case MessageType.Attack: Attack(player, AttackMessage.Read(reader)); break;
+            case MessageType.TryOn: TryOn(player, TryOnMessage.Read(reader)); break;
             case MessageType.Knap: Knap(player, KnapMessage.Read(reader)); break;
             case MessageType.InspectTool: InspectTool(player, InspectToolMessage.Read(reader)); break;
             case MessageType.SetToolPace: SetToolPace(player, SetToolPaceMessage.Read(reader)); break;

@@ -110,4 +110,59 @@ public sealed partial class Server
             Send(player, new SurveyCoreMessage(use.Target, stoppedBy, [.. layers.Select(l => (l.Block, l.FromM, l.ToM))]).Write, 0);
         }
     }
+
+    /// <summary>One thing scratched against another: which marks which goes on both pages of the notebook.</summary>
+    private void TryOn(Player player, TryOnMessage tryOn)
+    {
+        if (!_items.Contains(tryOn.Held) || player.Inventory.MassOf(tryOn.Held) <= 1e-6)
+            return;
+
+        string? other;
+        double? otherHardness;
+        if (tryOn.Target == TryTarget.Block)
+        {
+            if (!InReach(player, tryOn.Block))
+                return;
+            var block = _blocks[_world.GetBlock(tryOn.Block)];
+            other = Substances.OfBlock(_blocks, _items, block);
+            otherHardness = Scratching.HardnessOf(block);
+        }
+        else
+        {
+            if (!_items.Contains(tryOn.Other) || tryOn.Other == tryOn.Held || player.Inventory.MassOf(tryOn.Other) <= 1e-6)
+                return;
+            other = Substances.OfItem(_items, tryOn.Other);
+            otherHardness = Scratching.HardnessOf(_items[tryOn.Other], _items, _blocks, false);
+        }
+
+        var held = Substances.OfItem(_items, tryOn.Held);
+        if (held is null || other is null || Scratching.HardnessOf(_items[tryOn.Held], _items, _blocks, true) is not { } hardness
+            || otherHardness is not { } against)
+        {
+            Send(player, new NoticeMessage("Neither leaves a mark you can read.").Write, 0);
+            return;
+        }
+
+        var notebook = NotebookOf(player);
+        var (scratcher, scratched) = Scratching.Compare(hardness, against) switch
+        {
+            ScratchOutcome.FirstScratches => (held, other),
+            ScratchOutcome.SecondScratches => (other, held),
+            _ => (null, null),
+        };
+        string said;
+        if (scratcher is null || scratched is null)
+        {
+            said = $"{Substances.LookOf(held, _items, _blocks)} and {Substances.LookOf(other, _items, _blocks).ToLowerInvariant()} mark each other.";
+        }
+        else
+        {
+            notebook.Observe(scratcher, new Trait(TraitKind.Scratches, scratched), WorldSeconds);
+            notebook.Observe(scratched, new Trait(TraitKind.ScratchedBy, scratcher), WorldSeconds);
+            said = $"{Substances.LookOf(scratcher, _items, _blocks)} scratches {Substances.LookOf(scratched, _items, _blocks).ToLowerInvariant()}.";
+        }
+        Send(player, new NoticeMessage(said).Write, 0);
+        SendNotebook(player);
+    }
 }
+

@@ -511,4 +511,19 @@ public sealed class VoxelServerTests : IDisposable
         Assert.Equal(("pick_head_hald", 2), (client.Station!.Queue[0].Item, client.Station.Queue[0].Count));
         Assert.Equal(OneClick.SecondsOf(client.Items, "pick_head_hald")!.Value, client.Station.Queue[0].SecondsEach, 2);
     }
+
+    [Fact]
+    public void AStoneTriedOnABlockOfItsOwnKindMarksItEvenly()
+    {
+        var client = Ready(Connect("Ann"));
+        var rock = MineOne(client);
+        var same = Minable(client);
+        Assert.Equal(rock, Blocks[client.World.GetBlock(same)].MinedAs);
+        var notices = new List<string>();
+        client.NoticeReceived += notices.Add;
+
+        client.TryOn(rock, TryTarget.Block, same, "");
+        Until(client, () => notices.Count > 0);
+        Assert.EndsWith("mark each other.", notices[0]);
+    }
 }
