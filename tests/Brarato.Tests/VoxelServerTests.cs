@@ -400,4 +400,130 @@ public sealed class VoxelServerTests : IDisposable
         client.Pan(PanCommand.Tip);
         Until(client, () => client.PanState.IsEmpty);
     }
+
+    [Fact]
+    public void ADepositBoxOpensItsLedgerAndTakesOnlyBlock13()
+    {
+        var box = new Brarato.Core.World.Generation.TerrainGenerator(1, Blocks).DepositBoxAt(1, 0);
+        using var server = new Server(0, viewRadius: 1, spawnNear: box);
+        server.Start();
+        using var stop = new CancellationTokenSource();
+        var thread = new Thread(() => server.Run(stop.Token)) { IsBackground = true };
+        thread.Start();
+        try
+        {
+            var client = new GameClient(Blocks);
+            _clients.Add(client);
+            client.Connect("127.0.0.1", server.Port, "Ann", "pc-a");
+            Ready(client);
+            var boxId = Blocks.ByKey("deposit_box").Id;
+            var feet = Feet(client);
+            var place = (from dx in Enumerable.Range(-4, 9) from dy in Enumerable.Range(-4, 9) from dz in Enumerable.Range(-4, 9)
+                         let p = feet.Offset(dx, dy, dz)
+                         where client.World.GetBlock(p) == boxId
+                         orderby dx * dx + dy * dy + dz * dz
+                         select p).First();
+            var notices = new List<string>();
+            client.NoticeReceived += notices.Add;
+
+            client.EconomyAction(place, EconomyCommand.Open);
+            Until(client, () => client.Economy is { Market: false, BalanceMilligrams: 0 });
+            client.EconomyAction(place, EconomyCommand.BoxDeposit);
+            Until(client, () => notices.Count > 0);
+            Assert.Contains("Block-13", notices[0]);
+            client.EconomyAction(place, EconomyCommand.Pay, "Nobody", 1000);
+            Until(client, () => notices.Count > 1);
+            Assert.Contains("no one", notices[1]);
+        }
+        finally
+        {
+            stop.Cancel();
+            thread.Join();
+        }
+    }
+
+    [Fact]
+    public void WhatAPlayerHoldsIsSeenByOthersAndWaterIsDrunkOnlyWithRoomForIt()
+    {
+        var ann = Ready(Connect("Ann", "pc-a"));
+        var bo = Ready(Connect("Bo", "pc-b"));
+        var rock = MineOne(ann);
+        var notices = new List<string>();
+        ann.NoticeReceived += notices.Add;
+
+        ann.Hold(rock);
+        Until(bo, () => bo.Appearances.TryGetValue(ann.PlayerId!.Value, out var look) && look.Held == rock);
+
+        var feet = Feet(ann);
+        var water = (from dx in Enumerable.Range(-6, 13) from dy in Enumerable.Range(-6, 9) from dz in Enumerable.Range(-6, 13)
+                     let p = feet.Offset(dx, dy, dz)
+                     where Blocks.IsLiquid(ann.World.GetBlock(p))
+                           && Vector3.Distance(ann.LocalBody.EyePosition, new Vector3(p.X + 0.5f, p.Y + 0.5f, p.Z + 0.5f) * 0.5f) < Protocol.MaxReachMeters
+                     select p).First();
+        ann.Drink(water);
+        Until(ann, () => notices.Count > 0);
+        Assert.Contains("fill", notices[0]);
+    }
+
+    [Fact]
+    public void ABlowWithinReachHurtsTheOtherPlayerByTheCombatRules()
+    {
+        var ann = Ready(Connect("Ann", "pc-a"));
+        var bo = Ready(Connect("Bo", "pc-b"));
+        Until(bo, () => bo.Vitals is not null);
+        float Yaw(Vector3 d) => MathF.Atan2(-d.X, -d.Z);
+        Vector3 Apart() => bo.LocalBody.Position - ann.LocalBody.Position;
+
+        var end = DateTime.UtcNow.AddSeconds(10);
+        while (new Vector2(Apart().X, Apart().Z).Length() > 0.45f && DateTime.UtcNow < end)
+        {
+            ann.Tick(new PlayerInput(0.5f, 0, false, false, Yaw(Apart())), 0);
+            ann.Poll();
+            bo.Poll();
+            Thread.Sleep(16);
+        }
+        for (int i = 0; i < 20; i++) { ann.Tick(new PlayerInput(0, 0, false, false, 0), 0); ann.Poll(); Thread.Sleep(16); }
+        Until(ann, () => ann.PredictedTick <= ann.EstimatedServerTick + 1, 5);
+        bool landed = false;
+        ann.SwingSeen += swing => landed |= swing.PlayerId == ann.PlayerId && swing.Landed;
+
+        var aim = bo.LocalBody.Position + new Vector3(0, 1.3f, 0) - ann.LocalBody.EyePosition;
+        ann.Attack(bo.PlayerId!.Value, Yaw(aim), MathF.Asin(aim.Y / aim.Length()));
+        Until(bo, () => bo.Vitals!.Value.Health < 1f);
+        Until(ann, () => landed);
+    }
+
+    [Fact]
+    public void ABenchQueuesWhatItCanMakeAndSaysWhatItWaitsFor()
+    {
+        var client = Ready(Connect("Ann"));
+        var rock = MineOne(client);
+        var bench = BuildStation(client, "tool_bench", rock);
+        var notices = new List<string>();
+        client.NoticeReceived += notices.Add;
+        client.StationAction(bench, StationCommand.Open);
+        Until(client, () => client.Station is { Kind: StationKind.Tools });
+
+        client.StationAction(bench, StationCommand.Make, rock, 1);
+        Until(client, () => notices.Count > 0);
+        client.StationAction(bench, StationCommand.Make, "pick_head_hald", 2);
+        Until(client, () => client.Station!.Queue.Count == 1 && client.Station.Queue[0].Note.StartsWith("Waiting for"));
+        Assert.Equal(("pick_head_hald", 2), (client.Station!.Queue[0].Item, client.Station.Queue[0].Count));
+        Assert.Equal(OneClick.SecondsOf(client.Items, "pick_head_hald")!.Value, client.Station.Queue[0].SecondsEach, 2);
+    }
+
+    [Fact]
+    public void AStoneTriedOnABlockOfItsOwnKindMarksItEvenly()
+    {
+        var client = Ready(Connect("Ann"));
+        var rock = MineOne(client);
+        var same = Minable(client);
+        Assert.Equal(rock, Blocks[client.World.GetBlock(same)].MinedAs);
+        var notices = new List<string>();
+        client.NoticeReceived += notices.Add;
+
+        client.TryOn(rock, TryTarget.Block, same, "");
+        Until(client, () => notices.Count > 0);
+        Assert.EndsWith("mark each other.", notices[0]);
+    }
 }
