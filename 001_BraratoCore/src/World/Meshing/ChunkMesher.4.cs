@@ -24,12 +24,16 @@ public static partial class ChunkMesher
             ? surround[VoxelWorld.SurroundIndex(x, y, z)]
             : far(origin.Item1 + x, origin.Item2 + y, origin.Item3 + z);
         // One buffer per thread, cleared per bake.
-        var hidden = _hidden ??= new bool[32768];
+        var hidden = _hidden ??= new bool[VoxelWorld.SurroundLength];
         // Without the clear, cells marked in this thread's previous bake would stay marked.
         Array.Clear(hidden);
         // This bake's species by stone id.
         var grown = GrownById.GetValue(blocks, Grown);
-        void Hide(int x, int y, int z) => hidden[VoxelWorld.SurroundIndex(x, y, z)] = true;
+        // A tall tree's cells past the surround have no place in this bake's buffer.
+        void Hide(int x, int y, int z)
+        {
+            if (x >= -2 && x < 34 && y >= -2 && y < 34 && z >= -2 && z < 34) hidden[VoxelWorld.SurroundIndex(x, y, z)] = true;
+        }
         // Fills the open cells under a cell down to the ground.
         void Bury(int x, int y, int z)
         {
