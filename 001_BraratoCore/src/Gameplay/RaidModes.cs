@@ -68,9 +68,9 @@ public static class RaidModes
         {
             ObjectiveKind.Extract => p.Extracted ? 1 : 0,
             ObjectiveKind.ExtractWithLoot => p.Extracted ? p.ExtractedLootValue : 0,
-            ObjectiveKind.PartyNpcKills => p.NpcKills,
+            ObjectiveKind.PartyNpcKills or ObjectiveKind.KillCount => p.NpcKills,
             ObjectiveKind.FactionKills => targetFaction is null ? 0 : p.FactionKills.GetValueOrDefault(targetFaction),
-            ObjectiveKind.ObjectiveEvents => p.ObjectiveEvents,
+            ObjectiveKind.ObjectiveEvents or ObjectiveKind.SecureOutposts => p.ObjectiveEvents,
             _ => 0
         };
         // Target is at least 1 so the division can't be by zero. Extract always counts against 1.
