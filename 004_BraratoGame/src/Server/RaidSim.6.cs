@@ -447,7 +447,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         // Each order is sent only to drones able to carry it out. Unknown commands become Return.
         var (kind, able) = cmd switch
         {
-            DroneCmd.Recall => (DroneCommandKind.Recall, (Func<SimDrone, bool>)(_ => true)),
+            DroneCmd.Recall => (DroneCommandKind.Return, (Func<SimDrone, bool>)(_ => true)),
             DroneCmd.Attack => (DroneCommandKind.Attack, d => d.Weapon != null),
             DroneCmd.Salvage => (DroneCommandKind.Salvage, d => d.Core.Definition.SalvageRate > 0),
             DroneCmd.Repair => (DroneCommandKind.Repair, d => d.Core.Definition.RepairRate > 0),

@@ -106,7 +106,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         if (d.LaunchT > 0f) { d.LaunchT -= Dt; goal = d.Pos + (d.Vel - mom.Vel) * 0.5f; }  // launch hop
         else switch (d.Core.ActiveBehaviour)
         {
-            case Brarato.Core.Gameplay.DroneCommandKind.RemoteLogiTarget:
+            case Brarato.Core.Gameplay.DroneCommandKind.Return:
             {
                 var bay = DroneBays(mom).FirstOrDefault();
                 goal = bay == null ? mom.Pos + mom.Basis * new Vector3(0, mom.Radius + 15, 0) : ModuleWorld(mom, bay);
@@ -116,12 +116,12 @@ public sealed partial class RaidSim : IServerTransportHandler
                 if (Ships.TryGetValue((int)d.Core.Command.TargetId, out var atk) && atk.IsDebris) atk = null;
                 if (atk != null) { goal = Engage(d, mom, atk, ref goalVel); break; }
                 goto default;
-            case Brarato.Core.Gameplay.DroneCommandKind.RecoverWreckMaterial:
+            case Brarato.Core.Gameplay.DroneCommandKind.Salvage:
                 if (Ships.TryGetValue((int)d.Core.Command.TargetId, out var salv) && salv.IsDebris)
                     goal = Work(d, salv, ref goalVel, () => DroneSalvageOne(mom, salv), def.SalvageRate / 8f);
                 else goto default;
                 break;
-            case Brarato.Core.Gameplay.DroneCommandKind.RepairTarget:
+            case Brarato.Core.Gameplay.DroneCommandKind.Repair:
                 if (Ships.TryGetValue((int)d.Core.Command.TargetId, out var frep) && !frep.IsDebris)
                 {
                     goal = Work(d, frep, ref goalVel, null, 0f);
@@ -130,7 +130,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                 }
                 else goto default;
                 break;
-            case Brarato.Core.Gameplay.DroneCommandKind.ReturnToBay:
+            case Brarato.Core.Gameplay.DroneCommandKind.Scout:
                 // A default point means no point was given, so the drone holds where it is.
                 goal = d.Core.Command.Point == default ? d.Pos : ShipGeometry.V(d.Core.Command.Point);
                 goalVel = Vector3.Zero;                       // hold still at the commanded point

@@ -77,7 +77,7 @@ public static partial class SystemsTests
         // actually removed.
         var reacted = RunUntil(sim, 25f, () =>
             sim.Drones.Values.Any(d => d.Target == hostile.Id
-                && d.Core.ActiveBehaviour == DroneCommandKind.Defend) && TotalHp(hostile) < hp0 - 50);
+                && d.Core.ActiveBehaviour == DroneCommandKind.DefendShip) && TotalHp(hostile) < hp0 - 50);
         t.Report(
             "systems.drones.defend",
             reacted,
