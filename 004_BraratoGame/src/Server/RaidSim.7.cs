@@ -78,7 +78,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             // While a drone is launching from a live mothership, the drone rules are not stepped.
             // Its mode reads as Launching.
             var result = d.LaunchT > 0f && momAlive ? Brarato.Core.Gameplay.DroneMode.Commanded : Brarato.Core.Gameplay.DroneRules.Update(d.Core, ref context, DroneCat, Dt);
-            if (result == Brarato.Core.Gameplay.DroneMode.Returning)
+            if (result == Brarato.Core.Gameplay.DroneMode.Recovered)
             {
                 // recovered into the mothership
                 if (momAlive) { StoreRecoveredDrone(mom!, d); mom.CargoDirty = true; }
