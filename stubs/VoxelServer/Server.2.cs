@@ -98,8 +98,11 @@ public sealed partial class Server
 
         switch (action.Command)
         {
-            case BuildCommand.Add: Add(player, site, action.Piece, action.Item); break;
-            case BuildCommand.Dismantle when site.Owner == player.Name: Dismantle(player, site); break;
+            case BuildCommand.Add when action.Item.Length == 0: AddAll(player, site); break;
+            case BuildCommand.Add or BuildCommand.Place or BuildCommand.PlaceAgainst or BuildCommand.Fill:
+                Add(player, site, action.Piece, action.Item);
+                break;
+            case BuildCommand.Dismantle or BuildCommand.Remove when site.Owner == player.Name: Dismantle(player, site); break;
         }
     }
 
@@ -131,6 +134,15 @@ public sealed partial class Server
                 Broadcast(SiteMessage(site).Write);
             return;
         }
+    }
+
+    /// <summary>Puts in everything carried that each piece still needs, piece by piece, until nothing more goes.</summary>
+    private void AddAll(Player player, Site site)
+    {
+        for (int index = 0; index < site.Blueprint.Pieces.Count && _sites.ContainsKey(site.Id); index++)
+            foreach (var (item, _) in player.Inventory.Entries.ToList())
+                if (_sites.ContainsKey(site.Id))
+                    Add(player, site, index, item);
     }
 
     private bool Complete(Site site) =>

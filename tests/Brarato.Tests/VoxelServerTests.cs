@@ -272,7 +272,7 @@ public sealed class VoxelServerTests : IDisposable
         return item;
     }
 
-    /// <summary>Places a built-in station blueprint beside the player and fills it with a carried item.</summary>
+    /// <summary>Places a built-in station blueprint beside the player and fills it with a carried item, or with all it needs.</summary>
     private static BlockPos BuildStation(GameClient client, string key, string item)
     {
         var feet = Feet(client);
@@ -280,7 +280,7 @@ public sealed class VoxelServerTests : IDisposable
             .First(p => Blocks.IsOpen(client.World.GetBlock(p)));
         client.PlaceBlueprint(key, origin, 0);
         Until(client, () => client.BuildSites.Count == 1);
-        client.BuildAction(client.BuildSites.Keys.Single(), BuildCommand.Add, 0, item);
+        client.BuildAction(client.BuildSites.Keys.Single(), item.Length > 0 ? BuildCommand.Add : BuildCommand.Take, 0, item);
         Until(client, () => client.BuildSites.Count == 0 && client.World.GetBlock(origin) != 0);
         return origin;
     }
@@ -381,7 +381,7 @@ public sealed class VoxelServerTests : IDisposable
     {
         var client = Ready(Connect("Ann"));
         var rock = MineOne(client);
-        var mortar = BuildStation(client, "mortar", rock);
+        var mortar = BuildStation(client, "mortar", "");
         client.StationAction(mortar, StationCommand.Open);
         client.StationAction(mortar, StationCommand.PutIn, rock, 1);
         Until(client, () => client.Station is { Kind: StationKind.Mortar, Washer.InKg: > 0.99f });
