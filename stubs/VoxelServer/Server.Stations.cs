@@ -40,6 +40,7 @@ public sealed partial class Server
     private readonly Dictionary<BlockPos, Station> _stations = new();
     private readonly Dictionary<BlockPos, string> _builders = new();
     private readonly Random _rolls = new(1);
+    private List<(BlockPos, SmokeKind)> _plumes = new();
 
     /// <summary>The station a block is, made the first time it is used.</summary>
     private Station? StationAt(BlockPos position)
@@ -490,6 +491,19 @@ public sealed partial class Server
                 SendStation(station);
             else
                 station.Log.Clear();
+        }
+
+        var plumes = _stations.Values.Select(s => (s.Position, Kind: s switch
+            {
+                { Furnace: { Lit: true } f } => f.Charring ? SmokeKind.Dark : SmokeKind.Pale,
+                { Smithy.Lit: true } or { Chemistry.Lit: true } => SmokeKind.Pale,
+                _ => SmokeKind.None,
+            }))
+            .Where(p => p.Kind != SmokeKind.None).OrderBy(p => p.Position.X).ThenBy(p => p.Position.Y).ThenBy(p => p.Position.Z).ToList();
+        if (!plumes.SequenceEqual(_plumes))
+        {
+            _plumes = plumes;
+            Broadcast(new SmokeMessage(_plumes).Write);
         }
     }
 

@@ -227,6 +227,8 @@ public sealed partial class Server : IDisposable
             Send(player, RemainsOf(id).Write, 0);
         foreach (var sign in _signs.Values)
             Send(player, sign.Write, 0);
+        if (_plumes.Count > 0)
+            Send(player, new SmokeMessage(_plumes).Write, 0);
         foreach (var other in _players.Values.Where(p => p != player && (p.Held.Length > 0 || p.Worn.Count > 0)))
             Send(player, new AppearanceMessage(other.Id, other.Held, [.. other.Worn]).Write, 0);
 
