@@ -1,5 +1,6 @@
 // A stand-in for the voxel game's server, which is not in the code: knapping, tool inspection and the tool pace, by Core's tool rules.
 using Brarato.Core.Items;
+using Brarato.Core.World;
 using Brarato.Net;
 
 namespace Brarato.VoxelServer;
@@ -59,4 +60,16 @@ public sealed partial class Server
         player.ToolPace = ToolRules.ClampToolPace(pace.ToolPace);
         Send(player, new ToolPaceMessage(player.ToolPace, true).Write, 0);
     }
+
+    /// <summary>A block broken with a carried tool goes on that tool's record, worn by Core's tool rules.</summary>
+    private void RecordWork(Player player, string tool, BlockType block)
+    {
+        if (tool.Length == 0 || !_items.Contains(tool) || player.Inventory.MassOf(tool) <= 1e-6
+            || ToolRules.WorkOf(block) is not { } work || ReferenceEquals(Held.Of(tool), HeldTool.Hands))
+            return;
+        if (!player.Tools.TryGetValue(tool, out var state))
+            player.Tools[tool] = state = new ToolState();
+        state.RecordOf(work).Add(block.Key, state.Work(Held.Of(tool), block, work));
+    }
 }
+

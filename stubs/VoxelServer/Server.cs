@@ -473,6 +473,7 @@ public sealed partial class Server : IDisposable
         Broadcast(new BlockDamageMessage(hit.Position, 0).Write);
         SetBlock(hit.Position, 0);
 
+        RecordWork(player, hit.Tool, block);
         double also = block.AlsoMinedAs?.Share ?? 0;
         player.Inventory.Add(block.MinedAs!, block.MassKg * (1 - also));
         if (block.AlsoMinedAs is { } share)
