@@ -48,6 +48,11 @@ public sealed partial class Server
 
     private void EconomyAction(Player player, EconomyActionMessage action)
     {
+        if (action.Command == EconomyCommand.Close)
+        {
+            _economyOpen.Remove(player);
+            return;
+        }
         if (!InReach(player, action.Place) || IsMarket(action.Place) is not { } market)
             return;
         var account = AccountOf(player.Name);
@@ -57,9 +62,6 @@ public sealed partial class Server
             case EconomyCommand.Open:
                 _economyOpen[player] = action.Place;
                 break;
-            case EconomyCommand.Close:
-                _economyOpen.Remove(player);
-                return;
             case EconomyCommand.Deposit when !market:
             {
                 var taken = player.Inventory.Remove(Money, player.Inventory.MassOf(Money));

@@ -80,6 +80,12 @@ public sealed partial class Server
 
     private void StationAction(Player player, StationActionMessage action)
     {
+        if (action.Command == StationCommand.Close)
+        {
+            if (_stations.TryGetValue(action.Station, out var closed))
+                closed.Watching.Remove(player);
+            return;
+        }
         if (!InReach(player, action.Station) || StationAt(action.Station) is not { } station)
             return;
 
@@ -89,9 +95,6 @@ public sealed partial class Server
             case StationCommand.Open:
                 station.Watching.Add(player);
                 break;
-            case StationCommand.Close:
-                station.Watching.Remove(player);
-                return;
             default:
                 why = station switch
                 {
