@@ -246,49 +246,13 @@ public class RaidServerTests
     }
 }
 
-/// <summary>Runs alone: the raid server reads the process-wide command line (Args) and drives the stand-in's one main loop.</summary>
-[CollectionDefinition("ProgramStart", DisableParallelization = true)]
-public sealed class ProgramStartCollection : ICollectionFixture<GameApiFixture>;
-
-[Collection("ProgramStart")]
-public class RaidServerProgramTests(GameApiFixture api)
+/// <summary>The program started with `--server`, as its own process, against the API stand-in.</summary>
+public class RaidServerProgramTests(GameApiFixture api) : IClassFixture<GameApiFixture>
 {
-    /// <summary>The pilot's side: polls the ticket, joins the raid server it names with its token, and leaves the raid once welcomed.</summary>
-    sealed partial class LeavingPilot(ApiClient pilot, string ticket) : Godot.Node
-    {
-        ClientTransport? _net;
-        Task<ApiResult>? _ask;
-
-        public override void _Process(double delta)
-        {
-            if (_net != null) { _net.Poll(delta); return; }
-            if (_ask == null) { _ask = pilot.Get($"api/matchmaking/tickets/{ticket}"); return; }
-            if (!_ask.IsCompleted) return;
-            var t = _ask.Result.Data;
-            _ask = null;
-            if (t.Str("state") != "Assigned") return;
-            _net = new ClientTransport();
-            _net.Connected += () => Send(Msg.Hello, w => { w.U16(19); w.Str(t.Str("joinToken")!); });
-            _net.Packet += (data, _) =>
-            {
-                if (data[0] == (byte)Msg.Welcome)
-                    Send(Msg.Action, w => { w.U8((byte)ActionKind.LeaveRaid); w.I32(0); w.I32(0); w.Vec3(Godot.Vector3.Zero); });
-            };
-            _net.Connect(t.Str("serverHost")!, (int)t.Num("serverPort"));
-        }
-
-        void Send(Msg kind, Action<ByteWriter> body)
-        {
-            var w = new ByteWriter();
-            w.U8((byte)kind);
-            body(w);
-            _net!.Send(0, w.ToArray(), 1);
-        }
-    }
-
     [Fact]
     public async Task ARaidQueuedThroughTheApiRunsOnTheServerAndItsResultIsPosted()
     {
+        Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", Brarato.GameApi.GameApiHost.ContentDir());
         var pilot = new ApiClient(api.Url);
         Assert.True((await pilot.Register("solo" + Guid.NewGuid().ToString("N")[..8], "secret-pw")).Ok);
         var bp = (await pilot.Get("api/hangar")).Data.Arr("blueprints").First(b => b.Str("isValid") == "true");
@@ -301,27 +265,46 @@ public class RaidServerProgramTests(GameApiFixture api)
         var ticket = (await pilot.Post($"api/parties/{pid}/queue", new JsonObject { ["protocolVersion"] = 19 })).Data;
         var raidId = ticket.Str("raidId")!;
 
-        // What Boot/Main reads for `--server`: the program's user arguments.
-        using var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
-        var port = ((System.Net.IPEndPoint)probe.Client.LocalEndPoint!).Port;
-        probe.Dispose();
-        var args = typeof(Args).GetField("_args", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
-        args.SetValue(null, new[] { "--server", "--once", "--port", port.ToString(), "--api", api.Url, "--server-id", "raid-" + raidId[..8] });
-        int exit;
+        int port;
+        using (var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+            port = ((System.Net.IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        var data = Directory.CreateTempSubdirectory("brarato-server-");
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "BraratoGame.dll"),
+                     "--server", "--once", "--port", port.ToString(), "--api", api.Url, "--server-id", "raid-" + raidId[..8] })
+            start.ArgumentList.Add(a);
+        start.Environment["XDG_DATA_HOME"] = data.FullName;
+        using var server = Process.Start(start)!;
+        var log = server.StandardOutput.ReadToEndAsync();
+        _ = server.StandardError.ReadToEndAsync();
         try
         {
-            var tree = new Godot.SceneTree();
-            tree.Root.AddChild(new LeavingPilot(pilot, ticket.Str("ticketId")!));
-            tree.CreateTimer(60).Timeout += () => tree.Quit(9);
-            exit = await Task.Run(() => tree.Run(() => new RaidServerRoot { Name = "RaidServer" }));
+            // The pilot's side: the ticket names the server and carries the join token; once welcomed, the pilot leaves the raid.
+            JsonNode? assigned = null;
+            for (var clock = Stopwatch.StartNew(); assigned == null && clock.Elapsed.TotalSeconds < 20; await Task.Delay(100))
+                if ((await pilot.Get($"api/matchmaking/tickets/{ticket.Str("ticketId")}")).Data is { } t && t.Str("state") == "Assigned") assigned = t;
+            Assert.NotNull(assigned);
+            var client = new Brarato.Game.Client.Raid.RaidClient();
+            client.Connect(assigned.Str("serverHost")!, (int)assigned.Num("serverPort"), assigned.Str("joinToken")!);
+            var left = false;
+            for (var clock = Stopwatch.StartNew(); client.End == null && clock.Elapsed.TotalSeconds < 20; Thread.Sleep(5))
+            {
+                client.Poll(0.005);
+                if (client.Welcomed && !left) { client.SendAction(ActionKind.LeaveRaid); left = true; }
+            }
+            client.Close();
+            Assert.Equal(EndReason.Disconnected, client.End?.Reason);
+            Assert.True(server.WaitForExit(20_000));
         }
-        finally { args.SetValue(null, null); }
+        finally { if (!server.HasExited) server.Kill(); }
 
-        Assert.Equal(0, exit);
+        Assert.Equal(0, server.ExitCode);
+        Assert.Contains($"result posted for raid {raidId}", await log);
         var report = (await pilot.Get($"api/raids/{raidId}/report")).Data;
         Assert.Equal("Finished", report.Str("status"));
         Assert.Equal("Disconnected", report.Obj("report").Obj("players").Obj(pilot.PlayerId!).Str("outcome"));
         Assert.Empty((await pilot.Get("api/hangar")).Data.Arr("ships"));
-        Assert.False(File.Exists(Path.Combine(InternalApi.SpoolDir, $"{raidId}.json")));
+        Assert.Empty(Directory.GetFiles(data.FullName, "*.json", SearchOption.AllDirectories));
+        data.Delete(true);
     }
 }
