@@ -207,6 +207,7 @@ public partial class SceneTree : MainLoop
     /// </summary>
     public int Run(Func<Node> mainScene, params Node[] autoloads)
     {
+        SynchronizationContext.SetSynchronizationContext(_context);
         foreach (var a in autoloads) Root.AddChild(a);
         SetMainScene(mainScene);
         return Run();
