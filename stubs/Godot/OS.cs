@@ -32,7 +32,13 @@ public static partial class OS
     public static void SetEnvironment(string variable, string value) => System.Environment.SetEnvironmentVariable(variable, value);
     public static void UnsetEnvironment(string variable) => System.Environment.SetEnvironmentVariable(variable, null);
 
-    public static string GetExecutablePath() => System.Environment.ProcessPath ?? string.Empty;
+    /// <summary>The program's own launcher beside its assembly, even when the dotnet host runs the assembly.</summary>
+    public static string GetExecutablePath()
+    {
+        var entry = System.Reflection.Assembly.GetEntryAssembly()?.Location;
+        var launcher = string.IsNullOrEmpty(entry) ? null : Path.ChangeExtension(entry, null);
+        return launcher is not null && File.Exists(launcher) ? launcher : System.Environment.ProcessPath ?? string.Empty;
+    }
     public static string GetName() => "Linux";
     public static int GetProcessId() => System.Environment.ProcessId;
 
