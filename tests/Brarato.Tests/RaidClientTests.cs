@@ -73,3 +73,119 @@ public class RaidClientTests
         finally { client.Net.Close("test over"); transport.Close(); }
     }
 }
+
+/// <summary>The raid client's modes, each started as Program.cs starts the game: the autoloads, Boot's Main, frames until Quit.</summary>
+[Collection("ProgramStart")]
+public class RaidClientProgramTests
+{
+    static readonly System.Reflection.FieldInfo ArgsField =
+        typeof(Args).GetField("_args", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+
+    /// <summary>Runs <paramref name="step"/> each frame beside the game and quits with 0 once <paramref name="done"/> holds.</summary>
+    sealed partial class Probe(Func<Godot.SceneTree, bool> done, Action? step = null) : Godot.Node
+    {
+        public override void _Process(double delta)
+        {
+            step?.Invoke();
+            if (done(GetTree())) GetTree().Quit(0);
+        }
+    }
+
+    static int Start(string[] args, Probe? probe = null)
+    {
+        ArgsField.SetValue(null, args);
+        try
+        {
+            var tree = new Godot.SceneTree();
+            if (probe != null) tree.Root.AddChild(probe);
+            tree.CreateTimer(30).Timeout += () => tree.Quit(9);
+            return tree.Run(() => new Brarato.Game.Boot.Main { Name = "Main" },
+                new Brarato.Game.Client.UI.DisplayBoot { Name = "DisplayBoot" }, new Brarato.Game.Audio.AudioDirector { Name = "AudioDirector" });
+        }
+        finally { ArgsField.SetValue(null, null); }
+    }
+
+    static int FreePort()
+    {
+        using var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+        return ((System.Net.IPEndPoint)probe.Client.LocalEndPoint!).Port;
+    }
+
+    /// <summary>The fixture raid (`--test fixture`) served in the same loop, one step a frame.</summary>
+    static (RaidSim Sim, ServerTransport Transport, int Port) FixtureServer()
+    {
+        var port = FreePort();
+        var transport = new ServerTransport();
+        Assert.Equal(Godot.Error.Ok, transport.Start(port, 8));
+        var sim = new RaidSim(Brarato.Game.Tests.TestFixture.Manifest(3),
+            System.Text.Encoding.UTF8.GetBytes(Brarato.Game.Tests.TestFixture.Secret), transport);
+        return (sim, transport, port);
+    }
+
+    [Fact]
+    public void ScreenshotWritesTheViewportImageAndQuits()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"brarato-shot-{Guid.NewGuid():N}.png");
+        ArgsField.SetValue(null, new[] { "--screenshot", path, "--screenshot-after", "0.3" });
+        try
+        {
+            var exit = typeof(Brarato.Game.Boot.Main).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()]);
+            Assert.Equal(0, exit);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(path)[..4]);
+        }
+        finally { ArgsField.SetValue(null, null); File.Delete(path); }
+    }
+
+    [Fact]
+    public void ReportDemoShowsThePostRaidReport()
+    {
+        var texts = new List<string>();
+        var exit = Start(["--report-demo", "lost"], new Probe(t =>
+        {
+            if (t.Root.FindChild("Report", true, false) is not PostRaidScreen s) return false;
+            texts.AddRange(s.FindChildren("*", "Label", true, false).OfType<Godot.Label>().Select(l => l.Text));
+            return true;
+        }));
+        Assert.Equal(0, exit);
+        Assert.Contains(texts, t => t.EndsWith("SHIP LOST"));
+        Assert.Contains(texts, t => t.Contains("NPC corsair"));
+    }
+
+    [Fact]
+    public void RangeOpensTheTestRangeAndFliesTheBlueprint()
+    {
+        var exit = Start(["--range", "starter_skiff"], new Probe(_ =>
+            RaidSession.Current is { } s && s.C.Welcomed && s.C.Ships.ContainsKey(s.C.MyShip)
+            && Brarato.Game.Client.Range.TestRange.Active != null));
+        Assert.Equal(0, exit);
+    }
+
+    [Fact]
+    public void TestClientJoinsTheFixtureRaidAndFlies()
+    {
+        var (sim, transport, port) = FixtureServer();
+        try
+        {
+            var exit = Start(["--testclient", "--connect", $"127.0.0.1:{port}", "--duration", "1.5",
+                "--token", Brarato.Game.Tests.TestFixture.Token(Brarato.Game.Tests.TestFixture.P1)], new Probe(_ => false, () => sim.Step()));
+            Assert.Equal(0, exit);
+            Assert.True(sim.Players[Brarato.Game.Tests.TestFixture.P1].Joined);
+        }
+        finally { transport.Close(); }
+    }
+
+    [Fact]
+    public void ConnectJoinsTheRaidSessionDirectly()
+    {
+        var (sim, transport, port) = FixtureServer();
+        try
+        {
+            var exit = Start(["--connect", $"127.0.0.1:{port}",
+                "--token", Brarato.Game.Tests.TestFixture.Token(Brarato.Game.Tests.TestFixture.P2)], new Probe(_ =>
+                RaidSession.Current is { } s && s.C.Welcomed && s.C.Ships.ContainsKey(s.C.MyShip), () => sim.Step()));
+            Assert.Equal(0, exit);
+            Assert.True(sim.Players[Brarato.Game.Tests.TestFixture.P2].Joined);
+        }
+        finally { transport.Close(); }
+    }
+}

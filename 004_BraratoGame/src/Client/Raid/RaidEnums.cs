@@ -14,8 +14,8 @@ public enum ViewMode
 /// <summary>The pilot's camera.</summary>
 public enum PilotView
 {
-    Cockpit,
     ThirdPerson,
+    Cockpit,
 }
 
 /// <summary>The pose the first-person arms take.</summary>
