@@ -51,8 +51,8 @@ public partial class TargetHologram : Control
     }
 
     public int ShownId => _shownId;
-    public int MeshCount => _visual != null ? _visual.FindChildren("*", "MeshInstance3D").Count : 0;
-    public int ViewportCount => base.FindChildren("*", "SubViewport").Count;
+    public int MeshCount => _visual != null ? _visual.FindChildren("*", "MeshInstance3D", true, false).Count : 0;
+    public int ViewportCount => base.FindChildren("*", "SubViewport", true, false).Count;
     public float Fade => _fade;
     public SubViewport View => _vp;
 
