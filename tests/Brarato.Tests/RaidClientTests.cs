@@ -78,6 +78,8 @@ public class RaidClientTests
 [Collection("ProgramStart")]
 public class RaidClientProgramTests
 {
+    static RaidClientProgramTests() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(RaidClientTests).TypeHandle);
+
     static readonly System.Reflection.FieldInfo ArgsField =
         typeof(Args).GetField("_args", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
 
