@@ -1,6 +1,9 @@
 using Godot;
 using Xunit;
 
+// The stand-in's tree, the program's Args and the content directory are process-wide, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Brarato.Tests;
 
 public class GodotTreeTests
