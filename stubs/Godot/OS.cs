@@ -9,7 +9,7 @@ public static partial class OS
 {
     private static readonly ulong s_mainThread = (ulong)System.Environment.CurrentManagedThreadId;
 
-    private static string[] ProgramArgs => CommandLine ?? System.Environment.GetCommandLineArgs().Skip(1).ToArray();
+    private static string[] ProgramArgs => System.Environment.GetCommandLineArgs().Skip(1).ToArray();
 
     /// <summary>The arguments after a "--"; with none, all of them (dotnet run hands on only what follows its own "--").</summary>
     public static string[] GetCmdlineUserArgs()
