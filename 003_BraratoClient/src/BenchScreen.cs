@@ -518,13 +518,13 @@ public partial class BenchScreen : ThemedLayer
         _area = kind switch
         {
             StationKind.Furnace => new FurnaceArea(this),
-            StationKind.WaterStill => new StillArea(this),
-            StationKind.Anvil => new ToolBenchArea(this),
+            StationKind.Still => new StillArea(this),
+            StationKind.Tools => new ToolBenchArea(this),
             StationKind.Tester => new TesterArea(this),
             StationKind.Smithy => new SmithyArea(this),
-            StationKind.WashTrough or StationKind.WaterBarrel or StationKind.Flume => new WashingArea(this, kind),
+            StationKind.WashingTable or StationKind.Sluice or StationKind.StoneMortar => new WashingArea(this, kind),
             StationKind.Flue => new FlueArea(this),
-            StationKind.MiniFurnace => new ChemistryArea(this),
+            StationKind.Chemistry => new ChemistryArea(this),
             _ => new ElectronicsArea(this),
         };
         _centre.AddChild(_area.Centre);

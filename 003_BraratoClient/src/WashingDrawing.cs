@@ -54,7 +54,7 @@ public partial class WashingDrawing : Control
 		MouseFilter = MouseFilterEnum.Stop;
 		TooltipText = kind switch
 		{
-			StationKind.MortarBowl => "The bowl: drop ore, broken stone, crystals or crust in it",
+			StationKind.StoneMortar => "The bowl: drop ore, broken stone, crystals or crust in it",
 			StationKind.Sluice => "The sluice: drop gravel, sand or crushed ore on it to tip it in at its head",
 			_ => "The table: drop crushed ore, gravel or sand on it",
 		};
@@ -65,7 +65,7 @@ public partial class WashingDrawing : Control
 	public Func<string, bool>? Accepts { get; set; }
 	public Action<string, Vector2>? Dropped { get; set; }
 
-	public static Vector2 DesignSize(StationKind kind) => kind == StationKind.MortarBowl
+	public static Vector2 DesignSize(StationKind kind) => kind == StationKind.StoneMortar
 		? new Vector2(300, 200) : new Vector2(620, 180);
 
 	public override void _Process(double delta) => _time += delta;
@@ -97,7 +97,7 @@ public partial class WashingDrawing : Control
 		if (washer is { InItem.Length: > 0 } w) _tailings = Colour(w.InItem, PaleGrit).Lightened(0.15f);
 		switch (_kind)
 		{
-			case StationKind.MortarBowl: DrawMortar(washer, running, s, P); break;
+			case StationKind.StoneMortar: DrawMortar(washer, running, s, P); break;
 			case StationKind.Sluice: DrawSluice(washer, s, P); break;
 			default: DrawTable(washer, running, s, P, origin); break;
 		}

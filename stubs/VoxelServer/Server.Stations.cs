@@ -57,7 +57,7 @@ public sealed partial class Server
             StationKind.Smithy => new Station(position, plan, builtBy) { Smithy = new Smithy(ItemChemistry) },
             StationKind.WashingTable => new Station(position, plan, builtBy) { Washer = new WashingTable(_items) },
             StationKind.Sluice => new Station(position, plan, builtBy) { Washer = new Sluice(_items) },
-            StationKind.Mortar => new Station(position, plan, builtBy) { Washer = new Mortar(_items) },
+            StationKind.StoneMortar => new Station(position, plan, builtBy) { Washer = new Mortar(_items) },
             StationKind.Chemistry => new Station(position, plan, builtBy) { Chemistry = new ChemistryBench(ItemChemistry) },
             StationKind.Tester => new Station(position, plan, builtBy) { Tester = new TesterBench() },
             StationKind.Flue => new Station(position, plan, builtBy) { Flue = new Flue(ItemChemistry) },

@@ -32,11 +32,11 @@ public class ClientScreenTests
 
         foreach (var (kind, expected) in new (StationKind, Type)[]
         {
-            (StationKind.Furnace, typeof(FurnaceArea)), (StationKind.WaterStill, typeof(StillArea)),
-            (StationKind.Anvil, typeof(ToolBenchArea)), (StationKind.Tester, typeof(TesterArea)),
-            (StationKind.Smithy, typeof(SmithyArea)), (StationKind.WashTrough, typeof(WashingArea)),
-            (StationKind.Flume, typeof(WashingArea)), (StationKind.Flue, typeof(FlueArea)),
-            (StationKind.MiniFurnace, typeof(ChemistryArea)), (StationKind.Bench, typeof(ElectronicsArea)),
+            (StationKind.Furnace, typeof(FurnaceArea)), (StationKind.Still, typeof(StillArea)),
+            (StationKind.Tools, typeof(ToolBenchArea)), (StationKind.Tester, typeof(TesterArea)),
+            (StationKind.Smithy, typeof(SmithyArea)), (StationKind.WashingTable, typeof(WashingArea)),
+            (StationKind.Sluice, typeof(WashingArea)), (StationKind.Flue, typeof(FlueArea)),
+            (StationKind.Chemistry, typeof(ChemistryArea)), (StationKind.Bench, typeof(ElectronicsArea)),
         })
         {
             Send(client, new StationStateMessage(new BlockPos(1, 2, 3), kind, true, 20, false, 0, 0, "", []).Write);

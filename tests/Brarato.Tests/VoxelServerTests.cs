@@ -384,7 +384,7 @@ public sealed class VoxelServerTests : IDisposable
         var mortar = BuildStation(client, "mortar", "");
         client.StationAction(mortar, StationCommand.Open);
         client.StationAction(mortar, StationCommand.PutIn, rock, 1);
-        Until(client, () => client.Station is { Kind: StationKind.Mortar, Washer.InKg: > 0.99f });
+        Until(client, () => client.Station is { Kind: StationKind.StoneMortar, Washer.InKg: > 0.99f });
         Until(client, () =>
         {
             client.StationAction(mortar, StationCommand.Grind, "", 1);

@@ -54,7 +54,7 @@ public sealed record StationPlan
         "tools" => StationKind.Tools,
         "tester" => StationKind.Tester,
         "smithy" => StationKind.Smithy,
-        "mortar" => StationKind.Mortar,
+        "mortar" => StationKind.StoneMortar,
         "sluice" => StationKind.Sluice,
         "washing_table" => StationKind.WashingTable,
         "flue" => StationKind.Flue,
