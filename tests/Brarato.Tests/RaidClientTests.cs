@@ -151,6 +151,7 @@ public class RaidClientProgramTests
         Assert.Equal(0, exit);
         Assert.Contains(texts, t => t.EndsWith("SHIP LOST"));
         Assert.Contains(texts, t => t.Contains("NPC corsair"));
+        Assert.Contains(RaidText.T("report.lost"), texts);
     }
 
     [Fact]

@@ -72,7 +72,7 @@ public partial class PostRaidScreen : Control
             }
             body.AddChild(UiTheme.Data(RaidText.T("report.value", value), 14, UiTheme.Amber));
         }
-        if (Report.Reason is EndReason.Crashed or EndReason.Disconnected)
+        if (Report.Reason is EndReason.Killed or EndReason.Disconnected)
             body.AddChild(UiTheme.Label(RaidText.T("report.lost"), 14, UiTheme.Amber));
         _server = new RichTextLabel { BbcodeEnabled = true, FitContent = true, Name = "ServerReport" };
         _server.AddThemeFontSizeOverride("normal_font_size", 13);
