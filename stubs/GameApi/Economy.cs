@@ -324,7 +324,8 @@ public static class Economy
         {
             ["id"] = r.Id, ["outputItemId"] = r.OutputItemId, ["outputCount"] = r.OutputCount, ["station"] = r.Station,
             ["durationSeconds"] = r.CraftSeconds, ["creditCost"] = r.Fee, ["locked"] = s.RecipeLocked(c.P, r.Id),
-            ["inputs"] = Amounts(r.Inputs),
+            ["inputs"] = new JsonObject(r.Inputs.GroupBy(i => i.ItemId).Select(g => KeyValuePair.Create(g.Key, (JsonNode?)g.Sum(i => i.Count)))),
+            ["outputs"] = new JsonObject { [r.OutputItemId] = r.OutputCount },
         }).ToArray())));
         h.Map("GET", "api/crafting/jobs", c => Ok(new JsonArray(s.Jobs.Values.Where(j => j.Owner == c.P.Id && !j.Collected)
             .OrderBy(j => j.Started).Select(j => JobJson(s, j)).ToArray<JsonNode?>())));

@@ -116,7 +116,7 @@ public static class Lobby
             if (p.Leader != c.P.Id) return Err(403, "not_party_leader");
             if (p.Status != "Forming") return Err(409, "party_locked");
             var raidType = c.Str("raidType") ?? p.RaidType;
-            if (raidType.Length > 0 && !s.Content.Raids.ContainsKey(raidType)) return Err(400, "unknown_raid_type");
+            if (raidType.Length > 0 && !s.Content.Raids.ContainsKey(Layout(s, raidType))) return Err(400, "unknown_raid_type");
             var mode = c.Str("raidMode") ?? p.RaidMode;
             if (mode.Length > 0 && !s.Content.RaidModes.ContainsKey(mode) && !s.Content.Raids.ContainsKey(mode)) return Err(400, "unknown_raid_mode");
             (p.RaidType, p.RaidMode) = (raidType, mode);
@@ -317,7 +317,7 @@ public static class Lobby
     {
         ["id"] = p.Id.ToString(), ["code"] = p.Code, ["leaderId"] = p.Leader.ToString(), ["status"] = p.Status,
         ["ticketId"] = p.TicketId?.ToString(), ["readyCheckUntil"] = p.ReadyCheckUntil is { } r ? Time(r) : null,
-        ["settings"] = new JsonObject { ["raidType"] = p.RaidType, ["raidMode"] = p.RaidMode, ["region"] = p.Region, ["queue"] = p.Queue, ["maxRisk"] = p.MaxRisk },
+        ["settings"] = new JsonObject { ["raidType"] = p.RaidType.Length > 0 ? p.RaidType : null, ["raidMode"] = p.RaidMode, ["region"] = p.Region, ["queue"] = p.Queue, ["maxRisk"] = p.MaxRisk },
         ["members"] = new JsonArray(p.Members.Select(m => (JsonNode?)new JsonObject
         {
             ["playerId"] = m.PlayerId.ToString(), ["name"] = s.Players.GetValueOrDefault(m.PlayerId)?.Name, ["isLeader"] = m.PlayerId == p.Leader,
@@ -326,6 +326,9 @@ public static class Lobby
             ["presence"] = s.Players.TryGetValue(m.PlayerId, out var pl) ? Social.Presence(s, pl)["presence"]!.DeepClone() : null,
         }).ToArray()),
     };
+
+    /// <summary>The client names a raid by its mode card; the raid is the mode's first layout.</summary>
+    static string Layout(Store s, string id) => s.Content.RaidModes.TryGetValue(id, out var m) && m.Layouts.Count > 0 ? m.Layouts[0] : id;
 
     static JsonObject Reason(string code, string severity, string? message = null)
         => new() { ["code"] = code, ["severity"] = severity, ["message"] = message ?? code.Replace('_', ' ') };
@@ -350,7 +353,7 @@ public static class Lobby
     {
         var list = new List<JsonObject>();
         var raid = c.Str("raidType") ?? "";
-        if (!s.Content.Raids.ContainsKey(raid)) list.Add(Reason("unknown_raid_type", "error"));
+        if (!s.Content.Raids.ContainsKey(Layout(s, raid))) list.Add(Reason("unknown_raid_type", "error"));
         if (c.Str("raidMode") is { Length: > 0 } mode && !s.Content.RaidModes.ContainsKey(mode) && !s.Content.Raids.ContainsKey(mode)) list.Add(Reason("unknown_raid_mode", "error"));
         list.AddRange(ShipReasons(s, c.P.Id, Id(c.B, "shipId")));
         return list;
@@ -361,7 +364,7 @@ public static class Lobby
     {
         var party = new JsonArray();
         if (p.RaidType.Length == 0) party.Add(Reason("party_settings_missing", "error"));
-        else if (s.Content.Raids.TryGetValue(p.RaidType, out var def))
+        else if (s.Content.Raids.TryGetValue(Layout(s, p.RaidType), out var def))
         {
             if (def.Risk > p.MaxRisk) party.Add(Reason("raid_risk_above_party_limit", "error"));
             if (def.MaxPlayers > 0 && p.Members.Count > def.MaxPlayers) party.Add(Reason("party_too_large_for_raid", "error"));
@@ -392,7 +395,7 @@ public static class Lobby
     /// <summary>A raid is made for the ticket at once; it waits as Queued until a raid server polls for work.</summary>
     static void Enqueue(Store s, Ticket t, List<Member> members)
     {
-        var def = s.Content.Raids[t.RaidType];
+        var def = s.Content.Raids[Layout(s, t.RaidType)];
         var ships = new List<ManifestShip>();
         var docked = new JsonArray();
         foreach (var m in members.Where(m => m.ShipId != null))
@@ -406,7 +409,7 @@ public static class Lobby
                 docked.Add(new JsonObject { ["shipId"] = x.Id.ToString(), ["carrierShipId"] = cs.ToString() });
         }
         var raid = new Raid { Docked = docked };
-        raid.Manifest = new RaidManifest(raid.Id, t.RaidType, BitConverter.ToInt64(RandomNumberGenerator.GetBytes(8)), t.Region,
+        raid.Manifest = new RaidManifest(raid.Id, def.Id, BitConverter.ToInt64(RandomNumberGenerator.GetBytes(8)), t.Region,
             members.Select(m => new ManifestPlayer(m.PlayerId, s.Players[m.PlayerId].Name, t.PartyId)).ToList(), ships,
             DateTimeOffset.UtcNow, Math.Max(def.MaxDurationMinutes, 1), Math.Clamp(def.Risk / 5f, 0.1f, 1f), t.RaidMode.Length > 0 ? t.RaidMode : null);
         s.Raids[raid.Id] = raid;

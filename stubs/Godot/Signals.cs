@@ -56,7 +56,7 @@ internal static class Signals
             Engine.Guard(() =>
             {
                 try { h.DynamicInvoke(values); }
-                catch (TargetInvocationException e) when (e.InnerException != null) { throw e.InnerException; }
+                catch (TargetInvocationException e) when (e.InnerException != null) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
             });
         return Error.Ok;
     }

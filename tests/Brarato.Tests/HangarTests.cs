@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using Brarato.Game.Client;
 using Brarato.Game.Client.Hangar;
+using Brarato.Game.Client.UI;
 using Godot;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -11,6 +12,7 @@ using Xunit;
 namespace Brarato.Tests;
 
 /// <summary>The hangar screen under the stand-in tree, its API answered from given JSON on a loopback port.</summary>
+[Collection("ProgramStart")]
 public sealed class HangarTests : IAsyncLifetime
 {
     readonly ConcurrentDictionary<string, string> _routes = new();
@@ -19,7 +21,8 @@ public sealed class HangarTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("hangar").FullName);
+        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("hangar").FullName);
+        System.Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", Brarato.GameApi.GameApiHost.ContentDir());
         var b = WebApplication.CreateSlimBuilder();
         b.WebHost.UseUrls("http://127.0.0.1:0");
         _api = b.Build();
@@ -81,7 +84,7 @@ public sealed class HangarTests : IAsyncLifetime
         Pump(tree, () => ops.FindChild("Offer_o1", true, false) != null);
         var card = (Control)ops.FindChild("Offer_o1", true, false)!;
         Assert.Contains(card.FindChildren("*", "Label", true, false).OfType<Label>(), l => l.Text == "Haul the cores");
-        Assert.Contains(card.FindChildren("*", "Button", true, false).OfType<Button>(), b => b.Text == "Accept" && !b.Disabled);
+        Assert.Contains(card.FindChildren("*", "Button", true, false).OfType<Button>(), b => b.Text == "ACCEPT" && !b.Disabled);
     }
 
     [Fact]
@@ -105,5 +108,64 @@ public sealed class HangarTests : IAsyncLifetime
 
         _routes["api/parties/current"] = Party(true, true).ToJsonString();
         Pump(tree, () => party.Phase == PartyTab.DeployPhase.Waiting);
+    }
+}
+
+/// <summary>The client's default start against the game API stand-in: login screen, hangar, its tabs.</summary>
+[Collection("ProgramStart")]
+public class HangarProgramTests(GameApiFixture api)
+{
+    /// <summary>Runs the game's main scene as Program.cs does until <paramref name="until"/> holds (then exit 0) or 60 s pass (exit 9).</summary>
+    static int RunClient(string[] args, Func<SceneTree, bool> until)
+    {
+        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("hangar").FullName);
+        System.Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", Brarato.GameApi.GameApiHost.ContentDir());
+        var field = typeof(Brarato.Game.Common.Args).GetField("_args", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        field.SetValue(null, args);
+        try
+        {
+            var tree = new SceneTree();
+            tree.ProcessFrame += () => { if (until(tree)) tree.Quit(0); };
+            tree.CreateTimer(60).Timeout += () => tree.Quit(9);
+            return Task.Run(() => tree.Run(() => new Brarato.Game.Boot.Main { Name = "Main" },
+                new DisplayBoot { Name = "DisplayBoot" }, new Brarato.Game.Audio.AudioDirector { Name = "AudioDirector" })).Result;
+        }
+        finally { field.SetValue(null, null); }
+    }
+
+    static HangarScreen? Hangar() => ClientApp.Instance?.UiRoot?.GetNodeOrNull<HangarScreen>("Hangar");
+
+    [Fact]
+    public void TheClientReachesTheHangarAfterLogin()
+    {
+        GameSettings.ApiUrl = api.Url;
+        var name = "pilot" + Guid.NewGuid().ToString("N")[..8];
+        var exit = RunClient(["--api", api.Url, "--autologin", name + ":secret-pw-1"], _ => Hangar() is { Data.Loaded: true });
+        Assert.Equal(0, exit);
+        Assert.Equal(name, ClientApp.Instance.Api.PlayerName);
+    }
+
+    [Fact]
+    public void EachHangarTabIsCreatedWithoutError()
+    {
+        GameSettings.ApiUrl = api.Url;
+        var errors = new StringWriter();
+        var stderr = Console.Error;
+        Console.SetError(errors);
+        var tabs = new[] { "Ships", "Builder", "Inventory", "Crafting", "Traders", "Market", "Party", "War", "Ops", "Administration", "Settings" };
+        var opened = new List<string>();
+        int frame = 0;
+        try
+        {
+            RunClient(["--api", api.Url, "--autologin", "admin:secret-pw-1"], _ =>
+            {
+                if (Hangar() is not { Data.Loaded: true } h || h.FindChild("Administration", true, false) == null || ++frame % 5 != 0) return false;
+                if (opened.Count < tabs.Length && h.ShowTabByName(tabs[opened.Count])) opened.Add(h.Tabs.GetCurrentTabControl().Name);
+                return opened.Count == tabs.Length || frame > 5 * tabs.Length;
+            });
+        }
+        finally { Console.SetError(stderr); }
+        Assert.Equal(["Ships", "Shipbuilder", "Inventory", "Crafting", "Traders", "Market", "Party & Deploy", "Galactic War", "Ops", "Administration", "Settings"], opened);
+        Assert.DoesNotContain("Brarato.Game.Client", errors.ToString());
     }
 }

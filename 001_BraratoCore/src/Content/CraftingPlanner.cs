@@ -246,7 +246,7 @@ public static class CraftingPlanner
                 recipe.Inputs.Select(i => new ItemAmount(i.ItemId, i.Count * runCount)).ToList(),
                 recipe.CraftSeconds * runCount,
                 recipe.Fee * runCount,
-                depth[id],
+                DepthOf(id),
                 batch));
 
             totalSeconds += recipe.CraftSeconds * runCount;

@@ -90,7 +90,7 @@ public static class GameSettings
     /// Both Load and --fog-quality clamp this to 0–2.
     /// </summary>
     public static int FogQuality { get; set; } = 2;    // 0=off, 1=low, 2=full (space fog)
-    public static string ApiUrl { get; set; } = "http://127.0.0.1:8080";
+    public static string ApiUrl { get; set; } = Api.ApiClient.DefaultBaseUrl();
     public static string LastUser { get; set; } = "pilot";
 
     public static void Init()
