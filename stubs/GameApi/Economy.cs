@@ -20,7 +20,7 @@ public static class Economy
     {
         foreach (var f in s.Content.StarterBlueprints)
         {
-            var bp = SaveNew(s, p, f.Blueprint.Clone(), f.Blueprint.Name);
+            var bp = SaveNew(s, p, f.Blueprint.Clone(), f.Id);
             if (s.Blueprints.Values.Count(b => b.Owner == p.Id) != 1) continue;
             foreach (var (item, n) in s.BillOf(bp.Blueprint)) Store.Add(p.Stash, item, n);
             if (s.Content.Items.ContainsKey(Extraction.FuelItemId)) Store.Add(p.Stash, Extraction.FuelItemId, FuelNeeded(s, bp.Blueprint));
