@@ -111,9 +111,13 @@ public sealed class HangarTests : IAsyncLifetime
     }
 }
 
+/// <summary>Runs alone: these tests set the process-wide command line (Args) and ClientApp.Instance.</summary>
+[CollectionDefinition("ProgramStart", DisableParallelization = true)]
+public sealed class ProgramStartCollection;
+
 /// <summary>The client's default start against the game API stand-in: login screen, hangar, its tabs.</summary>
 [Collection("ProgramStart")]
-public class HangarProgramTests(GameApiFixture api)
+public class HangarProgramTests(GameApiFixture api) : IClassFixture<GameApiFixture>
 {
     /// <summary>Runs the game's main scene as Program.cs does until <paramref name="until"/> holds (then exit 0) or 60 s pass (exit 9).</summary>
     static int RunClient(string[] args, Func<SceneTree, bool> until)
