@@ -20,7 +20,7 @@ public static class Economy
     {
         foreach (var f in s.Content.StarterBlueprints)
         {
-            var bp = SaveNew(s, p, f.Blueprint.Clone(), f.Blueprint.Name);
+            var bp = SaveNew(s, p, f.Blueprint.Clone(), f.Id);
             if (s.Blueprints.Values.Count(b => b.Owner == p.Id) != 1) continue;
             foreach (var (item, n) in s.BillOf(bp.Blueprint)) Store.Add(p.Stash, item, n);
             if (s.Content.Items.ContainsKey(Extraction.FuelItemId)) Store.Add(p.Stash, Extraction.FuelItemId, FuelNeeded(s, bp.Blueprint));
@@ -324,7 +324,8 @@ public static class Economy
         {
             ["id"] = r.Id, ["outputItemId"] = r.OutputItemId, ["outputCount"] = r.OutputCount, ["station"] = r.Station,
             ["durationSeconds"] = r.CraftSeconds, ["creditCost"] = r.Fee, ["locked"] = s.RecipeLocked(c.P, r.Id),
-            ["inputs"] = Amounts(r.Inputs),
+            ["inputs"] = new JsonObject(r.Inputs.GroupBy(i => i.ItemId).Select(g => KeyValuePair.Create(g.Key, (JsonNode?)g.Sum(i => i.Count)))),
+            ["outputs"] = new JsonObject { [r.OutputItemId] = r.OutputCount },
         }).ToArray())));
         h.Map("GET", "api/crafting/jobs", c => Ok(new JsonArray(s.Jobs.Values.Where(j => j.Owner == c.P.Id && !j.Collected)
             .OrderBy(j => j.Started).Select(j => JobJson(s, j)).ToArray<JsonNode?>())));

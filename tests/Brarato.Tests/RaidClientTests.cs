@@ -78,6 +78,8 @@ public class RaidClientTests
 [Collection("ProgramStart")]
 public class RaidClientProgramTests
 {
+    static RaidClientProgramTests() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(RaidClientTests).TypeHandle);
+
     static readonly System.Reflection.FieldInfo ArgsField =
         typeof(Args).GetField("_args", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
 
@@ -149,6 +151,7 @@ public class RaidClientProgramTests
         Assert.Equal(0, exit);
         Assert.Contains(texts, t => t.EndsWith("SHIP LOST"));
         Assert.Contains(texts, t => t.Contains("NPC corsair"));
+        Assert.Contains(RaidText.T("report.lost"), texts);
     }
 
     [Fact]
