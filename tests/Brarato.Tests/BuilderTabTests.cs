@@ -19,14 +19,8 @@ public sealed class BuilderTabTests : IAsyncLifetime
     WebApplication _api = null!;
     string _url = "";
 
-    static BuilderTabTests()
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-        {
-            var c = Path.Combine(d.FullName, "004_BraratoGame", "content");
-            if (File.Exists(Path.Combine(c, "modules.json"))) { System.Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", c); break; }
-        }
-    }
+    static BuilderTabTests() =>
+        System.Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", Brarato.GameApi.GameApiHost.ContentDir());
 
     public async Task InitializeAsync()
     {

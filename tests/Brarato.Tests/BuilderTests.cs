@@ -11,14 +11,8 @@ namespace Brarato.Tests;
 /// </summary>
 public class BuilderTests
 {
-    static BuilderTests()
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-        {
-            var c = Path.Combine(d.FullName, "004_BraratoGame", "content");
-            if (File.Exists(Path.Combine(c, "modules.json"))) { Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", c); break; }
-        }
-    }
+    static BuilderTests() =>
+        System.Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", Brarato.GameApi.GameApiHost.ContentDir());
 
     static IReadOnlyList<Int3> Cells(string id, Int3 pos, byte rot = 0) =>
         ShipGrid.Resolve(new PlacedModule { ModuleId = id, Position = pos, Rotation = rot }, GameData.Modules.Get(id)).Cells;

@@ -14,14 +14,8 @@ public class RaidClientTests
 {
     const string Secret = "raid-client-test-secret";
 
-    static RaidClientTests()
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-        {
-            var c = Path.Combine(d.FullName, "004_BraratoGame", "content");
-            if (File.Exists(Path.Combine(c, "modules.json"))) { Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", c); break; }
-        }
-    }
+    static RaidClientTests() =>
+        System.Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", Brarato.GameApi.GameApiHost.ContentDir());
 
     static int FreePort()
     {
@@ -78,7 +72,8 @@ public class RaidClientTests
 [Collection("ProgramStart")]
 public class RaidClientProgramTests
 {
-    static RaidClientProgramTests() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(RaidClientTests).TypeHandle);
+    static RaidClientProgramTests() =>
+        System.Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", Brarato.GameApi.GameApiHost.ContentDir());
 
     static readonly System.Reflection.FieldInfo ArgsField =
         typeof(Args).GetField("_args", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;

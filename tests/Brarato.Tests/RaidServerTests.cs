@@ -15,14 +15,8 @@ public class RaidServerTests
 {
     const string Secret = "raid-server-test-secret";
 
-    static RaidServerTests()
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-        {
-            var c = Path.Combine(d.FullName, "004_BraratoGame", "content");
-            if (File.Exists(Path.Combine(c, "modules.json"))) { Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", c); break; }
-        }
-    }
+    static RaidServerTests() =>
+        System.Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", Brarato.GameApi.GameApiHost.ContentDir());
 
     static RaidManifest Manifest(Guid raid, Guid player, params Guid[] ships) => new(
         raid, GameData.Content.Raids.Keys.Order().First(), 1337, "local",

@@ -10,14 +10,8 @@ namespace Brarato.Tests;
 
 public class SimTests
 {
-    static SimTests()
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-        {
-            var c = Path.Combine(d.FullName, "004_BraratoGame", "content");
-            if (File.Exists(Path.Combine(c, ModuleCatalog.FileName))) { System.Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", c); break; }
-        }
-    }
+    static SimTests() =>
+        System.Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", Brarato.GameApi.GameApiHost.ContentDir());
 
     /// <summary>Cockpit and a corridor block on the lower deck, a ladder shaft up to a second deck
     /// holding another block.</summary>
