@@ -10,17 +10,7 @@ namespace Brarato.Tests;
 
 public class ShipRulesTests
 {
-    static readonly Lazy<GameContent> Content = new(() => GameContent.Load(ContentDir()));
-
-    static string ContentDir()
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-        {
-            var c = Path.Combine(d.FullName, "004_BraratoGame", "content");
-            if (File.Exists(Path.Combine(c, ModuleCatalog.FileName))) return c;
-        }
-        throw new DirectoryNotFoundException("004_BraratoGame/content not found");
-    }
+    static readonly Lazy<GameContent> Content = new(() => GameContent.Load(Brarato.GameApi.GameApiHost.ContentDir()));
 
     static Blueprint Starter() => Content.Value.Blueprints["starter_skiff"].Blueprint.Clone();
 
