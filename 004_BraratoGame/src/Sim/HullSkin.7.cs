@@ -258,7 +258,7 @@ public static partial class HullSkin
 
 		int y1 = spine.Count > 0 ? spine.Min(m => m.y) : 0;
 		int y2 = spine.Count > 0 ? spine.Max(m => m.y) : 0;
-		colsV = new SortedDictionary<(int, int), List<int>>(spine.ToDictionary(m => (m.y, m.z), m => m.xs));
+		colsV = new SortedDictionary<(int, int), List<int>>(spine.GroupBy(m => (m.y, m.z)).ToDictionary(g => g.Key, g => g.SelectMany(m => m.xs).ToList()));
 		// Counts only the rows left after covered ones are removed.
 		r.BowRows = spine.Count;
 		foreach (var ((y, z), xs) in colsV)
