@@ -76,6 +76,9 @@ public sealed partial class RaidSim : IServerTransportHandler
             case ActionKind.LeaveSeat when ship is not null && p.SeatSlot >= 0:
                 LeaveSeat(p, ship, "request");
                 break;
+            case ActionKind.SetRepairRole when ship is not null && p.SeatSlot >= 0:
+                LeaveSeat(p, ship, "request");
+                break;
             case ActionKind.SetFlightMode when ship is not null && ship.Pilot == p.PlayerId:
                 ship.Assist = GameFlight.Unpack(a);
                 break;
