@@ -313,7 +313,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                 x.SentComponents.Clear();
             }
             var rt = s.Runtime;
-            Func<int, float?> epm = slot => rt.Modules.GetValueOrDefault(slot)?.Hp;
+            Func<int, float?> epm = slot => rt.Modules.GetValueOrDefault(slot) is { } m ? m.Hp / m.MaxHp : null;
             // Pushes current HP for every component and room slot. Slots without a module are
             // skipped.
             foreach (var slot in x.Dc.Components.Keys.Concat(x.Dc.Rooms.Keys).Distinct().ToList())
