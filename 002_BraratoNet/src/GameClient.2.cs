@@ -387,7 +387,11 @@ public sealed partial class GameClient
         NotebookChanged?.Invoke();
     }
 
-    private void HandlePageDefinition(PageDefinitionMessage page) => _copies[page.Key] = page;
+    private void HandlePageDefinition(PageDefinitionMessage page)
+    {
+        _copies[page.Key] = page;
+        Items.AddRuntime(Brarato.Core.Research.CopiedPage.ItemFor(page.Key, page.Kind, page.Title));
+    }
 
     private void HandlePageContent(PageContentMessage message)
     {

@@ -13,6 +13,7 @@ using var server = new Server(port);
 server.Start();
 Console.WriteLine($"Voxel server on 127.0.0.1:{server.Port}");
 using var stop = new CancellationTokenSource();
+new Thread(() => { while (Console.ReadLine() is { } line) server.Type(line); }) { IsBackground = true }.Start();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
 server.Run(stop.Token);
 return 0;

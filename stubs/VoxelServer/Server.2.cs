@@ -40,6 +40,7 @@ public sealed partial class Server
             case MessageType.Knap: Knap(player, KnapMessage.Read(reader)); break;
             case MessageType.InspectTool: InspectTool(player, InspectToolMessage.Read(reader)); break;
             case MessageType.SetToolPace: SetToolPace(player, SetToolPaceMessage.Read(reader)); break;
+            case MessageType.Mend: Mend(player, MendMessage.Read(reader)); break;
         }
     }
 

@@ -35,6 +35,8 @@ public sealed partial class Server
             Harm(target, blow.Harm, DeathCause.Combat);
             landed = true;
         }
+        else
+            landed = StrikeCreature(attack.TargetId, eye, aim, weapon);
         Broadcast(new SwingMessage(player.Id, landed).Write);
     }
 

@@ -28,6 +28,8 @@ public sealed partial class Server
 
     private void NotebookAction(Player player, NotebookActionMessage action)
     {
+        if (PageAction(player, action))
+            return;
         var notebook = NotebookOf(player);
         bool done = action.Command switch
         {
@@ -102,6 +104,8 @@ public sealed partial class Server
             Eat(player, use.Item);
             return;
         }
+        if (_items[use.Item] is { Kind: ItemKind.Container, Hauler: null })
+            SetMarker(player, use.Item, use.Target);
         if (_items[use.Item].Tool == "auger")
         {
             if (!InReach(player, use.Target))

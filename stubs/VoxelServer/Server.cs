@@ -123,6 +123,7 @@ public sealed partial class Server : IDisposable
             StepStations();
             FinishReadings();
         }
+        StepLife();
 
         foreach (var player in _players.Values.ToList())
         {
@@ -161,7 +162,7 @@ public sealed partial class Server : IDisposable
                 case MessageType.Hold: player.Held = HoldMessage.Read(reader).Item; SendAppearance(player); break;
                 case MessageType.Wear: Wear(player, WearMessage.Read(reader)); break;
                 case MessageType.Interact: Interact(player, InteractMessage.Read(reader)); break;
-                case MessageType.Respawn: Respawn(player); break;
+                case MessageType.Respawn: Respawn(player, RespawnMessage.Read(reader).AtRespawnPoint); break;
                 default: Other(player, type, reader); break;
             }
         }
@@ -227,6 +228,7 @@ public sealed partial class Server : IDisposable
             Send(player, RemainsOf(id).Write, 0);
         foreach (var sign in _signs.Values)
             Send(player, sign.Write, 0);
+        SendMarkers(player);
         if (_plumes.Count > 0)
             Send(player, new SmokeMessage(_plumes).Write, 0);
         foreach (var other in _players.Values.Where(p => p != player && (p.Held.Length > 0 || p.Worn.Count > 0)))
@@ -396,13 +398,13 @@ public sealed partial class Server : IDisposable
         SendVitals(player);
     }
 
-    private void Respawn(Player player)
+    private void Respawn(Player player, bool atMarker)
     {
         if (player.Vitals.State != LifeState.Dead)
             return;
 
         player.Vitals.Restore(_survival);
-        player.Body.Position = SpawnOf(player);
+        player.Body.Position = atMarker && MarkerSpot(player) is { } marker ? marker : SpawnOf(player);
         player.Body.Velocity = Vector3.Zero;
         SendVitals(player);
         SendSnapshot(player);
@@ -434,7 +436,7 @@ public sealed partial class Server : IDisposable
             (float)(v.WaterLitres / _survival.WaterReserveLitres),
             (float)(v.BreathSeconds / _survival.BreathSeconds),
             Survival.CanRun(v) && PlayerMotion.CanRun(player.Inventory.TotalKg),
-            v.CauseOfDeath, false).Write, 0);
+            v.CauseOfDeath, HasMarker(player)).Write, 0);
     }
 
     private void FarTiles(Player player, FarTileRequestMessage request)
@@ -560,6 +562,9 @@ public sealed partial class Server : IDisposable
                 return;
             case InteractTarget.Water:
                 Drink(player, interact.Block);
+                return;
+            case InteractTarget.RespawnPoint:
+                PickUpMarker(player);
                 return;
         }
 

@@ -11,7 +11,7 @@ using Xunit;
 namespace Brarato.Tests;
 
 /// <summary>The voxel client's jobs end to end: 003's GameClient and bench screen against the VoxelServer in-process.</summary>
-public sealed class VoxelJobsTests : IDisposable
+public sealed partial class VoxelJobsTests : IDisposable
 {
     private static readonly BlockRegistry Blocks = BlockRegistry.LoadDefault();
     private readonly Server _server = new(0, viewRadius: 1, spawnNear: (600, -600));
