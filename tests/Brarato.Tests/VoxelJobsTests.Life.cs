@@ -111,4 +111,20 @@ public sealed partial class VoxelJobsTests
         _client.Mend(MendKind.Sharpen, "blank_page");
         Until(() => notices.Contains(Mending.NoTool));
     }
+
+    [Fact]
+    public void AnAugerBoresACoreOfTheLayersUnderTheGround()
+    {
+        Ready();
+        SurveyCoreMessage? core = null;
+        _client.SurveyCoreReceived += m => core = m;
+        _server.Type("give Tester hand_auger");
+        Until(() => _client.Inventory.Any(e => e.Item == "hand_auger"));
+
+        var ground = Feet.Offset(0, -1, 0);
+        _client.UseItem("hand_auger", ground);
+        Until(() => core is not null);
+        Assert.Equal(ground, core!.Top);
+        Assert.Equal(_client.World.GetBlock(ground), core.Layers[0].Id);
+    }
 }
