@@ -1179,7 +1179,7 @@ public partial class PlayerController : Node3D
                 _actionCooldown = 0.27;
             }
         }
-        else if (_client.Items[toolItem].Hauler != null)
+        else if (_client.Items[toolItem].Hauler != null || kind == ItemKind.Container)
         {
             // Set down on top of the block it is pointed at.
             if (_target is { } aim && aim.Before == aim.Block.Offset(0, 1, 0) &&

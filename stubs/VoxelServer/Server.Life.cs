@@ -18,6 +18,7 @@ public sealed partial class Server
     private readonly Dictionary<string, double> _mendingUntil = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, CopiedPage> _pages = new(StringComparer.Ordinal);
     private readonly ConcurrentQueue<string> _typed = new();
+    private readonly Dictionary<Player, HashSet<string>> _copiesTold = new();
     private int _nextPage = 1;
 
     private static double HourSeconds => WorldClock.DefaultDaySeconds / 24;
@@ -183,6 +184,16 @@ public sealed partial class Server
         return false;
     }
 
+    /// <summary>Whoever comes to carry a copy, by copying, looting or picking it up, is told what it is.</summary>
+    private void SendCopies(Player player)
+    {
+        if (!_copiesTold.TryGetValue(player, out var told))
+            _copiesTold[player] = told = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var (item, _) in player.Inventory.Entries)
+            if (_pages.TryGetValue(item, out var page) && told.Add(item))
+                Send(player, PageDefinitionMessage.Of(page).Write, 0);
+    }
+
     private CopiedPage? Carried(Player player, string key) =>
         _pages.TryGetValue(key, out var page) && player.Inventory.MassOf(key) > 1e-6 ? page : null;
 
@@ -209,7 +220,6 @@ public sealed partial class Server
         _items.AddRuntime(page.AsItem());
         player.Inventory.Remove(CopiedPage.Paper, CopiedPage.UnitKg);
         player.Inventory.Add(key, CopiedPage.UnitKg);
-        Send(player, PageDefinitionMessage.Of(page).Write, 0);
         SendInventory(player);
         Send(player, new NoticeMessage($"Copied \"{page.Title}\" onto a page.").Write, 0);
     }

@@ -424,8 +424,11 @@ public sealed partial class Server : IDisposable
                                          body.InWater, others, body.Crouching, body.Jumping).Write, Protocol.SnapshotChannel);
     }
 
-    private void SendInventory(Player player) =>
+    private void SendInventory(Player player)
+    {
+        SendCopies(player);
         Send(player, new InventoryMessage(player.Inventory.Entries.Select(e => (e.Item, (float)e.Stack.MassKg)).ToList()).Write, 0);
+    }
 
     private void SendVitals(Player player)
     {
