@@ -57,15 +57,13 @@ public sealed partial class Server
             return;
         }
 
-        var taken = player.Inventory.Remove(item, _items[item].UnitKg);
+        player.Inventory.Remove(item, _items[item].UnitKg);
         if (_markers.Remove(player.Name, out var old))
             player.Inventory.Add(old.Item, _items[old.Item].UnitKg);
         _markers[player.Name] = (space, item, WorldSeconds);
         Broadcast(MarkerMessage(player.Name).Write);
         SendInventory(player);
         SendVitals(player);
-        if (taken.MassKg <= 0)
-            Console.WriteLine($"{player.Name} set a marker without carrying one.");
     }
 
     private string NotYetMovable(string owner) =>
