@@ -15,7 +15,7 @@ public static class Economy
     public const long StartCredits = 5000;
     const int MaxRunningJobs = 5;
 
-    /// <summary>A new pilot gets the content's starter blueprints and the parts for the first of them.</summary>
+    /// <summary>A new pilot gets the content's starter blueprints and the parts, fuel and a magazine per gun for the first of them.</summary>
     public static void Starter(Store s, Player p)
     {
         foreach (var f in s.Content.StarterBlueprints)
@@ -24,6 +24,9 @@ public static class Economy
             if (s.Blueprints.Values.Count(b => b.Owner == p.Id) != 1) continue;
             foreach (var (item, n) in s.BillOf(bp.Blueprint)) Store.Add(p.Stash, item, n);
             if (s.Content.Items.ContainsKey(Extraction.FuelItemId)) Store.Add(p.Stash, Extraction.FuelItemId, FuelNeeded(s, bp.Blueprint));
+            foreach (var w in bp.Blueprint.Modules.Select(m => s.Content.Modules.TryGet(m.ModuleId, out var d) ? d.WeaponId : null))
+                if (w != null && s.Content.Weapons.TryGetValue(w, out var wd) && wd.AmmoItemId is { } ammo && s.Content.Items.TryGetValue(ammo, out var a))
+                    Store.Add(p.Stash, ammo, a.StackSize);
         }
     }
 

@@ -190,8 +190,14 @@ public partial class ConfigFile : RefCounted
         System.Array a when a.GetType().GetElementType()!.IsValueType && a.GetType().GetElementType()!.Namespace == "Godot" =>
             "Packed" + a.GetType().GetElementType()!.Name + "Array(" + string.Join(", ", a.Cast<object>().Select(Fields)) + ")",
         _ when o.GetType().IsValueType && o.GetType().Namespace == "Godot" => o.GetType().Name + "(" + Fields(o) + ")",
+        GodotObject g => "Object(" + g.GetType().Name + string.Concat(g.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public)
+            .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && (p.PropertyType.IsPrimitive || p.PropertyType.IsEnum || p.PropertyType == typeof(string)))
+            .Select(p => "," + Quote(Snake(p.Name)) + ":" + Write(p.GetValue(g)))) + ")",
         _ => "null",
     };
+
+    private static string Snake(string name) =>
+        string.Concat(name.Select((c, i) => i > 0 && char.IsUpper(c) ? "_" + char.ToLowerInvariant(c) : char.ToLowerInvariant(c).ToString()));
 
     private static IEnumerable<FieldInfo> NumberFields(Type t) =>
         t.GetFields(BindingFlags.Instance | BindingFlags.Public).Where(f => f.FieldType.IsPrimitive || f.FieldType.IsValueType && f.FieldType.Namespace == "Godot");
@@ -290,6 +296,7 @@ public partial class ConfigFile : RefCounted
                 case "": throw new FormatException($"unexpected '{c}' at {_i}");
             }
             Expect('(');
+            if (word == "Object") return Object();
             var args = new List<object?>();
             while (Peek() != ')')
             {
@@ -298,6 +305,25 @@ public partial class ConfigFile : RefCounted
             }
             _i++;
             return Construct(word, args);
+        }
+
+        /// <summary>Object(Class,"property":value,...): a new object of the class with those properties set.</summary>
+        private object? Object()
+        {
+            int start = _i;
+            while (_i < _s.Length && _s[_i] != ',' && _s[_i] != ')') _i++;
+            var t = typeof(GodotObject).Assembly.GetType("Godot." + _s[start.._i].Trim());
+            var o = t != null && typeof(GodotObject).IsAssignableFrom(t) ? (GodotObject?)Activator.CreateInstance(t) : null;
+            while (Peek() == ',')
+            {
+                _i++;
+                var name = Str();
+                Expect(':');
+                var v = Value();
+                o?.Set(name, Variant.FromObject(v));
+            }
+            Expect(')');
+            return o;
         }
 
         private string Str()

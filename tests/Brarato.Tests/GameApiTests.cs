@@ -137,7 +137,7 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
         await BuildStarter(p);
         var hangar = (await p.Get("api/hangar")).Data;
         Assert.Single(hangar.Arr("ships"));
-        Assert.Equal(["jump_fuel_cell"], hangar.Arr("inventory").Select(i => i.Str("itemId")));
+        Assert.Equal(["ammo_autocannon", "jump_fuel_cell"], hangar.Arr("inventory").Select(i => i.Str("itemId")));
     }
 
     [Fact]

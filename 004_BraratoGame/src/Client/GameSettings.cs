@@ -29,6 +29,7 @@ public static class GameSettings
         ("strafe_right",   "Strafe right",   Key.D,      MouseButton.None),
         ("strafe_up",      "Strafe up",      Key.PageUp,   MouseButton.None),
         ("strafe_down",    "Strafe down",    Key.PageDown, MouseButton.None),
+        ("interact",       "Interact / use", Key.E,      MouseButton.None),
         ("roll_left",      "Roll left",      Key.Q,      MouseButton.None),
         ("roll_right",     "Roll right",     Key.E,      MouseButton.None),
         ("boost",          "Boost",          Key.Shift,  MouseButton.None),
