@@ -280,7 +280,7 @@ public static class Economy
             var from = Bag(s, c, c.Str("from") ?? "stash", out var fromShip);
             var to = Bag(s, c, c.Str("to") ?? "stash", out var toShip);
             if (from is null || to is null) return NotFound("ship");
-            if (fromShip != null && toShip != null) return Err(400, "ship_to_ship_unsupported");
+            if (fromShip != null && toShip != null && fromShip != toShip) return Err(400, "ship_to_ship_unsupported");
             if ((fromShip ?? toShip) is { Status: not ShipStatus.Hangar }) return Err(409, "ship_deployed");
             if (from.GetValueOrDefault(item) < qty) return Err(409, "insufficient_items");
             var def = s.Content.Items[item];

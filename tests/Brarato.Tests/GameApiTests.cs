@@ -197,4 +197,85 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
             report.Obj("report").Obj("players").Obj(wing.PlayerId!).Arr("shipsLost").Count));
         Assert.Equal("Forming", (await lead.Get("api/parties/current")).Data.Str("status"));
     }
+    static JsonObject Move(string item, string from, string to, int n) => new() { ["itemId"] = item, ["from"] = from, ["to"] = to, ["quantity"] = n };
+
+    static async Task<int> Count(ApiClient p, string item) =>
+        (int)((await p.Get("api/hangar")).Data.Arr("inventory").FirstOrDefault(i => i.Str("itemId") == item)?.Num("count") ?? 0);
+
+    [Fact]
+    public async Task AmmoMovesBetweenStashMagazinesAndTheSameShipsHoldWithinTheirRoom()
+    {
+        var p = await NewPilot("loader");
+        var ship = await BuildStarter(p);
+        var rounds = await Count(p, "ammo_autocannon");
+        Assert.True((await p.Post("api/inventory/transfer", Move("ammo_autocannon", "stash", $"ship:{ship}:loadout", rounds))).Ok);
+        Assert.Equal(rounds, (int)(await p.Get($"api/inventory?location=ship:{ship}")).Data.Obj("loadout").Arr("groups")[0].Num("loaded"));
+
+        var overfull = await p.Post("api/inventory/transfer", Move("ammo_autocannon", $"ship:{ship}:loadout", $"ship:{ship}:cargo", rounds));
+        Assert.Equal(("cargo_capacity_exceeded", 409), (overfull.Code, overfull.Status));
+        Assert.True((await p.Post("api/inventory/transfer", Move("ammo_autocannon", $"ship:{ship}:loadout", $"ship:{ship}:cargo", 100))).Ok);
+        Assert.True((await p.Post("api/inventory/transfer", Move("ammo_autocannon", $"ship:{ship}:cargo", "stash", 100))).Ok);
+        Assert.Equal(100, await Count(p, "ammo_autocannon"));
+    }
+
+    [Fact]
+    public async Task CraftingTakesTheInputsAndTheOutputIsCollectedOnceTheJobIsDone()
+    {
+        var p = await NewPilot("smith");
+        var recipe = api.Content.Recipes["steel_plate"];
+        var input = recipe.Inputs[0];
+        Assert.True((await p.Post("api/traders/miners_guild/buy", new JsonObject { ["itemId"] = input.ItemId, ["quantity"] = input.Count })).Ok);
+        var job = await p.Post("api/crafting/craft", new JsonObject { ["recipeId"] = recipe.Id });
+        Assert.Equal(201, job.Status);
+        Assert.Equal(0, await Count(p, input.ItemId));
+        var early = await p.Post($"api/crafting/jobs/{job.Data.Str("id")}/collect");
+        Assert.Equal(("job_not_finished", 409), (early.Code, early.Status));
+
+        await Task.Delay(TimeSpan.FromSeconds(recipe.CraftSeconds + 0.2));
+        Assert.True((await p.Post($"api/crafting/jobs/{job.Data.Str("id")}/collect")).Ok);
+        Assert.Equal(recipe.OutputCount, await Count(p, recipe.OutputItemId));
+    }
+
+    [Fact]
+    public async Task ResearchStartsWhenItsCostIsPaidAndOnlyOneRunsAtATime()
+    {
+        var p = await NewPilot("scholar");
+        var node = api.Content.Research.Nodes.First(n => n.Prerequisites.Count == 0);
+        foreach (var i in node.Cost.Items)
+            Assert.True((await p.Post("api/traders/miners_guild/buy", new JsonObject { ["itemId"] = i.ItemId, ["quantity"] = i.Count })).Ok);
+        var credits = (long)(await p.Get("api/hangar")).Data.Num("credits");
+
+        Assert.Equal("running", (await p.Post($"api/research/{node.Id}/start")).Data.Str("state"));
+        Assert.Equal(credits - node.Cost.Credits, (long)(await p.Get("api/hangar")).Data.Num("credits"));
+        Assert.Equal("running", (await p.Get("api/research")).Data.Arr("nodes").First(n => n.Str("id") == node.Id).Str("state"));
+        Assert.Equal("research_busy", (await p.Post($"api/research/{node.Id}/start")).Code);
+    }
+
+    [Fact]
+    public async Task AMarketListingIsBoughtByAnotherPilotWhoPaysTheSeller()
+    {
+        var seller = await NewPilot("seller");
+        var buyer = await NewPilot("buyer");
+        var had = await Count(buyer, "jump_fuel_cell");
+        var listing = await seller.Post("api/market/listings", new JsonObject { ["itemId"] = "jump_fuel_cell", ["quantity"] = 1, ["pricePerUnit"] = 90 });
+        Assert.Equal(201, listing.Status);
+        Assert.Equal(had - 1, await Count(seller, "jump_fuel_cell"));
+
+        Assert.True((await buyer.Post($"api/market/listings/{listing.Data.Str("id")}/buy", new JsonObject { ["quantity"] = 1 })).Ok);
+        Assert.Equal(Economy.StartCredits + 90, (long)(await seller.Get("api/hangar")).Data.Num("credits"));
+        Assert.Equal(had + 1, await Count(buyer, "jump_fuel_cell"));
+        Assert.Empty((await buyer.Get("api/market/listings?itemId=jump_fuel_cell")).Data.Arr());
+    }
+
+    [Fact]
+    public async Task AnAcceptedMissionIsListedOnceAndTheWarMapShowsTheContentsSectors()
+    {
+        var p = await NewPilot("merc");
+        var offer = (await p.Get("api/missions/offers")).Data.Arr("offers")[0];
+        Assert.Equal(201, (await p.Post("api/missions/accept", new JsonObject { ["offerId"] = offer.Str("id") })).Status);
+        Assert.Equal("already_accepted", (await p.Post("api/missions/accept", new JsonObject { ["offerId"] = offer.Str("id") })).Code);
+        Assert.Single((await p.Get("api/missions")).Data.Arr());
+
+        Assert.Equal(api.Content.Sectors.Keys.Order(), (await p.Get("api/war")).Data.Arr("sectors").Select(x => x.Str("id")!).Order());
+    }
 }
