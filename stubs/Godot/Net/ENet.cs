@@ -1,5 +1,6 @@
 // A stand-in for the Godot 4 engine (see README.md): plain C# written from the game's own calls.
-// ENet hosts and peers carried over LiteNetLib: real UDP packets, in order and on the channel asked.
+// ENet hosts and peers carried over LiteNetLib: real UDP packets, in order and on the channel asked,
+// sent and received only in Service and Flush.
 using System.Net;
 using LiteNetLib;
 
@@ -176,9 +177,19 @@ public partial class ENetConnection : RefCounted
             IPv6Enabled = false,
             DisconnectTimeout = 30_000,
         };
-        if (!manager.Start(bind, IPAddress.IPv6Any, port)) return Error.Failed;
+        if (!manager.StartInManualMode(bind, IPAddress.IPv6Any, port)) return Error.Failed;
         Manager = manager;
+        _sinceUpdate.Restart();
         return Error.Ok;
+    }
+
+    private readonly System.Diagnostics.Stopwatch _sinceUpdate = new();
+
+    /// <summary>Sends what is queued and runs resends and timeouts: only here, as ENet does in service and flush.</summary>
+    private void Update()
+    {
+        Manager?.ManualUpdate((float)_sinceUpdate.Elapsed.TotalMilliseconds);
+        _sinceUpdate.Restart();
     }
 
     /// <summary>A host on any free port, for connecting out.</summary>
@@ -213,6 +224,7 @@ public partial class ENetConnection : RefCounted
         var deadline = DateTime.UtcNow.AddMilliseconds(timeout);
         while (true)
         {
+            Update();
             Manager.PollEvents();
             DisconnectSentPeers();
             if (_events.Count > 0) break;
@@ -228,10 +240,7 @@ public partial class ENetConnection : RefCounted
         new() { (int)type, peer == null ? default : (Variant)peer, 0, channel };
 
     /// <summary>Sends what is queued now.</summary>
-    public void Flush()
-    {
-        Manager?.TriggerUpdate();
-    }
+    public void Flush() => Update();
 
     /// <summary>Closes the socket; peers are dropped without notice.</summary>
     public void Destroy()
