@@ -74,11 +74,10 @@ public enum ActionKind : byte
     Launch = 30,
     CrossBay = 31,
     SetView = 32,
-    CrewInteract = 33,
     SetRepairRole = 34,
 
     Seat = EnterSeat, Sit = EnterSeat, ClaimSeat = EnterSeat, Station = EnterSeat, UseStation = EnterSeat,
-    Exit = LeaveSeat, LeaveStation = LeaveSeat,
+    Exit = LeaveSeat, LeaveStation = LeaveSeat, CrewInteract = LeaveSeat,
     SetAssist = SetFlightMode, Assist = SetFlightMode, SetLockAssist = SetFlightMode,
     Extract = StartExtract, Jump = StartExtract, JumpGate = StartExtract, GateExtract = StartExtract,
     Repair = RepairModule,
