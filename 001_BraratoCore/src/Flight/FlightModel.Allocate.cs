@@ -6,12 +6,17 @@ namespace Brarato.Core.Flight;
 
 public static partial class FlightModel
 {
+    /// <summary>Weight of the squared torque error against the squared force error.</summary>
+    public const float TorquePriority = 100f;
+
     /// <summary>
     /// The thrust allocator: shares a wanted ship-frame force and torque out over the thrusters
     /// (and gyros) as throttles in 0..1, least squares over force and lever-scaled torque by
     /// projected coordinate descent (<see cref="AllocatorIterations"/> sweeps at most). Every
     /// column's strength is scaled by <paramref name="thrustScale"/>; thrusters pushing ahead also
     /// by <paramref name="boostNeg"/>. Per-thruster throttles go to <paramref name="throttles"/>.
+    /// Torque rows weigh <see cref="TorquePriority"/> times the force rows, so thrust off the
+    /// balance point is trimmed back rather than spinning the ship.
     /// </summary>
     public static ThrustAllocation Allocate(ShipStats stats, Vector3 force, Vector3 torque, float thrustScale,
         float boostNeg, Span<float> throttles = default)
@@ -43,11 +48,16 @@ public static partial class FlightModel
                 float biggest = 0f;
                 for (int i = 0; i < n; i++)
                 {
-                    float norm = cache.Norms[i] * scale[i] * scale[i];
-                    if (norm <= 0f) continue;
                     int o = i * 6;
-                    float dot = 0f;
-                    for (int k = 0; k < 6; k++) dot += cols[o + k] * r[k];
+                    float dot = 0f, norm = 0f;
+                    for (int k = 0; k < 6; k++)
+                    {
+                        float w = k < 3 ? 1f : TorquePriority;
+                        dot += cols[o + k] * r[k] * w;
+                        norm += cols[o + k] * cols[o + k] * w;
+                    }
+                    norm *= scale[i] * scale[i];
+                    if (norm <= 0f) continue;
                     float next = Math.Clamp(u[i] + dot * scale[i] / norm, 0f, 1f);
                     float delta = next - u[i];
                     if (delta == 0f) continue;
