@@ -79,6 +79,22 @@ public class SimTests
     }
 
     [Fact]
+    public void CrewWalksUpTheBastionsCorridorRampFromTheAirlockDeck()
+    {
+        var ship = new ShipGrid(GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint, GameData.Modules);
+        var ramp = ship.Modules.Values.Single(m => m.Definition.Id == "corridor_ramp");
+        var grid = new InteriorGrid(ship);
+        var link = grid.Links.Single(l => ramp.Cells.Contains(l.Upper));
+        Assert.Equal(link.Lower.Y + 1, link.Upper.Y);
+
+        var state = new CrewState { LocalPos = ShipGeometry.V(link.Entry), Grounded = true };
+        var f = ShipGeometry.V(Directions.ToInt3(link.Facing).ToVector3());
+        var input = new CrewInput { Move = new Vector2(0, 1), Yaw = Mathf.Atan2(-f.X, -f.Z) };
+        for (int i = 0; i < 240; i++) CrewMotor.Step(ref state, in input, grid, 1f / 60f);
+        Assert.Equal(link.Upper.Y, InteriorGrid.CellOf(state.LocalPos + new Vector3(0, 0.3f, 0)).Y);
+    }
+
+    [Fact]
     public void InteriorGridOfATwoDeckShipLinksItsDecksOnlyThroughTheLadder()
     {
         var grid = new InteriorGrid(TwoDecks());
