@@ -149,6 +149,17 @@ public class RaidServerTests
     }
 
     [Fact]
+    public void ASeatedCrewMemberStandsUpOnCrewInteract()
+    {
+        Guid raid = Guid.NewGuid(), player = Guid.NewGuid();
+        var sim = new RaidSim(Manifest(raid, player, Guid.NewGuid()), System.Text.Encoding.UTF8.GetBytes(Secret), null!);
+        var p = sim.JoinLocal(player);
+        Assert.True(p.SeatSlot >= 0);
+        sim.PlayerAction(p, ActionKind.CrewInteract, 2);
+        Assert.True(p.SeatSlot < 0);
+    }
+
+    [Fact]
     public async Task AResultTheApiCouldNotTakeIsSpooledAndPostedByTheNextFlush()
     {
         var result = new RaidResult(Guid.NewGuid(), Guid.NewGuid(), [], [], [], new RaidStats(60, 0, 0, 0, 0));
