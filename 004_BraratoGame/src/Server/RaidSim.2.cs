@@ -47,14 +47,14 @@ public sealed partial class RaidSim : IServerTransportHandler
                 var door = BaseRules.RoomSlots(layout, "vault_door").FirstOrDefault(-1);
                 // The hack terminal sits at the vault door cell when the layout has one, otherwise
                 // at the vault cell itself.
-                st.HackLocal = ShipGeometry.V(grid.Modules[door >= 0 ? door : vr].CenterMeters(2.5f));
+                st.HackLocal = BaseFloor(grid.Modules[door >= 0 ? door : vr]);
             }
             else st.VaultLocked = false;
             if (def.PowerRoom.Length > 0
                 && BaseRules.RoomSlots(layout, def.PowerRoom).FirstOrDefault(-1) is int pw and >= 0)
             {
                 st.PowerSlot = pw; st.HasPower = true;
-                st.PowerLocal = ShipGeometry.V(grid.Modules[pw].CenterMeters(2.5f));
+                st.PowerLocal = BaseFloor(grid.Modules[pw]);
             }
 
             var fd = GameData.Content.Factions.GetValueOrDefault(st.Owner);
