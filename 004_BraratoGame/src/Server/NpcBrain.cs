@@ -192,9 +192,10 @@ public sealed class NpcBrain
         }
     }
 
-    bool Hostile(SimShip other) =>
+    bool Hostile(SimShip other, RaidSim sim) =>
         !other.IsDebris && other.Faction != Profile.FactionId &&
-        (other.IsNpc ? Profile.HostileTo.Contains(other.Faction) : Profile.HostileTo.Contains("player"));
+        (other.IsNpc ? Profile.HostileTo.Contains(other.Faction) || sim.BaseOfTurret(other.Id)?.Rivals.Contains(Profile.FactionId) == true
+                     : Profile.HostileTo.Contains("player"));
 
     public void Think(RaidSim sim, SimShip me)
     {
@@ -281,7 +282,7 @@ public sealed class NpcBrain
         float bestDist = Profile.DetectRange * (0.6f + 0.4f * Profile.Aggression);
         foreach (var o in sim.Ships.Values)
         {
-            if (o.Id == me.Id || !Hostile(o) || o.ProtectedUntil > sim.Time || _ignoreUntil.GetValueOrDefault(o.Id) > sim.Time) continue;
+            if (o.Id == me.Id || !Hostile(o, sim) || o.ProtectedUntil > sim.Time || _ignoreUntil.GetValueOrDefault(o.Id) > sim.Time) continue;
             // don't pile onto a target that already has enough attackers
             if (_target != o.Id && sim.Ships.Values.Count(x => x.Brain is { } b && !ReferenceEquals(b, this) && b.AttackTarget == o.Id) >= Profile.MaxAttackersPerTarget) continue;
             float d = o.Pos.DistanceTo(me.Pos);
@@ -373,7 +374,7 @@ public sealed class NpcBrain
         // An EscortRadius of 0 or less means 800.
         float escortR = ai.EscortRadius > 0f ? ai.EscortRadius : 800f;
         var guard = leader is null ? null : sim.Ships.Values
-            .Where(o => Hostile(o) && o.ProtectedUntil <= sim.Time && o.Pos.DistanceTo(leader.Pos) < escortR)
+            .Where(o => Hostile(o, sim) && o.ProtectedUntil <= sim.Time && o.Pos.DistanceTo(leader.Pos) < escortR)
             .OrderBy(o => o.Pos.DistanceTo(leader.Pos)).FirstOrDefault();
         var (reinforcements, reinforceSince) = sim.ReinforceState(Profile.FactionId, Group);
         // Time since seen starts near 999 s before any sighting, and distance is float.MaxValue
@@ -418,7 +419,7 @@ public sealed class NpcBrain
             foreach (var o in sim.Ships.Values)
             {
                 float d = o.Pos.DistanceTo(me.Pos);
-                if (o.Id == me.Id || !Hostile(o) || o.ProtectedUntil > sim.Time || d > detect) continue;
+                if (o.Id == me.Id || !Hostile(o, sim) || o.ProtectedUntil > sim.Time || d > detect) continue;
                 candidates.Add((o, new Brarato.Core.Gameplay.TargetInfo(
                     sim.CombatantOf(o), d,
                     o.Brain?.AttackTarget == me.Id || ((o.Id == _target) && sim.Time - me.LastHullDamageAt < 3f),
@@ -455,7 +456,7 @@ public sealed class NpcBrain
         {
             if (o.IsDebris || o.Pos.DistanceTo(me.Pos) > ThreatRange) continue;
             if (o.Faction == me.Faction && o.IsNpc) friendly += o.Runtime.Stats.TotalMaxHp;
-            else if (Hostile(o) && o.ProtectedUntil <= sim.Time) hostile += o.Runtime.Stats.TotalMaxHp;
+            else if (Hostile(o, sim) && o.ProtectedUntil <= sim.Time) hostile += o.Runtime.Stats.TotalMaxHp;
         }
         // This compares max hulls, not current hp, and gives 0 with no friendlies in range. For
         // example, 3000 hostile against 1500 friendly gives 2.
@@ -484,7 +485,7 @@ public sealed class NpcBrain
             }
             case NpcState.Escape:
             {
-                var threat = sim.Ships.Values.Where(o => Hostile(o)).OrderBy(o => o.Pos.DistanceSquaredTo(me.Pos)).FirstOrDefault();
+                var threat = sim.Ships.Values.Where(o => Hostile(o, sim)).OrderBy(o => o.Pos.DistanceSquaredTo(me.Pos)).FirstOrDefault();
                 Boost = me.Power.CanBoost;
                 if (threat is null || threat.Pos.DistanceTo(me.Pos) > EscapeClearRange)
                 {
