@@ -30,7 +30,7 @@ public sealed partial class RaidSim : IServerTransportHandler
     public const float ToolReach = 2f;
     public const float BreachReach = 2.5f;
     public const float BaseLockSeconds = 3f;
-    public const float GuideSlew = 1f;
+    public const float GuideSlew = 0.6f;
     public const float RangeIncomingScale = 0.5f;
     public const float ExtractResetHpFraction = 0.1f;
     public const string DefaultRaidMode = "standard_extraction";
