@@ -32,7 +32,7 @@ public sealed partial class RaidSim : IServerTransportHandler
     public const float BaseLockSeconds = 3f;
     public const float GuideSlew = 0.6f;
     public const float RangeIncomingScale = 0.5f;
-    public const float ExtractResetHpFraction = 0.1f;
+    public const float ExtractResetHpFraction = 0.03f;
     public const string DefaultRaidMode = "standard_extraction";
     public const string EmergencyKitItem = "emergency_repair_kit";
 
