@@ -109,6 +109,18 @@ public sealed class HangarTests : IAsyncLifetime
         _routes["api/parties/current"] = Party(true, true).ToJsonString();
         Pump(tree, () => party.Phase == PartyTab.DeployPhase.Waiting);
     }
+
+    [Fact]
+    public void AReboundKeyIsSavedAndComesBackAtTheNextStart()
+    {
+        GameSettings.Init();
+        GameSettings.Rebind("interact", new InputEventKey { PhysicalKeycode = Key.H });
+        InputMap.ActionEraseEvents("interact");
+        GameSettings.Init();
+        Assert.Equal("H", GameSettings.EventText("interact"));
+        GameSettings.ResetBindings();
+        Assert.Equal("E", GameSettings.EventText("interact"));
+    }
 }
 
 /// <summary>Runs alone: these tests set the process-wide command line (Args) and ClientApp.Instance.</summary>
