@@ -16,7 +16,8 @@ namespace Godot;
 /// list=["a", 2]
 /// </code>
 /// Values are written as text literals: null, true/false, numbers, "strings", &amp;"names",
-/// [arrays], {"dictionaries": 1}, PackedXArray(...) and value types such as Vector3(1, 2, 3).
+/// [arrays], {"dictionaries": 1}, PackedXArray(...), value types such as Vector3(1, 2, 3) and objects
+/// (an InputEvent) as Object(InputEventKey,"physical_keycode":72,...) with their plain properties.
 /// </summary>
 public partial class ConfigFile : RefCounted
 {
