@@ -217,8 +217,13 @@ public static class Economy
             var skip = int.TryParse(c.Query("skip"), out var sk) ? sk : 0;
             return Ok(new JsonObject { ["total"] = list.Count, ["items"] = new JsonArray(list.Skip(skip).Take(take).Select(t => TemplateJson(s, t, c.P, false)).ToArray<JsonNode?>()) });
         });
-        h.Map("GET", "api/templates/{id}", c => s.Templates.TryGetValue(c.RouteId(), out var t) && (!Hidden(t) || t.Author == c.P.Id)
-            ? Ok(TemplateJson(s, t, c.P, true)) : NotFound("template"));
+        h.Map("GET", "api/templates/{id}", c =>
+        {
+            if (!s.Templates.TryGetValue(c.RouteId(), out var t) || Hidden(t) && t.Author != c.P.Id) return NotFound("template");
+            var o = TemplateJson(s, t, c.P, true);
+            o["template"] = TemplateJson(s, t, c.P, false);
+            return Ok(o);
+        });
         h.Map("POST", "api/templates", c =>
         {
             if (!s.Blueprints.TryGetValue(Id(c.B, "blueprintId") ?? Guid.Empty, out var b) || b.Owner != c.P.Id) return NotFound("blueprint");
@@ -241,8 +246,8 @@ public static class Economy
             t.Revision++;
             return Ok(TemplateJson(s, t, c.P, true));
         });
-        h.Map("DELETE", "api/templates/{id}", c =>
-            s.Templates.TryGetValue(c.RouteId(), out var t) && t.Author == c.P.Id && s.Templates.Remove(t.Id) ? None : NotFound("template"));
+        h.Map("DELETE", "api/templates/{id}", c => !s.Templates.TryGetValue(c.RouteId(), out var t) ? NotFound("template")
+            : t.Author != c.P.Id ? Err(403, "not_author", "Only its author can unpublish a template.") : s.Templates.Remove(t.Id) ? None : NotFound("template"));
         h.Map("POST", "api/templates/{id}/import", c =>
         {
             if (!s.Templates.TryGetValue(c.RouteId(), out var t) || (Hidden(t) && t.Author != c.P.Id)) return NotFound("template");

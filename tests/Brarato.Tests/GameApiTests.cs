@@ -197,6 +197,7 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
             report.Obj("report").Obj("players").Obj(wing.PlayerId!).Arr("shipsLost").Count));
         Assert.Equal("Forming", (await lead.Get("api/parties/current")).Data.Str("status"));
     }
+
     static JsonObject Move(string item, string from, string to, int n) => new() { ["itemId"] = item, ["from"] = from, ["to"] = to, ["quantity"] = n };
 
     static async Task<int> Count(ApiClient p, string item) =>
@@ -277,5 +278,25 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
         Assert.Single((await p.Get("api/missions")).Data.Arr());
 
         Assert.Equal(api.Content.Sectors.Keys.Order(), (await p.Get("api/war")).Data.Arr("sectors").Select(x => x.Str("id")!).Order());
+    }
+
+    [Fact]
+    public async Task APublishedTemplateIsImportedByAnotherPilotAndOnlyItsAuthorUnpublishesIt()
+    {
+        var author = await NewPilot("author");
+        var other = await NewPilot("other");
+        var bp = (await author.Get("api/hangar")).Data.Arr("blueprints").First(b => b.Str("isValid") == "true");
+        var published = await author.Post("api/templates", new JsonObject { ["blueprintId"] = bp.Str("id"), ["name"] = Name("Shared "), ["roleTag"] = "fighter" });
+        Assert.Equal(201, published.Status);
+        var id = published.Data.Str("id");
+
+        var imported = await other.Post($"api/templates/{id}/import");
+        Assert.Equal(201, imported.Status);
+        Assert.Contains((await other.Get("api/hangar")).Data.Arr("blueprints"), b => b.Str("id") == imported.Data.Str("id"));
+        Assert.Equal(1, (await other.Get($"api/templates/{id}")).Data.Obj("template").Num("importCount"));
+
+        Assert.Equal(403, (await other.Delete($"api/templates/{id}")).Status);
+        Assert.True((await author.Delete($"api/templates/{id}")).Ok);
+        Assert.Equal(404, (await other.Get($"api/templates/{id}")).Status);
     }
 }
