@@ -14,6 +14,7 @@ foreach (var action in new[]
     if (!InputMap.HasAction(action)) InputMap.AddAction(action);
 InputMap.ActionAddEvent("ui_accept", new InputEventKey { Keycode = Key.Enter });
 InputMap.ActionAddEvent("ui_cancel", new InputEventKey { Keycode = Key.Escape });
+InputMap.ActionAddEvent("pause_menu", new InputEventKey { Keycode = Key.Escape });
 
 var tree = new SceneTree();
 return tree.Run(() => new Brarato.Game.Boot.Main { Name = "Main" },

@@ -149,6 +149,30 @@ public class HangarProgramTests(GameApiFixture api) : IClassFixture<GameApiFixtu
         Assert.Equal(name, ClientApp.Instance.Api.PlayerName);
     }
 
+    static LoginScreen? Login() => ClientApp.Instance?.UiRoot?.GetNodeOrNull<LoginScreen>("Login");
+
+    [Fact]
+    public void HowToPlayOnTheLoginScreenStartsTheTutorial()
+    {
+        bool pressed = false;
+        var exit = RunClient([], _ =>
+        {
+            if (Login() is not { } login || login.FindChild("LoginFooter", true, false) is not { } footer) return false;
+            if (!pressed && footer.GetChildren().OfType<Button>().FirstOrDefault(b => b.Text == Brarato.Game.Client.Tutorial.TutorialText.T("menu.howto")) is { } howto)
+            { pressed = true; howto.EmitSignal(BaseButton.SignalName.Pressed); }
+            return login.GetNodeOrNull<Brarato.Game.Client.Tutorial.TutorialOverlay>("Tutorial") is { Index: 0 };
+        });
+        Assert.Equal(0, exit);
+    }
+
+    [Fact]
+    public void LoginSettingsOpensTheSettingsMenu()
+    {
+        var exit = RunClient(["--login-settings"], _ => GameMenu.Current is { Settings: not null } m
+            && GodotObject.IsInstanceValid(m) && m.GetParent() == Login());
+        Assert.Equal(0, exit);
+    }
+
     [Fact]
     public void EachHangarTabIsCreatedWithoutError()
     {

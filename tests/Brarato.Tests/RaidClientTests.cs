@@ -173,6 +173,31 @@ public class RaidClientProgramTests
     }
 
     [Fact]
+    public void EscInTheRaidOpensTheRaidMenu()
+    {
+        var shot = Path.Combine(Path.GetTempPath(), $"brarato-esc-{Guid.NewGuid():N}.png");
+        ArgsField.SetValue(null, new[] { "--report-demo", "lost", "--screenshot", shot, "--screenshot-after", "0" });
+        try { Assert.Equal(0, typeof(Brarato.Game.Boot.Main).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()])); }
+        finally { ArgsField.SetValue(null, null); File.Delete(shot); }
+
+        var (sim, transport, port) = FixtureServer();
+        bool pressed = false;
+        try
+        {
+            var exit = Start(["--connect", $"127.0.0.1:{port}",
+                "--token", Brarato.Game.Tests.TestFixture.Token(Brarato.Game.Tests.TestFixture.P1)], new Probe(_ =>
+            {
+                if (RaidSession.Current is not { C.Welcomed: true }) return false;
+                if (!pressed) { pressed = true; Godot.Input.ParseInputEvent(new Godot.InputEventKey { Keycode = Godot.Key.Escape, Pressed = true }); }
+                return Brarato.Game.Client.UI.GameMenu.IsOpen
+                    && Brarato.Game.Client.UI.GameMenu.Current.FindChild("LeaveRaid", true, false) is Godot.Control { Visible: true };
+            }, () => sim.Step()));
+            Assert.Equal(0, exit);
+        }
+        finally { transport.Close(); }
+    }
+
+    [Fact]
     public void ConnectJoinsTheRaidSessionDirectly()
     {
         var (sim, transport, port) = FixtureServer();
