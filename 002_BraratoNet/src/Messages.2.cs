@@ -166,9 +166,9 @@ public readonly record struct MechanismPartMessage(
             sheave ? Told(part.Spin, -MaxSpin, MaxSpin) : 0f,
             sheave ? Told(part.DipM * 100, 0f, MaxDipCm) : 0f,
             sheave ? Told(part.WaterMps, 0f, MaxWaterMps) : 0f,
-            part.Kind == PartKind.Handle && part.Engaged,
+            part.Kind is PartKind.Handle or PartKind.Clutch && part.Engaged,
             part.Kind == PartKind.WindingRoller && part.Raised,
-            part.Kind == PartKind.Handle && part.Cord is { } cord ? cord with
+            part.Kind is PartKind.Handle or PartKind.Clutch && part.Cord is { } cord ? cord with
             {
                 Item = "",
                 DropM = Math.Clamp(double.IsFinite(cord.DropM) ? cord.DropM : 0, 0, 128),

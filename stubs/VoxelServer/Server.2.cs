@@ -40,6 +40,7 @@ public sealed partial class Server
             case MessageType.Knap: Knap(player, KnapMessage.Read(reader)); break;
             case MessageType.InspectTool: InspectTool(player, InspectToolMessage.Read(reader)); break;
             case MessageType.SetToolPace: SetToolPace(player, SetToolPaceMessage.Read(reader)); break;
+            default: OtherMechanism(player, type, reader); break;
         }
     }
 
@@ -167,6 +168,8 @@ public sealed partial class Server
             if (type.Kind == PieceKind.Station)
                 _builders[spaces[i]] = site.Owner;
         }
+        if (site.Blueprint.Device is { } device)
+            AddHauler(device, site.Origin, site.Turns, site.Owner, site.Put);
     }
 
     /// <summary>The site goes, and what was put into it comes back to its owner.</summary>

@@ -95,7 +95,7 @@ public sealed partial class Server
     /// <summary>An auger bores a core straight down from the block it is used on.</summary>
     private void UseItem(Player player, UseItemMessage use)
     {
-        if (!_items.Contains(use.Item) || player.Inventory.MassOf(use.Item) <= 1e-6)
+        if (!_items.Contains(use.Item) || player.Inventory.MassOf(use.Item) <= 1e-6 || UseOnMechanism(player, use))
             return;
         if (_items[use.Item].FoodKjPerKg > 0)
         {

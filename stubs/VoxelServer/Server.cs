@@ -123,6 +123,8 @@ public sealed partial class Server : IDisposable
             StepStations();
             FinishReadings();
         }
+        if (_tick % MechanismEveryTicks == 0)
+            StepMechanisms();
 
         foreach (var player in _players.Values.ToList())
         {
@@ -216,6 +218,7 @@ public sealed partial class Server : IDisposable
         SendVitals(player);
         Send(player, new ToolPaceMessage(player.ToolPace, true).Write, 0);
         SendNotebook(player, full: true);
+        SendMechanisms(player);
 
         foreach (var other in _players.Values.Where(p => p != player))
         {
@@ -453,7 +456,7 @@ public sealed partial class Server : IDisposable
     /// and the breaker carries away what it mines as, by its mass.</summary>
     private void Mine(Player player, MineHitMessage hit)
     {
-        if (!InReach(player, hit.Position))
+        if (!InReach(player, hit.Position) || TakePart(player, hit.Position))
             return;
 
         var block = _blocks[_world.GetBlock(hit.Position)];
@@ -475,7 +478,7 @@ public sealed partial class Server : IDisposable
 
         RecordWork(player, hit.Tool, block);
         double also = block.AlsoMinedAs?.Share ?? 0;
-        player.Inventory.Add(block.MinedAs!, block.MassKg * (1 - also));
+        player.Inventory.Add(block.MinedAs!, block.MassKg * (1 - also) - Collected(player, hit.Position, block.MinedAs!, block.MassKg * (1 - also)));
         if (block.AlsoMinedAs is { } share)
             player.Inventory.Add(share.Item, block.MassKg * also);
         SendInventory(player);
@@ -550,6 +553,8 @@ public sealed partial class Server : IDisposable
 
     private void Interact(Player player, InteractMessage interact)
     {
+        if (MechanismInteract(player, interact))
+            return;
         switch (interact.Target)
         {
             case InteractTarget.Piece when PieceSlots.IsSlot(interact.Id):
