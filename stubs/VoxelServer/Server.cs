@@ -125,6 +125,7 @@ public sealed partial class Server : IDisposable
         }
         if (_tick % MechanismEveryTicks == 0)
             StepMechanisms();
+        StepLife();
 
         foreach (var player in _players.Values.ToList())
         {
@@ -163,7 +164,7 @@ public sealed partial class Server : IDisposable
                 case MessageType.Hold: player.Held = HoldMessage.Read(reader).Item; SendAppearance(player); break;
                 case MessageType.Wear: Wear(player, WearMessage.Read(reader)); break;
                 case MessageType.Interact: Interact(player, InteractMessage.Read(reader)); break;
-                case MessageType.Respawn: Respawn(player); break;
+                case MessageType.Respawn: Respawn(player, RespawnMessage.Read(reader).AtRespawnPoint); break;
                 default: Other(player, type, reader); break;
             }
         }
@@ -230,6 +231,7 @@ public sealed partial class Server : IDisposable
             Send(player, RemainsOf(id).Write, 0);
         foreach (var sign in _signs.Values)
             Send(player, sign.Write, 0);
+        SendMarkers(player);
         if (_plumes.Count > 0)
             Send(player, new SmokeMessage(_plumes).Write, 0);
         foreach (var other in _players.Values.Where(p => p != player && (p.Held.Length > 0 || p.Worn.Count > 0)))
@@ -399,13 +401,13 @@ public sealed partial class Server : IDisposable
         SendVitals(player);
     }
 
-    private void Respawn(Player player)
+    private void Respawn(Player player, bool atMarker)
     {
         if (player.Vitals.State != LifeState.Dead)
             return;
 
         player.Vitals.Restore(_survival);
-        player.Body.Position = SpawnOf(player);
+        player.Body.Position = atMarker && MarkerSpot(player) is { } marker ? marker : SpawnOf(player);
         player.Body.Velocity = Vector3.Zero;
         SendVitals(player);
         SendSnapshot(player);
@@ -437,7 +439,7 @@ public sealed partial class Server : IDisposable
             (float)(v.WaterLitres / _survival.WaterReserveLitres),
             (float)(v.BreathSeconds / _survival.BreathSeconds),
             Survival.CanRun(v) && PlayerMotion.CanRun(player.Inventory.TotalKg),
-            v.CauseOfDeath, false).Write, 0);
+            v.CauseOfDeath, HasMarker(player)).Write, 0);
     }
 
     private void FarTiles(Player player, FarTileRequestMessage request)
@@ -565,6 +567,9 @@ public sealed partial class Server : IDisposable
                 return;
             case InteractTarget.Water:
                 Drink(player, interact.Block);
+                return;
+            case InteractTarget.RespawnPoint:
+                PickUpMarker(player);
                 return;
         }
 
