@@ -1,8 +1,10 @@
 // A stand-in for the voxel game's server, which is not in the code: barrows and other haulers, by Core's Hauling
-// rules and the catalog's device rules.
+// rules and the catalog's device rules; and blocks taken hold of, lifted free as moving bodies by Core's BodyFinder
+// and carried by hand by its CartMotion.
 using System.Numerics;
 using Brarato.Core.Blueprints;
 using Brarato.Core.Items;
+using Brarato.Core.Mechanisms;
 using Brarato.Core.Players;
 using Brarato.Core.World;
 using Brarato.Net;
@@ -228,5 +230,162 @@ public sealed partial class Server
         hauler.Contents.Add(item, taken);
         Broadcast(HaulerMessageOf(hauler).Write);
         return taken;
+    }
+
+    private readonly Dictionary<int, MovingBody> _bodies = new();
+    private int _nextBody = 1;
+
+    /// <summary>Taking hold: of a body by one of its cells, or of a block that moves, which lifts free of the world with
+    /// what is joined to it; a negative id lets go of what the player holds.</summary>
+    private void TakeHold(Player player, int id, BlockPos at)
+    {
+        if (id < 0)
+        {
+            foreach (var held in _bodies.Values.Where(b => b.Holder == player.Name))
+            {
+                held.Holder = null;
+                Broadcast(BodyMessage.Of(held, _tick, _blocks).Write);
+            }
+            return;
+        }
+        if (player.Vitals.State != LifeState.Alive || _bodies.Values.Any(b => b.Holder == player.Name)
+            || _haulers.Values.Any(h => h.Holder == player.Name))
+            return;
+
+        if (id > 0)
+        {
+            if (!_bodies.TryGetValue(id, out var body) || body.Holder is not null
+                || Vector3.Distance(player.Body.EyePosition, body.MiddleOf(at)) > MechanismRules.HoldersReachM)
+                return;
+            Hold(player, body, at);
+            return;
+        }
+
+        if (!InReach(player, at))
+            return;
+        var plan = BodyFinder.Find(at, p => _blocks[_world.GetBlock(p)], PartAt,
+            p => _ropes.Values.Any(r => r.TieBlock == p), _ => false, _world.PiecesAt);
+        if (!plan.Lifts)
+        {
+            Send(player, new NoticeMessage(plan.Refusal!).Write, 0);
+            return;
+        }
+
+        var lifted = new MovingBody(_nextBody++, player.Name) { Position = new Vector3(at.X, at.Y, at.Z) * 0.5f };
+        foreach (var member in plan.Members)
+        {
+            var offset = new BlockPos(member.X - at.X, member.Y - at.Y, member.Z - at.Z);
+            if (_parts.Remove(member, out var part))
+            {
+                lifted.Parts.Add((offset, part));
+                Broadcast(MechanismPartMessage.Gone(member).Write);
+            }
+            else if (_world.PiecesAt(member) is { } pieces)
+                lifted.Pieces.Add(BodyPiece.OfPieces(offset, pieces, _items));
+            else
+                lifted.Pieces.Add(new BodyPiece(offset, _world.GetBlock(member)));
+            SetBlock(member, 0);
+        }
+        _bodies[lifted.Id] = lifted;
+        Hold(player, lifted, new BlockPos(0, 0, 0));
+    }
+
+    private void Hold(Player player, MovingBody body, BlockPos offset)
+    {
+        body.Holder = player.Name;
+        body.HeldAt = (new Vector3(offset.X, offset.Y, offset.Z) + new Vector3(0.5f)) * 0.5f;
+        body.HeldTurn = MovingBody.Wrap(body.Heading - player.Input.Yaw);
+        body.Resting = false;
+        Broadcast(BodyMessage.Of(body, _tick, _blocks).Write);
+    }
+
+    /// <summary>Bodies held are drawn by the hand toward a metre before the holder; one let go slides to rest on the
+    /// ground under it. Each move goes out every few ticks, with the weight the holder feels.</summary>
+    private void StepBodies(float seconds)
+    {
+        foreach (var body in _bodies.Values)
+        {
+            var holder = body.Holder is { } name ? _players.Values.FirstOrDefault(p => p.Name == name && p.Vitals.State == LifeState.Alive) : null;
+            if (body.Holder is not null && holder is null)
+            {
+                body.Holder = null;
+                Broadcast(BodyMessage.Of(body, _tick, _blocks).Write);
+            }
+            if (holder is null && body.Resting)
+                continue;
+
+            var mass = body.MassKg(_blocks);
+            HandDrive? hand = null;
+            if (holder is not null)
+            {
+                var (drive, off) = CartMotion.HandOf(body, body.HeldAt, body.HeldTurn, holder.Body.Position, holder.Input.Yaw,
+                    holder.Body.Velocity, 0, mass);
+                if (off > MechanismRules.HoldersReachM)
+                {
+                    body.Holder = null;
+                    Broadcast(BodyMessage.Of(body, _tick, _blocks).Write);
+                }
+                else
+                    hand = drive;
+            }
+
+            var ground = CartMotion.GroundOf(body, _world, _blocks, 0);
+            var step = CartMotion.Step(body, ground, [], hand, [], _blocks, seconds);
+            body.Velocity = step.Velocity;
+            body.Spin = step.Spin;
+            CartMotion.Travel(body, seconds, _world, _blocks, _parts.ContainsKey, [], [], 0);
+            body.Resting = hand is null && step.Still;
+            if (body.Resting)
+                body.Velocity = Vector3.Zero;
+            Broadcast(BodyMoveMessage.Of(body, _tick, hand is null ? 0 : step.HandN / MechanismRules.Gravity).Write);
+        }
+    }
+
+    private (MovingBody Body, MechanismPart Part)? BodyPartAt(Player player, int id, BlockPos offset) =>
+        _bodies.TryGetValue(id, out var body) && body.Parts.FirstOrDefault(p => p.Offset == offset) is { Part: { } part }
+        && Vector3.Distance(player.Body.EyePosition, body.MiddleOf(offset)) <= Protocol.MaxReachMeters + 0.5f
+            ? (body, part) : null;
+
+    /// <summary>A carried item used on a body's part: what lays as a block fills its box or hopper, grease greases its pin.</summary>
+    private void UseOnBody(Player player, BodyUseMessage use)
+    {
+        if (BodyPartAt(player, use.Body, use.Offset) is not var (body, part) || !_items.Contains(use.Item))
+            return;
+        var type = _items[use.Item];
+        if (part.Kind is PartKind.Box or PartKind.WeightBox or PartKind.Hopper && type.PlaceAs is { } placeAs && _blocks.Contains(placeAs))
+        {
+            var holds = part.Kind == PartKind.Hopper ? MechanismRules.HopperKg : MechanismRules.WeightBoxKg;
+            var taken = player.Inventory.Remove(use.Item, Math.Min(Math.Min(_blocks.ByKey(placeAs).MassKg, player.Inventory.MassOf(use.Item)), holds - part.Contents.TotalKg));
+            if (taken.MassKg <= 0)
+                return;
+            part.Contents.Add(use.Item, taken.MassKg, taken.MineralKg);
+        }
+        else if (MechanismParts.Turns(part.Kind) && MechanismParts.Greases.Contains(use.Item) && !part.Greased
+                 && player.Inventory.MassOf(use.Item) >= MechanismRules.GreaseKg - 1e-9)
+        {
+            player.Inventory.Remove(use.Item, MechanismRules.GreaseKg);
+            part.Greased = true;
+        }
+        else
+            return;
+        Broadcast(BodyMessage.Of(body, _tick, _blocks).Write);
+        SendInventory(player);
+    }
+
+    /// <summary>E at a body's part: a ratchet's pawl lifted or dropped, a box or hopper tipped out beside it.</summary>
+    private void WorkBodyPart(Player player, int id, BlockPos offset)
+    {
+        if (BodyPartAt(player, id, offset) is not var (body, part))
+            return;
+        if (part.Kind is PartKind.Ratchet or PartKind.Pawl)
+            part.Raised = !part.Raised;
+        else if (part.Kind is PartKind.Box or PartKind.WeightBox or PartKind.Hopper && part.Contents.TotalKg > 0)
+        {
+            AddRemains(body.MiddleOf(offset), player.Name, true, [.. part.Contents.Entries.Select(e => (e.Item, (float)e.Stack.MassKg))]);
+            part.Contents.Clear();
+        }
+        else
+            return;
+        Broadcast(BodyMessage.Of(body, _tick, _blocks).Write);
     }
 }

@@ -42,10 +42,7 @@ public sealed partial class Server
             case MessageType.LayBelt: LayBelt(player, LayBeltMessage.Read(reader)); break;
             case MessageType.LayRope: LayRope(player, LayRopeMessage.Read(reader)); break;
             case MessageType.HaulerAction: HaulerAction(player, HaulerActionMessage.Read(reader)); break;
-            case MessageType.BodyUse:
-                BodyUseMessage.Read(reader);
-                Send(player, new NoticeMessage(NoBodies).Write, 0);
-                break;
+            case MessageType.BodyUse: UseOnBody(player, BodyUseMessage.Read(reader)); break;
         }
     }
 
@@ -62,6 +59,8 @@ public sealed partial class Server
             Send(player, FixtureMessage.Of(fixture).Write, 0);
         foreach (var hauler in _haulers.Values)
             Send(player, HaulerMessageOf(hauler).Write, 0);
+        foreach (var body in _bodies.Values)
+            Send(player, BodyMessage.Of(body, _tick, _blocks).Write, 0);
     }
 
     private MechanismPart? PartAt(BlockPos at) => _parts.GetValueOrDefault(at);
@@ -359,9 +358,11 @@ public sealed partial class Server
                 lever.On = !lever.On;
                 SolveCircuits(0);
                 return true;
-            case InteractTarget.Cart or InteractTarget.CartPart:
-                if (interact.Id >= 0)
-                    Send(player, new NoticeMessage(NoBodies).Write, 0);
+            case InteractTarget.Cart:
+                TakeHold(player, interact.Id, interact.Block);
+                return true;
+            case InteractTarget.CartPart:
+                WorkBodyPart(player, interact.Id, interact.Block);
                 return true;
         }
         return false;
@@ -485,6 +486,7 @@ public sealed partial class Server
 
         double seconds = MechanismEveryTicks * (double)Protocol.TickSeconds;
         StepHaulers(seconds);
+        StepBodies((float)seconds);
         if (_tick % StationEveryTicks < MechanismEveryTicks)
             SolveCircuits(StationEveryTicks * (double)Protocol.TickSeconds);
         if (_parts.Count == 0)
@@ -585,5 +587,6 @@ public sealed partial class Server
         return true;
     }
 
-    private const string NoBodies = "Nothing lifts free of the ground in this world: carts and lifted loads don't move here.";
+    private const string NoBodies = "A rope is tied here to a block, not to what is lifted or carried.";
+
 }

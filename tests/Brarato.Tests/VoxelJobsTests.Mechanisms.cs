@@ -237,4 +237,27 @@ public sealed class VoxelMechanismJobsTests : IDisposable
         _client.HaulerAction(barrow.Id, HaulerCommand.StartTip);
         Until(() => _client.Haulers[barrow.Id] is { Tipping: false, LoadKg: < 1e-3f } && _client.Remains.Values.Any(r => r.Kg > 29.9f));
     }
+
+    [Fact]
+    public void ABlockTakenHoldOfLiftsFreeAsABodyThatFollowsTheHandUntilLetGo()
+    {
+        var feet = Feet;
+        var at = (from dx in Enumerable.Range(-3, 7) from dz in Enumerable.Range(-1, 4)
+                  let p = feet.Offset(dx, 0, dz)
+                  where Math.Abs(dx) > 1 && Blocks.IsOpen(_client.World.GetBlock(p)) && Blocks.IsSolid(_client.World.GetBlock(p.Offset(0, -1, 0)))
+                  orderby dx * dx + dz * dz
+                  select p).First();
+        Give("timber", 80);
+        Until(() => { _client.RequestFill(at, "timber"); Thread.Sleep(20); return _client.World.GetBlock(at) == Blocks.ByKey("timber").Id; });
+
+        _client.TakeHold(0, at);
+        Until(() => _client.HeldBody is not null && _client.World.GetBlock(at) == 0);
+        var body = _client.Bodies[_client.HeldBody!.Value];
+        Assert.Equal([(new BlockPos(0, 0, 0), Blocks.ByKey("timber").Id)], body.Pieces);
+        var from = body.Position;
+        Until(() => System.Numerics.Vector3.Distance(_client.Bodies[body.Id].Position, from) > 0.2f);
+
+        _client.LetGo();
+        Until(() => _client.HeldBody is null && _client.Bodies[body.Id].Holder == "");
+    }
 }
