@@ -30,11 +30,6 @@ public sealed partial class Server
     private readonly CircuitSolver _circuits = new(ElementTable.LoadDefault());
     private int _nextBelt = 1, _nextRope = 1;
 
-    /// <summary>Puts items in a player's pack, for the console and for tests: what the stand-in has no other way to hand out.</summary>
-    public void Give(string name, string item, double kg) => _given.Enqueue((name, item, kg));
-
-    private readonly System.Collections.Concurrent.ConcurrentQueue<(string Name, string Item, double Kg)> _given = new();
-
     private void OtherMechanism(Player player, MessageType type, NetDataReader reader)
     {
         switch (type)
@@ -477,13 +472,6 @@ public sealed partial class Server
     /// their hoppers, and the worker pays in food for the work the crank took.</summary>
     private void StepMechanisms()
     {
-        while (_given.TryDequeue(out var give))
-            if (_players.Values.FirstOrDefault(p => p.Name == give.Name) is { } to && _items.Contains(give.Item))
-            {
-                to.Inventory.Add(give.Item, give.Kg);
-                SendInventory(to);
-            }
-
         double seconds = MechanismEveryTicks * (double)Protocol.TickSeconds;
         StepHaulers(seconds);
         StepBodies((float)seconds);
@@ -512,8 +500,12 @@ public sealed partial class Server
             foreach (var turn in step.Cranks.Where(c => c.WorkJ > 0))
                 if (_players.Values.FirstOrDefault(p => p.Name == turn.Crank.TurnedBy) is { } worker)
                     worker.Vitals.FoodKj = Math.Max(0, worker.Vitals.FoodKj - MechanismRules.FoodJ(turn.WorkJ, seconds) / 1000);
-            foreach (var hoist in step.Hoists.Where(h => h.Rope.SpeedMps != 0))
-                Broadcast(RopeMessage.Of(hoist.Rope).Write);
+            foreach (var rope in step.Hoists.Select(h => h.Rope).Where(r => r.SpeedMps != 0))
+            {
+                rope.OutM = Math.Clamp(rope.OutM + rope.SpeedMps * seconds, 0, rope.TotalM);
+                rope.RunOut = rope.OutM >= rope.TotalM - 1e-9;
+                Broadcast(RopeMessage.Of(rope).Write);
+            }
         }
 
         foreach (var belt in _belts.Values)

@@ -58,7 +58,7 @@ public sealed class VoxelMechanismJobsTests : IDisposable
     private void Give(string item, double kg)
     {
         var had = Carried(item);
-        _server.Give("Tester", item, kg);
+        _server.Type(FormattableString.Invariant($"give Tester {item} {kg}"));
         Until(() => Carried(item) >= had + kg - 1e-3);
     }
 
@@ -89,8 +89,8 @@ public sealed class VoxelMechanismJobsTests : IDisposable
         Set(wheel, tail, PartKind.Wheel);
         Set(wheel, head, PartKind.Wheel);
 
-        Give("woven_belt", 10 * _client.Items["woven_belt"].UnitKg);
-        _client.LayBelt("woven_belt", [tail, head], false);
+        Give("belt_hide", 10 * _client.Items["belt_hide"].UnitKg);
+        _client.LayBelt("belt_hide", [tail, head], false);
         Until(() => _client.Belts.Count == 1);
         return (tail, head, _client.Belts.Values.Single());
     }
@@ -104,7 +104,7 @@ public sealed class VoxelMechanismJobsTests : IDisposable
         Assert.Equal("Tester", belt.Owner);
         var loop = 2 * 0.5 * Math.Abs(head.Z - tail.Z) + 2 * Math.PI * 0.25;
         Assert.Equal((int)Math.Ceiling(loop / 2 - 1e-9), belt.Lengths);
-        Until(() => Math.Abs(Carried("woven_belt") - (10 - belt.Lengths) * _client.Items["woven_belt"].UnitKg) < 1e-3);
+        Until(() => Math.Abs(Carried("belt_hide") - (10 - belt.Lengths) * _client.Items["belt_hide"].UnitKg) < 1e-3);
     }
 
     [Fact]
@@ -168,19 +168,19 @@ public sealed class VoxelMechanismJobsTests : IDisposable
         Until(() => { _client.RequestFill(tie, "timber"); Thread.Sleep(20); return _client.World.GetBlock(tie) == Blocks.ByKey("timber").Id; });
         Set("drum", drumAt, PartKind.Drum);
 
-        Give("bark_rope", 5 * _client.Items["bark_rope"].UnitKg);
-        _client.LayRope("bark_rope", drumAt, [], tie);
+        Give("rope_fibre", 5 * _client.Items["rope_fibre"].UnitKg);
+        _client.LayRope("rope_fibre", drumAt, [], tie);
         Until(() => _client.Ropes.Count == 1);
         var rope = _client.Ropes.Values.Single();
         Assert.Equal((drumAt, tie, "Tester"), (rope.Drum, rope.Tie, rope.Owner));
-        Until(() => Math.Abs(Carried("bark_rope") - (5 - rope.Lengths) * _client.Items["bark_rope"].UnitKg) < 1e-3);
+        Until(() => Math.Abs(Carried("rope_fibre") - (5 - rope.Lengths) * _client.Items["rope_fibre"].UnitKg) < 1e-3);
 
         var clutchAt = feet.Offset(3, -1, 1);
         Dig(clutchAt);
         Dig(feet.Offset(1, -2, 1));
         Set("clutch", clutchAt, PartKind.Clutch);
-        Give("bark_rope", 2 * _client.Items["bark_rope"].UnitKg);
-        _client.LayRope("bark_rope", clutchAt, [], feet.Offset(2, -1, 1));
+        Give("rope_fibre", 2 * _client.Items["rope_fibre"].UnitKg);
+        _client.LayRope("rope_fibre", clutchAt, [], feet.Offset(2, -1, 1));
         Until(() => _client.Parts[clutchAt].Cord is not null);
         Assert.Equal(feet.Offset(2, -1, 1), _client.Parts[clutchAt].Cord!.Over);
         _client.PullCord(clutchAt);
