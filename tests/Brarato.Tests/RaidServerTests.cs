@@ -160,6 +160,17 @@ public class RaidServerTests
     }
 
     [Fact]
+    public void TheSeatRequestLeavesTheSeatItsSenderHolds()
+    {
+        Guid raid = Guid.NewGuid(), player = Guid.NewGuid();
+        var sim = new RaidSim(Manifest(raid, player, Guid.NewGuid()), System.Text.Encoding.UTF8.GetBytes(Secret), null!);
+        var p = sim.JoinLocal(player);
+        Assert.True(p.SeatSlot >= 0);
+        sim.PlayerAction(p, ActionKind.Seat, 0);
+        Assert.True(p.SeatSlot < 0);
+    }
+
+    [Fact]
     public async Task AResultTheApiCouldNotTakeIsSpooledAndPostedByTheNextFlush()
     {
         var result = new RaidResult(Guid.NewGuid(), Guid.NewGuid(), [], [], [], new RaidStats(60, 0, 0, 0, 0));

@@ -64,6 +64,9 @@ public sealed partial class RaidSim : IServerTransportHandler
         // to HandleSystemsAction, for example EnterSeat while in EVA.
         switch (kind)
         {
+            case ActionKind.Seat:
+                HandleAction(p, p.SeatSlot >= 0 ? ActionKind.LeaveSeat : ActionKind.EnterSeat, a, b, v);
+                break;
             case ActionKind.EnterSeat when ship is not null && p.SeatSlot < 0:
                 // The cast to a nullable makes a missing slot give null instead of a default seat
                 // that could match slot 0.

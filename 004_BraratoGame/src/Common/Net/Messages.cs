@@ -75,8 +75,9 @@ public enum ActionKind : byte
     CrossBay = 31,
     SetView = LeaveSeat,
     SetRepairRole = 34,
+    Seat = 35,
 
-    Seat = EnterSeat, Sit = EnterSeat, ClaimSeat = EnterSeat, Station = EnterSeat, UseStation = EnterSeat,
+    Sit = EnterSeat, ClaimSeat = EnterSeat, Station = EnterSeat, UseStation = EnterSeat,
     Exit = Airlock, LeaveStation = LeaveSeat, CrewInteract = LeaveSeat,
     SetAssist = SetFlightMode, Assist = SetFlightMode, SetLockAssist = SetFlightMode,
     Extract = StartExtract, Jump = StartExtract, JumpGate = StartExtract, GateExtract = StartExtract,
