@@ -32,6 +32,7 @@ public sealed partial class Server
     private readonly Dictionary<int, Creature> _creatures = new();
     private readonly Random _wander = new(7);
     private readonly LandSquares _air = new();
+    private readonly Dictionary<(int X, int Z), double> _treesInSquare = new();
     private readonly Dictionary<string, AirMessage> _airSent = new(StringComparer.OrdinalIgnoreCase);
     private int _nextCreature = CreaturesMessage.FirstId;
 
@@ -52,7 +53,8 @@ public sealed partial class Server
         }
         if (_tick % Protocol.TickRate == 0)
         {
-            _air.Step(1.0 / WorldClock.DefaultDaySeconds, (_, _) => 0);
+            _air.Step(1.0 / WorldClock.DefaultDaySeconds, (x, z) =>
+                _treesInSquare.TryGetValue((x, z), out var trees) ? trees : _treesInSquare[(x, z)] = _generator.TreesIn(x, z));
             foreach (var player in _players.Values)
                 SendAir(player);
         }

@@ -149,24 +149,18 @@ public class RaidServerTests
     }
 
     [Fact]
-    public void ASeatedCrewMemberStandsUpOnCrewInteract()
+    public void TheSeatRequestStandsASeatedSenderAndSitsAStandingOne()
     {
         Guid raid = Guid.NewGuid(), player = Guid.NewGuid();
         var sim = new RaidSim(Manifest(raid, player, Guid.NewGuid()), System.Text.Encoding.UTF8.GetBytes(Secret), null!);
         var p = sim.JoinLocal(player);
-        Assert.True(p.SeatSlot >= 0);
-        sim.PlayerAction(p, ActionKind.CrewInteract, 2);
-        Assert.True(p.SeatSlot < 0);
-    }
-
-    [Fact]
-    public void TheSeatRequestLeavesTheSeatItsSenderHolds()
-    {
-        Guid raid = Guid.NewGuid(), player = Guid.NewGuid();
-        var sim = new RaidSim(Manifest(raid, player, Guid.NewGuid()), System.Text.Encoding.UTF8.GetBytes(Secret), null!);
-        var p = sim.JoinLocal(player);
-        Assert.True(p.SeatSlot >= 0);
+        int seat = p.SeatSlot;
+        Assert.True(seat >= 0);
         sim.PlayerAction(p, ActionKind.Seat, 0);
+        Assert.True(p.SeatSlot < 0);
+        sim.PlayerAction(p, ActionKind.Seat, seat);
+        Assert.Equal(seat, p.SeatSlot);
+        sim.PlayerAction(p, ActionKind.CrewInteract, 0);
         Assert.True(p.SeatSlot < 0);
     }
 

@@ -314,7 +314,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             }
             var rt = s.Runtime;
             Func<int, float?> epm = slot => rt.Modules.GetValueOrDefault(slot) is { } m ? m.Hp / m.MaxHp : null;
-            // Pushes current HP for every component and room slot. Slots without a module are
+            // Pushes the HP fraction of every component and room slot. Slots without a module are
             // skipped.
             foreach (var slot in x.Dc.Components.Keys.Concat(x.Dc.Rooms.Keys).Distinct().ToList())
                 if (epm(slot) is { } hp) x.Dc.OnHp(slot, hp);
