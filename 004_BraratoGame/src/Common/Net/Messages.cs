@@ -73,11 +73,11 @@ public enum ActionKind : byte
     Dock = 29,
     Launch = 30,
     CrossBay = 31,
-    SetView = 32,
+    SetView = LeaveSeat,
     SetRepairRole = 34,
 
     Seat = EnterSeat, Sit = EnterSeat, ClaimSeat = EnterSeat, Station = EnterSeat, UseStation = EnterSeat,
-    Exit = LeaveSeat, LeaveStation = LeaveSeat, CrewInteract = LeaveSeat,
+    Exit = Airlock, LeaveStation = LeaveSeat, CrewInteract = LeaveSeat,
     SetAssist = SetFlightMode, Assist = SetFlightMode, SetLockAssist = SetFlightMode,
     Extract = StartExtract, Jump = StartExtract, JumpGate = StartExtract, GateExtract = StartExtract,
     Repair = RepairModule,
