@@ -40,3 +40,33 @@ public class GameFlowSystemsTests
         finally { data.Delete(true); }
     }
 }
+
+public class FlightAllocatorTests
+{
+    [Fact]
+    public void DecoupledForwardBurnWithThrustOffTheBalancePointDoesNotSpinTheShip()
+    {
+        var content = Brarato.Core.Content.GameContent.Load(Brarato.GameApi.GameApiHost.ContentDir());
+        var bp = content.Blueprints["starter_fighter_dart"].Blueprint.Clone();
+        var hull = Brarato.Core.Ships.ShipValidator.Validate(bp, content.Modules).Stats;
+        // A heavy bay hung under one corner puts the balance point well off the engines' line.
+        bp.Add("hangar_bay_l", Enumerable.Range(hull.BoundsMin.X - 4, 5).SelectMany(x => Enumerable.Range(hull.BoundsMin.Z - 4, 5)
+            .Select(z => new Brarato.Core.Int3(x, hull.BoundsMin.Y - 2, z))).First(at =>
+            {
+                var trial = bp.Clone(); trial.Add("hangar_bay_l", at, 0);
+                var r = Brarato.Core.Ships.ShipValidator.Validate(trial, content.Modules);
+                return !r.Has("overlap") && !r.Has("disconnected");
+            }), 0);
+        var stats = Brarato.Core.Ships.ShipValidator.Validate(bp, content.Modules).Stats;
+        var state = new Brarato.Core.Flight.FlightState { Orientation = System.Numerics.Quaternion.Identity };
+        var input = new Brarato.Core.Flight.FlightInput { Translate = new System.Numerics.Vector3(0, 0, -1) };
+        float spin = 0;
+        for (int i = 0; i < 360; i++)
+        {
+            Brarato.Core.Flight.FlightModel.Step(ref state, in input, stats, Brarato.Core.Flight.FlightAssist.Dampers, 1f / 60f,
+                Brarato.Core.Flight.FlightTuning.Default, 1f, out _);
+            spin = MathF.Max(spin, state.AngularVelocity.Length());
+        }
+        Assert.True(spin < 0.05f && state.LinearVelocity.Length() > 1f, $"spin {spin} rad/s, speed {state.LinearVelocity.Length()} m/s");
+    }
+}
