@@ -86,7 +86,7 @@ public sealed partial class RaidSim : IServerTransportHandler
     readonly AsteroidGrid _asteroids;
     RaidModeDefinition? _mode;
     int _nextId = 1;
-    readonly float _firstJoinDeadline = Args.GetFloat("--first-join-deadline", 120f);
+    readonly float _firstJoinDeadline = Args.GetFloat("--first-join-deadline", 300f);
     float _nextCheckpoint = 60f;
     float _hazardTimer;
     float _nextPulse;
