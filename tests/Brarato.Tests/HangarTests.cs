@@ -109,6 +109,18 @@ public sealed class HangarTests : IAsyncLifetime
         _routes["api/parties/current"] = Party(true, true).ToJsonString();
         Pump(tree, () => party.Phase == PartyTab.DeployPhase.Waiting);
     }
+
+    [Fact]
+    public void AReboundKeyIsSavedAndComesBackAtTheNextStart()
+    {
+        GameSettings.Init();
+        GameSettings.Rebind("interact", new InputEventKey { PhysicalKeycode = Key.H });
+        InputMap.ActionEraseEvents("interact");
+        GameSettings.Init();
+        Assert.Equal("H", GameSettings.EventText("interact"));
+        GameSettings.ResetBindings();
+        Assert.Equal("E", GameSettings.EventText("interact"));
+    }
 }
 
 /// <summary>Runs alone: these tests set the process-wide command line (Args) and ClientApp.Instance.</summary>
@@ -147,6 +159,30 @@ public class HangarProgramTests(GameApiFixture api) : IClassFixture<GameApiFixtu
         var exit = RunClient(["--api", api.Url, "--autologin", name + ":secret-pw-1"], _ => Hangar() is { Data.Loaded: true });
         Assert.Equal(0, exit);
         Assert.Equal(name, ClientApp.Instance.Api.PlayerName);
+    }
+
+    static LoginScreen? Login() => ClientApp.Instance?.UiRoot?.GetNodeOrNull<LoginScreen>("Login");
+
+    [Fact]
+    public void HowToPlayOnTheLoginScreenStartsTheTutorial()
+    {
+        bool pressed = false;
+        var exit = RunClient([], _ =>
+        {
+            if (Login() is not { } login || login.FindChild("LoginFooter", true, false) is not { } footer) return false;
+            if (!pressed && footer.GetChildren().OfType<Button>().FirstOrDefault(b => b.Text == Brarato.Game.Client.Tutorial.TutorialText.T("menu.howto")) is { } howto)
+            { pressed = true; howto.EmitSignal(BaseButton.SignalName.Pressed); }
+            return login.GetNodeOrNull<Brarato.Game.Client.Tutorial.TutorialOverlay>("Tutorial") is { Index: 0 };
+        });
+        Assert.Equal(0, exit);
+    }
+
+    [Fact]
+    public void LoginSettingsOpensTheSettingsMenu()
+    {
+        var exit = RunClient(["--login-settings"], _ => GameMenu.Current is { Settings: not null } m
+            && GodotObject.IsInstanceValid(m) && m.GetParent() == Login());
+        Assert.Equal(0, exit);
     }
 
     [Fact]
