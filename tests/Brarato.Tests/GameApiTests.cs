@@ -204,7 +204,7 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
         (int)((await p.Get("api/hangar")).Data.Arr("inventory").FirstOrDefault(i => i.Str("itemId") == item)?.Num("count") ?? 0);
 
     [Fact]
-    public async Task AmmoMovesBetweenStashMagazinesAndTheSameShipsHoldWithinTheirRoom()
+    public async Task AmmoMovesBetweenStashAndMagazinesAndNotIntoAFightersMissingHold()
     {
         var p = await NewPilot("loader");
         var ship = await BuildStarter(p);
@@ -212,10 +212,9 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
         Assert.True((await p.Post("api/inventory/transfer", Move("ammo_autocannon", "stash", $"ship:{ship}:loadout", rounds))).Ok);
         Assert.Equal(rounds, (int)(await p.Get($"api/inventory?location=ship:{ship}")).Data.Obj("loadout").Arr("groups")[0].Num("loaded"));
 
-        var overfull = await p.Post("api/inventory/transfer", Move("ammo_autocannon", $"ship:{ship}:loadout", $"ship:{ship}:cargo", rounds));
-        Assert.Equal(("cargo_capacity_exceeded", 409), (overfull.Code, overfull.Status));
-        Assert.True((await p.Post("api/inventory/transfer", Move("ammo_autocannon", $"ship:{ship}:loadout", $"ship:{ship}:cargo", 100))).Ok);
-        Assert.True((await p.Post("api/inventory/transfer", Move("ammo_autocannon", $"ship:{ship}:cargo", "stash", 100))).Ok);
+        var noHold = await p.Post("api/inventory/transfer", Move("ammo_autocannon", $"ship:{ship}:loadout", $"ship:{ship}:cargo", 1));
+        Assert.Equal(("cargo_capacity_exceeded", 409), (noHold.Code, noHold.Status));
+        Assert.True((await p.Post("api/inventory/transfer", Move("ammo_autocannon", $"ship:{ship}:loadout", "stash", 100))).Ok);
         Assert.Equal(100, await Count(p, "ammo_autocannon"));
     }
 
