@@ -28,6 +28,8 @@ public sealed partial class Server
 
     private void NotebookAction(Player player, NotebookActionMessage action)
     {
+        if (PageAction(player, action))
+            return;
         var notebook = NotebookOf(player);
         bool done = action.Command switch
         {
@@ -95,13 +97,15 @@ public sealed partial class Server
     /// <summary>An auger bores a core straight down from the block it is used on.</summary>
     private void UseItem(Player player, UseItemMessage use)
     {
-        if (!_items.Contains(use.Item) || player.Inventory.MassOf(use.Item) <= 1e-6)
+        if (!_items.Contains(use.Item) || player.Inventory.MassOf(use.Item) <= 1e-6 || UseOnMechanism(player, use))
             return;
         if (_items[use.Item].FoodKjPerKg > 0)
         {
             Eat(player, use.Item);
             return;
         }
+        if (_items[use.Item] is { Kind: ItemKind.Container, Hauler: null })
+            SetMarker(player, use.Item, use.Target);
         if (_items[use.Item].Tool == "auger")
         {
             if (!InReach(player, use.Target))

@@ -123,6 +123,9 @@ public sealed partial class Server : IDisposable
             StepStations();
             FinishReadings();
         }
+        if (_tick % MechanismEveryTicks == 0)
+            StepMechanisms();
+        StepLife();
 
         foreach (var player in _players.Values.ToList())
         {
@@ -161,7 +164,7 @@ public sealed partial class Server : IDisposable
                 case MessageType.Hold: player.Held = HoldMessage.Read(reader).Item; SendAppearance(player); break;
                 case MessageType.Wear: Wear(player, WearMessage.Read(reader)); break;
                 case MessageType.Interact: Interact(player, InteractMessage.Read(reader)); break;
-                case MessageType.Respawn: Respawn(player); break;
+                case MessageType.Respawn: Respawn(player, RespawnMessage.Read(reader).AtRespawnPoint); break;
                 default: Other(player, type, reader); break;
             }
         }
@@ -216,6 +219,7 @@ public sealed partial class Server : IDisposable
         SendVitals(player);
         Send(player, new ToolPaceMessage(player.ToolPace, true).Write, 0);
         SendNotebook(player, full: true);
+        SendMechanisms(player);
 
         foreach (var other in _players.Values.Where(p => p != player))
         {
@@ -227,6 +231,7 @@ public sealed partial class Server : IDisposable
             Send(player, RemainsOf(id).Write, 0);
         foreach (var sign in _signs.Values)
             Send(player, sign.Write, 0);
+        SendMarkers(player);
         if (_plumes.Count > 0)
             Send(player, new SmokeMessage(_plumes).Write, 0);
         foreach (var other in _players.Values.Where(p => p != player && (p.Held.Length > 0 || p.Worn.Count > 0)))
@@ -396,13 +401,13 @@ public sealed partial class Server : IDisposable
         SendVitals(player);
     }
 
-    private void Respawn(Player player)
+    private void Respawn(Player player, bool atMarker)
     {
         if (player.Vitals.State != LifeState.Dead)
             return;
 
         player.Vitals.Restore(_survival);
-        player.Body.Position = SpawnOf(player);
+        player.Body.Position = atMarker && MarkerSpot(player) is { } marker ? marker : SpawnOf(player);
         player.Body.Velocity = Vector3.Zero;
         SendVitals(player);
         SendSnapshot(player);
@@ -422,8 +427,11 @@ public sealed partial class Server : IDisposable
                                          body.InWater, others, body.Crouching, body.Jumping).Write, Protocol.SnapshotChannel);
     }
 
-    private void SendInventory(Player player) =>
+    private void SendInventory(Player player)
+    {
+        SendCopies(player);
         Send(player, new InventoryMessage(player.Inventory.Entries.Select(e => (e.Item, (float)e.Stack.MassKg)).ToList()).Write, 0);
+    }
 
     private void SendVitals(Player player)
     {
@@ -434,7 +442,7 @@ public sealed partial class Server : IDisposable
             (float)(v.WaterLitres / _survival.WaterReserveLitres),
             (float)(v.BreathSeconds / _survival.BreathSeconds),
             Survival.CanRun(v) && PlayerMotion.CanRun(player.Inventory.TotalKg),
-            v.CauseOfDeath, false).Write, 0);
+            v.CauseOfDeath, HasMarker(player)).Write, 0);
     }
 
     private void FarTiles(Player player, FarTileRequestMessage request)
@@ -453,7 +461,7 @@ public sealed partial class Server : IDisposable
     /// and the breaker carries away what it mines as, by its mass.</summary>
     private void Mine(Player player, MineHitMessage hit)
     {
-        if (!InReach(player, hit.Position))
+        if (!InReach(player, hit.Position) || TakePart(player, hit.Position))
             return;
 
         var block = _blocks[_world.GetBlock(hit.Position)];
@@ -475,7 +483,7 @@ public sealed partial class Server : IDisposable
 
         RecordWork(player, hit.Tool, block);
         double also = block.AlsoMinedAs?.Share ?? 0;
-        player.Inventory.Add(block.MinedAs!, block.MassKg * (1 - also));
+        player.Inventory.Add(block.MinedAs!, block.MassKg * (1 - also) - Collected(player, hit.Position, block.MinedAs!, block.MassKg * (1 - also)));
         if (block.AlsoMinedAs is { } share)
             player.Inventory.Add(share.Item, block.MassKg * also);
         SendInventory(player);
@@ -550,6 +558,8 @@ public sealed partial class Server : IDisposable
 
     private void Interact(Player player, InteractMessage interact)
     {
+        if (MechanismInteract(player, interact))
+            return;
         switch (interact.Target)
         {
             case InteractTarget.Piece when PieceSlots.IsSlot(interact.Id):
@@ -560,6 +570,9 @@ public sealed partial class Server : IDisposable
                 return;
             case InteractTarget.Water:
                 Drink(player, interact.Block);
+                return;
+            case InteractTarget.RespawnPoint:
+                PickUpMarker(player);
                 return;
         }
 
