@@ -50,6 +50,25 @@ public partial class TutorialOverlay : Control
     private Label _title = null!, _body = null!, _step = null!;
     private Button _next = null!, _back = null!;
 
+    public override void _Ready()
+    {
+        SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        MouseFilter = MouseFilterEnum.Stop;
+        var v = UiTheme.VBox(8);
+        _step = UiTheme.Data(string.Empty, 12, UiTheme.Cyan);
+        _title = UiTheme.Header(string.Empty);
+        _body = UiTheme.Label(string.Empty, 14);
+        _body.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+        _body.CustomMinimumSize = new Vector2(440, 0);
+        var buttons = UiTheme.HBox(8);
+        buttons.AddChild(UiTheme.SmallButton(TutorialText.T("nav.skip"), Skip));
+        buttons.AddChild(_back = UiTheme.SmallButton(TutorialText.T("nav.back"), Back));
+        buttons.AddChild(_next = UiTheme.SmallButton(TutorialText.T("nav.next"), Next));
+        foreach (var c in new Control[] { _step, _title, _body, buttons }) v.AddChild(c);
+        AddChild(_card = UiTheme.PanelBox(v));
+        Show(Index);
+    }
+
     private void Show(int i)
     {
         Index = i;
