@@ -198,6 +198,19 @@ public class RaidClientProgramTests
     }
 
     [Fact]
+    public void ARefusedJoinEndsOnTheConnectionLostReport()
+    {
+        var (sim, transport, port) = FixtureServer();
+        try
+        {
+            var exit = Start(["--connect", $"127.0.0.1:{port}", "--token", "not-a-join-token"], new Probe(t =>
+                t.Root.FindChild("Report", true, false) is PostRaidScreen { Report.Reason: EndReason.Disconnected }, () => sim.Step()));
+            Assert.Equal(0, exit);
+        }
+        finally { transport.Close(); }
+    }
+
+    [Fact]
     public void ConnectJoinsTheRaidSessionDirectly()
     {
         var (sim, transport, port) = FixtureServer();

@@ -70,7 +70,7 @@ public sealed class ClientTransport
         {
             _connectElapsed += delta;
             // The limit accumulates Poll deltas, so it only advances while Poll is called.
-            if (_connectElapsed > 8) { Close("connect timeout"); return; }
+            if (_connectElapsed > 8) { Drop("connect timeout"); return; }
         }
         // release any queued (simulated-latency) packets that are now due
         if (SimLatencyMs > 0)
@@ -91,7 +91,7 @@ public sealed class ClientTransport
             {
                 case ENetConnection.EventType.None: return;
                 case ENetConnection.EventType.Error:
-                    Close("network error"); return;
+                    Drop("network error"); return;
                 case ENetConnection.EventType.Connect:
                     State = ClientNetState.Connected;
                     _peer?.SetTimeout(32, 10_000, 30_000);
@@ -99,7 +99,7 @@ public sealed class ClientTransport
                     break;
                 case ENetConnection.EventType.Disconnect:
                     // A Disconnect before any Connect means the handshake never completed.
-                    Close(State == ClientNetState.Connecting ? "server unreachable" : "disconnected by server");
+                    Drop(State == ClientNetState.Connecting ? "server unreachable" : "disconnected by server");
                     return;
                 case ENetConnection.EventType.Receive:
                     var p = ev[1].As<ENetPacketPeer>();
@@ -134,7 +134,7 @@ public sealed class ClientTransport
     public void Close(string reason)
     {
         // Captured before State is reset, so Disconnected fires once per real teardown.
-        bool was = State != ClientNetState.Disconnected;
+        bool was = State is not (ClientNetState.Disconnected or ClientNetState.Interrupted);
         if (_peer != null && _peer.GetState() == ENetPacketPeer.PeerState.Connected)
             _peer.PeerDisconnectNow(); // 0 = DISCONNECT_NORMAL
         _host?.Flush();
@@ -145,5 +145,12 @@ public sealed class ClientTransport
         LastError = reason;
         // once per real teardown — not per Close() call
         if (was) Disconnected?.Invoke(reason);
+    }
+
+    /// <summary>Closes a connection that ended without our asking: Interrupted until a Close or Connect.</summary>
+    void Drop(string reason)
+    {
+        Close(reason);
+        State = ClientNetState.Interrupted;
     }
 }
