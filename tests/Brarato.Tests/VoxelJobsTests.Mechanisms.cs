@@ -1,3 +1,4 @@
+using Brarato.Client;
 using Brarato.Core.Blueprints;
 using Brarato.Core.Circuits;
 using Brarato.Core.Items;
@@ -85,12 +86,13 @@ public sealed class VoxelMechanismJobsTests : IDisposable
         var (tail, head) = (feet.Offset(1, -1, 0), feet.Offset(1, -1, 2));
         foreach (var at in new[] { tail, feet.Offset(1, -1, 1), head })
             Dig(at);
-        var wheel = _client.Items.All.First(i => i.Mechanism == "wheel" && i.MadeOf == "wood").Key;
-        Set(wheel, tail, PartKind.Wheel);
-        Set(wheel, head, PartKind.Wheel);
+        Set("wheel_wood", tail, PartKind.Wheel);
+        Set("wheel_wood", head, PartKind.Wheel);
 
         Give("belt_hide", 10 * _client.Items["belt_hide"].UnitKg);
-        _client.LayBelt("belt_hide", [tail, head], false);
+        var laying = new BeltLaying(_client, new Godot.Node3D());
+        foreach (var wheelAt in new[] { tail, head, tail })
+            laying.Click("belt_hide", wheelAt);
         Until(() => _client.Belts.Count == 1);
         return (tail, head, _client.Belts.Values.Single());
     }
@@ -137,23 +139,27 @@ public sealed class VoxelMechanismJobsTests : IDisposable
     public void TheTailCollectsWhatItsOwnerMinesNearItAndTheHopperGateIsSet()
     {
         var (tail, _, _) = Machine();
-        _client.SetTailCollect(tail, CollectFilter.Everything);
-        Until(() => _client.Belts.Values.Single().Collect == CollectFilter.Everything);
+        var hopperAt = tail.Offset(0, 0, -1);
+        Dig(hopperAt);
+        Set("hopper", hopperAt, PartKind.Hopper);
+        var tree = new Godot.SceneTree();
+        var card = new TailCard();
+        card.Initialize(_client);
+        tree.Root.AddChild(card);
+        card.Open(hopperAt);
+        Assert.True(card.IsOpen);
+        card.Choose(CollectFilter.Everything);
+        card.Gate(2);
+        Until(() => _client.Belts.Values.Single().Collect == CollectFilter.Everything && _client.Parts[hopperAt].Gate == 2);
 
         var near = Feet.Offset(-1, -1, 0);
         var block = Blocks[_client.World.GetBlock(near)];
         var carried = _client.Inventory.Sum(e => e.Kg);
         Dig(near);
-        Until(() => _client.Belts.Values.Single().Lots.Count > 0 && _client.Inventory.Sum(e => e.Kg) > carried);
-        var lot = _client.Belts.Values.Single().Lots.Single();
-        Assert.Equal(block.MinedAs, lot.Item1);
-        Assert.Equal(block.MassKg, lot.Item2 + _client.Inventory.Sum(e => e.Kg) - carried, 1);
-
-        var hopperAt = tail.Offset(0, 0, -1);
-        Dig(hopperAt);
-        Set("hopper", hopperAt, PartKind.Hopper);
-        _client.SetHopperGate(hopperAt, 2);
-        Until(() => _client.Parts[hopperAt].Gate == 2);
+        Until(() => _client.Parts[hopperAt].ContentsKg > 0);
+        Assert.Equal(block.MinedAs, _client.Parts[hopperAt].ContentsItem);
+        Assert.Equal(block.MassKg, _client.Parts[hopperAt].ContentsKg, 1);
+        Assert.Equal(carried, _client.Inventory.Sum(e => e.Kg), 3);
     }
 
     [Fact]
@@ -169,7 +175,9 @@ public sealed class VoxelMechanismJobsTests : IDisposable
         Set("drum", drumAt, PartKind.Drum);
 
         Give("rope_fibre", 5 * _client.Items["rope_fibre"].UnitKg);
-        _client.LayRope("rope_fibre", drumAt, [], tie);
+        var roping = new RopeLaying(_client, new Godot.Node3D());
+        roping.Click("rope_fibre", drumAt);
+        roping.Click("rope_fibre", tie);
         Until(() => _client.Ropes.Count == 1);
         var rope = _client.Ropes.Values.Single();
         Assert.Equal((drumAt, tie, "Tester"), (rope.Drum, rope.Tie, rope.Owner));
@@ -180,7 +188,8 @@ public sealed class VoxelMechanismJobsTests : IDisposable
         Dig(feet.Offset(1, -2, 1));
         Set("clutch", clutchAt, PartKind.Clutch);
         Give("rope_fibre", 2 * _client.Items["rope_fibre"].UnitKg);
-        _client.LayRope("rope_fibre", clutchAt, [], feet.Offset(2, -1, 1));
+        roping.Click("rope_fibre", clutchAt);
+        roping.Click("rope_fibre", feet.Offset(2, -1, 1));
         Until(() => _client.Parts[clutchAt].Cord is not null);
         Assert.Equal(feet.Offset(2, -1, 1), _client.Parts[clutchAt].Cord!.Over);
         _client.PullCord(clutchAt);
