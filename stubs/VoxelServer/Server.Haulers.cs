@@ -290,6 +290,10 @@ public sealed partial class Server
         Hold(player, lifted, new BlockPos(0, 0, 0));
     }
 
+    /// <summary>The bodies a player may stand on: all but the one they hold; null where there are none.</summary>
+    private List<MovingBody>? StandOn(Player player) =>
+        _bodies.Count == 0 ? null : [.. _bodies.Values.Where(b => b.Holder != player.Name)];
+
     private void Hold(Player player, MovingBody body, BlockPos offset)
     {
         body.Holder = player.Name;
@@ -329,11 +333,17 @@ public sealed partial class Server
                     hand = drive;
             }
 
-            var ground = CartMotion.GroundOf(body, _world, _blocks, 0);
-            var step = CartMotion.Step(body, ground, [], hand, [], _blocks, seconds);
+            var riders = _players.Values.Where(p => p.Name != body.Holder && BodyMotion.Riding(p.Body, body)).ToList();
+            var ridersKg = riders.Sum(p => MechanismRules.PersonKg + p.Inventory.TotalKg);
+            var (wasAt, wasHeading) = (body.Position, body.Heading);
+            var ground = CartMotion.GroundOf(body, _world, _blocks, ridersKg);
+            var step = CartMotion.Step(body, ground, [], hand,
+                [.. riders.Select(p => (p.Body.Position, MechanismRules.PersonKg + p.Inventory.TotalKg))], _blocks, seconds);
             body.Velocity = step.Velocity;
             body.Spin = step.Spin;
-            CartMotion.Travel(body, seconds, _world, _blocks, _parts.ContainsKey, [], [], 0);
+            CartMotion.Travel(body, seconds, _world, _blocks, _parts.ContainsKey, [], [], ridersKg);
+            foreach (var rider in riders)
+                BodyMotion.Carry(rider.Body, wasAt, wasHeading, body.Position, body.Heading, _world, [.. _bodies.Values.Where(b => b != body)]);
             body.Resting = hand is null && step.Still;
             if (body.Resting)
                 body.Velocity = Vector3.Zero;

@@ -356,7 +356,7 @@ public sealed partial class Server : IDisposable
         body.CarriedKg = player.Inventory.TotalKg;
         bool wasOnGround = body.OnGround;
         float fallSpeed = -body.Velocity.Y;
-        PlayerMotion.Step(body, input.Input, Protocol.TickSeconds, _world, null, _items);
+        PlayerMotion.Step(body, input.Input, Protocol.TickSeconds, _world, StandOn(player), _items);
 
         if (body.OnGround && !wasOnGround && !body.InWater)
             Harm(player, Survival.FallDamage(fallSpeed, _survival), DeathCause.Fall);
