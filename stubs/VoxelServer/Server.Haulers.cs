@@ -222,7 +222,7 @@ public sealed partial class Server
     private double HaulerTakes(Player player, BlockPos mined, string item, double kg)
     {
         if (_haulers.Values.FirstOrDefault(h => h.Holder == player.Name && h.Collect) is not { } hauler
-            || Vector3.Distance(Centre(mined), hauler.Position) > hauler.Rules.CollectMetres + 0.5f)
+            || Vector3.Distance(Centre(mined), hauler.Position) > hauler.Rules.CollectMetres)
             return 0;
         var taken = Math.Min(kg, hauler.CapacityKg - hauler.Contents.TotalKg);
         if (taken <= 1e-6)

@@ -5,25 +5,24 @@ namespace Brarato.Tests;
 
 public class GameFlowTests
 {
-    [Fact]
-    public void TestWorldFlowRunsThroughTheProgramStart()
+    [Theory]
+    [InlineData("world")]
+    [InlineData("bases")]
+    [InlineData("gunnery")]
+    public void TestFlowRunsThroughTheProgramStart(string flow)
     {
         var dll = Path.Combine(AppContext.BaseDirectory, "BraratoGame.dll");
-        string? content = null;
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null && content == null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "004_BraratoGame", "content", "modules.json")))
-                content = Path.Combine(d.FullName, "004_BraratoGame", "content");
-        var data = Directory.CreateTempSubdirectory("brarato-flow-");
+        var data = Directory.CreateTempSubdirectory("brarato-" + flow + "-");
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { dll, "--test", "world" }) psi.ArgumentList.Add(a);
-        psi.Environment["BRARATO_CONTENT_DIR"] = content;
+        foreach (var a in new[] { dll, "--test", flow }) psi.ArgumentList.Add(a);
+        psi.Environment["BRARATO_CONTENT_DIR"] = Brarato.GameApi.GameApiHost.ContentDir();
         psi.Environment["XDG_DATA_HOME"] = data.FullName;
         using var p = Process.Start(psi)!;
         var err = p.StandardError.ReadToEndAsync();
         var output = p.StandardOutput.ReadToEnd();
         Assert.True(p.WaitForExit(120_000));
         data.Delete(true);
-        Assert.True(output.Contains("TESTS DONE: 1/1 passed"), output + err.Result);
+        Assert.True(output.Contains("TESTS DONE:") && !output.Contains(": FAIL"), output + err.Result);
         Assert.Equal(0, p.ExitCode);
     }
 }
