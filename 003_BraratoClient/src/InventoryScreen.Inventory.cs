@@ -233,7 +233,7 @@ public partial class InventoryScreen
             : type.Kind == ItemKind.Fastening ? "Fasten a head on a handle with it at a tool bench"
             : type.Kind == ItemKind.Mould ? "Pour molten metal into it at a furnace"
             : type.SeedOf is not null ? "Right-click the top of earth, turf, mire, peat or sand: plant a seed"
-            : type.Kind is ItemKind.Page or ItemKind.Pattern ? $"Read it from the inventory ({Controls.KeyName("inventory")})"
+            : type.Kind is ItemKind.Page or ItemKind.PatternSheet ? $"Read it from the inventory ({Controls.KeyName("inventory")})"
             : type.Key == "blank_page" ? $"Copy a page onto it from the notebook ({Controls.KeyName("notebook")})"
             : type.Tool == "pick" ? "Left-click: mine with the pick"
             : type.Tool == "shovel" ? "Left-click: dig with the shovel"

@@ -494,11 +494,11 @@ public partial class InventoryScreen : ThemedLayer
         // Mending, for a tool or for a head or a handle.
         AddMending(type, item);
 
-        if (type.Kind is ItemKind.Page or ItemKind.Pattern)
+        if (type.Kind is ItemKind.Page or ItemKind.PatternSheet)
             _detailButtons.AddChild(Ui.Button("Read", () => _client.ReadPage(item)));
 
         // A pattern's sheet can be added to the player's own patterns.
-        if (type.Kind == ItemKind.Pattern)
+        if (type.Kind == ItemKind.PatternSheet)
         {
             // The button is disabled once the copied sheet's design key is already among the
             // player's patterns.
@@ -779,7 +779,7 @@ public partial class InventoryScreen : ThemedLayer
             case ItemKind.Page:
                 use = "A copy of a page from someone's notebook, in their words.";
                 break;
-            case ItemKind.Pattern:
+            case ItemKind.PatternSheet:
                 use = "A part's pattern, copied onto a sheet. Carried, it's listed at a tool bench's Make; added to your patterns, it's yours to change.";
                 break;
             case ItemKind.Item:

@@ -355,7 +355,7 @@ public partial class NotebookScreen : ThemedLayer
 		// The notes section holds at most 100 entries here.
 		keep.Disabled = !carried || _client.Notebook.Notes.Count >= 100;
 		_reading.AddChild(keep);
-		if (page.Kind == ItemKind.Pattern)
+		if (page.Kind == ItemKind.PatternSheet)
 		{
 			// Matched by design, so any copy of an already saved design shows as kept.
 			bool kept = _client.Patterns.Any(p => p.Key == page.DesignKey);

@@ -155,7 +155,7 @@ namespace Brarato.Client
             // Cleared first, so a page without a pattern never picks up the previous page's
             // drawing. An earlier task may still finish, but its result is never read.
             _surface = null;
-            if (page.Kind == ItemKind.Pattern && page.DesignKey.Length > 0)
+            if (page.Kind == ItemKind.PatternSheet && page.DesignKey.Length > 0)
             {
                 // Copied into locals so the background task reads neither the page nor Client
                 // after Show returns.
@@ -210,7 +210,7 @@ namespace Brarato.Client
             page.AddChild(BenchStyle.Scroll(panel));
 
             column.AddChild(NotebookStyle.Label(copy.Title, 26, null, NotebookStyle.Bold, true));
-            string by = copy.Kind == ItemKind.Pattern ? "a pattern copied" : "copied";
+            string by = copy.Kind == ItemKind.PatternSheet ? "a pattern copied" : "copied";
             column.AddChild(NotebookStyle.Label(
                 $"{by} by {copy.Copier} · {NotebookText.DayAndTime(copy.WorldSeconds, Client.DaySeconds)}",
                 16, NotebookStyle.Ink2, NotebookStyle.Italic));
@@ -218,7 +218,7 @@ namespace Brarato.Client
 
             // The outlines a pattern page is organized around, drawn from the very
             // file the copy read.
-            if (copy.Kind == ItemKind.Pattern)
+            if (copy.Kind == ItemKind.PatternSheet)
             {
                 _preview = new PartPreview { CustomMinimumSize = new Vector2(0, 190) };
                 // With no design key nothing is being read, so Tick never fills this in and the

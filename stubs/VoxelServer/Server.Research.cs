@@ -28,7 +28,7 @@ public sealed partial class Server
 
     private void NotebookAction(Player player, NotebookActionMessage action)
     {
-        if (PageAction(player, action))
+        if (PageAction(player, action) || SheetAction(player, action))
             return;
         var notebook = NotebookOf(player);
         bool done = action.Command switch

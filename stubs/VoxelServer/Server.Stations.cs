@@ -95,6 +95,9 @@ public sealed partial class Server
             case StationCommand.Open:
                 station.Watching.Add(player);
                 break;
+            case StationCommand.SavePattern or StationCommand.RenamePattern or StationCommand.ForgetPattern when station.Line is not null:
+                why = PatternAction(player, action);
+                break;
             default:
                 why = station switch
                 {

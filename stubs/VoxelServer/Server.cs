@@ -219,6 +219,7 @@ public sealed partial class Server : IDisposable
         SendVitals(player);
         Send(player, new ToolPaceMessage(player.ToolPace, true).Write, 0);
         SendNotebook(player, full: true);
+        SendPatterns(player);
         SendMechanisms(player);
 
         foreach (var other in _players.Values.Where(p => p != player))
