@@ -41,7 +41,7 @@ public sealed record LayBeltMessage(string Item, IReadOnlyList<BlockPos> Wheels,
 /// <summary>
 /// One mechanism part. Position names the block. RadiusCm and WidthCm are in centimetres;
 /// TurnedBy is blank for none; ContentsItem and ContentsKg are the heaviest thing held and the
-/// total weight. Spin, DipCm and WaterMps are only carried for a sheave.
+/// total weight. Spin, DipCm and WaterMps are only carried for a sheave or a water wheel.
 /// </summary>
 public readonly record struct MechanismPartMessage(
     BlockPos Position, PartKind Kind, string Item, byte Axis,
@@ -155,9 +155,9 @@ public readonly record struct MechanismPartMessage(
         // give "".
         string contentsItem = part.Contents.Entries
             .OrderByDescending(e => e.Stack.MassKg).Select(e => e.Item).FirstOrDefault() ?? "";
-        // Non-sheave parts send zero readings. Told clamps sheave readings to the same bounds Read
+        // Parts other than sheaves and water wheels send zero readings. Told clamps sheave readings to the same bounds Read
         // enforces, and the cord drop is clamped to 0..128, so a snapshot always passes Read.
-        bool sheave = part.Kind == PartKind.Sheave;
+        bool sheave = part.Kind is PartKind.Sheave or PartKind.WaterWheel;
         // Metres are sent as centimetres: 0.25 m goes out as 25.
         return new MechanismPartMessage(part.Position, part.Kind, part.Item, (byte)part.Axis,
             (float)(part.RadiusM * 100), (float)(part.WidthM * 100), part.Greased,

@@ -494,6 +494,8 @@ public sealed partial class Server
             Broadcast(MechanismPartMessage.Of(crank).Write);
         }
 
+        foreach (var wheel in _parts.Values.Where(p => p.Kind == PartKind.WaterWheel))
+            InStream(wheel);
         foreach (var train in Drivetrain.AssembleAll(_parts.Values, _belts.Values, PartAt, BeltOn, RopeOn))
         {
             var step = MechanismSolver.Step(train, turning, seconds);
@@ -507,6 +509,10 @@ public sealed partial class Server
                 Broadcast(RopeMessage.Of(rope).Write);
             }
         }
+
+        foreach (var wheel in _parts.Values.Where(p => p.Kind == PartKind.WaterWheel))
+            if (_wheelsTold.GetValueOrDefault(wheel.Position) != MechanismPartMessage.Of(wheel))
+                Broadcast((_wheelsTold[wheel.Position] = MechanismPartMessage.Of(wheel)).Write);
 
         foreach (var belt in _belts.Values)
             Carry(belt, seconds);

@@ -1,6 +1,8 @@
 // A stand-in for the voxel game's server, which is not in the code: the shape templates a player keeps at a bench
-// (Core's PartTemplates) and the pattern sheets they are copied onto and taken back from.
+// (Core's PartTemplates) and the pattern sheets they are copied onto and taken back from; water wheels in a stream.
 using Brarato.Core.Items;
+using Brarato.Core.Mechanisms;
+using Brarato.Core.World;
 using Brarato.Core.Research;
 using Brarato.Net;
 
@@ -10,6 +12,7 @@ public sealed partial class Server
 {
     private readonly Dictionary<string, PartTemplates> _templates = new(StringComparer.OrdinalIgnoreCase);
     private int _nextSheet = 1;
+    private readonly Dictionary<BlockPos, MechanismPartMessage> _wheelsTold = new();
 
     private PartTemplates TemplatesOf(Player player)
     {
@@ -91,5 +94,24 @@ public sealed partial class Server
         player.Inventory.Add(key, CopiedPage.UnitKg);
         SendInventory(player);
         Send(player, new NoticeMessage($"Copied \"{template.Name}\" onto a pattern sheet.").Write, 0);
+    }
+
+    /// <summary>How deep a water wheel dips into the water of its column, and the river's flow there (Core's
+    /// TerrainGenerator.CurrentAt) the way its bottom paddles move for a positive spin.</summary>
+    private void InStream(MechanismPart wheel)
+    {
+        var at = wheel.Position;
+        double bottomM = wheel.CentreM.Y - wheel.RadiusM, topM = bottomM;
+        for (int y = at.Y; y * 0.5 >= bottomM - 0.5; y--)
+            if (_blocks.IsLiquid(_world.GetBlock(new BlockPos(at.X, y, at.Z))))
+            {
+                topM = Math.Min((y + 1) * 0.5, wheel.CentreM.Y);
+                break;
+            }
+        wheel.DipM = Math.Max(0, topM - bottomM);
+        var flow = wheel.DipM > 0 ? _generator.CurrentAt(at.X, at.Z) ?? default : default;
+        var rolls = MechanismParts.RollsWay(wheel.Axis);
+        wheel.FlowMps = -(flow.X * rolls.X + flow.Z * rolls.Z);
+        wheel.WaterMps = flow.SpeedMps;
     }
 }
