@@ -241,7 +241,7 @@ public partial class BuilderTab : HangarTab
 		_rmFloor = (mx, mz); UpdatePropCandidate();
 		string why = _ghostWhy; PlaceProp();
 		Expect("move", _carry < 0 && _bp.Props.Count == count
-			&& _bp.Props.Any(p => p.Id == "plant" && Mathf.Abs(p.X - mx) < 0.1f && Mathf.Abs(p.Z - mz) < 0.1f),
+			&& _bp.Props.Any(p => p.Id == "plant" && Mathf.Abs(p.Position().x - mx) < 0.1f && Mathf.Abs(p.Position().z - mz) < 0.1f),
 			why + " " + string.Join(' ', _bp.Props));
 		// room light on the room and its mirrored sibling
 		SetRoomLight(o, "#FFD6A0", RoomBrightness.Bright);

@@ -17,6 +17,7 @@ public static partial class UiTheme
         b.CustomMinimumSize = new Vector2(0, 34);
         b.MouseDefaultCursorShape = Control.CursorShape.PointingHand;
         bool primary = RoleOf(accent) == ButtonRole.Primary;
+        b.SetMeta("ui_role", (int)RoleOf(accent));
         b.AddThemeStyleboxOverride("normal", Box(accent with { A = primary ? 0.22f : 0.12f }, accent with { A = 0.8f }, 1, 0, 12));
         b.AddThemeStyleboxOverride("hover", Box(accent with { A = primary ? 0.34f : 0.22f }, accent, 1, 0, 12));
         b.AddThemeStyleboxOverride("pressed", Box(accent with { A = 0.45f }, accent, 2, 0, 12));
