@@ -25,7 +25,7 @@ public partial class LineEdit : Control
     private string _text = string.Empty;
     private bool _editing;
 
-    public LineEdit() { FocusMode = FocusModeEnum.All; MouseDefaultCursorShape = CursorShape.Ibeam; }
+    public LineEdit() { FocusMode = FocusModeEnum.All; MouseDefaultCursorShape = CursorShape.Ibeam; FocusEntered += () => _editing = true; }
 
     /// <summary>The text; setting it by code raises no signal.</summary>
     public string Text
@@ -51,7 +51,7 @@ public partial class LineEdit : Control
     public bool ExpandToTextLength { get; set; }
     public bool ContextMenuEnabled { get; set; } = true;
 
-    public bool IsEditing() => _editing || HasFocus();
+    public bool IsEditing() => _editing && HasFocus();
     public void Edit() { _editing = true; GrabFocus(); }
     public void Unedit() => _editing = false;
 
