@@ -29,6 +29,14 @@ public static partial class HullSkin
             });
         }
         var cells = new HashSet<Int3>(mods.Where(m => m.Rule.Skin != "none").SelectMany(m => m.Info.Cells));
+        // The blueprint's hull brush: On cells join the shell (shaped ones by their own section), Off cells leave it.
+        var brush = bp.HullCellEntries().Values.OrderBy(e => e.X).ThenBy(e => e.Y).ThenBy(e => e.Z).ToList();
+        var shaped = brush.Where(e => e.Shaped).ToDictionary(e => e.Cell);
+        foreach (var e in brush)
+            if (e.Mode == HullCellMode.On) cells.Add(e.Cell); else cells.Remove(e.Cell);
+        r.ShellBrushOn = brush.Count(e => e.Mode == HullCellMode.On);
+        r.ShellBrushOff = brush.Count - r.ShellBrushOn;
+        r.ShellBrushShaped = shaped.Count;
         if (cells.Count < 2) return;
         // Only the kinds the shell does not replace stay.
         r.Pieces.RemoveAll(p => !ShellKeepKinds.Contains(p.Kind) && !IsProcPiece(p.Name));
@@ -43,16 +51,18 @@ public static partial class HullSkin
             // A station on a layer boundary takes both layers, one inside a layer only that layer.
             var at = new[] { zc0 + (k - 1) / 2, zc0 + k / 2 }
                 .Where(z => z <= zc1 && byZ.ContainsKey(z))
-                .Distinct().SelectMany(z => byZ[z]).ToList();
+                .Distinct().SelectMany(z => byZ[z])
+                .Select(c => (c, s: shaped.TryGetValue(c, out var e) ? ShapeSection(e.Shape, e.Rot, Mathf.Clamp(zc0 + k * 0.5f - c.Z, 0f, 1f)) : (0f, 1f, 0f, 1f)))
+                .Where(q => q.s != null).Select(q => (q.c, s: q.s.Value)).ToList();
             if (at.Count == 0)
             {
                 main.top[k] = main.bot[k] = main.y0[k] = main.y1[k] = float.NaN;
                 continue;
             }
-            main.top[k] = at.Min(c => c.X) * C - dil;
-            main.bot[k] = (at.Max(c => c.X) + 1) * C + dil;
-            main.y0[k] = at.Min(c => c.Y) * C - dil;
-            main.y1[k] = (at.Max(c => c.Y) + 1) * C + dil;
+            main.top[k] = at.Min(q => q.c.X + q.s.L) * C - dil;
+            main.bot[k] = at.Max(q => q.c.X + q.s.R) * C + dil;
+            main.y0[k] = at.Min(q => q.c.Y + q.s.B) * C - dil;
+            main.y1[k] = at.Max(q => q.c.Y + q.s.T) * C + dil;
         }
         // One loft per run of stations with a section; the bow end is capped.
         var segs = Enumerable.Repeat(1, 8).ToArray();
