@@ -76,7 +76,7 @@ public static partial class HullSkin
                 for (int j = start; j < k; j++)
                 {
                     float w = main.bot[j] - main.top[j], t = main.y1[j] - main.y0[j];
-                    float ch = Mathf.Min(0.3f * C, 0.25f * Mathf.Min(w, t));
+                    float ch = Mathf.Min(Mathf.Min(0.3f * C, 0.25f * Mathf.Min(w, t)), MaxChamfer(byZ, zc0 * C + j * h, h, C, main.top[j], main.bot[j], main.y0[j], main.y1[j]));
                     rings.Add(Octagon(zc0 * C + j * h, main.top[j], main.bot[j], main.y0[j], main.y1[j], ch, segs));
                 }
                 var deps = cells.Where(c => c.Z >= zc0 + start / 2 && c.Z <= zc0 + (k - 1) / 2).ToArray();
