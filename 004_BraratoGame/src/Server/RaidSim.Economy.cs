@@ -61,11 +61,10 @@ public sealed partial class RaidSim
         var g = CrewGravity.Drift(s.Interior, from);
         var mag = g.Length();
         if (mag < 0.05f) return true;
-        // Movement against the drift pull (along -g) may not exceed (5.4 - pull) × max(dt, Dt) ×
-        // BaseLockSeconds, plus 0.02 slack. At a pull of 2.4 the budget is 3.0 × max(dt, Dt) ×
-        // BaseLockSeconds. At 5.4 or more only the slack is left. Max(dt, Dt) keeps a tiny dt from
-        // shrinking the budget below one tick.
-        var ok = (to - from).Dot(-g / mag) <= Mathf.Max(0f, 5.4f - mag) * Mathf.Max(dt, Dt) * BaseLockSeconds + 0.02f;
+        // Movement against the drift pull (along -g) may not exceed (5.4 - pull) m/s × max(dt, Dt),
+        // plus 0.02 slack. At a pull of 2.4 the budget is 3.0 × max(dt, Dt). At 5.4 or more only
+        // the slack is left. Max(dt, Dt) keeps a tiny dt from shrinking the budget below one tick.
+        var ok = (to - from).Dot(-g / mag) <= Mathf.Max(0f, 5.4f - mag) * Mathf.Max(dt, Dt) + 0.02f;
         if (!ok) BreachDriftRejects++;
         return ok;
     }
