@@ -149,6 +149,17 @@ public class RaidServerTests
     }
 
     [Fact]
+    public void ABreachPullLetsAWalkAwayThroughButNotARun()
+    {
+        var sim = new RaidSim(Manifest(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid()), System.Text.Encoding.UTF8.GetBytes(Secret), null!);
+        var s = sim.Ships.Values.First(x => !x.IsNpc);
+        Brarato.Game.Sim.CrewGravity.RegisterDrift(s.Interior, _ => new Godot.Vector3(2.5f, 0, 0));
+        var at = Godot.Vector3.Zero;
+        Assert.True(sim.InteriorDriftOk(s, at, at - new Godot.Vector3(0.03f, 0, 0), 1f / 60f));
+        Assert.False(sim.InteriorDriftOk(s, at, at - new Godot.Vector3(0.08f, 0, 0), 1f / 60f));
+    }
+
+    [Fact]
     public void TheSeatRequestStandsASeatedSenderAndSitsAStandingOne()
     {
         Guid raid = Guid.NewGuid(), player = Guid.NewGuid();
