@@ -209,7 +209,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                 // queue run until delivery catches up.
                 if (++s.InputStarved <= 6) peerStale = true;
                 else if (s.Inputs.Count > 0) s.Input = s.Inputs.Dequeue();
-                else s.InputDebt++; // owe a step, skipped once inputs arrive
+                else if (pp.LastInputSeq != 0) s.InputDebt++; // owe a step, skipped once inputs arrive
             }
             else
             {
