@@ -77,8 +77,6 @@ public sealed partial class RaidSim : IServerTransportHandler
                 else Notice(p, "Seat unavailable.");
                 break;
             case ActionKind.LeaveSeat when ship is not null && p.SeatSlot >= 0:
-                LeaveSeat(p, ship, "request");
-                break;
             case ActionKind.SetRepairRole when ship is not null && p.SeatSlot >= 0:
                 LeaveSeat(p, ship, "request");
                 break;

@@ -30,7 +30,7 @@ public static partial class HullSkin
         }
         var cells = new HashSet<Int3>(mods.Where(m => m.Rule.Skin != "none").SelectMany(m => m.Info.Cells));
         // The blueprint's hull brush: On cells join the shell (shaped ones by their own section), Off cells leave it.
-        var brush = bp.HullCellEntries().Values.OrderBy(e => e.X).ThenBy(e => e.Y).ThenBy(e => e.Z).ToList();
+        var brush = bp.HullCellEntries().Values.ToList();
         var shaped = brush.Where(e => e.Shaped).ToDictionary(e => e.Cell);
         foreach (var e in brush)
             if (e.Mode == HullCellMode.On) cells.Add(e.Cell); else cells.Remove(e.Cell);
