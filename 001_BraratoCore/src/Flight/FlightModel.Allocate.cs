@@ -48,16 +48,11 @@ public static partial class FlightModel
                 float biggest = 0f;
                 for (int i = 0; i < n; i++)
                 {
-                    int o = i * 6;
-                    float dot = 0f, norm = 0f;
-                    for (int k = 0; k < 6; k++)
-                    {
-                        float w = k < 3 ? 1f : TorquePriority;
-                        dot += cols[o + k] * r[k] * w;
-                        norm += cols[o + k] * cols[o + k] * w;
-                    }
-                    norm *= scale[i] * scale[i];
+                    float norm = cache.Norms[i] * (scale[i] * scale[i]);
                     if (norm <= 0f) continue;
+                    int o = i * 6;
+                    float dot = 0f;
+                    for (int k = 0; k < 6; k++) dot += cols[o + k] * r[k] * (k < 3 ? 1f : TorquePriority);
                     float next = Math.Clamp(u[i] + dot * scale[i] / norm, 0f, 1f);
                     float delta = next - u[i];
                     if (delta == 0f) continue;

@@ -50,7 +50,7 @@ internal sealed class AllocatorCache
 {
     public int Count, Gyros;
     public float[] Columns = Array.Empty<float>();          // count entries, each 6 floats (force, torque·InvL)
-    public float[] Norms = Array.Empty<float>();            // count; squared column norms
+    public float[] Norms = Array.Empty<float>();            // count; squared column norms, torque rows × FlightModel.TorquePriority
     public float[] MaxForce = Array.Empty<float>();         // count; 0 for gyro columns
     public bool[] Forward = Array.Empty<bool>();
     public float InvL;                                      // 1 / effective lever arm
@@ -116,7 +116,7 @@ internal sealed class AllocatorCache
             for (var r = 0; r < 6; r++)
             {
                 var v = column.Columns[i * 6 + r];
-                n2 += v * v;
+                n2 += v * v * (r < 3 ? 1f : FlightModel.TorquePriority);
             }
             column.Norms[i] = n2;
         }
