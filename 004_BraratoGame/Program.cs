@@ -5,18 +5,30 @@ using Godot;
 using Brarato.Game.Audio;
 using Brarato.Game.Client.UI;
 
-foreach (var action in new[]
-{
-    "interact", "leave_seat", "tractor", "extract", "pause_menu", "map", "fire_mode", "recenter_stick",
-    "sensor_ping", "camera_view", "countermeasure_noise", "toggle_contacts",
-    "weapon_group_1", "weapon_group_2", "weapon_group_3", "ui_accept", "ui_cancel",
-})
-    if (!InputMap.HasAction(action)) InputMap.AddAction(action);
-InputMap.ActionAddEvent("ui_accept", new InputEventKey { Keycode = Key.Enter });
-InputMap.ActionAddEvent("ui_cancel", new InputEventKey { Keycode = Key.Escape });
-InputMap.ActionAddEvent("pause_menu", new InputEventKey { Keycode = Key.Escape });
+Brarato.Game.Boot.InputActions.Add();
 
 var tree = new SceneTree();
 return tree.Run(() => new Brarato.Game.Boot.Main { Name = "Main" },
     new DisplayBoot { Name = "DisplayBoot" },
     new AudioDirector { Name = "AudioDirector" });
+
+namespace Brarato.Game.Boot
+{
+    /// <summary>The input actions project.godot would declare: the ones the code checks but never adds.</summary>
+    public static class InputActions
+    {
+        public static void Add()
+        {
+            foreach (var action in new[]
+            {
+                "interact", "leave_seat", "tractor", "extract", "pause_menu", "map", "fire_mode", "recenter_stick",
+                "sensor_ping", "camera_view", "countermeasure_noise", "toggle_contacts",
+                "weapon_group_1", "weapon_group_2", "weapon_group_3", "ui_accept", "ui_cancel",
+            })
+                if (!InputMap.HasAction(action)) InputMap.AddAction(action);
+            InputMap.ActionAddEvent("ui_accept", new InputEventKey { Keycode = Key.Enter });
+            InputMap.ActionAddEvent("ui_cancel", new InputEventKey { Keycode = Key.Escape });
+            InputMap.ActionAddEvent("pause_menu", new InputEventKey { Keycode = Key.Escape });
+        }
+    }
+}

@@ -5,7 +5,9 @@ using System.Text.Json.Nodes;
 using Brarato.Core.Content;
 using Brarato.Core.Contracts;
 using Brarato.Core.Security;
+using Brarato.Game.Client;
 using Brarato.Game.Client.Api;
+using Brarato.Game.Client.Hangar;
 using Brarato.Game.Client.Hangar.Lobby;
 using Brarato.Game.Server;
 using Brarato.GameApi;
@@ -36,7 +38,7 @@ public sealed class GameApiFixture : IAsyncLifetime
     public async Task DisposeAsync() => await App.DisposeAsync();
 }
 
-public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
+public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>, IDisposable
 {
     static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
 
@@ -198,104 +200,204 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>
         Assert.Equal("Forming", (await lead.Get("api/parties/current")).Data.Str("status"));
     }
 
-    static JsonObject Move(string item, string from, string to, int n) => new() { ["itemId"] = item, ["from"] = from, ["to"] = to, ["quantity"] = n };
+    // The jobs below run through the hangar tab the player uses for each, built under the stand-in tree against this API.
 
-    static async Task<int> Count(ApiClient p, string item) =>
-        (int)((await p.Get("api/hangar")).Data.Arr("inventory").FirstOrDefault(i => i.Str("itemId") == item)?.Num("count") ?? 0);
-
-    [Fact]
-    public async Task AmmoMovesBetweenStashAndMagazinesAndNotIntoAFightersMissingHold()
+    /// <summary>Brings the tabs' awaits back to the frame loop, as the engine's main thread does.</summary>
+    sealed class Frames : SynchronizationContext
     {
-        var p = await NewPilot("loader");
-        var ship = await BuildStarter(p);
-        var rounds = await Count(p, "ammo_autocannon");
-        Assert.True((await p.Post("api/inventory/transfer", Move("ammo_autocannon", "stash", $"ship:{ship}:loadout", rounds))).Ok);
-        Assert.Equal(rounds, (int)(await p.Get($"api/inventory?location=ship:{ship}")).Data.Obj("loadout").Arr("groups")[0].Num("loaded"));
+        readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posts = new();
+        public override void Post(SendOrPostCallback d, object? state) => _posts.Enqueue((d, state));
+        public void Drain() { for (var n = _posts.Count; n-- > 0 && _posts.TryDequeue(out var p);) p.Item1(p.Item2); }
+    }
 
-        var noHold = await p.Post("api/inventory/transfer", Move("ammo_autocannon", $"ship:{ship}:loadout", $"ship:{ship}:cargo", 1));
-        Assert.Equal(("cargo_capacity_exceeded", 409), (noHold.Code, noHold.Status));
-        Assert.True((await p.Post("api/inventory/transfer", Move("ammo_autocannon", $"ship:{ship}:loadout", "stash", 100))).Ok);
-        Assert.Equal(100, await Count(p, "ammo_autocannon"));
+    readonly Frames _frames = new();
+    Godot.SceneTree? _tree;
+    ClientApp _app = null!;
+
+    public void Dispose() { if (_tree != null) SynchronizationContext.SetSynchronizationContext(null); }
+
+    void Until(Func<bool> done, Func<string>? why = null, double seconds = 20)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < end, why?.Invoke() ?? "timed out");
+            _tree!.Iteration(1 / 60.0);
+            _frames.Drain();
+            Thread.Sleep(2);
+        }
+    }
+
+    void Wait(Task t) { Until(() => t.IsCompleted); t.GetAwaiter().GetResult(); }
+    T Wait<T>(Task<T> t) { Wait((Task)t); return t.Result; }
+
+    /// <summary>Signs in (a new pilot made ready by <paramref name="setup"/>, or <paramref name="login"/>) and opens the hangar on <paramref name="tab"/>.</summary>
+    HangarScreen Open(string tab, Func<ApiClient, Task>? setup = null, string? login = null)
+    {
+        if (_tree == null)
+        {
+            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("tabs").FullName);
+            System.Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", GameApiHost.ContentDir());
+            SynchronizationContext.SetSynchronizationContext(_frames);
+            _tree = new Godot.SceneTree();
+            _tree.Root.AddChild(_app = new ClientApp { Name = "ClientApp" });
+        }
+        _app.ResetApi(api.Url);
+        Assert.True(Wait(login == null ? _app.Api.Register(Name("pilot"), "secret-pw") : _app.Api.Login(login, "secret-pw")).Ok);
+        if (setup != null) Wait(setup(_app.Api));
+        var screen = new HangarScreen { Name = "Hangar", InitialTab = tab };
+        _app.SetScreen(screen);
+        Until(() => screen.Data.Loaded);
+        return screen;
+    }
+
+    static T? Find<T>(Godot.Node n, Func<T, bool> match) where T : Godot.Node =>
+        n.FindChildren("*", "", true, false).OfType<T>().FirstOrDefault(match);
+
+    /// <summary>Waits until the button named or labelled <paramref name="key"/> shows under <paramref name="n"/>, enabled or not.</summary>
+    Godot.Button Button(Godot.Node n, string key, bool enabled = true)
+    {
+        Godot.Button? b = null;
+        Until(() => (b = Find<Godot.Button>(n, x => (x.Name.ToString() == key || x.Text == key) && x.IsVisibleInTree())) is { } x && x.Disabled != enabled,
+            () => $"{key}: {(b == null ? "absent" : b.TooltipText)}");
+        return b!;
+    }
+
+    void Press(Godot.Node n, string key) => Button(n, key).EmitSignal(Godot.BaseButton.SignalName.Pressed);
+
+    /// <summary>Clicks the tile of <paramref name="item"/> at <paramref name="loc"/> as the player does; returns its count.</summary>
+    int Click(InventoryTab inv, string item, string loc)
+    {
+        ItemTile? t = null;
+        Until(() => (t = Find<ItemTile>(inv, x => x.ItemId == item && x.DragFrom == loc)) != null);
+        t!._GuiInput(new Godot.InputEventMouseButton { ButtonIndex = Godot.MouseButton.Left, Pressed = true });
+        return t.Count;
     }
 
     [Fact]
-    public async Task CraftingTakesTheInputsAndTheOutputIsCollectedOnceTheJobIsDone()
+    public void AmmoIsLoadedIntoTheMagazinesAndUnloadedOnTheInventoryTabButNeverIntoAFightersMissingHold()
     {
-        var p = await NewPilot("smith");
+        var ship = "";
+        var screen = Open("Inventory", async p => ship = await BuildStarter(p));
+        var inv = screen.Tab<InventoryTab>();
+        var rounds = Click(inv, "ammo_autocannon", "stash");
+        var load = Button(inv, "LoadWeapons");
+        Assert.Equal("This ship has no cargo bay", Button(inv, "ToCargo", false).TooltipText);
+        load.EmitSignal(Godot.BaseButton.SignalName.Pressed);
+        Until(() => screen.Data.Count("ammo_autocannon") == 0);
+
+        inv.ShowView(InventoryTab.View.Cargo);
+        Assert.Equal(rounds, Click(inv, "ammo_autocannon", $"ship:{ship}:loadout"));
+        Find<Godot.SpinBox>(inv, x => x.Name.ToString() == "SplitQty")!.Value = 100;
+        Press(inv, "ToStash");
+        Until(() => screen.Data.Count("ammo_autocannon") == 100);
+    }
+
+    [Fact]
+    public void CraftingTabTakesTheInputsAndCollectsTheOutputOnceTheJobIsDone()
+    {
         var recipe = api.Content.Recipes["steel_plate"];
         var input = recipe.Inputs[0];
-        Assert.True((await p.Post("api/traders/miners_guild/buy", new JsonObject { ["itemId"] = input.ItemId, ["quantity"] = input.Count })).Ok);
-        var job = await p.Post("api/crafting/craft", new JsonObject { ["recipeId"] = recipe.Id });
-        Assert.Equal(201, job.Status);
-        Assert.Equal(0, await Count(p, input.ItemId));
-        var early = await p.Post($"api/crafting/jobs/{job.Data.Str("id")}/collect");
-        Assert.Equal(("job_not_finished", 409), (early.Code, early.Status));
+        var screen = Open("Crafting", p => p.Post("api/traders/miners_guild/buy", new JsonObject { ["itemId"] = input.ItemId, ["quantity"] = input.Count }));
+        var tab = screen.Tab<CraftingTab>();
+        tab.ShowRecipe(recipe.Id);
+        Press(tab.FindChild("RecipeDetail", true, false), "CRAFT");
+        Until(() => screen.Data.Count(input.ItemId) == 0);
+        Assert.Equal("No finished jobs", Button(tab, "CollectAll", false).TooltipText);
 
-        await Task.Delay(TimeSpan.FromSeconds(recipe.CraftSeconds + 0.2));
-        Assert.True((await p.Post($"api/crafting/jobs/{job.Data.Str("id")}/collect")).Ok);
-        Assert.Equal(recipe.OutputCount, await Count(p, recipe.OutputItemId));
+        Press(tab, "CollectAll");
+        Until(() => screen.Data.Count(recipe.OutputItemId) == recipe.OutputCount);
     }
 
     [Fact]
-    public async Task ResearchStartsWhenItsCostIsPaidAndOnlyOneRunsAtATime()
+    public void ResearchStartsFromTheCraftingTabWhenItsCostIsPaidAndOnlyOneRunsAtATime()
     {
-        var p = await NewPilot("scholar");
         var node = api.Content.Research.Nodes.First(n => n.Prerequisites.Count == 0);
-        foreach (var i in node.Cost.Items)
-            Assert.True((await p.Post("api/traders/miners_guild/buy", new JsonObject { ["itemId"] = i.ItemId, ["quantity"] = i.Count })).Ok);
-        var credits = (long)(await p.Get("api/hangar")).Data.Num("credits");
-
-        Assert.Equal("running", (await p.Post($"api/research/{node.Id}/start")).Data.Str("state"));
-        Assert.Equal(credits - node.Cost.Credits, (long)(await p.Get("api/hangar")).Data.Num("credits"));
-        Assert.Equal("running", (await p.Get("api/research")).Data.Arr("nodes").First(n => n.Str("id") == node.Id).Str("state"));
-        Assert.Equal("research_busy", (await p.Post($"api/research/{node.Id}/start")).Code);
+        var screen = Open("Crafting", async p =>
+        {
+            foreach (var i in node.Cost.Items)
+                await p.Post("api/traders/miners_guild/buy", new JsonObject { ["itemId"] = i.ItemId, ["quantity"] = i.Count });
+        });
+        var tab = screen.Tab<CraftingTab>();
+        Press(tab, "ModeResearch");
+        Press(tab, "ResearchStart");
+        var credits = screen.Data.Credits;
+        Press(tab, "DialogPrimary");
+        Until(() => Find<Godot.Label>(tab, l => l.Text.EndsWith("· RESEARCHING")) != null);
+        Assert.Equal(credits - node.Cost.Credits, screen.Data.Credits);
+        Assert.Null(Find<Godot.Button>(tab, b => b.Name.ToString() == "ResearchStart"));
     }
 
     [Fact]
-    public async Task AMarketListingIsBoughtByAnotherPilotWhoPaysTheSeller()
+    public void AMarketListingMadeOnTheMarketTabIsBoughtThereByAnotherPilotWhoPaysTheSeller()
     {
-        var seller = await NewPilot("seller");
-        var buyer = await NewPilot("buyer");
-        var had = await Count(buyer, "jump_fuel_cell");
-        var listing = await seller.Post("api/market/listings", new JsonObject { ["itemId"] = "jump_fuel_cell", ["quantity"] = 1, ["pricePerUnit"] = 90 });
-        Assert.Equal(201, listing.Status);
-        Assert.Equal(had - 1, await Count(seller, "jump_fuel_cell"));
+        var screen = Open("Market");
+        var seller = _app.Api;
+        var had = screen.Data.Count("jump_fuel_cell");
+        var market = screen.Tab<MarketTab>();
+        market.Prefill("jump_fuel_cell", 1);
+        Press(market, "LIST");
+        Until(() => screen.Data.Count("jump_fuel_cell") == had - 1);
 
-        Assert.True((await buyer.Post($"api/market/listings/{listing.Data.Str("id")}/buy", new JsonObject { ["quantity"] = 1 })).Ok);
-        Assert.Equal(Economy.StartCredits + 90, (long)(await seller.Get("api/hangar")).Data.Num("credits"));
-        Assert.Equal(had + 1, await Count(buyer, "jump_fuel_cell"));
-        Assert.Empty((await buyer.Get("api/market/listings?itemId=jump_fuel_cell")).Data.Arr());
+        screen = Open("Market");
+        market = screen.Tab<MarketTab>();
+        var list = Find<Godot.Tree>(market, _ => true)!;
+        Until(() => list.GetRoot().GetChildCount() == 1);
+        list.GetRoot().GetChild(0).Select(0);
+        Press(market, "BUY");
+        Until(() => screen.Data.Count("jump_fuel_cell") == had + 1 && list.GetRoot().GetChildCount() == 0);
+        Assert.Equal(Economy.StartCredits + Math.Max(1, HangarData.ItemValue("jump_fuel_cell")), (long)Wait(seller.Get("api/hangar")).Data.Num("credits"));
     }
 
     [Fact]
-    public async Task AnAcceptedMissionIsListedOnceAndTheWarMapShowsTheContentsSectors()
+    public void AnOfferAcceptedOnTheOpsTabIsListedOnceAndTheWarTabCountsTheContentsSectors()
     {
-        var p = await NewPilot("merc");
-        var offer = (await p.Get("api/missions/offers")).Data.Arr("offers")[0];
-        Assert.Equal(201, (await p.Post("api/missions/accept", new JsonObject { ["offerId"] = offer.Str("id") })).Status);
-        Assert.Equal("already_accepted", (await p.Post("api/missions/accept", new JsonObject { ["offerId"] = offer.Str("id") })).Code);
-        Assert.Single((await p.Get("api/missions")).Data.Arr());
+        var screen = Open("Ops");
+        var ops = screen.Tab<OpsTab>();
+        Godot.Node? offer = null;
+        Until(() => (offer = ops.FindChild("Offer_*", true, false)) != null);
+        var name = offer!.Name.ToString();
+        Press(offer, "ACCEPT");
+        Until(() => ops.FindChild("Task", true, false) != null);
+        Assert.Equal("Already accepted", Button(ops.FindChild(name, true, false), "ACCEPT", false).TooltipText);
+        Assert.Single(ops.FindChildren("Task", "", true, false));
 
-        Assert.Equal(api.Content.Sectors.Keys.Order(), (await p.Get("api/war")).Data.Arr("sectors").Select(x => x.Str("id")!).Order());
+        screen.ShowTabByName("War");
+        Until(() => Find<Godot.Label>(screen.Tab<WarTab>(), l => l.Text.StartsWith($"◆ {api.Content.Sectors.Count} SYSTEMS IN PLAY")) != null);
     }
 
     [Fact]
-    public async Task APublishedTemplateIsImportedByAnotherPilotAndOnlyItsAuthorUnpublishesIt()
+    public void ATemplatePublishedFromTheBuilderIsImportedFromTheGalleryAndOnlyItsAuthorUnpublishesIt()
     {
-        var author = await NewPilot("author");
-        var other = await NewPilot("other");
-        var bp = (await author.Get("api/hangar")).Data.Arr("blueprints").First(b => b.Str("isValid") == "true");
-        var published = await author.Post("api/templates", new JsonObject { ["blueprintId"] = bp.Str("id"), ["name"] = Name("Shared "), ["roleTag"] = "fighter" });
-        Assert.Equal(201, published.Status);
-        var id = published.Data.Str("id");
+        var screen = Open("Builder");
+        var author = _app.Api.PlayerName!;
+        screen.Tab<BuilderTab>().Open(screen.Data.Blueprints.First(b => b.Str("isValid") == "true")!);
+        TemplateGallery.Open(screen);
+        Press(_tree!.Root, "PUBLISH CURRENT DESIGN");
+        var name = Name("Shared ");
+        Find<Godot.LineEdit>(_tree.Root, x => x.Name.ToString() == "PublishName")!.Text = name;
+        Press(_tree.Root, "PublishConfirm");
+        TemplateGallery Gallery(HangarScreen s)
+        {
+            var g = TemplateGallery.Open(s);
+            Until(() => g.Rows.Any(r => r.Str("name") == name));
+            Wait(g.SelectId(g.Rows.First(r => r.Str("name") == name).Str("id")!));
+            return g;
+        }
+        Gallery(screen);
 
-        var imported = await other.Post($"api/templates/{id}/import");
-        Assert.Equal(201, imported.Status);
-        Assert.Contains((await other.Get("api/hangar")).Data.Arr("blueprints"), b => b.Str("id") == imported.Data.Str("id"));
-        Assert.Equal(1, (await other.Get($"api/templates/{id}")).Data.Obj("template").Num("importCount"));
+        screen = Open("Builder");
+        var had = screen.Data.Blueprints.Count;
+        var gallery = Gallery(screen);
+        Assert.False(Find<Godot.Button>(gallery, b => b.Text == "UNPUBLISH")!.Visible);
+        Press(gallery, "IMPORT");
+        Until(() => screen.Data.Blueprints.Count == had + 1);
+        Assert.NotNull(Find<Godot.Label>(Gallery(screen), l => l.Text.EndsWith("· 1 imports")));
 
-        Assert.Equal(403, (await other.Delete($"api/templates/{id}")).Status);
-        Assert.True((await author.Delete($"api/templates/{id}")).Ok);
-        Assert.Equal(404, (await other.Get($"api/templates/{id}")).Status);
+        screen = Open("Builder", login: author);
+        gallery = Gallery(screen);
+        Press(gallery, "UNPUBLISH");
+        Press(gallery, "DialogPrimary");
+        Until(() => gallery.Rows.All(r => r.Str("name") != name));
     }
 }

@@ -125,7 +125,13 @@ public sealed class HangarTests : IAsyncLifetime
 
 /// <summary>Runs alone: these tests set the process-wide command line (Args) and ClientApp.Instance.</summary>
 [CollectionDefinition("ProgramStart", DisableParallelization = true)]
-public sealed class ProgramStartCollection;
+public sealed class ProgramStartCollection : ICollectionFixture<InputActionsFixture>;
+
+/// <summary>The input actions that Program.cs adds before the first frame.</summary>
+public sealed class InputActionsFixture
+{
+    public InputActionsFixture() => Brarato.Game.Boot.InputActions.Add();
+}
 
 /// <summary>The client's default start against the game API stand-in: login screen, hangar, its tabs.</summary>
 [Collection("ProgramStart")]

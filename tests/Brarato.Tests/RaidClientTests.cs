@@ -175,11 +175,6 @@ public class RaidClientProgramTests
     [Fact]
     public void EscInTheRaidOpensTheRaidMenu()
     {
-        var shot = Path.Combine(Path.GetTempPath(), $"brarato-esc-{Guid.NewGuid():N}.png");
-        ArgsField.SetValue(null, new[] { "--report-demo", "lost", "--screenshot", shot, "--screenshot-after", "0" });
-        try { Assert.Equal(0, typeof(Brarato.Game.Boot.Main).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()])); }
-        finally { ArgsField.SetValue(null, null); File.Delete(shot); }
-
         var (sim, transport, port) = FixtureServer();
         bool pressed = false;
         try
