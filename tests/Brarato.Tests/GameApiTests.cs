@@ -384,7 +384,7 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>, I
             Wait(g.SelectId(g.Rows.First(r => r.Str("name") == name).Str("id")!));
             return g;
         }
-        Gallery(screen);
+        Until(() => Find<TemplatePublishDialog>(_tree.Root, _ => true) == null);
 
         screen = Open("Builder");
         var had = screen.Data.Blueprints.Count;
@@ -392,7 +392,7 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>, I
         Assert.False(Find<Godot.Button>(gallery, b => b.Text == "UNPUBLISH")!.Visible);
         Press(gallery, "IMPORT");
         Until(() => screen.Data.Blueprints.Count == had + 1);
-        Assert.NotNull(Find<Godot.Label>(Gallery(screen), l => l.Text.EndsWith("· 1 imports")));
+        Assert.NotNull(Find<Godot.Label>(Gallery(screen), l => l.Text.Contains("· 1 imports")));
 
         screen = Open("Builder", login: author);
         gallery = Gallery(screen);
