@@ -214,7 +214,12 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>, I
     Godot.SceneTree? _tree;
     ClientApp _app = null!;
 
-    public void Dispose() { if (_tree != null) SynchronizationContext.SetSynchronizationContext(null); }
+    public void Dispose()
+    {
+        if (_tree == null) return;
+        _tree.Finish();
+        SynchronizationContext.SetSynchronizationContext(null);
+    }
 
     void Until(Func<bool> done, Func<string>? why = null, double seconds = 20)
     {
@@ -310,7 +315,7 @@ public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>, I
     }
 
     [Fact]
-    public void ResearchStartsFromTheCraftingTabWhenItsCostIsPaidAndOnlyOneRunsAtATime()
+    public void ResearchStartedOnTheCraftingTabPaysItsCostAndOffersNoSecondStartWhileItRuns()
     {
         var node = api.Content.Research.Nodes.First(n => n.Prerequisites.Count == 0);
         var screen = Open("Crafting", async p =>
