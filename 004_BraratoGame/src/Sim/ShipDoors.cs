@@ -32,21 +32,25 @@ public static class ShipDoors
     }
 
     /// <summary>
-    /// The occupied cells a door's leaves shift through: for a doorway between rooms, the cells on
-    /// both sides of its wall; for an entry module's outward door, the module's own cells.
+    /// The door's layer cut: every occupied cell, on every deck, in the cell layers (by Z) the
+    /// door stands in; for a doorway between rooms the layers on both sides of its wall, for an
+    /// entry module's outward door the module's own layers.
     /// </summary>
     public static List<Int3> ShifterCells(ShipGrid grid, int ordinal, IReadOnlyDictionary<Int3, PlacedModuleInfo> slots, DoorLoc door)
     {
+        HashSet<int> layers;
         switch (door)
         {
             case DoorLoc.CrossDoor:
                 var d = grid.Rooms.Doors[ordinal];
-                var across = Directions.ToInt3(d.Face);
-                return new[] { d.Cell, d.Cell + across, d.Cell - across }.Where(slots.ContainsKey).Distinct().ToList();
+                layers = new HashSet<int> { d.Cell.Z, (d.Cell + Directions.ToInt3(d.Face)).Z };
+                break;
             case DoorLoc.OutwardDoor { Slot: var s }:
-                return slots.Where(kv => kv.Value.Slot == s).Select(kv => kv.Key).OrderBy(c => (c.Z, c.Y, c.X)).ToList();
+                layers = slots.Where(kv => kv.Value.Slot == s).Select(kv => kv.Key.Z).ToHashSet();
+                break;
             default:
                 return new List<Int3>();
         }
+        return slots.Keys.Where(c => layers.Contains(c.Z)).OrderBy(c => (c.Z, c.Y, c.X)).ToList();
     }
 }
