@@ -95,6 +95,18 @@ public class SimTests
     }
 
     [Fact]
+    public void TheBastionsAirlockDoorCutsItsWholeLayerOnEveryDeck()
+    {
+        var ship = new ShipGrid(GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint, GameData.Modules);
+        var slots = ShipDoors.SlotsOf(ship);
+        var airlock = ship.Modules.Values.Single(m => m.Definition.Id == "airlock");
+        var cells = ShipDoors.ShifterCells(ship, airlock.Slot, slots, new DoorLoc.OutwardDoor(airlock.Slot));
+        Assert.True(slots.Keys.Where(c => c.Z == airlock.Cells[0].Z).ToHashSet().SetEquals(cells));
+        var cut = ShipGeometry.DoorSkinColumns(cells);
+        Assert.True(cut.MinX < 0 && cut.MaxX > 0);
+    }
+
+    [Fact]
     public void InteriorGridOfATwoDeckShipLinksItsDecksOnlyThroughTheLadder()
     {
         var grid = new InteriorGrid(TwoDecks());
