@@ -160,6 +160,18 @@ public class SimTests
     }
 
     [Fact]
+    public void HullKitHoldsEveryPieceTheGunshipSkinPlaces()
+    {
+        var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;
+        var kit = HullKit.Parse(File.ReadAllText(Path.Combine(game, HullKit.DefaultPath["res://".Length..])));
+        var r = HullSkin.Build(GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint, GameData.Modules, null!, kit);
+        Assert.Equal(0, r.Missing);
+        // The turret on the bridge's roof stands on a barbette; the airlock's outer door stays open.
+        Assert.Contains(r.Pieces, p => p.Kind == "barbette" && p.Xform.Basis.Y.Normalized().Dot(Vector3.Up) > 0.999f);
+        Assert.Contains(r.OpenFaces, f => f.Item2 == new Int3(0, 0, 1));
+    }
+
+    [Fact]
     public void RaidMapPlacesAGuardedBaseAwayFromTheSpawnsAndRepeatsForItsSeed()
     {
         var p = RaidLayoutParams.Default with { Bases = ["corsair_outpost"] };
