@@ -110,10 +110,10 @@ public class SimTests
         Assert.Null(grid.SeatNear(InteriorGrid.FloorPos(new Int3(0, 1, 1))));
 
         // Cockpit and corridor block are separate rooms: a door joins them, so they connect
-        // but no open passage is listed between them.
+        // and the door is listed as a passage between them.
         Assert.Equal(FaceMode.Door, grid.Rooms!.Face(new Int3(0, 0, 0), Direction.PosZ));
         Assert.True(grid.Connected(new Int3(0, 0, 0), new Int3(0, 0, 1)));
-        Assert.Empty(InteriorPassages.Of(grid));
+        Assert.Contains(InteriorPassages.Of(grid), p => (p.A, p.B) == (new Int3(0, 0, 0), new Int3(0, 0, 1)));
     }
 
     [Fact]

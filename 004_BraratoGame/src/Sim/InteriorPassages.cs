@@ -19,7 +19,7 @@ public static class InteriorPassages
 
     /// `moduleOf` names which ship module a cell belongs to (`null` when
     /// there is none). Without rooms, a door stands where two cells belong
-    /// to different modules; with rooms, where the room face is open.
+    /// to different modules; with rooms, where the room face is a door.
     public static List<Passage> Of(InteriorGrid g, Func<Int3, int>? moduleOf = null)
     {
         var result = new List<Passage>();
@@ -29,7 +29,7 @@ public static class InteriorPassages
                 var n = c + d;
                 // Room faces take priority over module membership whenever rooms exist.
                 var same = g.Rooms is not null
-                    ? g.Rooms.Face(c, Directions.FromInt3(d)) == FaceMode.Open
+                    ? g.Rooms.Face(c, Directions.FromInt3(d)) == FaceMode.Door
                     : moduleOf is null || moduleOf(c) != moduleOf(n);
                 if (g.IsWalkable(n) && g.Connected(c, n) && same)
                 {
