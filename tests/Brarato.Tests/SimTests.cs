@@ -117,6 +117,20 @@ public class SimTests
     }
 
     [Fact]
+    public void SealingTheRoomBehindAGunshipDoorShutsThatDoor()
+    {
+        var ship = new ShipGrid(GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint, GameData.Modules);
+        int SlotOf(Int3 c) => ship.TryGetSlotAt(c, out var s) ? s : -1;
+        var doors = InteriorPassages.Of(new InteriorGrid(ship), SlotOf);
+        Assert.NotEmpty(doors);
+        foreach (var d in doors)
+        {
+            var sealedGrid = new InteriorGrid(ship) { SlotSealed = s => s == SlotOf(d.B) };
+            Assert.False(sealedGrid.Connected(d.A, d.B));
+        }
+    }
+
+    [Fact]
     public void HullSkinOfTheStarterSkiffWrapsItsModules()
     {
         var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;
