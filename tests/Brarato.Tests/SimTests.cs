@@ -122,10 +122,24 @@ public class SimTests
         Assert.Null(grid.SeatNear(InteriorGrid.FloorPos(new Int3(0, 1, 1))));
 
         // Cockpit and corridor block are separate rooms: a door joins them, so they connect
-        // but no open passage is listed between them.
+        // and the door is listed as a passage between them.
         Assert.Equal(FaceMode.Door, grid.Rooms!.Face(new Int3(0, 0, 0), Direction.PosZ));
         Assert.True(grid.Connected(new Int3(0, 0, 0), new Int3(0, 0, 1)));
-        Assert.Empty(InteriorPassages.Of(grid));
+        Assert.Contains(InteriorPassages.Of(grid), p => (p.A, p.B) == (new Int3(0, 0, 0), new Int3(0, 0, 1)));
+    }
+
+    [Fact]
+    public void SealingTheRoomBehindAGunshipDoorShutsThatDoor()
+    {
+        var ship = new ShipGrid(GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint, GameData.Modules);
+        int SlotOf(Int3 c) => ship.TryGetSlotAt(c, out var s) ? s : -1;
+        var doors = InteriorPassages.Of(new InteriorGrid(ship), SlotOf);
+        Assert.NotEmpty(doors);
+        foreach (var d in doors)
+        {
+            var sealedGrid = new InteriorGrid(ship) { SlotSealed = s => s == SlotOf(d.B) };
+            Assert.False(sealedGrid.Connected(d.A, d.B));
+        }
     }
 
     [Fact]
