@@ -95,6 +95,19 @@ public class SimTests
     }
 
     [Fact]
+    public void KnockingOutTheBastionsReactorRoomTakesPowerAndGravityFromEveryRoom()
+    {
+        var bp = GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint;
+        var rt = new ShipRuntime(bp, GameData.Modules);
+        var dc = new Brarato.Core.Interior.DamageControl(rt.Grid, 1);
+        var reactor = rt.Modules[bp.Modules.Single(m => m.ModuleId == "reactor_m").Slot];
+        rt.Repair(reactor.Slot, reactor.MaxHp * 0.2f - reactor.Hp);
+        dc.Tick(0.25f, s => rt.Modules.TryGetValue(s, out var m) ? m.Hp / m.MaxHp : null, rt.Stats.PowerGen > 0f, false);
+        var dark = Brarato.Core.Interior.RoomFlags.NoPower | Brarato.Core.Interior.RoomFlags.NoGravity;
+        Assert.All(dc.Rooms.Values, r => Assert.Equal(dark, r.Flags & dark));
+    }
+
+    [Fact]
     public void InteriorGridOfATwoDeckShipLinksItsDecksOnlyThroughTheLadder()
     {
         var grid = new InteriorGrid(TwoDecks());
