@@ -34,34 +34,41 @@ public static partial class FlightModel
         var rented = ArrayPool<float>.Shared.Rent(n * 2);
         try
         {
-            var u = rented.AsSpan(0, n);
-            var scale = rented.AsSpan(n, n);
-            u.Clear();
-            Span<float> r = stackalloc float[6];
-            r[0] = force.X; r[1] = force.Y; r[2] = force.Z;
-            r[3] = torque.X * cache.InvL; r[4] = torque.Y * cache.InvL; r[5] = torque.Z * cache.InvL;
-            for (int i = 0; i < n; i++) scale[i] = thrustScale * (cache.Forward[i] ? boostNeg : 1f);
+            // u holds the throttles in [0, n), scale the column scales in [n, 2n).
+            var u = rented;
+            Array.Clear(u, 0, n);
+            float r0 = force.X, r1 = force.Y, r2 = force.Z;
+            float r3 = torque.X * cache.InvL, r4 = torque.Y * cache.InvL, r5 = torque.Z * cache.InvL;
+            var forward = cache.Forward;
+            for (int i = 0; i < n; i++) u[n + i] = thrustScale * (forward[i] ? boostNeg : 1f);
 
             var cols = cache.Columns;
+            var norms = cache.Norms;
             for (int sweep = 0; sweep < AllocatorIterations; sweep++)
             {
                 float biggest = 0f;
                 for (int i = 0; i < n; i++)
                 {
-                    float norm = cache.Norms[i] * (scale[i] * scale[i]);
+                    float sc = u[n + i];
+                    float norm = norms[i] * (sc * sc);
                     if (norm <= 0f) continue;
                     int o = i * 6;
                     float dot = 0f;
-                    for (int k = 0; k < 6; k++) dot += cols[o + k] * r[k] * (k < 3 ? 1f : TorquePriority);
-                    float next = Math.Clamp(u[i] + dot * scale[i] / norm, 0f, 1f);
+                    dot += cols[o] * r0; dot += cols[o + 1] * r1; dot += cols[o + 2] * r2;
+                    dot += cols[o + 3] * r3 * TorquePriority; dot += cols[o + 4] * r4 * TorquePriority;
+                    dot += cols[o + 5] * r5 * TorquePriority;
+                    float next = u[i] + dot * sc / norm;
+                    next = next < 0f ? 0f : next > 1f ? 1f : next;
                     float delta = next - u[i];
                     if (delta == 0f) continue;
                     u[i] = next;
-                    for (int k = 0; k < 6; k++) r[k] -= cols[o + k] * scale[i] * delta;
+                    r0 -= cols[o] * sc * delta; r1 -= cols[o + 1] * sc * delta; r2 -= cols[o + 2] * sc * delta;
+                    r3 -= cols[o + 3] * sc * delta; r4 -= cols[o + 4] * sc * delta; r5 -= cols[o + 5] * sc * delta;
                     biggest = MathF.Max(biggest, MathF.Abs(delta));
                 }
                 if (biggest < ConvergenceTolerance) break;
             }
+            var scale = rented.AsSpan(n, n);
 
             Vector3 f = Vector3.Zero, t = Vector3.Zero;
             float output = 0f, rated = 0f;
