@@ -121,6 +121,18 @@ public sealed class HangarTests : IAsyncLifetime
         GameSettings.ResetBindings();
         Assert.Equal("E", GameSettings.EventText("interact"));
     }
+
+    [Fact]
+    public void TheCameraOrbitingLowPastTheCradleKeepsItsDistance()
+    {
+        var tree = new SceneTree();
+        var stage = new HangarStage { Name = "Stage" };
+        tree.Root.AddChild(stage);
+        stage.ShowShip(Brarato.Game.Common.GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint.Clone());
+        var run = stage.OrbitJitter("low_cradle", 1.2f, 0.05f, 2f);
+        for (int i = 0; i < 400 && !run.IsCompleted; i++) tree.Iteration(1 / 60.0);
+        Assert.True(run.Result.RadialStepMaxM < 1f, run.Result.ToString());
+    }
 }
 
 /// <summary>Runs alone: these tests set the process-wide command line (Args) and ClientApp.Instance.</summary>
