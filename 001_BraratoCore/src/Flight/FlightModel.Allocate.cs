@@ -31,27 +31,33 @@ public static partial class FlightModel
             return default;
         }
 
-        var rented = ArrayPool<float>.Shared.Rent(n * 2);
+        var rented = ArrayPool<float>.Shared.Rent(n * 3);
         try
         {
-            // u holds the throttles in [0, n), scale the column scales in [n, 2n).
+            // u holds the throttles in [0, n), the column scales in [n, 2n) and the column norms at
+            // that scale in [2n, 3n).
             var u = rented;
             Array.Clear(u, 0, n);
             float r0 = force.X, r1 = force.Y, r2 = force.Z;
             float r3 = torque.X * cache.InvL, r4 = torque.Y * cache.InvL, r5 = torque.Z * cache.InvL;
             var forward = cache.Forward;
-            for (int i = 0; i < n; i++) u[n + i] = thrustScale * (forward[i] ? boostNeg : 1f);
+            var norms = cache.Norms;
+            for (int i = 0; i < n; i++)
+            {
+                float sc = thrustScale * (forward[i] ? boostNeg : 1f);
+                u[n + i] = sc;
+                u[2 * n + i] = norms[i] * (sc * sc);
+            }
 
             var cols = cache.Columns;
-            var norms = cache.Norms;
             for (int sweep = 0; sweep < AllocatorIterations; sweep++)
             {
                 float biggest = 0f;
                 for (int i = 0; i < n; i++)
                 {
-                    float sc = u[n + i];
-                    float norm = norms[i] * (sc * sc);
+                    float norm = u[2 * n + i];
                     if (norm <= 0f) continue;
+                    float sc = u[n + i];
                     int o = i * 6;
                     float dot = 0f;
                     dot += cols[o] * r0; dot += cols[o + 1] * r1; dot += cols[o + 2] * r2;
@@ -68,20 +74,20 @@ public static partial class FlightModel
                 }
                 if (biggest < ConvergenceTolerance) break;
             }
-            var scale = rented.AsSpan(n, n);
 
-            Vector3 f = Vector3.Zero, t = Vector3.Zero;
+            float fx = 0f, fy = 0f, fz = 0f, tx = 0f, ty = 0f, tz = 0f;
             float output = 0f, rated = 0f;
+            var maxForce = cache.MaxForce;
             for (int i = 0; i < n; i++)
             {
                 int o = i * 6;
-                float a = u[i] * scale[i];
-                f += new Vector3(cols[o], cols[o + 1], cols[o + 2]) * a;
-                t += new Vector3(cols[o + 3], cols[o + 4], cols[o + 5]) * a;
-                output += cache.MaxForce[i] * a;
-                rated += cache.MaxForce[i];
+                float a = u[i] * u[n + i];
+                fx += cols[o] * a; fy += cols[o + 1] * a; fz += cols[o + 2] * a;
+                tx += cols[o + 3] * a; ty += cols[o + 4] * a; tz += cols[o + 5] * a;
+                output += maxForce[i] * a;
+                rated += maxForce[i];
             }
-            t /= cache.InvL;
+            Vector3 f = new(fx, fy, fz), t = new Vector3(tx, ty, tz) / cache.InvL;
             for (int i = 0; i < outCount; i++) throttles[i] = u[cache.Gyros + i];
             return new ThrustAllocation(f, t, output, rated > 0f ? output / rated : 0f);
         }
