@@ -133,8 +133,8 @@ public partial class HangarStage : Node3D
             // it is ignored.
             if (g.HasPoint(target)) continue;
             // Floor of 0.3 keeps an obstacle right at the pivot from collapsing the camera onto
-            // the target. One the ray has left again before `min` lies inside the ship's margin,
-            // which the camera never enters, so it does not shorten the distance.
+            // the target. An obstacle the ray has left again before `min` lies inside the ship's
+            // margin, which the camera never enters, so it does not shorten the distance.
             if (RayEnter(g, target, dir) is float t && t < dist && RayExit(g, target, dir) > min) dist = Mathf.Max(t, 0.3f);
         }
         return dist;
