@@ -31,16 +31,23 @@ public static partial class FlightModel
             return default;
         }
 
-        var rented = ArrayPool<float>.Shared.Rent(n * 2);
+        var rented = ArrayPool<float>.Shared.Rent(n * 3);
         try
         {
-            var u = rented.AsSpan(0, n);
-            var scale = rented.AsSpan(n, n);
-            u.Clear();
-            Span<float> r = stackalloc float[6];
-            r[0] = force.X; r[1] = force.Y; r[2] = force.Z;
-            r[3] = torque.X * cache.InvL; r[4] = torque.Y * cache.InvL; r[5] = torque.Z * cache.InvL;
-            for (int i = 0; i < n; i++) scale[i] = thrustScale * (cache.Forward[i] ? boostNeg : 1f);
+            // u holds the throttles in [0, n), the column scales in [n, 2n) and the column norms at
+            // that scale in [2n, 3n).
+            var u = rented;
+            Array.Clear(u, 0, n);
+            float r0 = force.X, r1 = force.Y, r2 = force.Z;
+            float r3 = torque.X * cache.InvL, r4 = torque.Y * cache.InvL, r5 = torque.Z * cache.InvL;
+            var forward = cache.Forward;
+            var norms = cache.Norms;
+            for (int i = 0; i < n; i++)
+            {
+                float sc = thrustScale * (forward[i] ? boostNeg : 1f);
+                u[n + i] = sc;
+                u[2 * n + i] = norms[i] * (sc * sc);
+            }
 
             var cols = cache.Columns;
             for (int sweep = 0; sweep < AllocatorIterations; sweep++)
@@ -48,33 +55,39 @@ public static partial class FlightModel
                 float biggest = 0f;
                 for (int i = 0; i < n; i++)
                 {
-                    float norm = cache.Norms[i] * (scale[i] * scale[i]);
+                    float norm = u[2 * n + i];
                     if (norm <= 0f) continue;
+                    float sc = u[n + i];
                     int o = i * 6;
                     float dot = 0f;
-                    for (int k = 0; k < 6; k++) dot += cols[o + k] * r[k] * (k < 3 ? 1f : TorquePriority);
-                    float next = Math.Clamp(u[i] + dot * scale[i] / norm, 0f, 1f);
+                    dot += cols[o] * r0; dot += cols[o + 1] * r1; dot += cols[o + 2] * r2;
+                    dot += cols[o + 3] * r3 * TorquePriority; dot += cols[o + 4] * r4 * TorquePriority;
+                    dot += cols[o + 5] * r5 * TorquePriority;
+                    float next = u[i] + dot * sc / norm;
+                    next = next < 0f ? 0f : next > 1f ? 1f : next;
                     float delta = next - u[i];
                     if (delta == 0f) continue;
                     u[i] = next;
-                    for (int k = 0; k < 6; k++) r[k] -= cols[o + k] * scale[i] * delta;
+                    r0 -= cols[o] * sc * delta; r1 -= cols[o + 1] * sc * delta; r2 -= cols[o + 2] * sc * delta;
+                    r3 -= cols[o + 3] * sc * delta; r4 -= cols[o + 4] * sc * delta; r5 -= cols[o + 5] * sc * delta;
                     biggest = MathF.Max(biggest, MathF.Abs(delta));
                 }
                 if (biggest < ConvergenceTolerance) break;
             }
 
-            Vector3 f = Vector3.Zero, t = Vector3.Zero;
+            float fx = 0f, fy = 0f, fz = 0f, tx = 0f, ty = 0f, tz = 0f;
             float output = 0f, rated = 0f;
+            var maxForce = cache.MaxForce;
             for (int i = 0; i < n; i++)
             {
                 int o = i * 6;
-                float a = u[i] * scale[i];
-                f += new Vector3(cols[o], cols[o + 1], cols[o + 2]) * a;
-                t += new Vector3(cols[o + 3], cols[o + 4], cols[o + 5]) * a;
-                output += cache.MaxForce[i] * a;
-                rated += cache.MaxForce[i];
+                float a = u[i] * u[n + i];
+                fx += cols[o] * a; fy += cols[o + 1] * a; fz += cols[o + 2] * a;
+                tx += cols[o + 3] * a; ty += cols[o + 4] * a; tz += cols[o + 5] * a;
+                output += maxForce[i] * a;
+                rated += maxForce[i];
             }
-            t /= cache.InvL;
+            Vector3 f = new(fx, fy, fz), t = new Vector3(tx, ty, tz) / cache.InvL;
             for (int i = 0; i < outCount; i++) throttles[i] = u[cache.Gyros + i];
             return new ThrustAllocation(f, t, output, rated > 0f ? output / rated : 0f);
         }
