@@ -15,6 +15,7 @@ public static partial class HullSkin
     /// </summary>
     private static void Shell(Result r, Blueprint bp, ModuleCatalog cat, HullKit kit, HashSet<int> alive, float C, HullShaping mode)
     {
+        _tune = bp.HullTuning?.Clamped();
         var grid = new ShipGrid(bp.Modules, cat, null, null);
         var mods = new List<Mod>();
         foreach (var info in grid.Modules.Values.OrderBy(m => m.Slot))
@@ -29,6 +30,7 @@ public static partial class HullSkin
             });
         }
         var cells = new HashSet<Int3>(mods.Where(m => m.Rule.Skin != "none").SelectMany(m => m.Info.Cells));
+        var bridgeCells = new HashSet<Int3>(mods.Where(m => m.Info.Definition.IsPilotStation).SelectMany(m => m.Info.Cells));
         // The blueprint's hull brush: On cells join the shell (shaped ones by their own section), Off cells leave it.
         var brush = bp.HullCellEntries().Values.ToList();
         var shaped = brush.Where(e => e.Shaped).ToDictionary(e => e.Cell);
@@ -62,27 +64,41 @@ public static partial class HullSkin
             main.top[k] = at.Min(q => q.c.X + q.s.L) * C - dil;
             main.bot[k] = at.Max(q => q.c.X + q.s.R) * C + dil;
             main.y0[k] = at.Min(q => q.c.Y + q.s.B) * C - dil;
-            main.y1[k] = at.Max(q => q.c.Y + q.s.T) * C + dil;
+            // Bridge cells raise the top bound by 0.45 * C * Tune.Step.
+            main.y1[k] = at.Max(q => q.c.Y + q.s.T) * C + dil + (at.Any(q => bridgeCells.Contains(q.c)) ? 0.45f * C * Tune.Step : 0f);
         }
         // One loft per run of stations with a section; the bow end is capped.
-        var segs = Enumerable.Repeat(1, 8).ToArray();
         int start = 0;
         for (int k = 0; k <= n; k++)
         {
             if (k < n && !float.IsNaN(main.top[k])) continue;
             if (k - start >= 2)
             {
-                var rings = new List<Vector3[]>();
+                var secs = new List<(float, float, float, float, float, float)>();
                 for (int j = start; j < k; j++)
                 {
                     float w = main.bot[j] - main.top[j], t = main.y1[j] - main.y0[j];
-                    float ch = Mathf.Min(Mathf.Min(0.3f * C, 0.25f * Mathf.Min(w, t)), MaxChamfer(byZ, zc0 * C + j * h, h, C, main.top[j], main.bot[j], main.y0[j], main.y1[j]));
-                    rings.Add(Octagon(zc0 * C + j * h, main.top[j], main.bot[j], main.y0[j], main.y1[j], ch, segs));
+                    float ch = Mathf.Min(Mathf.Min(0.3f * C, 0.25f * Mathf.Min(w, t)) * Tune.Chamfer, MaxChamfer(byZ, zc0 * C + j * h, h, C, main.top[j], main.bot[j], main.y0[j], main.y1[j]));
+                    secs.Add((zc0 * C + j * h, main.top[j], main.bot[j], main.y0[j], main.y1[j], ch));
                 }
+                var segs = SideSegments(secs, h, 2);
+                var rings = secs.Select(g => Octagon(g.Item1, g.Item2, g.Item3, g.Item4, g.Item5, g.Item6, segs)).ToArray();
                 var deps = cells.Where(c => c.Z >= zc0 + start / 2 && c.Z <= zc0 + (k - 1) / 2).ToArray();
-                AddProc(r, "env_shell", Loft(rings, (_, _) => 0, true), deps);
-                r.ShellRings += rings.Count;
-                r.ShellPanels += (rings.Count - 1) * segs.Sum();
+                var pm = Loft(rings.ToList(), (_, _) => 0, true);
+                // Plating panels on full hulls only, as on the shell's tiers; a panel reaching into a cell or room is left out.
+                var solid = new HashSet<Int3>(cells.Concat(r.Walkable));
+                if (mode == HullShaping.Full)
+                    foreach (var p in PlanPanels(rings.Length - 1, segs, (_, _) => 0, i => (secs[i].Item1 - zc0 * C) / ((zc1 + 1 - zc0) * C), 0.03f))
+                    {
+                        var pp = new ProcMesh();
+                        if (!EmitPanel(pp, rings, p with { Slit = p.Slit && p.Side is 2 or 6, Zone = 0 }, new Vector3((secs[p.I].Item2 + secs[p.I].Item3) / 2f, (secs[p.I].Item4 + secs[p.I].Item5) / 2f, 0), v => InCell(v, solid, C))
+                            || Enumerable.Range(0, pp.N.Count).Any(t => InCell((pp.V[3 * t] + pp.V[3 * t + 1] + pp.V[3 * t + 2]) / 3f, solid, C))) continue;
+                        pm.V.AddRange(pp.V); pm.N.AddRange(pp.N); pm.Zone.AddRange(pp.Zone);
+                        r.ShellPanels++;
+                    }
+                AddProc(r, "env_shell", pm, deps);
+                r.ShellRings += rings.Length;
+                if (start == 0) ShellProw(r, mods, cells, secs[0], zc0, zc1, h, C);
             }
             start = k + 1;
         }
@@ -90,5 +106,35 @@ public static partial class HullSkin
         int yLow = cells.Min(c => c.Y), yHigh = cells.Max(c => c.Y);
         float deckY = (MainDeckTop(cells, yLow, yHigh) + 1) * C;
         ShellAppendages(r, mods, cells, main, new List<(float[] top, float[] bot, float[] y0, float[] y1)>(), zc0, n, h, C, deckY);
+    }
+
+    /// <summary>
+    /// The shell's prow: ProwLen ahead of the bow ring over the bow cells' columns, its section
+    /// narrowing by the taper curve to the tip and kept under the forward sights' sills.
+    /// </summary>
+    private static void ShellProw(Result r, List<Mod> mods, HashSet<Int3> cells, (float z, float l, float r, float b, float t, float ch) bow, int zc0, int zc1, float h, float C)
+    {
+        var bowDeps = BowDeps(cells, zc0);
+        if (bowDeps.Length == 0) return;
+        var occ = new Dictionary<Int3, Mod>();
+        foreach (var m in mods) foreach (var c in m.Info.Cells) occ[c] = m;
+        var ctx = BuildEnvCtx(r, mods, occ, C);
+        float l = Mathf.Max(bow.l, bowDeps.Min(c => c.X) * C), rr = Mathf.Min(bow.r, (bowDeps.Max(c => c.X) + 1) * C), t = bow.t;
+        foreach (var s in ctx.Sights.Where(s => s.A.Z < -0.9f && Math.Abs(s.P.Z - bow.z) < 0.1f && s.P.X + s.LatLo < rr && s.P.X + s.LatHi > l))
+            t = Mathf.Min(t, s.Sill - 0.06f);
+        if (t <= bow.b) return;
+        // Ahead of the cells nothing caps the chamfer.
+        float len = ProwLen((zc1 - zc0 + 1) * C, C), cx = (l + rr) / 2f, ch = Mathf.Min(0.3f * C, 0.25f * Mathf.Min(rr - l, t - bow.b)) * Tune.Chamfer;
+        int m0 = Math.Max(2, Mathf.CeilToInt(len / h));
+        var secs = new List<(float, float, float, float, float, float)>();
+        for (int j = 0; j <= m0; j++)
+        {
+            float f = TaperF(1f - (float)j / m0);
+            secs.Add((bow.z - len * j / m0, cx - (cx - l) * f, cx + (rr - cx) * f, bow.b, bow.b + (t - bow.b) * f, ch * f));
+        }
+        var segs = SideSegments(secs, h, 2);
+        var rings = secs.Select(g => Octagon(g.Item1, g.Item2, g.Item3, g.Item4, g.Item5, g.Item6, segs)).ToList();
+        AddProc(r, "env_prow", Loft(rings, (_, _) => 0, false), bowDeps);
+        r.BowRows = Math.Max(r.BowRows, 1);
     }
 }
