@@ -68,6 +68,9 @@ public static partial class HullSkin
             main.y1[k] = at.Max(q => q.c.Y + q.s.T) * C + dil + (at.Any(q => bridgeCells.Contains(q.c)) ? 0.45f * C * Tune.Step : 0f);
         }
         // One loft per run of stations with a section; the bow end is capped.
+        var occ = new Dictionary<Int3, Mod>();
+        foreach (var m in mods) foreach (var c in m.Info.Cells) occ[c] = m;
+        var ctx = BuildEnvCtx(r, mods, occ, C);
         int start = 0;
         for (int k = 0; k <= n; k++)
         {
@@ -85,20 +88,20 @@ public static partial class HullSkin
                 var rings = secs.Select(g => Octagon(g.Item1, g.Item2, g.Item3, g.Item4, g.Item5, g.Item6, segs)).ToArray();
                 var deps = cells.Where(c => c.Z >= zc0 + start / 2 && c.Z <= zc0 + (k - 1) / 2).ToArray();
                 var pm = Loft(rings.ToList(), (_, _) => 0, true);
-                // Plating panels on full hulls only, as on the shell's tiers; a panel reaching into a cell or room is left out.
+                // Plating panels on full hulls only, as on the shell's tiers; a panel reaching into a cell, a room, a keep-out or a sight line is left out.
                 var solid = new HashSet<Int3>(cells.Concat(r.Walkable));
                 if (mode == HullShaping.Full)
                     foreach (var p in PlanPanels(rings.Length - 1, segs, (_, _) => 0, i => (secs[i].Item1 - zc0 * C) / ((zc1 + 1 - zc0) * C), 0.03f))
                     {
                         var pp = new ProcMesh();
                         if (!EmitPanel(pp, rings, p with { Slit = p.Slit && p.Side is 2 or 6, Zone = 0 }, new Vector3((secs[p.I].Item2 + secs[p.I].Item3) / 2f, (secs[p.I].Item4 + secs[p.I].Item5) / 2f, 0), v => InCell(v, solid, C))
-                            || Enumerable.Range(0, pp.N.Count).Any(t => InCell((pp.V[3 * t] + pp.V[3 * t + 1] + pp.V[3 * t + 2]) / 3f, solid, C))) continue;
+                            || Enumerable.Range(0, pp.N.Count).Any(t => InCell((pp.V[3 * t] + pp.V[3 * t + 1] + pp.V[3 * t + 2]) / 3f, solid, C)) || Validate(pp, ctx) != null) continue;
                         pm.V.AddRange(pp.V); pm.N.AddRange(pp.N); pm.Zone.AddRange(pp.Zone);
                         r.ShellPanels++;
                     }
                 AddProc(r, "env_shell", pm, deps);
                 r.ShellRings += rings.Length;
-                if (start == 0) ShellProw(r, mods, cells, secs[0], zc0, zc1, h, C);
+                if (start == 0) ShellProw(r, ctx, cells, secs[0], zc0, zc1, h, C);
             }
             start = k + 1;
         }
@@ -112,13 +115,10 @@ public static partial class HullSkin
     /// The shell's prow: ProwLen ahead of the bow ring over the bow cells' columns, its section
     /// narrowing by the taper curve to the tip and kept under the forward sights' sills.
     /// </summary>
-    private static void ShellProw(Result r, List<Mod> mods, HashSet<Int3> cells, (float z, float l, float r, float b, float t, float ch) bow, int zc0, int zc1, float h, float C)
+    private static void ShellProw(Result r, EnvCtx ctx, HashSet<Int3> cells, (float z, float l, float r, float b, float t, float ch) bow, int zc0, int zc1, float h, float C)
     {
         var bowDeps = BowDeps(cells, zc0);
         if (bowDeps.Length == 0) return;
-        var occ = new Dictionary<Int3, Mod>();
-        foreach (var m in mods) foreach (var c in m.Info.Cells) occ[c] = m;
-        var ctx = BuildEnvCtx(r, mods, occ, C);
         float l = Mathf.Max(bow.l, bowDeps.Min(c => c.X) * C), rr = Mathf.Min(bow.r, (bowDeps.Max(c => c.X) + 1) * C), t = bow.t;
         foreach (var s in ctx.Sights.Where(s => s.A.Z < -0.9f && Math.Abs(s.P.Z - bow.z) < 0.1f && s.P.X + s.LatLo < rr && s.P.X + s.LatHi > l))
             t = Mathf.Min(t, s.Sill - 0.06f);
