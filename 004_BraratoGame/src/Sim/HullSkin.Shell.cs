@@ -71,6 +71,9 @@ public static partial class HullSkin
         var occ = new Dictionary<Int3, Mod>();
         foreach (var m in mods) foreach (var c in m.Info.Cells) occ[c] = m;
         var ctx = BuildEnvCtx(r, mods, occ, C);
+        // The window sight lines alone cut the windows' openings out of the loft.
+        var sights = new EnvCtx { Occ = new Dictionary<Int3, Mod>(), C = C };
+        sights.Sights.AddRange(ctx.Sights);
         int start = 0;
         for (int k = 0; k <= n; k++)
         {
@@ -87,7 +90,13 @@ public static partial class HullSkin
                 var segs = SideSegments(secs, h, 2);
                 var rings = secs.Select(g => Octagon(g.Item1, g.Item2, g.Item3, g.Item4, g.Item5, g.Item6, segs)).ToArray();
                 var deps = cells.Where(c => c.Z >= zc0 + start / 2 && c.Z <= zc0 + (k - 1) / 2).ToArray();
-                var pm = Loft(rings.ToList(), (_, _) => 0, true);
+                var loft = Loft(rings.ToList(), (_, _) => 0, true);
+                var pm = new ProcMesh();
+                for (int t = 0; t < loft.N.Count; t++)
+                {
+                    if (sights.Blocked((loft.V[3 * t] + loft.V[3 * t + 1] + loft.V[3 * t + 2]) / 3f) != null) { r.ShellCutouts++; continue; }
+                    pm.V.AddRange(loft.V.GetRange(3 * t, 3)); pm.N.Add(loft.N[t]); pm.Zone.Add(loft.Zone[t]);
+                }
                 // Plating panels on full hulls only, as on the shell's tiers; a panel reaching into a cell, a room, a keep-out or a sight line is left out.
                 var solid = new HashSet<Int3>(cells.Concat(r.Walkable));
                 if (mode == HullShaping.Full)
