@@ -10,8 +10,10 @@ namespace Brarato.Game.Sim;
 public static partial class HullSkin
 {
     /// <summary>
-    /// Silhouette shell: one lofted octagonal skin per run of cell layers, wrapped just outside
-    /// the skinned modules' cells, with stations every half cell along Z; then the appendages.
+    /// Stand-in for the first commit's missing silhouette-shell builder. One lofted octagonal skin
+    /// per run of cell layers, wrapped just outside the skinned modules' cells, with stations every
+    /// half cell along Z, plated and shaped by the ship's hull tuning; a prow ahead of the bow;
+    /// then the appendages.
     /// </summary>
     private static void Shell(Result r, Blueprint bp, ModuleCatalog cat, HullKit kit, HashSet<int> alive, float C, HullShaping mode)
     {
@@ -108,7 +110,7 @@ public static partial class HullSkin
                         pm.V.AddRange(pp.V); pm.N.AddRange(pp.N); pm.Zone.AddRange(pp.Zone);
                         r.ShellPanels++;
                     }
-                AddProc(r, "env_shell", pm, deps);
+                if (pm.V.Count > 0) AddProc(r, "env_shell", pm, deps);
                 r.ShellRings += rings.Length;
                 if (start == 0) ShellProw(r, ctx, cells, secs[0], zc0, zc1, h, C);
             }
