@@ -158,6 +158,23 @@ public class SimTests
     }
 
     [Fact]
+    public void HullTuningReshapesTheGunshipShell()
+    {
+        var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;
+        var kit = HullKit.Parse(File.ReadAllText(Path.Combine(game, HullKit.DefaultPath["res://".Length..])));
+        var bp = GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint.Clone();
+        bp.HullShaping = HullShaping.Full;
+        float Front(HullSkin.Result r) => r.Pieces.Where(p => p.Kind == "env_prow").SelectMany(p => HullSkin.ProcMeshes[p.Name].V.Select(v => v.Z + p.Xform.Origin.Z)).Min();
+        var plain = HullSkin.Build(bp, GameData.Modules, null!, kit);
+        bp.HullTuning = new HullTuningSpec { Prow = 2.5f, Panels = 0f };
+        var tuned = HullSkin.Build(bp, GameData.Modules, null!, kit);
+        // A longer prow reaches farther ahead of the bow; no panel density leaves the shell smooth.
+        Assert.True(Front(tuned) < Front(plain) - 1f);
+        Assert.True(plain.ShellPanels > 0);
+        Assert.Equal(0, tuned.ShellPanels);
+    }
+
+    [Fact]
     public void HullKitFileParsesWithItsRulesAndFacePool()
     {
         var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;
