@@ -73,9 +73,9 @@ public static partial class HullSkin
         var occ = new Dictionary<Int3, Mod>();
         foreach (var m in mods) foreach (var c in m.Info.Cells) occ[c] = m;
         var ctx = BuildEnvCtx(r, mods, occ, C);
-        // The window sight lines alone cut the windows' openings out of the loft.
-        var sights = new EnvCtx { Occ = new Dictionary<Int3, Mod>(), C = C };
-        sights.Sights.AddRange(ctx.Sights);
+        // A window's sight line cuts its opening out of the loft within half a cell of the glazing.
+        bool InSight(Vector3 q) => ctx.Sights.Any(s => (q - s.P).Dot(s.A) is var along && along > -0.05f && along < h
+            && (q - s.P).Dot(s.axis) is var across && across >= s.LatLo && across <= s.LatHi && q.Y > s.Sill - Mathf.Tan(Mathf.DegToRad(SightDeg)) * Mathf.Max(along, 0f));
         int start = 0;
         for (int k = 0; k <= n; k++)
         {
@@ -96,7 +96,7 @@ public static partial class HullSkin
                 var pm = new ProcMesh();
                 for (int t = 0; t < loft.N.Count; t++)
                 {
-                    if (sights.Blocked((loft.V[3 * t] + loft.V[3 * t + 1] + loft.V[3 * t + 2]) / 3f) != null) { r.ShellCutouts++; continue; }
+                    if (InSight((loft.V[3 * t] + loft.V[3 * t + 1] + loft.V[3 * t + 2]) / 3f)) { r.ShellCutouts++; continue; }
                     pm.V.AddRange(loft.V.GetRange(3 * t, 3)); pm.N.Add(loft.N[t]); pm.Zone.Add(loft.Zone[t]);
                 }
                 // Plating panels on full hulls only, as on the shell's tiers; a panel reaching into a cell, a room, a keep-out or a sight line is left out.
