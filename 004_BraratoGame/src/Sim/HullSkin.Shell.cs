@@ -45,7 +45,7 @@ public static partial class HullSkin
         // Only the kinds the shell does not replace stay.
         r.Pieces.RemoveAll(p => !ShellKeepKinds.Contains(p.Kind) && !IsProcPiece(p.Name));
 
-        float h = C / 2, dil = 0.05f;
+        float h = C / 2, dil = ShellGap;
         int zc0 = cells.Min(c => c.Z), zc1 = cells.Max(c => c.Z);
         var byZ = cells.GroupBy(c => c.Z).ToDictionary(g => g.Key, g => g.ToList());
         int n = (zc1 - zc0 + 1) * 2 + 1;
