@@ -135,7 +135,7 @@ public static partial class HullSkin
             t = Mathf.Min(t, s.Sill - 0.06f);
         if (t <= bow.b) return;
         // Ahead of the cells nothing caps the chamfer.
-        float len = ProwLen((zc1 - zc0 + 1) * C, C), cx = (l + rr) / 2f, ch = Mathf.Min(0.3f * C, 0.25f * Mathf.Min(rr - l, t - bow.b)) * Tune.Chamfer;
+        float len = ProwLen((zc1 - zc0 + 1) * C, h), cx = (l + rr) / 2f, ch = Mathf.Min(0.3f * C, 0.25f * Mathf.Min(rr - l, t - bow.b)) * Tune.Chamfer;
         int m0 = Math.Max(2, Mathf.CeilToInt(len / h));
         var secs = new List<(float, float, float, float, float, float)>();
         for (int j = 0; j <= m0; j++)
