@@ -16,6 +16,8 @@ public static partial class HullSkin
         bool includeWindows = true, bool strict = false)
     {
         long t0 = Stopwatch.GetTimestamp();
+        // Every tuned step of this build (shaping, sections, shell) reads this ship's hull tuning.
+        _tune = bp.HullTuning?.Clamped();
         // No kit given means the game's own kit file.
         kit ??= HullKit.Default;
         // A null aliveSlots keeps every module, and duplicate slots collapse.

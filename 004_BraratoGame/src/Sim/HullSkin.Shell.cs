@@ -17,7 +17,6 @@ public static partial class HullSkin
     /// </summary>
     private static void Shell(Result r, Blueprint bp, ModuleCatalog cat, HullKit kit, HashSet<int> alive, float C, HullShaping mode)
     {
-        _tune = bp.HullTuning?.Clamped();
         var grid = new ShipGrid(bp.Modules, cat, null, null);
         var mods = new List<Mod>();
         foreach (var info in grid.Modules.Values.OrderBy(m => m.Slot))
@@ -76,6 +75,7 @@ public static partial class HullSkin
         // A window's sight line cuts its opening out of the loft within half a cell of the glazing.
         bool InSight(Vector3 q) => ctx.Sights.Any(s => (q - s.P).Dot(s.A) is var along && along > -0.05f && along < h
             && (q - s.P).Dot(s.axis) is var across && across >= s.LatLo && across <= s.LatHi && q.Y > s.Sill - Mathf.Tan(Mathf.DegToRad(SightDeg)) * Mathf.Max(along, 0f));
+        var solid = new HashSet<Int3>(cells.Concat(r.Walkable));
         int start = 0;
         for (int k = 0; k <= n; k++)
         {
@@ -100,7 +100,6 @@ public static partial class HullSkin
                     pm.V.AddRange(loft.V.GetRange(3 * t, 3)); pm.N.Add(loft.N[t]); pm.Zone.Add(loft.Zone[t]);
                 }
                 // Plating panels on full hulls only, as on the shell's tiers; a panel reaching into a cell, a room, a keep-out or a sight line is left out.
-                var solid = new HashSet<Int3>(cells.Concat(r.Walkable));
                 if (mode == HullShaping.Full)
                     foreach (var p in PlanPanels(rings.Length - 1, segs, (_, _) => 0, i => (secs[i].Item1 - zc0 * C) / ((zc1 + 1 - zc0) * C), 0.03f))
                     {
