@@ -34,10 +34,11 @@ public static partial class FlightModel
         var rented = ArrayPool<float>.Shared.Rent(n * 3);
         try
         {
-            // u holds the throttles in [0, n), the column scales in [n, 2n) and the column norms at
-            // that scale in [2n, 3n).
-            var u = rented;
-            Array.Clear(u, 0, n);
+            var u = rented.AsSpan(0, n);
+            var scale = rented.AsSpan(n, n);
+            // each column's norm at its scale
+            var scaledNorm = rented.AsSpan(2 * n, n);
+            u.Clear();
             float r0 = force.X, r1 = force.Y, r2 = force.Z;
             float r3 = torque.X * cache.InvL, r4 = torque.Y * cache.InvL, r5 = torque.Z * cache.InvL;
             var forward = cache.Forward;
@@ -45,8 +46,8 @@ public static partial class FlightModel
             for (int i = 0; i < n; i++)
             {
                 float sc = thrustScale * (forward[i] ? boostNeg : 1f);
-                u[n + i] = sc;
-                u[2 * n + i] = norms[i] * (sc * sc);
+                scale[i] = sc;
+                scaledNorm[i] = norms[i] * (sc * sc);
             }
 
             var cols = cache.Columns;
@@ -55,9 +56,9 @@ public static partial class FlightModel
                 float biggest = 0f;
                 for (int i = 0; i < n; i++)
                 {
-                    float norm = u[2 * n + i];
+                    float norm = scaledNorm[i];
                     if (norm <= 0f) continue;
-                    float sc = u[n + i];
+                    float sc = scale[i];
                     int o = i * 6;
                     float dot = 0f;
                     dot += cols[o] * r0; dot += cols[o + 1] * r1; dot += cols[o + 2] * r2;
@@ -81,7 +82,7 @@ public static partial class FlightModel
             for (int i = 0; i < n; i++)
             {
                 int o = i * 6;
-                float a = u[i] * u[n + i];
+                float a = u[i] * scale[i];
                 fx += cols[o] * a; fy += cols[o + 1] * a; fz += cols[o + 2] * a;
                 tx += cols[o + 3] * a; ty += cols[o + 4] * a; tz += cols[o + 5] * a;
                 output += maxForce[i] * a;
