@@ -1,14 +1,14 @@
 namespace Brarato.Client;
 
-/// <summary>What the build tool is doing: nothing, building normally, placing a blueprint, copying
+/// <summary>What the build tool is doing: nothing beyond building normally, placing a blueprint, copying
 /// what stands, or designing a new one.</summary>
 public enum BuildMode
 {
     None,
-    Normal,
     Placing,
     Copying,
     Designing,
+    Normal = None,
 }
 
 /// <summary>The shape tab's tools for an outline.</summary>

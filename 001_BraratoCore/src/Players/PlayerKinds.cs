@@ -4,11 +4,11 @@ public enum LifeState
 {
     Alive,
     Dead,
-    Down,
     Asleep,
-    Standing,
     Stopping,
     Hidden,
+    Standing = Alive,
+    Down = Dead,
 }
 
 public enum DeathCause
