@@ -45,7 +45,8 @@ public sealed partial class Server
         }
     }
 
-    /// <summary>A design within the workbench's limits is kept under its maker's name and handed back.</summary>
+    /// <summary>A design within the workbench's limits is kept under its maker's name and handed back, with a carried
+    /// copy of it at the catalog's blueprint weight.</summary>
     private void SaveDesign(Player player, SaveDesignMessage save)
     {
         var limits = _catalog.Design;
@@ -70,6 +71,8 @@ public sealed partial class Server
         var message = new BlueprintMessage(key, save.Name.Trim(), player.Name, pieces, save.Category);
         _designs[key] = message.ToBlueprint();
         Send(player, message.Write, 0);
+        player.Inventory.Add(key, limits.BlueprintKg);
+        SendInventory(player);
     }
 
     private Blueprint? BlueprintOf(string key) =>
