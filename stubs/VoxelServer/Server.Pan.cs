@@ -9,6 +9,7 @@ public sealed partial class Server
 {
     private readonly Dictionary<Player, PanLoad> _pans = new();
 
+    /// <summary>Fill takes the item named, or the first carried grit when none is named.</summary>
     private void Pan(Player player, PanMessage pan)
     {
         _pans.TryGetValue(player, out var load);
@@ -19,7 +20,8 @@ public sealed partial class Server
                 return;
             case PanCommand.Fill:
             {
-                var item = pan.Item;
+                var item = pan.Item.Length > 0 ? pan.Item
+                    : player.Inventory.Entries.FirstOrDefault(e => PanLoad.Refuses(_items, e.Item) is null).Item ?? "";
                 var stack = _items.Contains(item) ? player.Inventory.StackOf(item) : default;
                 if (PanLoad.Fill(_items, item, stack) is not { } filled)
                 {

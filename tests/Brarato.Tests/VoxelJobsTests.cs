@@ -115,7 +115,9 @@ public sealed partial class VoxelJobsTests : IDisposable
             [StationKind.StoneMortar] = typeof(WashingArea), [StationKind.Tester] = typeof(TesterArea),
             [StationKind.Chemistry] = typeof(ChemistryArea), [StationKind.WashingTable] = typeof(WashingArea),
             [StationKind.Sluice] = typeof(WashingArea), [StationKind.Tools] = typeof(ToolBenchArea),
+            [StationKind.Bench] = typeof(ElectronicsArea),
         };
+        _server.Type("give Tester timber 30");
         var feet = Feet;
         var spots = new Queue<BlockPos>(from dx in Enumerable.Range(-3, 7) from dz in Enumerable.Range(-3, 7)
                                         let p = feet.Offset(dx, 0, dz)
