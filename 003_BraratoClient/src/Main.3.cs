@@ -402,7 +402,7 @@ public partial class Main : Node3D
         }
         _sincePushTrace = 0;
         var feet = _player.FeetPosition;
-        GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Push: feet {feet.X:0.000}, {feet.Y:0.000}, {feet.Z:0.000}" +
+        GD.Print(FormattableString.Invariant($"Push: feet {feet.X:0.000}, {feet.Y:0.000}, {feet.Z:0.000}" +
             $"; corrected by {_client.CorrectionOffset.Length() * 100f:0.0} cm."));
     }
 

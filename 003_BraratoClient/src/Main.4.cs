@@ -5,6 +5,7 @@ using Brarato.Core.World;
 using Brarato.Net;
 using Godot;
 using static System.FormattableString;
+using static Brarato.Client.InvariantText;
 using Path = System.IO.Path;
 
 namespace Brarato.Client;
@@ -399,9 +400,9 @@ public partial class Main : Node3D
 		if (_measuredMix < _settings.MeasureLevels.Count)
 			GetViewport().GetTexture().GetImage()
 				.SavePng($"{Path.ChangeExtension(_settings.ScreenshotPath, null)}-{mixName}.png");
-		GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Measured {MixWords(mixes[mix])}{PartsWords(mix)} (round {_measuredMix / mixes.Count + 1}): " +
+		GD.Print(Invariant($"Measured {MixWords(mixes[mix])}{PartsWords(mix)} (round {_measuredMix / mixes.Count + 1}): " +
 			$"{fps:0} frames per second; GPU {gpu:0.00} ms, CPU {cpu:0.00} ms a frame; ") +
-			string.Create(System.Globalization.CultureInfo.InvariantCulture, $"video memory {RenderingServer.GetRenderingInfo(RenderingServer.RenderingInfo.VideoMemUsed) / 1048576.0:0} MB " +
+			Invariant($"video memory {RenderingServer.GetRenderingInfo(RenderingServer.RenderingInfo.VideoMemUsed) / 1048576.0:0} MB " +
 			$"(textures {RenderingServer.GetRenderingInfo(RenderingServer.RenderingInfo.TextureMemUsed) / 1048576.0:0} MB).")
 			+ (_renderer.CoverLevel == GraphicsLevel.Off ? "" : $" Ground cover: {_renderer.CoverListed()}.")
 			+ (_renderer.TreesLevel == GraphicsLevel.Off ? "" : $" Trees: {_renderer.TreesListed()}.")
@@ -420,15 +421,15 @@ public partial class Main : Node3D
 		// the mean so a single slow round stands out.
 		foreach (var group in _mixesMeasured.GroupBy(m => m.Mix))
 		{
-			GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Measured mean {MixWords(mixes[group.Key])}{PartsWords(group.Key)}: " +
+			GD.Print(Invariant($"Measured mean {MixWords(mixes[group.Key])}{PartsWords(group.Key)}: " +
 				$"{group.Average(m => m.FramesPerSecond):0} frames per second; " +
 				$"GPU {group.Average(m => m.GpuMs):0.00} ms (least {group.Min(m => m.GpuMs):0.00}), " +
 				$"CPU {group.Average(m => m.CpuMs):0.00} ms a frame."));
-			GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Mean costs {MixName(group.Key)}: GPU {group.Average(m => m.Costs.GpuMs):0.00} ms " +
+			GD.Print(Invariant($"Mean costs {MixName(group.Key)}: GPU {group.Average(m => m.Costs.GpuMs):0.00} ms " +
 				$"(least {group.Min(m => m.Costs.GpuMs):0.00}); " +
 				$"drawing {group.Average(m => m.Costs.RenderMs):0.00} ms; " +
 				$"game {group.Average(m => m.Costs.ProcessMs):0.00} ms; ") +
-				string.Create(System.Globalization.CultureInfo.InvariantCulture, $"frame median {group.Average(m => m.Costs.MedianMs):0.00} ms, " +
+				Invariant($"frame median {group.Average(m => m.Costs.MedianMs):0.00} ms, " +
 				$"99% {group.Average(m => m.Costs.SlowestPercentMs):0.00}, " +
 				$"slowest {group.Max(m => m.Costs.WorstMs):0.0}; " +
 				$"draw calls {group.Average(m => m.Costs.DrawCalls):0}."));

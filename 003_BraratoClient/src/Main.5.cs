@@ -254,7 +254,7 @@ public partial class Main : Node3D
         // item 2 m off in a 16:9 view gives 2·atan(1.25 / 7.11) ≈ 19.9 degrees.
         _player.FovOverride = Mathf.RadToDeg(Math.Max(2 * MathF.Atan(halfCover / (2 * distance * (viewport.X / viewport.Y))),
             2 * MathF.Atan(halfAcross / (2 * distance))));
-        GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, 
+        GD.Print(FormattableString.Invariant(
             $"Demo: {name} laid {spot.DistanceTo(feet):0.0} m from the " +
             $"feet{(eyeAt is null ? " (no open place found: straight ahead)" : " in the open")}, " +
             $"{distance:0.00} m from the eye, the view {_player.FovOverride:0.0} deg high; " +
@@ -293,7 +293,7 @@ public partial class Main : Node3D
                         for (var side = -wide / 2; stands && side <= wide / 2; side += 0.25f)
                             stands = OpenGround(place + way * along + across * side);
                     if (!stands) continue;
-                    GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, 
+                    GD.Print(FormattableString.Invariant(
                         $"Demo: open ground {winding:0} m from the player, " +
                         $"looking {Mathf.RadToDeg(MathF.Atan2(-way.X, -way.Z)):0} deg."));
                     return (place, way);

@@ -85,9 +85,9 @@ public static class PhotoImport
         WriteImport(Path.Combine(directory, "colour.jpg.import"), normalMap: false);
         WriteImport(Path.Combine(directory, "normal.png.import"), normalMap: true);
         WriteImport(Path.Combine(directory, "surface.png.import"), normalMap: false);
-        GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Photo import: {id} from {Path.GetFileName(diffuse)}: " +
+        GD.Print(FormattableString.Invariant($"Photo import: {id} from {Path.GetFileName(diffuse)}: " +
             $"mean colour (linear) {meanR:0.000}, {meanG:0.000}, {meanB:0.000}; ") +
-            string.Create(System.Globalization.CultureInfo.InvariantCulture, $"brightness spreads {spreadAfter:0.000} round the mean; seam error colour {seamBefore:0.00}, " +
+            FormattableString.Invariant($"brightness spreads {spreadAfter:0.000} round the mean; seam error colour {seamBefore:0.00}, " +
             $"normal {PhotoGrading.SeamError(normalRgb, Res, 3):0.00}; ") +
             (agreeBefore is { } g ? FormattableString.Invariant($"normal agrees with the heights {g.Item1:0.00} (red) {g.Item2:0.00} (green); ") : "no height map; ") +
             $"{(rough == null ? "no roughness map; " : "")}{(occlusion == null ? "no occlusion map; " : "")}" +

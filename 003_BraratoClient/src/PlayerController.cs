@@ -1064,7 +1064,7 @@ public partial class PlayerController : Node3D
                 AtTheBlow(_heldView.Swing(seconds), () => _client.RequestHit(block, tool, slot));
                 if (_scriptedHits > 0)
                 {
-                    Godot.GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture, 
+                    Godot.GD.Print(FormattableString.Invariant(
                         $"Scripted hit at {Godot.Time.GetTicksMsec() / 1000.0:0.00} s on " +
                         $"{AimedAt(t.Block)?.Key ?? "?"} {t.Block}: a " +
                         $"{seconds:0.00} s swing with {(tool.Length > 0 ? tool : "bare hands")}."));
@@ -1497,7 +1497,7 @@ public partial class PlayerController : Node3D
                 _haulerTarget = id;
                 string kind = (_client.Catalog.Device(hauler.Device)?.Name ?? "hauler").ToLowerInvariant();
                 _interaction = new Interaction(Use.Hauler, id, default,
-                    string.Create(System.Globalization.CultureInfo.InvariantCulture, 
+                    FormattableString.Invariant(
                         $"{KeyFor("interact")}: open the {kind} ({hauler.LoadKg:0} / {hauler.CapacityKg:0} kg)   " +
                         $"{KeyFor("grab")}: take the handles"));
             }

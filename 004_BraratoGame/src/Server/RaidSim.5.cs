@@ -289,7 +289,7 @@ public sealed partial class RaidSim : IServerTransportHandler
 			var centre = created.Aggregate(Vector3.Zero, (a, f) => a + f.Pos) / created.Count;
 			var contacts = Projectiles.Where(p => p.Kind == 1 && p.Homing == s.Id && p.Decoy == 0)
 				.Select(p => new MissileContact((ulong)p.Id, p.Seeker,
-					Countermeasures.ReleaseAngle(ShipGeometry.N(p.Pos), ShipGeometry.N(s.Pos), ShipGeometry.N(centre + back * 30f)),
+					Countermeasures.ReleaseAngle(p.Pos.N(), s.Pos.N(), (centre + back * 30f).N()),
 					p.Pos.DistanceTo(s.Pos))).ToList();
 				// The outcome is seeded from the raid seed and the first flare id, so one salvo
 				// always resolves the same way.
@@ -330,12 +330,12 @@ public sealed partial class RaidSim : IServerTransportHandler
 				if ((b.Pos - r.Pos).LengthSquared() >= resLim * resLim) continue;
 				// The rock is tested at 92% of its radius.
 				if (!SphereVsShip(b, r.Pos, r.Radius * .92f, out var slot, out var contact, out var n, out var pen)) continue;
-				var astSt = new FlightState { Position = ShipGeometry.N(r.Pos), Orientation = System.Numerics.Quaternion.Identity };
+				var astSt = new FlightState { Position = r.Pos.N(), Orientation = System.Numerics.Quaternion.Identity };
 				// Infinite mass for the rock means only the ship's velocity changes.
-				var clo = FlightModel.ResolveCollision(ref astSt, float.PositiveInfinity, ref b.State, b.Runtime.Stats.Mass, ShipGeometry.N(n), 0.2f);
+				var clo = FlightModel.ResolveCollision(ref astSt, float.PositiveInfinity, ref b.State, b.Runtime.Stats.Mass, n.N(), 0.2f);
 				// The extra 0.05 pushes the ship just clear, so it does not re-contact the next
 				// tick.
-				b.State.Position += ShipGeometry.N(n * (pen + 0.05f)); b.InvalidateXform();
+				b.State.Position += (n * (pen + 0.05f)).N(); b.InvalidateXform();
 				CollisionsResolved++;
 				CollisionDamageTo(b, slot, clo, contact);
 			}
@@ -350,20 +350,20 @@ public sealed partial class RaidSim : IServerTransportHandler
 				var (worst, slot, oslot, wn, wv) = (0f, -1, -1, Vector3.Zero, Vector3.Zero);
 				foreach (var m in o.Runtime.Modules.Values)
 				{
-					var mc = bx * ShipGeometry.V(m.Info.CenterMeters(2.5f));
+					var mc = bx * m.Info.CenterMeters(2.5f).V();
 					// A module is approximated by a sphere of 0.42 × its scaled diagonal, at the
 					// same 2.5 scale as CenterMeters.
-					var mr = ShipGeometry.V(m.Info.RotatedSize).Length() * 2.5f * 0.42f;
+					var mr = m.Info.RotatedSize.V().Length() * 2.5f * 0.42f;
 					if ((mc - b.Pos).Length() > b.Radius + mr) continue;
 					if (!SphereVsShip(b, mc, mr, out var s, out var c, out var nn, out var d)) continue;
 					if (d > worst) { worst = d; slot = s; oslot = m.Slot; wn = c; wv = -nn; }
 				}
 				if (slot < 0) continue;
-				var clos = FlightModel.ResolveCollision(ref b.State, b.Runtime.Stats.Mass, ref o.State, o.Runtime.Stats.Mass, ShipGeometry.N(wv), 0.2f);
+				var clos = FlightModel.ResolveCollision(ref b.State, b.Runtime.Stats.Mass, ref o.State, o.Runtime.Stats.Mass, wv.N(), 0.2f);
 				var bm = b.Runtime.Stats.Mass; var om = o.Runtime.Stats.Mass; var sum = Mathf.Max(bm + om, 1f);
 				// Separation is split by the other ship's mass share. With masses 100 and 300 and
 				// a 2 m overlap, the lighter ship moves 1.5 m and the heavier 0.5 m.
-				b.State.Position -= ShipGeometry.N(wv * (worst * om / sum)); o.State.Position += ShipGeometry.N(wv * (worst * bm / sum));
+				b.State.Position -= (wv * (worst * om / sum)).N(); o.State.Position += (wv * (worst * bm / sum)).N();
 				b.InvalidateXform(); o.InvalidateXform();
 				CollisionsResolved++;
 				CollisionDamageTo(b, slot, clos, wn); CollisionDamageTo(o, oslot, clos, wn);
@@ -377,7 +377,7 @@ public sealed partial class RaidSim : IServerTransportHandler
 		var xf = s.Xform; var inv = xf.AffineInverse(); var lc = inv * center;
 		foreach (var m in s.Runtime.Modules.Values)
 		{
-			var min = ShipGeometry.V(m.Info.Min) * 2.5f; var max = min + ShipGeometry.V(m.Info.RotatedSize) * 2.5f;
+			var min = m.Info.Min.V() * 2.5f; var max = min + m.Info.RotatedSize.V() * 2.5f;
 			var cp = lc.Clamp(min, max);
 			var d = lc - cp; var dist = d.Length();
 			float pen; Vector3 ln;

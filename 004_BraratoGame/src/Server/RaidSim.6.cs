@@ -78,9 +78,9 @@ public sealed partial class RaidSim : IServerTransportHandler
     {
         var rt = new ShipRuntime(bp, GameData.Modules, hp);
         var s = new SimShip { Id = NewId(), Blueprint = bp, Runtime = rt, ArrivalUntil = Time + 1f };
-        s.State = new FlightState { Position = ShipGeometry.N(pos), Orientation = ShipGeometry.N(rot) };
+        s.State = new FlightState { Position = pos.N(), Orientation = rot.N() };
         s.Power = PowerHeatState.Initial(rt.Stats);
-        s.Com = ShipGeometry.V(rt.Stats.CenterOfMass);
+        s.Com = rt.Stats.CenterOfMass.V();
         // Com was just set from the same stats, so the pose is not shifted at creation.
         RefreshShip(s, keepPose: false);
         Ships[s.Id] = s;
@@ -91,29 +91,29 @@ public sealed partial class RaidSim : IServerTransportHandler
     public void RefreshShip(SimShip s, bool keepPose = true)
     {
         // CoM can move mid-flight — re-anchor the hull so it stays put.
-        var com = ShipGeometry.V(s.Runtime.Stats.CenterOfMass);
+        var com = s.Runtime.Stats.CenterOfMass.V();
         // Example: the CoM moves 2.5 m forward in local space, so the state position moves by
         // Basis times that delta. The hull's world placement stays unchanged.
-        if (keepPose) s.State.Position += ShipGeometry.N(s.Basis * (com - s.Com)); // local com delta the same in world
+        if (keepPose) s.State.Position += (s.Basis * (com - s.Com)).N(); // local com delta the same in world
         s.Com = com;
         float r = 1f; s.Weapons.Clear();
         // Radius = bounding sphere around the center of mass.
         foreach (var m in s.Runtime.Modules.Values)
         {
             var info = m.Info;
-            var cell = ShipGeometry.V(info.CenterMeters(2.5f));
+            var cell = info.CenterMeters(2.5f).V();
             // Cells are 2.5 m. A module whose center is 5 m from the CoM, with rotated size 2x1x1
             // cells, reaches 5 + √6·1.25 ≈ 8.06 m. The radius never drops below 1 m.
             r = Mathf.Max(r, (cell - s.Com).Length()
-                + ShipGeometry.V(info.RotatedSize).Length() * 2.5f * 0.5f);
+                + info.RotatedSize.V().Length() * 2.5f * 0.5f);
             if (m.Definition.WeaponId is { } wid && GameData.Content.Weapons.TryGetValue(wid, out var wd))
-                { var fwd = ShipGeometry.V(Directions.ToVector3(info.Forward));
+                { var fwd = Directions.ToVector3(info.Forward).V();
                   // The muzzle sits half the module's extent along its forward axis, plus 0.5 m,
                   // ahead of the cell center. A module 3 cells long gives 3·2.5·0.5 + 0.5 = 4.25
                   // m.
                   s.Weapons.Add(new SimWeapon { Slot = m.Slot, Def = wd, Turret = info.Forward != Direction.PosY, LocalForward = fwd,
                       Utility = m.Definition.HasTag("tractor") || m.Definition.HasTag("salvage") || m.Definition.HasTag("mining") || m.Definition.HasTag("ewar"),
-                      LocalMuzzle = cell + fwd * ((ShipGeometry.V(info.RotatedSize) * fwd.Abs()).Length() * 2.5f * 0.5f + 0.5f) }); }
+                      LocalMuzzle = cell + fwd * ((info.RotatedSize.V() * fwd.Abs()).Length() * 2.5f * 0.5f + 0.5f) }); }
         }
         s.Radius = r;
         // The interior is rebuilt on every refresh. SlotSealed reads the live damage-control and
@@ -223,15 +223,15 @@ public sealed partial class RaidSim : IServerTransportHandler
             }
             // On a hold, s.Input is unchanged, so the last applied sequence is acknowledged again.
             s.AckSeq = s.Input.Seq;
-            input.Translate = ShipGeometry.N(s.Input.Translate);
-            input.Rotate = ShipGeometry.N(s.Input.Rotate);
+            input.Translate = s.Input.Translate.N();
+            input.Rotate = s.Input.Rotate.N();
             input.Brake = (s.Input.Flags & PilotFlags.Brake) != 0;
         }
         else
         {
             // No connected pilot: an unpiloted ship brakes unless it is extracting.
             input.Brake = s.Pilot == null && !s.Extracting;
-            // Only a ship with no pilot at all brakes and switches to MouseFlight. A disconnected
+            // Only a ship with no pilot at all brakes and switches to RotationAssist. A disconnected
             // pilot's ship keeps its own assist and does not brake.
             assist = s.Pilot == null ? FlightAssist.RotationAssist : assist;
             if (_devSpinUnmanned && s.Pilot == null && !s.IsNpc)
@@ -260,7 +260,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             {
                 s.Input = s.Inputs.Dequeue();
                 s.AckSeq = s.Input.Seq;
-                input.Translate = ShipGeometry.N(s.Input.Translate); input.Rotate = ShipGeometry.N(s.Input.Rotate);
+                input.Translate = s.Input.Translate.N(); input.Rotate = s.Input.Rotate.N();
                 input.Brake = (s.Input.Flags & PilotFlags.Brake) != 0;
                 FrameCatchUp(s, ref input, ref assist);
                 // Only the player input path sets devSkip, so the brain's boost is not consulted
@@ -471,6 +471,6 @@ public sealed partial class RaidSim : IServerTransportHandler
         // ship.
         var aim = kind == DroneCommandKind.Scout && point.LengthSquared() < 1 ? s.Pos + s.Basis * Vector3.Forward * 1500 : point;
         // A repair target of 0 resolves to the mothership. Negative targets clamp to 0.
-        foreach (var d in drones) d.Core.Command = new DroneCommand(kind, (ulong)Math.Max(0, kind == DroneCommandKind.Repair && target == 0 ? s.Id : target), ShipGeometry.N(aim));
+        foreach (var d in drones) d.Core.Command = new DroneCommand(kind, (ulong)Math.Max(0, kind == DroneCommandKind.Repair && target == 0 ? s.Id : target), aim.N());
     }
 }

@@ -212,7 +212,7 @@ public sealed partial class RaidSim
             else if (l.ArmSeq == 0 || seq > l.ArmSeq)
             {
                 // Guide the ship toward its berth; the pilot's input is ignored.
-                CarrierFrame.Guide(ref f.Local, ShipGeometry.N(localPos), ShipGeometry.N(localOrient), 8f,
+                CarrierFrame.Guide(ref f.Local, localPos, localOrient, 8f,
                     15f, GuideSlew, Dt);
                 fi = default;
                 assist = FlightAssist.None;

@@ -29,6 +29,14 @@ public static class ShipGeometry
     public static Quaternion Q(System.Numerics.Quaternion q) => new(q.X, q.Y, q.Z, q.W);
     public static System.Numerics.Quaternion N(this Quaternion q) => new(q.X, q.Y, q.Z, q.W);
 
+    extension(CarrierFrame)
+    {
+        /// <summary><see cref="CarrierFrame.Guide"/> toward a berth given in engine vectors.</summary>
+        public static void Guide(ref FlightState local, Vector3 berth, Quaternion berthOrientation, float speed,
+            float turnDegrees, float gain, float dt) =>
+            CarrierFrame.Guide(ref local, berth.N(), berthOrientation.N(), speed, turnDegrees, gain, dt);
+    }
+
     /// <summary>
     /// Abs because a rotated size can come back with negative components; for example, (-3,1,2)
     /// becomes (3,1,2).
@@ -85,14 +93,14 @@ public static class ShipGeometry
     }
 
     /// <summary>
-    /// Bounds of the actual visible construction: module boxes plus Stone cells.
+    /// Bounds of the actual visible construction: module boxes plus hull cells that are On.
     /// Shape-designed remodel blueprints are mostly free-standing 1×1×1 cells, so staying
     /// on seated module cells alone makes designer framing sit far too close.
     /// </summary>
     public static Aabb VisualBounds(Blueprint bp, ModuleCatalog cat)
     {
         Aabb b = Bounds(bp, cat);
-        // A null HullCells list is treated as empty, and only Stone cells widen the bounds.
+        // A null HullCells list is treated as empty, and only cells that are On widen the bounds.
         foreach (var c in bp.HullCells ?? [])
             if (c.Mode == HullCellMode.On)
                 b = b.Merge(new Aabb(V(c.Cell) * Cell, Vector3.One * Cell));

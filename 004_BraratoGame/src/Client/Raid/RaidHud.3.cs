@@ -67,7 +67,7 @@ public partial class RaidHud : Control
 		if (Session.Mode == ViewMode.Pilot) {
 			DrawStickAndConvergence(c, center, cam);
 			// flight (prograde) + retrograde markers, Newtonian
-			Vector3 vel = ShipGeometry.V(c.Predicted.LinearVelocity);
+			Vector3 vel = c.Predicted.LinearVelocity.V();
 			// Speeds of 1 or less are skipped so that a near-zero velocity is not normalized.
 			if (vel.LengthSquared() > 1 && (ShowFlightData || Session.View == PilotView.Cockpit))
 			{

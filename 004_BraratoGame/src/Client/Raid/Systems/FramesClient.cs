@@ -269,7 +269,7 @@ public sealed class FramesClient
         if (flags == (byte)ShipFlags.DockedUpright)
         { st = new() { Position = ShipGeometry.N(OwnBayCenter), Orientation = ShipGeometry.N(OwnBayRot) }; input = default; assist = FlightAssist.None; }
         else if (flags == (byte)ShipFlags.DockApproach && (_dockSeq == 0 || cmd.Seq > _dockSeq))
-        { CarrierFrame.Guide(ref st, ShipGeometry.N(OwnBayCenter), ShipGeometry.N(OwnBayRot), 8f, 15f, 0.6f, 1f / 60f); input = default; assist = FlightAssist.None; }
+        { CarrierFrame.Guide(ref st, OwnBayCenter, OwnBayRot, 8f, 15f, 0.6f, 1f / 60f); input = default; assist = FlightAssist.None; }
 
         var stats = s.Stats;
         // Resizing clears the throttle state whenever the thruster count changes.
