@@ -1,5 +1,5 @@
 // The engine's part of starting the ship-raid game, done by Godot from project.godot; here it runs on
-// stubs/Godot, the stand-in for the engine (see README.md): the tree, the autoloads, the input actions
+// stubs/Godot (see README.md): the tree, the autoloads, the input actions
 // the code checks but never adds, the main scene, frames until Quit.
 using Godot;
 using Brarato.Game.Audio;

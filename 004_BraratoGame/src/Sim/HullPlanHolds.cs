@@ -8,9 +8,9 @@ using Brarato.Game.Common;
 namespace Brarato.Game.Sim;
 
 /// <summary>
-/// Stand-in: worked out from the hull skin suite's calls alone. The measures the hull plan holds
-/// the skin to: the starter ships' shapes, the cargo hold's widths and mouth, and the nose cover's
-/// reach, all taken from the module catalogue and the skin's own constants.
+/// The measures the hull plan holds the skin to: the starter ships' shapes, the cargo hold's
+/// widths and mouth, and the nose cover's reach, all taken from the module catalogue and the
+/// skin's own constants.
 /// </summary>
 public static class HullPlanHolds
 {

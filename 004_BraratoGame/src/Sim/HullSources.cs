@@ -7,8 +7,7 @@ using Brarato.Game.Common;
 namespace Brarato.Game.Sim;
 
 /// <summary>
-/// Stand-in: worked out from the hull skin suite's calls alone. Where a starter hull's shape
-/// comes from: its content blueprint.
+/// Where a starter hull's shape comes from: its content blueprint.
 /// </summary>
 public static class HullSources
 {

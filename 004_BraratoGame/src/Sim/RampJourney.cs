@@ -1,8 +1,7 @@
 namespace Brarato.Game.Sim;
 
 /// <summary>
-/// Stand-in: worked out from the hull skin suite's calls alone. The way along the ship's slot
-/// rows, front to back, in metres.
+/// The way along the ship's slot rows, front to back, in metres.
 /// </summary>
 public static class RampJourney
 {

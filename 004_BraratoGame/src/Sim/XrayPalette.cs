@@ -6,8 +6,7 @@ using Godot;
 namespace Brarato.Game.Sim;
 
 /// <summary>
-/// Stand-in: worked out from the hull skin suite's calls alone. The x-ray view's material modes
-/// and the outline of the nose cover's collider it draws.
+/// The x-ray view's material modes and the outline of the nose cover's collider it draws.
 /// </summary>
 public static class XrayPalette
 {

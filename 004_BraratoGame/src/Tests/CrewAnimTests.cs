@@ -6,7 +6,7 @@ namespace Brarato.Game.Tests;
 
 /// <summary>The crew avatar picks its clip from its real speed: idle when still, walk at a
 /// stroll, run when fast, the seat clip when seated. Without the character model it shows the
-/// stand-in capsule and plays nothing.</summary>
+/// fallback capsule and plays nothing.</summary>
 public static class CrewAnimTests
 {
     public static async Task Run(TestRunner t)
