@@ -29,6 +29,16 @@ namespace Brarato.Game.Boot
             InputMap.ActionAddEvent("ui_accept", new InputEventKey { Keycode = Key.Enter });
             InputMap.ActionAddEvent("ui_cancel", new InputEventKey { Keycode = Key.Escape });
             InputMap.ActionAddEvent("pause_menu", new InputEventKey { Keycode = Key.Escape });
+            // The keys the code names: the gun table's (RaidSession.GunActions) and Y, which the flight script presses to recenter the stick.
+            foreach (var (action, _, key, _) in Brarato.Game.Client.Raid.RaidSession.GunActions)
+                if (InputMap.HasAction(action)) InputMap.ActionAddEvent(action, new InputEventKey { Keycode = key });
+            InputMap.ActionAddEvent("recenter_stick", new InputEventKey { Keycode = Key.Y });
+            InputMap.ActionAddEvent("extract", new InputEventKey { Keycode = Key.J });
+            InputMap.ActionAddEvent("leave_seat", new InputEventKey { Keycode = Key.B });
+            InputMap.ActionAddEvent("tractor", new InputEventKey { Keycode = Key.C });
+            InputMap.ActionAddEvent("map", new InputEventKey { Keycode = Key.L });
+            InputMap.ActionAddEvent("sensor_ping", new InputEventKey { Keycode = Key.Z });
+            InputMap.ActionAddEvent("toggle_contacts", new InputEventKey { Keycode = Key.I });
         }
     }
 }

@@ -70,7 +70,7 @@ public class RaidClientTests
 
 /// <summary>The raid client's modes, each started as Program.cs starts the game: the autoloads, Boot's Main, frames until Quit.</summary>
 [Collection("ProgramStart")]
-public class RaidClientProgramTests
+public partial class RaidClientProgramTests
 {
     static RaidClientProgramTests() =>
         System.Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", Brarato.GameApi.GameApiHost.ContentDir());

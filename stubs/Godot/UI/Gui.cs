@@ -78,7 +78,7 @@ public partial class Viewport
         return copy;
     }
 
-    /// <summary>Hands <paramref name="event"/> to <paramref name="target"/>, then up its parents while they pass it on.</summary>
+    /// <summary>Hands a mouse <paramref name="event"/> to <paramref name="target"/>, then up its parents while they pass it on.</summary>
     private void SendToControl(Control? target, InputEvent @event)
     {
         for (var c = target; c != null; c = c.GetParent() as Control)
@@ -164,7 +164,8 @@ public partial class Viewport
                 SendToControl(ControlAt(other.GlobalPosition), other);
                 break;
             default:
-                if (FocusOwner != null && IsInstanceValid(FocusOwner) && FocusOwner.IsVisibleInTree()) SendToControl(FocusOwner, @event);
+                // Keys and the rest go to the focused control only, not up its parents.
+                if (FocusOwner != null && IsInstanceValid(FocusOwner) && FocusOwner.IsVisibleInTree()) FocusOwner.DeliverGuiInput(@event);
                 break;
         }
     }
