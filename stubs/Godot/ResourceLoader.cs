@@ -5,26 +5,14 @@ namespace Godot;
 
 /// <summary>
 /// Loads resources by res:// path. The art (.glb, .png, .tres, shaders, sounds, fonts) is not
-/// shipped and could not be decoded here: an absent asset loads as null, which the callers check
-/// for, except the few the code loads without a check, which load as a blank resource of the asked
-/// type; a present asset loads as a blank resource of the asked type, but a present PNG asked for
-/// as an image or texture loads with its pixels.
+/// shipped and could not be decoded here: an absent asset loads as null; a present asset (or a blank
+/// placeholder file at its path) loads as a blank resource of the asked type, but a present PNG asked
+/// for as an image or texture loads with its pixels.
 /// </summary>
 public static class ResourceLoader
 {
     public enum CacheMode { Ignore = 0, Reuse = 1, Replace = 2 }
     public enum ThreadLoadStatus { InvalidResource = 0, InProgress = 1, Failed = 2, Loaded = 3 }
-
-    /// <summary>Assets the code loads and uses without checking for null.</summary>
-    private static readonly HashSet<string> s_usedUnchecked = new()
-    {
-        "res://models/cover/cover.glb",
-        "res://models/item_looks.gdshader",
-        "res://models/item_madeup.gdshader",
-        "res://assets/environment/kit/formations/formation_a.glb",
-        "res://assets/environment/kit/formations/formation_b.glb",
-        "res://assets/environment/kit/formations/formation_c.glb",
-    };
 
     private static readonly System.Collections.Generic.Dictionary<string, Resource> s_cache = new();
     private static readonly HashSet<string> s_threaded = new();
@@ -38,7 +26,7 @@ public static class ResourceLoader
         {
             if (cacheMode == CacheMode.Reuse && s_cache.TryGetValue(path, out var cached) && cached is T hit) return hit;
             bool present = Exists(path);
-            if (!present && !s_usedUnchecked.Contains(path))
+            if (!present)
             {
                 GD.PushError($"Cannot open file '{path}'.");
                 return null;
