@@ -33,10 +33,12 @@ public static class GD
 /// <summary>Milliseconds and microseconds since the engine started.</summary>
 public static class Time
 {
+    // The engine starts with the process, not at the first call here: the clock counts on from the process's age.
+    private static readonly double s_startUsec = Math.Max(0, (DateTime.Now - System.Diagnostics.Process.GetCurrentProcess().StartTime).TotalMicroseconds);
     private static readonly System.Diagnostics.Stopwatch s_clock = System.Diagnostics.Stopwatch.StartNew();
 
-    public static ulong GetTicksMsec() => (ulong)s_clock.ElapsedMilliseconds;
-    public static ulong GetTicksUsec() => (ulong)(s_clock.ElapsedTicks * 1_000_000.0 / System.Diagnostics.Stopwatch.Frequency);
+    public static ulong GetTicksMsec() => GetTicksUsec() / 1000;
+    public static ulong GetTicksUsec() => (ulong)(s_startUsec + s_clock.ElapsedTicks * 1_000_000.0 / System.Diagnostics.Stopwatch.Frequency);
     public static double GetUnixTimeFromSystem() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
 }
 

@@ -4,7 +4,7 @@ using Godot;
 namespace Brarato.Game.Audio;
 
 /// <summary>
-/// The mixer: Master → Music / Ambience / SFX / UI / Voice, created at runtime so exported builds need no
+/// The mixer: Master → Music (ducked under SFX) / Ambience / SFX / UI / Voice, created at runtime so exported builds need no
 /// editor-saved bus resource. An extra SFX_Muffled bus sends into SFX through a 450 Hz low-pass.
 /// </summary>
 public static class AudioBuses
@@ -35,6 +35,9 @@ public static class AudioBuses
     {
         foreach (var b in Mixer)
             if (AudioServer.GetBusIndex(b) < 0) { AudioServer.AddBus(); int i = AudioServer.BusCount - 1; AudioServer.SetBusName(i, b); AudioServer.SetBusSend(i, Master); }
+        // Music ducks under SFX: a compressor on Music keyed by the SFX bus.
+        int music = AudioServer.GetBusIndex(Music);
+        if (AudioServer.GetBusEffectCount(music) == 0) AudioServer.AddBusEffect(music, new AudioEffectCompressor { Sidechain = Sfx });
         // Runs after the loop so SFX exists to send into; the SFX volume therefore also scales
         // muffled sounds.
         if (AudioServer.GetBusIndex(SfxMuffled) < 0)

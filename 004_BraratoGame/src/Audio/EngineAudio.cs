@@ -6,7 +6,7 @@ using G = Godot.Mathf;
 namespace Brarato.Game.Audio;
 
 /// <summary>Propulsion loops. Thrust follows the throttle, boost has its own loop with start
-/// and stop cues, and RCS stays silent. The loops play in flight and firewall views and are
+/// and stop cues, and RCS stays silent. The loops play in flight, firewall and station views and are
 /// muffled in the firewall and station views.</summary>
 public sealed partial class EngineAudio : Node
 {
@@ -30,9 +30,9 @@ public sealed partial class EngineAudio : Node
 
     public void Update(AudioContext c, float dt)
     {
-        // Engine loops play in the flight and walking (behind the firewall) views while the raid is running;
-        // the station view steps them back 4 dB.
-        bool flying = c.InRaid && c.End == null && c.Mode is ViewMode.Pilot or ViewMode.Walking;
+        // Engine loops play in the flight, walking (behind the firewall) and station views while the raid is
+        // running; the station view steps them back 4 dB.
+        bool flying = c.InRaid && c.End == null && c.Mode is ViewMode.Pilot or ViewMode.Walking or ViewMode.Station;
         var he = c.Mode == ViewMode.Station ? -4f : 0f;
         // Below 2% throttle the thrust loop is unwanted and fades out; at full throttle it sits at
         // -10 dB, at half about -16 dB.
