@@ -380,7 +380,9 @@ public static class Economy
                 var o = (JsonObject)ToNode(n)!;
                 o["state"] = ResearchState(s, c.P, n.Id);
                 if (c.P.Running == n.Id) { o["startedAt"] = Time(c.P.RunStart); o["completesAt"] = Time(c.P.RunEnd); }
-                o["progress"] = c.P.Research.Contains(n.Id) ? 1 : 0;
+                // A running node's share of its time gone by; a done node 1.
+                o["progress"] = c.P.Research.Contains(n.Id) ? 1 : c.P.Running != n.Id ? 0
+                    : c.P.RunEnd <= c.P.RunStart ? 1 : Math.Clamp((DateTimeOffset.UtcNow - c.P.RunStart) / (c.P.RunEnd - c.P.RunStart), 0, 1);
                 nodes.Add(o);
             }
             return Ok(new JsonObject

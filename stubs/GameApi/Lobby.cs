@@ -133,10 +133,15 @@ public static class Lobby
         h.Map("POST", "api/matchmaking/validate", c =>
         {
             var reasons = SoloReasons(s, c);
+            // What the ticket would be refused for before its ship is looked at.
+            var party = new JsonArray();
+            if (PartyOf(s, c.P.Id) is { Members.Count: > 1 }) party.Add(Reason("already_in_party", "error"));
+            if (ActiveRaid(s, c.P.Id) != null) party.Add(Reason("already_in_raid", "error"));
+            if (s.Tickets.Values.Any(t => t.Owner == c.P.Id && t.State == TicketState.Searching)) party.Add(Reason("already_queued", "error", "Already searching."));
             return Ok(new JsonObject
             {
-                ["valid"] = reasons.All(r => Str(r, "severity") != "error"),
-                ["party"] = new JsonArray(),
+                ["valid"] = reasons.Concat(party).All(r => Str(r, "severity") != "error"),
+                ["party"] = party,
                 ["members"] = new JsonArray(new JsonObject { ["playerId"] = c.P.Id.ToString(), ["reasons"] = new JsonArray(reasons.ToArray<JsonNode?>()) }),
             });
         });

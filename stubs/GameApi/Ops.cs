@@ -57,10 +57,11 @@ public static class Ops
             return Ok(new JsonObject
             {
                 ["totals"] = new JsonObject { ["credits"] = s.Players.Values.Sum(p => p.Credits), ["players"] = s.Players.Count, ["listings"] = s.Listings.Count },
-                ["topEarners24h"] = new JsonArray(s.Players.Values.Where(p => p.Earned > 0).OrderByDescending(p => p.Earned).Take(10).Select(p => (JsonNode?)new JsonObject
+                ["topEarners24h"] = new JsonArray(s.Players.Values.Select(p => (p, day: p.Income.Where(i => i.At >= dayAgo).ToList()))
+                    .Where(x => x.day.Sum(i => i.Amount) > 0).OrderByDescending(x => x.day.Sum(i => i.Amount)).Take(10).Select(x => (JsonNode?)new JsonObject
                 {
-                    ["playerId"] = p.Id.ToString(), ["name"] = p.Name, ["earned"] = p.Earned,
-                    ["transactions"] = s.Trades.Count,
+                    ["playerId"] = x.p.Id.ToString(), ["name"] = x.p.Name, ["earned"] = x.day.Sum(i => i.Amount),
+                    ["transactions"] = x.day.Count,
                 }).ToArray()),
                 // An anomaly: a trade price more than three times the item's base value, or under a third of it.
                 ["priceAnomalies"] = new JsonArray(trades.Where(t => s.Content.Items.TryGetValue(t.ItemId, out var d) && d.BaseValue > 0
@@ -79,12 +80,20 @@ public static class Ops
             {
                 ["id"] = f.Id, ["name"] = f.Name, ["points"] = s.WarPoints.Where(kv => kv.Key.Faction == f.Id).Sum(kv => kv.Value),
             }).ToArray());
-            war["recentContributions"] = new JsonArray(s.WarPoints.Select(kv => (JsonNode?)new JsonObject
+            var contributions = new JsonArray(s.WarPoints.Select(kv => (JsonNode?)new JsonObject
             {
                 ["factionId"] = kv.Key.Faction, ["playerId"] = kv.Key.Player.ToString(), ["amount"] = kv.Value,
             }).ToArray());
-            war["events"] = new JsonArray();
-            return Ok(new JsonObject { ["state"] = war });
+            // A finished raid that moved the war: its sector, the points raided, from its start to its end.
+            var events = new JsonArray(s.Raids.Values.Where(r => r.Report is not null).Select(r => (r, points: (Get(r.Report, "players") as JsonObject ?? [])
+                .Sum(p => Int(p.Value, "warPoints")))).Where(x => x.points > 0).OrderBy(x => x.r.Manifest.CreatedAt).Select(x => (JsonNode?)new JsonObject
+            {
+                ["id"] = x.r.Id.ToString(), ["kind"] = "raid", ["name"] = s.Content.Raids.GetValueOrDefault(x.r.Manifest.RaidType)?.Name ?? x.r.Manifest.RaidType,
+                ["sectorId"] = s.Content.Sectors.Values.FirstOrDefault(z => z.Layouts.Contains(x.r.Manifest.RaidType))?.Id, ["multiplier"] = 1, ["points"] = x.points,
+                ["startsAt"] = Time(x.r.Manifest.CreatedAt), ["endsAt"] = Time(x.r.Manifest.CreatedAt.AddSeconds(Int(x.r.Report, "durationSeconds"))),
+            }).ToArray());
+            // The console reads the campaign from the state, the contributions and events beside it.
+            return Ok(new JsonObject { ["state"] = war, ["recentContributions"] = contributions, ["events"] = events });
         });
         Staff(h, "GET", "api/admin/audit", c =>
         {

@@ -132,6 +132,28 @@ public static class Social
             clan.Members[target] = role;
             return Ok(ClanJson(s, clan));
         });
+        h.Map("POST", "api/clans/{id}/invite", c =>
+        {
+            if (!s.Clans.TryGetValue(c.RouteId(), out var clan) || !clan.Members.ContainsKey(c.P.Id)) return NotFound("clan");
+            if (Rank(clan.Members[c.P.Id]) < 1) return Err(403, "not_permitted", "Only officers and the leader invite.");
+            if (s.ByName(c.Str("name") ?? "") is not { } who) return NotFound("player");
+            if (who.ClanId != null) return Err(409, "already_in_clan", $"{who.Name} is already in a clan.");
+            clan.Invites.Add(who.Id);
+            s.Notify(who.Id, "clan_invite", $"Clan invite: [{clan.Tag}] {clan.Name}", new JsonObject { ["clanId"] = clan.Id.ToString() });
+            return Ok(ClanJson(s, clan));
+        });
+        // The leader disbands the clan; anyone else leaves it.
+        h.Map("DELETE", "api/clans/{id}", c =>
+        {
+            if (!s.Clans.TryGetValue(c.RouteId(), out var clan) || !clan.Members.ContainsKey(c.P.Id)) return NotFound("clan");
+            foreach (var m in clan.Members[c.P.Id] == "Leader" ? clan.Members.Keys.ToList() : [c.P.Id])
+            {
+                clan.Members.Remove(m);
+                if (s.Players.TryGetValue(m, out var p)) p.ClanId = null;
+            }
+            if (clan.Members.Count == 0) s.Clans.Remove(clan.Id);
+            return None;
+        });
         // ---- friends and presence ----
         h.Map("GET", "api/friends", c => Ok(new JsonArray(c.P.Friends.Where(kv => s.Players.ContainsKey(kv.Key)).Select(kv => (JsonNode?)new JsonObject
         {

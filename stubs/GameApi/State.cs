@@ -16,7 +16,10 @@ public sealed class Player
     public byte[] Hash = [];
     public string Role = "player";
     public long Credits;
-    public long Earned;
+    /// <summary>Credits earned in all; each change is also kept, with its time, in <see cref="Income"/>.</summary>
+    public long Earned { get => _earned; set { if (value != _earned) Income.Add((DateTimeOffset.UtcNow, value - _earned)); _earned = value; } }
+    long _earned;
+    public readonly List<(DateTimeOffset At, long Amount)> Income = new();
     public Dictionary<string, int> Stash = new();
     public Dictionary<string, int> Reputation = new();
     public int FailedLogins;

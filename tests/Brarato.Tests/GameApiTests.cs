@@ -38,7 +38,7 @@ public sealed class GameApiFixture : IAsyncLifetime
     public async Task DisposeAsync() => await App.DisposeAsync();
 }
 
-public class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>, IDisposable
+public partial class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFixture>, IDisposable
 {
     static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
 
