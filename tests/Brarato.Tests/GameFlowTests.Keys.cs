@@ -1,4 +1,7 @@
+using Brarato.Core.Contracts;
+using Brarato.Game.Client.Api;
 using Brarato.Game.Client.Raid;
+using Brarato.Game.Server;
 using Brarato.Game.Tests;
 using Godot;
 using Xunit;
@@ -75,5 +78,93 @@ public partial class RaidClientProgramTests
             Assert.Equal(["closed", "main", "settings", "main", "closed"], seen);
         }
         finally { transport.Close(); }
+    }
+}
+
+public class GameFlowAudioTests
+{
+    [Fact]
+    public void AudioFlowPassesEveryCheckButThoseThatReadTheRecordings()
+    {
+        // The game's own build, so that res:// is 004_BraratoGame, where its sounds are.
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(root.FullName, "004_BraratoGame"))) root = root.Parent!;
+        var dll = Path.Combine(root.FullName, "004_BraratoGame",
+            Path.GetRelativePath(Path.Combine(root.FullName, "tests", "Brarato.Tests"), AppContext.BaseDirectory), "BraratoGame.dll");
+        var data = Directory.CreateTempSubdirectory("brarato-audio-");
+        var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in new[] { dll, "--test", "audio" }) psi.ArgumentList.Add(a);
+        psi.Environment["XDG_DATA_HOME"] = data.FullName;
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        var err = p.StandardError.ReadToEndAsync();
+        var output = p.StandardOutput.ReadToEnd();
+        Assert.True(p.WaitForExit(120_000));
+        data.Delete(true);
+        var failed = output.Split('\n').Where(l => l.StartsWith("TEST ") && l.Contains(": FAIL")).Select(l => l[5..l.IndexOf(':')]);
+        Assert.True(output.Contains("TESTS DONE: 18/22"), output + err.Result);
+        Assert.Equal(["audio/catalog", "audio/music/report-after-stinger", "audio/thrusters", "audio/ui/levels"], failed);
+    }
+}
+
+public partial class GameApiTests
+{
+    [Fact]
+    public void AClanLeaderInvitesAPilotByNameOnTheOpsTabWhoAcceptsThereAndThenLeaves()
+    {
+        Open("Ops");
+        var invitee = _app.Api.PlayerName!;
+        var tag = "T" + Guid.NewGuid().ToString("N")[..3].ToUpperInvariant();
+        var ops = Open("Ops", p => p.Post("api/clans", new System.Text.Json.Nodes.JsonObject { ["name"] = Name("Clan "), ["tag"] = tag })).Tab<Brarato.Game.Client.Hangar.OpsTab>();
+        Press(ops, "TabClan");
+        Godot.LineEdit? who = null;
+        Until(() => (who = Find<Godot.LineEdit>(ops, x => x.Name.ToString() == "ClanInviteName")) != null);
+        who!.Text = invitee;
+        Press(ops, "INVITE");
+
+        ops = Open("Ops", login: invitee).Tab<Brarato.Game.Client.Hangar.OpsTab>();
+        Press(ops, "TabClan");
+        Godot.Node? invite = null;
+        Until(() => (invite = ops.FindChild("ClanInvite_" + tag, true, false)) != null);
+        Press(invite!, "ACCEPT");
+        Until(() => ops.FindChild("Member_" + _app.Api.PlayerId, true, false) != null);
+        Press(ops, "LEAVE");
+        Until(() => Find<Godot.Label>(ops, l => l.Text == "You are not in a clan.") != null && ops.FindChild("Member_*", true, false) == null);
+    }
+}
+
+public partial class GameApiTests
+{
+    /// <summary>A new pilot's solo raid, extracted with objective credits and war points for the first faction.</summary>
+    async Task<(ApiClient Pilot, string RaidName)> RaidWithEarnings(int credits, int points)
+    {
+        var pilot = await NewPilot("earner");
+        var ship = await BuildStarter(pilot);
+        var raidType = api.Content.Raids.Keys.First();
+        Assert.True((await pilot.Post("api/matchmaking/tickets", new System.Text.Json.Nodes.JsonObject { ["raidType"] = raidType, ["shipId"] = ship })).Ok);
+        var server = new InternalApi(api.Url, GameApiFixture.ServerKey, "ops-test", "any");
+        Assert.True(await server.Heartbeat(new ServerHeartbeat("ops-test", "127.0.0.1", 7902, 1, 0)));
+        var raid = (await server.Assignment("ops-test"))!.RaidId;
+        Guid me = Guid.Parse(pilot.PlayerId!), shipId = Guid.Parse(ship);
+        var faction = api.Content.Factions.Keys.First();
+        Assert.True(await server.Result(new RaidResult(raid, Guid.NewGuid(), [new ShipRaidResult(shipId, ShipOutcome.Extracted, new(), [], [])],
+            [new PlayerRaidResult(me, PlayerOutcome.Extracted, shipId)], [new WarContribution(faction, me, WarContributionKinds.NpcKill, points)],
+            new RaidStats(300, 1, 0, 0, 0), [new ObjectiveOutcome(me, "o", "", faction, true, 1, credits, [], new(), new(1, new(), 0, true, 0))])));
+        return (pilot, api.Content.Raids[raidType].Name);
+    }
+
+    [Fact]
+    public void TheStaffConsoleShowsARaidsEarningsAmongTheTopEarnersAndItsWarPointsAmongTheWarEvents()
+    {
+        Assert.True(new ApiClient(api.Url).Register("admin", "secret-pw").Result.Ok);
+        var (pilot, raidName) = RaidWithEarnings(400, 20).Result;
+        var screen = Open("Administration", login: "admin");
+        Until(() => screen.ShowTabByName("Administration"));
+        var admin = screen.Tab<Brarato.Game.Client.Hangar.Admin.AdminTab>();
+        IEnumerable<string> Rows(string title) => Find<Godot.Tree>(admin, t => t.GetColumnTitle(0) == title && t.IsVisibleInTree())?.GetRoot()
+            .GetChildren().Select(r => string.Join("|", Enumerable.Range(0, 3).Select(r.GetText))) ?? [];
+        Press(admin, "SecEconomy");
+        Until(() => Rows("Top earners").Contains($"{pilot.PlayerName}|+400|1 tx"), () => string.Join("\n", Rows("Top earners")));
+        Press(admin, "SecWar");
+        Until(() => Rows("Events").Any(r => r.StartsWith(raidName + "|") && r.Contains(" ×1|")), () => string.Join("\n", Rows("Events")));
     }
 }
