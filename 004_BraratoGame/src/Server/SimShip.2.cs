@@ -25,7 +25,7 @@ public sealed class SimShip
 	public required ShipRuntime Runtime;
 	public FlightState State;
 	public float ProtectedUntil;
-	public FlightAssist Assist = FlightAssist.Cruise;
+	public FlightAssist Assist = GameFlight.PlayerDefaultAssist;
 	public FlightTelemetry Telemetry;
 	/// <summary>
 	/// Empty rather than null, so callers can read Length before any throttles are assigned.

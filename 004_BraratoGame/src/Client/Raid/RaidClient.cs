@@ -50,7 +50,7 @@ public sealed class RaidClient
 	private float _sinceSnap;
 	public int SnapshotsReceived;
 	public FlightState Predicted, PredictedPrev;
-	public FlightAssist Assist = FlightAssist.Cruise;
+	public FlightAssist Assist = GameFlight.PlayerDefaultAssist;
 
 	public event Action<int, byte, Vector3, Vector3, float>? Fired;
 	public event Action<int, int, float, Vector3, byte>? Hit;
