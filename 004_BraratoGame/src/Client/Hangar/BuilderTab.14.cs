@@ -475,7 +475,7 @@ public partial class BuilderTab : HangarTab
             MountKind.Base when f == Direction.PosZ && (d.AttachFaces & BlockFace.Port) != 0
                 => (byte)0,
             MountKind.Base
-                => GridRotation.FromForwardUp(f is Direction.NegZ or Direction.PosZ ? Direction.PosY : Direction.PosZ, f), // up along the host normal
+                => GridRotation.FromForwardUp(f is Direction.NegZ or Direction.PosZ ? Direction.PosY : Direction.NegZ, f), // up along the host normal
             MountKind.Muzzle when f is Direction.PosY or Direction.NegY
                 => (byte)0,
             MountKind.Muzzle => GridRotation.FromForwardUp(f, Direction.PosY), // on a bulkhead: muzzle points off the host, spin axis stays vertical

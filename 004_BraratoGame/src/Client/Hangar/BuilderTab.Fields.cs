@@ -266,11 +266,12 @@ void fragment() {
 
     private static Shader _holoShader;
 
-    /// <summary>The attach faces the mount rules read.</summary>
+    /// <summary>The attach faces the mount rules read. TurretMount and DecorativeSurface are the
+    /// two bits above the six faces, so a module holds them only where modules.json names them.</summary>
     private static class BlockFace
     {
-        public const FaceMask TurretMount = FaceMask.PosY;
-        public const FaceMask DecorativeSurface = FaceMask.NegY;
+        public const FaceMask TurretMount = (FaceMask)(1 << 6);
+        public const FaceMask DecorativeSurface = (FaceMask)(1 << 7);
         public const FaceMask Port = FaceMask.PosZ;
     }
 
