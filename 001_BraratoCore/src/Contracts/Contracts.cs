@@ -20,6 +20,6 @@ public static class WarContributionKinds
 public enum TicketState { Searching, Assigned, Cancelled, Failed }
 
 /// <summary>
-/// Adds Abandoned and Disabled beyond PlayerOutcome's cases.
+/// Adds Abandoned and Disabled beyond PlayerOutcome's cases; Stranded is another name for Disabled.
 /// </summary>
-public enum ShipOutcome { Extracted, Destroyed, Abandoned, Disabled }
+public enum ShipOutcome { Extracted, Destroyed, Abandoned, Disabled, Stranded = Disabled }

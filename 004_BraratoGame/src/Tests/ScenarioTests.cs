@@ -699,7 +699,7 @@ public static class ScenarioTests
         RaidResult? result = sim.Result;
         // After a timeout every ship must be Abandoned or Stranded.
         bool ok = result != null
-            && result.Ships.All(s => s.Outcome is ShipOutcome.Abandoned or ShipOutcome.Abandoned)
+            && result.Ships.All(s => s.Outcome is ShipOutcome.Abandoned or ShipOutcome.Stranded)
             && result.Players.First(p => p.PlayerId == P1).Outcome == PlayerOutcome.Killed
             && result.Players.First(p => p.PlayerId == P2).Outcome == PlayerOutcome.Disconnected;
         t.Report("scenario.timeout", ok && checkpoints >= 1,
