@@ -8,8 +8,7 @@ using Godot;
 namespace Brarato.Game.Sim;
 
 /// <summary>
-/// Stand-in: worked out from the hull skin suite's calls alone. The skin's measures read back
-/// after a build: the lofted shell's stations, the nose, the door
+/// The skin's measures read back after a build: the lofted shell's stations, the nose, the door
 /// proxies, and the columns (XZ boxes) pieces and doors stand in.
 /// </summary>
 public static partial class HullSkin

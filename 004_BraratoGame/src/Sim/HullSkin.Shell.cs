@@ -10,10 +10,10 @@ namespace Brarato.Game.Sim;
 public static partial class HullSkin
 {
     /// <summary>
-    /// Stand-in for the first commit's missing silhouette-shell builder. One lofted octagonal skin
-    /// per run of cell layers, wrapped just outside the skinned modules' cells, with stations every
-    /// half cell along Z, plated and shaped by the ship's hull tuning; a prow ahead of the bow;
-    /// then the appendages.
+    /// The silhouette shell of a hull with a pilot station: one lofted octagonal skin per run of
+    /// cell layers, wrapped just outside the skinned modules' cells, with stations every half cell
+    /// along Z, plated and shaped by the ship's hull tuning; a prow ahead of the bow; then the
+    /// appendages.
     /// </summary>
     private static void Shell(Result r, Blueprint bp, ModuleCatalog cat, HullKit kit, HashSet<int> alive, float C, HullShaping mode)
     {
@@ -40,7 +40,8 @@ public static partial class HullSkin
         r.ShellBrushOn = brush.Count(e => e.Mode == HullCellMode.On);
         r.ShellBrushOff = brush.Count - r.ShellBrushOn;
         r.ShellBrushShaped = shaped.Count;
-        if (cells.Count < 2) return;
+        // The shell wraps hulls with a pilot station; other layouts keep their kit pieces.
+        if (cells.Count < 2 || bridgeCells.Count == 0) return;
         // Only the kinds the shell does not replace stay.
         r.Pieces.RemoveAll(p => !ShellKeepKinds.Contains(p.Kind) && !IsProcPiece(p.Name));
 
