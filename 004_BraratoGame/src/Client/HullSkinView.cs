@@ -411,7 +411,32 @@ public partial class HullSkinView : Node3D
 			"FR_Env_Trim" => paint.Base * 0.62f,
 			_ => paint.Base,
 		};
-		return new StandardMaterial3D { ResourceName = name, AlbedoColor = c with { A = 1f }, Metallic = name == "FR_Env_Accent" ? 0.35f : 0.6f, Roughness = 0.5f };
+		var m = new ShaderMaterial
+		{
+			ResourceName = name,
+			// Double-sided; with the eye inside (inside_view) the back faces are dropped, so the shell's inner side never hides a room.
+			Shader = _envShader ??= new Godot.Shader
+			{
+				Code = """
+					shader_type spatial;
+					render_mode cull_disabled;
+					instance uniform bool inside_view = false;
+					uniform vec4 albedo : source_color = vec4(1.0);
+					uniform float metallic = 0.6;
+					uniform float roughness = 0.5;
+					void fragment() {
+					    if (inside_view && !FRONT_FACING) { discard; }
+					    ALBEDO = albedo.rgb;
+					    METALLIC = metallic;
+					    ROUGHNESS = roughness;
+					}
+					""",
+			},
+		};
+		m.SetShaderParameter("albedo", c with { A = 1f });
+		m.SetShaderParameter("metallic", name == "FR_Env_Accent" ? 0.35f : 0.6f);
+		m.SetShaderParameter("roughness", 0.5f);
+		return m;
 	}
 
 	/// <summary>Zone material keys → paint: hull/armor/paint families take the base or secondary colour, accents the accent colour,
