@@ -24,7 +24,7 @@ public static class InteriorTests
         var two = new InteriorGrid(new ShipGrid(Deck(), GameData.Modules));
         bool decks = two.Walkable.Any(c => c.Y == 0) && two.Walkable.Any(c => c.Y == 1);
         bool ladder = two.Links.Any(l => l.Lower.Y != l.Upper.Y);
-        t.Report("interior.two_deck", decks && ladder,
+        t.Report("interior.deck_fixture", decks && ladder,
             $"deck fixture: {two.Walkable.Count} walkable cells on both decks={decks}, {two.Links.Count} links, deck-to-deck link={ladder}");
     }
 

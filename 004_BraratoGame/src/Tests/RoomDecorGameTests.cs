@@ -15,14 +15,14 @@ public static class RoomDecorGameTests
 {
     public static Task Run(TestRunner t)
     {
-        var plain = InteriorTests.Deck();
+        var plain = HullSkinTests.WindowShip();
         var grid = new ShipGrid(plain, GameData.Modules);
         var face = RoomDecor.ExteriorFaces(grid).First(f => f.Module.Definition.CrewStation != CrewStation.Pilot);
         var dir = Directions.ToInt3(face.Face);
 
-        var on = InteriorTests.Deck();
+        var on = HullSkinTests.WindowShip();
         on.Windows = new List<WindowOverride> { new(face.Cell.X, face.Cell.Y, face.Cell.Z, face.Face, true) };
-        var off = InteriorTests.Deck();
+        var off = HullSkinTests.WindowShip();
         off.Windows = new List<WindowOverride> { new(face.Cell.X, face.Cell.Y, face.Cell.Z, face.Face, false) };
         bool markOn = new InteriorGrid(new ShipGrid(on, GameData.Modules)).IsRoomWindow(face.Cell, dir);
         bool markOff = !new InteriorGrid(new ShipGrid(off, GameData.Modules)).IsRoomWindow(face.Cell, dir);
