@@ -19,8 +19,17 @@ public static partial class HullSkin
     /// <summary>One station of the lofted shell: its Z, its X reach and its top.</summary>
     public readonly record struct EnvStation(float Z, float MinX, float MaxX, float Top);
 
-    /// <summary>The frame standing in for the skin at a door, by its Z; NaN when the door has none.</summary>
-    public readonly record struct DoorProxy(float Pos, string? Piece);
+    /// <summary>The frame standing in for the skin at a door, by its position; NaN when the door has none.</summary>
+    public readonly record struct DoorProxy(ProxyPos Pos, string? Piece);
+
+    /// <summary>A door proxy's position: equal to a piece origin as a whole, to a Z by its own Z.</summary>
+    public readonly record struct ProxyPos(Vector3 At)
+    {
+        public static bool operator ==(Vector3 a, ProxyPos b) => a == b.At;
+        public static bool operator !=(Vector3 a, ProxyPos b) => a != b.At;
+        public static bool operator ==(ProxyPos a, float z) => a.At.Z == z;
+        public static bool operator !=(ProxyPos a, float z) => a.At.Z != z;
+    }
 
     /// <summary>One section of a lofted hull, between two stations.</summary>
     public readonly record struct LoftRecord(EnvStation Front, EnvStation Back);
@@ -120,7 +129,7 @@ public static partial class HullSkin
         {
             var cells = ShipDoors.ShifterCells(grid, key, slots, door);
             var proxy = r.ProxyPieces.FirstOrDefault(p => p.Deps.Any(cells.Contains));
-            r.DoorProxyAt[key] = new DoorProxy(proxy?.Xform.Origin.Z ?? float.NaN, proxy?.Name);
+            r.DoorProxyAt[key] = new DoorProxy(new ProxyPos(proxy?.Xform.Origin ?? new Vector3(float.NaN, float.NaN, float.NaN)), proxy?.Name);
         }
 
         r.Metal = r.Envelope > 0 ? XrayPalette.CenterlineCull : XrayPalette.Plain;

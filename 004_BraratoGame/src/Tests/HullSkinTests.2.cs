@@ -147,7 +147,7 @@ public static partial class HullSkinTests
                 var cut = ShipGeometry.DoorSkinColumns(cells);
                 foreach (var proxy in rD.ProxyPieces)
                 {
-                    if (proxy.Xform.Origin.Z != rD.DoorProxyAt[doorOrd].Pos) continue;
+                    if (proxy.Xform.Origin != rD.DoorProxyAt[doorOrd].Pos) continue;
                     var ov = HullSkin.ColumnOverlap(Aabb2.FromPairs(HullSkin.PieceXzPairs(proxy)), cut);
                     bool proxyInColumn = ov > 0;
                     bool neighbourUnder = !proxyInColumn && hulls.Any(h => h.Records.Any(rr2 => HullSkin.ColumnOverlap(HullSkin.PieceXzPairs(h, rr2), cut) > 0));
