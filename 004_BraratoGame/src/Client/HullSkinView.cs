@@ -1463,6 +1463,8 @@ public partial class HullSkinView : Node3D
 			// Finish copied the buffers, so they go back to this thread's pool.
 			near.Release();
 			far.Release();
+			// A group with nothing to draw where no chunk stands has nothing to rebuild.
+			if (lod0.Length == 0 && !existing.ContainsKey(key)) continue;
 			dirty[key] = new ChunkData(hash, lod0, mat0, lod1, mat1);
 		}
 		Godot.Collections.Array? proxy = null;

@@ -44,6 +44,8 @@ public static partial class HullSkin
             foreach (var c in info.Cells) occ[c] = mod;
         }
 
+        // The cells of modules left out of aliveSlots: the holes lost modules leave, which no piece is keyed to.
+        var lost = new HashSet<Int3>(grid.Modules.Values.Where(m => alive != null && !alive.Contains(m.Slot)).SelectMany(m => m.Cells));
         var r = new Result();
         foreach (var (c, mod) in occ)
         {
@@ -442,6 +444,7 @@ public static partial class HullSkin
         // A kit piece at the given frame; a name the kit lacks is counted missing and left pending.
         void Place(string name, Transform3D xform, (Int3, Int3)[] covers, Int3[] occupies, Int3[] deps)
         {
+            if (deps != null && deps.Any(lost.Contains)) return;
             if (!kit.ByName.TryGetValue(name, out HullPieceDef def))
             {
                 r.Missing++;
