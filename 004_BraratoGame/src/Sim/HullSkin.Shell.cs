@@ -73,9 +73,11 @@ public static partial class HullSkin
         var occ = new Dictionary<Int3, Mod>();
         foreach (var m in mods) foreach (var c in m.Info.Cells) occ[c] = m;
         var ctx = BuildEnvCtx(r, mods, occ, C);
-        // A window's sight line cuts its opening out of the loft within half a cell of the glazing.
-        bool InSight(Vector3 q) => ctx.Sights.Any(s => (q - s.P).Dot(s.A) is var along && along > -0.05f && along < h
-            && (q - s.P).Dot(s.axis) is var across && across >= s.LatLo && across <= s.LatHi && q.Y > s.Sill - Mathf.Tan(Mathf.DegToRad(SightDeg)) * Mathf.Max(along, 0f));
+        // A window's sight line cuts its opening out of the loft within half a cell of the glazing: each sight's funnel
+        // across the glazing, its floor falling at ShellSightDeg from the sill, as planes n·q <= d that hold inside it.
+        float fall = Mathf.Tan(Mathf.DegToRad(ShellSightDeg));
+        var funnels = ctx.Sights.Select(s => new[] { (-s.A, 0.05f - s.P.Dot(s.A)), (s.A, s.P.Dot(s.A) + h), (-s.axis, -s.P.Dot(s.axis) - s.LatLo),
+            (s.axis, s.P.Dot(s.axis) + s.LatHi), (-(Vector3.Up + s.A * fall), -s.Sill - fall * s.P.Dot(s.A)) }).ToList();
         var solid = new HashSet<Int3>(cells.Concat(r.Walkable));
         int start = 0;
         for (int k = 0; k <= n; k++)
@@ -97,8 +99,12 @@ public static partial class HullSkin
                 var pm = new ProcMesh();
                 for (int t = 0; t < loft.N.Count; t++)
                 {
-                    if (InSight((loft.V[3 * t] + loft.V[3 * t + 1] + loft.V[3 * t + 2]) / 3f)) { r.ShellCutouts++; continue; }
-                    pm.V.AddRange(loft.V.GetRange(3 * t, 3)); pm.N.Add(loft.N[t]); pm.Zone.Add(loft.Zone[t]);
+                    var kept = OutsideFunnels(loft.V.GetRange(3 * t, 3), funnels);
+                    if (kept.Count != 1 || kept[0].Count != 3) r.ShellCutouts++;
+                    foreach (var poly in kept)
+                        for (int i = 1; i + 1 < poly.Count; i++)
+                            if ((poly[i] - poly[0]).Cross(poly[i + 1] - poly[0]).LengthSquared() > 1e-10f)
+                            { pm.V.Add(poly[0]); pm.V.Add(poly[i]); pm.V.Add(poly[i + 1]); pm.N.Add(loft.N[t]); pm.Zone.Add(loft.Zone[t]); }
                 }
                 // Plating panels on full hulls only, as on the shell's tiers; a panel reaching into a cell, a room, a keep-out or a sight line is left out.
                 if (mode == HullShaping.Full)
@@ -120,6 +126,40 @@ public static partial class HullSkin
         int yLow = cells.Min(c => c.Y), yHigh = cells.Max(c => c.Y);
         float deckY = (MainDeckTop(cells, yLow, yHigh) + 1) * C;
         ShellAppendages(r, mods, cells, main, new List<(float[] top, float[] bot, float[] y0, float[] y1)>(), zc0, n, h, C, deckY);
+    }
+
+    /// <summary>How steeply a window's cut-out funnel falls from the sill, so the view down out of the glazing stays clear.</summary>
+    private const float ShellSightDeg = 32f;
+
+    /// <summary>The parts of a convex polygon outside every funnel (each the planes n·q &lt;= d that hold inside it), as convex polygons.</summary>
+    private static List<List<Vector3>> OutsideFunnels(List<Vector3> poly, List<(Vector3 N, float D)[]> funnels)
+    {
+        var parts = new List<List<Vector3>> { poly };
+        foreach (var planes in funnels)
+        {
+            var next = new List<List<Vector3>>();
+            foreach (var part in parts)
+            {
+                var rest = part;
+                // What lies outside a plane is kept; what lies inside goes on to the next plane; inside them all is cut away.
+                foreach (var (n, d) in planes)
+                {
+                    var (inside, outside) = (new List<Vector3>(), new List<Vector3>());
+                    for (int i = 0; i < rest.Count; i++)
+                    {
+                        Vector3 a = rest[i], b = rest[(i + 1) % rest.Count];
+                        float sa = n.Dot(a) - d, sb = n.Dot(b) - d;
+                        (sa <= 0f ? inside : outside).Add(a);
+                        if ((sa <= 0f) != (sb <= 0f)) { var x = a + (b - a) * (sa / (sa - sb)); inside.Add(x); outside.Add(x); }
+                    }
+                    if (outside.Count >= 3) next.Add(outside);
+                    rest = inside;
+                    if (rest.Count < 3) break;
+                }
+            }
+            parts = next;
+        }
+        return parts;
     }
 
     /// <summary>
