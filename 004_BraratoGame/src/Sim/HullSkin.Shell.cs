@@ -116,7 +116,13 @@ public static partial class HullSkin
                         pm.V.AddRange(pp.V); pm.N.AddRange(pp.N); pm.Zone.AddRange(pp.Zone);
                         r.ShellPanels++;
                     }
-                if (pm.V.Count > 0) AddProc(r, "env_shell", pm, deps);
+                // One env_shell piece per cell its triangles stand in, so no piece's box wraps the rooms inside the shell.
+                foreach (var g in Enumerable.Range(0, pm.N.Count).GroupBy(t => EnvCtx.CellOf((pm.V[3 * t] + pm.V[3 * t + 1] + pm.V[3 * t + 2]) / 3f, C)))
+                {
+                    var part = new ProcMesh();
+                    foreach (int t in g) { part.V.AddRange(pm.V.GetRange(3 * t, 3)); part.N.Add(pm.N[t]); part.Zone.Add(pm.Zone[t]); }
+                    AddProc(r, "env_shell", part, deps);
+                }
                 r.ShellRings += rings.Length;
                 if (start == 0) ShellProw(r, ctx, cells, secs[0], zc0, zc1, h, C);
             }
