@@ -180,9 +180,11 @@ public static class ItemArt
         var orm = metal.Select(m => (depth: m.GetShaderParameter("normal_depth").AsSingle(),
                                                 tex: m.GetShaderParameter("normal_tex").As<Texture2D>()))
                                             .ToList();
-        yield return
-            $"metal normal maps: {metal.Count} materials, depth {orm.Min(b => b.depth):0.##} to {orm.Max(b => b.depth):0.##}," +
-            $" {orm.Count(b => b.tex != null)} with a map, formats {string.Join(", ", orm.Where(b => b.tex != null).Select(b => b.tex!.GetImage()?.GetFormat().ToString() ?? "?").Distinct())}";
+        // With no metal looks loaded there is no depth to give, and the line is left out.
+        if (orm.Count > 0)
+            yield return
+                $"metal normal maps: {metal.Count} materials, depth {orm.Min(b => b.depth):0.##} to {orm.Max(b => b.depth):0.##}," +
+                $" {orm.Count(b => b.tex != null)} with a map, formats {string.Join(", ", orm.Where(b => b.tex != null).Select(b => b.tex!.GetImage()?.GetFormat().ToString() ?? "?").Distinct())}";
 
         foreach (var (shader, text) in new (string, Shader)[]
                  {

@@ -12,7 +12,7 @@ namespace Brarato.Client;
 public static class TextureSheet
 {
     /// <summary>The size each texture is drawn at on the sheet and for its tone.</summary>
-    private const int Size = 64;
+    private const int Size = 256;
 
     /// <summary>One column per key: the block's code-made colour on top, and, with maps, its relief (the
     /// normal's two slopes as red and green) under it.</summary>
