@@ -318,6 +318,48 @@ public partial class InventoryScreen : ThemedLayer
         AddChild(_inspect);
     }
 
+    /// <summary>Each frame: the hotbar follows what is carried and shows it, with the load and what a click does
+    /// with the thing held under it; the open window is rebuilt when what it shows has changed.</summary>
+    public override void _Process(double delta)
+    {
+        if (!_client.IsReady) return;
+        var hotbar = _player.Hotbar;
+        hotbar.LoadFor(_client.Name);
+        hotbar.Sync(_client.Inventory.Select(e => e.Item));
+        for (var i = 0; i < _bar.Length; i++)
+        {
+            _bar[i].Show(_client, hotbar[i], _client.Inventory.FirstOrDefault(e => e.Item == hotbar[i]).Kg,
+                FormattableString.Invariant($"{i + 1}"), i == hotbar.Selected);
+            _bar[i].DragData = FormattableString.Invariant($"bar|{i}|{hotbar[i]}");
+        }
+        _use.Text = UseHint(_player.SelectedItem);
+        _load.Text = MassText.OfWhole(_client.CarriedKg, 100000);
+        var size = GetViewport().GetVisibleRect().Size;
+        _rack.Position = new Vector2((size.X - _rack.Size.X) / 2, size.Y - _rack.Size.Y - WindowTop);
+        _usePlaque.Position = new Vector2((size.X - _usePlaque.Size.X) / 2, _rack.Position.Y - _usePlaque.Size.Y - WindowGap);
+        _load.Position = new Vector2(_rack.Position.X + _rack.Size.X + WindowGap, size.Y - _load.Size.Y - WindowTop);
+        if (!IsOpen) return;
+
+        var box = Container is { } id ? _client.Haulers.GetValueOrDefault(id) : null;
+        var shown = $"{_chosen}|{_knap.Core}|{_knap.Striker}|{_knap.Active}|{box?.LoadKg}|{box?.Collect}|{_mending}";
+        if (_inventoryCame || shown != _shown)
+        {
+            _inventoryCame = false;
+            _shown = shown;
+            Rebuild(box);
+        }
+        _knapScroll.Visible = _knap.Visible = _knap.Active;
+        FitKnap(size.Y - 2 * WindowTop);
+        _window.Position = new Vector2(MathF.Floor((size.X - _window.Size.X) / 2), WindowTop);
+        _inspect.Position = new Vector2(_window.Position.X + _window.Size.X + WindowGap, WindowTop);
+        _mendLabel.Visible = _mendBar.Visible = _mending is not null;
+        if (_mending is { } mending)
+        {
+            _mendLabel.Text = mending.Doing;
+            _mendBar.Value = Math.Min(1, (Now() - mending.Started) / Mending.Seconds);
+        }
+    }
+
     // ---------------------------------------------------------------- the open window
 
     /// <summary>Sizes the knapping pane's scroll to what it holds, at least 160 px high and no
@@ -415,6 +457,7 @@ public partial class InventoryScreen : ThemedLayer
         }
 
         ShowDetails(box);
+        _knap.Refresh();
     }
 
     private void ShowDetails(HaulerMessage? box)

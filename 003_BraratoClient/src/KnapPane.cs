@@ -182,7 +182,7 @@ public partial class KnapPane : VBoxContainer
         _wontDo = null;
     }
 
-    private void Refresh()
+    public void Refresh()
     {
         var items = _client.Items;
         // Why the last drop was not met, and else what to do next.

@@ -6,7 +6,7 @@ namespace Brarato.Tests;
 
 // The voxel client as its Program starts it: its own process, on the engine stand-in, pointed at an
 // in-process voxel server on a free port.
-public sealed class VoxelClientTests : IDisposable
+public sealed partial class VoxelClientTests : IDisposable
 {
     private readonly Server _server = new(0, viewRadius: 1, spawnNear: (600, -600));
     private readonly CancellationTokenSource _stop = new();

@@ -1,0 +1,181 @@
+using System.Reflection;
+using Brarato.Client;
+using Brarato.Core.Players;
+using Brarato.Core.World;
+using Brarato.Net;
+using Godot;
+using Xunit;
+using Key = Godot.Key;
+using Vector3 = System.Numerics.Vector3;
+
+namespace Brarato.Tests;
+
+// The player's hands: Main started in this process as Program.cs starts it, joined from its join screen to the
+// test's server, and played with key and mouse events.
+public sealed partial class VoxelClientTests
+{
+    /// <summary>Runs each step every frame until it holds, then the next; the program quits with 0 after the last.</summary>
+    sealed partial class Script(Func<bool>[] steps) : Node
+    {
+        int _at;
+
+        public override void _Process(double delta)
+        {
+            while (_at < steps.Length && steps[_at]()) _at++;
+            if (_at == steps.Length) GetTree().Quit(0);
+        }
+    }
+
+    private SceneTree _tree = null!;
+
+    /// <summary>One user:// for the runs here, so the textures made in the first are read back in the next.</summary>
+    private static readonly string UserData = Directory.CreateTempSubdirectory("voxel-client").FullName;
+
+    private T Find<T>() => _tree.Root.FindChildren("*", "", true, false).OfType<T>().First();
+
+    private static T Field<T>(object of, string name) =>
+        (T)of.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(of)!;
+
+    private GameClient Client => Field<GameClient>(Find<Main>(), "_client");
+
+    private PlayerController Player => Find<PlayerController>();
+
+    private BlockPos Feet => BlockPos.FromMeters(Player.FeetPosition.X, Player.FeetPosition.Y, Player.FeetPosition.Z);
+
+    /// <summary>Starts Main as Program.cs does, joins as Tester from the join screen and, with the ground drawn, runs the
+    /// steps; the program must end with 0 within 90 s.</summary>
+    private void Play(params Func<bool>[] steps)
+    {
+        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", UserData);
+        _tree = new SceneTree();
+        _tree.Root.AddChild(new Script([
+            () => { Find<JoinScreen>().JoinAs($"127.0.0.1:{_server.Port}", "Tester"); return true; },
+            () => Client.IsReady && Find<ChunkRenderer>().ChunkMeshCount > 0, .. steps]));
+        _tree.CreateTimer(90).Timeout += () => _tree.Quit(9);
+        Assert.Equal(0, _tree.Run(() => new Main { Name = "Main" }));
+    }
+
+    private static bool Press(Key key)
+    {
+        Input.ParseInputEvent(new InputEventKey { PhysicalKeycode = key, Keycode = key, Pressed = true });
+        Input.ParseInputEvent(new InputEventKey { PhysicalKeycode = key, Keycode = key, Pressed = false });
+        return true;
+    }
+
+    private static bool Click(MouseButton button, bool pressed = true)
+    {
+        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = button, Pressed = pressed });
+        return true;
+    }
+
+    /// <summary>Looks at the middle of a block.</summary>
+    private bool Aim(BlockPos at)
+    {
+        Player.LookAt(new Vector3(at.X + 0.5f, at.Y + 0.5f, at.Z + 0.5f) * 0.5f);
+        return Player.AimedBlock == at;
+    }
+
+    private bool Give(string item, string kg = "")
+    {
+        _server.Type($"give Tester {item} {kg}");
+        return true;
+    }
+
+    private bool Carries(string item) => Client.Inventory.Any(e => e.Item == item);
+
+    [Fact]
+    public void HeldLeftButtonMinesIntoThePackWhichTabAndTheHotbarShowAKeySelectsAndQDrops()
+    {
+        string mined = "";
+        Play(
+            () => { Aim(Feet.Offset(0, -1, 0)); mined = Client.Blocks[Client.World.GetBlock(Feet.Offset(0, -1, 0))].MinedAs!; return Click(MouseButton.Left); },
+            () => { Aim(Feet.Offset(0, -1, 0)); return Carries(mined) && Click(MouseButton.Left, false); },
+            () => Field<ItemSlot[]>(Find<InventoryScreen>(), "_bar")[0].Item == mined && Press(Key.Tab),
+            () => Find<InventoryScreen>().IsOpen && Field<GridContainer>(Find<InventoryScreen>(), "_grid").GetChildren().OfType<ItemSlot>().Any(s => s.Item == mined),
+            () => Press(Key.Tab) && Press(Key.Key5),
+            () => !Find<InventoryScreen>().IsOpen && Player.SelectedItem is null && Press(Key.Key1),
+            () => Player.SelectedItem == mined && Press(Key.Q),
+            () => !Carries(mined));
+    }
+
+    [Fact]
+    public void EAtABuiltStationOpensItsBenchScreen()
+    {
+        BlockPos station = default;
+        Play(
+            () => Give("granite_like", "100") && Give("limestone", "100"),
+            () => Carries("granite_like") && Carries("limestone"),
+            () =>
+            {
+                station = Feet.Offset(2, 0, 0);
+                Client.PlaceBlueprint(Client.Catalog.BuiltIn.First(b => b.Category == "Stations").Key, station, 0);
+                return true;
+            },
+            () => Client.BuildSites.Count == 1,
+            () => { Client.BuildAction(Client.BuildSites.Keys.Single(), BuildCommand.Take); return true; },
+            () => Client.BuildSites.Count == 0 && Client.World.GetBlock(station) != 0 && Aim(station),
+            () => Press(Key.E),
+            () => Find<BenchScreen>().IsOpen);
+    }
+
+    [Fact]
+    public void RightClickWithAHandAugerInHandShowsTheSurveyPanel()
+    {
+        Play(
+            () => Give("hand_auger"),
+            () => Carries("hand_auger") && Press(Key.Key1) && Player.SelectedItem == "hand_auger",
+            () => Aim(Feet.Offset(0, -1, 0)) && Click(MouseButton.Right),
+            () => Field<PanelContainer>(Find<SurveyPanel>(), "_panel").Visible && Click(MouseButton.Right, false));
+    }
+
+    [Fact]
+    public void EscOpensThePauseMenuAndBTheBuildMenu()
+    {
+        Play(
+            () => Press(Key.Escape),
+            () => Find<PauseMenu>().IsOpen,
+            () => Press(Key.Escape),
+            () => !Find<PauseMenu>().IsOpen && Press(Key.B),
+            () => Find<BuildMenu>().MenuOpen);
+    }
+
+    [Fact]
+    public void TheDeadComeBackWithTheKeyTheHudNames()
+    {
+        Play(
+            () => { _server.Type(FormattableString.Invariant($"tp Tester {Player.FeetPosition.X} {Player.FeetPosition.Y + 25} {Player.FeetPosition.Z}")); return true; },
+            () => Client.State == LifeState.Dead,
+            // "Press 2 to come back in the Free Zone", the key on a keycap.
+            () => Find<Hud>().FindChildren("*", "Button", true, false).OfType<Button>().Any(b => b.Text == "2" && b.IsVisibleInTree()) && Press(Key.Key2),
+            () => Client.State == LifeState.Alive);
+    }
+
+    [Fact]
+    public void TheKnappingPaneSaysWhyWhatIsClickedWontKnap()
+    {
+        var pane = (KnapPane)null!;
+        Play(
+            () => Give("gravel", "2"),
+            () => Carries("gravel") && Press(Key.Tab),
+            () =>
+            {
+                var slot = Field<GridContainer>(Find<InventoryScreen>(), "_grid").GetChildren().OfType<ItemSlot>().FirstOrDefault(s => s.Item == "gravel");
+                slot?._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true });
+                return slot is not null;
+            },
+            () => (pane = Find<KnapPane>()).IsVisibleInTree()
+                  && Field<Label>(pane, "_hint").Text == "Gravel are too small to knap: use a lump of stone."
+                  && Field<Label>(pane, "_stone").Text == "—");
+    }
+
+    [Fact]
+    public void TheItemAndTextureChecksRunToTheirEndAndQuit()
+    {
+        foreach (var check in new[] { "--item-check", "--texture-tones" })
+        {
+            var (exit, output) = Run(_ => false, check);
+            Assert.Equal(0, exit);
+            Assert.DoesNotContain("Exception", output);
+        }
+    }
+}
