@@ -52,7 +52,11 @@ public sealed partial class VoxelClientTests
             () => { Find<JoinScreen>().JoinAs($"127.0.0.1:{_server.Port}", "Tester"); return true; },
             () => Client.IsReady && Find<ChunkRenderer>().ChunkMeshCount > 0, .. steps]));
         _tree.CreateTimer(90).Timeout += () => _tree.Quit(9);
-        Assert.Equal(0, _tree.Run(() => new Main { Name = "Main" }));
+        // res:// is the client's project folder, as when Program.cs runs from it.
+        var res = ProjectSettings.ResourcePath;
+        ProjectSettings.ResourcePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(ClientProgram())!, "..", "..", ".."));
+        try { Assert.Equal(0, _tree.Run(() => new Main { Name = "Main" })); }
+        finally { ProjectSettings.ResourcePath = res; }
     }
 
     private static bool Press(Key key)
@@ -108,7 +112,7 @@ public sealed partial class VoxelClientTests
             () =>
             {
                 station = Feet.Offset(2, 0, 0);
-                Client.PlaceBlueprint(Client.Catalog.BuiltIn.First(b => b.Category == "Stations").Key, station, 0);
+                Client.PlaceBlueprint("furnace", station, 0);
                 return true;
             },
             () => Client.BuildSites.Count == 1,
