@@ -20,10 +20,12 @@ public enum FireGroup
     /// stays legible.
     /// </summary>
     Countermeasure,
+    Decoy = Countermeasure,
+    LimitedNoise = Countermeasure,
 }
 
 /// <summary>
 /// Homing weapons draw from the missile stock in TtkHarness and count as damaging whatever their
 /// fire group.
 /// </summary>
-public enum WeaponGuidance { None, Homing }
+public enum WeaponGuidance { None, Homing, Guided = Homing, RadarMissile = Homing }

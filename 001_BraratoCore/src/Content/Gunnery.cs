@@ -294,3 +294,17 @@ public static class Gunnery
         return a;
     }
 }
+
+/// <summary>The mount steps with the outside flag passed by ref: the same calls, the flag overwritten.</summary>
+public static class GunneryRefFlag
+{
+    extension(Gunnery)
+    {
+        public static Vector3 ClampToArc(Vector3 want, Vector3 axis, float arcRad, ref bool outside)
+            => Gunnery.ClampToArc(want, axis, arcRad, out outside);
+
+        public static Vector3 StepMount(Vector3 cur, Vector3 want, Vector3 axis, float arcRad,
+            bool turret, float traverseDeg, float elevDeg, float dt, ref bool outside)
+            => Gunnery.StepMount(cur, want, axis, arcRad, turret, traverseDeg, elevDeg, dt, out outside);
+    }
+}

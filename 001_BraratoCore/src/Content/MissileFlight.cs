@@ -16,6 +16,8 @@ public enum MissilePhase : byte
     Sustain,
     /// <summary>Burnout: no thrust, counting down to self-destruct.</summary>
     Coast,
+    Dropped = Drop,
+    Cruise = Sustain,
 }
 
 /// <summary>

@@ -25,8 +25,13 @@ public enum FlightAssist
     Coupled = 1 << 0,
     RotationAssist = 1 << 1,
     ShipMode = 1 << 2,
+    // A value prints with the last name declared for it, so Cruise and Dampers stand after their other names.
+    Nav = Coupled | RotationAssist,
+    Full = Coupled | RotationAssist,
     Cruise = Coupled | RotationAssist,
+    Decoupled = RotationAssist,
     Dampers = RotationAssist,
+    Off = None,
 }
 
 /// <summary>One simulation frame's intent, in ship-local frame.</summary>

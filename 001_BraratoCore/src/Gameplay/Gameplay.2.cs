@@ -11,9 +11,10 @@ public enum ShipCondition
     Abandoned,
     Destroyed,
     Extracted,
+    Healthy = Operational,
 }
 
-public enum NpcBehaviour { Patrol, Engage, Search, Escape, Retreat, ProtectCargo, Reinforce, Salvage }
+public enum NpcBehaviour { Patrol, Engage, Search, Escape, Retreat, ProtectCargo, Reinforce, Salvage, AttackLeaderThreats = ProtectCargo }
 
 public enum DroneMode { Docked, Commanded, Autonomous, Returning, Recovered, Lost }
 

@@ -7,16 +7,21 @@ namespace Brarato.Core.Interior;
 public enum RoomFlags : ushort
 {
     None = 0,
+    // A value prints with the last name declared for its bit, so each second name stands first.
+    OnFire = 1 << 0,
     Fire = 1 << 0,
     Smoke = 1 << 1,
     Sparks = 1 << 2,
     Electrical = 1 << 3,
     Coolant = 1 << 4,
+    Vacuum = 1 << 5,
     Vented = 1 << 5,
+    Unpowered = 1 << 6,
     NoPower = 1 << 6,
     Combat = 1 << 7,
     Breach = 1 << 8,
     Sealed = 1 << 9,
     NoGravity = 1 << 10,
+    NoOxygen = 1 << 11,
     LowO2 = 1 << 11,
 }

@@ -10,4 +10,5 @@ public enum ServiceKind : byte
     Panel = 1,         // inspect → Fix; room-embedded junction boxes.
     RemotePanel = 2,   // same verbs on a panel you don't stand near.
     Engineering = 3,   // not a repair game.
+    Component = ComponentRoom,
 }

@@ -12,4 +12,9 @@ public enum CrewStation
     Engineer, // at an engine station, or out on the hull making a repair
     Sensor,   // at a sensor/targeting console
     Drone,    // at a drone console
+    Helm = Pilot,
+    CaptainSeat = Pilot,
+    Gunnery = Gunner,
+    RaidEngineering = Engineer,
+    DroneOperator = Drone,
 }

@@ -10,4 +10,9 @@ public enum DamageType
     Explosive,
     Collision,
     EMP,
+    Ballistic = Kinetic,
+    Thermal = Energy,
+    Laser = Energy,
+    AntiShield = Energy,
+    Electromagnetic = EMP,
 }

@@ -11,4 +11,13 @@ public enum Direction : byte
     NegY,
     PosZ,
     NegZ,
+    PlusX = PosX,
+    MinusX = NegX,
+    PlusY = PosY,
+    MinusY = NegY,
+    PlusZ = PosZ,
+    MinusZ = NegZ,
+    Left = NegX,
+    Right = PosX,
+    Forward = NegZ,
 }

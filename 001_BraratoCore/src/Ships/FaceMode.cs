@@ -11,4 +11,5 @@ public enum FaceMode
     Open = 0,
     Door = 1,
     Wall = 2,
+    DoorClosed = Door,
 }

@@ -8,4 +8,5 @@ public enum HullShaping
     None = 0,
     Subtle = 1,
     Full = 2,
+    Bevelled = Full,
 }

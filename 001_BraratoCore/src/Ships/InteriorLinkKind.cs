@@ -7,4 +7,6 @@ public enum InteriorLinkKind
     /// </summary>
     Ladder = 0,
     Stairs = 1,
+    Staircase = Stairs,
+    Stair = Stairs,
 }

@@ -491,6 +491,9 @@ public sealed partial class RaidSim : IServerTransportHandler
         }
     }
 
+    /// <summary>Destroys the ship with no attacker, as the environment does.</summary>
+    public void DestroyShip(SimShip s) => DestroyShip(s, null);
+
     public void DestroyShip(SimShip s, SimShip? attacker)
     {
         // Remove doubles as a guard, so a second call for the same ship does nothing.
@@ -532,4 +535,11 @@ public sealed partial class RaidSim : IServerTransportHandler
         BroadcastRemove(s.Id, !s.IsDebris);
         Log.Info("raid", $"ship destroyed: {s.Name} ({s.Id}) by {attacker?.Name ?? "environment"}");
     }
+}
+
+/// <summary>The hit call under its other argument names: damage, the ship it came from, where it struck.</summary>
+public static class RaidSimHitNames
+{
+    public static void ApplyHit(this RaidSim sim, SimShip s, int slot, float damage, DamageType type, SimShip? from, Vector3 hitPos)
+        => sim.ApplyHit(s, slot, damage, type, from, hitPos);
 }

@@ -38,6 +38,9 @@ public sealed partial class RaidSim : IServerTransportHandler
 	public RaidResult? Result { get; private set; }
 	public bool FastExtraction { get; set; }
 
+	/// <summary>A raid with no transport, stepped in process.</summary>
+	public RaidSim(RaidManifest manifest, byte[] secret) : this(manifest, secret, null!) { }
+
 	public RaidSim(RaidManifest manifest, byte[] secret, ServerTransport transport)
 	{
 		Manifest = manifest;

@@ -66,7 +66,7 @@ public sealed partial class RaidSim
     {
         ObjectiveOnExtract(s);
         // Drones launched by this ship are removed.
-        foreach (var d in Drones.Values.Where(d => d.Mothership == s.Id).ToList()) Drones.Remove(d.Id);
+        foreach (var d in Drones.Values.Where(d => d.MotherId == s.Id).ToList()) Drones.Remove(d.Id);
         // Docked ships jump with their carrier; the first entry is the carrier itself.
         var rid = (ulong)s.Id;
         // The list is copied before the loop because Extract changes the ship collections. Skip(1)
@@ -240,9 +240,9 @@ public sealed partial class RaidSim
             // definition still has room to aim.
             float arc = Mathf.DegToRad(Mathf.Max(w.Def.ArcDegrees, w.Turret ? 1f : 2f));
             mount.Dir = ShipGeometry.V(Gunnery.StepMount(ShipGeometry.N(mount.Dir), ShipGeometry.N(wantLocal), ShipGeometry.N(w.LocalForward), arc, w.Turret,
-                Gunnery.TraverseRate(w.Def), Gunnery.ElevationRate(w.Def), Dt, out outOfArc));
+                Gunnery.TraverseRate(w.Def), Gunnery.ElevationRate(w.Def), Dt, ref outOfArc));
             mount.OutOfArc = outOfArc;
-            var wantedOnMount = ShipGeometry.V(Gunnery.ClampToArc(ShipGeometry.N(wantLocal), ShipGeometry.N(w.LocalForward), arc, out clamped));
+            var wantedOnMount = ShipGeometry.V(Gunnery.ClampToArc(ShipGeometry.N(wantLocal), ShipGeometry.N(w.LocalForward), arc, ref clamped));
             // A gun counts as aligned within 1.5° plus half its current dispersion. With 2° of
             // dispersion, that is 2.5°.
             mount.Aligned = mount.Dir.AngleTo(wantedOnMount) <= Mathf.DegToRad(1.5f) + 0.5f * Gunnery.DispersionRad(w.Def, g.Bloom);
@@ -335,7 +335,7 @@ public sealed partial class RaidSim
     private void StepNoise(SimShip s, ShipGunnery g)
     {
         // A negative charge count means not yet set up; charges are granted once, on first use.
-        if (g.NoiseCharges < 0) g.NoiseCharges = 2 + 2 * s.Weapons.Count(w => w.Def.FireGroup == FireGroup.Countermeasure);
+        if (g.NoiseCharges < 0) g.NoiseCharges = 2 + 2 * s.Weapons.Count(w => w.Def.FireGroup == FireGroup.LimitedNoise);
         // NPCs consider noise only from difficulty 0.30 upward and only in one of four half-second
         // slots, offset by ship id so ships don't all check on the same tick.
         if (s.Brain != null && !g.NoiseRequest && Difficulty >= .30f && g.NoiseCharges > 0 && Time >= g.NoiseReadyAt && ((int)(Time * 2f) + s.Id) % 4 == 0)
@@ -480,5 +480,14 @@ public sealed partial class RaidSim
         // Hits are cleared for every ship after a send, including ships with nobody receiving, so
         // a hit lives at most one send interval.
         foreach (var g in _gun.Values) g.Hits.Clear();
+    }
+}
+
+/// <summary>A drone's mothership's entity id under its other name.</summary>
+public static class SimDroneMother
+{
+    extension(SimDrone d)
+    {
+        public int MotherId => d.Mothership;
     }
 }

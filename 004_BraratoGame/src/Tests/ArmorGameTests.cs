@@ -61,7 +61,7 @@ public static class ArmorGameTests
             {
                 Id = sim.NewId(), Owner = a.Id,
                 Pos = origin - dir * 40f,
-                Vel = b.Vel + dir * 1400f, Damage = damage, Type = DamageType.Kinetic,
+                Vel = b.Vel + dir * 1400f, Damage = damage, Type = DamageType.Ballistic,
                 Life = 0.25f, Pen = pen
             });
             sim.Step();

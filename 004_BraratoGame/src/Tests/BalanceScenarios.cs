@@ -117,23 +117,23 @@ public static class BalanceScenarios
         int coreSlot = dart.Runtime.Modules.Values.OrderByDescending(m => m.Info.CenterMeters(2.5f).Z).ThenBy(m => m.Slot).First().Slot;
 
         // the 10 s phase: a chip hit knocks 10 → 8 s …
-        sim.ApplyHit(dart, coreSlot, amount: 20f, type: DamageType.Energy, attacker: null, point: dart.Pos);
+        sim.ApplyHit(dart, coreSlot, damage: 20f, type: DamageType.Thermal, from: null, hitPos: dart.Pos);
         bool chargingAfterFirst = dart.Extracting && Mathf.IsEqualApprox(dart.ExtractT, 8f, 0.01f);
         // …and a second same-second source is ignored (hits the same core-slot module so it's the same world position — 0.5 s gap)
-        sim.ApplyHit(dart, coreSlot, amount: 20f, type: DamageType.Energy, attacker: null, point: dart.Pos);
+        sim.ApplyHit(dart, coreSlot, damage: 20f, type: DamageType.Thermal, from: null, hitPos: dart.Pos);
         bool firstWins = dart.Extracting && Mathf.IsEqualApprox(dart.ExtractT, 8f, 0.01f);
 
         // the 8 s phase: another chip hit only knocks another 2 s off (after the 0.5 s gap)
         for (int i = 0; i < Mathf.CeilToInt(3 * 60 / 5f); i++) sim.Step();   // ~0.6 s of sim time
         float tBefore = dart.ExtractT;
-        sim.ApplyHit(dart, coreSlot, amount: 20f, type: DamageType.Energy, attacker: null, point: dart.Pos);
+        sim.ApplyHit(dart, coreSlot, damage: 20f, type: DamageType.Thermal, from: null, hitPos: dart.Pos);
         bool twoSec = dart.Extracting && Mathf.IsEqualApprox(dart.ExtractT, tBefore - 2f, 0.01f);
 
         // a hit on a non-core module damaging more than the 3 % budget resets the phase
         float dmgBefore = dart.ExtractDamage;
         int mod = dart.Runtime.Modules.Values.Where(m => m.Slot != dart.Runtime.CoreSlot).OrderByDescending(m => m.Hp).First().Slot;
         // Damage is 20 % over the budget, so it must reset the phase rather than chip it.
-        sim.ApplyHit(dart, mod, amount: budget * 1.2f, type: DamageType.Explosive, attacker: null, point: dart.Pos);
+        sim.ApplyHit(dart, mod, damage: budget * 1.2f, type: DamageType.Explosive, from: null, hitPos: dart.Pos);
         bool big = !dart.Extracting && dart.ExtractT == 0f;
 
         t.Report("scenario.extract_chip",

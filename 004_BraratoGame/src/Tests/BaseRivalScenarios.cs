@@ -36,7 +36,7 @@ public static class BaseRivalScenarios
                 new Dictionary<int, float>(),
                 new List<ItemStack> { new("jump_fuel_cell", 2, 1f) }, new List<ItemStack>(),
                 new List<CrewAssignment> { new(_pilot, CrewStation.Gunner) }) }, DateTimeOffset.UtcNow, 25),
-            System.Text.Encoding.UTF8.GetBytes("bases2"), null!);
+            System.Text.Encoding.UTF8.GetBytes("bases2"));
         int at = 0;
         foreach (var s in sim.Ships.Values.Where(s => s.Brain != null))
             Place(s, new Vector3(60000, 0, 60000) + Vector3.One * at++ * 400);
@@ -133,7 +133,7 @@ public static class BaseRivalScenarios
 
         // 1. The core is invulnerable: heavy hits on its modules leave its hp unchanged.
         foreach (var s in fixture.Take(6))
-            sim.ApplyHit(hull, s, 5000, DamageType.Energy, playerShip, hull.Xform * ShipGeometry.V(hull.Runtime.Grid.Modules[s].CenterMeters(2.5f)));
+            sim.ApplyHit(hull, s, 5000, DamageType.Thermal, playerShip, hull.Xform * ShipGeometry.V(hull.Runtime.Grid.Modules[s].CenterMeters(2.5f)));
         Do("core_invulnerable", Mathf.IsEqualApprox(coreHp, fixture.Sum(s => hull.Runtime.Modules[s].Hp)),
             $"core hp {coreHp:0}");
 
@@ -143,7 +143,7 @@ public static class BaseRivalScenarios
         // module table.
         foreach (var s in dish.OrderBy(m => lair.Layout.Modules[m].Section == "conduit" ? 1 : 0).Where(m => lair.Layout.Modules[m].Section != "conduit"))
             for (int i = 0; i < 40 && hull.Runtime.Modules.ContainsKey(s); i++)
-                sim.ApplyHit(hull, s, 400, DamageType.Energy, playerShip, hull.Xform * ShipGeometry.V(hull.Runtime.Grid.Modules[s].CenterMeters(2.5f)));
+                sim.ApplyHit(hull, s, 400, DamageType.Thermal, playerShip, hull.Xform * ShipGeometry.V(hull.Runtime.Grid.Modules[s].CenterMeters(2.5f)));
         // Destruction is allowed to settle before the sections and the power state are checked.
         Run(sim, 0.6f);
         int dishGone = dish.Count(s => lair.Layout.Modules[s].Section != "conduit" && !hull.Runtime.Modules.ContainsKey(s));
@@ -154,7 +154,7 @@ public static class BaseRivalScenarios
         //    about the base changes.
         foreach (var s in dish.Where(m => lair.Layout.Modules[m].Section == "conduit"))
             for (int i = 0; i < 40 && hull.Runtime.Modules.ContainsKey(s); i++)
-                sim.ApplyHit(hull, s, 400, DamageType.Energy, playerShip, hull.Xform * ShipGeometry.V(hull.Runtime.Grid.Modules[s].CenterMeters(2.5f)));
+                sim.ApplyHit(hull, s, 400, DamageType.Thermal, playerShip, hull.Xform * ShipGeometry.V(hull.Runtime.Grid.Modules[s].CenterMeters(2.5f)));
         Run(sim, 0.6f);
         // Turret shots are sampled only after the cut has settled, so the next 3 s must add none.
         int shotsBefore = sim.BaseTurretShots;

@@ -126,10 +126,10 @@ public static class BaseScenarios
             new Dictionary<int, float>(),
             new List<ItemStack> { new("jump_fuel_cell", 2) },
             new List<ItemStack>(),
-            new List<CrewAssignment> { new(Pilot, CrewStation.Pilot) });
+            new List<CrewAssignment> { new(Pilot, CrewStation.Helm) });
         var man = new RaidManifest(Guid.NewGuid(), "convoy_ambush", 777, "local", new List<ManifestPlayer> { payload },
             new List<ManifestShip> { hull }, DateTimeOffset.UtcNow, 25, 0.5f, null);
-        var sim = new RaidSim(man, System.Text.Encoding.UTF8.GetBytes("bases"), null!) { FastExtraction = true };
+        var sim = new RaidSim(man, System.Text.Encoding.UTF8.GetBytes("bases")) { FastExtraction = true };
         // Park the brain-driven NPC ships far away.
         foreach (SimShip npc in sim.Ships.Values.Where(s => s.Brain != null))
             Place(npc, new Vector3(60000, 0, 60000) + Vector3.One * npc.Id * 400);
@@ -253,7 +253,7 @@ public static class BaseScenarios
         bool back = Walk(sim, p, structure, InteriorGrid.FloorPos(structure.Interior.Entries.First()) + new Vector3(0, 0.02f, 0), ref seq);
         sim.PlayerAction(p, ActionKind.Exit, 0, 0);
         bool seated = p.ShipEntity == s.Id;
-        InteriorSeat seat = s.Interior.Seats.First(x => x.Station == CrewStation.Pilot);
+        InteriorSeat seat = s.Interior.Seats.First(x => x.Station == CrewStation.Helm);
         Walk(sim, p, s, seat.LocalPos, ref seq);
         sim.PlayerAction(p, ActionKind.Seat, seat.Slot, 0);
         // The hull is set at rest on the first gate before extracting.

@@ -48,7 +48,7 @@ public static class ClimbTests
             float yaw = Mathf.Atan2(-dir.X, -dir.Z);
 
             // Lower level -> upper level: a full W tap from just outside the entry tile.
-            var s = new CrewState { LocalPos = (l.Kind == InteriorLinkKind.Stairs ? entry + dir * 0.2f : entry - dir * 0.6f) + new Vector3(0, 0.02f, 0), Grounded = true, Yaw = yaw };
+            var s = new CrewState { LocalPos = (l.Kind == InteriorLinkKind.Staircase ? entry + dir * 0.2f : entry - dir * 0.6f) + new Vector3(0, 0.02f, 0), Grounded = true, Yaw = yaw };
             // The climb counts as finished once the motor has left the climb and the feet are
             // within 0.1 m of the exit height.
             if (Rise(ref s, 1f, yaw, v => v.Climb == 0 && v.LocalPos.Y > exit.Y - 0.1f, ref g, ref steps, maxMove, ref rejected, ref upFail, minEye: ref minEye, lk: l))
@@ -75,7 +75,7 @@ public static class ClimbTests
         // A fixture with no links fails outright, as does any server rejection or eye clearance
         // under 0.25 m.
         t.Report(name, g.Links.Count > 0 && up == g.Links.Count && down == g.Links.Count && rejected == 0 && noUp && minEye >= 0.25f,
-            $"{bp.Name}: {g.Links.Count} links (ladders {g.Links.Count(l => l.Kind == InteriorLinkKind.Ladder)}, stairs {g.Links.Count(l => l.Kind == InteriorLinkKind.Stairs)}): up {up}/{g.Links.Count}, down {down}/{g.Links.Count}, {steps} steps, server-rejected {rejected}; deck skip rejected={noUp}; min eye clearance {minEye:0.00} m{upFail}");
+            $"{bp.Name}: {g.Links.Count} links (ladders {g.Links.Count(l => l.Kind == InteriorLinkKind.Ladder)}, stairs {g.Links.Count(l => l.Kind == InteriorLinkKind.Staircase)}): up {up}/{g.Links.Count}, down {down}/{g.Links.Count}, {steps} steps, server-rejected {rejected}; deck skip rejected={noUp}; min eye clearance {minEye:0.00} m{upFail}");
     }
 
     /// <summary>Run the motor (with yaw) until <paramref name="done"/>, mirroring every single

@@ -24,8 +24,8 @@ public static class DoorVisualTests
     /// One rotation per horizontal facing, all with +Y up, so each crew quarters case is tried in
     /// all four yaws.
     /// </summary>
-    static readonly byte[] Yaws = new Direction[] { Direction.NegZ, Direction.PosX, Direction.PosZ, Direction.NegX }
-        .Select(f => GridRotation.FromForwardUp(f, Direction.PosY)).ToArray();
+    static readonly byte[] Yaws = new Direction[] { Direction.MinusZ, Direction.PlusX, Direction.PlusZ, Direction.MinusX }
+        .Select(f => GridRotation.FromForwardUp(f, Direction.PlusY)).ToArray();
 
     /// <summary>
     /// Core passages on module-local side faces versus the DOOR_ slots of the room model. A Core
@@ -50,7 +50,7 @@ public static class DoorVisualTests
                 // name like DOOR_PlusX_2 still yields PlusX; Y faces and unparsable names are
                 // skipped.
                 if (p.Length < 2 || !System.Enum.TryParse(p[1], out Direction side)
-                    || side is Direction.PosY or Direction.NegY) continue;
+                    || side is Direction.PlusY or Direction.MinusY) continue;
                 var bp = Accumulated(mk, m).Origin;
                 var partOf = Directions.ToInt3(side).ToVector3();
                 // The marker sits on the face between two cells. Stepping 0.3 back inside and 0.3
@@ -71,7 +71,7 @@ public static class DoorVisualTests
             var resolved = ShipGrid.Resolve(place, module);
             foreach (var c in resolved.Cells)
             {
-                foreach (Direction side in new[] { Direction.PosX, Direction.NegX, Direction.PosZ, Direction.NegZ })
+                foreach (Direction side in new[] { Direction.PlusX, Direction.MinusX, Direction.PlusZ, Direction.MinusZ })
                 {
                     var n = c + Directions.ToInt3(side);
                     // A side shared with another cell of the same module is interior and is not
@@ -121,7 +121,7 @@ public static class DoorVisualTests
         {
             var self = new PlacedModule { Slot = 1, ModuleId = cq.Id, Position = new Int3(0, 0, 0), Rotation = yaw };
             var cells = ShipGrid.Resolve(self, cq).Cells.ToHashSet();
-            foreach (var local in new[] { Direction.PosZ, Direction.PosX })
+            foreach (var local in new[] { Direction.PlusZ, Direction.PlusX })
             {
                 Int3 dir = Directions.ToInt3(GridRotation.Rotate(yaw, local));
                 // Cells on the outer face in dir, sorted so case indices stay stable between runs.
@@ -238,7 +238,7 @@ public static class DoorVisualTests
                 new() { Slot = 2, ModuleId = "corridor_corner", Position = new Int3(-1, 0, 0) },
             },
         };
-        staleDoor.FaceOverrides.Add(new FaceOverride(new Int3(-1, 0, 0), Direction.PosX, FaceMode.Door));
+        staleDoor.FaceOverrides.Add(new FaceOverride(new Int3(-1, 0, 0), Direction.PlusX, FaceMode.DoorClosed));
         cases.Add((staleDoor.Name, staleDoor));
         cases.AddRange(GameData.Content.Blueprints.Values.Select(b => (b.Id, b.Blueprint)));
         // Fixtures are optional. They are sorted by name so case order is stable.

@@ -276,7 +276,7 @@ public static class GunneryScenarios
         var target = Ship(sim, "starter_fighter_dart", g.Pos + g.Basis * Vector3.Forward * 1500, pilot: false);
         target.IsNpc = true;
         target.Faction = "free_corsairs";
-        bool hasRack = g.Weapons.Any(w => w.Def.Guidance == WeaponGuidance.Homing);
+        bool hasRack = g.Weapons.Any(w => w.Def.Guidance == WeaponGuidance.RadarMissile);
         var gun = sim.Gun(g);
         gun.HasAim = true;
         gun.MissileMode = true;
@@ -364,7 +364,7 @@ public static class GunneryScenarios
         var sim = BalanceScenarios.SoloSim("derelict_salvage", 1.0f, minutes: 25, keepNpcs: false);
         var player = Ship(sim, "starter_gunship_bastion", new Vector3(0, 9000, 0), extraModule: "missile_launcher");
         var npc = sim.SpawnNpc(new NpcSpawn(9301, "free_corsairs", "patrol", player.Pos + new Vector3(0, 0, -1100)));
-        bool hasRack = npc != null && npc.Weapons.Any(w => w.Def.Guidance == WeaponGuidance.Homing);
+        bool hasRack = npc != null && npc.Weapons.Any(w => w.Def.Guidance == WeaponGuidance.RadarMissile);
 
         int seconds = 40, lockedTicks = 0;
         var gun = sim.Gun(player);
@@ -387,7 +387,7 @@ public static class GunneryScenarios
         }
         // The NPC is taken as starting with 2 charges plus 2 per decoy weapon. Anything fewer
         // means it spent at least one.
-        bool mountUsedNoise = npc != null && sim.Gun(npc).NoiseCharges < 2 + 2 * npc.Weapons.Count(w => w.Def.FireGroup == FireGroup.Countermeasure);
+        bool mountUsedNoise = npc != null && sim.Gun(npc).NoiseCharges < 2 + 2 * npc.Weapons.Count(w => w.Def.FireGroup == FireGroup.Decoy);
 
         t.Report("scenario.npc_missiles",
             hasRack && lockedTicks > 0 && sim.MissilesLaunched > 0 && mountUsedNoise,
@@ -442,7 +442,7 @@ public static class GunneryScenarios
                 if (age > 0.15f && age < 0.22f) { cross = p.Vel - g.Vel; dropRelSpeed = cross.Length(); }  // velocity right after the drop
                 // Ignition is the first age at which the phase has left Dropped. The report
                 // expects 0.25–0.4 s.
-                if (ignitionT < 0 && fs.Value.Phase != MissilePhase.Drop) ignitionT = age;
+                if (ignitionT < 0 && fs.Value.Phase != MissilePhase.Dropped) ignitionT = age;
                 maxSpeed = Mathf.Max(maxSpeed, p.Vel.Length());
             }
         }
@@ -468,7 +468,7 @@ public static class GunneryScenarios
                 did = p.Id;
                 launchT = i * Dt;
                 // the rack that fired, matched by the projectile's damage
-                var rack = g2.Weapons.Where(w => w.Def.Guidance == WeaponGuidance.Homing)
+                var rack = g2.Weapons.Where(w => w.Def.Guidance == WeaponGuidance.RadarMissile)
                               .OrderBy(w => Mathf.Abs(w.Def.Damage - p.Damage)).FirstOrDefault();
                 cap = rack == null ? 0 : MissileFlight.Life(rack.Def);
             }
@@ -477,7 +477,7 @@ public static class GunneryScenarios
             {
                 var fs = sim2.MissileState(p.Id);
                 // Only the Cruise phase is measured, so the drop is not counted as heading error.
-                if (fs?.Phase == MissilePhase.Sustain)
+                if (fs?.Phase == MissilePhase.Cruise)
                     maxOff = Mathf.Max(maxOff, Mathf.RadToDeg(p.Vel.AngleTo(flightDir)));
             }
         }

@@ -268,7 +268,7 @@ public static class HullParity
     /// <summary>Sets bevelled hull shaping on the given blueprint and returns it.</summary>
     private static Blueprint WithFull(Blueprint b)
     {
-        b.HullShaping = HullShaping.Full;
+        b.HullShaping = HullShaping.Bevelled;
         return b;
     }
 
@@ -418,7 +418,7 @@ public static class HullParity
             foreach (bool space in new[] { false, true }) // without and with the space environment
             {
                 var bp34 = Brarato.Game.Common.GameData.Content.Blueprints[id].Blueprint.Clone();
-                bp34.HullShaping = HullShaping.Full;
+                bp34.HullShaping = HullShaping.Bevelled;
                 var img34 = await Render(t, bp34, yaw34, pitch34, true, space, bright: true);
                 var path = Path.Combine(f34, $"{tag}_front34_{id.Replace("starter_", "")}{(space ? "_space" : "")}.png");
                 img34!.SavePng(path);
@@ -445,7 +445,7 @@ public static class HullParity
             // Fixtures without a reference image are skipped silently.
             if (!File.Exists(refPath)) continue;
             var shaped = ship.Clone();
-            shaped.HullShaping = HullShaping.Full;
+            shaped.HullShaping = HullShaping.Bevelled;
             var skinned = await Render(t, shaped, yaw, pitch, true);
             var reference0 = Image.LoadFromFile(refPath);
             reference0.Convert(Image.Format.Rgba8);
@@ -479,7 +479,7 @@ public static class HullParity
                     HullSkinView.PaintKit = v2;
                     var b = sbp.Clone();
                     // The first row keeps the blueprint's own shaping.
-                    b.HullShaping = v2 ? HullShaping.Full : sbp.HullShaping;
+                    b.HullShaping = v2 ? HullShaping.Bevelled : sbp.HullShaping;
                     var views = new List<Image>();
                     foreach (var (az, el) in new[] { (-35f, 33f), (-90f, 6f), (-150f, 20f) })
                     {
@@ -593,7 +593,7 @@ public static class HullParity
 
         // the gunship extended by two blocks on its -x side, at the lowest z and y of that side
         var bp3 = Brarato.Game.Common.GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint.Clone();
-        bp3.HullShaping = HullShaping.Full;
+        bp3.HullShaping = HullShaping.Bevelled;
         var rect = new ShipGrid(bp3.Modules, GameData.Modules).Modules.Values.SelectMany(m => m.Cells).ToList();
         // Lowest z on the -x face, then lowest y in that column. The two blocks extend outward
         // from that cell.

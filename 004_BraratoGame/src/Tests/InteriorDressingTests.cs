@@ -173,7 +173,7 @@ public static class InteriorDressingTests
                                      && new Vector2((p.Xform * new Vector3(0, 0, 0.25f)).X - l.Entry.X,
                                          (p.Xform * new Vector3(0, 0, 0.25f)).Z - l.Entry.Z).Length() < 0.01f)
                        || OwnLadderOnClimbLine(grid, l));
-        var stairOk = links.Where(l => l.Kind == InteriorLinkKind.Stairs).All(l =>
+        var stairOk = links.Where(l => l.Kind == InteriorLinkKind.Stair).All(l =>
             plan.Pieces.Any(p => p.Name == "int_stair"
                 && (p.Xform * new Vector3(0, 1.4f, -2.4f)).DistanceTo(
                     new Vector3(l.Exit.X, l.Exit.Y + 0.15f, l.Exit.Z)) < 0.12f));

@@ -46,7 +46,7 @@ public static class MainEngineTests
             for (; time < 10f && -s.LocalVelocity.Z < 120f; time += dt)
             {
                 var telemetry = GameFlight.Step(ref s, new FlightInput { Translate = new(0, 0, -1) }, stats,
-                    FlightAssist.Cruise, dt, false, power.PowerSatisfaction);
+                    FlightAssist.Nav, dt, false, power.PowerSatisfaction);
                 // The power load is 0.6 at idle and rises to 1.0 at full thrust output.
                 PowerHeatSimulation.Step(ref power, stats, 0.6f + 0.4f * telemetry.ThrustOutputFraction,
                     dt, 0f, 0f, false);
@@ -55,8 +55,8 @@ public static class MainEngineTests
             // This is the mean acceleration since rest, as a fraction of the rated value.
             float measured = (-s.LocalVelocity.Z / time) / expected;
             // Coupled and decoupled drive, throttles observed.
-            string nav = NavReport(stats, mains, expected, FlightAssist.Cruise, out float coupled);
-            string decoupled = NavReport(stats, mains, expected, FlightAssist.Dampers, out float decRatio);
+            string nav = NavReport(stats, mains, expected, FlightAssist.Nav, out float coupled);
+            string decoupled = NavReport(stats, mains, expected, FlightAssist.Decoupled, out float decRatio);
             GD.Print($"MAINENG {name} powered 0-120 m/s: {measured * 100f:0}% (min power satisfaction {minPower:0.00}, battery {power.BatteryCharge:0}/{stats.BatteryCapacity:0}, overheated {power.Overheated})");
             string powered = $"{decoupled}; powered 0-120 m/s: {measured * 100f:0}% (min power satisfaction {minPower:0.00}, battery {power.BatteryCharge:0}/{stats.BatteryCapacity:0}, overheated {power.Overheated})";
             bool solid = coupled >= 0.9f && decRatio >= 0.9f && measured >= 0.9f;

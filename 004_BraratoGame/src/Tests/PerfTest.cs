@@ -26,7 +26,7 @@ public static class PerfTest
 
         foreach ((int ships, int projectiles) in cases)
         {
-            var raid = new RaidSim(TestFixture.Manifest(25), System.Text.Encoding.UTF8.GetBytes("test-raid-ticket-secret"), null!);
+            var raid = new RaidSim(TestFixture.Manifest(25), System.Text.Encoding.UTF8.GetBytes("test-raid-ticket-secret"));
             // A fixed seed keeps spawn positions and velocities identical between runs, so timings
             // can be compared.
             var rng = new Random(7);

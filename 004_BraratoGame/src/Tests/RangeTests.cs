@@ -144,7 +144,7 @@ public static class RangeTests
         // Hit hard and repeatedly: every module shattered several times over.
         for (int round = 0; round < 6; round++)
             foreach (int m in me.Runtime.Modules.Keys.ToList())
-                sim.ApplyHit(me, m, amount: 50000f, DamageType.Energy, null, me.Pos);
+                sim.ApplyHit(me, m, damage: 50000f, DamageType.AntiShield, null, me.Pos);
 
         bool alive = sim.Ships.ContainsKey(me.Id)
             && me.Runtime.Modules.Count == modCount            // nothing lost, ever
@@ -213,7 +213,7 @@ public static class RangeTests
         var h = sim.Ships[hulkId];
         // The cap of 400 hits keeps the loop finite if the hulk never dies.
         for (int i = 0; i < 400 && sim.Ships.ContainsKey(hulkId); i++)
-            sim.ApplyHit(h, h.Runtime.Modules.Keys.First(), amount: 5000f, DamageType.Energy, me, h.Pos);
+            sim.ApplyHit(h, h.Runtime.Modules.Keys.First(), damage: 5000f, DamageType.AntiShield, me, h.Pos);
         bool hulkGone = !sim.Ships.ContainsKey(hulkId);
         Run(sim, 2.0f);                              // mover walks; hulk not back yet
         float walked = sim.Ships.TryGetValue(mover.Id, out var ms) ? ms.Pos.DistanceTo(pos0) : -1f;

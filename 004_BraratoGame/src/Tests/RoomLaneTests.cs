@@ -144,8 +144,8 @@ public static class RoomLaneTests
                     // Parse cannot fail here because the filter above already required a valid
                     // direction after "DOOR_".
                     var dir = System.Enum.Parse<Direction>(d.id.Split('_')[1])
-                              switch { Direction.NegX => Vector3.Left, Direction.PosX => Vector3.Right,
-                                       Direction.NegZ => Vector3.Forward, _ => Vector3.Back };
+                              switch { Direction.Left => Vector3.Left, Direction.Right => Vector3.Right,
+                                       Direction.Forward => Vector3.Forward, _ => Vector3.Back };
                     // The marker is moved 0.37 m along its face direction, just over the 0.32 m
                     // radius, then dropped to this deck's floor.
                     var p = d.pos + dir * 0.37f; p.Y = y;

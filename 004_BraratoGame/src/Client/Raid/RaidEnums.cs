@@ -9,6 +9,7 @@ public enum ViewMode
     Eva,
     Station,
     Dead,
+    Gunner = Station,
 }
 
 /// <summary>The pilot's camera.</summary>

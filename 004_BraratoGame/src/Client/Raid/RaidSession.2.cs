@@ -319,7 +319,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
         {
             if (!GameData.Modules.TryGet(m.ModuleId, out var md) || md.WeaponId == null) continue;
             if (!GameData.Content.Weapons.TryGetValue(md.WeaponId, out var weapon)) continue;
-            bool guided = weapon.Guidance == WeaponGuidance.Homing;
+            bool guided = weapon.Guidance == WeaponGuidance.Guided;
             // For missiles the first guided weapon wins, since ties never replace it. Otherwise
             // unguided weapons are matched by speed, and a guided one is chosen only when no
             // unguided weapon exists.
@@ -362,7 +362,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
         var id = (wd.Id + " " + wd.Name).ToLowerInvariant();
         // Heavy by name, or by damage of 60 or more.
         bool heavy = id.Contains("heavy") || wd.Damage >= 60;
-        if (wd.Guidance != WeaponGuidance.Homing && !id.Contains("missile") && !id.Contains("torpedo"))
+        if (wd.Guidance != WeaponGuidance.Guided && !id.Contains("missile") && !id.Contains("torpedo"))
             return id.Contains("laser") || id.Contains("beam") || wd.ProjectileSpeed <= 0 ? (heavy ? "heavy_laser" : "laser") : (heavy ? "heavy_cannon" : "autocannon");
         return "missile";
     }
@@ -445,7 +445,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
     void UpdateHolds(float dt)
     {
         // Leave the seat by HOLDING leave_seat.
-        bool away = Mode == ViewMode.Pilot || Mode == ViewMode.Station;
+        bool away = Mode == ViewMode.Pilot || Mode == ViewMode.Gunner;
         if (away && C.MySeat >= 0 && _captured && Input.IsActionPressed("leave_seat"))
         {
             _leaveHold += dt;

@@ -81,7 +81,7 @@ public sealed class InteriorDamageTest(TestRunner t)
             4242, "local", [new ManifestPlayer(P1, "Engineer")],
             [new ManifestShip(Ship, P1, "Bastion", bp, [],
                 [new ItemStack("repair_kit", 2), new ItemStack("steel_plate", 4)], [],
-                [new CrewAssignment(P1, CrewStation.Engineer)])],
+                [new CrewAssignment(P1, CrewStation.RaidEngineering)])],
             DateTimeOffset.UtcNow, 25, 0.10f, null);
         _sim = new RaidSim(manifest, System.Text.Encoding.UTF8.GetBytes("test-raid-ticket-secret"), server);
         foreach (var ns in _sim.Ships.Values.Where(s => s.IsNpc))
@@ -144,7 +144,7 @@ public sealed class InteriorDamageTest(TestRunner t)
         // Hits stop once HP falls to 45% of max, or after at most 200 hits, so the reactor is
         // damaged but never destroyed.
         while (rm.Hp / rm.MaxHp > 0.45f && i++ < 200)
-            _sim.ApplyHit(s, reactor, 60f, DamageType.Energy, null, s.Xform * ShipGeometry.V(reactorPt.Position));
+            _sim.ApplyHit(s, reactor, 60f, DamageType.Thermal, null, s.Xform * ShipGeometry.V(reactorPt.Position));
         float hpAfter = rm.Hp;
         await Pump(4, client, () => dc.Dc.Rooms[room].Fire > 0.3f && client.InteriorDc.Room(room).Fire > 0.3f);
         float hpBefore = rm.Hp;
@@ -155,7 +155,7 @@ public sealed class InteriorDamageTest(TestRunner t)
         var sr = dc.Dc.Rooms[room];
         var cr = client.InteriorDc.Room(room);
         // This passes only if the room already shows Vacuum or NoOxygen as well as fire.
-        t.Report(_p + ".fire", sr.Fire > 0 && (cr.Flags & RoomFlags.Fire) != 0 && burn > 0.5f && (sr.Flags & (RoomFlags.Vented | RoomFlags.LowO2)) != 0,
+        t.Report(_p + ".fire", sr.Fire > 0 && (cr.Flags & RoomFlags.OnFire) != 0 && burn > 0.5f && (sr.Flags & (RoomFlags.Vacuum | RoomFlags.NoOxygen)) != 0,
             $"reactor {hp0:0} → {hpAfter:0} HP after {i} hits; room {sr.Flags} fire {sr.Fire:0.00} O2 {sr.O2:0.00}; fire burnt {burn:0.0} HP in 2 s (net {hpBefore:0.0} → {rm.Hp:0.0} with auto repair); client {cr.Flags} fire {cr.Fire:0.00}");
 
         // ---- extinguish: vent the room until the fire stays out
@@ -175,7 +175,7 @@ public sealed class InteriorDamageTest(TestRunner t)
             if (!isOut) { send -= 1 / 60f; if (send <= 0) { send = 0.2; client.SendAction(ActionKind.Interior, 1, room); } }
         });
         await Pump(0.2f, client);
-        t.Report(_p + ".extinguish", dc.Dc.Rooms[room].Fire <= 0 && (client.InteriorDc.Room(room).Flags & RoomFlags.Fire) == 0,
+        t.Report(_p + ".extinguish", dc.Dc.Rooms[room].Fire <= 0 && (client.InteriorDc.Room(room).Flags & RoomFlags.OnFire) == 0,
             $"fire out after {tExt:0.0} s ({reignites} re-ignitions) (server {dc.Dc.Rooms[room].Fire:0.00}, client flags {client.InteriorDc.Room(room).Flags}), smoke {dc.Dc.Rooms[room].Smoke:0.00}");
 
         // ---- repair the reactor from LAN: consumables are used, the component comes back online

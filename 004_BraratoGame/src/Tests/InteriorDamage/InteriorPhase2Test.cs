@@ -125,7 +125,7 @@ public sealed class InteriorPhase2Test
             sx0.Dc.Rooms[coreSlot].Fire = 0.8f;                       // it's already going on
             // At most 100 hits of 80. It stops as soon as the module leaves the runtime set.
             for (int i = 0; i < 100 && s0.Runtime.Modules.ContainsKey(cooler.slot); i++)
-                _sim.ApplyHit(s0, cooler.slot, 80f, DamageType.Energy, null, s0.Xform * InteriorGrid.CellCenter(corridor));
+                _sim.ApplyHit(s0, cooler.slot, 80f, DamageType.Laser, null, s0.Xform * InteriorGrid.CellCenter(corridor));
 
             var room = sx0.Dc.Rooms[coreSlot];
             var actorBefore = p.Crew.LocalPos;

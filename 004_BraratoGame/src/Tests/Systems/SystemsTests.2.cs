@@ -21,11 +21,11 @@ public static partial class SystemsTests
         AddAdjacent(mom, "drone_bay");
         var crew = new List<CrewAssignment>
         {
-            new CrewAssignment(P1, CrewStation.Pilot),
-            new CrewAssignment(P2, CrewStation.Drone),
+            new CrewAssignment(P1, CrewStation.CaptainSeat),
+            new CrewAssignment(P2, CrewStation.DroneOperator),
         };
         var fighter = Starter("starter_fighter_dart");
-        var willow = new List<CrewAssignment> { new CrewAssignment(P3, CrewStation.Pilot) };
+        var willow = new List<CrewAssignment> { new CrewAssignment(P3, CrewStation.CaptainSeat) };
         var cargo = new List<ItemStack>
         {
             new("drone_combat", 2, 1f), new("drone_salvage", 1, 1f), new("drone_repair", 1, 1f),
@@ -41,7 +41,7 @@ public static partial class SystemsTests
         Run(sim, 0.2f);
         t.Report(
             "systems.drones.seat",
-            operatorP.SeatStation == CrewStation.Drone && sim.CanCommandDrones(operatorP, momS) &&
+            operatorP.SeatStation == CrewStation.DroneOperator && sim.CanCommandDrones(operatorP, momS) &&
             !sim.CanCommandDrones(pilot, momS) && momS.Runtime.Stats.DroneCapacity == 4
             && sim.DronesInBays(momS) == 4,
             $"operator seat {operatorP.SeatStation}; operator may command {sim.CanCommandDrones(operatorP, momS)}, " +
@@ -77,7 +77,7 @@ public static partial class SystemsTests
         // actually removed.
         var reacted = RunUntil(sim, 25f, () =>
             sim.Drones.Values.Any(d => d.Target == hostile.Id
-                && d.Core.ActiveBehaviour == DroneCommandKind.DefendShip) && TotalHp(hostile) < hp0 - 50);
+                && d.Core.ActiveBehaviour == DroneCommandKind.Defend) && TotalHp(hostile) < hp0 - 50);
         t.Report(
             "systems.drones.defend",
             reacted,
@@ -96,7 +96,7 @@ public static partial class SystemsTests
             $"attack order at 2.2 km -> {armedDrones} armed drones; npc hp {hp1:0} -> " +
             $"{(sim.Ships.ContainsKey(hostile.Id) ? TotalHp(hostile) : 0):0}");
         // Removing the hostile keeps it out of the repair, salvage and damage phases that follow.
-        sim.DestroyShip(hostile, null);
+        sim.DestroyShip(hostile);
 
         // Network: the drone state travels to a client and reports the blockers.
         operatorP.ViewPos = momS.Pos;
@@ -172,13 +172,13 @@ public static partial class SystemsTests
             $"salvage drone back in cargo {momS.Cargo.GetValueOrDefault("drone_salvage")}");
 
         // Recall: the operator takes the seat again and calls every drone back into cargo.
-        var back = momS.Interior.Seats.First(s => s.Station == CrewStation.Drone);
+        var back = momS.Interior.Seats.First(s => s.Station == CrewStation.DroneOperator);
         sim.PlayerAction(operatorP, ActionKind.Station, back.Slot);
         sim.PlayerAction(operatorP, ActionKind.Drone, 2);
         // This is the number out when the recall is issued, taken before any drone has docked.
         var recalled = sim.DronesOut(momS);
         var flown = RunUntil(sim, 40f, () => sim.DronesOut(momS) == 0);
-        t.Report("systems.drones.recall", operatorP.SeatStation == CrewStation.Drone &&
+        t.Report("systems.drones.recall", operatorP.SeatStation == CrewStation.DroneOperator &&
             flown && DroneItemCount(momS) == 4,
             $"re-seated {operatorP.SeatStation}; recalled {recalled} -> out {sim.DronesOut(momS)}; " +
             $"drone items in cargo {DroneItemCount(momS)}/4");

@@ -34,7 +34,7 @@ public static partial class SystemsTests
         tug.ViewPos = ship.Pos;
         systems.ReadMessage(sim.SystemsMessageFor(tug));
         var seen = systems.ShipConditions.TryGetValue(dart.Id, out var entry) && entry.Condition == (byte)ShipCondition.Disabled && entry.Friendly;
-        t.Report("systems.condition", sim.ConditionOf(dart) == ShipCondition.Disabled && sim.ConditionOf(ship) == ShipCondition.Operational && seen,
+        t.Report("systems.condition", sim.ConditionOf(dart) == ShipCondition.Disabled && sim.ConditionOf(ship) == ShipCondition.Healthy && seen,
             $"dart {sim.ConditionOf(dart)}, tug {sim.ConditionOf(ship)}; tug's client sees dart condition {(ShipCondition)entry.Condition} friendly={entry.Friendly}");
 
         // rescue out of an empty cockpit needs the kit
@@ -141,7 +141,7 @@ public static partial class SystemsTests
         var missile = new SimProjectile
         {
             Id = sim.NewId(), Owner = b.Id, Pos = b.Pos + new Godot.Vector3(0, 10, 0), Vel = new(0, 0, 400),
-            Damage = 10, Type = DamageType.EMP, Life = 5, Kind = 1, Homing = a.Id, Seeker = 0.55f,
+            Damage = 10, Type = DamageType.Electromagnetic, Life = 5, Kind = 1, Homing = a.Id, Seeker = 0.55f,
         };
         // The missile is added directly with a known seeker value, so any drop below 0.55 comes
         // from jamming.

@@ -37,7 +37,7 @@ public static partial class SystemsTests
                 {
                     // Each hit asks for exactly the damage that would leave 28% of max. If the
                     // module resists part of it, the loop hits again.
-                    sim.ApplyHit(corsair, m.Slot, now.Hp - now.MaxHp * 0.28f, DamageType.Energy, null, corsair.Pos);
+                    sim.ApplyHit(corsair, m.Slot, now.Hp - now.MaxHp * 0.28f, DamageType.Thermal, null, corsair.Pos);
                 }
             }
             float hullFrac = corsair.Runtime.Modules.Values.Sum(x => x.Hp) / maxHull;
@@ -122,7 +122,7 @@ public static partial class SystemsTests
             var escState = convoy.Brain.State;
             Place(esort, leaderPos + new Vector3(0, 0, 500));              // now 500 m from the leader
             bool attacks = RunUntil(sim, 6f, () => { Place(lead, leaderPos); return convoy.Brain.State == NpcState.Attack && convoy.Brain.AttackTarget == esort.Id; });
-            t.Report("systems.npc.protect_cargo", escState == NpcState.Escort && attacks && convoy.Brain.CoreBehaviour == NpcBehaviour.ProtectCargo,
+            t.Report("systems.npc.protect_cargo", escState == NpcState.Escort && attacks && convoy.Brain.CoreBehaviour == NpcBehaviour.AttackLeaderThreats,
                 $"threat 3 km from the convoy → escort state {escState}; threat 500 m from the leader → attacks it={attacks} (Core {convoy.Brain.CoreBehaviour})");
         }
 

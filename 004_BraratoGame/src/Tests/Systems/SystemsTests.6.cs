@@ -38,7 +38,7 @@ public static partial class SystemsTests
             sim.Projectiles.Add(new SimProjectile { Id = sim.NewId(), Owner = ship.Id,
                 Pos = rock.Pos + new Vector3(1f, 0.2f, 0.4f).Normalized() * (rock.Radius + 40f),
                 Vel = -new Vector3(1f, 0.2f, 0.4f).Normalized() * 800f,
-                Damage = core.MaxHp + 10f, Type = DamageType.Energy, Life = 2f });
+                Damage = core.MaxHp + 10f, Type = DamageType.Thermal, Life = 2f });
             Run(sim, 0.3f);
 
             var debris = sim.Containers.Values.FirstOrDefault(c => c.Label == "Asteroid debris");

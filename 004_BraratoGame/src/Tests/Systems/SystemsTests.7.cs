@@ -46,7 +46,7 @@ public static partial class SystemsTests
 
         // The docked dart rides along through a flip and a forward burn without drifting or damage.
         System.Numerics.Vector3 inertiaSolo = carrier.Runtime.Stats.Inertia, inertiaDocked = sim.FlightStatsOf(carrier).Inertia;
-        carrier.Assist = FlightAssist.Cruise;
+        carrier.Assist = FlightAssist.Full;
         float maxOffset = 0f, maxSpin = 0f;
         float dartHp0 = TotalHp(dart), carrierHp0 = TotalHp(carrier);
         // Steps 0–119 yaw one way, 120–239 yaw back, 240–599 burn along −Z. Offset and spin are
@@ -103,7 +103,7 @@ public static partial class SystemsTests
         t.Report("systems.carrier.walk", toHangar && toDart, $"docked ship → carrier hangar={toHangar}; hangar → docked ship={toDart}");
 
         // Launch is refused while the carrier spins and allowed once it is still.
-        carrier.Assist = FlightAssist.Cruise;
+        carrier.Assist = FlightAssist.Full;
         carrier.State.AngularVelocity = ShipGeometry.N(new Vector3(0f, 1f, 0f));
         var pilotSeat = dart.Interior.Seats.First(s => s.Station == CrewStation.Pilot);
         sim.PlayerAction(p3, ActionKind.Sit, pilotSeat.Slot, 0);
@@ -122,7 +122,7 @@ public static partial class SystemsTests
         carrier.State.AngularVelocity = default;
         carrier.State.LinearVelocity = default;
         Run(sim, 0.2f);
-        dart.Assist = FlightAssist.None;
+        dart.Assist = FlightAssist.Off;
         sim.PlayerAction(p3, ActionKind.Launch, 0, 0);
         bool launched = !sim.Carried.ContainsKey(dart.Id);
         float hpLaunch = TotalHp(dart);
@@ -151,7 +151,7 @@ public static partial class SystemsTests
         var cradled = sim.Result?.Ships.FirstOrDefault(s => s.ShipId == ShipB);
         var pilot3 = sim.Result?.Players.FirstOrDefault(p => p.PlayerId == P3);
         t.Report("systems.carrier.extract", dockedAtStart && jumpAloneRefused
-                 && cr?.Outcome == ShipOutcome.Extracted && cradled?.Outcome == ShipOutcome.Extracted && pilot3?.Outcome == PlayerOutcome.Extracted
+                 && cr?.Outcome == ShipOutcome.Survived && cradled?.Outcome == ShipOutcome.Survived && pilot3?.Outcome == PlayerOutcome.Survived
                  && sim.Result?.Objectives?.Count == 3,
             $"docked jump alone refused={jumpAloneRefused}; carrier {cr?.Outcome}, carried {cradled?.Outcome}, carried pilot {pilot3?.Outcome}; objective outcomes {sim.Result?.Objectives?.Count}");
 

@@ -62,7 +62,7 @@ namespace Brarato.Game.Tests.Systems
 			Place(cB, new Vector3(-40000f, 0, 3000f), Vector3.Zero);
 			if (docked)
 				sim.DockAtStart(cB, cA);
-			cA.Assist = FlightAssist.None;
+			cA.Assist = FlightAssist.Off;
 
 			float peak = 0f;
 			// With flip, the loop runs 600 ticks: yaw +Y for ticks 0–119, -Y for 120–239, then

@@ -111,7 +111,7 @@ public static partial class SystemsTests
                     [new ItemStack("ammo_autocannon", 300)], crewA),
                 new ManifestShip(ShipB, P3, "Charlie One", b, new Ids(),
                     [new ItemStack("jump_fuel_cell", 4)], [new ItemStack("ammo_autocannon", 300)], crewB)
-            ], DateTimeOffset.UtcNow, 25), Encoding.UTF8.GetBytes("systems"), null!);
+            ], DateTimeOffset.UtcNow, 25), Encoding.UTF8.GetBytes("systems"));
         sim.FastExtraction = true;
         foreach (var s in sim.Ships.Values.Where(s => s.IsNpc))
         {
