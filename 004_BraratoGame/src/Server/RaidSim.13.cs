@@ -374,7 +374,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                     if (!s.Runtime.Modules.TryGetValue(m0.Slot, out var m)) break;
                     if (m.Hp <= m0.MaxHp * target + .5f) break;
                     ApplyHit(s, m0.Slot, Mathf.Max((m.Hp - m0.MaxHp * target) *
-                        (target <= 0f ? 2f : 1f), 1f), DamageType.Energy, null, s.Pos);
+                        (target <= 0f ? 2f : 1f), 1f), DamageType.Thermal, null, s.Pos);
                 }
             }
         }

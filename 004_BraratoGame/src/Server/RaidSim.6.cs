@@ -185,7 +185,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         FlightAssist assist = s.Assist;
         bool peerStale = false; int devSkip = 0;
         // Debris gets no input, so it only coasts.
-        if (s.IsDebris) assist = FlightAssist.None; // wrecks drift
+        if (s.IsDebris) assist = FlightAssist.Off; // wrecks drift
         else if (s.Brain != null)
         {
             s.Brain.Think(this, s);

@@ -38,6 +38,9 @@ public sealed partial class RaidSim
         return null;
     }
 
+    /// <summary>Whether the world point lies inside any of the carrier's bays.</summary>
+    public bool InBay(SimShip carrier, Vector3 world) => InBay(carrier, world, 0f);
+
     /// <summary>Whether the world point lies inside any of the carrier's bays, grown by the margin.</summary>
     public bool InBay(SimShip carrier, Vector3 world, float margin)
     {

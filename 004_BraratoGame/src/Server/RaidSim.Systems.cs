@@ -410,7 +410,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             || (!(s.Pilot is { } && s.Runtime.HasPilotStation) && !s.IsNpc && _sys.Count > 0 && IsTowed(s)))
         {
             fi = default;
-            assist = FlightAssist.None;
+            assist = FlightAssist.Off;
         }
     }
 

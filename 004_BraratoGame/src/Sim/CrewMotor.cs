@@ -19,6 +19,9 @@ public static class CrewMotor
     public const float Accel = 30f; // m/s^2
     const float Skin = 0.02f;       // lift above the floor when landing or stepping off
 
+    /// <summary>One 60 Hz tick.</summary>
+    public static void Step(ref CrewState s, in CrewInput input, InteriorGrid grid) => Step(ref s, input, grid, ShipGeometry.StepDt);
+
     /// <summary>One tick. `input` is the crew's control (player or AI unified surface).</summary>
     public static void Step(ref CrewState s, in CrewInput input, InteriorGrid grid, float dt)
     {

@@ -7,6 +7,7 @@ using Brarato.Game.Client.Raid;
 using Brarato.Game.Common;
 using Brarato.Game.Common.Net;
 using Godot;
+using Environment = System.Environment;
 
 namespace Brarato.Game.Tests;
 
@@ -174,9 +175,9 @@ public sealed class E2EDeathTest(TestRunner t)
         var port = _port;
         // Set in this process before CreateProcess so the server child inherits them; values
         // already given from outside are kept.
-        System.Environment.SetEnvironmentVariable("BRARATO_SERVER_KEY",
+        Environment.SetEnvironmentVariable("BRARATO_SERVER_KEY",
             Args.Env("BRARATO_SERVER_KEY", "dev-only-raid-server-key-0123456789"));
-        System.Environment.SetEnvironmentVariable("BRARATO_RAID_TICKET_SECRET",
+        Environment.SetEnvironmentVariable("BRARATO_RAID_TICKET_SECRET",
             Args.Env("BRARATO_RAID_TICKET_SECRET", "dev-only-raid-ticket-secret-0123456789abcdef"));
         var serverId = $"e2ed-{port}-{user}";
         var serverPid = OS.CreateProcess(OS.GetExecutablePath(),

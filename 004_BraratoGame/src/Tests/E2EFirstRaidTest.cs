@@ -8,6 +8,7 @@ using Brarato.Game.Common;
 using static Brarato.Game.Common.GameData;
 using Brarato.Game.Common.Net;
 using Godot;
+using Environment = System.Environment;
 
 namespace Brarato.Game.Tests;
 
@@ -35,8 +36,8 @@ public sealed class E2EFirstRaidTest
 
         int port = Args.GetInt("--port", 7796);
         // The spawned server inherits these variables from this process.
-        System.Environment.SetEnvironmentVariable("BRARATO_SERVER_KEY", Args.Env("BRARATO_SERVER_KEY", "dev-only-raid-server-key-0123456789"));
-        System.Environment.SetEnvironmentVariable("BRARATO_RAID_TICKET_SECRET", Args.Env("BRARATO_RAID_TICKET_SECRET", "dev-only-raid-ticket-secret-0123456789abcdef"));
+        Environment.SetEnvironmentVariable("BRARATO_SERVER_KEY", Args.Env("BRARATO_SERVER_KEY", "dev-only-raid-server-key-0123456789"));
+        Environment.SetEnvironmentVariable("BRARATO_RAID_TICKET_SECRET", Args.Env("BRARATO_RAID_TICKET_SECRET", "dev-only-raid-ticket-secret-0123456789abcdef"));
         var pid = OS.CreateProcess(OS.GetExecutablePath(), new[] { "--headless", "--audio-driver", "Dummy", "--path", ProjectSettings.GlobalizePath("res://"), "--",
             "--server", "--port", port.ToString(), "--server-id", $"first-{port}-{user}", "--api", url, "--once" });
         try

@@ -10,6 +10,7 @@ using Brarato.Game.Common;
 using Brarato.Game.Common.Net;
 using Brarato.Game.Server;
 using Brarato.Game.Sim;
+using Environment = System.Environment;
 
 namespace Brarato.Game.Tests;
 
@@ -74,9 +75,9 @@ public sealed class E2ETest
         // command, reporting to the same API.
         int port = Args.GetInt("--port", 7797);
         // These are set in this process before the spawn so the child process inherits them.
-        System.Environment.SetEnvironmentVariable("BRARATO_SERVER_KEY",
+        Environment.SetEnvironmentVariable("BRARATO_SERVER_KEY",
             Args.Env("BRARATO_SERVER_KEY", "dev-only-raid-server-key-0123456789"));
-        System.Environment.SetEnvironmentVariable("BRARATO_RAID_TICKET_SECRET",
+        Environment.SetEnvironmentVariable("BRARATO_RAID_TICKET_SECRET",
             Args.Env("BRARATO_RAID_TICKET_SECRET", "dev-only-raid-ticket-secret-0123456789abcdef"));
         // Port and user go into the id so that concurrent runs don't collide.
         string serverId = $"e2e-{port}-{user}";

@@ -50,7 +50,7 @@ public static class GunneryScenarios
     /// </summary>
     private static void Traverse(TestRunner t)
     {
-        var sim = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, minutes: 25, keepNpcs: false);
+        var sim = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, solar: 25, naturalNpcs: false);
         var g = Ship(sim, "starter_gunship_bastion", new Vector3(0, 8000, 0));
         var gun = sim.Gun(g);
         g.Gunner = Guid.Parse("eeeeeeee-0000-0000-0000-000000000002");
@@ -102,7 +102,7 @@ public static class GunneryScenarios
     /// </summary>
     private static void PilotBoresight(TestRunner t)
     {
-        var sim = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, minutes: 25, keepNpcs: false);
+        var sim = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, solar: 25, naturalNpcs: false);
         var g = Ship(sim, "starter_gunship_bastion", new Vector3(0, 8000, 0), extraModule: "missile_launcher");
         var gun = sim.Gun(g);
         gun.HasAim = true;
@@ -170,7 +170,7 @@ public static class GunneryScenarios
     /// </summary>
     private static void Bloom(TestRunner t)
     {
-        var sim = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, minutes: 25, keepNpcs: false);
+        var sim = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, solar: 25, naturalNpcs: false);
         var dart = Ship(sim, "starter_fighter_dart", new Vector3(0, 8000, 0));
         var g = sim.Gun(dart);
         g.HasAim = true;
@@ -244,7 +244,7 @@ public static class GunneryScenarios
         // Each mode builds its own sim, so the two runs share no heat, ammo or shot counters.
         static (long first, long three) Fire(bool salvo)
         {
-            var sim = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, minutes: 25, keepNpcs: false);
+            var sim = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, solar: 25, naturalNpcs: false);
             var g = Ship(sim, "starter_gunship_bastion", new Vector3(0, 8000, 0));
             var gun = sim.Gun(g);
             gun.HasAim = true;
@@ -271,7 +271,7 @@ public static class GunneryScenarios
     private static void MissileLock(TestRunner t)
     {
         // --- launch and lock ---
-        var sim = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, minutes: 25, keepNpcs: false);
+        var sim = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, solar: 25, naturalNpcs: false);
         var g = Ship(sim, "starter_gunship_bastion", new Vector3(0, 8000, 0), extraModule: "missile_launcher");
         var target = Ship(sim, "starter_fighter_dart", g.Pos + g.Basis * Vector3.Forward * 1500, pilot: false);
         target.IsNpc = true;
@@ -313,7 +313,7 @@ public static class GunneryScenarios
         int missilesAfter = sim.MissilesLaunched;
 
         // --- turning away breaks the lock ---
-        var sim2 = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, minutes: 25, keepNpcs: false);
+        var sim2 = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, solar: 25, naturalNpcs: false);
         var g2 = Ship(sim2, "starter_gunship_bastion", new Vector3(0, 8000, 0), extraModule: "missile_launcher");
         var dart = Ship(sim2, "starter_fighter_dart", g2.Pos + g2.Basis * Vector3.Forward * 1200, pilot: false);
         var gun2 = sim2.Gun(g2);
@@ -361,7 +361,7 @@ public static class GunneryScenarios
     {
         // An NPC with a missile rack locks the player and launches, and uses noise against the player's
         // own lock.
-        var sim = BalanceScenarios.SoloSim("derelict_salvage", 1.0f, minutes: 25, keepNpcs: false);
+        var sim = BalanceScenarios.SoloSim("derelict_salvage", 1.0f, solar: 25, naturalNpcs: false);
         var player = Ship(sim, "starter_gunship_bastion", new Vector3(0, 9000, 0), extraModule: "missile_launcher");
         var npc = sim.SpawnNpc(new NpcSpawn(9301, "free_corsairs", "patrol", player.Pos + new Vector3(0, 0, -1100)));
         bool hasRack = npc != null && npc.Weapons.Any(w => w.Def.Guidance == WeaponGuidance.RadarMissile);
@@ -400,7 +400,7 @@ public static class GunneryScenarios
     private static void MissileFlightScenario(TestRunner t)
     {
         // --- the missile drops, ignites and guides onto a crossing target ---
-        var sim = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, minutes: 25, keepNpcs: false);
+        var sim = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, solar: 25, naturalNpcs: false);
         var g = Ship(sim, "starter_gunship_bastion", new Vector3(0, 8000, 0), extraModule: "missile_launcher");
         // The target starts slightly off the nose at 1400 m and crosses it at 55 m/s.
         var cross = new Vector3(0.15f, 0, -1);
@@ -450,7 +450,7 @@ public static class GunneryScenarios
         bool hit = mid != 0 && hpEnd < hpStart;
 
         // --- dumb fire: flies straight and self-destructs at the end of its life ---
-        var sim2 = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, minutes: 25, keepNpcs: false);
+        var sim2 = BalanceScenarios.SoloSim("derelict_salvage", 0.2f, solar: 25, naturalNpcs: false);
         var g2 = Ship(sim2, "starter_gunship_bastion", new Vector3(0, 8000, 0), extraModule: "missile_launcher");
         sim2.Gun(g2).HasAim = true;
         g2.LockTarget = 0;                                       // dumb fire: nothing held
@@ -496,7 +496,7 @@ public static class GunneryScenarios
 
     private static void LockWarningClears(TestRunner t)
     {
-        var sim = BalanceScenarios.SoloSim("derelict_salvage", 1.0f, minutes: 25, keepNpcs: false);
+        var sim = BalanceScenarios.SoloSim("derelict_salvage", 1.0f, solar: 25, naturalNpcs: false);
         var player = Ship(sim, "starter_gunship_bastion", new Vector3(0, 9000, 0));
         var npc = sim.SpawnNpc(new NpcSpawn(9302, "free_corsairs", "patrol", player.Pos + new Vector3(0, 0, -1100)));
         // Run until the NPC holds a full lock on the player, collecting the locking byte on the way.

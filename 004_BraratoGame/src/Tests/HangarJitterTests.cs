@@ -37,7 +37,7 @@ public static class HangarJitterTests
             };
             foreach (var (name, rate, pitch) in cases)
             {
-                HangarStage.JitterResult r = await stage.OrbitJitter(name, rate, pitch, 2f);
+                HangarStage.JitterResult r = await stage.OrbitJitter(name, rate, pitch);
                 // More than 60 frames is over a second at the 60 fps cap; rate error RMS must stay
                 // under 10 %, radial steps under a metre, and bow acceleration under 12 px per
                 // frame squared.

@@ -39,7 +39,7 @@ public partial class HeadlessClient : Node
             _acc -= SimDt;
             _tick++;
             if (_role == "pilot" && _c.Predicting)
-                _c.SendPilot(new Vector3(0, 0, -1), new Vector3(0, 0.2f, 0), _tick % 30 < 10 ? PilotFlags.FirePrimary : PilotFlags.None, Vector3.Forward);
+                _c.SendPilot(new Vector3(0, 0, -1), new Vector3(0, 0.2f, 0), _tick % 30 < 10 ? PilotFlags.FirePrimary : PilotFlags.None);
             else if (_role == "crew")
             {
                 // walk around, use the station once when seated, and keep walking so my own
@@ -50,7 +50,7 @@ public partial class HeadlessClient : Node
                     if (_c.MySeat >= 0 && _tick == 30) _c.SendAction(ActionKind.UseStation, 0, 0, Vector3.Zero);
                     // A ref local, so Step moves the client's own crew state rather than a copy.
                     ref var seat = ref _c.MyCrew;
-                    Sim.CrewMotor.Step(ref seat, new Sim.CrewInput { Move = new(Mathf.Sin(_tick * 0.03f), 1f), Yaw = _tick * 0.01f }, mine.Interior, SimDt);
+                    Sim.CrewMotor.Step(ref seat, new Sim.CrewInput { Move = new(Mathf.Sin(_tick * 0.03f), 1f), Yaw = _tick * 0.01f }, mine.Interior);
                     // Crew state goes out every second tick, 30 Hz at the 60 Hz step.
                     if (_tick % 2 == 0) _c.SendCrew();
                 }

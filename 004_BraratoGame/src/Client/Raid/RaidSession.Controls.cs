@@ -39,7 +39,7 @@ public partial class RaidSession
         // A click recaptures the mouse, except at helm and turret stations, which keep the cursor
         // free.
         if (e is InputEventMouseButton mbDown && mbDown.Pressed && !_captured && !LootOpen && !_hud.MenuOpen
-            && !(Mode == ViewMode.Station && Station is Brarato.Core.Ships.CrewStation.Pilot
+            && !(Mode == ViewMode.Station && Station is Brarato.Core.Ships.CrewStation.Helm
                                              or Brarato.Core.Ships.CrewStation.Gunner)) { SetCapture(true); return; }
         // Echo is ignored so holding F1 doesn't toggle the card repeatedly.
         if (e is InputEventKey k && k.Pressed && !k.Echo && k.Keycode == Key.F1)

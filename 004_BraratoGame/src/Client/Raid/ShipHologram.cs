@@ -167,7 +167,7 @@ void fragment() {
         QueueRedraw();
     }
 
-    static bool IsCritical(ModuleDefinition d) => d.CrewStation == CrewStation.Pilot || d.Thrust > 0
+    static bool IsCritical(ModuleDefinition d) => d.CrewStation == CrewStation.Helm || d.Thrust > 0
         || d.Category.ToString() is "Power" or "Reactor" || d.Id.Contains("reactor", StringComparison.Ordinal);
     static string ShortName(ModuleDefinition d) => d.Name.ToUpperInvariant().Split(' ')[0];
 

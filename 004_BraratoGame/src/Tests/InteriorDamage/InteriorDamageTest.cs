@@ -97,7 +97,7 @@ public sealed class InteriorDamageTest(TestRunner t)
         await Pump(3, client, () => client.Welcomed && client.MySeat >= 0);
 
         var dc = _sim.InteriorDc(s);
-        var reactorPt = dc.Dc.Layout.Points.Where(q => q.Kind == ServiceKind.ComponentRoom).OrderByDescending(q => s.Runtime.Grid.Modules[q.Slot].Definition.PowerGen).First();
+        var reactorPt = dc.Dc.Layout.Points.Where(q => q.Kind == ServiceKind.Component).OrderByDescending(q => s.Runtime.Grid.Modules[q.Slot].Definition.PowerGen).First();
         int reactor = reactorPt.Slot, room = reactorPt.RoomSlot;
         t.Report(_p + ".layout", s.Runtime.Grid.Modules[reactor].Definition.PowerGen > 0 && room == reactor
             && dc.Dc.Layout.EngineeringPoints.Any() && dc.Dc.Layout.Points.Count >= 20,

@@ -161,7 +161,7 @@ public sealed class InteriorPhase2Test
             var suitAirLeft = client.InteriorDc.OwnAir;
             runner.Report("interior_phase2.breach",
                 reachable && room.Breach && room.Sealed && room.Pressure < 0.3f && room.Fire <= 0f
-                && (cRoom.Flags & RoomFlags.Breach) != 0 && (cRoom.Flags & RoomFlags.Sealed) != 0
+                && (cRoom.Flags & InteriorRoomFlags.Breach) != 0 && (cRoom.Flags & InteriorRoomFlags.Sealed) != 0
                 && suitAirLeft < 0.99f && cRoom.Breach > 0 && fedNeighbours > 0,
                 $"corridor {coreSlot}: breach {room.BreachSize:0.0} at {ShipGeometry.V(room.BreachPoint)} face {room.BreachFace}, " +
                 $"pressure {room.Pressure:0.00}, O2 {room.O2:0.00}, fire {room.Fire:0.00} (was 0.8), {fedNeighbours} neighbour rooms still pressurised behind bulkheads; " +
@@ -188,7 +188,7 @@ public sealed class InteriorPhase2Test
             // Expects exactly 2 of the 3 polymer to be used by this seal.
             runner.Report("interior_phase2.sealant",
                 !room.Breach && !room.Sealed && room.Pressure >= 0.85f && s0.Cargo.GetValueOrDefault("polymer") == polymerBefore - 2
-                && (client.InteriorDc.Room(coreSlot).Flags & (RoomFlags.Breach | RoomFlags.Sealed)) == 0,
+                && (client.InteriorDc.Room(coreSlot).Flags & (InteriorRoomFlags.Breach | InteriorRoomFlags.Sealed)) == 0,
                 $"sealed with {polymerBefore - s0.Cargo.GetValueOrDefault("polymer")} polymer, pressure {room.Pressure:0.00}, " +
                 $"bulkheads {(room.Sealed ? "closed" : "open")}, suit air {client.InteriorDc.OwnAir * 90f:0} s");
 
@@ -249,7 +249,7 @@ public sealed class InteriorPhase2Test
                 // state.
                 _sim.RefreshShip(s0, true);
             }
-            await Pump(1.5f, client, () => (client.InteriorDc.Room(coreSlot).Flags & RoomFlags.NoPower) != 0);
+            await Pump(1.5f, client, () => (client.InteriorDc.Room(coreSlot).Flags & InteriorRoomFlags.Unpowered) != 0);
             float g0 = CrewGravity.Scale(s0.Interior, p.Crew.LocalPos);
             // The jump is simulated locally from the server position, without going through the
             // network.
@@ -259,7 +259,7 @@ public sealed class InteriorPhase2Test
             // down.
             for (int i = 0; i < 90; i++) CrewMotor.Step(ref gState, default, s0.Interior, 1f / 60f);
             float jumpRise = gState.LocalPos.Y - p.Crew.LocalPos.Y;
-            runner.Report("interior_phase2.gravity", g0 == 0 && jumpRise > 0.5f && (client.InteriorDc.Room(coreSlot).Flags & (RoomFlags.NoPower | RoomFlags.NoGravity)) == (RoomFlags.NoPower | RoomFlags.NoGravity),
+            runner.Report("interior_phase2.gravity", g0 == 0 && jumpRise > 0.5f && (client.InteriorDc.Room(coreSlot).Flags & (InteriorRoomFlags.Unpowered | InteriorRoomFlags.NoGravity)) == (InteriorRoomFlags.Unpowered | InteriorRoomFlags.NoGravity),
                 $"generator {s0.Runtime.Stats.PowerGen:0}: gravity scale {g0:0.0}, jump → {jumpRise:0.00} m up after 1.5 s (with gravity it lands in ~0.7 s); client {client.InteriorDc.Room(coreSlot).Flags}");
 
             // ── byte-exact mirror over whatever the tick volume wire still carries ──────

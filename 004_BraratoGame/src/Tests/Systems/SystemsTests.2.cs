@@ -30,7 +30,7 @@ public static partial class SystemsTests
         {
             new("drone_combat", 2, 1f), new("drone_salvage", 1, 1f), new("drone_repair", 1, 1f),
         };
-        var sim = NewSim(mom, crew, fighter, willow, cargoA: cargo);
+        var sim = NewSim(mom, crew, fighter, willow, cargo: cargo);
         var pilot = sim.JoinLocal(P1);
         var operatorP = sim.JoinLocal(P2);
         var momS = sim.ShipByShipId(ShipA);

@@ -41,10 +41,10 @@ public static partial class SystemsTests
         Place(dart, ship.Pos + new Godot.Vector3(0, 0, 25));
         // Nothing is run between this first rescue and the check below, so the dart must still be
         // Disabled with no kit aboard.
-        sim.PlayerAction(tug, ActionKind.Rescue, dart.Id, 0);
+        sim.PlayerAction(tug, (ActionKind)(byte)ClientActionKind.Rescue, dart.Id, 0);
         var stillDisabled = sim.ConditionOf(dart) == ShipCondition.Disabled; // no kit, no repair
         ship.Cargo["emergency_repair_kit"] = 1;
-        sim.PlayerAction(tug, ActionKind.Rescue, dart.Id, 0);
+        sim.PlayerAction(tug, (ActionKind)(byte)ClientActionKind.Rescue, dart.Id, 0);
         Run(sim, 0.6f);
         // The less-than-or-equal check relies on ShipCondition ordering Healthy and Damaged below
         // Disabled. The kit key must be gone entirely, not left at zero.
@@ -62,7 +62,7 @@ public static partial class SystemsTests
         sim.LeaveSeat(dartPilot, dart, "request"); // the dart's pilot leaves the seat
         // This lets 0.6 s pass after the pilot leaves the seat, before the tow is requested.
         Run(sim, 0.6f);
-        sim.PlayerAction(tug, ActionKind.Tow, dart.Id, 0);
+        sim.PlayerAction(tug, (ActionKind)(byte)ClientActionKind.Tow, dart.Id, 0);
         var linked = sim.TowedBy(ship) == dart;
         var dartAt = dart.Pos;
         // The report calls this 10 s, so 600 steps at 1/60 s each.
@@ -83,7 +83,7 @@ public static partial class SystemsTests
         Place(ship, sim.World.Gates[0].Pos); // at the gate's mouth
         Place(dart, sim.World.Gates[0].Pos + new Godot.Vector3(0, 0, 40));
         var fuelBefore = ship.Cargo.GetValueOrDefault("jump_fuel_cell");
-        sim.PlayerAction(tug, ActionKind.Jump, 0, 0);
+        sim.PlayerAction(tug, (ActionKind)(byte)ClientActionKind.Jump, 0, 0);
         Run(sim, 4f);
         var gateFuel = Core.Gameplay.Extraction.FuelRequired(ship.Runtime.Stats.Mass + dart.Runtime.Stats.Mass, sim.HasJumpDrive(ship), false);
         sim.Finish("systems");
@@ -118,7 +118,7 @@ public static partial class SystemsTests
         Run(sim, 1.1f);
         var before = sim.EwarOn(b).Pressure;
         // 1 switches the jammer on; 147 passes 0 to switch it off.
-        sim.PlayerAction(p1, ActionKind.ConvertEwar, 1, 0);
+        sim.PlayerAction(p1, (ActionKind)ClientActionKind.ConvertEwar, 1, 0);
         Run(sim, 2.1f);
         var after = sim.EwarOn(b);
         var client = new SystemsClient();
@@ -128,7 +128,7 @@ public static partial class SystemsTests
             $"jammer at 800 m: pressure {before:0.00} → {after.Pressure:0.00} (target sensor strength {b.Runtime.Stats.SensorStrength}); sensors ×{after.SensorRangeMultiplier:0.00}, lock ×{after.LockTimeMultiplier:0.00}; client JAMMED {client.Own.JamPressure:0.00}, jammer marker {client.Jammers.Contains(a.Id)}");
 
         // lock breaks under the pulse and will not be acquired
-        sim.PlayerAction(p3, ActionKind.LockTarget, a.Id, 0);
+        sim.PlayerAction(p3, (ActionKind)ClientActionKind.LockTarget, a.Id, 0);
         Run(sim, 0.1f);
         var heldBack = b.LockTarget == 0; // pressured: acquisition is refused
         // the lock comes through eventually, then a jam pulse breaks it
@@ -163,7 +163,7 @@ public static partial class SystemsTests
         var outOfRange = sim.EwarOn(b).Pressure;
         // B goes back to its jammed spot, so the last check differs only in the jammer being off.
         Place(b, new Godot.Vector3(-40000, 0, -800));
-        sim.PlayerAction(p1, ActionKind.ConvertEwar, 0, 0);
+        sim.PlayerAction(p1, (ActionKind)ClientActionKind.ConvertEwar, 0, 0);
         Run(sim, 1.1f);
         var jammerOff = sim.EwarOn(b).Pressure;
         t.Report("systems.ewar.rules", sameParty == 0 && outOfRange == 0 && jammerOff == 0,
@@ -176,7 +176,7 @@ public static partial class SystemsTests
     private static void Extract(RaidSim sim, SimPlayer pilot, SimShip s)
     {
         Place(s, sim.World.Gates[0].Pos);
-        sim.PlayerAction(pilot, ActionKind.Jump, 0, 0);
+        sim.PlayerAction(pilot, (ActionKind)(byte)ClientActionKind.Jump, 0, 0);
         Run(sim, 4f);
     }
 }

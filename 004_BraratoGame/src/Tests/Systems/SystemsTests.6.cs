@@ -30,7 +30,7 @@ public static partial class SystemsTests
 
             // lined up on the rock, then fire a killing round
             Place(ship, rock.Pos + new Vector3(1f, 0.2f, 0.4f).Normalized() * (rock.Radius + 300f),
-                Vector3.Zero, lookAt: rock.Pos);
+                Vector3.Zero, facing: rock.Pos);
             int containersBefore = sim.Containers.Count;
             // The round starts 40 m off the surface heading inward at 800 m/s and arrives in about
             // 0.05 s, well inside the 0.3 s run. Damage above MaxHp makes one hit enough to
@@ -79,8 +79,8 @@ public static partial class SystemsTests
             var p3 = sim.JoinLocal(P3);
             var ship = sim.ShipByShipId(ShipA);
             var rival = sim.ShipByShipId(ShipB);
-            Place(ship, new(-40_000, 0, 0), Vector3.Zero, lookAt: new(-40_000, 0, -600));
-            Place(rival, new(-40_000, 0, -600), Vector3.Zero, lookAt: new(-40_000, 0, 0));
+            Place(ship, new(-40_000, 0, 0), Vector3.Zero, facing: new(-40_000, 0, -600));
+            Place(rival, new(-40_000, 0, -600), Vector3.Zero, facing: new(-40_000, 0, 0));
             var hostile = sim.Ships.Values.First(s => s.IsNpc && !s.IsDebris);
             // At 4.5 km the hostile sits inside the unjammed 7000 m radius but beyond the jammed
             // lock range.
@@ -117,7 +117,7 @@ public static partial class SystemsTests
             }
             var sim = NewSim(Bay2Carrier(), [new(P1, CrewStation.Pilot), new(P2, CrewStation.Gunner)],
                 Starter("starter_fighter_dart"), [new(P3, CrewStation.Pilot)],
-                cargoA: [new ItemStack("drone_combat", 1, 1f), new ItemStack("drone_scout", 1, 0.5f)]);
+                manifest: [new ItemStack("drone_combat", 1, 1f), new ItemStack("drone_scout", 1, 0.5f)]);
             var p1 = sim.JoinLocal(P1);
             var crew = sim.JoinLocal(P2);
             var carrier = sim.ShipByShipId(ShipA);

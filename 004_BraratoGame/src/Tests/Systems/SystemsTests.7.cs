@@ -20,7 +20,7 @@ public static partial class SystemsTests
         var party = Guid.Parse("aaaaaaaa-0000-0000-0000-0000000000c1");
         var sim = NewSim(CarrierBp(), new List<CrewAssignment> { new(P1, CrewStation.Pilot) }, Starter("starter_fighter_dart"),
                          new List<CrewAssignment> { new(P3, CrewStation.Pilot) },
-                         partyA: party, partyB: party);
+                         attackerParty: party, defenderParty: party);
         SimPlayer p1 = sim.JoinLocal(P1), p3 = sim.JoinLocal(P3);
         var carrier = sim.ShipByShipId(ShipA);
         SimShip dart = sim.ShipByShipId(ShipB);
@@ -158,7 +158,7 @@ public static partial class SystemsTests
         // Destroyed carrier: a ship docked from the manifest is ejected, damaged, with its own velocity.
         var sim2 = NewSim(CarrierBp(), new List<CrewAssignment> { new(P1, CrewStation.Pilot) }, Starter("starter_fighter_dart"),
                           new List<CrewAssignment> { new(P3, CrewStation.Pilot) },
-                          partyA: party, partyB: party);
+                          attackerParty: party, defenderParty: party);
         // The manifest links ShipB to ShipA, and the test then expects the dart docked after the
         // first run with no dock request.
         ManifestExtras.Set(sim2.Manifest.RaidId, new List<ManifestDocked> { new(ShipB, ShipA, null) });
@@ -196,7 +196,7 @@ public static partial class SystemsTests
         AddAdjacent(medBp, "medbay");
         var sim3 = NewSim(medBp, new List<CrewAssignment> { new(P1, CrewStation.Pilot) }, Starter("starter_fighter_dart"),
                           new List<CrewAssignment> { new(P3, CrewStation.Pilot) },
-                          partyA: null, partyB: null);
+                          attackerParty: null, defenderParty: null);
         SimPlayer crew = sim3.JoinLocal(P1);
         Place(sim3.ShipByShipId(ShipA), new Vector3(-40_000f, 0, 0));
         // Suit hp is set below full so healing is measurable: after 15 s it must have risen by

@@ -60,11 +60,12 @@ public static partial class SystemsTests
 
 
     /// <summary>
-    /// Cloned so a test can change the blueprint without altering shared content. Without an id,
-    /// the content's first starter blueprint.
+    /// Cloned so a test can change the blueprint without altering shared content.
     /// </summary>
-    public static Blueprint Starter(string? id = null)
-        => (id is null ? GameData.Content.StarterBlueprints.First() : GameData.Content.Blueprints[id]).Blueprint.Clone();
+    public static Blueprint Starter(string id) => GameData.Content.Blueprints[id].Blueprint.Clone();
+
+    /// <summary>A clone of the content's first starter blueprint.</summary>
+    public static Blueprint Starter() => GameData.Content.StarterBlueprints.First().Blueprint.Clone();
 
     /// <summary>
     ///     Append a module next to an existing one, at the first spot (one or two
@@ -90,6 +91,18 @@ public static partial class SystemsTests
 
         throw new InvalidOperationException($"no free spot for {moduleId}");
     }
+
+    /// <summary>NewSim with ship A in the attacking party and ship B in the defending one.</summary>
+    public static RaidSim NewSim(Blueprint a, List<CrewAssignment> crewA, Blueprint b, List<CrewAssignment> crewB,
+        Guid? attackerParty, Guid? defenderParty) => NewSim(a, crewA, b, crewB, partyA: attackerParty, partyB: defenderParty);
+
+    /// <summary>NewSim with extra cargo for ship A.</summary>
+    public static RaidSim NewSim(Blueprint a, List<CrewAssignment> crewA, Blueprint b, List<CrewAssignment> crewB,
+        List<ItemStack> cargo) => NewSim(a, crewA, b, crewB, cargoA: cargo);
+
+    /// <summary>NewSim with extra items in ship A's manifest cargo.</summary>
+    public static RaidSim NewSim(Blueprint a, List<CrewAssignment> crewA, Blueprint b, List<CrewAssignment> crewB,
+        ItemStack[] manifest) => NewSim(a, crewA, b, crewB, cargoA: [.. manifest]);
 
     public static RaidSim NewSim(Blueprint a, List<CrewAssignment> crewA, Blueprint b, List<CrewAssignment> crewB,
         Guid? partyA = null, Guid? partyB = null, List<ItemStack>? cargoA = null)
@@ -142,6 +155,9 @@ public static partial class SystemsTests
         // with maxSeconds of 0 no step runs.
         return done();
     }
+
+    /// <summary>Places the ship with its nose toward <paramref name="facing"/>.</summary>
+    public static void Place(SimShip s, Vector3 pos, Vector3 vel, Vector3 facing) => Place(s, pos, vel, lookAt: facing);
 
     public static void Place(SimShip s, Vector3 pos, Vector3 vel = default, Vector3? lookAt = null)
     {

@@ -108,7 +108,7 @@ public partial class SystemsHud : Control
             else
                 yield return ($"DOCKING GUIDANCE → {carrierName}   [.] abort", UiTheme.Cyan);
         }
-        else if (carrier.NearCarrier != 0 && s.Station == CrewStation.Pilot)
+        else if (carrier.NearCarrier != 0 && s.Station == CrewStation.Helm)
         {
             string carrierName = s.C.Ships.TryGetValue(carrier.NearCarrier, out ClientShip shipName)
                 ? shipName.Name : "carrier";
@@ -287,7 +287,7 @@ public partial class SystemsHud : Control
             DrawRect(new Rect2(c.X - 80, c.Y + 6, 160, 4), new Color(1, 1, 1, 0.15f));
             DrawRect(new Rect2(c.X - 80, c.Y + 6, 160 * own.RockLeft, 4), UiTheme.Amber);
         }
-        else if (s.Station == CrewStation.Pilot && View.HasModuleTag("mining") && View.RockAhead() != 0)
+        else if (s.Station == CrewStation.Helm && View.HasModuleTag("mining") && View.RockAhead() != 0)
         {
             string prompt = "[K] mine rock ahead";
             Vector2 pw = f.GetStringSize(prompt, HorizontalAlignment.Left, -1, 12);
