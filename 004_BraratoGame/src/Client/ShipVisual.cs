@@ -236,11 +236,12 @@ public partial class ShipVisual : Node3D
     public System.Collections.Generic.IReadOnlyDictionary<int, Node3D> Slots => _slots;
 
     /// <summary>
-    /// Rebuilds the whole ship visual on every call. onlySlots limits the build to those slots, and
-    /// engineGlow false skips plumes, thruster glows and RCS.
+    /// Rebuilds the whole ship visual on every call. onlySlots limits the build to those slots,
+    /// engineGlow false skips plumes, thruster glows and RCS, and doors true hides the wall panels
+    /// standing in interior doorways.
     /// </summary>
     public void Build(Blueprint bp, ModuleCatalog cat, System.Collections.Generic.IEnumerable<int>? onlySlots = null,
-        bool engineGlow = true)
+        bool engineGlow = true, bool doors = false)
     {
         // build timing; split per stage with --perf-build
         static double Ms(long w, long bg) => (bg - w) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
@@ -353,6 +354,7 @@ public partial class ShipVisual : Node3D
         // The skin step walks _slots to hide module shells, so it has to come after every slot is
         // built.
         ApplyRoomFaces(bp, cat);
+        if (doors) { var grid = new ShipGrid(bp, cat); DoorInfills.HideAll(this, this, new InteriorGrid(grid), c => grid.TryGetSlotAt(c, out var sl) ? sl : -1, new System.Collections.Generic.List<Node3D>()); }
         ApplyHullSkin(bp, cat, alive);
         UpdateBreaches(bp, cat, alive);
         var tMerge = System.Diagnostics.Stopwatch.GetTimestamp();

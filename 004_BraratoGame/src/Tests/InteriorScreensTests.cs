@@ -26,7 +26,7 @@ public static class InteriorScreensTests {
     t.AddChild(frame);
     var visual = new ShipVisual { Name = "Visual" };
     frame.AddChild(visual);
-    visual.Build(bp, GameData.Modules);
+    visual.Build(bp, GameData.Modules, doors: true);
     await t.Frame();
     // the materials baked into the loaded model, before the rig does anything
     var before = new List<(MeshInstance3D mi, int surface, Material? baked)>(ScreenSurfaces(visual));
@@ -118,7 +118,7 @@ public static class InteriorScreensTests {
     ShipVisual.ClearMergeCache();
     var merged = new ShipVisual { Name = "Visual", MergeStatic = true, SkinSync = true };
     frame2.AddChild(merged);
-    merged.Build(bp, GameData.Modules);
+    merged.Build(bp, GameData.Modules, doors: true);
     // Waits at most 300 frames for the merge. If it never lands, the report fails on MergedMesh.
     for (int i = 0; i < 300 && merged.MergedMesh == null; i++) {
       await t.Frame();
