@@ -1,5 +1,5 @@
 // The engine's part of starting the voxel client, done by Godot from project.godot; here it runs on
-// stubs/Godot, the stand-in for the engine (see README.md): the tree, the main scene, frames until Quit.
+// stubs/Godot (see README.md): the tree, the main scene, frames until Quit.
 // The client adds its own input actions (Controls.Apply) and has no autoloads.
 using Godot;
 

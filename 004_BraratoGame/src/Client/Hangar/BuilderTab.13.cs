@@ -151,6 +151,9 @@ public partial class BuilderTab : HangarTab
         RebuildHullBrushOverlay();
     }
 
+    /// <summary>A hull cell's corner in engine space, before scaling by <see cref="Cell"/>.</summary>
+    private static Vector3 V(Int3 c) => c.V();
+
     private Int3? BrushTarget(Vector2 screen, HullCellMode? mode)
     {
         const float Cell = 2.5f;
@@ -175,7 +178,7 @@ public partial class BuilderTab : HangarTab
         {
             // Cell c spans [c * 2.5, (c + 1) * 2.5) on each axis. The layer fallback floors on the
             // same grid.
-            var box = new Aabb(ShipGeometry.V(c) * Cell, Vector3.One * Cell);
+            var box = new Aabb(V(c) * Cell, Vector3.One * Cell);
             if (RayBox(o, d, box, out float tb, out Vector3 n) && tb < best)
             { best = tb; hit = (c, n); }
         }
