@@ -57,12 +57,16 @@ public static class Ops
             return Ok(new JsonObject
             {
                 ["totals"] = new JsonObject { ["credits"] = s.Players.Values.Sum(p => p.Credits), ["players"] = s.Players.Count, ["listings"] = s.Listings.Count },
-                ["topEarners24h"] = new JsonArray(s.Players.Values.Select(p => (p, day: p.Income.Where(i => i.At >= dayAgo).ToList()))
-                    .Where(x => x.day.Sum(i => i.Amount) > 0).OrderByDescending(x => x.day.Sum(i => i.Amount)).Take(10).Select(x => (JsonNode?)new JsonObject
+                ["topEarners24h"] = new JsonArray((from p in s.Players.Values
+                    let day = p.Income.Where(i => i.At >= dayAgo).ToList()
+                    let earned = day.Sum(i => i.Amount)
+                    where earned > 0
+                    orderby earned descending
+                    select (JsonNode?)new JsonObject
                 {
-                    ["playerId"] = x.p.Id.ToString(), ["name"] = x.p.Name, ["earned"] = x.day.Sum(i => i.Amount),
-                    ["transactions"] = x.day.Count,
-                }).ToArray()),
+                    ["playerId"] = p.Id.ToString(), ["name"] = p.Name, ["earned"] = earned,
+                    ["transactions"] = day.Count,
+                }).Take(10).ToArray()),
                 // An anomaly: a trade price more than three times the item's base value, or under a third of it.
                 ["priceAnomalies"] = new JsonArray(trades.Where(t => s.Content.Items.TryGetValue(t.ItemId, out var d) && d.BaseValue > 0
                         && (t.Price > d.BaseValue * 3 || t.Price * 3 < d.BaseValue)).GroupBy(t => t.ItemId).Select(g => (JsonNode?)new JsonObject
