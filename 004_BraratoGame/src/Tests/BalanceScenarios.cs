@@ -18,11 +18,11 @@ public static class BalanceScenarios
     static readonly Guid Pilot = Guid.Parse("bbbbbbbb-0000-0000-0000-000000000001");
     static readonly Guid DartId = Guid.Parse("bbbbbbbb-0000-0000-0000-00000000000d");
 
-    /// <summary>A solo (or duo) sim in the derelict test system with the starter fight-up Dart plus (keepNpcs=false) the NPC ships
-    /// parked far from the test geometry; <paramref name="players"/>-1 extra pilots join the manifest.</summary>
     /// <summary>SoloSim for <paramref name="solar"/> minutes, keeping the raid's own NPCs where they spawn when <paramref name="naturalNpcs"/>.</summary>
     public static RaidSim SoloSim(string raidType, float difficulty, int solar, bool naturalNpcs) => SoloSim(raidType, difficulty, minutes: solar, keepNpcs: naturalNpcs);
 
+    /// <summary>A solo (or duo) sim in the derelict test system with the starter fight-up Dart plus (keepNpcs=false) the NPC ships
+    /// parked far from the test geometry; <paramref name="players"/>-1 extra pilots join the manifest.</summary>
     public static RaidSim SoloSim(string raidType, float difficulty, int minutes = 25, bool keepNpcs = false, int players = 1)
     {
         var members = new List<ManifestPlayer> { new(Pilot, "Solo", null) };

@@ -8,14 +8,14 @@ namespace Brarato.Game.Client.Hangar;
 
 public partial class HangarStage : Node3D
 {
+    /// <summary>The turntable check over 2 seconds.</summary>
+    public Task<JitterResult> OrbitJitter(string name, float ratePerSec, float pitch) => OrbitJitter(name, ratePerSec, pitch, 2f);
+
     /// Turntable check: feed CONSTANT mouse motion per frame (a fixed-rate
     /// device) and record what the camera does in response. Judged in
     /// physical terms: screen-space deflection from a linear path (what you'd
     /// literally see), yaw rate error against the fed rate (uneven/stop-go),
     /// distance step (vertical steps).
-    /// <summary>The turntable check over 2 seconds.</summary>
-    public Task<JitterResult> OrbitJitter(string name, float ratePerSec, float pitch) => OrbitJitter(name, ratePerSec, pitch, 2f);
-
     public async Task<JitterResult> OrbitJitter(string name, float ratePerSec, float pitch,
         float seconds, int eventsPerFrame = 3)
     {
