@@ -117,7 +117,7 @@ public partial class BuilderTab : HangarTab {
 		Changed(false);
 		await Frames(2);
 		// Use crew quarters' seam between (1,0,0) and (2,0,0).
-		int face = _faces.FindIndex(f => _bp.Modules.First(m => m.Slot == f.SlotA).Position.X + _bp.Modules.First(m => m.Slot == f.SlotB).Position.X == 3);
+		int face = _faces.FindIndex(f => (f.From.Position.X == 1 && f.To.Position.X == 2) || (f.From.Position.X == 2 && f.To.Position.X == 1));
 		T("faces", face >= 0, $"{_faces.Count} faces");
 		if (face >= 0) {
 			SharedFace f = _faces[face];

@@ -227,7 +227,14 @@ namespace Brarato.Game.Client.Hangar
             public Int3? Origin;
         }
 
-        public readonly record struct SharedFace(Int3 Cell, Direction Dir, int SlotA, int SlotB, Vector3 Centre);
+        public readonly record struct SharedFace(Int3 Cell, Direction Dir, int SlotA, int SlotB, Vector3 Centre)
+        {
+            /// <summary>The face's own cell and its slot.</summary>
+            public (Int3 Position, int Slot) From => (Cell, SlotA);
+
+            /// <summary>The cell across the face and its slot.</summary>
+            public (Int3 Position, int Slot) To => (Cell + Directions.ToInt3(Dir), SlotB);
+        }
 
         private readonly record struct RoomFaceMark(Int3 Cell, Direction Dir, int Shared, Vector3 Pos, PlacedModuleInfo Module);
     }
