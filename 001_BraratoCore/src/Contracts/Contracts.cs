@@ -22,4 +22,4 @@ public enum TicketState { Searching, Assigned, Cancelled, Failed }
 /// <summary>
 /// Adds Abandoned and Disabled beyond PlayerOutcome's cases; Stranded is another name for Disabled.
 /// </summary>
-public enum ShipOutcome { Extracted, Destroyed, Abandoned, Disabled, Stranded = Disabled, Survived = Extracted }
+public enum ShipOutcome { Extracted, Destroyed, Abandoned, Disabled, Stranded = Disabled, Survived = Extracted, LootedAndLeft = Abandoned }

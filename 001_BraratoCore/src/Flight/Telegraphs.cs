@@ -51,4 +51,9 @@ public static class Telegraphs
         Translate = new Vector3(Math.Clamp(lateral, -1f, 1f), Math.Clamp(vertical, -1f, 1f), -Math.Clamp(throttle, -1f, 1f)),
         Rotate = new Vector3(Math.Clamp(pitch, -1f, 1f), Math.Clamp(rudder, -1f, 1f), Math.Clamp(roll, -1f, 1f)),
     };
+
+    /// <summary>Ship-mode orders at a telegraph setting: its share of full speed is the throttle, then rudder,
+    /// vertical, pitch and lateral as above, with no roll.</summary>
+    public static FlightInput Orders(Telegraph telegraph, float rudder, float vertical, float pitch, float lateral) =>
+        Orders(Fraction(telegraph), rudder, vertical, pitch, lateral, 0f);
 }

@@ -163,3 +163,9 @@ public sealed partial class RaidSim : IServerTransportHandler
         s.InvalidateXform();
     }
 }
+
+/// <summary>The sim's fixed step.</summary>
+public static class Tick
+{
+    public const float Dt = RaidSim.Dt;
+}

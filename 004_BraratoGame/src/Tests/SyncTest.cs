@@ -28,7 +28,7 @@ public sealed class SyncTest
     public SyncTest(TestRunner t) => _t = t;
 
     /// <summary>
-    /// Runs the sim at a fixed RaidSim.Dt from real frame time. A frame that lasts 2.5 ticks runs two
+    /// Runs the sim at a fixed Tick.Dt from real frame time. A frame that lasts 2.5 ticks runs two
     /// steps and carries the half tick into the next frame. Clients are polled once per frame with
     /// that frame's real dt, not once per tick.
     /// </summary>
@@ -47,7 +47,7 @@ public sealed class SyncTest
             acc += realDt;
             // perTick runs before each Step, so that tick's inputs are sent before the server
             // advances.
-            while (acc >= RaidSim.Dt) { acc -= RaidSim.Dt; perTick?.Invoke(); _sim.Step(); }
+            while (acc >= Tick.Dt) { acc -= Tick.Dt; perTick?.Invoke(); _sim.Step(); }
             // With no client list, nothing is polled and only the server steps.
             foreach (RaidClient c in clients ?? [])
                 c.Poll(realDt);
@@ -166,9 +166,9 @@ public sealed class SyncTest
             crewTick++;
             if (!c2.Ships.TryGetValue(c2.MyShip, out var ship)) return;
             // Constant forward input with a sine sideways weave and a steadily growing yaw,
-            // stepped against the ship interior at RaidSim.Dt.
+            // stepped against the ship interior at Tick.Dt.
             CrewMotor.Step(ref c2.MyCrew, new CrewInput { Move = new Vector2(Mathf.Sin(crewTick * 0.05f), 1.0f), Yaw = crewTick * 0.01f },
-                ship.Interior, RaidSim.Dt);
+                ship.Interior, Tick.Dt);
             // Sent only every other tick.
             if (crewTick % 2 == 0) c2.SendCrew();
         }, clients);
@@ -218,7 +218,7 @@ public sealed class SyncTest
             // Drift, yaw to port for a second, then full ahead — driven through the telegraph orders.
             float thr = smTick++ < 150 ? 0 : 1;
             float yaw = smTick > 60 && smTick < 120 ? 1 : 0;
-            var o = Telegraphs.Orders(thr, yaw, 0, 0, smTick < 60 ? 0.5f : 0, 0);
+            var o = Telegraphs.Orders(Telegraph.Associate, thr, smTick < 60 ? 0.5f : 0, yaw, 0);
             c1.SendPilot(ShipGeometry.V(o.Translate), ShipGeometry.V(o.Rotate), PilotFlags.None, Vector3.Forward);
             maxRoll = Mathf.Max(maxRoll, Mathf.Abs(ShipComputer.Attitude(ref shipA.State, System.Numerics.Vector3.UnitY).Roll));
             var fwd = shipA.Basis * Vector3.Forward;
@@ -248,9 +248,9 @@ public sealed class SyncTest
             var fresh = c1.Ships.TryGetValue(c1.MyShip, out var rs);
             // Steers from the client's predicted state. It uses the stats the client received for
             // its ship and falls back to the server's stats until they arrive.
-            var (yaw, pitch) = ShipComputer.SteerOrders(ref c1.Predicted, ShipGeometry.N(want),
+            var (thr, yaw) = ShipComputer.SteerOrders(ref c1.Predicted, ShipGeometry.N(want),
                 fresh && rs is not null ? rs.Stats : shipA.Runtime.Stats, GameFlight.Tuning);
-            var o = Telegraphs.Orders(stTick > 60 && stTick < 180 ? 1 : 0, yaw, 0, pitch, 0, 0);
+            var o = Telegraphs.Orders(Telegraph.Ahead, thr, 0, yaw, stTick > 60 && stTick < 180 ? 1 : 0);
             // Boost is held for the first 120 ticks.
             c1.SendPilot(ShipGeometry.V(o.Translate), ShipGeometry.V(o.Rotate), stTick++ < 120 ? PilotFlags.Boost : PilotFlags.None, want);
             steerRoll = Mathf.Max(steerRoll, Mathf.Abs(ShipComputer.Attitude(ref shipA.State, System.Numerics.Vector3.UnitY).Roll));
@@ -265,7 +265,7 @@ public sealed class SyncTest
             + $"{Mathf.RadToDeg(steerRoll):0.00}°; reconciliation avg {rms3:0.000} m max {c1.CorrectionMax:0.00} m over {c1.CorrectionCount} snapshots");
 
         // --- Decoupled flip-and-burn with assist off (the player's mode) -------------------------------------------
-        c1.SendAction(ActionKind.SetAssist, GameFlight.Pack(FlightAssist.None), 0);
+        c1.SendAction(ActionKind.SetAssist, GameFlight.Pack(FlightAssist.Off), 0);
         shipA.State.Position = ShipGeometry.N(new Vector3(0, 5000, 0));
         // 300 m/s along the current nose, so v0 is the nose direction.
         shipA.State.LinearVelocity = ShipGeometry.N(shipA.Basis * Vector3.Forward * 300);
@@ -324,7 +324,7 @@ public sealed class SyncTest
 
         // Extraction: brake with assist off, then park at rest inside the gate's sphere and hold the brake.
         Gate gate = _sim.World.Gates[0];
-        c1.SendAction(ActionKind.SetAssist, GameFlight.Pack(FlightAssist.None), 0);
+        c1.SendAction(ActionKind.SetAssist, GameFlight.Pack(FlightAssist.Off), 0);
         c1.SendPilot(default, default, PilotFlags.Brake, Vector3.Forward);
         await Pump(0.25f, perTick: () => c1.SendPilot(default, default, PilotFlags.Brake, Vector3.Forward), new() { c1, c2b });
         // Placed at the gate centre at rest, inside its sphere.
@@ -342,7 +342,7 @@ public sealed class SyncTest
         await Pump(0.5f, clients: new() { c1, c2b });
         // First throws if a fixture ship is missing from the result.
         bool resultOk = result is not null && result.Ships.First(s => s.ShipId == TestFixture.ShipA).Outcome == ShipOutcome.Extracted
-            && result.Ships.First(s => s.ShipId == TestFixture.ShipB).Outcome == ShipOutcome.Abandoned
+            && result.Ships.First(s => s.ShipId == TestFixture.ShipB).Outcome == ShipOutcome.LootedAndLeft
             && result.Players.All(p => p.Outcome == PlayerOutcome.Extracted && p.ExtractedOnShipId == TestFixture.ShipA);
         // Ships are labelled by the last two characters of their id.
         _t.Report("sync.result", resultOk, result is null ? "no result" : "ships: "
