@@ -6,7 +6,7 @@ namespace Brarato.Core.Flight;
 
 /// <summary>Quantized throttle setting, -2..+4. Each is an ABSOLUTE speed setting;
 /// negative settings run the main drive in reverse.</summary>
-public enum Telegraph : sbyte { FullReverse = -2, HalfReverse = -1, Stop = 0, Quarter = 1, Half = 2, ThreeQuarter = 3, Full = 4, Ahead = Full, Associate = Full }
+public enum Telegraph : sbyte { FullReverse = -2, HalfReverse = -1, Stop = 0, Quarter = 1, Half = 2, ThreeQuarter = 3, Full = 4, Ahead = Full, Associate = Full, FullAhead = Full, ThreeQuarters = ThreeQuarter }
 
 /// <summary>The active control mode. Coupled and Decoupled are aliases of
 /// Assisted and Inertial.</summary>

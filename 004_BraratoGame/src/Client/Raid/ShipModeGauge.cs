@@ -41,7 +41,7 @@ public partial class ShipModeGauge : Control
     // hull's live speed needle against it; under it the spin rudder.
     private static readonly (Telegraph Key, string Label)[] Steps =
     {
-        (Telegraph.Full, "FULL"), (Telegraph.ThreeQuarter, "3/4"), (Telegraph.Half, "1/2"), (Telegraph.Quarter, "1/4"),
+        (Telegraph.FullAhead, "FULL"), (Telegraph.ThreeQuarters, "3/4"), (Telegraph.Half, "1/2"), (Telegraph.Quarter, "1/4"),
         (Telegraph.Stop, "STOP"), (Telegraph.HalfReverse, "1/2 R"), (Telegraph.FullReverse, "FULL R"),
     };
 
