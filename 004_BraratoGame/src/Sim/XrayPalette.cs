@@ -19,28 +19,35 @@ public static class XrayPalette
     /// <summary>Row spacing of the collider outline, in metres.</summary>
     public const float RowStep = 0.25f;
 
+    /// <summary>Bands of the collider's upper half (the side the x-ray view draws) and of its lower half.</summary>
+    public const int TopBands = 16, BottomBands = 8;
+
+    /// <summary>The collider stands one row step outside the nose disc.</summary>
+    public static float ColliderRadius => HullPlanHolds.NoseRocketDiscRadius + RowStep;
+
     /// <summary>
-    /// The nose disc's collider as a revolve profile: a row every <see cref="RowStep"/> from the
-    /// disc's bottom to its top, Y the row's height and Z its radius there.
+    /// The nose disc's collider as a revolve profile: its upper half in <see cref="TopBands"/> and its lower half in
+    /// <see cref="BottomBands"/> equal bands of height, each half from its equator row to its pole, Y the row's height
+    /// and Z its radius there.
     /// </summary>
     public static IEnumerable<Vector3> ColliderOutlineZ()
     {
-        float r = HullPlanHolds.NoseRocketDiscRadius;
-        int rows = Mathf.RoundToInt(2f * r / RowStep);
-        for (int i = 0; i <= rows; i++)
-        {
-            float y = -r + i * 2f * r / rows;
-            yield return new Vector3(0f, y, MathF.Sqrt(MathF.Max(0f, r * r - y * y)));
-        }
+        float r = ColliderRadius;
+        foreach (var (bands, sign) in new[] { (TopBands, 1f), (BottomBands, -1f) })
+            for (int i = 0; i <= bands; i++)
+            {
+                float y = sign * r * i / bands;
+                yield return new Vector3(0f, y, MathF.Sqrt(MathF.Max(0f, r * r - y * y)));
+            }
     }
 
     /// <summary>
-    /// The x-ray box over the nose disc, its diameter shared between X and Z in the ratio of the
-    /// two weights (X takes weightX's share).
+    /// Half extents of the hex wedge over the nose disc, laid by the two weights: one row step inside the disc across
+    /// the lighter axis, three row steps along the heavier one.
     /// </summary>
     public static Vector3 HullExtent(float weightX, float weightZ)
     {
-        float d = 2f * HullPlanHolds.NoseRocketDiscRadius, sum = weightX + weightZ;
-        return sum <= 0f ? Vector3.Zero : new Vector3(d * weightX / sum, 0f, d * weightZ / sum);
+        float wide = HullPlanHolds.NoseRocketDiscRadius - RowStep, thin = 3f * RowStep;
+        return weightX >= weightZ ? new Vector3(thin, 0f, wide) : new Vector3(wide, 0f, thin);
     }
 }
