@@ -19,6 +19,10 @@ public enum FlightMode { Assisted, Inertial, Coupled = Assisted, Decoupled = Ine
 public enum FlightAssist
 {
     None = 0,
+    // Other names for the three bits stand before them, so a value prints with its own name.
+    Translation = Coupled,
+    LinearDamper = Coupled,
+    Operations = ShipMode,
     /// <summary>
     /// A separate bit from FlightMode.Coupled, which is an alias of Assisted.
     /// </summary>
@@ -29,9 +33,10 @@ public enum FlightAssist
     Nav = Coupled | RotationAssist,
     Full = Coupled | RotationAssist,
     Cruise = Coupled | RotationAssist,
+    Rotation = RotationAssist,
     Decoupled = RotationAssist,
+    Off = RotationAssist,
     Dampers = RotationAssist,
-    Off = None,
 }
 
 /// <summary>One simulation frame's intent, in ship-local frame.</summary>

@@ -22,13 +22,13 @@ public static class GameFlight
         new() { MaxOperatingSpeed = 180f };
 
     public const FlightAssist DefaultAssist =
-        FlightAssist.RotationAssist | FlightAssist.Coupled;
+        FlightAssist.Rotation | FlightAssist.Translation;
     public const FlightAssist ShipAssist =
-        FlightAssist.RotationAssist | FlightAssist.Coupled |
-        FlightAssist.ShipMode;
+        FlightAssist.Rotation | FlightAssist.Translation |
+        FlightAssist.Operations;
     public const FlightAssist PlayerDefaultAssist = ShipAssist;
 
-    public static bool IsShipMode(FlightAssist a) => (a & FlightAssist.ShipMode) != 0;
+    public static bool IsShipMode(FlightAssist a) => (a & FlightAssist.Operations) != 0;
 
     public static FlightInput Sanitize(FlightInput input)
     {
@@ -88,17 +88,17 @@ public static class GameFlight
     /// ShipAssist packs to 4. Flags other than these three are dropped.
     /// </summary>
     public static int Pack(FlightAssist a) =>
-        ((a & FlightAssist.RotationAssist) == 0 ? 1 : 0) |
-        ((a & FlightAssist.Coupled) == 0 ? 2 : 0) |
-        ((a & FlightAssist.ShipMode) != 0 ? 4 : 0);
+        ((a & FlightAssist.Rotation) == 0 ? 1 : 0) |
+        ((a & FlightAssist.Translation) == 0 ? 2 : 0) |
+        ((a & FlightAssist.Operations) != 0 ? 4 : 0);
 
     public static FlightAssist Unpack(int bits)
     {
         FlightAssist a = FlightAssist.None;
         // An absent bit re-enables the assist, so Unpack(0) gives DefaultAssist.
-        if ((bits & 1) == 0) a |= FlightAssist.RotationAssist;
-        if ((bits & 2) == 0) a |= FlightAssist.Coupled;
-        if ((bits & 4) != 0) a |= FlightAssist.ShipMode;
+        if ((bits & 1) == 0) a |= FlightAssist.Rotation;
+        if ((bits & 2) == 0) a |= FlightAssist.Translation;
+        if ((bits & 4) != 0) a |= FlightAssist.Operations;
         return a;
     }
 

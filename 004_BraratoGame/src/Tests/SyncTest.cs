@@ -201,7 +201,7 @@ public sealed class SyncTest
 
         // --- Ship mode over the wire: the default mode, then a commanded heading -------------------------------------
         // Reset the ship to rest and let the client's reconciliation settle.
-        bool assistOff = shipA.Assist.HasFlag(FlightAssist.Coupled) && !c1.Assist.HasFlag(FlightAssist.Coupled);
+        bool assistOff = shipA.Assist.HasFlag(FlightAssist.LinearDamper) && !c1.Assist.HasFlag(FlightAssist.LinearDamper);
         shipA.State.Position = ShipGeometry.N(new Vector3(0, 5000, 0));
         shipA.State.LinearVelocity = default;
         shipA.State.AngularVelocity = default;
@@ -265,7 +265,7 @@ public sealed class SyncTest
             + $"{Mathf.RadToDeg(steerRoll):0.00}°; reconciliation avg {rms3:0.000} m max {c1.CorrectionMax:0.00} m over {c1.CorrectionCount} snapshots");
 
         // --- Decoupled flip-and-burn with assist off (the player's mode) -------------------------------------------
-        c1.SendAction(ActionKind.SetAssist, GameFlight.Pack(FlightAssist.None), 0);
+        c1.SendAction(ActionKind.SetAssist, GameFlight.Pack(FlightAssist.Off), 0);
         shipA.State.Position = ShipGeometry.N(new Vector3(0, 5000, 0));
         // 300 m/s along the current nose, so v0 is the nose direction.
         shipA.State.LinearVelocity = ShipGeometry.N(shipA.Basis * Vector3.Forward * 300);
@@ -324,7 +324,7 @@ public sealed class SyncTest
 
         // Extraction: brake with assist off, then park at rest inside the gate's sphere and hold the brake.
         Gate gate = _sim.World.Gates[0];
-        c1.SendAction(ActionKind.SetAssist, GameFlight.Pack(FlightAssist.None), 0);
+        c1.SendAction(ActionKind.SetAssist, GameFlight.Pack(FlightAssist.Off), 0);
         c1.SendPilot(default, default, PilotFlags.Brake, Vector3.Forward);
         await Pump(0.25f, perTick: () => c1.SendPilot(default, default, PilotFlags.Brake, Vector3.Forward), new() { c1, c2b });
         // Placed at the gate centre at rest, inside its sphere.
