@@ -310,8 +310,8 @@ public static class Bonding
         if (heterogeneous.Count > 0)
         {
             return heterogeneous.Max(b => b.ElectronegativityGap) >= SaltLikeGap
-                ? CompoundClass.SaltLike
-                : CompoundClass.MetalCompound;
+                ? CompoundClass.Ionic
+                : CompoundClass.Mixed;
         }
 
         var higher = formula.Elements.Any(e => e != MostElectronegative(formula)
@@ -323,8 +323,8 @@ public static class Bonding
         // more bonds, from period 3 on or in main group 3, marks a high-element compound.
 
         return higher
-            ? CompoundClass.Network
-            : CompoundClass.Molecular;
+            ? CompoundClass.HighElements
+            : CompoundClass.Covalent;
     }
 
     /// <summary>

@@ -12,6 +12,10 @@ public enum CompoundClass
     Network,
     Molecular,
     Chain,
+    Ionic = SaltLike,
+    Mixed = MetalCompound,
+    HighElements = Network,
+    Covalent = Molecular,
 }
 
 public enum RadicalKind

@@ -18,8 +18,8 @@ public sealed record CompoundProperties(
     public MatterState StateAt(double celsius) => celsius < MeltC ? MatterState.Solid : celsius < BoilC ? MatterState.Liquid : MatterState.Gas;
     public MatterState StateAt20C => StateAt(20);
     /// <summary>
-    /// Salt-like and molecular compounds always count as stable. Others need a negative FormationKj, and
+    /// Ionic and covalent compounds always count as stable. Others need a negative FormationKj, and
     /// a missing value counts as unstable.
     /// </summary>
-    public bool Stable => Class is CompoundClass.SaltLike or CompoundClass.Molecular || FormationKj is < 0;
+    public bool Stable => Class is CompoundClass.Ionic or CompoundClass.Covalent || FormationKj is < 0;
 }

@@ -115,3 +115,20 @@ public sealed class Formula : IEquatable<Formula>
         return hash;
     }
 }
+
+/// <summary>Other names for the fields of a formula's and a metal mix's parts.</summary>
+public static class PartNames
+{
+    extension((Element Element, int Count) part)
+    {
+        public Element element => part.Element;
+        public int count => part.Count;
+    }
+
+    extension((Element Element, double Percent) part)
+    {
+        public Element element => part.Element;
+        public Element E => part.Element;
+        public double Amount => part.Percent;
+    }
+}

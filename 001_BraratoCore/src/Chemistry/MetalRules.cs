@@ -68,7 +68,7 @@ public static class MetalRules
 
         // Metals and what's in them, each counted by how many atoms it is: a dram of iron among a mole of
         // tin moves the hardness by the iron's atoms, not its mass.
-        var atoms = mix.Parts.Select(p => (E: p.Element, Amount: p.Percent / p.Element.Mass)).ToList();
+        var atoms = mix.Parts.Select(p => (E: p.E, Amount: p.Amount / p.E.Mass)).ToList();
         double total = atoms.Sum(m => m.Amount);
         // These fractions sum to 1 over every part, metals and non-metals alike.
         var fraction = atoms.Select(m => (m.E, Amount: m.Amount / total)).ToList();
@@ -111,7 +111,7 @@ public static class MetalRules
             toughness *= Math.Max(0.25, 1 - 3 * a.Amount);
 
         // Density from the metals by mass, each taking up its own volume
-        double dense = mix.Parts.Where(p => Bonding.IsMetal(p.Element)).Sum(p => p.Percent / p.Element.Forms[0].DensityKgM3);
+        double dense = mix.Parts.Where(p => Bonding.IsMetal(p.E)).Sum(p => p.Amount / p.E.Forms[0].DensityKgM3);
         // This is 100 over the metals' summed volume. For example, 50 of a 7870 metal and 50 of an
         // 8960 one give about 8380.
         double density = dense > 0 ? 100 / dense : mix.Main.Forms[0].DensityKgM3;

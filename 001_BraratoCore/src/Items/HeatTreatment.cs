@@ -79,7 +79,7 @@ public static class HeatTreatment
     {
         // The lead is the first metal in the mix's part order. With a null mix or no metal part at
         // all, lead comes out null and the method answers false.
-        Element? lead = mix?.Parts.FirstOrDefault(p => Bonding.IsMetal(p.Element)).Element;
+        Element? lead = mix?.Parts.FirstOrDefault(p => Bonding.IsMetal(p.element)).element;
         if (lead is null || !MetalRules.TakesUpSmallAtoms(lead)) return false;
         // A non-null lead could only have come from mix, so the null-forgiving use holds here.
         double dravon = mix!.PercentOf(Dravon);

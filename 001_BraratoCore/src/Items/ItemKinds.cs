@@ -37,6 +37,7 @@ public enum HoleShape
 {
     Round,
     Square,
+    Circle = Round,
 }
 
 public enum ItemKind

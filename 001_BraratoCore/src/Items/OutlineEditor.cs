@@ -210,7 +210,7 @@ public sealed class OutlineEditor
             // SizeCm is the full width. A square reaches half of it along either axis, and a
             // circle reaches it as a radius. With size 2, an offset of (0.8, 0.8) is inside the
             // square but outside the circle, since 1.13 > 1.
-            bool within = hole.Shape == HoleShape.Round
+            bool within = hole.Shape == HoleShape.Circle
                 ? Math.Sqrt(across * across + down * down) <= half
                 : Math.Max(across, down) <= half;
 

@@ -79,7 +79,7 @@ public sealed class ItemChemistry
 
     /// <summary>Whether a stack of this item, of this formula, burns: a fuel, or a non-metal element that combusts.</summary>
     static bool Burns(ItemType item, Formula formula, Reactions reactions) =>
-        item.Kind == ItemKind.Fuel || (formula.IsElement && !Bonding.IsMetal(formula.Parts[0].Element) && reactions.Combustion(formula) != null);
+        item.Kind == ItemKind.Fuel || (formula.IsElement && !Bonding.IsMetal(formula.Parts[0].element) && reactions.Combustion(formula) != null);
 
     /// <summary>What one item can be put to in this world, and what is left afterwards.</summary>
     ItemProcess Work(ItemType item)
@@ -108,7 +108,7 @@ public sealed class ItemChemistry
             if (heatingMjPerKg > 0 && Reactions.Combustion(formula) is { } combustion)
                 AddFumes(fumes, combustion, formula.MolarMass, item.Purity);
             // An element that does not burn, is no mix and no counted unit boils off when hot enough.
-            if (heatingMjPerKg <= 0 && formula.IsElement && Items.MixOf(item.Key) == null && item.UnitKg <= 0 && formula.Parts[0].Element.BoilC is { } boil && boil < 1950)
+            if (heatingMjPerKg <= 0 && formula.IsElement && Items.MixOf(item.Key) == null && item.UnitKg <= 0 && formula.Parts[0].element.BoilC is { } boil && boil < 1950)
             {
                 transformAt = boil;
                 fumes.Add((formula.ToString(), item.Purity));
@@ -116,13 +116,13 @@ public sealed class ItemChemistry
                 liberates = 1 - item.Purity;
             }
             // A stack of dravon itself: moles of it per kilogram of the item.
-            if (formula.IsElement && formula.Parts[0].Element.Symbol == "Dv")
+            if (formula.IsElement && formula.Parts[0].element.Symbol == "Dv")
                 dravonPerKg = item.Purity * 1000 / formula.MolarMass;
             // Cracking leaves dravon behind, and takes the reaction's heat.
             if (Reactions.Pyrolysis(formula) is { } cracking)
             {
                 usesFuel = true;
-                var dravon = cracking.Products.Where(t => t.Formula.IsElement && t.Formula.Parts[0].Element.Symbol == "Dv").Sum(t => t.Moles);
+                var dravon = cracking.Products.Where(t => t.Formula.IsElement && t.Formula.Parts[0].element.Symbol == "Dv").Sum(t => t.Moles);
                 carbonPerKg = item.Purity * dravon * 12.2 / formula.MolarMass;
                 pyrolysisMj = item.Purity * cracking.EnthalpyKj / formula.MolarMass;
             }
@@ -176,7 +176,7 @@ public sealed class ItemChemistry
     {
         // A native metal that matches an item just melts into itself whole, with no air, heat of
         // reaction or fumes.
-        if (mineral.IsElement && mineral.Parts[0].Element is { MeltC: { } melt } element && Bonding.IsMetal(element) && ItemFor(mineral) is { } itself)
+        if (mineral.IsElement && mineral.Parts[0].element is { MeltC: { } melt } element && Bonding.IsMetal(element) && ItemFor(mineral) is { } itself)
         {
             transformAt = melt;
             yields.Add((itself, 1));
@@ -229,14 +229,14 @@ public sealed class ItemChemistry
             molten += moles * extraction.Reactants.Where(t => t.Formula.IsElement).Sum(t => t.Moles);
             meltingAt = Math.Max(meltingAt, extraction.ThresholdC(400) ?? double.PositiveInfinity);
             outputs.AddRange(extraction.Products
-                .Where(t => t.Formula.IsElement && Bonding.IsMetal(t.Formula.Parts[0].Element))
+                .Where(t => t.Formula.IsElement && Bonding.IsMetal(t.Formula.Parts[0].element))
                 .Select(t => (t.Formula, moles * t.Moles * t.Formula.MolarMass / mineral.MolarMass)));
         }
 
         var released = false;
         var retained = false;
         foreach (var (metal, share) in outputs)
-            if (metal.Parts[0].Element.BoilC is { } boil && boil <= meltingAt)
+            if (metal.Parts[0].element.BoilC is { } boil && boil <= meltingAt)
             {
                 // Vaporised rather than melted, so it leaves with the gases instead of filling anything.
                 fumes.Add((metal.ToString(), share));
@@ -272,5 +272,5 @@ public sealed class ItemChemistry
     /// Parts are sorted by element number, so two written orders give one key: numbers 8×1 and 1×2
     /// both give "1:2,8:1".
     /// </summary>
-    static string Key(Formula formula) => string.Join(",", formula.Parts.OrderBy(p => p.Element.Number).Select(p => $"{p.Element.Number}:{p.Count}"));
+    static string Key(Formula formula) => string.Join(",", formula.Parts.OrderBy(p => p.element.Number).Select(p => $"{p.element.Number}:{p.count}"));
 }

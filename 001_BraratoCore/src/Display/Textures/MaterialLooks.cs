@@ -254,9 +254,9 @@ public static class MaterialLooks
         return look with
         {
             Variation = variation,
-            Tiling = !plain ? TextureTiling.Fixed
-                : turnable ? TextureTiling.Free
-                : TextureTiling.AlongBeds,
+            Tiling = !plain ? TextureTiling.World
+                : turnable ? TextureTiling.Turned
+                : TextureTiling.Continuous,
             FarBlend = plain ? 1f : 0f,
             SoftEdges = plain && block.IsSolid && !OresAndMinerals.Contains(key)
                 && (look.Photographed || SoftCodeGrounds.Contains(key)),

@@ -64,4 +64,7 @@ public enum TextureTiling
     Fixed,
     Free,
     AlongBeds,
+    World = Fixed,
+    Turned = Free,
+    Continuous = AlongBeds,
 }

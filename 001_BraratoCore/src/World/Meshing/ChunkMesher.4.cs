@@ -461,50 +461,50 @@ public static partial class ChunkMesher
         // hashed from the world cell is used instead.
         lean = lean.LengthSquared() > 0.04f
             ? Vector3.Normalize(lean)
-            : new Vector3(MathF.Cos(Mix(wx, wy, wz, 9) * 6.28f), 0, MathF.Sin(Mix(wx, wy, wz, 9) * 6.28f));
-        float craft = Mix(wx, wy, wz, 5);
+            : new Vector3(MathF.Cos(Hash32(wx, wy, wz, 9) * 6.28f), 0, MathF.Sin(Hash32(wx, wy, wz, 9) * 6.28f));
+        float craft = Hash32(wx, wy, wz, 5);
         // A hash below 0.15 gives a downward cluster, below 0.45 a curved one, and otherwise an
         // upright one. For hashes in [0, 1) that means 2 to 4, 2 to 3 and 1 to 3 shards.
         bool isDown = craft < 0.15f;
         bool isCurved = craft < 0.45f && !isDown;
         int shards = isDown
-            ? 2 + (int)(Mix(wx, wy, wz, 1) * 3)
+            ? 2 + (int)(Hash32(wx, wy, wz, 1) * 3)
             : isCurved
-            ? 2 + (int)(Mix(wx, wy, wz, 1) * 2)
-            : 1 + (int)(Mix(wx, wy, wz, 1) * 3);
+            ? 2 + (int)(Hash32(wx, wy, wz, 1) * 2)
+            : 1 + (int)(Hash32(wx, wy, wz, 1) * 3);
         for (int i = 0; i < shards; i++)
         {
-            float ang = (Mix(wx, wy, wz, 10 + i) - 0.5f) * 1.6f;
+            float ang = (Hash32(wx, wy, wz, 10 + i) - 0.5f) * 1.6f;
             Vector3 axis = Vector3.Transform(lean, Quaternion.CreateFromAxisAngle(Vector3.UnitY, ang));
             float reach = isDown
                 ? (i == 0
-                    ? 0.05f + 0.15f * Mix(wx, wy, wz, 20)
-                    : 0.2f + 0.4f * Mix(wx, wy, wz, 20 + i))
+                    ? 0.05f + 0.15f * Hash32(wx, wy, wz, 20)
+                    : 0.2f + 0.4f * Hash32(wx, wy, wz, 20 + i))
                 : isCurved
-                    ? 0.2f + 0.5f * Mix(wx, wy, wz, 20 + i)
-                    : 0.35f + 0.9f * Mix(wx, wy, wz, 20 + i);
+                    ? 0.2f + 0.5f * Hash32(wx, wy, wz, 20 + i)
+                    : 0.35f + 0.9f * Hash32(wx, wy, wz, 20 + i);
             Vector3 offset = Vector3.UnitY + axis * reach;
             float stand = isDown
                 ? height * (i == 0
-                    ? 0.88f + 0.12f * Mix(wx, wy, wz, 30)
-                    : 0.4f + 0.4f * Mix(wx, wy, wz, 30 + i))
+                    ? 0.88f + 0.12f * Hash32(wx, wy, wz, 30)
+                    : 0.4f + 0.4f * Hash32(wx, wy, wz, 30 + i))
                 : isCurved
-                ? MathF.Max(0.5f, height * (0.35f + 0.35f * Mix(wx, wy, wz, 30 + i)))
-                : 0.25f + 0.5f * Mix(wx, wy, wz, 30 + i);
+                ? MathF.Max(0.5f, height * (0.35f + 0.35f * Hash32(wx, wy, wz, 30 + i)))
+                : 0.25f + 0.5f * Hash32(wx, wy, wz, 30 + i);
             float thickness = isDown
                 ? (i == 0
-                    ? 0.17f + 0.07f * Mix(wx, wy, wz, 40)
-                    : 0.1f + 0.09f * Mix(wx, wy, wz, 40 + i))
+                    ? 0.17f + 0.07f * Hash32(wx, wy, wz, 40)
+                    : 0.1f + 0.09f * Hash32(wx, wy, wz, 40 + i))
                     * MathF.Min(1.4f, 0.8f + 0.15f * height)
-                : 0.1f + 0.12f * Mix(wx, wy, wz, 40 + i);
-            float drop = isDown ? 0.15f : isCurved ? 0.2f + 0.15f * Mix(wx, wy, wz, 45 + i) : stand * (0.3f + 0.3f * Mix(wx, wy, wz, 45 + i));
+                : 0.1f + 0.12f * Hash32(wx, wy, wz, 40 + i);
+            float drop = isDown ? 0.15f : isCurved ? 0.2f + 0.15f * Hash32(wx, wy, wz, 45 + i) : stand * (0.3f + 0.3f * Hash32(wx, wy, wz, 45 + i));
             // The first shard stands on the mound, and the others step out 0.08 to 0.22 along
             // their axis. Each is sunk by drop and lengthened by the same amount, so its top still
             // ends stand above the mound.
-            Vector3 pivot = mound + axis * (i == 0 ? 0 : 0.08f + 0.14f * Mix(wx, wy, wz, 50 + i)) - new Vector3(0, drop, 0);
-            rgba = Vector4.Lerp(color, color * new Vector4(0.9f, 0.95f,1.08f,1f), Mix(wx, wy, wz, 60 + i));
+            Vector3 pivot = mound + axis * (i == 0 ? 0 : 0.08f + 0.14f * Hash32(wx, wy, wz, 50 + i)) - new Vector3(0, drop, 0);
+            rgba = Vector4.Lerp(color, color * new Vector4(0.9f, 0.95f,1.08f,1f), Hash32(wx, wy, wz, 60 + i));
             rgba.W = color.W;
-            shape.Prism(pivot, offset, thickness, stand + drop, Mix(wx, wy, wz, 70 + i) * MathF.Tau, rgba, blocky: true, seed: (int)(Mix(wx, wy, wz, 80 + i) * 99999));
+            shape.Prism(pivot, offset, thickness, stand + drop, Hash32(wx, wy, wz, 70 + i) * MathF.Tau, rgba, blocky: true, seed: (int)(Hash32(wx, wy, wz, 80 + i) * 99999));
         }
 
         // Root shards and the rock skirt only at full detail.
@@ -514,18 +514,18 @@ public static partial class ChunkMesher
         }
         // For hashes in [0, 1), a downward cluster gets 2 to 8 root shards and the others get 2 to
         // 5.
-        int radials = 2 + (int)(Mix(wx, wy, wz, 2) * (isDown ? 7 : 4));
+        int radials = 2 + (int)(Hash32(wx, wy, wz, 2) * (isDown ? 7 : 4));
         for (int i = 0; i < radials; i++)
         {
-            float ang = Mix(wx, wy, wz, 100 + i) * MathF.Tau;
+            float ang = Hash32(wx, wy, wz, 100 + i) * MathF.Tau;
             Vector3 axis = new(MathF.Cos(ang), 0, MathF.Sin(ang));
-            rgba = color * (0.95f + 0.1f * Mix(wx, wy, wz, 160 + i));
+            rgba = color * (0.95f + 0.1f * Hash32(wx, wy, wz, 160 + i));
             // Scaling the whole colour also scaled alpha, which carries the glow, so alpha is put
             // back.
             rgba.W = color.W;
-            shape.Prism(mound + axis * (0.12f + 0.38f * Mix(wx, wy, wz, 110 + i)) - new Vector3(0, 0.08f, 0), axis * (SlopeWideTopFrom + 0.9f * Mix(wx, wy, wz, 120 + i)) + Vector3.UnitY,
-                0.03f + 0.06f*Mix(wx, wy, wz, 140 + i), 0.1f + 0.5f*Mix(wx, wy, wz, 130 + i) * Mix(wx, wy, wz, 135 + i),
-                Mix(wx, wy, wz, 150 + i) * MathF.Tau, rgba, blocky: true, seed: (int)(Mix(wx, wy, wz, 170 + i) * 99999));
+            shape.Prism(mound + axis * (0.12f + 0.38f * Hash32(wx, wy, wz, 110 + i)) - new Vector3(0, 0.08f, 0), axis * (SlopeWideTopFrom + 0.9f * Hash32(wx, wy, wz, 120 + i)) + Vector3.UnitY,
+                0.03f + 0.06f*Hash32(wx, wy, wz, 140 + i), 0.1f + 0.5f*Hash32(wx, wy, wz, 130 + i) * Hash32(wx, wy, wz, 135 + i),
+                Hash32(wx, wy, wz, 150 + i) * MathF.Tau, rgba, blocky: true, seed: (int)(Hash32(wx, wy, wz, 170 + i) * 99999));
         }
 
         // Every foot of a cluster grows its own shards. Only the foot that Key ranks lowest among
@@ -536,13 +536,13 @@ public static partial class ChunkMesher
         {
             var reach = outcrop.Count == 0 ? SlopeWideTopFrom : outcrop.Max(o => MathF.Sqrt(o.X * o.X + o.Z * o.Z)) + 0.4f;
             // This lays three to five stones, plus two for each foot found.
-            int blocks = 3 + (int)(Mix(wx, wy, wz, 3) * 3) + outcrop.Count * 2;
+            int blocks = 3 + (int)(Hash32(wx, wy, wz, 3) * 3) + outcrop.Count * 2;
             for (int i = 0; i < blocks; i++)
             {
-                float ang = Mix(wx, wy, wz, 200 + i) * MathF.Tau;
-                Vector3 at = new Vector3(middle.X, MathF.Min(middle.Y, y), middle.Z) + new Vector3(MathF.Cos(ang), 0, MathF.Sin(ang)) * reach * MathF.Sqrt(Mix(wx, wy, wz, 210 + i)) - new Vector3(0, 0.08f, 0);
-                float extent = 0.18f + SlopeWideTopFrom * Mix(wx, wy, wz, 220 + i);
-                shape.Rock(at, new Vector3(extent, extent * (0.4f + SlopeWideTopFrom * Mix(wx, wy, wz, 230 + i)), extent * (0.8f + 0.4f * Mix(wx, wy, wz, 240 + i))), 0.5f, span * (0.85f + SlopeWideTopFrom * Mix(wx, wy, wz, 250 + i)), (int)(Mix(wx, wy, wz, 260 + i) * 99999));
+                float ang = Hash32(wx, wy, wz, 200 + i) * MathF.Tau;
+                Vector3 at = new Vector3(middle.X, MathF.Min(middle.Y, y), middle.Z) + new Vector3(MathF.Cos(ang), 0, MathF.Sin(ang)) * reach * MathF.Sqrt(Hash32(wx, wy, wz, 210 + i)) - new Vector3(0, 0.08f, 0);
+                float extent = 0.18f + SlopeWideTopFrom * Hash32(wx, wy, wz, 220 + i);
+                shape.Rock(at, new Vector3(extent, extent * (0.4f + SlopeWideTopFrom * Hash32(wx, wy, wz, 230 + i)), extent * (0.8f + 0.4f * Hash32(wx, wy, wz, 240 + i))), 0.5f, span * (0.85f + SlopeWideTopFrom * Hash32(wx, wy, wz, 250 + i)), (int)(Hash32(wx, wy, wz, 260 + i) * 99999));
             }
         }
     }
@@ -559,15 +559,15 @@ public static partial class ChunkMesher
         int wz = origin.Item3 + z;
         // The centre shifts by a hash of the world cell, so the same cell lands in the same place
         // in every bake.
-        var floor = new Vector3(x + 0.5f, y, z + 0.5f) + new Vector3(Mix(wx, wy, wz, 7001) - 0.5f, 0, Mix(wx, wy, wz, 7002) - 0.5f) * SlopeWideTopFrom;
+        var floor = new Vector3(x + 0.5f, y, z + 0.5f) + new Vector3(Hash32(wx, wy, wz, 7001) - 0.5f, 0, Hash32(wx, wy, wz, 7002) - 0.5f) * SlopeWideTopFrom;
         void decal(Shape top, Shape under, int detail)
         {
             // Detail 0 draws one upright card and any other value draws two. For hashes in [0, 1),
             // the second card leans up to 0.7 radians either way.
             for (int stem = 0; stem < (detail == 0 ? 1 : 2); stem++)
             {
-                float lean = stem == 0 ? 0 : (Mix(wx, wy, wz, 12 + stem) - 0.5f) * 1.4f;
-                float spin = Mix(wx, wy, wz, 16 + stem) * MathF.Tau;
+                float lean = stem == 0 ? 0 : (Hash32(wx, wy, wz, 12 + stem) - 0.5f) * 1.4f;
+                float spin = Hash32(wx, wy, wz, 16 + stem) * MathF.Tau;
                 if (under != null)
                 {
                     under.Prism(floor + new Vector3(0, 1, 0), new Vector3(MathF.Cos(lean) * MathF.Cos(spin), MathF.Sin(lean), MathF.Cos(lean) * MathF.Sin(spin)), 0.4f / 2, rotate: spin);

@@ -46,11 +46,11 @@ public static partial class ChunkMesher
         var high = floor + new Vector3(0f, 1.6f * stature, 0f);
 
         // One heading per place
-        float skew = Mix(locX, locY, locZ, 1) * (MathF.PI * 2f);
+        float skew = Ecc(locX, locY, locZ, 1) * (MathF.PI * 2f);
 
         // With Ecc 0.5 the base is 29 canes. With five bushes stature is 1.2, and the count
         // becomes 29 × 1.095 × 1.904 ≈ 60, never more than 96.
-        int stems = Math.Min(96, (int)((24f + (Mix(locX, locY, locZ, 2) * 10f))
+        int stems = Math.Min(96, (int)((24f + (Ecc(locX, locY, locZ, 2) * 10f))
             * MathF.Sqrt(stature) * MathF.Pow(size, 0.4f)));
         // Canes step by the stride but keep their index i. Each drawn cane therefore gets the same
         // seeds at every detail, and the coarser levels show a subset of the full-detail canes.
@@ -66,7 +66,7 @@ public static partial class ChunkMesher
             bool wide = i >= stems;
             // The modulo keeps the index below size even if the product reaches size. The later
             // picks from BushLeaves and tips rely on the same guard.
-            var pick = bushes[(int)(Mix(locX, locY, locZ, 43 + i) * size) % size];
+            var pick = bushes[(int)(Ecc(locX, locY, locZ, 43 + i) * size) % size];
             var bush = new Vector3(pick.X + 0.5f, pick.Y, pick.Z + 0.5f);
             var lean = reach > 0f ? new Vector2(bush.X - floor.X, bush.Z - floor.Z) / reach : Vector2.Zero;
 
@@ -74,7 +74,7 @@ public static partial class ChunkMesher
             // dividing by it.
             float direction = (wide ? (i - stems) * (MathF.PI * 2f) / Math.Max(1, extra)
                 : i * (MathF.PI * 2f) / stems)
-                + (Mix(locX, locY, locZ, LodgepoleVariants + i) * 0.9f);
+                + (Ecc(locX, locY, locZ, LodgepoleVariants + i) * 0.9f);
             // The tiny X offset keeps Normalize off a zero vector when the lean exactly cancels
             // the heading.
             var arm = Vector2.Normalize(new Vector2(MathF.Cos(direction),
@@ -84,27 +84,27 @@ public static partial class ChunkMesher
             // Canes facing the skew heading get up to 1.05 and opposite ones 0.55, so each place's
             // bush is lopsided in a fixed direction.
             float skirt = 0.8f + (0.25f * MathF.Cos(heading - skew));
-            float crown = (2.4f + (2.6f * Mix(locX, locY, locZ, 20 + i))) * skirt * MathF.Sqrt(stature);
+            float crown = (2.4f + (2.6f * Ecc(locX, locY, locZ, 20 + i))) * skirt * MathF.Sqrt(stature);
 
             // Some of the main canes stand bare and tall; toward the place's
             // edge the canes are cut lower.
-            bool bare = !wide && Mix(locX, locY, locZ, 65 + i) < SlopeWideTopFrom;
+            bool bare = !wide && Ecc(locX, locY, locZ, 65 + i) < SlopeWideTopFrom;
             float cover = 1.2f - (0.45f * Math.Min(1f, lean.Length()));
-            float tall = wide ? (1.4f + (1.3f * Mix(locX, locY, locZ, 30 + i))) * MathF.Sqrt(stature)
-                : (bare ? 5.5f + (BankHeight * Mix(locX, locY, locZ, 30 + i))
-                    : 3f + (2.4f * Mix(locX, locY, locZ, 30 + i)))
+            float tall = wide ? (1.4f + (1.3f * Ecc(locX, locY, locZ, 30 + i))) * MathF.Sqrt(stature)
+                : (bare ? 5.5f + (BankHeight * Ecc(locX, locY, locZ, 30 + i))
+                    : 3f + (2.4f * Ecc(locX, locY, locZ, 30 + i)))
                 * (0.75f + (0.25f * skirt)) * MathF.Sqrt(stature) * cover;
-            var root = bush + new Vector3(Mix(locX, locY, locZ, 41 + i) - 0.5f, 0f, Mix(locX, locY, locZ, WeeperSprays + i) - 0.5f)
+            var root = bush + new Vector3(Ecc(locX, locY, locZ, 41 + i) - 0.5f, 0f, Ecc(locX, locY, locZ, WeeperSprays + i) - 0.5f)
                 * 0.9f - new Vector3(0f, 0.05f, 0f);
             var skid = root + (defer * crown * (bare ? 0.4f : SlopeWideTopTo))
                 + new Vector3(0f, tall, 0f)
-                + (Vector3.Cross(Vector3.UnitY, defer) * (Mix(locX, locY, locZ, 50 + i) - 0.5f) * 1.2f);
+                + (Vector3.Cross(Vector3.UnitY, defer) * (Ecc(locX, locY, locZ, 50 + i) - 0.5f) * 1.2f);
             var tip = root + (defer * crown * 1.15f)
-                + new Vector3(0f, bare ? 1f + (1.2f * Mix(locX, locY, locZ, 60 + i))
-                : 0.15f + (0.8f * Mix(locX, locY, locZ, 60 + i)), 0f);
+                + new Vector3(0f, bare ? 1f + (1.2f * Ecc(locX, locY, locZ, 60 + i))
+                : 0.15f + (0.8f * Ecc(locX, locY, locZ, 60 + i)), 0f);
 
             var shade = Vector4.Lerp(new Vector4(0.42f, 0.17f, 0.2f, 1f),
-                new Vector4(0.36f, 0.22f, 0.16f, 1f), Mix(locX, locY, locZ, 70 + i));
+                new Vector4(0.36f, 0.22f, 0.16f, 1f), Ecc(locX, locY, locZ, 70 + i));
 
             // The cane itself, thinning toward the tip.
             int segments = detail == 0 ? 9 : detail == 1 ? 4 : 3;
@@ -127,7 +127,7 @@ public static partial class ChunkMesher
                 // Starting at 1 leaves the root without a thorn.
                 for (int s = 1; s < thorns; s++)
                 {
-                    float along = (s + (0.4f * Mix(locX, locY, locZ, 400 + (i * 60) + s))) / thorns;
+                    float along = (s + (0.4f * Ecc(locX, locY, locZ, 400 + (i * 60) + s))) / thorns;
                     var at = Bezier(root, skid, tip, along);
                     // Clamped so the sample never runs past the tip.
                     var on = Vector3.Normalize(Bezier(root, skid, tip, Math.Min(1f, along + 0.02f)) - at);
@@ -160,11 +160,11 @@ public static partial class ChunkMesher
 
             // Branchlets shooting out sideways-up, and leaves
             // fanning along them.
-            int branches = detail == 0 ? 3 + (int)(Mix(locX, locY, locZ, 80 + i) * 3f)
-                : detail == 1 ? 1 + (int)(Mix(locX, locY, locZ, 80 + i) * 2f) : 0;
+            int branches = detail == 0 ? 3 + (int)(Ecc(locX, locY, locZ, 80 + i) * 3f)
+                : detail == 1 ? 1 + (int)(Ecc(locX, locY, locZ, 80 + i) * 2f) : 0;
             for (int b = 0; b < branches; b++)
             {
-                float fraction = SlopeWideTopFrom + (0.6f * Mix(locX, locY, locZ, 81 + (i * 8) + b));
+                float fraction = SlopeWideTopFrom + (0.6f * Ecc(locX, locY, locZ, 81 + (i * 8) + b));
 
                 var start = Bezier(root, skid, tip, fraction);
                 var on = Vector3.Normalize(Bezier(root, skid, tip, Math.Min(1f, fraction + 0.03f)) - start);
@@ -172,7 +172,7 @@ public static partial class ChunkMesher
                 // upward.
                 var outward = Vector3.Normalize(Vector3.Cross(on, Vector3.UnitY)
                     * (b % 2 == 0 ? 1f : -1f) + (defer * 0.4f) + new Vector3(0f, 0.5f, 0f));
-                var tilt = start + (outward * (0.6f + (SlopeTopTo * Mix(locX, locY, locZ, 82 + (i * 8) + b))));
+                var tilt = start + (outward * (0.6f + (SlopeTopTo * Ecc(locX, locY, locZ, 82 + (i * 8) + b))));
                 var baek = Vector3.Lerp(start, tilt, 0.5f) + new Vector3(0f, 0.15f, 0f);
                 natural.Tube(new List<Ring>
                 {
@@ -187,8 +187,8 @@ public static partial class ChunkMesher
                 for (int L = 0; L < strips; L++)
                 {
                     var at = Bezier(start, baek, tilt, 0.25f + (0.75f * L / strips));
-                    var wicked = Vector3.Normalize(outward + new Vector3((Mix(locX, locY, locZ, 83 + (i * 40) + (b * 8) + L) - 0.5f) * 1.6f,
-                        0.25f, (Mix(locX, locY, locZ, 84 + (i * 40) + (b * 8) + L) - 0.5f) * 1.6f));
+                    var wicked = Vector3.Normalize(outward + new Vector3((Ecc(locX, locY, locZ, 83 + (i * 40) + (b * 8) + L) - 0.5f) * 1.6f,
+                        0.25f, (Ecc(locX, locY, locZ, 84 + (i * 40) + (b * 8) + L) - 0.5f) * 1.6f));
 
                     // At full detail three leaves fan around each point, the
                     // middle one larger.
@@ -197,8 +197,8 @@ public static partial class ChunkMesher
                     {
                         float spin = pitches == 1 ? 0f : (span2 - 1) * SlopeTopTo;
                         var bind = Vector3.Normalize(wicked + (Vector3.Cross(Vector3.UnitY, wicked) * spin));
-                        var foliar = BushLeaves[(int)(Mix(locX, locY, locZ, 85 + (i * 40) + (b * 8) + L + span2) * BushLeaves.Length) % BushLeaves.Length];
-                        var tint = blockColor * (0.9f + (0.2f * Mix(locX, locY, locZ, 86 + (i * 40) + L)));
+                        var foliar = BushLeaves[(int)(Ecc(locX, locY, locZ, 85 + (i * 40) + (b * 8) + L + span2) * BushLeaves.Length) % BushLeaves.Length];
+                        var tint = blockColor * (0.9f + (0.2f * Ecc(locX, locY, locZ, 86 + (i * 40) + L)));
                         tint.W = 0.85f;
                         foliage.Leaf(at, bind, Vector3.Cross(Vector3.UnitY, bind),
                             (pitches == 1 || span2 == 1 ? 0.26f : 0.2f) * (decorative ? 1f : 1.6f), foliar,
@@ -224,7 +224,7 @@ public static partial class ChunkMesher
                 // fainter.
                 float fade = 0.5f + (0.45f * forth);
                 int seed = 1000 + (i * 200) + s;
-                int nips = detail == 0 ? (Mix(locX, locY, locZ, seed) < 0.45f ? 5 : 3)
+                int nips = detail == 0 ? (Ecc(locX, locY, locZ, seed) < 0.45f ? 5 : 3)
                     : detail == 1 ? 3 : 1;
                 // At lower detail each fan has fewer leaves, and they are made longer to cover the
                 // same ground.
@@ -239,12 +239,12 @@ public static partial class ChunkMesher
                     var direction2 = Vector3.Normalize(Vector3.Transform(spawn, Quaternion.CreateFromAxisAngle(
                             Vector3.Normalize(Vector3.Cross(spawn, give) + new Vector3(0f, 0.001f, 0f)), fan * 0.5f))
                         + (Vector3.Cross(Vector3.UnitY, spawn) * fan * 0.6f)
-                        + new Vector3(0f, (Mix(locX, locY, locZ, seed + LodgepoleVariants + g) - 0.45f) * 0.4f, 0f));
+                        + new Vector3(0f, (Ecc(locX, locY, locZ, seed + LodgepoleVariants + g) - 0.45f) * 0.4f, 0f));
 
-                    var bunk = BushLeaves[(int)(Mix(locX, locY, locZ, seed + 20 + g) * BushLeaves.Length) % BushLeaves.Length];
+                    var bunk = BushLeaves[(int)(Ecc(locX, locY, locZ, seed + 20 + g) * BushLeaves.Length) % BushLeaves.Length];
                     float length = (g == nips / 2 ? 0.26f : 0.2f)
-                        * (0.85f + (SlopeWideTopFrom * Mix(locX, locY, locZ, seed + 30 + g))) * grow;
-                    var tint = blockColor * (0.88f + (0.24f * Mix(locX, locY, locZ, seed + 40)));
+                        * (0.85f + (SlopeWideTopFrom * Ecc(locX, locY, locZ, seed + 30 + g))) * grow;
+                    var tint = blockColor * (0.88f + (0.24f * Ecc(locX, locY, locZ, seed + 40)));
                     tint.W = fade;
                     foliage.Leaf(seat, direction2, Vector3.Cross(Vector3.UnitY, direction2), length,
                         bunk, tint, high, 0.2f * forth * forth, 0.1f, 0.25f, decorative ? 3 : 2);
@@ -256,27 +256,27 @@ public static partial class ChunkMesher
         var sideColor = block.SideColorRgba;
         // The clump count scales with the square root of stems over 27 and is divided by the
         // stride. With 27 stems and Ecc 0.5 it is 32 at full detail and 16 at detail 1.
-        int lentos = (int)((24f + (Mix(locX, locY, locZ, 3) * 16f))
+        int lentos = (int)((24f + (Ecc(locX, locY, locZ, 3) * 16f))
             * MathF.Sqrt(stems / 27f)) / stride;
         var detune = new Vector2(0f, 0f);
         for (int p = 0; p < lentos; p++)
         {
-            var runners = tips[(int)(Mix(locX, locY, locZ, 900 + p) * tips.Count) % tips.Count];
+            var runners = tips[(int)(Ecc(locX, locY, locZ, 900 + p) * tips.Count) % tips.Count];
             var edge = runners.Tip;
             var runner = runners.Arm;
             // Each clump hangs a little back from the tip along its arm and 0.06 below it.
-            var lengths = edge - (runner * (0.2f + (0.6f * Mix(locX, locY, locZ, 910 + p)))) + new Vector3(0f, -0.06f, 0f);
-            for (int count = detail == 2 ? 1 : 4 + (int)(Mix(locX, locY, locZ, 920 + p) * 6f), dust = 0; dust < count; dust++)
+            var lengths = edge - (runner * (0.2f + (0.6f * Ecc(locX, locY, locZ, 910 + p)))) + new Vector3(0f, -0.06f, 0f);
+            for (int count = detail == 2 ? 1 : 4 + (int)(Ecc(locX, locY, locZ, 920 + p) * 6f), dust = 0; dust < count; dust++)
             {
                 int s1 = 3000 + (p * 20) + dust;
-                var blow = lengths + (new Vector3(Mix(locX, locY, locZ, s1) - 0.5f,
-                    (Mix(locX, locY, locZ, s1 + 1) - 0.8f) * 0.8f, Mix(locX, locY, locZ, s1 + 2) - 0.5f) * 0.16f);
-                var picks = Mix(locX, locY, locZ, s1 + 3);
+                var blow = lengths + (new Vector3(Ecc(locX, locY, locZ, s1) - 0.5f,
+                    (Ecc(locX, locY, locZ, s1 + 1) - 0.8f) * 0.8f, Ecc(locX, locY, locZ, s1 + 2) - 0.5f) * 0.16f);
+                var picks = Ecc(locX, locY, locZ, s1 + 3);
                 // About two in three berries are darkened side colour; the rest are brightened.
                 var litter = picks < 0.65f ? sideColor * (0.45f + (0.2f * picks))
                     : sideColor * (1.25f + (0.4f * picks));
                 litter.W = 0f;
-                float droplet = 0.026f + (0.008f * Mix(locX, locY, locZ, s1 + 4));
+                float droplet = 0.026f + (0.008f * Ecc(locX, locY, locZ, s1 + 4));
                 naturalE.Ball(blow, droplet * (decorative ? 0.8f : 1.3f), litter, detune);
                 // At full detail each berry gets five smaller satellites around it, alternately
                 // raised and lowered.

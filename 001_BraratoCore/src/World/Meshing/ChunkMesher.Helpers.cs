@@ -82,6 +82,12 @@ public static partial class ChunkMesher
         }
     }
 
+    /// <summary>The same hash as <see cref="Mix"/>.</summary>
+    private static float Hash32(int x, int y, int z, int salt) => Mix(x, y, z, salt);
+
+    /// <summary>The same hash as <see cref="Mix"/>.</summary>
+    private static float Ecc(int x, int y, int z, int salt) => Mix(x, y, z, salt);
+
     /// <summary>The hash of a world cell, for the details laid on a ground quad.</summary>
     private static float Amount((int X, int Y, int Z) world, int salt) => Mix(world.X, world.Y, world.Z, salt);
 
