@@ -22,10 +22,12 @@ public enum FireGroup
     Countermeasure,
     Decoy = Countermeasure,
     LimitedNoise = Countermeasure,
+    Weapons = Primary,
+    Special = Secondary,
 }
 
 /// <summary>
 /// Homing weapons draw from the missile stock in TtkHarness and count as damaging whatever their
 /// fire group.
 /// </summary>
-public enum WeaponGuidance { None, Homing, Guided = Homing, RadarMissile = Homing }
+public enum WeaponGuidance { None, Homing, Guided = Homing, RadarMissile = Homing, Unguided = None }

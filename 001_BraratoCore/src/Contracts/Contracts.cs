@@ -20,6 +20,7 @@ public static class WarContributionKinds
 public enum TicketState { Searching, Assigned, Cancelled, Failed }
 
 /// <summary>
-/// Adds Abandoned and Disabled beyond PlayerOutcome's cases; Stranded is another name for Disabled.
+/// Adds Abandoned and Disabled beyond PlayerOutcome's cases.
+/// Stranded is another name for Disabled.
 /// </summary>
 public enum ShipOutcome { Extracted, Destroyed, Abandoned, Disabled, Stranded = Disabled, Survived = Extracted, LootedAndLeft = Abandoned }

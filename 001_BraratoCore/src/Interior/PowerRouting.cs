@@ -59,7 +59,7 @@ public sealed class PowerRouting
             else essential += m.Definition.PowerUse;
         }
         // Lab demand is set, not added; three rooms ask 6 watts.
-        Demand[(int)PowerGroup.LifeSupport] = LifeSupportPerRoom * rooms;
+        Demand[(int)PowerGroup.Lab] = LifeSupportPerRoom * rooms;
         Available = runtime.Stats.PowerGen;
         // Ungrouped modules are paid before any group, and a shortfall leaves zero rather than a
         // negative.

@@ -1,4 +1,5 @@
 using System.Numerics;
+using CutoutShape = Brarato.Core.Items.HoleShape;
 
 namespace Brarato.Core.Items;
 
@@ -333,7 +334,7 @@ public sealed class PartSurface
                 var r = h.SizeCm / 2;
                 // Circle holes have SizeCm as diameter; any other shape is an axis-aligned square
                 // of that side, measured by the larger offset.
-                var dh = h.Shape == HoleShape.Round
+                var dh = h.Shape == CutoutShape.Circle
                     ? r - Math.Sqrt(dx * dx + dy * dy)
                     : r - Math.Max(dx, dy);
                 // A hole's depth is positive inside it, so its negation carves the region; away

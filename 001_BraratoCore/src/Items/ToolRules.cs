@@ -456,7 +456,7 @@ public static class ToolRules
 		var scale = GradeScaleOf(work);
 
 		// A handle that breaks long before the head wears out caps the tool's life.
-		var life = Math.Min(lifeBlocks, handleBlocks * ThreeHandlesTillItBreaks);
+		var life = Math.Min(lifeBlocks, handleBlocks * 3);
 		// Where poor is larger than good, as for seconds and effort, both logs turn negative and
 		// smaller values score higher. Rock at 15 s per block scores ln(15/60)/ln(4/60) ≈ 51.
 		var speedScore = LogScore(secondsPerBlock, scale.Speed.Poor, scale.Speed.Good);

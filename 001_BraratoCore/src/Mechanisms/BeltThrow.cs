@@ -15,6 +15,11 @@ public readonly record struct ThrowResult<T>(
 /// <summary>A belt thrown off its end.</summary>
 public static class BeltThrow
 {
+    extension((BlockPos Wheel, double Radius) passage)
+    {
+        private double Outside => passage.Radius;
+    }
+
     /// <summary>Metres a falling thing's eye of the crossing is lifted clear of the rim.</summary>
     public const double LiftM = 0.15;
     /// <summary>Metres below the start a landing must reach not to count as buried.</summary>
@@ -44,7 +49,7 @@ public static class BeltThrow
         // A NaN or infinite speed counts as standing still, and a negative one as zero.
         var s = double.IsFinite(speed) ? Math.Max(0, speed) : 0;
         // It comes off where the upward part of the rim's normal drops below v² / (g r).
-        var lifts = s * s / (9.81 * (path.Passages[path.HeadIndex].Radius + LiftM));
+        var lifts = s * s / (9.81 * (path.Passages[path.HeadIndex].Outside + LiftM));
         var s0 = head.StartS;
         // A head arc that already lifts off, or has no length, is left at its start.
         if (!head.LiftsOff && head.LengthM > 1e-9)

@@ -15,6 +15,11 @@ namespace Brarato.Core.Mechanisms;
 /// </summary>
 public static class CartMotion
 {
+    extension((BlockPos Offset, MechanismPart Part) part)
+    {
+        private BlockPos Pos => part.Offset;
+    }
+
     /// <summary>Height tolerance when comparing feet and ground levels.</summary>
     const float SameLevel = 0.001f, Touches = 0.001f;
 
@@ -28,7 +33,7 @@ public static class CartMotion
     /// </summary>
     public static IReadOnlyList<Foot> FeetOf(MovingBody body, BlockRegistry blocks)
     {
-        var taken = body.Pieces.Select(p => p.Offset).Concat(body.Parts.Select(p => p.Offset))
+        var taken = body.Pieces.Select(p => p.Offset).Concat(body.Parts.Select(p => p.Pos))
             .Concat(body.Heaps.Select(h => h.Offset)).ToHashSet();
         // A column puts down a foot only when nothing of the body fills the cell directly below
         // it.
@@ -54,7 +59,7 @@ public static class CartMotion
                     Vector3.Zero, 0, 0, Ground.SlidesAsStone(blocks[piece.Block]), 0.19));
             }
         }
-        foreach (var (pos, part) in body.Parts.Where(p => Atop(p.Offset)).OrderBy(p => p.Offset.X).ThenBy(p => p.Offset.Y).ThenBy(p => p.Offset.Z))
+        foreach (var (pos, part) in body.Parts.Where(p => Atop(p.Pos)).OrderBy(p => p.Pos.X).ThenBy(p => p.Pos.Y).ThenBy(p => p.Pos.Z))
         {
             if (part.Kind is PartKind.WeightBox or PartKind.Hopper)
             {

@@ -20,6 +20,11 @@ namespace Brarato.Core.Mechanisms;
 /// </remarks>
 public static class Ground
 {
+    extension((Vector3 Min, Vector3 Max) bounds)
+    {
+        private Vector3 High => bounds.Max;
+    }
+
     /// <summary>How many block columns a search looks down.</summary>
     private const int LooksDown = 8;
 
@@ -158,7 +163,7 @@ public static class Ground
         var stepping = false;
         for (int index = 0; index < decks.Count; index++)
         {
-            float top = decks[index].Box.Bounds.Max.Y;
+            float top = decks[index].Box.Bounds.High.Y;
             if (!foot.Overlaps(Footprint(decks[index].Box, low.Y, high.Y), Level)) continue;
             on[index] = true;
             // Decks count from 4 m (eight blocks) below the feet up to 0.101 above, the same depth
@@ -195,7 +200,7 @@ public static class Ground
         // against the deck's edge.
         for (int index = 0; index < decks.Count; index++)
         {
-            float top = decks[index].Box.Bounds.Max.Y;
+            float top = decks[index].Box.Bounds.High.Y;
             float step = top - found.Top;
             // A deck counts only if it is not under the footprint, is higher than the ground by
             // more than a hair but at most a block, and lies within the climb limit. The negated

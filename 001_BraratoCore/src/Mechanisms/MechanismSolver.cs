@@ -7,6 +7,16 @@ namespace Brarato.Core.Mechanisms;
 
 public static class MechanismSolver
 {
+    extension((MechanismPart, AxleLine Line, MechanismPart) on)
+    {
+        private AxleLine Axle => on.Line;
+    }
+
+    extension((MechanismPart, AxleLine Line) on)
+    {
+        private AxleLine Axle => on.Line;
+    }
+
     enum Settled { Moving, Eased, Held }
     readonly record struct Speed(double X, Settled How)
     {
@@ -130,11 +140,11 @@ public static class MechanismSolver
             // Only cranks in turning push. Raised pawls are left out, and so are water wheels
             // without a positive finite dip and a nonzero finite flow.
             foreach (var c in _d.Cranks.Where(c => turning.Contains(c.Crank)))
-                _turned[_d.LineIndex(c.Line.Parts[0])].Add((c.Crank, _d.SenseOf(c.Crank)));
+                _turned[_d.LineIndex(c.Axle.Parts[0])].Add((c.Crank, _d.SenseOf(c.Crank)));
             foreach (var p in _d.Pawls.Where(p => !p.Pawl.Raised))
-                _pawls[_d.LineIndex(p.Line.Parts[0])].Add(_d.SenseOf(p.Pawl));
+                _pawls[_d.LineIndex(p.Axle.Parts[0])].Add(_d.SenseOf(p.Pawl));
             foreach (var w in _d.WaterWheels.Where(w => w.Wheel.DipM > 0 && double.IsFinite(w.Wheel.DipM) && w.Wheel.FlowMps != 0 && double.IsFinite(w.Wheel.FlowMps)))
-                _water[_d.LineIndex(w.Line.Parts[0])].Add(w.Wheel);
+                _water[_d.LineIndex(w.Axle.Parts[0])].Add(w.Wheel);
             _ropes = Enumerable.Range(0, lines).Select(_ => new List<int>()).ToArray();
 
             _liftN = new double[_d.Hoists.Count];

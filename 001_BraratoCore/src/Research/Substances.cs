@@ -100,6 +100,9 @@ public static class Substances
         return items.Contains(substance) ? items[substance].Name : substance;
     }
 
+    /// <summary>The same without a block registry: <c>block:</c>-keyed substances read as nothing.</summary>
+    public static Composition? CompositionOf(string substance, ItemRegistry items) => CompositionOf(substance, items, null);
+
     /// <summary>
     /// The element mix a read-out draws. A <c>block:</c> substance is its block's minerals, else what the
     /// block is mined as; an ore is its mineral among its minerals (or <see cref="HostRock"/>); an impure mix
@@ -112,7 +115,7 @@ public static class Substances
     /// <param name="blocks">The block registry, for <c>block:</c>-keyed substances; without it they read as
     /// nothing.</param>
     /// <returns>Null when the substance names no known block or item, or one with nothing to read.</returns>
-    public static Composition? CompositionOf(string substance, ItemRegistry items, BlockRegistry? blocks = null)
+    public static Composition? CompositionOf(string substance, ItemRegistry items, BlockRegistry? blocks)
     {
         var elements = items.Elements;
 

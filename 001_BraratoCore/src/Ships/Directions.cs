@@ -8,6 +8,9 @@ public static class Directions
     /// <summary>Local -Z, the direction of travel. A module points here when not rotated (REQ-SHIP-007).</summary>
     public const Direction Forward = Direction.NegZ;
 
+    /// <summary>No face.</summary>
+    public const FaceMask None = FaceMask.None;
+
     /// <summary>
     /// Every value other than the first five arms maps to (0,0,-1).
     /// </summary>

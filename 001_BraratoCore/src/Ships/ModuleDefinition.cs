@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using JsonConverters = Brarato.Core.Ships;
 
 namespace Brarato.Core.Ships;
 
@@ -61,7 +62,7 @@ public sealed record ModuleDefinition
     public bool Entry { get; init; }
 
     /// <summary>Which of the box's six faces can connect to hull or other modules.</summary>
-    [JsonConverter(typeof(FaceMaskJsonConverter))]
+    [JsonConverter(typeof(JsonConverters.FaceMaskJsonConverter))]
     public FaceMask AttachFaces { get; init; } = FaceMask.All;
 
     /// <summary>Faces that must NOT be door-stamped onto an adjacent hull cell (e.g. a
@@ -69,12 +70,12 @@ public sealed record ModuleDefinition
     /// <see cref="AttachFaces"/>/<see cref="PassageFaces"/>/<see cref="HangarDoorFace"/>: it
     /// describes a rule for *this* module (the one being stamped), not a side effect *on*
     /// a neighbour's shell mask.</summary>
-    [JsonConverter(typeof(FaceMaskJsonConverter))]
+    [JsonConverter(typeof(JsonConverters.FaceMaskJsonConverter))]
     public FaceMask NoHatchFaces { get; init; } = FaceMask.None;
 
     /// <summary>Faces through which people can pass along interior routes. When unset,
     /// <see cref="AttachFaces"/> is used instead (see <see cref="EffectivePassageFaces"/>).</summary>
-    [JsonConverter(typeof(FaceMaskJsonConverter))]
+    [JsonConverter(typeof(JsonConverters.FaceMaskJsonConverter))]
     public FaceMask PassageFaces { get; init; } = FaceMask.None;
 
     /// <summary>Per-face passage restriction by in-plane row: keyed by
@@ -104,7 +105,7 @@ public sealed record ModuleDefinition
     /// <summary>Faces of this module that may stamp exterior hatches onto an adjacent hull
     /// cell during hull generation — distinct from <see cref="AttachFaces"/> (which governs
     /// grid connectivity only).</summary>
-    [JsonConverter(typeof(FaceMaskJsonConverter))]
+    [JsonConverter(typeof(JsonConverters.FaceMaskJsonConverter))]
     public FaceMask HangarDoorFace { get; init; } = FaceMask.None;
 
     public int CrewCapacity { get; init; }
@@ -133,7 +134,7 @@ public sealed record ModuleDefinition
 
     /// <summary>When visible open hatches are placed independently from connectivity,
     /// this names the visible set; otherwise it falls back to the passage set.</summary>
-    [JsonConverter(typeof(FaceMaskJsonConverter))]
+    [JsonConverter(typeof(JsonConverters.FaceMaskJsonConverter))]
     public FaceMask OpenFaces { get; init; } = FaceMask.None;
 
     /// <summary>

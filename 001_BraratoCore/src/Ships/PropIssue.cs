@@ -16,4 +16,5 @@ public enum PropIssue
     Station,
     Path,
     NoFloorProps,
+    Ok = None,
 }

@@ -87,7 +87,7 @@ public static class ShipStatsCalculator
             cargo += d.CargoVolume; gyro += d.GyroTorque;
             droneCapacity += d.DroneCapacity; fuelCapacity += d.FuelCapacity;
             crewCapacity += d.CrewCapacity; crewHeal += d.CrewHealRate; comfort += d.Comfort;
-            if (m.HangarDoorFace != FaceMask.None)
+            if (m.HangarDoorFace != Directions.None)
                 hangarBays.Add(new HangarBayInfo(m.Slot, m.Definition.Id, m.RotatedSize, m.Min,
                     m.CenterMeters(cellSize),
                     Directions.All.First(dd => (m.HangarDoorFace & Directions.ToMask(dd)) != 0)));

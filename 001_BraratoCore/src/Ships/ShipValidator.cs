@@ -4,6 +4,7 @@ using System.Linq;
 using System.Numerics;
 using System.Text.Json;
 using Brarato.Core.Ships;
+using CrewStationRole = Brarato.Core.Ships.CrewStation;
 
 namespace Brarato.Core.Ships;
 
@@ -96,7 +97,7 @@ public static class ShipValidator
             Error("zero_thrust", "Ship has no engines or thrusters.");
 
         var unreachable = new List<PlacedModuleInfo>();
-        foreach (PlacedModuleInfo pm in modules.Where(m => m.Definition.CrewStation != CrewStation.None))
+        foreach (PlacedModuleInfo pm in modules.Where(m => m.Definition.CrewStation != CrewStationRole.None))
         {
             HashSet<int> region = grid.WalkableRegion(pm.Slot);
             // A station is reachable when its walkable region holds an entry module, which may be
@@ -155,7 +156,7 @@ public static class ShipValidator
     public static List<(int Deck, List<int> Slots)> UnreachableDecks(ShipGrid grid)
     {
         var walkable = grid.Modules.Values
-            .Where(m => m.Definition.Walkable || m.Definition.CrewStation != CrewStation.None)
+            .Where(m => m.Definition.Walkable || m.Definition.CrewStation != CrewStationRole.None)
             .ToList();
         // Pods are left out unless they are themselves an entry point.
         HashSet<int> pods = Pods(grid);
@@ -191,7 +192,7 @@ public static class ShipValidator
         var interior = new ShipInterior(grid);
         var pods = new HashSet<int>();
         foreach (PlacedModuleInfo m in grid.Modules.Values.Where(m =>
-            m.Definition.CrewStation != CrewStation.None && !m.Definition.IsPilotStation))
+            m.Definition.CrewStation != CrewStationRole.None && !m.Definition.IsPilotStation))
             if (m.Cells.All(c => interior.Neighbors(c)
                 .Where(n => n.Y == c.Y)
                 .All(n => grid.TryGetSlotAt(n, out int s) && s == m.Slot)))
@@ -284,8 +285,8 @@ public static class ShipValidator
             return;
         }
         List<PropIssue> problems = RoomDecor.CheckAll(bp, grid);
-        int whyCount = problems.Count(i => i != PropIssue.None);
+        int whyCount = problems.Count(i => i != PropIssue.Ok);
         if (whyCount > 0)
-            warn("decor_blocked", $"{whyCount} decor prop{(whyCount == 1 ? "" : "s")} out of place: {RoomDecor.Reason(problems.First(i => i != PropIssue.None))}", null);
+            warn("decor_blocked", $"{whyCount} decor prop{(whyCount == 1 ? "" : "s")} out of place: {RoomDecor.Reason(problems.First(i => i != PropIssue.Ok))}", null);
     }
 }

@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Brarato.Core.Content;
+using Guidance = Brarato.Core.Content.WeaponGuidance;
 
 namespace Brarato.Core.Ships;
 
@@ -156,7 +157,7 @@ public static class TierBudget
             // A weapon id absent from content is never an attack weapon, so any file price for it
             // lands under systems.
             bool attack = content.Weapons.TryGetValue(wid, out var wd2)
-                && wd2.FireGroup is FireGroup.Primary or FireGroup.Secondary
+                && wd2.FireGroup is FireGroup.Weapons or FireGroup.Special
                 && !d.HasTag("mining") && !d.HasTag("salvage") && !d.HasTag("tractor") && !d.HasTag("ewar");
             BudgetGroup group = attack ? BudgetGroup.Weapons : BudgetGroup.Systems;
             if (pts > 0) yield return (group, pts);
@@ -194,7 +195,7 @@ public static class TierBudget
         // Ranges under 150 all count as 150, so reach never scales points below about 0.32×.
         float p = dps * MathF.Sqrt(Math.Max(0.1f, w.Range / 1500f)) / 10f;
         if (w.Damage * Math.Max(1, w.SalvoSize) >= 150) p *= 1.2f; // ship-killing salvos cost more
-        if (w.Guidance != WeaponGuidance.None) p *= 1.5f;            // trackers cost more
+        if (w.Guidance != Guidance.Unguided) p *= 1.5f;            // trackers cost more
         return p;
     }
 

@@ -12,6 +12,11 @@ namespace Brarato.Core.Blueprints.Catalog;
 /// </summary>
 public static class CatalogNeeds
 {
+    extension((string Part, int Units) parts)
+    {
+        private int Count => parts.Units;
+    }
+
     /// <summary>The item a fastening other than a rivet stands for when no carried sample is to hand.</summary>
     public const string Peg = "pin_10mm_wood";
 
@@ -55,7 +60,7 @@ public static class CatalogNeeds
         var lengths = PieceParts.PartsOf(piece);
 
         // A piece with no lengths asks no material, only its fastenings and fitting.
-        if (lengths.Units > 0) {
+        if (lengths.Count > 0) {
             // A piece's material says what it is as well as how much: sheet on a panel, beam on a
             // column.  A part with no shape is met by exactly that part.
             var shapes = CatalogParts.ShapeOf(part);
@@ -64,11 +69,11 @@ public static class CatalogNeeds
             // and slopes. Other kinds get 0 and false, which still take part in AddUp's grouping.
             needs.Add(shapes is var (shape, material)
                 ? new PieceNeed {
-                    Part = shape, Material = material, Count = lengths.Units,
+                    Part = shape, Material = material, Count = lengths.Count,
                     Panel = kind is SlotKind.Panel or SlotKind.Slope,
                     Segments = kind is SlotKind.Corner or SlotKind.Edge or SlotKind.Vertex ? piece.Length : 0
                 }
-                : new PieceNeed { AnyOf = [part], Count = lengths.Units });
+                : new PieceNeed { AnyOf = [part], Count = lengths.Count });
         }
         var (fastening, amount) = PieceParts.Fastenings(items, piece);
 

@@ -6,6 +6,11 @@ namespace Brarato.Core.Blueprints.Catalog;
 /// </summary>
 public static class CatalogSearch
 {
+    extension((CatalogFamily Family, IReadOnlyDictionary<string, string> Settings) key)
+    {
+        private CatalogFamily family => key.Family;
+    }
+
     /// <summary>
     /// The catalog's listings in the order they read: for each category its families, each
     /// followed by its presets, then its built-ins that are not retired; after those, the
@@ -67,7 +72,7 @@ public static class CatalogSearch
             return null;
 
         // The ! relies on a canonical key always parsing.
-        var family = CatalogKey.Parse(canonical, catalog.Families)!.Value.Family;
+        var family = CatalogKey.Parse(canonical, catalog.Families)!.Value.family;
         // A listing for the canonical key is preferred; otherwise a family listing is made from
         // the design.
         return entries.FirstOrDefault(e => e.Key == canonical)

@@ -10,6 +10,11 @@ namespace Brarato.Core.Blueprints.Catalog;
 /// </summary>
 public static class DesignCopy
 {
+    extension((List<PieceJoint> Joined, bool Anchored) of)
+    {
+        private List<PieceJoint> joints => of.Joined;
+    }
+
     /// <summary>Nothing to copy where the player aimed.</summary>
     public const string NothingToCopy = "Aim at a laid block or a piece you've built.";
 
@@ -89,7 +94,7 @@ public static class DesignCopy
 
             // Pieces also pull in the spaces their joints name.
             foreach (var each in laid ?? SpacePieces.Empty)
-                foreach (var joined in PieceJoints.Of(world, at, each).Joined)
+                foreach (var joined in PieceJoints.Of(world, at, each).joints)
                     Adopt(joined.Space);
         }
 

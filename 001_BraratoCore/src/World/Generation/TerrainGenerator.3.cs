@@ -10,6 +10,19 @@ public sealed partial class TerrainGenerator : IChunkGenerator
 {
     public TerrainGenerator(ulong seed, BlockRegistry blocks)
     {
+        _tracingBowls = new();
+        _boxes = new();
+        _columnCache = new();
+        _rawHeights = new(() => new());
+        _smoothHeights = new(() => new());
+        _wornSlopes = new(() => new());
+        _lastWorn = new();
+        _roughness = new(() => new());
+        _drawnLevels = new();
+        _drawnWhite = new();
+        _culverts = new();
+        _crossings = new();
+        _waystones = new();
         Seed = seed;
         _blocks = blocks;
         // Each field XORs the seed with its own constant, so all fields differ yet follow from one

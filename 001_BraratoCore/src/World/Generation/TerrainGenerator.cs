@@ -84,7 +84,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator {
     private const double BowlAcross = 92.0;
     private Lazy<WaterCourse[]> _waterCourses;
     private const int WaterLookReach = 12000;
-    private readonly ThreadLocal<IReadOnlyList<CourseBowl>> _tracingBowls = new();
+    private readonly ThreadLocal<IReadOnlyList<CourseBowl>> _tracingBowls;
     private const int OldRiversBelow = 100;
     private const double GentleBank = 8.0;
     private const double GentleBankSlope = 0.4;
@@ -140,10 +140,10 @@ public sealed partial class TerrainGenerator : IChunkGenerator {
     private readonly GradientNoise _blendBroad;
     private readonly GradientNoise _blendFine;
     private readonly BlockRegistry _blocks;
-    private readonly ConcurrentDictionary<(int, int), (int, int)> _boxes = new();
-    private readonly ConcurrentDictionary<(int, int), Column[]> _columnCache = new();
-    private readonly ThreadLocal<Dictionary<(int, int), int>> _rawHeights = new(() => new());
-    private readonly ThreadLocal<Dictionary<(int, int), double>> _smoothHeights = new(() => new());
+    private readonly ConcurrentDictionary<(int, int), (int, int)> _boxes;
+    private readonly ConcurrentDictionary<(int, int), Column[]> _columnCache;
+    private readonly ThreadLocal<Dictionary<(int, int), int>> _rawHeights;
+    private readonly ThreadLocal<Dictionary<(int, int), double>> _smoothHeights;
     private readonly Dictionary<Biome, TreeKind> _treeKinds;
     private readonly TreeKind _lodgepole;
     private readonly TreeKind _banyan;
@@ -162,8 +162,8 @@ public sealed partial class TerrainGenerator : IChunkGenerator {
     private readonly ushort _limestone;
     private readonly ushort _molten;
     public const int LandShape = 3;
-    private readonly ThreadLocal<Dictionary<(int, int), (double, double, double)>> _wornSlopes = new(() => new());
-    private readonly ThreadLocal<(bool, int, int, int, (double, double, double))> _lastWorn = new();
+    private readonly ThreadLocal<Dictionary<(int, int), (double, double, double)>> _wornSlopes;
+    private readonly ThreadLocal<(bool, int, int, int, (double, double, double))> _lastWorn;
     private const int FallLineSpacing = 32;
     private const int CoarsestFullyWornCell = 16;
     private const double WornFrom = 400.0;
@@ -173,7 +173,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator {
     private const double PeakFrom = 4600.0;
     private const double PeakEasing = 0.25;
     private const double PeakKnee = 150.0;
-    private readonly ThreadLocal<Dictionary<(int, int), int>> _roughness = new(() => new());
+    private readonly ThreadLocal<Dictionary<(int, int), int>> _roughness;
     public const int DepositBoxSpacing = 2000;
     private const float CanopyColumns = 24f;
     private DepositField _deposits;
@@ -216,8 +216,8 @@ public sealed partial class TerrainGenerator : IChunkGenerator {
     private ushort[] _boxCasingColumn;
     private IReadOnlyList<MarketStallPlace> _marketStalls;
     private const int LevelEasing = 8;
-    private readonly ConcurrentDictionary<WaterCourse, float[]> _drawnLevels = new();
-    private readonly ConcurrentDictionary<WaterCourse, float[]> _drawnWhite = new();
+    private readonly ConcurrentDictionary<WaterCourse, float[]> _drawnLevels;
+    private readonly ConcurrentDictionary<WaterCourse, float[]> _drawnWhite;
     public const double LevelCurrentMps = 0.5;
     public const double SteepCurrentMps = 3.0;
     public const double CurrentPerFall = 20.0;
@@ -243,8 +243,8 @@ public sealed partial class TerrainGenerator : IChunkGenerator {
     private const int FountainStep = 48;
     private const int FountainMoves = 3;
     private const int CrossingSearch = 24;
-    private readonly ConcurrentDictionary<(int, bool), ushort[]> _culverts = new();
-    private readonly ConcurrentDictionary<(bool, int, int), bool> _crossings = new();
+    private readonly ConcurrentDictionary<(int, bool), ushort[]> _culverts;
+    private readonly ConcurrentDictionary<(bool, int, int), bool> _crossings;
     private Lazy<SquarePlan> _square;
     private TreeKind _planterTree;
     private ushort _avenuePaving;
@@ -268,7 +268,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator {
     public const int WaystoneSteps = 27;
     private const int WaystoneSlide = 8;
     private const int WaystoneRise = 2;
-    private readonly ConcurrentDictionary<(int, int), Waystone?> _waystones = new();
+    private readonly ConcurrentDictionary<(int, int), Waystone?> _waystones;
     private ushort[] _wardPlinth;
     private ushort[] _wardShaft;
     private ushort[] _wardCornerShaft;

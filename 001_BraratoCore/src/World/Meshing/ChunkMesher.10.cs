@@ -265,6 +265,9 @@ public static partial class ChunkMesher
         public void Prism(Vector3 foot, Vector3 axis, float radius, float length = 1f, float rotate = 0f,
             Vector4 colour = default, bool blocky = false, int seed = 0, float spireFoot = 0f)
         {
+            float spin = rotate;
+            bool point = blocky;
+            int salt = seed;
             const int Sides = 6;
             axis = Vector3.Normalize(axis);
             // UnitX stands in for near-vertical axes, where crossing with UnitY would give almost
@@ -272,22 +275,22 @@ public static partial class ChunkMesher
             var normal = Vector3.Normalize(Vector3.Cross(axis, MathF.Abs(axis.Y) < 0.9f ? Vector3.UnitY : Vector3.UnitX));
             var binormal = Vector3.Cross(axis, normal);
             var tip = foot + axis * length;
-            var toppling = (normal * (Mix(seed, 7, 2, 3) - 0.5f) + binormal * (Mix(seed, 8, 2, 3) - 0.5f))
+            var toppling = (normal * (Mix(salt, 7, 2, 3) - 0.5f) + binormal * (Mix(salt, 8, 2, 3) - 0.5f))
                 * radius * SlopeTopTo;
-            var apex = tip + axis * radius * (1.1f + 0.9f * Mix(seed, 3, 7, 11)) + toppling;
-            int gable = (int)(Mix(seed, 9, 4, 1) * Sides);
+            var apex = tip + axis * radius * (1.1f + 0.9f * Mix(salt, 3, 7, 11)) + toppling;
+            int gable = (int)(Mix(salt, 9, 4, 1) * Sides);
 
             Vector3 Girdle(int k)
             {
                 float r = RadiusOf(k);
-                return normal * MathF.Cos(rotate + k * 2f * MathF.PI / Sides) * r +
-                       binormal * MathF.Sin(rotate + k * 2f * MathF.PI / Sides) * r;
+                return normal * MathF.Cos(spin + k * 2f * MathF.PI / Sides) * r +
+                       binormal * MathF.Sin(spin + k * 2f * MathF.PI / Sides) * r;
             }
 
             // k % Sides gives corner 6 the same radius as corner 0, and its angle also wraps, so
             // the girdle closes.
             float RadiusOf(int k) =>
-                radius * (0.85f + SlopeWideTopFrom * Mix(seed, k % Sides, 1, 5));
+                radius * (0.85f + SlopeWideTopFrom * Mix(salt, k % Sides, 1, 5));
 
             // Y is the world height above the foot plus spireFoot, not the distance along a
             // leaning axis.
@@ -310,7 +313,7 @@ public static partial class ChunkMesher
                 Triangle(corners[0], corners[1], corners[2], outward);
                 Triangle(corners[0], corners[2], corners[3], outward);
 
-                if (!blocky)
+                if (!point)
                 {
                     continue;
                 }

@@ -264,7 +264,7 @@ public static partial class ChunkMesher
             }
             int lobes = 4 + (int)(Roll(8) * 3f);
             float lobePhase = Roll(9) * 6.28f;
-            _bark.Tube(rings, mid ? 7 : LodgepoleVariants, tree.Trunk.ColorRgba, 1f, (Ring r, float along) => MathF.Pow(0.5f + 0.5f * MathF.Sin(along * 1.6f + lobePhase), 1.2f) * (0.85f + 0.15f * MathF.Sin(along * 2.4f + r.Radius * 0.7f)), true);
+            _bark.Tube(rings, mid ? 7 : LodgepoleVariants, dwd.Trunk.ColorRgba, 1f, (Ring r, float along) => MathF.Pow(0.5f + 0.5f * MathF.Sin(along * 1.6f + lobePhase), 1.2f) * (0.85f + 0.15f * MathF.Sin(along * 2.4f + r.HalfW * 0.7f)), true);
             _limbs.Add(new Limb(rings.Select(r => r.Centre).ToList(), rings.Select(r => r.Radius).ToList()));
             var sprays = new List<(Vector3 seat, Vector3 arch, float drape, float roll)>();
             var claimed = new HashSet<(int, int, int)>(dwd.Leaves);

@@ -37,7 +37,7 @@ public static partial class ChunkMesher
             }
             int lobes = 4 + (int)(Roll(7) * 3);
             float lobePhase = Roll(8) * 6.28f;
-            _bark.Tube(rings, mid ? 7 : LodgepoleVariants, tree.Trunk.ColorRgba, 1f, (ring, ang) => ring.Radius * (1 + (ring.Flare > 0 ? 0.45f * ring.Flare * (0.6f + 0.4f * MathF.Sin(lobes * ang + lobePhase)) : 0)), true);
+            _bark.Tube(rings, mid ? 7 : LodgepoleVariants, dwd.Trunk.ColorRgba, 1f, (ring, ang) => ring.Radius * (1 + (ring.Screen > 0 ? 0.45f * ring.Screen * (0.6f + 0.4f * MathF.Sin(lobes * ang + lobePhase)) : 0)), true);
             _limbs.Add(new Limb(rings.Select(r => r.Centre).ToList(), rings.Select(r => r.Radius).ToList()));
 
             var tuftBase = Centre(crownStart);
@@ -139,7 +139,7 @@ public static partial class ChunkMesher
             float finPhase = Roll(8) * 6.28f;
             float finReach = 1.6f + 1.2f * Roll(9);
             _bark.Tube(rings, mid ? 9 : 16, dwd.Trunk.ColorRgba, 1.5f,
-                (ring, ang) => ring.Radius * (1 + (ring.Flare > 0 ? 0.25f * ring.Flare * (0.7f + 0.3f * MathF.Cos(fins * ang + finPhase)) : 0)), true);
+                (ring, ang) => ring.Radius * (1 + (ring.Screen > 0 ? 0.25f * ring.Screen * (0.7f + 0.3f * MathF.Cos(fins * ang + finPhase)) : 0)), true);
             _limbs.Add(new Limb(rings.Select(r => r.Centre).ToList(), rings.Select(r => r.Radius).ToList()));
 
             // Max throws on an empty sequence, so a fan giant needs at least one leaf cell. Item1
@@ -341,7 +341,7 @@ public static partial class ChunkMesher
                 if (yc >= height) break;
             }
             int lobes = 3 + (int)(Roll(9) * 3);
-            _bark.Tube(rings, far ? 5 : mid ? 6 : 9, tree.Trunk.ColorRgba, 1f, (ring, ang) => ring.Radius * (1 + (ring.Flare > 0 ? 0.3f * ring.Flare * MathF.Sin(lobes * ang) : 0) * (0.6f + 0.4f * MathF.Sin(ring.Centre.Y * 7))), far);
+            _bark.Tube(rings, far ? 5 : mid ? 6 : 9, dwd.Trunk.ColorRgba, 1f, (ring, ang) => ring.Radius * (1 + (ring.Screen > 0 ? 0.3f * ring.Screen * MathF.Sin(lobes * ang) : 0) * (0.6f + 0.4f * MathF.Sin(ring.Height * 7))), far);
 
             // no spurs or branchlets at distance: the silhouette is the trunk alone
             if (far) return;

@@ -81,7 +81,7 @@ public static partial class ChunkMesher
                 if (frond && (spray.Outward.Y < 0f || spray.Tint.W < SlopeWideTopFrom || i % 2 == 0))
                     continue;
                 SprayInstance shadow = spray with { Variant = (byte)MidOf(spray.Variant) };
-                meshes.ShadowSprays.Add(shadow);
+                dwe.ShadowSprays.Add(shadow);
             }
         }
 

@@ -245,8 +245,12 @@ public static partial class ChunkMesher
             }
         }
 
+        // The same blob, unturned.
+        void Blob(Vector3 centre, Vector3 radii, Vector4 colour, float lumps, int salt) =>
+            Blob(centre, radii, colour, lumps, salt, 0f);
+
         void Blob(Vector3 centre, Vector3 radii, Vector4 colour, float lumps, int salt,
-                  float yaw = 0f)
+                  float yaw)
         {
             // Rotation about Y only. With yaw 0 the turn leaves vectors unchanged.
             float sin = MathF.Sin(yaw), cos = MathF.Cos(yaw);
@@ -275,9 +279,13 @@ public static partial class ChunkMesher
             }
         }
 
+        // The same cone with no apex.
+        void Column(List<(Vector3 at, float girth)> rings, int sides, Vector4 colour) =>
+            Column(rings, sides, colour, null);
+
         // A truncated cone: ring i is radius rings[i].girth at height rings[i].at.
         void Column(List<(Vector3 at, float girth)> rings, int sides, Vector4 colour,
-                    Vector3? apex = null, bool ribbed = false, bool closedBottom = false)
+                    Vector3? apex, bool ribbed = false, bool closedBottom = false)
         {
             // Holds the first vertex index of each ring. Later steps rely on each ring's vertices
             // being contiguous.

@@ -20,6 +20,13 @@ public static partial class ChunkMesher
     private sealed record GrownIds(int[][] SpeciesOf, ushort[] LeavesOf, bool[] Crystal);
     private readonly record struct Ring(Vector3 Centre, float Radius, float Sway, float Flutter, float Shade, float Flare = 0f);
 
+    extension(Ring ring)
+    {
+        private float Screen => ring.Flare;
+        private float HalfW => ring.Radius;
+        private float Height => ring.Centre.Y;
+    }
+
     private sealed partial class Shape(MeshData mesh, float scale = 0.5f, int bark = 0)
     {
         public Func<Vector3, float>? Moss { get; set; }

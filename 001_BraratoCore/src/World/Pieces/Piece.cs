@@ -79,7 +79,8 @@ public static class PieceLight
     public const byte Mask = 0x0F;
     public static LampLight Holds(byte light) => (LampLight)(byte)(light & 0x07);
     public static bool Lit(byte light) => (light & 0x08) != 0;
-    public static byte Of(LampLight holds, bool lit = false) => (byte)((byte)holds | (lit ? 0x08 : 0));
+    public static byte Of(LampLight holds) => Of(holds, false);
+    public static byte Of(LampLight holds, bool lit) => (byte)((byte)holds | (lit ? 0x08 : 0));
     /// <summary>
     /// The mask keeps the check to the byte's eight bits, because ~Mask is a negative int.
     /// </summary>
