@@ -22,10 +22,11 @@ public enum FireGroup
     Countermeasure,
     Decoy = Countermeasure,
     LimitedNoise = Countermeasure,
+    MainBattery = Primary,
 }
 
 /// <summary>
 /// Homing weapons draw from the missile stock in TtkHarness and count as damaging whatever their
 /// fire group.
 /// </summary>
-public enum WeaponGuidance { None, Homing, Guided = Homing, RadarMissile = Homing }
+public enum WeaponGuidance { None, Homing, Guided = Homing, RadarMissile = Homing, Fixed = None }

@@ -18,6 +18,10 @@ public enum MissilePhase : byte
     Coast,
     Dropped = Drop,
     Cruise = Sustain,
+    Ballistic = Drop,
+    Ignited = Boost,
+    Terminal = Sustain,
+    Burnout = Coast,
 }
 
 /// <summary>

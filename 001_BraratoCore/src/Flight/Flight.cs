@@ -39,6 +39,21 @@ public enum FlightAssist
     Dampers = RotationAssist,
 }
 
+/// <summary>More names for the three bits. They are properties, not members: a flags value prints with the last
+/// name declared for it and serialises with the first, so another member would change one of the two.</summary>
+public static class FlightAssistNames
+{
+    extension(FlightAssist)
+    {
+        public static FlightAssist CoupledThrust => FlightAssist.Coupled;
+        public static FlightAssist NewtonianThrust => FlightAssist.ShipMode;
+        public static FlightAssist Augmented => FlightAssist.RotationAssist;
+        public static FlightAssist RotationalOnly => FlightAssist.RotationAssist;
+        public static FlightAssist NoseToCamera => FlightAssist.RotationAssist;
+        public static FlightAssist All => FlightAssist.Coupled | FlightAssist.RotationAssist | FlightAssist.ShipMode;
+    }
+}
+
 /// <summary>One simulation frame's intent, in ship-local frame.</summary>
 public struct FlightInput
 {

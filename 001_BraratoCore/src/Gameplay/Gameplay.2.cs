@@ -12,6 +12,7 @@ public enum ShipCondition
     Destroyed,
     Extracted,
     Healthy = Operational,
+    Hulk = Abandoned,
 }
 
 public enum NpcBehaviour { Patrol, Engage, Search, Escape, Retreat, ProtectCargo, Reinforce, Salvage, AttackLeaderThreats = ProtectCargo }

@@ -9,4 +9,6 @@ public enum RoomLight : byte
     Combat = 1,
     Emergency = 2,
     Dark = 3,
+    CombatAlert = Combat,
+    PowerOffTask = Dark,
 }

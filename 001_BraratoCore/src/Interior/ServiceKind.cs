@@ -11,4 +11,6 @@ public enum ServiceKind : byte
     RemotePanel = 2,   // same verbs on a panel you don't stand near.
     Engineering = 3,   // not a repair game.
     Component = ComponentRoom,
+    DamageControl = Engineering,
+    Repair = ComponentRoom,
 }

@@ -17,4 +17,21 @@ public enum CrewStation
     Gunnery = Gunner,
     RaidEngineering = Engineer,
     DroneOperator = Drone,
+    Turret = Gunner,
+    Engineering = Engineer,
+    Science = Sensor,
+    Sensors = Sensor,
+    Tactical = Sensor,
+}
+
+/// <summary>More names for the drone console. They are properties, not members: past sixteen members the
+/// runtime's sort of the names no longer keeps their order, and a value may print with another name.</summary>
+public static class CrewStationNames
+{
+    extension(CrewStation)
+    {
+        public static CrewStation Dock => CrewStation.Drone;
+        public static CrewStation Drones => CrewStation.Drone;
+        public static CrewStation Command => CrewStation.Drone;
+    }
 }

@@ -21,3 +21,16 @@ public enum Direction : byte
     Right = PosX,
     Forward = NegZ,
 }
+
+/// <summary>More names for the four side directions. They are properties, not members: past sixteen members the
+/// runtime's sort of the names no longer keeps their order, and a value may print with another name.</summary>
+public static class DirectionNames
+{
+    extension(Direction)
+    {
+        public static Direction XPlus => Direction.PosX;
+        public static Direction XMinus => Direction.NegX;
+        public static Direction ZPlus => Direction.PosZ;
+        public static Direction ZMinus => Direction.NegZ;
+    }
+}

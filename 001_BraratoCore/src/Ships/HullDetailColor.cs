@@ -10,4 +10,5 @@ public enum HullDetailColor
     Trim = 2,
     Secondary = 3,
     Glow = 4,
+    Dark = Trim,
 }

@@ -8,4 +8,8 @@ public enum ModuleStatus
     Operational,
     Disabled,
     Destroyed,
+    Ok = Operational,
+    Intact = Operational,
+    Online = Operational,
+    Offline = Disabled,
 }

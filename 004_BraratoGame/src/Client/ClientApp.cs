@@ -138,6 +138,7 @@ public partial class ClientApp : Node
     public void ShowHangar(string? tab = null) => SetScreen(new HangarScreen { Name = "Hangar", InitialTab = tab });
     public void ShowRaid(string host, int port, string token, string? raidId) =>
         SetScreen(new RaidSession { Name = "Raid", Host = host, Port = port, JoinToken = token, RaidId = raidId });
+    public void ShowRaid(string host, int port, string token) => ShowRaid(host, port, token, null);
     public void ShowReport(RaidReport report) => SetScreen(new PostRaidScreen { Name = "Report", Report = report });
 
     public void Toast(string text, Color? color = null, float seconds = 5f)

@@ -133,7 +133,7 @@ namespace Brarato.Game.Client
         public static Color SlotColor(HullDetailColor slot, HullPaint paint) => slot switch
         {
             HullDetailColor.Accent => paint.Accent,
-            HullDetailColor.Trim => new Color(0.16f, 0.17f, 0.18f),
+            HullDetailColor.Dark => new Color(0.16f, 0.17f, 0.18f),
             HullDetailColor.Secondary => (paint.Secondary ?? paint.Base) * 1.6f,
             HullDetailColor.Glow => paint.Glow,
             _ => paint.Base * 1.6f,

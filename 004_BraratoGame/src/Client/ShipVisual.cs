@@ -235,6 +235,9 @@ public partial class ShipVisual : Node3D
     public Blueprint? Blueprint { get; private set; }
     public System.Collections.Generic.IReadOnlyDictionary<int, Node3D> Slots => _slots;
 
+    /// <summary>Builds a player's ship with its engine glow and any other ship without.</summary>
+    public void Build(Blueprint bp, ModuleCatalog cat, bool player) => Build(bp, cat, engineGlow: player);
+
     /// <summary>
     /// Rebuilds the whole ship visual on every call. onlySlots limits the build to those slots,
     /// engineGlow false skips plumes, thruster glows and RCS, and doors true hides the wall panels

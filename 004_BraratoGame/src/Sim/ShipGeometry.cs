@@ -37,6 +37,13 @@ public static class ShipGeometry
             CarrierFrame.Guide(ref local, berth.N(), berthOrientation.N(), speed, turnDegrees, gain, dt);
     }
 
+    extension(Brarato.Core.Interior.ServiceLayout)
+    {
+        /// <summary><see cref="Brarato.Core.Interior.ServiceLayout.MachineBox"/> with the 2.5 m cell.</summary>
+        public static (System.Numerics.Vector3, System.Numerics.Vector3) MachineBox(PlacedModuleInfo m) =>
+            Brarato.Core.Interior.ServiceLayout.MachineBox(m, Cell);
+    }
+
     /// <summary>
     /// Abs because a rotated size can come back with negative components; for example, (-3,1,2)
     /// becomes (3,1,2).

@@ -36,8 +36,8 @@ public sealed class ClientShip
 
     public void RecomputeStats()
     {
-        var brk = Modules.Where(kv => kv.Value.Status != ModuleStatus.Destroyed).Select(kv => kv.Key).ToList();
-        Stats = ShipStatsCalculator.Compute(Grid, brk, s => Modules.TryGetValue(s, out var m) && m.Status == ModuleStatus.Operational);
+        var brk = Modules.Where(kv => kv.Value.St != ModuleStatus.Destroyed).Select(kv => kv.Key).ToList();
+        Stats = ShipStatsCalculator.Compute(Grid, brk, s => Modules.TryGetValue(s, out var m) && m.St == ModuleStatus.Operational);
         Com = ShipGeometry.V(Stats.CenterOfMass);
         Interior = new InteriorGrid(Grid, brk) { SlotSealed = SealedSource };
     }
@@ -107,3 +107,15 @@ public sealed class ClientContainer
 }
 
 public sealed record RaidEndInfo(EndReason Reason, string Text, float Time, int Kills, List<(string Kind, int Qty)> Cargo);
+
+/// <summary>Other names for a module entry's hp and status.</summary>
+public static class ModuleEntryNames
+{
+    extension((float Hp, ModuleStatus Status) m)
+    {
+        public float hp => m.Hp;
+        public ModuleStatus status => m.Status;
+        public ModuleStatus St => m.Status;
+        public ModuleStatus Health => m.Status;
+    }
+}

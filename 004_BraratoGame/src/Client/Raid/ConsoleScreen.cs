@@ -40,13 +40,13 @@ public partial class ConsoleScreen : Node3D
 
         switch (Seat.Station)
         {
-            case CrewStation.Engineer:
+            case CrewStation.Engineering:
                 _hex = new HexGrid { Look = l, Position = new Vector2(10, 34), Size = new Vector2(300, 250) };
                 root.AddChild(_hex);
                 _a = new RingGauge { Look = l, Label = "heat", Unit = "%", Max = 100, WarnAbove = 85, Segmented = true, Position = new Vector2(330, 40), Size = new Vector2(160, 160) };
                 root.AddChild(_a);
                 break;
-            case CrewStation.Sensor:
+            case CrewStation.Science:
                 _radar = new RadarScope { Look = l, Range = 8000, Position = new Vector2(20, 34), Size = new Vector2(250, 250) };
                 root.AddChild(_radar);
                 break;
@@ -58,7 +58,7 @@ public partial class ConsoleScreen : Node3D
         }
 
         _log = UiTheme.Data("", 11, l.TextDim);
-        _log.Position = new Vector2(Seat.Station == CrewStation.Sensor ? 290 : 330, Seat.Station == CrewStation.Engineer ? 210 : 230);
+        _log.Position = new Vector2(Seat.Station == CrewStation.Science ? 290 : 330, Seat.Station == CrewStation.Engineering ? 210 : 230);
         root.AddChild(_log);
         _banner = new WarningBanner { Look = l, Position = new Vector2(60, 250), Size = new Vector2(390, 34) };
         root.AddChild(_banner);
@@ -93,7 +93,7 @@ public partial class ConsoleScreen : Node3D
         _banner.Text = c.Own.Overheated ? "warning: overheat" : "caution: module lost";
         switch (Seat.Station)
         {
-            case CrewStation.Engineer:
+            case CrewStation.Engineering:
                 _hex!.Cells.Clear();
                 foreach (var pm in me.Bp.Modules)
                 {
@@ -101,11 +101,11 @@ public partial class ConsoleScreen : Node3D
                     float max = Brarato.Game.Common.GameData.Modules.TryGet(pm.ModuleId, out var d) ? d.MaxHp : 1;
                     // A destroyed module shows 0 whatever its hp. An unknown module id falls back
                     // to a max of 1, and the max is floored at 1, so hp 30 of 120 gives 0.25.
-                    _hex.Cells.Add((new Vector2(pm.Position.X, pm.Position.Z), st == ModuleStatus.Destroyed ? 0 : hp / Mathf.Max(max, 1), st != ModuleStatus.Operational, pm.ModuleId));
+                    _hex.Cells.Add((new Vector2(pm.Position.X, pm.Position.Z), st == ModuleStatus.Destroyed ? 0 : hp / Mathf.Max(max, 1), st != ModuleStatus.Ok, pm.ModuleId));
                 }
                 _a.Set(heat);
                 break;
-            case CrewStation.Sensor:
+            case CrewStation.Science:
                 _radar!.Blips.Clear();
                 // The inverse of our rotation puts other ships in our local frame. Z is negated so
                 // -Z, Godot's forward, becomes positive Y on the scope.

@@ -23,7 +23,7 @@ namespace Brarato.Game.Client.Raid
         {
             var S = Session;
             if (!S.C.Welcomed
-                || S.Mode is not (ViewMode.Pilot or ViewMode.Station)
+                || S.Mode is not (ViewMode.Pilot or ViewMode.Tactical)
                 || Client.UI.GameMenu.IsOpen) return;
 
             // Mouse governs the view. _UnhandledInput already runs after the UI; the

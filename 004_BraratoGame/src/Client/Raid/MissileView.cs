@@ -106,7 +106,7 @@ public sealed partial class MissileView : Node3D
         GVec3 heading = vel.LengthSquared() > 1f ? vel.Normalized() : GVec3.Forward;
         if (Session.C.Ships.TryGetValue(owner, out var oship) && (vel - oship.Latest.Vel).LengthSquared() > 1f)
             heading = (vel - oship.Latest.Vel).Normalized(); // heading relative to the launching ship from t=0
-        m.Add(Now, from, vel, heading, MissilePhase.Drop);
+        m.Add(Now, from, vel, heading, MissilePhase.Ballistic);
         GameAssets.Play3D(Session, "docking_release", from, -16f); // a restrained thud
     }
 
@@ -117,7 +117,7 @@ public sealed partial class MissileView : Node3D
             m = Take(st.Id); // resync: one delayed frame, then interpolation resumes
             // Seeded from the phase so a missile found already burning doesn't raise the ignition
             // event on its first frame. LaunchT stays −1 here.
-            m.Ignited = st.Phase != MissilePhase.Drop;
+            m.Ignited = st.Phase != MissilePhase.Ballistic;
         }
         if (m.EndAt >= 0) return; // outro: runs its Ended-given course; a later keyframe must not reopen it
         // A late keyframe must not cut a still-burning view short.
@@ -155,7 +155,7 @@ public sealed partial class MissileView : Node3D
         m.Ignited = false;
         m.Visible = false;
         m.HavePuff = false;
-        m.Phase = MissilePhase.Drop;
+        m.Phase = MissilePhase.Ballistic;
         m.Root.Visible = false;
         _live[id] = m;
         return m;
@@ -194,7 +194,7 @@ public sealed partial class MissileView : Node3D
                 m.RenderPos = pos; // no smear from a viewer moving in from off-screen
             }
 
-            bool burning = phase is MissilePhase.Boost or MissilePhase.Sustain;
+            bool burning = phase is MissilePhase.Ignited or MissilePhase.Terminal;
             if (burning && !m.Ignited) // rising edge, however the keyframes straddle it
             {
                 m.Ignited = true;
@@ -212,7 +212,7 @@ public sealed partial class MissileView : Node3D
             // from 0 and ramps up over a few frames.
             m.Flicker = Mathf.Lerp(m.Flicker, 0.85f + (float)_rng.NextDouble() * 0.3f, 0.5f);
 
-            bool boost = phase == MissilePhase.Boost;
+            bool boost = phase == MissilePhase.Ignited;
             m.Flame.Visible = burning;
             m.Glow.Visible = burning;
             if (burning)
@@ -240,7 +240,7 @@ public sealed partial class MissileView : Node3D
                 Msl m = _burning[i];
                 l.Visible = true;
                 l.GlobalPosition = m.RenderPos - m.Heading * 3f; // over the nozzle, not mid-body
-                l.LightEnergy = (m.Phase == MissilePhase.Boost ? 3.2f : 1.8f) * m.Flicker; // they flicker too
+                l.LightEnergy = (m.Phase == MissilePhase.Ignited ? 3.2f : 1.8f) * m.Flicker; // they flicker too
             }
             else l.Visible = false;
         }
@@ -279,8 +279,8 @@ public sealed partial class MissileView : Node3D
         }
         phase = ph;
         // Ignition onset may not have arrived yet: burn from t_ignite (0.3 s) after launch rather than coasting.
-        if (phase == MissilePhase.Drop && m.LaunchT >= 0 && rt - m.LaunchT >= 0.3f && i == m.N - 1)
-            phase = MissilePhase.Boost;
+        if (phase == MissilePhase.Ballistic && m.LaunchT >= 0 && rt - m.LaunchT >= 0.3f && i == m.N - 1)
+            phase = MissilePhase.Ignited;
     }
 
     /// <summary>Exhaust puffs laid behind the nozzle at a phase-dependent spacing, at most 24 per frame, marking the flown
@@ -290,14 +290,14 @@ public sealed partial class MissileView : Node3D
         GVec3 nozzle = pos - heading * 2.4f;
         // The first sample and Ballistic flight only track the nozzle, so the trail starts where
         // the burn starts instead of stitching back to the launch point.
-        if (!m.HavePuff || phase == MissilePhase.Drop)
+        if (!m.HavePuff || phase == MissilePhase.Ballistic)
         {
             m.LastPuffPos = nozzle;
             m.HavePuff = true;
             return;
         }
-        bool burning = phase == MissilePhase.Boost;
-        bool spent = phase == MissilePhase.Coast;
+        bool burning = phase == MissilePhase.Ignited;
+        bool spent = phase == MissilePhase.Burnout;
         // Phases other than Ignited and Burnout use the middle spacing of 4.5.
         float spacing = spent ? 14f : burning ? 3f : 4.5f;
         GVec3 seg = nozzle - m.LastPuffPos;

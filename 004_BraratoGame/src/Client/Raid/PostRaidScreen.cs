@@ -94,8 +94,11 @@ public partial class PostRaidScreen : Control
         if (!IsInstanceValid(_server)) return;
         if (!res.Ok) { _server.Visible = false; return; }
         var pid = ClientApp.Instance.Api.PlayerId;
-        _server.Text = ServerSummary(res.Data!.AsObject(), pid);
+        _server.Text = ServerSummary(res.Data!, pid);
     }
+
+    /// <summary>The same summary from a report node, which must hold a JSON object.</summary>
+    public static string ServerSummary(JsonNode rep, string? playerId) => ServerSummary(rep.AsObject(), playerId);
 
     /// <summary>
     /// Falls back to a fixed line when there is no player id or the report has no entry for this

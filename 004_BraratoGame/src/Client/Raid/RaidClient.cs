@@ -50,7 +50,7 @@ public sealed class RaidClient
 	private float _sinceSnap;
 	public int SnapshotsReceived;
 	public FlightState Predicted, PredictedPrev;
-	public FlightAssist Assist = GameFlight.PlayerDefaultAssist;
+	public FlightAssist Assist = FlightAssist.All;
 
 	public event Action<int, byte, Vector3, Vector3, float>? Fired;
 	public event Action<int, int, float, Vector3, byte>? Hit;
@@ -424,7 +424,7 @@ private FlightTelemetry StepPredict(ref FlightState st, PilotCmd c, ClientShip s
 		// Intact modules aren't reported; fill defaults so the grid has every cell.
 		foreach (var pm in bp.Modules)
 		{
-			if (!s.Modules.ContainsKey(pm.Slot)) { s.Modules[pm.Slot] = (0f, ModuleStatus.Operational); }
+			if (!s.Modules.ContainsKey(pm.Slot)) { s.Modules[pm.Slot] = (0f, ModuleStatus.Intact); }
 		}
 		s.RecomputeStats();
 		s.Latest = ShipPoseNet.Read(ref r);

@@ -10,6 +10,14 @@ public enum ViewMode
     Station,
     Dead,
     Gunner = Station,
+    Tactical = Station,
+    Base = Pilot,
+    Season = Station,
+    TopDown = Station,
+    Boot = None,
+    Crew = Walking,
+    shipFlight = Pilot,
+    embarked = Station,
 }
 
 /// <summary>The pilot's camera.</summary>

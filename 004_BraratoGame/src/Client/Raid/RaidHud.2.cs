@@ -114,7 +114,7 @@ public partial class RaidHud : Control
         }
     }
 
-    public static string ModeText(FlightAssist a) => ((a & FlightAssist.Coupled) != 0 ? "COUPLED" : "DECOUPLED") + ((a & FlightAssist.RotationAssist) != 0 ? " · RA" : " · RA OFF");
+    public static string ModeText(FlightAssist a) => ((a & FlightAssist.Coupled) != 0 ? "COUPLED" : "DECOUPLED") + ((a & FlightAssist.Augmented) != 0 ? " · RA" : " · RA OFF");
 
     private Rect2 TelemetryRect(Vector2 center, int rows = 8)
         => new(center + new Vector2(-0.30f * Size.Y - 196, 0.03f * Size.Y), new Vector2(196, (rows + 1) * 14f + 10));

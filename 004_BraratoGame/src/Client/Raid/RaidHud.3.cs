@@ -93,7 +93,7 @@ public partial class RaidHud : Control
 		}
 
 		// v3: center spaces and edge rails
-		if (Session.Mode is ViewMode.Pilot or ViewMode.Station) { DrawV3(c, center, cam); if (Session.GunControlActive) DrawGunnery(c, center, cam, dt); } // gunners aim from the turret in the base/system region
+		if (Session.Mode is ViewMode.Base or ViewMode.Season) { DrawV3(c, center, cam); if (Session.GunControlActive) DrawGunnery(c, center, cam, dt); } // gunners aim from the turret in the base/system region
 		DrawEvaAndAlerts(c, center);
 		DrawCountermeasures(c, center);
 
@@ -106,7 +106,7 @@ public partial class RaidHud : Control
 		// them.
 		foreach (Control p in new Control[] { _contactsPanel, _sysPanel, _radar.GetParent<Control>(), _strip })
 			if (p.Visible) labels.Add((p.GetGlobalRect(), -1));
-		if (Session.Mode is ViewMode.Pilot or ViewMode.Station) foreach (var r in V3Rects(center)) labels.Add((r, -1));
+		if (Session.Mode is ViewMode.Base or ViewMode.Season) foreach (var r in V3Rects(center)) labels.Add((r, -1));
 		int drawnLabels = 0;
 		void Marker(Vector3 world, Color col, string label, float size, bool sqr = false) {
 			if (cam.IsPositionBehind(world)) return;

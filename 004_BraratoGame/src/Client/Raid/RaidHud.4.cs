@@ -99,7 +99,7 @@ public partial class RaidHud : Control
 	private void UpdateStation(RaidClient c)
 	{
 		var st = Session.Mode == ViewMode.Station ? Session.Station : CrewStation.None;
-		_station.Visible = st is CrewStation.Gunner or CrewStation.Engineer or CrewStation.Sensor;
+		_station.Visible = st is CrewStation.Gunner or CrewStation.Engineer or CrewStation.Sensors;
 		_radar.GetParent<Control>().Visible = false;
 		if (!_station.Visible || !c.Ships.TryGetValue(c.MyShip, out var ship))
 		{
@@ -192,7 +192,7 @@ public partial class RaidHud : Control
 					_stationBody.AddChild(row);
 				}
 				break;
-			case CrewStation.Sensor:
+			case CrewStation.Sensors:
 				{
 					_stationBody.AddChild(UiTheme.Header("Sensors"));
 					var g = new RadarScope { Range = 8000f, CustomMinimumSize = new Vector2(220, 220) };

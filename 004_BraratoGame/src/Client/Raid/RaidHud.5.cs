@@ -93,7 +93,7 @@ public partial class RaidHud : Control
             string tof = v > 0f ? $"{dist:0} m  {dist / v:0.0} s" : $"{dist:0} m";
             DrawString(mono, center + new Vector2(16f * s, 22f * s), tof,
                 alignment: HorizontalAlignment.Left, width: -1f, fontSize: Fs(10f), modulate: GC.Cyan with { A = 0.7f },
-                justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
+                justification: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
         }
 
         // Lead marker (lead_ghost): 락 대상이 TOF 후 있을 위치에 적색 점선 원 + 현재 위치로의 점선 + TOF 표기.
@@ -112,7 +112,7 @@ public partial class RaidHud : Control
             if (!cam.IsPositionBehind(world)) DrawDashedLine(cam.UnprojectPosition(world), tp, GC.Red with { A = 0.35f }, 1f, 4f * s);
             DrawString(mono, tp + new Vector2(R + 4f * s, -4f * s), $"{tof2:0.0} s",
                 alignment: HorizontalAlignment.Left, width: -1f, fontSize: Fs(10f), modulate: GC.Red with { A = 0.85f },
-                justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
+                justification: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
         }
 
         // ── ⑤ 미사일 무장: 호밍 콘 점선 원 + 락 표시 ──
@@ -205,7 +205,7 @@ public partial class RaidHud : Control
         float msgW = mono.GetStringSize(msg, HorizontalAlignment.Left, -1f, Fs(11f)).X;
         DrawString(mono, center + new Vector2(-msgW / 2, 46f * s), msg,
             alignment: HorizontalAlignment.Left, width: -1f, fontSize: Fs(11f), modulate: col,
-            justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
+            justification: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
 
         // The text above is shown even when the locked target cannot be resolved or is off-screen.
         // Only the arc and brackets need its screen position.
@@ -259,14 +259,14 @@ public partial class RaidHud : Control
                 // Shows 0 when the own ship has no snapshot.
                 float dist = c.Ships.TryGetValue(c.MyShip, out var mt) ? mt.Latest.Pos.DistanceTo(wpos) : 0f;
                 DrawString(mono, bp + perp * (12f * s) + new Vector2(0f, 4f * s), $"{dist:0}", alignment: HorizontalAlignment.Left, width: -1f, fontSize: Fs(9f), modulate: GC.Red,
-                    justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
+                    justification: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
             }
             var csym = GameSettings.EventText("countermeasures");
             var caution = GameSettings.EventText("countermeasure_noise");
             string msg = RaidText.T("gun.incoming", gun.Incoming.Count, csym, caution);
             float ww = mono.GetStringSize(msg, HorizontalAlignment.Left, -1f, Fs(16f)).X;
             DrawString(mono, new Vector2(center.X - ww / 2f, 134f * s), msg, alignment: HorizontalAlignment.Left, width: -1f, fontSize: Fs(16f), modulate: GC.Red with { A = blink ? 1f : 0.6f },
-                justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
+                justification: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
         }
         else if (gun.LockingMe > 0 && Session!.Mode == ViewMode.Pilot)
         {
@@ -274,7 +274,7 @@ public partial class RaidHud : Control
             string msg = RaidText.T("gun.locked_on", gun.LockingMe);
             float ww = mono.GetStringSize(msg, HorizontalAlignment.Left, -1f, Fs(13f)).X;
             DrawString(mono, new Vector2(center.X - ww / 2f, 134f * s), msg, alignment: HorizontalAlignment.Left, width: -1f, fontSize: Fs(13f), modulate: GC.Amber with { A = blink ? 0.95f : 0.6f },
-                justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
+                justification: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
         }
     }
 
@@ -316,7 +316,7 @@ public partial class RaidHud : Control
         float zw = mono.GetStringSize(zoomInfo, HorizontalAlignment.Left, -1f, Fs(11f)).X;
         DrawString(mono, center + new Vector2(-zw / 2f, -40f * s), zoomInfo,
             alignment: HorizontalAlignment.Left, width: -1f, fontSize: Fs(11f), modulate: GC.Cyan with { A = 0.85f * t },
-            justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
+            justification: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
     }
 
     /// <summary>③ 적중 넘버: each queued number rises from its world point for 1.1 s and fades over the
@@ -338,9 +338,9 @@ public partial class RaidHud : Control
             // 0.5.
             var c = col with { A = life < 0.7f ? 1f : 1f - (life - 0.7f) / 0.4f };
             DrawString(mono, p + new Vector2(1f, 1f), text, alignment: HorizontalAlignment.Left, width: -1f, fontSize: Fs(13f), modulate: new Color(0, 0, 0, 0.6f * c.A),
-                justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
+                justification: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
             DrawString(mono, p, text, alignment: HorizontalAlignment.Left, width: -1f, fontSize: Fs(13f), modulate: c,
-                justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
+                justification: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
         }
     }
 
@@ -383,10 +383,10 @@ public partial class RaidHud : Control
             string label = RaidText.T("gun.ribbon." + kind.ToString().ToLowerInvariant());
             DrawString(mono, origin + new Vector2(8f * s, 15f * s), label,
                 alignment: HorizontalAlignment.Left, width: cellW - 40f * s, fontSize: Fs(9f), modulate: tint with { A = fade },
-                justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
+                justification: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
             DrawString(mono, origin + new Vector2(cellW - 30f * s, 15f * s), $"×{cnt}",
                 alignment: HorizontalAlignment.Left, width: -1f, fontSize: Fs(11f), modulate: GC.Text with { A = fade },
-                justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
+                justification: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, direction: TextServer.Direction.Auto, orientation: TextServer.Orientation.Horizontal);
             origin.X += cellW + gap;
         }
     }

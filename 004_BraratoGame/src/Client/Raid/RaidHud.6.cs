@@ -173,7 +173,7 @@ public partial class RaidHud : Control
             Name = "TargetHologram",
             Client = Session.C,
             Active = () => GameSettings.ShowHologram &&
-                (Session.Mode is ViewMode.Pilot or ViewMode.Station) && !MenuOpen,
+                (Session.Mode is ViewMode.Pilot or ViewMode.TopDown) && !MenuOpen,
             ViewBasis = () => { var cam = Session.Cam; return cam != null && GodotObject.IsInstanceValid(cam) ? cam.GlobalBasis : null; },
             ShipBasis = id => Session.ShipNodes.TryGetValue(id, out var n) && n.IsInsideTree() ? n.GlobalBasis : null,
             Layout = TargetHoloRect,

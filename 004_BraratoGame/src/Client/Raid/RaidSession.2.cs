@@ -84,7 +84,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
     {
         // Both flashes sit behind the missile along its heading, so they read as exhaust. The
         // second one is farther back, larger and orange.
-        Flash(pos - heading * 2.5f, 7f, new Color(1f, .78f, .5f), .25f);
+        Flash(pos - heading * 2.5f, 7f, new Color(1f, .78f, .5f));
         Flash(pos - heading * 3.5f, 13f, new Color(1f, .58f, .26f), .32f);
         // Kind 1 makes RaiseFire pick a guided weapon, so the 400 speed does not affect which
         // weapon is matched.

@@ -1,4 +1,5 @@
 using System.Linq;
+using Brarato.Core.Ships;
 using Brarato.Game.Common;
 using Brarato.Game.Common.Net;
 using Godot;
@@ -174,7 +175,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
 		if (_prevMode != now)
 		{
 			_prevMode = now;
-			bool readingNow = Mode == ViewMode.Station && (Station == Core.Ships.CrewStation.Sensor || Station == Core.Ships.CrewStation.Drone);
+			bool readingNow = Mode == ViewMode.Station && (Station == Core.Ships.CrewStation.Science || Station == Core.Ships.CrewStation.Dock);
 			if (!LootOpen && !_hud.MenuOpen)
 			{
 				SetCapture(!readingNow && Mode != ViewMode.Dead);
@@ -186,7 +187,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
 	{
 		if (!C.Welcomed || _ended)
 		{
-			Mode = _ended ? ViewMode.Dead : ViewMode.None;
+			Mode = _ended ? ViewMode.Dead : ViewMode.Boot;
 			return;
 		}
 		if (C.MyShip == 0)

@@ -122,7 +122,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
         }
         Vector2 pos;
         if (follow != null) pos = Cam.UnprojectPosition(follow.GlobalPosition);
-        else if (Mode is ViewMode.Walking or ViewMode.Eva)
+        else if (Mode is ViewMode.Crew or ViewMode.Eva)
         {
             // On foot: camera angular velocity from the frame-to-frame rotation, its change per frame in pixels.
             var q = Cam.GlobalTransform.Basis.GetRotationQuaternion();

@@ -50,10 +50,10 @@ public partial class RaidSession : Node3D, IScreenFeedSource
             // pose and the session does not quit.
             case 3 when _inT > 4.2 && !Args.Has("--interior-hold"):
                 InteriorShot("cockpit");
-                var seat = g.Seats.FirstOrDefault(x => x.Station == CrewStation.Engineer);
+                var seat = g.Seats.FirstOrDefault(x => x.Station == CrewStation.Engineering);
                 // When no Engineering seat matches, the station check fails and the crew goes to
                 // the walkable cell with the largest Z. Last() throws if Walkable is empty.
-                var goal = seat.Station != CrewStation.Engineer
+                var goal = seat.Station != CrewStation.Engineering
                     ? g.Walkable.OrderBy(c => c.Z).Last() : seat.Cell;
                 var gFoot = InteriorGrid.FloorPos(goal) + new Vector3(0, 0.02f, 0);
                 _inPlace = (gFoot + new Vector3(0, 0, -0.6f), Mathf.Pi);
@@ -124,7 +124,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
                 PlayAction("strafe_left", false);
                 if (C.Ships.TryGetValue(C.MyShip, out var ws))
                 {
-                    var seat = ws.Interior.Seats.FirstOrDefault(x => x.Station == CrewStation.Engineer);
+                    var seat = ws.Interior.Seats.FirstOrDefault(x => x.Station == CrewStation.Engineering);
                     // Claims only when the found seat has a real slot.
                     if (seat.Slot >= 0) C.SendAction(ActionKind.ClaimSeat, seat.Slot, 0, default);
                 }
@@ -375,7 +375,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
             // A module with no definition counts as 1 hp.
             var max = GameData.Modules.TryGet(m.ModuleId, out var def) ? def.MaxHp : 1f;
             // A slot with no reported state counts as full and online.
-            var (hp, status) = s.Modules.GetValueOrDefault(m.Slot, (max, ModuleStatus.Operational));
+            var (hp, status) = s.Modules.GetValueOrDefault(m.Slot, (max, ModuleStatus.Online));
             // Example: two modules of 100 max hp, one at 40 and one destroyed, give 40 / 200 =
             // 0.2. Hp above max is capped.
             have += status == ModuleStatus.Destroyed ? 0f : Mathf.Min(hp, max);
@@ -497,7 +497,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
             // Leaving ship mode clamps the lever to -0.3..1 of the operating limit, a narrower
             // reverse than ship mode's -0.5.
             Lever = Mathf.Clamp(speed / GameFlight.Tuning.MaxOperatingSpeed, -0.3f, 1f);
-            C.SendAction(ActionKind.SetLockAssist, GameFlight.Pack(FlightAssist.RotationAssist), 0, default);
+            C.SendAction(ActionKind.SetLockAssist, GameFlight.Pack(FlightAssist.RotationalOnly), 0, default);
         }
         if (!notice) return;
         // named by what they are bound to, not by key name, so a rebind or a pad

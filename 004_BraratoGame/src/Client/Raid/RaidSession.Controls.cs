@@ -4,6 +4,7 @@ using Godot;
 using Brarato.Game.Client.UI;
 using Brarato.Game.Common;
 using Brarato.Game.Sim;
+using Brarato.Core.Flight;
 
 namespace Brarato.Game.Client.Raid;
 
@@ -40,7 +41,7 @@ public partial class RaidSession
         // free.
         if (e is InputEventMouseButton mbDown && mbDown.Pressed && !_captured && !LootOpen && !_hud.MenuOpen
             && !(Mode == ViewMode.Station && Station is Brarato.Core.Ships.CrewStation.Helm
-                                             or Brarato.Core.Ships.CrewStation.Gunner)) { SetCapture(true); return; }
+                                             or Brarato.Core.Ships.CrewStation.Turret)) { SetCapture(true); return; }
         // Echo is ignored so holding F1 doesn't toggle the card repeatedly.
         if (e is InputEventKey k && k.Pressed && !k.Echo && k.Keycode == Key.F1)
         { Tutorial.ControlsCard.Toggle(_hud); GetViewport().SetInputAsHandled(); return; }
@@ -61,17 +62,17 @@ public partial class RaidSession
         {
             // C# binds & tighter than ^, so this clears NewtonianThrust and then flips
             // CoupledThrust. Toggling from Newtonian always lands in a plain mode.
-            var a = C.Assist & ~Brarato.Core.Flight.FlightAssist.ShipMode ^ Brarato.Core.Flight.FlightAssist.Coupled;
+            var a = C.Assist & ~Brarato.Core.Flight.FlightAssist.NewtonianThrust ^ Brarato.Core.Flight.FlightAssist.CoupledThrust;
             C.SendAction(Brarato.Game.Common.Net.ActionKind.Assist, Brarato.Game.Sim.GameFlight.Pack(a));
             // engaging coupling snaps the lever to the current coast speed so the ship doesn't jump
-            Lever = ((a & Brarato.Core.Flight.FlightAssist.Coupled) != 0)
+            Lever = ((a & Brarato.Core.Flight.FlightAssist.CoupledThrust) != 0)
                 ? Mathf.Clamp(C.Telemetry.ForwardSpeed / Brarato.Game.Sim.GameFlight.Tuning.MaxOperatingSpeed, -0.3f, 1f) : Lever;
-            Notice(Raid.RaidText.T((a & Brarato.Core.Flight.FlightAssist.Coupled) != 0 ? "notice.coupled" : "notice.decoupled"));
+            Notice(Raid.RaidText.T((a & Brarato.Core.Flight.FlightAssist.CoupledThrust) != 0 ? "notice.coupled" : "notice.decoupled"));
         }
         else if (e.IsActionPressed("toggle_rotation_assist") && Mode == ViewMode.Pilot)
-        { var a = C.Assist & ~Brarato.Core.Flight.FlightAssist.ShipMode ^ Brarato.Core.Flight.FlightAssist.RotationAssist;
+        { var a = C.Assist & ~Brarato.Core.Flight.FlightAssist.NewtonianThrust ^ Brarato.Core.Flight.FlightAssist.NoseToCamera;
           C.SendAction(Brarato.Game.Common.Net.ActionKind.Assist, Brarato.Game.Sim.GameFlight.Pack(a));
-          Notice((a & Brarato.Core.Flight.FlightAssist.RotationAssist) != 0 ? "Rotation assist ON." : "Rotation assist OFF: raw torque."); }
+          Notice((a & Brarato.Core.Flight.FlightAssist.NoseToCamera) != 0 ? "Rotation assist ON." : "Rotation assist OFF: raw torque."); }
         // extraction toggle: start it, or cancel one already under way
         else if (e.IsActionPressed("extract") && Mode == ViewMode.Pilot)
         { bool arming = C.Ships.TryGetValue(C.MyShip, out var my) && my.Extracting;
@@ -82,7 +83,7 @@ public partial class RaidSession
         { if (!C.Own.HasDispenser) Notice(Raid.RaidText.T("flares.none")); else C.SendAction(Brarato.Game.Common.Net.ActionKind.Flares); }
         // Each binding owns its chord with no fallthrough.
         else if (e.IsActionPressed("target_next") && Mode is ViewMode.Pilot or ViewMode.Station) { CycleTarget(); }
-        else if (e.IsActionPressed("sensor_ping") && Station is Brarato.Core.Ships.CrewStation.Sensor or Brarato.Core.Ships.CrewStation.Gunner)
+        else if (e.IsActionPressed("sensor_ping") && Station is Brarato.Core.Ships.CrewStation.Tactical or Brarato.Core.Ships.CrewStation.Turret)
         { C.SendAction(Brarato.Game.Common.Net.ActionKind.SensorPing); }
     }
 
@@ -325,6 +326,9 @@ public partial class RaidSession
         if (_lastFlash.TryGetValue(ship, out var t) && now - t < 0.15) return false;
         _lastFlash[ship] = now; return true;
     }
+
+    /// <summary>A flash that fades out in a quarter of a second.</summary>
+    internal void Flash(Vector3 p, float size, Color c) => Flash(p, size, c, .25f);
 
     internal void Flash(Vector3 p, float size, Color c, float life)
     {

@@ -459,7 +459,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
 			return o;
 		}
 		foreach (var m in ship.Bp.Modules)
-			if (WeaponAt(ship, m.Slot) is { FireGroup: FireGroup.Primary, Guidance: WeaponGuidance.None } w)
+			if (WeaponAt(ship, m.Slot) is { FireGroup: FireGroup.MainBattery, Guidance: WeaponGuidance.Fixed } w)
 				o.Add((m.Slot, w, new GunneryClient.Gun(m.Slot, 39, 0)));
 		return o;
 	}

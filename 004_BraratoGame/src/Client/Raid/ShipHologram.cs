@@ -126,7 +126,7 @@ void fragment() {
     public override void _Process(double delta)
     {
         var c = Session.C;
-        bool show = GameSettings.ShowHologram && c.Ships.TryGetValue(c.MyShip, out _) && Session.Mode is ViewMode.Pilot or ViewMode.Station;
+        bool show = GameSettings.ShowHologram && c.Ships.TryGetValue(c.MyShip, out _) && Session.Mode is ViewMode.shipFlight or ViewMode.embarked;
         bool vis = show;
         Visible = vis;
         if (!vis || !c.Ships.TryGetValue(c.MyShip, out var s)) return;
@@ -148,13 +148,13 @@ void fragment() {
         foreach (int k in _flash.Keys.ToList()) { _flash[k] -= dt; if (_flash[k] <= 0) _flash.Remove(k); }
         // One entry per module, HP bucketed into twentieths, or -1 when the ship has no state for
         // that slot. An unchanged signature with no active flash skips the recolour pass below.
-        string sig = string.Join(",", _mods.Select(m => s.Modules.TryGetValue(m.slot, out var st) ? (int)(st.Hp / Mathf.Max(m.def.MaxHp, 1) * 20f) : -1));
+        string sig = string.Join(",", _mods.Select(m => s.Modules.TryGetValue(m.slot, out var st) ? (int)(st.hp / Mathf.Max(m.def.MaxHp, 1) * 20f) : -1));
         if (sig == _hpSig && _flash.Count == 0) return;
         _hpSig = sig; _labels.Clear();
         var flat = _boxes.Multimesh;
         for (int i = 0; i < _mods.Count; i++)
         {
-            var (slot, d) = _mods[i]; bool alive = s.Modules.TryGetValue(slot, out var st) && st.Item2 != ModuleStatus.Destroyed; float frac = alive ? st.Hp / Mathf.Max(d.MaxHp, 1f) : 0f;
+            var (slot, d) = _mods[i]; bool alive = s.Modules.TryGetValue(slot, out var st) && st.Item2 != ModuleStatus.Destroyed; float frac = alive ? st.hp / Mathf.Max(d.MaxHp, 1f) : 0f;
             Color col = HpColor(frac, alive);
             // Pure white at the hit, fading linearly back to the HP colour over the 0.35 s set by
             // OnHit.

@@ -58,7 +58,7 @@ public partial class ShipNode : Node3D
         // Half the bounds diagonal, at least 5: a 12×16×0 box gives 10.
         Radius = Mathf.Max(ShipGeometry.Bounds(Ship.Bp, GameData.Modules).Size.Length() * 0.5f, 5f);
         Visual!.Build(Ship.Bp, GameData.Modules,
-            Ship.Modules.Where(kv => kv.Value.Status != ModuleStatus.Destroyed).Select(kv => kv.Key),
+            Ship.Modules.Where(kv => kv.Value.Health != ModuleStatus.Destroyed).Select(kv => kv.Key),
             !Ship.Debris);
         RefreshDamage();
     }

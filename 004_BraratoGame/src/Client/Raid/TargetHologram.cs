@@ -419,7 +419,7 @@ public partial class TargetHologram : Control
                 float hp = v.Hp / Mathf.Max(def.MaxHp, 1f);
                 // Offline or under 33% is solid red, under 75% amber, healthier modules get no
                 // box; destroyed ones get the faint red from above.
-                if (v.Status == ModuleStatus.Disabled || hp < 0.33f) marks.Add((box, new Color(UiTheme.Red, 0.95f)));
+                if (v.Status == ModuleStatus.Offline || hp < 0.33f) marks.Add((box, new Color(UiTheme.Red, 0.95f)));
                 else if (hp < 0.75f) marks.Add((box, new Color(UiTheme.Amber, 0.85f)));
             }
         }

@@ -44,7 +44,7 @@ public sealed class RangeStats
         // Example: an overpen on target 7 at frame 100, then a row on 7 at frame 101, counts as an
         // echo. A row at frame 102 counts as a new hit.
         bool echo = _lastOverpen && h.Target == _lastTarget && frame - _lastFrame <= 1;
-        _lastOverpen = h.Kind == (byte)ImpactKind.Overpenetration;
+        _lastOverpen = h.Kind == (byte)ImpactKind.Overpen;
         _lastTarget = h.Target; _lastFrame = frame;
         // An echo only skips Hits and the per-target shot count. The kind counters and damage
         // below take every row.
@@ -67,7 +67,7 @@ public sealed class RangeStats
         // damage includes shield damage.
         var key = label ?? "other";
         var (shots, pens, ricos, dmg) = ByTarget.GetValueOrDefault(key);
-        ByTarget[key] = (shots + (echo ? 0 : 1), pens + (h.Kind == (byte)ImpactKind.Penetration || h.Kind == (byte)ImpactKind.Overpenetration ? 1 : 0),
+        ByTarget[key] = (shots + (echo ? 0 : 1), pens + (h.Kind == (byte)ImpactKind.Penetrate || h.Kind == (byte)ImpactKind.Overpen ? 1 : 0),
             ricos + (h.Kind == (byte)ImpactKind.Ricochet ? 1 : 0), dmg + h.Damage + h.ShieldDamage);
     }
 }

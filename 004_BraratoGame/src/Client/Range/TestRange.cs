@@ -112,7 +112,7 @@ public partial class TestRange : Node
             DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 12 * 3600L, JoinToken.NewNonce()), pass);
 
         Log.Info("range", $"test range '{Design.Name}' on 127.0.0.1:{Port} ({Sim.RangeTargets.Count} dummies)");
-        ClientApp.Instance.ShowRaid("127.0.0.1", Port, tok, null);
+        ClientApp.Instance.ShowRaid("127.0.0.1", Port, tok);
         return true;
     }
 

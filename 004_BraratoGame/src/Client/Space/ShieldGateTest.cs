@@ -35,7 +35,7 @@ public partial class ShieldGateTest : Node3D
         if (s == null || !s.ShipNodes.TryGetValue(s.C.MyShip, out ShipNode os) || s.Cam == null) return;
         if (Mode == "side")
         {
-            if (_flyer == null) { _flyer = new ShipVisual { Name = "PlumeSideView" }; AddChild(_flyer); _flyer.Build(os.Ship.Bp.Clone(), GameData.Modules, engineGlow: true); }
+            if (_flyer == null) { _flyer = new ShipVisual { Name = "PlumeSideView" }; AddChild(_flyer); _flyer.Build(os.Ship.Bp.Clone(), GameData.Modules, player: true); }
             // bodiless camera, looked at from the side (view -X, screen-right = camera forward)
             Transform3D cam = s.Cam.GlobalTransform;
             Vector3 f = -cam.Basis.Z.Normalized();
@@ -49,7 +49,7 @@ public partial class ShieldGateTest : Node3D
             Blueprint bp = new() { Name = "gate test" };
             bp.Add("hangar_bay_l", new Int3(0, 0, 0), (byte)0);
             _bay = new ShipVisual { Name = "GateTestBay" };
-            AddChild(_bay); _bay.Build(bp, GameData.Modules, engineGlow: false);
+            AddChild(_bay); _bay.Build(bp, GameData.Modules, player: false);
             // must come before reading gate.GlobalPosition below, or fOld would carry an earlier
             // transform
             _bay.GlobalTransform = Transform3D.Identity;
@@ -77,7 +77,7 @@ public partial class ShieldGateTest : Node3D
             {
                 // our own profile, carried through the field
                 _flyer = new ShipVisual { Name = "GateTestFlyer" }; AddChild(_flyer);
-                _flyer.Build(os.Ship.Bp.Clone(), GameData.Modules, engineGlow: true);
+                _flyer.Build(os.Ship.Bp.Clone(), GameData.Modules, player: true);
             }
         }
         _t += delta;

@@ -84,17 +84,17 @@ public partial class InteriorDamageView
             _gravityGrid = s.Interior;
             CrewGravity.Register(s.Interior, feet =>
                 D.Ship == s.Id && s.Grid.TryGetSlotAt(InteriorGrid.CellOf(feet + new Vector3(0, 0.3f, 0)), out int sl)
-                && (D.Room(sl).Flags & RoomFlags.NoGravity) != 0 ? 0f : 1f);
+                && (D.Room(sl).Flags & RoomDamageFlags.ZeroGravityFail) != 0 ? 0f : 1f);
             CrewGravity.RegisterDrift(s.Interior, feet =>
                 D.Ship != s.Id || !s.Grid.TryGetSlotAt(InteriorGrid.CellOf(feet + new Vector3(0, 0.3f, 0)), out int sl)
-                || D.Room(sl) is not { Breach: > 0f } rd || (rd.Flags & RoomFlags.Breach) == 0 ? Vector3.Zero
+                || D.Room(sl) is not { Breach: > 0f } rd || (rd.Flags & RoomDamageFlags.Breach) == 0 ? Vector3.Zero
                 : BreachDrift.Of(rd.Breach, rd.Pressure, rd.BreachPoint, feet));
         }
         // Breach vents: escaping atmosphere and hiss.
         foreach (var roomSlot in Layout!.Rooms)
         {
             var r = live ? D.Room(roomSlot) : default;
-            bool breached = r.Breach > 0 && (r.Flags & RoomFlags.Breach) != 0;
+            bool breached = r.Breach > 0 && (r.Flags & RoomDamageFlags.Breach) != 0;
             // Effects are made once, when the breach appears, so the hole radius reflects Breach
             // at that moment.
             if (breached && !_breaches.ContainsKey(roomSlot))
@@ -198,13 +198,13 @@ public partial class InteriorDamageView
         }
         // After repairs: a destroyed or damaged component with a spare in the cargo hold.
         var layout = new ServiceLayout(s.Grid, null, ServiceMarkers.Of); // all declared service points, live or not
-        foreach (var p in layout.Points.Where(p => p.Kind != ServiceKind.Engineering))
+        foreach (var p in layout.Points.Where(p => p.Kind != ServiceKind.DamageControl))
         {
             if (V(p.Position).DistanceTo(hands) > 2f) continue;
             var m = s.Grid.Modules[p.Slot].Definition;
-            bool dead = !s.Modules.TryGetValue(p.Slot, out var h) || h.Status == ModuleStatus.Destroyed;
+            bool dead = !s.Modules.TryGetValue(p.Slot, out var h) || h.status == ModuleStatus.Destroyed;
             // A component counts as damaged when it is more than 0.5 hp below its maximum.
-            bool loose = !dead && h.Hp < m.MaxHp - 0.5f;
+            bool loose = !dead && h.hp < m.MaxHp - 0.5f;
             // Any count above zero of the component's item in cargo counts as a spare.
             bool has = C.Cargo.GetValueOrDefault(m.ItemId) > 0;
             bool materials = DamageControl.PickMaterials(C.Cargo) != null;
@@ -247,7 +247,7 @@ public partial class InteriorDamageView
         if (_shotT < 0) { _shotT = 0; Directory.CreateDirectory(dir); }
         _shotT += delta;
         // The subject is the first repair point; with none, the sequence waits.
-        var target = Layout.Points.Where(p => p.Kind == ServiceKind.ComponentRoom)
+        var target = Layout.Points.Where(p => p.Kind == ServiceKind.Repair)
             .Select(p => (ServicePoint?)p).FirstOrDefault();
         if (target is not { } sp) return;
         var center = V(s.Grid.Modules[sp.Slot].CenterMeters(2.5f));
@@ -298,12 +298,12 @@ public partial class InteriorDamageView
                 break;
             // This waits until the walker has arrived and the fire has grown past 0.45, then holds
             // the tool to extinguish it.
-            case 3 when _walker!.Done && (room.Flags & RoomFlags.Fire) != 0 && room.Fire > 0.45f:
+            case 3 when _walker!.Done && (room.Flags & RoomDamageFlags.Fire) != 0 && room.Fire > 0.45f:
                 Shot(dir, "interior_fire");
                 ForceHold = true;
                 _shotStep++;
                 break;
-            case 4 when _shotT > 0 && (room.Flags & RoomFlags.Fire) == 0:
+            case 4 when _shotT > 0 && (room.Flags & RoomDamageFlags.Fire) == 0:
                 Shot(dir, "interior_extinguished");
                 ForceHold = false;
                 _walker!.Plan(C.MyCrew.LocalPos, panel);
@@ -327,7 +327,7 @@ public partial class InteriorDamageView
                 _shotStep++;
                 break;
             // This waits for the room's lights to flicker, then takes the last shot 1.5 s later.
-            case 8 when _walker!.Done && (room.Flags & RoomFlags.NoPower) != 0:
+            case 8 when _walker!.Done && (room.Flags & RoomDamageFlags.LightsFlicker) != 0:
                 _walker.Plan(C.MyCrew.LocalPos, door);
                 _shotT = Math.Min(_shotT, 1e6);
                 _shotStep++;
@@ -346,7 +346,7 @@ public partial class InteriorDamageView
         string path = Path.Combine(dir, name + ".png");
         GetViewport().GetTexture().GetImage().SavePng(path);
         var s = OwnShip;
-        string rooms = string.Join(" ", D.Rooms.Where(kv => kv.Value.Flags != RoomFlags.None)
+        string rooms = string.Join(" ", D.Rooms.Where(kv => kv.Value.Flags != RoomDamageFlags.None)
             .Select(kv => $"{kv.Key}:{kv.Value.Flags}/f{kv.Value.Fire:0.00}/o{kv.Value.O2:0.00}"));
         GD.Print($"SHOTS {name}: {path} t={_shotT:0.0} cam fwd {-Session.Cam.GlobalBasis.Z} pitch {Session.LookPitch:0.00} feet {C.MyCrew.LocalPos} mode={Session.Mode} rooms {rooms} light={(s == null ? "?" : string.Join(",", Layout!.Rooms.Select(rm => $"{rm}:{LightOf(s, rm)}")))}");
     }
@@ -393,7 +393,7 @@ public partial class InteriorDamageView
                 _lookAt = InteriorGrid.CellCenter(c0) + new Vector3(0, -0.2f, 0);
                 _s2Step++;
                 break;
-            case 3 when _walker!.Done && (room.Flags & RoomFlags.Breach) != 0:
+            case 3 when _walker!.Done && (room.Flags & RoomDamageFlags.Breach) != 0:
                 _s2Until = _s2T + 1.5;
                 _s2Step++;
                 break;
@@ -412,7 +412,7 @@ public partial class InteriorDamageView
                 break;
             // Releasing for 1 s clears the active tool, so holding again picks up the swap
             // context.
-            case 6 when (room.Flags & RoomFlags.Breach) == 0:
+            case 6 when (room.Flags & RoomDamageFlags.Breach) == 0:
                 ForceHold = false;
                 _s2Until = _s2T + 1.0;
                 _s2Step++;
@@ -427,7 +427,7 @@ public partial class InteriorDamageView
                 break;
             // Once the module is no longer destroyed, the crew walks to 0.85 m back from the
             // engineering console, against its facing.
-            case 9 when s.Modules.TryGetValue(severing.Slot, out var mh) && mh.Status != ModuleStatus.Destroyed:
+            case 9 when s.Modules.TryGetValue(severing.Slot, out var mh) && mh.status != ModuleStatus.Destroyed:
                 // Restored: walk back to the engineering console.
                 ForceHold = false;
                 // First() throws when the layout has no engineering point.
@@ -452,7 +452,7 @@ public partial class InteriorDamageView
                 Shot(dir, "interior_engineering");
                 _s2Step++;
                 break;
-            case 13 when s.Grid.TryGetSlotAt(InteriorGrid.CellOf(C.MyCrew.LocalPos + new Vector3(0, 0.3f, 0)), out int zgRoom2) && (D.Room(zgRoom2).Flags & RoomFlags.NoGravity) != 0:
+            case 13 when s.Grid.TryGetSlotAt(InteriorGrid.CellOf(C.MyCrew.LocalPos + new Vector3(0, 0.3f, 0)), out int zgRoom2) && (D.Room(zgRoom2).Flags & RoomDamageFlags.ZeroGravityFail) != 0:
                 _lookAt = C.MyCrew.LocalPos + new Vector3(0, 1.6f, 0)
                     - ShipGeometry.V(Layout.EngineeringPoints.First().Facing.ToInt3().ToVector3()) * -3f;
                 // strafe_up is held for 1.2 s so the crew floats off the deck before the shot.

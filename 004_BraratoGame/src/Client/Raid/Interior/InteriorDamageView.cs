@@ -111,7 +111,7 @@ public partial class InteriorDamageView : Node3D
         // The layout key is the ship id plus the sorted slots that are not destroyed, for example
         // "7:2,5,9". Losing or restoring a module rebuilds every node, while health changes alone
         // do not. Sorting keeps the key independent of dictionary order.
-        var slots = s.Modules.Where(kv => kv.Value.Status != ModuleStatus.Destroyed)
+        var slots = s.Modules.Where(kv => kv.Value.status != ModuleStatus.Destroyed)
             .Select(kv => kv.Key).Order().ToList();
         string key = $"{s.Id}:{string.Join(',', slots)}";
         // A rebuild also happens when the ship node changes or when the root was freed elsewhere.
@@ -128,11 +128,11 @@ public partial class InteriorDamageView : Node3D
         {
             // Damage-control points become screens and never enter _points, so component colouring
             // and the repair search skip them.
-            if (p.Kind == ServiceKind.Engineering) _screens.Add(MakeScreen(p));
+            if (p.Kind == ServiceKind.DamageControl) _screens.Add(MakeScreen(p));
             else _points[p.Slot] = MakePoint(s, p);
         }
         // Repair points without a model of their own get a fallback machine prop.
-        foreach (var m in Layout.Points.Where(p => p.Kind == ServiceKind.ComponentRoom
+        foreach (var m in Layout.Points.Where(p => p.Kind == ServiceKind.Repair
             && ComponentRoomVisual.NeedsFallbackMachine(s.Grid.Modules[p.Slot].Definition.Id)))
             _root.AddChild(MachineProp(s.Grid.Modules[m.Slot]));
 
@@ -340,21 +340,21 @@ public partial class InteriorDamageView : Node3D
     {
         var facing = ShipGeometry.V(p.Facing.ToInt3().ToVector3());
         var node = new Node3D { Name = $"Service{p.Slot}", Position = V(p.Position) };
-        if (p.Kind == ServiceKind.ComponentRoom
+        if (p.Kind == ServiceKind.Repair
             && !ComponentRoomVisual.NeedsFallbackMachine(s.Grid.Modules[p.Slot].Definition.Id))
         {
             node.Position = V(p.Position) + facing * 0.45f;
         }
-        else if (p.Kind == ServiceKind.ComponentRoom)
+        else if (p.Kind == ServiceKind.Repair)
         {
             // Machines (one or more cells) mount against the face they are serviced from.
             var (min, max) = ServiceLayout.MachineBox(s.Grid.Modules[p.Slot], Layout!.CellSize);
             var edge = V(p.Position);
-            float mx = p.Facing == Direction.NegX ? min.X - 0.01f
-                : p.Facing == Direction.PosX ? max.X + 0.01f
+            float mx = p.Facing == Direction.XMinus ? min.X - 0.01f
+                : p.Facing == Direction.XPlus ? max.X + 0.01f
                 : Mathf.Clamp(edge.X, min.X + 0.35f, max.X - 0.35f);
-            float mz = p.Facing == Direction.NegZ ? min.Z - 0.01f
-                : p.Facing == Direction.PosZ ? max.Z + 0.01f
+            float mz = p.Facing == Direction.ZMinus ? min.Z - 0.01f
+                : p.Facing == Direction.ZPlus ? max.Z + 0.01f
                 : Mathf.Clamp(edge.Z, min.Z + 0.35f, max.Z - 0.35f);
             node.Position = new Vector3(mx, edge.Y, mz);
         }
@@ -383,7 +383,7 @@ public partial class InteriorDamageView : Node3D
             Emission = UiTheme.Green, EmissionEnergyMultiplier = 1.6f,
         };
 
-        bool engineering = p.Kind == ServiceKind.ComponentRoom;
+        bool engineering = p.Kind == ServiceKind.Repair;
         // The body is pushed back by half its depth, so its front face sits at z = 0 and the
         // screen and strip, at 0.005 and 0.006, stay in front of it.
         float depth = engineering ? 0.12f : 0.06f;
@@ -440,7 +440,7 @@ public partial class InteriorDamageView : Node3D
     /// </summary>
     private static Node3D MachineProp(PlacedModuleInfo m)
     {
-        var (amin, amax) = ServiceLayout.MachineBox(m, ShipGeometry.Cell);
+        var (amin, amax) = ServiceLayout.MachineBox(m);
         var min = ShipGeometry.V(amin);
         var max = ShipGeometry.V(amax);
         var p = new Node3D { Name = $"Machine{m.Slot}",
@@ -512,25 +512,25 @@ public partial class InteriorDamageView : Node3D
         {
             // Default state has no flags and zero fire, so a room that is not live shows nothing.
             var room = live ? D.Room(slot) : default;
-            bool fire = (room.Flags & RoomFlags.Fire) != 0;
+            bool fire = (room.Flags & RoomDamageFlags.Fire) != 0;
             fx.Fire.Emitting = fire;
             // At Fire 0.5, speed becomes 1.1 and scale 1.0.
             fx.Fire.SpeedScale = 0.6f + room.Fire;
             fx.Fire.Scale = Vector3.One * (0.6f + 0.8f * room.Fire);
-            fx.Smoke.Emitting = (room.Flags & RoomFlags.Smoke) != 0;
+            fx.Smoke.Emitting = (room.Flags & RoomDamageFlags.Smoke) != 0;
             fx.Glow.Visible = fire;
             // The glow flickers while the fire burns.
             fx.Glow.LightEnergy = fire ? (2f + 3f * room.Fire) * (0.85f + 0.15f
                 * Mathf.Sin((float)_time * 23f) * Mathf.Sin((float)_time * 7.3f)) : 0;
             // Alarm and crackle are per compartment, so the damaged section announces itself.
-            bool alarm = (room.Flags & (RoomFlags.Fire | RoomFlags.Breach
-                | RoomFlags.Combat)) != 0;
+            bool alarm = (room.Flags & (RoomDamageFlags.Fire | RoomDamageFlags.Breach
+                | RoomDamageFlags.Alarm)) != 0;
             Toggle(fx.Alarm, alarm);
             Toggle(fx.Crackle, fire);
 
             var mode = live ? DamageControl.Light(room.Flags, s.Stats.BatteryCapacity > 0f)
                 : RoomLight.Normal;
-            bool emergency = mode is RoomLight.Emergency or RoomLight.Combat;
+            bool emergency = mode is RoomLight.Emergency or RoomLight.CombatAlert;
             fx.Beacon!.Visible = emergency;
             if (emergency)
             {
@@ -539,7 +539,7 @@ public partial class InteriorDamageView : Node3D
                 float pulse = 0.55f + 0.45f * Mathf.Sin((float)_time * 4f + slot);
                 fx.Beacon.LightColor = mode == RoomLight.Emergency ? EmergencyLight : CombatLight;
                 fx.Beacon.LightEnergy = (mode == RoomLight.Emergency ? 2.2f : 0.8f) * pulse
-                    * ((room.Flags & RoomFlags.NoPower) != 0 ? Flicker(slot) : 1f);
+                    * ((room.Flags & RoomDamageFlags.LightsFlicker) != 0 ? Flicker(slot) : 1f);
             }
         }
     }
@@ -561,7 +561,7 @@ public partial class InteriorDamageView : Node3D
         // 30 of 120 hp gives 0.25, and destroyed gives 0. An unknown slot gives 0 with no flags.
         if (D.Ship == s.Id && D.Components.TryGetValue(slot, out var c)) return c;
         if (s.Modules.TryGetValue(slot, out var h) && s.Grid.Modules.TryGetValue(slot, out var m))
-            return (ComponentFlags.None, h.Status == ModuleStatus.Destroyed ? 0f : h.Hp / m.Definition.MaxHp);
+            return (ComponentFlags.None, h.status == ModuleStatus.Destroyed ? 0f : h.hp / m.Definition.MaxHp);
         return (ComponentFlags.None, 0);
     }
 
@@ -571,19 +571,19 @@ public partial class InteriorDamageView : Node3D
         {
             var (flags, frac) = ComponentState(s, slot);
             int room = Layout!.PointOf.TryGetValue(slot, out var pi) ? Layout.Points[pi].RoomSlot : -1;
-            bool onFire = live && (D.Room(room).Flags & RoomFlags.Fire) != 0;
+            bool onFire = live && (D.Room(room).Flags & RoomDamageFlags.Fire) != 0;
             // Red means the room is on fire, the component has an electrical or coolant fault, or it is below
             // 50%. Amber means below 75% or any other flag. Otherwise it is green. For example,
             // 0.6 with no flags shows amber.
-            Color color = onFire || (flags & (ComponentFlags.Electrical | ComponentFlags.Coolant)) != 0
+            Color color = onFire || (flags & (ComponentFlags.Destroyed | ComponentFlags.Vented)) != 0
                 || frac < 0.5f ? UiTheme.Red
                 : frac < 0.75f || flags != ComponentFlags.None ? UiTheme.Amber : UiTheme.Green;
             // Red blinks on the negative half of a 9 rad/s sine, a period of about 0.7 s.
             if (color == UiTheme.Red && Mathf.Sin((float)_time * 9f) < 0) color = color.Darkened(0.6f);
             fx.Strip.AlbedoColor = color;
             fx.Strip.Emission = color;
-            fx.Sparks.Emitting = (flags & (ComponentFlags.Sparks | ComponentFlags.Electrical)) != 0;
-            fx.Vapor.Emitting = (flags & ComponentFlags.Coolant) != 0;
+            fx.Sparks.Emitting = (flags & (ComponentFlags.Sparking | ComponentFlags.Destroyed)) != 0;
+            fx.Vapor.Emitting = (flags & ComponentFlags.Vented) != 0;
             string name = s.Grid.Modules[slot].Definition.Name;
             fx.Label.Text = $"{name}  {frac * 100:0}%";
             fx.Label.Modulate = color.Lerp(UiTheme.Text, 0.5f);
@@ -618,14 +618,14 @@ public partial class InteriorDamageView : Node3D
             int slot = s.Grid.TryGetSlotAt(cell, out int sl) ? sl : -1;
             var light = live ? LightOf(s, slot) : RoomLight.Normal;
             var dr = live ? D.Room(slot) : default;
-            float flutter = (dr.Flags & RoomFlags.NoPower) != 0 ? Flicker(slot) : 1f;
+            float flutter = (dr.Flags & RoomDamageFlags.LightsFlicker) != 0 ? Flicker(slot) : 1f;
             if (lamp)
             {
                 (Color tint, float scale) = light switch
                 {
-                    RoomLight.Combat => (CombatLight, 0.8f),
+                    RoomLight.CombatAlert => (CombatLight, 0.8f),
                     RoomLight.Emergency => (EmergencyLight, 0.7f * flutter),
-                    RoomLight.Dark => (NormalLight, 0.03f),
+                    RoomLight.PowerOffTask => (NormalLight, 0.03f),
                     _ => (NormalLight, 1f),
                 };
                 l.LightColor = tint;
@@ -638,7 +638,7 @@ public partial class InteriorDamageView : Node3D
                 l.LightColor = EmergencyLight;
                 // Alarm lamps triple, with flutter, in emergency or combat alert, and stay at base
                 // energy otherwise.
-                l.LightEnergy = baseEnergy * (light is RoomLight.Emergency or RoomLight.Combat
+                l.LightEnergy = baseEnergy * (light is RoomLight.Emergency or RoomLight.CombatAlert
                     ? 3f * flutter : 1f);
             }
         }
@@ -668,8 +668,8 @@ public partial class InteriorDamageView : Node3D
         // repeating it.
         if (live && Layout!.Rooms.Count > 0)
         {
-            noPower = Layout.Rooms.All(rm => (D.Room(rm).Flags & RoomFlags.NoPower) != 0);
-            gravityOff = Layout.Rooms.All(rm => (D.Room(rm).Flags & RoomFlags.NoGravity) != 0);
+            noPower = Layout.Rooms.All(rm => (D.Room(rm).Flags & RoomDamageFlags.LightsFlicker) != 0);
+            gravityOff = Layout.Rooms.All(rm => (D.Room(rm).Flags & RoomDamageFlags.ZeroGravityFail) != 0);
             if (noPower || gravityOff) lines.Add("SHIP: " + (noPower ? "NO POWER (battery lights)" : "")
                 + (noPower && gravityOff ? " · " : "") + (gravityOff ? "GRAVITY OFF" : ""));
         }
@@ -677,18 +677,18 @@ public partial class InteriorDamageView : Node3D
         {
             var room = live ? D.Room(slot) : default;
             var bits = new List<string>();
-            if ((room.Flags & RoomFlags.Fire) != 0) bits.Add($"FIRE {room.Fire * 100:0}%");
-            if ((room.Flags & RoomFlags.Smoke) != 0 && (room.Flags & RoomFlags.Fire) == 0)
+            if ((room.Flags & RoomDamageFlags.Fire) != 0) bits.Add($"FIRE {room.Fire * 100:0}%");
+            if ((room.Flags & RoomDamageFlags.Smoke) != 0 && (room.Flags & RoomDamageFlags.Fire) == 0)
                 bits.Add("smoke");
-            if ((room.Flags & RoomFlags.Electrical) != 0) bits.Add("ELEC");
-            if ((room.Flags & RoomFlags.Coolant) != 0) bits.Add("COOLANT");
-            if ((room.Flags & RoomFlags.Sparks) != 0) bits.Add("sparks");
-            if ((room.Flags & RoomFlags.Vented) != 0) bits.Add("VENTED");
-            if ((room.Flags & RoomFlags.Breach) != 0)
+            if ((room.Flags & RoomDamageFlags.ElectricalArc) != 0) bits.Add("ELEC");
+            if ((room.Flags & RoomDamageFlags.CoolantSpray) != 0) bits.Add("COOLANT");
+            if ((room.Flags & RoomDamageFlags.Sparking) != 0) bits.Add("sparks");
+            if ((room.Flags & RoomDamageFlags.Vented) != 0) bits.Add("VENTED");
+            if ((room.Flags & RoomDamageFlags.Breach) != 0)
                 bits.Add($"BREACH {room.Pressure * 101:0} kPa");
-            if ((room.Flags & RoomFlags.Sealed) != 0) bits.Add("SEALED");
-            if ((room.Flags & RoomFlags.NoGravity) != 0 && !gravityOff) bits.Add("0-G");
-            if ((room.Flags & RoomFlags.NoPower) != 0 && !noPower) bits.Add("no power");
+            if ((room.Flags & RoomDamageFlags.Suppressed) != 0) bits.Add("SEALED");
+            if ((room.Flags & RoomDamageFlags.ZeroGravityFail) != 0 && !gravityOff) bits.Add("0-G");
+            if ((room.Flags & RoomDamageFlags.LightsFlicker) != 0 && !noPower) bits.Add("no power");
             if (live && room.O2 < 0.9f) bits.Add($"O2 {room.O2 * 100:0}%");
             // Rooms with no tags are omitted. ▲ marks any fire, and names are padded to 18
             // characters.
@@ -712,8 +712,8 @@ public partial class InteriorDamageView : Node3D
         string text = string.Join('\n', lines.Take(14));
         // The tint follows fire or breach in any room the state reports, not only rooms in this
         // layout.
-        bool alarm = live && D.Rooms.Values.Any(r => (r.Flags & (RoomFlags.Fire
-            | RoomFlags.Breach)) != 0);
+        bool alarm = live && D.Rooms.Values.Any(r => (r.Flags & (RoomDamageFlags.Fire
+            | RoomDamageFlags.Breach)) != 0);
         foreach (var label in _screens)
         {
             label.Text = text;
@@ -741,7 +741,7 @@ public partial class InteriorDamageView : Node3D
         var hands = C.MyCrew.LocalPos + new Vector3(0, 1.2f, 0);
         // The list is sorted hottest first, so remote suppression always targets the room with the
         // highest Fire.
-        var burning = D.Rooms.Where(kv => (kv.Value.Flags & RoomFlags.Fire) != 0)
+        var burning = D.Rooms.Where(kv => (kv.Value.Flags & RoomDamageFlags.Fire) != 0)
             .OrderByDescending(kv => kv.Value.Fire).ToList();
         if (burning.Count > 0 && Layout.EngineeringPoints.Any(e => V(e.Position).DistanceTo(hands) <= 2f))
         {
@@ -763,7 +763,7 @@ public partial class InteriorDamageView : Node3D
         // Starting at 2 means only points nearer than 2 m to the hands are candidates, and the
         // nearest one wins.
         float bestD = 2f;
-        foreach (var p in Layout.Points.Where(p => p.Kind != ServiceKind.Engineering))
+        foreach (var p in Layout.Points.Where(p => p.Kind != ServiceKind.DamageControl))
         {
             float d = V(p.Position).DistanceTo(hands);
             var (flags, frac) = ComponentState(s, p.Slot);
@@ -867,11 +867,11 @@ public partial class InteriorDamageView : Node3D
         var feet = C.MyCrew.LocalPos;
         (ServicePoint Point, string Label, Color Color)? best = null;
         float bestD = float.MaxValue;
-        foreach (var p in Layout.Points.Where(p => p.Kind != ServiceKind.Engineering))
+        foreach (var p in Layout.Points.Where(p => p.Kind != ServiceKind.DamageControl))
         {
             var (flags, frac) = ComponentState(s, p.Slot);
             bool fire = D.Ship == s.Id
-                && (D.Room(p.RoomSlot).Flags & RoomFlags.Fire) != 0;
+                && (D.Room(p.RoomSlot).Flags & RoomDamageFlags.Fire) != 0;
             // A point is a candidate when its room burns, it carries any flag, or it is below 75%.
             // Distance is measured from the feet, with no cap.
             if (!(fire || flags != ComponentFlags.None || frac < 0.75f)) continue;

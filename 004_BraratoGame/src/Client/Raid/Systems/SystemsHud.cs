@@ -213,7 +213,7 @@ public partial class SystemsHud : Control
     {
         // Sorting by Id keeps the rows in the same order from one redraw to the next.
         List<ClientDrone> drones = [.. s.C.Sys.Drones.Values.Where(d => d.Mothership == s.C.MyShip).OrderBy(d => d.Id)];
-        bool staffed = s.Station == CrewStation.Drone;
+        bool staffed = s.Station == CrewStation.Drones;
         const float Row = 17;
         // The height is 48 for the header and loaded line, 17 per drone, then 106 for the key list
         // or 16 for the single hint. Three drones while staffed gives 48 + 51 + 106 = 205.

@@ -604,7 +604,7 @@ public partial class SystemsView : Node3D
         }
         // With drone control at the Command station, every key ends here, handled or not. The
         // emergency, walking and engineering keys below are never reached from that station.
-        if (S.Own.CanCommand && Session.Station == CrewStation.Drone)
+        if (S.Own.CanCommand && Session.Station == CrewStation.Command)
         {
             if (DroneKey(e))
             {
@@ -630,7 +630,7 @@ public partial class SystemsView : Node3D
             return;
         }
         // All keys below are for the Engineering station only.
-        if (Session.Station != CrewStation.Engineer)
+        if (Session.Station != CrewStation.Engineering)
         {
             return;
         }
@@ -745,7 +745,7 @@ public partial class SystemsView : Node3D
         }
         // Disabled or hulked friendly ships, nearest first.
         return S.ShipConditions.Values
-            .Where(c => c.Ship != me.Id && c.Friendly && (c.Condition is (byte)ShipCondition.Disabled or (byte)ShipCondition.Abandoned)
+            .Where(c => c.Ship != me.Id && c.Friendly && (c.Condition is (byte)ShipCondition.Disabled or (byte)ShipCondition.Hulk)
                 && C.Ships.ContainsKey(c.Ship))
             .OrderBy(c => C.Ships[c.Ship].Latest.Pos.DistanceTo(me.Latest.Pos))
             .Select(c => c.Ship).FirstOrDefault();
@@ -811,7 +811,7 @@ public partial class SystemsView : Node3D
         return me.Modules.Any(kv =>
         {
             // Only online modules count; each is matched to its blueprint entry by slot.
-            if (kv.Value.Status != ModuleStatus.Operational)
+            if (kv.Value.Status != ModuleStatus.Online)
             {
                 return false;
             }
