@@ -24,10 +24,11 @@ public enum FireGroup
     LimitedNoise = Countermeasure,
     Weapons = Primary,
     Special = Secondary,
+    MainBattery = Primary,
 }
 
 /// <summary>
 /// Homing weapons draw from the missile stock in TtkHarness and count as damaging whatever their
 /// fire group.
 /// </summary>
-public enum WeaponGuidance { None, Homing, Guided = Homing, RadarMissile = Homing, Unguided = None }
+public enum WeaponGuidance { None, Homing, Guided = Homing, RadarMissile = Homing, Unguided = None, Fixed = None }
