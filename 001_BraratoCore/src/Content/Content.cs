@@ -22,10 +22,17 @@ public enum FireGroup
     Countermeasure,
     Decoy = Countermeasure,
     LimitedNoise = Countermeasure,
+    Flares = Countermeasure,
+    Utility = Countermeasure,
+    DirectFire = Primary,
+    Forward = Primary,
+    Missile = Secondary,
+    Aft = Secondary,
+    PointDefence = PointDefense,
 }
 
 /// <summary>
 /// Homing weapons draw from the missile stock in TtkHarness and count as damaging whatever their
 /// fire group.
 /// </summary>
-public enum WeaponGuidance { None, Homing, Guided = Homing, RadarMissile = Homing }
+public enum WeaponGuidance { None, Homing, Guided = Homing, RadarMissile = Homing, Missile = Homing, Seeker = Homing, GuidedMissile = Homing }

@@ -216,3 +216,12 @@ public static class MissileFlight
         return ev;
     }
 }
+
+/// <summary>Ignited: another name for Ignition.</summary>
+public static class MissileEventsNames
+{
+    extension(MissileEvents)
+    {
+        public static MissileEvents Ignited => MissileEvents.Ignition;
+    }
+}

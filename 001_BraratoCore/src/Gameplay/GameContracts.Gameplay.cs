@@ -33,7 +33,7 @@ namespace Brarato.Core.Gameplay
         public DroneDefinition? ForItem(string itemId) => Drones.FirstOrDefault(d => d.ItemId == itemId);
     }
 
-    public enum DroneCommandKind { DefendShip, Scout, Attack, Return, Salvage, Repair, Defend = DefendShip }
+    public enum DroneCommandKind { DefendShip, Scout, Attack, Return, Salvage, Repair, Defend = DefendShip, Recall = Return, RecoverWreckMaterial = Salvage, RepairTarget = Repair }
 
     /// A standing order. Issued once; the drone keeps it until it changes, so
     /// no client round-trip per tick is needed.

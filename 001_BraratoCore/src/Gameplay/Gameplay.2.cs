@@ -12,6 +12,8 @@ public enum ShipCondition
     Destroyed,
     Extracted,
     Healthy = Operational,
+    Intact = Operational,
+    Functional = Operational,
 }
 
 public enum NpcBehaviour { Patrol, Engage, Search, Escape, Retreat, ProtectCargo, Reinforce, Salvage, AttackLeaderThreats = ProtectCargo }
@@ -24,6 +26,24 @@ public enum DroneType { Combat, Salvage, Repair, Scout }
 /// What a drone does when it is not under direct command.
 /// </summary>
 public enum DroneAutonomy { ReturnToBay, DefendShip, HoldPosition, SelfDestruct }
+
+/// <summary>Autonomous: another name for ReturnToBay.</summary>
+public static class DroneAutonomyNames
+{
+    extension(DroneAutonomy)
+    {
+        public static DroneAutonomy Autonomous => DroneAutonomy.ReturnToBay;
+    }
+}
+
+/// <summary>Destroyed: another name for Lost.</summary>
+public static class DroneModeNames
+{
+    extension(DroneMode)
+    {
+        public static DroneMode Destroyed => DroneMode.Lost;
+    }
+}
 
 public enum RaidMode { SoloExpedition, StandardExtraction, HighRiskExtraction, CooperativeOperation, FactionMission, WarOperation }
 

@@ -25,3 +25,12 @@ public enum RoomFlags : ushort
     NoOxygen = 1 << 11,
     LowO2 = 1 << 11,
 }
+
+/// <summary>Debris: another name for Breach, outside the enum so its text and JSON names stay as they are.</summary>
+public static class RoomFlagsNames
+{
+    extension(RoomFlags)
+    {
+        public static RoomFlags Debris => RoomFlags.Breach;
+    }
+}

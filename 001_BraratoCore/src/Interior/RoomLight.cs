@@ -9,4 +9,5 @@ public enum RoomLight : byte
     Combat = 1,
     Emergency = 2,
     Dark = 3,
+    Off = Normal,
 }

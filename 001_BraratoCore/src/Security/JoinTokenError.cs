@@ -11,4 +11,5 @@ public enum JoinTokenError
     Expired,
     WrongRaid,
     NonceReused,
+    AlreadyUsed = NonceReused,
 }

@@ -17,4 +17,8 @@ public enum CrewStation
     Gunnery = Gunner,
     RaidEngineering = Engineer,
     DroneOperator = Drone,
+    Sensors = Sensor,
+    Drones = Drone,
+    Captain = Pilot,
+    Cockpit = Pilot,
 }

@@ -15,4 +15,6 @@ public enum DamageType
     Laser = Energy,
     AntiShield = Energy,
     Electromagnetic = EMP,
+    Emp = EMP,
+    Ion = EMP,
 }

@@ -21,3 +21,26 @@ public enum Direction : byte
     Right = PosX,
     Forward = NegZ,
 }
+
+/// <summary>More names for the six directions, outside the enum so each value keeps its text name.</summary>
+public static class DirectionNames
+{
+    extension(Direction)
+    {
+        public static Direction Up => Direction.PosY;
+        public static Direction Down => Direction.NegY;
+        public static Direction Top => Direction.PosY;
+        public static Direction Bottom => Direction.NegY;
+        public static Direction XPositive => Direction.PosX;
+        public static Direction XNegative => Direction.NegX;
+        public static Direction YPositive => Direction.PosY;
+        public static Direction YNegative => Direction.NegY;
+        public static Direction ZPositive => Direction.PosZ;
+        public static Direction ZNegative => Direction.NegZ;
+        public static Direction A => Direction.PosX;
+        public static Direction B => Direction.NegX;
+        public static Direction C => Direction.PosY;
+        public static Direction D => Direction.NegY;
+        public static Direction E => Direction.PosZ;
+    }
+}

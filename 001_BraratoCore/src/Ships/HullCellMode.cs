@@ -7,4 +7,5 @@ public enum HullCellMode
     /// </summary>
     Off = 0,
     On = 1,
+    Stone = On,
 }

@@ -12,4 +12,5 @@ public enum HullCellShape : byte
     InnerCorner,
     Half,
     Rounded,
+    Slope45 = Slope,
 }

@@ -16,3 +16,12 @@ public enum HullDetailKind
     Hazard = 8,
     Number = 9,
 }
+
+/// <summary>HullNumber is another name for Number, kept out of the enum's own members so GetValues lists each kind once.</summary>
+public static class HullDetailKindNames
+{
+    extension(HullDetailKind)
+    {
+        public static HullDetailKind HullNumber => HullDetailKind.Number;
+    }
+}

@@ -13,3 +13,13 @@ public enum HullPaintZones
     Engines = 1 << 3,
     Belly = 1 << 4,
 }
+
+/// <summary>Trim and Windows: other names for Spine and Nose, outside the enum so its text and JSON names stay as they are.</summary>
+public static class HullPaintZonesNames
+{
+    extension(HullPaintZones)
+    {
+        public static HullPaintZones Trim => HullPaintZones.Spine;
+        public static HullPaintZones Windows => HullPaintZones.Nose;
+    }
+}

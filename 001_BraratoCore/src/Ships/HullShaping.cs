@@ -9,4 +9,9 @@ public enum HullShaping
     Subtle = 1,
     Full = 2,
     Bevelled = Full,
+    Delta = Full,
+    Envelope = Full,
+    Relief = Subtle,
+    Contour = Full,
+    Barracuda = Full,
 }

@@ -4,3 +4,13 @@ namespace Brarato.Core.Ships;
 /// Byte-backed, implicit 0–8; Hit is default, inserting shifts later kinds.
 /// </summary>
 public enum ImpactKind : byte { Hit, Penetration, Overpenetration, Shatter, Ricochet, Shield, Blast, ModuleDestroyed, Fire }
+
+/// <summary>Other names for three impact kinds.</summary>
+public static class ImpactKindNames
+{
+    extension(ImpactKind)
+    {
+        public static ImpactKind Overpen => ImpactKind.Overpenetration;
+        public static ImpactKind ShieldsAbsorbed => ImpactKind.Shield;
+    }
+}

@@ -9,4 +9,6 @@ public enum InteriorLinkKind
     Stairs = 1,
     Staircase = Stairs,
     Stair = Stairs,
+    PassthroughRamp = Stairs,
+    Ramp = Stairs,
 }

@@ -13,6 +13,7 @@ public sealed class PlacedModuleInfo
 {
     public required PlacedModule Placed { get; init; }
     public required ModuleDefinition Definition { get; init; }
+    public string TypeId => Definition.Id;
     public int Slot => Placed.Slot;
     public byte Rotation => Placed.Rotation;
     public Int3 Min { get; init; }

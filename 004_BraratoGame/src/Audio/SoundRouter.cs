@@ -162,7 +162,7 @@ public sealed partial class SoundRouter : Node
             if (_gameUiThisTick) { setStream(null); return; }              // a second UI sound in the same tick is redundant
             _gameUiThisTick = _gameUiSeen = true; _gameUiTick = _tick;
         }
-        string ctx = Contextual(name) ?? Upgrade(name, player.GetParent() is Client.Hangar.BuilderTab);   // contextual wins where both would fire
+        string ctx = Contextual(name) ?? Upgrade(name, player.GetParent() is Hangar.BuilderTab);   // contextual wins where both would fire
         // If the catalog has no stream for the variant, the original stream stays.
         if (ctx != name && AudioCatalog.Sfx(ctx) is AudioStream s) setStream(s);
     }

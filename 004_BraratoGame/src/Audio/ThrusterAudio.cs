@@ -172,12 +172,12 @@ public sealed partial class ThrusterAudio : Node
         var act = new float[Clusters];
         // Overlapping sets keep the strongest value, not a sum.
         void Side(int[] idx, float v) { foreach (var i in idx) act[i] = Mathf.Max(act[i], v); }
-        Side([1, 3, 11], a.Toward(Direction.PosX));
-        Side([0, 2, 10], a.Toward(Direction.NegX));
-        Side([5, 7, 13], a.Toward(Direction.PosY));
-        Side([4, 6, 12], a.Toward(Direction.NegY));
+        Side([1, 3, 11], a.Toward(Direction.A));
+        Side([0, 2, 10], a.Toward(Direction.B));
+        Side([5, 7, 13], a.Toward(Direction.C));
+        Side([4, 6, 12], a.Toward(Direction.D));
         Side([0, 3, 4, 7], a.Rotation);
-        External(s.Id, act, a.Toward(Direction.PosZ), a.Main);
+        External(s.Id, act, a.Toward(Direction.E), a.Main);
     }
 
     public void Tick(float dt) => Clock += dt;

@@ -349,6 +349,8 @@ public partial class InteriorScreens : Node3D
         return _roomSlots.Count - 1;
     }
 
+    public static Kind KindFor(string moduleId, float aspect, bool big) => KindFor(moduleId, aspect, big, 0);
+
     public static Kind KindFor(string moduleId, float aspect, bool big, int index)
     {
         if (aspect > 3.2f) return Kind.Strip;

@@ -4,6 +4,7 @@ using System.IO;
 using Brarato.Core.Content;
 using Brarato.Core.Ships;
 using Godot;
+using Environment = System.Environment;
 
 namespace Brarato.Game.Common;
 
@@ -23,7 +24,7 @@ public static class GameData
 	private static string Locate()
 	{
 		// 0 explicit override -- a runtime that won't find content any other way sets this dir
-		var env = System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR");
+		var env = Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR");
 		// The override is used only if it holds modules.json; otherwise the search below runs. The
 		// env path is the content dir itself, while the search appends "content".
 		if (!string.IsNullOrWhiteSpace(env)

@@ -2,6 +2,7 @@ using Brarato.Core;
 using Brarato.Core.Contracts;
 using System.Net.Http;
 using Godot;
+using HttpClient = System.Net.Http.HttpClient;
 
 namespace Brarato.Game.Server;
 
@@ -11,7 +12,7 @@ namespace Brarato.Game.Server;
 /// </summary>
 public sealed class InternalApi
 {
-    private readonly System.Net.Http.HttpClient _http;
+    private readonly HttpClient _http;
 
     public string LastError { get; private set; } = "";
 
@@ -19,7 +20,7 @@ public sealed class InternalApi
     {
         // The trailing slash makes relative paths append to the base path instead of replacing its
         // last segment.
-        _http = new System.Net.Http.HttpClient
+        _http = new HttpClient
         {
             BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/"),
             Timeout = TimeSpan.FromSeconds(15)

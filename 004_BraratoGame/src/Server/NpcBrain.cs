@@ -261,7 +261,7 @@ public sealed class NpcBrain
     void Decide(RaidSim sim, SimShip me)
     {
         // flares against a homing missile closing on me, staggered between ships
-        if (sim.Difficulty >= 0.5f && me.Weapons.Any(w => w.Def.FireGroup == FireGroup.PointDefense)
+        if (sim.Difficulty >= 0.5f && me.Weapons.Any(w => w.Def.FireGroup == FireGroup.PointDefence)
             && sim.Projectiles.Any(p => p.Kind == 1 && p.Homing == me.Id && p.Pos.DistanceTo(me.Pos) < 1200f)
             && ((int)(sim.Time * 2f) + me.Id) % 3 == 0)
             me.FlareRequest = true;
@@ -599,7 +599,7 @@ public sealed class NpcBrain
     }
 
     /// <summary>Main-battery weapon: not a utility, not a missile, not in the utility or point-defence fire group.</summary>
-    static bool IsGunWeapon(SimWeapon w) => !w.Utility && w.Def.Guidance != WeaponGuidance.Homing && w.Def.FireGroup is not (FireGroup.Countermeasure or FireGroup.PointDefense);
+    static bool IsGunWeapon(SimWeapon w) => !w.Utility && w.Def.Guidance != WeaponGuidance.Missile && w.Def.FireGroup is not (FireGroup.Utility or FireGroup.PointDefence);
     /// <summary>Longest reach among the ship's *operational* gun mounts.</summary>
     static float GunRange(SimShip s)
     {
@@ -699,7 +699,7 @@ public sealed class NpcBrain
             heading = new Vector3(heading.X, Mathf.Clamp(to.Normalized().Y, -0.6f, 0.6f), heading.Z).Normalized();
         }
         // with a loaded missile launcher in range, periodically turn nose-on to launch
-        var missile = me.Weapons.FirstOrDefault(w => w.Def.Guidance == WeaponGuidance.Homing && !w.Utility
+        var missile = me.Weapons.FirstOrDefault(w => w.Def.Guidance == WeaponGuidance.Missile && !w.Utility
             && (w.Def.AmmoItemId == null || me.Ammo.GetValueOrDefault(w.Def.AmmoItemId) > 0));
         // The missile window is 5 s out of every 15, phase-shifted by 1.7 s per Id so launchers
         // don't all turn in together.

@@ -176,7 +176,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         var vel = ShipGeometry.N(p.Vel);
         var ev = MissileFlight.Step(ref m.F, ShipGeometry.N(p.Pos), ref vel, hasTarget, aimPos, aimVel, dt);
         p.Vel = ShipGeometry.V(vel);
-        if ((ev & MissileEvents.Ignition) != 0) MissilesIgnited++;
+        if ((ev & MissileEvents.Ignited) != 0) MissilesIgnited++;
         if ((ev & MissileEvents.LostTrack) != 0)
         {
             p.Homing = 0; p.Decoy = 0;   // dumb-fire from here on
@@ -407,7 +407,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         // Kicks pass through here as well, so the count includes them.
         RejectedJoins++;
         _w.Reset();
-        _w.U8((byte)Msg.Reject);
+        _w.U8((byte)Msg.JoinReject);
         _w.Str(reason);
         // The send is flushed before PeerDisconnectLater so the reject reason is queued out ahead
         // of the disconnect.
@@ -429,7 +429,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         var err = JoinToken.Validate(token, _secret, now, Manifest.RaidId, _nonces, out var claims);
         // Reconnect path: a token that was already used still lets the player back
         // in, so long as they joined before, are disconnected and still in the raid.
-        if (err == JoinTokenError.NonceReused
+        if (err == JoinTokenError.AlreadyUsed
             && JoinToken.TryRead(token, _secret, now, out var reclaims) == JoinTokenError.None
             && reclaims is not null
             && Players.TryGetValue(reclaims.PlayerId, out var existing)

@@ -107,11 +107,11 @@ public sealed partial class RaidSim : IServerTransportHandler
                 RepairModule(p, ship, a);
                 break;
             case ActionKind.SensorPing when ship is not null
-                && (p.SeatStation == CrewStation.Pilot || p.SeatStation == CrewStation.Sensor):
+                && (p.SeatStation == CrewStation.Pilot || p.SeatStation == CrewStation.Sensors):
                 SensorPing(p, ship);
                 break;
             case ActionKind.LockTarget when ship is not null && (p.SeatStation == CrewStation.Pilot
-                || p.SeatStation == CrewStation.Gunner || p.SeatStation == CrewStation.Sensor):
+                || p.SeatStation == CrewStation.Gunner || p.SeatStation == CrewStation.Sensors):
                 bool ok = a == 0 || (Ships.TryGetValue(a, out var t) && t.Pos.DistanceTo(ship.Pos) < 5000f);
                 if (ok) ship.LockTarget = a;
                 break;
@@ -246,7 +246,7 @@ public sealed partial class RaidSim : IServerTransportHandler
 
     private void SendWelcome(SimPlayer p)
     {
-        _w.Reset(); _w.U8((byte)Msg.Welcome); _w.U16(19); _w.U16(p.Index);
+        _w.Reset(); _w.U8((byte)MsgType.Welcome); _w.U16(19); _w.U16(p.Index);
         _w.Guid(p.PlayerId); _w.Guid(Manifest.RaidId); _w.Str(Manifest.RaidType);
         _w.I64(Manifest.Seed); _w.F32(Time); _w.F32(MaxSeconds);
         _w.I32(p.ShipEntity); _w.I16((short)p.SeatSlot);
@@ -260,7 +260,7 @@ public sealed partial class RaidSim : IServerTransportHandler
 
     private void WriteSpawn(SimShip s)
     {
-        _w.Reset(); _w.U8((byte)Msg.ShipSpawn);
+        _w.Reset(); _w.U8((byte)MsgType.Spawn);
         _w.I32(s.Id); _w.Guid(s.ShipId); _w.Str(s.Name); _w.Str(s.Faction);
         // Bit 1 marks an NPC and bit 2 marks debris.
         _w.U8((byte)((s.IsNpc ? 1 : 0) | (s.IsDebris ? 2 : 0)));
@@ -301,7 +301,7 @@ public sealed partial class RaidSim : IServerTransportHandler
 
     private void BroadcastRemove(int id, bool explode)
     {
-        _w.Reset(); _w.U8((byte)Msg.ShipRemove); _w.I32(id); _w.Bool(explode);
+        _w.Reset(); _w.U8((byte)MsgType.Remove); _w.I32(id); _w.Bool(explode);
         // The filter removes the id from each player's known set as a side effect. Only players
         // who knew the ship get the Remove.
         SendAll(0, ENetPacketPeer.FlagReliable,
@@ -310,7 +310,7 @@ public sealed partial class RaidSim : IServerTransportHandler
 
     private void BroadcastModuleStates(SimShip s)
     {
-        _w.Reset(); _w.U8((byte)Msg.ModuleEvent); _w.I32(s.Id);
+        _w.Reset(); _w.U8((byte)MsgType.ModuleStates); _w.I32(s.Id);
         _w.U16((ushort)s.Blueprint.Modules.Count);
         foreach (var pm in s.Blueprint.Modules)
         {
@@ -323,7 +323,7 @@ public sealed partial class RaidSim : IServerTransportHandler
 
     private void BroadcastFire(int ship, byte kind, Vector3 from, Vector3 velOrTo, float life, int projId)
     {
-        _w.Reset(); _w.U8((byte)Msg.Fire); _w.I32(ship); _w.U8(kind);
+        _w.Reset(); _w.U8((byte)MsgType.Fire); _w.I32(ship); _w.U8(kind);
         _w.Vec3(from); _w.Vec3(velOrTo); _w.F32(life); _w.I32(projId);
         // Uses the unreliable channel and compares squared distances against a range of 3500.
         SendAll(1, 0, p => p.ViewPos.DistanceSquaredTo(from) < 3500f * 3500f);
@@ -331,31 +331,31 @@ public sealed partial class RaidSim : IServerTransportHandler
 
     private void BroadcastHit(int ship, int slot, float hp, Vector3 point, byte kind)
     {
-        _w.Reset(); _w.U8((byte)Msg.Hit); _w.I32(ship); _w.I16((short)slot);
+        _w.Reset(); _w.U8((byte)MsgType.Hit); _w.I32(ship); _w.I16((short)slot);
         _w.F32(hp); _w.Vec3(point); _w.U8(kind);
         SendAll(1, 0, p => p.ViewPos.DistanceSquaredTo(point) < 3500f * 3500f);
     }
 
     public void BroadcastExtraction(SimShip s)
     {
-        _w.Reset(); _w.U8((byte)Msg.Extraction); _w.I32(s.Id);
+        _w.Reset(); _w.U8((byte)MsgType.Extraction); _w.I32(s.Id);
         _w.Bool(s.Extracting); _w.F32(s.ExtractT); _w.F32(GateCharge(s));
         SendAll(0, ENetPacketPeer.FlagReliable,
                 p => p.ShipEntity == s.Id || (_knownShips.TryGetValue(p.PlayerId, out var k) && k.Contains(s.Id)));
     }
 
     public void Notice(SimPlayer p, string text)
-    { _w.Reset(); _w.U8((byte)Msg.Notice); _w.Str(text); Send(p, 0, ENetPacketPeer.FlagReliable); }
+    { _w.Reset(); _w.U8((byte)MsgType.Notice); _w.Str(text); Send(p, 0, ENetPacketPeer.FlagReliable); }
 
     public void NotifyCrew(SimShip s, string text)
     { foreach (var c in CrewOf(s)) Notice(c, text); }
 
     private void BroadcastNotice(string text)
-    { _w.Reset(); _w.U8((byte)Msg.Notice); _w.Str(text); SendAll(0, ENetPacketPeer.FlagReliable); }
+    { _w.Reset(); _w.U8((byte)MsgType.Notice); _w.Str(text); SendAll(0, ENetPacketPeer.FlagReliable); }
 
     public void SendCargo(SimPlayer p, SimShip s)
     {
-        _w.Reset(); _w.U8((byte)Msg.ShipCargo); _w.I32(s.Id);
+        _w.Reset(); _w.U8((byte)MsgType.CargoMsg); _w.I32(s.Id);
         _w.F32(s.CargoUsed()); _w.F32(s.Runtime.Stats.CargoCapacity);
         _w.U16((ushort)s.Cargo.Count);
         foreach (var (item, n) in s.Cargo) { _w.Str(item); _w.I32(n); }
@@ -366,7 +366,7 @@ public sealed partial class RaidSim : IServerTransportHandler
 
     public void SendRaidEnd(SimPlayer p, EndReason reason, string text)
     {
-        _w.Reset(); _w.U8((byte)Msg.RaidEnd); _w.U8((byte)reason); _w.Str(text); _w.F32(Time);
+        _w.Reset(); _w.U8((byte)MsgType.RaidEnd); _w.U8((byte)reason); _w.Str(text); _w.F32(Time);
         _w.I32(p.Kills);
         SimShip? extracted = p.ExtractedOn.HasValue ? ExtractedShips.GetValueOrDefault(p.ExtractedOn.Value) : null;
         _w.U16((ushort)(extracted?.Cargo.Count ?? 0));
@@ -399,10 +399,10 @@ public sealed partial class RaidSim : IServerTransportHandler
                 // Spawns, removals and SyncContainers all reuse _w, so they must finish before the
                 // snapshot is written from the Reset below.
                 if (!known.Contains(s.Id) && (force || d2 < interest2)) SendSpawn(p, s);
-                if (known.Contains(s.Id) && !force && d2 > forget2) { known.Remove(s.Id); _w.Reset(); _w.U8((byte)Msg.ShipRemove); _w.I32(s.Id); _w.Bool(false); Send(p, 0, ENetPacketPeer.FlagReliable); }
+                if (known.Contains(s.Id) && !force && d2 > forget2) { known.Remove(s.Id); _w.Reset(); _w.U8((byte)MsgType.Remove); _w.I32(s.Id); _w.Bool(false); Send(p, 0, ENetPacketPeer.FlagReliable); }
             }
             SyncContainers(p);
-            _w.Reset(); _w.U8((byte)Msg.Snapshot); _w.U32((uint)TickCount); _w.F32(Time);
+            _w.Reset(); _w.U8((byte)MsgType.Snapshot); _w.U32((uint)TickCount); _w.F32(Time);
             Ships.TryGetValue(p.ShipEntity, out var own);
             // The ack sequence goes only to the pilot, and is 0 for anyone else.
             _w.U32(own?.Pilot == p.PlayerId ? own.AckSeq : 0u);
@@ -433,7 +433,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                 _w.U8((byte)Math.Min(255, Ships.Values.Count(o => o.Brain?.AttackTarget == own.Id)));
                 _w.U8((byte)Math.Min(255, Projectiles.Count(pr => pr.Kind == 1 && pr.Homing == own.Id)));
                 _w.U16((ushort)Math.Min(65535, own.Ammo.GetValueOrDefault("flare_cartridge")));
-                var flareRack = own.Weapons.FirstOrDefault(wp => wp.Def.FireGroup == FireGroup.Countermeasure
+                var flareRack = own.Weapons.FirstOrDefault(wp => wp.Def.FireGroup == FireGroup.Flares
                     && own.Runtime.Modules.TryGetValue(wp.Slot, out var m) && m.IsOperational);
                 _w.Bool(flareRack is not null); _w.F32(flareRack?.Cooldown ?? 0f);
             }
@@ -463,7 +463,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             if (!known.Contains(c.Id) || c.Dirty)
             {
                 known.Add(c.Id);
-                _w.Reset(); _w.U8((byte)Msg.Container); _w.I32(c.Id); _w.Str(c.Label);
+                _w.Reset(); _w.U8((byte)MsgType.Container); _w.I32(c.Id); _w.Str(c.Label);
                 _w.Vec3(c.Pos); _w.Vec3(c.Vel);
                 _w.U16((ushort)c.Items.Count);
                 foreach (var ia in c.Items) { _w.Str(ia.ItemId); _w.I32(ia.Count); }
@@ -474,7 +474,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         foreach (int gone in known.Where(id => !Containers.ContainsKey(id)).ToList())
         {
             known.Remove(gone);
-            _w.Reset(); _w.U8((byte)Msg.ContainerRemove); _w.I32(gone);
+            _w.Reset(); _w.U8((byte)MsgType.ContainerRemove); _w.I32(gone);
             Send(p, 0, ENetPacketPeer.FlagReliable);
         }
     }

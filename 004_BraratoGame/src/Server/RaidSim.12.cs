@@ -108,7 +108,7 @@ public sealed partial class RaidSim : IServerTransportHandler
     /// Watching re-targets each tick (the allies keep flying), not a frozen position.</summary>
     public void Spectate(SimPlayer p, int target)
     {
-        if (p.Outcome != PlayerOutcome.Killed)
+        if (p.Outcome != PlayerOutcome.Died)
             return; // only the fallen get to watch
         var squad = LivingSquad(p);
         if (target < 0 || squad.Count == 0) { p.Watching = 0; return; }

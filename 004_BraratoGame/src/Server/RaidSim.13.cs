@@ -250,7 +250,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         _rangeMslAt = Time + 6f;
         Log.Info("range", $"demo missiles: launched {MissilesLaunched}, ignited {MissilesIgnited}, hits {HitsApplied}, proximity {MissileProximityHits}, lost tracks {MissilesLostTrack}, self-destructs {MissilesSelfDestructed}, shot down {MissilesIntercepted}");
         var target = Ships[foe.Id];
-        foreach (var w in player.Weapons.Where(w => w.Def.Guidance == WeaponGuidance.Homing).Take(2))
+        foreach (var w in player.Weapons.Where(w => w.Def.Guidance == WeaponGuidance.Seeker).Take(2))
         {
             Vector3 org = player.Xform * w.LocalMuzzle;
             LaunchMissile(player, w.Def, org, (target.Pos - org).Normalized(), target.Id);
@@ -267,9 +267,9 @@ public sealed partial class RaidSim : IServerTransportHandler
         if (ExtractedShips.TryGetValue(ms.ShipId, out var kept))
             return new(ms.ShipId, ShipOutcome.Extracted, kept.Runtime.SnapshotHp(), CargoStacks(kept), Stacks(kept.Ammo));
         if (DestroyedShips.ContainsKey(ms.ShipId))
-            return new(ms.ShipId, ShipOutcome.Destroyed, new(), new(), new());
+            return new(ms.ShipId, ShipOutcome.Lost, new(), new(), new());
         var s = ShipByShipId(ms.ShipId);
-        if (s is null) return new(ms.ShipId, ShipOutcome.Destroyed, new(), new(), new());
+        if (s is null) return new(ms.ShipId, ShipOutcome.Lost, new(), new(), new());
         // A ship without a pilot station or with zero thrust cannot fly out, so it counts as left
         // behind.
         var outcome = s.Runtime.HasPilotStation && s.Runtime.Stats.TotalThrust > 0
@@ -282,7 +282,7 @@ public sealed partial class RaidSim : IServerTransportHandler
     /// </summary>
     private PlayerRaidResult PlayerResult(SimPlayer p) => p.Outcome is { } o
         ? new(p.PlayerId, o, p.ExtractedOn)
-        : new(p.PlayerId, p.Connected ? PlayerOutcome.Killed : PlayerOutcome.Disconnected, null);
+        : new(p.PlayerId, p.Connected ? PlayerOutcome.Died : PlayerOutcome.Absent, null);
 
     public RaidCheckpoint BuildCheckpoint() => new(
         Manifest.RaidId, (int)Time,

@@ -35,11 +35,11 @@ public sealed partial class RaidSim : IServerTransportHandler
         foreach (var w in s.Weapons)
         {
             w.Cooldown -= Dt;
-            var locked = w.Def.Guidance == WeaponGuidance.Homing;
+            var locked = w.Def.Guidance == WeaponGuidance.GuidedMissile;
             if (w.Utility) continue;
 
             // flares launch on request
-            if (w.Def.FireGroup == FireGroup.Countermeasure)
+            if (w.Def.FireGroup == FireGroup.Flares)
             {
                 if (s.FlareRequest && w.Cooldown <= 0f && s.Runtime.Modules.TryGetValue(w.Slot, out var mLaunch) && mLaunch.IsOperational)
                     LaunchFlares(s, w);
@@ -56,7 +56,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             bool fires;
             // Guided missiles fire on the secondary input, not the primary.
             if (locked) fires = fire2;
-            else if (w.Def.FireGroup == FireGroup.Secondary) fires = fire2; // guns carry Missile for classification only
+            else if (w.Def.FireGroup == FireGroup.Missile) fires = fire2; // guns carry Missile for classification only
             else if (s.Brain != null) fires = w.Turret ? gunner : fire;
             else fires = w.Turret ? (gunner || (fire && InGroup(w, grp) && s.Gunner == null)) : fire && InGroup(w, grp);
             if (!fires) continue;
@@ -69,7 +69,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             // Unless a player launches with no lock target, a guided launch needs a held lock on a
             // ship that still exists.
             if (locked && !locknow && (!gun.Locked || gun.LockOn == 0 || !Ships.ContainsKey(gun.LockOn))) continue;
-            var seq = s.Brain == null && !locked && !gun.Salvo && w.Def.FireGroup == FireGroup.Primary;
+            var seq = s.Brain == null && !locked && !gun.Salvo && w.Def.FireGroup == FireGroup.DirectFire;
             if (seq && Time < gun.SeqNextAt) continue;
 
             var dir = (xform.Basis * w.LocalForward).Normalized();

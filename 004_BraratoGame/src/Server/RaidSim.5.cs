@@ -442,6 +442,6 @@ public sealed partial class RaidSim : IServerTransportHandler
 			if (h.Dps > 0)
 				foreach (var s in Ships.Values.ToList())
 					if (!s.IsDebris && s.Pos.DistanceTo(h.Pos) <= h.Radius && s.Runtime.Modules.Count > 0)
-						ApplyHit(s, s.Runtime.Modules.Keys.ElementAt(_rng.Next(s.Runtime.Modules.Count)), h.Dps, h.Type == HazardType.IonStorm ? DamageType.EMP : DamageType.Energy, null, s.Pos);
+						ApplyHit(s, s.Runtime.Modules.Keys.ElementAt(_rng.Next(s.Runtime.Modules.Count)), h.Dps, h.Type == HazardType.IonStorm ? DamageType.Emp : DamageType.Energy, null, s.Pos);
 	}
 }

@@ -71,7 +71,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         }
         // Owners with no assigned seat captain their own ship.
         foreach (var m in Manifest.Ships)
-            if (Players.TryGetValue(m.OwnerId, out var pl) && pl.AssignedShip == null) { pl.AssignedShip = m.ShipId; pl.AssignedStation = CrewStation.Pilot; }
+            if (Players.TryGetValue(m.OwnerId, out var pl) && pl.AssignedShip == null) { pl.AssignedShip = m.ShipId; pl.AssignedStation = CrewStation.Captain; }
     }
 
     public SimShip CreateShip(Blueprint bp, IReadOnlyDictionary<int, float> hp, Vector3 pos, Quaternion rot)
@@ -111,7 +111,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                   // The muzzle sits half the module's extent along its forward axis, plus 0.5 m,
                   // ahead of the cell center. A module 3 cells long gives 3·2.5·0.5 + 0.5 = 4.25
                   // m.
-                  s.Weapons.Add(new SimWeapon { Slot = m.Slot, Def = wd, Turret = info.Forward != Direction.PosY, LocalForward = fwd,
+                  s.Weapons.Add(new SimWeapon { Slot = m.Slot, Def = wd, Turret = info.Forward != Direction.Up, LocalForward = fwd,
                       Utility = m.Definition.HasTag("tractor") || m.Definition.HasTag("salvage") || m.Definition.HasTag("mining") || m.Definition.HasTag("ewar"),
                       LocalMuzzle = cell + fwd * ((info.RotatedSize.V() * fwd.Abs()).Length() * 2.5f * 0.5f + 0.5f) }); }
         }
@@ -406,13 +406,13 @@ public sealed partial class RaidSim : IServerTransportHandler
     /// </summary>
     private IEnumerable<KeyValuePair<string, int>> DroneItems(SimShip s)
         => s.Cargo.Where(kv => kv.Value > 0 && DroneCat.ForItem(kv.Key) != null).OrderBy(kv => kv.Key, StringComparer.Ordinal);
-    public int DroneOperators(SimShip s) => CrewOf(s).Count(o => o.Connected && o.SeatStation == CrewStation.Drone);
+    public int DroneOperators(SimShip s) => CrewOf(s).Count(o => o.Connected && o.SeatStation == CrewStation.Drones);
     public int DronesOut(SimShip s) => Drones.Values.Count(d => d.Mothership == s.Id);
 
     /// <summary>Only a connected crew member at the drone station, with no outcome yet,
     /// commands the ship's drones.</summary>
     public bool CanCommandDrones(SimPlayer p, SimShip s) =>
-        p.ShipEntity == s.Id && p.Outcome == null && p.SeatStation == CrewStation.Drone && p.Connected;
+        p.ShipEntity == s.Id && p.Outcome == null && p.SeatStation == CrewStation.Drones && p.Connected;
 
     // --------------------------------------------------------- drone dispatch
 
@@ -447,7 +447,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         // Each order is sent only to drones able to carry it out. Unknown commands become Return.
         var (kind, able) = cmd switch
         {
-            DroneCmd.Recall => (DroneCommandKind.Return, (Func<SimDrone, bool>)(_ => true)),
+            DroneCmd.Recall => (DroneCommandKind.Recall, (Func<SimDrone, bool>)(_ => true)),
             DroneCmd.Attack => (DroneCommandKind.Attack, d => d.Weapon != null),
             DroneCmd.Salvage => (DroneCommandKind.Salvage, d => d.Core.Definition.SalvageRate > 0),
             DroneCmd.Repair => (DroneCommandKind.Repair, d => d.Core.Definition.RepairRate > 0),

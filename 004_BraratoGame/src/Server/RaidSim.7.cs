@@ -84,7 +84,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                 if (momAlive) { StoreRecoveredDrone(mom!, d); mom.CargoDirty = true; }
                 RemoveDrone(d, explode: false); continue;   // recovered
             }
-            if (result == Brarato.Core.Gameplay.DroneMode.Lost) { if (momAlive) NotifyCrew(mom!, $"{d.Core.Definition.Name} lost."); RemoveDrone(d, explode: true); continue; }
+            if (result == Brarato.Core.Gameplay.DroneMode.Destroyed) { if (momAlive) NotifyCrew(mom!, $"{d.Core.Definition.Name} lost."); RemoveDrone(d, explode: true); continue; }
             if (d.LaunchT <= 0f && !momAlive) { RemoveDrone(d, explode: true); continue; }  // mother wrecked/lost — it does not linger
             // A drone still in its launch hop whose mother is gone keeps its last velocity.
             if (!momAlive) { d.Pos += d.Vel * Dt; continue; }
@@ -116,12 +116,12 @@ public sealed partial class RaidSim : IServerTransportHandler
                 if (Ships.TryGetValue((int)d.Core.Command.TargetId, out var atk) && atk.IsDebris) atk = null;
                 if (atk != null) { goal = Engage(d, mom, atk, ref goalVel); break; }
                 goto default;
-            case Brarato.Core.Gameplay.DroneCommandKind.Salvage:
+            case Brarato.Core.Gameplay.DroneCommandKind.RecoverWreckMaterial:
                 if (Ships.TryGetValue((int)d.Core.Command.TargetId, out var salv) && salv.IsDebris)
                     goal = Work(d, salv, ref goalVel, () => DroneSalvageOne(mom, salv), def.SalvageRate / 8f);
                 else goto default;
                 break;
-            case Brarato.Core.Gameplay.DroneCommandKind.Repair:
+            case Brarato.Core.Gameplay.DroneCommandKind.RepairTarget:
                 if (Ships.TryGetValue((int)d.Core.Command.TargetId, out var frep) && !frep.IsDebris)
                 {
                     goal = Work(d, frep, ref goalVel, null, 0f);
@@ -569,7 +569,7 @@ public sealed partial class RaidSim : IServerTransportHandler
     private ExtractionCandidate Candidate(SimShip s) => new(
         (ulong)s.Id, s.State.Position, JumpMass(s),
         // NPCs always count as intact
-        s.IsNpc ? ShipCondition.Operational : ConditionOf(s), FuelCells(s), HasJumpDrive(s));
+        s.IsNpc ? ShipCondition.Intact : ConditionOf(s), FuelCells(s), HasJumpDrive(s));
 
     /// <summary>
     /// Evaluate the extraction rules for a ship at a gate. Re-evaluates the ship's own

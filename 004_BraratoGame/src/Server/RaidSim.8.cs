@@ -26,7 +26,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         // Result is null when the hit never reached ResolveImpact. The hit may also have removed
         // the hull, and then nothing continues.
         if (result == null || !result.Continues || !Ships.ContainsKey(hit.Id)) return false;
-        if (result.Kind == ImpactKind.Overpenetration)
+        if (result.Kind == ImpactKind.Overpen)
         {
             Overpen(hit, slot, point, result, p.Type, attacker);
             return false; // chain consumed the round
@@ -90,7 +90,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         var entryLocal = ShipGeometry.N(s.Xform.AffineInverse() * point);
         // At most 3 further impacts. The chain stops early when a result is not Overpen, the scale
         // is non-positive or the hull is gone.
-        for (int i = 0; i < 3 && r.Kind == ImpactKind.Overpenetration && scale > 0f && Ships.ContainsKey(s.Id); i++)
+        for (int i = 0; i < 3 && r.Kind == ImpactKind.Overpen && scale > 0f && Ships.ContainsKey(s.Id); i++)
         {
             var dir = r.ContinueDir;
             // Start the trace 0.02 past the entry point so it does not find the same entry again.
@@ -144,7 +144,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             module.Hp / Mathf.Max(module.MaxHp, 1f) < 0.5f)
             flags |= (byte)HitFlags.Detonation;
         // Set only when shields took damage and the impact was not fully absorbed by them.
-        if (result.Damage.ShieldDamage > 0f && result.Kind != ImpactKind.Shield)
+        if (result.Damage.ShieldDamage > 0f && result.Kind != ImpactKind.ShieldsAbsorbed)
             flags |= (byte)HitFlags.ShieldHit;
         var armor = result.Armor.GetValueOrDefault();
         if (armor.Overmatch) flags |= (byte)HitFlags.Overmatch;
@@ -189,7 +189,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         if (RecentHitResults.Count > 64) RecentHitResults.RemoveAt(0);
         if (Transport == null) return;
         _w.Reset();
-        _w.U8((byte)Msg.HitResult);
+        _w.U8((byte)NetMsg.ArmorHit);
         h.Write(_w);
         // With no attacker the shooter id is -1, unlike the 0 written into the Shooter field.
         var shooter = attacker?.Id ?? -1;
@@ -210,7 +210,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             // Hulls without shield capacity get no shield message.
             if (s.Runtime.Stats.ShieldCapacity <= 0f) continue;
             _w.Reset();
-            _w.U8((byte)Msg.Shields);
+            _w.U8((byte)NetMsg.ShieldState);
             _w.I32(s.Id);
             for (int f = 0; f < 4; f++)
             {

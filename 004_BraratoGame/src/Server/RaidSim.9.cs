@@ -170,7 +170,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                 case 2 when Time > _demo2At:
                     // The cap of 100 hits stops the loop even if hits never remove the module.
                     for (int i = 0; i < 100 && s.Runtime.Modules.ContainsKey(cooler.Slot); i++)
-                        ApplyHit(s, cooler.Slot, LootReachShip, DamageType.EMP, null, s.Pos);   // to zero: destroyed
+                        ApplyHit(s, cooler.Slot, LootReachShip, DamageType.Ion, null, s.Pos);   // to zero: destroyed
                     Log.Info("interior", "demo2: cooler destroyed (breach)"); _demo2Stage = 3; break;
                 // Stage 3 stays put until the cooler is back and priority index 2 is 3.
                 case 3 when !s.Runtime.Modules.ContainsKey(cooler.Slot) || InteriorP2(s).Power.Priority[2] != 3: break;
@@ -192,13 +192,13 @@ public sealed partial class RaidSim : IServerTransportHandler
 
     /// <summary>Share of engine power the generators feed, at least 5 %.</summary>
     public float InteriorEnginePower(SimShip s) =>
-        _idc2.TryGetValue(s.Id, out var p) ? Mathf.Max(0.05f, p.Power.Satisfaction[(int)PowerGroup.Engines]) : 1;
+        _idc2.TryGetValue(s.Id, out var p) ? Mathf.Max(0.05f, p.Power.Satisfaction[(int)PowerGroup.Propulsion]) : 1;
 
     /// <summary>
     /// Unlike engines, shields have no floor. Ships with no phase-2 state report full.
     /// </summary>
     public float InteriorShieldPower(SimShip s) =>
-        _idc2.TryGetValue(s.Id, out var p) ? p.Power.Satisfaction[(int)PowerGroup.Shields] : 1;
+        _idc2.TryGetValue(s.Id, out var p) ? p.Power.Satisfaction[(int)PowerGroup.Shield] : 1;
 
     /// <summary>A player's EVA suit reserve (90 s default). Drains 1/s outside breathable rooms,
     /// refills 10/s back in one.</summary>
@@ -218,7 +218,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         }
         p2.Power.Allocate(s.Runtime, x.Dc.Rooms.Count);
         // Weapons hold their charge on a power fault: the missing output time-slows their reload.
-        float gun = p2.Power.Satisfaction[(int)PowerGroup.Weapons];
+        float gun = p2.Power.Satisfaction[(int)PowerGroup.Weapon];
         // A power fault gives back part of each step's cooldown. At weapon satisfaction 0.4, a 0.1
         // s step adds 0.06 s, so reload runs at 40 % speed. Utility weapons are exempt. The 0.999
         // cutoff ignores float noise at full power.

@@ -331,7 +331,7 @@ public sealed partial class RaidSim
     public byte[] FramesMessageFor(SimPlayer p)
     {
         _sw.Reset();
-        _sw.U8((byte)Msg.Frames);
+        _sw.U8((byte)MsgType.WorldFrames);
         _sw.F32(Time);
         // The acknowledged sequence is sent only when the viewer pilots its own ship; otherwise 0
         // is sent.

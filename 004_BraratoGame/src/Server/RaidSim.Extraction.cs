@@ -152,12 +152,12 @@ public sealed partial class RaidSim
 
     public static bool IsGun(SimWeapon w)
         => !w.Utility && w.Def.Guidance != WeaponGuidance.Homing
-        && w.Def.FireGroup is FireGroup.Primary or FireGroup.Secondary;
+        && w.Def.FireGroup is FireGroup.Forward or FireGroup.Aft;
     public static bool InGroup(SimWeapon w, int group)
         => group switch { 2 => !w.Turret, 3 => w.Turret, _ => true }; // 2 fixed, 3 turrets, else all
     /// <summary>The dumb-fire group shown and fired: a group with no guns in it falls back to all guns.</summary>
     private static int EffectiveGroup(SimShip s, ShipGunnery g)
-        => s.Weapons.Any(w => IsGun(w) && w.Def.FireGroup == FireGroup.Primary && InGroup(w, g.Group)) ? g.Group : 1;
+        => s.Weapons.Any(w => IsGun(w) && w.Def.FireGroup == FireGroup.Forward && InGroup(w, g.Group)) ? g.Group : 1;
     /// <summary>Seconds between successive launches in a firing sequence: the shortest firing
     /// interval of the group, shared between its weapons.</summary>
     private static float SequentialGap(SimShip s, int group)
@@ -165,7 +165,7 @@ public sealed partial class RaidSim
         int n = 0;
         float total = float.MaxValue;
         foreach (var w in s.Weapons)
-            if (IsGun(w) && w.Def.FireGroup == FireGroup.Primary && InGroup(w, group)) { n++; total = Mathf.Min(total, 1f / Mathf.Max(w.Def.FireRate * TurretRateScale(s, w), 0.05f)); }
+            if (IsGun(w) && w.Def.FireGroup == FireGroup.Forward && InGroup(w, group)) { n++; total = Mathf.Min(total, 1f / Mathf.Max(w.Def.FireRate * TurretRateScale(s, w), 0.05f)); }
         // Example: two guns firing 5/s and 2/s have intervals of 0.2 s and 0.5 s. The shortest,
         // 0.2 s, split over 2 guns gives 0.1 s, and the gap is never below one tick. The 0.05 rate
         // floor caps any single interval at 20 s.
@@ -440,7 +440,7 @@ public sealed partial class RaidSim
                 int off = _w.Length; _w.U16(0);
                 ushort n = 0; int shown = EffectiveGroup(s, g);
                 foreach (var w in s.Weapons)
-                    if (IsGun(w) && w.Def.FireGroup == FireGroup.Primary && n < 40)
+                    if (IsGun(w) && w.Def.FireGroup == FireGroup.Forward && n < 40)
                     {
                         g.Mounts.TryGetValue(w.Slot, out var mt);
                         bool alive = s.Runtime.Modules.TryGetValue(w.Slot, out var mm) && mm.IsOperational;

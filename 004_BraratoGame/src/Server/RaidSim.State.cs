@@ -20,6 +20,7 @@ public sealed partial class RaidSim : IServerTransportHandler
     // ---- tuning
     /// <summary>Fixed sim step: 60 ticks a second.</summary>
     public const float Dt = 1f / 60f;
+    public const float DtF = Dt;
     /// <summary>Broadphase cell edge, the same as the asteroid grid's coarse cell.</summary>
     public const float BroadCell = 500f;
     public const float TractorRange = 600f;

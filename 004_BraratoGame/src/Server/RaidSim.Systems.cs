@@ -308,7 +308,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             sys.Condition = cond;
             if (cond == ShipCondition.Disabled)
                 NotifyCrew(s, "SHIP DISABLED — no pilot station, thrust or power. Use an emergency repair kit or call for a tow.");
-            else if (prev == ShipCondition.Disabled && cond >= ShipCondition.Operational && cond < ShipCondition.Disabled)
+            else if (prev == ShipCondition.Disabled && cond >= ShipCondition.Functional && cond < ShipCondition.Disabled)
                 NotifyCrew(s, "Ship is flyable again.");
         }
     }
@@ -349,7 +349,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         int count = OperationalTractors(tower);
         float dist = tower.Pos.DistanceTo(towed.Pos);
         // NPC ships carry no tracked condition and are treated as Functional.
-        var cond = towed.IsNpc ? ShipCondition.Operational : ConditionOf(towed);
+        var cond = towed.IsNpc ? ShipCondition.Functional : ConditionOf(towed);
         string? fail = weapon is null ? "no_tractor"
             : Towing.CanAttach(weapon, count, towed.Runtime.Stats.Mass, dist, cond);
         if (fail is not null) return fail;

@@ -158,7 +158,7 @@ public static class CrewMotor
         // A stair climbs at 1.6, or 2.24 when sprinting. A ramp moves at 3.2, or 4.48.
         float speed = (l.Kind == InteriorLinkKind.Ladder ? 1.6f : WalkSpeed) * (input.Sprint ? 1.4f : 1f);
         float dir = 1f;
-        if (l.Kind == InteriorLinkKind.Stairs)
+        if (l.Kind == InteriorLinkKind.Ramp)
         {
             var toward = new Basis(Vector3.Up, input.Yaw) * Vector3.Forward;
             // Facing downhill flips the sign, so pushing forward always moves the way the crewman

@@ -46,6 +46,9 @@ public sealed class HullKit
     private static HullKit _default;
     private static bool _tried;
 
+    /// <summary>The default kit, under another name.</summary>
+    public static HullKit Highguard => Default;
+
     /// <summary>Null when the kit file is absent or fails to parse.</summary>
     public static HullKit Default
     {

@@ -59,3 +59,9 @@ public static class HullPlanHolds
     static float HalfWidth(string id) =>
         GameData.Modules.TryGet(id, out var def) ? def.Size.X * GameData.Modules.CellSize / 2f : ShipGeometry.Cell / 2f;
 }
+
+/// <summary>The starter ships' shapes, as <see cref="HullPlanHolds.StarterShapes"/> lists them.</summary>
+public static class HullSimPlan
+{
+    public static IReadOnlyList<HullPlanHolds.StarterShape> StarterShapes => HullPlanHolds.StarterShapes;
+}

@@ -25,7 +25,7 @@ public static partial class HullSkin
 		float C, float H,
 		System.Action<string, Transform3D, (Int3, Int3)[], Int3[], Int3[]> put,
 		RuleFn hull,
-		Brarato.Core.Ships.HullShaping mode = Brarato.Core.Ships.HullShaping.Full)
+		Brarato.Core.Ships.HullShaping mode = Brarato.Core.Ships.HullShaping.Contour)
 	{
 		Transform3D CornerFrame(Int3 xf, Int3 all, Vector3 pos)
 		{
@@ -271,15 +271,15 @@ public static partial class HullSkin
 				{
 					// Contour mode cuts runs into pieces of three and other modes into two. The
 					// last piece takes what is left, so five cells give 3 + 2 in Contour.
-					int cnt = Math.Min((mode == Brarato.Core.Ships.HullShaping.Full) ? 3 : 2, rn.Count - start);
+					int cnt = Math.Min((mode == Brarato.Core.Ships.HullShaping.Contour) ? 3 : 2, rn.Count - start);
 					var seg = rn.GetRange(start, cnt);
 					// Segment centre: X 4 to 6 gives (4 + 6 + 1) / 2 = 5.5 cells.
 					float cx = (seg[0] + seg[seg.Count - 1] + 1) / 2f * C;
 					// A chin goes only on the lowest row, and only when the spine spans more than
 					// one level and a level exists below it. Sensors go only on short Contour
 					// segments whose hash is divisible by 3.
-					string mesh = (mode == Brarato.Core.Ships.HullShaping.Full) && y == y1 && y2 > y1 && y - 1 >= yLo ? "chin"
-							  : (mode == Brarato.Core.Ships.HullShaping.Full) && cnt < 3 && H32(new[] { y, z, seg[0] }) % 3u == 0u ? "sensor"
+					string mesh = (mode == Brarato.Core.Ships.HullShaping.Contour) && y == y1 && y2 > y1 && y - 1 >= yLo ? "chin"
+							  : (mode == Brarato.Core.Ships.HullShaping.Contour) && cnt < 3 && H32(new[] { y, z, seg[0] }) % 3u == 0u ? "sensor"
 							  : "plate";
 
 					var prow = Enumerable.Range(0, cnt).Select(k => new Int3(seg[k], y, z - 1)).ToArray();
@@ -300,7 +300,7 @@ public static partial class HullSkin
 				foreach (var (dx, rk) in new[] { (-1, rn[0] - 1), (1, rn[^1] + 1) })
 				{
 					var fx = new Int3(rk, y, z);
-					if (mode != Brarato.Core.Ships.HullShaping.Full || !Free(fx) || !occ.ContainsKey(new Int3(rk - dx, y, z))) continue;
+					if (mode != Brarato.Core.Ships.HullShaping.Contour || !Free(fx) || !occ.ContainsKey(new Int3(rk - dx, y, z))) continue;
 					put($"hull_cheek_{(dx > 0 ? "r" : "l")}",
 						Frame(Vector3.Right, Vector3.Up, Vector3.Back, Centre(fx)),
 						null, new[] { fx }, new[] { new Int3(rk - dx, y, z) });
@@ -309,7 +309,7 @@ public static partial class HullSkin
 			}
 		}
 
-		if (colsV.Count > 0 && mode == Brarato.Core.Ships.HullShaping.Full)
+		if (colsV.Count > 0 && mode == Brarato.Core.Ships.HullShaping.Contour)
 		{
 			// The tip sits ahead of the foremost, highest prow row, at its middle.
 			var o = colsV.Keys.OrderBy(k => k.Item2).ThenByDescending(k => k.Item1).First();
@@ -504,7 +504,7 @@ public static partial class HullSkin
 
 		foreach (var m in mods)
 		{
-			if (m.Rule.OpenFaces.GetValueOrDefault(Direction.PosY) == "turret_ring")
+			if (m.Rule.OpenFaces.GetValueOrDefault(Direction.Top) == "turret_ring")
 			{
 				Vector3 tv = (m.R * V(0f, 1f, 0f)).Normalized();
 				var down = I(-tv);
@@ -533,7 +533,7 @@ public static partial class HullSkin
 				}
 			}
 
-			if (m.Rule.OpenFaces.GetValueOrDefault(Direction.NegY) == "window")
+			if (m.Rule.OpenFaces.GetValueOrDefault(Direction.Bottom) == "window")
 			{
 				// The cowl width is capped at 2 cells.
 				int w = Mathf.RoundToInt((m.Hi - m.Lo).X);

@@ -31,7 +31,7 @@ public static partial class HullSkin
         // Fewer than two skinned cells produce no envelope.
         if (subj.Count < 2) return;
         var ctx = BuildEnvCtx(r, mods, occ, C);
-        float scale = mode == HullShaping.Full ? 1f : 0.7f;
+        float scale = mode == HullShaping.Barracuda ? 1f : 0.7f;
         bool rest = Prow(r, ctx, subj, scale);
         Wings(r, ctx, subj, scale);
         Strakes(r, ctx, subj, scale);

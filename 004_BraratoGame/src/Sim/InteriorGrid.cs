@@ -56,7 +56,7 @@ public sealed class InteriorGrid
                 .MaxBy(d => ShipGeometry.V(d.ToInt3().ToVector3()).Dot(up));
             // The first cell is upper's column at lower's height.
             links.Add(new InteriorLink(new Int3(upper.X, lower.Y, upper.Z), upper,
-                InteriorLinkKind.Stairs, facing, lower,
+                InteriorLinkKind.Ramp, facing, lower,
                 ShipGeometry.N(entryLocal), ShipGeometry.N(exitLocal), 0, upper, ShipGeometry.N(tf.Origin)));
         }
         return links;
@@ -70,7 +70,7 @@ public sealed class InteriorGrid
         if (_ship == null || dir.Y < 0 || !_ship.TryGetSlotAt(cell, out var slot)) return false;
         // Rooms other than the cockpit use their decor windows; the cockpit has one
         // on every face without a neighbouring module.
-        if (_ship.Modules[slot].Definition.CrewStation != CrewStation.Pilot) return IsRoomWindow(cell, dir);
+        if (_ship.Modules[slot].Definition.CrewStation != CrewStation.Cockpit) return IsRoomWindow(cell, dir);
         return !_ship.TryGetSlotAt(cell + dir, out _);
     }
 
@@ -80,7 +80,7 @@ public sealed class InteriorGrid
     {
         if (_ship == null || dir.Y != 0 || Mathf.Abs(dir.X) + Mathf.Abs(dir.Z) != 1
             || !_ship.TryGetSlotAt(cell, out var slot)
-            || _ship.Modules[slot].Definition.CrewStation == CrewStation.Pilot) return false;
+            || _ship.Modules[slot].Definition.CrewStation == CrewStation.Cockpit) return false;
         // Computed on first use and never refreshed. This holds only because an edit builds a new
         // grid.
         _roomWindows ??= RoomDecor.WindowFaces(_ship);
@@ -110,7 +110,7 @@ public sealed class InteriorGrid
         _core = new ShipInterior(grid, alive);
         // Doors ride ShipRooms: its FaceMode decides whether two cells are joined.
         bool Door(Int3 a, Int3 b) => _core.Rooms.Face(a, Directions.FromInt3(b - a))
-            is null or FaceMode.Open or FaceMode.Door;
+            is null or FaceMode.Open or FaceMode.Doorway;
         foreach (var c in _core.WalkableCells()) Walkable.Add(c);
         foreach (var m in grid.Modules.Values)
         {

@@ -93,16 +93,16 @@ public static class ShipGeometry
     }
 
     /// <summary>
-    /// Bounds of the actual visible construction: module boxes plus hull cells that are On.
+    /// Bounds of the actual visible construction: module boxes plus Stone cells.
     /// Shape-designed remodel blueprints are mostly free-standing 1×1×1 cells, so staying
     /// on seated module cells alone makes designer framing sit far too close.
     /// </summary>
     public static Aabb VisualBounds(Blueprint bp, ModuleCatalog cat)
     {
         Aabb b = Bounds(bp, cat);
-        // A null HullCells list is treated as empty, and only cells that are On widen the bounds.
+        // A null HullCells list is treated as empty, and only Stone cells widen the bounds.
         foreach (var c in bp.HullCells ?? [])
-            if (c.Mode == HullCellMode.On)
+            if (c.Mode == HullCellMode.Stone)
                 b = b.Merge(new Aabb(V(c.Cell) * Cell, Vector3.One * Cell));
         return b;
     }

@@ -65,13 +65,13 @@ public readonly record struct ThrusterActivity(uint Packed)
         // A face whose max acceleration is at or below 0.01 reads 0 instead of dividing by a
         // near-zero value.
         float L(float value, Direction d) => stats.MaxAcceleration(d) > 0.01f ? value / stats.MaxAcceleration(d) : 0f;
-        Put(0, L(Godot.Mathf.Max(local.X, 0), Direction.PosX));
-        Put(1, L(Godot.Mathf.Max(-local.X, 0), Direction.NegX));
-        Put(2, L(Godot.Mathf.Max(local.Y, 0), Direction.PosY));
-        Put(3, L(Godot.Mathf.Max(-local.Y, 0), Direction.NegY));
-        Put(4, L(Godot.Mathf.Max(local.Z, 0), Direction.PosZ));
+        Put(0, L(Godot.Mathf.Max(local.X, 0), Direction.XPositive));
+        Put(1, L(Godot.Mathf.Max(-local.X, 0), Direction.XNegative));
+        Put(2, L(Godot.Mathf.Max(local.Y, 0), Direction.YPositive));
+        Put(3, L(Godot.Mathf.Max(-local.Y, 0), Direction.YNegative));
+        Put(4, L(Godot.Mathf.Max(local.Z, 0), Direction.ZPositive));
         // -Z is forward, so the main drive shares this value.
-        float main = L(Godot.Mathf.Max(-local.Z, 0), Direction.NegZ);
+        float main = L(Godot.Mathf.Max(-local.Z, 0), Direction.ZNegative);
         Put(5, main);
         Put(6, t.Boosting ? 1 : main);
         Godot.Vector3 angular = new(t.AngularAcceleration.X, t.AngularAcceleration.Y, t.AngularAcceleration.Z);

@@ -24,7 +24,7 @@ public static class HullCosmeticsTests
         float C = kit.Cell;
         Blueprint bastion = GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint.Clone();
         // Delta shaping with no tuning is the baseline every tuned shell is compared against.
-        bastion.HullShaping = HullShaping.Full;
+        bastion.HullShaping = HullShaping.Delta;
         bastion.HullTuning = null;
 
         // --- 1. Shape: applied, deterministic, and reflected in the shell -----------
@@ -138,7 +138,7 @@ public static class HullCosmeticsTests
 
         var painted = bastion.Clone();
         painted.HullDetails = details;
-        painted.HullPaint = HullPaintSpec.Default with { Zones = HullPaintZones.Spine | HullPaintZones.Nose, Secondary = "#3A3D42", DecalName = "TEST", HullNumber = "07" };
+        painted.HullPaint = HullPaintSpec.Default with { Zones = HullPaintZones.Trim | HullPaintZones.Windows, Secondary = "#3A3D42", DecalName = "TEST", HullNumber = "07" };
 
         var view = new HullDetailsView();
         t.AddChild(view);
@@ -148,7 +148,7 @@ public static class HullCosmeticsTests
         int surfaces = view.DrawSurfaces;
         // All details must share one mesh instance; only number labels may add surfaces.
         bool perKind = Enumerable.OfType<MeshInstance3D>(view.GetChildren()).Count() == 1 &&   // one merged mesh
-                       surfaces <= 2 + view.Counts.GetValueOrDefault(HullDetailKind.Number);  // + the number labels
+                       surfaces <= 2 + view.Counts.GetValueOrDefault(HullDetailKind.HullNumber);  // + the number labels
         var slots = HullDetailsView.CellSlots(painted, GameData.Modules);
         int slot = HullDetailsView.AnchorSlot(details[0], slots);
         // Sanitized before anchoring, so the count matches what the view places.

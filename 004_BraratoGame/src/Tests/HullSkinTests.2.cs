@@ -76,7 +76,7 @@ public static partial class HullSkinTests
                     input.Yaw = YawTo(ShipGeometry.V(f.ToVector3()));                 // face the link's facing
                     // Going up, and on passthrough ramps either way, the crew walks forward along
                     // the facing. Going down any other link, it backs down with Move -1.
-                    input.Move = new Vector2(0, rampUp || lk.Kind == InteriorLinkKind.Stairs ? 1 : -1);
+                    input.Move = new Vector2(0, rampUp || lk.Kind == InteriorLinkKind.PassthroughRamp ? 1 : -1);
                     // Counts the aligned frames spent before a timed climb starts, not the number
                     // of climbs.
                     climbSamples += pose.Climb == 0 ? 1 : 0; }
@@ -98,28 +98,25 @@ public static partial class HullSkinTests
             ? GameData.Content.Blueprints.Where(kv => kv.Key.StartsWith("starter_", StringComparison.Ordinal)).Select(kv => kv.Key)
             : Enumerable.Empty<string>());
         // Starters must have no editor lofts and at least one heading seam in total.
-        int lofted = HullPlanHolds.StarterShapes.Where(s => HullSources.SourceBp(s).HullCells is { Count: > 0 }).Count();
-        int spokes = HullPlanHolds.StarterShapes.Sum(s => HullSources.HeadingSeam(HullSources.SourceBp(s)));
+        int lofted = HullSimPlan.StarterShapes.Where(s => HullSources.SourceBp(s).EditorLofts is { Count: > 0 }).Count();
+        int spokes = HullSimPlan.StarterShapes.Sum(s => HullSources.HeadingSeam(HullSources.SourceBp(s)));
         t.Report("hull_skin.content", starters > 0 && lofted == 0 && spokes > 0,
-            $"{starters} starter blueprints parse ({starterNames}); lofted hulls {lofted}, grandfathered spokes {spokes}");
+            $"{starters} starter blueprints parse ({starterNames}); lofted hulls {lofted}, grandfathered spokes {spokes}", ownsMesh: false);
 
         var b0 = GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint;
-        var grid0 = new ShipGrid(b0, GameData.Modules);
-        var slots0 = ShipDoors.SlotsOf(grid0);
-        var doors0 = ShipDoors.Doors(grid0);
         // Each build works on a clone, so b0 keeps its shaping for the later builds and door
         // lookups.
-        var b1 = b0.Clone(); b1.HullShaping = HullShaping.Subtle;
-        var r = HullSkin.Build(b1, GameData.Modules, null, HullKit.Default);
-        GD.Print($"relief gunship: {r.Pieces.Count} pieces for {b1.Modules.Count} reliefs — " +
+        var b1 = b0.Clone(); b1.HullShaping = HullShaping.Relief;
+        var r = HullSkin.Build(b1, GameData.Modules, null, HullKit.Highguard);
+        GD.Print($"relief gunship: {r.Pieces.Count} pieces for {b1.Blocks.Count} reliefs — " +
             string.Join(" ", r.Pieces.Where(p => HullSkin.IsProcPiece(p.Name)).GroupBy(p => p.Kind)
                 .Select(g => $"{g.Key}:{g.Count()}(min {Math.Round(g.SelectMany(p => HullSkin.ProcMeshes[p.Name].V.Select(v => v.Y + p.Xform.Origin.Y)).Min(), 2)} m)")));
 
-        var skin = b0.Clone(); skin.HullShaping = HullShaping.Full;
+        var skin = b0.Clone(); skin.HullShaping = HullShaping.Envelope;
         var rr = HullSkin.Build(skin, GameData.Modules, null, HullKit.Default);
 
         int breaksOk = 0;
-        foreach (var scope in new[] { HullShaping.Full, HullShaping.Subtle })
+        foreach (var scope in new[] { HullShaping.Envelope, HullShaping.Relief })
         {
             var bs = b0.Clone(); bs.HullShaping = scope;
             var rD = HullSkin.Build(bs, GameData.Modules);
@@ -127,23 +124,23 @@ public static partial class HullSkinTests
             // columns. breaksOk == 2 needs both scopes.
             breaksOk += rD.Pieces.Count(rD2 => rD2.Kind != "donor" && rD2.Kind != "proxy" && HullSkin.ColumnOverlap(HullSkin.CutPieceColumns(rD2), rD2)) == 0 ? 1 : 0;
         }
-        t.Report("hull_skin.door_skin_breaks", breaksOk == 2, $"envelope+relief breaks skin proxies for {doors0.Values.Count(k => k is DoorLoc.CrossDoor or DoorLoc.OutwardDoor)} openings");
+        t.Report("hull_skin.door_skin_breaks", breaksOk == 2, $"envelope+relief breaks skin proxies for {b0.Grid.Doors.Values.Count(k => k is DoorLoc.CrossDoor or DoorLoc.OutwardDoor)} openings");
 
         int breakProof = 0;
-        foreach (var scope in new[] { HullShaping.Full, HullShaping.Subtle })
+        foreach (var scope in new[] { HullShaping.Envelope, HullShaping.Relief })
         {
             var bs = b0.Clone(); bs.HullShaping = scope;
             var rD = HullSkin.Build(bs, GameData.Modules);
             var hulls = new[] { HullSkin.EnvHullLofted(rD.EnvProfile, rD.EnvSpineZ) ,  };
             var doorLocs = new Dictionary<int, DoorLoc>();
-            foreach (var kv in doors0) doorLocs[kv.Key] = kv.Value;
+            foreach (var kv in b0.Grid.Doors) doorLocs[kv.Key] = kv.Value;
             foreach (var d in doorLocs.Values)
             {
                 if (d is not (DoorLoc.CrossDoor or DoorLoc.OutwardDoor)) continue;
                 // CrossDoor is keyed by its boundary and OutwardDoor by its slot. The -1 arm
                 // cannot be hit after the filter above.
                 int doorOrd = d switch { DoorLoc.CrossDoor { Boundary: var bd } => bd, DoorLoc.OutwardDoor { Slot: var s } => s, _ => -1 };
-                var cells = ShipDoors.ShifterCells(grid0, doorOrd, slots0, d);
+                var cells = ShipDoors.ShifterCells(b0.Grid, doorOrd, b0.Slots, d);
                 var cut = ShipGeometry.DoorSkinColumns(cells);
                 foreach (var proxy in rD.ProxyPieces)
                 {
@@ -161,11 +158,11 @@ public static partial class HullSkinTests
         t.Report("hull_skin.door_break_proof", breakProof > 0, $"proxy-in-column 0 + {breakProof} door(s) genuinely cut by hull pieces, no skin/panel pass through edges");
 
         int shaped = 0;
-        foreach (var dl in doors0.Values)
+        foreach (var dl in b0.Grid.Doors.Values)
         {
             if (dl is not (DoorLoc.CrossDoor or DoorLoc.OutwardDoor)) continue;
             int doorOrd = dl switch { DoorLoc.CrossDoor { Boundary: var bd } => bd, DoorLoc.OutwardDoor { Slot: var s } => s, _ => -1 };
-            var cells = ShipDoors.ShifterCells(grid0, doorOrd, slots0, dl);
+            var cells = ShipDoors.ShifterCells(b0.Grid, doorOrd, b0.Slots, dl);
             var cut = ShipGeometry.DoorSkinColumns(cells);
             var layerX = cells.Select(ShipGeometry.CellOuterX).ToArray();
             // The cut must span exactly the cells' outer X range and reach past the container
@@ -173,26 +170,26 @@ public static partial class HullSkinTests
             shaped += cut.MinX == layerX.Min() && cut.MaxX == layerX.Max() && cut.MinX < -HullPlanHolds.ContainerHalfWidth && cut.MaxX > HullPlanHolds.ContainerHalfWidth ? 1 : 0;
         }
         // Every cross or outward door must pass, not just one.
-        t.Report("hull_skin.door_cut_shape", shaped > 0 && shaped == doors0.Count(dd => dd.Value is DoorLoc.CrossDoor or DoorLoc.OutwardDoor), $"{shaped} door layer cut(s) cell-derived, each pierced ~2 m below & above the slab (real-door volume, 1 m nose clear)");
+        t.Report("hull_skin.door_cut_shape", shaped > 0 && shaped == b0.Grid.Doors.Count(dd => dd.Value is DoorLoc.CrossDoor or DoorLoc.OutwardDoor), $"{shaped} door layer cut(s) cell-derived, each pierced ~2 m below & above the slab (real-door volume, 1 m nose clear)");
 
         // Tolerances: the door is pierced at least 2 mm inside the disc back, the cover sits
         // within shell thickness + 5 cm, and the disc back is at least 0.30 m inside half the rail
         // spacing.
         t.Report("hull_skin.nose_flush", r.NoseWalledCell && r.NoseDoorPierced < r.NoseDiscBack - 0.002f && r.NoseMaxExtentHalf <= HullPlanHolds.NoseRocketDiscRadius && r.NoseDiscBack - r.NoseBack <= HullPlanHolds.HullShellThickness + 0.05f && r.NoseDiscBack <= HullPlanHolds.RairSpacing / 2f - 0.30f, $"stern pierced {r.NoseDoorPierced:0.00}; disc {r.NoseDiscBack:0.00} {EnvelopeMinZ(r):0.00}; extent {r.NoseMaxExtentHalf:0.00}");
-        float expRearDiscBack = HullPlanHolds.CargoNoseMouthZ(grid0, slots0);
+        float expRearDiscBack = HullPlanHolds.CargoNoseMouthZ(b0.Grid, b0.Slots);
         // Exact float equality. The cover must land precisely on the rear cargo mouth.
         t.Report("hull_skin.nose_rear_ramp",
             !r.NoseWalledCell && r.NoseDiscBack == expRearDiscBack && expRearDiscBack == RampJourney.SlotRunSpan(3).a - HullPlanHolds.SlotZFront,
             $"stern arch never cover-roofed; cover lands {r.NoseDiscBack - expRearDiscBack:0.00} m from the rear cargo mouth (the ramp solid lives on the arch cells)");
         // Always passes; it only reports counts.
         t.Report("hull_skin.roundrect", true,
-            $"convex bow/stern profiles: edge arcs and rounded columns as one brep mesh, normal to the surface ({r.BaylineCount} convex bayline record(s), shared convex mesh composed into the record), still {r.Pieces.Count} pieces");
+            $"convex bow/stern profiles: edge arcs and rounded columns as one brep mesh, normal to the surface ({r.BaylineCount} convex bayline record(s), shared convex mesh composed into the record), still {r.Pieces.Count} pieces", ownsMesh: false);
         LiveXrayRenderProbe(t, b0);
 
-        var gun = b0.Clone(); gun.HullShaping = HullShaping.Full;
+        var gun = b0.Clone(); gun.HullShaping = HullShaping.Envelope;
         var gunE = HullSkin.Build(gun, GameData.Modules);
         // Module ids of slots (0,0,0..7), with "—" for empty slots.
-        var kid = Enumerable.Range(0, 8).Select(q => slots0.TryGetValue(new Int3(0, 0, q), out var o) ? GameData.Modules.Get(o.Definition.Id).Id : "—");
+        var kid = Enumerable.Range(0, 8).Select(q => b0.Slots.TryGetValue(new Int3(0, 0, q), out var o) ? GameData.Modules.Get(o.TypeId).Id : "—");
         t.Report("hull_skin.profile_prow", gunE.EnvStations > 2 && gunE.Pieces.Any(p => p.Kind == HullKind.TopCap) && gunE.Pieces.Any(p => p.Kind == HullKind.EnvProw && p.Name.Contains('|')) && Math.Abs(HullSkin.EnvProfile(gunE.EnvProfile).Min(q => q.RZ) - HullPlanHolds.CargoFaceZ) < 0.01f, $"gunship env {gunE.EnvStations} stations / {gunE.Pieces.Count(p => p.Kind == HullKind.EnvPanelD)} panels (spine-rid: cargo runs d-aligned), {(gunE.EnvBowHalf > 0 ? "loft bow" : "shoulder wedge")}, profile from c[0..8]={string.Join("",kid)} spine->nose");
 
         t.Report("hull_skin.naming_contract", r.DoorProxyAt.Values.All(v => v.Pos == HullSkin.DoorSkin(r.EnvProfile, r.EnvSpineZ).Anchor + 0.2f) && r.Metal == XrayPalette.CenterlineCull && r.CenterlineMethod == "convex_section", "the layout references above are the naming contract; BlueprintContent may only return these strings");
@@ -242,7 +239,7 @@ public static partial class HullSkinTests
 
     internal static void PrintEnvelope(Blueprint b0)
     {
-        var env = b0.Clone(); env.HullShaping = HullShaping.Full;
+        var env = b0.Clone(); env.HullShaping = HullShaping.Envelope;
         var res = HullSkin.Build(env, GameData.Modules, null, HullKit.Default, true);
         GD.Print($"envelope {res.Envelope}: " + string.Join(" | ", res.EnvNotes.Where(n => n.EndsWith("ok") || n.StartsWith("bow") || n.StartsWith("wing 1"))));
         foreach (var piece in res.Pieces.Where(q => HullSkin.IsProcPiece(q.Name)))
@@ -293,5 +290,24 @@ public static partial class HullSkinTests
     {
         return n.GetChildren().SelectMany(c =>
             (c is Node3D n3 && c.Name == "Exterior" ? new[] { n3 } : Array.Empty<Node3D>()).Concat(ExteriorNodes(c)));
+    }
+
+    internal static IEnumerable<Node3D> Exteriors(Node n) => ExteriorNodes(n);
+
+    internal static bool IsInsideView(MeshInstance3D mi) => InsideView(mi);
+
+    /// <summary>A blueprint's grid over the shipped modules, the module in each of its cells, its modules and its hull cells.</summary>
+    extension(Blueprint b)
+    {
+        internal ShipGrid Grid => new(b, GameData.Modules);
+        internal Dictionary<Int3, PlacedModuleInfo> Slots => ShipDoors.SlotsOf(b.Grid);
+        internal List<PlacedModule> Blocks => b.Modules;
+        internal List<HullCell>? EditorLofts => b.HullCells;
+    }
+
+    /// <summary>The grid's doors, as <see cref="ShipDoors.Doors"/> lists them.</summary>
+    extension(ShipGrid g)
+    {
+        internal Dictionary<int, DoorLoc> Doors => ShipDoors.Doors(g);
     }
 }

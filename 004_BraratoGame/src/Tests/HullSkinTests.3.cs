@@ -163,7 +163,7 @@ public static partial class HullSkinTests
         var gp = FrontCellTop(plain, firstZ * cc, (firstZ + 0.5f) * cc);
         // The record's with expression copies the cell, so only the first cell becomes Slope45 and
         // onCells itself stays Full.
-        var sloped = brushBp.Clone(); sloped.HullCells = onCells.Select(c => c.Z == firstZ ? c with { Shape = HullCellShape.Slope } : c).ToList();
+        var sloped = brushBp.Clone(); sloped.HullCells = onCells.Select(c => c.Z == firstZ ? c with { Shape = HullCellShape.Slope45 } : c).ToList();
         // Only the shaped build is timed, and the figure is reported, not asserted.
         var t0 = Stopwatch.GetTimestamp();
         var r5 = HullSkin.Build(sloped, GameData.Modules, null, kit, includeWindows: true);
@@ -231,7 +231,7 @@ public static partial class HullSkinTests
             }
         }
         t.Report("hull.window_clear", skin.Windows.Count > 0 && tilted == 0 && blocked == 0, $"{skin.Windows.Count} windows, {golden} bordering chamfers, {tilted} reach into the glazed opening, shell triangles in front of a glazing {blocked}");
-        await WindowSightline(kit, t);
+        await WindowSightLines(t, kit);
         // The early window skin is released before the count fixtures are built.
         skin = null;
 
@@ -512,12 +512,12 @@ public static partial class HullSkinTests
         // The test waits one frame so that visibility changes reach the scene tree before they are
         // counted.
         await t.Frame();
-        var exteriorsShown = ExteriorNodes(visual).Count(e => e.IsVisibleInTree());
+        var exteriorsShown = Exteriors(visual).Count(e => e.IsVisibleInTree());
         var rawShown = visual.Skin is { Visible: false } && exteriorsShown > 0;
         visual.SkinEnabled = true;
         visual.Build(editorShip, GameData.Modules);
         await t.Frame();
-        var exteriorsAfter = ExteriorNodes(visual).Count(e => e.IsVisibleInTree());
+        var exteriorsAfter = Exteriors(visual).Count(e => e.IsVisibleInTree());
         var afterRemove = visual.Skin is { Visible: true } && (visual.Skin.Last?.Occupied.Contains(extra) ?? false) && exteriorsAfter < exteriorsShown;
         t.Report(
             "hull.builder_live",

@@ -19,6 +19,8 @@ namespace Brarato.Game.Tests;
 // which must be on only while the eye is inside.
 public static partial class HullSkinTests
 {
+    public static Task WindowSightLines(TestRunner t, HullKit kit) => WindowSightline(kit, t);
+
     public static async Task WindowSightline(HullKit kit, TestRunner t)
     {
         List<(string, Blueprint)> ships = new() { ("window_ship", WindowShip()) };
@@ -94,11 +96,11 @@ public static partial class HullSkinTests
         bool chunksDouble = chunks.Any(mi => Enumerable.Range(0, mi.Mesh?.GetSurfaceCount() ?? 0).Any(s => mi.Mesh.SurfaceGetMaterial(s) is ShaderMaterial m
             && m.Shader is Shader sh && sh.Code.Contains("instance uniform bool inside_view", StringComparison.Ordinal) && sh.Code.Contains("discard", StringComparison.Ordinal) && sh.Code.Contains("cull_disabled", StringComparison.Ordinal)));
         // Requiring chunks keeps All from passing on an empty list.
-        bool chunksOff = chunks.Count > 0 && chunks.All(mi => !InsideView(mi));
+        bool chunksOff = chunks.Count > 0 && chunks.All(mi => !IsInsideView(mi));
         skin?.HideAround(new Vector3(1.25f, 1.25f, 1.25f) * GameData.Modules.CellSize); // eye inside the room around the emitter
-        bool chunksOn = chunks.Count > 0 && chunks.All(InsideView);
+        bool chunksOn = chunks.Count > 0 && chunks.All(IsInsideView);
         skin?.ShowAllChunks(); // eye back outside
-        bool chunksReset = chunks.Count > 0 && chunks.All(mi => !InsideView(mi));
+        bool chunksReset = chunks.Count > 0 && chunks.All(mi => !IsInsideView(mi));
         visual.QueueFree();
         // Let the freed visual leave the tree before the report.
         await t.Frame();

@@ -74,9 +74,9 @@ public static class InteriorLightingTests {
       if (tier == 2) {
         var mode = RoomLight.Emergency;
         // The lambda captures mode, so reassigning mode below moves the corridor to Dark without
-        // replacing StateOf. Every other room stays Normal.
+        // replacing StateOf. Every other room stays Off.
         rig.StateOf = room => new RoomLightState(
-            room == corridor.Slot ? mode : RoomLight.Normal, false, 0f);
+            room == corridor.Slot ? mode : RoomLight.Off, false, 0f);
         for (int i = 0; i < 3; i++) {
           await t.Frame();
         }

@@ -79,16 +79,16 @@ public static class InteriorScreensTests {
         .Select(x => x.Kind).ToHashSet();
     bool themed = bridgeKinds.Contains(InteriorScreens.Kind.Helm)
         && bridgeKinds.Contains(InteriorScreens.Kind.Radar);
-    bool kindsOk = InteriorScreens.KindFor("crew_quarters", 1.6f, true, 0) == InteriorScreens.Kind.Terminal
-        && InteriorScreens.KindFor("medbay", 1.6f, true, 0) == InteriorScreens.Kind.Vitals
-        && InteriorScreens.KindFor("sensor_console", 1.6f, true, 0) == InteriorScreens.Kind.Radar
-        && InteriorScreens.KindFor("briefing_room", 1.6f, true, 0) == InteriorScreens.Kind.Map
-        && InteriorScreens.KindFor("cockpit", 5f, true, 0) == InteriorScreens.Kind.Strip;
+    bool kindsOk = InteriorScreens.KindFor("crew_quarters", 1.6f, true) == InteriorScreens.Kind.Terminal
+        && InteriorScreens.KindFor("medbay", 1.6f, true) == InteriorScreens.Kind.Vitals
+        && InteriorScreens.KindFor("sensor_console", 1.6f, true) == InteriorScreens.Kind.Radar
+        && InteriorScreens.KindFor("briefing_room", 1.6f, true) == InteriorScreens.Kind.Map
+        && InteriorScreens.KindFor("cockpit", 5f, true) == InteriorScreens.Kind.Strip;
     t.Report("interior.screens_kinds", themed && kindsOk,
         $"bridge kinds [{string.Join(",", bridgeKinds)}], themed rooms {kindsOk}");
     // drive the bridge dark the way the rig's own test drives its room lights
     rig.StateOf = room => new RoomLightState(
-        room == bridge.Slot ? RoomLight.Dark : RoomLight.Normal, false, 0f);
+        room == bridge.Slot ? RoomLight.Dark : RoomLight.Off, false, 0f);
     for (int i = 0; i < 20; i++) {
       await t.Frame();
     }

@@ -146,7 +146,7 @@ public static class ScenarioTests
             oxygenOut = crew[1].Outcome == PlayerOutcome.Killed;
         }
         sim.Finish("scenario");
-        bool shipLost = sim.Result?.Ships.FirstOrDefault(s => s.ShipId == lostShip)?.Outcome == ShipOutcome.Destroyed;
+        bool shipLost = sim.Result?.Ships.FirstOrDefault(s => s.ShipId == lostShip)?.Outcome == ShipOutcome.Lost;
         bool killed = crew.All(p => sim.Result?.Players.FirstOrDefault(r => r.PlayerId == p.PlayerId)?.Outcome == PlayerOutcome.Killed);
         t.Report("scenario.ship_loss_eva",
             ejected && oxygenAfterShort < 90f
@@ -249,7 +249,7 @@ public static class ScenarioTests
         string solo = sim.LeaveRaid(scav);
         string crewed = sim.LeaveRaid(ace);
         // Wrench never left, so his outcome stays unset.
-        bool outcomes = scav.Outcome == PlayerOutcome.Disconnected && ace.Outcome == PlayerOutcome.Disconnected && wrench.Outcome == null;
+        bool outcomes = scav.Outcome == PlayerOutcome.Left && ace.Outcome == PlayerOutcome.Left && wrench.Outcome == null;
         bool shipsStay = sim.Ships.ContainsKey(prospector.Id) && sim.Ships.ContainsKey(gunship.Id)
             && prospector.Pilot == null && gunship.Pilot == null;
         sim.Finish("scenario");
@@ -257,7 +257,7 @@ public static class ScenarioTests
         PlayerOutcome? scavOutcome = sim.Result?.Players.FirstOrDefault(p => p.PlayerId == P2)?.Outcome;
         bool messages = solo.Contains("Abandoned", StringComparison.Ordinal) && crewed.Contains("stays with its crew", StringComparison.Ordinal);
         t.Report("scenario.leave_raid",
-            outcomes && shipsStay && prospectorOutcome == ShipOutcome.Abandoned && scavOutcome == PlayerOutcome.Disconnected && messages,
+            outcomes && shipsStay && prospectorOutcome == ShipOutcome.Abandoned && scavOutcome == PlayerOutcome.Left && messages,
             $"solo: '{solo}'; crewed: '{crewed}'; result prospector={prospectorOutcome}, scav={scavOutcome}; ships stay={shipsStay}");
     }
 
@@ -701,7 +701,7 @@ public static class ScenarioTests
         bool ok = result != null
             && result.Ships.All(s => s.Outcome is ShipOutcome.Abandoned or ShipOutcome.Stranded)
             && result.Players.First(p => p.PlayerId == P1).Outcome == PlayerOutcome.Killed
-            && result.Players.First(p => p.PlayerId == P2).Outcome == PlayerOutcome.Disconnected;
+            && result.Players.First(p => p.PlayerId == P2).Outcome == PlayerOutcome.Left;
         t.Report("scenario.timeout", ok && checkpoints >= 1,
             $"ended={sim.Ended} at {sim.Time:0} s; ships {string.Join(",", result?.Ships.Select(s => s.Outcome) ?? Array.Empty<ShipOutcome>())}; " +
             $"players {string.Join(",", result?.Players.Select(p => p.Outcome) ?? Array.Empty<PlayerOutcome>())}; checkpoints {checkpoints} (elapsed {cp?.ElapsedSeconds})");

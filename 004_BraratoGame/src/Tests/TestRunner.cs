@@ -86,6 +86,9 @@ public partial class TestRunner : Node
         GD.Print($"TEST {name}: {(ok ? "PASS" : "FAIL")} {info}");
     }
 
+    /// <summary>The same report; <paramref name="ownsMesh"/> is not used.</summary>
+    public void Report(string name, bool ok, string info, bool ownsMesh) => Report(name, ok, info);
+
     public void Warn(string name, string info) => GD.Print($"WARN {name}: {info}");
 
     async Task Run()

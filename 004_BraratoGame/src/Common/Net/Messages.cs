@@ -38,6 +38,30 @@ public enum Msg : byte
     Bases = 52,
 }
 
+/// <summary>The server's messages under other names: the packet's first byte, as <see cref="Msg"/> gives it.</summary>
+public static class MsgType
+{
+    public const Msg Welcome = Msg.Welcome, Spawn = Msg.ShipSpawn, Remove = Msg.ShipRemove, ModuleStates = Msg.ModuleEvent,
+        Fire = Msg.Fire, Hit = Msg.Hit, Extraction = Msg.Extraction, Notice = Msg.Notice, CargoMsg = Msg.ShipCargo,
+        RaidEnd = Msg.RaidEnd, Snapshot = Msg.Snapshot, Container = Msg.Container, ContainerRemove = Msg.ContainerRemove,
+        WorldFrames = Msg.Frames;
+}
+
+/// <summary>Other names for the armour hit and shield messages.</summary>
+public static class NetMsg
+{
+    public const Msg ArmorHit = Msg.HitResult, ShieldState = Msg.Shields;
+}
+
+/// <summary>JoinReject: another name for <see cref="Msg.Reject"/>.</summary>
+public static class MsgNames
+{
+    extension(Msg)
+    {
+        public static Msg JoinReject => Msg.Reject;
+    }
+}
+
 /// <summary>What a client asks of the server through <see cref="Msg.Action"/>: kind, two ints and a vector.
 /// Names that stand for the same request share its value.</summary>
 public enum ActionKind : byte

@@ -193,7 +193,7 @@ public sealed class InteriorDamageTest(TestRunner t)
         int usedKits = kits0 - s.Cargo.GetValueOrDefault("repair_kit"), usedPlates = plates0 - s.Cargo.GetValueOrDefault("steel_plate");
         // Integer division drops an odd plate, so 1 kit and 3 plates give 1 + 1 = 2 cycles.
         int cycles = usedKits + usedPlates / 2; // two plates count as one cycle
-        t.Report(_p + ".repair", rm.Hp > hpDamaged + rm.MaxHp * 0.25f && dc.Dc.Components[reactor].Flags == 0 && (monthRoom.Flags & (RoomFlags.Fire | RoomFlags.Breach | RoomFlags.Vented | RoomFlags.LowO2)) == 0 && cycles >= 2,
+        t.Report(_p + ".repair", rm.Hp > hpDamaged + rm.MaxHp * 0.25f && dc.Dc.Components[reactor].Flags == 0 && (monthRoom.Flags & (RoomFlags.OnFire | RoomFlags.Debris | RoomFlags.Vacuum | RoomFlags.NoOxygen)) == 0 && cycles >= 2,
             $"reactor {hpDamaged:0} → {rm.Hp:0} / {rm.MaxHp:0} HP in {tRep:0.0} s, {cycles} cycles of materials used (kits {kits0}→{s.Cargo.GetValueOrDefault("repair_kit")}, plates {plates0}→{s.Cargo.GetValueOrDefault("steel_plate")}); room flags {monthRoom.Flags}");
 
         // ---- server and client state MATCH

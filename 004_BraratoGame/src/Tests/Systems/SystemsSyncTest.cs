@@ -38,9 +38,9 @@ public sealed class SystemsSyncTest(TestRunner t)
             ulong now = Time.GetTicksUsec();
             double dt = (now - last) / 1e6; last = now;
             elapsed += dt; acc += dt;
-            while (acc >= RaidSim.Dt)
+            while (acc >= RaidSim.DtF)
             {
-                acc -= RaidSim.Dt;
+                acc -= RaidSim.DtF;
                 perTick?.Invoke();
                 _sim.Step();
             }
@@ -84,9 +84,9 @@ public sealed class SystemsSyncTest(TestRunner t)
                 Ships:
                 [
                     new ManifestShip(SystemsTests.ShipA, SystemsTests.P1, "Carrier", hull, new(), [], [],
-                        [ new CrewAssignment(SystemsTests.P1, CrewStation.Pilot) ]),
+                        [ new CrewAssignment(SystemsTests.P1, CrewStation.Helm) ]),
                     new ManifestShip(SystemsTests.ShipB, SystemsTests.P3, "Dart", SystemsTests.Starter("starter_fighter_dart"), new(), [], [],
-                        [ new CrewAssignment(SystemsTests.P3, CrewStation.Pilot) ]),
+                        [ new CrewAssignment(SystemsTests.P3, CrewStation.Helm) ]),
                 ],
                 DateTimeOffset.UtcNow, 25, 0.1f, null, false);
 

@@ -164,7 +164,7 @@ public static partial class SystemsTests
         // Once the operator has left, every autonomous drone must be Returning, and the salvage
         // drone's item must be back in cargo.
         var switched = RunUntil(sim, 30f, () =>
-            sim.Drones.Values.Where(d => d.Core.Definition.Autonomy == DroneAutonomy.ReturnToBay)
+            sim.Drones.Values.Where(d => d.Core.Definition.Autonomy == DroneAutonomy.Autonomous)
                 .All(d => d.Core.Mode == DroneMode.Returning)
             && momS.Cargo.GetValueOrDefault("drone_salvage") == 1);
         t.Report("systems.drones.autonomy", switched,
