@@ -53,3 +53,14 @@ public struct FlightInput
     public bool Brake;          // hard stop
     public bool Boost;
 }
+
+/// <summary>More names for assist settings, outside the enum so each value keeps its text name.</summary>
+public static class FlightAssistNames
+{
+    extension(FlightAssist)
+    {
+        public static FlightAssist MouseFlight => FlightAssist.RotationAssist;
+        public static FlightAssist Hybrid => FlightAssist.ShipMode;
+        public static FlightAssist Precision => FlightAssist.Cruise;
+    }
+}

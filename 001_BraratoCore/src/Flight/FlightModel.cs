@@ -422,3 +422,18 @@ public static partial class FlightModel
         return spec <= threshold ? 0f : (spec - threshold) * factor * MathF.Sqrt(mass / 1000f);
     }
 }
+
+/// <summary>The telemetry steps with the telemetry passed by ref: the same calls, the telemetry overwritten.</summary>
+public static class FlightModelRefTelemetry
+{
+    extension(FlightModel)
+    {
+        public static void Step(ref FlightState state, in FlightInput input, ShipStats stats, FlightAssist assist, float dt,
+            FlightTuning tuning, float thrustScale, ref FlightTelemetry telemetry)
+            => FlightModel.Step(ref state, in input, stats, assist, dt, tuning, thrustScale, out telemetry);
+
+        public static void Step(ref FlightState state, in FlightInput input, ShipStats stats, FlightAssist assist, float dt,
+            FlightTuning tuning, float thrustScale, ref FlightTelemetry telemetry, Span<float> throttles)
+            => FlightModel.Step(ref state, in input, stats, assist, dt, tuning, thrustScale, out telemetry, throttles);
+    }
+}

@@ -102,4 +102,7 @@ public static class Ewar
     /// <summary>Capacitor drain and heat added by <paramref name="dt"/> of ECM cycling.</summary>
     public static (float Capacitor, float Heat) PulseCost(WeaponDefinition jammer, float dt)
         => (jammer.EnergyPerShot * jammer.FireRate * dt, jammer.HeatPerShot * jammer.FireRate * dt);
+
+    /// <summary>Capacitor drain and heat added by one second of ECM cycling.</summary>
+    public static (float Capacitor, float Heat) PulseCost(WeaponDefinition jammer) => PulseCost(jammer, 1f);
 }

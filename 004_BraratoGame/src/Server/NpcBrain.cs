@@ -101,7 +101,7 @@ public sealed class NpcBrain
 
     /// <summary>NPCs use the naval steering stack unless started with --npc-legacy.</summary>
     public static bool NavalTactics = !Common.Args.Has("--npc-legacy");
-    public FlightAssist Assist => NavalTactics ? FlightAssist.ShipMode : FlightAssist.Cruise;
+    public FlightAssist Assist => NavalTactics ? FlightAssist.Hybrid : FlightAssist.Precision;
     public float NavalAngleDeg { get; private set; }
     public float NavalPreferredRange { get; private set; }
     /// <summary>Took shield or hull damage within the last few seconds.</summary>

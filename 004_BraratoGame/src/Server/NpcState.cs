@@ -12,3 +12,9 @@ public enum NpcState : byte
     Search,
     Escape,
 }
+
+/// <summary>The brain states under their short names.</summary>
+public static class ShipBrain
+{
+    public const NpcState StIdle = NpcState.Patrol;
+}

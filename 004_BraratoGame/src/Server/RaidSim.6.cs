@@ -231,9 +231,9 @@ public sealed partial class RaidSim : IServerTransportHandler
         {
             // No connected pilot: an unpiloted ship brakes unless it is extracting.
             input.Brake = s.Pilot == null && !s.Extracting;
-            // Only a ship with no pilot at all brakes and switches to RotationAssist. A disconnected
+            // Only a ship with no pilot at all brakes and switches to MouseFlight. A disconnected
             // pilot's ship keeps its own assist and does not brake.
-            assist = s.Pilot == null ? FlightAssist.RotationAssist : assist;
+            assist = s.Pilot == null ? FlightAssist.MouseFlight : assist;
             if (_devSpinUnmanned && s.Pilot == null && !s.IsNpc)
             {
                 // Perf repro: unmanned player ships spin.

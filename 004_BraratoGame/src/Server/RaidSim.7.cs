@@ -447,7 +447,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         {
             if (!JammerActive(s)) continue;
             var w = JammerOf(s);
-            (float bq, float bh) = Ewar.PulseCost(w.Def, 1f);
+            (float bq, float bh) = Ewar.PulseCost(w.Def);
             // A pulse is refused only when the battery cannot pay for it and the reactor is also
             // short of full supply. With satisfaction at 0.999 or above, it fires on a low battery
             // and the charge is clamped at zero.

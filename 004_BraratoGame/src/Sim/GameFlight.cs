@@ -53,7 +53,7 @@ public static class GameFlight
         long t0 = Stopwatch.GetTimestamp();
         FlightTelemetry telemetry = default;
         FlightModel.Step(ref s, ref input, stats, assist, dt, Tuning,
-            Math.Clamp(thrustScale, 0f, 1f), out telemetry);
+            Math.Clamp(thrustScale, 0f, 1f), ref telemetry);
         StepTicks += Stopwatch.GetTimestamp() - t0;
         return telemetry;
     }
@@ -77,7 +77,7 @@ public static class GameFlight
         long t0 = Stopwatch.GetTimestamp();
         FlightTelemetry telemetry = default;
         FlightModel.Step(ref s, ref input, stats, assist, dt, Tuning,
-            Math.Clamp(thrustScale, 0f, 1f), out telemetry, throttles);
+            Math.Clamp(thrustScale, 0f, 1f), ref telemetry, throttles);
         StepTicks += Stopwatch.GetTimestamp() - t0;
         return telemetry;
     }

@@ -306,7 +306,7 @@ public static partial class HullSkin
 		foreach (var line in edges.GroupBy(t =>
 		{
 			Basis bs = t.p.Xform.Basis;
-			int axis = AxisIndex(bs.X);
+			int axis = Axis(bs.X);
 			Vector3 o = t.p.Xform.Origin;
 			return (axis, I(bs.Y), I(bs.Z),
 				Mathf.RoundToInt(o[(axis + 1) % 3] * 10f), Mathf.RoundToInt(o[(axis + 2) % 3] * 10f));

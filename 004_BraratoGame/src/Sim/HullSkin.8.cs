@@ -53,6 +53,7 @@ public static partial class HullSkin
     }
 
     internal static int AxisIndex(Vector3 v) => Mathf.Abs(v.X) > 0.5f ? 0 : Mathf.Abs(v.Y) > 0.5f ? 1 : 2;
+    internal static int Axis(Vector3 v) => AxisIndex(v);
 
     private static Int3 FaceDir(Mod m, Direction f) => I(m.R * V(Directions.ToInt3(f)));
 

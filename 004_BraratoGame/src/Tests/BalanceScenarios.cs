@@ -210,7 +210,7 @@ public static class BalanceScenarios
         // -1 with no hunters falls outside the 2000–3000 m range, so the check fails.
         float avgDist = hunters.Count == 0 ? -1 : hunters.Average(h => sim.World.Gates.Min(g => g.Pos.DistanceTo(h.Pos)));
         // All() is true on an empty list; hunters.Count >= 2 covers that case.
-        bool hunting = hunters.All(h => h.Brain.State != NpcState.Patrol);
+        bool hunting = hunters.All(h => h.Brain.State != ShipBrain.StIdle);
         // An infinite wave time means no late wave is scheduled.
         bool noneOnSmallDifficulty = float.IsPositiveInfinity(SoloSim("convoy_ambush", 0.2f, 1, keepNpcs: false).LateWaveAt);
         t.Report("scenario.late_wave",
