@@ -25,10 +25,17 @@ public enum FireGroup
     Weapons = Primary,
     Special = Secondary,
     MainBattery = Primary,
+    Flares = Countermeasure,
+    Utility = Countermeasure,
+    DirectFire = Primary,
+    Forward = Primary,
+    Missile = Secondary,
+    Aft = Secondary,
+    PointDefence = PointDefense,
 }
 
 /// <summary>
 /// Homing weapons draw from the missile stock in TtkHarness and count as damaging whatever their
 /// fire group.
 /// </summary>
-public enum WeaponGuidance { None, Homing, Guided = Homing, RadarMissile = Homing, Unguided = None, Fixed = None }
+public enum WeaponGuidance { None, Homing, Guided = Homing, RadarMissile = Homing, Unguided = None, Fixed = None, Missile = Homing, Seeker = Homing, GuidedMissile = Homing }

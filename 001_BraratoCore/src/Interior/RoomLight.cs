@@ -11,4 +11,5 @@ public enum RoomLight : byte
     Dark = 3,
     CombatAlert = Combat,
     PowerOffTask = Dark,
+    Off = Normal,
 }

@@ -24,7 +24,7 @@ public enum CrewStation
     Tactical = Sensor,
 }
 
-/// <summary>More names for the drone console. They are properties, not members: past sixteen members the
+/// <summary>More names for the drone console and the pilot seat. They are properties, not members: past sixteen members the
 /// runtime's sort of the names no longer keeps their order, and a value may print with another name.</summary>
 public static class CrewStationNames
 {
@@ -33,5 +33,7 @@ public static class CrewStationNames
         public static CrewStation Dock => CrewStation.Drone;
         public static CrewStation Drones => CrewStation.Drone;
         public static CrewStation Command => CrewStation.Drone;
+        public static CrewStation Captain => CrewStation.Pilot;
+        public static CrewStation Cockpit => CrewStation.Pilot;
     }
 }

@@ -5,12 +5,13 @@ namespace Brarato.Core.Ships;
 /// </summary>
 public enum ImpactKind : byte { Hit, Penetration, Overpenetration, Shatter, Ricochet, Shield, Blast, ModuleDestroyed, Fire }
 
-/// <summary>More names for the two penetrating kinds.</summary>
+/// <summary>Other names for four impact kinds.</summary>
 public static class ImpactKindNames
 {
     extension(ImpactKind)
     {
         public static ImpactKind Penetrate => ImpactKind.Penetration;
         public static ImpactKind Overpen => ImpactKind.Overpenetration;
+        public static ImpactKind ShieldsAbsorbed => ImpactKind.Shield;
     }
 }
