@@ -5,7 +5,7 @@ namespace Brarato.Core.Content;
 /// <summary>Quality tier of an item.</summary>
 public enum Rarity { Common, Uncommon, Rare, Epic, Legendary }
 
-public enum ItemCategory { Module, Material, Resource, Ammo, Consumable, Salvage, Drone }
+public enum ItemCategory { Module, Material, Resource, Ammo, Consumable, Salvage, Drone, Ore = Resource }
 
 /// <summary>
 /// PointDefense fires without player input.

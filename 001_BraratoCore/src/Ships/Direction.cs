@@ -20,4 +20,5 @@ public enum Direction : byte
     Left = NegX,
     Right = PosX,
     Forward = NegZ,
+    Up = PosY,
 }

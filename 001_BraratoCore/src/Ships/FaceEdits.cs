@@ -21,6 +21,10 @@ public static class FaceEdits
     /// Why a join or override could not apply where it pointed, or null when it could.
     /// Slots are what the grid resolved them to; a and b face each other across the seam.
     /// </summary>
+    /// <summary>The same check for a set mode, filling a and b through ref.</summary>
+    public static string Problem(ShipGrid grid, Int3 cell, Direction d, FaceMode mode, ref PlacedModuleInfo? a, ref PlacedModuleInfo? b) =>
+        Problem(grid, cell, d, (FaceMode?)mode, out a, out b);
+
     public static string Problem(ShipGrid grid, Int3 cell, Direction d, FaceMode? mode, out PlacedModuleInfo? a, out PlacedModuleInfo? b)
     {
         a = grid.TryGetSlotAt(cell, out int sa) ? grid.Modules[sa] : null;

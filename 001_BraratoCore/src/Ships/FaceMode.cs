@@ -12,4 +12,5 @@ public enum FaceMode
     Door = 1,
     Wall = 2,
     DoorClosed = Door,
+    Connected = Open,
 }

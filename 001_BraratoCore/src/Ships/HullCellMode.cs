@@ -7,4 +7,9 @@ public enum HullCellMode
     /// </summary>
     Off = 0,
     On = 1,
+    Preserve = Off,
+    Remove = Off,
+    Carve = Off,
+    FillOnly = On,
+    Smooth = On,
 }

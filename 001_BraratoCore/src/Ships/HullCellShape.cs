@@ -12,4 +12,13 @@ public enum HullCellShape : byte
     InnerCorner,
     Half,
     Rounded,
+    None = Full,
+    SlopeFlat = Slope,
+    TriH = Wedge,
+    PlaneV = Corner45,
+    Diag = Corner45,
+    Inner = InnerCorner,
+    HalfBlock = Half,
+    QuadRound = Rounded,
+    Round = Rounded,
 }

@@ -7,4 +7,5 @@ public enum IssueSeverity
     /// </summary>
     Warning,
     Error,
+    BuildBlocker = Error,
 }

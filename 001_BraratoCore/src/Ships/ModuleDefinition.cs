@@ -56,6 +56,9 @@ public sealed record ModuleDefinition
     /// <summary>True if people can walk inside this module.</summary>
     public bool Walkable { get; init; }
 
+    [JsonIgnore]
+    public bool IsWalkable => Walkable;
+
     /// <summary>True if this module is an entry point (airlock, cockpit) linking a ship's
     /// interior corridors for walking.</summary>
     public bool Entry { get; init; }

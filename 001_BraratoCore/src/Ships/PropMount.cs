@@ -8,4 +8,5 @@ public enum PropMount
     /// </summary>
     Floor = 0,
     Wall,
+    OnWall = Wall,
 }

@@ -8,4 +8,6 @@ public enum RoomBrightness
     Normal = 0,
     Dim = 1,
     Bright = 2,
+    Low = Dim,
+    Standard = Normal,
 }

@@ -8,4 +8,8 @@ public enum RotationRule
     All,
     YawOnly,
     Custom,
+    Any = All,
+    Yaw = YawOnly,
+    None = Custom,
+    OnlyPitchedYawed = Custom,
 }

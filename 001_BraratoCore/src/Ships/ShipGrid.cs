@@ -65,6 +65,7 @@ public sealed class ShipGrid
 
     public bool TryGetSlotAt(Int3 cell, out int slot) => _cellToSlot.TryGetValue(cell, out slot);
     public bool IsOccupied(Int3 cell) => _cellToSlot.ContainsKey(cell);
+    public bool IsFree(Int3 cell) => !IsOccupied(cell);
 
     /// <summary>
     /// Returns the live set, or one shared empty set for slots without edges. The shared set must

@@ -23,16 +23,16 @@ public partial class BuilderTab : HangarTab {
 		Int3 step = issue.Cells[1] - issue.Cells[0];
 		Direction dir = Directions.All.FirstOrDefault(x => Directions.ToInt3(x) == step);
 		// A join carries no mode; an override uses the last stored mode on this face.
-		FaceMode mode = issue.Code == "invalid_join" ? FaceMode.Open : _bp.FaceOverrides.Where(o => {
+		FaceMode mode = issue.Code == "invalid_join" ? FaceMode.Connected : _bp.FaceOverrides.Where(o => {
 			var own = FaceEdits.Key(o.Cell, o.Face);
 			var wanted = FaceEdits.Key(issue.Cells[0], dir);
 			return own == wanted;
-		}).Select(o => o.Mode).DefaultIfEmpty(FaceMode.Open).Last();
+		}).Select(o => o.Mode).DefaultIfEmpty(FaceMode.Connected).Last();
 		string Name(PlacedModuleInfo m) => Loc.T(m.Definition.Name);
 		// Check the face on a fresh grid of the blueprint's modules.
 		PlacedModuleInfo a = null, b = null;
 		// A fresh grid is built so the check sees the blueprint's current modules.
-		string problem = FaceEdits.Problem(new ShipGrid(_bp.Modules, GameData.Modules), issue.Cells[0], dir, mode, out a, out b);
+		string problem = FaceEdits.Problem(new ShipGrid(_bp.Modules, GameData.Modules), issue.Cells[0], dir, mode, ref a, ref b);
 		string kind = mode switch { FaceMode.Door => Loc.T("A door"), FaceMode.Wall => Loc.T("A wall"), _ => Loc.T("A connection") };
 		if (problem == "no door slot" && a != null && b != null) {
 			return Loc.F("Door between {0} and {1}: there is no door frame on this side. Click the face button to pick Wall or Connected.", Name(a), Name(b)) + " " + Loc.T("Click to show it · fix: Remove invalid connections");
@@ -141,14 +141,14 @@ public partial class BuilderTab : HangarTab {
 		}
 		// A face edit with no room on either side and a join off the engine must both be dropped on load.
 		Blueprint forged = _bp.Clone();
-		forged.FaceOverrides.Add(new FaceOverride(new Int3(-5, 0, 0), Direction.PosX, FaceMode.Open));  // open space on both sides
+		forged.FaceOverrides.Add(new FaceOverride(new Int3(-5, 0, 0), Direction.PosX, FaceMode.Connected));  // open space on both sides
 		forged.Joins.Add(new RoomJoin(new Int3(0, 0, 4), Direction.PosZ));  // join on the engine
 		// Round-trip through the serializer, as a Load would.
 		_bp = BlueprintSerializer.Deserialize(BlueprintSerializer.Serialize(forged));
 		Changed(false);
 		T("load_prunes", ! _bp.FaceOverrides.Any(o => o.Cell == new Int3(-5, 0, 0)) && _bp.Joins.Count == 0 && ! FaceIssueRows());
 		// The same defect without a load: validate directly, so nothing prunes it first.
-		_bp.FaceOverrides.Add(new FaceOverride(new Int3(0, 0, 2), Direction.NegX, FaceMode.Open));
+		_bp.FaceOverrides.Add(new FaceOverride(new Int3(0, 0, 2), Direction.NegX, FaceMode.Connected));
 		_report = ShipValidator.Validate(_bp, GameData.Modules);
 		UpdateStats();
 		// The row is found by its fix suffix. The result is -1 when no row has it.
@@ -220,7 +220,7 @@ public partial class BuilderTab : HangarTab {
 				OpenArray();
 				return true;
 			case Key.A when mod && k.ShiftPressed:
-				SaveSelectionAsAssembly(null);
+				SaveSelectionAsAssembly();
 				return true;
 			// Escape is only claimed while a stamp or the array is active. Otherwise it falls
 			// through to the everyday handlers.

@@ -146,14 +146,14 @@ public partial class BuilderTab
 		// and mirror valid at any cell.
 		var def = (GameData.Modules.All
 			.Where(d => d.Size == Int3.One && !d.Walkable
-				&& d.AllowedRotations == RotationRule.All)
+				&& d.AllowedRotations == RotationRule.Any)
 			.OrderBy(d => d.Id)).FirstOrDefault();
 		if (def == null) return (false, "no 1x1x1 module");
 		string id = def.Id;
 		var (ok, log) = (true, new List<string>());
 		void Step(string name, bool cond, string detail)
 		{ if (!cond) { ok = false; log.Add($"FAIL {name}: {detail}"); } }
-		ResetToolsBlueprint(id);
+		ResetTestShip(id);
 		_selection.UnionWith(_bp.Modules.Select(m => m.Slot));
 		var asm = SaveSelectionAsAssembly("selftest_asm");
 		Step("saved", asm != null && System.IO.File.Exists(asm.Path) && _assemblies.Contains(asm),
@@ -209,7 +209,7 @@ public partial class BuilderTab
 		var (ok2, log2) = (true, new List<string>());
 		void Step2(string name, bool cond, string detail)
 		{ if (!cond) { ok2 = false; log2.Add($"FAIL {name}: {detail}"); } }
-		ResetToolsBlueprint(id);
+		ResetTestShip(id);
 		// This module sits in the path of the +Z array copies, so one copy is expected to be
 		// skipped.
 		_bp.Add(id, new Int3(0, 0, 2), 0);
@@ -246,7 +246,7 @@ public partial class BuilderTab
 		var (ok3, log3) = (true, new List<string>());
 		void Step3(string name, bool cond, string detail)
 		{ if (!cond) { ok3 = false; log3.Add($"FAIL {name}: {detail}"); } }
-		ResetToolsBlueprint(id);
+		ResetTestShip(id);
 		// Push before each change, so every change becomes one history row with a diff-based
 		// label.
 		Push();
@@ -260,7 +260,7 @@ public partial class BuilderTab
 		_bp.HullPaint = new HullPaintSpec { Base = "#202830" };
 		Changed();
 		Push();
-		_bp.HullCells = new List<HullCell> { new HullCell(0, 0, 0, HullCellMode.Off, default, 0) };
+		_bp.HullCells = new List<HullCell> { new HullCell(0, 0, 0, HullCellMode.Remove, default, 0) };
 		Changed();
 		var (rows, cur) = HistoryRows();
 		string modName = ModName(id);

@@ -56,7 +56,7 @@ public partial class BuilderTab : HangarTab
     private void TurnBrushShape(Int3 axis, int times)
     {
         for (int n = 0; n < times; n++) _brushRot = GridRotation.Compose(_brushRot, RotStep(axis));
-        if (_brushShape == HullCellShape.Full)
+        if (_brushShape == HullCellShape.None)
             UiToast.Show("Pick a shape (Slope, Wedge, ...) in the shape row to turn it.", UiTheme.TextDim, 2f);
         RebuildHullBrushOverlay();
     }
@@ -101,7 +101,7 @@ public partial class BuilderTab : HangarTab
                     // A right click never reshapes, even with Ctrl held.
                     _brushReshape = false;
                     // Begin and End together make a one-cell stroke with its own undo step.
-                    BrushBegin(rb.Position, rb.AltPressed ? null : HullCellMode.Off);
+                    BrushBegin(rb.Position, rb.AltPressed ? null : HullCellMode.Preserve);
                     BrushEnd();
                 }
                 if (!rb.Pressed) _brushRightDown = null;
@@ -140,7 +140,7 @@ public partial class BuilderTab : HangarTab
     {
         // Alt wins over Shift.
         if (alt) return null; // eraser
-        return shift || right ? HullCellMode.Off : HullCellMode.On;
+        return shift || right ? HullCellMode.Preserve : HullCellMode.FillOnly;
     }
 
     // Hover the cell under the pointer and redraw the brush overlay.
@@ -164,12 +164,12 @@ public partial class BuilderTab : HangarTab
 
         var candidates = new HashSet<Int3>();
         // Ctrl-reshape only applies to Fill. Preserve and erase ignore it.
-        bool reshape = _brushReshape && mode == HullCellMode.On;
+        bool reshape = _brushReshape && mode == HullCellMode.FillOnly;
         // When the mode is not Fill, every listed cell is a target. Fill cannot target preserve
         // cells, so the ray passes through them.
         if (!reshape) candidates.UnionWith(CellsOccupied()); // painting steps outward, never into a module
         foreach (var (c, prev) in _bp.HullCellMap())
-            if (prev == HullCellMode.On || mode != HullCellMode.On)
+            if (prev == HullCellMode.FillOnly || mode != HullCellMode.FillOnly)
                 candidates.Add(c); // every listed cell is a hit target; Fill refuses Preserve cells
 
         float best = float.MaxValue;
@@ -185,7 +185,7 @@ public partial class BuilderTab : HangarTab
         // Fill paints the neighbour across the hit face, found by rounding the face normal to a
         // unit step. Erase, preserve and reshape act on the hit cell itself.
         if (hit is { } h)
-            return mode == HullCellMode.On && !reshape
+            return mode == HullCellMode.FillOnly && !reshape
                 ? h.cell + new Int3(Mathf.RoundToInt(h.normal.X), Mathf.RoundToInt(h.normal.Y), Mathf.RoundToInt(h.normal.Z))
                 : h.cell;
         // No hit: a reshape has no target; otherwise the pointer lands on the chosen build layer.
@@ -216,24 +216,24 @@ public partial class BuilderTab : HangarTab
     {
         if (_stroke is not { } st) return;
         // No shape means no turn.
-        var rot = _brushShape == HullCellShape.Full ? (byte)0 : _brushRot;
+        var rot = _brushShape == HullCellShape.None ? (byte)0 : _brushRot;
         var targets = new List<(Int3 cell, byte rot)> { (c, rot) };
         if (MirrorTwin(c, _brushShape, rot) is { } twin) targets.Add(twin);
         // HashSet.Add is false for a cell already touched this stroke, so dragging back over a
         // cell, or a twin that equals a painted cell, never repaints it. A cell counts as touched
         // even if the reshape or module filter below drops it.
-        targets.RemoveAll(t => !st.Cells.Add(t.cell)); // one touch per brush gesture
+        targets.RemoveAll(t => !st.Touched.Add(t.cell)); // one touch per brush gesture
         if (targets.Count == 0) return;
         var occ = CellsOccupied();
         // A reshape only changes fill cells that are already there.
-        if (mode == HullCellMode.On && _brushReshape)
+        if (mode == HullCellMode.FillOnly && _brushReshape)
         {
             var map = _bp.HullCellMap();
             // A missing cell or a preserve cell is dropped.
-            targets.RemoveAll(t => !map.TryGetValue(t.cell, out var prev) || prev != HullCellMode.On);
+            targets.RemoveAll(t => !map.TryGetValue(t.cell, out var prev) || prev != HullCellMode.FillOnly);
         }
         var cells = targets.Select(t => new HullCell(t.cell.X, t.cell.Y, t.cell.Z,
-            mode ?? HullCellMode.Off, _brushShape, t.rot));
+            mode ?? HullCellMode.Preserve, _brushShape, t.rot));
         SetHullCells(_bp, cells, clear: mode == null, occupied: occ);
         RequestShell();
         RebuildHullBrushOverlay();
@@ -251,7 +251,7 @@ public partial class BuilderTab : HangarTab
     // Hull edits: set the given cells, or clear them when there is no mode.
     public static void SetHullCells(Blueprint bp, IEnumerable<Int3> cells, HullCellMode? mode, HashSet<Int3> occupied = null)
     {
-        SetHullCells(bp, cells.Select(c => new HullCell(c.X, c.Y, c.Z, mode ?? HullCellMode.Off)), clear: mode == null, occupied);
+        SetHullCells(bp, cells.Select(c => new HullCell(c.X, c.Y, c.Z, mode ?? HullCellMode.Preserve)), clear: mode == null, occupied);
     }
 
     public static void SetHullCells(Blueprint bp, IEnumerable<HullCell> cells, bool clear, HashSet<Int3> occupied = null)
@@ -262,10 +262,10 @@ public partial class BuilderTab : HangarTab
             // Clearing ignores the occupied set and removes the cell whatever it was.
             if (clear) { map.Remove(c.Cell); continue; }
             // A fill cell never goes into a module.
-            if (c.Mode == HullCellMode.On && occupied != null && occupied.Contains(c.Cell)) continue;
+            if (c.Mode == HullCellMode.FillOnly && occupied != null && occupied.Contains(c.Cell)) continue;
             // A preserve cell is just a cube: shape and turn are dropped, not stored.
-            map[c.Cell] = c.Mode == HullCellMode.On && c.Shape != HullCellShape.Full
-                ? c : new HullCell(c.X, c.Y, c.Z, c.Mode, HullCellShape.Full, 0);
+            map[c.Cell] = c.Mode == HullCellMode.FillOnly && c.Shape != HullCellShape.None
+                ? c : new HullCell(c.X, c.Y, c.Z, c.Mode, HullCellShape.None, 0);
         }
         // An empty map stores null, not an empty list, and the self-check tests for null. Cells
         // are kept sorted by Z, then Y, then X.
@@ -296,29 +296,29 @@ public partial class BuilderTab : HangarTab
         // Mirror is forced on, whatever DetectMirror chose.
         _mirror = true;
         int undo0 = _undo.Count;
-        SetBrushShape(HullCellShape.Full, 0);
-        TestBrushStroke(new[] { new Int3(1, 0, -1), new Int3(1, 0, -2) }, HullCellMode.On);
+        SetBrushShape(HullCellShape.None, 0);
+        TestBrushStroke(new[] { new Int3(1, 0, -1), new Int3(1, 0, -2) }, HullCellMode.FillOnly);
         var paint = _bp.HullCellMap();
         // Two painted cells plus two mirror twins.
-        C("mirrored_on", paint.Count == 4 && paint.Values.All(v => v == HullCellMode.On)
+        C("mirrored_on", paint.Count == 4 && paint.Values.All(v => v == HullCellMode.FillOnly)
           && paint.ContainsKey(new Int3(-1, 0, -2)), $"cells {paint.Count} twoC {_mirrorTwoC}");
         C("one_undo_step", _undo.Count == undo0 + 1);
-        TestBrushStroke(new[] { new Int3(0, 0, 0) }, HullCellMode.On);
+        TestBrushStroke(new[] { new Int3(0, 0, 0) }, HullCellMode.FillOnly);
         // (0,0,0) is a cockpit cell, so the Fill cell is refused and the count stays at 4.
         C("on_module_skipped", _bp.HullCellMap().Count == 4);
-        TestBrushStroke(new[] { new Int3(0, 0, 2) }, HullCellMode.Off);
+        TestBrushStroke(new[] { new Int3(0, 0, 2) }, HullCellMode.Preserve);
         // Preserve cells are not blocked by modules, and X = 0 sits on the mirror plane, so no
         // twin is added.
-        C("off", _bp.HullCellMap().TryGetValue(new Int3(0, 0, 2), out var was0) && was0 == HullCellMode.Off);
+        C("off", _bp.HullCellMap().TryGetValue(new Int3(0, 0, 2), out var was0) && was0 == HullCellMode.Preserve);
         TestBrushStroke(new[] { new Int3(1, 0, -2) }, null); // eraser: the twin rides along
         // Five cells (four fill, one preserve) minus the erased cell and its twin leaves three.
         C("clear_mirrored", _bp.HullCellMap().Count == 3 && !_bp.HullCellMap().ContainsKey(new Int3(-1, 0, -2)));
         // A shaped cell is painted the same way; R turns it about +Y and the twin
         // carries the X-mirrored turn.
-        SetBrushShape(HullCellShape.Slope, 0);
+        SetBrushShape(HullCellShape.SlopeFlat, 0);
         HullBrushKey(new InputEventKey { Keycode = Key.R, Pressed = true });
         C("shape_key_turns", _brushRot == RotStep(new Int3(0, 1, 0)), $"rot {_brushRot}");
-        TestBrushStroke(new[] { new Int3(1, 0, -3) }, HullCellMode.On);
+        TestBrushStroke(new[] { new Int3(1, 0, -3) }, HullCellMode.FillOnly);
         var shaped = _bp.HullCellEntries();
         C("shape_mirrored", shaped.TryGetValue(new Int3(1, 0, -3), out var sc) && sc.Shape == HullCellShape.Slope && sc.Rot == _brushRot
             && shaped.TryGetValue(new Int3(-1, 0, -3), out var sc2) && sc2.Shape == HullCellShape.Slope
@@ -326,15 +326,15 @@ public partial class BuilderTab : HangarTab
             $"twin rot {(shaped.TryGetValue(new Int3(-1, 0, -3), out var sc2b) ? sc2b.Rot : -1)}");
         // A reshape changes the shape of cells already there and adds none.
         int shapedN = _bp.HullCells.Count;
-        SetBrushShape(HullCellShape.Slope, 0);
+        SetBrushShape(HullCellShape.SlopeFlat, 0);
         _brushReshape = true;
         // (2,0,-1) and its twin hold no fill cell, so the reshape skips them and the count stays
         // unchanged.
-        TestBrushStroke(new[] { new Int3(1, 0, -1), new Int3(2, 0, -1) }, HullCellMode.On);
+        TestBrushStroke(new[] { new Int3(1, 0, -1), new Int3(2, 0, -1) }, HullCellMode.FillOnly);
         _brushReshape = false;
         var re = _bp.HullCellEntries();
-        C("reshape", _bp.HullCells.Count == shapedN && re[new Int3(1, 0, -1)].Shape == HullCellShape.Slope
-            && re[new Int3(-1, 0, -1)].Shape == HullCellShape.Slope);
+        C("reshape", _bp.HullCells.Count == shapedN && re[new Int3(1, 0, -1)].Shape == HullCellShape.SlopeFlat
+            && re[new Int3(-1, 0, -1)].Shape == HullCellShape.SlopeFlat);
         // The viewport's ship is this blueprint...
         FlushShell();
         C("shell_live", _visual.Blueprint == _bp);
@@ -351,7 +351,7 @@ public partial class BuilderTab : HangarTab
         // ...and six undos take the blueprint back bit-exactly.
         for (int i = 0; i < 6; i++) Undo();
         C("undo_to_none", _bp.HullCells == null && _undo.Count == undo0, $"undo {_undo.Count - undo0}");
-        SetBrushShape(HullCellShape.Full, 0);
+        SetBrushShape(HullCellShape.None, 0);
         SetHullBrush(false);
         C("inactive", !HullBrushActive && (_brushRoot == null || !_brushRoot.Visible) && _shapeBar != null && !_shapeBar.Visible);
         // Simple mode hides the hull brush (H only shows a hint); Advanced restores it.

@@ -62,18 +62,18 @@ public partial class BuilderTab : HangarTab
         switch (shape)
         {
             case HullCellShape.Slope: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1) }, YZ); break;
-            case HullCellShape.Wedge: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(.5f, 1) }, YZ); break;
-            case HullCellShape.Corner45: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1) }, XZ); break;
+            case HullCellShape.TriH: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(.5f, 1) }, YZ); break;
+            case HullCellShape.PlaneV: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1) }, XZ); break;
             case HullCellShape.InnerCorner:
                 Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1) }, YZ);
                 // This second prism puts the cross section in x/y and extrudes along z, crossing
                 // the first one.
                 Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1) }, (a, b, e) => new Vector3(b, a, e)); // swap c0/c1
                 break;
-            case HullCellShape.Half: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(.5f, 1), new Vector2(.5f, 0) }, YZ); break;
+            case HullCellShape.HalfBlock: Prism(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(.5f, 1), new Vector2(.5f, 0) }, YZ); break;
             // With seg = 8 the loop adds 9 arc points, from i = 0 at (0, 0) to i = 8 at (1, 1),
             // giving a 10-vertex polygon with the center first.
-            case HullCellShape.Rounded: // center(0,1) then quarter circle arc from (0,0) to (1,1)
+            case HullCellShape.QuadRound: // center(0,1) then quarter circle arc from (0,0) to (1,1)
             {
                 var poly = new List<Vector2> { new Vector2(0, 1) };
                 const int seg = 8;
@@ -118,7 +118,7 @@ public partial class BuilderTab : HangarTab
         foreach (var h in _bp.HullCellEntries().Values)
         {
             if (h.Shaped) { shaped.Add(h); continue; }
-            (h.Mode == HullCellMode.On ? fills : carves).Add(h.Cell);
+            (h.Mode == HullCellMode.Smooth ? fills : carves).Add(h.Cell);
         }
         // Unshaped cells: all fills merging into one box, all carves into another.
         static ArrayMesh SelectionBox(IEnumerable<Int3> cells, Color col, float inset, float C)
@@ -183,14 +183,14 @@ public partial class BuilderTab : HangarTab
                 Mesh = SelectionBox(carves, new Color(1.0f, 0.25f, 0.20f, 0.20f), 0.08f, C),
             });
         foreach (var h in shaped)
-            _brushRoot.AddChild(ShapeCell(h.Cell, h.Shape, h.Rot,
-                UiTheme.Cyan with { A = 0.22f }, C, 0.97f));
+            _brushRoot.AddChild(StampMesh(h.Cell, h.Shape, h.Rot,
+                UiTheme.Cyan with { A = 0.22f }, 0.97f));
         if (_brushHover is { } hc)
         {
             var col = _brushHoverMode switch
             {
-                HullCellMode.Off => new Color(1.0f, 0.3f, 0.25f, 0.85f),
-                HullCellMode.On => UiTheme.Cyan with { A = 0.85f },
+                HullCellMode.Carve => new Color(1.0f, 0.3f, 0.25f, 0.85f),
+                HullCellMode.Smooth => UiTheme.Cyan with { A = 0.85f },
                 _ => new Color(0.85f, 0.85f, 0.85f, 0.7f),
             };
             var t = new Transform3D(
@@ -199,10 +199,10 @@ public partial class BuilderTab : HangarTab
             // slightly bigger than C to avoid z-fighting
             _brushRoot.AddChild(OutlineBox(Vector3.One * (C + .12f), t, col));
             // Shaped preview: translucent ghost of the shape it WOULD paint here.
-            bool plane = _brushHoverMode == HullCellMode.On && _brushShape != HullCellShape.Full;
+            bool plane = _brushHoverMode == HullCellMode.Smooth && _brushShape != HullCellShape.Full;
             if (plane)
-                _brushRoot.AddChild(ShapeCell(hc, _brushShape, _brushRot,
-                    UiTheme.Cyan with { A = 0.45f }, C, 1f, onTop: true));
+                _brushRoot.AddChild(StampMesh(hc, _brushShape, _brushRot,
+                    UiTheme.Cyan with { A = 0.45f }, 1f, ghost: true));
             // Mirror ghost: the twin outline, plus its shape ghost if any.
             if (MirrorTwin(hc, _brushShape, _brushRot) is { } twin)
             {
@@ -437,7 +437,7 @@ public partial class BuilderTab : HangarTab
                 var pos = new Vector2(size.X * float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture),
                                       size.Y * float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
                 _mirror = true;
-                BrushHover(pos, HullCellMode.On);
+                BrushHover(pos, HullCellMode.Smooth);
                 Log.Info("builder", $"sim brush hover {pos} cell={_brushHover} shape={_brushShape}:{_brushRot}");
             }
         };
@@ -448,7 +448,7 @@ public partial class BuilderTab : HangarTab
 
     private static MountKind MountOf(ModuleDefinition d)
     {
-        if (d.AllowedRotations == RotationRule.Custom) return MountKind.None; // corridors keep their world orientation
+        if (d.AllowedRotations == RotationRule.None) return MountKind.None; // corridors keep their world orientation
         if (d.Walkable)
             return d.CrewStation == CrewStation.Gunner && (d.AttachFaces & BlockFace.TurretMount) == 0
                 ? MountKind.Muzzle : MountKind.None;
@@ -469,7 +469,7 @@ public partial class BuilderTab : HangarTab
     private static byte AutoBase(ModuleDefinition d, Int3 n)
     {
         // Any nonzero n is handed to Directions.FromInt3 unchanged.
-        var f = n == Int3.Zero ? Direction.PosY : Directions.FromInt3(n); // no host face: stand on the +Y floor
+        var f = n == Int3.Zero ? Direction.Up : Directions.FromInt3(n); // no host face: stand on the +Y floor
         byte rot = MountOf(d) switch
         {
             MountKind.Base when f == Direction.PosZ && (d.AttachFaces & BlockFace.Port) != 0
@@ -478,7 +478,7 @@ public partial class BuilderTab : HangarTab
                 => GridRotation.FromForwardUp(f is Direction.NegZ or Direction.PosZ ? Direction.PosY : Direction.NegZ, f), // up along the host normal
             MountKind.Muzzle when f is Direction.PosY or Direction.NegY
                 => (byte)0,
-            MountKind.Muzzle => GridRotation.FromForwardUp(f, Direction.PosY), // on a bulkhead: muzzle points off the host, spin axis stays vertical
+            MountKind.Muzzle => GridRotation.FromForwardUp(f, Direction.Up), // on a bulkhead: muzzle points off the host, spin axis stays vertical
             _ => (byte)0,
         };
         // The auto result is dropped to 0 when the module does not allow it.

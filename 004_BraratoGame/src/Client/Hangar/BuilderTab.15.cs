@@ -203,8 +203,8 @@ public partial class BuilderTab : HangarTab
     private void SyncPaintUi()
     {
         var p = Livery;
-        _basePick?.Color = Col(p.Base, BaseSwatches[0]);
-        _accentPick?.Color = Col(p.Accent, AccentSwatches[0]);
+        _basePick?.SetPickColor(Col(p.Base, BaseSwatches[0]));
+        _accentPick?.SetPickColor(Col(p.Accent, AccentSwatches[0]));
         _patternPick?.Select((int)p.Pattern);
         _navPick?.SetPressedNoSignal(p.NavLights);
         SyncPaintPlus();
@@ -214,8 +214,8 @@ public partial class BuilderTab : HangarTab
     {
         var (sec, body, _) = Widgets.Section("Paint", "livery", "builder_sec_paint", false);
         side.AddChild(sec);
-        body.AddChild(ColourRow(Loc.T("Base"), BaseSwatches, c => Livery with { Base = Hex(c) }, out _basePick, BaseSwatches[0]));
-        body.AddChild(ColourRow(Loc.T("Accent"), AccentSwatches, c => Livery with { Accent = Hex(c) }, out _accentPick, AccentSwatches[0]));
+        body.AddChild(PaintRow(Loc.T("Base"), BaseSwatches, c => Livery with { Base = Hex(c) }, out _basePick, BaseSwatches[0]));
+        body.AddChild(PaintRow(Loc.T("Accent"), AccentSwatches, c => Livery with { Accent = Hex(c) }, out _accentPick, AccentSwatches[0]));
         var patRow = UiTheme.HBox(6);
         var patLab = UiTheme.Data(Loc.T("Pattern"), 11, UiTheme.TextDim);
         patLab.CustomMinimumSize = new Vector2(64, 0);
@@ -245,7 +245,7 @@ public partial class BuilderTab : HangarTab
         _paintPlus.Name = "PaintPlus";
         body.AddChild(_paintPlus);
         _paintPlus.AddChild(UiTheme.Data("ADVANCED PAINT", 11, UiTheme.TextDim));
-        _paintPlus.AddChild(OptionalColourRow(Loc.T("Second"),
+        _paintPlus.AddChild(PaintRow(Loc.T("Second"),
             [new Color("3a3d42"), new Color("5a5d62"), new Color("8c8270"), new Color("1f2a3c")],
             c => SetLivery(Livery with { Secondary = c.HasValue ? Hex(c.Value) : null }),
             out _secPick,
@@ -272,11 +272,11 @@ public partial class BuilderTab : HangarTab
             chipRow.AddChild(b);
         }
         _paintPlus.AddChild(chipRow);
-        _paintPlus.AddChild(OptionalColourRow(Loc.T("Glow"), GlowSwatches,
+        _paintPlus.AddChild(PaintRow(Loc.T("Glow"), GlowSwatches,
             c => SetLivery(Livery with { Glow = c.HasValue ? Hex(c.Value) : null }),
             out _glowPick,
             false));
-        _paintPlus.AddChild(OptionalColourRow(Loc.T("Nav"), NavSwatches,
+        _paintPlus.AddChild(PaintRow(Loc.T("Nav"), NavSwatches,
             c => SetLivery(Livery with { Nav = c.HasValue ? Hex(c.Value) : null }),
             out _navColPick,
             false));
@@ -290,7 +290,7 @@ public partial class BuilderTab : HangarTab
         // Commit on both Enter and focus loss; when both fire, the second call changes nothing.
         _decalName.FocusExited += CommitDecalText;
         decRow.AddChild(_decalName);
-        decRow.AddChild(UiTheme.SmallButton("=", UseBlueprintNameAsDecal, "Use the design name"));
+        decRow.AddChild(UiTheme.SmallButton("=", WearDecalFromName, "Use the design name"));
         _hullNo = new LineEdit { MaxLength = 8, PlaceholderText = "No.", CustomMinimumSize = new Vector2(56, 0),
             Name = "HullNumber", TooltipText = Loc.T("Hull number decal (bow sides; also the Number details)") };
         _hullNo.TextSubmitted += _ => CommitDecalText();
@@ -315,10 +315,10 @@ public partial class BuilderTab : HangarTab
     private void SyncPaintPlus()
     {
         var p = Livery;
-        _secPick?.Color = Col(p.Secondary ?? p.Base, BaseSwatches[0]);
+        _secPick?.SetPickColor(Col(p.Secondary ?? p.Base, BaseSwatches[0]));
         // When no glow or nav colour is set, the picker shows this default rather than the swatch.
-        _glowPick?.Color = Col(p.Glow ?? "#ff1f12", GlowSwatches[0]);
-        _navColPick?.Color = Col(p.Nav ?? "#ff1a0f", NavSwatches[0]);
+        _glowPick?.SetPickColor(Col(p.Glow ?? "#ff1f12", GlowSwatches[0]));
+        _navColPick?.SetPickColor(Col(p.Nav ?? "#ff1a0f", NavSwatches[0]));
         foreach (var (z, b) in _zoneChips) b.SetPressedNoSignal(((p.Zones ?? 0) & z) != 0);
         // A focused box is left alone so a sync during typing doesn't overwrite what is being
         // typed.

@@ -46,7 +46,7 @@ public partial class BuilderTab : HangarTab
             var id = def.Id;
             var glyph = PropGlyphs.GetValueOrDefault(id, "■");
             var tip = $"{def.Category}: {def.W:0.0} × {def.D:0.0} m"
-                + (def.Mount == PropMount.Wall ? ", wall-mounted" : def.WallBacked ? ", stands against a wall" : string.Empty)
+                + (def.Mount == PropMount.OnWall ? ", wall-mounted" : def.WallBacked ? ", stands against a wall" : string.Empty)
                 + (def.Blocking ? string.Empty : ", crew walk over it");
             var btn = Tool(def.Name, glyph, string.Empty, tip,
                 () => ArmProp(_propTool == id ? null : id, false), true);
@@ -96,7 +96,7 @@ public partial class BuilderTab : HangarTab
         };
         light.AddChild(_lightPick);
         _lightControls.Add(_lightPick);
-        foreach (var b in new[] { RoomBrightness.Dim, RoomBrightness.Normal, RoomBrightness.Bright })
+        foreach (var b in new[] { RoomBrightness.Low, RoomBrightness.Normal, RoomBrightness.Bright })
         {
             var br = b;
             var btn = UiTheme.NavButton(b.ToString().ToUpperInvariant(), () => SetSelectedRoomLight(null, br, true), $"Brightness preset: {b}");

@@ -53,7 +53,7 @@ public partial class BuilderTab : HangarTab
                 var c = room.Cells.FirstOrDefault(q => q.Y == _layer);
                 if (room.Cells.Any(q => q.Y == _layer))
                 {
-                    var extra = light is { } spec && spec.Brightness != RoomBrightness.Normal
+                    var extra = light is { } spec && spec.Brightness != RoomBrightness.Standard
                         ? " · " + spec.Brightness.ToString().ToUpperInvariant() : "";
                     // An unknown preset falls back to the raw colour string.
                     var lbl = light is { } sp3

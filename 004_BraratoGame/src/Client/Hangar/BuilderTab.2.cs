@@ -81,6 +81,8 @@ public partial class BuilderTab : HangarTab
             put == 0 ? UiTheme.Red : skip > 0 ? UiTheme.Amber : UiTheme.Green);
     }
 
+    public (int Put, int Skipped) CommitArray() => ApplyArray();
+
     /// <summary>Place the panel's plan. Returns (placed, skipped); skipped means the
     /// cells were blocked.</summary>
     public (int Put, int Skipped) ApplyArray()
@@ -202,6 +204,8 @@ public partial class BuilderTab : HangarTab
             ModuleId = m.ModuleId, Position = m.Position - min, Rotation = m.Rotation,
         }).ToList();
     }
+
+    public Assembly SaveSelectionAsAssembly() => SaveSelectionAsAssembly(null);
 
     /// <summary>Save the selected modules as an assembly.
     /// Warns when there's nothing selected or the library is full.</summary>

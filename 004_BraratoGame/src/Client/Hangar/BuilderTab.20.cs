@@ -98,12 +98,12 @@ namespace Brarato.Game.Client.Hangar
 					missing > 0 ? $"{missing} part type(s) not in your inventory.\nClick: bill of materials (craft missing)." :
 						"All parts in stock: the ship can be built.\nClick: bill of materials.", OpenMaterials),
 				("◢ SHAPE", ShapeName(shape),
-					shape is not ShapeRating.Boxy and not ShapeRating.Empty ?
+					shape is not ShapeRating.Poor and not ShapeRating.Unshaped ?
 					UiTheme.Green : UiTheme.Amber,
 					$"Silhouette (plan view, bow → stern widths {string.Join(" ", widths)}): {ShapeName(shape)}.\nHint: {ShapeHint}.\n"
 					+ "Click: silhouette in the details drawer.",
 					OpenDetails),
-				("➤ ACCEL", $"{s.MaxAcceleration(Direction.NegZ):0.0} m/s²",
+				("➤ ACCEL", $"{s.MaxAcceleration(Direction.Forward):0.0} m/s²",
 					UiTheme.Cyan, "Forward acceleration = forward thrust ÷ mass.\nClick: Thrust overlay (F3).", () => SetOverlay(BuildOverlay.Thrust)),
 				("⚖ MASS", $"{s.Mass / 1000f:0.0} t", UiTheme.Cyan,
 					"Total mass of all modules.", null),

@@ -232,7 +232,7 @@ void fragment() {
         var s = _report.Stats;
         // Gauges: mass (t), forward accel, power use %, heat %.
         _rMass.Set(s.Mass / 1000f);
-        _rAccel.Set(s.MaxAcceleration(Direction.NegZ));
+        _rAccel.Set(s.MaxAcceleration(Direction.Forward));
         // The guard avoids division by zero. For example, 150 kW used of 100 kW generated reads
         // 150%.
         _rPower.Set(s.PowerGen > 0 ? 100f * s.PowerUse / s.PowerGen : 0);
@@ -244,7 +244,7 @@ void fragment() {
         int weapons = _bp.Modules.Count(m => GameData.Modules.TryGet(m.ModuleId, out var d2) && d2.WeaponId != null);
         // Radar: deliberately broad so the card reads as a *profile*.
         _profile.Axes.Clear();
-        _profile.Axes.Add(("speed", Mathf.Clamp(s.MaxAcceleration(Direction.NegZ) / 50f, 0, 1)));
+        _profile.Axes.Add(("speed", Mathf.Clamp(s.MaxAcceleration(Direction.Forward) / 50f, 0, 1)));
         _profile.Axes.Add(("agility", Mathf.Clamp((tq.X + tq.Y + tq.Z) / 9f, 0, 1)));
         _profile.Axes.Add(("guns", Mathf.Clamp(weapons / 8f, 0, 1)));
         _profile.Axes.Add(("hull", Mathf.Clamp(s.TotalMaxHp / 30000f, 0, 1)));
@@ -258,7 +258,7 @@ void fragment() {
         _chips.AddChild(UiTheme.Chip("modules", $"{_bp.Modules.Count}/{GameData.Modules.MaxModules}", UiTheme.Cyan));
         _chips.AddChild(UiTheme.Chip("hp", $"{s.TotalMaxHp:0}", UiTheme.Cyan));
         // Numbers
-        _accel.Text = $"ACCEL m/s²  F {s.MaxAcceleration(Direction.NegZ):0.0}"
+        _accel.Text = $"ACCEL m/s²  F {s.MaxAcceleration(Direction.Forward):0.0}"
             + $"  R {s.MaxAcceleration(Direction.PosZ):0.0}"
             + $"  L/R {s.MaxAcceleration(Direction.NegX):0.0}/{s.MaxAcceleration(Direction.PosX):0.0}"
             + $"  V {s.MaxAcceleration(Direction.PosY):0.0}/{s.MaxAcceleration(Direction.NegY):0.0}";
@@ -308,23 +308,23 @@ void fragment() {
         if (_bp.Modules.Count > 0)
         {
             if (s.CrewStations.ContainsKey(CrewStation.Pilot))
-                AddIssue("✔ Pilot station", UiTheme.Green);
+                Check("✔ Pilot station", UiTheme.Green);
             if (s.PowerGen > 0 && s.PowerBalance >= 0)
-                AddIssue($"✔ Power {s.PowerGen:0}/{s.PowerUse:0} kW", UiTheme.Green);
+                Check($"✔ Power {s.PowerGen:0}/{s.PowerUse:0} kW", UiTheme.Green);
             if (s.HeatBalance >= 0)
-                AddIssue("✔ Heat balanced", UiTheme.Green);
-            if (s.MaxAcceleration(Direction.NegZ) > 0)
-                AddIssue($"✔ Forward thrust {s.MaxAcceleration(Direction.NegZ):0.0} m/s²", UiTheme.Green);
+                Check("✔ Heat balanced", UiTheme.Green);
+            if (s.MaxAcceleration(Direction.Forward) > 0)
+                Check($"✔ Forward thrust {s.MaxAcceleration(Direction.Forward):0.0} m/s²", UiTheme.Green);
         }
         foreach (var issue in _report.Issues.OrderByDescending(i => i.Severity))
         {
-            bool err = issue.Severity == IssueSeverity.Error;
+            bool err = issue.Severity == IssueSeverity.BuildBlocker;
             var hint = Hint(issue.Code, s);
             var faceDesc = FaceIssueText(issue);
             // An empty hint adds no arrow.
             var text = (err ? "✖ " : "⚠ ") + (faceDesc ?? issue.Message)
                 + (hint.Length > 0 ? " → " + hint : "");
-            AddIssue(text, err ? UiTheme.Red : UiTheme.Amber, issue.Slots, issue.Cells);
+            Check(text, err ? UiTheme.Red : UiTheme.Amber, issue.Slots, issue.Cells);
         }
         _fixFacesB.Visible = _report.Issues.Any(i => i.Code is "invalid_join" or "invalid_face_override");
         int errCount = _report.Errors.Count(), warnCount = _report.Warnings.Count();

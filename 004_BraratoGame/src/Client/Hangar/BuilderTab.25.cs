@@ -77,7 +77,7 @@ public partial class BuilderTab : HangarTab
         TestKey(Key.Z, ctrl: true);
         await Frames(2);
         // Upright rooms refuse T with a hint and stay put; R still yaws them.
-        var room = _bp.Modules.FirstOrDefault(m => GameData.Modules.Get(m.ModuleId).AllowedRotations == RotationRule.Custom);
+        var room = _bp.Modules.FirstOrDefault(m => GameData.Modules.Get(m.ModuleId).AllowedRotations == RotationRule.OnlyPitchedYawed);
         if (room != null)
         {
             _selection.Clear(); _selection.Add(room.Slot);
@@ -132,7 +132,7 @@ public partial class BuilderTab : HangarTab
         Check("hull_brush", hbOk, hbLog);
         var (tlOk, tlLog) = await ToolsSelfTest();
         Check("tools", tlOk, tlLog);
-        var (cosOk, cosLog) = await TestBuilderHullLook();
+        var (cosOk, cosLog) = await CosmeticsSelfTest();
         Check("cosmetics", cosOk, cosLog);
         var (rmOk, rmLog) = await RoomsSelfTest();
         Check("rooms", rmOk, rmLog);

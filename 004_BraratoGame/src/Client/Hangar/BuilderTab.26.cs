@@ -113,10 +113,10 @@ public partial class BuilderTab : HangarTab
 		(HullCellShape.Full, "Full", "■", "Whole cell (default)"),
 		(HullCellShape.Slope, "Slope", "◢", "45° ramp: low at the front, rising toward the stern (prow, sloped deck edges)"),
 		(HullCellShape.Wedge, "Wedge", "◿", "Half-height ramp / keel (flat prow tip, low chines)"),
-		(HullCellShape.Corner45, "Diag", "◤", "Diagonal prism: a 45° cut in plan view (swept leading edges, wing tips)"),
-		(HullCellShape.InnerCorner, "Inner", "◪", "Inner corner: the concave join of two ramps"),
+		(HullCellShape.Diag, "Diag", "◤", "Diagonal prism: a 45° cut in plan view (swept leading edges, wing tips)"),
+		(HullCellShape.Inner, "Inner", "◪", "Inner corner: the concave join of two ramps"),
 		(HullCellShape.Half, "Half", "▄", "Half-height slab (thin decks, low fairings)"),
-		(HullCellShape.Rounded, "Round", "◠", "Rounded edge: quarter-round top front edge"),
+		(HullCellShape.Round, "Round", "◠", "Rounded edge: quarter-round top front edge"),
 	];
 	readonly Dictionary<HullCellShape, ToolButton> _shapeButtons = [];
 	readonly Dictionary<string, (HSlider Slider, Label Val)> _sliders = [];
@@ -233,6 +233,8 @@ public partial class BuilderTab : HangarTab
 	}
 
 
+	static (Godot.Aabb Box, int Panels, double Millis) MeasureHull(Blueprint bp, HullKit kit) => MeasureSkin(bp, kit);
+
 	// Builds the hull skin and measures the bounds of its procedural pieces, the shell panel count and the build time.
 
 	static (Godot.Aabb Box, int Panels, double Millis) MeasureSkin(Blueprint bp, HullKit kit)
@@ -325,6 +327,7 @@ public partial class BuilderTab : HangarTab
 		_undo.Clear(); _redo.Clear(); _selection.Clear();
 		_mirror = false; _mirrorTwoC = 1; Changed(false);
 	}
+	void ResetTestShip(string id) => ResetToolsBlueprint(id);
 	/// <summary>
 	/// Matches the anchor Position only, so a multi-cell module counts just at its anchor cell.
 	/// </summary>
@@ -372,6 +375,7 @@ public partial class BuilderTab : HangarTab
 			Multimesh = mm, MaterialOverride = BrushMat(col), CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
 		});
 	}
+	MeshInstance3D StampMesh(Int3 c, HullCellShape s, byte rot, Color col, float scale, bool ghost = false) => ShapeCell(c, s, rot, col, ShipGeometry.Cell, scale, ghost);
 	/// <summary>
 	/// Scales the unit shape mesh by cell·scale and offsets it so it stays centred on the cell.
 	/// With cell 2, scale 0.5 and c=(0,0,0), the centre is (1,1,1) and the origin is 1−0.5=0.5, so

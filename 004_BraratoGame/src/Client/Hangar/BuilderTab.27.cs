@@ -29,6 +29,10 @@ namespace Brarato.Game.Client.Hangar
 
         private void HoverPickBelow(ref OrientScope a) { HoverPick((new Int3(0, 0, 0), new Int3(0, -1, 0), a.slot)); }
 
+        private HBoxContainer PaintRow(string label, Color[] swatches, Func<Color, HullPaintSpec> apply, out ColorPickerButton pick, Color current) { return ColourRow(label, swatches, apply, out pick, current); }
+
+        private static HBoxContainer PaintRow(string label, Color[] sw, Action<Color?> apply, out ColorPickerButton pick, bool clear) { return OptionalColourRow(label, sw, apply, out pick, clear); }
+
         /// <summary>A colour row: label, swatch buttons, then ONE live ColorPickerButton (so you can set ANY exact hex).
         /// Swatches and picker both call <paramref name="apply"/>, which produces the new HullPaintSpec and commits it
         /// via SetLivery.</summary>
@@ -131,6 +135,8 @@ namespace Brarato.Game.Client.Hangar
 
         private void OnDecalTextSubmitted(string a) { CommitDecalText(); }
 
+        private void WearDecalFromName() { UseBlueprintNameAsDecal(); }
+
         private void UseBlueprintNameAsDecal()
         {
             // Names over 24 characters are cut, so a 30-character name keeps its first 24.
@@ -150,6 +156,8 @@ namespace Brarato.Game.Client.Hangar
         /// This is false once the count reaches the limit. A limit of 2 with 2 placed gives false.
         /// </summary>
         private bool BelowLimit(KeyValuePair<string, int> kv) { return Data.Count(kv.Key) < kv.Value; }
+
+        private void Check(string text, Color c, IEnumerable<int>? slots = null, IEnumerable<Int3>? cells = null) { AddIssue(text, c, slots, cells); }
 
         /// <summary>Adds one validation dock entry and remembers the slots and cells it points at.</summary>
         private void AddIssue(string text, Color c, IEnumerable<int>? slots = null, IEnumerable<Int3>? cells = null)

@@ -107,6 +107,8 @@ public partial class BuilderTab : HangarTab
 
     private static Func<PlacedModule, bool> SameSlot(PlacedModule room) => m => m.Slot == room.Slot;
 
+    public Task<(bool Ok, string Info)> CosmeticsSelfTest() => TestBuilderHullLook();
+
     /// <summary>
     /// Smoke test for hull details, shape sliders and paint
     /// (ui.builder_details, ui.builder_hull_sliders, ui.builder_paint_plus).
@@ -246,31 +248,31 @@ public partial class BuilderTab : HangarTab
         {
             // Cleared so the baseline measures an untuned hull.
             _bp.HullTuning = null;
-            var start = MeasureSkin(_bp, kit);
+            var start = MeasureHull(_bp, kit);
             var sliderUndo = _undo.Count;
             // Setting the slider is expected to write HullTuning and push exactly one undo step.
             _sliders["prow"].Item1.Value = 2d;
             var tuning = _bp.HullTuning;
             Check("slider_sets", tuning != null && tuning.Prow == 2f && _undo.Count == sliderUndo + 1, $"undo {_undo.Count - sliderUndo}");
-            var longer = MeasureSkin(_bp, kit);
+            var longer = MeasureHull(_bp, kit);
             Check("prow_longer", longer.Item1.Position.Z < start.Item1.Position.Z - 0.5f,
                 $"front {start.Item1.Position.Z:0.0} -> {longer.Item1.Position.Z:0.0}");
 
             // The variants are measured on a clone, so _bp and the undo history stay untouched.
             var copy = _bp.Clone();
             copy.HullTuning = new HullTuningSpec { Panels = 0f };
-            var noPanels = MeasureSkin(copy, kit);
+            var noPanels = MeasureHull(copy, kit);
             copy.HullTuning = new HullTuningSpec { Step = 2f };
-            var stepped = MeasureSkin(copy, kit);
+            var stepped = MeasureHull(copy, kit);
             copy.HullTuning = new HullTuningSpec { Taper = 0f, Chamfer = 0.3f };
-            var blunt = MeasureSkin(copy, kit);
+            var blunt = MeasureHull(copy, kit);
             Check("panels_zero", noPanels.Item2 < start.Item2, $"{start.Item2} -> {noPanels.Item2}");
             Check("step_taller", stepped.Item1.End.Y >= start.Item1.End.Y, $"{start.Item1.End.Y:0.00} -> {stepped.Item1.End.Y:0.00}");
             Check("taper_blunt_wider", blunt.Item1.Size.X >= start.Item1.Size.X - 0.01f, $"{start.Item1.Size.X:0.0} -> {blunt.Item1.Size.X:0.0}");
 
             var plain = _bp.Clone();
             plain.HullTuning = HullTuningSpec.Default;
-            var same = MeasureSkin(plain, kit);
+            var same = MeasureHull(plain, kit);
             // The default spec must build the same hull as no tuning at all.
             Check("default_identical", same.Item2 == start.Item2 && same.Item1.IsEqualApprox(start.Item1));
 

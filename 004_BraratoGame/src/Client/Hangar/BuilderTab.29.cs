@@ -14,5 +14,5 @@ public partial class BuilderTab : HangarTab
     /// </summary>
     private enum MountKind { None, Base, Muzzle }
 
-    public enum ShapeRating { Empty, Wedge, Boxy, BluntBow }
+    public enum ShapeRating { Empty, Wedge, Boxy, BluntBow, Poor = Boxy, Unshaped = Empty }
 }

@@ -182,7 +182,7 @@ public partial class BuilderTab : HangarTab
         body.AddChild(_asmName);
         var row = UiTheme.HBox(4);
         foreach (var (t, a, tip) in new (string, Action, string)[] {
-            ("+ Save", () => SaveSelectionAsAssembly(null), "Save the selected modules as a reusable assembly (Ctrl+Shift+A)"),
+            ("+ Save", () => SaveSelectionAsAssembly(), "Save the selected modules as a reusable assembly (Ctrl+Shift+A)"),
             ("Rename", () => { var sel = SelectedAssembly(); if (sel != null && _asmName != null) RenameAssembly(sel, _asmName.Text); },
                 "Rename the highlighted assembly to the name in the field"),
             ("Delete", () => { Assembly sel = SelectedAssembly();
@@ -294,7 +294,7 @@ public partial class BuilderTab : HangarTab
     }
     public (int placed, int skipped) CommitStamp(Int3 anchor) {
         if (_stamp == null) return (0, 0);
-        var r = CommitPlan(PlanStampAt(anchor), "Place assembly " + _stampName, false);
+        var r = CommitPlan(PlanStampAt(anchor), "Place assembly " + _stampName);
         // A toast appears only for a partial placement; a full or an empty placement shows none
         // here.
         if (r.Placed > 0 && r.Blocked > 0) UiToast.Show($"{_stampName}: placed {r.Placed}, skipped {r.Blocked} (blocked cells).", UiTheme.Amber, 3f);

@@ -55,6 +55,8 @@ public partial class BuilderTab : HangarTab
         return plan;
     }
 
+    (int Placed, int Blocked) CommitPlan(List<(PlacedModule Module, bool Ok)> plan, string label) => CommitPlan(plan, label, false);
+
     /// <summary>
     /// One undo step for everything placed, and one selection holding all of it.
     /// </summary>
@@ -289,6 +291,7 @@ public partial class BuilderTab : HangarTab
     static IReadOnlyList<Int3> ShipGeometry_Cells(ModuleDefinition d, Int3 pos, byte rot) =>
         ShipGrid.Resolve(new PlacedModule { ModuleId = d.Id, Position = pos, Rotation = rot }, d).Cells;
 
+    (Int3, byte) Mirror(ModuleDefinition d, Int3 pos) => Mirror(d, pos, 0);
     (Int3, byte) Mirror(ModuleDefinition d, Int3 pos, byte rot) => BlueprintSymmetry.MirrorX(d, pos, rot, _mirrorTwoC);
 
     /// <summary>

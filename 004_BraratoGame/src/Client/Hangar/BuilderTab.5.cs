@@ -146,7 +146,7 @@ public partial class BuilderTab : HangarTab
     void UprightHint(ModuleDefinition d, string what)
     {
         // The toast says which kind of authored constraint blocked the rotation.
-        string msg = d.AllowedRotations == RotationRule.YawOnly
+        string msg = d.AllowedRotations == RotationRule.Yaw
             ? $"{d.Name}: only rotation around Y — floor must stay down ({what} blocked)"
             : $"{d.Name}: this orientation is not allowed ({what} blocked)";
         UiToast.Show(msg, UiTheme.Amber);

@@ -180,7 +180,7 @@ public partial class BuilderTab : HangarTab
             {
                 AddMarker(ShipGeometry.V(stats.CenterOfMass), new Color(1f, 0.8f, 0.1f), 0.8f);
                 var mains = grid.Modules.Values
-                    .Where(m => m.Definition.IsDirectionalThruster && m.Forward == Direction.NegZ)
+                    .Where(m => m.Definition.IsDirectionalThruster && m.Forward == Direction.Forward)
                     .ToList();
                 if (mains.Count > 0)
                 {

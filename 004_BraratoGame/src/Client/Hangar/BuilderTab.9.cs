@@ -173,7 +173,7 @@ namespace Brarato.Game.Client.Hangar
             {
                 int before = _bp.Modules.Count;
                 _bp.Add(id, o);
-                var (mo, mr) = Mirror(def, o, 0);
+                var (mo, mr) = Mirror(def, o);
                 if (mo != o)
                 {
                     // Only the primary copy has been added at this point, so removing the last
@@ -220,7 +220,7 @@ namespace Brarato.Game.Client.Hangar
                 {
                     // The thruster sits one cell to the -x side of the chosen hull cell.
                     var anchorCell = c + new Int3(-1, 0, 0);
-                    var (mo, mr) = Mirror(def, anchorCell, 0);       // mirror-partner's own anchor
+                    var (mo, mr) = Mirror(def, anchorCell);       // mirror-partner's own anchor
                     if (!CanPlace(RcsId, anchorCell, 0)) continue;
                     // the partner is checked with the first one counted as already placed
                     if (mo != anchorCell && !CanPlace(RcsId, mo, mr,
@@ -257,10 +257,10 @@ namespace Brarato.Game.Client.Hangar
             var grid = new ShipGrid(_bp, GameData.Modules);
             var interior = new InteriorGrid(grid);
             var occ = grid.Modules.Values.SelectMany(m => m.Cells).ToHashSet();
-            var bad = grid.Modules.Values.Where(m => !m.Definition.Walkable)
+            var bad = grid.Modules.Values.Where(m => !m.Definition.IsWalkable)
                 .SelectMany(m => m.Cells).Where(interior.IsWalkable).ToHashSet();
             // columns where a ladder may go: next to a walkable floor or a cut-off cell
-            var walkableCols = interior.Walkable.Where(c => !grid.IsOccupied(c)).ToHashSet();
+            var walkableCols = interior.Walkable.Where(grid.IsFree).ToHashSet();
             var faces4 = new Int3[] { new(1, 0, 0), new(-1, 0, 0), new(0, 0, 1), new(0, 0, -1) };
             var cols = new HashSet<(int x, int z)>();
             foreach (var c in walkableCols.Concat(bad))

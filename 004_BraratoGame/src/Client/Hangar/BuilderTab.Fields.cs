@@ -197,7 +197,7 @@ void fragment() {
     private Vector2? _brushRightDown;
     private byte _brushRot;
     private HullCellShape _brushShape;
-    private (HullCellMode? Mode, HashSet<Int3> Cells)? _stroke;
+    private (HullCellMode? Mode, HashSet<Int3> Touched)? _stroke;
 
     // Hull details
     private bool _detailTool;

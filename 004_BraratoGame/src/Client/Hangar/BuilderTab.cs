@@ -64,7 +64,7 @@ public partial class BuilderTab : HangarTab
         _arrInfo = UiTheme.Data(string.Empty, 12, UiTheme.Green);
         _arrInfo.SizeFlagsHorizontal = Godot.Control.SizeFlags.ExpandFill;
         ctrls.AddChild(_arrInfo);
-        var apply = UiTheme.SmallButton("Apply ⏎", () => ApplyArray(),
+        var apply = UiTheme.SmallButton("Apply ⏎", () => CommitArray(),
             "Place all copies that fit (one undo step)");
         apply.Name = "ArrayApply";
         ctrls.AddChild(apply);

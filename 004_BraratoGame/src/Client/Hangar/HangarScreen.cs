@@ -731,7 +731,7 @@ public partial class HangarScreen : Control
             GetTree().CreateTimer(1.5).Timeout += () => TutorialOverlay.Start(this, step - 1);
             return;
         }
-        if (UiPrefs.GetBool("tutorial_seen", false) || UiPrefs.GetBool("tutorial_prompted", false)
+        if (UiPrefs.GetBool("tutorial_seen") || UiPrefs.GetBool("tutorial_prompted")
             || Args.Has("--test") || Args.Has("--hangar-tour")) return;
         // Marked as prompted before the card shows, so "later" also ends the prompt for good.
         UiPrefs.Set("tutorial_prompted", true);

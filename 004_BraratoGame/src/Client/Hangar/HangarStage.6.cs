@@ -71,8 +71,8 @@ public partial class HangarStage : Node3D
         int steps = jerk.Count(j => j > 4) + yawErr.Count(r => r > 0.35f);
         // DefaultIfEmpty gives 0 instead of throwing when the run is no longer than the settle
         // time.
-        return new JitterResult(name, yawErr.Count, Rms(yawErr), yawErr.DefaultIfEmpty(0).Max(),
-            distStep.DefaultIfEmpty(0).Max(), Rms(jerk), jerk.DefaultIfEmpty(0).Max(), steps);
+        return new JitterResult(name, yawErr.Count, JerkRatio(yawErr), yawErr.DefaultIfEmpty(0).Max(),
+            distStep.DefaultIfEmpty(0).Max(), JerkRatio(jerk), jerk.DefaultIfEmpty(0).Max(), steps);
     }
 
     /// Waits for the next process frame.

@@ -62,6 +62,8 @@ public partial class HangarStage : Node3D
 
     private static readonly Godot.Vector3 WeldSpot = new(-26.6f, -13.85f, 17.5f);
 
+    private static float JerkRatio(List<float> v) => Rms(v);
+
     /// Root mean square of the values; 0 for an empty list.
     internal static float Rms(List<float> v)
     {

@@ -4,6 +4,7 @@ using System.Linq;
 using Brarato.Core.Ships;
 using Brarato.Game.Common;
 using Brarato.Game.Sim;
+using Environment = Godot.Environment;
 
 namespace Brarato.Game.Client.Hangar;
 
@@ -177,9 +178,9 @@ public partial class HangarStage : Node3D
             e.SsilEnabled = Args.Has("--ssil"); e.SsilIntensity = 0.8f;
             e.GlowIntensity = 0.45f;
             e.GlowHdrThreshold = 1.2f;   // only the brightest surfaces bloom
-            e.AmbientLightSource = Godot.Environment.AmbientSource.Color;
+            e.AmbientLightSource = Environment.AmbientSource.Color;
             e.AmbientLightColor = new Color(0.46f, 0.44f, 0.41f, 1f); e.AmbientLightEnergy = 1.35f;
-            e.TonemapMode = Godot.Environment.ToneMapper.Agx; e.TonemapExposure = 1.4f;
+            e.TonemapMode = Environment.ToneMapper.Agx; e.TonemapExposure = 1.4f;
             e.AdjustmentSaturation = 1f;
             e.FogEnabled = false;   // the room is the backdrop now
         }

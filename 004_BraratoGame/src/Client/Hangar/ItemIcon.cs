@@ -192,7 +192,7 @@ public partial class ItemIcon : Control
                 case "salvage_corsair_data": Shard(new("ff7a5a")); return;
                 case "salvage_blackbox": BlackBox(); return;
                 default:
-                    if (cat == ItemCategory.Resource) Rock(new("8c8c8c"), new("c0c0c0"));
+                    if (cat == ItemCategory.Ore) Rock(new("8c8c8c"), new("c0c0c0"));
                     else if (cat == ItemCategory.Material) Plates(new("9aa8b8"));
                     else if (cat == ItemCategory.Ammo) Bullets(new("e0b050"), 2);
                     else if (cat == ItemCategory.Consumable) Kit(new("57d18a"));

@@ -12,6 +12,8 @@ namespace Brarato.Game.Client.Hangar;
 
 public partial class PartyTab : HangarTab {
 
+	private void RunAutopilot(string script) => RunLobbyScript(script);
+
 	private async void RunLobbyScript(string script) {
 		while (!Data.Loaded || !IsInsideTree()) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
 		Screen.ShowTab<PartyTab>();

@@ -76,7 +76,7 @@ public partial class PartyTab : HangarTab {
 
     var autopilot = Args.Get("--lobby-auto");
     // The --lobby-auto argument starts the scripted lobby before the first refresh.
-    if (autopilot != null) RunLobbyScript(autopilot);
+    if (autopilot != null) RunAutopilot(autopilot);
 
     RefreshAll();
   }

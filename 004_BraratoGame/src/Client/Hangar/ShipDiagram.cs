@@ -5,6 +5,7 @@ using Brarato.Game.Common;
 using Brarato.Game.Client.UI;
 using Brarato.Game.Sim;
 using Godot;
+using CrewStationType = Brarato.Core.Ships.CrewStation;
 
 namespace Brarato.Game.Client.Hangar;
 
@@ -65,7 +66,7 @@ public partial class ShipDiagram : Control
 			DrawRect(r.Grow(-0.5f), col with { A = 0.35f });
 			DrawRect(r.Grow(-0.5f), col.Lightened(0.3f) with { A = 0.7f }, false, 1f);
 		}
-		foreach (var (box, def) in mods.Where(b => b.def.CrewStation != CrewStation.None))
+		foreach (var (box, def) in mods.Where(b => b.def.CrewStation != CrewStationType.None))
 		{
 			var c = P(box.GetCenter().X, box.GetCenter().Z);
 			// A null or unmatched Highlight leaves every station unmarked.

@@ -598,8 +598,11 @@ public partial class ShipsTab : HangarTab
         ShowSelected();
     }
 
+    /// <summary>The deploy-relevant state of one ship, without its blueprint.</summary>
+    public static (string text, Color color, string? block) ShipState(JsonNode? ship) => ShipState(ship, null);
+
     /// <summary>The deploy-relevant state of one ship (for labels and the deploy gate).</summary>
-    public static (string text, Color color, string? block) ShipState(JsonNode? ship, JsonNode? bp = null)
+    public static (string text, Color color, string? block) ShipState(JsonNode? ship, JsonNode? bp)
     {
         // A non-null block is the reason deploy is disabled. Needing repair or having no ammo only
         // colours the label and never blocks.
@@ -761,7 +764,7 @@ public partial class ShipsTab : HangarTab
         }
         var stats = Brarato.Core.Ships.ShipValidator.Validate(bp, GameData.Modules).Stats;
         _rMass.Set(stats.Mass / 1000f);
-        _rAccel.Set(stats.MaxAcceleration(Brarato.Core.Ships.Directions.Forward));
+        _rAccel.Set(stats.MaxAcceleration(Brarato.Core.Ships.Direction.Forward));
         // Power load is use over generation as a percent, for example 90 use on 60 generation is
         // 150%, the gauge maximum. Zero generation shows 0.
         _rPower.Set(stats.PowerGen > 0 ? 100f * stats.PowerUse / stats.PowerGen : 0f);

@@ -14,6 +14,7 @@ public static class UiPrefs
     private static ConfigFile Cfg { get { if (_cfg == null) { _cfg = new ConfigFile(); _cfg.Load(Path); } return _cfg; } }
 
     public static bool GetBool(string key, bool def) => (bool)Cfg.GetValue("ui", key, def);
+    public static bool GetBool(string key) => GetBool(key, false);
     public static string GetString(string key, string def = "") => (string)Cfg.GetValue("ui", key, def);
     /// <summary>
     /// Every Set rewrites the whole file at once.

@@ -85,8 +85,11 @@ public static class AdminUi
     /// <summary>Locale-independent number formatting for metrics.</summary>
     public static string Num(double v) => v.ToString("N0", CultureInfo.InvariantCulture);
 
+    /// <summary>An empty soft note.</summary>
+    public static Label Note() => Note("");
+
     /// <summary>Soft note text for empty/loading/failed panels inside existing containers.</summary>
-    public static Label Note(string text = "", Color? c = null)
+    public static Label Note(string text, Color? c = null)
     {
         var l = UiTheme.Data(text, color: c ?? UiTheme.TextDim);
         l.AutowrapMode = TextServer.AutowrapMode.WordSmart;

@@ -114,9 +114,12 @@ public static class LobbyModel
 
     private static HttpClient _http;
 
+    /// <summary>Send without a body.</summary>
+    public static Task<ApiResult> Send(ApiClient api, HttpMethod method, string path) => Send(api, method, path, null);
+
     /// <summary>Tolerant send: 2xx and 304 are success (200 body may be JSON
     /// or plain text), the API problem code rides along otherwise.</summary>
-    public static async Task<ApiResult> Send(ApiClient api, HttpMethod method, string path, JsonNode body = null) =>
+    public static async Task<ApiResult> Send(ApiClient api, HttpMethod method, string path, JsonNode body) =>
         (await SendEx(api, method, path, body)).Item1;
 
     /// <summary>Like Send, but with optional conditional GET
