@@ -20,6 +20,7 @@ public enum Direction : byte
     Left = NegX,
     Right = PosX,
     Forward = NegZ,
+    Up = PosY,
 }
 
 /// <summary>More names for the six directions. They are properties, not members: past sixteen members the
@@ -32,7 +33,6 @@ public static class DirectionNames
         public static Direction XMinus => Direction.NegX;
         public static Direction ZPlus => Direction.PosZ;
         public static Direction ZMinus => Direction.NegZ;
-        public static Direction Up => Direction.PosY;
         public static Direction Down => Direction.NegY;
         public static Direction Top => Direction.PosY;
         public static Direction Bottom => Direction.NegY;

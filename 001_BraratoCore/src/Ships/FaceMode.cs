@@ -13,4 +13,5 @@ public enum FaceMode
     Wall = 2,
     DoorClosed = Door,
     Doorway = Door,
+    Connected = Open,
 }

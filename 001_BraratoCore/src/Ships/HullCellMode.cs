@@ -8,4 +8,9 @@ public enum HullCellMode
     Off = 0,
     On = 1,
     Stone = On,
+    Preserve = Off,
+    Remove = Off,
+    Carve = Off,
+    FillOnly = On,
+    Smooth = On,
 }

@@ -13,4 +13,13 @@ public enum HullCellShape : byte
     Half,
     Rounded,
     Slope45 = Slope,
+    None = Full,
+    SlopeFlat = Slope,
+    TriH = Wedge,
+    PlaneV = Corner45,
+    Diag = Corner45,
+    Inner = InnerCorner,
+    HalfBlock = Half,
+    QuadRound = Rounded,
+    Round = Rounded,
 }
