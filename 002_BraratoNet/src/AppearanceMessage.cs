@@ -9,7 +9,7 @@ public sealed record AppearanceMessage(int PlayerId, string Held, IReadOnlyList<
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Appearance);
+        w.Put((byte)PacketType.Appearance);
         w.Put(PlayerId);
         w.Put(Held);
         // The worn count goes as a byte, so Read loops over at most 255 items.

@@ -13,7 +13,7 @@ public readonly record struct AttackMessage(int TargetId, double ViewTick, float
 
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Attack);
+        w.Put((byte)PacketType.Attack);
         w.Put(TargetId);
         w.Put(ViewTick);
         w.Put(Yaw);

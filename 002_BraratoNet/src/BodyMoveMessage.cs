@@ -25,7 +25,7 @@ public readonly record struct BodyMoveMessage(int Id, uint Tick, Vector3 Positio
     {
         // The type byte goes first so the receiver can choose a reader; Read starts after it, at
         // the id.
-        w.Put((byte)MessageType.BodyMove);
+        w.Put((byte)NetMessageType.BodyMove);
         w.Put(Id);
         w.Put(Tick);
         w.PutVector3(Position);

@@ -17,7 +17,7 @@ public readonly record struct BodyUseMessage(int Body, BlockPos Offset, string I
     public void Write(NetDataWriter w)
     {
         // The type byte is consumed before Read is called, so Read begins with the cart id.
-        w.Put((byte)MessageType.BodyUse);
+        w.Put((byte)NetMessageType.BodyUse);
         w.Put(Body);
         w.PutBlockPos(Offset);
         w.Put(Item);

@@ -29,7 +29,7 @@ public sealed record BuildSiteMessage(int Id, string Blueprint, BlockPos Origin,
     public void Write(NetDataWriter w)
     {
         // Read does not consume this tag and starts at Id.
-        w.Put((byte)MessageType.BuildSite);
+        w.Put((byte)NetMessage.BuildSite);
         w.Put(Id);
         w.Put(Blueprint);
         w.PutBlockPos(Origin);

@@ -10,7 +10,7 @@ public readonly record struct CollectedMessage(int Hauler, BlockPos From)
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Collected);
+        w.Put((byte)PacketType.Collected);
         w.Put(Hauler);
         w.PutBlockPos(From);
     }

@@ -801,8 +801,8 @@ public sealed partial class GameClient : IDisposable
             Send(new MendMessage(kind, item).Write, 0);
     }
 
-    public void Loot(int remainsId) => Interact(InteractTarget.Remains, remainsId, default);
-    public void PickUpRespawnPoint() => Interact(InteractTarget.RespawnPoint, 0, default);
+    public void Loot(int remainsId) => Interact(InteractTarget.RemainsTarget, remainsId, default);
+    public void PickUpRespawnPoint() => Interact(InteractTarget.RespawnPointTarget, 0, default);
 
     public void StationAction(BlockPos station, StationCommand command, string item = "", float value = 0, string text = "")
     {
@@ -1030,7 +1030,7 @@ public sealed partial class GameClient : IDisposable
     /// Negative body ids are raised to 0. The -1 is kept for letting go.
     /// </summary>
     public void TakeHold(int body, BlockPos at) => Interact(InteractTarget.Cart, Math.Max(0, body), at);
-    public void LetGo() => Interact(InteractTarget.Cart, -1, default);
+    public void LetGo() => Interact(InteractTarget.LetGo, -1, default);
 
     public IReadOnlyDictionary<BlockPos, MechanismPartMessage> Parts => _parts;
     public IReadOnlyDictionary<int, BeltMessage> Belts => _belts;

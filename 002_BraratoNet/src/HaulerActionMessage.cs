@@ -17,7 +17,7 @@ public readonly record struct HaulerActionMessage(
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.HaulerAction);
+        w.Put((byte)NetMessage.HaulerAction);
         w.Put(Hauler);
         w.Put((byte)Command);
         w.Put(Item);

@@ -21,7 +21,7 @@ public sealed record HaulerMessage(int Id, string Device, string Owner,
     /// </summary>
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Hauler);
+        w.Put((byte)NetMessage.Hauler);
         w.Put(Id);
         w.Put(Device);
         w.Put(Owner);

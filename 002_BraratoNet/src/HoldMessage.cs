@@ -9,7 +9,7 @@ public readonly record struct HoldMessage(string Item)
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Hold);
+        w.Put((byte)PacketType.Hold);
         w.Put(Item);
     }
 

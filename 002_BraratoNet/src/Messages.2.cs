@@ -14,7 +14,7 @@ public sealed record LayBeltMessage(string Item, IReadOnlyList<BlockPos> Wheels,
     public void Write(NetDataWriter w)
     {
         // Read starts after this type byte, so whoever dispatches must consume it first.
-        w.Put((byte)MessageType.LayBelt);
+        w.Put((byte)NetMessageType.LayBelt);
         w.Put(Item);
         w.Put(Back);
         // The count is capped at Read's upper bound of 256, and the wheels past it are dropped.
@@ -61,7 +61,7 @@ public readonly record struct MechanismPartMessage(
 
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Mechanism);
+        w.Put((byte)NetMessageType.Mechanism);
         WriteFields(w);
     }
 

@@ -115,7 +115,8 @@ public enum InteractTarget : byte
 {
     Remains = 1, RespawnPoint = 2, Water = 3, Fixture = 4,
     Crank = 10, Tail = 11, Hopper = 12, Throw = 13, Cord = 14,
-    Cart = 15, CartPart = 16, Piece = 17, PieceOwner = 18
+    Cart = 15, CartPart = 16, Piece = 17, PieceOwner = 18,
+    RemainsTarget = Remains, RespawnPointTarget = RespawnPoint, LetGo = Cart
 }
 
 public enum StationCommand : byte

@@ -19,7 +19,7 @@ public sealed record TreeFellMessage(BlockPos Base, int DirectionX, int Directio
     {
         // The type byte is written here, but Read never consumes it: the dispatcher must read it
         // first, and every Read must take the remaining fields in exactly this order.
-        w.Put((byte)MessageType.TreeFell);
+        w.Put((byte)PacketType.TreeFell);
         w.PutBlockPos(Base);
         // Directions travel as sbytes, so each must lie within -128..127.
         w.Put((sbyte)DirectionX);
@@ -48,7 +48,7 @@ public sealed record BlocksFellMessage(IReadOnlyList<(BlockPos Pos, BlockPos To,
 
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.BlocksFell);
+        w.Put((byte)PacketType.BlocksFell);
         // This cap and Take(Most) must match, so the count never disagrees with the entries
         // written. It also keeps Write from emitting what Read would reject.
         w.Put((ushort)Math.Min(Falls.Count, Most));
@@ -78,7 +78,7 @@ public readonly record struct SoundMessage(Vector3 Position, SoundCue Cue)
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Sound);
+        w.Put((byte)PacketType.Sound);
         w.Put(Position.X); w.Put(Position.Y); w.Put(Position.Z);
         // Every SoundCue value must fit in a byte, or the cue read back will differ.
         w.Put((byte)Cue);
@@ -102,7 +102,7 @@ public readonly record struct HurtMessage(int PlayerId)
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Hurt);
+        w.Put((byte)PacketType.Hurt);
         w.Put(PlayerId);
     }
 
@@ -114,7 +114,7 @@ public readonly record struct WorkedMessage(int PlayerId, BlockPos Block, uint T
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Worked);
+        w.Put((byte)PacketType.Worked);
         w.Put(PlayerId);
         w.PutBlockPos(Block);
         w.Put(Tick);
@@ -130,7 +130,7 @@ public readonly record struct SwingMessage(int PlayerId, bool Landed)
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Swing);
+        w.Put((byte)PacketType.Swing);
         w.Put(PlayerId);
         w.Put(Landed);
     }

@@ -23,6 +23,8 @@ internal static class NetDataExtensions
         return v;
     }
 
+    public static void Put(this NetDataWriter w, MessageType type) => w.Put((byte)type);
+
     public static void PutBlockPos(this NetDataWriter w, BlockPos p) { w.Put(p.X); w.Put(p.Y); w.Put(p.Z); }
 
     public static BlockPos GetBlockPos(this NetDataReader r) => new(r.GetInt(), r.GetInt(), r.GetInt());

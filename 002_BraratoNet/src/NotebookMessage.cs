@@ -20,7 +20,7 @@ public sealed record NotebookMessage(NotebookUpdate Update)
         var u = Update;
         // The kind byte goes first, but Read starts at the Full flag, so whoever picks the message
         // by its kind must already have taken this byte off.
-        w.Put((byte)MessageType.Notebook);
+        w.Put((byte)MessageKind.Notebook);
         w.Put(u.Full);
         w.Put((ushort)u.Substances.Count);
         foreach (var page in u.Substances)
@@ -242,7 +242,7 @@ public sealed record PageDefinitionMessage(string Key, ItemKind Kind, string Tit
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.PageDefinition);
+        w.Put((byte)MessageKind.PageDefinition);
         // Read doesn't take the kind byte; it reads the key and kind, then the title and design
         // key, in this order.
         w.Put(Key); w.Put((byte)Kind); w.Put(Title); w.Put(DesignKey);

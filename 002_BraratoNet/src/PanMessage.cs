@@ -14,7 +14,7 @@ public readonly record struct PanMessage(PanCommand Command, BlockPos Target,
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Pan);
+        w.Put((byte)NetMessageType.Pan);
         w.Put((byte)Command);
         w.PutBlockPos(Target);
         w.Put(Item);
@@ -54,7 +54,7 @@ public sealed record PanStateMessage(string Item, float Kg, float Washed, float 
 
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.PanState);
+        w.Put((byte)NetMessageType.PanState);
         w.Put(Item);
         w.Put(Kg);
         w.Put(Washed);

@@ -17,7 +17,7 @@ public readonly record struct UseItemMessage(string Item, BlockPos Target)
     {
         // The kind byte goes first so the receiver can pick a reader. Each Read starts just after
         // it and never reads it.
-        w.Put((byte)MessageType.UseItem);
+        w.Put((byte)MessageKind.UseItem);
         w.Put(Item);
         w.PutBlockPos(Target);
     }
@@ -36,7 +36,7 @@ public readonly record struct InteractMessage(InteractTarget Target, int Id, Blo
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Interact);
+        w.Put((byte)MessageKind.Interact);
         w.Put((byte)Target);
         w.Put(Id);
         w.PutBlockPos(Block);
@@ -63,7 +63,7 @@ public readonly record struct RespawnMessage(bool AtRespawnPoint)
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Respawn);
+        w.Put((byte)MessageKind.Respawn);
         w.Put(AtRespawnPoint);
     }
 
@@ -85,7 +85,7 @@ public readonly record struct VitalsMessage(
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Vitals);
+        w.Put((byte)MessageKind.Vitals);
         w.Put((byte)State);
         w.Put(Health);
         w.Put(Food);
@@ -150,7 +150,7 @@ public readonly record struct RemainsMessage(
 
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Remains);
+        w.Put((byte)MessageKind.Remains);
         w.Put(Id);
         w.PutVector3(Position);
         w.Put(Owner);
@@ -193,7 +193,7 @@ public readonly record struct DropMessage(string Item, float Kg)
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Drop);
+        w.Put((byte)MessageKind.Drop);
         w.Put(Item);
         w.Put(Kg);
     }

@@ -14,7 +14,7 @@ public sealed record SignMessage(BlockPos Space, byte Slot, string Writer, strin
     /// </summary>
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Sign);
+        w.Put(Msg.Sign);
         w.PutBlockPos(Space);
         w.Put(Slot);
         w.Put(Writer);
@@ -43,7 +43,7 @@ public readonly record struct WriteSignMessage(BlockPos Space, byte Slot, string
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.WriteSign);
+        w.Put(Msg.WriteSign);
         w.PutBlockPos(Space);
         w.Put(Slot);
         w.Put(Words);

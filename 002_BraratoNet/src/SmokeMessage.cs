@@ -21,7 +21,7 @@ public sealed record SmokeMessage(IReadOnlyList<(BlockPos, SmokeKind)> Plumes)
 
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Smoke);
+        w.Put((byte)NetMessageType.Smoke);
         // MostPlumes is 64, well under 255, so the count fits in one byte and matches exactly the
         // entries Take writes.
         var count = Math.Min(Plumes.Count, MostPlumes);

@@ -9,7 +9,7 @@ public readonly record struct TimeMessage(double WorldSeconds, double DaySeconds
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Time);
+        w.Put((byte)PacketType.Time);
         w.Put(WorldSeconds);
         w.Put(DaySeconds);
     }

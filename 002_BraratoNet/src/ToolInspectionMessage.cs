@@ -18,7 +18,7 @@ public sealed record ToolInspectionMessage(ToolInspection Inspection)
     public void Write(NetDataWriter w)
     {
         var t = Inspection;
-        w.Put((byte)MessageType.ToolInspection);
+        w.Put((byte)PacketType.ToolInspection);
         w.Put(t.Tool);
         w.Put(t.Name);
         w.Put(t.Subtitle);

@@ -13,7 +13,7 @@ public sealed record PatternsMessage(IReadOnlyList<(string Name, string Key)> Pa
     {
         // Read doesn't take this byte back; it begins at the count, so whoever dispatches on the
         // packet type consumes it first.
-        w.Put((byte)MessageType.Blueprints);
+        w.Put((byte)PacketType.Blueprints);
         // The count goes out as a ushort, so a list is read back as at most 65535 entries.
         w.Put((ushort)Patterns.Count);
         foreach (var (name, key) in Patterns) { w.Put(name); w.Put(key); }
@@ -36,7 +36,7 @@ public sealed record ToolBlueprintsMessage(IReadOnlyList<(string Name, string Ke
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.ToolBlueprints);
+        w.Put((byte)PacketType.ToolBlueprints);
         // The count goes out as one byte, so at most 255 fit. The reader refuses anything over 60,
         // so 61 blueprints written here fail on reading.
         w.Put((byte)Blueprints.Count);
@@ -64,7 +64,7 @@ public sealed record ToolBlueprintsMessage(IReadOnlyList<(string Name, string Ke
 /// <summary>A client asking to inspect a tool it's carrying.</summary>
 public readonly record struct InspectToolMessage(string Tool)
 {
-    public void Write(NetDataWriter w) { w.Put((byte)MessageType.InspectTool); w.Put(Tool); }
+    public void Write(NetDataWriter w) { w.Put((byte)PacketType.InspectTool); w.Put(Tool); }
     public static InspectToolMessage Read(NetDataReader r) => new(r.GetString());
 }
 
@@ -72,7 +72,7 @@ public readonly record struct InspectToolMessage(string Tool)
 /// <remarks>Core and hammer travel as their names.</remarks>
 public readonly record struct KnapMessage(string Core, string Hammer, string Make)
 {
-    public void Write(NetDataWriter w) { w.Put((byte)MessageType.Knap); w.Put(Core); w.Put(Hammer); w.Put(Make); }
+    public void Write(NetDataWriter w) { w.Put((byte)PacketType.Knap); w.Put(Core); w.Put(Hammer); w.Put(Make); }
     public static KnapMessage Read(NetDataReader r) => new(r.GetString(), r.GetString(), r.GetString());
 }
 
@@ -83,7 +83,7 @@ public readonly record struct MendMessage(MendKind Kind, string Item)
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Mend);
+        w.Put((byte)PacketType.Mend);
         // The kind travels as one byte, so every MendKind value must fit in 0 to 255.
         w.Put((byte)Kind);
         w.Put(Item);
@@ -101,7 +101,7 @@ public readonly record struct MendMessage(MendKind Kind, string Item)
 /// <summary>The player asks for his tools to be held at a pace.</summary>
 public readonly record struct SetToolPaceMessage(double ToolPace)
 {
-    public void Write(NetDataWriter w) { w.Put((byte)MessageType.SetToolPace); w.Put(ToolPace); }
+    public void Write(NetDataWriter w) { w.Put((byte)PacketType.SetToolPace); w.Put(ToolPace); }
 
     public static SetToolPaceMessage Read(NetDataReader r)
     {
@@ -119,7 +119,7 @@ public readonly record struct ToolPaceMessage(double ToolPace, bool CanChange)
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.ToolPace);
+        w.Put((byte)PacketType.ToolPace);
         w.Put(ToolPace);
         w.Put(CanChange);
     }

@@ -9,7 +9,7 @@ public readonly record struct WearMessage(string Item, bool On)
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Wear);
+        w.Put((byte)PacketType.Wear);
         w.Put(Item);
         w.Put(On);
     }

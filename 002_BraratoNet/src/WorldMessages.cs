@@ -13,7 +13,7 @@ public readonly record struct AnalyseMessage(string Spectrometer, AnalyseTarget 
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.Analyse);
+        w.Put(Msg.Analyse);
         w.Put(Spectrometer);
         w.Put((byte)Target);
         w.PutBlockPos(Block);
@@ -41,7 +41,7 @@ public readonly record struct TryOnMessage(string Held, TryTarget Target, BlockP
 {
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)MessageType.TryOn);
+        w.Put(Msg.TryOn);
         w.Put(Held);
         w.Put((byte)Target);
         w.PutBlockPos(Block);
