@@ -22,7 +22,7 @@ public enum BuildCommand : byte
     Cycle, AddPlanet, AddStar, RemovePlanet, RemoveStar,
     /// <summary>Set a ghost piece of a site in place, or against the face aimed at.</summary>
     Place, PlaceAgainst,
-    Build = Add, Take = Add,
+    Build = Add, Take = Add, Finish = Add,
 }
 
 /// <summary>

@@ -1180,3 +1180,20 @@ public sealed partial class GameClient : IDisposable
         }
     }
 }
+
+/// <summary>Other names of a carried entry's item key and its kilograms.</summary>
+public static class InventoryEntryNames
+{
+    extension((string Item, float Kg) entry)
+    {
+        public string item => entry.Item;
+        public string Key => entry.Item;
+        public string ItemId => entry.Item;
+        public string Type => entry.Item;
+        public string Name => entry.Item;
+        public float kg => entry.Kg;
+        public float amount => entry.Kg;
+        public float Amount => entry.Kg;
+        public float Count => entry.Kg;
+    }
+}

@@ -82,7 +82,7 @@ public enum MessageType : byte
 
 public enum AnalyseTarget : byte { Block = 1, Carried = 2 }
 
-public enum TryTarget : byte { Block = 1, Carried = 2, Loose = 3, Item = Carried, Itself = Carried, ToolUse = Carried }
+public enum TryTarget : byte { Block = 1, Carried = 2, Loose = 3, Item = Carried, Itself = Carried, ToolUse = Carried, Use = Block }
 
 [Flags]
 public enum CreatureFlags : byte
@@ -101,14 +101,14 @@ public enum EconomyCommand : byte
     /// </summary>
     Open = 1, Close, Deposit, Pay, GoodsIn, GoodsOut, Bid, Ask, Cancel,
     Withdraw,
-    BoxDeposit = Deposit, StallDeposit = GoodsIn, StallWithdraw = GoodsOut, Stock = GoodsIn,
+    BoxDeposit = Deposit, StallDeposit = GoodsIn, StallWithdraw = GoodsOut, Stock = GoodsIn, List = Open,
 }
 
 public enum HaulerCommand : byte
 {
     Grab = 1, Release, StartTip, StopTip, SetCollect, PutIn, TakeOut, PickUp,
     Summon,
-    Put = PutIn, Take = TakeOut,
+    Put = PutIn, Take = TakeOut, Drop = Release, Tip = StartTip, Level = StopTip,
 }
 
 public enum InteractTarget : byte
@@ -165,7 +165,23 @@ public enum NotebookCommand : byte
     NewNote = WriteNote, NoteSubstance = SubstanceNotes, RenameColumn = NameColumn, RenameElement = NameElement,
 }
 
-public enum PanCommand : byte { Fill = 1, Swirl, Empty, Tip = Empty }
+/// <summary>Other names of a few station and notebook commands: properties, so each value keeps the one name it prints as.</summary>
+public static class CommandNames
+{
+    extension(StationCommand)
+    {
+        public static StationCommand List => StationCommand.Open;
+        public static StationCommand Load => StationCommand.PutIn;
+    }
+
+    extension(NotebookCommand)
+    {
+        public static NotebookCommand Place => NotebookCommand.Pin;
+        public static NotebookCommand UpdateNote => NotebookCommand.WriteNote;
+    }
+}
+
+public enum PanCommand : byte { Fill = 1, Swirl, Empty, Tip = Empty, Wash = Swirl, Show = Fill }
 
 /// <summary>
 /// Show is 0, unlike the other command sets, so a zero byte is a real command here.

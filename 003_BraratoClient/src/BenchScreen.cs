@@ -296,6 +296,9 @@ public partial class BenchScreen : ThemedLayer
         if (_client?.Station is { } station) _client.StationAction(station.Position, command, item, value, text);
     }
 
+    /// <summary>A command with an amount and no item.</summary>
+    public void Act(StationCommand command, float amount) => Act(command, value: amount);
+
     /// Drive the open window by step name, as a player's presses would. A name this window does not
     /// know goes to the bench's area.
     public void Demo(string step)
@@ -322,7 +325,7 @@ public partial class BenchScreen : ThemedLayer
     /// An item not carried gives the default entry, so 0 kg.
     /// </summary>
     public float Pack(string item)
-        => _client!.Inventory.FirstOrDefault(e => e.Item == item).Kg;
+        => _client!.Inventory.FirstOrDefault(e => e.item == item).kg;
 
     public float Stored(string item)
     {
@@ -583,12 +586,12 @@ public partial class BenchScreen : ThemedLayer
     {
         var inventory = _client!.Inventory;
         // With no area, every carried item counts as useful.
-        var useful = inventory.Select(e => e.Item).Where(i => _area?.UsefulHere(i) ?? true).ToHashSet();
+        var useful = inventory.Select(e => e.item).Where(i => _area?.UsefulHere(i) ?? true).ToHashSet();
         _carryHint!.Text = _area?.CarryHint ?? "";
         // The slots are rebuilt only when this key changes. It holds each item with its mass to
         // the gram, the useful-first toggle, the area's own signature and the count of known
         // items. Clearing _carryShown forces a rebuild on the next frame.
-        string key = string.Join("|", inventory.Select(e => FormattableString.Invariant($"{e.Item}:{e.Kg:0.000}"))) + _usefulFirst + _area?.CarrySignature + "#" + _client.Items.All.Count;
+        string key = string.Join("|", inventory.Select(e => FormattableString.Invariant($"{e.item}:{e.kg:0.000}"))) + _usefulFirst + _area?.CarrySignature + "#" + _client.Items.All.Count;
         _load!.Text = MassText.OfWhole(_client.CarriedKg, 100000);
         _loadBar!.Value = _client.CarriedKg;
         if (key == _carryShown) return;
@@ -597,7 +600,7 @@ public partial class BenchScreen : ThemedLayer
 
         // OrderBy is stable, so the inventory order is kept inside the useful group and inside the
         // rest.
-        var shown = _usefulFirst ? inventory.OrderBy(e => useful.Contains(e.Item) ? 0 : 1).ToList() : inventory.ToList();
+        var shown = _usefulFirst ? inventory.OrderBy(e => useful.Contains(e.item) ? 0 : 1).ToList() : inventory.ToList();
         // At least 12 cells, rounded up to whole rows of four. For example, 5 items give 12 cells,
         // and 13 items give 4 rows, so 16 cells.
         int cells = Math.Max(CarryDisplayCells, (int)Math.Ceiling(shown.Count / (double)CarryColumns) * CarryColumns);

@@ -90,6 +90,9 @@ public static class BenchStyle
         ? "Primary"
         : "";
 
+    /// <summary>Give a button the plain look.</summary>
+    public static void Paint(Button button) => Paint(button, false);
+
     /// <summary>A selectable value or an item mark — one whose state changes while it keeps its name.
     /// The sign is what the thing is; the state is the plate it stands on.</summary>
     public static Button Chip(string text, ChipState state, Action pressed)
@@ -308,5 +311,30 @@ public static class BenchStyle
         var p = new PanelContainer { ThemeTypeVariation = variation };
         if (child != null) p.AddChild(child);
         return p;
+    }
+}
+
+/// <summary>BenchStyle's Button and Label under the other names their callers give the options:
+/// highlighted and dark for primary, font and fontSize for size, color for colour, autowrap and soft for wrap.</summary>
+public static class BenchStyleNames
+{
+    extension(BenchStyle)
+    {
+        public static Button Button(string text, Action pressed, bool highlighted = false, int size = 13)
+            => BenchStyle.Button(text, pressed, highlighted, size);
+
+        public static Button Button(string text, Action pressed, int fontSize = 13, bool dark = false)
+            => BenchStyle.Button(text, pressed, dark, fontSize);
+
+        public static Button Button(string text, Action pressed, int font) => BenchStyle.Button(text, pressed, size: font);
+
+        public static Label Label(string text = "", int size = 13, Color? color = null, bool mono = false,
+            bool wrap = false, bool bold = false, bool italic = false, bool fill = false)
+            => BenchStyle.Label(text, size, color, mono, wrap, bold, italic, fill);
+
+        public static Label Label(string text, int size, Color? colour, bool autowrap) => BenchStyle.Label(text, size, colour, wrap: autowrap);
+
+        public static Label Label(string text, int size, Color? colour, bool soft, bool bold = false)
+            => BenchStyle.Label(text, size, colour, wrap: soft, bold: bold);
     }
 }

@@ -145,14 +145,14 @@ public partial class BuildMenu : ThemedLayer
         AddChild(_site);
 
         // the help of the current build mode (the status bar)
-        _barPlaque = new PanelContainer { ThemeTypeVariation = "Plaque", MouseFilter = Control.MouseFilterEnum.Ignore };
+        _barPlaque = new PanelContainer { ThemeTypeVariation = "Plaque", MouseFilter = MouseFilterEnum.Ignore };
         _bar = new RichTextLabel
         {
             BbcodeEnabled = true,
             FitContent = true,
             AutowrapMode = TextServer.AutowrapMode.Off,
             ScrollActive = false,
-            MouseFilter = Control.MouseFilterEnum.Ignore
+            MouseFilter = MouseFilterEnum.Ignore
         };
         _bar.AddThemeFontOverride("normal_font", Look.Body);
         _bar.AddThemeFontSizeOverride("normal_font_size", Look.Px(16));
@@ -172,9 +172,9 @@ public partial class BuildMenu : ThemedLayer
         categoryRow.AddThemeConstantOverride("separation", 10);
         var categoryLabel = Ui.Label(15, "File it under");
         categoryLabel.ThemeTypeVariation = "Muted";
-        categoryLabel.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
+        categoryLabel.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         categoryRow.AddChild(categoryLabel);
-        _category = new OptionButton { FocusMode = Control.FocusModeEnum.None, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+        _category = new OptionButton { FocusMode = FocusModeEnum.None, SizeFlagsHorizontal = SizeFlags.ExpandFill };
         _category.AddThemeFontSizeOverride("font_size", Look.Px(15));
         // This reads _client, so Initialize must run before the node enters the tree.
         foreach (var category in _client.Catalog.Families.DesignCategories)

@@ -364,12 +364,12 @@ public partial class CatalogScreen : PanelContainer
         // rebuilt only when this differs from _listed, so setting _listed to "" anywhere forces a
         // rebuild on the next frame. Count changes smaller than 0.001 are not noticed.
         var state = Invariant($"{_list}#{words}#{_canBuildOnly.ButtonPressed}#{_kept.Version}#") +
-                    string.Join("|", inventory.Select(e => Invariant($"{e.Item}:{e.Kg:0.000}")));
+                    string.Join("|", inventory.Select(e => Invariant($"{e.Key}:{e.Count:0.000}")));
         if (state == _listed) return;
         _listed = state;
 
-        var owned = inventory.Where(e => BlueprintCatalog.IsDesignKey(e.Item))
-            .Select(e => _client.FindBlueprint(e.Item)).OfType<Blueprint>();
+        var owned = inventory.Where(e => BlueprintCatalog.IsDesignKey(e.Key))
+            .Select(e => _client.FindBlueprint(e.Key)).OfType<Blueprint>();
         _entries = CatalogSearch.Entries(_client.Catalog, owned, _client.Name);
         // Buildability depends on what is carried, and the inventory is part of the state, so the
         // cache is dropped on every rebuild. _totals is kept, because it is keyed by blueprint and
@@ -670,7 +670,7 @@ public partial class CatalogScreen : PanelContainer
     }
 
     private List<(string, double)> Carried() =>
-        _client.Inventory.Select(e => (e.Item, (double)e.Kg)).ToList();
+        _client.Inventory.Select(e => (e.Key, (double)e.Count)).ToList();
 
     private static void Clear(Node node)
     {

@@ -663,7 +663,7 @@ public sealed class ChemistryArea : BenchArea
         {
             // Any part without a vessel offers each carried vessel to set there.
             foreach (var entry in Client.Inventory.Where(e =>
-                         e.Kg > 0 && ChemistryBench.IsVessel(Client.Items, e.Item)))
+                         e.Count > 0 && ChemistryBench.IsVessel(Client.Items, e.Item)))
             {
                 var item = entry.Item;
                 choices.Add(("Set a " + _drawing.NameOf(item).ToLowerInvariant() + " here",
@@ -858,7 +858,7 @@ public sealed class ChemistryArea : BenchArea
         if (vessel.LiquidKg > Trace)
         {
             var carrier = Client.Inventory.Any(e =>
-                e.Kg > 0 && items.Contains(e.Item) && items[e.Item].Vessel != null);
+                e.Count > 0 && items.Contains(e.Item) && items[e.Item].Vessel != null);
             // A liquid can be taken only if it is a single dissolved thing (CanTakeLiquid) and the
             // player carries a vessel to hold it. The first failing rule gives the reason.
             takes.Add(("Take the liquid", vessel.CanTakeLiquid ? carrier ? null : NoVessel : Mixed,
@@ -957,7 +957,7 @@ public sealed class ChemistryArea : BenchArea
         // 1.5 kg each gives two pots. Clay pots sort first, and at most two vessels are used.
         var vessels = Client.Inventory.Where(e => ChemistryBench.IsVessel(items, e.Item))
             .OrderBy(e => e.Item == "clay_pot" ? 0 : 1).SelectMany(e =>
-                Enumerable.Repeat(e.Item, (int)System.Math.Floor(e.Kg / items[e.Item].UnitKg + 1e-6))).Take(2)
+                Enumerable.Repeat(e.Item, (int)System.Math.Floor(e.Count / items[e.Item].UnitKg + 1e-6))).Take(2)
             .ToList();
         // Zip stops at the shorter list. With one vessel only "a" is filled, and with none,
         // nothing is set down.

@@ -157,7 +157,7 @@ public partial class ChunkRenderer : Node3D
         long started = Stopwatch.GetTimestamp();
         SwapTo(m.Level, m.Work.Result());
 
-        GD.Print(Invariant($"Texture detail {GraphicsLevels.Word(m.Level, false)}: its textures ({CodeSize} a texture) drawn from now, put in place in {Stopwatch.GetElapsedTime(started).TotalMilliseconds:0} ms."));
+        GD.Print(Invariant($"Texture detail {GraphicsLevels.Word(m.Level)}: its textures ({CodeSize} a texture) drawn from now, put in place in {Stopwatch.GetElapsedTime(started).TotalMilliseconds:0} ms."));
     }
 
     /// <summary>

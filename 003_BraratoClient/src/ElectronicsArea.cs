@@ -32,11 +32,11 @@ public sealed class ElectronicsArea : BenchArea
         _right.AddChild(BenchStyle.Label(
             "Electrical parts, each from a fixed plan: wire, batteries, lamps, levers, relays and a meter. "
             + "Right-click in the world to set one down; it lines up with the way you face.",
-                size: 13, colour: BenchStyle.Muted, wrap: true));
+                size: 13, color: BenchStyle.Muted, wrap: true));
         _right.AddChild(BenchStyle.Label(
             "Coming with electricity: cells designed from the element table, wire in four thicknesses, and circuits "
             + "drawn and tested before they're built.",
-                size: 12, colour: BenchStyle.Faint, wrap: true));
+                size: 12, color: BenchStyle.Faint, wrap: true));
     }
 
     public override Control Centre => _centre;
@@ -86,7 +86,7 @@ public sealed class ElectronicsArea : BenchArea
         foreach (ComponentPlan plan in BenchScreen.Plans.Components)
         {
             VBoxContainer card = BenchStyle.Column(7);
-            card.AddChild(BenchStyle.Label(plan.Name, size: 14, colour: BenchStyle.Bright, wrap: true));
+            card.AddChild(BenchStyle.Label(plan.Name, size: 14, color: BenchStyle.Bright, wrap: true));
             // The Make button follows AllMet on a copy of the carried items, not the colours
             // below.
             bool possible = StationNeed.AllMet(plan.Needs, InventoryOf());

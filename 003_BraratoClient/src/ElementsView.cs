@@ -190,12 +190,12 @@ public sealed class ElementsView(NotebookScreen screen) : NotebookView(screen)
 				// square -1, which no board square uses.
 				if (_held is { } held)
 				{
-					Client.NotebookAction(NotebookCommand.Pin, "", "", held, square1);
+					Client.NotebookAction(NotebookCommand.Place, "", "", held, square1);
 					_held = null;
 				}
 				else if (placed is { } occupant)
 				{
-					Client.NotebookAction(NotebookCommand.Pin, "", "", occupant, -1);
+					Client.NotebookAction(NotebookCommand.Place, "", "", occupant, -1);
 				}
 			};
 			grid.AddChild(cell);

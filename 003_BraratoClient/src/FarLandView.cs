@@ -602,7 +602,7 @@ public partial class FarLandView : Node3D
         .Replace("RELIEF_SPAN_VALUE", FormattableString.Invariant($"{32768f:0.0###}"));
 
     /// <summary>The Far land setting (Graphics &gt; Far land).</summary>
-    private GraphicsLevel _look = GraphicsLevel.Off;
+    private GraphicsLevel _look = GraphicsLevel.None;
 
     /// <summary>Whether rugged tiles are split finer.</summary>
     private bool _finer;
@@ -772,7 +772,7 @@ public partial class FarLandView : Node3D
         _fresh = (water.Id, new Vector3(water.ColorRgba.X, water.ColorRgba.Y, water.ColorRgba.Z));
         _mask = Image.CreateEmpty(MaskSize, MaskSize, false, Image.Format.R8);
         _maskTexture = ImageTexture.CreateFromImage(_mask);
-        _material = new ShaderMaterial { Shader = ShaderFor(GraphicsLevel.Off, GraphicsLevel.Off, GraphicsLevel.Off) };
+        _material = new ShaderMaterial { Shader = ShaderFor(GraphicsLevel.None, GraphicsLevel.None, GraphicsLevel.None) };
         _material.SetShaderParameter("drawn", _maskTexture);
         _forest = new FarForestView(renderer);
         _forest.SetMask(_maskTexture, Vector2.Zero);
@@ -807,7 +807,7 @@ public partial class FarLandView : Node3D
     {
         _material.SetShaderParameter("forest_on", on);
         // Off shows no pictured trees, whatever level is set.
-        _forest.SetLevel(on ? _trees.GetValueOrDefault() : GraphicsLevel.Off);
+        _forest.SetLevel(on ? _trees.GetValueOrDefault() : GraphicsLevel.None);
         foreach (var (key, tile) in _tiles)
         {
             if (tile.Trees is { } trees) _forest.Reach(trees, key.SizeBlocks * 0.5f);
@@ -892,7 +892,7 @@ public partial class FarLandView : Node3D
             _material.SetShaderParameter("relief_map", _reliefTexture);
         }
         if (CloudNoise is not null) _material.SetShaderParameter("cloud_noise", CloudNoise);
-        if (_variety != GraphicsLevel.Off) _material.SetShaderParameter("macro_noise", _renderer.MacroNoise);
+        if (_variety != GraphicsLevel.None) _material.SetShaderParameter("macro_noise", _renderer.MacroNoise);
         if (WaterLook.For(_water) is not null)
         {
             var water = _client.Blocks.ByKey("water");

@@ -20,7 +20,7 @@ public sealed class FlueArea : BenchArea
         _panel = new FluePanel(screen, false, "Readings");
 
         _notJoined = BenchStyle.Label("Not joined to a furnace: build it beside one's chimney.",
-            size: 13, colour: BenchStyle.Barred, wrap: true);
+            size: 13, color: BenchStyle.Barred, wrap: true);
         // Gives the wrapping note a width to wrap in.
         _notJoined.CustomMinimumSize = new Vector2(600, 0);
         _notJoined.Visible = false;

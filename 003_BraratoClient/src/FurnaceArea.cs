@@ -126,16 +126,16 @@ public sealed class FurnaceArea : BenchArea
         _drawing = new FurnaceDrawing(screen)
         {
             CustomMinimumSize = new Vector2(380, 470),
-            SizeFlagsVertical = Control.SizeFlags.ExpandFill,
+            SizeFlagsVertical = SizeFlags.ExpandFill,
             Zone = (place, at) => DroppedOn(place, at),
         };
         var slate = BenchStyle.Slate(_drawing);
         slate.SizeFlagsStretchRatio = 1.10f;
-        slate.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+        slate.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         _fire.AddChild(slate);
 
         var mid = BenchStyle.Column(9);
-        mid.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+        mid.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         mid.AddChild(BenchStyle.Heading("Inside"));
         mid.AddChild(_inside);
         mid.AddChild(BenchStyle.Label("Drag something back to You carry to take it out; molten metal has to be poured.",
@@ -145,7 +145,7 @@ public sealed class FurnaceArea : BenchArea
         mid.AddChild(BenchStyle.Heading("Pour into a mould"));
         var oneMould = BenchStyle.Row(8);
         var oneMouldText = BenchStyle.Column(2);
-        oneMouldText.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+        oneMouldText.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         oneMouldText.AddChild(BenchStyle.Label("Ingot mould (stone)", 13, BenchStyle.Bright));
         _mouldNote = BenchStyle.Label("Takes all the molten metal; comes with the furnace.", 12, BenchStyle.Faint, false, true);
         oneMouldText.AddChild(_mouldNote);
@@ -161,7 +161,7 @@ public sealed class FurnaceArea : BenchArea
         mid.AddChild(oneMouldRow);
         var rackRow = BenchStyle.Row(8);
         var rackText = BenchStyle.Column(2);
-        rackText.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+        rackText.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         rackText.AddChild(BenchStyle.Label("Moulds for parts", 13, BenchStyle.Bright));
         _mouldsNote = BenchStyle.Label("", 12, BenchStyle.Faint, false, true);
         rackText.AddChild(_mouldsNote);
@@ -177,7 +177,7 @@ public sealed class FurnaceArea : BenchArea
         // What's cooling, and a button to take out what's done.
         _cooling = BenchStyle.Label("", 12, BenchStyle.Gold, false, true);
         mid.AddChild(_cooling);
-        mid.AddChild(new Control { SizeFlagsVertical = Control.SizeFlags.ExpandFill });
+        mid.AddChild(new Control { SizeFlagsVertical = SizeFlags.ExpandFill });
         _takeDone = BenchStyle.Button("Take out what's done", () => Screen.Act(StationCommand.Take), size: 13);
         mid.AddChild(_takeDone);
         _fire.AddChild(mid);
@@ -199,7 +199,7 @@ public sealed class FurnaceArea : BenchArea
         _right.AddChild(litRow.Row); _right.AddChild(fuelRow.Row); _right.AddChild(chargeRow.Row);
         _right.AddChild(BenchStyle.Heading("Controls"));
         var buttons = BenchStyle.Row(6);
-        _light = BenchStyle.Button("Light", () => Screen.Act(StationCommand.Light), primary: true, size: 13);
+        _light = BenchStyle.Button("Light", () => Screen.Act(StationCommand.Light), highlighted: true, size: 13);
         _bellows = BenchStyle.Button("Pump the bellows (hold)", () => { }, size: 13);
         _bellows.ButtonDown += () => _pumping = true;
         _bellows.ButtonUp += () => _pumping = false;
@@ -220,7 +220,7 @@ public sealed class FurnaceArea : BenchArea
         _right.AddChild(BenchStyle.Heading("Auto"));
         // Auto toggles: 0 stops it while its text is showing, and 1 starts it. With no reading
         // yet, the test is false, so it starts.
-        _auto = BenchStyle.Button("Auto", () => Screen.Act(StationCommand.Auto, value: _state?.Auto.Length > 0 ? 0 : 1), primary: false, size: 13);
+        _auto = BenchStyle.Button("Auto", () => Screen.Act(StationCommand.Auto, amount: _state?.Auto.Length > 0 ? 0 : 1), highlighted: false, size: 13);
         _auto.Alignment = HorizontalAlignment.Left;
         _right.AddChild(_auto);
         _autoText = BenchStyle.Label("", 12, BenchStyle.Gold, false, true);
@@ -230,7 +230,7 @@ public sealed class FurnaceArea : BenchArea
             + "bars by itself.", 12, BenchStyle.Faint, false, true));
 
         _right.AddChild(BenchStyle.Heading("Again"));
-        _again = BenchStyle.Button("↻ Again", () => Screen.Act(StationCommand.Again), primary: false, size: 13);
+        _again = BenchStyle.Button("↻ Again", () => Screen.Act(StationCommand.Again), highlighted: false, size: 13);
         _again.Alignment = HorizontalAlignment.Left;
         _right.AddChild(_again);
         _againText = BenchStyle.Label("", 12, BenchStyle.Faint, false, true);
@@ -263,7 +263,7 @@ public sealed class FurnaceArea : BenchArea
         _pourCentre.AddChild(BenchStyle.Heading("Moulds"));
         _pourCentre.AddChild(BenchStyle.Scroll(_mouldList, 6));
         var pourButtons = BenchStyle.Row(8);
-        _pourInto = BenchStyle.Button("Pour", () => PourInto(_picked), primary: true, size: 13);
+        _pourInto = BenchStyle.Button("Pour", () => PourInto(_picked), highlighted: true, size: 13);
         _takeOut = BenchStyle.Button("Take out", () => Screen.Act(StationCommand.Take), size: 13);
         _takeOut.TooltipText = "Takes out what's cooled in the moulds, and what's done in the furnace";
         pourButtons.AddChild(_pourInto); pourButtons.AddChild(_takeOut);
@@ -292,7 +292,7 @@ public sealed class FurnaceArea : BenchArea
                     : $" A {k.Name} ({MouldChoice.Needs(items, k)}) breaks as the part comes out."))
                 + string.Concat(items.Moulds.Select(k => MouldChoice.MadeFrom(items, k))),
             12, BenchStyle.Muted, false, true));
-        _pourRight.AddChild(new Control { SizeFlagsVertical = Control.SizeFlags.ExpandFill });
+        _pourRight.AddChild(new Control { SizeFlagsVertical = SizeFlags.ExpandFill });
         _pourRight.AddChild(BenchStyle.Button("Back to the fire", () => ShowPouring(false), size: 13));
 
         // The furnace's two views: the fire and its controls, or the flue and condenser, on tabs shown
@@ -307,12 +307,12 @@ public sealed class FurnaceArea : BenchArea
         _tabs.Visible = false;
         _flue = new FluePanel(screen, true, "The flue's readings");
         var flueImage = BenchStyle.Slate(_flue.Drawing);
-        flueImage.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+        flueImage.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         _flueView.AddChild(flueImage);
         _flue.Controls.CustomMinimumSize = new Vector2(250, 0);
         _flueView.AddChild(BenchStyle.Scroll(_flue.Controls, 6));
-        _fire.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
-        _flueView.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
+        _fire.SizeFlagsVertical = SizeFlags.ExpandFill;
+        _flueView.SizeFlagsVertical = SizeFlags.ExpandFill;
         _main.AddChild(_tabs);
         _main.AddChild(_fire);
         _main.AddChild(_flueView);
@@ -397,7 +397,7 @@ public sealed class FurnaceArea : BenchArea
                 Screen.Act(StationCommand.Add, "charcoal", 25);
                 Screen.Act(StationCommand.Add, "bog_ore", 20);
                 Screen.Act(StationCommand.Light);
-                Screen.Act(StationCommand.Set, value: 0.8f);
+                Screen.Act(StationCommand.Set, amount: 0.8f);
                 break;
             case "melt":
                 Screen.Act(StationCommand.Add, "rudane", 9);
@@ -414,7 +414,7 @@ public sealed class FurnaceArea : BenchArea
                         float room = isCharcoal ? cap : Client.Items[item].Kind is ItemKind.Ore or ItemKind.Metal ? charge : 0;
                         if (Math.Min(kg, room) > 0) { Screen.Act(StationCommand.Add, item, Math.Min(kg, room)); if (!isCharcoal) charge -= Math.Min(kg, room); else cap -= Math.Min(kg, room); }
                     }
-                    Screen.Act(StationCommand.Auto, value: 1);
+                    Screen.Act(StationCommand.Auto, amount: 1);
                     break;
                 }
             case "pump":
@@ -439,7 +439,7 @@ public sealed class FurnaceArea : BenchArea
                     var metal = Client.Inventory.FirstOrDefault(e => Client.Items.Contains(e.Item) && Client.Items[e.Item].Kind == ItemKind.Metal);
                     if (metal.Item is not null) Screen.Act(StationCommand.Add, metal.Item, metal.Kg);
                     Screen.Act(StationCommand.Light);
-                    Screen.Act(StationCommand.Set, value: 1);
+                    Screen.Act(StationCommand.Set, amount: 1);
                     _pumping = true;
                     _castStep = 1;
                     ShowPouring(true);
@@ -456,7 +456,7 @@ public sealed class FurnaceArea : BenchArea
                         .FirstOrDefault();
                     if (ore.Item is not null) Screen.Act(StationCommand.Add, ore.Item, ore.Kg);
                     Screen.Act(StationCommand.Light);
-                    Screen.Act(StationCommand.Set, value: 0.8f);
+                    Screen.Act(StationCommand.Set, amount: 0.8f);
                     ShowFlue(true);
                     break;
                 }
@@ -606,7 +606,7 @@ public sealed class FurnaceArea : BenchArea
             _pumpEvery -= delta;
             // This sends 0.5 of a blow every 0.3 s while held. Letting go sets the countdown to 0,
             // so the next press blows on its first tick.
-            if (_pumpEvery <= 0) { Screen.Act(StationCommand.Blow, value: 0.5f); _pumpEvery = 0.3; }
+            if (_pumpEvery <= 0) { Screen.Act(StationCommand.Blow, amount: 0.5f); _pumpEvery = 0.3; }
         }
         else _pumpEvery = 0;
         _airSentAgo += delta;
@@ -617,7 +617,7 @@ public sealed class FurnaceArea : BenchArea
             // last move, and only with the value it was left at.
             if (_airWait > 0.25)
             {
-                Screen.Act(StationCommand.Set, value: (float)air);
+                Screen.Act(StationCommand.Set, amount: (float)air);
                 _airPending = null;
                 _airSent = air;
                 _airSentAgo = 0;

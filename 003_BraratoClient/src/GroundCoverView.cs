@@ -479,34 +479,34 @@ namespace Brarato.Client
             // and far_from per kind, so no two kinds may share one material.
             _materials[CoverKind.Grass] = Grass(new Color(0.95f, 1f, 0.82f, 1f), 0.8f, 1.2f, 0.6f, 0f);
             _materials[CoverKind.DryGrass] = Grass(new Color(0.95f, 1f, 0.82f, 1f), 0.8f, 1.2f, 0.6f, 0f);
-            _materials[CoverKind.Clump] = Grass(new Color(1f, 0.97f, 0.85f, 1f), 0.7f, 1.15f, 1f, 0.8f)!;
+            _materials[CoverKind.PineNeedles] = Grass(new Color(1f, 0.97f, 0.85f, 1f), 0.7f, 1.15f, 1f, 0.8f)!;
             var straw = Grass(new Color(0.62f, 0.55f, 0.48f, 1f), 0.45f, 0.9f, 0.3f, 0f)!;
             // Pushes the straw's tips towards red and blue.
             straw.SetShaderParameter("tip_tint", new Vector3(1.25f, 0.8f, 1.25f));
-            _materials[CoverKind.DryGrass] = straw;
-            _materials[CoverKind.DuneGrass] = Grass(new Color(1f, 1f, 0.72f, 1f), 0.85f, 1.15f, 0.45f, 0.2f);
-            _materials[CoverKind.Sphagnum] = Grass(new Color(0.85f, 0.95f, 0.92f, 1f), 0.4f, 1.5f, 0.5f, 0.55f);
+            _materials[CoverKind.Straw] = straw;
+            _materials[CoverKind.VeldtGrass] = Grass(new Color(1f, 1f, 0.72f, 1f), 0.85f, 1.15f, 0.45f, 0.2f);
+            _materials[CoverKind.MarshCotton] = Grass(new Color(0.85f, 0.95f, 0.92f, 1f), 0.4f, 1.5f, 0.5f, 0.55f);
             // The desert stems take 90% of the red, laid over the photograph's light and shade.
-            _materials[CoverKind.RedGrass] = Recoloured(Grass(new Color(1f, 1f, 1f, 1f), 0.8f, 1f, 0.3f, 0f), red, 0.9f);
+            _materials[CoverKind.DesertStemsRed] = Recoloured(Grass(new Color(1f, 1f, 1f, 1f), 0.8f, 1f, 0.3f, 0f), red, 0.9f);
 
-            _materials[CoverKind.BigFlower] = Foliage("fern", GroundCover.Looks[CoverKind.BigFlower].Sways, 0.4f, 0.7f, 0.95f, new Color(0.95f, 1f, 0.85f, 1f), 0.25f, 0.35f);
-            _materials[CoverKind.Heliconia] = Foliage("fern", GroundCover.Looks[CoverKind.Heliconia].Sways, 0.4f, 0.8f, 0.95f, new Color(0.9f, 1f, 0.78f, 1f), 0.25f, 0.4f);
-            _materials[CoverKind.Flower] = Foliage("celandine", GroundCover.Looks[CoverKind.Flower].Sways, 0.18f, 0.78f, 0.95f, new Color(1f, 1f, 0.9f, 1f), 0.3f, 0.3f);
-            _materials[CoverKind.Brush] = Foliage("shrub", GroundCover.Looks[CoverKind.Brush].Sways, 0.4f, 0.55f, 0.75f, new Color(0.9f, 0.95f, 0.75f, 1f), 0.25f, 0.35f);
-            _materials[CoverKind.Heather] = Foliage("shrub", GroundCover.Looks[CoverKind.Heather].Sways, 0.4f, 0.75f, 0.85f, new Color(0.9f, 1f, 0.8f, 1f), 0.25f, 0.4f);
-            _materials[CoverKind.Fern] = Foliage("fern", GroundCover.Looks[CoverKind.Fern].Sways, 0.6f, 0.8f, 0.92f, new Color(0.92f, 1f, 0.8f, 1f), 0.3f, 0.45f);
-            var meadow = Foliage("meadow", GroundCover.Looks[CoverKind.MeadowGrass].Sways, 0.35f, 0.85f, 1.15f, new Color(0.95f, 1f, 0.85f, 1f), 0.5f, 0.35f)!;
+            _materials[CoverKind.FernAndFlowers] = Foliage("fern", GroundCover.Looks[CoverKind.FernAndFlowers].Sways, 0.4f, 0.7f, 0.95f, new Color(0.95f, 1f, 0.85f, 1f), 0.25f, 0.35f);
+            _materials[CoverKind.RainforestFlowers] = Foliage("fern", GroundCover.Looks[CoverKind.RainforestFlowers].Sways, 0.4f, 0.8f, 0.95f, new Color(0.9f, 1f, 0.78f, 1f), 0.25f, 0.4f);
+            _materials[CoverKind.Flowers] = Foliage("celandine", GroundCover.Looks[CoverKind.Flowers].Sways, 0.18f, 0.78f, 0.95f, new Color(1f, 1f, 0.9f, 1f), 0.3f, 0.3f);
+            _materials[CoverKind.Shrub] = Foliage("shrub", GroundCover.Looks[CoverKind.Shrub].Sways, 0.4f, 0.55f, 0.75f, new Color(0.9f, 0.95f, 0.75f, 1f), 0.25f, 0.35f);
+            _materials[CoverKind.LowShrub] = Foliage("shrub", GroundCover.Looks[CoverKind.LowShrub].Sways, 0.4f, 0.75f, 0.85f, new Color(0.9f, 1f, 0.8f, 1f), 0.25f, 0.4f);
+            _materials[CoverKind.Bracken] = Foliage("fern", GroundCover.Looks[CoverKind.Bracken].Sways, 0.6f, 0.8f, 0.92f, new Color(0.92f, 1f, 0.8f, 1f), 0.3f, 0.45f);
+            var meadow = Foliage("meadow", GroundCover.Looks[CoverKind.Meadow].Sways, 0.35f, 0.85f, 1.15f, new Color(0.95f, 1f, 0.85f, 1f), 0.5f, 0.35f)!;
             meadow.SetShaderParameter("dry_map", Texture("meadow_dry.jpg"));
             meadow.SetShaderParameter("has_dry", true);
             meadow.SetShaderParameter("dryness", 0.5f);
             meadow.SetShaderParameter("root_height", 0.1f);
-            _materials[CoverKind.MeadowGrass] = meadow;
+            _materials[CoverKind.Meadow] = meadow;
             // The grass photograph, with ShortGrass's sway in place of Grass's.
             var moss = Grass(new Color(0.95f, 1f, 0.85f, 1f), 0.8f, 1.2f, 0.7f, 0f)!;
-            moss.SetShaderParameter("sway", GroundCover.Looks[CoverKind.MeadowStems].Sways);
+            moss.SetShaderParameter("sway", GroundCover.Looks[CoverKind.ShortGrass].Sways);
             moss.SetShaderParameter("sway_height", 0.3f);
-            _materials[CoverKind.MeadowStems] = moss;
-            _materials[CoverKind.Dandelion] = Foliage("dandelion", GroundCover.Looks[CoverKind.Dandelion].Sways, 0.1f, 0.8f, 0.95f, new Color(1f, 1f, 0.92f, 1f), 0.35f, 0.3f);
+            _materials[CoverKind.ShortGrass] = moss;
+            _materials[CoverKind.SwordlikeLeaves] = Foliage("dandelion", GroundCover.Looks[CoverKind.SwordlikeLeaves].Sways, 0.1f, 0.8f, 0.95f, new Color(1f, 1f, 0.92f, 1f), 0.35f, 0.3f);
             _materials[CoverKind.Weed] = Foliage("weed", GroundCover.Looks[CoverKind.Weed].Sways, 0.07f, 0.65f, 0.85f, new Color(0.95f, 1f, 0.85f, 1f), 0.35f, 0.25f);
             // A sway of 0 skips the wind in the shader, so the leaves lie still.
             var leaves = Foliage("leaves", 0f, 1f, 0.25f, 0.75f, new Color(1f, 1f, 1f, 1f), 0.3f, 0.15f)!;
@@ -517,30 +517,30 @@ namespace Brarato.Client
             // A root_shade of 1 leaves the foot as light as the rest.
             leaves.SetShaderParameter("root_shade", 1f);
             leaves.SetShaderParameter("rough", 0.8f);
-            _materials[CoverKind.Litter] = leaves;
+            _materials[CoverKind.Leaves] = leaves;
 
-            _materials[CoverKind.Waterweed] = Plant(CoverKind.Waterweed, new Color(0.36f, 0.4f, 0.22f, 1f), new Color(0.66f, 0.58f, 0.36f, 1f),
+            _materials[CoverKind.Algae] = Plant(CoverKind.Algae, new Color(0.36f, 0.4f, 0.22f, 1f), new Color(0.66f, 0.58f, 0.36f, 1f),
                 new Color(0.3f, 0.2f, 0.12f, 1f), 1.4f, 0.3f, 0.25f);
-            var grapeVine = Plant(CoverKind.RedBrush, new Color(0.36f, 0.44f, 0.36f, 1f), new Color(0.62f, 0.36f, 0.3f, 1f),
+            var grapeVine = Plant(CoverKind.BurgundyStalks, new Color(0.36f, 0.44f, 0.36f, 1f), new Color(0.62f, 0.36f, 0.3f, 1f),
                 new Color(0.5f, 0.5f, 0.4f, 1f), 0.3f, 0.1f, 0.1f)!;
             grapeVine.SetShaderParameter("rough", 0.5f);
-            _materials[CoverKind.RedBrush] = grapeVine;
-            _materials[CoverKind.Reed] = Trimmed(CoverKind.Reed, new Color(0.14f, 0.22f, 0.11f, 1f), new Color(0.27f, 0.38f, 0.18f, 1f),
+            _materials[CoverKind.BurgundyStalks] = grapeVine;
+            _materials[CoverKind.Sugarcane] = Trimmed(CoverKind.Sugarcane, new Color(0.14f, 0.22f, 0.11f, 1f), new Color(0.27f, 0.38f, 0.18f, 1f),
                 new Color(0.92f, 0.12f, 0.58f, 1f), new Color(0.98f, 0.36f, 0.08f, 1f), 0.3f, 0.4f);
-            _materials[CoverKind.Orchid] = Trimmed(CoverKind.Orchid, new Color(0.19f, 0.3f, 0.14f, 1f), new Color(0.31f, 0.43f, 0.2f, 1f),
+            _materials[CoverKind.Lavender] = Trimmed(CoverKind.Lavender, new Color(0.19f, 0.3f, 0.14f, 1f), new Color(0.31f, 0.43f, 0.2f, 1f),
                 new Color(0.66f, 0.34f, 0.94f, 1f), new Color(0.97f, 0.95f, 0.99f, 1f), 0.3f, 0.55f);
             // There is no palette here, so its heads use the shader's default head_colour.
-            _materials[CoverKind.Sprout] = Fruited(CoverKind.Sprout, 0.6f);
-            _materials[CoverKind.Succulent] = Fruited(CoverKind.Succulent, 1.2f, new[]
+            _materials[CoverKind.Sprouts] = Fruited(CoverKind.Sprouts, 0.6f);
+            _materials[CoverKind.Succulents] = Fruited(CoverKind.Succulents, 1.2f, new[]
             {
                 new Color(0.86f, 0.12f, 0.08f, 1f), new Color(0.98f, 0.48f, 0.06f, 1f), new Color(1f, 0.8f, 0.12f, 1f), new Color(0.9f, 0.2f, 0.1f, 1f),
             });
-            _materials[CoverKind.Sedge] = Fruited(CoverKind.Sedge, 1.1f, new[]
+            _materials[CoverKind.MarshStalks] = Fruited(CoverKind.MarshStalks, 1.1f, new[]
             {
                 new Color(0.88f, 0.1f, 0.1f, 1f), new Color(0.98f, 0.46f, 0.05f, 1f), new Color(1f, 0.82f, 0.12f, 1f),
                 new Color(0.95f, 0.36f, 0.62f, 1f), new Color(0.58f, 0.22f, 0.78f, 1f), new Color(0.92f, 0.16f, 0.36f, 1f),
             });
-            var tulips = Fruited(CoverKind.Bromeliad, 0.05f, new[]
+            var tulips = Fruited(CoverKind.Tulips, 0.05f, new[]
             {
                 new Color(0.94f, 0.93f, 0.88f, 1f), new Color(0.93f, 0.74f, 0.8f, 1f), new Color(0.95f, 0.88f, 0.58f, 1f),
             });
@@ -553,31 +553,31 @@ namespace Brarato.Client
             // Overrides the leaf relief Fruited turns on.
             tulips.SetShaderParameter("has_leaf_normal", false);
             tulips.SetShaderParameter("root_shade", 1f);
-            _materials[CoverKind.Bromeliad] = tulips;
+            _materials[CoverKind.Tulips] = tulips;
             var redPurple = Recoloured(Grass(new Color(0.85f, 1f, 0.8f, 1f), 0.8f, 0.9f, 0.2f, 0f)!,
                 new Color(0.27f, 0.38f, 0.15f, 1f), 0.7f);
-            redPurple.SetShaderParameter("sway", GroundCover.Looks[CoverKind.RedFern].Sways);
-            _materials[CoverKind.RedFern] = redPurple;
-            var grapeLeaves = Plant(CoverKind.GlossyLeaf, new Color(0.74f, 0.72f, 0.62f, 1f), new Color(0.78f, 0.76f, 0.66f, 1f),
+            redPurple.SetShaderParameter("sway", GroundCover.Looks[CoverKind.RedPurpleGrass].Sways);
+            _materials[CoverKind.RedPurpleGrass] = redPurple;
+            var grapeLeaves = Plant(CoverKind.GrapeLeaves, new Color(0.74f, 0.72f, 0.62f, 1f), new Color(0.78f, 0.76f, 0.66f, 1f),
                 new Color(0.8f, 0.86f, 0.72f, 1f), 1f, 0.3f, 0.3f)!;
             // A faint green glow at night.
             grapeLeaves.SetShaderParameter("night_colour", Rgb(new Color(0.45f, 0.95f, 0.55f, 1f)));
-            _materials[CoverKind.GlossyLeaf] = grapeLeaves;
+            _materials[CoverKind.GrapeLeaves] = grapeLeaves;
 
-            _materials[CoverKind.Stone] = Stone(new Color(0.38f, 0.38f, 0.36f, 1f), new Color(0.26f, 0.26f, 0.25f, 1f), mossy: 0.85f, topColour: new Color(0.27f, 0.31f, 0.17f, 1f));
-            _materials[CoverKind.RedStone] = Stone(new Color(0.46f, 0.45f, 0.42f, 1f), new Color(0.33f, 0.32f, 0.3f, 1f), mossy: 0.9f,
+            _materials[CoverKind.GrayRocks] = Stone(new Color(0.38f, 0.38f, 0.36f, 1f), new Color(0.26f, 0.26f, 0.25f, 1f), mossy: 0.85f, topColour: new Color(0.27f, 0.31f, 0.17f, 1f));
+            _materials[CoverKind.SandyRocks] = Stone(new Color(0.46f, 0.45f, 0.42f, 1f), new Color(0.33f, 0.32f, 0.3f, 1f), mossy: 0.9f,
                 topColour: new Color(0.62f, 0.62f, 0.5f, 1f), set: "gray_rocks");
             // With mossy at 0 the moss branch is skipped, so the top colour goes unused.
-            _materials[CoverKind.SaltCrystal] = Stone(new Color(0.56f, 0.4f, 0.31f, 1f), new Color(0.38f, 0.26f, 0.21f, 1f), 0f, new Color(0f, 0f, 0f, 1f), "rock_08");
+            _materials[CoverKind.WetRocks] = Stone(new Color(0.56f, 0.4f, 0.31f, 1f), new Color(0.38f, 0.26f, 0.21f, 1f), 0f, new Color(0f, 0f, 0f, 1f), "rock_08");
             var pitch = Stone(new Color(0.2f, 0.19f, 0.19f, 1f), new Color(0.09f, 0.085f, 0.085f, 1f), 0f, new Color(0f, 0f, 0f, 1f), "rock_08")!;
             // Low roughness and high shine make it glossy.
             pitch.SetShaderParameter("rough", 0.12f);
             pitch.SetShaderParameter("shine", 0.9f);
-            _materials[CoverKind.StainedStone] = pitch;
-            _materials[CoverKind.AshPebble] = Stone(new Color(0.42f, 0.4f, 0.36f, 1f), new Color(0.3f, 0.28f, 0.26f, 1f), mossy: 0.9f,
+            _materials[CoverKind.PitchStones] = pitch;
+            _materials[CoverKind.BeachPebbles] = Stone(new Color(0.42f, 0.4f, 0.36f, 1f), new Color(0.3f, 0.28f, 0.26f, 1f), mossy: 0.9f,
                 topColour: new Color(0.68f, 0.6f, 0.22f, 1f), set: "gray_rocks");
             _materials[CoverKind.Moss] = Moss(new Color(0.3f, 0.34f, 0.2f, 1f), new Color(0.19f, 0.23f, 0.13f, 1f), own: 0.2f);
-            _materials[CoverKind.EmberMoss] = Moss(new Color(0.56f, 0.58f, 0.52f, 1f), new Color(0.4f, 0.43f, 0.37f, 1f), own: 0.05f);
+            _materials[CoverKind.RedMoss] = Moss(new Color(0.56f, 0.58f, 0.52f, 1f), new Color(0.4f, 0.43f, 0.37f, 1f), own: 0.05f);
             var emberMoss = Moss(new Color(0.4f, 0.42f, 0.22f, 1f), new Color(0.46f, 0.24f, 0.14f, 1f), own: 0.3f);
             emberMoss.SetShaderParameter("rough", 0.55f);
             emberMoss.SetShaderParameter("shine", 0.55f);
@@ -588,16 +588,16 @@ namespace Brarato.Client
             // base colours.
             var cave = Moss(new Color(0.36f, 0.18f, 0.12f, 1f), new Color(0.24f, 0.12f, 0.09f, 1f));
             cave.SetShaderParameter("night_colour", Rgb(new Color(1f, 0.32f, 0.06f, 1f)));
-            _materials[CoverKind.FrostMoss] = cave;
+            _materials[CoverKind.CaveMoss] = cave;
             // repeats applies along the texture's v only.
-            _materials[CoverKind.Twig] = Solid(2, Texture("bark_willow_02", "colour.jpg"), new Color(0.36f, 0.34f, 0.31f, 1f), new Color(0.21f, 0.19f, 0.17f, 1f), 0.1f, 2.5f);
-            _materials[CoverKind.Driftwood] = Solid(2, Texture("bark_willow_02", "colour.jpg"), new Color(0.62f, 0.6f, 0.56f, 1f), new Color(0.48f, 0.46f, 0.42f, 1f), 0.05f, 2.5f);
-            _materials[CoverKind.Shell] = Made(new Color(0.86f, 0.8f, 0.72f, 1f), new Color(0.7f, 0.62f, 0.55f, 1f), rough: 0.45f, shine: 0.5f, height: 0.25f);
+            _materials[CoverKind.Twigs] = Solid(2, Texture("bark_willow_02", "colour.jpg"), new Color(0.36f, 0.34f, 0.31f, 1f), new Color(0.21f, 0.19f, 0.17f, 1f), 0.1f, 2.5f);
+            _materials[CoverKind.BareWood] = Solid(2, Texture("bark_willow_02", "colour.jpg"), new Color(0.62f, 0.6f, 0.56f, 1f), new Color(0.48f, 0.46f, 0.42f, 1f), 0.05f, 2.5f);
+            _materials[CoverKind.Shells] = Made(new Color(0.86f, 0.8f, 0.72f, 1f), new Color(0.7f, 0.62f, 0.55f, 1f), rough: 0.45f, shine: 0.5f, height: 0.25f);
             var crystals = Made(new Color(0.78f, 0.82f, 0.84f, 1f), new Color(0.6f, 0.66f, 0.7f, 1f), rough: 0.08f, shine: 0.9f, height: 1f)!;
             crystals.SetShaderParameter("night_colour", Rgb(new Color(0.18f, 0.32f, 0.4f, 1f)));
-            _materials[CoverKind.Crystal] = crystals;
-            _materials[CoverKind.Crust] = Made(new Color(0.6f, 0.55f, 0.26f, 1f), new Color(0.46f, 0.41f, 0.18f, 1f), rough: 0.9f, shine: 0.3f, height: 0.05f);
-            _materials[CoverKind.LichenStone] = Made(new Color(0.9f, 0.89f, 0.87f, 1f), new Color(0.8f, 0.79f, 0.76f, 1f), rough: 0.35f, shine: 0.6f, height: 0.3f);
+            _materials[CoverKind.Crystals] = crystals;
+            _materials[CoverKind.Lichen] = Made(new Color(0.6f, 0.55f, 0.26f, 1f), new Color(0.46f, 0.41f, 0.18f, 1f), rough: 0.9f, shine: 0.3f, height: 0.05f);
+            _materials[CoverKind.GreyLichen] = Made(new Color(0.9f, 0.89f, 0.87f, 1f), new Color(0.8f, 0.79f, 0.76f, 1f), rough: 0.35f, shine: 0.6f, height: 0.3f);
             // This makes the next SetNightGlow reach the materials just made, even if the glow
             // hasn't changed since the last call.
             _glow = -1f;

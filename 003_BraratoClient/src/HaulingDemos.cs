@@ -822,7 +822,7 @@ public sealed class HaulingDemos(GameClient client, PlayerController player, Tai
         Step(() => player.OpenTailCard(found), 0.8);
         Step(() =>
         {
-            tailCard.Choose(CollectFilter.Everything);
+            tailCard.Choose(CollectFilter.All);
             Godot.GD.Print($"Demo: the tail at {found} set to collect everything.");
         }, 0.6);
     }

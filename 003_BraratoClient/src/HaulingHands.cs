@@ -488,7 +488,7 @@ public sealed partial class HaulingHands
             // The carried weight divided by the weight of one unit gives whole rollers. Max keeps
             // a zero unit weight from dividing by zero. The added 1e-6 keeps a sum like 2.9999999
             // from flooring to 2. Carrying 1.5 kg of 0.5 kg units shows 3.
-            var left = (int)Math.Floor(_client.Inventory.Where(e => e.Item == held).Sum(e => e.Kg) / Math.Max(1e-6, _client.Items[held].UnitKg) + 1e-6);
+            var left = (int)Math.Floor(_client.Inventory.Where(e => e.item == held).Sum(e => e.amount) / Math.Max(1e-6, _client.Items[held].UnitKg) + 1e-6);
             return FormattableString.Invariant($@"A row of rollers: {_rowLaid} set, {_row.Count} to go (you carry {left}). Walk along it to set the rest.   Esc: stop");
         }
         return kind switch

@@ -579,7 +579,7 @@ public partial class InventoryScreen : ThemedLayer
         _firstMend = null;
         var items = _client.Items;
         // The amounts are widened to double for the Mending helpers.
-        var pack = _client.Inventory.Select(e => (e.Item, (double)e.Kg)).ToList();
+        var pack = _client.Inventory.Select(e => (e.Item, (double)e.Amount)).ToList();
 
         // A whole tool: tighten what holds its head on, or sharpen its edge.
         if (type is { Individual: true, HeadPart: not null })

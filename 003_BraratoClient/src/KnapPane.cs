@@ -160,14 +160,14 @@ public partial class KnapPane : VBoxContainer
         AddChild(_made);
 
         var end = BenchStyle.Row(6);
-        end.AddChild(BenchStyle.Button("Start again", StartAgain, size: 13));
+        end.AddChild(BenchStyle.Button("Start again", StartAgain, font: 13));
         _scratch = BenchStyle.Button("Scratch one with the other", () =>
         {
             if (Core is not null && Striker is not null)
             {
                 _client.TryOn(Striker, TryTarget.Loose, default(BlockPos), other: Core);
             }
-        }, size: 13);
+        }, font: 13);
         end.AddChild(_scratch);
         AddChild(end);
     }
@@ -208,7 +208,7 @@ public partial class KnapPane : VBoxContainer
             var (text, disabled) = Choice(make);
             // Raises the first letter of each entry of Knapping.Makes, so no entry may be empty.
             // The note goes on the second line.
-            var button = BenchStyle.Button($"{char.ToUpperInvariant(make[0])}{make[1..]}\n{text}", () => Knap(make), size: 13);
+            var button = BenchStyle.Button($"{char.ToUpperInvariant(make[0])}{make[1..]}\n{text}", () => Knap(make), font: 13);
             button.Alignment = HorizontalAlignment.Left;
             button.Disabled = disabled;
             button.TooltipText = text;

@@ -161,7 +161,7 @@ public static class LogPiles
 	{
 		TreeSpecies species = seeded is not null && !seeded.Bare && client.Blocks.ByKey(seeded.Trunk).MinedAs == item
 			? seeded
-			: Trees.Species.FirstOrDefault(s => s.Form == (item == "banded_wood" ? TreeForm.FanGiant : TreeForm.Puffball)
+			: Trees.Species.FirstOrDefault(s => s.Form == (item == "banded_wood" ? TreeForm.Banded : TreeForm.Saplings)
 					&& !s.Bare && client.Blocks.ByKey(s.Trunk).MinedAs == item)
 				?? Trees.Species.FirstOrDefault(s => !s.Bare && client.Blocks.ByKey(s.Trunk).MinedAs == item)
 				?? Trees.Species[1];
@@ -171,11 +171,11 @@ public static class LogPiles
 	/// <summary>The spray models a tree form wears: the first model's index and how many variants follow it.</summary>
 	private static (int First, int Variants) SpraysOf(TreeForm form) => form switch
 	{
-		TreeForm.Puffball => (24, 12),
-		TreeForm.Lantern => (42, 8),
-		TreeForm.Pine => (75, 10),
-		TreeForm.FanGiant or TreeForm.Palm => (90, 8),
-		TreeForm.Weeper => (114, 4),
+		TreeForm.Saplings => (24, 12),
+		TreeForm.Standard => (42, 8),
+		TreeForm.Evergreen => (75, 10),
+		TreeForm.Banded or TreeForm.Bent => (90, 8),
+		TreeForm.Climber => (114, 4),
 		_ => (0, 16),
 	};
 

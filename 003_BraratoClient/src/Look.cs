@@ -297,3 +297,13 @@ public static class Look
 	public static readonly Color Water = new("#4c93c4");
 	public static readonly Color Breath = new("#9fd0e0");
 }
+
+/// <summary>Look.Flat under the other names its callers give the corner radius, padding and border width.</summary>
+public static class LookNames
+{
+	extension(Look)
+	{
+		public static StyleBoxFlat Flat(Color face, Color edge, int corners = 4, int margin = 0, int vertical = 0, int border = 1)
+			=> Look.Flat(face, edge, corners, margin, vertical, border);
+	}
+}

@@ -87,7 +87,7 @@ public static class LookTheme
         theme.SetConstant("outline_size", "TooltipLabel", 0);
         theme.SetConstant("line_spacing", "TooltipLabel", 1);
         StyleBoxFlat popup = Look.Shadowed(Look.Flat(Look.TooltipPaper, Look.PaperEdge,
-            radius: 3, padX: 9, padY: 6, width: 1), 4, 0.35f);
+            corners: 3, margin: 9, vertical: 6, border: 1), 4, 0.35f);
         theme.SetStylebox("panel", "TooltipPanel", popup);
     }
 
@@ -97,7 +97,7 @@ public static class LookTheme
 
     private static void Buttons(Theme theme)
     {
-        StyleBoxFlat plane = Look.Flat(Look.Control, Look.ControlBorder, padX: 10, padY: 5);
+        StyleBoxFlat plane = Look.Flat(Look.Control, Look.ControlBorder, margin: 10, vertical: 5);
         plane.ShadowColor = new Color(0, 0, 0, 0.5f);
         plane.ShadowSize = 1;
         plane.ShadowOffset = new Vector2(0, 1);
@@ -108,20 +108,20 @@ public static class LookTheme
         lit.BgColor = new Color("#35291f");
         lit.BorderColor = Look.Brass;
 
-        StyleBoxFlat pressed = Look.Flat(new Color("#1a140f"), Look.Brass, padX: 10, padY: 5);
+        StyleBoxFlat pressed = Look.Flat(new Color("#1a140f"), Look.Brass, margin: 10, vertical: 5);
         pressed.ContentMarginTop = 6;       // pressing the control physically moves it down
         pressed.ContentMarginBottom = 4;
 
         // The disabled face halves the fill alpha and softens the edge, so the button fades
         // without changing shape.
         StyleBoxFlat inert = Look.Flat(Look.Control with { A = 0.5f},
-                                       new Color("#4a3a2a") with { A = 0.6f }, padX: 10, padY: 5);
+                                       new Color("#4a3a2a") with { A = 0.6f }, margin: 10, vertical: 5);
 
         Button(theme, "Button", plane, lit, pressed, inert,
                Look.Text, Look.Bright, Look.BrassText, Look.Text with { A = 0.4f });
 
         Variation(theme, "Primary", "Button");
-        StyleBoxFlat brass = Look.Flat(Look.BrassDim, Look.BrassDeep, radius: 3, padX: 12, padY: 5);
+        StyleBoxFlat brass = Look.Flat(Look.BrassDim, Look.BrassDeep, corners: 3, margin: 12, vertical: 5);
         // Primary's disabled face is a flat brass box, not a texture, so a disabled Primary loses
         // the plate's emboss.
         Button(theme, "Primary", Plate(Surfaces.Plate), Plate(Surfaces.PlateHover), Plate(Surfaces.PlatePressed, true),
@@ -141,8 +141,8 @@ public static class LookTheme
         // Button names, or the unnamed one falls back to the base class's answer, which is the
         // control standing next to it treating it as unrelated furniture.
         Variation(theme, "Tab", "Button");
-        StyleBoxFlat tab = Look.Flat(Colors.Transparent, Colors.Transparent, radius: 0, padX: 14, padY: 7, width: 0);
-        StyleBoxFlat tabLit = Look.Flat(Colors.Transparent, Look.BrassDeep, radius: 0, padX: 14, padY: 7, width: 0);
+        StyleBoxFlat tab = Look.Flat(Colors.Transparent, Colors.Transparent, corners: 0, margin: 14, vertical: 7, border: 0);
+        StyleBoxFlat tabLit = Look.Flat(Colors.Transparent, Look.BrassDeep, corners: 0, margin: 14, vertical: 7, border: 0);
         // The box is built with no border, so only this 2 px bottom line shows, as an underline in
         // BrassDeep.
         tabLit.BorderWidthBottom = 2;
@@ -151,7 +151,7 @@ public static class LookTheme
             Look.Muted, Look.Bright, Look.Bright, Look.Muted with { A = 0.5f });
 
         Variation(theme, "TabChosen", "Button");
-        StyleBoxFlat tabUp = Look.Flat(Look.Card, Look.Border, radius: 5, padX: 14, padY: 7);
+        StyleBoxFlat tabUp = Look.Flat(Look.Card, Look.Border, corners: 5, margin: 14, vertical: 7);
         tabUp.BorderWidthBottom = 0;
         tabUp.BorderWidthTop = 2;
         // squared is the same object as tabUp, not a copy, so squaring its bottom corners also
@@ -171,13 +171,13 @@ public static class LookTheme
 
         // A link the player can follow rather than a control.
         Variation(theme, "Link", "Button");
-        StyleBoxFlat link = Look.Flat(Colors.Transparent, Colors.Transparent, radius: 0, padX: 2, padY: 2, width: 0);
+        StyleBoxFlat link = Look.Flat(Colors.Transparent, Colors.Transparent, corners: 0, margin: 2, vertical: 2, border: 0);
         Button(theme, "Link", link, link, link, link,
             Look.Brass, Look.BrassBright, Look.BrassBright, Look.Brass with { A = 0.45f });
 
         // A key you can strike: a sunken cap with a heavier bottom edge.
         Variation(theme, "KeyCap", "Button");
-        StyleBoxFlat key = Look.Flat(Look.Sunk, Look.ControlBorder, radius: 4, padX: 10, padY: 4);
+        StyleBoxFlat key = Look.Flat(Look.Sunk, Look.ControlBorder, corners: 4, margin: 10, vertical: 4);
         key.BorderWidthBottom = 2;
         StyleBoxFlat keyLit = (StyleBoxFlat)key.Duplicate();
         keyLit.BorderColor = Look.Brass;
@@ -198,10 +198,10 @@ public static class LookTheme
         Variation(theme, "Entry", "Button");
         // Entry's disabled face reuses the resting box, so a disabled entry differs only in its
         // Ink2 text.
-        StyleBoxFlat entry = Look.Flat(Colors.Transparent, Colors.Transparent, radius: 4, padX: 8, padY: 4, width: 0);
+        StyleBoxFlat entry = Look.Flat(Colors.Transparent, Colors.Transparent, corners: 4, margin: 8, vertical: 4, border: 0);
         Button(theme, "Entry", entry,
-               Look.Flat(Look.Ink with { A = 0.07f }, Colors.Transparent, radius: 4, padX: 8, padY: 4, width: 0),
-               Look.Flat(Look.Ink with { A = 0.14f }, Colors.Transparent, radius: 4, padX: 8, padY: 4, width: 0), entry,
+               Look.Flat(Look.Ink with { A = 0.07f }, Colors.Transparent, corners: 4, margin: 8, vertical: 4, border: 0),
+               Look.Flat(Look.Ink with { A = 0.14f }, Colors.Transparent, corners: 4, margin: 8, vertical: 4, border: 0), entry,
                Look.Ink, Look.Ink, Look.Ink, Look.Ink2);
         theme.SetFont("font", "Entry", Look.Paper);
         theme.SetFontSize("font_size", "Entry", 18);
@@ -273,10 +273,10 @@ public static class LookTheme
     private static void Fields(Theme theme)
     {
         StyleBoxFlat line = Look.Flat(Look.Sunk, new Color("#5b4630"),
-                                      radius: 3, padX: 8, padY: 4);
+                                      corners: 3, margin: 8, vertical: 4);
         StyleBoxFlat focused = Look.Flat(Look.Sunk, Look.Brass,
-                                         radius: 3, padX: 8, padY: 4);
-        StyleBoxFlat display = Look.Flat(Look.Panel, Look.Line, radius: 3, padX: 8, padY: 4);
+                                         corners: 3, margin: 8, vertical: 4);
+        StyleBoxFlat display = Look.Flat(Look.Panel, Look.Line, corners: 3, margin: 8, vertical: 4);
 
         foreach (string type in new[] { "LineEdit", "TextEdit" })
         {
@@ -297,11 +297,11 @@ public static class LookTheme
         theme.SetConstant("line_spacing", "TextEdit", 2);
 
         theme.SetStylebox("slider", "HSlider", Look.Flat(Look.Sunk, Look.Line,
-            radius: 3, padX: 0, padY: 3));
+            corners: 3, margin: 0, vertical: 3));
         theme.SetStylebox("grabber_area", "HSlider", Look.Flat(Look.BrassDeep, Look.BrassDeep,
-            radius: 3, padX: 0, padY: 3));
+            corners: 3, margin: 0, vertical: 3));
         theme.SetStylebox("grabber_area_highlight", "HSlider", Look.Flat(Look.Brass, Look.Brass,
-            radius: 3, padX: 0, padY: 3));
+            corners: 3, margin: 0, vertical: 3));
         theme.SetIcon("grabber", "HSlider", Surfaces.Knob);
         theme.SetIcon("grabber_highlight", "HSlider", Surfaces.KnobLit);
         theme.SetIcon("grabber_disabled", "HSlider", Surfaces.KnobDisabled);
@@ -310,18 +310,18 @@ public static class LookTheme
     private static void Bars(Theme theme)
     {
         theme.SetStylebox("background", "ProgressBar", Look.Flat(
-            Look.Sunk, Look.Line, radius: 3, padX: 0, padY: 0));
+            Look.Sunk, Look.Line, corners: 3, margin: 0, vertical: 0));
         theme.SetStylebox("fill", "ProgressBar", BarFill(Look.Brass));
         theme.SetColor("font_color", "ProgressBar", Look.Text);
 
         // A scroll bar gets the same brass as every other grabber rather than the engine's own.
         foreach (string type in new[] { "VScrollBar", "HScrollBar" })
         {
-            theme.SetStylebox("scroll", type, Look.Flat(Look.Sunk with { A = 0.6f }, Colors.Transparent, radius: 3, padX: 4, padY: 4, width: 0));
-            theme.SetStylebox("scroll_focus", type, Look.Flat(Look.Sunk with { A = 0.6f }, Colors.Transparent, radius: 3, padX: 4, padY: 4, width: 0));
-            theme.SetStylebox("grabber", type, Look.Flat(Look.BrassDeep, Colors.Transparent, radius: 3, padX: 4, padY: 4, width: 0));
-            theme.SetStylebox("grabber_highlight", type, Look.Flat(Look.Brass, Colors.Transparent, radius: 3, padX: 4, padY: 4, width: 0));
-            theme.SetStylebox("grabber_pressed", type, Look.Flat(Look.BrassBright, Colors.Transparent, radius: 3, padX: 4, padY: 4, width: 0));
+            theme.SetStylebox("scroll", type, Look.Flat(Look.Sunk with { A = 0.6f }, Colors.Transparent, corners: 3, margin: 4, vertical: 4, border: 0));
+            theme.SetStylebox("scroll_focus", type, Look.Flat(Look.Sunk with { A = 0.6f }, Colors.Transparent, corners: 3, margin: 4, vertical: 4, border: 0));
+            theme.SetStylebox("grabber", type, Look.Flat(Look.BrassDeep, Colors.Transparent, corners: 3, margin: 4, vertical: 4, border: 0));
+            theme.SetStylebox("grabber_highlight", type, Look.Flat(Look.Brass, Colors.Transparent, corners: 3, margin: 4, vertical: 4, border: 0));
+            theme.SetStylebox("grabber_pressed", type, Look.Flat(Look.BrassBright, Colors.Transparent, corners: 3, margin: 4, vertical: 4, border: 0));
         }
     }
 
@@ -333,7 +333,7 @@ public static class LookTheme
     {
         // The border is the fill colour lightened by 45%. Only the 1 px top edge is given a width,
         // so it reads as a highlight line.
-        StyleBoxFlat fill = Look.Flat(colour, colour.Lightened(0.45f), radius: 3, padX: 0, padY: 0, width: 0);
+        StyleBoxFlat fill = Look.Flat(colour, colour.Lightened(0.45f), corners: 3, margin: 0, vertical: 0, border: 0);
         fill.BorderWidthTop = 1;
         return fill;
     }
@@ -355,7 +355,7 @@ public static class LookTheme
             ("CardChosen", Look.CardChosenBox),
             ("Inset", Look.InsetBox),
             ("Paper", Look.PaperBox),
-            ("PaperCard", Look.Flat(Look.ParchmentCard, new Color("#6b5f4a"), radius: 3, padX: 10, padY: 8)),
+            ("PaperCard", Look.Flat(Look.ParchmentCard, new Color("#6b5f4a"), corners: 3, margin: 10, vertical: 8)),
             ("Plaque", Look.PlaqueBox),
             ("Picker", Look.PickerBox),
             ("Slot", Look.SlotBox),
@@ -375,10 +375,10 @@ public static class LookTheme
         // A raised card in a brass-deep line with a drop shadow that stands it off the body
         // beneath it, and the brass of the chosen entry every other control wears.
         StyleBoxFlat menu = Look.Shadowed(Look.Flat(Look.Card, Look.BrassDeep,
-                                                    radius: 4, padX: 6, padY: 6), 6, 0.4f);
+                                                    corners: 4, margin: 6, vertical: 6), 6, 0.4f);
         theme.SetStylebox("panel", "PopupMenu", menu);
         theme.SetStylebox("hover", "PopupMenu", Look.Flat(Look.BrassDim, Colors.Transparent,
-            radius: 3, padX: 0, padY: 0, width: 0));
+            corners: 3, margin: 0, vertical: 0, border: 0));
         theme.SetStylebox("separator", "PopupMenu", new StyleBoxLine { Color = Look.Line, Thickness = 1 });
         theme.SetColor("font_color", "PopupMenu", Look.Text);
         theme.SetColor("font_hover_color", "PopupMenu", Look.BrassText);
@@ -410,7 +410,7 @@ public static class LookTheme
         theme.SetConstant("close_h_offset", "Window", 20);
         theme.SetConstant("close_v_offset", "Window", 24);
         theme.SetStylebox("panel", "AcceptDialog", Look.Flat(Look.Panel, Look.Panel,
-            radius: 0, padX: 8, padY: 8, width: 0));
+            corners: 0, margin: 8, vertical: 8, border: 0));
     }
 
     private static void Variation(Theme theme, string name, string of)
@@ -496,13 +496,13 @@ public static class LookTheme
     private static void Chip(Theme theme, string name, Color face, Color edge, Color text, bool lit)
     {
         Variation(theme, name, "Button");
-        StyleBoxFlat down = Look.Flat(face, edge, radius: 12, padX: 9, padY: 3);
+        StyleBoxFlat down = Look.Flat(face, edge, corners: 12, margin: 9, vertical: 3);
         StyleBoxFlat up = lit
-            ? Look.Flat(face.A > 0 ? face.Lightened(0.06f) : face, Look.Brass, radius: 12, padX: 9, padY: 3)
+            ? Look.Flat(face.A > 0 ? face.Lightened(0.06f) : face, Look.Brass, corners: 12, margin: 9, vertical: 3)
             : down;
         StyleBoxFlat inert = Look.Flat(
             face with { A = face.A * 0.4f }, edge with { A = 0.4f },
-            radius: 12, padX: 9, padY: 3);
+            corners: 12, margin: 9, vertical: 3);
 
         // One box serves hover and pressed, so a chip looks the same whether pointed at or held.
         Button(theme, name, down, up, up, inert,

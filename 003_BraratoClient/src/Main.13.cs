@@ -120,9 +120,9 @@ public partial class Main : Node3D
             GraphicsLevel? moonlight = LevelsFor("moonlight");
             GraphicsLevel? moonlightLead = LevelsFor("moonlight-switch");
             double? moonDay = Number("moon-day") is float moonDayFor ? moonDayFor : null;
-            // Unlike LevelsFor, "on" here means Medium, and a value Parse rejects becomes the
+            // Unlike LevelsFor, "on" here means Graphics2, and a value Parse rejects becomes the
             // default level rather than null. So any --shadows value still sets shadows.
-            GraphicsLevel? shadowsLevel = !values.TryGetValue("shadows", out string shadowsLevels) ? null : shadowsLevels.Equals("on", StringComparison.OrdinalIgnoreCase) ? GraphicsLevel.Medium : GraphicsLevels.Parse(shadowsLevels) ?? default;
+            GraphicsLevel? shadowsLevel = !values.TryGetValue("shadows", out string shadowsLevels) ? null : shadowsLevels.Equals("on", StringComparison.OrdinalIgnoreCase) ? GraphicsLevel.Graphics2 : GraphicsLevels.Parse(shadowsLevels) ?? default;
             GraphicsLevel? cover = LevelsFor("cover");
             // Tint stays on unless the value is "off", ignoring case; an absent key also leaves it
             // on.
@@ -205,10 +205,10 @@ public partial class Main : Node3D
                 // or a size of zero or less gives null.
                 return parts.Length == 2 && int.TryParse(parts[0], System.Globalization.CultureInfo.InvariantCulture, out int width) && int.TryParse(parts[1], System.Globalization.CultureInfo.InvariantCulture, out int height) && width > 0 && height > 0 ? new(width, height) : null;
             }
-            // Entries are split on ':'. A level that parses stands for all eleven switches, and one
-            // that does not becomes a single Off, so positions stay aligned. For example, "x:y"
+            // Entries are split on ':'. A level that parses expands through StandTogether, and one
+            // that does not becomes a single None, so positions stay aligned. For example, "x:y"
             // always gives two arrays.
-            List<GraphicsLevel[]> LevelLists() => values.TryGetValue("measure-levels", out string list) ? [.. list.Split(':', StringSplitOptions.TrimEntries).Select(level => GraphicsLevels.Parse(level) is GraphicsLevel chosen ? Enumerable.Repeat(chosen, 11).ToArray() : [GraphicsLevel.Off])] : [];
+            List<GraphicsLevel[]> LevelLists() => values.TryGetValue("measure-levels", out string list) ? [.. list.Split(':', StringSplitOptions.TrimEntries).Select(level => GraphicsLevels.Parse(level) is GraphicsLevel chosen ? GraphicsLevels.StandTogether(chosen) : [GraphicsLevel.None])] : [];
         }
     }
 }

@@ -562,7 +562,7 @@ public partial class Main
 
 		internal void BuildFirstSite()
 		{
-			main._client.BuildAction(main._client.BuildSites.Keys.FirstOrDefault(), BuildCommand.Build, 0, "");
+			main._client.BuildAction(main._client.BuildSites.Keys.FirstOrDefault(), BuildCommand.Finish, 0, "");
 		}
 
 		internal bool IsHauler((string, float) e)
@@ -803,12 +803,12 @@ public partial class Main
 
 		internal void LoadCharcoal()
 		{
-			demo.main._client.StationAction(spot, StationCommand.Add, "charcoal", 500f, "");
+			demo.main._client.StationAction(spot, StationCommand.Load, "charcoal", 500f, "");
 		}
 
 		internal void LoadOre()
 		{
-			demo.main._client.StationAction(spot, StationCommand.Add, "bog_ore", 20f, "");
+			demo.main._client.StationAction(spot, StationCommand.Load, "bog_ore", 20f, "");
 		}
 	}
 }

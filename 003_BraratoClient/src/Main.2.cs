@@ -73,28 +73,28 @@ public partial class Main : Node3D
                     foreach (GraphicsLevel shine in Enum.GetValues<GraphicsLevel>())
                     {
                         var used = Uniforms(ChunkRenderer.ShaderCode(detail, variety, shine, false));
-                        GD.Print($"Shader check: texture detail {GraphicsLevels.Word(detail, false)}, texture variety {GraphicsLevels.Word(variety, false)}, surface shine {GraphicsLevels.Word(shine, false)}: {used.Count} uniforms ({string.Join(", ", used)}).");
+                        GD.Print($"Shader check: texture detail {GraphicsLevels.Word(detail)}, texture variety {GraphicsLevels.Word(variety)}, surface shine {GraphicsLevels.Word(shine)}: {used.Count} uniforms ({string.Join(", ", used)}).");
                     }
                 foreach (GraphicsLevel lakes in Enum.GetValues<GraphicsLevel>())
                 {
                     // Here the far land's shine stays at Flat; the loop further down varies the
                     // shine with the other two at Best.
-                    var used = Uniforms(FarLandView.ShaderCode(variety, lakes, GraphicsLevel.Off));
-                    GD.Print($"Shader check: the far land at texture variety {GraphicsLevels.Word(variety, false)}, water {GraphicsLevels.Word(lakes, false)}: {used.Count} uniforms ({string.Join(", ", used)}).");
+                    var used = Uniforms(FarLandView.ShaderCode(variety, lakes, GraphicsLevel.Flat));
+                    GD.Print($"Shader check: the far land at texture variety {GraphicsLevels.Word(variety)}, water {GraphicsLevels.Word(lakes)}: {used.Count} uniforms ({string.Join(", ", used)}).");
                 }
             }
             // This compares the enum's underlying values, so Flat and any level below it are left
             // out of the water checks.
-            foreach (GraphicsLevel height in Enum.GetValues<GraphicsLevel>().Where(l => l > GraphicsLevel.Off))
+            foreach (GraphicsLevel height in Enum.GetValues<GraphicsLevel>().Where(l => l > GraphicsLevel.Flat))
             {
                 var props = Uniforms(WaterMaterial.ShaderCode(height, false, null));
-                GD.Print($"Shader check: the water at {GraphicsLevels.Word(height, false)}: {props.Count} uniforms ({string.Join(", ", props)}).");
+                GD.Print($"Shader check: the water at {GraphicsLevels.Word(height)}: {props.Count} uniforms ({string.Join(", ", props)}).");
                 var high = Uniforms(WaterMaterial.ShaderCode(height, true, null));
-                GD.Print($"Shader check: the far land's high lakes at water {GraphicsLevels.Word(height, false)}: {high.Count} uniforms ({string.Join(", ", high)}).");
+                GD.Print($"Shader check: the far land's high lakes at water {GraphicsLevels.Word(height)}: {high.Count} uniforms ({string.Join(", ", high)}).");
                 var fallSheet = Uniforms(WaterMaterial.ShaderCode(height, false, "FALL_SHEET"));
-                GD.Print($"Shader check: a waterfall's sheet at water {GraphicsLevels.Word(height, false)}: {fallSheet.Count} uniforms ({string.Join(", ", fallSheet)}).");
+                GD.Print($"Shader check: a waterfall's sheet at water {GraphicsLevels.Word(height)}: {fallSheet.Count} uniforms ({string.Join(", ", fallSheet)}).");
                 var ribbon = Uniforms(WaterMaterial.ShaderCode(height, false, "RIVER_RIBBON"));
-                GD.Print($"Shader check: a river's ribbon at water {GraphicsLevels.Word(height, false)}: {ribbon.Count} uniforms ({string.Join(", ", ribbon)}).");
+                GD.Print($"Shader check: a river's ribbon at water {GraphicsLevels.Word(height)}: {ribbon.Count} uniforms ({string.Join(", ", ribbon)}).");
             }
             var skyKeys = Uniforms(SkyView.ShaderCode);
             GD.Print($"Shader check: the sky: {skyKeys.Count} uniforms ({string.Join(", ", skyKeys)}).");
@@ -114,8 +114,8 @@ public partial class Main : Node3D
             GD.Print($"Shader check: a pile's sawn log ends: {pileEnds.Count} uniforms ({string.Join(", ", pileEnds)}).");
             foreach (GraphicsLevel shine in Enum.GetValues<GraphicsLevel>())
             {
-                var used = Uniforms(FarLandView.ShaderCode(GraphicsLevel.High, GraphicsLevel.High, shine));
-                GD.Print($"Shader check: the far land at far land {GraphicsLevels.Word(shine, false)}: {used.Count} uniforms ({string.Join(", ", used)}).");
+                var used = Uniforms(FarLandView.ShaderCode(GraphicsLevel.Best, GraphicsLevel.Best, shine));
+                GD.Print($"Shader check: the far land at far land {GraphicsLevels.Word(shine)}: {used.Count} uniforms ({string.Join(", ", used)}).");
             }
             var forestKeys = Uniforms(FarForestView.ShaderCode);
             GD.Print($"Shader check: the far forest's trees: {forestKeys.Count} uniforms ({string.Join(", ", forestKeys)}).");
@@ -203,11 +203,11 @@ public partial class Main : Node3D
             string? detail = args.LastOrDefault(a => a.StartsWith("--detail=", StringComparison.Ordinal));
             // A missing --detail gives Flat. A word GraphicsLevels.Parse can't read gives the
             // enum's default (zero) value instead, through GetValueOrDefault.
-            GraphicsLevel level = detail == null ? GraphicsLevel.Off : GraphicsLevels.Parse(detail["--detail=".Length..]).GetValueOrDefault();
+            GraphicsLevel level = detail == null ? GraphicsLevel.Flat : GraphicsLevels.Parse(detail["--detail=".Length..]).GetValueOrDefault();
             // At Flat the sheet comes from FineTextures; at any other level TextureSheet draws it.
             // Maps are added only for exactly --sheet-maps=1.
             var registry = BlockRegistry.LoadDefault();
-            (level == GraphicsLevel.Off ? FineTextures.Sheet(registry, keys) : TextureSheet.Draw(registry, keys, args.Contains("--sheet-maps=1")))
+            (level == GraphicsLevel.Flat ? FineTextures.Sheet(registry, keys) : TextureSheet.Draw(registry, keys, args.Contains("--sheet-maps=1")))
                 .SavePng(sheet["--texture-sheet=".Length..]);
             GetTree().Quit();
             return;
@@ -320,7 +320,7 @@ public partial class Main : Node3D
         // The condition is a delegate, so Picture() is read again each time it's asked. A later
         // change to texture detail takes effect without rebuilding the views. It is true for Good
         // or any level above it.
-        partials.Initialize(_client, _renderer.HeapMaterial, () => Picture().TextureDetail >= GraphicsLevel.Medium);
+        partials.Initialize(_client, _renderer.HeapMaterial, () => Picture().TextureDetail >= GraphicsLevel.Good);
         AddChild(partials);
         var entities = new EntityViews();
         entities.Initialize(_client, _renderer);

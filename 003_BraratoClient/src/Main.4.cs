@@ -191,14 +191,14 @@ public partial class Main : Node3D
 			if (_settings.DetailSwitch is { } switched)
 			{
 				GD.Print(
-					$"Demo: Texture detail changed to {GraphicsLevels.Word(switched, false)}.");
+					$"Demo: Texture detail changed to {GraphicsLevels.Word(switched)}.");
 				_renderer.SetDetail(switched);
 			}
 
 			if (_settings.VarietySwitch is { } variety)
 			{
 				GD.Print(
-					$"Demo: Texture variety changed to {GraphicsLevels.Word(variety, false)}.");
+					$"Demo: Texture variety changed to {GraphicsLevels.Word(variety)}.");
 				_renderer.SetVariety(variety);
 				_farLand.SetVariety(variety);
 			}
@@ -206,7 +206,7 @@ public partial class Main : Node3D
 			if (_settings.ShineSwitch is { } shine)
 			{
 				GD.Print(
-					$"Demo: Surface shine changed to {GraphicsLevels.Word(shine, false)}.");
+					$"Demo: Surface shine changed to {GraphicsLevels.Word(shine)}.");
 				_renderer.SetShine(shine);
 				_sky.SetShine(shine);
 			}
@@ -214,7 +214,7 @@ public partial class Main : Node3D
 			if (_settings.WaterSwitch is { } water)
 			{
 				GD.Print(
-					$"Demo: Water changed to {GraphicsLevels.Word(water, false)}.");
+					$"Demo: Water changed to {GraphicsLevels.Word(water)}.");
 				_renderer.SetWater(water);
 				_farLand.SetWater(water);
 				_sky.SetWater(water);
@@ -223,7 +223,7 @@ public partial class Main : Node3D
 			if (_settings.MoonlightSwitch is { } moon)
 			{
 				GD.Print(
-					$"Demo: Moonlight changed to {GraphicsLevels.Word(moon, false)}.");
+					$"Demo: Moonlight changed to {GraphicsLevels.Word(moon)}.");
 				_sky.SetMoonlight(moon);
 			}
 
@@ -364,15 +364,15 @@ public partial class Main : Node3D
 	private bool MeasureNextMix()
 	{
 		static string MixWords(GraphicsLevel[] levels) =>
-			$"detail {GraphicsLevels.Word(levels[0], false)}, variety {GraphicsLevels.Word(levels[1], false)}, " +
-			$"shine {GraphicsLevels.Word(levels[2], false)}, water {GraphicsLevels.Word(levels[3], false)}"
-			+ (levels.Length > 4 ? $", moonlight {GraphicsLevels.Word(levels[4], false)}" : "")
-			+ (levels.Length > 5 ? $", light shafts {GraphicsLevels.Word(levels[5], false)}" : "")
-			+ (levels.Length > 6 ? $", bounced light {GraphicsLevels.Word(levels[6], false)}" : "")
+			$"detail {GraphicsLevels.Word(levels[0])}, variety {GraphicsLevels.Word(levels[1])}, " +
+			$"shine {GraphicsLevels.Word(levels[2])}, water {GraphicsLevels.Word(levels[3])}"
+			+ (levels.Length > 4 ? $", moonlight {GraphicsLevels.Word(levels[4])}" : "")
+			+ (levels.Length > 5 ? $", light shafts {GraphicsLevels.Word(levels[5])}" : "")
+			+ (levels.Length > 6 ? $", bounced light {GraphicsLevels.Word(levels[6])}" : "")
 			+ (levels.Length > 7 ? $", clouds {GraphicsLevels.Word(levels[7], clouds: true)}" : "")
-			+ (levels.Length > 8 ? $", second sun's light {GraphicsLevels.Word(levels[8], false)}" : "")
-			+ (levels.Length > 9 ? $", ground cover {GraphicsLevels.Word(levels[9], false)}" : "")
-			+ (levels.Length > 10 ? $", trees {GraphicsLevels.Word(levels[10], false)}" : "");
+			+ (levels.Length > 8 ? $", second sun's light {GraphicsLevels.Word(levels[8])}" : "")
+			+ (levels.Length > 9 ? $", ground cover {GraphicsLevels.Word(levels[9])}" : "")
+			+ (levels.Length > 10 ? $", trees {GraphicsLevels.Word(levels[10])}" : "");
 
 		var mixes = _settings.MeasureLevels;
 		string MixName(int index) => (_settings.MeasureQualities[index] is { } q ? $"q{(int)q}"

@@ -91,7 +91,7 @@ public partial class Main : Node3D
     void DemoPan()
     {
         // A pan in hand, swirled in water.
-        string mortar = _client.Inventory.Select(e => e.Item).FirstOrDefault(id => id.StartsWith("pan_wood:"));
+        string mortar = _client.Inventory.Select(e => e.ItemId).FirstOrDefault(id => id.StartsWith("pan_wood:"));
         // Pan keys carry a suffix after the colon, so the pan is matched by prefix. null means no
         // pan is carried.
         if (mortar == null) { GD.PrintErr("No pan is carried: give NAME pan_wood 1.5 first, and give NAME imber_gravel 10 0.0005 and wade NAME."); return; }
@@ -139,7 +139,7 @@ public partial class Main : Node3D
         bool shot = false;
         void TryShot() { if (!shot) { shot = true; SaveScreenshotAndQuit(); } }
 
-        if (!_client.Inventory.Any(e => e.Item == "brassy_ore:0.2"))
+        if (!_client.Inventory.Any(e => e.ItemId == "brassy_ore:0.2"))
             GD.PrintErr("No ore is carried: give NAME brassy_ore 20 0.2 first, and give NAME twigs 1 and give NAME charcoal 30.");
         GetTree().CreateTimer(1.0, processAlways: true).Timeout += () => OpenStationNearby("furnace"); // Kindling...
         GetTree().CreateTimer(2.0, processAlways: true).Timeout += () => _benchScreen.Demo("run");      // ...and heat.
@@ -163,7 +163,7 @@ public partial class Main : Node3D
 
     void DemoChemistry(bool assay)
     {
-        if (!_client.Inventory.Any(e => e.Item.StartsWith("clay_pot:")))
+        if (!_client.Inventory.Any(e => e.ItemId.StartsWith("clay_pot:")))
             GD.PrintErr("No vessel is carried: give NAME clay_pot 5 first, with the rest Main.cs's header lists for --demo=chemistry.");
         _awaitingChemistry = true;
         bool shot = false;
@@ -261,7 +261,7 @@ public partial class Main : Node3D
         bool shot = false;
         // Copy keys carried before copying, so the hold below can tell the fresh page from older
         // ones.
-        var before = _client.Inventory.Select(e => e.Item).Where(CopiedPage.IsCopyKey).ToHashSet();
+        var before = _client.Inventory.Select(e => e.ItemId).Where(CopiedPage.IsCopyKey).ToHashSet();
         var notebook = new NotebookDemo { main = this, shot = shot, before = before };
         if (sheet)
         {

@@ -283,7 +283,7 @@ public partial class NotebookScreen : ThemedLayer
 		var inside = GetViewport().GuiGetFocusOwner();
 		bool writing = inside != null && _rightPage.IsAncestorOf(inside);
 		// Whether he still carries a copy of the page he is reading.
-		bool carries = Reading is { } copy && _client.Inventory.Any(e => e.Item == copy.Key);
+		bool carries = Reading is { } copy && _client.Inventory.Any(e => e.Key == copy.Key);
 		// Everything that can change the rebuilt pages without a local action is folded into one
 		// string, such as "12|3|True|False". A change in any part, including losing the copy being
 		// read, triggers a rebuild on the next permitted frame.

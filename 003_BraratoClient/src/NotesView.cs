@@ -109,7 +109,7 @@ namespace Brarato.Client
 
             // Reads both fields when it runs, so the text sent is the latest, not what was there
             // at the keystroke that started the pause.
-            void Send() => Client.NotebookAction(NotebookCommand.WriteNote, title.Text, text.Text, chosen.Id);
+            void Send() => Client.NotebookAction(NotebookCommand.UpdateNote, title.Text, text.Text, chosen.Id);
             title.TextChanged += _ => _writing.Changed(Send);
             title.TextSubmitted += _ => title.ReleaseFocus();
             // Leaving a field sends any pending edit at once instead of waiting out the pause.

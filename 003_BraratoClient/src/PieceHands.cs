@@ -99,7 +99,7 @@ public sealed class PieceHands {
     /// ooze_lamp is taken as a light whatever LightOf gives for it, so it reaches Light and can
     /// fill an oil lamp.
     /// </summary>
-    private static bool IsLight(string item) => Lamps.LightOf(item) != LampLight.None || item == "ooze_lamp";
+    private static bool IsLight(string item) => Lamps.LightOf(item) != LampLight.Bare || item == "ooze_lamp";
 
     /// A part of a panel or a post, set where the aim puts it, turned as many times as asked.
     private void Part(string held, PiecePart part, Vector3 eye, Vector3 forward, bool crouching) {
@@ -159,13 +159,13 @@ public sealed class PieceHands {
             return $"It takes {have} {PieceParts.WordFor(items, piece with { Slot = PieceSlot.Floor })}s: you carry {carried}.";
         }
         var (kind, group) = PieceParts.FasteningsToSet(items, piece);
-        int have_group = _client.Inventory.Where(e => PieceParts.IsFastening(items, e.Item, kind)).Sum(e => Count(e.Item));
+        int have_group = _client.Inventory.Where(e => PieceParts.IsFastening(items, e.Name, kind)).Sum(e => Count(e.Name));
         return have_group >= group ? null : $"It takes {group} {(kind == "rivet" ? "rivets" : "pegs")} to fasten: you carry {have_group}.";
     }
 
     private int Count(string item) {
         var items = _client.Items;
-        float kg = _client.Inventory.Where(e => e.Item == item).Sum(e => e.Kg);
+        float kg = _client.Inventory.Where(e => e.Name == item).Sum(e => e.Count);
         // The inventory counts kilograms, so whole pieces are the floor of kg over UnitKg. The
         // 1e-6 keeps 0.9 kg of 0.3 kg pieces at 3 where the float quotient comes out as 2.9999999.
         // An unknown item or a zero UnitKg counts as none rather than dividing by zero.
@@ -272,7 +272,7 @@ public sealed class PieceHands {
         var lit = PieceLight.Holds(piece.Light);
         if (held == "ooze_lamp") {
             Hint = lit == LampLight.OilLamp ? "Right-click: fill the oil lamp" : "Only an oil lamp takes oil.";
-        } else if (lit != LampLight.None) {
+        } else if (lit != LampLight.Bare) {
             Hint = "It already holds " + Lamps.Describe(lit) + ".";
             _use = () => { };                   // acted on; sets nothing
             return;

@@ -109,7 +109,7 @@ public partial class PieceLights : Node3D
             // pool 30 away gets 0.2.
             float fall = Mathf.Clamp((_fadeEnd - away) / (Reach - FullWithin), 0f, 1f);
 
-            bool burns = on.Holds != LampLight.GlassLamp;
+            bool burns = on.Holds != LampLight.Electric;
             // Each slot's phase is offset so the flames don't flicker together, and a pool kept in
             // its slot keeps its phase.
             float flicker = burns ? TorchModel.Flicker(now + (i * 1.7f)) : 1f;
@@ -174,7 +174,7 @@ public partial class PieceLights : Node3D
                 OmniLight3D light = _lights[i];
                 light.Position = new Vector3(lit.At.X, lit.At.Y, lit.At.Z);
                 light.OmniRange = Lamps.ReachM(lit.Holds);
-                light.LightColor = lit.Holds == LampLight.GlassLamp ? BulbColour : FlameColour;
+                light.LightColor = lit.Holds == LampLight.Electric ? BulbColour : FlameColour;
             }
         }
     }
@@ -184,10 +184,10 @@ public partial class PieceLights : Node3D
     /// </summary>
     private static float Energy(LampLight holds) => holds switch
     {
-        LampLight.OilLamp => 0.8f,
-        LampLight.Candle => 0.35f,
-        LampLight.Torch => 0.6f,
-        LampLight.GlassLamp => 2.5f,
+        LampLight.Point => 0.8f,
+        LampLight.Wick => 0.35f,
+        LampLight.Flare => 0.6f,
+        LampLight.Electric => 2.5f,
         _ => 0f,
     };
 

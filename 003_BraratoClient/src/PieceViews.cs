@@ -306,7 +306,7 @@ public partial class PieceViews : Node3D
                 // flame mesh.
                 return (candleTop, null, lit ? AddFlame(root, candleTop, 0.012f) : null);
 
-            case LampLight.OilLamp:
+            case LampLight.Oil:
                 root.AddChild(new MeshInstance3D
                 {
                     Mesh = new SphereMesh { Radius = 0.045f, Height = 0.05f, RadialSegments = 12, Rings = 4 },

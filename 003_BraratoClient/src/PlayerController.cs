@@ -649,7 +649,7 @@ public partial class PlayerController : Node3D
             // Only at a block, and only while standing.
             if (_target is { } tryTarget && _client.State == LifeState.Standing)
             {
-                _client.TryOn(SelectedItem ?? "", TryTarget.Block, tryTarget.Block, "");
+                _client.TryOn(SelectedItem ?? "", TryTarget.Use, tryTarget.Block, "");
             }
         }
         else if (@event.IsActionPressed("grab") && !PanelOpen)
@@ -662,7 +662,7 @@ public partial class PlayerController : Node3D
             // Toggles between tip and level by the hauler's current state. Unlike most keys here,
             // an open panel does not hold it off.
             _client.HaulerAction(heldHauler.Id,
-                heldHauler.Tipping ? HaulerCommand.StopTip : HaulerCommand.StartTip, "", 0f);
+                heldHauler.Tipping ? HaulerCommand.Level : HaulerCommand.Tip, "", 0f);
         }
         else if (@event.IsActionPressed("turn") && _builder.Mode == BuildMode.Placing)
         {
@@ -1217,12 +1217,12 @@ public partial class PlayerController : Node3D
         if (!state.IsEmpty && state.Washed < 1f)
         {
             // Washing what is in the pan.
-            _client.Pan(PanCommand.Swirl, default, "", 0.25f);
+            _client.Pan(PanCommand.Wash, default, "", 0.25f);
             _actionCooldown = 0.25;
         }
         else if (fresh && _target is { } showing)
         {
-            _client.Pan(PanCommand.Fill, showing.Block, "", 0f);
+            _client.Pan(PanCommand.Show, showing.Block, "", 0f);
             _actionCooldown = 0.27;
         }
     }
@@ -1272,7 +1272,7 @@ public partial class PlayerController : Node3D
         };
         // The small slack lets float sums that land just under the unit pass. Two 0.6 kg entries
         // summing to 1.1999999 still meet 1.2.
-        return _client.Inventory.Where(e => e.Item == item).Sum(e => e.Kg) >= unit - 0.001;
+        return _client.Inventory.Where(e => e.Item == item).Sum(e => e.Amount) >= unit - 0.001;
     }
 
     /// <summary>Whether what stands at a place can be moved by hand: a block that moves, such as a loose stone.</summary>
@@ -1314,7 +1314,7 @@ public partial class PlayerController : Node3D
         // anything new can be taken.
         if (_client.HeldHauler is { } held)
         {
-            _client.HaulerAction(held.Id, HaulerCommand.Release, "", 0f);
+            _client.HaulerAction(held.Id, HaulerCommand.Drop, "", 0f);
         }
         else if (_client.HeldBody is not null)
         {
@@ -1356,7 +1356,7 @@ public partial class PlayerController : Node3D
                 _client.Drink(use.Block);
                 break;
             case Use.Economy:
-                _client.EconomyAction(use.Block, EconomyCommand.Open);
+                _client.EconomyAction(use.Block, EconomyCommand.List);
                 CaptureMouse(false);
                 _mining = _filling = false;
                 break;
@@ -1364,7 +1364,7 @@ public partial class PlayerController : Node3D
                 _client.FlipLever(use.Block);
                 break;
             case Use.Station:
-                _client.StationAction(use.Block, StationCommand.Open);
+                _client.StationAction(use.Block, StationCommand.List);
                 CaptureMouse(false);
                 _mining = _filling = false;
                 break;
@@ -1662,9 +1662,9 @@ public partial class PlayerController : Node3D
         {
             switch (PieceLight.Holds(aimed.Light))
             {
-                case LampLight.GlassLamp:
+                case LampLight.Circuit:
                     return "Its circuit lights it";
-                case LampLight.None:
+                case LampLight.Empty:
                     return "Right-click with a torch, a candle or an oil lamp: put it in the bracket";
             }
             return PieceLight.Lit(aimed.Light) ? $"{touch}: put it out" : $"{touch}: light it";
@@ -1939,12 +1939,12 @@ public partial class PlayerController : Node3D
                 // An upright body is 1.8 m high, 1.4 m crouching, with a 0.45 m radius.
                 distance = CombatRules.AimHitsBody(
                     eye, forward, at, reach, 0f, 0.45f,
-                    player.Crouching ? 1.4f : 1.8f, out upright, out zone) ? upright : null;
+                    player.Crouching ? 1.4f : 1.8f, ref upright, ref zone) ? upright : null;
             }
             else
             {
                 // Asleep: aimed at as a body lying on the ground.
-                distance = CombatRules.AimHitsLyingBody(eye, forward, at, reach, 0f, out lying) ? lying : null;
+                distance = CombatRules.AimHitsLyingBody(eye, forward, at, reach, 0f, ref lying) ? lying : null;
             }
 
             // <= lets a later body at the same distance take the aim. Creatures are checked after
@@ -1970,7 +1970,7 @@ public partial class PlayerController : Node3D
             // 1.0 m.
             float radius = (float)((bearing.WidthM + bearing.LengthM) / 2.0);
             if (CombatRules.AimHitsBody(eye, forward, at, reach, 0f, radius, (float)bearing.HeightM,
-                    out creatureDistance, out zone) && creatureDistance <= best)
+                    ref creatureDistance, ref zone) && creatureDistance <= best)
             {
                 best = creatureDistance;
                 // A kind named "Wolf" is shown as "the wolf".

@@ -34,5 +34,5 @@ public static class RemainsLayout
     /// Null contents count as an empty pile. Counts are widened to double.
     /// </summary>
     private static List<(string Type, double Count)> Contents(RemainsMessage remains) =>
-        [.. (remains.Contents ?? []).Select(c => (c.Item, (double)c.Kg))];
+        [.. (remains.Contents ?? []).Select(c => (c.Type, (double)c.Count))];
 }

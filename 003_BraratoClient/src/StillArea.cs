@@ -36,14 +36,14 @@ public sealed class StillArea : BenchArea
 
     public StillArea(BenchScreen screen) : base(screen)
     {
-        _drawing = new StillDrawing(screen) { CustomMinimumSize = new Vector2(560, 330), SizeFlagsVertical = Control.SizeFlags.ExpandFill };
+        _drawing = new StillDrawing(screen) { CustomMinimumSize = new Vector2(560, 330), SizeFlagsVertical = SizeFlags.ExpandFill };
         _drawing.Zone = (place, item, at) => DroppedOn(place, item, at);
         _centre.AddChild(BenchStyle.Slate(_drawing, 0));
 
         VBoxContainer panel = BenchStyle.Column(6);
         HBoxContainer head = BenchStyle.Row(8);
         Label heading = BenchStyle.Heading("Hold the boiler at");
-        heading.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+        heading.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         head.AddChild(heading);
         _targetText = BenchStyle.Label("", 15, BenchStyle.AccentText, true);
         head.AddChild(_targetText);
@@ -54,7 +54,7 @@ public sealed class StillArea : BenchArea
         _slider.Changed += v => { _targetPending = v; _targetWait = 0; _targetText.Text = Invariant($"{v:0} °C"); };
         panel.AddChild(_slider);
         panel.AddChild(BenchStyle.Label("Gold marks are cuts taken here before. The red triangle is the thermometer.",
-            12, BenchStyle.Faint, wrap: true));
+            12, BenchStyle.Faint, autowrap: true));
         _centre.AddChild(BenchStyle.Slate(panel, 12));
 
         _right.AddChild(BenchStyle.Heading("Readings"));
@@ -77,9 +77,9 @@ public sealed class StillArea : BenchArea
         _again = BenchStyle.Button("↻ Again", () => Screen.Act(StationCommand.Again));
         _again.Alignment = HorizontalAlignment.Left;
         _right.AddChild(_again);
-        _againText = BenchStyle.Label("", 12, BenchStyle.Faint, wrap: true);
+        _againText = BenchStyle.Label("", 12, BenchStyle.Faint, autowrap: true);
         _right.AddChild(_againText);
-        _running = BenchStyle.Label("", 12, BenchStyle.Gold, wrap: true);
+        _running = BenchStyle.Label("", 12, BenchStyle.Gold, autowrap: true);
         _right.AddChild(_running);
         _stop = BenchStyle.Button("Stop the run", () => Screen.Act(StationCommand.CancelRun));
         _right.AddChild(_stop);

@@ -14,8 +14,8 @@ public partial class TailCard : ThemedLayer
     private static readonly (CollectFilter Filter, string Label)[] Filters =
     [
         (CollectFilter.Everything, "Everything"),
-        (CollectFilter.Valuables, "Ore and valuables"),
-        (CollectFilter.Waste, "Waste only"),
+        (CollectFilter.OreAndValuables, "Ore and valuables"),
+        (CollectFilter.WasteOnly, "Waste only"),
     ];
 
     /// <summary>The hopper's gate: how far open, as labelled on its chips.</summary>

@@ -280,7 +280,7 @@ public sealed class TesterArea : BenchArea
 
         // The first carried entry that is a known item and suits the test, or null, in which case
         // the step does nothing.
-        string? FirstCarried(System.Func<ItemType, bool> suits) => Client.Inventory.Select(e => e.Item)
+        string? FirstCarried(System.Func<ItemType, bool> suits) => Client.Inventory.Select(e => e.item)
             .FirstOrDefault(i => Client.Items.Contains(i) && suits(Client.Items[i]));
     }
 
@@ -382,7 +382,7 @@ public sealed class TesterArea : BenchArea
 
         var card = BenchStyle.Column(12);
         card.AddChild(BenchStyle.Label(title, 15, BenchStyle.Bright));
-        card.AddChild(BenchStyle.Label(how, 13, BenchStyle.Muted, wrap: true));
+        card.AddChild(BenchStyle.Label(how, 13, BenchStyle.Muted, soft: true));
 
         var controls = new HFlowContainer();
         controls.AddThemeConstantOverride("h_separation", 10);
@@ -495,8 +495,8 @@ public sealed class TesterArea : BenchArea
         foreach (var (sample, reading) in rows)
         {
             var card = BenchStyle.Column(2);
-            card.AddChild(BenchStyle.Label(sample, 13, BenchStyle.Text, wrap: true));
-            card.AddChild(BenchStyle.Label(reading, 14, BenchStyle.Bright, bold: true, wrap: true));
+            card.AddChild(BenchStyle.Label(sample, 13, BenchStyle.Text, soft: true));
+            card.AddChild(BenchStyle.Label(reading, 14, BenchStyle.Bright, bold: true, soft: true));
             into.AddChild(card);
         }
     }

@@ -15,7 +15,7 @@ public partial class TubButton : Button
         FocusMode = FocusModeEnum.None;
         SizeFlagsHorizontal = SizeFlags.ExpandFill;
         AddThemeFontSizeOverride("font_size", Look.Px(13));
-        BenchStyle.Paint(this, false);
+        BenchStyle.Paint(this);
         Pressed += pressed;
     }
 

@@ -97,7 +97,7 @@ public sealed class WashingArea : BenchArea
                 actions.AddChild(_bar);
                 _work = HoldButton("Grind (hold)", "Grind what's in the bowl; hold to keep grinding. Enter grinds too.");
                 actions.AddChild(_work);
-                _take = BenchStyle.Button("Take what's ground", () => Screen.Act(StationCommand.WasherTake), primary: false, size: 13);
+                _take = BenchStyle.Button("Take what's ground", () => Screen.Act(StationCommand.WasherTake), dark: false, fontSize: 13);
                 _take.SizeFlagsHorizontal = 0;
                 actions.AddChild(_take);
                 actions.AddChild(_hint);
@@ -116,9 +116,9 @@ public sealed class WashingArea : BenchArea
                 _cleaned = ReadingInto(readings, "Cleaned out so far");
                 body.AddChild(readings);
                 HBoxContainer sluice = BenchStyle.Row(8);
-                _tipIn = BenchStyle.Button("Tip it all in", TipAllIn, size: 13);
+                _tipIn = BenchStyle.Button("Tip it all in", TipAllIn, fontSize: 13);
                 _tipIn.TooltipText = "Tip in all you carry of the grit chosen in You carry (or the first that washes)";
-                _take = BenchStyle.Button("Clean it out", () => Screen.Act(StationCommand.WasherTake), primary: false, size: 13);
+                _take = BenchStyle.Button("Clean it out", () => Screen.Act(StationCommand.WasherTake), dark: false, fontSize: 13);
                 _take.TooltipText = "Take out what's caught behind the riffles";
                 sluice.AddChild(_tipIn);
                 sluice.AddChild(_take);
@@ -131,7 +131,7 @@ public sealed class WashingArea : BenchArea
                 body.AddChild(_dry);
                 HBoxContainer doing = BenchStyle.Row(8);
                 _work = HoldButton("Rock it (hold)", "Rock the table; hold to keep rocking. Enter rocks it too.");
-                _take = BenchStyle.Button("Take the heavy grit", () => Screen.Act(StationCommand.WasherTake), primary: false, size: 13);
+                _take = BenchStyle.Button("Take the heavy grit", () => Screen.Act(StationCommand.WasherTake), dark: false, fontSize: 13);
                 doing.AddChild(_work);
                 doing.AddChild(_take);
                 body.AddChild(doing);
@@ -404,7 +404,7 @@ public sealed class WashingArea : BenchArea
     /// <summary>A button you hold to go on with the work; pressing once does nothing by itself.</summary>
     private Button HoldButton(string text, string tip)
     {
-        Button button = BenchStyle.Button(text, () => { }, size: 13);
+        Button button = BenchStyle.Button(text, () => { }, fontSize: 13);
         button.TooltipText = tip;
         // Zeroing the countdown makes the press itself send work on the next tick. The click
         // callback is empty because Tick drives the work.
@@ -473,7 +473,7 @@ public sealed class WashingArea : BenchArea
         }
         if (rows.Any(r => r.Place == StationPlace.WasherDone))
         {
-            Button take = BenchStyle.Button(_kind == StationKind.Sluice ? "Clean it out" : "Take it all", () => Screen.Act(StationCommand.WasherTake), primary: false, size: 13);
+            Button take = BenchStyle.Button(_kind == StationKind.Sluice ? "Clean it out" : "Take it all", () => Screen.Act(StationCommand.WasherTake), dark: false, fontSize: 13);
             take.SizeFlagsHorizontal = 0;
             _inside.AddChild(take);
         }

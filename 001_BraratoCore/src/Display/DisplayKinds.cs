@@ -50,6 +50,52 @@ public enum CoverKind : byte
     Waterweed,
 }
 
+/// <summary>Other names of the cover kinds. Properties rather than members, so the enum's values and names stay one each.</summary>
+public static class CoverKindNames
+{
+    extension(CoverKind)
+    {
+        public static CoverKind Algae => CoverKind.Waterweed;
+        public static CoverKind BareWood => CoverKind.Driftwood;
+        public static CoverKind BeachPebbles => CoverKind.AshPebble;
+        public static CoverKind Bracken => CoverKind.Fern;
+        public static CoverKind BurgundyStalks => CoverKind.RedBrush;
+        public static CoverKind CaveMoss => CoverKind.FrostMoss;
+        public static CoverKind Crystals => CoverKind.Crystal;
+        public static CoverKind DesertStemsRed => CoverKind.RedGrass;
+        public static CoverKind FernAndFlowers => CoverKind.BigFlower;
+        public static CoverKind Flowers => CoverKind.Flower;
+        public static CoverKind GrapeLeaves => CoverKind.GlossyLeaf;
+        public static CoverKind GrayRocks => CoverKind.Stone;
+        public static CoverKind GreyLichen => CoverKind.LichenStone;
+        public static CoverKind Lavender => CoverKind.Orchid;
+        public static CoverKind Leaves => CoverKind.Litter;
+        public static CoverKind Lichen => CoverKind.Crust;
+        public static CoverKind LowShrub => CoverKind.Heather;
+        public static CoverKind MarshCotton => CoverKind.Sphagnum;
+        public static CoverKind MarshStalks => CoverKind.Sedge;
+        public static CoverKind Meadow => CoverKind.MeadowGrass;
+        public static CoverKind PineNeedles => CoverKind.Clump;
+        public static CoverKind PitchStones => CoverKind.StainedStone;
+        public static CoverKind RainforestFlowers => CoverKind.Heliconia;
+        public static CoverKind RedMoss => CoverKind.EmberMoss;
+        public static CoverKind RedPurpleGrass => CoverKind.RedFern;
+        public static CoverKind SandyRocks => CoverKind.RedStone;
+        public static CoverKind Shells => CoverKind.Shell;
+        public static CoverKind ShortGrass => CoverKind.MeadowStems;
+        public static CoverKind Shrub => CoverKind.Brush;
+        public static CoverKind Sprouts => CoverKind.Sprout;
+        public static CoverKind Straw => CoverKind.DryGrass;
+        public static CoverKind Succulents => CoverKind.Succulent;
+        public static CoverKind Sugarcane => CoverKind.Reed;
+        public static CoverKind SwordlikeLeaves => CoverKind.Dandelion;
+        public static CoverKind Tulips => CoverKind.Bromeliad;
+        public static CoverKind Twigs => CoverKind.Twig;
+        public static CoverKind VeldtGrass => CoverKind.DuneGrass;
+        public static CoverKind WetRocks => CoverKind.SaltCrystal;
+    }
+}
+
 public enum CutoutEdges
 {
     Blended,
@@ -108,6 +154,7 @@ public enum TreeForm
     Snag,
     Cactus,
     Banyan,
+    Saplings = Puffball, Standard = Lantern, Evergreen = Pine, Banded = FanGiant, Bent = Palm, Climber = Weeper,
 }
 
 public enum WaterKind

@@ -66,4 +66,20 @@ public static class GraphicsLevels
         GraphicsLevel.Medium => "medium",
         _ => "high",
     };
+
+    /// <summary>The word for a level of any dial but the clouds.</summary>
+    public static string Word(GraphicsLevel level) => Word(level, false);
+
+    /// <summary>The one level for each of the eleven dials a measured mix sets.</summary>
+    public static GraphicsLevel[] StandTogether(GraphicsLevel level) => Enumerable.Repeat(level, 11).ToArray();
+
+    /// <summary>Other names of the levels: None and Flat are Off, Good and Graphics2 are Medium, Best is High.</summary>
+    extension(GraphicsLevel)
+    {
+        public static GraphicsLevel None => GraphicsLevel.Off;
+        public static GraphicsLevel Flat => GraphicsLevel.Off;
+        public static GraphicsLevel Good => GraphicsLevel.Medium;
+        public static GraphicsLevel Graphics2 => GraphicsLevel.Medium;
+        public static GraphicsLevel Best => GraphicsLevel.High;
+    }
 }

@@ -9,6 +9,7 @@ public enum CollectFilter : byte
     Everything,
     Valuables,
     Waste,
+    All = Everything, OreAndValuables = Valuables, WasteOnly = Waste,
 }
 
 public enum FootKind

@@ -369,3 +369,18 @@ public sealed record CombatRules
 		return false;
 	}
 }
+
+/// <summary>The aim checks with the distance and zone passed by ref, into variables the caller already set.</summary>
+public static class CombatRulesRefForms
+{
+	extension(CombatRules)
+	{
+		public static bool AimHitsLyingBody(Vector3 eye, Vector3 direction, Vector3 feet,
+			float reach, float slack, ref float distance)
+			=> CombatRules.AimHitsLyingBody(eye, direction, feet, reach, slack, out distance);
+
+		public static bool AimHitsBody(Vector3 eye, Vector3 direction, Vector3 feet,
+			float reach, float slack, float width, float height, ref float distance, ref BodyZone zone)
+			=> CombatRules.AimHitsBody(eye, direction, feet, reach, slack, width, height, out distance, out zone);
+	}
+}

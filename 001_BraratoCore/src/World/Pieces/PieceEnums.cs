@@ -94,4 +94,5 @@ public enum LampLight : byte
     OilLamp,
     GlassLamp,
     Lantern = GlassLamp,
+    Bare = None, Empty = None, Flare = Torch, Wick = Candle, Oil = OilLamp, Point = OilLamp, Electric = GlassLamp, Circuit = GlassLamp,
 }
