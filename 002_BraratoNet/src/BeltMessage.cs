@@ -125,3 +125,19 @@ public sealed record BeltMessage(int Id, string Item, string Owner, int Lengths,
         (byte)((belt.Slipping ? Slipping : 0) | (belt.Stalled ? Stalled : 0)
             | (belt.Buried ? Buried : 0) | (belt.Straining ? Straining : 0));
 }
+
+/// <summary>The names callers give a passage's wheel position and a lot's kilograms.</summary>
+public static class BeltPartNames
+{
+    extension((BlockPos, float) passage)
+    {
+        public BlockPos At => passage.Item1;
+        public BlockPos Block => passage.Item1;
+        public BlockPos position => passage.Item1;
+    }
+
+    extension((string, float, float) lot)
+    {
+        public float Kilograms => lot.Item2;
+    }
+}

@@ -664,6 +664,9 @@ public sealed partial class GameClient : IDisposable
     public event Action<CopiedPage>? PageRead;
     public CopiedPage? LastPageRead { get; private set; }
 
+    /// <summary>A pan command with the carried material it works on.</summary>
+    public void Pan(PanCommand command, string material) => Pan(command, item: material);
+
     public void Pan(PanCommand command, BlockPos target = default, string item = "", float seconds = 0f)
     {
         if (IsReady)
@@ -675,6 +678,9 @@ public sealed partial class GameClient : IDisposable
 
     public event Action? SmokeChanged;
     public IReadOnlyList<(BlockPos Where, SmokeKind Kind)> Smoke { get; private set; } = Array.Empty<(BlockPos, SmokeKind)>();
+
+    /// <summary>A notebook command with text and one number.</summary>
+    public void NotebookAction(NotebookCommand command, string text, int amount) => NotebookAction(command, text: text, a: amount);
 
     public void NotebookAction(NotebookCommand command, string key = "", string text = "", int a = 0, int b = 0)
     {
@@ -1089,7 +1095,7 @@ public sealed partial class GameClient : IDisposable
         }
 
         // A belt belongs to the chunk of its first passage.
-        foreach (var id in _belts.Values.Where(b => unloaded(b.Passages[0].Item1.Chunk)).Select(b => b.Id).ToList())
+        foreach (var id in _belts.Values.Where(b => unloaded(b.Passages[0].Block.Chunk)).Select(b => b.Id).ToList())
         {
             _belts.Remove(id);
             BeltChanged?.Invoke(id);
@@ -1178,6 +1184,15 @@ public sealed partial class GameClient : IDisposable
             _signs.Remove(key);
             SignChanged?.Invoke(key.Space, key.Slot);
         }
+    }
+}
+
+/// <summary>TryOn with the second item named item2.</summary>
+public static class GameClientNames
+{
+    extension(GameClient client)
+    {
+        public void TryOn(string held, TryTarget target, BlockPos block, string item2) => client.TryOn(held, target, block, other: item2);
     }
 }
 

@@ -91,10 +91,10 @@ public partial class AssemblyBoard : Control
                         var tang = (float)(socket.Shape.Design?.TangCm ?? 0) * scale;
                         PartDrawing.DrawOutline(this, socket,
                             new Rect2(handle.End.X - tang, rect.Position.Y, tang + (float)Tab.SizeIn("head").Item3 * scale, rect.Size.Y),
-                            colour, scale, upright: false);
+                            colour, scale, hilt: false);
                     }
                     else
-                        PartDrawing.DrawOutline(this, socket, rect, colour, scale, upright: true);
+                        PartDrawing.DrawOutline(this, socket, rect, colour, scale, hilt: true);
                 } else PartDrawing.DrawOutline(this, socket, rect, colour);
                 continue;
             }

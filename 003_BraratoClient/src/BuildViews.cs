@@ -100,7 +100,7 @@ public partial class BuildViews : Node3D
         {
             var (pieces, blocked) = _builder.PiecesPreview(aim.Before, _player.Yaw);
             var preview = _builder.Preview(aim.Before, _player.Yaw);
-            ghosts.AddRange(preview.Select(p => (p.Position, p.Ok ? Fits : WontFit)));
+            ghosts.AddRange(preview.Select(p => (p.Space, p.Fits ? Fits : WontFit)));
 
             if (pieces.Count > 0)
             {
@@ -112,7 +112,7 @@ public partial class BuildViews : Node3D
         else if (_builder.Mode == BuildMode.Designing)
         {
             ghosts.AddRange(_builder.Design.Select(d =>
-                (d.Position, Tint(_client.Catalog.Piece(d.Piece), 0.45f))));
+                (d.Space, Tint(_client.Catalog.Piece(d.Piece), 0.45f))));
             if (_player.DesignTarget is { } aimed)
                 ghosts.Add((aimed, Tint(_builder.PalettePiece, 0.2f)));
         }

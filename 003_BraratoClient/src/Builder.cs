@@ -396,3 +396,18 @@ public sealed class Builder
         IReadOnlyList<PlannedBuild> Planned,
         IReadOnlyList<PlannedBuild> Own);
 }
+
+/// <summary>The names callers give a design block's and a preview block's position and a preview block's fit.</summary>
+public static class BuilderNames
+{
+    extension((BlockPos Position, string Piece) block)
+    {
+        public BlockPos Space => block.Position;
+    }
+
+    extension((BlockPos Position, PieceType Type, bool Ok) ghost)
+    {
+        public BlockPos Space => ghost.Position;
+        public bool Fits => ghost.Ok;
+    }
+}

@@ -427,8 +427,8 @@ public partial class CatalogScreen : PanelContainer
                 CatalogSearch.EntryOf(_client.Catalog, _entries, k)).OfType<CatalogEntry>(),
             Recent => _kept.Recent(player).Select(k =>
                 CatalogSearch.EntryOf(_client.Catalog, _entries, k)).OfType<CatalogEntry>(),
-            Mine => _entries.Where(e => e.Kind == CatalogEntryKind.Mine),
-            Bought => _entries.Where(e => e.Kind == CatalogEntryKind.Bought),
+            Mine => _entries.Where(e => e.Kind == CatalogEntryKind.Design),
+            Bought => _entries.Where(e => e.Kind == CatalogEntryKind.BoughtDesign),
             null => _entries,
             _ => _entries.Where(e => e.Category == list),
         };
@@ -449,7 +449,7 @@ public partial class CatalogScreen : PanelContainer
         text.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         text.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         // Only bought designs with a known author are shown with their maker's name.
-        var name = BenchStyle.Label(entry.Kind == CatalogEntryKind.Bought &&
+        var name = BenchStyle.Label(entry.Kind == CatalogEntryKind.BoughtDesign &&
             _client.FindBlueprint(entry.Key)?.Author is { } maker
             ? entry.Name + " (by " + maker + ")"
             : entry.Name, 15, BenchStyle.Bright);

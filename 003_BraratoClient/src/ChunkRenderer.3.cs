@@ -443,16 +443,16 @@ public partial class ChunkRenderer : Node3D
         {
             material.SetShaderParameter("block_textures", _pixel);
             // With no set in use, the fallback arrays fill these two slots.
-            material.SetShaderParameter("fine_textures",  TextureVariant(textures?.Colour ?? _firstFine));
-            material.SetShaderParameter("hacked_textures", TextureVariant(textures?.Cut ?? _firstCut));
+            material.SetShaderParameter("fine_textures",  ArrayOf(textures?.Colour ?? _firstFine));
+            material.SetShaderParameter("hacked_textures", ArrayOf(textures?.Cut ?? _firstCut));
             material.SetShaderParameter("look_table",         lookTexture);
             material.SetShaderParameter("macro_noise",        macroNoise);
-            material.SetShaderParameter("photo_colour",   TextureVariant(textures?.Photos.Colour));
-            material.SetShaderParameter("close_textures", TextureVariant(textures?.Close));
-            material.SetShaderParameter("photo_normal",   TextureVariant(textures?.Photos.Normal));
-            material.SetShaderParameter("photo_surface",  TextureVariant(textures?.Photos.Surface));
-            material.SetShaderParameter("fine_relief",    TextureVariant(textures?.Relief));
-            material.SetShaderParameter("cut_relief",     TextureVariant(textures?.CutRelief));
+            material.SetShaderParameter("photo_colour",   ArrayOf(textures?.Photos.Colour));
+            material.SetShaderParameter("close_textures", ArrayOf(textures?.Close));
+            material.SetShaderParameter("photo_normal",   ArrayOf(textures?.Photos.Normal));
+            material.SetShaderParameter("photo_surface",  ArrayOf(textures?.Photos.Surface));
+            material.SetShaderParameter("fine_relief",    ArrayOf(textures?.Relief));
+            material.SetShaderParameter("cut_relief",     ArrayOf(textures?.CutRelief));
             // Cast to float to match the shader's float parameter.
             material.SetShaderParameter("piece_layers",   (float)PieceLayers);
         }

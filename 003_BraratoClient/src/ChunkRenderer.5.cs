@@ -65,6 +65,9 @@ public partial class ChunkRenderer : Node3D
         return default;
     }
 
+    /// <summary>The same as TextureVariant, for a texture array handed to a shader.</summary>
+    internal static Variant ArrayOf(Texture texture) => TextureVariant(texture);
+
     private sealed class MeshWorkers : IDisposable
     {
         private readonly Action<ChunkPos, bool> _build;

@@ -33,7 +33,7 @@ internal static class EdgeForms
     private static readonly List<(WeakReference<Shader> Shader, Func<CutoutEdges, string> Code)> Kept = [];
 
     /// <summary>The form the running shaders were told.</summary>
-    public static CutoutEdges Form { get; private set; } = EdgeSmoothing.Cutouts(EdgeSmoothingLevel.Temporal);
+    public static CutoutEdges Form { get; private set; } = EdgeSmoothing.Cutouts(EdgeSmoothingLevel.Ultra);
 
     /// <summary>Whether seams in a mesh may be smoothed over frames: only on the Forward+ renderer.</summary>
     public static bool CanSmoothOverFrames => RenderingServer.GetCurrentRenderingMethod() == "forward_plus";
@@ -89,7 +89,7 @@ internal static class EdgeForms
     public static string Put(string code, CutoutEdges form)
     {
         // Only the hard Cutout form rewrites; every other form keeps the code as written.
-        if (form != CutoutEdges.Whole)
+        if (form != CutoutEdges.Cutout)
             return code;
         // Leading whitespace is ignored, so indented antialiasing lines are dropped too.
         string cut = string.Join('\n', code.Split('\n')

@@ -97,7 +97,7 @@ public sealed class ElementsView(NotebookScreen screen) : NotebookView(screen)
 					var ascending = _sortColumn != column || !_ascending;
 					(_ascending, _sortColumn) = (ascending, column);
 					Screen.Rewrite();
-				}, font: 12);
+				}, small: 12);
 			sort.TooltipText = "Sort by this column";
 			header.AddChild(sort);
 			grid.AddChild(header);

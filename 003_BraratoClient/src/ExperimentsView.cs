@@ -186,7 +186,7 @@ public sealed class ExperimentsView : NotebookView
 			// A blank or whitespace-only name does nothing. A non-blank name is sent untrimmed.
 			if (name.Text.Trim().Length > 0)
 			{
-				Client.NotebookAction(NotebookCommand.SaveProcedure, text: name.Text, a: experiment.Id);
+				Client.NotebookAction(NotebookCommand.SaveProcedure, text: name.Text, amount: experiment.Id);
 				_naming = null;
 				Screen.Rewrite();
 			}

@@ -982,7 +982,7 @@ public partial class FarLandView : Node3D
             .Replace("DEEP_COLOUR_VALUE", Number(0.35f))
             .Replace("LOW_METRES_VALUE", Number(1f))
             .Replace("KIND_MURK_VALUE",
-                $"vec3({Number(WaterLook.Of(WaterKind.River).MurkMetres)}, {Number(WaterLook.Of(WaterKind.Sea).MurkMetres)}, {Number(WaterLook.Of(WaterKind.Sea).MurkMetres)})");
+                $"vec3({Number(WaterLook.Of(WaterKind.River).MurkMetres)}, {Number(WaterLook.Of(WaterKind.Ocean).MurkMetres)}, {Number(WaterLook.Of(WaterKind.Salt).MurkMetres)})");
         // The defines go straight after the first line, before any #ifdef reads them.
         return defines.Count == 0 ? code
             : code.Replace("shader_type spatial;", "shader_type spatial;\n" + string.Join('\n', defines.Select(name => "#define " + name)));

@@ -126,15 +126,15 @@ public sealed partial class HaulingHands
                 var fed = MechanismParts.WheelForHopper(block, PartAt)?.Position;
                 // The hopper offers its gate only when the wheel it feeds is the first passage,
                 // the tail, of some belt.
-                return (_client.Belts.Values.Any(b => b.Passages.Count > 0 && b.Passages[0].Item1 == fed)
+                return (_client.Belts.Values.Any(b => b.Passages.Count > 0 && b.Passages[0].position == fed)
                     ? MechanismUse.Tail : MechanismUse.Look,
-                    _client.Belts.Values.Any(b => b.Passages.Count > 0 && b.Passages[0].Item1 == fed)
+                    _client.Belts.Values.Any(b => b.Passages.Count > 0 && b.Passages[0].position == fed)
                     ? $"{Controls.KeyName("interact")}: its gate, and what the tail collects   {sets}" : sets);
         }
         var need = carried is not null && MechanismParts.Greases.Contains(carried.Key)
             ? (part.Greased ? "Its pin is greased" : "Right-click: grease its pin") : "";
         // Only a part that is the first passage of a belt offers its tail's collect setting.
-        var w = _client.Belts.Values.FirstOrDefault(b => b.Passages.Count > 0 && b.Passages[0].Item1 == block);
+        var w = _client.Belts.Values.FirstOrDefault(b => b.Passages.Count > 0 && b.Passages[0].position == block);
         if (w is not null)
         {
             var collect = $"{Controls.KeyName("interact")}: what its tail collects ({CollectText(w.Collect)})";

@@ -106,7 +106,7 @@ public partial class InventoryScreen
         // Grit onto a pan fills it; a stone onto a stone knaps it; anything else is tried on
         // what it lands on.
         if (FillsPan(item, data))
-            _client.Pan(PanCommand.Fill, item: ItemOf(data));
+            _client.Pan(PanCommand.Fill, material: ItemOf(data));
         else if (KnapsOnto(item, data))
         {
             _knap.Strike(item, ItemOf(data));

@@ -526,7 +526,7 @@ public partial class InventoryScreen : ThemedLayer
                 var grit = _client.Inventory.Select(e => e.Item).Where(i => Washing.Washes(_client.Items, i)).Take(4);
                 foreach (var carriedGrit in grit)
                     _detailButtons.AddChild(Ui.Button($"Fill it from {NameOf(carriedGrit).ToLowerInvariant()}",
-                        () => _client.Pan(PanCommand.Fill, item: carriedGrit)));
+                        () => _client.Pan(PanCommand.Fill, material: carriedGrit)));
             }
         }
 

@@ -28,10 +28,10 @@ public static class ItemModels
         if (hand != null) { var kept = ItemArt.Hand(hand); if (kept != null) return kept; }
         // A knapped stone without a MadeOf is drawn in basalt_rubble's look.
         if (Knapping.IsKnapped(client.Items, client.Items[item]))
-            return Knapped(client.Items[item], MadeUpLooks.Of(client, client.Items[item].MadeOf ?? "basalt_rubble", hand: true));
+            return Knapped(client.Items[item], MadeUpLooks.Of(client, client.Items[item].MadeOf ?? "basalt_rubble", waxed: true));
         var type = client.Items[item];
-        var head = MadeUpLooks.Of(client, type.MadeOf ?? "hald", hand: true);
-        var haft = MadeUpLooks.Of(client, type.HandleOf ?? "wood", hand: true);
+        var head = MadeUpLooks.Of(client, type.MadeOf ?? "hald", waxed: true);
+        var haft = MadeUpLooks.Of(client, type.HandleOf ?? "wood", waxed: true);
         // The item's own held length wins; otherwise a per-kind default in metres, e.g. a spear
         // with no known length is 1.8 m long.
         float reach = (float)(HeldReach.LengthM(client.Items, item) ?? (type.Weapon ?? type.Tool) switch

@@ -172,3 +172,13 @@ public partial class ItemSlot : PanelContainer
         return label;
     }
 }
+
+/// <summary>ItemSlot.Show with the number text named amount and the chosen mark named selected.</summary>
+public static class ItemSlotNames
+{
+    extension(ItemSlot slot)
+    {
+        public void Show(GameClient client, string item, float kg, string amount = "", bool selected = false)
+            => slot.Show(client, item, kg, number: amount, chosen: selected);
+    }
+}

@@ -165,7 +165,7 @@ public partial class KnapPane : VBoxContainer
         {
             if (Core is not null && Striker is not null)
             {
-                _client.TryOn(Striker, TryTarget.Loose, default(BlockPos), other: Core);
+                _client.TryOn(Striker, TryTarget.Loose, default(BlockPos), item2: Core);
             }
         }, font: 13);
         end.AddChild(_scratch);

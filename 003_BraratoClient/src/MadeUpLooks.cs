@@ -167,3 +167,12 @@ public static class MadeUpLooks
 	/// </summary>
 	private static readonly Dictionary<string, ShaderMaterial> Made = new();
 }
+
+/// <summary>MadeUpLooks.Of with the hand look asked for as waxed.</summary>
+public static class MadeUpLooksNames
+{
+	extension(MadeUpLooks)
+	{
+		public static ShaderMaterial Of(GameClient client, string material, bool waxed) => MadeUpLooks.Of(client, material, hand: waxed);
+	}
+}

@@ -55,5 +55,9 @@ public partial class Main : Node3D
         bool engaged = false, bool raised = false) =>
         new(default, kind, item, 0, radiusCm, widthCm, false, "", "", 0, 2, 0, 0, 0, engaged, raised, null, 0);
 
+    /// <summary>PartShape under its short name.</summary>
+    internal static MechanismPartMessage Part(PartKind kind, string item, float radiusCm, float widthCm,
+        bool engaged = false, bool raised = false) => PartShape(kind, item, radiusCm, widthCm, engaged, raised);
+
 
 }

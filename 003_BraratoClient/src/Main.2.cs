@@ -273,9 +273,9 @@ public partial class Main : Node3D
 
         // The quality is chosen from the card only when no screenshot is being taken, and then
         // either on the first start or when BeforeQuality is set and the card suggests less than
-        // Medium.
+        // Better.
         bool calledQuality = _settings.ScreenshotPath == null && (Preferences.Current.FirstStart
-            || (Preferences.Current.BeforeQuality && GraphicsCard.Suggested < GraphicsQuality.Medium));
+            || (Preferences.Current.BeforeQuality && GraphicsCard.Suggested < GraphicsQuality.Better));
         if (calledQuality)
         {
             Preferences.Current.Picture = GraphicsQualities.Of(GraphicsCard.Suggested);

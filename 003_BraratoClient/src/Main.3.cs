@@ -337,7 +337,7 @@ public partial class Main : Node3D
         // The 3D scaler, for the level asked for: FSR 2 where the way is its temporal pass,
         // FSR 1 below full scale, and bilinear at full scale, where nothing is scaled.
         var scale = Math.Clamp(p.RenderScale, 0.5f, 1f);
-        var upscaler = overFrames && temporalWay == TemporalWay.Fsr2
+        var upscaler = overFrames && temporalWay == TemporalWay.FsrTemporalUpscaler
             ? Viewport.Scaling3DModeEnum.Fsr2
             : scale < 0.995f ? Viewport.Scaling3DModeEnum.Fsr : Viewport.Scaling3DModeEnum.Bilinear;
         var upscaleScale = scale < 0.995f ? scale : 1f;
@@ -348,7 +348,7 @@ public partial class Main : Node3D
             viewport.Scaling3DScale = upscaleScale;
         }
         // The engine's own TAA where the way over frames is that one.
-        bool taa = overFrames && temporalWay == TemporalWay.Taa;
+        bool taa = overFrames && temporalWay == TemporalWay.TaaAlgorithm;
         if (viewport.UseTaa != taa)
         {
             viewport.UseTaa = taa;

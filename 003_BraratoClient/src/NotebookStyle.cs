@@ -131,3 +131,12 @@ public static class NotebookStyle
         Color = new Color(Rule, Rule.A * 0.5f), CustomMinimumSize = new Vector2(0f, 1f), MouseFilter = Control.MouseFilterEnum.Ignore,
     };
 }
+
+/// <summary>NotebookStyle.Entry with its font size named small.</summary>
+public static class NotebookStyleNames
+{
+    extension(NotebookStyle)
+    {
+        public static Button Entry(string text, Action pressed, int small) => NotebookStyle.Entry(text, pressed, font: small);
+    }
+}

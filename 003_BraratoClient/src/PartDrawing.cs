@@ -254,3 +254,14 @@ public partial class PartDrawing : Control
 		return low <= high ? (low, high) : null;
 	}
 }
+
+/// <summary>PartDrawing.DrawOutline with the upright turn named hilt.</summary>
+public static class PartDrawingNames
+{
+	extension(PartDrawing)
+	{
+		public static (Godot.Vector2 origin, float scale) DrawOutline(
+			CanvasItem canvas, OutlinePattern outline, Rect2 box, Color fill, float? scale, bool hilt)
+			=> PartDrawing.DrawOutline(canvas, outline, box, fill, scale, upright: hilt);
+	}
+}

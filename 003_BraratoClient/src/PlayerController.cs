@@ -1831,7 +1831,7 @@ public partial class PlayerController : Node3D
         _designRemove = null;
         if (_builder.Mode == BuildMode.Designing)
         {
-            var existing = _builder.Design.Select(d => d.Position).ToHashSet();
+            var existing = _builder.Design.Select(d => d.Space).ToHashSet();
             var reader = new GhostReader(_client.World, existing, _ghostId);
             // Designing casts 6 m rather than ReachMeters, against the world with the design's own
             // spaces read as _ghostId blocks.

@@ -43,7 +43,7 @@ public sealed class Preferences
     public GraphicsLevel Shadows { get; set; } = GraphicsLevel.Medium;
     public bool AmbientOcclusion { get; set; } = true;
     public bool Glow { get; set; } = true;
-    public EdgeSmoothingLevel EdgeSmoothing { get; set; } = EdgeSmoothingLevel.Temporal;
+    public EdgeSmoothingLevel EdgeSmoothing { get; set; } = EdgeSmoothingLevel.Taa;
     public float RenderScale { get; set; } = 1f;
     public int DrawMetres { get; set; } = 192;
     public GraphicsLevel FarLand { get; set; } = GraphicsLevel.Medium;

@@ -143,8 +143,8 @@ public sealed class StoreTab
                 // the same order, so they are refreshed in place.
                 for (int i = 0; i < store.Count && i < _slots.Count; i++)
                 {
-                    _slots[i].Show(Client, store[i].Item, store[i].Kg, number: "",
-                        chosen: store[i].Item == _chosen);
+                    _slots[i].Show(Client, store[i].Item, store[i].Kg, amount: "",
+                        selected: store[i].Item == _chosen);
                     // The shelf line is added again after each Show, just as when the slots are
                     // built.
                     _slots[i].TooltipText += "\nOn your shelf" +
@@ -190,7 +190,7 @@ public sealed class StoreTab
                 Accepts = Carried,
                 Dropped = data => PutIn(data.Substring(4), _grid.GetViewport().GetMousePosition()),
             };
-            slot.Show(Client, item, kgHere, number: "", chosen: item.Length > 0 && item == _chosen);
+            slot.Show(Client, item, kgHere, amount: "", selected: item.Length > 0 && item == _chosen);
             if (item.Length > 0)
             {
                 string key = item;

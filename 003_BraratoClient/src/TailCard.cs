@@ -150,7 +150,7 @@ public partial class TailCard : ThemedLayer
     /// A belt's tail is the position of its first passage, so a belt with no passages never
     /// matches.
     /// </summary>
-    private BeltMessage? BeltAt() => _client.Belts.Values.FirstOrDefault(b => b.Passages.Count > 0 && b.Passages[0].Item1 == _tail);
+    private BeltMessage? BeltAt() => _client.Belts.Values.FirstOrDefault(b => b.Passages.Count > 0 && b.Passages[0].At == _tail);
 
     /// <summary>
     /// The hopper next to this tail that feeds this tail's wheel, when there is one.
@@ -169,7 +169,7 @@ public partial class TailCard : ThemedLayer
             return;
         }
         // Rounds and groups the total invariantly, e.g. 12345.6 shows as "12,346 kg".
-        _onBelt.Text = FormattableString.Invariant($"{belt.Lots.Sum(l => l.Item2):#,0} kg");
+        _onBelt.Text = FormattableString.Invariant($"{belt.Lots.Sum(l => l.Kilograms):#,0} kg");
 
         _hopper = HopperAt();
         // Indexing is safe here because HopperAt only returns positions it found in Parts.

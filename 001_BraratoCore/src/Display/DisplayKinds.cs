@@ -50,8 +50,8 @@ public enum CoverKind : byte
     Waterweed,
 }
 
-/// <summary>Other names of the cover kinds. Properties rather than members, so the enum's values and names stay one each.</summary>
-public static class CoverKindNames
+/// <summary>Other names of display kinds. Properties rather than members, so the enums' values and names stay one each.</summary>
+public static class DisplayKindNames
 {
     extension(CoverKind)
     {
@@ -93,6 +93,34 @@ public static class CoverKindNames
         public static CoverKind Twigs => CoverKind.Twig;
         public static CoverKind VeldtGrass => CoverKind.DuneGrass;
         public static CoverKind WetRocks => CoverKind.SaltCrystal;
+    }
+
+    extension(CutoutEdges)
+    {
+        public static CutoutEdges Cutout => CutoutEdges.Whole;
+    }
+
+    extension(EdgeSmoothingLevel)
+    {
+        public static EdgeSmoothingLevel Taa => EdgeSmoothingLevel.Temporal;
+        public static EdgeSmoothingLevel Ultra => EdgeSmoothingLevel.Temporal;
+    }
+
+    extension(GraphicsQuality)
+    {
+        public static GraphicsQuality Better => GraphicsQuality.Medium;
+    }
+
+    extension(TemporalWay)
+    {
+        public static TemporalWay TaaAlgorithm => TemporalWay.Taa;
+        public static TemporalWay FsrTemporalUpscaler => TemporalWay.Fsr2;
+    }
+
+    extension(WaterKind)
+    {
+        public static WaterKind Ocean => WaterKind.Sea;
+        public static WaterKind Salt => WaterKind.Sea;
     }
 }
 

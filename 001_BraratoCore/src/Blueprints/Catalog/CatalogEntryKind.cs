@@ -16,3 +16,13 @@ public enum CatalogEntryKind
     /// <summary>A design by someone else.</summary>
     Bought,
 }
+
+/// <summary>Other names of the player's own and bought designs, as properties so each value keeps its one name.</summary>
+public static class CatalogEntryKindNames
+{
+    extension(CatalogEntryKind)
+    {
+        public static CatalogEntryKind Design => CatalogEntryKind.Mine;
+        public static CatalogEntryKind BoughtDesign => CatalogEntryKind.Bought;
+    }
+}
