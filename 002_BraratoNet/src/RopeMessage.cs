@@ -88,7 +88,7 @@ public sealed record RopeMessage(int Id, string Item, string Owner, int Lengths,
 
     public static RopeMessage Of(Rope rope)
     {
-        IReadOnlyList<(BlockPos At, double RadiusM)> line = rope.Path?.Wheels ?? (IReadOnlyList<(BlockPos At, double RadiusM)>)Array.Empty<(BlockPos At, double RadiusM)>();
+        var line = rope.Path?.Wheels ?? (IReadOnlyList<(BlockPos At, double RadiusM)>)Array.Empty<(BlockPos At, double RadiusM)>();
         var axes = rope.Path?.Axes ?? Array.Empty<int>();
         var pulleys = new List<(BlockPos At, float RadiusM, byte Axis)>();
         // The first wheel is the drum, so it is skipped here and its radius is sent as

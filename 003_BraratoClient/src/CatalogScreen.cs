@@ -432,7 +432,7 @@ public partial class CatalogScreen : PanelContainer
             null => _entries,
             _ => _entries.Where(e => e.Category == list),
         };
-        return CatalogSearch.Find(pool, query, canBuild: filter);
+        return CatalogSearch.Find(pool, query, filter: filter);
     }
 
     // ---------------------------------------------------------------- the cards

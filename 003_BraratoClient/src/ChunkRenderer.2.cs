@@ -90,7 +90,7 @@ public partial class ChunkRenderer : Node3D
 		List<ChunkView> built = _views.Values.Where(v => v.TreeCount > 0).ToList();
 		// Invariant formatting keeps the decimal point a dot. For example, 1,250,000 triangles
 		// reads as "1.25 M".
-		return FormattableString.Invariant($"{built.Sum(v => v.TreeCount)} trees, {built.Sum(v => v.TreeTriangles) / 1e6:0.00} M triangles drawn, {built.Count(v => v.SimpleTrees)} of {built.Count} chunks with them as pictures");
+		return FormattableString.Invariant($"{built.Sum(v => v.TreeCount)} trees, {built.Sum(v => v.TreeTriangles) / 1e6:0.00} M triangles drawn, {built.Count(v => v.TreeShadowOnly)} of {built.Count} chunks with them as pictures");
 	}
 
 	/// Moves the trees onto another level — when it changes, takes that level's settings and rebuilds

@@ -295,6 +295,7 @@ public partial class ChunkRenderer : Node3D
 
         /// <summary>Whether the chunk's trees are drawn without their full meshes.</summary>
         public bool SimpleTrees { get; private set; }
+        public bool TreeShadowOnly => SimpleTrees;
         public int TreeCount { get; private set; }
         public int TreeTriangles { get; private set; }
 

@@ -171,8 +171,8 @@ public partial class HeldItemView : Node3D
 
         if (_model is not null)
         {
-            // Every grip but Spear is placed as held in one hand.
-            PlayerFigure.PlaceInHand(_model, PlayerFigure.GripFor(_client!, item) == PlayerFigure.Grip.Spear ? PlayerFigure.Grip.Spear : PlayerFigure.Grip.One);
+            // Every grip but Spear is placed as Projectile.
+            PlayerFigure.PlaceInHand(_model, PlayerFigure.GripFor(_client!, item) == PlayerFigure.Grip.Spear ? PlayerFigure.Grip.Spear : PlayerFigure.Grip.Projectile);
             var key = ItemRegistry.TypeKey(item);
             if (_model.HasMeta("view"))
             {

@@ -156,6 +156,9 @@ public partial class Hud : ThemedLayer
         }
     }
 
+    /// <summary>The overlay with no vignette colour.</summary>
+    public void SetOverlay(string? title, string body) => SetOverlay(title, body, Colors.Transparent);
+
     // Null hides it; a full-screen panel, so the player can read instead of playing. `tint` colours the vignette
     // behind it.
     public void SetOverlay(string? title, string body, Color tint)

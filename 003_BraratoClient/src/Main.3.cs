@@ -499,10 +499,10 @@ public partial class Main : Node3D
     {
         _hud.SetInteractHint(_player.InteractHint);
         string looking = _player.AimedCart is { } cart ? _bodies!.LooksLike(cart)
-            : _player.AimedPiece is { } carried ? _pieceViews!.LooksLike(carried.Space, carried.Slot)
+            : _player.AimedPiece is { } carried ? _pieceViews!.LooksLike(carried.Block, carried.Slot)
             : _player.AimedBlock is { } block ? LooksLike(block) : "";
         string words = _player.AimedPiece is { } aimed
-            ? _pieceViews!.WordsOn(aimed.Space, aimed.Slot)
+            ? _pieceViews!.WordsOn(aimed.Block, aimed.Slot)
             : _player.AimedBlock is { } onBlock ? CarvedOn(onBlock) : "";
         _hud.SetLookingAt(looking, words);
         if (_client!.Vitals is not { } vitals)
@@ -556,7 +556,7 @@ public partial class Main : Node3D
         }
         else
         {
-            _hud.SetOverlay(null, "", Colors.Transparent);
+            _hud.SetOverlay(null, "");
         }
     }
 

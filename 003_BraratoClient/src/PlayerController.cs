@@ -2037,3 +2037,12 @@ public partial class PlayerController : Node3D
     private static float Axis(string positive, string negative) =>
         (Input.IsActionPressed(positive) ? 1f : 0f) - (Input.IsActionPressed(negative) ? 1f : 0f);
 }
+
+/// <summary>An aimed piece's block space under the name Block.</summary>
+public static class AimedPieceNames
+{
+    extension((BlockPos Space, PieceSlot Slot) piece)
+    {
+        public BlockPos Block => piece.Space;
+    }
+}

@@ -1173,3 +1173,12 @@ public sealed class PlayerFigure
         }
         """;
 }
+
+/// <summary>The one-handed grip under the name Projectile, as a property so the grip keeps its one name.</summary>
+public static class GripNames
+{
+    extension(PlayerFigure.Grip)
+    {
+        public static PlayerFigure.Grip Projectile => PlayerFigure.Grip.One;
+    }
+}

@@ -93,3 +93,13 @@ public static class CatalogSearch
             && (canBuild is null || canBuild(e))).ToList();
     }
 }
+
+/// <summary>CatalogSearch.Find with its buildable test named filter.</summary>
+public static class CatalogSearchNames
+{
+    extension(CatalogSearch)
+    {
+        public static List<CatalogEntry> Find(IEnumerable<CatalogEntry> entries, string query,
+            string? category = null, Func<CatalogEntry, bool>? filter = null) => CatalogSearch.Find(entries, query, category, filter);
+    }
+}
