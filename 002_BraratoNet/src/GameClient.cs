@@ -664,6 +664,9 @@ public sealed partial class GameClient : IDisposable
     public event Action<CopiedPage>? PageRead;
     public CopiedPage? LastPageRead { get; private set; }
 
+    /// <summary>A pan command with the carried material it works on.</summary>
+    public void Pan(PanCommand command, string material) => Pan(command, item: material);
+
     public void Pan(PanCommand command, BlockPos target = default, string item = "", float seconds = 0f)
     {
         if (IsReady)
@@ -675,6 +678,9 @@ public sealed partial class GameClient : IDisposable
 
     public event Action? SmokeChanged;
     public IReadOnlyList<(BlockPos Where, SmokeKind Kind)> Smoke { get; private set; } = Array.Empty<(BlockPos, SmokeKind)>();
+
+    /// <summary>A notebook command with text and one number.</summary>
+    public void NotebookAction(NotebookCommand command, string text, int amount) => NotebookAction(command, text: text, a: amount);
 
     public void NotebookAction(NotebookCommand command, string key = "", string text = "", int a = 0, int b = 0)
     {
@@ -801,8 +807,8 @@ public sealed partial class GameClient : IDisposable
             Send(new MendMessage(kind, item).Write, 0);
     }
 
-    public void Loot(int remainsId) => Interact(InteractTarget.Remains, remainsId, default);
-    public void PickUpRespawnPoint() => Interact(InteractTarget.RespawnPoint, 0, default);
+    public void Loot(int remainsId) => Interact(InteractTarget.RemainsTarget, remainsId, default);
+    public void PickUpRespawnPoint() => Interact(InteractTarget.RespawnPointTarget, 0, default);
 
     public void StationAction(BlockPos station, StationCommand command, string item = "", float value = 0, string text = "")
     {
@@ -1030,7 +1036,7 @@ public sealed partial class GameClient : IDisposable
     /// Negative body ids are raised to 0. The -1 is kept for letting go.
     /// </summary>
     public void TakeHold(int body, BlockPos at) => Interact(InteractTarget.Cart, Math.Max(0, body), at);
-    public void LetGo() => Interact(InteractTarget.Cart, -1, default);
+    public void LetGo() => Interact(InteractTarget.LetGo, -1, default);
 
     public IReadOnlyDictionary<BlockPos, MechanismPartMessage> Parts => _parts;
     public IReadOnlyDictionary<int, BeltMessage> Belts => _belts;
@@ -1089,7 +1095,7 @@ public sealed partial class GameClient : IDisposable
         }
 
         // A belt belongs to the chunk of its first passage.
-        foreach (var id in _belts.Values.Where(b => unloaded(b.Passages[0].Item1.Chunk)).Select(b => b.Id).ToList())
+        foreach (var id in _belts.Values.Where(b => unloaded(b.Passages[0].Block.Chunk)).Select(b => b.Id).ToList())
         {
             _belts.Remove(id);
             BeltChanged?.Invoke(id);
@@ -1178,5 +1184,31 @@ public sealed partial class GameClient : IDisposable
             _signs.Remove(key);
             SignChanged?.Invoke(key.Space, key.Slot);
         }
+    }
+}
+
+/// <summary>TryOn with the second item named item2.</summary>
+public static class GameClientNames
+{
+    extension(GameClient client)
+    {
+        public void TryOn(string held, TryTarget target, BlockPos block, string item2) => client.TryOn(held, target, block, other: item2);
+    }
+}
+
+/// <summary>Other names of a carried entry's item key and its kilograms.</summary>
+public static class InventoryEntryNames
+{
+    extension((string Item, float Kg) entry)
+    {
+        public string item => entry.Item;
+        public string Key => entry.Item;
+        public string ItemId => entry.Item;
+        public string Type => entry.Item;
+        public string Name => entry.Item;
+        public float kg => entry.Kg;
+        public float amount => entry.Kg;
+        public float Amount => entry.Kg;
+        public float Count => entry.Kg;
     }
 }

@@ -364,12 +364,12 @@ public partial class CatalogScreen : PanelContainer
         // rebuilt only when this differs from _listed, so setting _listed to "" anywhere forces a
         // rebuild on the next frame. Count changes smaller than 0.001 are not noticed.
         var state = Invariant($"{_list}#{words}#{_canBuildOnly.ButtonPressed}#{_kept.Version}#") +
-                    string.Join("|", inventory.Select(e => Invariant($"{e.Item}:{e.Kg:0.000}")));
+                    string.Join("|", inventory.Select(e => Invariant($"{e.Key}:{e.Count:0.000}")));
         if (state == _listed) return;
         _listed = state;
 
-        var owned = inventory.Where(e => BlueprintCatalog.IsDesignKey(e.Item))
-            .Select(e => _client.FindBlueprint(e.Item)).OfType<Blueprint>();
+        var owned = inventory.Where(e => BlueprintCatalog.IsDesignKey(e.Key))
+            .Select(e => _client.FindBlueprint(e.Key)).OfType<Blueprint>();
         _entries = CatalogSearch.Entries(_client.Catalog, owned, _client.Name);
         // Buildability depends on what is carried, and the inventory is part of the state, so the
         // cache is dropped on every rebuild. _totals is kept, because it is keyed by blueprint and
@@ -427,12 +427,12 @@ public partial class CatalogScreen : PanelContainer
                 CatalogSearch.EntryOf(_client.Catalog, _entries, k)).OfType<CatalogEntry>(),
             Recent => _kept.Recent(player).Select(k =>
                 CatalogSearch.EntryOf(_client.Catalog, _entries, k)).OfType<CatalogEntry>(),
-            Mine => _entries.Where(e => e.Kind == CatalogEntryKind.Mine),
-            Bought => _entries.Where(e => e.Kind == CatalogEntryKind.Bought),
+            Mine => _entries.Where(e => e.Kind == CatalogEntryKind.Design),
+            Bought => _entries.Where(e => e.Kind == CatalogEntryKind.BoughtDesign),
             null => _entries,
             _ => _entries.Where(e => e.Category == list),
         };
-        return CatalogSearch.Find(pool, query, canBuild: filter);
+        return CatalogSearch.Find(pool, query, filter: filter);
     }
 
     // ---------------------------------------------------------------- the cards
@@ -449,7 +449,7 @@ public partial class CatalogScreen : PanelContainer
         text.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         text.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         // Only bought designs with a known author are shown with their maker's name.
-        var name = BenchStyle.Label(entry.Kind == CatalogEntryKind.Bought &&
+        var name = BenchStyle.Label(entry.Kind == CatalogEntryKind.BoughtDesign &&
             _client.FindBlueprint(entry.Key)?.Author is { } maker
             ? entry.Name + " (by " + maker + ")"
             : entry.Name, 15, BenchStyle.Bright);
@@ -670,7 +670,7 @@ public partial class CatalogScreen : PanelContainer
     }
 
     private List<(string, double)> Carried() =>
-        _client.Inventory.Select(e => (e.Item, (double)e.Kg)).ToList();
+        _client.Inventory.Select(e => (e.Key, (double)e.Count)).ToList();
 
     private static void Clear(Node node)
     {

@@ -65,6 +65,9 @@ public partial class ChunkRenderer : Node3D
         return default;
     }
 
+    /// <summary>The same as TextureVariant, for a texture array handed to a shader.</summary>
+    internal static Variant ArrayOf(Texture texture) => TextureVariant(texture);
+
     private sealed class MeshWorkers : IDisposable
     {
         private readonly Action<ChunkPos, bool> _build;
@@ -292,6 +295,7 @@ public partial class ChunkRenderer : Node3D
 
         /// <summary>Whether the chunk's trees are drawn without their full meshes.</summary>
         public bool SimpleTrees { get; private set; }
+        public bool TreeShadowOnly => SimpleTrees;
         public int TreeCount { get; private set; }
         public int TreeTriangles { get; private set; }
 

@@ -526,7 +526,7 @@ public partial class InventoryScreen : ThemedLayer
                 var grit = _client.Inventory.Select(e => e.Item).Where(i => Washing.Washes(_client.Items, i)).Take(4);
                 foreach (var carriedGrit in grit)
                     _detailButtons.AddChild(Ui.Button($"Fill it from {NameOf(carriedGrit).ToLowerInvariant()}",
-                        () => _client.Pan(PanCommand.Fill, item: carriedGrit)));
+                        () => _client.Pan(PanCommand.Fill, material: carriedGrit)));
             }
         }
 
@@ -579,7 +579,7 @@ public partial class InventoryScreen : ThemedLayer
         _firstMend = null;
         var items = _client.Items;
         // The amounts are widened to double for the Mending helpers.
-        var pack = _client.Inventory.Select(e => (e.Item, (double)e.Kg)).ToList();
+        var pack = _client.Inventory.Select(e => (e.Item, (double)e.Amount)).ToList();
 
         // A whole tool: tighten what holds its head on, or sharpen its edge.
         if (type is { Individual: true, HeadPart: not null })

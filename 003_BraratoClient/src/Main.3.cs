@@ -337,7 +337,7 @@ public partial class Main : Node3D
         // The 3D scaler, for the level asked for: FSR 2 where the way is its temporal pass,
         // FSR 1 below full scale, and bilinear at full scale, where nothing is scaled.
         var scale = Math.Clamp(p.RenderScale, 0.5f, 1f);
-        var upscaler = overFrames && temporalWay == TemporalWay.Fsr2
+        var upscaler = overFrames && temporalWay == TemporalWay.FsrTemporalUpscaler
             ? Viewport.Scaling3DModeEnum.Fsr2
             : scale < 0.995f ? Viewport.Scaling3DModeEnum.Fsr : Viewport.Scaling3DModeEnum.Bilinear;
         var upscaleScale = scale < 0.995f ? scale : 1f;
@@ -348,7 +348,7 @@ public partial class Main : Node3D
             viewport.Scaling3DScale = upscaleScale;
         }
         // The engine's own TAA where the way over frames is that one.
-        bool taa = overFrames && temporalWay == TemporalWay.Taa;
+        bool taa = overFrames && temporalWay == TemporalWay.TaaAlgorithm;
         if (viewport.UseTaa != taa)
         {
             viewport.UseTaa = taa;
@@ -499,10 +499,10 @@ public partial class Main : Node3D
     {
         _hud.SetInteractHint(_player.InteractHint);
         string looking = _player.AimedCart is { } cart ? _bodies!.LooksLike(cart)
-            : _player.AimedPiece is { } carried ? _pieceViews!.LooksLike(carried.Space, carried.Slot)
+            : _player.AimedPiece is { } carried ? _pieceViews!.LooksLike(carried.Block, carried.Slot)
             : _player.AimedBlock is { } block ? LooksLike(block) : "";
         string words = _player.AimedPiece is { } aimed
-            ? _pieceViews!.WordsOn(aimed.Space, aimed.Slot)
+            ? _pieceViews!.WordsOn(aimed.Block, aimed.Slot)
             : _player.AimedBlock is { } onBlock ? CarvedOn(onBlock) : "";
         _hud.SetLookingAt(looking, words);
         if (_client!.Vitals is not { } vitals)
@@ -556,7 +556,7 @@ public partial class Main : Node3D
         }
         else
         {
-            _hud.SetOverlay(null, "", Colors.Transparent);
+            _hud.SetOverlay(null, "");
         }
     }
 
