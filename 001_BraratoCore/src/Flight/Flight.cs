@@ -51,6 +51,9 @@ public static class FlightAssistNames
         public static FlightAssist RotationalOnly => FlightAssist.RotationAssist;
         public static FlightAssist NoseToCamera => FlightAssist.RotationAssist;
         public static FlightAssist All => FlightAssist.Coupled | FlightAssist.RotationAssist | FlightAssist.ShipMode;
+        public static FlightAssist MouseFlight => FlightAssist.RotationAssist;
+        public static FlightAssist Hybrid => FlightAssist.ShipMode;
+        public static FlightAssist Precision => FlightAssist.Cruise;
     }
 }
 
@@ -67,15 +70,4 @@ public struct FlightInput
     public Vector3 Rotate;      // pitch, yaw, roll; -1..1
     public bool Brake;          // hard stop
     public bool Boost;
-}
-
-/// <summary>More names for assist settings, outside the enum so each value keeps its text name.</summary>
-public static class FlightAssistNames
-{
-    extension(FlightAssist)
-    {
-        public static FlightAssist MouseFlight => FlightAssist.RotationAssist;
-        public static FlightAssist Hybrid => FlightAssist.ShipMode;
-        public static FlightAssist Precision => FlightAssist.Cruise;
-    }
 }

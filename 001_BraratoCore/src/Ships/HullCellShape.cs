@@ -12,7 +12,6 @@ public enum HullCellShape : byte
     InnerCorner,
     Half,
     Rounded,
-    Slope45 = Slope,
     None = Full,
     SlopeFlat = Slope,
     TriH = Wedge,
@@ -22,4 +21,13 @@ public enum HullCellShape : byte
     HalfBlock = Half,
     QuadRound = Rounded,
     Round = Rounded,
+}
+
+/// <summary>One more name for the slope, outside the enum: a tenth alias member changes the name the slope prints with.</summary>
+public static class HullCellShapeNames
+{
+    extension(HullCellShape)
+    {
+        public static HullCellShape Slope45 => HullCellShape.Slope;
+    }
 }
