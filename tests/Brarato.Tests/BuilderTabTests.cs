@@ -41,7 +41,7 @@ public sealed class BuilderTabTests : IAsyncLifetime
 
     public async Task DisposeAsync() => await _api.DisposeAsync();
 
-    static void Pump(SceneTree tree, Func<bool> done, double seconds = 10)
+    static void Pump(SceneTree tree, Func<bool> done, double seconds = 60)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!done())

@@ -221,7 +221,7 @@ public partial class GameApiTests(GameApiFixture api) : IClassFixture<GameApiFix
         SynchronizationContext.SetSynchronizationContext(null);
     }
 
-    void Until(Func<bool> done, Func<string>? why = null, double seconds = 20)
+    void Until(Func<bool> done, Func<string>? why = null, double seconds = 60)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!done())

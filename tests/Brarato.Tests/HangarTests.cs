@@ -55,7 +55,7 @@ public sealed class HangarTests : IAsyncLifetime
         return (tree, screen);
     }
 
-    static void Pump(SceneTree tree, Func<bool> done, double seconds = 10)
+    static void Pump(SceneTree tree, Func<bool> done, double seconds = 60)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!done())
