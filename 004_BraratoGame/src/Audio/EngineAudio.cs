@@ -44,7 +44,7 @@ public sealed partial class EngineAudio : Node
         if (boost != _boosting && flying) OneShot(boost ? "eng_boost_start" : "eng_boost_stop", -6f);
         _boosting = boost;
         Rcs.Want("", -12f);
-        var bus = c.Mode is ViewMode.Walking or ViewMode.Station ? "SFX_Muffled" : "SFX";
+        var bus = c.Mode is ViewMode.Firewall or ViewMode.Station ? "SFX_Muffled" : "SFX";
         Thrust.Bus = BoostLoop.Bus = Rcs.Bus = bus;
 
         // Steps run after Want and the bus are set, so this tick's choices take effect now.

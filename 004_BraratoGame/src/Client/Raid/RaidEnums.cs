@@ -18,6 +18,7 @@ public enum ViewMode
     Crew = Walking,
     shipFlight = Pilot,
     embarked = Station,
+    Firewall = Walking,
 }
 
 /// <summary>The pilot's camera.</summary>
