@@ -63,6 +63,7 @@ public partial class Node : GodotObject
     private StringName _name = new();
     private SceneTree? _tree;
     private bool _readied;
+    private bool _internal;
     private bool? _process;
     private bool? _physicsProcess;
     private bool? _processInput;
@@ -121,6 +122,7 @@ public partial class Node : GodotObject
             return;
         }
         node._parent = this;
+        node._internal = @internal != InternalMode.Disabled;
         _children.Add(node);
         MakeNameUnique(node, forceReadableName);
         if (_tree != null)
@@ -190,23 +192,27 @@ public partial class Node : GodotObject
     public Node GetParent() => _parent;
     public T GetParent<T>() where T : class => (T)(object)_parent;
 
-    public Array<Node> GetChildren(bool includeInternal = false) => new(_children);
-    public int GetChildCount(bool includeInternal = false) => _children.Count;
+    /// <summary>The children, without the internal ones (a control's own parts) unless asked.</summary>
+    private List<Node> Children(bool includeInternal) => includeInternal ? _children : _children.Where(c => !c._internal).ToList();
+
+    public Array<Node> GetChildren(bool includeInternal = false) => new(Children(includeInternal));
+    public int GetChildCount(bool includeInternal = false) => Children(includeInternal).Count;
 
     public Node GetChild(int idx, bool includeInternal = false)
     {
-        if (idx < 0) idx += _children.Count;
-        if (idx < 0 || idx >= _children.Count)
+        var children = Children(includeInternal);
+        if (idx < 0) idx += children.Count;
+        if (idx < 0 || idx >= children.Count)
         {
-            GD.PushError($"GetChild: index {idx} is out of range ({_children.Count} children).");
+            GD.PushError($"GetChild: index {idx} is out of range ({children.Count} children).");
             return null;
         }
-        return _children[idx];
+        return children[idx];
     }
 
     public T GetChild<T>(int idx, bool includeInternal = false) where T : class => (T)(object)GetChild(idx, includeInternal);
 
-    public int GetIndex(bool includeInternal = false) => _parent?._children.IndexOf(this) ?? -1;
+    public int GetIndex(bool includeInternal = false) => _parent?.Children(includeInternal).IndexOf(this) ?? -1;
 
     public bool IsAncestorOf(Node node)
     {

@@ -68,6 +68,12 @@ public partial class Viewport : Node
     public void PushInput(InputEvent @event, bool inLocalCoords = false)
     {
         _inputHandled = false;
+        if (InputWindow(@event) is { } window)
+        {
+            window.PushInput(window.Localized(@event));
+            SetInputAsHandled();
+            return;
+        }
         var nodes = new List<Node>();
         CollectSubtree(nodes);
         nodes.Reverse();
@@ -78,6 +84,7 @@ public partial class Viewport : Node
         }
         if (_inputHandled) return;
         DispatchGuiInput(@event);
+        if (!_inputHandled) WindowInput(@event);
         foreach (var n in nodes)
         {
             if (_inputHandled) return;
@@ -87,6 +94,25 @@ public partial class Viewport : Node
 
     /// <summary>The controls' part of input delivery (_GuiInput, focus); written with the controls.</summary>
     partial void DispatchGuiInput(InputEvent @event);
+
+    /// <summary>What a window does with input its nodes and controls left (a dialog's cancel on Esc).</summary>
+    internal virtual void WindowInput(InputEvent @event) { }
+
+    /// <summary>
+    /// The open window embedded in this viewport that takes an event first: the last shown in tree order. It takes
+    /// keys, and mouse events over it or, when it is exclusive, anywhere; a press beside a popup closes the popup.
+    /// </summary>
+    private Window? InputWindow(InputEvent @event)
+    {
+        var nodes = new List<Node>();
+        CollectSubtree(nodes);
+        var window = nodes.LastOrDefault(n => n != this && n is Window { Visible: true } && n.GetParent()?.GetViewport() == this) as Window;
+        if (window == null || @event is not InputEventMouse mouse || window.Exclusive) return window;
+        var at = mouse.GlobalPosition == Vector2.Zero ? mouse.Position : mouse.GlobalPosition;
+        if (new Rect2(window.Position, window.Size).HasPoint(at)) return window;
+        if (window is Popup && @event is InputEventMouseButton { Pressed: true }) window.Hide();
+        return null;
+    }
 }
 
 /// <summary>A window: the tree's Root, or a dialog. Holds its settings; there is no display.</summary>
@@ -163,4 +189,15 @@ public partial class Window : Viewport
 
     public void Show() => Visible = true;
     public void Hide() => Visible = false;
+
+    /// <summary>An event from the parent viewport in this window's own space.</summary>
+    internal InputEvent Localized(InputEvent @event)
+    {
+        if (@event is not InputEventMouse mouse) return @event;
+        var copy = (InputEventMouse)mouse.Duplicate();
+        var offset = new Vector2(Position.X, Position.Y);
+        copy.GlobalPosition = (mouse.GlobalPosition == Vector2.Zero ? mouse.Position : mouse.GlobalPosition) - offset;
+        copy.Position = copy.GlobalPosition;
+        return copy;
+    }
 }

@@ -16,6 +16,7 @@ namespace Brarato.Tests;
 public sealed class HangarTests : IAsyncLifetime
 {
     readonly ConcurrentDictionary<string, string> _routes = new();
+    readonly ConcurrentQueue<string> _calls = new();
     WebApplication _api = null!;
     string _url = "";
 
@@ -26,8 +27,11 @@ public sealed class HangarTests : IAsyncLifetime
         var b = WebApplication.CreateSlimBuilder();
         b.WebHost.UseUrls("http://127.0.0.1:0");
         _api = b.Build();
-        _api.MapMethods("/{**path}", ["GET", "POST", "PUT", "DELETE"], (string path) =>
-            _routes.TryGetValue(path, out var json) ? Results.Content(json, "application/json") : Results.NotFound());
+        _api.MapMethods("/{**path}", ["GET", "POST", "PUT", "DELETE"], (HttpRequest request, string path) =>
+        {
+            _calls.Enqueue(request.Method + " " + path);
+            return _routes.TryGetValue(path, out var json) ? Results.Content(json, "application/json") : Results.NotFound();
+        });
         await _api.StartAsync();
         _url = _api.Urls.First();
     }
@@ -64,6 +68,77 @@ public sealed class HangarTests : IAsyncLifetime
             tree.Iteration(1 / 60.0);
             Thread.Sleep(2);
         }
+    }
+
+    static void Press(Key key)
+    {
+        Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true });
+        Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = false });
+    }
+
+    /// <summary>A left click in the middle of <paramref name="c"/>, on the screen (a dialog's controls sit in its window).</summary>
+    static void Click(Control c)
+    {
+        var at = c.GetGlobalRect().GetCenter() + (c.GetViewport() is Window w && w != c.GetTree().Root ? new Vector2(w.Position.X, w.Position.Y) : Vector2.Zero);
+        Input.ParseInputEvent(new InputEventMouseMotion { Position = at });
+        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = at });
+        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = at });
+    }
+
+    static UiDialog? Question(Node host) => host.FindChildren("*", "", true, false).OfType<UiDialog>().FirstOrDefault(d => d.Visible);
+
+    /// <summary>No question open, nor its dim left over the screen.</summary>
+    static bool Answered(Node host) => Question(host) == null && host.GetTree().Root.FindChild("DialogDim", true, false) == null;
+
+    [Fact]
+    public void TheResearchAndQuitQuestionsAreAnsweredWithEnterEscAndAClick()
+    {
+        Hangar();
+        _routes["api/research"] = new JsonObject
+        {
+            ["nodes"] = new JsonArray(new JsonObject
+            {
+                ["id"] = "cargo_handling", ["name"] = "Cargo Handling", ["tier"] = 1, ["state"] = "available",
+                ["cost"] = new JsonObject { ["credits"] = 500, ["seconds"] = 60 },
+            }),
+        }.ToJsonString();
+        _routes["api/research/cargo_handling/start"] = "{}";
+        var (tree, screen) = Open("Crafting");
+        var crafting = screen.Tab<CraftingTab>();
+        Pump(tree, () => crafting.FindChildren("*", "Button", true, false).OfType<Button>().Any(b => b.Text.Contains("RESEARCH") && b.IsVisibleInTree()));
+        Click(crafting.FindChildren("*", "Button", true, false).OfType<Button>().First(b => b.Text.Contains("RESEARCH") && b.IsVisibleInTree()));
+        Button Start() => (Button)crafting.FindChild("ResearchStart", true, false)!;
+        Pump(tree, () => crafting.FindChild("ResearchStart", true, false) is Button { Disabled: false } b && b.IsVisibleInTree());
+
+        Click(Start());
+        Pump(tree, () => Question(screen) != null);
+        Press(Godot.Key.Escape);
+        Pump(tree, () => Answered(screen));
+        Assert.False(GameMenu.IsOpen);
+
+        Click(Start());
+        Pump(tree, () => Question(screen) != null);
+        Click((Control)Question(screen)!.FindChild("DialogCancel", true, false)!);
+        Pump(tree, () => Answered(screen));
+        Assert.DoesNotContain("POST api/research/cargo_handling/start", _calls);
+
+        Click(Start());
+        Pump(tree, () => Question(screen) != null);
+        Press(Godot.Key.Enter);
+        Pump(tree, () => _calls.Contains("POST api/research/cargo_handling/start"));
+
+        Press(Godot.Key.Escape);
+        Pump(tree, () => GameMenu.IsOpen);
+        var quit = GameMenu.Current!.FindChildren("*", "Button", true, false).OfType<Button>().First(b => b.Text == "QUIT GAME");
+        Click(quit);
+        Pump(tree, () => Question(GameMenu.Current!) != null);
+        Press(Godot.Key.Escape);
+        Pump(tree, () => Answered(GameMenu.Current!));
+        Assert.True(GameMenu.IsOpen);
+        Click(quit);
+        Pump(tree, () => Question(GameMenu.Current!) != null);
+        Click((Control)Question(GameMenu.Current!)!.FindChild("DialogPrimary", true, false)!);
+        Pump(tree, () => tree.IsQuitting);
     }
 
     [Fact]

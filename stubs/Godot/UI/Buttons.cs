@@ -168,10 +168,12 @@ public partial class Button : BaseButton
     public HorizontalAlignment IconAlignment { get; set; }
     public TextServer.OverrunBehavior TextOverrunBehavior { get; set; }
 
+    /// <summary>Its text on one line and its style's margins; a wrapped text keeps only the line's height.</summary>
     public override Vector2 _GetMinimumSize()
     {
-        if (ClipText || AutowrapMode != TextServer.AutowrapMode.Off) return Vector2.Zero;
+        if (ClipText) return Vector2.Zero;
         var text = GetThemeFont("font").GetStringSize(_text, HorizontalAlignment.Left, -1, GetThemeFontSize("font_size"));
+        if (AutowrapMode != TextServer.AutowrapMode.Off) text.X = 0;
         var style = GetThemeStylebox("normal").GetMinimumSize();
         return text + style;
     }
@@ -269,8 +271,14 @@ public partial class OptionButton : Button
 
     private readonly List<Item> _items = new();
     private int _selected = -1;
+    private readonly PopupMenu _popup = new();
 
-    public OptionButton() { }
+    public OptionButton()
+    {
+        AddChild(_popup, false, InternalMode.Front);
+        _popup.IndexPressed += index => Choose((int)index);
+        Pressed += ShowPopup;
+    }
 
     public bool FitToLongestItem { get; set; } = true;
     public bool AllowReselect { get; set; }
@@ -350,7 +358,18 @@ public partial class OptionButton : Button
         Engine.Guard(() => ItemSelected?.Invoke(idx));
     }
 
-    public void ShowPopup() { }
+    /// <summary>Opens the list of items under the button, one row each.</summary>
+    public void ShowPopup()
+    {
+        _popup.Clear();
+        foreach (var item in _items)
+        {
+            _popup.AddItem(item.Text);
+            _popup.SetItemDisabled(_popup.ItemCount - 1, item.Disabled);
+        }
+        var r = GetGlobalRect();
+        _popup.Popup(new Rect2I((int)r.Position.X, (int)r.End.Y, (int)Math.Max(1, r.Size.X), (int)Math.Ceiling(Math.Max(1, _items.Count) * PopupMenu.RowHeight)));
+    }
 
     public override Vector2 _GetMinimumSize()
     {

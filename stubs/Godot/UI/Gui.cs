@@ -62,12 +62,23 @@ public partial class Viewport
         return list;
     }
 
-    /// <summary>The topmost control under <paramref name="position"/> that takes the mouse.</summary>
+    /// <summary>The topmost control under <paramref name="position"/> that takes the mouse; the drag preview takes none.</summary>
     internal Control? ControlAt(Vector2 position)
     {
+        var preview = DragPreview != null && IsInstanceValid(DragPreview) ? DragPreview : null;
         foreach (var c in ControlsTopFirst())
-            if (c.MouseFilter != Control.MouseFilterEnum.Ignore && c.GetGlobalRect().HasPoint(position)) return c;
+            if (c.MouseFilter != Control.MouseFilterEnum.Ignore && c.GetGlobalRect().HasPoint(position)
+                && c != preview && preview?.IsAncestorOf(c) != true) return c;
         return null;
+    }
+
+    /// <summary>The control after (or before) <paramref name="from"/> in tree order that takes the focus by keys.</summary>
+    private Control? NextFocus(Control from, bool back)
+    {
+        var list = ControlsTopFirst().Where(c => c.FocusMode == Control.FocusModeEnum.All).Reverse().ToList();
+        if (list.Count == 0) return null;
+        int at = list.IndexOf(from);
+        return list[((at < 0 ? 0 : at + (back ? -1 : 1)) + list.Count) % list.Count];
     }
 
     private static InputEvent Localized(InputEvent @event, Control c)
@@ -164,8 +175,16 @@ public partial class Viewport
                 SendToControl(ControlAt(other.GlobalPosition), other);
                 break;
             default:
-                // Keys and the rest go to the focused control only, not up its parents.
-                if (FocusOwner != null && IsInstanceValid(FocusOwner) && FocusOwner.IsVisibleInTree()) FocusOwner.DeliverGuiInput(@event);
+                // Keys and the rest go to the focused control only, not up its parents. Tab and Shift+Tab
+                // (the engine's ui_focus_next and ui_focus_prev) that it leaves move the focus.
+                var focus = FocusOwner;
+                if (focus == null || !IsInstanceValid(focus) || !focus.IsVisibleInTree()) break;
+                focus.DeliverGuiInput(@event);
+                if (!IsInputHandled() && @event is InputEventKey { Pressed: true, Keycode: Key.Tab } tab && IsInstanceValid(focus))
+                {
+                    NextFocus(focus, tab.ShiftPressed)?.GrabFocus();
+                    SetInputAsHandled();
+                }
                 break;
         }
     }

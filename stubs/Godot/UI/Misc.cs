@@ -175,6 +175,17 @@ public partial class PopupMenu : Popup
     public void SetItemTooltip(int index, string tooltip) { if (Valid(index)) _items[index].Tooltip = tooltip ?? string.Empty; }
     public bool IsItemSeparator(int index) => Valid(index) && _items[index].Separator;
 
+    /// <summary>The height of an entry: one line of the default font.</summary>
+    internal static float RowHeight => ThemeDB.FallbackFont.GetHeight(ThemeDB.FallbackFontSize);
+
+    /// <summary>A left click on an entry (its rows run down from the top) chooses it.</summary>
+    internal override void WindowInput(InputEvent @event)
+    {
+        if (@event is not InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: false } mb || mb.Position.Y < 0) return;
+        ActivateItem((int)(mb.Position.Y / RowHeight));
+        SetInputAsHandled();
+    }
+
     /// <summary>The user's choice of an entry: raises the signals and closes the menu.</summary>
     public void ActivateItem(int index)
     {
@@ -257,6 +268,14 @@ public partial class AcceptDialog : Window
     {
         Hide();
         Engine.Guard(() => Canceled?.Invoke());
+    }
+
+    /// <summary>Esc (ui_cancel) that nothing in the dialog took cancels it.</summary>
+    internal override void WindowInput(InputEvent @event)
+    {
+        if (!DialogCloseOnEscape || !@event.IsActionPressed("ui_cancel")) return;
+        Cancel();
+        SetInputAsHandled();
     }
 }
 

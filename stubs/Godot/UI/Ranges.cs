@@ -90,6 +90,39 @@ public partial class Slider : Range
 
     internal void RaiseDragStarted() => DragStarted?.Invoke();
     internal void RaiseDragEnded(bool changed) => DragEnded?.Invoke(changed);
+
+    private bool _grabbed;
+    private double _grabValue;
+
+    /// <summary>A left press grabs the slider and moves it to the pointer; it follows the pointer until the release.</summary>
+    internal override void BuiltinGuiInput(InputEvent @event)
+    {
+        if (!Editable) return;
+        switch (@event)
+        {
+            case InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: true } press:
+                _grabbed = true;
+                _grabValue = Value;
+                Engine.Guard(() => DragStarted?.Invoke());
+                Follow(press.Position);
+                break;
+            case InputEventMouseMotion motion when _grabbed:
+                Follow(motion.Position);
+                break;
+            case InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: false } when _grabbed:
+                _grabbed = false;
+                Engine.Guard(() => DragEnded?.Invoke(Value != _grabValue));
+                break;
+            default: return;
+        }
+        AcceptEvent();
+    }
+
+    private void Follow(Vector2 at)
+    {
+        var size = Size;
+        Ratio = this is VSlider ? 1 - Math.Clamp(at.Y / Math.Max(1, size.Y), 0, 1) : Math.Clamp(at.X / Math.Max(1, size.X), 0, 1);
+    }
 }
 
 public partial class HSlider : Slider
@@ -153,8 +186,15 @@ public partial class SpinBox : Range
     {
         ValueChanged += _ => ShowValue();
         _edit.TextSubmitted += Apply;
+        _edit.FocusExited += Apply;
+        _edit.SetAnchorsPreset(LayoutPreset.FullRect);
+        AddChild(_edit, false, InternalMode.Front);
         ShowValue();
     }
+
+    /// <summary>Its field's height, and room for four characters.</summary>
+    public override Vector2 _GetMinimumSize() =>
+        _edit.GetCombinedMinimumSize() + new Vector2(GetThemeFont("font").GetStringSize("0000", HorizontalAlignment.Left, -1, GetThemeFontSize("font_size")).X, 0);
 
     private string _prefix = string.Empty, _suffix = string.Empty;
     public string Prefix { get => _prefix; set { _prefix = value ?? string.Empty; ShowValue(); } }

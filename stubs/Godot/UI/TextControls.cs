@@ -182,6 +182,47 @@ public partial class TextEdit : Control
         CaretLine = CaretColumn = 0;
         Engine.Guard(() => TextChanged?.Invoke());
     }
+
+    /// <summary>A click takes the focus; typed keys edit the text at the caret, Enter starts a new line.</summary>
+    internal override void BuiltinGuiInput(InputEvent @event)
+    {
+        if (@event is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left })
+        {
+            GrabFocus();
+            AcceptEvent();
+            return;
+        }
+        if (@event is not InputEventKey { Pressed: true } key || !Editable || !HasFocus()) return;
+        var lines = _text.Split('\n').ToList();
+        CaretLine = Math.Clamp(CaretLine, 0, lines.Count - 1);
+        CaretColumn = Math.Clamp(CaretColumn, 0, lines[CaretLine].Length);
+        switch (key.Keycode)
+        {
+            case Key.Enter or Key.KpEnter:
+                lines.Insert(CaretLine + 1, lines[CaretLine][CaretColumn..]);
+                lines[CaretLine] = lines[CaretLine][..CaretColumn];
+                CaretLine++;
+                CaretColumn = 0;
+                break;
+            case Key.Backspace when CaretColumn > 0:
+                lines[CaretLine] = lines[CaretLine].Remove(--CaretColumn, 1);
+                break;
+            case Key.Backspace when CaretLine > 0:
+                CaretColumn = lines[CaretLine - 1].Length;
+                lines[CaretLine - 1] += lines[CaretLine];
+                lines.RemoveAt(CaretLine--);
+                break;
+            default:
+                if (key.Unicode < 32 || key.CtrlPressed) return;
+                InsertTextAtCaret(char.ConvertFromUtf32((int)key.Unicode));
+                AcceptEvent();
+                return;
+        }
+        _text = string.Join('\n', lines);
+        QueueRedraw();
+        Engine.Guard(() => TextChanged?.Invoke());
+        AcceptEvent();
+    }
 }
 
 /// <summary>Text with BBCode; GetParsedText gives it with the tags taken out.</summary>
