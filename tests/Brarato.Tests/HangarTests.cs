@@ -70,25 +70,52 @@ public sealed class HangarTests : IAsyncLifetime
         }
     }
 
-    static void Press(Key key)
+    internal static bool Press(Key key, bool shift = false)
     {
-        Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true });
-        Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = false });
+        Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, ShiftPressed = shift, Pressed = true });
+        Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, ShiftPressed = shift, Pressed = false });
+        return true;
     }
 
     /// <summary>A left click in the middle of <paramref name="c"/>, on the screen (a dialog's controls sit in its window).</summary>
-    static void Click(Control c)
+    internal static bool Click(Control c)
     {
         var at = c.GetGlobalRect().GetCenter() + (c.GetViewport() is Window w && w != c.GetTree().Root ? new Vector2(w.Position.X, w.Position.Y) : Vector2.Zero);
         Input.ParseInputEvent(new InputEventMouseMotion { Position = at });
         Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = at });
         Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = at });
+        return true;
     }
 
     static UiDialog? Question(Node host) => host.FindChildren("*", "", true, false).OfType<UiDialog>().FirstOrDefault(d => d.Visible);
 
     /// <summary>No question open, nor its dim left over the screen.</summary>
     static bool Answered(Node host) => Question(host) == null && host.GetTree().Root.FindChild("DialogDim", true, false) == null;
+
+    /// <summary>
+    /// Opens the hangar on <paramref name="tab"/> in a tree run as Program.cs runs it (its awaits come back on the frame
+    /// loop), then runs each step every frame until it holds, then the next; 0 when the last held, 9 after 60 s.
+    /// </summary>
+    int Play(string tab, params Func<HangarScreen, bool>[] steps)
+    {
+        var tree = new SceneTree();
+        HangarScreen? screen = null;
+        int at = 0;
+        tree.ProcessFrame += () =>
+        {
+            if (screen == null)
+            {
+                var app = (ClientApp)tree.Root.GetNode("ClientApp");
+                app.ResetApi(_url);
+                app.ShowHangar(tab);
+                screen = (HangarScreen)app.UiRoot.GetNode("Hangar");
+            }
+            while (at < steps.Length && screen.Data.Loaded && steps[at](screen)) at++;
+            if (at == steps.Length) tree.Quit(0);
+        };
+        tree.CreateTimer(60).Timeout += () => tree.Quit(9);
+        return Task.Run(() => tree.Run(() => new ClientApp { Name = "ClientApp" })).Result;
+    }
 
     [Fact]
     public void TheResearchAndQuitQuestionsAreAnsweredWithEnterEscAndAClick()
@@ -103,42 +130,73 @@ public sealed class HangarTests : IAsyncLifetime
             }),
         }.ToJsonString();
         _routes["api/research/cargo_handling/start"] = "{}";
-        var (tree, screen) = Open("Crafting");
-        var crafting = screen.Tab<CraftingTab>();
-        Pump(tree, () => crafting.FindChildren("*", "Button", true, false).OfType<Button>().Any(b => b.Text.Contains("RESEARCH") && b.IsVisibleInTree()));
-        Click(crafting.FindChildren("*", "Button", true, false).OfType<Button>().First(b => b.Text.Contains("RESEARCH") && b.IsVisibleInTree()));
-        Button Start() => (Button)crafting.FindChild("ResearchStart", true, false)!;
-        Pump(tree, () => crafting.FindChild("ResearchStart", true, false) is Button { Disabled: false } b && b.IsVisibleInTree());
+        const string started = "POST api/research/cargo_handling/start";
+        static Button Start(HangarScreen s) => (Button)s.Tab<CraftingTab>().FindChild("ResearchStart", true, false)!;
+        static Button? QuitButton() => GameMenu.Current?.FindChildren("*", "Button", true, false).OfType<Button>().FirstOrDefault(b => b.Text == "QUIT GAME");
+        Assert.Equal(0, Play("Crafting",
+            s => s.Tab<CraftingTab>().FindChildren("*", "Button", true, false).OfType<Button>().FirstOrDefault(b => b.Text.Contains("RESEARCH") && b.IsVisibleInTree()) is { } mode && Click(mode),
+            s => s.Tab<CraftingTab>().FindChild("ResearchStart", true, false) is Button { Disabled: false } b && b.IsVisibleInTree() && Click(b),
+            // Esc closes just the question: no game menu opens behind it.
+            s => Question(s) != null && Press(Godot.Key.Escape),
+            s => Answered(s) && !GameMenu.IsOpen && Click(Start(s)),
+            s => Question(s) is { } q && Click((Control)q.FindChild("DialogCancel", true, false)!),
+            s => Answered(s) && !_calls.Contains(started) && Click(Start(s)),
+            s => Question(s) != null && Press(Godot.Key.Enter),
+            s => Answered(s) && _calls.Contains(started) && Press(Godot.Key.Escape),
+            s => QuitButton() is { } quit && Click(quit),
+            s => Question(GameMenu.Current!) != null && Press(Godot.Key.Escape),
+            s => Answered(s) && GameMenu.IsOpen && Click(QuitButton()!),
+            s => Question(GameMenu.Current!) is { } q && Click((Control)q.FindChild("DialogPrimary", true, false)!),
+            s => s.GetTree().IsQuitting));
+    }
 
-        Click(Start());
-        Pump(tree, () => Question(screen) != null);
-        Press(Godot.Key.Escape);
-        Pump(tree, () => Answered(screen));
-        Assert.False(GameMenu.IsOpen);
+    static bool Click(Vector2 at)
+    {
+        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = at });
+        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = at });
+        return true;
+    }
 
-        Click(Start());
-        Pump(tree, () => Question(screen) != null);
-        Click((Control)Question(screen)!.FindChild("DialogCancel", true, false)!);
-        Pump(tree, () => Answered(screen));
-        Assert.DoesNotContain("POST api/research/cargo_handling/start", _calls);
+    static bool Type(string text)
+    {
+        foreach (var ch in text)
+        {
+            Input.ParseInputEvent(new InputEventKey { Unicode = ch, Pressed = true });
+            Input.ParseInputEvent(new InputEventKey { Unicode = ch, Pressed = false });
+        }
+        return true;
+    }
 
-        Click(Start());
-        Pump(tree, () => Question(screen) != null);
-        Press(Godot.Key.Enter);
-        Pump(tree, () => _calls.Contains("POST api/research/cargo_handling/start"));
-
-        Press(Godot.Key.Escape);
-        Pump(tree, () => GameMenu.IsOpen);
-        var quit = GameMenu.Current!.FindChildren("*", "Button", true, false).OfType<Button>().First(b => b.Text == "QUIT GAME");
-        Click(quit);
-        Pump(tree, () => Question(GameMenu.Current!) != null);
-        Press(Godot.Key.Escape);
-        Pump(tree, () => Answered(GameMenu.Current!));
-        Assert.True(GameMenu.IsOpen);
-        Click(quit);
-        Pump(tree, () => Question(GameMenu.Current!) != null);
-        Click((Control)Question(GameMenu.Current!)!.FindChild("DialogPrimary", true, false)!);
-        Pump(tree, () => tree.IsQuitting);
+    [Fact]
+    public void AMarketRowIsClickedAQuantityTypedAndASellItemPickedFromItsDropDown()
+    {
+        Hangar();
+        var hangar = JsonNode.Parse(_routes["api/hangar"])!;
+        hangar["inventory"] = new JsonArray(new JsonObject { ["itemId"] = "steel_plate", ["count"] = 20 }, new JsonObject { ["itemId"] = "electronics", ["count"] = 5 });
+        _routes["api/hangar"] = hangar.ToJsonString();
+        _routes["api/market/listings"] = new JsonArray(new JsonObject
+        {
+            ["id"] = "l1", ["itemId"] = "steel_plate", ["quantity"] = 10, ["pricePerUnit"] = 50, ["sellerId"] = "22222222-2222-2222-2222-222222222222",
+        }).ToJsonString();
+        _routes["api/market/listings/l1/buy"] = "{}";
+        static MarketTab Market(HangarScreen s) => s.Tab<MarketTab>();
+        static Tree Table(HangarScreen s) => Market(s).FindChildren("*", "Tree", true, false).OfType<Tree>().First();
+        static SpinBox Quantity(HangarScreen s) => Market(s).FindChildren("*", "SpinBox", true, false).OfType<SpinBox>().First();
+        static OptionButton SellItem(HangarScreen s) => Market(s).FindChildren("*", "OptionButton", true, false).OfType<OptionButton>().First(o => o.IsVisibleInTree());
+        static Button Buy(HangarScreen s) => Market(s).FindChildren("*", "Button", true, false).OfType<Button>().First(b => b.Text.Equals("Buy", StringComparison.OrdinalIgnoreCase));
+        PopupMenu? list = null;
+        Assert.Equal(0, Play("Market",
+            s => Market(s).FindChildren("*", "Button", true, false).OfType<Button>().FirstOrDefault(b => b.Text == "▤ LIST" && b.IsVisibleInTree()) is { } view && Click(view),
+            // The table's first row lies under its title row, a line of its font each.
+            s => Table(s).IsVisibleInTree() && Table(s).GetRoot()?.GetChildCount() == 1
+                && Click(Table(s).GetGlobalRect().Position + new Vector2(20, 1.5f * Table(s).GetThemeFont("font").GetHeight(Table(s).GetThemeFontSize("font_size")))),
+            s => Table(s).GetSelected() != null && Click(Quantity(s)),
+            s => Quantity(s).GetLineEdit().HasFocus() && Press(Godot.Key.End) && Press(Godot.Key.Backspace) && Type("3") && Press(Godot.Key.Enter),
+            s => Quantity(s).Value == 3 && !Buy(s).Disabled && Click(Buy(s)),
+            s => _calls.Contains("POST api/market/listings/l1/buy") && SellItem(s).ItemCount == 2 && Click(SellItem(s)),
+            s => (list = SellItem(s).FindChildren("*", "PopupMenu", true, false).OfType<PopupMenu>().FirstOrDefault(p => p.Visible)) != null
+                && Click(new Vector2(list.Position.X + 10, list.Position.Y + list.Size.Y * 1.5f / list.ItemCount)),
+            s => SellItem(s).Selected == 1 && !list!.Visible));
     }
 
     [Fact]
@@ -255,6 +313,22 @@ public class HangarProgramTests(GameApiFixture api) : IClassFixture<GameApiFixtu
     }
 
     static LoginScreen? Login() => ClientApp.Instance?.UiRoot?.GetNodeOrNull<LoginScreen>("Login");
+
+    [Fact]
+    public void TabGoesFromCallsignToPassword()
+    {
+        int step = 0;
+        var exit = RunClient([], _ =>
+        {
+            if (Login()?.FindChildren("*", "LineEdit", true, false).OfType<LineEdit>().ToList() is not { Count: > 0 } fields) return false;
+            LineEdit user = fields.First(f => f.PlaceholderText == "Callsign"), pass = fields.First(f => f.PlaceholderText == "Password");
+            if (step == 0 && user.GetViewport().GuiGetFocusOwner() != null && HangarTests.Click(user)) step++;
+            else if (step == 1 && user.HasFocus() && HangarTests.Press(Key.Tab)) step++;
+            else if (step == 2 && pass.HasFocus() && HangarTests.Press(Key.Tab, shift: true)) step++;
+            return step == 3 && user.HasFocus();
+        });
+        Assert.Equal(0, exit);
+    }
 
     [Fact]
     public void HowToPlayOnTheLoginScreenStartsTheTutorial()

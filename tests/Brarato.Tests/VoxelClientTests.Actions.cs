@@ -154,6 +154,35 @@ public sealed partial class VoxelClientTests
             () => Client.State == LifeState.Alive);
     }
 
+    private static bool Mouse(Control over, bool? pressed, float along = 0.5f)
+    {
+        var at = over.GetGlobalRect().Position + over.GetGlobalRect().Size * new Godot.Vector2(along, 0.5f);
+        if (pressed is { } down) Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = down, Position = at });
+        else Input.ParseInputEvent(new InputEventMouseMotion { Position = at, ButtonMask = MouseButtonMask.Left });
+        return true;
+    }
+
+    [Fact]
+    public void AnItemIsDraggedToTheHotbarAndTheFieldOfViewSetWithItsSlider()
+    {
+        ItemSlot Bar(int i) => Field<ItemSlot[]>(Find<InventoryScreen>(), "_bar")[i];
+        ItemSlot? Gravel() => Field<GridContainer>(Find<InventoryScreen>(), "_grid").GetChildren().OfType<ItemSlot>().FirstOrDefault(s => s.Item == "gravel");
+        HSlider Fov() => Find<PauseMenu>().FindChildren("*", "HSlider", true, false).OfType<HSlider>()
+            .First(h => h.GetParent().GetChildren().OfType<Label>().Any(l => l.Text == "Field of view"));
+        Play(
+            () => Give("gravel", "2"),
+            () => Carries("gravel") && Press(Key.Tab),
+            () => Find<InventoryScreen>().IsOpen && Gravel() is { } from && Mouse(from, true) && Mouse(Bar(4), null),
+            () => Mouse(Bar(4), null) && Mouse(Bar(4), false),
+            () => Bar(4).Item == "gravel" && Press(Key.Tab),
+            () => !Find<InventoryScreen>().IsOpen && Press(Key.Escape),
+            () => Find<PauseMenu>().IsOpen && Find<PauseMenu>().FindChildren("*", "Button", true, false).OfType<Button>().First(b => b.Text == "Settings") is { } settings
+                  && Mouse(settings, true) && Mouse(settings, false),
+            // From 60 to 110 degrees: three quarters along is 97.5, on the slider's whole degrees 98.
+            () => Fov().IsVisibleInTree() && Mouse(Fov(), true, 0.25f) && Mouse(Fov(), null, 0.75f) && Mouse(Fov(), false, 0.75f),
+            () => Fov().Value == 98 && Fov().GetParent().GetChildren().OfType<Label>().Any(l => l.Text == "98°"));
+    }
+
     [Fact]
     public void TheKnappingPaneSaysWhyWhatIsClickedWontKnap()
     {
