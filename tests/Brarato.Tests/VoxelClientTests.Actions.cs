@@ -184,6 +184,14 @@ public sealed partial class VoxelClientTests
     }
 
     [Fact]
+    public void DesignYourOwnIsPressedInTheBuildMenu() =>
+        Play(
+            () => Press(Key.B),
+            () => Find<CatalogScreen>().FindChildren("*", "Button", true, false).OfType<Button>().FirstOrDefault(b => b.Text == "Design your own" && b.IsVisibleInTree()) is { } design
+                  && Mouse(design, true) && Mouse(design, false),
+            () => Field<Builder>(Find<CatalogScreen>(), "_builder").Mode == BuildMode.Designing);
+
+    [Fact]
     public void TheKnappingPaneSaysWhyWhatIsClickedWontKnap()
     {
         var pane = (KnapPane)null!;
