@@ -35,7 +35,7 @@ public enum FlightAssist
     Cruise = Coupled | RotationAssist,
     Rotation = RotationAssist,
     Decoupled = RotationAssist,
-    Off = RotationAssist,
+    Off = None,
     Dampers = RotationAssist,
 }
 

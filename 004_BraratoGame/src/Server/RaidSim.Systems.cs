@@ -401,7 +401,7 @@ public sealed partial class RaidSim : IServerTransportHandler
 
     /// <summary>Flight override: frame-tracked ships hand over to their frame;
     /// ships carried in a bay, and towed player ships without a pilot at a
-    /// pilot station, get no input and the assist Off (rotation damping only).</summary>
+    /// pilot station, get no input and no flight assist.</summary>
     void TowOverride(SimShip s, ref FlightInput fi, ref FlightAssist assist, bool pilotHold = false)
     {
         // The Frames.Count check avoids a lookup when no ship is frame-tracked.
