@@ -52,8 +52,8 @@ public static class Telegraphs
         Rotate = new Vector3(Math.Clamp(pitch, -1f, 1f), Math.Clamp(rudder, -1f, 1f), Math.Clamp(roll, -1f, 1f)),
     };
 
-    /// <summary>Ship-mode orders at a telegraph setting: its share of full speed is the throttle, then rudder,
-    /// vertical, pitch and lateral as above, with no roll.</summary>
-    public static FlightInput Orders(Telegraph telegraph, float rudder, float vertical, float pitch, float lateral) =>
-        Orders(Fraction(telegraph), rudder, vertical, pitch, lateral, 0f);
+    /// <summary>Ship-mode orders at a telegraph setting: the throttle is a share of the setting's speed, then
+    /// vertical, rudder and pitch as above, with no lateral or roll.</summary>
+    public static FlightInput Orders(Telegraph telegraph, float throttle, float vertical, float rudder, float pitch) =>
+        Orders(Fraction(telegraph) * throttle, rudder, vertical, pitch, 0f, 0f);
 }
