@@ -457,7 +457,7 @@ public partial class BuilderTab : HangarTab
         return d.Category switch
         {
             ModuleCategory.HangarBay => MountKind.Base,
-            ModuleCategory.Utility or ModuleCategory.HullShape when baseClip || BaseMountIds.Contains(d.Id)
+            ModuleCategory.Weapon or ModuleCategory.Utility or ModuleCategory.HullShape when baseClip || BaseMountIds.Contains(d.Id)
                 => MountKind.Base,
             _ => MountKind.None,   // hull panel, control block, ...
         };
