@@ -315,7 +315,7 @@ public partial class BuilderTab : HangarTab
         C("clear_mirrored", _bp.HullCellMap().Count == 3 && !_bp.HullCellMap().ContainsKey(new Int3(-1, 0, -2)));
         // A shaped cell is painted the same way; R turns it about +Y and the twin
         // carries the X-mirrored turn.
-        SetBrushShape(HullCellShape.SlopeFlat, 0);
+        SetBrushShape(HullCellShape.Slope, 0);
         HullBrushKey(new InputEventKey { Keycode = Key.R, Pressed = true });
         C("shape_key_turns", _brushRot == RotStep(new Int3(0, 1, 0)), $"rot {_brushRot}");
         TestBrushStroke(new[] { new Int3(1, 0, -3) }, HullCellMode.FillOnly);
