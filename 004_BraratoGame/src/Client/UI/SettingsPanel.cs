@@ -386,7 +386,7 @@ public partial class SettingsPanel : VBoxContainer
         {
             // Unbound actions all share the same text, so they are excluded from conflicts and
             // marked red instead.
-            var unbound = b.Text.Length == 0 || b.Text == "-" || b.Text.Equals("none", StringComparison.OrdinalIgnoreCase);
+            var unbound = b.Text.Length == 0 || b.Text == "-" || b.Text.Equals("none", StringComparison.OrdinalIgnoreCase) || b.Text == "(unbound)";
             var shared = byText.GetValueOrDefault(b.Text) ?? [];
             var conflict = !unbound && shared.Count > 1;
             // The old colour is cleared first, so a resolved conflict goes back to the theme
