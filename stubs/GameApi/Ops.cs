@@ -102,7 +102,13 @@ public static class Ops
         Staff(h, "GET", "api/admin/audit", c =>
         {
             var limit = int.TryParse(c.Query("limit"), out var l) ? l : 200;
-            return Ok(new JsonObject { ["items"] = new JsonArray(s.Audit.AsEnumerable().Reverse().Take(limit).Select(a => (JsonNode?)a.DeepClone()).ToArray()) });
+            // A kind ending in '*' matches each kind it begins; a subject matches whole.
+            var kind = c.Query("kind");
+            var subject = c.Query("subject");
+            return Ok(new JsonObject { ["items"] = new JsonArray(s.Audit.AsEnumerable().Reverse()
+                .Where(a => kind is null || (kind.EndsWith('*') ? (Str(a, "kind") ?? "").StartsWith(kind[..^1], StringComparison.OrdinalIgnoreCase)
+                    : string.Equals(Str(a, "kind"), kind, StringComparison.OrdinalIgnoreCase)))
+                .Where(a => subject is null || string.Equals(Str(a, "subject"), subject, StringComparison.OrdinalIgnoreCase)).Take(limit).Select(a => (JsonNode?)a.DeepClone()).ToArray()) });
         });
         Staff(h, "GET", "api/admin/players", c =>
         {

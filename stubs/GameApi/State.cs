@@ -227,8 +227,8 @@ public sealed class Store
     public void Log(Player? actor, string action, string target, string? reason = null)
         => Audit.Add(new JsonObject
         {
-            ["id"] = Guid.NewGuid().ToString(), ["at"] = DateTimeOffset.UtcNow.ToString("O"), ["actor"] = actor?.Name,
-            ["action"] = action, ["target"] = target, ["reason"] = reason,
+            ["id"] = Guid.NewGuid().ToString(), ["at"] = DateTimeOffset.UtcNow.ToString("O"), ["actorId"] = actor?.Id.ToString(),
+            ["kind"] = "admin." + action, ["subject"] = target, ["data"] = new JsonObject { ["reason"] = reason },
         });
 
     public static void Add(Dictionary<string, int> bag, string item, int n)
