@@ -12,6 +12,9 @@ public sealed partial class Server
     private sealed record Site(int Id, Blueprint Blueprint, BlockPos Origin, byte Turns, string Owner, List<float[]> Filled)
     {
         public Brarato.Core.Items.Inventory Put { get; } = new();
+
+        /// <summary>The piece types of its blueprint, by index: a piece entry's read off the piece, as the client reads them.</summary>
+        public IReadOnlyList<PieceType> Types { get; init; } = [];
     }
 
     private readonly BlueprintCatalog _catalog = BlueprintCatalog.LoadDefault();
@@ -90,8 +93,9 @@ public sealed partial class Server
             return;
         }
 
-        var filled = blueprint.Pieces.Select(p => new float[_catalog.Piece(p.Piece)?.Needs.Count ?? 0]).ToList();
-        var site = new Site(_nextSite++, blueprint, place.Origin, place.Turns, player.Name, filled);
+        var types = _catalog.TypesOf(blueprint, _items);
+        var filled = types.Select(t => new float[t.Needs.Count]).ToList();
+        var site = new Site(_nextSite++, blueprint, place.Origin, place.Turns, player.Name, filled) { Types = types };
         _sites[site.Id] = site;
         Broadcast(SiteMessage(site).Write);
     }
@@ -114,9 +118,9 @@ public sealed partial class Server
     /// <summary>Puts what the carried item covers of the piece's first unmet need that takes it.</summary>
     private void Add(Player player, Site site, int index, string item)
     {
-        if (index < 0 || index >= site.Blueprint.Pieces.Count || !_items.Contains(item)
-            || _catalog.Piece(site.Blueprint.Pieces[index].Piece) is not { } piece)
+        if (index < 0 || index >= site.Blueprint.Pieces.Count || !_items.Contains(item))
             return;
+        var piece = site.Types[index];
 
         var type = _items[item];
         for (int n = 0; n < piece.Needs.Count; n++)
@@ -151,10 +155,10 @@ public sealed partial class Server
     }
 
     private bool Complete(Site site) =>
-        site.Blueprint.Pieces.Select((p, i) => (Piece: _catalog.Piece(p.Piece), i))
-            .All(x => x.Piece is null || x.Piece.Needs.Select((need, n) => site.Filled[x.i][n] >= need.Amount - 1e-3).All(met => met));
+        site.Types.Select((p, i) => (Piece: p, i))
+            .All(x => x.Piece.Needs.Select((need, n) => site.Filled[x.i][n] >= need.Amount - 1e-3).All(met => met));
 
-    /// <summary>A finished site becomes the blocks its pieces lay as.</summary>
+    /// <summary>A finished site becomes the blocks its pieces lay as, and the pieces its piece entries place.</summary>
     private void Finish(Site site)
     {
         _sites.Remove(site.Id);
@@ -163,7 +167,12 @@ public sealed partial class Server
         for (int i = 0; i < spaces.Count; i++)
         {
             var piece = site.Blueprint.Pieces[i];
-            if (piece.IsPieceEntry || _catalog.Piece(piece.Piece) is not { } type)
+            if (piece.IsPieceEntry)
+            {
+                SetEntry(spaces[i], piece, site.Turns, site.Owner);
+                continue;
+            }
+            if (_catalog.Piece(piece.Piece) is not { } type)
                 continue;
             var block = type.Kind == PieceKind.Station ? _plans.ByKey(type.Station ?? "")?.Block : type.Block;
             if (block is null || !_blocks.Contains(block))

@@ -563,6 +563,10 @@ public sealed partial class Server : IDisposable
             return;
         switch (interact.Target)
         {
+            case InteractTarget.Piece when PieceSlots.IsSlot(interact.Id) && Leaves.Of(_world, interact.Block, (PieceSlot)interact.Id) is { } leaf:
+                if (InReach(player, interact.Block))
+                    Swing(player, leaf);
+                return;
             case InteractTarget.Piece when PieceSlots.IsSlot(interact.Id):
                 TakePiece(player, interact.Block, (PieceSlot)interact.Id);
                 return;

@@ -99,6 +99,45 @@ public sealed partial class VoxelJobsTests
     }
 
     [Fact]
+    public void ABoardHungOnHingesSwingsOpenAndShutForThoseItsLockLetsIn()
+    {
+        Ready();
+        Give("board_wood", 2 * _client.Items["board_wood"].UnitKg);
+        Give("hinge", _client.Items["hinge"].UnitKg);
+        Give("lock", _client.Items["lock"].UnitKg);
+        var slot = PieceSlot.WallLowX;
+        bool Settable(BlockPos p) => InReach(p) && PieceRules.CanSet(_client.World, p, new Piece(slot, "board_wood"), _client.Items) is null;
+        var door = (from dx in Enumerable.Range(1, 3) from dz in Enumerable.Range(-3, 6) let p = Feet.Offset(dx, 0, dz)
+                    where Settable(p) && Settable(p.Offset(0, 0, 1)) orderby dx * dx + dz * dz select p).First();
+        _client.SetPiece("board_wood", door, slot);
+        _client.SetPiece("board_wood", door.Offset(0, 0, 1), slot);
+        Until(() => _client.World.PiecesAt(door.Offset(0, 0, 1)) is not null);
+        _client.SetPiece("hinge", door, slot, PieceSlots.EdgesOf(0).ToList().IndexOf(PieceSlots.EdgeOf(0, 5)!.Value));
+        _client.SetPiece("lock", door, slot);
+        Until(() => Leaves.Of(_client.World, door, slot) is { Locked: true, Panels.Count: 1 });
+        var open = Leaves.MovedPanel(Leaves.Of(_client.World, door, slot)!.Home);
+
+        using var bob = new GameClient(Blocks);
+        var told = new List<string>();
+        bob.NoticeReceived += told.Add;
+        bob.Connect("127.0.0.1", _server.Port, "Bob", "pc-b", "");
+        Until(() => bob.IsReady, bob.Poll);
+        var at = _client.LocalBody.Position;
+        _server.Type(FormattableString.Invariant($"tp Bob {at.X} {at.Y} {at.Z}"));
+        Until(() => Vector3.Distance(bob.LocalBody.Position, at) < 0.1f, bob.Poll);
+        bob.TakePiece(door, slot);
+        Until(() => told.Any(n => n.Contains("locked")), bob.Poll);
+        LockStateMessage? state = null;
+        _client.LockStateArrived += s => state = s;
+        _client.LockAction(door, slot, LockCommand.Name, "Bob");
+        Until(() => state?.Names.Contains("Bob") == true);
+        bob.TakePiece(door, slot);
+        Until(() => Leaves.Of(_client.World, open.Space, open.Piece.Slot) is { IsOpen: true }, bob.Poll);
+        _client.TakePiece(open.Space, open.Piece.Slot);
+        Until(() => Leaves.Of(_client.World, door, slot) is { IsOpen: false });
+    }
+
+    [Fact]
     public void Block13MinedFromItsVeinIsDepositedAndFundsABidAtAStall()
     {
         Ready();
