@@ -29,7 +29,8 @@ public sealed partial class Server
         }
 
         var segments = PieceParts.Member(_items, set.Item)?.Segments ?? 1;
-        var piece = new Piece((PieceSlot)set.Slot, set.Item, Length: (byte)segments).Turned(set.Way);
+        // A run of several spaces goes from the aimed space toward the high side (way 1) or ends there (way 0), as 003 aims it.
+        var piece = new Piece((PieceSlot)set.Slot, set.Item, Along: (byte)(set.Way == 1 ? 0 : segments - 1), Length: (byte)segments);
         if (PieceRules.CanSet(_world, set.Space, piece, _items, OccupiedByPlayers) is { } why)
         {
             Send(player, new NoticeMessage(why).Write, 0);
