@@ -59,10 +59,10 @@ public sealed partial class VoxelClientTests
         finally { ProjectSettings.ResourcePath = res; }
     }
 
-    private static bool Press(Key key)
+    private static bool Press(Key key, char typed = '\0')
     {
-        Input.ParseInputEvent(new InputEventKey { PhysicalKeycode = key, Keycode = key, Pressed = true });
-        Input.ParseInputEvent(new InputEventKey { PhysicalKeycode = key, Keycode = key, Pressed = false });
+        Input.ParseInputEvent(new InputEventKey { PhysicalKeycode = key, Keycode = key, Unicode = typed, Pressed = true });
+        Input.ParseInputEvent(new InputEventKey { PhysicalKeycode = key, Keycode = key, Unicode = typed, Pressed = false });
         return true;
     }
 
@@ -190,6 +190,20 @@ public sealed partial class VoxelClientTests
             () => Find<CatalogScreen>().FindChildren("*", "Button", true, false).OfType<Button>().FirstOrDefault(b => b.Text == "Design your own" && b.IsVisibleInTree()) is { } design
                   && Mouse(design, true) && Mouse(design, false),
             () => Field<Builder>(Find<CatalogScreen>(), "_builder").Mode == BuildMode.Designing);
+
+    [Fact]
+    public void ANoteIsWrittenInTheNotebookByTyping()
+    {
+        Button? Entry(string text) => Find<NotebookScreen>().FindChildren("*", "Button", true, false).OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsVisibleInTree());
+        Play(
+            () => Press(Key.N),
+            () => Entry("Notes") is { } notes && Mouse(notes, true) && Mouse(notes, false),
+            () => Entry("New") is { } make && Mouse(make, true) && Mouse(make, false),
+            () => Find<NotebookScreen>().FindChildren("*", "TextEdit", true, false).OfType<TextEdit>().FirstOrDefault(t => t.IsVisibleInTree()) is { } text
+                  && Mouse(text, true) && Mouse(text, false) && text.HasFocus(),
+            () => "In a note".All(ch => Press((Key)char.ToUpper(ch), ch)),
+            () => Client.Notebook.Notes.Any(n => n.Text == "In a note"));
+    }
 
     [Fact]
     public void TheKnappingPaneSaysWhyWhatIsClickedWontKnap()
