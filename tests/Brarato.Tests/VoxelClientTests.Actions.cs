@@ -2,6 +2,7 @@ using System.Reflection;
 using Brarato.Client;
 using Brarato.Core.Players;
 using Brarato.Core.World;
+using Brarato.Core.World.Generation;
 using Brarato.Net;
 using Godot;
 using Xunit;
@@ -203,6 +204,21 @@ public sealed partial class VoxelClientTests
                   && Mouse(text, true) && Mouse(text, false) && text.HasFocus(),
             () => "In a note".All(ch => Press((Key)char.ToUpper(ch), ch)),
             () => Client.Notebook.Notes.Any(n => n.Text == "In a note"));
+    }
+
+    [Fact]
+    public void BidIsPressedAtTheMarketStall()
+    {
+        var stand = Field<TerrainGenerator>(_server, "_generator").MarketStalls[0].Stands[0];
+        Play(
+            () => { _server.Type(FormattableString.Invariant($"tp Tester {stand.X * 0.5 + 0.25} {stand.Y * 0.5 + 0.01} {stand.Z * 0.5 + 0.25}")); return true; },
+            () => Feet.X == stand.X && Feet.Z == stand.Z && (from dx in Enumerable.Range(-3, 7) from dy in Enumerable.Range(-2, 5) from dz in Enumerable.Range(-3, 7)
+                                                          let p = Feet.Offset(dx, dy, dz)
+                                                          where Client.Blocks[Client.World.GetBlock(p)].Key == "market_stall" && Aim(p)
+                                                          select p).Any() && Press(Key.E),
+            () => Find<EconomyPanel>().FindChildren("*", "Button", true, false).OfType<Button>().FirstOrDefault(b => b.Text == "Bid (buy)" && b.IsVisibleInTree()) is { } bid
+                  && Mouse(bid, true) && Mouse(bid, false),
+            () => Field<Label>(Find<Hud>(), "_notice").Text == "The ledger doesn't hold enough of yours for that bid.");
     }
 
     [Fact]
