@@ -153,7 +153,7 @@ public partial class GameApiTests
     }
 
     [Fact]
-    public void TheStaffConsoleShowsARaidsEarningsAmongTheTopEarnersAndItsWarPointsAmongTheWarEvents()
+    public void TheStaffConsoleShowsARaidsEarningsAmongTheTopEarnersAndItsWarPointsAmongTheWarEventsAndAClickedPlayersDetails()
     {
         Assert.True(new ApiClient(api.Url).Register("admin", "secret-pw").Result.Ok);
         var (pilot, raidName) = RaidWithEarnings(400, 20).Result;
@@ -166,5 +166,14 @@ public partial class GameApiTests
         Until(() => Rows("Top earners").Contains($"{pilot.PlayerName}|+400|1 tx"), () => string.Join("\n", Rows("Top earners")));
         Press(admin, "SecWar");
         Until(() => Rows("Events").Any(r => r.StartsWith(raidName + "|") && r.Contains(" ×1|")), () => string.Join("\n", Rows("Events")));
+        // A click on the pilot's row, found by name, opens the pilot's details.
+        Press(admin, "SecPlayers");
+        Until(() => Rows("Players").Count() > 1);
+        Find<Godot.LineEdit>(admin, e => e.Name.ToString() == "PlayerSearch")!.Text = pilot.PlayerName!;
+        Press(admin, "SEARCH");
+        Until(() => Rows("Players").Count() == 1);
+        var players = Find<Godot.Tree>(admin, t => t.GetColumnTitle(0) == "Players")!;
+        HangarTests.Click(players.GetGlobalRect().Position + new Godot.Vector2(20, 1.5f * players.GetThemeFont("font").GetHeight(players.GetThemeFontSize("font_size"))));
+        Until(() => Find<Godot.Label>(admin, l => l.Text.StartsWith(pilot.PlayerName!) && l.IsVisibleInTree()) != null);
     }
 }

@@ -150,7 +150,7 @@ public sealed class HangarTests : IAsyncLifetime
             s => s.GetTree().IsQuitting));
     }
 
-    static bool Click(Vector2 at)
+    internal static bool Click(Vector2 at)
     {
         Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = at });
         Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = at });
