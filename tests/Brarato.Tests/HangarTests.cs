@@ -146,7 +146,9 @@ public sealed class HangarTests : IAsyncLifetime
             s => QuitButton() is { } quit && Click(quit),
             s => Question(GameMenu.Current!) != null && Press(Godot.Key.Escape),
             s => Answered(s) && GameMenu.IsOpen && Click(QuitButton()!),
-            s => Question(GameMenu.Current!) is { } q && Click((Control)q.FindChild("DialogPrimary", true, false)!),
+            s => Question(GameMenu.Current!) is { } q && Click((Control)q.FindChild("DialogCancel", true, false)!),
+            s => Answered(s) && GameMenu.IsOpen && Click(QuitButton()!),
+            s => Question(GameMenu.Current!) != null && Press(Godot.Key.Enter),
             s => s.GetTree().IsQuitting));
     }
 
