@@ -146,11 +146,13 @@ public sealed class HangarTests : IAsyncLifetime
             s => QuitButton() is { } quit && Click(quit),
             s => Question(GameMenu.Current!) != null && Press(Godot.Key.Escape),
             s => Answered(s) && GameMenu.IsOpen && Click(QuitButton()!),
-            s => Question(GameMenu.Current!) is { } q && Click((Control)q.FindChild("DialogPrimary", true, false)!),
+            s => Question(GameMenu.Current!) is { } q && Click((Control)q.FindChild("DialogCancel", true, false)!),
+            s => Answered(s) && GameMenu.IsOpen && Click(QuitButton()!),
+            s => Question(GameMenu.Current!) != null && Press(Godot.Key.Enter),
             s => s.GetTree().IsQuitting));
     }
 
-    static bool Click(Vector2 at)
+    internal static bool Click(Vector2 at)
     {
         Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = at });
         Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = at });

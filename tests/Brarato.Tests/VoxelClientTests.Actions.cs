@@ -2,6 +2,7 @@ using System.Reflection;
 using Brarato.Client;
 using Brarato.Core.Players;
 using Brarato.Core.World;
+using Brarato.Core.World.Generation;
 using Brarato.Net;
 using Godot;
 using Xunit;
@@ -59,10 +60,10 @@ public sealed partial class VoxelClientTests
         finally { ProjectSettings.ResourcePath = res; }
     }
 
-    private static bool Press(Key key)
+    private static bool Press(Key key, char typed = '\0')
     {
-        Input.ParseInputEvent(new InputEventKey { PhysicalKeycode = key, Keycode = key, Pressed = true });
-        Input.ParseInputEvent(new InputEventKey { PhysicalKeycode = key, Keycode = key, Pressed = false });
+        Input.ParseInputEvent(new InputEventKey { PhysicalKeycode = key, Keycode = key, Unicode = typed, Pressed = true });
+        Input.ParseInputEvent(new InputEventKey { PhysicalKeycode = key, Keycode = key, Unicode = typed, Pressed = false });
         return true;
     }
 
@@ -190,6 +191,35 @@ public sealed partial class VoxelClientTests
             () => Find<CatalogScreen>().FindChildren("*", "Button", true, false).OfType<Button>().FirstOrDefault(b => b.Text == "Design your own" && b.IsVisibleInTree()) is { } design
                   && Mouse(design, true) && Mouse(design, false),
             () => Field<Builder>(Find<CatalogScreen>(), "_builder").Mode == BuildMode.Designing);
+
+    [Fact]
+    public void ANoteIsWrittenInTheNotebookByTyping()
+    {
+        Button? Entry(string text) => Find<NotebookScreen>().FindChildren("*", "Button", true, false).OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsVisibleInTree());
+        Play(
+            () => Press(Key.N),
+            () => Entry("Notes") is { } notes && Mouse(notes, true) && Mouse(notes, false),
+            () => Entry("New") is { } make && Mouse(make, true) && Mouse(make, false),
+            () => Find<NotebookScreen>().FindChildren("*", "TextEdit", true, false).OfType<TextEdit>().FirstOrDefault(t => t.IsVisibleInTree()) is { } text
+                  && Mouse(text, true) && Mouse(text, false) && text.HasFocus(),
+            () => "In a note".All(ch => Press((Key)char.ToUpper(ch), ch)),
+            () => Client.Notebook.Notes.Any(n => n.Text == "In a note"));
+    }
+
+    [Fact]
+    public void BidIsPressedAtTheMarketStall()
+    {
+        var stand = Field<TerrainGenerator>(_server, "_generator").MarketStalls[0].Stands[0];
+        Play(
+            () => { _server.Type(FormattableString.Invariant($"tp Tester {stand.X * 0.5 + 0.25} {stand.Y * 0.5 + 0.01} {stand.Z * 0.5 + 0.25}")); return true; },
+            () => Feet.X == stand.X && Feet.Z == stand.Z && (from dx in Enumerable.Range(-3, 7) from dy in Enumerable.Range(-2, 5) from dz in Enumerable.Range(-3, 7)
+                                                          let p = Feet.Offset(dx, dy, dz)
+                                                          where Client.Blocks[Client.World.GetBlock(p)].Key == "market_stall" && Aim(p)
+                                                          select p).Any() && Press(Key.E),
+            () => Find<EconomyPanel>().FindChildren("*", "Button", true, false).OfType<Button>().FirstOrDefault(b => b.Text == "Bid (buy)" && b.IsVisibleInTree()) is { } bid
+                  && Mouse(bid, true) && Mouse(bid, false),
+            () => Field<Label>(Find<Hud>(), "_notice").Text == "The ledger doesn't hold enough of yours for that bid.");
+    }
 
     [Fact]
     public void TheKnappingPaneSaysWhyWhatIsClickedWontKnap()
