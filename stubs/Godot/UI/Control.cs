@@ -367,6 +367,15 @@ public partial class Control : CanvasItem
     /// <summary>What a control does with input of its own (buttons press, lists select); after _GuiInput.</summary>
     internal virtual void BuiltinGuiInput(InputEvent @event) { }
 
+    /// <summary>A left press takes the focus and the event; whether <paramref name="event"/> was one.</summary>
+    internal bool ClickTakesFocus(InputEvent @event)
+    {
+        if (@event is not InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left }) return false;
+        GrabFocus();
+        AcceptEvent();
+        return true;
+    }
+
     internal void DeliverGuiInput(InputEvent @event)
     {
         Engine.Guard(() => _GuiInput(@event));

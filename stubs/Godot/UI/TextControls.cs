@@ -81,12 +81,7 @@ public partial class LineEdit : Control
 
     internal override void BuiltinGuiInput(InputEvent @event)
     {
-        if (@event is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left })
-        {
-            GrabFocus();
-            AcceptEvent();
-            return;
-        }
+        if (ClickTakesFocus(@event)) return;
         if (@event is not InputEventKey { Pressed: true } key || !Editable || !HasFocus()) return;
         switch (key.Keycode)
         {
@@ -186,12 +181,7 @@ public partial class TextEdit : Control
     /// <summary>A click takes the focus; typed keys edit the text at the caret, Enter starts a new line.</summary>
     internal override void BuiltinGuiInput(InputEvent @event)
     {
-        if (@event is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left })
-        {
-            GrabFocus();
-            AcceptEvent();
-            return;
-        }
+        if (ClickTakesFocus(@event)) return;
         if (@event is not InputEventKey { Pressed: true } key || !Editable || !HasFocus()) return;
         var lines = _text.Split('\n').ToList();
         CaretLine = Math.Clamp(CaretLine, 0, lines.Count - 1);
