@@ -291,7 +291,15 @@ public sealed partial class GameClient
         BuildSiteChanged?.Invoke(site.Id);
     }
 
-    private void HandleBlueprint(BlueprintMessage blueprint) => _designs[blueprint.Key] = blueprint.ToBlueprint();
+    /// <summary>A design comes with its carried copy, an item of kind Blueprint under the design's key.</summary>
+    private void HandleBlueprint(BlueprintMessage blueprint)
+    {
+        _designs[blueprint.Key] = blueprint.ToBlueprint();
+        Items.AddRuntime(new Brarato.Core.Items.ItemType
+        {
+            Key = blueprint.Key, Name = blueprint.Name, Kind = Brarato.Core.Items.ItemKind.Blueprint, UnitKg = Catalog.Design.BlueprintKg
+        });
+    }
 
     /// <summary>The weight felt hauling follows the hauler held, so it is worked out again each time.</summary>
     private void HandleHauler(HaulerMessage hauler)

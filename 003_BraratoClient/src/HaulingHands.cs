@@ -290,7 +290,7 @@ public sealed partial class HaulingHands
         if (carried.Belt is not null)
         {
             // Only a fresh press acts. Holding the button still returns 0.15 but clicks nothing.
-            if (fresh && part is { Kind: PartKind.Belt } roller)
+            if (fresh && part is { Kind: PartKind.Wheel } roller)
                 Laying.Click(item, roller.Position);
             return 0.15;
         }

@@ -341,7 +341,8 @@ public partial class InventoryScreen : ThemedLayer
         if (!IsOpen) return;
 
         var box = Container is { } id ? _client.Haulers.GetValueOrDefault(id) : null;
-        var shown = $"{_chosen}|{_knap.Core}|{_knap.Striker}|{_knap.Active}|{box?.LoadKg}|{box?.Collect}|{_mending}";
+        // The outlines' version is in it, so what waited on a part's shape being read is shown once it is.
+        var shown = $"{_chosen}|{_knap.Core}|{_knap.Striker}|{_knap.Active}|{box?.LoadKg}|{box?.Collect}|{_mending}|{OutlineCache.For(_client.Items).Version}";
         if (_inventoryCame || shown != _shown)
         {
             _inventoryCame = false;
@@ -386,21 +387,27 @@ public partial class InventoryScreen : ThemedLayer
         if (name != _title.Text) { _title.Text = name; _title.ResetSize(); }
         _weight.Value = _client.CarriedKg;
 
-        // QueueFree frees the old slots at the end of the frame, so the grid holds old and new
-        // slots together until then.
-        foreach (var slot in _grid.GetChildren())
-            slot.QueueFree();
         var carried = _client.Inventory;
         // There is always at least one empty slot, rounded up to whole rows, and never fewer than
         // 24 slots. For example, 23 items give 24 slots, and 24 items give ceil(25/6)×6 = 30.
         var slots = Math.Max(MinSlots, (int)Math.Ceiling((carried.Count + 1d) / Columns) * Columns);
+        // Slots holding the same things in the same places are kept and shown again, so the one
+        // just pressed is still there to start a drag from.
+        var kept = _grid.GetChildren().OfType<ItemSlot>().ToList();
+        var same = kept.Count == slots
+                   && kept.Select((s, i) => s.Item == (i < carried.Count ? carried[i].Item : "")).All(b => b);
+        // QueueFree frees the old slots at the end of the frame, so the grid holds old and new
+        // slots together until then.
+        if (!same)
+            foreach (var slot in kept)
+                slot.QueueFree();
         for (var index = 0; index < slots; index++)
         {
             var (item, amount) = index < carried.Count
                 ? carried[index]
                 : ("", 0f);
             var key = item;
-            var slot = new ItemSlot(64)
+            var slot = same ? kept[index] : new ItemSlot(64)
             {
                 DragData = item.Length > 0 ? "inv|" + item : "",
                 Accepts = data => data.StartsWith("bar|", StringComparison.Ordinal)
@@ -414,6 +421,7 @@ public partial class InventoryScreen : ThemedLayer
             if (item.Length > 0 && item == _knap.Striker) slot.Mark(KnapPane.HammerColour);
             // While a core is being knapped, everything carried that is not stone is dimmed.
             slot.Dimmed = _knap.Core is not null && item.Length > 0 && !_knap.IsStone(item);
+            if (same) continue;
             slot.Clicked += (button, shift) => ClickedOwn(key, button, shift);
             _grid.AddChild(slot);
         }

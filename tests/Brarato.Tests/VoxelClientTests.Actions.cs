@@ -1,5 +1,6 @@
 using System.Reflection;
 using Brarato.Client;
+using Brarato.Core.Items;
 using Brarato.Core.Players;
 using Brarato.Core.World;
 using Brarato.Net;
@@ -170,6 +171,32 @@ public sealed partial class VoxelClientTests
             () => (pane = Find<KnapPane>()).IsVisibleInTree()
                   && Field<Label>(pane, "_hint").Text == "Gravel are too small to knap: use a lump of stone."
                   && Field<Label>(pane, "_stone").Text == "—");
+    }
+
+    [Fact]
+    public void AHeadPutOnAHandleInThePackMakesAToolWhoseInspectOpensItsCard()
+    {
+        var tool = ItemRegistry.ToolKey("pick_head_hald", "haft_wood", "wedge_large_wood");
+        bool Choose(string item)
+        {
+            var slot = Field<GridContainer>(Find<InventoryScreen>(), "_grid").GetChildren().OfType<ItemSlot>().FirstOrDefault(s => s.Item == item);
+            slot?._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true });
+            return slot is not null;
+        }
+        bool Pick(string text)
+        {
+            var button = Field<VBoxContainer>(Find<InventoryScreen>(), "_detailButtons").GetChildren().OfType<Button>().FirstOrDefault(b => b.Text.StartsWith(text));
+            button?.EmitSignal(BaseButton.SignalName.Pressed);
+            return button is not null;
+        }
+        Play(
+            () => Give("pick_head_hald") && Give("haft_wood") && Give("wedge_large_wood"),
+            () => Carries("wedge_large_wood") && Carries("haft_wood") && Carries("pick_head_hald") && Press(Key.Tab),
+            () => Choose("pick_head_hald"),
+            () => Pick(Client.Items["haft_wood"].Name),
+            () => Carries(tool) && Choose(tool),
+            () => Pick("Inspect"),
+            () => Find<ToolInspectCard>().Visible && Field<ToolInspection?>(Find<ToolInspectCard>(), "_shown")?.Tool == tool);
     }
 
     [Fact]

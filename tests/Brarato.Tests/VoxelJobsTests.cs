@@ -99,6 +99,28 @@ public sealed partial class VoxelJobsTests : IDisposable
     }
 
     [Fact]
+    public void AMinedStoneIsKnappedWithAHammerstoneIntoAChopperInThePack()
+    {
+        Ready();
+        var stone = Blocks.ByKey("granite_like").AlsoMinedAs!.Item;
+        Mine("granite_like");
+        Until(() => _client.Inventory.Any(e => e.Item == stone));
+        Give("basalt_rubble", 2);
+        var notices = new List<string>();
+        _client.NoticeReceived += notices.Add;
+
+        // A strike spoils one time in four: the next is struck once the last is done.
+        var struck = DateTime.MinValue;
+        Until(() => _client.Inventory.Any(e => e.Item == ItemRegistry.PartKey("chopper", stone)), () =>
+        {
+            if (DateTime.UtcNow < struck.AddSeconds(Knapping.Seconds + 0.2)) return;
+            struck = DateTime.UtcNow;
+            _client.Knap(stone, "basalt_rubble", "chopper");
+        }, 30);
+        Assert.Contains(notices, n => n.StartsWith("Knapped a granite chopper"));
+    }
+
+    [Fact]
     public void EachStationBlueprintBuildsAStationThatOpensItsOwnBenchArea()
     {
         Ready();
