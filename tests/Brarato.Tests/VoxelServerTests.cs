@@ -178,6 +178,8 @@ public sealed class VoxelServerTests : IDisposable
 
         var item = rock.MinedAs!;
         var placed = Blocks.ByKey(client.Items[item].PlaceAs!);
+        // What the block also mined as is made up at the console, for a whole block to fill.
+        _server.Type(FormattableString.Invariant($"give Ann {item} {rock.MassKg * (rock.AlsoMinedAs?.Share ?? 0)}"));
         Until(client, () =>
         {
             client.RequestFill(ground, item);
