@@ -109,9 +109,8 @@ public sealed partial class Server
         string done;
         if (mend.Kind == MendKind.PutTogether || together)
         {
-            why = Mending.PutTogetherRefusal(_items, pack, item, part => _items.OutlineOf(part)?.Fittings);
-            var parts = ItemRegistry.TypeKey(item).Split('+');
-            done = why is null ? Mending.PutTogetherText(_items, parts[0], parts[1], parts[2]) : "";
+            why = PutTogetherRefusal(pack, item);
+            done = why is null ? PutTogetherText(item) : "";
             if (why is null)
             {
                 foreach (var (used, kg) in Mending.Uses(_items, MendKind.PutTogether, item))
@@ -147,6 +146,17 @@ public sealed partial class Server
             SendInventory(player);
         }
         Send(player, new NoticeMessage(why ?? done).Write, 0);
+    }
+
+    /// <summary>Why the head, handle and fastening a tool's key names can't be put together from what is at hand, by Core's mending rules; null when they can.</summary>
+    private string? PutTogetherRefusal(IEnumerable<(string Item, double Kg)> atHand, string tool) =>
+        Mending.PutTogetherRefusal(_items, atHand, tool, part => _items.OutlineOf(part)?.Fittings);
+
+    /// <summary>What is said once a tool is put together.</summary>
+    private string PutTogetherText(string tool)
+    {
+        var parts = ItemRegistry.TypeKey(tool).Split('+');
+        return Mending.PutTogetherText(_items, parts[0], parts[1], parts[2]);
     }
 
     private ToolState StateOf(Player player, string tool)

@@ -107,8 +107,9 @@ public sealed partial class Server
                     { Chemistry: { } bench } => ChemistryAction(player, bench, action),
                     { Tester: { } tester } => TesterAction(player, station, tester, action),
                     { Flue: { } flue } => FlueAction(player, flue, action),
-                    { Line: { } line } when action.Command is StationCommand.Make or StationCommand.CancelJob or StationCommand.CancelQueue
-                        => LineAction(player, line, action),
+                    { Line: { } line } when action.Command is StationCommand.Make or StationCommand.Assemble
+                                                or StationCommand.CancelJob or StationCommand.CancelQueue
+                        => LineAction(player, station, line, action),
                     _ => HeldAction(player, station.Held, action),
                 };
                 break;
@@ -389,11 +390,16 @@ public sealed partial class Server
         return null;
     }
 
-    /// <summary>A bench takes jobs of what Core's one-click rules can make, timed by them.</summary>
-    private string? LineAction(Player player, WorkQueue line, StationActionMessage action)
+    /// <summary>A bench takes jobs of what Core's one-click rules can make, timed by them, and of a head, a handle and a
+    /// fastening from its store and the pack put together, by Core's mending rules.</summary>
+    private string? LineAction(Player player, Station station, WorkQueue line, StationActionMessage action)
     {
         switch (action.Command)
         {
+            case StationCommand.Assemble:
+                var atHand = player.Inventory.Entries.Concat(station.Held.Entries).Select(e => (e.Item, e.Stack.MassKg));
+                return PutTogetherRefusal(atHand, action.Item)
+                       ?? line.Add(player.Name, new BenchJob(BenchJobKind.Assemble, action.Item, 1, WorkQueue.AssembleSeconds));
             case StationCommand.Make:
                 if (OneClick.NeedsOf(_items, action.Item) is null || OneClick.SecondsOf(_items, action.Item) is not { } seconds)
                     return "That isn't something a bench makes.";
@@ -414,7 +420,7 @@ public sealed partial class Server
                                                          && station.Watching.Contains(p));
         if (line.Jobs.Count == 0 || worker is null)
             return;
-        if (!line.Pick(i => BenchSupply.Short(_items, OneClick.NeedsOf(_items, line.Jobs[i].Item) ?? [], station.Held, worker.Inventory)))
+        if (!line.Pick(i => BenchSupply.Short(_items, NeedsOf(line.Jobs[i]), station.Held, worker.Inventory)))
             return;
 
         line.Started = true;
@@ -423,16 +429,22 @@ public sealed partial class Server
         if (line.Progress < job.SecondsEach)
             return;
         var used = new Inventory();
-        if (BenchSupply.Take(_items, OneClick.NeedsOf(_items, job.Item) ?? [], station.Held, worker.Inventory, used) is { } why)
+        if (BenchSupply.Take(_items, NeedsOf(job), station.Held, worker.Inventory, used) is { } why)
         {
             Say(station, why);
             return;
         }
         worker.Inventory.Add(job.Item, _items.Contains(job.Item) ? _items[job.Item].UnitKg : used.TotalKg);
-        Say(station, $"Made {(_items.Contains(job.Item) ? _items[job.Item].Name : job.Item)}.");
+        Say(station, job.Kind == BenchJobKind.Assemble ? PutTogetherText(job.Item)
+            : $"Made {(_items.Contains(job.Item) ? _items[job.Item].Name : job.Item)}.");
         line.FinishPiece();
         SendInventory(worker);
     }
+
+    /// <summary>What a job on the line takes: one each of the parts it puts together, or what Core's one-click rules make it from.</summary>
+    private IReadOnlyList<ItemAmount> NeedsOf(BenchJob job) => job.Kind == BenchJobKind.Assemble
+        ? [.. Mending.Uses(_items, MendKind.PutTogether, job.Item).Select(u => new ItemAmount { Item = u.Item, Kg = u.Kg })]
+        : OneClick.NeedsOf(_items, job.Item) ?? [];
 
     /// <summary>A station with no rule of its own is a place to keep things.</summary>
     private static string? HeldAction(Player player, Inventory held, StationActionMessage action)

@@ -240,28 +240,63 @@ public sealed partial class VoxelClientTests
                   && Field<Label>(pane, "_stone").Text == "—");
     }
 
+    /// <summary>Clicks a carried item's slot in the open inventory.</summary>
+    private bool Choose(string item)
+    {
+        var slot = Field<GridContainer>(Find<InventoryScreen>(), "_grid").GetChildren().OfType<ItemSlot>().FirstOrDefault(s => s.Item == item);
+        slot?._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true });
+        return slot is not null;
+    }
+
+    /// <summary>Presses the chosen item's button whose text starts so.</summary>
+    private bool Pick(string text)
+    {
+        var button = Field<VBoxContainer>(Find<InventoryScreen>(), "_detailButtons").GetChildren().OfType<Button>().FirstOrDefault(b => b.Text.StartsWith(text));
+        button?.EmitSignal(BaseButton.SignalName.Pressed);
+        return button is not null;
+    }
+
     [Fact]
     public void AHeadPutOnAHandleInThePackMakesAToolWhoseInspectOpensItsCard()
     {
         var tool = ItemRegistry.ToolKey("pick_head_hald", "haft_wood", "wedge_large_wood");
-        bool Choose(string item)
-        {
-            var slot = Field<GridContainer>(Find<InventoryScreen>(), "_grid").GetChildren().OfType<ItemSlot>().FirstOrDefault(s => s.Item == item);
-            slot?._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true });
-            return slot is not null;
-        }
-        bool Pick(string text)
-        {
-            var button = Field<VBoxContainer>(Find<InventoryScreen>(), "_detailButtons").GetChildren().OfType<Button>().FirstOrDefault(b => b.Text.StartsWith(text));
-            button?.EmitSignal(BaseButton.SignalName.Pressed);
-            return button is not null;
-        }
         Play(
             () => Give("pick_head_hald") && Give("haft_wood") && Give("wedge_large_wood"),
             () => Carries("wedge_large_wood") && Carries("haft_wood") && Carries("pick_head_hald") && Press(Key.Tab),
             () => Choose("pick_head_hald"),
             () => Pick(Client.Items["haft_wood"].Name),
             () => Carries(tool) && Choose(tool),
+            () => Pick("Inspect"),
+            () => Find<ToolInspectCard>().Visible && Field<ToolInspection?>(Find<ToolInspectCard>(), "_shown")?.Tool == tool);
+    }
+
+    [Fact]
+    public void AHeadPutOnAHandleOnTheToolBenchsPutTogetherPageMakesAToolWhoseInspectOpensItsCard()
+    {
+        var tool = ItemRegistry.ToolKey("pick_head_hald", "haft_wood", "wedge_large_wood");
+        BlockPos station = default;
+        AssembleTab Page() => Field<AssembleTab>(Field<ToolBenchArea>(Find<BenchScreen>(), "_area"), "_assemble");
+        Play(
+            () => Give("granite_like", "100") && Give("pick_head_hald") && Give("haft_wood") && Give("wedge_large_wood"),
+            () => Carries("granite_like") && Carries("wedge_large_wood") && Carries("haft_wood") && Carries("pick_head_hald"),
+            () =>
+            {
+                station = Feet.Offset(2, 0, 0);
+                Client.PlaceBlueprint("tool_bench", station, 0);
+                return true;
+            },
+            () => Client.BuildSites.Count == 1,
+            () => { Client.BuildAction(Client.BuildSites.Keys.Single(), BuildCommand.Take); return true; },
+            () => Client.BuildSites.Count == 0 && Client.World.GetBlock(station) != 0 && Aim(station),
+            () => Press(Key.E),
+            () => Find<BenchScreen>().IsOpen && Field<Button[]>(Field<ToolBenchArea>(Find<BenchScreen>(), "_area"), "_tabButtons")[2]
+                .EmitSignal(BaseButton.SignalName.Pressed) == Error.Ok,
+            () => { Page().Put("pick_head_hald"); Page().Put("haft_wood"); return true; },
+            () => Page().FastenedWith == "wedge",
+            () => !Field<Button>(Page(), "_put").Disabled && Field<Button>(Page(), "_put").EmitSignal(BaseButton.SignalName.Pressed) == Error.Ok,
+            () => Carries(tool) && !Carries("haft_wood") && Press(Key.Escape),
+            () => !Find<BenchScreen>().IsOpen && Press(Key.Tab),
+            () => Choose(tool),
             () => Pick("Inspect"),
             () => Find<ToolInspectCard>().Visible && Field<ToolInspection?>(Find<ToolInspectCard>(), "_shown")?.Tool == tool);
     }
