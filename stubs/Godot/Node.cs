@@ -196,7 +196,7 @@ public partial class Node : GodotObject
     private List<Node> Children(bool includeInternal) => includeInternal ? _children : _children.Where(c => !c._internal).ToList();
 
     public Array<Node> GetChildren(bool includeInternal = false) => new(Children(includeInternal));
-    public int GetChildCount(bool includeInternal = false) => Children(includeInternal).Count;
+    public int GetChildCount(bool includeInternal = false) => includeInternal ? _children.Count : _children.Count(c => !c._internal);
 
     public Node GetChild(int idx, bool includeInternal = false)
     {

@@ -167,18 +167,13 @@ public sealed partial class Server
         Broadcast(new PiecesMessage(space, [.. now ?? SpacePieces.Empty]).Write);
     }
 
-    private List<(System.Numerics.Vector3, System.Numerics.Vector3)> PlayerBoxes() =>
+    private List<(System.Numerics.Vector3 Min, System.Numerics.Vector3 Max)> PlayerBoxes() =>
         [.. _players.Values.Select(p => (p.Body.Position - new System.Numerics.Vector3(PlayerBody.Width / 2, 0, PlayerBody.Width / 2),
             p.Body.Position + new System.Numerics.Vector3(PlayerBody.Width / 2, p.Body.CurrentHeight, PlayerBody.Width / 2)))];
 
     private bool OccupiedByPlayers(IReadOnlyList<(System.Numerics.Vector3 Min, System.Numerics.Vector3 Max)> boxes) =>
-        _players.Values.Any(p =>
-        {
-            var at = p.Body.Position;
-            float half = PlayerBody.Width / 2;
-            return boxes.Any(b => at.X + half > b.Min.X && at.X - half < b.Max.X && at.Z + half > b.Min.Z && at.Z - half < b.Max.Z
-                                  && at.Y + p.Body.CurrentHeight > b.Min.Y && at.Y < b.Max.Y);
-        });
+        PlayerBoxes().Any(p => boxes.Any(b => p.Max.X > b.Min.X && p.Min.X < b.Max.X && p.Max.Z > b.Min.Z && p.Min.Z < b.Max.Z
+                                              && p.Max.Y > b.Min.Y && p.Min.Y < b.Max.Y));
 
     /// <summary>Shows a piece's lock, and lets its owner name who else it lets in.</summary>
     private void LockAction(Player player, LockActionMessage action)
