@@ -285,9 +285,9 @@ public sealed class InputActionsFixture
 public class HangarProgramTests(GameApiFixture api) : IClassFixture<GameApiFixture>
 {
     /// <summary>Runs the game's main scene as Program.cs does until <paramref name="until"/> holds (then exit 0) or 60 s pass (exit 9).</summary>
-    static int RunClient(string[] args, Func<SceneTree, bool> until)
+    static int RunClient(string[] args, Func<SceneTree, bool> until, string? userData = null)
     {
-        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("hangar").FullName);
+        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", userData ?? Directory.CreateTempSubdirectory("hangar").FullName);
         System.Environment.SetEnvironmentVariable("BRARATO_CONTENT_DIR", Brarato.GameApi.GameApiHost.ContentDir());
         var field = typeof(Brarato.Game.Common.Args).GetField("_args", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
         field.SetValue(null, args);
@@ -352,6 +352,29 @@ public class HangarProgramTests(GameApiFixture api) : IClassFixture<GameApiFixtu
         var exit = RunClient(["--login-settings"], _ => GameMenu.Current is { Settings: not null } m
             && GodotObject.IsInstanceValid(m) && m.GetParent() == Login());
         Assert.Equal(0, exit);
+    }
+
+    [Fact]
+    public void TheMasterVolumeDraggedInSettingsSetsTheMasterBusAndComesBackAtTheNextStart()
+    {
+        var userData = Directory.CreateTempSubdirectory("hangar").FullName;
+        static HSlider? Master() => GameMenu.Current?.Settings?.FindChild("SlMaster", true, false) as HSlider;
+        int step = 0;
+        Assert.Equal(0, RunClient([], _ =>
+        {
+            if (step == 0 && Login()?.FindChild("LoginSettings", true, false) is Button settings && HangarTests.Click(settings)) step++;
+            else if (step == 1 && GameMenu.Current?.Settings?.FindChild("TabAudio", true, false) is Button audio && HangarTests.Click(audio)) step++;
+            else if (step == 2 && Master() is { } m && m.IsVisibleInTree()
+                && VoxelClientTests.Mouse(m, true) && VoxelClientTests.Mouse(m, null, 0.25f) && VoxelClientTests.Mouse(m, false, 0.25f)) step++;
+            return step == 3;
+        }, userData));
+        Assert.Equal(Mathf.LinearToDb(0.25f), AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex("Master")));
+        // The next start begins from the default, as a new process does.
+        GameSettings.MasterVolume = 0.8f;
+        AudioServer.SetBusVolumeDb(AudioServer.GetBusIndex("Master"), 0);
+        Assert.Equal(0, RunClient([], _ => Login() != null, userData));
+        Assert.Equal(0.25f, GameSettings.MasterVolume);
+        Assert.Equal(Mathf.LinearToDb(0.25f), AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex("Master")));
     }
 
     [Fact]

@@ -156,7 +156,7 @@ public sealed partial class VoxelClientTests
             () => Client.State == LifeState.Alive);
     }
 
-    private static bool Mouse(Control over, bool? pressed, float along = 0.5f)
+    internal static bool Mouse(Control over, bool? pressed, float along = 0.5f)
     {
         var at = over.GetGlobalRect().Position + over.GetGlobalRect().Size * new Godot.Vector2(along, 0.5f);
         if (pressed is { } down) Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = down, Position = at });

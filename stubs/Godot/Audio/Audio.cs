@@ -47,6 +47,8 @@ public static partial class AudioServer
         if (Get(busIdx) is { } b) b.VolumeDb = volumeDb;
     }
 
+    public static float GetBusVolumeDb(int busIdx) => Get(busIdx)?.VolumeDb ?? 0;
+
     public static void SetBusMute(int busIdx, bool enable)
     {
         if (Get(busIdx) is { } b) b.Mute = enable;

@@ -88,6 +88,14 @@ public partial class Slider : Range
 
     public Slider() { FocusMode = FocusModeEnum.All; }
 
+    /// <summary>Its track's stylebox, as thick as the larger of that and its grabber icon (16 px where no theme gives one).</summary>
+    public override Vector2 _GetMinimumSize()
+    {
+        var track = GetThemeStylebox("slider").GetMinimumSize();
+        var grabber = GetThemeIcon("grabber") is { } icon ? new Vector2(icon.GetWidth(), icon.GetHeight()) : new Vector2(16, 16);
+        return this is VSlider ? new Vector2(Math.Max(track.X, grabber.X), track.Y) : new Vector2(track.X, Math.Max(track.Y, grabber.Y));
+    }
+
     internal void RaiseDragStarted() => DragStarted?.Invoke();
     internal void RaiseDragEnded(bool changed) => DragEnded?.Invoke(changed);
 
