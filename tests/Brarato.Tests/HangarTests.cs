@@ -202,6 +202,19 @@ public sealed class HangarTests : IAsyncLifetime
     }
 
     [Fact]
+    public void InANarrowWindowAClickOnMoreAndThenOnASectionOpensIt()
+    {
+        Hangar();
+        static MenuButton More(HangarScreen s) => (MenuButton)s.FindChild("NavMore", true, false)!;
+        PopupMenu menu = null!;
+        Assert.Equal(0, Play("Ships",
+            s => (s.GetTree().Root.Size = new Vector2I(800, 600)) != default,
+            s => More(s).IsVisibleInTree() && Click(More(s)),
+            s => (menu = More(s).GetPopup()).Visible && Click(new Vector2(menu.Position.X + 10, menu.Position.Y + menu.Size.Y * 0.5f / menu.ItemCount)),
+            s => !menu.Visible && s.Tabs.CurrentTab == menu.GetItemId(0)));
+    }
+
+    [Fact]
     public void OpsTabListsTheOffersTheApiGives()
     {
         Hangar();

@@ -220,7 +220,7 @@ public partial class ColorPickerButton : Button
     internal void RaisePopupClosed() => PopupClosed?.Invoke();
 }
 
-/// <summary>A button that shows its popup menu when pressed.</summary>
+/// <summary>A button that shows its popup menu, an internal child, when pressed.</summary>
 public partial class MenuButton : Button
 {
     public new partial class SignalName : Button.SignalName { }
@@ -233,12 +233,19 @@ public partial class MenuButton : Button
     {
         Flat = true;
         ToggleMode = true;
+        AddChild(_popup, false, InternalMode.Front);
         Pressed += ShowPopup;
     }
 
     public PopupMenu GetPopup() => _popup;
 
-    public void ShowPopup() => _popup.Popup();
+    /// <summary>Opens the menu just below the button, at least as wide as the button.</summary>
+    public void ShowPopup()
+    {
+        var r = GetGlobalRect();
+        var size = _popup.ContentSize();
+        _popup.Popup(new Rect2I((int)r.Position.X, (int)r.End.Y, (int)Math.Ceiling(Math.Max(r.Size.X, size.X)), (int)Math.Ceiling(size.Y)));
+    }
 }
 
 /// <summary>A button choosing one of a list of items: ids, texts and metadata kept as set.</summary>

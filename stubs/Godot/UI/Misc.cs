@@ -178,6 +178,11 @@ public partial class PopupMenu : Popup
     /// <summary>The height of an entry: one line of the default font.</summary>
     internal static float RowHeight => ThemeDB.FallbackFont.GetHeight(ThemeDB.FallbackFontSize);
 
+    /// <summary>The entries' size: the widest text by a row each (one row when empty).</summary>
+    internal Vector2 ContentSize() => new(
+        _items.Select(i => ThemeDB.FallbackFont.GetStringSize(i.Text, HorizontalAlignment.Left, -1, ThemeDB.FallbackFontSize).X).DefaultIfEmpty(1).Max(),
+        Math.Max(1, _items.Count) * RowHeight);
+
     /// <summary>A left click on an entry (its rows run down from the top) chooses it.</summary>
     internal override void WindowInput(InputEvent @event)
     {
