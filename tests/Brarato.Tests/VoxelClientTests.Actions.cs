@@ -4,6 +4,7 @@ using Brarato.Core.Items;
 using Brarato.Core.Players;
 using Brarato.Core.World;
 using Brarato.Core.World.Generation;
+using Brarato.Core.World.Pieces;
 using Brarato.Net;
 using Godot;
 using Xunit;
@@ -299,6 +300,43 @@ public sealed partial class VoxelClientTests
             () => Choose(tool),
             () => Pick("Inspect"),
             () => Find<ToolInspectCard>().Visible && Field<ToolInspection?>(Find<ToolInspectCard>(), "_shown")?.Tool == tool);
+    }
+
+    [Fact]
+    public void TheAimHintSaysToLiftTheLatchOfALatchedDoorAndOnlyToOpenAGateOnRunners()
+    {
+        const PieceSlot wall = PieceSlot.WallLowX, track = PieceSlot.AlongZLowXLowY;
+        BlockPos gate = default, door = default;
+        bool Settable(BlockPos p, PieceSlot slot, string part) => PieceRules.CanSet(Client.World, p, new Piece(slot, part), Client.Items) is null;
+        bool AimAt(BlockPos p) { Player.LookAt(new Vector3(p.X, p.Y + 0.5f, p.Z + 0.5f) * 0.5f); return Player.AimedPiece == (p, wall); }
+        string Hint() => Field<Label>(Find<Hud>(), "_hint").Text;
+        Play(
+            () => Give("board_wood", FormattableString.Invariant($"{3 * Client.Items["board_wood"].UnitKg}"))
+                  && Give("rod_wood", FormattableString.Invariant($"{2 * Client.Items["rod_wood"].UnitKg}")) && Give("runner") && Give("hinge") && Give("latch"),
+            () => Carries("board_wood") && Carries("rod_wood") && Carries("runner") && Carries("hinge") && Carries("latch"),
+            () =>
+            {
+                // A gate over a rod track that runs on into the next space, and two spaces on a door held by the board past its post.
+                gate = (from dx in Enumerable.Range(2, 2) from dz in Enumerable.Range(-4, 6) let p = Feet.Offset(dx, 0, dz)
+                        where Enumerable.Range(0, 4).All(i => Settable(p.Offset(0, 0, i), wall, "board_wood"))
+                              && Settable(p, track, "rod_wood") && Settable(p.Offset(0, 0, 1), track, "rod_wood")
+                        orderby dx * dx + dz * dz select p).First();
+                door = gate.Offset(0, 0, 2);
+                foreach (var p in new[] { gate, gate.Offset(0, 0, 1) }) Client.SetPiece("rod_wood", p, track);
+                foreach (var p in new[] { gate, door, door.Offset(0, 0, 1) }) Client.SetPiece("board_wood", p, wall);
+                return true;
+            },
+            () => Client.World.PiecesAt(door.Offset(0, 0, 1))?.At(wall) is not null,
+            () =>
+            {
+                Client.SetPiece("runner", gate, wall, PieceSlots.WaysOf(0).ToList().IndexOf(5));
+                Client.SetPiece("hinge", door, wall, PieceSlots.EdgesOf(0).ToList().IndexOf(PieceSlots.EdgeOf(0, 5)!.Value));
+                Client.SetPiece("latch", door, wall);
+                return true;
+            },
+            () => Leaves.Of(Client.World, gate, wall) is { Slides: true } && Leaves.Of(Client.World, door, wall) is { Latched: true } && AimAt(door),
+            () => Hint().StartsWith("E: lift the latch and open it") && AimAt(gate),
+            () => Hint().StartsWith("E: open it"));
     }
 
     [Fact]

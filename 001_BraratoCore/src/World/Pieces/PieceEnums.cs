@@ -59,10 +59,10 @@ public enum PieceFit
 {
     None = 0,
     Home = 1,
-    Runner = 2,
+    Latch = 2,
     Hinge = 4,
     Lock = 8,
-    Latch = 16,
+    Runner = 16,
     Founders = 32,
     Sign = 64,
     FillY = 256,
