@@ -208,18 +208,37 @@ public sealed partial class VoxelClientTests
     }
 
     [Fact]
-    public void BidIsPressedAtTheMarketStall()
+    public void ABidAtATypedPriceIsClickedOntoTheStallsBookAboveTheCancelButtonOfAnEarlierOne()
     {
-        var stand = Field<TerrainGenerator>(_server, "_generator").MarketStalls[0].Stands[0];
+        var generator = Field<TerrainGenerator>(_server, "_generator");
+        T? Shown<T>(Func<T, bool> which) where T : Control =>
+            Find<EconomyPanel>().FindChildren("*", typeof(T).Name, true, false).OfType<T>().FirstOrDefault(c => c.IsVisibleInTree() && which(c));
+        LineEdit? Price() => Shown<LineEdit>(f => f.PlaceholderText == "30");
+        bool Tp(BlockPos stand)
+        {
+            _server.Type(FormattableString.Invariant($"tp Tester {stand.X * 0.5 + 0.25} {stand.Y * 0.5 + 0.01} {stand.Z * 0.5 + 0.25}"));
+            return true;
+        }
+        // On the stand, E at a block of one of the keys nearby.
+        bool Use(BlockPos stand, params string[] keys) =>
+            Feet.X == stand.X && Feet.Z == stand.Z && (from dx in Enumerable.Range(-4, 9) from dy in Enumerable.Range(-2, 5) from dz in Enumerable.Range(-4, 9)
+                                                      let p = Feet.Offset(dx, dy, dz)
+                                                      where keys.Contains(Client.Blocks[Client.World.GetBlock(p)].Key) && Aim(p)
+                                                      select p).Any() && Press(Key.E);
+        bool ClickOn(Control? over) => over is not null && Mouse(over, true) && Mouse(over, false);
         Play(
-            () => { _server.Type(FormattableString.Invariant($"tp Tester {stand.X * 0.5 + 0.25} {stand.Y * 0.5 + 0.01} {stand.Z * 0.5 + 0.25}")); return true; },
-            () => Feet.X == stand.X && Feet.Z == stand.Z && (from dx in Enumerable.Range(-3, 7) from dy in Enumerable.Range(-2, 5) from dz in Enumerable.Range(-3, 7)
-                                                          let p = Feet.Offset(dx, dy, dz)
-                                                          where Client.Blocks[Client.World.GetBlock(p)].Key == "market_stall" && Aim(p)
-                                                          select p).Any() && Press(Key.E),
-            () => Find<EconomyPanel>().FindChildren("*", "Button", true, false).OfType<Button>().FirstOrDefault(b => b.Text == "Bid (buy)" && b.IsVisibleInTree()) is { } bid
-                  && Mouse(bid, true) && Mouse(bid, false),
-            () => Field<Label>(Find<Hud>(), "_notice").Text == "The ledger doesn't hold enough of yours for that bid.");
+            () => Give("block13", "0.05") && Tp(generator.BoxStand),
+            () => Carries("block13") && Use(generator.BoxStand, "deposit_box", "deposit_box_casing"),
+            () => ClickOn(Shown<Button>(b => b.Text == "Deposit all the Block-13 you carry")),
+            () => Client.Economy?.BalanceMilligrams > 0 && Press(Key.Escape),
+            () => Client.Economy is null && Tp(generator.MarketStalls[0].Stands[0]),
+            () => Use(generator.MarketStalls[0].Stands[0], "market_stall"),
+            () => ClickOn(Shown<Button>(b => b.Text == "Bid (buy)")),
+            // The ticket wraps: its second line, with the price field and Bid (buy), sits above the bid's cancel button.
+            () => Client.Economy!.Orders.Any(o => o.Bid) && ClickOn(Price()),
+            () => Price()!.HasFocus() && Press(Key.End) && Press(Key.Backspace) && Press(Key.Backspace) && Press(Key.Key4, '4'),
+            () => ClickOn(Shown<Button>(b => b.Text == "Bid (buy)")),
+            () => Client.Economy!.Orders.Any(o => o.Bid && o.Price == 4 && o.Owner == "Tester"));
     }
 
     [Fact]

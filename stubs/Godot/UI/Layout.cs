@@ -221,25 +221,49 @@ public partial class GridContainer
 
 public partial class FlowContainer
 {
-    internal override Rect2 ChildRect(Control child)
+    private float _lines;
+    private ulong _sortedFrame = ulong.MaxValue;
+
+    /// <summary>
+    /// Along the flow the longest child; across it all the lines as the last sort laid them. A shown flow sorts
+    /// once a frame, at the first read of its minimum size; reads while it sorts get the lines from before.
+    /// </summary>
+    public override Vector2 _GetMinimumSize()
     {
-        var children = LaidOutChildren();
-        int index = children.IndexOf(child);
-        if (index < 0) return base.ChildRect(child);
+        var min = base._GetMinimumSize();
+        if (_sortedFrame != Engine.ProcessFrames && IsVisibleInTree())
+        {
+            _sortedFrame = Engine.ProcessFrames;
+            _lines = Lines(LaidOutChildren(), -1).across;
+        }
+        return Vertical ? new Vector2(_lines, min.Y) : new Vector2(min.X, _lines);
+    }
+
+    /// <summary>The children in lines at this container's length: the rect of the one at <paramref name="index"/>, and all the lines' thickness.</summary>
+    private (Rect2 rect, float across) Lines(List<Control> children, int index)
+    {
         int hsep = ThemeConstantOr("h_separation", 4), vsep = ThemeConstantOr("v_separation", 4);
         float room = Vertical ? Size.Y : Size.X;
         float along = 0, line = 0, lineThickness = 0;
-        for (int i = 0; i <= index; i++)
+        var rect = new Rect2();
+        for (int i = 0; i < children.Count; i++)
         {
             var m = children[i].GetCombinedMinimumSize();
             float a = Vertical ? m.Y : m.X, t = Vertical ? m.X : m.Y;
             if (along > 0 && along + a > room) { line += lineThickness + (Vertical ? hsep : vsep); along = 0; lineThickness = 0; }
             if (i == index)
-                return Vertical ? new Rect2(line, along, m.X, m.Y) : new Rect2(along, line, m.X, m.Y);
+                rect = Vertical ? new Rect2(line, along, m.X, m.Y) : new Rect2(along, line, m.X, m.Y);
             along += a + (Vertical ? vsep : hsep);
             lineThickness = Math.Max(lineThickness, t);
         }
-        return base.ChildRect(child);
+        return (rect, line + lineThickness);
+    }
+
+    internal override Rect2 ChildRect(Control child)
+    {
+        var children = LaidOutChildren();
+        int index = children.IndexOf(child);
+        return index < 0 ? base.ChildRect(child) : Lines(children, index).rect;
     }
 }
 
