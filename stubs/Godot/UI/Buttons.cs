@@ -239,13 +239,7 @@ public partial class MenuButton : Button
 
     public PopupMenu GetPopup() => _popup;
 
-    /// <summary>Opens the menu just below the button, at least as wide as the button.</summary>
-    public void ShowPopup()
-    {
-        var r = GetGlobalRect();
-        var size = _popup.ContentSize();
-        _popup.Popup(new Rect2I((int)r.Position.X, (int)r.End.Y, (int)Math.Ceiling(Math.Max(r.Size.X, size.X)), (int)Math.Ceiling(size.Y)));
-    }
+    public void ShowPopup() => _popup.PopupUnder(this);
 }
 
 /// <summary>A button choosing one of a list of items: ids, texts and metadata kept as set.</summary>
@@ -374,8 +368,7 @@ public partial class OptionButton : Button
             _popup.AddItem(item.Text);
             _popup.SetItemDisabled(_popup.ItemCount - 1, item.Disabled);
         }
-        var r = GetGlobalRect();
-        _popup.Popup(new Rect2I((int)r.Position.X, (int)r.End.Y, (int)Math.Max(1, r.Size.X), (int)Math.Ceiling(Math.Max(1, _items.Count) * PopupMenu.RowHeight)));
+        _popup.PopupUnder(this);
     }
 
     public override Vector2 _GetMinimumSize()

@@ -178,10 +178,13 @@ public partial class PopupMenu : Popup
     /// <summary>The height of an entry: one line of the default font.</summary>
     internal static float RowHeight => ThemeDB.FallbackFont.GetHeight(ThemeDB.FallbackFontSize);
 
-    /// <summary>The entries' size: the widest text by a row each (one row when empty).</summary>
-    internal Vector2 ContentSize() => new(
-        _items.Select(i => ThemeDB.FallbackFont.GetStringSize(i.Text, HorizontalAlignment.Left, -1, ThemeDB.FallbackFontSize).X).DefaultIfEmpty(1).Max(),
-        Math.Max(1, _items.Count) * RowHeight);
+    /// <summary>Opens the menu just below <paramref name="button"/>: as wide as the button or as its widest entry, a row for each entry (one when empty).</summary>
+    internal void PopupUnder(Control button)
+    {
+        var r = button.GetGlobalRect();
+        var widest = _items.Select(i => ThemeDB.FallbackFont.GetStringSize(i.Text, HorizontalAlignment.Left, -1, ThemeDB.FallbackFontSize).X).DefaultIfEmpty(1).Max();
+        Popup(new Rect2I((int)r.Position.X, (int)r.End.Y, (int)Math.Ceiling(Math.Max(r.Size.X, widest)), (int)Math.Ceiling(Math.Max(1, _items.Count) * RowHeight)));
+    }
 
     /// <summary>A left click on an entry (its rows run down from the top) chooses it.</summary>
     internal override void WindowInput(InputEvent @event)
