@@ -108,8 +108,7 @@ public partial class Viewport : Node
         CollectSubtree(nodes);
         var window = nodes.LastOrDefault(n => n != this && n is Window { Visible: true } && n.GetParent()?.GetViewport() == this) as Window;
         if (window == null || @event is not InputEventMouse mouse || window.Exclusive) return window;
-        var at = mouse.GlobalPosition == Vector2.Zero ? mouse.Position : mouse.GlobalPosition;
-        if (new Rect2(window.Position, window.Size).HasPoint(at)) return window;
+        if (new Rect2(window.Position, window.Size).HasPoint(mouse.InViewport)) return window;
         if (window is Popup && @event is InputEventMouseButton { Pressed: true }) window.Hide();
         return null;
     }
@@ -196,7 +195,7 @@ public partial class Window : Viewport
         if (@event is not InputEventMouse mouse) return @event;
         var copy = (InputEventMouse)mouse.Duplicate();
         var offset = new Vector2(Position.X, Position.Y);
-        copy.GlobalPosition = (mouse.GlobalPosition == Vector2.Zero ? mouse.Position : mouse.GlobalPosition) - offset;
+        copy.GlobalPosition = mouse.InViewport - offset;
         copy.Position = copy.GlobalPosition;
         return copy;
     }

@@ -106,6 +106,9 @@ public partial class InputEventMouse : InputEventWithModifiers
     public MouseButtonMask ButtonMask { get; set; }
     public Vector2 Position { get; set; }
     public Vector2 GlobalPosition { get; set; }
+
+    /// <summary>Where it is in its viewport: its global position, or its position where that was not set.</summary>
+    internal Vector2 InViewport => GlobalPosition == Vector2.Zero ? Position : GlobalPosition;
 }
 
 public partial class InputEventMouseButton : InputEventMouse
