@@ -299,7 +299,7 @@ public static class CatalogLayouts
                 layout.Run(0, height, 0, PieceSlot.AlongXLowYLowZ, areas, material);
             }
 
-            bool swingsOut = s["swing"] == "in";
+            bool swingsOut = s["swing"] == "out";
 
             if (kind == "double" || !hingeRight)
                 layout.Hang(new BlockPos(0, 0, 0), face: 4, edge: PieceSlots.EdgesOf(4).ToList().IndexOf(PieceSlot.UprightLowXLowZ),
