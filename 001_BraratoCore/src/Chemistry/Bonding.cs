@@ -103,7 +103,7 @@ public static class Bonding
         // BondsMin. This can change an odd remainder into an even one.
         for (int round = 0; round < 32; round++)
         {
-            List<Bond>? bonds = IsChain(formula) ? ChainBonds(formula) : Allocate(formula, capacity);
+            List<Bond>? bonds = IsChain(formula) ? ChainBonds(formula, capacity) : Allocate(formula, capacity);
             if (bonds is not null)
             {
                 return bonds;
@@ -184,16 +184,16 @@ public static class Bonding
 
     private struct AccumulateChain { public List<Bond> bonds; };
 
-    private static List<Bond>? ChainBonds(Formula formula)
+    private static List<Bond>? ChainBonds(Formula formula, Dictionary<int, int> capacity)
     {
         // First throws when the symbol is absent, so this runs only after IsChain has held.
         var dvDesc = formula.Elements.First(e => e.Symbol == "Dv");
         var av = formula.Elements.First(e => e.Symbol == "Av");
         var dav = formula.Elements.FirstOrDefault(e => e.Symbol == "Oz");
 
-        var dvShares = formula.CountOf(dvDesc) * dvDesc.BondsMax;
-        var avShares = formula.CountOf(av) * av.BondsMax;
-        var ozShares = dav == null ? 0 : formula.CountOf(dav) * dav.BondsMax;
+        var dvShares = capacity[dvDesc.Number];
+        var avShares = capacity[av.Number];
+        var ozShares = dav == null ? 0 : capacity[dav.Number];
 
 
         var ac = default(AccumulateChain);
