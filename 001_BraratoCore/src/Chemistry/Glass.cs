@@ -36,6 +36,6 @@ public static class Glass
         // A term's amount scales with its Moles coefficient, so Moles 1 at molar mass 50 gives 20
         // * 1 * 50 / 1000 = 1.
         double Bought(Term term) => moles * term.Moles * term.Formula.MolarMass / MeltsAtC;
-        return (Bought(reaction.Reactants[1]), Bought(reaction.Reactants[0]), Bought(reaction.Products[1]));
+        return (Bought(reaction.Reactants[0]), Bought(reaction.Reactants[1]), Bought(reaction.Products[1]));
     }
 }
