@@ -200,6 +200,8 @@ public static class CraftingPlanner
         int DepthOf(string recipeId)
         {
             if (depth.TryGetValue(recipeId, out var known)) return known;
+            // A recipe still being resolved counts as depth 0, so a cycle of edges ends here.
+            depth[recipeId] = 0;
             // A recipe with no feeding recipes gets depth 1.
             var d = 0;
             if (edges.TryGetValue(recipeId, out var producers))
