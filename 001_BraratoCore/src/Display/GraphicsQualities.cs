@@ -81,7 +81,7 @@ public static class GraphicsQualities
     }
 
     /// <summary>The matching named quality, or null for custom. RenderScale
-    /// is matched within 0.005, since a stored scale rarely comes back
+    /// is matched within 0.01, since a stored scale rarely comes back
     /// exactly (0.67 may read back as 0.664916...); every other field,
     /// <see cref="PictureSettings.FarLand"/> included, must match exactly.</summary>
     public static GraphicsQuality? Matching(PictureSettings settings)
@@ -94,7 +94,7 @@ public static class GraphicsQualities
     /// </summary>
     private static bool Same(PictureSettings a, PictureSettings b)
         => a with { RenderScale = 0 } == b with { RenderScale = 0 }
-            && MathF.Abs(a.RenderScale - b.RenderScale) < 0.005f;
+            && MathF.Abs(a.RenderScale - b.RenderScale) < 0.01f;
 
     /// <summary>A quality's word, or "custom".</summary>
     public static string Word(GraphicsQuality? quality) => quality switch
