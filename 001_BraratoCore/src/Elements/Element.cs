@@ -50,7 +50,7 @@ public sealed record Element
     public IReadOnlyList<string> Traits { get; init; } = [];
     /// <summary>
     /// Empty by default, yet BrightestLineNm reads the first value of the first entry, so an
-    /// element without lines throws when that is read. Record equality compares these lists and
+    /// element without lines gives NaN when that is read. Record equality compares these lists and
     /// arrays by reference, not by content.
     /// </summary>
     public IReadOnlyList<double[]> SpectralLines { get; init; } = [];
@@ -60,7 +60,7 @@ public sealed record Element
     public string? SaltColour { get; init; }
 
     /// <summary>Shine's entrance-colour anchor (nm).</summary>
-    public double BrightestLineNm => SpectralLines[0][0];
+    public double BrightestLineNm => SpectralLines.Count > 0 ? SpectralLines[0][0] : double.NaN;
 
     public string? EarthAnalog { get; init; }
     public bool IsRadioactive => Radioactivity is not null;
