@@ -596,7 +596,7 @@ public sealed class DamageControl
     public static (bool Breathable, float BurnPerSecond, float LowPressurePerSecond) CrewEffect(RoomState r) => (
         r.Pressure >= 0.5f && r.O2 >= 0.3f,
         6f * r.Fire,
-        r.Breach ? 2.5f * r.BreachSize * r.Pressure : 0f);
+        r.Breach ? 2.5f * r.BreachSize * (1f - r.Pressure) : 0f);
 
     /// <summary>Snapshot pack: pressure/breach-size bytes scaled to 0–255, temperature + 100 °, breach-face index (5.16.4).</summary>
     public static (byte Pressure, byte Temperature, byte BreachSize, byte BreachFace) PackAtmosphere(RoomState r) =>
