@@ -136,7 +136,7 @@ public static class HeatTreatment
         // Tempering blends back toward the pre-quench values. At 250°C the toughness lost is
         // scaled by e^−2 ≈ 0.135, so 5 and 2.375 give about 4.65.
         return Retuned(worked, hardness + kept * (quenchedHardness - hardness),
-            toughness - (toughness - quenchedToughness) * Math.Exp(-(temperC - 150) / TemperToughnessC));
+            toughness - (toughness - quenchedToughness) * Math.Exp(-Math.Max(0, temperC - 150) / TemperToughnessC));
     }
 
     /// <summary>
