@@ -95,8 +95,10 @@ public static class OilMix
     public static ChainRange Chains(IReadOnlyList<double> shares) =>
         new()
         {
-            Min = Bands[0].MinChains,
-            Max = Bands[^1].MaxChains,
+            Min = Enumerable.Range(0, Bands.Length).Where(b => shares[b] > 0)
+                            .Select(b => Bands[b].MinChains).DefaultIfEmpty(Bands[0].MinChains).Min(),
+            Max = Enumerable.Range(0, Bands.Length).Where(b => shares[b] > 0)
+                            .Select(b => Bands[b].MaxChains).DefaultIfEmpty(Bands[^1].MaxChains).Max(),
             Bands = [.. Enumerable.Range(0, Bands.Length)
                                       .Where(b => shares[b] > 0)
                                       .Select(b => (Bands[b].MinChains, Bands[b].MaxChains, shares[b]))],
