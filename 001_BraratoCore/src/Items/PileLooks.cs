@@ -136,7 +136,7 @@ public static class PileLooks
     /// raised by each twigs block below it.</summary>
     public static float TwigsFloor(IReadOnlyList<PlacedBlock> placed, PlacedBlock twigs)
     {
-        var floor = placed.Where(b => b.X == twigs.X && b.Z == twigs.Z && b.Item != Twigs && b.Fullness >= 0.999f).Select(b => b.Layer + 1).DefaultIfEmpty(0).Max();
+        var floor = placed.Where(b => b.X == twigs.X && b.Z == twigs.Z && b.Layer < twigs.Layer && b.Item != Twigs && b.Fullness >= 0.999f).Select(b => b.Layer + 1).DefaultIfEmpty(0).Max();
         // Two full blocks under it and one twigs block below it put the floor at 2 × 0.5 + 0.08 =
         // 1.08 m.
         return floor * 0.5f + placed.Count(b => b.X == twigs.X && b.Z == twigs.Z && b.Item == Twigs && b.Layer < twigs.Layer) * TwigsRiseMetres;
