@@ -104,7 +104,7 @@ public sealed class ToolState
         Dullness = 0;
         // Each sharpening costs 0.02 wear, held at 0.99 so that sharpening alone never wears the
         // tool out.
-        Wear = Math.Min(0.99, Wear + 0.02);
+        Wear = Math.Max(Wear, Math.Min(0.99, Wear + 0.02));
         Sharpenings++;
     }
 }
