@@ -37,8 +37,8 @@ public static class BeltHelpers
 
         // Fewest gaps with each at most the widest; more are added while
         // rounding to whole blocks still leaves a gap too wide.
-        int gaps = Math.Max(1, (int)Math.Ceiling(
-            sizeApart / Math.Max(maxSpacingM, 0.5) - 1e-9));
+        int gaps = Math.Max(1, Math.Min(longest, (int)Math.Ceiling(
+            sizeApart / Math.Max(maxSpacingM, 0.5) - 1e-9)));
 
         while (true)
         {
