@@ -185,10 +185,11 @@ public static class BodyMotion
         // A piece belongs to the world, not to the body: the world's pieces near enough
         // to strike it are added to the obstacles.
         var (lo, hi) = body.Bounds;
-        // The reach allows for the body's diagonal swinging through the turn as well as the
-        // straight move.
+        // The reach allows for the body's farthest corner from the pivot swinging through the
+        // turn as well as the straight move.
         var ground = PieceWalls(world, body,
-            move.Length() + Vector3.Distance(lo, hi) * MathF.Abs(turn), items);
+            move.Length() + Vector3.Max(Vector3.Abs(lo - pivot), Vector3.Abs(hi - pivot)).Length()
+                * MathF.Abs(turn), items);
         if (ground.Count > 0)
             obstacles = [.. obstacles, .. ground];
 
