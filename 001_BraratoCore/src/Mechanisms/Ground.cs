@@ -243,7 +243,7 @@ public static class Ground
                 (float gap, Vector2 toward) =
                     foot.FootprintGap((x * Size, z * Size, (x + 1) * Size, (z + 1) * Size));
                 float reached = edge.Top - gap * grade;
-                if (gap * grade < Size && reached > best + Level)
+                if (gap * grade < Size && reached > best + Level && reached <= level + SweptInM)
                 {
                     block = edge.Block;
                     steepness = grade;
