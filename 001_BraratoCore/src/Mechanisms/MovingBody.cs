@@ -146,14 +146,23 @@ public sealed class MovingBody
     /// <summary>Every cell of this, axis aligned.</summary>
     public IEnumerable<(Vector3 Min, Vector3 Max)> Boxes => TurnedBoxes.Select(b => b.Bounds);
     /// <summary>Pieces and machinery alike, recomputed only when the pose or contents change.</summary>
-    (Vector3, float, int, int, int)? _boundsKey; (Vector3 Min, Vector3 Max) _bounds;
+    (Vector3, float, int, int, int, int)? _boundsKey; (Vector3 Min, Vector3 Max) _bounds;
+    /// <summary>A digest of what shapes the boxes: every cell, shape and wheel.</summary>
+    int ContentHash()
+    {
+        var hash = new HashCode();
+        foreach (var piece in Pieces) { hash.Add(piece.Offset); hash.Add(piece.Shape); }
+        foreach (var (offset, part) in Parts) { hash.Add(offset); hash.Add(part.Kind); hash.Add(part.Axis); hash.Add(part.RadiusM); }
+        foreach (var heap in Heaps) hash.Add(heap.Offset);
+        return hash.ToHashCode();
+    }
     public (Vector3, Vector3) Bounds
     {
         get
         {
-            var key = (Position, _heading, Pieces.Count, Parts.Count, Heaps.Count);
-            // The stored box is reused whenever the pose and the three counts match the last call,
-            // so a swap that keeps every count the same returns the earlier box.
+            var key = (Position, _heading, Pieces.Count, Parts.Count, Heaps.Count, ContentHash());
+            // The stored box is reused whenever the pose, the three counts and the digest of the
+            // contents match the last call.
             if (_boundsKey == key) return _bounds;
             // The starting extremes invert when there are no boxes, so min.X > max.X marks an
             // empty body, which then gets a point box at Position.
