@@ -150,7 +150,10 @@ public sealed class Rope
         var all = pulleys.Prepend(drum).ToArray();
         var path = RopePath.Build(all, tieAt);
         if (path == null) return false;
-        // Only Path is replaced; Drum, Axis, Pulleys, TieAt and OutM keep their previous values.
+        // Path, Drum, Axis and Pulleys are replaced; TieAt and OutM keep their previous values.
+        Axis = drum.axis;
+        Drum = drum.block;
+        Pulleys = [.. pulleys.Select(p => p.block)];
         Path = path;
         return true;
     }
