@@ -639,6 +639,7 @@ public sealed class Notebook
 
         _experiments.Sort((a, b) => a.Id.CompareTo(b.Id));
         _experiments.RemoveRange(0, Math.Max(0, _experiments.Count - MaxExperiments));
+        _nextExperiment = Math.Max(_nextExperiment, _experiments.Count == 0 ? 1 : _experiments[^1].Id + 1);
 
         foreach (SubstancePageData data in update.Substances)
         {
@@ -648,6 +649,8 @@ public sealed class Notebook
 
         Replace(_procedures, update.Procedures, p => p.Id, update.ProceduresGone);
         Replace(_notes, update.Notes, n => n.Id, update.NotesGone);
+        _nextProcedure = Math.Max(_nextProcedure, _procedures.Count == 0 ? 1 : _procedures[^1].Id + 1);
+        _nextNote = Math.Max(_nextNote, _notes.Count == 0 ? 1 : _notes[^1].Id + 1);
 
         foreach ((int element, string name) in update.ElementNames)
         {
