@@ -141,7 +141,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator
         get
         {
             for (int side = 0; side < 4; side++)
-            for (int step = -(WaystoneSteps + 1); step < WaystoneSteps + 1; step++)
+            for (int step = -WaystoneSteps; step < WaystoneSteps + 1; step++)
                 if (WaystoneAt(side, step) is { } stone) yield return stone;
             if (WaystoneAt(4, 0) is { } centre) yield return centre;
             if (WaystoneAt(4, 1) is { } quays) yield return quays;
