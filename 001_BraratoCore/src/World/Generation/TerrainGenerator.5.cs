@@ -233,7 +233,7 @@ namespace Brarato.Core.World.Generation
 
                 if (roll < kind.Chance)
                 {
-                    if ((x - spotX) * (x - spotX) + (z - spotZ) * (z - spotZ) <= BanyanReach &&
+                    if ((x - spotX) * (x - spotX) + (z - spotZ) * (z - spotZ) <= BanyanReach * BanyanReach &&
                         BanyanIn(cellX, cellZ))
                     {
                         return null;
