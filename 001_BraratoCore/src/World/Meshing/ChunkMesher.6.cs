@@ -26,7 +26,7 @@ public static partial class ChunkMesher
             var rings = new List<Ring>();
             // The 0.01 slack absorbs float drift in the accumulated y. Because yc is clamped, the
             // last ring lands exactly at crownStart.
-            for (float y = -0.2f; y < crownStart + 0.01f; y += mid ? 0.6f : SlopeWideTopFrom)
+            for (float y = -0.2f; y < crownStart + (mid ? 0.6f : SlopeWideTopFrom) - 0.01f; y += mid ? 0.6f : SlopeWideTopFrom)
             {
                 float yc = MathF.Min(y, crownStart);
                 // The flare is 1 at the ground and falls off quadratically to 0 at 0.6. For
