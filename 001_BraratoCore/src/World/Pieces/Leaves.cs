@@ -289,8 +289,8 @@ public static class Leaves
                                                       PieceSlots.Conflicts(p.Slot, piece.Slot))) return true;
         }
 
-        // The spaces the leaf takes now and at its open side are left out of the piece-by-piece test.
-        var spaces = held.Concat(leaf.IsOpen ? moved.Select(p => p.Space) : leaf.Panels.Select(p => p.Space)).ToHashSet();
+        // The spaces the leaf takes now and where it ends up are left out of the piece-by-piece test.
+        var spaces = held.Concat(moved.Select(p => p.Space)).ToHashSet();
 
         // A gate passes through where it is and where it goes; a door through the spaces its quarter sweeps,
         // which must hold no full block.
