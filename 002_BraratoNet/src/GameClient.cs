@@ -274,6 +274,7 @@ public sealed partial class GameClient : IDisposable
         _key = key;
         DisconnectReason = null;
         PlayerId = null;
+        _latestServerTick = 0;
 
         // Stopping first lets a second Connect start over on a fresh socket.
         if (_net.IsRunning)
