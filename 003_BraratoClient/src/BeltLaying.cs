@@ -133,7 +133,7 @@ public sealed class BeltLaying
             return "Right-click the tail's wheel to start laying the belt.   " + turn + " on a wheel: lay it along the row there, and back";
 
         string clicked = _clicked.Count == 1 ? "1 wheel" : FormattableString.Invariant($"{_clicked.Count} wheels");
-        string progress = _preview is { } p
+        string progress = _preview is { } p && (p.Path != null || p.Problem != null)
             ? clicked + (p.Problem is { } problem ? ". " + problem : FormattableString.Invariant($", a loop of {p.LoopM:0.0} m: {Lengths(p.Needed)} (you carry {p.Carried})")
                 + (p.Sags is { } sags ? ". " + sags : ""))
             : clicked;
