@@ -278,10 +278,10 @@ public partial class ChunkRenderer : Node3D
 		Vector3 corner = new Vector3(minX, minY, minZ) * 0.5f;
 		root.Position = corner - pivot;
 		TerrainShape shape = _shape;
-		// Only sets of eight blocks or fewer are kept. The key holds the shape and the daylight to
+		// Only sets of eight blocks or fewer, drawn without their trees, are kept. The key holds the shape and the daylight to
 		// two places, so a change in either misses the kept meshes. Blocks listed in another order
 		// make another key.
-		string key = blocks.Count <= 8 ? string.Join(';', blocks.Select(b => FormattableString.Invariant($"{b.Pos.X},{b.Pos.Y},{b.Pos.Z},{b.Block}")).Prepend(FormattableString.Invariant($"{shape}|{daylight:0.00}"))) : null;
+		string key = blocks.Count <= 8 && !grown ? string.Join(';', blocks.Select(b => FormattableString.Invariant($"{b.Pos.X},{b.Pos.Y},{b.Pos.Z},{b.Block}")).Prepend(FormattableString.Invariant($"{shape}|{daylight:0.00}"))) : null;
 		// A kept set is added at once, with no background task.
 		if (key != null && _detachedKept.TryGetValue(key, out System.Collections.Generic.List<(ArrayMesh Mesh, bool Shaped)> kept)) { AddDetached(root, kept, corner); return root; }
 		(BlockPos Pos, ushort Block)[] copy = blocks.ToArray();
