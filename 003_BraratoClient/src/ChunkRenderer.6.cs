@@ -297,6 +297,7 @@ public partial class ChunkRenderer : Node3D
             if (trees.ShadowFoliage?.Mesh != null)
             {
                 trees.ShadowFoliage.CastShadow = on ? GeometryInstance3D.ShadowCastingSetting.ShadowsOnly : GeometryInstance3D.ShadowCastingSetting.Off;
+                trees.ShadowFoliage.Visible = on;
             }
             else if (trees.Leaves != null)
             {
