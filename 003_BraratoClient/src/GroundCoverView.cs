@@ -180,7 +180,7 @@ namespace Brarato.Client
                     float pressed = 0.0;
                     for (int i = 0; i < 8; i++) {
                         vec2 aside = origin.xz - bodies[i].xz;
-                        float pushed = (1.0 - smoothstep(0.1, bodies[i].w, length(aside))) * (1.0 - smoothstep(0.5, 1.5, abs(origin.y - bodies[i].y)));
+                        float pushed = bodies[i].w > 0.0 ? (1.0 - smoothstep(0.1, bodies[i].w, length(aside))) * (1.0 - smoothstep(0.5, 1.5, abs(origin.y - bodies[i].y))) : 0.0;
                         away += normalize(aside + vec2(1e-4, 0.0)) * pushed;
                         pressed = max(pressed, pushed);
                     }
