@@ -135,7 +135,7 @@ public static class ItemArt
                 continue;
             }
 
-            var parts = model.FindChildren("*", "Node3D")
+            var parts = model.FindChildren("*", "Node3D", true, false)
                 .OfType<Node3D>()
                 .Where(n => n.GetChildren(false).OfType<MeshInstance3D>().Any())
                 .ToList();
@@ -331,7 +331,7 @@ public static class ItemArt
     public static Aabb BoundsOf(Node3D model)
     {
         Aabb? bounds = null;
-        foreach (var mesh in model.FindChildren("*", "MeshInstance3D").OfType<MeshInstance3D>()
+        foreach (var mesh in model.FindChildren("*", "MeshInstance3D", true, false).OfType<MeshInstance3D>()
                                   .Where(m => CopyOf(m.Name) == 0))
         {
             var transform = Transform3D.Identity;
@@ -528,7 +528,7 @@ public static class ItemArt
             return null;
         }
 
-        var look = body.FindChildren("*", "MeshInstance3D").OfType<MeshInstance3D>()
+        var look = body.FindChildren("*", "MeshInstance3D", true, false).OfType<MeshInstance3D>()
                                      .SelectMany(m => Enumerable.Range(0, m.Mesh.GetSurfaceCount())
                                                                 .Select(m.GetSurfaceOverrideMaterial))
                                      .OfType<ShaderMaterial>()
