@@ -99,7 +99,7 @@ public partial class ItemIcon : Control
         if (Metals.TryGetValue(metal, out var known)) return known;
         // An alloy mixes its parts' colours by their share, so the mix shows its
         // metals in proportion.
-        var mix = client.Items[metal].Alloy;
+        var mix = client.Items.Contains(metal) ? client.Items[metal].Alloy : null;
         if (mix is not null)
         {
             // Start from opaque black and add each part's swatch weighted by its share. For
