@@ -244,7 +244,7 @@ public static class ItemLooks
                 look.SetShaderParameter(uniform, ResourceLoader.Load<Texture2D>(Folder + file));
         // The ORM texture comes from the model's own material, so the first model to build a key
         // decides it for all who share it.
-        look.SetShaderParameter("orm_map", made.GetShaderParameter("orm_tex"));
+        look.SetShaderParameter("orm_map", made.Shader == Shader ? made.GetShaderParameter("orm_map") : made.GetShaderParameter("orm_tex"));
         SetRecipe(look, recipe, part.Skin, part.Rust, part.RustFade);
         Made[key] = look;
         return look;
