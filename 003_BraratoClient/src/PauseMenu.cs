@@ -257,7 +257,12 @@ public partial class PauseMenu : ThemedLayer
 	/// <summary>Back to the menu's front window.</summary>
 	private Button BackButton()
 	{
-		var back = Ui.Button("Back", () => Show(_main), 16);
+		var back = Ui.Button("Back", () =>
+		{
+			// Leaving the page lets go of a control still waiting for its key.
+			_waitingFor = null;
+			Show(_main);
+		}, 16);
 		back.CustomMinimumSize = new Vector2(200, 0);
 		back.SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter;
 		return back;
