@@ -93,7 +93,8 @@ public sealed class Preferences
         var file = new ConfigFile();
         // Loading first keeps every other saved key. The file written is whatever this load
         // brought in, plus the seen benches.
-        file.Load(Path);
+        // With no file yet nothing is written, so the next start is still a first start.
+        if (file.Load(Path) != Error.Ok) return;
         // Bench names must not contain '|', since Load splits on it.
         file.SetValue("help", "seen_benches", string.Join('|', SeenBenches));
         file.Save(Path);
@@ -163,7 +164,8 @@ public sealed class Preferences
         // them to nine on the next start.
         Hotbars[name] = slots;
         var file = new ConfigFile();
-        file.Load(Path);
+        // With no file yet nothing is written, as in SaveSeen.
+        if (file.Load(Path) != Error.Ok) return;
         file.SetValue("hotbar", name, string.Join('|', slots));
         file.Save(Path);
     }
