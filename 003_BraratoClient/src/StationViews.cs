@@ -543,10 +543,10 @@ public partial class StationViews : Node3D
             return;
         }
 
-        // Refreshes every station up to two blocks away sideways, from one below to five above the
+        // Refreshes every station up to two blocks away sideways, from five below to four above the
         // change. That span covers the chimney stack, the gate walk and the furnace search that
         // read nearby blocks.
-        for (var y = -1; y <= 5; y++)
+        for (var y = -4; y <= 5; y++)
         for (var z = -2; z <= 2; z++)
         for (var x = -2; x <= 2; x++)
         {
