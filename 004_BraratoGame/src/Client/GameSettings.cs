@@ -208,6 +208,7 @@ public static class GameSettings
             InputMap.ActionEraseEvents(action);
             InputMap.ActionAddEvent(action, DefaultEvent(key, mouse));
         }
+        AddGamepadDefaults();
         Save();
     }
 
