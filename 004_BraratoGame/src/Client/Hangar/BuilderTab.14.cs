@@ -134,7 +134,7 @@ public partial class BuilderTab : HangarTab
                 };
             foreach (var cell in cells)
             {
-                var o = ShipGeometry.V(cell);
+                var o = ShipGeometry.V(cell) * C;
                 foreach (var (n, (u, v, d)) in faceNorms)
                 {
                     // A negative inset pushes faces outward and a positive one pulls them in.
@@ -142,10 +142,11 @@ public partial class BuilderTab : HangarTab
                     // smaller.
                     var p0 = o + new Vector3(u * C, v * C, d * C) - n * inset;
                     var p1 = p0 + (n.X != 0 ? Vector3.Up : Vector3.Right) * C;
-                    var p2 = p0 + Vector3.Back * C;
+                    var w = (n.Z != 0 ? Vector3.Up : Vector3.Back) * C;
+                    var p2 = p0 + w;
                     // Each face adds 4 vertices and 6 indices, all relative to this base index.
                     int i = verts.Count;
-                    verts.Add(p0); verts.Add(p1); verts.Add(p1 + Vector3.Back * C); verts.Add(p2);
+                    verts.Add(p0); verts.Add(p1); verts.Add(p1 + w); verts.Add(p2);
                     normals.Add(n); normals.Add(n); normals.Add(n); normals.Add(n);
                     indices.Add(i); indices.Add(i + 1); indices.Add(i + 2);
                     indices.Add(i); indices.Add(i + 2); indices.Add(i + 3);
