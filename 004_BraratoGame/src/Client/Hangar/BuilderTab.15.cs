@@ -174,7 +174,7 @@ public partial class BuilderTab : HangarTab
     /// <summary>
     /// A null or unparsable hex gives the fallback, so an unset colour shows the first swatch.
     /// </summary>
-    private static Color Col(string? hex, Color fallback) => Color.FromString(hex, fallback);
+    private static Color Col(string? hex, Color fallback) => hex == null ? fallback : Color.FromString(hex, fallback);
 
     private void SetLivery(HullPaintSpec l)
     {
