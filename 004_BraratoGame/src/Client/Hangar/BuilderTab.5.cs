@@ -224,6 +224,16 @@ public partial class BuilderTab : HangarTab
         }
         // Apply: shift the rotated set so its lowest corner lands back on `oldMin`.
         var recentre = oldMin - newMin;
+        // The group turns rigidly, so only the modules outside the selection can be in the way.
+        var occupied = new HashSet<Int3>(_bp.Modules
+            .Where(m => !_selection.Contains(m.Slot) && GameData.Modules.TryGet(m.ModuleId, out _))
+            .SelectMany(m => ShipGeometry_Cells(GameData.Modules.Get(m.ModuleId), m.Position, m.Rotation)));
+        if (planned.Any(p => ShipGeometry_Cells(GameData.Modules.Get(p.m.ModuleId), p.cell + recentre, p.rot)
+                .Any(occupied.Contains)))
+        {
+            UiToast.Show("Rotate blocked: overlaps existing modules.", UiTheme.Red);
+            return;
+        }
         Push();
         foreach (var (m, cell, rot) in planned)
         {
