@@ -257,8 +257,8 @@ namespace Brarato.Game.Client.Hangar
             var grid = new ShipGrid(_bp, GameData.Modules);
             var interior = new InteriorGrid(grid);
             var occ = grid.Modules.Values.SelectMany(m => m.Cells).ToHashSet();
-            var bad = grid.Modules.Values.Where(m => !m.Definition.IsWalkable)
-                .SelectMany(m => m.Cells).Where(interior.IsWalkable).ToHashSet();
+            var bad = grid.Modules.Where(kv => unreachSlots.Contains(kv.Key))
+                .SelectMany(kv => kv.Value.Cells).Where(interior.IsWalkable).ToHashSet();
             // columns where a ladder may go: next to a walkable floor or a cut-off cell
             var walkableCols = interior.Walkable.Where(grid.IsFree).ToHashSet();
             var faces4 = new Int3[] { new(1, 0, 0), new(-1, 0, 0), new(0, 0, 1), new(0, 0, -1) };
