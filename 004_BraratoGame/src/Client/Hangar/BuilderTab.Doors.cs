@@ -43,7 +43,7 @@ public partial class BuilderTab
             // of a point 1.05 above the doorway floor. ToList evaluates the filter in full before
             // any wall is hidden.
             foreach (var infill in DoorInfills.Walls(_visual!).Where(n => n.Visible &&
-                    toLocal.AffineInverse() * n.GlobalPosition - face is { } p &&
+                    toLocal * n.GlobalPosition - face is { } p &&
                     MathF.Abs(p.Z) < 0.5f && MathF.Abs(p.X) < 1.1f && MathF.Abs(p.Y) < 0.65f)
                 .ToList())
             {
