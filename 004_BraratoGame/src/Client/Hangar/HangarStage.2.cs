@@ -338,11 +338,12 @@ public partial class HangarStage : Godot.Node3D
         }
         void Lamp(float x, float z)  // floor-working pool + warm source
         {
+            var rx = x; var rz = z;
             x *= _bayDims.X / 60f; z *= _bayDims.Z / 80f;
             if (KitScene("hangar_work_lamp") == null)
                 Box(st, new Godot.Vector3(0.9f, 0.25f, 0.5f), new Godot.Vector3(x, -10.8f, z),
                     Emissive(new Godot.Color(1f, 0.82f, 0.6f), 4f));
-            else P("hangar_work_lamp", x, z, x < 0 ? 90f : -90f);
+            else P("hangar_work_lamp", rx, rz, x < 0 ? 90f : -90f);
             st.AddChild(new Godot.OmniLight3D { Position = new Godot.Vector3(x, -11.2f, z), OmniRange = 10f,
                 LightEnergy = 1.8f, LightColor = new Godot.Color(1f, 0.78f, 0.52f), ShadowEnabled = false });
         }
