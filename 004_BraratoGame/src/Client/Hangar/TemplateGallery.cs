@@ -349,6 +349,7 @@ public partial class TemplateGallery : Control
         _dDesc.AddThemeColorOverride("font_color", hidden ? UiTheme.Amber : UiTheme.TextDim);
         // The blueprint is built only from the fetched detail, so the diagram shows "loading…"
         // until Select's second request returns.
+        if (!has) _selDetail = null;
         var bp = _selDetail == null ? null : ShipsTab.ShipBlueprint(_selDetail);
         _diagram.Show(bp, null, has && bp != null ? string.Empty
             : has ? "loading…" : string.Empty);
