@@ -20,7 +20,7 @@ public partial class TreeCards : ScrollContainer
     /// <summary>Forces the cards to be rebuilt on the next poll.</summary>
     public void Invalidate()
     {
-        _sig = string.Empty;
+        _sig = "\u0001";
     }
 
     /// <summary>One card's display data.</summary>
