@@ -106,12 +106,12 @@ public static class InteriorProps
                         if (n is Godot.Node3D n3) xf = n3.Transform * xf;   // child-local → parent-local
                     }
 
-                    // Convex shapes give their points, boxes their two corners;
+                    // Convex shapes give their points, boxes their eight corners;
                     // any other shape adds nothing.
                     var verts = cs.Shape switch
                     {
                         ConvexPolygonShape3D c => c.Points,
-                        BoxShape3D b => new[] { -b.Size / 2f, b.Size / 2f },
+                        BoxShape3D b => Enumerable.Range(0, 8).Select(k => new Godot.Aabb(-b.Size / 2f, b.Size).GetEndpoint(k)).ToArray(),
                         _ => Array.Empty<Godot.Vector3>(),
                     };
                     // Shapes off the declared path, or of other kinds, add no box.
