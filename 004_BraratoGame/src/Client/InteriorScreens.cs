@@ -632,6 +632,8 @@ public partial class InteriorScreens : Node3D
         _atlas = null;
         _mat = null;
         Build();
+        // The new material starts without room_state, so it gets the cached states PushStates compares against.
+        _mat?.SetShaderParameter("room_state", _state);
     }
 
     void Restore()
