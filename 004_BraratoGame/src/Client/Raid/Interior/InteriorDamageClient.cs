@@ -50,7 +50,7 @@ public sealed class InteriorDamageClient
             // Only flags, fire, smoke and O₂ are overwritten here; pressure, temperature and
             // breach from earlier sections carry over. The room is changed as a value, so it must
             // be stored back.
-            var room = Rooms.TryGetValue(slot, out var have) ? have : default;
+            var room = Room(slot);
             room.Flags = (RoomFlags)r.U16();
             room.Fire = r.U8() / 255f;
             room.Smoke = r.U8() / 255f;
