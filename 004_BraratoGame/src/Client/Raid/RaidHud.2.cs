@@ -143,9 +143,9 @@ public partial class RaidHud : Control
         var me = Session.EyeWorld();
         var lines = new System.Collections.Generic.List<string> { "CONTACTS" };
         var all = new System.Collections.Generic.List<(ClientShip s, float d, int n)>();
-        // Ships are visited farthest first, so each group keeps its farthest member's distance and
+        // Ships are visited nearest first, so each group keeps its nearest member's distance and
         // lock marker.
-        foreach (var s in c.Ships.Values.Where(s => s.Id != c.MyShip).OrderByDescending(s => s.Latest.Pos.DistanceTo(me)))
+        foreach (var s in c.Ships.Values.Where(s => s.Id != c.MyShip).OrderBy(s => s.Latest.Pos.DistanceTo(me)))
         {
             // Ships are grouped by name and wreck flag. The count grows for each repeat.
             int i = all.FindIndex(a => a.s.Name == s.Name && s.Debris == a.s.Debris);
