@@ -168,10 +168,11 @@ public partial class RaidHud : Control
 					new Vector3(c.Own.PowerLoad + 0.1f, 0, 0))));
 				_stationBody.AddChild(powerRow);
 				_stationBody.AddChild(UiTheme.Label($"Repair kits in cargo: {c.Cargo.GetValueOrDefault("repair_kit")}", 13, UiTheme.Amber));
-				// This takes the ten lowest-hp non-destroyed modules and then skips full-health
-				// ones, so fewer than ten rows may appear.
+				// This takes the ten lowest-hp non-destroyed modules that are below full health.
 				foreach (var (slot, (hp, status)) in ship.Modules.OrderBy(kv => kv.Value.Hp)
-					.Where(kv => kv.Value.Status != ModuleStatus.Destroyed).Take(10))
+					.Where(kv => kv.Value.Status != ModuleStatus.Destroyed
+						&& kv.Value.Hp < GameData.Modules.Get(ship.Bp.Modules.First(m => m.Slot == kv.Key).ModuleId).MaxHp)
+					.Take(10))
 				{
 					// Every slot in ship.Modules must have a blueprint module, or First throws.
 					var def = GameData.Modules.Get(ship.Bp.Modules.First(m => m.Slot == slot).ModuleId);
