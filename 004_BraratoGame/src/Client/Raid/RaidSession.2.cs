@@ -485,7 +485,7 @@ public partial class RaidSession : Node3D, IScreenFeedSource
             _giveUpHold += dt;
             if (_giveUpHold >= 1.5f) { _giveUpHold = -999; C.SendAction(ActionKind.PickUpEva); return; }
         }
-        else if (_giveUpHold > 0) _giveUpHold = 0;
+        else _giveUpHold = 0;
     }
 
     /// <summary>Queues a ship for rebuilding; the queue is drained within a per-frame time budget so many new hulls at once don't freeze several frames.</summary>
