@@ -249,7 +249,7 @@ public partial class RaidSession
             var dir = (velOrTo - from); var len = dir.Length();
             // The unit cylinder runs along Y. It is turned onto dir, stretched to len and centred
             // on the midpoint, so it spans muzzle to fuse point exactly.
-            tr.GlobalTransform = new Transform3D(new Basis(new Quaternion(Vector3.Up, dir.Normalized())).Scaled(new Vector3(1, len, 1)), from + dir * .5f);
+            tr.GlobalTransform = new Transform3D(new Basis(new Quaternion(Vector3.Up, dir.Normalized())) * Basis.FromScale(new Vector3(1, len, 1)), from + dir * .5f);
             // Size 0 means UpdateFx neither scales nor fades it. It just vanishes after 0.08 s.
             _fx.Add((tr, .08f, .08f, 0f));
             // ship % 3 spreads ships over three sound variants, e.g. ship 7 → laser_fire_2.
