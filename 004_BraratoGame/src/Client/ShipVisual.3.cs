@@ -262,7 +262,7 @@ public partial class ShipVisual : Node3D
                         {
                             var mesh = mm.Multimesh.Mesh; var x = xform * mm.Transform; int group;
                             for (int s = 0, sc = mesh.GetSurfaceCount(); s < sc; s++)
-                            { var sm = Canonical(mm.MaterialOverride ?? mesh.SurfaceGetMaterial(s), canonical); if (!groupOf.TryGetValue(sm, out group)) { group = mats.Count; groupOf[sm] = group; mats.Add(sm); } jobs.Add(new MergeJob { Mesh = mesh, Surface = s, Mat = sm, Group = group, Xform = x }); }
+                            { var sm = Canonical(mm.MaterialOverride ?? mesh.SurfaceGetMaterial(s), canonical); if (!groupOf.TryGetValue(sm, out group)) { group = mats.Count; groupOf[sm] = group; mats.Add(sm); } for (int i = 0, ic = mm.Multimesh.VisibleInstanceCount < 0 ? mm.Multimesh.InstanceCount : mm.Multimesh.VisibleInstanceCount; i < ic; i++) jobs.Add(new MergeJob { Mesh = mesh, Surface = s, Mat = sm, Group = group, Xform = x * mm.Multimesh.GetInstanceTransform(i) }); }
                             hidden.Add(mm);
                         }
                         break;
@@ -272,7 +272,7 @@ public partial class ShipVisual : Node3D
                         }
                         break;
                 }
-                if (child is Node3D k) CollectGeo(k, xform);
+                if (child is Node3D k) CollectGeo(k, xform * k.Transform);
             }
         }
         foreach (var cell in _slots.Values) CollectGeo(cell, Transform3D.Identity);
