@@ -117,7 +117,7 @@ public partial class ShipVisual : Node3D
             var uv = a[4];
             var uv2 = a[5];
             var c = a[3];
-            var i = a[MaxBreaches];
+            var i = a[(int)Mesh.ArrayType.Index];
             // Missing channels become null. A surface without an index array gets sequential
             // indices, so a 3-vertex surface reads as {0, 1, 2}.
             return Cache[key] = new SurfaceData(v, n.VariantType == Variant.Type.Nil ? null : n.AsVector3Array(), t.VariantType == Variant.Type.Nil ? null : t.AsFloat32Array(), uv.VariantType == Variant.Type.Nil ? null : uv.AsVector2Array(), uv2.VariantType == Variant.Type.Nil ? null : uv2.AsVector2Array(), c.VariantType == Variant.Type.Nil ? null : c.AsColorArray(), i.VariantType == Variant.Type.Nil ? Enumerable.Range(0, v.Length).ToArray() : i.AsInt32Array());
