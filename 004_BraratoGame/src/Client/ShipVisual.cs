@@ -387,9 +387,9 @@ public partial class ShipVisual : Node3D
     {
         if (!MergeSkipInterior)
         {
-            // The dressing node is reused while it is still a valid instance and is recreated
-            // otherwise.
-            if (_dressing == null || !Godot.GodotObject.IsInstanceValid(_dressing))
+            // The dressing node is reused while it is still a valid instance not queued for
+            // freeing and is recreated otherwise.
+            if (_dressing == null || !Godot.GodotObject.IsInstanceValid(_dressing) || _dressing.IsQueuedForDeletion())
             {
                 _dressing = new InteriorDressing { Name = "InteriorDressing" };
                 AddChild(_dressing);
