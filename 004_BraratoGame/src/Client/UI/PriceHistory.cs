@@ -39,6 +39,9 @@ public static class PriceHistory
         if (Cache.TryGetValue(itemId, out var e) && (e.Inflight != null || now - e.At < 60_000))
             return e.Data;
         var t = Fetch(api, itemId);
+        // A fetch that already finished has stored its own entry.
+        if (t.IsCompleted)
+            return Peek(itemId);
         // The previous data stays readable during the refresh; At is reset so the entry counts as
         // fresh.
         Cache[itemId] = (now, e.Data, t);
