@@ -149,6 +149,7 @@ public static partial class Widgets
             // absolute). With Min 0 and Max 1000 that is 0.1, so an idle gauge costs no draws.
             // _shown starts at 0, so the first Set animates up from zero.
             if (Mathf.Abs(next - _shown) > 0.0001f * Mathf.Max(1f, Mathf.Abs(Max - Min))) { _shown = next; QueueRedraw(); }
+            else if (_shown != Target) { _shown = Target; QueueRedraw(); }
         }
 
         public override void _Draw()
