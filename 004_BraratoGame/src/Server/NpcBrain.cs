@@ -87,6 +87,7 @@ public sealed class NpcBrain
         _target = target.Id;
         // This also marks the target as lost, so a later Search follows it.
         _lostTarget = target.Id;
+        _engagePos = new Vector3(float.NaN, float.NaN, float.NaN);
         State = NpcState.Attack;
     }
 
@@ -178,6 +179,7 @@ public sealed class NpcBrain
         if ((State is NpcState.Patrol or NpcState.Investigate or NpcState.Escort or NpcState.Salvage) && attacker.Id != 0)
         {
             _target = attacker.Id;
+            _engagePos = new Vector3(float.NaN, float.NaN, float.NaN);
             State = NpcState.Attack;
         }
     }
@@ -302,8 +304,8 @@ public sealed class NpcBrain
             if (State == NpcState.Attack || sim.Time >= _acquireAt)
             {
                 // The chase leash is measured from where the engagement began, which is recorded
-                // only on entering Attack.
-                if (State != NpcState.Attack) _engagePos = me.Pos;
+                // when Attack begins.
+                if (State != NpcState.Attack || float.IsNaN(_engagePos.X)) _engagePos = me.Pos;
                 // While attacking, the nearest eligible hostile replaces the current target on
                 // every decision.
                 _target = best.Id;
