@@ -458,8 +458,9 @@ public sealed partial class RaidSim : IServerTransportHandler
         var known = _knownContainers[p.PlayerId];
         foreach (var c in Containers.Values)
         {
-            // Containers at 4000 or beyond are skipped but stay in the known set.
-            if (c.Pos.DistanceSquaredTo(p.ViewPos) >= 4000f * 4000f) continue;
+            // Containers at 4000 or beyond are skipped. A changed one leaves the known set so it
+            // is sent again when the player comes back in range.
+            if (c.Pos.DistanceSquaredTo(p.ViewPos) >= 4000f * 4000f) { if (c.Dirty) known.Remove(c.Id); continue; }
             if (!known.Contains(c.Id) || c.Dirty)
             {
                 known.Add(c.Id);
