@@ -224,9 +224,16 @@ public sealed partial class RaidSim : IServerTransportHandler
                 // A POI that is already secured is skipped, so each one counts toward
                 // ObjectiveEvents only once per party.
                 if (!SecurablePois.Contains(poi.Kind) || obj.SecuredPois.Contains(poi.Id)) continue;
-                // Leaving the POI's radius plus 300 clears the timer, so the hold must be unbroken
-                // and restarts from zero.
-                if (s.Pos.DistanceTo(poi.Pos) > poi.Radius + 300f) { _secureT.Remove((party, poi.Id)); continue; }
+                // With no ship of the party within the POI's radius plus 300, the timer clears, so the
+                // hold must be unbroken and restarts from zero.
+                if (s.Pos.DistanceTo(poi.Pos) > poi.Radius + 300f)
+                {
+                    if (!Ships.Values.Any(o => o != s && !o.IsNpc && !o.IsDebris && o.ShipId != Guid.Empty
+                            && Players.ContainsKey(o.OwnerId) && PartyKey(o.OwnerId) == party
+                            && o.Pos.DistanceTo(poi.Pos) <= poi.Radius + 300f))
+                        _secureT.Remove((party, poi.Id));
+                    continue;
+                }
                 // The timer is keyed by party and POI, not by ship, so every ship of the party
                 // that is in reach adds to the same timer.
                 float t = _secureT.GetValueOrDefault((party, poi.Id)) + 0.5f;
