@@ -52,7 +52,7 @@ public static partial class HullSkin {
         // Each ring is the profile plus four points, so nTop equals prof.Count. Indices 0 and nTop
         // + 1 are the two floor points.
         int nTop = rows[0].Length - 4;
-        var pm = Loft(rows, (r, _) => r <= 2 ? (byte)0 : (r <= 1 + nTop ? (byte)2 : (byte)1), false);
+        var pm = Loft(rows, (_, r) => r <= 2 ? (byte)0 : (r <= 1 + nTop ? (byte)2 : (byte)1), false);
         foreach (int ci in new[] { 0, nTop + 1 }) {
             var a = rows[3][ci]; var b = rows[4][ci];
             NavBox(pm, a.Lerp(b, 0.25f), 0.2f);
@@ -246,7 +246,7 @@ public static partial class HullSkin {
                 // within 0.01 m per point, so the loft gets no zero-length segment.
                 if (rings.Count == 0 || rings[^1].Zip(A).Any(q => (q.First - q.Second).Length() > .01f)) rings.Add(A);
                 rings.Add(B);
-                deps.Add(body.Where(c => c.Y == y && c.Z == z).OrderBy(c => c.X).Last());
+                deps.Add(body.Where(c => c.Y == y && c.Z == z).OrderBy(c => c.X * s).Last());
                 prev = z;
             }
             FlushRun();
