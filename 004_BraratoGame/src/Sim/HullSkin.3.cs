@@ -277,7 +277,7 @@ public static partial class HullSkin
             }
         }
         // Plating panels on full hulls only; slits only on sides 2 and 6.
-        if (full) foreach (var p in PlanPanels(vc.Length - 1, segs, (k, j) => kept.TryGetValue((k, j), out var v) ? v : null, k => rings[k].Item5 - rings[k].Item1 - 0.3f, 0.03f))
+        if (full) foreach (var p in PlanPanels(vc.Length - 1, segs, (k, j) => kept.TryGetValue((k, j), out var v) ? v : null, k => rings[k].Item5 - rings[k].Item4 - 0.3f, 0.03f))
         {
             var rg = rings[p.I];
             if (EmitPanel(pm, vc, p with { Slit = p.Slit && p.Side is 2 or 6, Zone = 0 }, new Vector3((rg.Item2 + rg.Item3) / 2f, (rg.Item4 + rg.Item5) / 2f, 0), v => InCell(v, supCells, C))) r.ShellPanels++;
