@@ -172,7 +172,7 @@ public static class SmoothingTests
         var remoteMax = MaxJerk(remote);
         // -1 marks a run with no corrections and avoids dividing by zero.
         var avgCorrection = pilot.CorrectionCount > 0 ? pilot.CorrectionSum / pilot.CorrectionCount : -1f;
-        var maxWorst = own.Max(o => o.Dt);
+        var maxWorst = own.Count > 0 ? own.Max(o => o.Dt) : 0f;
         // Requiring more than 100 frames stops a run with almost no samples from passing with a
         // jump of 0.
         var smoothOk = own.Count > 100 && ownMax < 60 && remoteMax < 60;
