@@ -70,7 +70,7 @@ public partial class ChunkRenderer : Node3D
             // part.
             AddPart(TreeSurfaces.TreePart.ShadowNatural, "natural", () => trees.Natural,
                 () => Shadow(shadows, only: true),
-                m => next.ShadowNatural = m);
+                m => { next.ShadowNatural = m; m.Visible = shadows; });
             AddPart(TreeSurfaces.TreePart.ShadowFoliage, "leaves", () => trees.Leaves,
                 () => Shadow(_leafShadows && shadows, only: true),
                 m => next.ShadowFoliage = m);
