@@ -152,13 +152,15 @@ public partial class SpaceDepth : Node3D
             varying float seed;
             varying vec2 sdir;
             varying float toward;
+            varying vec3 bank_vp;
             void vertex() {
                 seed = INSTANCE_CUSTOM.a;
                 float s = length(MODEL_MATRIX[0].xyz);
                 vec3 vp = (VIEW_MATRIX * vec4(MODEL_MATRIX[3].xyz, 1.0)).xyz;
                 float a = seed * 6.2831;
                 vec2 q = mat2(vec2(cos(a), sin(a)), vec2(-sin(a), cos(a))) * VERTEX.xy; // per-instance roll: no repeated shapes
-                POSITION = PROJECTION_MATRIX * vec4(vp + vec3(q * s, 0.0), 1.0);
+                bank_vp = vp + vec3(q * s, 0.0); // billboarded view-space position (VERTEX stays the unrotated quad)
+                POSITION = PROJECTION_MATRIX * vec4(bank_vp, 1.0);
                 vec3 L = (VIEW_MATRIX * vec4(sun_dir, 0.0)).xyz;
                 vec2 l2 = mat2(vec2(cos(a), -sin(a)), vec2(sin(a), cos(a))) * L.xy; // into the rolled sprite frame
                 sdir = length(l2) > 1e-3 ? normalize(l2) * vec2(1.0, -1.0) : vec2(0.0);
@@ -174,11 +176,11 @@ public partial class SpaceDepth : Node3D
                 col *= 0.7 + 0.6 * dot(cl.rgb, vec3(0.33)); // keep the sprite's baked light gradient as body variation
                 col += lit_col * rim * 0.55 * back + star_col * rim * pow(max(toward, 0.0), 6.0) * 0.22;
                 ALBEDO = col;
-                float d = length(VERTEX);
+                float d = length(bank_vp);
                 // soft intersection with rocks/ships (no straight clip lines where a bank cuts through geometry)
                 float zs = texture(depth_tex, SCREEN_UV).r;
                 vec4 vs = INV_PROJECTION_MATRIX * vec4(SCREEN_UV * 2.0 - 1.0, zs, 1.0);
-                float soft = clamp((VERTEX.z - vs.z / vs.w) / 250.0, 0.0, 1.0);
+                float soft = clamp((bank_vp.z - vs.z / vs.w) / 250.0, 0.0, 1.0);
                 ALPHA = clamp(a0 * 1.25, 0.0, 1.0) * smoothstep(1.0, 0.75, length(UV * 2.0 - 1.0)) * soft * strength * smoothstep(near_fade, near_fade * 3.0, d);
             }
             """ };
