@@ -424,8 +424,8 @@ public partial class ShipVisual : Node3D
     {
         if (spec == null) return HullPaint.Default;
         // Unparsable colour strings fall back to the default paint colours.
-        var baseC = Color.FromString(spec.Base, HullPaint.Default.Base);
-        var accent = Color.FromString(spec.Accent, HullPaint.Default.Accent);
+        var baseC = Color.FromString(spec.Base ?? "", HullPaint.Default.Base);
+        var accent = Color.FromString(spec.Accent ?? "", HullPaint.Default.Accent);
         var p = new HullPaint(baseC, accent,
             System.Enum.TryParse<HullAccentPattern>(spec.Pattern.ToString(), out var pattern) ? pattern : HullAccentPattern.Classic,
             spec.NavLights)
