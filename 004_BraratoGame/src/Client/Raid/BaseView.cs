@@ -78,7 +78,7 @@ public partial class BaseView : Node3D
             // The unit-deep box is stretched to len on Z and centred halfway, so it runs from
             // rimAt toward the hull.
             strut.Transform = new Transform3D(
-                Basis.LookingAt(dir, MathF.Abs(dir.Y) > 0.95f ? Vector3.Forward : Vector3.Up).Scaled(new Vector3(1, 1, len)),
+                Basis.LookingAt(dir, MathF.Abs(dir.Y) > 0.95f ? Vector3.Forward : Vector3.Up) * Basis.FromScale(new Vector3(1, 1, len)),
                 rimAt + dir * len * 0.5f);
         }
         // the entry doorway frame
