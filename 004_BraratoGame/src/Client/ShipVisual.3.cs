@@ -275,7 +275,7 @@ public partial class ShipVisual : Node3D
                 if (child is Node3D k) CollectGeo(k, xform * k.Transform);
             }
         }
-        foreach (var cell in _slots.Values) CollectGeo(cell, Transform3D.Identity);
+        foreach (var cell in _slots.Values) CollectGeo(cell, cell.Transform);
         // Fewer than four MeshInstance3D nodes leaves the ship unmerged. MultiMesh nodes do not
         // count toward this.
         if (merged.Count < 4) return;
