@@ -400,7 +400,7 @@ public sealed class NpcBrain
                 break;
             case Brarato.Core.Gameplay.NpcBehaviour.ProtectCargo:
                 // Guard duty overrides the re-pick below: attack whatever is nearest the leader.
-                if (guard is not null) { _target = guard.Id; State = NpcState.Attack; return; }
+                if (guard is not null) { _target = guard.Id; if (State != NpcState.Attack) _engagePos = new Vector3(float.NaN, float.NaN, float.NaN); State = NpcState.Attack; return; }
                 if (State == NpcState.Attack && leader is not null && vis is not null && vis.Pos.DistanceTo(leader.Pos) > escortR * 1.5f)
                     State = NpcState.Escort;
                 return;
