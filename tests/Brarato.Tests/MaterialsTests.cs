@@ -112,6 +112,21 @@ public class ToolWearTests
     }
 
     [Fact]
+    public void SharpeningAWornOutToolLeavesItWornOut()
+    {
+        var rock = BlockRegistry.LoadDefault().ByKey("granite_like");
+        var tool = Hammer(handleCm: 3.2);
+        var state = new ToolState();
+        var strike = tool.HitOn(rock, WorkKind.Rock, state.TipsOf(tool));
+        state.WearBy(tool, strike, blows: Math.Ceiling(1 / strike.Hit.Wear));
+        Assert.True(state.Wear >= 1);
+
+        state.Sharpen(tool);
+
+        Assert.True(state.Wear >= 1);
+    }
+
+    [Fact]
     public void AWorkRecordGradesTheToolOnlyOnceTwentyBlocksAreDone()
     {
         var rock = BlockRegistry.LoadDefault().ByKey("granite_like");
