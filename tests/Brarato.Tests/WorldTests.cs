@@ -168,6 +168,18 @@ public class WorldTests
     }
 
     [Fact]
+    public void AFootBesideABlockEdgeRidesUpItsRampOnlyWithinAStepOfItsFeet()
+    {
+        var world = World();
+        world.SetBlock(new BlockPos(1, 0, 0), Blocks.Id("granite_like"));
+        Support? Under(float edgeGap) => Ground.Under(TurnedBox.Of((new System.Numerics.Vector3(0.05f - edgeGap, 0, 0.1f),
+            new System.Numerics.Vector3(0.5f - edgeGap, 0.3f, 0.4f))), world);
+        // Feet on the ground at 0 with the block's edge 0.45 away ride 0.05 up its ramp; 0.02 away it is out of a step's reach.
+        Assert.Equal(0.05f, Under(0.45f)!.Value.Top, 3);
+        Assert.Equal(0f, Under(0.02f)!.Value.Top, 3);
+    }
+
+    [Fact]
     public void APartIsSizedFromItsItem()
     {
         var items = Brarato.Core.Items.ItemRegistry.LoadDefault();
