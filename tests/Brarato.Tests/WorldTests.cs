@@ -180,6 +180,21 @@ public class WorldTests
     }
 
     [Fact]
+    public void ARopeRelaidOntoAnotherDrumWindsRoundThatDrum()
+    {
+        var rope = new Rope(1, new Brarato.Core.Items.ItemType
+        {
+            Key = "test_rope", Name = "Rope", Kind = Brarato.Core.Items.ItemKind.Product, UnitKg = 2,
+            Rope = new Brarato.Core.Items.RopeInfo { LengthM = 10, ThicknessCm = 1, StrengthMpa = 50 },
+        }, "Ana");
+        Assert.True(rope.Lay((new BlockPos(0, 8, -2), 0.25, 0), [(new BlockPos(0, 8, 2), 0.25, 0)], TurnedBox.OfCell(new BlockPos(0, 0, 2))));
+        var other = new BlockPos(0, 8, 4);
+        Assert.True(rope.Relay((other, 0.25, 2), [], rope.TieAt));
+        Assert.Equal((other, 2), (rope.Drum, rope.Axis));
+        Assert.Empty(rope.Pulleys);
+    }
+
+    [Fact]
     public void APartIsSizedFromItsItem()
     {
         var items = Brarato.Core.Items.ItemRegistry.LoadDefault();
