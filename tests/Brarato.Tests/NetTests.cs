@@ -91,6 +91,23 @@ public class NetTests
     }
 
     [Fact]
+    public void AfterConnectingAgainTheSnapshotsOfARestartedServerAreTaken()
+    {
+        using var client = new GameClient(Blocks);
+        Send(client, new WelcomeMessage(Protocol.Version, 7, new Vector3(1, 2, 3), 0f).Write);
+        Send(client, new PlayerJoinedMessage(9, "Ann").Write);
+        Send(client, new SnapshotMessage(500, 0, new Vector3(1, 2, 3), Vector3.Zero, true, false,
+            [new PlayerState(9, new Vector3(4, 5, 6), 0f, 0f, LifeState.Alive, false)]).Write);
+
+        client.Connect("127.0.0.1", 9, "Tester");
+        Send(client, new WelcomeMessage(Protocol.Version, 7, new Vector3(1, 2, 3), 0f).Write);
+        Send(client, new PlayerJoinedMessage(9, "Ann").Write);
+        Send(client, new SnapshotMessage(30, 0, new Vector3(1, 2, 3), Vector3.Zero, true, false,
+            [new PlayerState(9, new Vector3(7, 8, 9), 0f, 0f, LifeState.Alive, false)]).Write);
+        Assert.Equal(new Vector3(7, 8, 9), client.RemotePlayers[9].Latest.Position);
+    }
+
+    [Fact]
     public void PackVitalsClockAndToolPaceReplaceWhatTheClientShows()
     {
         using var client = new GameClient(Blocks);
