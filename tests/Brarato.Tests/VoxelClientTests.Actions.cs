@@ -187,6 +187,24 @@ public sealed partial class VoxelClientTests
     }
 
     [Fact]
+    public void BackFromTheControlsPageLeavesTheControlWaitingForAKeyAsItWas()
+    {
+        Button? Shown(string text) => Find<PauseMenu>().FindChildren("*", "Button", true, false).OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsVisibleInTree());
+        Button? KeyFor(string label) => Find<PauseMenu>().FindChildren("*", "Button", true, false).OfType<Button>()
+            .FirstOrDefault(b => b.IsVisibleInTree() && b.GetParent().GetChildren().OfType<Label>().Any(l => l.Text == label));
+        bool ClickOn(Control? over) => over is not null && Mouse(over, true) && Mouse(over, false);
+        string? forward = null;
+        Play(
+            () => Press(Key.Escape),
+            () => Find<PauseMenu>().IsOpen && ClickOn(Shown("Controls")),
+            () => KeyFor("Move forward") is { } key && (forward = key.Text) != null && ClickOn(key),
+            () => KeyFor("Move forward")?.Text == "Press a key..." && ClickOn(Shown("Back")),
+            () => Shown("Controls") is not null && Press(Key.K),
+            () => ClickOn(Shown("Controls")),
+            () => KeyFor("Move forward")?.Text == forward);
+    }
+
+    [Fact]
     public void DesignYourOwnIsPressedInTheBuildMenu() =>
         Play(
             () => Press(Key.B),
