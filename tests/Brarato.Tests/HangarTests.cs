@@ -271,6 +271,14 @@ public sealed class HangarTests : IAsyncLifetime
     }
 
     [Fact]
+    public void ResettingTheBindingsKeepsTheGamepadControls()
+    {
+        GameSettings.Init();
+        GameSettings.ResetBindings();
+        Assert.Contains(InputMap.ActionGetEvents("brake"), e => e is InputEventJoypadButton { ButtonIndex: JoyButton.A });
+    }
+
+    [Fact]
     public void TheCameraOrbitingLowPastTheCradleKeepsItsDistance()
     {
         var tree = new SceneTree();
