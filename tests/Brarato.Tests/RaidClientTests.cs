@@ -66,6 +66,19 @@ public class RaidClientTests
         }
         finally { client.Net.Close("test over"); transport.Close(); }
     }
+
+    [Fact]
+    public void ARoomReportedWithoutItsAtmosphereReadsAsCabinAir()
+    {
+        var w = new ByteWriter();
+        w.I32(1); w.Bool(true); w.U8(0); w.U8(0); w.U8(0);         // ship 1, full snapshot, no charges, no tool
+        w.U16(1); w.U16(4); w.U16(0); w.U8(0); w.U8(0); w.U8(255); // room slot 4: no flags, fire or smoke, full O2
+        w.U16(0);                                                  // no components, no sections
+        var r = new ByteReader(w.ToArray());
+        var dc = new Brarato.Game.Client.Raid.Interior.InteriorDamageClient();
+        dc.Read(ref r);
+        Assert.Equal((1f, 20f), (dc.Rooms[4].Pressure, dc.Rooms[4].Temperature));
+    }
 }
 
 /// <summary>The raid client's modes, each started as Program.cs starts the game: the autoloads, Boot's Main, frames until Quit.</summary>
