@@ -244,4 +244,11 @@ public class SimTests
         Assert.Equal(w.Asteroids, again.Asteroids);
         Assert.Equal(w.Pois, again.Pois);
     }
+
+    [Fact]
+    public void RaidMapOfTheHighestSeedNamesBothItsHulks()
+    {
+        var w = RaidWorldLayout.Generate(int.MaxValue, "derelict_salvage");
+        Assert.Equal(2, w.Pois.Count(o => o.Kind == PoiKind.CapitalHulk));
+    }
 }
