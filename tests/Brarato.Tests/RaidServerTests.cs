@@ -149,6 +149,21 @@ public class RaidServerTests
     }
 
     [Fact]
+    public void AnOutpostHeldByOneShipIsSecuredWhileThePartysOtherShipIsFarAway()
+    {
+        Guid raid = Guid.NewGuid(), player = Guid.NewGuid();
+        var sim = new RaidSim(Manifest(raid, player, Guid.NewGuid(), Guid.NewGuid()) with { RaidMode = "war_operation" }, System.Text.Encoding.UTF8.GetBytes(Secret), null!);
+        sim.JoinLocal(player);
+        var poi = sim.World.Pois.First(o => RaidSim.SecurablePois.Contains(o.Kind));
+        var ships = sim.Ships.Values.Where(s => !s.IsNpc).ToList();
+        ships[0].State.Position = new System.Numerics.Vector3(poi.Pos.X, poi.Pos.Y, poi.Pos.Z);
+        ships[1].State.Position = new System.Numerics.Vector3(poi.Pos.X + poi.Radius + 2000f, poi.Pos.Y, poi.Pos.Z);
+        foreach (var s in ships) s.InvalidateXform();
+        for (var i = 0; i < 60 * 12; i++) sim.Step();
+        Assert.Contains(poi.Id, sim.ObjectiveFor(sim.PartyKey(player)).SecuredPois);
+    }
+
+    [Fact]
     public void ABreachPullLetsAWalkAwayThroughButNotARun()
     {
         var sim = new RaidSim(Manifest(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid()), System.Text.Encoding.UTF8.GetBytes(Secret), null!);
