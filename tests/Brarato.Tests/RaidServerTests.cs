@@ -164,6 +164,25 @@ public class RaidServerTests
     }
 
     [Fact]
+    public void AnNpcShotFarFromTheMapCentreKeepsItsAttackerAsItsTarget()
+    {
+        Guid player = Guid.NewGuid();
+        var sim = new RaidSim(Manifest(Guid.NewGuid(), player, Guid.NewGuid()), System.Text.Encoding.UTF8.GetBytes(Secret), null!);
+        var me = sim.Ships[sim.JoinLocal(player).ShipEntity];
+        me.ProtectedUntil = 0f;
+        var at = new Godot.Vector3(20000f, 0f, 0f);
+        me.State.Position = new System.Numerics.Vector3(at.X, at.Y, at.Z + 900f);
+        me.InvalidateXform();
+        var npc = sim.CreateShip(GameData.Content.Blueprints["npc_corsair_marauder"].Blueprint.Clone(), null, at, Godot.Quaternion.Identity);
+        npc.IsNpc = true; npc.Faction = "free_corsairs";
+        npc.Brain = new NpcBrain(new NpcProfile("free_corsairs", ["player"], 4000, 1000, 0, 0.7f, 1.6f, false),
+            new Brarato.Game.Sim.NpcSpawn(-1, "free_corsairs", "patrol", at, 0), sim.World);
+        npc.Brain.OnAttacked(me);
+        for (var i = 0; i < 60; i++) sim.Step();
+        Assert.Equal(me.Id, npc.Brain.AttackTarget);
+    }
+
+    [Fact]
     public void ABreachPullLetsAWalkAwayThroughButNotARun()
     {
         var sim = new RaidSim(Manifest(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid()), System.Text.Encoding.UTF8.GetBytes(Secret), null!);
