@@ -149,6 +149,40 @@ public class RaidServerTests
     }
 
     [Fact]
+    public void AnOutpostHeldByOneShipIsSecuredWhileThePartysOtherShipIsFarAway()
+    {
+        Guid raid = Guid.NewGuid(), player = Guid.NewGuid();
+        var sim = new RaidSim(Manifest(raid, player, Guid.NewGuid(), Guid.NewGuid()) with { RaidMode = "war_operation" }, System.Text.Encoding.UTF8.GetBytes(Secret), null!);
+        sim.JoinLocal(player);
+        var poi = sim.World.Pois.First(o => RaidSim.SecurablePois.Contains(o.Kind));
+        var ships = sim.Ships.Values.Where(s => !s.IsNpc).ToList();
+        ships[0].State.Position = new System.Numerics.Vector3(poi.Pos.X, poi.Pos.Y, poi.Pos.Z);
+        ships[1].State.Position = new System.Numerics.Vector3(poi.Pos.X + poi.Radius + 2000f, poi.Pos.Y, poi.Pos.Z);
+        foreach (var s in ships) s.InvalidateXform();
+        for (var i = 0; i < 60 * 12; i++) sim.Step();
+        Assert.Contains(poi.Id, sim.ObjectiveFor(sim.PartyKey(player)).SecuredPois);
+    }
+
+    [Fact]
+    public void AnNpcShotFarFromTheMapCentreKeepsItsAttackerAsItsTarget()
+    {
+        Guid player = Guid.NewGuid();
+        var sim = new RaidSim(Manifest(Guid.NewGuid(), player, Guid.NewGuid()), System.Text.Encoding.UTF8.GetBytes(Secret), null!);
+        var me = sim.Ships[sim.JoinLocal(player).ShipEntity];
+        me.ProtectedUntil = 0f;
+        var at = new Godot.Vector3(20000f, 0f, 0f);
+        me.State.Position = new System.Numerics.Vector3(at.X, at.Y, at.Z + 900f);
+        me.InvalidateXform();
+        var npc = sim.CreateShip(GameData.Content.Blueprints["npc_corsair_marauder"].Blueprint.Clone(), null, at, Godot.Quaternion.Identity);
+        npc.IsNpc = true; npc.Faction = "free_corsairs";
+        npc.Brain = new NpcBrain(new NpcProfile("free_corsairs", ["player"], 4000, 1000, 0, 0.7f, 1.6f, false),
+            new Brarato.Game.Sim.NpcSpawn(-1, "free_corsairs", "patrol", at, 0), sim.World);
+        npc.Brain.OnAttacked(me);
+        for (var i = 0; i < 60; i++) sim.Step();
+        Assert.Equal(me.Id, npc.Brain.AttackTarget);
+    }
+
+    [Fact]
     public void ABreachPullLetsAWalkAwayThroughButNotARun()
     {
         var sim = new RaidSim(Manifest(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid()), System.Text.Encoding.UTF8.GetBytes(Secret), null!);

@@ -168,6 +168,33 @@ public class WorldTests
     }
 
     [Fact]
+    public void AFootBesideABlockEdgeRidesUpItsRampOnlyWithinAStepOfItsFeet()
+    {
+        var world = World();
+        world.SetBlock(new BlockPos(1, 0, 0), Blocks.Id("granite_like"));
+        Support? Under(float edgeGap) => Ground.Under(TurnedBox.Of((new System.Numerics.Vector3(0.05f - edgeGap, 0, 0.1f),
+            new System.Numerics.Vector3(0.5f - edgeGap, 0.3f, 0.4f))), world);
+        // Feet on the ground at 0 with the block's edge 0.45 away ride 0.05 up its ramp; 0.02 away it is out of a step's reach.
+        Assert.Equal(0.05f, Under(0.45f)!.Value.Top, 3);
+        Assert.Equal(0f, Under(0.02f)!.Value.Top, 3);
+    }
+
+    [Fact]
+    public void ARopeRelaidOntoAnotherDrumWindsRoundThatDrum()
+    {
+        var rope = new Rope(1, new Brarato.Core.Items.ItemType
+        {
+            Key = "test_rope", Name = "Rope", Kind = Brarato.Core.Items.ItemKind.Product, UnitKg = 2,
+            Rope = new Brarato.Core.Items.RopeInfo { LengthM = 10, ThicknessCm = 1, StrengthMpa = 50 },
+        }, "Ana");
+        Assert.True(rope.Lay((new BlockPos(0, 8, -2), 0.25, 0), [(new BlockPos(0, 8, 2), 0.25, 0)], TurnedBox.OfCell(new BlockPos(0, 0, 2))));
+        var other = new BlockPos(0, 8, 4);
+        Assert.True(rope.Relay((other, 0.25, 2), [], rope.TieAt));
+        Assert.Equal((other, 2), (rope.Drum, rope.Axis));
+        Assert.Empty(rope.Pulleys);
+    }
+
+    [Fact]
     public void APartIsSizedFromItsItem()
     {
         var items = Brarato.Core.Items.ItemRegistry.LoadDefault();

@@ -387,9 +387,9 @@ public partial class ShipVisual : Node3D
     {
         if (!MergeSkipInterior)
         {
-            // The dressing node is reused while it is still a valid instance and is recreated
-            // otherwise.
-            if (_dressing == null || !Godot.GodotObject.IsInstanceValid(_dressing))
+            // The dressing node is reused while it is still a valid instance not queued for
+            // freeing and is recreated otherwise.
+            if (_dressing == null || !Godot.GodotObject.IsInstanceValid(_dressing) || _dressing.IsQueuedForDeletion())
             {
                 _dressing = new InteriorDressing { Name = "InteriorDressing" };
                 AddChild(_dressing);
@@ -424,8 +424,8 @@ public partial class ShipVisual : Node3D
     {
         if (spec == null) return HullPaint.Default;
         // Unparsable colour strings fall back to the default paint colours.
-        var baseC = Color.FromString(spec.Base, HullPaint.Default.Base);
-        var accent = Color.FromString(spec.Accent, HullPaint.Default.Accent);
+        var baseC = Color.FromString(spec.Base ?? "", HullPaint.Default.Base);
+        var accent = Color.FromString(spec.Accent ?? "", HullPaint.Default.Accent);
         var p = new HullPaint(baseC, accent,
             System.Enum.TryParse<HullAccentPattern>(spec.Pattern.ToString(), out var pattern) ? pattern : HullAccentPattern.Classic,
             spec.NavLights)
