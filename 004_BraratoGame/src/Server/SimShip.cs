@@ -1,52 +1,157 @@
-using Godot;
+using System.Collections.Generic;
+using Brarato.Core;
+using Brarato.Core.Contracts;
+using Brarato.Core.Ships;
+using Brarato.Core.Flight;
 using Brarato.Game.Common;
+using MQ = Brarato.Game.Sim.ShipGeometry;
 using Brarato.Game.Common.Net;
 using Brarato.Game.Sim;
-using Brarato.Core.Content;
-using Brarato.Core.Contracts;
-using Brarato.Core.Flight;
-using Brarato.Core;
-using Brarato.Core.Gameplay;
-using Brarato.Core.Ships;
-using Brarato.Core.World;
+using Godot;
 
 namespace Brarato.Game.Server;
 
-/// <summary>An autonomous drone (doc 2.9) belonging to a mothership.</summary>
-public sealed class SimDrone
+public sealed class SimShip
 {
 	public int Id;
-	public int Mothership;
+	public Guid ShipId;
+	public Guid OwnerId;
+	public string Name = "";
+	public string Faction = "player";
+	public bool IsNpc;
+	public bool IsDebris;
+
+	public required Blueprint Blueprint;
+	public required ShipRuntime Runtime;
+	public FlightState State;
+	public float ProtectedUntil;
+	public FlightAssist Assist = GameFlight.PlayerDefaultAssist;
+	public FlightTelemetry Telemetry;
 	/// <summary>
-	/// Required, so a drone is never built without its core state.
+	/// Empty rather than null, so callers can read Length before any throttles are assigned.
 	/// </summary>
-	public required DroneState Core;
-	/// <summary>The drone type's index: the drone's slab on the wire (doc 4.2.3).</summary>
-	public int TypeIndex;
-	public Vector3 Pos;
-	public Vector3 Vel;
-	// Forward is down -Z, Godot's convention.
-	public Vector3 Facing = Vector3.Forward;
+	public float[] Throttles = System.Array.Empty<float>();
+
+	public PowerHeatState Power;
+	public float PowerLoad = 0.6f;
+
+	public InteriorGrid Interior = new();
+
+	public Vector3 Com;
+	public float Radius;
+	public readonly Queue<PilotCmd> Inputs = new();
+	public PilotCmd Input;
+	public bool InputPrimed;
+	public int InputDebt;
+	public int InputStarved;
+	public uint AckSeq;
+	public Guid? Pilot;
+	public Vector3 GunnerAim = Vector3.Forward;
+	public bool GunnerFire;
+	public bool FlareRequest;
+	public Guid? Gunner;
+
+	public float ExtractT;
+	public bool Extracting;
+	public float ExtractDamage;
+	public ShipOutcome? Outcome;
+
+	public NpcBrain Brain;
+	public int TractorTarget;
+	public int SalvageTarget;
+	public int LockTarget;
+	public float SalvageProgress;
+	public float Throttle;
+	public int ShotsFired;
+	public float SensorCooldown;
+
+	public readonly List<SimWeapon> Weapons = new();
+
 	/// <summary>
-	/// Cleared to 0 rather than set to null.
+	/// Ordinal comparers match ids case-sensitively, byte for byte, with no culture rules.
 	/// </summary>
-	public int Target;              // hostile body id, or 0
-	public float Cooldown;
-	public float LaunchT;
-	public float WorkProgress;      // mining accumulation
-	public bool Firing;
-	public Vector3 BeamEnd;
-	public WeaponDefinition Weapon; // null if unarmed
+	public readonly Dictionary<string, int> Cargo = new(System.StringComparer.Ordinal);
+	public readonly Dictionary<string, int> Ammo = new(System.StringComparer.Ordinal);
+
+	public int GateId = -1;
+	public float ExtractPenaltyAt = -999;
+	public float ArrivalUntil = 1.0f;
+
+	public float LastHullDamageAt = -999;
+	public bool CargoDirty = true;
+
+	/// <summary>
+	/// -1 marks the cached inverse as stale. InvalidateXform resets it here.
+	/// </summary>
+	private long _xTick = -1;
+	private Transform3D _inv;
+
+	public Basis Basis => new(MQ.Q(State.Orientation));
+	public Vector3 Pos => MQ.V(State.Position);
+	public Vector3 Vel => MQ.V(State.LinearVelocity);
+
+	public void InvalidateXform() => _xTick = -1;
+	/// <summary>
+	/// Cached per tick: a second call in the same tick returns the old inverse even if State moved.
+	/// Call InvalidateXform after moving a ship mid-tick.
+	/// </summary>
+	public Transform3D InvXform(long tick)
+	{
+		if (tick != _xTick) { _inv = Xform.AffineInverse(); _xTick = tick; }
+		return _inv;
+	}
+
+	/// <summary>
+	/// The origin is placed so that local Com maps onto Pos. With an identity basis, Com (0,0,2)
+	/// and Pos (10,0,0), the origin is (10,0,-2).
+	/// </summary>
+	public Transform3D Xform
+	{
+		get
+		{
+			var b = Basis;
+			return new Transform3D(b, Pos - b * Com);
+		}
+	}
+
+	/// <summary>
+	/// AngularVelocity is rotated by Basis, so State holds it in the body frame.
+	/// </summary>
+	public Vector3 AngVelWorld => Basis * MQ.V(State.AngularVelocity);
+
+	/// <summary>
+	/// Ids missing from the item table count volume 1 per unit. Example: 3 unknown units plus 2
+	/// units of volume 2.5 gives 8.
+	/// </summary>
+	public float CargoUsed()
+	{
+		float v = 0;
+		foreach (var (id, n) in Cargo)
+			v += (GameData.Content.Items.TryGetValue(id, out var d) ? d.Volume : 1f) * n;
+		return v;
+	}
 }
 
-/// <summary>A gun mount and its latest cone verdict (doc 10): <c>Aligned</c>/<c>OutOfArc</c>
-/// say why a gun did or did not fire.</summary>
-public sealed class GunMount
+public sealed class SimProjectile
 {
-	/// <summary>
-	/// Aligned and OutOfArc describe only the latest check.
-	/// </summary>
-	public Vector3 Dir;
-	public bool Aligned;
-	public bool OutOfArc;
+	public int Id;
+	public int Owner;
+	public Vector3 Pos, Vel;
+	public float Damage;
+	public DamageType Type;
+	public float Life;
+	public int Homing;
+	public int Decoy;
+
+	public byte Kind;
+	public float Blast;
+	public float Pen;
+	public float Seeker = 0.5f;
+}
+
+/// <summary>Values of <see cref="SimProjectile.Kind"/>: 0 a gun round, 1 a guided missile.</summary>
+public static class ProjectileKind
+{
+	public const byte Gun = 0;
+	public const byte Missile = 1;
 }
