@@ -8,7 +8,7 @@ using Brarato.Core.World.Pieces;
 namespace Brarato.Core.World.Meshing;
 
 /// <summary>
-/// Turns the shaped pieces scattered through a chunk into triangles (DESIGN half-step 6).  It needs to know what is next
+/// Turns the shaped pieces scattered through a chunk into triangles.  It needs to know what is next
 /// door: a piece that meets a whole block is hidden behind that block's own side, a piece behind a hollow one stays, and
 /// where two pieces share a face only one draws it.
 /// </summary>
@@ -23,7 +23,7 @@ public static partial class PieceMesher
   /// </summary>
   private static readonly float Size = 0.5f;
 
-  /// <summary>The animation rows a piece's faces cycle through, one per <see cref="PieceLook"/> (DESIGN half-step 6):
+  /// <summary>The animation rows a piece's faces cycle through, one per <see cref="PieceLook"/>:
   /// the board styles, the weave of a fence or floor, a post's turned grain, a sheet, and woven fibre.  Counted from
   /// the layer base the caller passes.</summary>
   public static int LayerOf(PieceLook look, PieceStyle style) => look switch
@@ -144,7 +144,7 @@ public static partial class PieceMesher
     Around around = new Around();
 
     // A space after another, in the chunk's own block coordinates.  The blocks around it come out of the chunk's own
-    // padded block buffer (DESIGN half-step 13.9), which holds this chunk plus its seams, so a space on a seam reads the
+    // padded block buffer, which holds this chunk plus its seams, so a space on a seam reads the
     // block the neighbour has there.
     foreach ((int index, SpacePieces cell) in pieces)
     {
@@ -178,8 +178,8 @@ public static partial class PieceMesher
     }
   }
 
-  /// <summary>Meshes pieces on their own, in world coordinates: spaces that are not part of any chunk (DESIGN half-step
-  /// 37).  Every piece is lit with the one daylight level given, and only other pieces hide its faces.</summary>
+  /// <summary>Meshes pieces on their own, in world coordinates: spaces that are not part of any chunk.
+  /// Every piece is lit with the one daylight level given, and only other pieces hide its faces.</summary>
   public static void BuildSpaces(IReadOnlyCollection<(BlockPos at, SpacePieces pieces)> spaces,
     ItemRegistry? items, int layerBase, float daylight, MeshData solid, MeshData glass)
   {
@@ -208,7 +208,7 @@ public static partial class PieceMesher
     }
   }
 
-  /// <summary>The shape of a piece, from the part file it was made from (DESIGN half-step 45): read once for the spaces a
+  /// <summary>The shape of a piece, from the part file it was made from: read once for the spaces a
   /// build is meshing when it is given somewhere to keep them, rather than once per piece in them.</summary>
   private static PiecePart? PartOf(ItemRegistry? items, string key, Dictionary<string, PiecePart?>? known)
   {
@@ -231,7 +231,7 @@ public static partial class PieceMesher
 
   /// <summary>The order a space's own pieces are built in: a floor before a post before a member, so the board a
   /// building is mostly made of already has its shape when the timbers on it come to shape themselves against it; then
-  /// the walls; slopes and fittings last (half-step 44).</summary>
+  /// the walls; slopes and fittings last.</summary>
   private static int Rank(PieceSlot slot) => PieceSlots.KindOf(slot) switch
   {
     SlotKind.Panel when PieceSlots.AxisOf((int)slot) == 1 => 0,   // A floor.
@@ -247,7 +247,7 @@ public static partial class PieceMesher
     || (Rank(a.Slot) == Rank(b.Slot) && a.Slot < b.Slot);
 
   /// <summary>Cuts a box back off another box it overlaps on all three axes, where the other reaches out through one of
-  /// its faces: along the axis where the cut takes away least (DESIGN half-step 40).  A box already clear of the other,
+  /// its faces: along the axis where the cut takes away least.  A box already clear of the other,
   /// or one the other does not reach out of, is left as it is.</summary>
   private static (Vector3 min, Vector3 max) Trim(Vector3 min, Vector3 max, Vector3 otherMin, Vector3 otherMax)
   {
@@ -385,7 +385,7 @@ public static partial class PieceMesher
   }
 
   /// <summary>Clips a convex polygon to the half-plane <c>a·x + b·y + limit ≥ 0</c>, adding a point where an edge
-  /// crosses its border; points closer together than <see cref="Flush"/> are dropped (half-step 40).</summary>
+  /// crosses its border; points closer together than <see cref="Flush"/> are dropped.</summary>
   private static List<Vector2> Keep(List<Vector2> polygon, float a, float b, float limit)
   {
     List<Vector2> kept = new List<Vector2>(polygon.Count + 2);
@@ -441,7 +441,7 @@ public static partial class PieceMesher
   }
 
   /// <summary>Whether a face at the edge of a cell is behind a piece of the space next door on that side, that piece
-  /// being moved one cell across so it is measured from here (DESIGN half-step 44).</summary>
+  /// being moved one cell across so it is measured from here.</summary>
   private static bool CoveredFromBeside(int face, Vector3 min, Vector3 max, DrawnPiece[] beside)
   {
     int axis = PieceSlots.AxisOf(face);
@@ -466,7 +466,7 @@ public static partial class PieceMesher
   }
 
   /// <summary>Whether a piece is see-through, by its part or, without one, by its part's name: its faces are then drawn
-  /// as glass rather than wood (DESIGN half-step 6).</summary>
+  /// as glass rather than wood.</summary>
   private static bool IsGlass(DrawnPiece drawn)
     => (drawn.Part is PanelPart { SeeThrough: true }) || (drawn.Part == null && PieceParts.IsSeeThrough(drawn.Piece.Part));
 
@@ -516,7 +516,7 @@ public static partial class PieceMesher
     => MathF.Abs(way.X) >= MathF.Abs(way.Y) && MathF.Abs(way.X) >= MathF.Abs(way.Z) ? 0
       : MathF.Abs(way.Y) >= MathF.Abs(way.Z) ? 1 : 2;
 
-  /// <summary>How a drawn piece's faces are turned into textured faces (DESIGN half-step 12): where they come from across
+  /// <summary>How a drawn piece's faces are turned into textured faces: where they come from across
   /// the face, and which way along a slope's length counts as going up.</summary>
   /// <param name="Axis">The axis the face is across.</param>
   /// <param name="MemberAxis">The axis a part's boards run along, or minus one where they run any way.</param>
@@ -630,7 +630,7 @@ public static partial class PieceMesher
   /// does not judge a head to be buried behind the face it is projecting.</summary>
   public const float PegProudM = 0.002f;
 
-  /// <summary>The colour of an exposed peg head: darker than the timber it was driven into (DESIGN half-step 6).</summary>
+  /// <summary>The colour of an exposed peg head: darker than the timber it was driven into.</summary>
   private static readonly Vector4 PegColour = new Vector4(0.20f, 0.14f, 0.09f, 1f);
 
   private static readonly Vector4 RivetColour = new Vector4(0.34f, 0.34f, 0.36f, 1f);
@@ -667,7 +667,7 @@ public static partial class PieceMesher
     /// <summary>How much daylight falls on the space's own cell.</summary>
     public float Own { get; set; }
 
-    /// <summary>Whether the block in the space's own cell covers (DESIGN half-step 13.9).</summary>
+    /// <summary>Whether the block in the space's own cell covers.</summary>
     public bool OwnCovers { get; set; }
 
     /// <summary>The one colour each kind of part is drawn in, though a part can be used by more than one piece.</summary>
