@@ -15,12 +15,12 @@ public readonly record struct ClientShipCondition(int Ship, byte Condition, bool
 public readonly record struct ClientBay(int Slot, bool DoorOpen, int Ship, bool Docked);
 
 /// <summary>
-/// The client-side systems layer (systemsnetplan step 4). Decodes the authoritative type-6
+/// The client-side systems layer. Decodes the authoritative type-6
 /// message into a small world the instruments and renderer read each frame.
 /// </summary>
 public sealed class SystemsClient
 {
-    /// <summary>Byte registry (systemsnetplan §2). Tags come only from here.</summary>
+    /// <summary>Byte registry. Tags come only from here.</summary>
     public const byte TagDrones = 1;
     public const byte TagRocks = 2;
     public const byte TagBeams = 3;
@@ -65,7 +65,7 @@ public sealed class SystemsClient
     /// applying docked ships.</summary>
     public static bool PlainStatsForTest;
 
-    /// <summary>Your ship's stats with every docked ship applied (carrierplan §4). Cached on
+    /// <summary>Your ship's stats with every docked ship applied. Cached on
     /// the client so the ~60 Hz instrument poll stops rebuilding it per call — the build walks
     /// every bay and allocates per frame, the exact shape that earlier caused OOM kills.</summary>
     private (Core.Ships.ShipStats Base, string Key, Core.Ships.ShipStats Result)? _flightStats;
@@ -193,7 +193,7 @@ public sealed class SystemsClient
             seen.Add(id);
         }
         // Absent from the records means destroyed or recalled; remember where they were so
-        // the renderer can fade the drone out instead of popping (step 4 §10).
+        // the renderer can fade the drone out instead of popping.
         Removed.Clear();
         // ToList copies the missing keys first so removing from Drones does not break the
         // enumeration.
