@@ -568,7 +568,7 @@ public sealed class RaidWorldLayout
         }
     }
 
-    // ---- Formations (Phase 3.6) ---------------------------------------------
+    // ---- Formations --------------------------------------------------------
 
     // Member spheres per formation: local offset and radius.
     public static readonly Dictionary<string, (float X, float Y, float Z, float R)[]> FormationMembers = new()

@@ -12,7 +12,7 @@ namespace Brarato.Game.Tests.Systems;
 
 public static partial class SystemsTests
 {
-    /// <summary>Phase 21: the full pass over bays, command, repair, salvage and the extraction rule.</summary>
+    /// <summary>The full pass over bays, command, repair, salvage and the extraction rule.</summary>
     private static void Drones(TestRunner t)
     {
         // The carrier gets an adjacent drone bay, and its cargo holds four drone items (two
