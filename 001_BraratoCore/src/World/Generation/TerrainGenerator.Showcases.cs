@@ -12,8 +12,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator
     /// </summary>
     private sealed partial class ShowcaseSites
     {
-        private TerrainGenerator ehj => generator;
-        private SquarePlan ehk => plan;
+        private SquarePlan Square => plan;
 
         /// <summary>
         /// A site fits only if every channel column it works is plain river with no building and
@@ -25,14 +24,14 @@ public sealed partial class TerrainGenerator : IChunkGenerator
             IReadOnlyList<BlockPos> wheels, (int X, int Z) along,
             IReadOnlyList<ColumnArea> surface) =>
             riverWork.Columns().All(column => Known(_water, column, column =>
-                ehj.PlainSquareColumn(column.Item1, column.Item2) is { River: true, Building: null } plan &&
-                plan.Height == ehk.Bed)) &&
+                generator.PlainSquareColumn(column.Item1, column.Item2) is { River: true, Building: null } plan &&
+                plan.Height == Square.Bed)) &&
             wheels.All(wheel =>
                 (_flows.TryGetValue((wheel.X, wheel.Z), out var flow) ? flow
-                    : _flows[(wheel.X, wheel.Z)] = ehj.FlowAlong(wheel.X, wheel.Z)) is var c &&
+                    : _flows[(wheel.X, wheel.Z)] = generator.FlowAlong(wheel.X, wheel.Z)) is var c &&
                 c.X * along.X + c.Z * along.Z >= 1.0) &&
             surface.All(area => area.Columns().All(column => Known(_bank, column, column =>
-                ehj.OpenBank(ehk, column.Item1, column.Item2))));
+                generator.OpenBank(Square, column.Item1, column.Item2))));
 
         /// <summary>
         /// Stores false results as well as true ones, so find runs at most once per column for each
@@ -58,7 +57,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator
         /// </summary>
         private List<ShowcaseSite> Ring(int ring)
         {
-            (var minX, var minZ, var maxX, var maxZ) = ehk.Reach;
+            (var minX, var minZ, var maxX, var maxZ) = Square.Reach;
             (var columnX, var columnZ) = Home;
             // This is half the diagonal of an 8-by-8 region, about 5.66 blocks, the farthest any
             // column lies from the centre sample at (x0 + 4, z0 + 4).
@@ -76,7 +75,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator
                     // when it misses the reach, or when the noise at its centre is too far from
                     // the river for any of its columns to reach it.
                     if (x1 <= minX || x0 > maxX || z1 <= minZ || z0 > maxZ ||
-                        Math.Abs(ehj.RiverNoise(x0 + 4, z0 + 4)) >=
+                        Math.Abs(generator.RiverNoise(x0 + 4, z0 + 4)) >=
                         RiverWidth + RiverNoiseSlope * noiseLimit)
                     {
                         continue;
@@ -86,14 +85,14 @@ public sealed partial class TerrainGenerator : IChunkGenerator
                     {
                         for (var z = z0; z < z1; z++)
                         {
-                            if (!ehj.IsChannel(ehk, x, z))
+                            if (!generator.IsChannel(Square, x, z))
                             {
                                 continue;
                             }
 
                             foreach ((var px, var pz) in BankSides)
                             {
-                                if (ehj.IsChannel(ehk, x + px, z + pz))
+                                if (generator.IsChannel(Square, x + px, z + pz))
                                 {
                                     continue;
                                 }
@@ -103,7 +102,7 @@ public sealed partial class TerrainGenerator : IChunkGenerator
                                 // dry neighbour, one block over the water.
                                 var out_ = (pz, -px);
                                 var at = new BlockPos(
-                                    x + px + 4 * out_.Item1, ehk.Water + 1,
+                                    x + px + 4 * out_.Item1, Square.Water + 1,
                                     z + pz + 4 * out_.Item2);
                                 double dx = at.X - _from.Item1;
                                 double dz = at.Z - _from.Item2;
