@@ -256,7 +256,7 @@ public static partial class ChunkMesher
             float sin = MathF.Sin(yaw), cos = MathF.Cos(yaw);
             Vector3 turned(Vector3 v) => new(v.X * cos - v.Z * sin, v.Y, v.X * sin + v.Z * cos);
 
-            int first = dwv.Positions.Count;
+            int first = mesh.Positions.Count;
             for (int i = 0; i < Ico.Length; i++)
             {
                 // lumps sets how far each vertex is pushed in or out. The hash key mixes salt and
@@ -304,7 +304,7 @@ public static partial class ChunkMesher
                             / System.Math.Max(0.05f, rings[r].at.Y - rings[r - 1].at.Y)
                         : 0f;
 
-                ring.Add(dwv.Positions.Count);
+                ring.Add(mesh.Positions.Count);
                 for (int side = 0; side < sides; side++)
                 {
                     float angle = 2 * MathF.PI * side / sides;
@@ -335,7 +335,7 @@ public static partial class ChunkMesher
 
             if (apex is Vector3 tip)
             {
-                int peak = dwv.Positions.Count;
+                int peak = mesh.Positions.Count;
                 Vertex(tip, Vector3.UnitY, colour);
 
                 int last = ring[^1];
@@ -355,7 +355,7 @@ public static partial class ChunkMesher
 
             if (closedBottom)
             {
-                int floor = dwv.Positions.Count;
+                int floor = mesh.Positions.Count;
                 Vertex(rings[0].at, -Vector3.UnitY, colour);
 
                 for (int side = 0; side < sides; side++)
@@ -367,13 +367,13 @@ public static partial class ChunkMesher
         {
             // Only positions are scaled by _size. Normals are directions and are normalised
             // instead.
-            dwv.Positions.Add(position * _size);
+            mesh.Positions.Add(position * _size);
             // A zero-length normal falls back to straight up, since normalising it would give NaN.
-            dwv.Normals.Add(normal.LengthSquared() > 1e-8f
+            mesh.Normals.Add(normal.LengthSquared() > 1e-8f
                 ? Vector3.Normalize(normal) : Vector3.UnitY);
-            dwv.Colors.Add(colour);
-            dwv.Uvs.Add(_owner);
-            dwv.Extras.Add(_extra);
+            mesh.Colors.Add(colour);
+            mesh.Uvs.Add(_owner);
+            mesh.Extras.Add(_extra);
         }
 
         void Triangle(int a, int b, int c, Vector3 outward)
@@ -383,14 +383,14 @@ public static partial class ChunkMesher
             // is.
             if (Vector3.Dot(
                     Vector3.Cross(
-                        dwv.Positions[b] - dwv.Positions[a],
-                        dwv.Positions[c] - dwv.Positions[a]),
+                        mesh.Positions[b] - mesh.Positions[a],
+                        mesh.Positions[c] - mesh.Positions[a]),
                     outward) > 0f)
             {
                 (b, c) = (c, b);
             }
 
-            dwv.Indices.AddRange(new[] { a, b, c });
+            mesh.Indices.AddRange(new[] { a, b, c });
         }
     }
 

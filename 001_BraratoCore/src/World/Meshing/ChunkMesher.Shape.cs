@@ -8,23 +8,20 @@ public static partial class ChunkMesher
 
     private sealed partial class Shape
     {
-        private MeshData dys => mesh;
-        private float dyt => scale;
-        private int dyu => bark;
 
-        public Vector3 NormalOf(int vertex) => dys.Normals[vertex];
+        public Vector3 NormalOf(int vertex) => mesh.Normals[vertex];
 
         public void Triangle(int a, int b, int c, Vector3 outward)
         {
             // The swap keeps the cross product of (b - a, c - a) from ever pointing along outward,
             // so faces are wound clockwise as seen from their outward side. A zero dot, from a
             // flat triangle or a hint lying in its plane, keeps the given order.
-            if (Vector3.Dot(Vector3.Cross(dys.Positions[b] - dys.Positions[a],
-                    dys.Positions[c] - dys.Positions[a]), outward) > 0)
+            if (Vector3.Dot(Vector3.Cross(mesh.Positions[b] - mesh.Positions[a],
+                    mesh.Positions[c] - mesh.Positions[a]), outward) > 0)
             {
                 (b, c) = (c, b);
             }
-            dys.Indices.AddRange([a, b, c]);
+            mesh.Indices.AddRange([a, b, c]);
         }
 
         /// <summary>
@@ -57,11 +54,11 @@ public static partial class ChunkMesher
                 var side = Vector3.Cross(dir, across);
                 if (r > 0)
                 {
-                    // along is the distance climbed along the centres, scaled by dyt, and it
+                    // along is the distance climbed along the centres, scaled by scale, and it
                     // drives v.
-                    along += Vector3.Distance(ring.Centre, rings[r - 1].Centre) * dyt;
+                    along += Vector3.Distance(ring.Centre, rings[r - 1].Centre) * scale;
                 }
-                first.Add(dys.Positions.Count);
+                first.Add(mesh.Positions.Count);
                 // Each ring has sides + 1 vertices, and the last repeats the first position so u
                 // can reach around instead of wrapping to 0. With sides 6, u runs 0, around/6, and
                 // so on up to around.
@@ -74,7 +71,7 @@ public static partial class ChunkMesher
                     // sway plus flutter and moss. With part, its Y is the ring's place along the
                     // tube, from 0 to 1.
                     Vertex(ring.Centre + normal * ring.Radius * stretch, normal,
-                        part.HasValue ? tint : tint with { W = BarkAlpha(dyu, ring.Shade) },
+                        part.HasValue ? tint : tint with { W = BarkAlpha(bark, ring.Shade) },
                         new Vector2(around * k / sides, along / 0.9f),
                         part.HasValue
                             ? part.Value with { Y = r / (float)(rings.Count - 1) }
@@ -86,7 +83,7 @@ public static partial class ChunkMesher
                 for (int k = 0; k < sides; k++)
                 {
                     int a = first[i] + k, b = first[i] + k + 1, c = first[i + 1] + k + 1, d = first[i + 1] + k;
-                    var lean = dys.Positions[a] - rings[i].Centre * dyt + dys.Positions[b] - rings[i].Centre * dyt;
+                    var lean = mesh.Positions[a] - rings[i].Centre * scale + mesh.Positions[b] - rings[i].Centre * scale;
                     Triangle(a, b, c, lean);
                     Triangle(a, c, d, lean);
                 }
@@ -101,7 +98,7 @@ public static partial class ChunkMesher
                 // ring.
                 var apex = ring.Centre + dir * ring.Radius;
                 int centre = Vertex(apex, dir,
-                    part.HasValue ? tint : tint with { W = BarkAlpha(dyu, ring.Shade) },
+                    part.HasValue ? tint : tint with { W = BarkAlpha(bark, ring.Shade) },
                     new Vector2(0f, along / 0.9f),
                     part.HasValue ? part.Value with { Y = 1 } : new Vector2(ring.Sway, ring.Flutter + MossAt(ring)));
                 for (int k = 0; k < sides; k++)
@@ -133,7 +130,7 @@ public static partial class ChunkMesher
                 facing = -facing;
             }
 
-            int first = dys.Positions.Count;
+            int first = mesh.Positions.Count;
             for (int r = 0; r < rows; r++)
             {
                 // rows must be at least 2, because with one row f is 0/0.
@@ -149,7 +146,7 @@ public static partial class ChunkMesher
                     var normal = crown.HasValue
                         ? Vector3.Normalize(facing * 0.45f + Vector3.Normalize(edge - crown.Value) * SlopeWideTopTo)
                         : facing;
-                    Vertex(edge, normal, tint, picture.At(f, c * 0.5f), new Vector2(sway, flutter + length * f * dyt));
+                    Vertex(edge, normal, tint, picture.At(f, c * 0.5f), new Vector2(sway, flutter + length * f * scale));
                 }
             }
             for (int r = 0; r < rows - 1; r++)
@@ -168,7 +165,7 @@ public static partial class ChunkMesher
         /// <summary>An icosphere of <paramref name="radius"/>, with <paramref name="extra"/> on every vertex.</summary>
         public void Ball(Vector3 centre, float radius, Vector4 colour, Vector2 extra)
         {
-            int first = dys.Positions.Count;
+            int first = mesh.Positions.Count;
             foreach (var point in Ico)
             {
                 Vertex(centre + point * radius, point, colour, new Vector2(point.X, point.Z), extra);
@@ -220,7 +217,7 @@ public static partial class ChunkMesher
             // The tilt turns about a horizontal axis at tiltYaw from X. A tilt of 0 leaves the
             // shape upright.
             var lean = Quaternion.CreateFromAxisAngle(new Vector3(MathF.Cos(tiltYaw), 0, MathF.Sin(tiltYaw)), tilt);
-            int first = dys.Positions.Count;
+            int first = mesh.Positions.Count;
             for (int r = 0; r < profile.Count; r++)
             {
                 var out_ = profile[Math.Min(r + 1, profile.Count - 1)] - profile[Math.Max(r - 1, 0)];
@@ -249,7 +246,7 @@ public static partial class ChunkMesher
                     // Rows hold sides + 1 vertices, so b is the same column one profile point
                     // further on.
                     int a = first + r * (sides + 1) + k, b = a + sides + 1;
-                    var across = dys.Normals[a] + dys.Normals[b + 1];
+                    var across = mesh.Normals[a] + mesh.Normals[b + 1];
                     Triangle(a, a + 1, b + 1, across);
                     Triangle(a, b + 1, b, across);
                 }

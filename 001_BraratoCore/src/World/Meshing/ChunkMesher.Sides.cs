@@ -38,7 +38,6 @@ public static partial class ChunkMesher
         private readonly Vector4 _other;
         private readonly Vector2 _owner;
         private MeshData mesh;
-        private MeshData dwv => mesh;
         private (int x, int y, int z) origin;
         private int wx;
         private int wy;
