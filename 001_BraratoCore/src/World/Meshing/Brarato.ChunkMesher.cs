@@ -11,12 +11,12 @@ public static partial class ChunkMesher
     {
             public void Banyan(bool mid)
             {
-                Vector3 foot = new(dwd.X + 0.5f, dwd.Y, dwd.Z + 0.5f);
-                int top = dwd.Y + dwd.Length - 1;
+                Vector3 foot = new(_tree.X + 0.5f, _tree.Y, _tree.Z + 0.5f);
+                int top = _tree.Y + _tree.Length - 1;
                 // & binds more loosely than +, so the mask applies to the whole sum, giving 0 to
                 // 255.
                 int seed = _wx * 31 + _wz * 17 & 255;
-                float height = top + 0.2f - dwd.Y;
+                float height = top + 0.2f - _tree.Y;
                 float red = Roll(500);
                 var lean = new Vector3(Roll(3) - 0.5f, 0f, Roll(4) - 0.5f) * 0.6f;
                 float p1 = Roll(6) * 6.28f;
@@ -24,7 +24,7 @@ public static partial class ChunkMesher
 
                 // the farthest leaf in each direction traces the outline of the canopy
                 var rims = new float[36];
-                foreach ((int ox, int _, int oz) in dwd.Leaves)
+                foreach ((int ox, int _, int oz) in _tree.Leaves)
                 {
                     // Atan2 spans (-pi, pi], so the shifted angle maps onto (0, 36]. A leaf
                     // pointing exactly at pi lands on 36, and the modulo wraps it to bin 0. For
@@ -40,7 +40,7 @@ public static partial class ChunkMesher
                 // ---- the trunk ---------------------------------------------------------------
                 // limbs run out from the column and arch back down toward the ground
                 float spread = 2f + SlopeTopTo * Roll(2);
-                float limbGrowth = (0.8f + 0.02f * dwd.Length) * spread;
+                float limbGrowth = (0.8f + 0.02f * _tree.Length) * spread;
                 var limbWays = new List<float>(); // each root's bearing
                 int limbs = (mid ? 6 : LodgepoleVariants) + (int)(Roll(1) * 4f);
                 float upturn = 0.25f + 0.2f * Roll(5);
@@ -79,7 +79,7 @@ public static partial class ChunkMesher
                     float bumps = Roll(30 + k) * MathF.PI * 2f;
                     // Only full-detail limbs get the three-lobed bark profile, with its phase set
                     // per limb.
-                    _bark.Tube(curve, mid ? 5 : 6, dwd.Trunk.ColorRgba, 1f, mid ? null : (_, angle) => 1f + 0.1f * MathF.Cos(3f * angle + bumps));
+                    _bark.Tube(curve, mid ? 5 : 6, _tree.Trunk.ColorRgba, 1f, mid ? null : (_, angle) => 1f + 0.1f * MathF.Cos(3f * angle + bumps));
                     _limbs.Add(new Limb(
                         [.. curve.Select(r => r.Centre)],
                         [.. curve.Select(r => r.Radius)]));
@@ -285,7 +285,7 @@ public static partial class ChunkMesher
                             heights.Add(new Ring(dir + dug, cup * (1 + SlopeWideTopFrom * cut), 0f, 0f, SlopeWideTopTo + 0.35f * (1 - cap), cut));
                         }
                         bool knots = !mid && rootScale > 0.2f; // only the biggest strands are ribbed
-                        _bark.Tube(heights, mid ? 4 : knots ? 8 : 5, dwd.Trunk.ColorRgba, 0.6f, knots ? (_, angle) => 1f + 0.13f * MathF.Cos(4 * angle) : null, false);
+                        _bark.Tube(heights, mid ? 4 : knots ? 8 : 5, _tree.Trunk.ColorRgba, 0.6f, knots ? (_, angle) => 1f + 0.13f * MathF.Cos(4 * angle) : null, false);
                     }
                 }
 
@@ -325,7 +325,7 @@ public static partial class ChunkMesher
 
                 // ---- the crown's cladding ----------------------------------------------------
                 // leaf sprays placed in four layers: the canopy mass, the crown top and two ground rings
-                claimed = new HashSet<(int, int, int)>(dwd.Leaves);
+                claimed = new HashSet<(int, int, int)>(_tree.Leaves);
                 clusters = [];
                 Foliage(mid ? 1200 : 1900, Climbs, (f, a) => CanopyPoint(f, a, 1f), f => 0.5f + 0.5f * f * f, InCanopyMass, 0f);
                 Foliage(mid ? 150 : 260, CrownTop, (f, a) => CanopyPoint(f, a, 1f), _ => 0.22f, _ => true, 1.3f);
@@ -342,9 +342,9 @@ public static partial class ChunkMesher
                     var tint = (outward.Y > 0f && depth > 0.45f && InBeam(centre) ? BanyanRed(red + (Roll(salt + 3) - 0.5f) * SlopeWideTopFrom) : new Vector4(0.23f + 0.08f * Roll(salt + 6), 0.33f + 0.08f * Roll(salt + 7), 0.15f + 0.04f * Roll(salt + 8), 1f)) * (0.8f + 0.35f * Roll(salt + 4));
                     // Alpha carries the depth, kept to at least 0.12.
                     tint.W = Math.Clamp(depth, 0.12f, 1f);
-                    dwe.Sprays.Add(new SprayInstance((byte)shape, centre * 0.5f, twist, 1.1f + SlopeWideTopFrom * Roll(salt + 2), tint, outward, IslandItem(centre.Y - dwd.Y)));
+                    _meshes.Sprays.Add(new SprayInstance((byte)shape, centre * 0.5f, twist, 1.1f + SlopeWideTopFrom * Roll(salt + 2), tint, outward, IslandItem(centre.Y - _tree.Y)));
                 }
-                var bole = new Shape(dwe.Natural, 0.5f, 0);
+                var bole = new Shape(_meshes.Natural, 0.5f, 0);
                 // Only the first roots' inner points carry epiphytes: 2 in mid, otherwise 5.
                 for (int i = 0; i < Math.Min(inner.Count, mid ? 2 : 5); i++)
                 {

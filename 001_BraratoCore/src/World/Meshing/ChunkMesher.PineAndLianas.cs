@@ -100,7 +100,7 @@ public static partial class ChunkMesher
             float droop = MathF.Min(a.Y, b.Y) - sag;
             var middle = Vector3.Lerp(a, b, 0.5f);
             // Never sag into the ground: the sag is clamped to a bank height over it.
-            float ground = GroundAt?.Invoke((int)MathF.Floor(middle.X), (int)MathF.Floor(middle.Z)) ?? dwd.Y;
+            float ground = GroundAt?.Invoke((int)MathF.Floor(middle.X), (int)MathF.Floor(middle.Z)) ?? _tree.Y;
             // The ground clamp wins over sag, so on high ground the vine can dip less than sag or
             // sit above its lower anchor.
             droop = MathF.Max(droop, ground + BankHeight);
@@ -194,7 +194,7 @@ public static partial class ChunkMesher
                     // The ground anchor lands 4 to 10 m from the foot, times spread.
                     var stone = foot + d * (4f + 6f * Roll(sa + 1)) * spread;
                     // The anchor sits 0.2 m under the ground so the vine's end is buried.
-                    stone.Y = (GroundAt?.Invoke((int)MathF.Floor(stone.X), (int)MathF.Floor(stone.Z)) ?? dwd.Y) - 0.2f;
+                    stone.Y = (GroundAt?.Invoke((int)MathF.Floor(stone.X), (int)MathF.Floor(stone.Z)) ?? _tree.Y) - 0.2f;
                     // Bow the climb outward and let it sag, but keep it well above the stone.
                     var sag = Vector3.Lerp(stone, out4a, 0.6f) + d * (2f + 3f * Roll(sa + 2)) - new Vector3(0f, 0.35f * Vector3.Distance(stone, out4a), 0f);
                     sag.Y = MathF.Max(sag.Y, stone.Y + 1.5f);
@@ -217,7 +217,7 @@ public static partial class ChunkMesher
         {
             // The X nudge keeps Normalize defined when both rolls are exactly 0.5.
             var along = Vector3.Normalize(new Vector3(Roll(salt) - 0.5f, 0f, Roll(salt + 1) - 0.5f) + new Vector3(0.01f, 0f, 0f));
-            float ground = GroundAt?.Invoke((int)MathF.Floor(at.X), (int)MathF.Floor(at.Z)) ?? dwd.Y;
+            float ground = GroundAt?.Invoke((int)MathF.Floor(at.X), (int)MathF.Floor(at.Z)) ?? _tree.Y;
             int strands = 3 + (int)(Roll(salt + 2) * 3f);
             for (int i = 0; i < strands; i++)
             {
@@ -241,18 +241,18 @@ public static partial class ChunkMesher
         /// </summary>
         public void Pine(bool mid)
         {
-            var foot = new Vector3(dwd.X + 0.5f, dwd.Y, dwd.Z + 0.5f);
-            int top = dwd.Y + dwd.Length - 1;
-            float height = dwd.Length + 0.9f + SlopeWideTopFrom * Roll(1);
-            float girth = (0.15f + 0.08f * Roll(2)) * (0.8f + 0.035f * dwd.Length);
+            var foot = new Vector3(_tree.X + 0.5f, _tree.Y, _tree.Z + 0.5f);
+            int top = _tree.Y + _tree.Length - 1;
+            float height = _tree.Length + 0.9f + SlopeWideTopFrom * Roll(1);
+            float girth = (0.15f + 0.08f * Roll(2)) * (0.8f + 0.035f * _tree.Length);
             // The tree leans as a whole: all three tiers bend the same way.
             float lean0 = Roll(3) * MathF.PI * 2f;
             // Squaring the roll skews leans toward small values.
             var lean = new Vector3(MathF.Cos(lean0), 0f, MathF.Sin(lean0)) * (0.04f + SlopeWideTopFrom * Roll(4) * Roll(4));
             float bend = 0.02f + 0.04f * Roll(5), freq = 0.5f + 0.5f * Roll(6), phase = Roll(7) * 6.28f;
             var rings = new List<Ring>();
-            // Min throws on an empty sequence, so dwd.Leaves must hold at least one cell.
-            int crownStart = dwd.Leaves.Min(l => l.Item2);
+            // Min throws on an empty sequence, so _tree.Leaves must hold at least one cell.
+            int crownStart = _tree.Leaves.Min(l => l.Item2);
             // Rings start 0.25 below the foot so the bole enters the ground. The final step is
             // clamped to height.
             for (float y = -0.25f; y < height + 0.01f; y += mid ? SlopeTopTo : 0.4f)
@@ -264,16 +264,16 @@ public static partial class ChunkMesher
             }
             int lobes = 4 + (int)(Roll(8) * 3f);
             float lobePhase = Roll(9) * 6.28f;
-            _bark.Tube(rings, mid ? 7 : LodgepoleVariants, dwd.Trunk.ColorRgba, 1f, (Ring r, float along) => MathF.Pow(0.5f + 0.5f * MathF.Sin(along * 1.6f + lobePhase), 1.2f) * (0.85f + 0.15f * MathF.Sin(along * 2.4f + r.HalfW * 0.7f)), true);
+            _bark.Tube(rings, mid ? 7 : LodgepoleVariants, _tree.Trunk.ColorRgba, 1f, (Ring r, float along) => MathF.Pow(0.5f + 0.5f * MathF.Sin(along * 1.6f + lobePhase), 1.2f) * (0.85f + 0.15f * MathF.Sin(along * 2.4f + r.HalfW * 0.7f)), true);
             _limbs.Add(new Limb(rings.Select(r => r.Centre).ToList(), rings.Select(r => r.Radius).ToList()));
             var sprays = new List<(Vector3 seat, Vector3 arch, float drape, float roll)>();
-            var claimed = new HashSet<(int, int, int)>(dwd.Leaves);
+            var claimed = new HashSet<(int, int, int)>(_tree.Leaves);
             // clear is measured from the top cell, and ly converts it back to height above the
             // foot.
-            float crownBase = crownStart - SlopeWideTopFrom, crownTop = height - (top - dwd.Y) - 0.2f, layer0 = Math.Min(crownBase, 2.4f - (top - dwd.Y)), clear = layer0 + 0.25f * Roll(60);
+            float crownBase = crownStart - SlopeWideTopFrom, crownTop = height - (top - _tree.Y) - 0.2f, layer0 = Math.Min(crownBase, 2.4f - (top - _tree.Y)), clear = layer0 + 0.25f * Roll(60);
             for (int layer = 0; clear < crownTop; layer++)
             {
-                float ly = top + clear - dwd.Y;
+                float ly = top + clear - _tree.Y;
                 bool below = clear < crownBase;
                 // Below the crown, limbs run from 2.48 to 3.1 and lengthen upward. Inside the
                 // crown they are clamped to 0.2 to 3.2.
@@ -295,7 +295,7 @@ public static partial class ChunkMesher
                     float reach = (branchLength + 0.2f) * (0.8f + 0.35f * Roll(salt + 3));
                     float drop = (0.12f + 0.2f * (1f - age)) * reach;
                     // Tips never droop below 0.6 over the foot.
-                    var tip = seat + horiz * reach + new Vector3(0f, -drop + 0.14f * reach, 0f); tip.Y = MathF.Max(tip.Y, dwd.Y + 0.6f);
+                    var tip = seat + horiz * reach + new Vector3(0f, -drop + 0.14f * reach, 0f); tip.Y = MathF.Max(tip.Y, _tree.Y + 0.6f);
                     var pivot = seat + horiz * reach * SlopeWideTopTo + new Vector3(0f, -drop * 0.9f, 0f);
                     float fCoverage = MathF.Min(Radius(ly) * 0.5f, 0.02f + 0.02f * reach / 3f);
                     // Branches of 0.45 or shorter carry sprays without wood.
@@ -330,18 +330,18 @@ public static partial class ChunkMesher
                 var seat = Spine(height - 0.45f - 0.25f * hang);
                 sprays.Add((seat, horiz, 0.95f, -1.1f - 0.25f * Roll(160 + hang)));
             }
-            var vigour = dwd.Foliage.ColorRgba;
+            var vigour = _tree.Foliage.ColorRgba;
             for (int i = 0; i < sprays.Count; i++)
             {
                 var (seat, arch, drape, roll) = sprays[i];
                 int salt = 9000 + i;
                 float yaw = MathF.Atan2(arch.X, arch.Z);
                 var orientation = Quaternion.CreateFromYawPitchRoll(yaw, roll, (Roll(salt) - 0.5f) * 0.5f);
-                var axis = Spine(seat.Y - dwd.Y);
+                var axis = Spine(seat.Y - _tree.Y);
                 var apex = Vector3.Normalize((seat - axis) with { Y = 0f } + new Vector3(0f, 0.5f, 0f));
                 int count = mid ? 36 + (int)(Roll(salt + 1) * 6f) : PineSprays + (int)(Roll(salt + 1) * 12f);
                 // count must fit a byte. Drape travels in the colour's W channel.
-                dwe.Sprays.Add(new SprayInstance((byte)count, seat * 0.5f, orientation, (0.95f + SlopeWideTopFrom * Roll(salt + 2)) * (mid ? 1.1f : 1f), (vigour * (0.9f + 0.2f * Roll(salt + 3))) with { W = drape }, apex, radiusAt(seat.Y - dwd.Y)));
+                _meshes.Sprays.Add(new SprayInstance((byte)count, seat * 0.5f, orientation, (0.95f + SlopeWideTopFrom * Roll(salt + 2)) * (mid ? 1.1f : 1f), (vigour * (0.9f + 0.2f * Roll(salt + 3))) with { W = drape }, apex, radiusAt(seat.Y - _tree.Y)));
             }
 
             // The bole's line: the lean grows with the square of the height and a slight wave

@@ -12,8 +12,8 @@ public static partial class ChunkMesher
     {
         public Tree(GrownTree tree, (int X, int Y, int Z) origin, ChunkMeshes meshes)
         {
-            dwd = tree;
-            dwe = meshes;
+            _tree = tree;
+            _meshes = meshes;
             _bark = new Shape(meshes.Bark, 0.5f, Display.Trees.Species[tree.Species].Bark);
             _wx = origin.X + tree.X;
             _wy = origin.Y + tree.Y;
@@ -29,11 +29,11 @@ public static partial class ChunkMesher
         {
             // Count is taken before growing so that only the sprays this tree adds get shadow
             // copies.
-            int firstSpray = dwe.Sprays.Count;
+            int firstSpray = _meshes.Sprays.Count;
             // This must run before the form switch, because it sets Moss on _bark, which every
             // form then builds with.
             MossFromTheGround();
-            switch (Display.Trees.Species[dwd.Species].Form)
+            switch (Display.Trees.Species[_tree.Species].Form)
             {
                 case TreeForm.Pine:
                     Pine(mid);
@@ -71,9 +71,9 @@ public static partial class ChunkMesher
             if (mid)
                 return;
 
-            for (int i = firstSpray; i < dwe.Sprays.Count; i++)
+            for (int i = firstSpray; i < _meshes.Sprays.Count; i++)
             {
-                SprayInstance spray = dwe.Sprays[i];
+                SprayInstance spray = _meshes.Sprays[i];
                 bool frond = spray.Variant >= BanyanSprays && spray.Variant < 120;
                 // Fronds are variants from BanyanSprays up to 119. Only an upward-facing frond
                 // with tint W at least SlopeWideTopFrom and an odd index casts a shadow, which
@@ -81,19 +81,19 @@ public static partial class ChunkMesher
                 if (frond && (spray.Outward.Y < 0f || spray.Tint.W < SlopeWideTopFrom || i % 2 == 0))
                     continue;
                 SprayInstance shadow = spray with { Variant = (byte)MidOf(spray.Variant) };
-                dwe.ShadowSprays.Add(shadow);
+                _meshes.ShadowSprays.Add(shadow);
             }
         }
 
         private void MossFromTheGround()
         {
-            TreeSpecies species = Display.Trees.Species[dwd.Species];
+            TreeSpecies species = Display.Trees.Species[_tree.Species];
             float up = species.Form switch
             {
                 TreeForm.Banyan => 8f + 5f * Roll(77),
                 TreeForm.FanGiant => 6f + 5f * Roll(77),
                 TreeForm.Palm => 2f + 3f * Roll(77),
-                TreeForm.Puffball when dwd.Trunk.Key == "dark_trunk" => 3f + 3f * Roll(77),
+                TreeForm.Puffball when _tree.Trunk.Key == "dark_trunk" => 3f + 3f * Roll(77),
                 _ => 0f,
             };
             // Forms not listed above get no moss, and Moss is left as it was.
@@ -105,7 +105,7 @@ public static partial class ChunkMesher
             {
                 var cell = ((int)MathF.Floor(at.X), (int)MathF.Floor(at.Z));
                 if (!grounds.TryGetValue(cell, out float ground))
-                    grounds[cell] = ground = GroundAt?.Invoke(cell.Item1, cell.Item2) ?? dwd.Y;
+                    grounds[cell] = ground = GroundAt?.Invoke(cell.Item1, cell.Item2) ?? _tree.Y;
                 // Moss is full at or below the ground and fades to none at up units above it. For
                 // example, with up = 4, a point 2 above the ground gives 1 - 0.5 = 0.5.
                 return 1f - Math.Clamp((at.Y - ground) / up, 0f, 1f);
@@ -115,11 +115,11 @@ public static partial class ChunkMesher
         public void Picture()
         {
             // Max throws on an empty sequence, so Leaves must hold at least one entry.
-            float radius = dwd.Leaves.Max(l => MathF.Sqrt(l.Item1 * l.Item1 + l.Item3 * l.Item3)) + 0.8f;
-            float height = dwd.Length + dwd.Leaves.Max(l => l.Item2) + 1.3f;
-            dwe.Pictures.Add(new TreePicture(
-                (byte)(dwd.Species * 4 + (int)(Roll(1) * 4f)),
-                new Vector3(dwd.X + 0.5f, dwd.Y - 0.1f, dwd.Z + 0.5f) * 0.5f,
+            float radius = _tree.Leaves.Max(l => MathF.Sqrt(l.Item1 * l.Item1 + l.Item3 * l.Item3)) + 0.8f;
+            float height = _tree.Length + _tree.Leaves.Max(l => l.Item2) + 1.3f;
+            _meshes.Pictures.Add(new TreePicture(
+                (byte)(_tree.Species * 4 + (int)(Roll(1) * 4f)),
+                new Vector3(_tree.X + 0.5f, _tree.Y - 0.1f, _tree.Z + 0.5f) * 0.5f,
                 Roll(2) * MathF.Tau,
                 height * 0.5f,
                 radius * 2f * 0.5f,
@@ -128,13 +128,13 @@ public static partial class ChunkMesher
 
         public void Cactus(bool mid, bool far)
         {
-            var skin = new Shape(dwe.Crystals, 0.5f, 0);
-            var foot = new Vector3(dwd.X + 0.5f, dwd.Y - 0.1f, dwd.Z + 0.5f);
-            float height = dwd.Length + 0.05f;
-            float girth = (0.4f + 0.14f * Roll(1)) * (0.85f + 0.06f * dwd.Length);
+            var skin = new Shape(_meshes.Crystals, 0.5f, 0);
+            var foot = new Vector3(_tree.X + 0.5f, _tree.Y - 0.1f, _tree.Z + 0.5f);
+            float height = _tree.Length + 0.05f;
+            float girth = (0.4f + 0.14f * Roll(1)) * (0.85f + 0.06f * _tree.Length);
             int ribs = 8 + (int)(Roll(2) * 4f);
 
-            Vector4 colour = dwd.Trunk.ColorRgba;
+            Vector4 colour = _tree.Trunk.ColorRgba;
             colour.W = 0f;
             var uv2 = new Vector2(13f, 1f);
 
@@ -171,7 +171,7 @@ public static partial class ChunkMesher
 
             // A stem of length 3 or more always gets at least one arm, and a shorter one may get
             // none.
-            int arms = dwd.Length >= 3
+            int arms = _tree.Length >= 3
                 ? 1 + (int)(Roll(LodgepoleVariants) * 2.6f)
                 : (int)(Roll(LodgepoleVariants) * 1.8f);
             for (int arm = 0; arm < arms; arm++)

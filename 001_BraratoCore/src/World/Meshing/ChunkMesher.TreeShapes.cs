@@ -11,18 +11,18 @@ public static partial class ChunkMesher
         // ---- Puffball: tapering crown, several lobes
         public void Puffball(bool mid)
         {
-            var foot = new Vector3(dwd.X + 0.5f, dwd.Y, dwd.Z + 0.5f);
-            int topY = dwd.Y + dwd.Length - 1;
-            var crownTop = new Vector3(dwd.X + 0.5f, topY + 1.45f, dwd.Z + 0.5f);
-            float height = crownTop.Y - dwd.Y;
+            var foot = new Vector3(_tree.X + 0.5f, _tree.Y, _tree.Z + 0.5f);
+            int topY = _tree.Y + _tree.Length - 1;
+            var crownTop = new Vector3(_tree.X + 0.5f, topY + 1.45f, _tree.Z + 0.5f);
+            float height = crownTop.Y - _tree.Y;
             float g = Roll(1);
-            float girth = (0.20f + 0.08f * g) * (0.9f + 0.06f * dwd.Length);
+            float girth = (0.20f + 0.08f * g) * (0.9f + 0.06f * _tree.Length);
             float a0 = Roll(2) * MathF.Tau;
             var lean = new Vector3(MathF.Cos(a0), 0, MathF.Sin(a0)) * (0.10f + SlopeWideTopFrom * Roll(3));
 
             // crownStart is at least 1.2, so even a one-block trunk shows bare stem before the
             // tufts.
-            float crownStart = MathF.Max(1.2f, topY - dwd.Y + 0.1f + 0.4f * Roll(6));
+            float crownStart = MathF.Max(1.2f, topY - _tree.Y + 0.1f + 0.4f * Roll(6));
             var rings = new List<Ring>();
             // The 0.01 slack absorbs float drift in the accumulated y. Because yc is clamped, the
             // last ring lands exactly at crownStart.
@@ -37,7 +37,7 @@ public static partial class ChunkMesher
             }
             int lobes = 4 + (int)(Roll(7) * 3);
             float lobePhase = Roll(8) * 6.28f;
-            _bark.Tube(rings, mid ? 7 : LodgepoleVariants, dwd.Trunk.ColorRgba, 1f, (ring, ang) => ring.Radius * (1 + (ring.Screen > 0 ? 0.45f * ring.Screen * (0.6f + 0.4f * MathF.Sin(lobes * ang + lobePhase)) : 0)), true);
+            _bark.Tube(rings, mid ? 7 : LodgepoleVariants, _tree.Trunk.ColorRgba, 1f, (ring, ang) => ring.Radius * (1 + (ring.Screen > 0 ? 0.45f * ring.Screen * (0.6f + 0.4f * MathF.Sin(lobes * ang + lobePhase)) : 0)), true);
             _limbs.Add(new Limb(rings.Select(r => r.Centre).ToList(), rings.Select(r => r.Radius).ToList()));
 
             var tuftBase = Centre(crownStart);
@@ -57,8 +57,8 @@ public static partial class ChunkMesher
                 Branch(tuftBase, mid0, Vector3.Lerp(tuftBase, at, 0.85f), Radius(crownStart) * (0.5f + 0.15f * Roll(70 + i)), 0.03f, mid ? 3 : 5, mid ? 5 : 6, Shade);
             }
             puffs.Add((crownTop + lean * 0.5f + new Vector3(0, 0.45f, 0), 0.8f + 0.25f * Roll(80))); // crown tip, nothing above it
-            var leaf = dwd.Leaves.ToHashSet();
-            var needleTint = dwd.Foliage.ColorRgba;
+            var leaf = _tree.Leaves.ToHashSet();
+            var needleTint = _tree.Foliage.ColorRgba;
             int ct = 0;
             // Each puff is walked twice. The first Count passes build the outer shell; the second
             // Count passes (core) refill the same puff with fewer sprays placed further in.
@@ -66,7 +66,7 @@ public static partial class ChunkMesher
             {
                 bool core = pi >= puffs.Count;
                 var (c, pr) = puffs[pi % puffs.Count];
-                bool bottled = dwd.Trunk.Key == "dark_trunk"; // bottlebrush: dense wand bundles
+                bool bottled = _tree.Trunk.Key == "dark_trunk"; // bottlebrush: dense wand bundles
                 // The spray count scales with pr squared, so it follows the puff's surface area.
                 // For example, a near, non-bottlebrush puff with pr = 1 gets 64 shell sprays and
                 // (int)(64 * 0.35) = 22 core sprays. The int cast can truncate a small puff to
@@ -100,7 +100,7 @@ public static partial class ChunkMesher
                     // Mid detail draws variant indices from 16 upward and near detail from 0
                     // upward. The two ranges stay apart only while Roll stays below 1.
                     int vi = mid ? 16 + (int)(Roll(v + 2) * 8) : (int)(Roll(v + 2) * 16);
-                    dwe.Sprays.Add(new SprayInstance((byte)vi, at * 0.5f, dLt, (1.1f + 0.4f * Roll(v + 3)) * (mid ? 1.25f : (bottled ? 1.3f : 1)), (needleTint * (0.88f + 0.24f * Roll(v + 4))) with { W = youth }, Vector3.Normalize(dir + new Vector3(0, SlopeWideTopFrom, 0)), Shade(at.Y - dwd.Y)));
+                    _meshes.Sprays.Add(new SprayInstance((byte)vi, at * 0.5f, dLt, (1.1f + 0.4f * Roll(v + 3)) * (mid ? 1.25f : (bottled ? 1.3f : 1)), (needleTint * (0.88f + 0.24f * Roll(v + 4))) with { W = youth }, Vector3.Normalize(dir + new Vector3(0, SlopeWideTopFrom, 0)), Shade(at.Y - _tree.Y)));
                     ct++;
                 }
             }
@@ -114,10 +114,10 @@ public static partial class ChunkMesher
         // ---- Fan giant: buttress-flared trunk, whorled shelves, top rosette of splayed sprays
         public void FanGiant(bool mid)
         {
-            var foot = new Vector3(dwd.X + 0.5f, dwd.Y, dwd.Z + 0.5f);
-            int topY = dwd.Y + dwd.Length - 1;
-            float height = dwd.Length + SlopeWideTopFrom + (Roll(PineVariants) - SlopeWideTopFrom) * 3.2f, g = Roll(1);
-            float girth = (SlopeWideTopFrom + 0.26f * g) * (0.75f + 0.03f * dwd.Length);
+            var foot = new Vector3(_tree.X + 0.5f, _tree.Y, _tree.Z + 0.5f);
+            int topY = _tree.Y + _tree.Length - 1;
+            float height = _tree.Length + SlopeWideTopFrom + (Roll(PineVariants) - SlopeWideTopFrom) * 3.2f, g = Roll(1);
+            float girth = (SlopeWideTopFrom + 0.26f * g) * (0.75f + 0.03f * _tree.Length);
             float a0 = Roll(2) * MathF.Tau;
             var lean = new Vector3(MathF.Cos(a0), 0, MathF.Sin(a0)) * (0.15f + 0.75f * Roll(3));
             float bend = 0.08f + 0.22f * Roll(4);
@@ -138,13 +138,13 @@ public static partial class ChunkMesher
             int fins = 4 + (int)(Roll(7) * 3);
             float finPhase = Roll(8) * 6.28f;
             float finReach = 1.6f + 1.2f * Roll(9);
-            _bark.Tube(rings, mid ? 9 : 16, dwd.Trunk.ColorRgba, 1.5f,
+            _bark.Tube(rings, mid ? 9 : 16, _tree.Trunk.ColorRgba, 1.5f,
                 (ring, ang) => ring.Radius * (1 + (ring.Screen > 0 ? 0.25f * ring.Screen * (0.7f + 0.3f * MathF.Cos(fins * ang + finPhase)) : 0)), true);
             _limbs.Add(new Limb(rings.Select(r => r.Centre).ToList(), rings.Select(r => r.Radius).ToList()));
 
             // Max throws on an empty sequence, so a fan giant needs at least one leaf cell. Item1
             // and Item3 are used as the horizontal offsets.
-            float outer = dwd.Leaves.Max(l => MathF.Sqrt(l.Item1 * l.Item1 + l.Item3 * l.Item3)); // widest leaf cell out from the trunk
+            float outer = _tree.Leaves.Max(l => MathF.Sqrt(l.Item1 * l.Item1 + l.Item3 * l.Item3)); // widest leaf cell out from the trunk
             var rosettes = new List<(Vector3 at, Vector3 dir)>();
             int whorls = 5 + (int)(Roll(LodgepoleVariants) * 3);
             var crown0 = Centre(height - 0.5f);
@@ -187,8 +187,8 @@ public static partial class ChunkMesher
             // tip bud above the last leaf
             rosettes.Add((Centre(height) + new Vector3(0, 0.1f, 0), Vector3.Zero));
 
-            var leaf = dwd.Leaves.ToHashSet();
-            var needleTint = dwd.Foliage.ColorRgba;
+            var leaf = _tree.Leaves.ToHashSet();
+            var needleTint = _tree.Foliage.ColorRgba;
             for (int pi = 0; pi < rosettes.Count; pi++)
             {
                 var (pc, dir) = rosettes[pi];
@@ -212,12 +212,12 @@ public static partial class ChunkMesher
                     int age = mid ? 100 + (int)(Roll(v + 2) * 2) : 94 + (int)(Roll(v + 2) * 4);
                     var ex = Quaternion.CreateFromYawPitchRoll(MathF.Atan2(exOut.X, exOut.Z), -0.05f - 0.15f * Roll(v + 3), (Roll(v + 4) - 0.5f) * 0.4f);
                     float lk = Math.Clamp(0.6f + SlopeWideTopFrom * (dir == Vector3.Zero ? 1 : 0.5f) + (Roll(v + 5) - 0.5f) * 0.15f, 0.4f, 1);
-                    dwe.Sprays.Add(new SprayInstance((byte)age, pc * 0.5f, ex, rr * 0.5f, (needleTint * (0.88f + 0.24f * Roll(v + 6))) with { W = lk }, Vector3.Normalize(exOut + new Vector3(0, 1.2f, 0)), Shade(pc.Y - dwd.Y)));
+                    _meshes.Sprays.Add(new SprayInstance((byte)age, pc * 0.5f, ex, rr * 0.5f, (needleTint * (0.88f + 0.24f * Roll(v + 6))) with { W = lk }, Vector3.Normalize(exOut + new Vector3(0, 1.2f, 0)), Shade(pc.Y - _tree.Y)));
                 }
             }
 
             // base epiphytes and hanging lianas
-            var bark = new Shape(dwe.Natural);
+            var bark = new Shape(_meshes.Natural);
             for (int b = 0; b < (mid ? 1 : 2) + (int)(Roll(600) * 2); b++)
             {
                 // Epiphytes sit no higher than 60% of the trunk height, so on short trees they
@@ -243,10 +243,10 @@ public static partial class ChunkMesher
         // ---- Palm: straight ringed stem, one leaning tuft of fronds, a crown shaft button
         public void Palm(bool mid)
         {
-            var foot = new Vector3(dwd.X + 0.5f, dwd.Y, dwd.Z + 0.5f);
-            float height = dwd.Length + 0.5f;
+            var foot = new Vector3(_tree.X + 0.5f, _tree.Y, _tree.Z + 0.5f);
+            float height = _tree.Length + 0.5f;
             float g = Roll(1);
-            float girth = (0.17f + 0.05f * g) * (0.9f + 0.03f * dwd.Length);
+            float girth = (0.17f + 0.05f * g) * (0.9f + 0.03f * _tree.Length);
             float a0 = Roll(2) * MathF.Tau;
             var leanDir = new Vector3(MathF.Cos(a0), 0, MathF.Sin(a0));
             float lean = SlopeWideTopFrom + 0.6f * Roll(3);
@@ -257,11 +257,11 @@ public static partial class ChunkMesher
                 float yc = MathF.Min(y, height);
                 rings.Add(new Ring(Centre(yc), Radius(yc), Shade(yc), 0, SlopeTopTo + 0.25f * Math.Clamp(yc / 2, 0, 1)));
             }
-            _bark.Tube(rings, mid ? 7 : LodgepoleVariants, dwd.Trunk.ColorRgba, 1, null, true);
+            _bark.Tube(rings, mid ? 7 : LodgepoleVariants, _tree.Trunk.ColorRgba, 1, null, true);
             _limbs.Add(new Limb(rings.Select(r => r.Centre).ToList(), rings.Select(r => r.Radius).ToList()));
 
             var crown = Centre(height);
-            var needleTint = dwd.Foliage.ColorRgba;
+            var needleTint = _tree.Foliage.ColorRgba;
             int fronds = mid ? 9 : 15, ge = LodgepoleVariants, gr = FrondSprays;
             float az0 = Roll(LodgepoleVariants) * MathF.Tau;
             for (int pi = 0; pi < fronds + (mid ? 1 : 3); pi++) // upright central shoots follow the spread
@@ -286,11 +286,11 @@ public static partial class ChunkMesher
                 var ex = Quaternion.CreateFromYawPitchRoll(az, t2b, (Roll(v + 4) - 0.5f) * 0.5f);
                 var exd = new Vector3(MathF.Sin(az), 0.8f, MathF.Cos(az));
                 var tint = zenith ? new Vector4(0.42f, 0.33f, 0.22f, SlopeWideTopTo) : (needleTint * (0.88f + 0.24f * Roll(v + 5))) with { W = 0.75f + 0.25f * (1 - t2l) }; // green vigor varies per spear-cluster
-                dwe.Sprays.Add(new SprayInstance((byte)age, root * 0.5f, ex, elevation * 0.5f, tint, Vector3.Normalize(exd), Shade(root.Y - dwd.Y) * 1.3f));
+                _meshes.Sprays.Add(new SprayInstance((byte)age, root * 0.5f, ex, elevation * 0.5f, tint, Vector3.Normalize(exd), Shade(root.Y - _tree.Y) * 1.3f));
             }
 
             // crown shaft button at the top end
-            var bark = new Shape(dwe.Natural);
+            var bark = new Shape(_meshes.Natural);
             var shaft = new Vector4(SlopeWideTopFrom, 0.33f, 0.18f, 0);
             for (int b = 0; b < (mid ? 3 : 5 + (int)(Roll(30) * 4)); b++)
             {
@@ -314,10 +314,10 @@ public static partial class ChunkMesher
         // ---- Snag: leafless standing dead tree, gnarly unwinding spiral trunk, a few outward spurs
         public void Snag(bool mid, bool far)
         {
-            var foot = new Vector3(dwd.X + 0.5f, dwd.Y, dwd.Z + 0.5f);
-            float height = dwd.Length + 0.4f + 0.5f * Roll(1);
+            var foot = new Vector3(_tree.X + 0.5f, _tree.Y, _tree.Z + 0.5f);
+            float height = _tree.Length + 0.4f + 0.5f * Roll(1);
             float g = Roll(2);
-            float girth = (0.2f + 0.08f * g) * (0.85f + 0.05f * dwd.Length);
+            float girth = (0.2f + 0.08f * g) * (0.85f + 0.05f * _tree.Length);
             float a0 = Roll(3) * MathF.Tau;
             // Roll(4) is squared, so most snags lean only slightly and a few lean hard (0.1 to
             // 0.6).
@@ -341,7 +341,7 @@ public static partial class ChunkMesher
                 if (yc >= height) break;
             }
             int lobes = 3 + (int)(Roll(9) * 3);
-            _bark.Tube(rings, far ? 5 : mid ? 6 : 9, dwd.Trunk.ColorRgba, 1f, (ring, ang) => ring.Radius * (1 + (ring.Screen > 0 ? 0.3f * ring.Screen * MathF.Sin(lobes * ang) : 0) * (0.6f + 0.4f * MathF.Sin(ring.Height * 7))), far);
+            _bark.Tube(rings, far ? 5 : mid ? 6 : 9, _tree.Trunk.ColorRgba, 1f, (ring, ang) => ring.Radius * (1 + (ring.Screen > 0 ? 0.3f * ring.Screen * MathF.Sin(lobes * ang) : 0) * (0.6f + 0.4f * MathF.Sin(ring.Height * 7))), far);
 
             // no spurs or branchlets at distance: the silhouette is the trunk alone
             if (far) return;
@@ -362,7 +362,7 @@ public static partial class ChunkMesher
                     new Ring(sr0, sr * SlopeWideTopTo, 0, 0, 0.8f),
                     new Ring(Vector3.Lerp(sr0, sr1, 0.5f), sr * SlopeWideTopFrom, 0, 0, 0.85f),
                     new Ring(sr1, 0.006f, 0, 0, 0.9f),
-                ], 4, dwd.Trunk.ColorRgba, SlopeWideTopFrom, null, true);
+                ], 4, _tree.Trunk.ColorRgba, SlopeWideTopFrom, null, true);
             }
 
             // fracture-tip branchlets with snipped hooks
