@@ -9,7 +9,7 @@ namespace Brarato.Game.Sim;
 
 public static partial class HullSkin
 {
-    private sealed partial class bv
+    private sealed partial class SilhouetteShellClosure
     {
         /// <summary>
         /// &amp;&amp; binds tighter than ||, so dlo or dlp alone is enough to skin the module, even
@@ -253,7 +253,7 @@ public static partial class HullSkin
     private sealed class SegmentScope
     {
         public int s0;
-        public bv owner;
+        public SilhouetteShellClosure owner;
         public Func<(Vector3, Vector3, Vector3, Vector3, Vector3, byte, int, int), bool> quadFilter;
         public Func<((Vector3, Vector3, Vector3, Vector3, Vector3), int), bool> lineFilter;
         public Func<Panel, bool> panelFilter;
@@ -300,7 +300,7 @@ public static partial class HullSkin
     {
         public float wAfter;
         public int kFull;
-        public bv owner;
+        public SilhouetteShellClosure owner;
         public Func<int, bool> beforeFullFilter;
         /// <summary>
         /// Needs at least 92% of FlareV * wAfter.
