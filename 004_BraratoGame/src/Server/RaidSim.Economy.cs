@@ -29,7 +29,7 @@ public sealed partial class RaidSim
             pw.U16((ushort)changed.Count);
             // The breach vector is written only when the third atmosphere byte is above zero, so a
             // reader must test the same byte before reading it.
-            foreach (var (rid, a, bv) in changed) { pw.U16((ushort)rid); pw.U8(a.Item1); pw.U8(a.Item2); pw.U8(a.Item3); pw.U8(a.Item4); if (a.Item3 > 0) pw.Vec3(bv); }
+            foreach (var (rid, a, breach) in changed) { pw.U16((ushort)rid); pw.U8(a.Item1); pw.U8(a.Item2); pw.U8(a.Item3); pw.U8(a.Item4); if (a.Item3 > 0) pw.Vec3(breach); }
             sections.Add((1, pw.ToArray()));
         }
         if (full || p2.PowerChanged)
