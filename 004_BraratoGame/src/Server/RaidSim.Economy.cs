@@ -129,7 +129,7 @@ public sealed partial class RaidSim
         // Above half hp the module's own item is salvaged, otherwise a hull fragment. A fragment
         // that is not defined falls back to the module item.
         var item = best.Hp > best.MaxHp * 0.5f ? best.Definition.ItemId : "salvage_hull_fragment"; // damaged → scrap
-        if (!Data_ItemExists(item)) item = best.Definition.ItemId;
+        if (!ItemExists(item)) item = best.Definition.ItemId;
 
         float vol = GameData.Content.Items.TryGetValue(item, out var def) ? def.Volume : 1;
         if (s.CargoUsed() + vol > s.Runtime.Stats.CargoCapacity) { NotifyCrew(s, "Cargo hold full."); s.SalvageTarget = 0; return; }
@@ -139,7 +139,7 @@ public sealed partial class RaidSim
         NotifyCrew(s, "Salvaged " + (def?.Name ?? item) + ".");
     }
 
-    private static bool Data_ItemExists(string id) => GameData.Content.Items.ContainsKey(id);
+    private static bool ItemExists(string id) => GameData.Content.Items.ContainsKey(id);
 
     private void TakeLoot(SimPlayer p, int containerId, int index, int count)
     {
