@@ -41,38 +41,38 @@ public sealed record StationStateMessage(
     public string Auto { get; init; } = "";
     /// <summary>Seconds left on the cast, never below zero.</summary>
     public float CastSecondsLeft { get; init; }
-    /// <summary>#407 — whose hand is making what's running here, right now (empty: no one's).</summary>
+    /// <summary>Whose hand is making what's running here, right now (empty: no one's).</summary>
     public string Worker { get; init; } = "";
-    /// <summary>#407 — what's queued at the hammerer, in order (client-only, like the fire).</summary>
+    /// <summary>What's queued at the hammerer, in order (client-only, like the fire).</summary>
     public IReadOnlyList<StationJob> Queue { get; init; } = System.Array.Empty<StationJob>();
     /// <summary>which of the queue is in your hand (0-based), or NONE_IN_HAND</summary>
     public int InHand { get; init; } = NoneInHand;
-    /// <summary>#407 — how many others are at the bench now.</summary>
+    /// <summary>How many others are at the bench now.</summary>
     public int OthersWorking { get; init; }
     /// <summary>The progress of the work at the anvil, never below zero.</summary>
     public float Progress { get; init; }
     /// <summary>The station's log lines.</summary>
     public IReadOnlyList<StationLogLine> Log { get; init; } = System.Array.Empty<StationLogLine>();
-    /// <summary>The bench's lever tools (#451) fastened on it, with their wear.</summary>
+    /// <summary>The bench's lever tools fastened on it, with their wear.</summary>
     public IReadOnlyList<FastenedTool> Fastened { get; init; } = System.Array.Empty<FastenedTool>();
 
-    /// <summary>A rack's slots, in order, with the time each has been waiting (#439) —
+    /// <summary>A rack's slots, in order, with the time each has been waiting —
     /// client-only like the fire.</summary>
     public IReadOnlyList<RackEntry> Rack { get; init; } = System.Array.Empty<RackEntry>();
 
-    /// <summary>A canteen's readings, for its tester (#443) — client-only like the fire.</summary>
+    /// <summary>A canteen's readings, for its tester — client-only like the fire.</summary>
     public TesterState? Tester { get; init; }
 
     /// <summary>The smithy's page (pieces, the anvil's work, its choices) — client-only like the fire.</summary>
     public SmithyState? Smithy { get; init; }
 
-    /// <summary>The washing bench's page — client-only like the fire (#473).</summary>
+    /// <summary>The washing bench's page — client-only like the fire.</summary>
     public WasherState? Washer { get; init; }
 
-    /// <summary>The chemistry bench's vessels, each held at its own place (#480).</summary>
+    /// <summary>The chemistry bench's vessels, each held at its own place.</summary>
     public ChemistryState? Chemistry { get; init; }
 
-    /// <summary>A flue's page (#487) — its smoke, the fire it is joined to — client-only like
+    /// <summary>A flue's page — its smoke, the fire it is joined to — client-only like
     /// the fire.</summary>
     public FlueState? Flue { get; init; }
 
@@ -326,7 +326,7 @@ public sealed record StationStateMessage(
             // Non-finite marks are skipped, so Marks can be shorter than the count sent.
             if (float.IsFinite(mark)) marks.Add(mark);
         }
-        // #407 — the queue, the piece in hand, the others' count, the log.
+        // The queue, the piece in hand, the others' count, the log.
         var queue = new List<StationJob>();
         int queued = r.GetByte();
         for (int i = 0; i < queued; i++)
@@ -410,7 +410,7 @@ public sealed record StationStateMessage(
         };
     }
 
-    /// <summary>A chemistry bench's page's own (#480) — client-only state, like the tester's.</summary>
+    /// <summary>A chemistry bench's page's own — client-only state, like the tester's.</summary>
     private static ChemistryState ReadChemistry(NetDataReader r)
     {
         var vessels = new List<ChemistryVessel>();
@@ -465,7 +465,7 @@ public sealed record StationStateMessage(
             liquidRgb, solidRgb, looks, smell, (flags & 1) != 0, (flags & 2) != 0, (flags & 4) != 0, (flags & 8) != 0, lumps);
     }
 
-    /// <summary>A flue's page's own (#487) — client-only state, like the tester's.</summary>
+    /// <summary>A flue's page's own — client-only state, like the tester's.</summary>
     private static FlueState ReadFlue(NetDataReader r)
     {
         var pos = r.GetBlockPos();
@@ -486,7 +486,7 @@ public sealed record StationStateMessage(
             best, readout, System.Math.Max(0, taken), System.Math.Max(0, dispensed), spoor);
     }
 
-    /// <summary>A washing bench's page's own (#473) — client-only state, like the tester's.</summary>
+    /// <summary>A washing bench's page's own — client-only state, like the tester's.</summary>
     private static WasherState ReadWasher(NetDataReader r)
     {
         string item = r.GetString();
@@ -564,7 +564,7 @@ public sealed record StationStateMessage(
         return piece with { Kg = System.Math.Max(0, piece.Kg) };
     }
 
-    /// <summary>A canteen's readings (#443) — client-only state, like the tester's.</summary>
+    /// <summary>A canteen's readings — client-only state, like the tester's.</summary>
     private static TesterState ReadTester(NetDataReader r)
     {
         string kind = r.GetString();
