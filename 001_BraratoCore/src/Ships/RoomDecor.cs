@@ -35,7 +35,7 @@ public static class RoomDecor
         "corridor_ladder", "corridor_ramp", "airlock", "docking_port", "cockpit",
     };
 
-    /// <summary>Modules that never get windows even in a Default room (#28).</summary>
+    /// <summary>Modules that never get windows even in a Default room.</summary>
     public static readonly HashSet<string> NoWindows = new(StringComparer.Ordinal)
     {
         "airlock", "docking_port", "corridor_ladder", "corridor_ramp",
@@ -43,7 +43,7 @@ public static class RoomDecor
 
     static readonly Direction[] Horizontal = { Direction.PosX, Direction.NegX, Direction.PosZ, Direction.NegZ };
 
-    /// <summary>Colour chips for the Light tile; the picker still accepts any hex (#31).</summary>
+    /// <summary>Colour chips for the Light tile; the picker still accepts any hex.</summary>
     public static readonly (string Name, string Hex)[] LightPresets =
     {
         ("Cool 6500K", "#DCE8FF"), ("Neutral 5000K", "#FFF4E5"), ("Warm 3500K", "#FFD6A0"),
@@ -51,7 +51,7 @@ public static class RoomDecor
         ("Violet", "#C6B2FF"), ("Rose", "#FFB8C8"),
     };
 
-    // -------- windows (#28) ---------------------------------------------------
+    // -------- windows ---------------------------------------------------------
 
     public static Dictionary<(Int3 Cell, Direction Face), bool> WindowMap(Blueprint bp)
     {
