@@ -3,7 +3,7 @@ namespace Brarato.Core.Interior;
 using Brarato.Core.Ships;
 
 /// <summary>
-/// Section 5.15 + 5.16 — room damage extension, hull breaches, and the interior
+/// Room damage extension, hull breaches, and the interior
 /// service layout that ties them to components and rooms. Tick-driven: callers feed hit events and
 /// per-tick results; this owns the state.
 /// </summary>
@@ -83,8 +83,8 @@ public sealed class DamageControl
     }
 
     /// <summary>
-    /// Rebuilds the ship's room/service-point graph from the surviving modules after a loss (section 19.39
-    /// #4). Living rooms keep their fire/smoke/atmosphere state; new spaces start fresh; rooms bordering
+    /// Rebuilds the ship's room/service-point graph from the surviving modules after a loss.
+    /// Living rooms keep their fire/smoke/atmosphere state; new spaces start fresh; rooms bordering
     /// lost modules are breached.
     /// </summary>
     public void Rebuild(IEnumerable<int> intactSlots)
@@ -210,7 +210,7 @@ public sealed class DamageControl
     /// <summary>One 0.25 s tick of the room layer. Returns burn damage to apply to module modifiers.</summary>
     public List<BurnDamage> Tick(
         float dt, Func<int, float?> hpFrac, bool shipPowered, bool combat,
-        float lifeSupport = 1f /* section 19.39 #1: the ship's aggregated life_support (generation/life_support) */)
+        float lifeSupport = 1f /* The ship's aggregated life_support (generation/life_support) */)
     {
         _tick++;
         var damage = new List<BurnDamage>();
@@ -279,7 +279,7 @@ public sealed class DamageControl
         // before ComputeFlags so gravity sees this tick's level.
         TickAtmosphere(dt, shipPowered ? lifeSupport : 0f);
 
-        // Section 19.39 #8: Power alone doesn't make a room electrical — the room's own computed flags do.
+        // Power alone doesn't make a room electrical — the room's own computed flags do.
         foreach (var r in Rooms.Values)
             r.Flags = ComputeFlags(r, hpFrac, shipPowered, combat);
         return damage;
@@ -305,7 +305,7 @@ public sealed class DamageControl
         r.Gravity = r.Powered && LifeSupportLevel >= GravityMinLifeSupport; // 5.16.7: gravity needs room power and enough life support
         if (!r.Powered) flags |= RoomFlags.NoPower;
         if (combat) flags |= RoomFlags.Combat;
-        // Section 19.39 #5: the structural breach flag.
+        // The structural breach flag.
         if (r.Breach) flags |= RoomFlags.Breach;
         if (r.Sealed) flags |= RoomFlags.Sealed;
         if (!r.Gravity) flags |= RoomFlags.NoGravity;
@@ -380,7 +380,7 @@ public sealed class DamageControl
 
     /// <summary>
     /// A service point action: the repair cycle (one kit or materials per cycle), with the
-    /// fire precondition (section 8.9.1): a burning point cannot be worked on.
+    /// fire precondition: a burning point cannot be worked on.
     /// </summary>
     /// <param name="cargo">The caller's cargo tally (validated + decremented when this succeeds).</param>
     public RepairOutcome Repair(int pointIndex, ShipRuntime runtime, IDictionary<string, int> cargo)
@@ -391,7 +391,7 @@ public sealed class DamageControl
         if (Rooms.TryGetValue(point.RoomSlot, out var room) && room.Fire > 0f) return new(false, "fire", 0f, false, []);
         if (!runtime.Modules.TryGetValue(point.Slot, out var mod)) return new(false, "destroyed", 0f, false, []);
 
-        // Working the point clears its degradation flags (section 19.30 #8), even when no HP can be
+        // Working the point clears its degradation flags, even when no HP can be
         // added or no materials are at hand.
         bool decompressed = false;
         // Flags are cleared before the cap and material checks, so even an attempt that adds no HP
