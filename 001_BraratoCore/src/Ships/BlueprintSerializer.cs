@@ -4,12 +4,12 @@ using System.Text.Json.Serialization;
 
 namespace Brarato.Core.Ships;
 
-/// <summary>Reads and writes blueprints (Section 5.3), migrating older files on load.</summary>
+/// <summary>Reads and writes blueprints, migrating older files on load.</summary>
 public static class BlueprintSerializer
 {
     /// <summary>
     /// Version step n to n+1, keyed by the version it upgrades. Version 0 predates the revision
-    /// counter (REQ-BUILD-048), so such a file gets revision 1 when it carries none.
+    /// counter, so such a file gets revision 1 when it carries none.
     /// </summary>
     private static readonly Dictionary<int, Action<JsonObject>> Migrations = new()
     {
@@ -32,14 +32,14 @@ public static class BlueprintSerializer
     {
         // This runs before the hull default and deserialization, so both see the current format.
         Migrate(node);
-        // A blueprint with no declared hull shaping is a v1 full-room ship (REQ-CONFIG-022).
+        // A blueprint with no declared hull shaping is a v1 full-room ship.
         if (!node.ContainsKey("hullShaping") && !node.ContainsKey("HullShaping")) node["hullShaping"] = "Full";
         return node.Deserialize<Blueprint>(BraratoJson.Options) ?? throw new JsonException("null blueprint");
     }
 
     /// <summary>
     /// Upgrades an older file to the current format one version at a time, reading the version
-    /// from "formatVersion" or else "FormatVersion" and storing it under "formatVersion" (REQ-CORE-026).
+    /// from "formatVersion" or else "FormatVersion" and storing it under "formatVersion".
     /// </summary>
     public static void Migrate(JsonObject node)
     {

@@ -5,7 +5,7 @@ namespace Brarato.Core.Ships;
 /// <summary>Conventions of the ship grid.</summary>
 public static class Directions
 {
-    /// <summary>Local -Z, the direction of travel. A module points here when not rotated (REQ-SHIP-007).</summary>
+    /// <summary>Local -Z, the direction of travel. A module points here when not rotated.</summary>
     public const Direction Forward = Direction.NegZ;
 
     /// <summary>No face.</summary>

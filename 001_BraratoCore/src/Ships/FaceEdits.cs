@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace Brarato.Core.Ships;
 
 /// <summary>
-/// Keeping hand-edited joins and face overrides valid across rearrangement (REQ-BUILD-049).
+/// Keeping hand-edited joins and face overrides valid across rearrangement.
 /// Cells moved or removed, a face that no longer lies between two walkable rooms, or a
 /// <see cref="FaceOverride"/> aimed where no door may go would otherwise survive as dead entries.
 /// </summary>

@@ -4,8 +4,8 @@ using System.Text.Json.Serialization;
 namespace Brarato.Core.Ships;
 
 /// <summary>
-/// Reads a <see cref="FaceMask"/> from a single face name or from an array of face names
-/// (REQ-BUILD-040). Writing uses the array, matching checked files.
+/// Reads a <see cref="FaceMask"/> from a single face name or from an array of face names.
+/// Writing uses the array, matching checked files.
 /// </summary>
 public sealed class FaceMaskJsonConverter : JsonConverter<FaceMask>
 {

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 namespace Brarato.Core.Ships;
 
 /// <summary>
-/// The 24 axis-aligned rotations of the module grid (REQ-SHIP-045 through REQ-SHIP-049).
+/// The 24 axis-aligned rotations of the module grid.
 ///
 /// Each rotation is a signed permutation of the three axes, stored as a permutation plus
 /// a sign vector so whole grid vectors rotate in three multiplies. The encoding in
@@ -88,7 +88,7 @@ public static class GridRotation
 
     public static Direction Rotate(int rotation, Direction d) => Directions.FromInt3(Rotate(rotation, d.ToInt3()));
 
-    /// <summary>The rotation q with q(r(v)) = v (REQ-SHIP-047).</summary>
+    /// <summary>The rotation q with q(r(v)) = v.</summary>
     public static byte Inverse(int rotation) => InverseTable[rotation];
 
     /// <summary>The rotation that applies <paramref name="first"/> and then <paramref name="second"/>.</summary>
@@ -105,7 +105,7 @@ public static class GridRotation
     /// <summary>
     /// The rotation that turns the local <see cref="Directions.Forward"/> face to
     /// <paramref name="forward"/> and local +Y to <paramref name="up"/>, the two-face form
-    /// blueprints are authored in (REQ-SHIP-048).
+    /// blueprints are authored in.
     /// </summary>
     public static byte FromForwardUp(Direction forward, Direction up)
     {
@@ -130,7 +130,7 @@ public static class GridRotation
         return Quaternion.Normalize(Quaternion.CreateFromRotationMatrix(m));
     }
 
-    /// <summary>A face mask rotated with its module (REQ-BUILD-036).</summary>
+    /// <summary>A face mask rotated with its module.</summary>
     public static FaceMask RotateMask(int rotation, FaceMask local)
     {
         FaceMask world = FaceMask.None;

@@ -1,8 +1,8 @@
 namespace Brarato.Core.Ships;
 
 /// <summary>
-/// One module in a ship blueprint (Section 5.3). The grid cells a module occupies are
-/// derived at build time from its catalog definition, never stored (REQ-SHIP-036).
+/// One module in a ship blueprint. The grid cells a module occupies are
+/// derived at build time from its catalog definition, never stored.
 /// </summary>
 public sealed record PlacedModule
 {

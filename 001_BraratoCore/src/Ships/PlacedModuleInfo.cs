@@ -7,7 +7,7 @@ namespace Brarato.Core.Ships;
 /// A module placed in a blueprint, resolved into grid geometry: where its cells sit in hull space (always within the hull's bounding
 /// box) and which faces defenders may hatch through — a face is an entry only when no placed module fills the cell it looks into, so
 /// doors never punch into machinery. Computed once by <see cref="BlueprintGeometry.Compute"/> and shared by boarding validation,
-/// compartment detection and the client previews, which must never disagree about what is open. (ADR-0025)
+/// compartment detection and the client previews, which must never disagree about what is open.
 /// </summary>
 public sealed class PlacedModuleInfo
 {
