@@ -20,19 +20,19 @@ public sealed record ShipClassResult(ShipClass Class, ShipClassMetrics Metrics, 
     public string Short => ShipClasses.Short(Class);
 }
 
-/// <summary>ADR-0044 — the shared asset-language rules: silhouettes, standard purposes, and the general <see cref="Classify"/>
+/// <summary>The shared asset-language rules: silhouettes, standard purposes, and the general <see cref="Classify"/>
 /// that names any hull a corvette, a destroyer, a cruiser, a battleship, a carrier, a hauler or a miner from its stats. Kept
-/// server-safe (ADR-0006): pure over <see cref="Blueprint"/> and <see cref="GameContent"/>, no graphics; the client's shared ship
-/// windshield (ADR-0046) draws whichever silhouette this names.</summary>
+/// server-safe: pure over <see cref="Blueprint"/> and <see cref="GameContent"/>, no graphics; the client's shared ship
+/// windshield draws whichever silhouette this names.</summary>
 public static class ShipClasses
 {
     /// <summary>`CORVETTE`, `CARRIER`, … — the upper-case name a class carries wherever one is shown, whether that is the Designer's
     /// label under the figure (a stash of pins, none of them a role call such as `HAULER` or `CARRIER HULL`) or the research
-    /// revision and its effect list (ADR-0044: a revision reads as a hull, and a hull is the class the Designer would call it).</summary>
+    /// revision and its effect list (a revision reads as a hull, and a hull is the class the Designer would call it).</summary>
     public static string Label(ShipClass c) => c.ToString().ToUpperInvariant();
 
     /// <summary>`CV`, `DD`, `CA`, `BB`, `CVN`, `HL`, `MN` — the compact two-to-three-letter form of a class, for a ship icon, a
-    /// disabled badge and a small table (ADR-0044).</summary>
+    /// disabled badge and a small table.</summary>
     public static string Short(ShipClass c) => c switch
     {
         ShipClass.Corvette => "CV",
@@ -46,7 +46,7 @@ public static class ShipClasses
     };
 
     /// <summary>`◆` `▲` `■` `⬢` `▬` `▣` `⛏` — the silhouette glyph for a class, the fallback a compact list draws before the
-    /// client's shared ship windshield is wired up (ADR-0046: the fully rendered silhouette joins later, in a client-only module).</summary>
+    /// client's shared ship windshield is wired up (the fully rendered silhouette joins later, in a client-only module).</summary>
     public static string Glyph(ShipClass c) => c switch
     {
         ShipClass.Corvette => "◆",
@@ -157,7 +157,7 @@ public static class ShipClasses
     internal static string Fig(float v) => v.ToString("0.#", CultureInfo.InvariantCulture);
 }
 
-/// <summary>A ship's works — the roman tier and the class it shows, together (ADR-0044). The Designer's top strip reads
+/// <summary>A ship's works — the roman tier and the class it shows, together. The Designer's top strip reads
 /// `III · DESTROYER` to the left of the four meters.</summary>
 public sealed record ShipTierInfo(ShipClassResult Class, ShipRating Rating)
 {
