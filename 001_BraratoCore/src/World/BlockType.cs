@@ -30,18 +30,18 @@ public sealed record BlockType
     /// The sides' colour, when the block reads as colour + texture and the two must differ — the
     /// turf's grass edge, a cobble wall. Null when the sides share Color; <see cref="SideColorRgba"/>
     /// is then Color.
-    /// Texture arrives with the appearance surface (ADR 0017); Color is what remains until then.
+    /// Texture arrives with the appearance surface; Color is what remains until then.
     /// </summary>
     public string? SideColor { get; init; }
 
-    /// <summary>Mass per cubic metre, kg/m³. ADR 0022.</summary>
+    /// <summary>Mass per cubic metre, kg/m³.</summary>
     public required double DensityKgM3 { get; init; }
 
     /// <summary>
     /// Ashby material index: strength per unit mass, MPa/(kg/m³) — specific strength, a number in
     /// megapascal metres. Tables pair an error with it and the authored value rarely tells; blocks
-    /// arrive with the value the tools honour by absence (ADR 0022), and the default stands where
-    /// ADR 0013's veto named Unset.Inert — not yet dealt with, so it says nothing.
+    /// arrive with the value the tools honour by absence, and the default stands where
+    /// the veto named Unset.Inert — not yet dealt with, so it says nothing.
     /// </summary>
     public double Hardness { get; init; } = 1.0;
 
@@ -139,26 +139,26 @@ public sealed record BlockType
     public bool Weak { get; init; }
 
     /// <summary>
-    /// ADR 0017: how a block's drawn extent departs from its cell — the
-    /// <c>bl2rs_materials.x.block_shapes</c> the blocks integration carries. Updated to ADR 0029's
+    /// How a block's drawn extent departs from its cell — the
+    /// <c>bl2rs_materials.x.block_shapes</c> the blocks integration carries. Updated to the
     /// twelve kinds — the nine authored lowers/steps/slopes shapes and the three turf shapes the
     /// mushroom cap split onto the turf's seven — now that the blocks document has reissued
     /// them: ramps_are_a_first_class_shape the proposed three plus the obtuse wedges, and
-    /// ADR 0028's upturned-wedge family. The vectors relocate to <see cref="ShapeCatalogue"/>; the
+    /// the upturned-wedge family. The vectors relocate to <see cref="ShapeCatalogue"/>; the
     /// shape remains the seam between decode and classify, where the prisms decode to a
     /// general slope plane.
     /// </summary>
     public string Shape { get; init; }
 
     /// <summary>
-    /// ADR 0017: the grass that <i>overlays</i> the block — drawn green over whatever colour it
+    /// The grass that <i>overlays</i> the block — drawn green over whatever colour it
     /// has, wherever grass_rules lets it take hold. Only the grass block authors it, `grass`,
     /// and it is what lets grass run on the soil beneath. 0..1, where 1 is covers_fully.
     /// </summary>
     public double Grass { get; init; }
 
     /// <summary>
-    /// ADR 0017: settled loose material coating the top — what `pebbles` (shale_layers) will
+    /// Settled loose material coating the top — what `pebbles` (shale_layers) will
     /// carry. Drawn as a grey tone over the surface in proportion to it; the `coverage` carrier
     /// is named no-numbers-until-consumed, so this is the seam it will fill. 0..1.
     /// </summary>
@@ -169,8 +169,8 @@ public sealed record BlockType
     /// <c>emission</c> carried converged.emission — the molten rock measured RGB 255, 140, 20
     /// against the sun's 80, 65, 50, and against full sky 16 20 26, the gap the emission has to
     /// cross (atmosphere-opacity-and-air-illumination). A self-light surface takes this as its
-    /// radiance — it glows, full stop — and a lit one (the few ADR 0008's stand-in gives a body
-    /// glow) adds it at ADR 0011's blend over its own light. Zero — the default, and where the
+    /// radiance — it glows, full stop — and a lit one (the few the stand-in gives a body
+    /// glow) adds it at the blend over its own light. Zero — the default, and where the
     /// source left it unset — contributes nothing, which is half the colour-0 nothingness. Each
     /// strikes-model mirror carries it as an RGB vector, which the dark extension had already
     /// decided should become emission (brarato-specific-ontology-is-contamination and
@@ -198,7 +198,7 @@ public sealed record BlockType
     /// 254 words (the ninth reading of the block model — docs/VOCABULARY.md), so this is where the
     /// strikes reading's kinds landed everywhere they landed, each word's words on the receiver it
     /// rode. The only field whose default is the negative: a word no receiver knows is
-    /// deliberately out — ADR 0025's leaf — so everything else reports
+    /// deliberately out, so everything else reports
     /// known. The catalog pass covers the rest.
     /// </summary>
     public bool Modelled { get; init; }
@@ -213,17 +213,17 @@ public sealed record BlockType
     public bool Covers { get; init; }
 
     /// <summary>
-    /// ADR 0025: the words the strikes model's alongside records named a word by (the
-    /// True/Natural flags of the same data ADR 0013 vetoed the flags themselves over),
+    /// The words the strikes model's alongside records named a word by (the
+    /// True/Natural flags of the same data a decision vetoed the flags themselves over),
     /// in the form decoding names the same word by. Null for the entries the receivers did not
     /// know — the one empty range (20), the two fire kinds (248, 249), and the 39-entry plant and
     /// beast tail (215–253); the host's resolver, openable against the strikes/architectural
     /// themes' 406 pages, decides those, and the two animal words resolved differently once
     /// (<see cref="ResolvedWords"/>). What this carries is the words already known in their
     /// form, so a decoder might put a value here directly — and does not, until a host decides that
-    /// a drawing/texture key belongs in decoded UO data at all (ADR 0013, brarato-specific-
+    /// a drawing/texture key belongs in decoded UO data at all (brarato-specific-
     /// ontology-is-contamination). Nothing here reads it yet; the appearance surface
-    /// (ADR 0017) is where it arrives.
+    /// is where it arrives.
     /// </summary>
     public string? Words { get; init; }
 
@@ -239,8 +239,8 @@ public sealed record BlockType
     /// </summary>
     public double MassKg => DensityKgM3 * BlockVolumeM3;
 
-    // Members, not the enum's — what the id space means in Brarato.Core and nowhere else (ADR 0023,
-    // ADR 0007). Thirteen read them at once; four already cached, the rest re-tested the enum per
+    // Members, not the enum's — what the id space means in Brarato.Core and nowhere else.
+    // Thirteen read them at once; four already cached, the rest re-tested the enum per
     // query in the hot recursion and renderer.
     public bool IsSolid   => Kind == BlockKind.Solid;
     /// <summary>
@@ -269,7 +269,7 @@ public sealed record BlockType
     // The colour parsed once, where Inspector.Resolve read it per query and four renderer passes.
     // Set on the ChunkStore's copy: its receiver is the block the catalogue already holds, and
     // that is where the renderer reaches the colour (brarato-specific-ontology-is-contamination).
-    // Base colour before light — ADR 0011.
+    // Base colour before light.
     public Vector4 ColorRgba { get; private init; }
 
     // SideColorRgba falls back to ColorRgba; SideColor is that fallback's null, so the allocation
