@@ -1,11 +1,11 @@
 namespace Brarato.Core.Elements;
 /// <summary>
-/// One element of the periodic table — a premade substance (DESIGN.md §1, §18.2).
+/// One element of the periodic table — a premade substance (DESIGN.md).
 ///
 /// Values are stored in SI canonical units / normalized 0–100 scores, not
 /// our-scale. The look is derived by Shine; the job by Bindery.
 ///
-/// Record, not class, per AGENTS.md §11.4 (record).
+/// Record, not class, per AGENTS.md (record).
 /// </summary>
 public sealed record Element
 {
@@ -82,10 +82,10 @@ public sealed record Element
 
 /// <summary>
 /// A substance as a worked material moment — an <see cref="Element"/>'s
-/// solid or liquid mode (DESIGN.md §18.2, §18.3, §18.4). One element may
+/// solid or liquid mode (DESIGN.md). One element may
 /// have several forms.
 ///
-/// Record, not class, per AGENTS.md §11.4: an immutable worked value.
+/// Record, not class, per AGENTS.md: an immutable worked value.
 /// Guard: records are data with value equality — use construct-twice
 /// then compare.
 /// </summary>
