@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Brarato.Core.Blueprints.Catalog;
 
 /// <summary>
-/// Per-character keeping of the Starter Flight Catalog's designs (TA §5.15):
+/// Per-character keeping of the Starter Flight Catalog's designs:
 /// the designs you choose to keep — favourites — and the ones you've just
 /// built, browsable back under Recent.
 /// Each character keeps their own lists.

@@ -3,7 +3,7 @@ using System.Text;
 namespace Brarato.Core.Blueprints.Catalog;
 
 /// <summary>
-/// The Starter Flight Catalog's keys (TA §5.15): "cat:&lt;family&gt;;&lt;setting&gt;=&lt;value&gt;;…",
+/// The Starter Flight Catalog's keys: "cat:&lt;family&gt;;&lt;setting&gt;=&lt;value&gt;;…",
 /// elements in the family's order, settings after, in theirs.  A key that doesn't
 /// read against the catalog — wrong shape, a family the catalog doesn't have, a
 /// setting it doesn't, a value it doesn't allow, a setting given twice, or just
