@@ -5,10 +5,10 @@ using static Brarato.Client.BenchStyle;
 
 namespace Brarato.Client;
 
-/// <summary>Your lock, open (§7.8): who it lets in, and the field to put a name in.</summary>
+/// <summary>Your lock, open: who it lets in, and the field to put a name in.</summary>
 /// <remarks>
 /// Small, and off to the side of the crosshair rather than at the middle of the screen, so
-/// you can keep building while it is up (§13.12's reasoning for the bench's panel).
+/// you can keep building while it is up (as for the bench's panel).
 /// </remarks>
 public partial class LockCard : ThemedLayer
 {
@@ -32,7 +32,7 @@ public partial class LockCard : ThemedLayer
 		client.LockStateArrived += Show;
 	}
 
-	/// <summary>Whether the card is up, so the lock keeps the cursor for it (§13.1).</summary>
+	/// <summary>Whether the card is up, so the lock keeps the cursor for it.</summary>
 	public bool IsOpen => _card.Visible;
 
 	public override void _Ready()
@@ -107,7 +107,7 @@ public partial class LockCard : ThemedLayer
 		}
 
 		// To the right of the middle of the screen, so the crosshair is free while
-		// it is up (§13.12). Clamped into it, because the vertical card reaches further.
+		// it is up. Clamped into it, because the vertical card reaches further.
 		Vector2 screen = GetViewport().GetVisibleRect().Size;
 		// Right of the middle by FromMiddle, but never past 16 from the right edge; a 1280-wide
 		// screen with a 340 card gives min(680, 924) = 680.
@@ -145,7 +145,7 @@ public partial class LockCard : ThemedLayer
 			_names.AddChild(row);
 		}
 
-		// The cap is on who it lets in (§7.8); an owner's own name is not among them.
+		// The cap is on who it lets in; an owner's own name is not among them.
 		_count.Text = System.FormattableString.Invariant($"{state.Names.Count} of {16} besides you");
 
 		_card.Visible = true;
