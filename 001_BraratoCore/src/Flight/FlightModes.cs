@@ -1,7 +1,7 @@
 namespace Brarato.Core.Flight;
 
 /// <summary>
-/// The v2 flight-mode enum's projection onto the existing flight-assist model —
+/// The flight-mode enum's projection onto the existing flight-assist model —
 /// <see cref="FlightMode.Coupled"/> maps to <see cref="FlightAssist.Cruise"/>, every other mode to
 /// <see cref="FlightAssist.Dampers"/>; a convention, not a new dynamics mode. (DESIGN-0002.md, Flight physics.)
 /// </summary>

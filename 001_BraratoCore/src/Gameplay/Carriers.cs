@@ -8,7 +8,7 @@ namespace Brarato.Core.Gameplay;
 /// <summary>A ship ejected (EjectVelocityWorld already local-to-world) when its carrier dies.</summary>
 public sealed record CarriedEjection(ulong ShipId, float DamageFraction, Vector3 EjectVelocityWorld);
 
-/// <summary>V4 carriers: fit/dock gating, launch as one ship, stat composition, cascade extraction. Pure where possible.</summary>
+/// <summary>Carriers: fit/dock gating, launch as one ship, stat composition, cascade extraction. Pure where possible.</summary>
 public static class Carriers
 {
     /// <summary>

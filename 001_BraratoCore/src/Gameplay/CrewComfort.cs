@@ -2,7 +2,7 @@ using Brarato.Core.Ships;
 
 namespace Brarato.Core.Gameplay;
 
-/// <summary>V4 crew comfort: out-of-combat heal and housing count. Pure.</summary>
+/// <summary>Crew comfort: out-of-combat heal and housing count. Pure.</summary>
 public static class CrewComfort
 {
     public const float OutOfCombatSeconds = 10f;
