@@ -17,13 +17,13 @@ namespace Brarato.Game.Server;
 
 public sealed partial class RaidSim
 {
-    private void WriteInteriorPhase2(SimShip s, ShipInteriorDc x, SimPlayer p, bool full)
+    private void WriteInteriorSections(SimShip s, ShipInteriorDc x, SimPlayer p, bool full)
     {
-        var p2 = InteriorP2(s);
+        var atmoPower = InteriorAtmoPower(s);
         var sections = new List<(byte id, byte[] bytes)>();
         var pw = new ByteWriter(1024);
         var changed = full ? x.Dc.Rooms.Select(kv => (kv.Key, DamageControl.PackAtmosphere(kv.Value), ShipGeometry.V(kv.Value.BreachPoint))).ToList()
-                           : p2.AtmoChanges.Select(c => (c.Item1, c.Item2, c.Item3)).ToList();
+                           : atmoPower.AtmoChanges.Select(c => (c.Item1, c.Item2, c.Item3)).ToList();
         if (changed.Count > 0)
         {
             pw.U16((ushort)changed.Count);
@@ -32,10 +32,10 @@ public sealed partial class RaidSim
             foreach (var (rid, a, breach) in changed) { pw.U16((ushort)rid); pw.U8(a.Item1); pw.U8(a.Item2); pw.U8(a.Item3); pw.U8(a.Item4); if (a.Item3 > 0) pw.Vec3(breach); }
             sections.Add((1, pw.ToArray()));
         }
-        if (full || p2.PowerChanged)
+        if (full || atmoPower.PowerChanged)
         {
-            pw.Reset(); for (int i = 0; i < 4; i++) { pw.U8((byte)p2.Power.Priority[i]); pw.U8(DamageControl.Q(p2.Power.Satisfaction[i])); }
-            pw.F32(p2.Power.Available); sections.Add((2, pw.ToArray()));
+            pw.Reset(); for (int i = 0; i < 4; i++) { pw.U8((byte)atmoPower.Power.Priority[i]); pw.U8(DamageControl.Q(atmoPower.Power.Satisfaction[i])); }
+            pw.F32(atmoPower.Power.Available); sections.Add((2, pw.ToArray()));
         }
         pw.Reset(); pw.U8(DamageControl.Q(SuitTank(p) / 90f)); sections.Add((3, pw.ToArray()));
 

@@ -383,7 +383,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                 return;
             }
             default:
-                if (!HandleInteriorToolPhase2(p, s, x, tool, b, v, hands)) return;
+                if (!HandleInteriorToolSealSwapPower(p, s, x, tool, b, v, hands)) return;
                 break;
         }
         // A changed ship, tool or target starts a fresh use with zero progress. Repeating the same
@@ -440,7 +440,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                         RepairCycle(p, s, x, use.Target);
                     }
                     break;
-                default: StepInteriorToolPhase2(p, s, x, use, dt); break;
+                default: StepInteriorToolSealSwap(p, s, x, use, dt); break;
             }
         }
         // "Out" is announced only for a room that was burning and reached zero this tick.

@@ -41,8 +41,8 @@ public sealed partial class RaidSim : IServerTransportHandler
             changedComps.Add((slot, v));
             x.SentComponents[slot] = v;
         }
-        // Phase 2: atmosphere changes, power budget.
-        PrepareInteriorPhase2(s, x);
+        // Atmosphere changes, power budget.
+        PrepareInteriorAtmoPower(s, x);
         // Charge change is computed once per tick for all viewers.
         bool charges = x.SentCharges != x.Dc.SuppressionCharges;
         x.SentCharges = x.Dc.SuppressionCharges;
@@ -57,7 +57,7 @@ public sealed partial class RaidSim : IServerTransportHandler
             // changed.
             bool suitLow = SuitTank(p) < 90f;
             if (!newOne && changedRooms.Count == 0 && changedComps.Count == 0 && !charges && !mine
-                && !InteriorPhase2Dirty(x) && !suitLow) continue;
+                && !InteriorAtmoPowerDirty(x) && !suitLow) continue;
             _iw.Reset();
             _iw.U8((byte)Msg.Interior);
             _iw.I32(s.Id);
@@ -83,7 +83,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                 _iw.U16((ushort)changedComps.Count);
                 foreach (var (slot, v) in changedComps) WriteComp(slot, v);
             }
-            WriteInteriorPhase2(s, x, p, newOne);
+            WriteInteriorSections(s, x, p, newOne);
             Transport?.Send(p.Peer!, 0, _iw.ToArray(), 1);
             InteriorBytesSent += _iw.Length;
         }
@@ -93,7 +93,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         foreach (var id in x.Synced.Where(id => !crew.Any(p => p.PlayerId == id)).ToList()) x.Synced.Remove(id);
         // This runs only after every viewer has been written, so all of them see the same
         // atmosphere and power changes.
-        ClearInteriorPhase2Dirty(x);
+        ClearInteriorAtmoPowerDirty(x);
     }
 
     /// <summary>Seconds one hold of the tool takes.</summary>
@@ -173,7 +173,7 @@ public sealed partial class RaidSim : IServerTransportHandler
                         ApplyHit(s, cooler.Slot, LootReachShip, DamageType.Ion, null, s.Pos);   // to zero: destroyed
                     Log.Info("interior", "demo2: cooler destroyed (breach)"); _demo2Stage = 3; break;
                 // Stage 3 stays put until the cooler is back and priority index 2 is 3.
-                case 3 when !s.Runtime.Modules.ContainsKey(cooler.Slot) || InteriorP2(s).Power.Priority[2] != 3: break;
+                case 3 when !s.Runtime.Modules.ContainsKey(cooler.Slot) || InteriorAtmoPower(s).Power.Priority[2] != 3: break;
                 case 3: _demo2At = Time + 6f; _demo2Stage = 4; break;
                 case 4 when Time > _demo2At:
                     var reactor = s.Blueprint.Modules.FirstOrDefault(m => m.ModuleId == "reactor_m");
@@ -186,19 +186,19 @@ public sealed partial class RaidSim : IServerTransportHandler
         }
     }
     /// <summary>
-    /// Phase-2 state is created on first request and kept per ship id.
+    /// Atmosphere and power state is created on first request and kept per ship id.
     /// </summary>
-    public ShipInteriorPhase2 InteriorP2(SimShip s) => _idc2.TryGetValue(s.Id, out var p) ? p : _idc2[s.Id] = new ShipInteriorPhase2();
+    public ShipInteriorAtmoPower InteriorAtmoPower(SimShip s) => _atmoPower.TryGetValue(s.Id, out var p) ? p : _atmoPower[s.Id] = new ShipInteriorAtmoPower();
 
     /// <summary>Share of engine power the generators feed, at least 5 %.</summary>
     public float InteriorEnginePower(SimShip s) =>
-        _idc2.TryGetValue(s.Id, out var p) ? Mathf.Max(0.05f, p.Power.Satisfaction[(int)PowerGroup.Propulsion]) : 1;
+        _atmoPower.TryGetValue(s.Id, out var p) ? Mathf.Max(0.05f, p.Power.Satisfaction[(int)PowerGroup.Propulsion]) : 1;
 
     /// <summary>
-    /// Unlike engines, shields have no floor. Ships with no phase-2 state report full.
+    /// Unlike engines, shields have no floor. Ships with no atmosphere and power state report full.
     /// </summary>
     public float InteriorShieldPower(SimShip s) =>
-        _idc2.TryGetValue(s.Id, out var p) ? p.Power.Satisfaction[(int)PowerGroup.Shield] : 1;
+        _atmoPower.TryGetValue(s.Id, out var p) ? p.Power.Satisfaction[(int)PowerGroup.Shield] : 1;
 
     /// <summary>A player's EVA suit reserve (90 s default). Drains 1/s outside breathable rooms,
     /// refills 10/s back in one.</summary>
@@ -208,22 +208,22 @@ public sealed partial class RaidSim : IServerTransportHandler
     /// satisfaction.</summary>
     private float StepInteriorPower(SimShip s, ShipInteriorDc x, float dt)
     {
-        var p2 = InteriorP2(s);
-        if (!p2.Calibrated)
+        var atmoPower = InteriorAtmoPower(s);
+        if (!atmoPower.Calibrated)
         {
-            p2.Calibrated = true;
-            // Calibration happens once per phase-2 state, against the grid and room count at that
+            atmoPower.Calibrated = true;
+            // Calibration happens once per ship state, against the grid and room count at that
             // moment.
-            p2.Power.Calibrate(s.Runtime.Grid, x.Dc.Rooms.Count);
+            atmoPower.Power.Calibrate(s.Runtime.Grid, x.Dc.Rooms.Count);
         }
-        p2.Power.Allocate(s.Runtime, x.Dc.Rooms.Count);
+        atmoPower.Power.Allocate(s.Runtime, x.Dc.Rooms.Count);
         // Weapons hold their charge on a power fault: the missing output time-slows their reload.
-        float gun = p2.Power.Satisfaction[(int)PowerGroup.Weapon];
+        float gun = atmoPower.Power.Satisfaction[(int)PowerGroup.Weapon];
         // A power fault gives back part of each step's cooldown. At weapon satisfaction 0.4, a 0.1
         // s step adds 0.06 s, so reload runs at 40 % speed. Utility weapons are exempt. The 0.999
         // cutoff ignores float noise at full power.
         if (gun < 0.999f) foreach (var w in s.Weapons.Where(w => !w.Utility)) w.Cooldown += dt * (1 - gun);
-        return p2.Power.Satisfaction[(int)PowerGroup.LifeSupport];
+        return atmoPower.Power.Satisfaction[(int)PowerGroup.LifeSupport];
     }
 
     private void StepInteriorCrew(SimShip s, ShipInteriorDc x, float dt)
@@ -265,7 +265,7 @@ public sealed partial class RaidSim : IServerTransportHandler
 
     /// <summary>Point & hold: seal a breach, pull a spare out of the cargo hold, or set a power
     /// priority at an engineering panel.</summary>
-    private bool HandleInteriorToolPhase2(SimPlayer p, SimShip s, ShipInteriorDc x, InteriorToolKind tool, int b, Vector3 v, Vector3 hands)
+    private bool HandleInteriorToolSealSwapPower(SimPlayer p, SimShip s, ShipInteriorDc x, InteriorToolKind tool, int b, Vector3 v, Vector3 hands)
     {
         switch (tool)
         {
@@ -291,10 +291,10 @@ public sealed partial class RaidSim : IServerTransportHandler
                     // Any engineering point within ToolReach of the hands is enough.
                     var ep = x.Dc.Layout.EngineeringPoints.Any(e => ShipGeometry.V(e.Position).DistanceTo(hands) <= ToolReach);
                     if (!ep) { Notice(p, "Power routing is set at an engineering panel."); return false; }
-                    InteriorP2(s).Power.SetPriority((PowerGroup)(byte)b, Mathf.RoundToInt(v.X));
+                    InteriorAtmoPower(s).Power.SetPriority((PowerGroup)(byte)b, Mathf.RoundToInt(v.X));
                     // The announcement reads back the stored priority rather than the requested
                     // value.
-                    NotifyCrew(s, $"{p.Name} set {(PowerGroup)(byte)b} power priority to {InteriorP2(s).Power.Priority[b]}.");
+                    NotifyCrew(s, $"{p.Name} set {(PowerGroup)(byte)b} power priority to {InteriorAtmoPower(s).Power.Priority[b]}.");
                     return false;                                            // one-shot: nothing to hold
                 }
                 break;
@@ -309,7 +309,7 @@ public sealed partial class RaidSim : IServerTransportHandler
         if (x.LastNotice.GetValueOrDefault(p.Index) != text) { Notice(p, text); x.LastNotice[p.Index] = text; }
     }
 
-    private void StepInteriorToolPhase2(SimPlayer p, SimShip s, ShipInteriorDc x, InteriorToolUse use, float dt)
+    private void StepInteriorToolSealSwap(SimPlayer p, SimShip s, ShipInteriorDc x, InteriorToolUse use, float dt)
     {
         use.Progress += dt;
         switch (use.Tool)
@@ -360,35 +360,35 @@ public sealed partial class RaidSim : IServerTransportHandler
     }
 
     /// <summary>
-    /// Phase2 is whatever PrepareInteriorPhase2 last attached to this interior.
+    /// AtmoPower is whatever PrepareInteriorAtmoPower last attached to this interior.
     /// </summary>
-    private bool InteriorPhase2Dirty(ShipInteriorDc x) => _idc2.Count > 0 && x.Phase2 is { } p && (p.AtmoChanges.Count > 0 || p.PowerChanged);
+    private bool InteriorAtmoPowerDirty(ShipInteriorDc x) => _atmoPower.Count > 0 && x.AtmoPower is { } p && (p.AtmoChanges.Count > 0 || p.PowerChanged);
 
     /// <summary>Collects this tick's changed atmosphere rows and the power state for the
     /// interior sends.</summary>
-    private void PrepareInteriorPhase2(SimShip s, ShipInteriorDc x)
+    private void PrepareInteriorAtmoPower(SimShip s, ShipInteriorDc x)
     {
-        var p2 = InteriorP2(s);
-        x.Phase2 = p2;
+        var atmoPower = InteriorAtmoPower(s);
+        x.AtmoPower = atmoPower;
         // Changes are cleared at the start as well, so only this tick's rows are sent.
-        p2.AtmoChanges.Clear();
+        atmoPower.AtmoChanges.Clear();
         foreach (var (slot, r) in x.Dc.Rooms)
         {
             var nv = DamageControl.PackAtmosphere(r);
-            if (p2.SentAtmo.TryGetValue(slot, out var ov) && ov == nv) continue;
-            p2.AtmoChanges.Add((slot, nv, ShipGeometry.V(r.BreachPoint)));
-            p2.SentAtmo[slot] = nv;
+            if (atmoPower.SentAtmo.TryGetValue(slot, out var ov) && ov == nv) continue;
+            atmoPower.AtmoChanges.Add((slot, nv, ShipGeometry.V(r.BreachPoint)));
+            atmoPower.SentAtmo[slot] = nv;
         }
-        var pri = p2.Power.Priority;
-        var sat = p2.Power.Satisfaction;
+        var pri = atmoPower.Power.Priority;
+        var sat = atmoPower.Power.Satisfaction;
         var np = ((byte)pri[0], (byte)pri[1], (byte)pri[2], (byte)pri[3], DamageControl.Q(sat[0]), DamageControl.Q(sat[1]), DamageControl.Q(sat[2]), DamageControl.Q(sat[3]));
         // The comparison uses quantized values, so satisfaction drift smaller than one Q step
         // triggers no send.
-        p2.PowerChanged = np != p2.SentPower; p2.SentPower = np;
+        atmoPower.PowerChanged = np != atmoPower.SentPower; atmoPower.SentPower = np;
     }
 
-    private static void ClearInteriorPhase2Dirty(ShipInteriorDc x)
+    private static void ClearInteriorAtmoPowerDirty(ShipInteriorDc x)
     {
-        if (x.Phase2 is { } p) { p.AtmoChanges.Clear(); p.PowerChanged = false; }   // tick end
+        if (x.AtmoPower is { } p) { p.AtmoChanges.Clear(); p.PowerChanged = false; }   // tick end
     }
 }

@@ -110,7 +110,7 @@ public sealed partial class RaidSim : IServerTransportHandler
     readonly Dictionary<int, ShipGunnery> _gun = new();
     readonly Dictionary<Guid, InteriorToolUse> _tools = new();
     readonly Dictionary<int, ShipInteriorDc> _idc = new();
-    readonly Dictionary<int, ShipInteriorPhase2> _idc2 = new();
+    readonly Dictionary<int, ShipInteriorAtmoPower> _atmoPower = new();
     readonly Dictionary<Guid, float> _suitTank = new();
     readonly Dictionary<(Guid, int), float> _secureT = new();
     readonly Dictionary<(int, int), float> _ignoreCollisionUntil = new();

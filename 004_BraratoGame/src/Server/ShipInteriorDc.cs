@@ -7,7 +7,7 @@ public sealed class ShipInteriorDc
 {
 	public required DamageControl Dc;
 	public int ModuleCount;
-	public ShipInteriorPhase2 Phase2;
+	public ShipInteriorAtmoPower AtmoPower;
 	/// <summary>
 	/// Last-sent value caches. Value tuples compare member by member, so any single changed byte
 	/// makes an entry differ.
@@ -33,7 +33,7 @@ public sealed class InteriorToolUse
 	public float Progress;
 }
 
-public sealed class ShipInteriorPhase2
+public sealed class ShipInteriorAtmoPower
 {
 	public readonly PowerRouting Power = new();
 	public bool Calibrated;

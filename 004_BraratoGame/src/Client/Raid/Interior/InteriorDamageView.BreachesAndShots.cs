@@ -14,12 +14,12 @@ using Brarato.Game.Client.UI;
 
 namespace Brarato.Game.Client.Raid.Interior;
 
-/// <summary>Phase-2 presentation for the interior damage view: hull breaches with
+/// <summary>Breach and power presentation for the interior damage view: hull breaches with
 /// decompression particles, bulkhead panels, the engineering screen's power rows, the
 /// seal and swap contexts and the screenshot scenarios.</summary>
 public partial class InteriorDamageView
 {
-    // Phase-2 FX state.
+    // Breach and bulkhead FX state.
     private readonly Dictionary<int, (CpuParticles3D Venting, AudioStreamPlayer3D Rush)> _breaches = new();
     private readonly List<(Node3D Door, Int3 A, Int3 B)> _bulkheads = new();
     private InteriorGrid? _gravityGrid;
@@ -46,7 +46,7 @@ public partial class InteriorDamageView
         }
     }
 
-    private void BuildPhase2(ClientShip s)
+    private void BuildBulkheads(ClientShip s)
     {
         EnsurePowerActions();
         // The old entries pointed at nodes freed with the previous root.
@@ -75,7 +75,7 @@ public partial class InteriorDamageView
         }
     }
 
-    private void UpdatePhase2(ClientShip s, bool live, float dt)
+    private void UpdateBreachesAndPower(ClientShip s, bool live, float dt)
     {
         if (_root == null) return;
         // Gravity off in a room: float the crew up off the deck; a breach pulls them along.
@@ -179,9 +179,9 @@ public partial class InteriorDamageView
         => C.SendAction(ActionKind.InteriorTool, (byte)InteriorToolKind.Power, (int)g,
             new Vector3(priority, 0, 0));
 
-    // === Phase-2 contexts: breach seal, swap ===
+    // === Contexts: breach seal, swap ===
 
-    private (InteriorToolKind, int, string)? ContextPhase2(ClientShip s, Vector3 hands, bool afterRepair)
+    private (InteriorToolKind, int, string)? SealOrSwapContext(ClientShip s, Vector3 hands, bool afterRepair)
     {
         if (!afterRepair)
         {
@@ -216,9 +216,9 @@ public partial class InteriorDamageView
         return null;
     }
 
-    // === Phase-2 screen rows ===
+    // === Power screen rows ===
 
-    private IEnumerable<string> ScreenLinesPhase2()
+    private IEnumerable<string> PowerScreenLines()
     {
         // Each entry uses the first three letters of the name, so every name needs at least three
         // characters; for example, "WEA p2 75%".

@@ -91,7 +91,7 @@ public partial class InteriorDamageView : Node3D
         UpdateRooms(s, live, (float)delta);
         UpdatePoints(s, live);
         UpdateLights(s, live);
-        UpdatePhase2(s, live, (float)delta);
+        UpdateBreachesAndPower(s, live, (float)delta);
         // Screen text is rebuilt at most every 0.25 s.
         _screenT -= (float)delta;
         if (_screenT <= 0)
@@ -152,13 +152,13 @@ public partial class InteriorDamageView : Node3D
         _toolAudio = new AudioStreamPlayer3D { Name = "ToolAudio", Bus = "SFX", MaxDistance = 10f,
             UnitSize = 3f };
         _root.AddChild(_toolAudio);
-        BuildPhase2(s);
+        BuildBulkheads(s);
     }
 
     private void Clear()
     {
         // Freeing the root takes every room, point, screen, breach and bulkhead node with it at
-        // the end of the frame. The breach and bulkhead lists are not emptied here; BuildPhase2
+        // the end of the frame. The breach and bulkhead lists are not emptied here; BuildBulkheads
         // empties them on the next build, and nothing reads them while _root is null.
         if (_root != null && GodotObject.IsInstanceValid(_root)) _root.QueueFree();
         _root = null;
@@ -706,7 +706,7 @@ public partial class InteriorDamageView : Node3D
         }
         // A lone header line means no room or component had anything to report.
         if (lines.Count == 1) lines.Add("all compartments nominal");
-        if (live) lines.AddRange(ScreenLinesPhase2());
+        if (live) lines.AddRange(PowerScreenLines());
         // The text is capped at 14 lines, so the power rows at the end can be cut off when many
         // rooms and components are listed.
         string text = string.Join('\n', lines.Take(14));
@@ -756,8 +756,8 @@ public partial class InteriorDamageView : Node3D
                     $"Hold [E]: extinguish {s.Grid.Modules[slot].Definition.Name}");
         // The order here sets the priority: suppress, extinguish, seal, swap, then repair. The
         // first match wins.
-        if (ContextPhase2(s, hands, afterRepair: false) is { } duct) return duct;
-        if (ContextPhase2(s, hands, afterRepair: true) is { } swap) return swap;
+        if (SealOrSwapContext(s, hands, afterRepair: false) is { } duct) return duct;
+        if (SealOrSwapContext(s, hands, afterRepair: true) is { } swap) return swap;
         // Service point to repair: nearest damaged one within reach.
         ServicePoint? best = null;
         // Starting at 2 means only points nearer than 2 m to the hands are candidates, and the
