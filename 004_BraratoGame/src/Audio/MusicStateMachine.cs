@@ -6,7 +6,7 @@ namespace Brarato.Game.Audio;
 
 public sealed partial class MusicStateMachine : Node
 {
-    public const float Fade = 3f, CalmDelay = 8f, Hold = 4f;   // §10.1 / §10.2
+    public const float Fade = 3f, CalmDelay = 8f, Hold = 4f;
 
     private readonly AudioStreamPlayer[] _deck = new AudioStreamPlayer[2];
     private readonly float[] _gain = new float[2], _target = new float[2], _offsetDb = new float[2];
@@ -65,7 +65,7 @@ public sealed partial class MusicStateMachine : Node
     {
         var want = Desired(c);
         int rw = Rank(want), rh = Rank(State);
-        // Hysteresis: never drop a level in under 4 s of calm (§10.1.4).
+        // Hysteresis: never drop a level in under 4 s of calm.
         if (rw >= 0 && rh >= 0 && rw < rh && State != MusicState.Extraction)
         {
             _calm += dt;
@@ -84,7 +84,7 @@ public sealed partial class MusicStateMachine : Node
         {
             case MusicState.Victory:
             case MusicState.Failure:
-                PlayStinger(s == MusicState.Victory ? "stinger_victory" : "stinger_failure");   // (§10.2)
+                PlayStinger(s == MusicState.Victory ? "stinger_victory" : "stinger_failure");
                 // This call comes after the cue starts, so it is not deferred and the music fades
                 // out under the cue.
                 Switch(null, 0f);
@@ -183,7 +183,7 @@ public sealed partial class MusicStateMachine : Node
                 if (p.Playing) p.Stop();
                 continue;
             }
-            // Equal-power law: fading-in g and fading-out (1-g) always sum to unity power (§10.2).
+            // Equal-power law: fading-in g and fading-out (1-g) always sum to unity power.
             float g = _target[i] > 0f ? Mathf.Sin(_gain[i] * Mathf.Pi * .5f) : Mathf.Cos((1f - _gain[i]) * Mathf.Pi * .5f);
             // The floor of 1e-4 is -80 dB, which avoids an infinite negative level at zero gain;
             // the per-track offset is then added.
