@@ -12,13 +12,13 @@ using Godot;
 
 namespace Brarato.Game.Client.Hangar;
 
-/// <summary>The player builds their own ship (#84): a flat, stack-and-pause placement loop
+/// <summary>The player builds their own ship: a flat, stack-and-pause placement loop
 /// over a shared 3D ship stage (the live selected slot as a tall gizmo cube plus translucent
 /// neighbour ghosts and per-face label billboards; an occupied slot shows its function name
-/// instead). Every edit is validated by <c>ShipGrid</c>, so a committed plan always builds and flies. (#372)</summary>
+/// instead). Every edit is validated by <c>ShipGrid</c>, so a committed plan always builds and flies.</summary>
 public partial class BuilderTab : HangarTab
 {
-    /// <summary>The hull's horizontal width per Z layer (the silhouette profile, #432).</summary>
+    /// <summary>The hull's horizontal width per Z layer (the silhouette profile).</summary>
     public List<int> WidthProfile()
     {
         var cells = new ShipGrid(_bp, GameData.Modules).Modules.Values.SelectMany(m => m.Cells).ToList();
@@ -35,7 +35,7 @@ public partial class BuilderTab : HangarTab
         return w;
     }
 
-    /// <summary>Flow ratio: the first third is narrower than the rest → a wedge head (low drag). Advisory only (#432).</summary>
+    /// <summary>Flow ratio: the first third is narrower than the rest → a wedge head (low drag). Advisory only.</summary>
     public static ShapeRating Rate(IReadOnlyList<int> w)
     {
         if (w.Count == 0) return ShapeRating.Empty;
@@ -95,7 +95,7 @@ public partial class BuilderTab : HangarTab
 
     /// <summary>Face badges/hit-tests/drag belong to the builder's own modes, not to the hangar's
     /// embedded builder during combat — otherwise its empty screen-space takes stay hot over the
-    /// viewport and swallow the gunner's clicks from the weapon HUD (#84, #130, #312, #320).</summary>
+    /// viewport and swallow the gunner's clicks from the weapon HUD.</summary>
     private bool FacesLive => _overlay == BuildOverlay.Crew || (_tool == null && !_pasting);
 
     /// <summary>
@@ -154,7 +154,7 @@ public partial class BuilderTab : HangarTab
             : null;
 
     /// <summary>Enumerate the plan's shared walkable faces (slot transitions), each with a midpoint world position.
-    /// Uses the plan's walkable set so interior decks (with no hull) still show their connections (#86).</summary>
+    /// Uses the plan's walkable set so interior decks (with no hull) still show their connections.</summary>
     private void CollectFaces()
     {
         _faces.Clear();
@@ -357,7 +357,7 @@ public partial class BuilderTab : HangarTab
 
     /// <summary>Keep the player's face edits true as the layout changes, then make sure no face is left
     /// pointing at a pair that has no doorway. An edit follows the doorway it was made on — otherwise a
-    /// slot nudge strands it one cell away and the grid silently matches the nearest door. (#386) Returns
+    /// slot nudge strands it one cell away and the grid silently matches the nearest door. Returns
     /// how many entries were removed so a load can report it.</summary>
     private int ReconcileFaceEdits()
     {
@@ -374,7 +374,7 @@ public partial class BuilderTab : HangarTab
     }
 
     /// <summary>The same prune, done by the USER (toolbar): checks first so pressing it on a clean
-    /// design pushes no undo step and raises no message. (#386)</summary>
+    /// design pushes no undo step and raises no message.</summary>
     private void RemoveInvalidConnections()
     {
         // Dry run on a clone: nothing is pushed or shown when the prune would remove nothing.
@@ -390,7 +390,7 @@ public partial class BuilderTab : HangarTab
     private int FaceIndex(Int3 cell, Direction d) => _faces.FindIndex(f => Same(f, cell, d));
 
     /// <summary>Left-click a hovered face icon: step it Wall → Door → Connected, skipping modes the face
-    /// can't take (shift = back to auto). Connected confirms, anything else clicks. (#374)</summary>
+    /// can't take (shift = back to auto). Connected confirms, anything else clicks.</summary>
     private bool FaceClick(bool shift = false)
     {
         if (_hoverFaceIcon < 0 || _hoverFaceIcon >= _faces.Count || !FacesLive) return false;
