@@ -11,7 +11,7 @@ using static Brarato.Game.Client.UI.Widgets;
 
 namespace Brarato.Game.Client.Hangar;
 
-/// <summary>The full editor (ADR 0015/0016/0022/0025): palette per module families (PR 19),
+/// <summary>The full editor: palette per module families,
 /// orthographic top view + 3D orbit, continuous rotation + connect tool, fill/mirror/layers,
 /// compact resource bars, completeness-gated save.</summary>
 public partial class BuilderTab : HangarTab
@@ -164,7 +164,7 @@ public partial class BuilderTab : HangarTab
         void Hover() { var a = Scope(); HoverPickX(ref a); }
     }
 
-    // ADR 0028: the hull livery the paint section edits.
+    // The hull livery the paint section edits.
     private HullPaintSpec Livery => _bp.HullPaint ?? HullPaintSpec.Default;
 
     /// <summary>
@@ -236,7 +236,7 @@ public partial class BuilderTab : HangarTab
         SyncPaintUi();
     }
 
-    /// <summary>The advanced paint controls (ADR 0028): the second colour, the accent zones, the
+    /// <summary>The advanced paint controls: the second colour, the accent zones, the
     /// engine glow, the nav-light tint, the name decal and the hull number. Both text boxes commit
     /// on Enter or when you click away, and an empty box clears the part.</summary>
     private void BuildPaintPlus(VBoxContainer body)
@@ -326,7 +326,7 @@ public partial class BuilderTab : HangarTab
         if (_hullNo != null && !_hullNo.HasFocus()) _hullNo.Text = p.HullNumber ?? string.Empty;
     }
 
-    // ADR 0022: the room editor, ADVANCED only. Entering turns the cutaway on and cuts from the
+    // The room editor, ADVANCED only. Entering turns the cutaway on and cuts from the
     // top, the deck where rooms live; the previous cutaway state is put back on leaving.
     /// <summary>True while the room editor is on.</summary>
     public bool RoomsActive => _roomsOn;
