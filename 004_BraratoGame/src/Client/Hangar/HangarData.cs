@@ -107,8 +107,7 @@ public sealed class HangarData
     public static IEnumerable<string> AllItemIds() => Items().Keys;
     /// <summary>Blueprint cache, keyed by id:rev — /inventory/blueprints returns
     /// rev-carrying ideas WITHOUT the graph. A cache keyed by id alone served a stale first
-    /// snapshot of the same design (shape regression), so the key carries the revision.
-    /// (db_blueprints v2 corollary #4.)</summary>
+    /// snapshot of the same design (shape regression), so the key carries the revision.</summary>
     readonly Dictionary<string, JsonNode> _bpCache = new();
 
     static Dictionary<string, (string Name, string Cat, string Rarity, long Value)> Items()
