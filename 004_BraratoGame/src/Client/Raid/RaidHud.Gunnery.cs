@@ -59,13 +59,13 @@ public partial class RaidHud : Control
                 DrawDashedLine(ap, aimScreen, Ink with { A = 0.22f }, 1f, 5f * s);
         }
 
-        // ── #12 Aim reticle: 도트 1.6 + 좌·우·하 notch.
+        // ── Aim reticle: 도트 1.6 + 좌·우·하 notch.
         // `center` is already the projected AimPoint (fallback: screen center).
         DrawCircle(center, 1.6f * s, GC.Cyan);
         foreach (var dir in new[] { Vector2.Left, Vector2.Right, Vector2.Down })
             DrawLine(center + dir * (6f * s), center + dir * (13f * s), GC.Cyan with { A = 0.85f }, 1.4f, true);
 
-        // ── #9 무기군 산포 타원: AimPoint 중심, 반경 = 그룹 산포각 × 0.8 (RaidSession.GroupDispersion) ──
+        // ── 무기군 산포 타원: AimPoint 중심, 반경 = 그룹 산포각 × 0.8 (RaidSession.GroupDispersion) ──
         {
             float disp = ss.GroupDispersion();
             if (disp > 0f)

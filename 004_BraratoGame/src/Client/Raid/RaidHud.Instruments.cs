@@ -60,7 +60,7 @@ public partial class RaidHud : Control
             modulate: new Color(cpl ? InkDim : UiTheme.Amber, 0.75f));
     }
 
-    // ── 3D radar (DESIGN.md §10) ─────────────────────────────────────
+    // ── 3D radar ─────────────────────────────────────────────────────
     // The fixed 4 km sensor volume: nested wireframe ellipses around
     // the ship, with ships, containers and gates marked on it.
     void DrawRadar3D(RaidClient c, ClientShip own, Font mono)
@@ -216,7 +216,7 @@ public partial class RaidHud : Control
         }
     }
 
-    /// <summary>The objective bar (DESIGN.md §9) — what to do; spacious,
+    /// <summary>The objective bar — what to do; spacious,
     /// never technical or generic.</summary>
     void DrawObjective(RaidClient c, Font mono)
     {
@@ -266,7 +266,7 @@ public partial class RaidHud : Control
     }
 
     /// <summary>The bottom-centre consumables panel (combat_1
-    /// `.consum-panel` / DESIGN.md §9): the repair kit, its charge
+    /// `.consum-panel`): the repair kit, its charge
     /// count; dim with a floating word when there is none.</summary>
     void DrawConsumable(RaidClient c, Font mono)
     {
