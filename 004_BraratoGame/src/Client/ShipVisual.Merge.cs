@@ -193,7 +193,7 @@ public partial class ShipVisual : Node3D
     /// <summary>The merged static mesh, if any.</summary>
     public ArrayMesh? MergedMesh => _merged?.Mesh as ArrayMesh;
 
-    /// <summary>Merge cache key (2.10b3): skin state + per-module (slot, id, pos, rot), order-independent.</summary>
+    /// <summary>Merge cache key: skin state + per-module (slot, id, pos, rot), order-independent.</summary>
     private string MergeKey()
     {
         var sb = new StringBuilder();
@@ -228,7 +228,7 @@ public partial class ShipVisual : Node3D
     }
     public int MergedSurfaces => _merged?.Mesh?.GetSurfaceCount() ?? 0;
 
-    /// <summary>Hull set loads on a worker (2.10b3) — collect+transform stays on the main thread; only the float crunching moves. Default off.</summary>
+    /// <summary>Hull set loads on a worker — collect+transform stays on the main thread; only the float crunching moves. Default off.</summary>
     public bool MergeAsync { get; set; }
 
     private void MergeStaticMeshes()
