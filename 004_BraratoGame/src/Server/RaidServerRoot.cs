@@ -42,7 +42,7 @@ public partial class RaidServerRoot : Node
 	/// </summary>
 	public override void _Ready()
 	{
-		// 60 Hz physics (doc 10).
+		// 60 Hz physics.
 		Engine.PhysicsTicksPerSecond = 60;
 		// Builds room colliders for walkable modules only, before any raid starts.
 		RoomColliders.WarmUp(GameData.Modules.All
@@ -71,7 +71,7 @@ public partial class RaidServerRoot : Node
 			_api = new InternalApi(api, key, _serverId, Args.Get("--region") ?? Args.Env("RAID_REGION", "any"));
 			// Results journaled by an earlier run that never reached the API are replayed here,
 			// before this server takes new work.
-			_api.FlushSpool();        // doc 5.1 pessimistic journal: earlier-loss extractions first.
+			_api.FlushSpool();        // pessimistic journal: earlier-loss extractions first.
 		}
 
 		_transport = new ServerTransport();
@@ -131,7 +131,7 @@ public partial class RaidServerRoot : Node
 
 	async Task PostResult(RaidResult r)
 	{
-		// Pessimistic journal: durable before the wire (doc 5.1).
+		// Pessimistic journal: durable before the wire.
 		InternalApi.Spool(r);
 		if (_resultOut is not null)
 			System.IO.File.WriteAllText(_resultOut, BraratoJson.Serialize(r, true));
@@ -161,7 +161,7 @@ public partial class RaidServerRoot : Node
 	{
 		if (_raid is not null)
 		{
-			// Stall detector (doc 10 budgets).
+			// Stall detector.
 			var t0 = Time.GetTicksUsec();
 			// 150 ms is nine ticks at 60 Hz. The zero check skips the very first step.
 			if (_lastStepUs > 0 && t0 - _lastStepUs > 150_000)
