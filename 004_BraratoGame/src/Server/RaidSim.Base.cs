@@ -147,14 +147,14 @@ public sealed partial class RaidSim
             // At most 8 docked ids are sent, and the count byte matches.
             _bw.U8((byte)Math.Min(b.Docked.Count, 8));
             foreach (var id in b.Docked.Take(8)) _bw.I32(id);
-            // Lootable seeded containers (#93)
+            // Lootable seeded containers
             var loot = b.Loot.Where(l => Containers.ContainsKey(l.Id)).Take(32).ToArray();
             _bw.U8((byte)loot.Length);
             foreach (var l in loot) _bw.I32(l.Id);
         }
     }
 
-    // ---------- --dev-base-tour: the automatic guided assault (#52 proof) ----------
+    // ---------- --dev-base-tour: the automatic guided assault ----------
 
     private void StepBaseTour()
     {
