@@ -4,8 +4,8 @@ using Brarato.Core.World;
 
 namespace Brarato.Game.Server;
 
-/// <summary>A base's live combat state: turrets, hack/sabotage cores, alarm and assault
-/// (doc 3.6, 7.2). Geometry and loot live in the authored BaseLayoutDefinition; this is
+/// <summary>A base's live combat state: turrets, hack/sabotage cores, alarm and assault.
+/// Geometry and loot live in the authored BaseLayoutDefinition; this is
 /// only the fight around it.</summary>
 public sealed class SimBase
 {
@@ -50,7 +50,7 @@ public sealed class SimBase
 	public float Range;
 	public bool Contested;
 	public float AssaultUntil;
-	// Conduits (doc 7.2.5) and lost sections.
+	// Conduits and lost sections.
 	public bool ConduitsCut;
 	public SimShip SectionHitBy;
 	public int SectionsLost;
