@@ -12,7 +12,7 @@ using Brarato.Core.World;
 
 namespace Brarato.Game.Server;
 
-/// <summary>An autonomous drone (doc 2.9) belonging to a mothership.</summary>
+/// <summary>An autonomous drone belonging to a mothership.</summary>
 public sealed class SimDrone
 {
 	public int Id;
@@ -21,7 +21,7 @@ public sealed class SimDrone
 	/// Required, so a drone is never built without its core state.
 	/// </summary>
 	public required DroneState Core;
-	/// <summary>The drone type's index: the drone's slab on the wire (doc 4.2.3).</summary>
+	/// <summary>The drone type's index: the drone's slab on the wire.</summary>
 	public int TypeIndex;
 	public Vector3 Pos;
 	public Vector3 Vel;
@@ -39,7 +39,7 @@ public sealed class SimDrone
 	public WeaponDefinition Weapon; // null if unarmed
 }
 
-/// <summary>A gun mount and its latest cone verdict (doc 10): <c>Aligned</c>/<c>OutOfArc</c>
+/// <summary>A gun mount and its latest cone verdict: <c>Aligned</c>/<c>OutOfArc</c>
 /// say why a gun did or did not fire.</summary>
 public sealed class GunMount
 {
