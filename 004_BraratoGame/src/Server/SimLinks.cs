@@ -15,7 +15,7 @@ public sealed class CarriedLink
 	public uint ArmSeq, LaunchSeq;
 }
 
-/// <summary>EVA in a frame (doc 3.6.5): the suit's motion is kept in the carrier's local axes.</summary>
+/// <summary>EVA in a frame: the suit's motion is kept in the carrier's local axes.</summary>
 public sealed class FrameLink
 {
 	public int Carrier;
@@ -32,7 +32,7 @@ public sealed class FrameLink
 	public int DebtRun;
 }
 
-/// EVA sharing the carrier's hull (doc 3.6.5): world = hull + attach.
+/// EVA sharing the carrier's hull: world = hull + attach.
 public sealed class EvaFrameLink
 {
 	public int Carrier;
