@@ -5,7 +5,7 @@ using Godot;
 
 namespace Brarato.Game.Sim;
 
-/// <summary>SPEC-014 §6 — collider override for component rooms whose model has no machine:
+/// <summary>Collider override for component rooms whose model has no machine:
 /// a single block stands in for the fallback machine. Every other module returns fromGlb
 /// untouched.</summary>
 public static class ComponentRoomColliders

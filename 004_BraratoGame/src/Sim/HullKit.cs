@@ -9,7 +9,7 @@ using Godot;
 namespace Brarato.Game.Sim;
 
 /// <summary>
-/// SPEC-037 §5 — the data half of the modular hull. Reads
+/// The data half of the modular hull. Reads
 /// res://assets/hull/hull_kit.json: the piece palette, per-module rules and per-module tags.
 /// </summary>
 public sealed class HullKit

@@ -3,7 +3,7 @@ using Godot;
 
 namespace Brarato.Game.Sim;
 
-/// <summary>SPEC-037 §5.5 — one cacheable hull placement</summary>
+/// <summary>One cacheable hull placement</summary>
 public sealed record HullPiece(string Name, string Kind, Transform3D Xform,
     (Int3 Cell, Int3 Normal)[] Covers, Int3[] Occupies, Int3[] Deps)
 {
