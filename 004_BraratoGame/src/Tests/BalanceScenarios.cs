@@ -60,7 +60,7 @@ public static class BalanceScenarios
         UnmannedTurrets(t);
     }
 
-    // ───────────────────────────────────────────────────────────────────── unmanned turrets (6.1)
+    // ───────────────────────────────────────────────────────────────────── unmanned turrets
 
     internal static (long shots, int turrets, float rate) NpcBaseline(bool manned)
     {
@@ -191,7 +191,7 @@ public static class BalanceScenarios
             $"worst {worstSame} modules destroyed, up to {worstSpread} modules damaged by one blast");
     }
 
-    // ────────────────────────────────────────────────────────────────────── late wave (spec §4.4)
+    // ────────────────────────────────────────────────────────────────────── late wave
 
     static void LateWave(TestRunner t)
     {
@@ -219,7 +219,7 @@ public static class BalanceScenarios
             $"wave at {at:0} s of {sim.MaxSeconds:0} s: {hunters.Count} hunters (NPCs before {npcsBefore}), avg {avgDist:0} m from the nearest gate, hunting={hunting}; difficulty 0.2 → no wave={noneOnSmallDifficulty}");
     }
 
-    // ──────────────────────────────────────────────────────────── solo NPC scaling (spec §10)
+    // ──────────────────────────────────────────────────────────── solo NPC scaling
 
     static void SoloScaling(TestRunner t)
     {
