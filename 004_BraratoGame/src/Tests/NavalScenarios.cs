@@ -8,7 +8,7 @@ using Godot;
 namespace Brarato.Game.Tests;
 
 /// <summary>
-/// Sea-battle AI scenarios (v0.80): a gunship and a corsair marauder face off in a
+/// Sea-battle AI scenarios: a gunship and a corsair marauder face off in a
 /// vacuum. Verdict: do the pilots behave like believable sea captains — turn to
 /// present the armour, keep the enemy in forward fire, hold station at effective range?
 /// </summary>
