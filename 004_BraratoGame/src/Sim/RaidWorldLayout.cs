@@ -85,7 +85,7 @@ public sealed class RaidWorldLayout
             }
             // n counts only placed bases, so a skipped definition does not use up an id.
             int poiId = BasePoiIdBase + n;
-            string name = def.Names.Count > 0 ? def.Names[((w.Seed + n) % def.Names.Count + def.Names.Count) % def.Names.Count] : def.Name;
+            string name = def.Names.Count > 0 ? def.Names[Mathf.PosMod(w.Seed + n, def.Names.Count)] : def.Name;
             var rot = new Quaternion(Vector3.Up, (float)rng.NextDouble() * Mathf.Pi * 2f);
             var site = new BaseSite(n + 1, poiId, def.Id, name, pos, rot, def.RockRadius);
             w.Bases.Add(site);
@@ -207,9 +207,9 @@ public sealed class RaidWorldLayout
         }
 
         // 3. Type-weighted named POIs, kept apart from each other, gates and spawns.
-        for (int i = 0; i < profile.Hulks; i++) AddPoi(w, p, rng, ref id, PoiKind.CapitalHulk, HulkNames[((i + seed) % HulkNames.Length + HulkNames.Length) % HulkNames.Length], 300f, 5 + rng.Next(3), 3, 2);
-        for (int i = 0; i < profile.Rigs; i++) AddPoi(w, p, rng, ref id, PoiKind.MiningRig, RigNames[((i + seed) % RigNames.Length + RigNames.Length) % RigNames.Length], 110f, 3, 2, 1);
-        for (int i = 0; i < profile.Towers; i++) AddPoi(w, p, rng, ref id, PoiKind.BeaconTower, TowerNames[((i + seed) % TowerNames.Length + TowerNames.Length) % TowerNames.Length], 40f, 1, 1, 1);
+        for (int i = 0; i < profile.Hulks; i++) AddPoi(w, p, rng, ref id, PoiKind.CapitalHulk, HulkNames[Mathf.PosMod(i + seed, HulkNames.Length)], 300f, 5 + rng.Next(3), 3, 2);
+        for (int i = 0; i < profile.Rigs; i++) AddPoi(w, p, rng, ref id, PoiKind.MiningRig, RigNames[Mathf.PosMod(i + seed, RigNames.Length)], 110f, 3, 2, 1);
+        for (int i = 0; i < profile.Towers; i++) AddPoi(w, p, rng, ref id, PoiKind.BeaconTower, TowerNames[Mathf.PosMod(i + seed, TowerNames.Length)], 40f, 1, 1, 1);
         for (int i = 0; i < profile.Stations; i++) AddPoi(w, p, rng, ref id, PoiKind.Station, StationNames[i % StationNames.Length], 70f, 4 + rng.Next(3), 3, 2);
         for (int i = 0; i < profile.Derelicts; i++) AddPoi(w, p, rng, ref id, PoiKind.Derelict, DerelictNames[i % DerelictNames.Length], 60f, 2 + rng.Next(3), rng.Next(3), 1);
         for (int i = 0; i < profile.WreckFields; i++) AddPoi(w, p, rng, ref id, PoiKind.WreckField, $"Wreck Field {(char)('A' + i)}", 260f, 3, 0, 1);
