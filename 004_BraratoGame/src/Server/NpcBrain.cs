@@ -33,6 +33,8 @@ public sealed class NpcBrain
     private int _acquiring;
     private float _acquireAt;
     private Vector3 _engagePos;
+    // Where an attack has begun but its engagement position is not yet recorded.
+    private static readonly Vector3 EngageUnrecorded = new(float.NaN, float.NaN, float.NaN);
     private Vector3 _lastTargetVel;
     private float _maneuver;
     private Vector3 _investigate;
@@ -87,7 +89,7 @@ public sealed class NpcBrain
         _target = target.Id;
         // This also marks the target as lost, so a later Search follows it.
         _lostTarget = target.Id;
-        _engagePos = new Vector3(float.NaN, float.NaN, float.NaN);
+        _engagePos = EngageUnrecorded;
         State = NpcState.Attack;
     }
 
@@ -179,7 +181,7 @@ public sealed class NpcBrain
         if ((State is NpcState.Patrol or NpcState.Investigate or NpcState.Escort or NpcState.Salvage) && attacker.Id != 0)
         {
             _target = attacker.Id;
-            _engagePos = new Vector3(float.NaN, float.NaN, float.NaN);
+            _engagePos = EngageUnrecorded;
             State = NpcState.Attack;
         }
     }
@@ -400,7 +402,7 @@ public sealed class NpcBrain
                 break;
             case Brarato.Core.Gameplay.NpcBehaviour.ProtectCargo:
                 // Guard duty overrides the re-pick below: attack whatever is nearest the leader.
-                if (guard is not null) { _target = guard.Id; if (State != NpcState.Attack) _engagePos = new Vector3(float.NaN, float.NaN, float.NaN); State = NpcState.Attack; return; }
+                if (guard is not null) { _target = guard.Id; if (State != NpcState.Attack) _engagePos = EngageUnrecorded; State = NpcState.Attack; return; }
                 if (State == NpcState.Attack && leader is not null && vis is not null && vis.Pos.DistanceTo(leader.Pos) > escortR * 1.5f)
                     State = NpcState.Escort;
                 return;
