@@ -85,6 +85,15 @@ public class ShipRulesTests
     }
 
     [Fact]
+    public void AnArmoredShotThatDestroysAModuleTalliesItAsDestroyed()
+    {
+        var rt = new ShipRuntime(Starter(), Content.Value.Modules);
+        var dir = ArmorDuel.IncomingDir(0f, 0f);
+        var kinds = ArmorDuel.Strike(rt, rt.Stats.CenterOfMass - dir * 80f, dir, 1e6f, DamageType.Kinetic, 1e4f, new Brarato.Core.Loot.DeterministicRng(1));
+        Assert.Contains(ImpactKind.ModuleDestroyed, kinds);
+    }
+
+    [Fact]
     public void JoinTokenIsAcceptedOnceAndRefusedWhenTamperedOrExpired()
     {
         var secret = Encoding.UTF8.GetBytes("a-test-secret-of-32-bytes-length");

@@ -207,7 +207,7 @@ public static class ArmorDuel
             kinds.Add(impact.Kind);
             if (impact.ModuleDestroyed)
             {
-                kinds.Add(ImpactKind.Overpenetration);
+                kinds.Add(ImpactKind.ModuleDestroyed);
             }
             if (!impact.Continues || TtkHarness.Killed(rt))
             {
