@@ -121,6 +121,39 @@ public class MeshingTests
     }
 
     [Fact]
+    public void ACrystalsRockSkirtLiesRoundItsFootAwayFromTheChunkCorner()
+    {
+        var blocks = new BlockRegistry(Blocks.All.Select(b => b.Key == "crystal_spire" ? b with { Shape = "spire" } : b));
+        var surround = new ushort[VoxelWorld.SurroundLength];
+        var padded = new ushort[VoxelWorld.PaddedLength];
+        void Put(int x, int y, int z, string key)
+        {
+            surround[VoxelWorld.SurroundIndex(x, y, z)] = blocks.Id(key);
+            if (x >= -1 && x <= 32 && y >= -1 && y <= 32 && z >= -1 && z <= 32)
+            {
+                padded[VoxelWorld.PaddedIndex(x, y, z)] = blocks.Id(key);
+            }
+        }
+
+        for (int z = -2; z < 34; z++)
+        for (int x = -2; x < 34; x++)
+        for (int y = -2; y < 4; y++)
+        {
+            Put(x, y, z, "granite_like");
+        }
+
+        Put(20, 4, 20, "crystal_spire");
+        Put(20, 5, 20, "crystal_spire");
+        var chunk = ChunkMesher.Build(padded, blocks, shape: TerrainShape.Smooth, surround: surround,
+            trees: new TreeSettings(32f, 96f, 48f));
+
+        // The one foot stands at cell (20, 20), whose centre is (10.25, 10.25) m.
+        Assert.False(chunk.Crystals.IsEmpty);
+        Assert.All(chunk.Crystals.Positions, p => Assert.True(
+            Vector2.Distance(new(p.X, p.Z), new(10.25f, 10.25f)) < 2f, $"{p} is far from the foot"));
+    }
+
+    [Fact]
     public void ASlopePieceIsAWedgeRisingTowardItsSide()
     {
         var slope = SpacePieces.Of([new Piece(PieceSlot.SlopeHighX, "plank")])!;

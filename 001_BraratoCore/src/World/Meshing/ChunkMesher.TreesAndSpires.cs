@@ -534,7 +534,7 @@ public static partial class ChunkMesher
         var span = new Vector4(SlopeWideTopTo, 0.53f, SlopeWideTopTo, 0f);
         if (low == (x, y, z))
         {
-            var reach = outcrop.Count == 0 ? SlopeWideTopFrom : outcrop.Max(o => MathF.Sqrt(o.X * o.X + o.Z * o.Z)) + 0.4f;
+            var reach = outcrop.Count == 0 ? SlopeWideTopFrom : outcrop.Max(o => Vector2.Distance(new(o.X + 0.5f, o.Z + 0.5f), new(middle.X, middle.Z))) + 0.4f;
             // This lays three to five stones, plus two for each foot found.
             int blocks = 3 + (int)(Hash32(wx, wy, wz, 3) * 3) + outcrop.Count * 2;
             for (int i = 0; i < blocks; i++)
