@@ -142,6 +142,27 @@ public partial class PanDrawing : Control
             return origin + new Vector2(x, y) * scale;
         }
 
+        // The frame, the same whether it is standing in water or left to dry:
+        // the boards, the shine, the glint of what it carries, the dark
+        // between the boards held as a standing water does. It is laid first,
+        // under the water and the pan.
+        CornerPolygon(
+        [
+            At(2, 22), At(234, 22), At(234, 90), At(2, 90),
+        ], Wood);
+        DrawRect(new Rect2(At(8, 98), new Vector2(16, 12) * scale), Wood);
+        DrawLine(At(138, 30), At(212, 30), new Color(1, 1, 1, 0.18f), 3f * scale);
+
+        var frameGold = GlintColour(PanItem);
+        // This gives five marks, at x 22, 68, 114, 160 and 206.
+        for (var x = 22; x <= 214; x += 46)
+        {
+            DrawLine(At(x - 3, 28), At(x + 4, 38), new Color(frameGold, 0.75f), 2.5f * scale);
+            DrawLine(At(x + 2, 70), At(x - 3, 80), new Color(frameGold, 0.75f), 2.5f * scale);
+        }
+
+        DrawRect(new Rect2(At(18, 36), new Vector2(200, 50) * scale), Dark);
+
         // The standing or drying pan, a metal disc in its own frilled water
         // hung out from the hand, the held item's platform hid by the stream
         // the way the sluice's frame is.
@@ -294,26 +315,6 @@ public partial class PanDrawing : Control
                 }
                 break;
         }
-
-        // The frame, the same whether it is standing in water or left to dry:
-        // the boards, the shine, the glint of what it carries, the dark
-        // between the boards held as a standing water does.
-        CornerPolygon(
-        [
-            At(2, 22), At(234, 22), At(234, 90), At(2, 90),
-        ], Wood);
-        DrawRect(new Rect2(At(8, 98), new Vector2(16, 12) * scale), Wood);
-        DrawLine(At(138, 30), At(212, 30), new Color(1, 1, 1, 0.18f), 3f * scale);
-
-        var frameGold = GlintColour(PanItem);
-        // This gives five marks, at x 22, 68, 114, 160 and 206.
-        for (var x = 22; x <= 214; x += 46)
-        {
-            DrawLine(At(x - 3, 28), At(x + 4, 38), new Color(frameGold, 0.75f), 2.5f * scale);
-            DrawLine(At(x + 2, 70), At(x - 3, 80), new Color(frameGold, 0.75f), 2.5f * scale);
-        }
-
-        DrawRect(new Rect2(At(18, 36), new Vector2(200, 50) * scale), Dark);
     }
 
     /// <summary>A filled shape through its corners, in order.</summary>
