@@ -102,7 +102,7 @@ public sealed class StillArea : BenchArea
         "what boils over at each step for clean fractions.";
 
     public override string CarryHint => "Drag the black liquid onto the boiler and fuel onto the fire. Double-click puts all of it in.";
-    public override bool UsefulHere(string item) => Client.Items.Contains(item) && Client.Items[item].Kind == ItemKind.Liquid;
+    public override bool UsefulHere(string item) => Client.Items.Contains(item) && Client.Items[item].Kind is ItemKind.Liquid or ItemKind.Fuel;
     public override void PutAll(string item) => Screen.Act(StationCommand.Put, item, Screen.Carried(item));
 
     /// <summary>What can be done with a carried item here: put all of it in, or some.</summary>
@@ -204,10 +204,10 @@ public sealed class StillArea : BenchArea
     {
         // An item is boilable when its Chains is set.
         bool boilable = Client.Items.Contains(item) && Client.Items[item].Chains is not null;
-        if (place == StationPlace.In && !boilable) { Screen.Say("The boiler takes the black liquid, or an oil to boil again."); return; }
+        if (place == StationPlace.Liquid && !boilable) { Screen.Say("The boiler takes the black liquid, or an oil to boil again."); return; }
         // The fire refuses anything boilable and anything not useful here. Every other drop asks
         // for an amount.
-        if (place == StationPlace.Right && (boilable || !UsefulHere(item))) { Screen.Say("The fire takes charcoal, logs or twigs."); return; }
+        if (place == StationPlace.Burner && (boilable || !UsefulHere(item))) { Screen.Say("The fire takes charcoal, logs or twigs."); return; }
         Screen.AskAmount(item, at, kg => Screen.Act(StationCommand.Put, item, kg));
     }
 

@@ -52,6 +52,21 @@ public class ClientScreenTests
     }
 
     [Fact]
+    public void TheStillCountsFuelForItsFireAsUsefulHere()
+    {
+        using var client = new GameClient(BlockRegistry.LoadDefault());
+        var tree = new SceneTree();
+        var screen = new BenchScreen();
+        screen.Initialize(client);
+        tree.Root.AddChild(screen);
+        Send(client, new StationStateMessage(new BlockPos(1, 2, 3), StationKind.Still, true, 20, false, 0, 0, "", []).Write);
+        tree.Iteration(1.0 / 60);
+        var area = (BenchArea)typeof(BenchScreen).GetField("_area", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(screen)!;
+
+        Assert.True(area.UsefulHere("charcoal"));
+    }
+
+    [Fact]
     public void TheNotebookOpensOnEachOfItsSixPages()
     {
         using var client = new GameClient(BlockRegistry.LoadDefault());
