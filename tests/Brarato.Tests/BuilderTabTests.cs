@@ -87,4 +87,26 @@ public sealed class BuilderTabTests : IAsyncLifetime
         Assert.False(ShipValidator.Validate(back, GameData.Modules).Has("overlap"));
         Assert.False(builder.CurrentReport().Has("overlap"));
     }
+
+    [Fact]
+    public void TheCrewViewShowsTheFaceBetweenTwoRoomsOneBehindTheOther()
+    {
+        var tree = new SceneTree();
+        var app = new ClientApp { Name = "ClientApp" };
+        tree.Root.AddChild(app);
+        app.ResetApi(_url);
+        app.ShowHangar("Builder");
+        var screen = (HangarScreen)app.UiRoot.GetNode("Hangar");
+        Pump(tree, () => screen.Data.Loaded);
+        var builder = screen.Tab<BuilderTab>();
+
+        var plan = new Blueprint { Id = Guid.NewGuid(), Name = "rooms" };
+        plan.Add("medbay", new Int3(0, 0, 0));
+        plan.Add("medbay", new Int3(0, 0, 1));
+        builder.OpenUnsaved(plan, "Rooms");
+        builder.FindChildren("*", "", true, false).OfType<Button>().First(b => b.Text == "Crew").EmitSignal(BaseButton.SignalName.Pressed);
+
+        var icons = screen.Stage.BuildRoot!.GetNode("Faces").GetChildren().Where(n => n.Name.ToString().StartsWith("Face") && !n.IsQueuedForDeletion());
+        Assert.Single(icons);
+    }
 }

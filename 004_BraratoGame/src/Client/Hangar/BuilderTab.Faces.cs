@@ -162,9 +162,9 @@ public partial class BuilderTab : HangarTab
         var g = new InteriorGrid(_faceGrid, null);
         foreach (var c in g.Walkable)
         {
-            // Only East and Up are checked, so each pair of neighbouring cells is visited once,
-            // from its lower cell.
-            foreach (var d in new[] { Direction.PosX, Direction.PosY })
+            // Only PosX and PosZ are checked: floors and ceilings are never room faces, and each
+            // pair of side-by-side cells is visited once, from its lower cell.
+            foreach (var d in new[] { Direction.PosX, Direction.PosZ })
             {
                 var n = c + Directions.ToInt3(d);
                 if (!g.IsWalkable(n) || !_faceGrid.TryGetSlotAt(c, out int sa) || !_faceGrid.TryGetSlotAt(n, out int sb)) continue;
