@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Text.Json.Nodes;
 using Brarato.Game.Client.Api;
+using Brarato.Game.Client.UI;
 using Xunit;
 
 namespace Brarato.Tests;
@@ -27,5 +28,20 @@ public class GameClientUiTests
         var jwt = B64("""{"alg":"none"}""") + "." + B64("""{"sub":"3f2a","name":"ace"}""") + ".sig";
         Assert.Equal("3f2a", ApiClient.JwtSubject(jwt));
         Assert.Null(ApiClient.JwtSubject("not-a-token"));
+    }
+
+    [Fact]
+    public void AnEnvironmentWithoutIndirectLightKeepsItOffWhenTheSettingIsOn()
+    {
+        var levels = DisplaySettings.Levels;
+        int was = levels[(int)DisplaySettings.Gfx.Ssil];
+        levels[(int)DisplaySettings.Gfx.Ssil] = 2;
+        try
+        {
+            var env = new Godot.Environment { SsilEnabled = false };
+            DisplaySettings.ApplyTo(new Godot.WorldEnvironment { Environment = env });
+            Assert.False(env.SsilEnabled);
+        }
+        finally { levels[(int)DisplaySettings.Gfx.Ssil] = was; }
     }
 }

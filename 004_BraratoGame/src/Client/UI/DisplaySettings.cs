@@ -293,10 +293,7 @@ public static class DisplaySettings
             return env.GetMeta(key).AsBool();
         }
         env.SsaoEnabled = Orig("ds_ssao", env.SsaoEnabled) && Level(Gfx.Ssao) > 0;
-        // This reduces to Level(Ssil) > 0, so SSIL follows the setting whether or not the stored
-        // flag was set.
-        env.SsilEnabled = (Orig("ds_ssil", env.SsilEnabled) || Level(Gfx.Ssil) > 0)
-            && Level(Gfx.Ssil) > 0;
+        env.SsilEnabled = Orig("ds_ssil", env.SsilEnabled) && Level(Gfx.Ssil) > 0;
         env.GlowEnabled = Orig("ds_glow", env.GlowEnabled) && Level(Gfx.Glow) > 0;
         env.VolumetricFogEnabled = Orig("ds_vfog", env.VolumetricFogEnabled) && Level(Gfx.VolumetricFog) > 0;
     }
