@@ -279,6 +279,20 @@ public sealed class HangarTests : IAsyncLifetime
     }
 
     [Fact]
+    public void TheAudioTabsResetIsSavedForTheNextStart()
+    {
+        Brarato.Game.Audio.AudioBuses.SetVolume(Brarato.Game.Audio.AudioBuses.Music, 0.3f);
+        var tree = new SceneTree();
+        var panel = new SettingsPanel();
+        tree.Root.AddChild(panel);
+        panel.ShowPage("Audio");
+        ((Button)panel.FindChild("ResetDefaults", true, false)!).EmitSignal(BaseButton.SignalName.Pressed);
+        ((Button)panel.FindChild("ResetConfirm", true, false)!.FindChild("DialogPrimary", true, false)!).EmitSignal(BaseButton.SignalName.Pressed);
+        Brarato.Game.Audio.AudioBuses.Load();
+        Assert.Equal(1f, Brarato.Game.Audio.AudioBuses.GetVolume(Brarato.Game.Audio.AudioBuses.Music));
+    }
+
+    [Fact]
     public void TheCameraOrbitingLowPastTheCradleKeepsItsDistance()
     {
         var tree = new SceneTree();

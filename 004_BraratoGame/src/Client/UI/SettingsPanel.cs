@@ -172,6 +172,7 @@ public partial class SettingsPanel : VBoxContainer
             case "Audio":
                 GameSettings.MasterVolume = 1f;
                 foreach (var b in AudioBuses.Mixer) AudioBuses.SetVolume(b, 1f, save: false);
+                AudioBuses.Save();
                 GameSettings.Apply();
                 GameSettings.Save();
                 GamePrefs.Reset("audio");
