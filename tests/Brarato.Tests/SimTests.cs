@@ -185,6 +185,22 @@ public class SimTests
     }
 
     [Fact]
+    public void HullSkinPairsTwoMainEnginesSideBySide()
+    {
+        var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;
+        var kit = HullKit.Parse(File.ReadAllText(Path.Combine(game, HullKit.DefaultPath["res://".Length..])));
+        var bp = new Blueprint { Name = "twin" };
+        bp.Add("cockpit", new Int3(0, 0, -2));
+        bp.Add("structure_block_s", new Int3(0, 0, 0));
+        bp.Add("structure_block_s", new Int3(1, 0, 0));
+        bp.Add("engine_main_s", new Int3(0, 0, 1));
+        bp.Add("engine_main_s", new Int3(1, 0, 1));
+        var r = HullSkin.Build(bp, GameData.Modules, null!, kit);
+        Assert.Single(r.Pieces, p => p.Name == "hull_nacelle_1x1_pair");
+        Assert.DoesNotContain(r.Pieces, p => p.Name == "hull_nacelle_1x1");
+    }
+
+    [Fact]
     public void HullTuningReshapesTheGunshipShell()
     {
         var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;

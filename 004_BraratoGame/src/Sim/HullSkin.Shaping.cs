@@ -400,13 +400,13 @@ public static partial class HullSkin
 			if (done.Contains(m.Info.Slot)) continue;
 			// w is the module's X width rounded to whole cells.
 			int w = Mathf.RoundToInt((m.Hi - m.Lo).X);
-			// A partner must share the Id, width and Lo.Y, be unpaired, and sit exactly one width
-			// away in Z.
+			// A partner must share the Id, width, Lo.Y and Lo.Z, be unpaired, and sit exactly one
+			// width away in X.
 			var nb = engines.FirstOrDefault(o => o != m && o.Id == m.Id
 				&& !done.Contains(o.Info.Slot)
 				&& Mathf.RoundToInt((o.Hi - o.Lo).X) == w
-				&& o.Lo.Y == m.Lo.Y
-				&& System.Math.Abs(o.Lo.Z - m.Lo.Z) == w);
+				&& o.Lo.Y == m.Lo.Y && o.Lo.Z == m.Lo.Z
+				&& System.Math.Abs(o.Lo.X - m.Lo.X) == w);
 			// Engines wider than two cells get no nacelle and are not marked done.
 			if (w > 2) continue;
 			float rear = m.Lo.Z * C;
