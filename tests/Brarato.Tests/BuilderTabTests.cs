@@ -52,8 +52,7 @@ public sealed class BuilderTabTests : IAsyncLifetime
         }
     }
 
-    [Fact]
-    public void BuilderPlacesAnAssemblyRefusesItOnTopAndTheDesignMeasuresAndValidates()
+    (HangarScreen Screen, BuilderTab Builder) OpenBuilder()
     {
         var tree = new SceneTree();
         var app = new ClientApp { Name = "ClientApp" };
@@ -63,6 +62,13 @@ public sealed class BuilderTabTests : IAsyncLifetime
         var screen = (HangarScreen)app.UiRoot.GetNode("Hangar");
         Pump(tree, () => screen.Data.Loaded);
         var builder = screen.Tab<BuilderTab>();
+        return (screen, builder);
+    }
+
+    [Fact]
+    public void BuilderPlacesAnAssemblyRefusesItOnTopAndTheDesignMeasuresAndValidates()
+    {
+        var (screen, builder) = OpenBuilder();
 
         var start = new Blueprint { Id = Guid.NewGuid(), Name = "probe" };
         start.Add("cockpit", new Int3(0, 0, 0));
@@ -91,14 +97,7 @@ public sealed class BuilderTabTests : IAsyncLifetime
     [Fact]
     public void TheCrewViewShowsTheFaceBetweenTwoRoomsOneBehindTheOther()
     {
-        var tree = new SceneTree();
-        var app = new ClientApp { Name = "ClientApp" };
-        tree.Root.AddChild(app);
-        app.ResetApi(_url);
-        app.ShowHangar("Builder");
-        var screen = (HangarScreen)app.UiRoot.GetNode("Hangar");
-        Pump(tree, () => screen.Data.Loaded);
-        var builder = screen.Tab<BuilderTab>();
+        var (screen, builder) = OpenBuilder();
 
         var plan = new Blueprint { Id = Guid.NewGuid(), Name = "rooms" };
         plan.Add("medbay", new Int3(0, 0, 0));
