@@ -66,17 +66,20 @@ public class MeshingTests
         Assert.Contains(Quads(chunk.Solid), f => f.Normal == Vector3.UnitY && f.At.Y == 2.5f);
     }
 
-    [Fact]
-    public void AGrownTreeGivesTrunkAndLeavesOverShapedGround()
+    /// <summary>
+    /// A chunk's padded cells and its surround, filled with <paramref name="key"/> up to y = 3
+    /// over the chunk and two cells round it, and the way to put one more block in both.
+    /// </summary>
+    static (ushort[] Padded, ushort[] Surround, Action<int, int, int, string> Put) Ground(BlockRegistry blocks, string key)
     {
         var surround = new ushort[VoxelWorld.SurroundLength];
         var padded = new ushort[VoxelWorld.PaddedLength];
         void Put(int x, int y, int z, string key)
         {
-            surround[VoxelWorld.SurroundIndex(x, y, z)] = Blocks.Id(key);
+            surround[VoxelWorld.SurroundIndex(x, y, z)] = blocks.Id(key);
             if (x >= -1 && x <= 32 && y >= -1 && y <= 32 && z >= -1 && z <= 32)
             {
-                padded[VoxelWorld.PaddedIndex(x, y, z)] = Blocks.Id(key);
+                padded[VoxelWorld.PaddedIndex(x, y, z)] = blocks.Id(key);
             }
         }
 
@@ -84,8 +87,16 @@ public class MeshingTests
         for (int x = -2; x < 34; x++)
         for (int y = -2; y < 4; y++)
         {
-            Put(x, y, z, "grassy_soil");
+            Put(x, y, z, key);
         }
+
+        return (padded, surround, Put);
+    }
+
+    [Fact]
+    public void AGrownTreeGivesTrunkAndLeavesOverShapedGround()
+    {
+        var (padded, surround, Put) = Ground(Blocks, "grassy_soil");
 
         for (int y = 4; y < 8; y++)
         {
@@ -124,23 +135,7 @@ public class MeshingTests
     public void ACrystalsRockSkirtLiesRoundItsFootAwayFromTheChunkCorner()
     {
         var blocks = new BlockRegistry(Blocks.All.Select(b => b.Key == "crystal_spire" ? b with { Shape = "spire" } : b));
-        var surround = new ushort[VoxelWorld.SurroundLength];
-        var padded = new ushort[VoxelWorld.PaddedLength];
-        void Put(int x, int y, int z, string key)
-        {
-            surround[VoxelWorld.SurroundIndex(x, y, z)] = blocks.Id(key);
-            if (x >= -1 && x <= 32 && y >= -1 && y <= 32 && z >= -1 && z <= 32)
-            {
-                padded[VoxelWorld.PaddedIndex(x, y, z)] = blocks.Id(key);
-            }
-        }
-
-        for (int z = -2; z < 34; z++)
-        for (int x = -2; x < 34; x++)
-        for (int y = -2; y < 4; y++)
-        {
-            Put(x, y, z, "granite_like");
-        }
+        var (padded, surround, Put) = Ground(blocks, "granite_like");
 
         Put(20, 4, 20, "crystal_spire");
         Put(20, 5, 20, "crystal_spire");
