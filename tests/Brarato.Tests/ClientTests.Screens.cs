@@ -19,6 +19,14 @@ public class ClientScreenTests
         client.Receive(new NetDataReader(w));
     }
 
+    /// <summary>The area the bench screen builds once the server opens a station of this kind.</summary>
+    static BenchArea OpenStation(GameClient client, SceneTree tree, BenchScreen screen, StationKind kind)
+    {
+        Send(client, new StationStateMessage(new BlockPos(1, 2, 3), kind, true, 20, false, 0, 0, "", []).Write);
+        tree.Iteration(1.0 / 60);
+        return (BenchArea)typeof(BenchScreen).GetField("_area", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(screen)!;
+    }
+
     [Fact]
     public void TheBenchScreenBuildsTheAreaOfEachStationKind()
     {
@@ -28,7 +36,6 @@ public class ClientScreenTests
         var screen = new BenchScreen();
         screen.Initialize(client);
         tree.Root.AddChild(screen);
-        var area = typeof(BenchScreen).GetField("_area", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
 
         foreach (var (kind, expected) in new (StationKind, Type)[]
         {
@@ -39,9 +46,7 @@ public class ClientScreenTests
             (StationKind.Chemistry, typeof(ChemistryArea)), (StationKind.Bench, typeof(ElectronicsArea)),
         })
         {
-            Send(client, new StationStateMessage(new BlockPos(1, 2, 3), kind, true, 20, false, 0, 0, "", []).Write);
-            tree.Iteration(1.0 / 60);
-            var built = (BenchArea)area.GetValue(screen)!;
+            var built = OpenStation(client, tree, screen, kind);
             Assert.IsType(expected, built);
             Assert.True(built.Centre.IsInsideTree(), $"{kind}: its area's centre is in the window");
         }
@@ -59,9 +64,7 @@ public class ClientScreenTests
         var screen = new BenchScreen();
         screen.Initialize(client);
         tree.Root.AddChild(screen);
-        Send(client, new StationStateMessage(new BlockPos(1, 2, 3), StationKind.Still, true, 20, false, 0, 0, "", []).Write);
-        tree.Iteration(1.0 / 60);
-        var area = (BenchArea)typeof(BenchScreen).GetField("_area", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(screen)!;
+        var area = OpenStation(client, tree, screen, StationKind.Still);
 
         Assert.True(area.UsefulHere("charcoal"));
     }
