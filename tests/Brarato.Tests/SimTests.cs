@@ -155,11 +155,17 @@ public class SimTests
         }
     }
 
+    /// <summary>The hull kit the game loads, read from the content folder beside the game.</summary>
+    static HullKit Kit()
+    {
+        var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;
+        return HullKit.Parse(File.ReadAllText(Path.Combine(game, HullKit.DefaultPath["res://".Length..])));
+    }
+
     [Fact]
     public void HullSkinOfTheStarterSkiffWrapsItsModules()
     {
-        var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;
-        var kit = HullKit.Parse(File.ReadAllText(Path.Combine(game, HullKit.DefaultPath["res://".Length..])));
+        var kit = Kit();
         var bp = GameData.Content.Blueprints["starter_skiff"].Blueprint;
         var grid = new ShipGrid(bp, GameData.Modules);
         var r = HullSkin.Build(bp, GameData.Modules, null!, kit);
@@ -187,8 +193,7 @@ public class SimTests
     [Fact]
     public void HullSkinPairsTwoMainEnginesSideBySide()
     {
-        var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;
-        var kit = HullKit.Parse(File.ReadAllText(Path.Combine(game, HullKit.DefaultPath["res://".Length..])));
+        var kit = Kit();
         var bp = new Blueprint { Name = "twin" };
         bp.Add("cockpit", new Int3(0, 0, -2));
         bp.Add("structure_block_s", new Int3(0, 0, 0));
@@ -203,8 +208,7 @@ public class SimTests
     [Fact]
     public void HullTuningReshapesTheGunshipShell()
     {
-        var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;
-        var kit = HullKit.Parse(File.ReadAllText(Path.Combine(game, HullKit.DefaultPath["res://".Length..])));
+        var kit = Kit();
         var bp = GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint.Clone();
         bp.HullShaping = HullShaping.Full;
         float Front(HullSkin.Result r) => r.Pieces.Where(p => p.Kind == "env_prow").SelectMany(p => HullSkin.ProcMeshes[p.Name].V.Select(v => v.Z + p.Xform.Origin.Z)).Min();
@@ -220,8 +224,7 @@ public class SimTests
     [Fact]
     public void HullKitFileParsesWithItsRulesAndFacePool()
     {
-        var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;
-        var kit = HullKit.Parse(File.ReadAllText(Path.Combine(game, HullKit.DefaultPath["res://".Length..])));
+        var kit = Kit();
         Assert.Equal("exhaust", kit.Rule("engine").OpenFaces[Direction.PosZ]);
         Assert.Same(HullModuleRule.Default, kit.Rule("reactor"));
         Assert.Equal("window", kit.ByName[HullKit.WindowPiece].Kind);
@@ -234,8 +237,7 @@ public class SimTests
     [Fact]
     public void HullKitHoldsEveryPieceTheGunshipSkinPlaces()
     {
-        var game = Path.GetDirectoryName(System.Environment.GetEnvironmentVariable("BRARATO_CONTENT_DIR"))!;
-        var kit = HullKit.Parse(File.ReadAllText(Path.Combine(game, HullKit.DefaultPath["res://".Length..])));
+        var kit = Kit();
         var r = HullSkin.Build(GameData.Content.Blueprints["starter_gunship_bastion"].Blueprint, GameData.Modules, null!, kit);
         Assert.Equal(0, r.Missing);
         // The turret on the bridge's roof stands on a barbette; the airlock's outer door stays open.
