@@ -23,7 +23,7 @@ public sealed partial class SoundRouter : Node
     private ulong _pressTick;
     private ulong _gameUiTick;
     private ulong _lastHoverMs;
-    private ulong _lastPressMs;
+    private ulong? _lastPressMs;   // null until the first press, so hovers before any press are not held back
     private bool _gameUiThisTick, _gameUiSeen;
     private string _pending; private bool _pendingTab;
     private AudioStreamPlayer _hover;
